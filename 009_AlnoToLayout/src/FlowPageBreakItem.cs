@@ -1,0 +1,4 @@
+namespace AlnoTo.Layout;
+
+/// <summary>A hard page break flow marker.</summary>
+public sealed record FlowPageBreakItem : FlowContentItem;

@@ -1,0 +1,3 @@
+using AlnoTo.Grafik;
+
+namespace AlnoTo.Layout;

@@ -1,0 +1,6 @@
+namespace AlnoTo.Layout;
+
+/// <summary>
+/// Bedingung fuer einen bedingten Textabschnitt.
+/// </summary>
+public sealed record TextCondition(string Name, bool Visible = true);

@@ -1,0 +1,5 @@
+using AlnoTo.Fonts;
+using AlnoTo.Grafik;
+using AlnoTo.Text;
+
+namespace AlnoTo.Layout;

@@ -1,0 +1,5 @@
+using System.IO.Compression;
+using AlnoTo.Grafik;
+using AlnoTo.Imaging;
+
+namespace AlnoTo.Layout;

@@ -1,0 +1,4 @@
+using System.IO.Compression;
+using AlnoTo;
+
+namespace AlnoTo.Layout;

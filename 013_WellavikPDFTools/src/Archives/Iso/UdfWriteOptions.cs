@@ -1,0 +1,8 @@
+namespace Wellavik.PDFTools.Archives.Iso;
+
+/// <summary>
+/// Optionen für die Erstellung eines UDF-Volumens.
+/// </summary>
+public sealed record UdfWriteOptions(
+    string Label = "WELLAVIK",
+    DateTimeOffset? Zeitpunkt = null);

@@ -1,0 +1,528 @@
+using System.IO.Compression;
+using AlnoTo.Fonts;
+using AlnoTo.Imaging;
+using AlnoTo.Layout;
+using AlnoTo.Layout.Formel;
+using AlnoTo.Layout.Pdf;
+using AlnoTo.Layout.Pdf.Ocg;
+using AlnoTo.Layout.Werkstatt;
+using AlnoTo.Pdf.Builder;
+using AlnoTo.Pdf.Building;
+using AlnoTo.Pdf.Contents;
+using AlnoTo.Pdf.Extraction;
+using AlnoTo.Pdf.Filters;
+using AlnoTo.Pdf.Images;
+using AlnoTo.Pdf.Objects;
+using AlnoTo.Pdf.Pages;
+using AlnoTo.Pdf.Rendering;
+using AlnoTo.Pdf.Structure;
+
+namespace Wellavik.PDFTools.PdfImport;
+
+public static partial class PdfToLayoutDocument
+{
+	private static (bool Bold, bool Italic) ResolveFontStyle(ObjectResolver resolver, PdfDictionary page, string resource)
+	{
+		PdfObject obj;
+		PdfDictionary effectiveResources = PageEditing.EffectiveResources(resolver, page);
+		// A missing Font resource or font entry yields plain style rather than an error.
+		if (!(resolver.Resolve((effectiveResources != null && effectiveResources.TryGetValue("Font", out obj)) ? obj : null) is PdfDictionary dictionary) || !(resolver.Resolve(dictionary.TryGetValue(resource, out obj) ? obj : null) is PdfDictionary dictionary2))
+		{
+			return (Bold: false, Italic: false);
+		}
+		string value = (resolver.Resolve(dictionary2.TryGetValue("BaseFont", out obj) ? obj : null) as PdfName)?.Value ?? "";
+		bool num = NameSuggestsBold(value);
+		bool flag = NameSuggestsItalic(value);
+		PdfDictionary pdfDictionary = ResolveDescriptor(resolver, dictionary2);
+		if (pdfDictionary != null)
+		{
+			if (resolver.Resolve(pdfDictionary.TryGetValue("Flags", out obj) ? obj : null) is PdfInteger pdfInteger)
+			{
+				// Bit 0x40 of the descriptor Flags is the Italic flag and bit 0x40000 is
+				// ForceBold. They only add to what the BaseFont name suggests and never clear it.
+				flag |= (pdfInteger.Value & 0x40) != 0;
+				num |= (pdfInteger.Value & 0x40000) != 0;
+			}
+			if (resolver.Resolve(pdfDictionary.TryGetValue("FontWeight", out obj) ? obj : null) is PdfInteger pdfInteger2)
+			{
+				// A FontWeight of 600 or more counts as bold.
+				num |= pdfInteger2.Value >= 600;
+			}
+		}
+		return (Bold: num, Italic: flag);
+	}
+
+	private static PdfDictionary ResolveDescriptor(ObjectResolver resolver, PdfDictionary fontDict)
+	{
+		PdfObject obj;
+		if (resolver.Resolve(fontDict.TryGetValue("FontDescriptor", out obj) ? obj : null) is PdfDictionary result)
+		{
+			return result;
+		}
+		// Composite fonts carry their descriptor on the first descendant font, which is tried when
+		// the font has none of its own.
+		if (resolver.Resolve(fontDict.TryGetValue("DescendantFonts", out obj) ? obj : null) is PdfArray pdfArray && pdfArray.Count > 0 && resolver.Resolve(pdfArray[0]) is PdfDictionary dictionary && resolver.Resolve(dictionary.TryGetValue("FontDescriptor", out obj) ? obj : null) is PdfDictionary result2)
+		{
+			return result2;
+		}
+		return null;
+	}
+
+	private static bool NameSuggestsBold(string name)
+	{
+		return name.Contains("Bold", StringComparison.OrdinalIgnoreCase) || name.Contains("Black", StringComparison.OrdinalIgnoreCase) || name.Contains("Heavy", StringComparison.OrdinalIgnoreCase);
+	}
+
+	private static bool NameSuggestsItalic(string name)
+	{
+		return name.Contains("Italic", StringComparison.OrdinalIgnoreCase) || name.Contains("Oblique", StringComparison.OrdinalIgnoreCase);
+	}
+
+	private static StandardFont StandardFontFor(bool bold, bool italic)
+	{
+		if (bold && italic)
+		{
+			return StandardFont.HelveticaBoldOblique;
+		}
+		if (bold)
+		{
+			return StandardFont.HelveticaBold;
+		}
+		if (italic)
+		{
+			return StandardFont.HelveticaOblique;
+		}
+		return StandardFont.Helvetica;
+	}
+
+	private static Paragraph FindParagraph(List<Paragraph> open, TextRun run)
+	{
+		Paragraph result = null;
+		double num = double.PositiveInfinity;
+		foreach (Paragraph item in open)
+		{
+			double num2 = item.MatchDistance(run);
+			// The strict comparison keeps the first paragraph when distances tie.
+			if (num2 < num)
+			{
+				num = num2;
+				result = item;
+			}
+		}
+		// An empty list, or one where every distance is infinite, means no paragraph matches.
+		if (!double.IsFinite(num))
+		{
+			return null;
+		}
+		return result;
+	}
+
+	private static Dictionary<string, int> MapImageResourcesToObjectNumbers(ObjectResolver resolver, PdfDictionary page)
+	{
+		Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.Ordinal);
+		PdfDictionary effectiveResources = PageEditing.EffectiveResources(resolver, page);
+		PdfObject obj;
+		if (!(resolver.Resolve((effectiveResources != null && effectiveResources.TryGetValue("XObject", out obj)) ? obj : null) is PdfDictionary dictionary2))
+		{
+			return dictionary;
+		}
+		foreach (KeyValuePair<string, PdfObject> entry in dictionary2.Entries)
+		{
+			var (key, value) = entry;
+			// Only indirect XObjects are mapped, because entries given directly in the dictionary
+			// have no object number.
+			if (value is PdfReference pdfReference)
+			{
+				dictionary[key] = pdfReference.Id.Number;
+			}
+		}
+		return dictionary;
+	}
+
+	private static bool IsRecoverable(Exception exception)
+	{
+		// Only these exception types, including their subclasses, count as damaged input. Any
+		// other exception still propagates out of TryImport.
+		if (!(exception is InvalidDataException) && !(exception is NotSupportedException) && !(exception is ArgumentException) && !(exception is OverflowException))
+		{
+			return exception is InvalidOperationException;
+		}
+		return true;
+	}
+
+	private static void ImportDocumentSettings(LayoutDocument document, PdfDocument source, ReadOnlyMemory<byte> pdf, int pageCount)
+	{
+		// Each setting is imported on its own, so a damaged entry skips only that setting and the
+		// later ones still run.
+		TryImport(delegate
+		{
+			ImportInfo(document, source);
+		});
+		TryImport(delegate
+		{
+			ImportPageLabels(document, source, pageCount);
+		});
+		TryImport(delegate
+		{
+			ImportPageModeAndLayout(document, source);
+		});
+		TryImport(delegate
+		{
+			ImportViewerPreferences(document, source);
+		});
+		TryImport(delegate
+		{
+			ImportOutline(document, pdf, pageCount);
+		});
+	}
+
+	private static void TryImport(Action step)
+	{
+		try
+		{
+			step();
+		}
+		catch (Exception value) when (IsRecoverable(value))
+		{
+		}
+	}
+
+	private static void ImportInfo(LayoutDocument document, PdfDocument source)
+	{
+		ObjectResolver resolver = source.Resolver;
+		if (!(resolver.Resolve(source.Trailer["Info"]) is PdfDictionary info))
+		{
+			return;
+		}
+		document.Title = InfoText(resolver, info, "Title");
+		document.Author = InfoText(resolver, info, "Author");
+		document.Subject = InfoText(resolver, info, "Subject");
+		document.Creator = InfoText(resolver, info, "Creator");
+		document.Keywords = InfoText(resolver, info, "Keywords");
+		string text = InfoText(resolver, info, "ModDate");
+		// A ModDate that cannot be parsed leaves Modified unchanged.
+		if (text != null && PdfDate.TryParse(text) is DateTimeOffset value)
+		{
+			document.Modified = value;
+		}
+		// Trapped accepts either a name or a boolean, and any other value, including Unknown,
+		// becomes null.
+		bool? trapped = resolver.Resolve(info["Trapped"]) switch
+		{
+			PdfName { Value: "True" } => true,
+			PdfName { Value: "False" } => false,
+			PdfBoolean pdfBoolean => pdfBoolean.Value,
+			_ => null,
+		};
+		document.Trapped = trapped;
+	}
+
+	private static string InfoText(ObjectResolver resolver, PdfDictionary info, string key)
+	{
+		if (!(resolver.Resolve(info[key]) is PdfString pdfString))
+		{
+			return null;
+		}
+		string arg = PdfText.DecodeString(pdfString.Bytes);
+		// Empty strings are stored as null, so a blank entry reads the same as a missing one.
+		if (arg != null && arg.Length > 0)
+		{
+			return arg;
+		}
+		return null;
+	}
+
+	private static void ImportTaggingLanguage(LayoutDocument document, PdfDocument source)
+	{
+		ObjectResolver resolver = source.Resolver;
+		PdfDictionary catalog = source.Catalog;
+		PdfDictionary pdfDictionary;
+		bool flag;
+		// A document counts as tagged if it has a structure tree or MarkInfo has Marked set to
+		// true.
+		if (!(resolver.Resolve(catalog["StructTreeRoot"]) is PdfDictionary))
+		{
+			pdfDictionary = resolver.Resolve(catalog["MarkInfo"]) as PdfDictionary;
+			if (pdfDictionary != null)
+			{
+				PdfBoolean pdfBoolean = resolver.Resolve(pdfDictionary["Marked"]) as PdfBoolean;
+				flag = pdfBoolean != null && pdfBoolean.Value;
+			}
+			else
+			{
+				flag = false;
+			}
+		}
+		else
+		{
+			flag = true;
+		}
+		if (!flag)
+		{
+			return;
+		}
+		if (!(resolver.Resolve(catalog["Lang"]) is PdfString pdfString))
+		{
+			return;
+		}
+		string text = PdfText.DecodeString(pdfString.Bytes).Trim();
+		if (text == null || text.Length <= 0)
+		{
+			return;
+		}
+		document.EnableTagging(text);
+		foreach (LayoutPage page in document.Pages)
+		{
+			foreach (LayoutObject @object in page.Objects)
+			{
+				LayoutObject layoutObject = @object;
+				StructureTag? structureRole = layoutObject.StructureRole;
+				// Objects that already have a role keep it. Only text, table and image frames
+				// receive a default role.
+				if (!structureRole.HasValue)
+				{
+					StructureTag? structureRole2;
+					LayoutObject layoutObject2 = layoutObject;
+					if (!(@object is TextFrame))
+					{
+						if (@object is TableFrame)
+						{
+							structureRole2 = StructureTag.Table;
+						}
+						else if (@object is ImageFrame)
+						{
+							structureRole2 = StructureTag.Figure;
+						}
+						else
+						{
+							structureRole2 = null;
+						}
+					}
+					else
+					{
+						structureRole2 = StructureTag.Paragraph;
+					}
+					layoutObject2.StructureRole = structureRole2;
+				}
+			}
+		}
+	}
+
+	private static void ImportCalculationOrder(LayoutDocument document, PdfDocument source)
+	{
+		ObjectResolver resolver = source.Resolver;
+		PdfDictionary pdfDictionary;
+		PdfArray pdfArray;
+		if (!((pdfDictionary = resolver.Resolve(source.Catalog["AcroForm"]) as PdfDictionary) != null) || !((pdfArray = resolver.Resolve(pdfDictionary["CO"]) as PdfArray) != null))
+		{
+			return;
+		}
+		foreach (PdfObject item in pdfArray)
+		{
+			if (!(resolver.Resolve(item) is PdfDictionary pdfDictionary2))
+			{
+				continue;
+			}
+			string text = FullyQualifiedFieldName(resolver, pdfDictionary2);
+			if (text != null && text.Length > 0)
+			{
+				document.FieldCalculationOrder.Add(text);
+			}
+		}
+	}
+
+	private static string FullyQualifiedFieldName(ObjectResolver resolver, PdfDictionary node)
+	{
+		List<string> list = new List<string>();
+		PdfDictionary pdfDictionary = node;
+		int num = 0;
+		// The walk climbs at most 32 levels so that a Parent cycle cannot loop forever. Levels
+		// without a T entry add no name part.
+		while (pdfDictionary != null && num++ < 32)
+		{
+			if (resolver.Resolve(pdfDictionary["T"]) is PdfString pdfString)
+			{
+				list.Add(PdfText.DecodeString(pdfString.Bytes));
+			}
+			pdfDictionary = resolver.Resolve(pdfDictionary["Parent"]) as PdfDictionary;
+		}
+		if (list.Count == 0)
+		{
+			return null;
+		}
+		// Names are collected leaf first, so reversing gives root-first order: a field "b" under a
+		// parent "a" becomes "a.b".
+		list.Reverse();
+		return string.Join('.', list);
+	}
+
+	private static void ImportPageLabels(LayoutDocument document, PdfDocument source, int pageCount)
+	{
+		ObjectResolver resolver = source.Resolver;
+		if (!(resolver.Resolve(source.Catalog["PageLabels"]) is PdfDictionary root))
+		{
+			return;
+		}
+		SortedDictionary<int, PdfDictionary> sortedDictionary = new SortedDictionary<int, PdfDictionary>();
+		CollectNumberTree(resolver, root, sortedDictionary, 0, new HashSet<PdfDictionary>());
+		// Without a range starting at page 0 the labels would not cover the whole document, so the
+		// whole tree is ignored.
+		if (sortedDictionary.Count == 0 || !sortedDictionary.ContainsKey(0))
+		{
+			return;
+		}
+		foreach (var (num, pdfDictionary) in sortedDictionary)
+		{
+			// Ranges that start outside the imported pages are skipped, while the rest still
+			// apply.
+			if (num < 0 || num >= pageCount)
+			{
+				continue;
+			}
+			PageLabelStyle style = (((resolver.Resolve(pdfDictionary["S"]) is PdfName pdfName) ? pdfName.Value : null) switch
+			{
+				"D" => PageLabelStyle.Decimal, 
+				"R" => PageLabelStyle.RomanUpper, 
+				"r" => PageLabelStyle.RomanLower, 
+				"A" => PageLabelStyle.LetterUpper, 
+				"a" => PageLabelStyle.LetterLower, 
+				_ => PageLabelStyle.None, 
+			});
+			PdfString pdfString = resolver.Resolve(pdfDictionary["P"]) as PdfString;
+			string prefix = ((pdfString != null) ? PdfText.DecodeString(pdfString.Bytes) : null);
+			// A start value below 1 or above int.MaxValue falls back to 1.
+			int startAt = ((resolver.Resolve(pdfDictionary["St"]) is PdfInteger pdfInteger && pdfInteger.Value >= 1 && pdfInteger.Value <= 2147483647L) ? ((int)pdfInteger.Value) : 1);
+			document.AddPageLabelRange(num, style, string.IsNullOrEmpty(prefix) ? null : prefix, startAt);
+		}
+	}
+
+	private static void CollectNumberTree(ObjectResolver resolver, PdfDictionary node, SortedDictionary<int, PdfDictionary> entries, int depth, HashSet<PdfDictionary> visited)
+	{
+		// The depth cap, the visited set and the entry cap stop cyclic, very deep or huge number
+		// trees from recursing or allocating without bound.
+		if (depth > 32 || !visited.Add(node) || entries.Count > 100000)
+		{
+			return;
+		}
+		if (resolver.Resolve(node["Nums"]) is PdfArray pdfArray)
+		{
+			// The array is read as key/value pairs, and an odd trailing element is dropped.
+			for (int i = 0; i + 1 < pdfArray.Count; i += 2)
+			{
+				if (resolver.Resolve(pdfArray[i]) is PdfInteger pdfInteger && pdfInteger.Value >= 0 && pdfInteger.Value <= 2147483647L && resolver.Resolve(pdfArray[i + 1]) is PdfDictionary value)
+				{
+					// TryAdd keeps the first dictionary seen for a page index, so a later
+					// duplicate key is ignored.
+					entries.TryAdd((int)pdfInteger.Value, value);
+				}
+			}
+		}
+		if (!(resolver.Resolve(node["Kids"]) is PdfArray pdfArray2))
+		{
+			return;
+		}
+		foreach (PdfObject item in pdfArray2)
+		{
+			if (resolver.Resolve(item) is PdfDictionary node2)
+			{
+				CollectNumberTree(resolver, node2, entries, depth + 1, visited);
+			}
+		}
+	}
+
+	private static void ImportPageModeAndLayout(LayoutDocument document, PdfDocument source)
+	{
+		ObjectResolver resolver = source.Resolver;
+		if (resolver.Resolve(source.Catalog["PageMode"]) is PdfName pdfName && ParsePageMode(pdfName.Value) is PdfPageMode value)
+		{
+			document.PageMode = value;
+		}
+		// The match is case-sensitive, so only exact PDF names map to a layout.
+		if (resolver.Resolve(source.Catalog["PageLayout"]) is PdfName pdfName2 && Enum.TryParse<PageLayout>(pdfName2.Value, ignoreCase: false, out var result) && Enum.IsDefined(result))
+		{
+			document.Layout = result;
+		}
+	}
+
+	private static PdfPageMode? ParsePageMode(string name)
+	{
+		// IsDefined is needed because Enum.TryParse also accepts numeric strings that match no
+		// named member.
+		if (!Enum.TryParse<PdfPageMode>(name, ignoreCase: false, out var result) || !Enum.IsDefined(result))
+		{
+			return null;
+		}
+		return result;
+	}
+
+	private static void ImportOpenAction(LayoutDocument document, PdfDocument source, IReadOnlyList<PdfObjectId> pages, IReadOnlyList<(double Width, double Height, double ArtHeight)> origins)
+	{
+		ObjectResolver resolver = source.Resolver;
+		PdfObject obj = resolver.Resolve(source.Catalog["OpenAction"]);
+		if (obj is PdfDictionary pdfDictionary)
+		{
+			if (resolver.Resolve(pdfDictionary["S"]) is not PdfName { Value: "GoTo" })
+			{
+				return;
+			}
+			obj = resolver.Resolve(pdfDictionary["D"]);
+		}
+		(int, double?, double?)? nullable = ResolveExplicitDestination(resolver, obj, pages);
+		if (!nullable.HasValue)
+		{
+			return;
+		}
+		// The page index from ResolveExplicitDestination indexes origins too, so origins must have
+		// one entry per entry in pages.
+		var (origin, value, value2) = origins[nullable.GetValueOrDefault().Item1];
+		double value3 = ((nullable.GetValueOrDefault().Item2 is double num) ? (num - origin) : 0.0);
+		double a = (double.IsFinite(value3) ? value3 : 0.0);
+		double value4 = ((nullable.GetValueOrDefault().Item3 is double num2) ? (num2 - value) : value2);
+		double b = (double.IsFinite(value4) ? value4 : value2);
+		// X and Y arrive relative to the page's first two origin values: a destination X of 100
+		// against a first value of 0 gives 100. A missing or non-finite Y falls back to the third
+		// value, and a missing or non-finite X falls back to 0.
+		LayoutDocumentPdf.OpenAt(document, nullable.GetValueOrDefault().Item1, a, b);
+	}
+
+	internal static (int PageIndex, double? X, double? Y)? ResolveExplicitDestination(ObjectResolver resolver, PdfObject? destination, IReadOnlyList<PdfObjectId> pages)
+	{
+		if (!(destination is PdfArray pdfArray) || pdfArray.Count < 1)
+		{
+			return null;
+		}
+		int num = -1;
+		if (pdfArray[0] is PdfReference pdfReference)
+		{
+			for (int i = 0; i < pages.Count; i++)
+			{
+				// Only the object number is compared; the generation number of the reference is
+				// ignored.
+				if (pages[i].Number == pdfReference.Id.Number)
+				{
+					num = i;
+					break;
+				}
+			}
+		}
+		else if (resolver.Resolve(pdfArray[0]) is PdfInteger pdfInteger && pdfInteger.Value >= 0 && pdfInteger.Value < pages.Count)
+		{
+			num = (int)pdfInteger.Value;
+		}
+		if (num < 0)
+		{
+			return null;
+		}
+		double? item = null;
+		double? item2 = null;
+		if (pdfArray.Count >= 4 && resolver.Resolve(pdfArray[1]) is PdfName { Value: "XYZ" })
+		{
+			// A coordinate that is not a number, such as a PDF null, stays null rather than 0.
+			double? item3 = ((!(resolver.Resolve(pdfArray[2]) is PdfInteger) && !(resolver.Resolve(pdfArray[2]) is PdfReal)) ? null : new double?(PageEditing.Number(resolver.Resolve(pdfArray[2]))));
+			item = item3;
+			double? item4 = ((!(resolver.Resolve(pdfArray[3]) is PdfInteger) && !(resolver.Resolve(pdfArray[3]) is PdfReal)) ? null : new double?(PageEditing.Number(resolver.Resolve(pdfArray[3]))));
+			item2 = item4;
+		}
+		return (PageIndex: num, X: item, Y: item2);
+	}
+}

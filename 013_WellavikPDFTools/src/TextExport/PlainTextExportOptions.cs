@@ -1,0 +1,13 @@
+using AlnoTo.Text.PlainText;
+
+namespace Wellavik.PDFTools.TextExport;
+
+/// <summary>
+/// Einstellungen fuer den Export in reinen Text.
+/// </summary>
+public sealed record PlainTextExportOptions(
+  TextEncodingKind Target = TextEncodingKind.WINDOWS_1252,
+  LineEndingStyle LineEndings = LineEndingStyle.CRLF,
+  bool ByteOrderMark = false,
+  char Replacement = '?',
+  string BulletPrefix = "• ");

@@ -1,0 +1,12 @@
+namespace AlnoTo.Layout.Barcode
+{
+    public enum BarcodeCenterShape
+    {
+        /// <summary>
+        /// None is zero, so an unset field means no centre marker.
+        /// </summary>
+        None,
+        Square,
+        Circle
+    }
+}

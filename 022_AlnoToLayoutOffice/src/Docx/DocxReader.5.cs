@@ -1,0 +1,416 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Xml;
+using System.Xml.Linq;
+using AlnoTo.Fonts;
+using AlnoTo.Layout.Office.DrawingMl;
+namespace AlnoTo.Layout.Office.Docx;
+public static partial class DocxReader
+{
+    private static StyledRun? DrawInlineImage(DocxReader.ReadContext context, XmlElement drawing, LayoutObject page, double areaYTop, double areaHeight, List<DocxReader.ajj> floating)
+    {
+        DocxReader.ajl horizontal = DocxReader.ReadAnchorPosition(context, B(drawing, afr.akq.tp()), horizontal: true);
+        DocxReader.ajl vertical = DocxReader.ReadAnchorPosition(context, B(drawing, afr.akq.tQ()), horizontal: false);
+        // When this attribute matches, offsets are read straight from the position child and both
+        // axes become margin-relative. This replaces any alignment or percentage read above, and a
+        // missing offset becomes 0.
+        if (string.Equals(DocxReader.C(drawing, afr.akq.tq()), afr.akq.P(), StringComparison.Ordinal))
+        {
+            XmlElement? position = B(drawing, afr.akq.tq());
+            if (position != null)
+            {
+                horizontal = new DocxReader.ajl(afr.akq.LP(), DocxReader.EmuToPoints(DocxReader.C(position, afr.akq.bx())) ?? 0.0, null, null);
+                vertical = new DocxReader.ajl(afr.akq.LP(), DocxReader.EmuToPoints(DocxReader.C(position, afr.akq.Ka())) ?? 0.0, null, null);
+            }
+        }
+
+        // This reference value gets its own finding. It is also in the supported list, so it never
+        // gets the generic one below as well.
+        if (horizontal.a() == afr.akq.tR())
+        {
+            context.Report.Add(DocxFindingSeverity.Info, afr.akq.tr(), afr.akq.tS());
+        }
+        else if (!DocxReader.IsSupportedHorizontalRelative(horizontal.a()))
+        {
+            context.Report.Add(DocxFindingSeverity.Info, afr.akq.tr(), afr.akq.ts() + horizontal.a() + afr.akq.tT());
+        }
+
+        if (!DocxReader.IsSupportedVerticalRelative(vertical.a()))
+        {
+            context.Report.Add(DocxFindingSeverity.Info, afr.akq.tr(), afr.akq.tt() + vertical.a() + afr.akq.tU());
+        }
+
+        // The first child with one of the five wrap names decides the wrap. If there is none, no
+        // wrapping applies.
+        XmlElement? wrapElement = DocxReader.h(drawing).FirstOrDefault(candidate => DocxReader.A((XmlNode)candidate) is var name && (name == afr.akq.tu() || name == afr.akq.ty() || name == afr.akq.tz() || name == afr.akq.tY() || name == afr.akq.tZ()));
+        string wrap = wrapElement == null ? afr.akq.tu() : DocxReader.A(wrapElement);
+        string wrapText = DocxReader.C(wrapElement, afr.akq.tV()) ?? afr.akq.tv();
+        // The wrap distances arrive in EMU. A missing or unparsable one counts as 0 points.
+        double ysT = DocxReader.EmuToPoints(DocxReader.C(drawing, afr.akq.tW())) ?? 0.0;
+        double ysB = DocxReader.EmuToPoints(DocxReader.C(drawing, afr.akq.tw())) ?? 0.0;
+        double ysL = DocxReader.EmuToPoints(DocxReader.C(drawing, afr.akq.tX())) ?? 0.0;
+        double ysR = DocxReader.EmuToPoints(DocxReader.C(drawing, afr.akq.tx())) ?? 0.0;
+        switch (wrap)
+        {
+            case var _ when wrap == afr.akq.tu():
+                break;
+            case var _ when wrap == afr.akq.tY():
+                page.TextWrap.Mode = TextWrapMode.Rectangle;
+                page.TextWrap.InsetTop = DocxReader.ClampInset(ysT);
+                page.TextWrap.InsetBottom = DocxReader.ClampInset(ysB);
+                page.TextWrap.InsetLeft = DocxReader.ClampInset(ysL);
+                page.TextWrap.InsetRight = DocxReader.ClampInset(ysR);
+                break;
+            // The outline modes keep only the left and right distances. With no polygon, or fewer
+            // than 3 usable points, they fall back to a rectangle and report it.
+            case var _ when wrap == afr.akq.ty() || wrap == afr.akq.tZ():
+                page.TextWrap.InsetLeft = DocxReader.ClampInset(ysL);
+                page.TextWrap.InsetRight = DocxReader.ClampInset(ysR);
+                page.WrapPolygon = DocxReader.ReadWrapPolygon(B(wrapElement!, afr.akq.UA()));
+                page.TextWrap.Mode = page.WrapPolygon == null ? TextWrapMode.Rectangle : TextWrapMode.Polygon;
+                if (page.WrapPolygon == null)
+                {
+                    context.Report.Add(DocxFindingSeverity.Info, afr.akq.Ua(), afr.akq.UB() + wrap + afr.akq.Ub());
+                }
+                if (wrap == afr.akq.tZ())
+                {
+                    context.Report.Add(DocxFindingSeverity.Info, afr.akq.Ua(), afr.akq.UC());
+                }
+
+                break;
+            case var _ when wrap == afr.akq.tz():
+                // This mode takes only the top and bottom distances. The side selection below
+                // skips it.
+                page.TextWrap.Mode = TextWrapMode.SquareEither;
+                page.TextWrap.InsetTop = DocxReader.ClampInset(ysT);
+                page.TextWrap.InsetBottom = DocxReader.ClampInset(ysB);
+                break;
+            default:
+                context.Report.Add(DocxFindingSeverity.Info, afr.akq.Ua(), afr.akq.Uc() + wrap + afr.akq.UD());
+                // An unknown wrap is treated as no wrap, so the cell-layout check below can still
+                // apply.
+                wrap = afr.akq.tu();
+                break;
+        }
+
+        bool wantBothSides = false;
+        // Sides are set only when wrapping is active. One value only raises a flag for the
+        // placement and leaves Side as it was. Any unlisted value means both sides.
+        if (page.TextWrap.IsActive && page.TextWrap.Mode != TextWrapMode.SquareEither)
+        {
+            switch (wrapText)
+            {
+                case var _ when wrapText == afr.akq.Bo():
+                    page.TextWrap.Side = TextWrapSide.Left;
+                    break;
+                case var _ when wrapText == afr.akq.BP():
+                    page.TextWrap.Side = TextWrapSide.Right;
+                    break;
+                case var _ when wrapText == afr.akq.Ud():
+                    wantBothSides = true;
+                    break;
+                default:
+                    page.TextWrap.Side = TextWrapSide.Both;
+                    break;
+            }
+        }
+
+        // Cell layout is honoured only for pictures with no text wrap.
+        bool layoutInCell = wrap == afr.akq.tu() && string.Equals(DocxReader.C(drawing, afr.akq.UE()), afr.akq.P(), StringComparison.Ordinal);
+        // A missing or non-integer stacking value falls back to 0.
+        long relativeHeight = long.TryParse(DocxReader.C(drawing, afr.akq.Ue()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedRelativeHeight) ? parsedRelativeHeight : 0L;
+        AnchoredPlacement placement = new AnchoredPlacement(DocxReader.ToHorizontalReference(horizontal.a()), DocxReader.ToAnchorAlignment(horizontal.a, horizontal: true), horizontal.B(), horizontal.C(), DocxReader.ToVerticalReference(vertical.a()), DocxReader.ToAnchorAlignment(vertical.a, horizontal: false), vertical.B(), vertical.C(), areaYTop, areaHeight, layoutInCell, relativeHeight, wantBothSides);
+        // Anchored pictures only join the floating list and never produce an inline run, so the
+        // result is always null.
+        floating.Add(new DocxReader.ajj(page, FloatSide.Top, null, placement));
+        return null;
+    }
+
+    private static AnchorHorizontalReference ToHorizontalReference(string? relativeFrom) => relativeFrom switch
+    {
+        var _ when relativeFrom == afr.akq.LP() => AnchorHorizontalReference.Margin,
+        var _ when relativeFrom == afr.akq.UF() => AnchorHorizontalReference.Page,
+        var _ when relativeFrom == afr.akq.Uf() => AnchorHorizontalReference.Column,
+        var _ when relativeFrom == afr.akq.UG() => AnchorHorizontalReference.Character,
+        var _ when relativeFrom == afr.akq.Ug() => AnchorHorizontalReference.Paragraph,
+        var _ when relativeFrom == afr.akq.UH() => AnchorHorizontalReference.Line,
+        _ => AnchorHorizontalReference.Unspecified,
+    };
+
+    /// <summary>
+    /// Two values mean something different on each axis. Horizontally they map to Paragraph and
+    /// Line, vertically to the top and bottom margins.
+    /// </summary>
+    private static AnchorVerticalReference ToVerticalReference(string? relativeFrom) => relativeFrom switch
+    {
+        var _ when relativeFrom == afr.akq.LP() => AnchorVerticalReference.Margin,
+        var _ when relativeFrom == afr.akq.UF() => AnchorVerticalReference.Page,
+        var _ when relativeFrom == afr.akq.Uh() => AnchorVerticalReference.Paragraph,
+        var _ when relativeFrom == afr.akq.UI() => AnchorVerticalReference.Line,
+        var _ when relativeFrom == afr.akq.Ug() => AnchorVerticalReference.TopMargin,
+        var _ when relativeFrom == afr.akq.UH() => AnchorVerticalReference.BottomMargin,
+        _ => AnchorVerticalReference.Unspecified,
+    };
+
+    /// <summary>
+    /// Left and Right each match a different value on each axis, so the axis flag is part of the
+    /// match.
+    /// </summary>
+    private static AnchorAlignment ToAnchorAlignment(string? align, bool horizontal) => (align, horizontal) switch
+    {
+        _ when align == afr.akq.Bw() => AnchorAlignment.Center,
+        _ when align == afr.akq.Ui() => AnchorAlignment.Inside,
+        _ when align == afr.akq.UJ() => AnchorAlignment.Outside,
+        _ when (align == afr.akq.Bo() && horizontal) || (align == afr.akq.Bp() && !horizontal) => AnchorAlignment.Left,
+        _ when (align == afr.akq.BP() && horizontal) || (align == afr.akq.BQ() && !horizontal) => AnchorAlignment.Right,
+        _ => AnchorAlignment.None,
+    };
+
+    /// <summary>
+    /// Non-finite, zero, negative or 10,000-point-or-larger insets become 0. For example, 9.5 stays
+    /// 9.5 and -3 becomes 0.
+    /// </summary>
+    private static double ClampInset(double points) => !double.IsFinite(points) || points <= 0.0 || points >= 10_000.0 ? 0.0 : points;
+
+    /// <summary>
+    /// This list includes the default horizontal value from ReadAnchorPosition, so a position
+    /// without that attribute is never reported.
+    /// </summary>
+    private static bool IsSupportedHorizontalRelative(string? relativeFrom) => relativeFrom switch
+    {
+        var _ when relativeFrom == afr.akq.LP() => true,
+        var _ when relativeFrom == afr.akq.tR() => true,
+        var _ when relativeFrom == afr.akq.Uf() => true,
+        var _ when relativeFrom == afr.akq.UF() => true,
+        var _ when relativeFrom == afr.akq.UG() => true,
+        var _ when relativeFrom == afr.akq.Ug() => true,
+        var _ when relativeFrom == afr.akq.UH() => true,
+        var _ when relativeFrom == afr.akq.Uj() => true,
+        _ => false,
+    };
+
+    /// <summary>
+    /// This list includes the default vertical value from ReadAnchorPosition.
+    /// </summary>
+    private static bool IsSupportedVerticalRelative(string? relativeFrom) => relativeFrom switch
+    {
+        var _ when relativeFrom == afr.akq.UF() => true,
+        var _ when relativeFrom == afr.akq.LP() => true,
+        var _ when relativeFrom == afr.akq.mp() => true,
+        var _ when relativeFrom == afr.akq.UK() => true,
+        var _ when relativeFrom == afr.akq.Uh() => true,
+        var _ when relativeFrom == afr.akq.UI() => true,
+        var _ when relativeFrom == afr.akq.Ug() => true,
+        var _ when relativeFrom == afr.akq.UH() => true,
+        _ => false,
+    };
+
+    /// <summary>
+    /// Coordinates are divided by 21,600, so 10,800 becomes 0.5. Bad or out-of-range points are
+    /// skipped without a finding, and at most 4,096 are kept. Fewer than 3 points give null.
+    /// </summary>
+    private static IReadOnlyList<(double X, double Y)>? ReadWrapPolygon(XmlElement? polygon)
+    {
+        if (polygon == null)
+        {
+            return null;
+        }
+
+        List<(double, double)> points = [];
+        foreach (XmlElement xmlElement in DocxReader.h(polygon))
+        {
+            string text = DocxReader.A((XmlNode)xmlElement);
+            if ((text == afr.akq.sv() || text == afr.akq.Uk()) && points.Count < 4_096 && double.TryParse(DocxReader.C(xmlElement, afr.akq.bx()), NumberStyles.Float, CultureInfo.InvariantCulture, out var xx) && double.TryParse(DocxReader.C(xmlElement, afr.akq.Ka()), NumberStyles.Float, CultureInfo.InvariantCulture, out var yy) && double.IsFinite(xx) && double.IsFinite(yy) && Math.Abs(xx) < 1E+09 && Math.Abs(yy) < 1E+09)
+            {
+                points.Add((xx / 21_600.0, yy / 21_600.0));
+            }
+        }
+
+        return points.Count >= 3 ? points : null;
+    }
+
+    /// <summary>
+    /// A percentage is divided by 100,000, so 50,000 becomes 0.5. An unrecognised alignment is
+    /// reported and replaced with one fixed value. An empty alignment becomes null.
+    /// </summary>
+    private static DocxReader.ajl ReadAnchorPosition(DocxReader.ReadContext context, XmlElement? position, bool horizontal)
+    {
+        string align = DocxReader.C(position, afr.akq.UL()) ?? (horizontal ? afr.akq.Uj() : afr.akq.UK());
+        string? alignText = DocxReader.B(position, afr.akq.Ul())?.InnerText.Trim();
+        double posOffsetPoints = DocxReader.EmuToPoints(DocxReader.B(position, afr.akq.UM())?.InnerText) ?? 0.0;
+        double? percent = null;
+        XmlElement? percentElement = DocxReader.B(position, horizontal ? afr.akq.UN() : afr.akq.Um());
+        if (percentElement != null && double.TryParse(percentElement.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out var percentRaw) && double.IsFinite(percentRaw) && Math.Abs(percentRaw) < 10_000_000.0)
+        {
+            percent = percentRaw / 100_000.0;
+        }
+
+        if (alignText != null && alignText.Length > 0 && !(alignText == afr.akq.Bw() || alignText == afr.akq.Ui() || alignText == afr.akq.BQ() || alignText == afr.akq.Bo() || alignText == afr.akq.BP() || alignText == afr.akq.UJ() || alignText == afr.akq.Bp()))
+        {
+            context.Report.Add(DocxFindingSeverity.Info, afr.akq.tr(), afr.akq.Un() + alignText + afr.akq.UO());
+            alignText = afr.akq.Bo();
+        }
+
+        return new DocxReader.ajl(align, posOffsetPoints, alignText is { Length: > 0 } ? alignText : null, percent);
+    }
+
+    /// <summary>
+    /// A size that is not positive or is 1,000,000 points or more becomes 0.
+    /// </summary>
+    private static (double Width, double Height) ReadExtent(XmlElement extent)
+    {
+        double width = DocxReader.EmuToPoints(DocxReader.C(extent, afr.akq.jB())) ?? 0.0;
+        double height = DocxReader.EmuToPoints(DocxReader.C(extent, afr.akq.jb())) ?? 0.0;
+        return (width is > 0.0 and < 1_000_000.0 ? width : 0.0, height is > 0.0 and < 1_000_000.0 ? height : 0.0);
+    }
+
+    /// <summary>
+    /// Input is in EMU, with 12,700 per point, so 914,400 becomes 72. Values that are non-finite or
+    /// 1e13 or more in size give null.
+    /// </summary>
+    private static double? EmuToPoints(string? value) => value == null || !double.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || !double.IsFinite(d) || !(Math.Abs(d) < 1E+13) ? null : d / 12_700.0;
+
+    /// <summary>
+    /// The attribute is matched by local name only, ignoring its namespace. The first match wins.
+    /// </summary>
+    private static double? ReadEmuAttribute(XElement? element, string localName) => DocxReader.EmuToPoints(element?.Attributes().FirstOrDefault(attribute => attribute.Name.LocalName == localName)?.Value);
+
+    private static XElement? FindChild(XElement? parent, string localName) => parent?.Elements().FirstOrDefault(element => element.Name.LocalName == localName);
+
+    /// <summary>
+    /// This copies the DOM element into a LINQ to XML tree for the theme reader.
+    /// </summary>
+    private static XElement ToXElement(XmlElement element)
+    {
+        using XmlNodeReader reader = new XmlNodeReader(element);
+        return XElement.Load(reader);
+    }
+
+    /// <summary>
+    /// A missing theme part, an empty document, a null result, or an XML, I/O or invalid-operation
+    /// failure all give the built-in Office theme. Other exceptions propagate.
+    /// </summary>
+    private static DrawingMlTheme ReadTheme(ZipArchive package)
+    {
+        ZipArchiveEntry? themeEntry = DocxReader.a(package, afr.akq.Uo());
+        if (themeEntry == null)
+        {
+            return DrawingMlTheme.Office;
+        }
+
+        try
+        {
+            XmlElement? themeRoot = DocxReader.a(themeEntry).DocumentElement;
+            return themeRoot == null ? DrawingMlTheme.Office : DrawingMlReader.ReadTheme(DocxReader.ToXElement(themeRoot)) ?? DrawingMlTheme.Office;
+        }
+        catch (Exception ex) when (ex is XmlException or InvalidOperationException or IOException)
+        {
+            return DrawingMlTheme.Office;
+        }
+    }
+
+    private static readonly IReadOnlySet<string> EmptyNames = new HashSet<string>();
+    /// <summary>
+    /// Any nonzero vertical shift scales the size to 58%. The rise uses the unscaled size: 33% up
+    /// or 15% down. For example, 12 pt superscript becomes 6.96 pt raised 3.96 pt. Hyperlinks
+    /// default to blue and underlined unless the overrides say otherwise. Small caps wins over all
+    /// caps.
+    /// </summary>
+    private static TextStyle CreateRunStyle(DocxReader.ajm run, bool isHyperlink, IReadOnlyList<double>? colorOverride, bool? underlineOverride, bool strikeThrough) => new TextStyle(Standard14FamilyMap.Map(run.e(), run.A(), run.a(), null), run.D() == 0 ? run.E() : run.E() * 0.58, colorOverride ?? (isHyperlink ? [0.0, 0.0, 0.8] : run.d()), TextAlignment.Left, 0.0, 0.0, null, null)
+    {
+        Underline = underlineOverride ?? (isHyperlink || run.B()),
+        LineThrough = strikeThrough || run.b(),
+        Rise = run.D() > 0 ? run.E() * 0.33 : run.D() < 0 ? -run.E() * 0.15 : 0.0,
+        Casing = run.C() ? TextCase.SmallCaps : run.c() ? TextCase.AllCaps : TextCase.Normal
+    };
+
+    private static TextStyle CreateParagraphStyle(DocxReader.ajn paragraph, DocxReader.ajm run) => new TextStyle(Standard14FamilyMap.Map(run.e(), run.A(), run.a(), null), run.E(), run.d(), paragraph.A(), 0.0, 0.0, null, null)
+    {
+        LeftIndent = paragraph.a(),
+        RightIndent = paragraph.B(),
+        TextIndent = paragraph.b(),
+        SpaceBefore = paragraph.C()
+    };
+
+    /// <summary>
+    /// The value is in half-points, so 24 becomes 12. Only values strictly between 0 and 6,000 are
+    /// accepted.
+    /// </summary>
+    private static double? ReadHalfPointSize(XmlElement properties) => DocxReader.C(DocxReader.B(properties, afr.akq.js()), afr.akq.Cb()) is { } s && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var points) && points is > 0.0 and < 6_000.0
+        ? points / 2.0
+        : null;
+
+    /// <summary>
+    /// There are 20 twips per point, so 240 becomes 12. NaN, infinities and magnitudes of 200,000
+    /// or more give null.
+    /// </summary>
+    private static double? TwipsToPoints(string? value) => value == null || !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || !(Math.Abs(d) < 200_000.0) ? null : d / 20.0;
+
+    /// <summary>
+    /// A missing, negative, non-finite or too-large value falls back to 72 points. For example,
+    /// 1,440 twips becomes 72.
+    /// </summary>
+    private static double ReadTwipsOrDefault(string attributeName, double maximum, ref DocxReader.akc section) => double.TryParse(DocxReader.C(section.A, attributeName), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && double.IsFinite(d) && d >= 0.0 && d / 20.0 < maximum ? d / 20.0 : 72.0;
+
+    /// <summary>
+    /// An absent element is off. A present one is on unless its value is one of the three listed.
+    /// </summary>
+    internal static bool IsOn(XmlElement? toggle)
+    {
+        if (toggle == null)
+        {
+            return false;
+        }
+
+        string value = DocxReader.C(toggle, afr.akq.Cb());
+        return !(value == afr.akq.N() || value == afr.akq.CV() || value == afr.akq.QS());
+    }
+
+    private static readonly string[] DefaultNames = [afr.akq.cD()];
+    private static readonly IReadOnlyList<double> GreenColor = [0.0, 0.5, 0.0];
+    private static readonly IReadOnlyList<double> RedColor = [0.8, 0.0, 0.0];
+    private static readonly IReadOnlyDictionary<string, ReadOnlyMemory<byte>> EmptyParts = new Dictionary<string, ReadOnlyMemory<byte>>(0, StringComparer.Ordinal);
+    /// <summary>
+    /// Takes the first child with this local name. Whitespace-only text gives null.
+    /// </summary>
+    private static string? ReadChildText(string localName, ref DocxReader.aka parent)
+    {
+        string? text = DocxReader.h(parent.A).FirstOrDefault(e => e.LocalName == localName)?.InnerText.Trim();
+        return text is { Length: > 0 } ? text : null;
+    }
+
+    internal static double FiniteOrZero(double value) => double.IsFinite(value) ? value : 0.0;
+
+    /// <summary>
+    /// The same twips conversion with a wider range: magnitudes under 10,000,000 twips are
+    /// accepted.
+    /// </summary>
+    internal static double? ParseTwips(string value) => !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || !double.IsFinite(d) || !(Math.Abs(d) < 10_000_000.0) ? null : d / 20.0;
+
+    private sealed partial record ReadContext(
+        FlowDocument Document,
+        DocxReadReport Report,
+        ZipArchive Package,
+        Dictionary<string, string> Relationships,
+        Dictionary<string, bool> RelationshipIsExternal,
+        Dictionary<string, string> StyleNames,
+        Dictionary<string, string> StyleParents,
+        Dictionary<string, int> Counters,
+        IReadOnlySet<string> KnownNames,
+        ReadOnlyMemory<byte>? MathFont,
+        DocxTrackChangesMode TrackChanges,
+        DocxReader.ajg Settings,
+        DrawingMlTheme Theme,
+        DocxReader.ajp State)
+    {
+        private bool _flag;
+        private int _firstCounter;
+        private int _secondCounter;
+        private readonly List<(int, string)> _entries = [];
+    }
+
+}

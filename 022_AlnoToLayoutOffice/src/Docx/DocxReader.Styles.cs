@@ -1,0 +1,271 @@
+using System.IO.Compression;
+using System.Xml;
+using AlnoTo.Fonts;
+using AlnoTo.Layout;
+
+namespace AlnoTo.Layout.Office.Docx;
+
+public static partial class DocxReader
+{
+    private sealed partial class StyleDefinition
+    {
+        public string StyleId = string.Empty;
+        public string Name = string.Empty;
+        /// <summary>
+        /// A definition without a type attribute takes this value, which Consolidate registers as a
+        /// paragraph style.
+        /// </summary>
+        public string Type = afr.akq.UK();
+    }
+
+    private sealed class StyleContext
+    {
+        /// <summary>
+        /// Caps each inheritance walk, so ancestors beyond 24 levels are ignored even without a
+        /// cycle.
+        /// </summary>
+        private const int MaximumInheritanceDepth = 24;
+        private readonly Dictionary<string, StyleDefinition> _Definitions = new(StringComparer.Ordinal);
+        private readonly StyleCatalog _Styles=new();
+
+        public XmlElement? DocumentDefaultRunProperties { get; private set; }
+
+        public XmlElement? DocumentDefaultParagraphProperties { get; private set; }
+
+        public StyleCatalog Catalog => _Styles;
+
+        public bool HasDefinitions => _Definitions.Count > 0;
+
+        public string? GetName(string? styleId)
+        {
+            // Returns null for a null or unknown id.
+            return styleId is not null && _Definitions.TryGetValue(styleId, out StyleDefinition? definition) ? definition.Name : null;
+        }
+
+        public static StyleContext Create(ZipArchive archive)
+        {
+            StyleContext context = new();
+            ZipArchiveEntry? entry = GetEntry(archive, afr.akq.tg());
+            if (entry is null)
+            {
+                return context;
+            }
+
+            XmlElement? root;
+            try
+            {
+                root = GetXmlDocument(entry).DocumentElement;
+            }
+            catch (Exception exception) when (exception is XmlException or InvalidOperationException or IOException or InvalidDataException)
+            {
+                // A missing entry, a read or parse failure, or an empty document all yield an
+                // empty context, leaving HasDefinitions false.
+                return context;
+            }
+
+            if (root is null)
+            {
+                return context;
+            }
+
+            foreach (XmlElement styleElement in Elements(root))
+            {
+                string name = GetLocalName(styleElement);
+                if (name == afr.akq.tH())
+                {
+                    context.DocumentDefaultRunProperties = Child(Child(styleElement, afr.akq.aEf()), afr.akq.Sd());
+                    context.DocumentDefaultParagraphProperties = Child(Child(styleElement, afr.akq.th()), afr.akq.SB());
+                    continue;
+                }
+
+                if (name != afr.akq.BT())
+                {
+                    continue;
+                }
+
+                string? styleId = Attribute(styleElement, afr.akq.aEG());
+                if (styleId is not null)
+                {
+                    // A repeated style id replaces the earlier definition, and a missing name
+                    // falls back to the id.
+                    context._Definitions[styleId] = new StyleDefinition
+                    {
+                        StyleId = styleId,
+                        Name=Attribute(Child(styleElement, afr.akq.bN()), afr.akq.Cb()) ?? styleId, 
+                        Type = Attribute(styleElement, afr.akq.Ci()) ?? afr.akq.UK(),
+                        BasedOn = Attribute(Child(styleElement, afr.akq.aEg()), afr.akq.Cb()),
+                        RunProperties = Child(styleElement, afr.akq.Sd()),
+                        ParagraphProperties = Child(styleElement, afr.akq.SB())
+                    };
+                }
+            }
+
+            // Consolidation runs only after every definition has been read, so a style may be
+            // based on one that appears later.
+            context.Consolidate();
+            return context;
+        }
+
+        private IEnumerable<StyleDefinition> Lineage(string? styleId)
+        {
+            HashSet<string> visited = new(StringComparer.Ordinal);
+            string? identifier = styleId;
+            // The walk ends at an unknown id, at an id already visited, or after
+            // MaximumInheritanceDepth steps. A cycle such as A based on B based on A therefore
+            // yields A and B once each and then stops.
+            for (int depth = 0; depth < MaximumInheritanceDepth && identifier is not null && visited.Add(identifier); depth++)
+            {
+                if (!_Definitions.TryGetValue(identifier, out StyleDefinition? definition))
+                {
+                    yield break;
+                }
+
+                yield return definition;
+                identifier = definition.BasedOn;
+            }
+        }
+
+        public RunFormat Resolve(string? paragraphStyle, string? characterStyle, XmlElement? inline)
+        {
+            // List order sets precedence: inline properties first, then the character style chain,
+            // then the paragraph style chain, then the document defaults. Each chain runs nearest
+            // ancestor first, and the first non-null value found wins.
+            List<XmlElement?> propertyElements = [inline];
+            propertyElements.AddRange(Lineage(characterStyle).Select(static definition => definition.RunProperties));
+            propertyElements.AddRange(Lineage(paragraphStyle).Select(static definition => definition.RunProperties));
+            propertyElements.Add(DocumentDefaultRunProperties);
+            double? size = null;
+            IReadOnlyList<double>? color = null;
+            string? fontFamily = null;
+            int verticalPosition = 0;
+            foreach (XmlElement? element in propertyElements)
+            {
+                if (element is not null)
+                {
+                    size ??= GetPoints(element);
+                    color ??= GetColor(element);
+                    fontFamily ??= Attribute(Child(element, afr.akq.sP()), afr.akq.sp());
+                    // Only a recognised value fixes the position. An unrecognised one maps to 0
+                    // and leaves lower-priority elements free to set it.
+                    if (verticalPosition == 0)
+                    {
+                        string? vertical = Attribute(Child(element, afr.akq.aEH()), afr.akq.Cb());
+                        if (vertical is not null)
+                        {
+                            verticalPosition = vertical == afr.akq.aEh() ? 1 : vertical == afr.akq.aEI() ? -1 : 0;
+                        }
+                    }
+                }
+            }
+
+            // Size falls back to 11 when no element in the list supplies one.
+            return new RunFormat(HasFlag(afr.akq.CU()), HasFlag(afr.akq.jS()), HasFlag(afr.akq.sJ()), HasFlag(afr.akq.aEi()) || HasFlag(afr.akq.aEJ()), HasFlag(afr.akq.aEj()), HasFlag(afr.akq.aEK()), verticalPosition, color, size ?? 11, fontFamily);
+
+            // The nearest element that contains the property decides, so an explicit false there
+            // overrides a true further down the list.
+            bool HasFlag(string property)
+            {
+                foreach (XmlElement? properties in propertyElements)
+                {
+                    if (properties is not null && Child(properties, property) is not null)
+                    {
+                        return GetBoolean(properties, property);
+                    }
+                }
+
+                return false;
+            }
+        }
+
+        public ParagraphFormat ResolveParagraph(string? paragraphStyle, XmlElement? paragraph)
+        {
+            List<XmlElement?> propertyElements = [paragraph];
+            propertyElements.AddRange(Lineage(paragraphStyle).Select(static definition => definition.ParagraphProperties));
+            propertyElements.Add(DocumentDefaultParagraphProperties);
+            TextAlignment? alignment = null;
+            double? before = null;
+            double? after = null;
+            double? hanging = null;
+            double? indent = null;
+            bool autoIndent = false;
+            foreach (XmlElement? element in propertyElements)
+            {
+                if (element is not null)
+                {
+                    alignment ??= GetAlignment(element);
+                    XmlElement? spacing = Child(element, afr.akq.tI());
+                    before ??= GetPoints(Attribute(spacing, afr.akq.Bo()) ?? Attribute(spacing, afr.akq.sv()));
+                    after ??= GetPoints(Attribute(spacing, afr.akq.BP()) ?? Attribute(spacing, afr.akq.sV()));
+                    // The first attribute is used as it stands. The second is used only when the
+                    // first is absent, and with its sign flipped, so 18 becomes -18.
+                    hanging ??= GetPoints(Attribute(spacing, afr.akq.tJ())) is { } startingEdge ? startingEdge : GetPoints(Attribute(spacing, afr.akq.ti())) is { } leftHanging ? -leftHanging : null;
+                    XmlElement? indentationElement = Child(element, afr.akq.sA());
+                    indent ??= GetPoints(Attribute(indentationElement, afr.akq.tj()));
+                    bool adjustWithDocumentGrid = GetPoints(Attribute(indentationElement, afr.akq.tK())) is > 0;
+                    // Unlike the other values, this flag is OR-ed across every level, so once any
+                    // level sets it, a nearer level cannot switch it off.
+                    autoIndent = autoIndent || adjustWithDocumentGrid;
+                }
+            }
+
+            // Spacing and indent are clamped to zero or more, while hanging keeps its sign.
+            return new ParagraphFormat(alignment ?? default, Math.Max(0, before ?? 0), Math.Max(0, after ?? 0), hanging ?? 0, Math.Max(0, indent ?? 0), autoIndent);
+        }
+
+        public static bool HasParagraphStart(XmlElement? paragraph)
+        {
+            // True when any direct child has one of the four listed local names.
+            return paragraph is not null && Elements(paragraph).Any(static child => GetLocalName(child) is var name && (name == afr.akq.tk() || name == afr.akq.tI() || name == afr.akq.sA() || name == afr.akq.Sd()));
+        }
+
+        private void Consolidate()
+        {
+            foreach (StyleDefinition definition in _Definitions.Values)
+            {
+                string key = definition.Type;
+                if (key == afr.akq.UK() || key == afr.akq.tR())
+                {
+                    // The style's own id goes into the paragraph or character slot according to
+                    // its type, so its chain resolves as if applied with no inline formatting.
+                    RunFormat runStyle = Resolve(definition.Type == afr.akq.UK() ? definition.StyleId : null, definition.Type == afr.akq.tR() ? definition.StyleId : null, null);
+                    XmlElement? properties = definition.RunProperties;
+                    bool explicitFormatting = properties is not null && (Child(properties, afr.akq.CU()) is not null || Child(properties, afr.akq.jS()) is not null || Child(properties, afr.akq.sP()) is not null);
+
+                    // The parent is referenced by its display name. A parent id with no definition
+                    // gives null, and the style is then handled as a root.
+                    string? basedOn = definition.BasedOn is not null && _Definitions.TryGetValue(definition.BasedOn, out StyleDefinition? value) ? value.Name : null;
+                    StandardFont font = Standard14FamilyMap.Map(runStyle.FontFamily, runStyle.Bold, runStyle.Italic);
+                    if (definition.Type == afr.akq.tR())
+                    {
+                        _Styles.DefineCharacterStyle(definition.Name, new CharacterStyle
+                        {
+                            BasedOn = basedOn,
+                            Font = explicitFormatting ? font : default(StyleValue<StandardFont>),
+                            FontSize = GetPoints(properties) is { } size ? size : default(StyleValue<double>),
+                            Color = GetColor(properties) is { } color ? StyleValue<IReadOnlyList<double>>.Set(color) : default,
+                            Underline = properties is not null && Child(properties, afr.akq.sJ()) is not null ? true : default(StyleValue<bool>),
+                            Casing = properties is not null && Child(properties, afr.akq.aEj()) is not null ? (GetBoolean(properties, afr.akq.aEj()) ? TextCase.Upper : TextCase.None) : default(StyleValue<TextCase>)
+                        });
+                    }
+                    else
+                    {
+                        ParagraphFormat resolvedParameters = ResolveParagraph(definition.StyleId, null);
+                        XmlElement? indentation = definition.ParagraphProperties;
+
+                        _Styles.DefineParagraphStyle(definition.Name, new ParagraphStyle
+                        {
+                            BasedOn = basedOn,
+                            Font = basedOn is null || explicitFormatting ? font : default(StyleValue<StandardFont>),
+                            FontSize = GetPoints(properties) is { } size ? size : basedOn is not null ? default(StyleValue<double>) : runStyle.FontSize,
+                            Color = GetColor(properties) is { } color ? StyleValue<IReadOnlyList<double>>.Set(color) : default,
+                            Alignment = indentation is not null && GetAlignment(indentation) is { } alignment ? alignment : basedOn is not null ? default(StyleValue<TextAlignment>) : resolvedParameters.Alignment,
+                            LeftIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.Indent : basedOn is not null ? default(StyleValue<double>) : 0d,
+                            RightIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.Right : basedOn is not null ? default(StyleValue<double>) : 0d,
+                            FirstLineIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.Hanging : basedOn is not null ? default(StyleValue<double>) : 0d, 
+                        });
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace AlnoTo.Fonts;
+
+public sealed record MacFontAssociation(
+    int Size,
+    int Style,
+    short ResourceId
+);

@@ -1,0 +1,7 @@
+namespace AlnoTo.Fonts;
+
+public sealed record MacFontFamily(
+    string Name,
+    int FamilyId,
+    IReadOnlyList<MacFontAssociation> Entries
+);
