@@ -127,15 +127,15 @@ public sealed class SqliteConnection : DbConnection
         if (e.Mode != SqliteOpenMode.ReadOnly)
             throw new SqliteException(
                 $"Wellavik.Data.Sqlite liest nur (Stufe 1); Mode={e.Mode} wird nicht geöffnet, nur Mode=ReadOnly.",
-                SqliteErrorCode.ReadOnly);
+                Sqlitecode.Readonly);
         if (e.Cache == SqliteCacheMode.Shared)
             throw new SqliteException(
                 "Cache=Shared wird nicht unterstützt.",
-                SqliteErrorCode.CantOpen);
+                Sqlitecode.Cantopen);
         if (e.Password.Length > 0)
             throw new SqliteException(
                 "Verschlüsselte Dateien werden nicht unterstützt (Password ist gesetzt).",
-                SqliteErrorCode.CantOpen);
+                Sqlitecode.Cantopen);
 
         string pfad = PruefePfad(e.DataSource);
         // A DefaultTimeout of 0 becomes a fixed large number of seconds rather than a zero
@@ -256,17 +256,17 @@ public sealed class SqliteConnection : DbConnection
     internal static string PruefePfad(string angabe)
     {
         string Nein(string grund) => "Die Datei kann nicht geöffnet werden: " + grund;
-        string pfad = Vollpfad(angabe, g => new SqliteException(Nein(g), SqliteErrorCode.CantOpen));
+        string pfad = Vollpfad(angabe, g => new SqliteException(Nein(g), Sqlitecode.Cantopen));
         // The directory check comes before File.Exists so the message tells a directory apart from
         // a missing path.
         if (Directory.Exists(pfad))
-            throw new SqliteException(Nein("„" + pfad + "“ ist ein Verzeichnis."), SqliteErrorCode.CantOpen);
+            throw new SqliteException(Nein("„" + pfad + "“ ist ein Verzeichnis."), Sqlitecode.Cantopen);
         if (!File.Exists(pfad))
-            throw new SqliteException(Nein("„" + pfad + "“ gibt es nicht (der Treiber legt keine Dateien an)."), SqliteErrorCode.CantOpen);
+            throw new SqliteException(Nein("„" + pfad + "“ gibt es nicht (der Treiber legt keine Dateien an)."), Sqlitecode.Cantopen);
         // On non-Windows systems, the attribute check is extended by IstGewoehnlich.
         if ((File.GetAttributes(pfad) & (FileAttributes.Directory | FileAttributes.Device)) != 0
             || (!OperatingSystem.IsWindows() && !IstGewoehnlich(pfad)))
-            throw new SqliteException(Nein("„" + pfad + "“ ist keine gewöhnliche Datei (Gerät, FIFO oder Socket)."), SqliteErrorCode.CantOpen);
+            throw new SqliteException(Nein("„" + pfad + "“ ist keine gewöhnliche Datei (Gerät, FIFO oder Socket)."), Sqlitecode.Cantopen);
         return pfad;
     }
 

@@ -745,11 +745,10 @@ public sealed class SqliteDataReader : DbDataReader, IDbColumnSchemaGenerator
 
     private static Type Affinitaetstyp(string deklariert)
     {
-        // Integer and IntegerNumerisch give long, Real gives double, and every other affinity
-        // gives string.
+        // Integer gives long, Real gives double, and every other affinity gives string.
         return Schema.Affinitaet.Aus(deklariert) switch
         {
-            Affinitaetsart.Integer or Affinitaetsart.IntegerNumerisch => typeof(long),
+            Affinitaetsart.Integer => typeof(long),
             Affinitaetsart.Real => typeof(double),
             _ => typeof(string),
         };

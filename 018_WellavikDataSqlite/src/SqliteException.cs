@@ -78,7 +78,7 @@ public sealed class SqliteException : DbException
     /// <param name="code">Der Ergebniscode, den SQLite vergab.</param>
     /// <param name="ursache">Die Ursache.</param>
     /// <param name="stelle">Das Zeichen im Befehlstext, an dem der Fehler auftrat; <c>-1</c>, wenn es nicht bekannt ist.</param>
-    internal SqliteException(string meldung, int code, Exception ursache, int stelle = -1)
+    internal SqliteException(string meldung, int code, Exception? ursache = null, int stelle = -1)
         : base(meldung, ursache)
     {
         // The one code fills both properties, so for errors built here SqliteExtendedErrorCode

@@ -185,7 +185,7 @@ internal sealed class Dateikopf
             // fileformat2.html §1.3.8 nennt 4 als Höchstes.
             throw new SqliteException(
                 FormattableString.Invariant($"Nicht unterstütztes Dateiformat (Schemaformat {schemaformat})."),
-                (int)ResultCode.ERROR);
+                Sqlitecode.Error);
         }
 
         // Values 0 to 3 are accepted. 0 is kept in KodierungImKopf and becomes UTF-8 in Kodierung.

@@ -67,7 +67,7 @@ internal sealed class Dateizugang : IDisposable
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {
-            throw new SqliteException("Die Datei kann nicht geöffnet werden: " + ex.Message, (int)ResultCode.CANTOPEN, ex);
+            throw new SqliteException("Die Datei kann nicht geöffnet werden: " + ex.Message, Sqlitecode.Cantopen, ex);
         }
 
         return Oeffne(Dateihandle.Oeffne(vollerPfad), vollerPfad, frist);
@@ -164,21 +164,21 @@ internal sealed class Dateizugang : IDisposable
                     ? new SqliteException(
                         "Die Datei hat ein heisses Journal (abgebrochene Schreibtransaktion). " +
                         "Erst mit SQLite öffnen, damit es zurückgerollt wird.",
-                        (int)ResultCode.READONLY,
-                        (int)ResultCode.READONLY | (3 << 8))
+                        Sqlitecode.Readonly,
+                        Sqlitecode.Readonly | (3 << 8))
                     : new SqliteException(
                         "Neben der Datei liegt ein Journal: entweder schreibt ein anderer Prozess gerade " +
                         "(Schreiber), oder es ist ein heisses Journal einer abgebrochenen Schreibtransaktion. " +
                         "Die Frist ist abgelaufen.",
-                        (int)ResultCode.BUSY,
-                        (int)ResultCode.BUSY);
+                        Sqlitecode.Busy,
+                        Sqlitecode.Busy);
             }
 
             // Cancellation is checked only between looks. A look that finds no hot journal returns
             // even if cancellation was requested.
             if (abbruch.IsCancellationRequested)
             {
-                throw new SqliteException("Abgebrochen.", (int)ResultCode.INTERRUPT);
+                throw new SqliteException("Abgebrochen.", Sqlitecode.Interrupt);
             }
 
             // Kurz warten, dann neu nachsehen.

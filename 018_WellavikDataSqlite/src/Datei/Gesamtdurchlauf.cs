@@ -35,7 +35,7 @@ internal static class Gesamtdurchlauf
                 if (erwartet is not null)
                     erwartet[seite] = eltern == 0
                         ? (Ptrmapart.Wurzel, 0)
-                        : (Ptrmapart.Btreeseite, eltern);
+                        : (Ptrmapart.BBaum, eltern);
             };
         // Alle Wurzeln: der Haupt-Baum und jeder Baum aus dem Katalog.
         var wurzeln = new List<uint> { 1 };
@@ -92,7 +92,7 @@ internal static class Gesamtdurchlauf
                 {
                     benutzt?.Invoke(seite);
                     if (erwartet is not null)
-                        erwartet[seite] = (Ptrmapart.Freiseite, 0);
+                        erwartet[seite] = (Ptrmapart.Frei, 0);
                 });
             // Compared only after all trees, chains and free pages have been recorded, so the
             // expected map is complete.
@@ -142,8 +142,8 @@ internal static class Gesamtdurchlauf
                 benutzt?.Invoke(seite);
                 if (erwartet is not null)
                     erwartet[seite] = seite == erste
-                        ? (Ptrmapart.Kopf, vorher)
-                        : (Ptrmapart.Folgeseite, vorher);
+                        ? (Ptrmapart.Overflow1, vorher)
+                        : (Ptrmapart.Overflow2, vorher);
             });
     }
 

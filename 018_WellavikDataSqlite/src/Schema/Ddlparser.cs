@@ -534,7 +534,7 @@ internal sealed class Ddlparser
             if (s.Vorgabetext is not null)
             {
                 // A generated column must not carry a default.
-                if (s.Berechnung != Berechnung.Normal)
+                if (s.Berechnung != Berechnung.Keine)
                     throw new Ddlfehler($"die berechnete Spalte „{s.Name}“ hat eine Vorgabe.");
                 var werte = Vorgabewert.Werte(_t, s.VorgabeVon, s.VorgabeBis);
                 if (werte is { } k) v = Vorgabewert.MitAffinitaet(k, aff, out fehler);
@@ -559,7 +559,7 @@ internal sealed class Ddlparser
             });
         }
         // At least one ordinary column is required.
-        if (t.Spalten.TrueForAll(static s => s.Berechnung != Berechnung.Normal))
+        if (t.Spalten.TrueForAll(static s => s.Berechnung != Berechnung.Keine))
             throw new Ddlfehler("die Tabelle hat nur berechnete Spalten.");
 
         Rohbedingung? prim = null;
@@ -580,7 +580,7 @@ internal sealed class Ddlparser
             foreach (var (name, _, _) in prim.Teile)
             {
                 var c = Cid(cids, name);
-                if (t.Spalten[c].Berechnung != Berechnung.Normal)
+                if (t.Spalten[c].Berechnung != Berechnung.Keine)
                     throw new Ddlfehler($"die berechnete Spalte „{name}“ ist Teil des Primärschlüssels.");
                 if (!pk.Contains(c))
                 {

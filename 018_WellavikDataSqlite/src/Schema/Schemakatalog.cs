@@ -173,7 +173,7 @@ namespace Wellavik.Data.Sqlite.Schema;
             // 0.
             switch (satz.Klasse(3))
             {
-                case Speicherklasse.Keine:
+                case Speicherklasse.Null:
                     break;
                 case Speicherklasse.Ganzzahl:
                     wurzel = satz.Ganzzahl(3);
@@ -183,7 +183,7 @@ namespace Wellavik.Data.Sqlite.Schema;
                     break;
             }
             // A NULL sql stays null. For type, name and tbl_name, NULL marks the row bad.
-            sql = satz.Klasse(4) == Speicherklasse.Keine ? null! : Text(4, darfNull: true);
+            sql = satz.Klasse(4) == Speicherklasse.Null ? null! : Text(4, darfNull: true);
             // In a row that is already bad, an empty sql is stored as null. A text rejected as too
             // long, which Text returns empty, therefore appears as missing rather than as an empty
             // statement.
@@ -206,7 +206,7 @@ namespace Wellavik.Data.Sqlite.Schema;
                     return Textkodierung.Dekodiere(satz.Bytes(i), kodierung);
                 }
                 // darfNull excuses only NULL; any other wrong class still marks the row bad.
-                if (!darfNull || klasse != Speicherklasse.Keine)
+                if (!darfNull || klasse != Speicherklasse.Null)
                     schlecht ??= string.Create(CultureInfo.InvariantCulture, $"Spalte {i + 1} von sqlite_schema hat die falsche Speicherklasse ({klasse}).");
                 return string.Empty;
             }

@@ -4,6 +4,15 @@ namespace Wellavik.Data.Sqlite.Schema
 {
     internal sealed class Sichtdefinition : Schemaobjekt
     {
+        /// <summary>Der <see cref="Bindestand"/>, während die Spalten gebunden werden.</summary>
+        internal const int BindeAngefangen = 1;
+
+        /// <summary>Der <see cref="Bindestand"/>, wenn <see cref="GebundeneSpalten"/> gilt.</summary>
+        internal const int BindeFertig = 2;
+
+        /// <summary>Der <see cref="Bindestand"/>, wenn <see cref="Bindefehler"/> gilt.</summary>
+        internal const int BindeFehlerhaft = 3;
+
         internal string Auswahl
         {
             get; init;
@@ -29,7 +38,7 @@ namespace Wellavik.Data.Sqlite.Schema
         }
 
         internal (string Meldung,
-                  int  Ausloeser)? Bindefehler
+                  int  Fehlercode)? Bindefehler
         {
             get; set;
         }

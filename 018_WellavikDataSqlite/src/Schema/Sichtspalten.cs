@@ -50,7 +50,7 @@ internal sealed class Sichtspalten(Schemakatalog katalog) {
 
         switch (sicht.Bindestand) {
             case Sichtdefinition.BindeAngefangen:
-                throw new SqliteException($"Die Sicht „{sicht.Name}“ ist zirkulär definiert.", Antwort.Fehler);
+                throw new SqliteException($"Die Sicht „{sicht.Name}“ ist zirkulär definiert.", Sqlitecode.Error);
             case Sichtdefinition.BindeFertig:
                 // The cached list itself is returned, so every caller receives the same instance.
                 return sicht.GebundeneSpalten;
@@ -264,17 +264,17 @@ internal sealed class Sichtspalten(Schemakatalog katalog) {
         }
 
         // Ein einzelner Bezeichner
-        if (b - a == 1 && (t[a].Art == Tokenart.Name || t[a].Art == Tokenart.ZitierterName)) {
+        if (b - a == 1 && (t[a].Art == Tokenart.Wort || t[a].Art == Tokenart.Bezeichner)) {
             return t[a].Wert;
         }
 
         // tabelle.spalte
-        if (b - a == 3 && t[a].IstName && t[a + 1].IstZeichen(".") && (t[b - 1].Art == Tokenart.Name || t[b - 1].Art == Tokenart.ZitierterName)) {
+        if (b - a == 3 && t[a].IstName && t[a + 1].IstZeichen(".") && (t[b - 1].Art == Tokenart.Wort || t[b - 1].Art == Tokenart.Bezeichner)) {
             return t[b - 1].Wert;
         }
 
         // ausdruck alias, ohne AS
-        if (b - a >= 2 && t[b - 1].IstName && (t[b - 2].IstName || t[b - 2].IstZeichen(")") || t[b - 2].Art == Tokenart.Zeichenkette || t[b - 2].Art == Tokenart.Zahl || t[b - 2].Art == Tokenart.Blob)) {
+        if (b - a >= 2 && t[b - 1].IstName && (t[b - 2].IstName || t[b - 2].IstZeichen(")") || t[b - 2].Art == Tokenart.Zeichenkette || t[b - 2].Art is Tokenart.Ganzzahl or Tokenart.Realzahl || t[b - 2].Art == Tokenart.Blob)) {
             return t[b - 1].Wert;
         }
 
@@ -337,7 +337,7 @@ internal sealed class Sichtspalten(Schemakatalog katalog) {
             if (i < bis && t[i].Ist("AS")) {
                 quelle.Name = NameAn(t, i + 1, bis);
                 i += 2;
-            } else if (i < bis && t[i].IstName && (t[i].Art != Tokenart.Name || !Verbinder.Contains(t[i].Wert) && !Ende.Contains(t[i].Wert))) {
+            } else if (i < bis && t[i].IstName && (t[i].Art != Tokenart.Wort || !Verbinder.Contains(t[i].Wert) && !Ende.Contains(t[i].Wert))) {
                 quelle.Name = t[i].Wert;
                 i++;
             }
@@ -483,7 +483,7 @@ internal sealed class Sichtspalten(Schemakatalog katalog) {
                 return i;
             }
 
-            if (t[i].Art != Tokenart.Name || !woerter.Contains(t[i].Wert)) {
+            if (t[i].Art != Tokenart.Wort || !woerter.Contains(t[i].Wert)) {
                 continue;
             }
 
@@ -589,7 +589,7 @@ internal sealed class Sichtspalten(Schemakatalog katalog) {
     }
 
     private static SqliteException Fehler(string meldung) {
-        return new SqliteException(meldung, Antwort.Fehler);
+        return new SqliteException(meldung, Sqlitecode.Error);
     }
 
     private sealed class Quelle {

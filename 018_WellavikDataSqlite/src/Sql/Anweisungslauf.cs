@@ -48,7 +48,7 @@ internal sealed class Anweisungslauf( Sitzung sitzung, Parser parser, Kontext k,
                 throw new SqliteException( a is Anhaengen
                     ? "ATTACH geht nicht in einer laufenden Transaktion."
                     : "DETACH geht nicht in einer laufenden Transaktion.",
-                    SqliteException.SQLITE_ERROR, null, a.Start + 1 );
+                    Sqlitecode.Error, null, a.Start + 1 );
             Ergebnis v = Ausfuehrer.Fuehre( _sitzung.Verbund, a, _k );
             // A statement without result columns is executed and skipped. An empty text returns
             // null at once.

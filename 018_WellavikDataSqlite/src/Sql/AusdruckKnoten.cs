@@ -289,7 +289,7 @@ internal sealed class Unaerausdruck : Ausdruck
 	internal override Wellavik.Data.Sqlite.Schema.Wert Werte(Kontext k) {
 		// The magnitude 2^63 does not fit a long, so a minus applied to it yields long.MinValue
 		// directly without evaluating the literal.
-		if (this.Art == Unaerart.Negativ && this.Innen is Literal en && en.IstGrenzwert) {
+		if (this.Art == Unaerart.Minus && this.Innen is Literal en && en.IstGrenzwert) {
 			return Wellavik.Data.Sqlite.Schema.Wert.Ganzzahl(long.MinValue);
 		}
 		var w = this.Innen.Werte(k);

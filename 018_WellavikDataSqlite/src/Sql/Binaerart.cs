@@ -23,7 +23,7 @@ internal enum Binaerart : byte
     Gleich = 14,
     Ungleich = 15,
     Ist = 16,
-    IstNicht = 17,
+    NichtIst = 17,
     Und = 18,
     Oder = 19,
 }

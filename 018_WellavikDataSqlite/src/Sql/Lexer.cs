@@ -5,44 +5,20 @@ using System.Text;
 
 namespace Wellavik.Data.Sqlite.Sql;
 
-/// <summary>Die Tokenarten des Lexers.</summary>
-internal enum Tokenart : byte
-{
-    /// <summary>Ein Name oder Schlüsselwort ohne Anführung; der Parser unterscheidet beides nach dem Wert.</summary>
-    Name,
-    /// <summary>Ein Bezeichner in doppelter, eckiger oder Stütz-Anführung.</summary>
-    Bezeichner,
-    /// <summary>
-    /// Name, Bezeichner and Zeichenkette must stay the first three members, in this order, because
-    /// IstName tests Art &lt;= Zeichenkette.
-    /// </summary>
-    Zeichenkette,
-    Ganzzahl,
-    Realzahl,
-    Blob,
-    /// <summary>Eine Bindungsstelle <c>?</c>, <c>?123</c>, <c>:name</c>, <c>@name</c>, <c>$name</c>
-    /// oder <c>#name</c> mit ihrem Namen inklusive des Kennzeichens.</summary>
-    Variable,
-    Zeichen,
-    /// <summary>Ein nicht zuzuordnendes Zeichen oder ein fehlerhaftes Token; der Parser meldet es
-    /// an seiner Stelle.</summary>
-    Fehler
-}
-
 /// <summary>Ein lexikalisches Zeichen. <see cref="Start"/> und <see cref="Laenge"/> sind Zeichenstellen
 /// im Text. Der <see cref="Wert"/> einer Anführung oder eines Blobliterals steht ohne die Anführung.</summary>
 internal readonly record struct Token( Tokenart Art, int Start, int Laenge, string Wert )
 {
     internal int Ende => Start + Laenge;
 
-    /// <summary>Das Token ist ein <see cref="Tokenart.Name"/> ohne Anführung mit diesem Wort, ohne Groß- und
+    /// <summary>Das Token ist ein <see cref="Tokenart.Wort"/> ohne Anführung mit diesem Wort, ohne Groß- und
     /// Kleinschreibung.</summary>
-    internal bool Ist( string wort ) => Art == Tokenart.Name && Namen.Gleich( Wert, wort );
+    internal bool Ist( string wort ) => Art == Tokenart.Wort && Namen.Gleich( Wert, wort );
 
     /// <summary>Das Token ist ein Zeichen mit diesem Wortsinn.</summary>
     internal bool IstZeichen( string zeichen ) => Art == Tokenart.Zeichen && string.Equals( Wert, zeichen, StringComparison.Ordinal );
 
-    /// <summary>Ein Name einer beliebigen Art: <see cref="Tokenart.Name"/>, <see cref="Tokenart.Bezeichner"/>
+    /// <summary>Ein Name einer beliebigen Art: <see cref="Tokenart.Wort"/>, <see cref="Tokenart.Bezeichner"/>
     /// oder <see cref="Tokenart.Zeichenkette"/>.</summary>
     internal bool IstName => Art <= Tokenart.Zeichenkette;
 }
@@ -97,7 +73,7 @@ internal static class Lexer
             // This is checked before each token, so the list never holds more than HoechstToken
             // entries.
             if( tokens.Count >= HoechstToken )
-                throw new SqliteException( "Der SQL-Text hat zu viele Zeichen.", SqliteException.SQLITE_TOOBIG, null, -1 );
+                throw new SqliteException( "Der SQL-Text hat zu viele Zeichen.", Sqlitecode.Toobig, null, -1 );
             char c = sql[i];
             if( IstLeerraum( c ) )
             {
@@ -197,7 +173,7 @@ internal static class Lexer
                     // beginnen ihn aber.
                     while( i < anzahl && IstNamenszeichen( sql[i] ) )
                         i++;
-                    tokens.Add( new( Tokenart.Name, start, i - start, sql[start..i] ) );
+                    tokens.Add( new( Tokenart.Wort, start, i - start, sql[start..i] ) );
                     break;
                 }
                 case '#' or '$' or '?' or ':' or '@':

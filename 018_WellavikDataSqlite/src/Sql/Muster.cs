@@ -59,7 +59,7 @@ internal static class Muster
     {
         // The limit counts bytes, so a pattern at the limit may hold fewer than 50_000 characters.
         if( muster.Length > HoechstLaenge )
-            throw new SqliteException( "Das LIKE- oder GLOB-Muster ist zu lang.", SqliteException.SQLITE_ERROR, null, -1 );
+            throw new SqliteException( "Das LIKE- oder GLOB-Muster ist zu lang.", Sqlitecode.Error, null, -1 );
     }
 
     /// <summary>Liest das UTF-8-Zeichen an der Stelle <paramref name="i"/> und rückt dahinter; eine
@@ -120,7 +120,7 @@ internal static class Muster
     {
         // Zu tiefe Rekursion bricht mit einem Fehler ab statt mit einem Stapelüberlauf.
         if( !RuntimeHelpers.TryEnsureSufficientExecutionStack( ) )
-            throw new SqliteException( "Das LIKE- oder GLOB-Muster ist zu komplex.", SqliteException.SQLITE_ERROR, null, -1 );
+            throw new SqliteException( "Das LIKE- oder GLOB-Muster ist zu komplex.", Sqlitecode.Error, null, -1 );
         // This is the pattern position just after an escaped character. At that position a "_" is
         // compared literally, not as a wildcard.
         int posAlle = -1;

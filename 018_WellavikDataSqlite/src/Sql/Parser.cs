@@ -47,7 +47,7 @@ internal sealed class Parser
     // Wo das aktuelle Token beginnt.
     private int Stelle => _i < _t.Count ? _t[_i].Start : _sql.Length;
 
-    internal Schema.Anweisung NaechsteAnweisung()
+    internal Anweisung NaechsteAnweisung()
     {
         var anfang = Stelle;
         var erstes = Aktuell ?? throw Unvollstaendig();
@@ -56,11 +56,11 @@ internal sealed class Parser
         if (erstes.Art != Tokenart.Wort)
             throw Syntaxfehler(erstes);
 
-        Schema.Anweisung a;
+        Anweisung a;
         if (erstes.Ist("SELECT")) a = LiesAuswahl();
         else if (Schreibverben.Contains(erstes.Wert))
         {
-            a = new Schema.Schreibanweisung { Verb = erstes.Wert.ToUpperInvariant() };
+            a = new Schreibanweisung { Verb = erstes.Wert.ToUpperInvariant() };
             // CREATE is flagged so that trigger bodies, which hold their own semicolons, are
             // skipped as one statement.
             UeberspringeAnweisung(istTrigger: erstes.Ist("CREATE"));
@@ -81,21 +81,21 @@ internal sealed class Parser
             _i++; Erwarte("PLAN");
             if (!IstWort("SELECT"))
                 throw NichtUnterstuetzt("EXPLAIN QUERY PLAN für andere Anweisungen als SELECT", anfang);
-            a = new Schema.Planerklaerung { Auswahl = LiesAuswahl() };
+            a = new Planerklaerung { Auswahl = LiesAuswahl() };
         }
         else if (erstes.Ist("ATTACH"))
         {
             _i++;
             if (IstWort("DATABASE")) _i++;
             var pfad = LiesAusdruck(); Erwarte("AS"); var name = LiesName("einen Namen");
-            a = new Schema.Anhaengen { Pfad = pfad, Name = name };
+            a = new Anhaengen { Pfad = pfad, Name = name };
         }
         else if (erstes.Ist("DETACH"))
         {
             _i++;
             if (IstWort("DATABASE")) _i++;
             var name = LiesName("einen Namen");
-            a = new Schema.Loesen { Name = name };
+            a = new Loesen { Name = name };
         }
         // VALUES als Anfang einer Anweisung wird abgewiesen.
         else if (erstes.Ist("VALUES")) throw NichtUnterstuetzt("VALUES", anfang);
@@ -123,14 +123,14 @@ internal sealed class Parser
     // SELECT
     // ---------------------------------------------------------------
 
-    private Schema.Auswahl LiesAuswahl()
+    private Auswahl LiesAuswahl()
     {
         Erwarte("SELECT");
         var distinct = false;
         if (IstWort("DISTINCT")) { distinct = true; _i++; }
         else if (IstWort("ALL")) _i++;
 
-        var a = new Schema.Auswahl { Distinct = distinct };
+        var a = new Auswahl { Distinct = distinct };
         do
         {
             a.Spalten.Add(LiesErgebnisspalte());
@@ -170,7 +170,7 @@ internal sealed class Parser
                     else throw Erwartet("FIRST oder LAST");
                     _i++;
                 }
-                a.Ordnung.Add(new Schema.Sortierung { Ausdruck = e, Absteigend = absteigend, NullZuerst = nullZuerst });
+                a.Ordnung.Add(new Sortierung { Ausdruck = e, Absteigend = absteigend, NullZuerst = nullZuerst });
             } while (NimmZeichen(","));
         }
         if (IstWort("LIMIT"))
@@ -197,11 +197,11 @@ internal sealed class Parser
         return a;
     }
 
-    private Schema.Ergebnisspalte LiesErgebnisspalte()
+    private Ergebnisspalte LiesErgebnisspalte()
     {
         var anfang = Stelle;
         if (NimmZeichen("*"))
-            return new Schema.Ergebnisspalte { Stern = true, Name = "*", Start = anfang };
+            return new Ergebnisspalte { Stern = true, Name = "*", Start = anfang };
         // "t.*" is recognised before expression parsing, with three tokens of lookahead, because
         // "*" after a dot is not a name and Name would stop at the dot.
         if (_i + 2 < _t.Count && _t[_i].IstName && _t[_i + 1].IstZeichen(".") &&
@@ -209,7 +209,7 @@ internal sealed class Parser
         {
             var t = _t[_i].Wert;
             _i += 3;
-            return new Schema.Ergebnisspalte { Stern = true, SternTabelle = t, Name = t + ".*", Start = anfang };
+            return new Ergebnisspalte { Stern = true, SternTabelle = t, Name = t + ".*", Start = anfang };
         }
         var ausdruck = Ausdruck(0);
         string? alias = null;
@@ -218,7 +218,7 @@ internal sealed class Parser
         // Der Anzeigename ist der Quelltext, genau so, wie er geschrieben
         // wurde.
         var name = alias ?? Spanne(ausdruck.Start, alias is null ? Stelle : ausdruck.Ende);
-        return new Schema.Ergebnisspalte { Ausdruck = ausdruck, Alias = alias, Name = name, Start = anfang };
+        return new Ergebnisspalte { Ausdruck = ausdruck, Alias = alias, Name = name, Start = anfang };
     }
 
     /// <summary>
@@ -242,11 +242,11 @@ internal sealed class Parser
                !t.Ist("LIKE") && !t.Ist("GLOB") && !t.Ist("MATCH") && !t.Ist("REGEXP");
     }
 
-    private void LiesQuellen(Schema.Auswahl a)
+    private void LiesQuellen(Auswahl a)
     {
         // The join kind read after a source applies to the next source. The first source and any
         // source after a comma count as inner.
-        var art = Schema.Verknuepfungsart.Innen;
+        var art = Verknuepfungsart.Innen;
         while (true)
         {
             var anfang = Stelle;
@@ -287,7 +287,7 @@ internal sealed class Parser
                 do spalten.Add(LiesName("einen Spaltennamen")); while (NimmZeichen(","));
                 ErwarteZeichen(")");
             }
-            a.Quellen.Add(new Schema.Quellelement
+            a.Quellen.Add(new Quellelement
             {
                 Schema = schema, Name = name, Alias = alias, Argumente = argumente, Art = art,
                 Bedingung = bedingung, Using = spalten, Indiziert = indiziert, Start = anfang
@@ -297,18 +297,18 @@ internal sealed class Parser
                     1, null, anfang + 1);
             // The limit is checked after adding, so the 65th source raises the error and its
             // position points there.
-            if (NimmZeichen(",")) { art = Schema.Verknuepfungsart.Innen; continue; }
+            if (NimmZeichen(",")) { art = Verknuepfungsart.Innen; continue; }
             var beiNamen = Stelle;
             if (IstWort("NATURAL")) throw NichtUnterstuetzt("NATURAL JOIN", beiNamen);
             if (IstWort("RIGHT") || IstWort("FULL")) throw NichtUnterstuetzt("RIGHT und FULL JOIN", beiNamen);
-            if (IstWort("LEFT")) { _i++; if (IstWort("OUTER")) _i++; Erwarte("JOIN"); art = Schema.Verknuepfungsart.Links; continue; }
-            if (IstWort("INNER") || IstWort("CROSS")) { _i++; Erwarte("JOIN"); art = Schema.Verknuepfungsart.Innen; continue; }
-            if (IstWort("JOIN")) { _i++; art = Schema.Verknuepfungsart.Innen; continue; }
+            if (IstWort("LEFT")) { _i++; if (IstWort("OUTER")) _i++; Erwarte("JOIN"); art = Verknuepfungsart.Links; continue; }
+            if (IstWort("INNER") || IstWort("CROSS")) { _i++; Erwarte("JOIN"); art = Verknuepfungsart.Innen; continue; }
+            if (IstWort("JOIN")) { _i++; art = Verknuepfungsart.Innen; continue; }
             break;
         }
     }
 
-    private Schema.Pragmaanweisung LiesPragma()
+    private Pragmaanweisung LiesPragma()
     {
         Erwarte("PRAGMA");
         var name = LiesName("den Namen eines PRAGMAs");
@@ -322,7 +322,7 @@ internal sealed class Parser
             // table_info(tabelle)
             wert = LiesPragmawert(); ErwarteZeichen(")");
         }
-        return new Schema.Pragmaanweisung { Schema = schema, Name = name, Argument = wert, Zuweisung = zuweisung };
+        return new Pragmaanweisung { Schema = schema, Name = name, Argument = wert, Zuweisung = zuweisung };
     }
 
     private string LiesPragmawert()
@@ -339,7 +339,7 @@ internal sealed class Parser
         throw Syntaxfehler(t);
     }
 
-    private Schema.Transaktionsanweisung LiesTransaktion()
+    private Transaktionsanweisung LiesTransaktion()
     {
         var wort = _t[_i++];
         if (wort.Ist("BEGIN"))
@@ -348,12 +348,12 @@ internal sealed class Parser
             // A name after BEGIN TRANSACTION is read and dropped. It is taken only if it could be
             // an alias.
             if (IstWort("TRANSACTION")) { _i++; if (Aktuell is Token n && IstAlias(n)) _i++; }
-            return new Schema.Transaktionsanweisung { Art = Schema.Transaktionsart.Beginn };
+            return new Transaktionsanweisung { Art = Transaktionsart.Beginn };
         }
         if (wort.Ist("COMMIT") || wort.Ist("END"))
         {
             if (IstWort("TRANSACTION")) _i++;
-            return new Schema.Transaktionsanweisung { Art = Schema.Transaktionsart.Commit };
+            return new Transaktionsanweisung { Art = Transaktionsart.Commit };
         }
         if (wort.Ist("ROLLBACK"))
         {
@@ -362,20 +362,20 @@ internal sealed class Parser
             {
                 _i++;
                 if (IstWort("SAVEPOINT")) _i++;
-                return new Schema.Transaktionsanweisung { Art = Schema.Transaktionsart.RollbackZu, Name = LiesName("einen Sicherungspunkt") };
+                return new Transaktionsanweisung { Art = Transaktionsart.RollbackZu, Name = LiesName("einen Sicherungspunkt") };
             }
-            return new Schema.Transaktionsanweisung { Art = Schema.Transaktionsart.Rollback };
+            return new Transaktionsanweisung { Art = Transaktionsart.Rollback };
         }
         if (wort.Ist("SAVEPOINT"))
-            return new Schema.Transaktionsanweisung { Art = Schema.Transaktionsart.Sicherungspunkt, Name = LiesName("einen Sicherungspunkt") };
+            return new Transaktionsanweisung { Art = Transaktionsart.Sicherungspunkt, Name = LiesName("einen Sicherungspunkt") };
         // RELEASE [SAVEPOINT] Name
         if (IstWort("SAVEPOINT")) _i++;
         // Only RELEASE can reach here, because the dispatcher calls this method for the listed
         // transaction words alone.
-        return new Schema.Transaktionsanweisung { Art = Schema.Transaktionsart.Freigabe, Name = LiesName("einen Sicherungspunkt") };
+        return new Transaktionsanweisung { Art = Transaktionsart.Freigabe, Name = LiesName("einen Sicherungspunkt") };
     }
 
-    private Schema.Anweisung LiesVacuum()
+    private Anweisung LiesVacuum()
     {
         var anfang = Stelle;
         Erwarte("VACUUM");
@@ -390,16 +390,16 @@ internal sealed class Parser
         if (IstWort("INTO"))
         {
             _i++;
-            return new Schema.VacuumInto { Schema = schema, Ziel = LiesAusdruck() };
+            return new VacuumInto { Schema = schema, Ziel = LiesAusdruck() };
         }
         // Plain VACUUM is reported as a write statement. Only VACUUM INTO gets its own node.
-        return new Schema.Schreibanweisung { Verb = "VACUUM", Start = anfang };
+        return new Schreibanweisung { Verb = "VACUUM", Start = anfang };
     }
 
     // ---------------------------------------------------------------
     // WITH vor einer Schreibanweisung
     // ---------------------------------------------------------------
-    private Schema.Schreibanweisung LiesWith()
+    private Schreibanweisung LiesWith()
     {
         // WITH is accepted only when a write verb follows at parenthesis depth 0. Verbs inside CTE
         // bodies are ignored. A WITH that leads to SELECT, or that reaches ";" or the end, is
@@ -415,7 +415,7 @@ internal sealed class Parser
             else if (tiefe == 0 && t.Art == Tokenart.Wort && Schreibverben.Contains(t.Wert))
             {
                 UeberspringeAnweisung(istTrigger: false);
-                return new Schema.Schreibanweisung { Verb = t.Wert.ToUpperInvariant() };
+                return new Schreibanweisung { Verb = t.Wert.ToUpperInvariant() };
             }
             _i++;
         }
@@ -543,22 +543,22 @@ internal sealed class Parser
         {
             var art = t.Wert switch
             {
-                "==" or "=" => Schema.Binaerart.Gleich,
-                "!=" or "<>" => Schema.Binaerart.Ungleich,
-                "<" => Schema.Binaerart.Kleiner,
-                "<=" => Schema.Binaerart.KleinerGleich,
-                ">" => Schema.Binaerart.Groesser,
-                ">=" => Schema.Binaerart.GroesserGleich,
-                "&" => Schema.Binaerart.BitUnd,
-                "|" => Schema.Binaerart.BitOder,
-                "<<" => Schema.Binaerart.Links,
-                ">>" => Schema.Binaerart.Rechts,
-                "+" => Schema.Binaerart.Plus,
-                "-" => Schema.Binaerart.Minus,
-                "*" => Schema.Binaerart.Mal,
-                "/" => Schema.Binaerart.Durch,
-                "%" => Schema.Binaerart.Rest,
-                "||" => Schema.Binaerart.Verkettung,
+                "==" or "=" => Binaerart.Gleich,
+                "!=" or "<>" => Binaerart.Ungleich,
+                "<" => Binaerart.Kleiner,
+                "<=" => Binaerart.KleinerGleich,
+                ">" => Binaerart.Groesser,
+                ">=" => Binaerart.GroesserGleich,
+                "&" => Binaerart.BitUnd,
+                "|" => Binaerart.BitOder,
+                "<<" => Binaerart.Links,
+                ">>" => Binaerart.Rechts,
+                "+" => Binaerart.Plus,
+                "-" => Binaerart.Minus,
+                "*" => Binaerart.Mal,
+                "/" => Binaerart.Durch,
+                "%" => Binaerart.Rest,
+                "||" => Binaerart.Verkettung,
                 // Die Pfeil-Operatoren sind JSON-Operatoren.
                 "->" or "->>" => throw NichtUnterstuetzt("die JSON-Operatoren -> und ->>", t.Start),
                 _ => throw Syntaxfehler(t),
@@ -566,13 +566,13 @@ internal sealed class Parser
             // The right side is parsed at level + 1, so equal operators group to the left.
             // Example: "1 - 2 - 3" gives "(1 - 2) - 3".
             var rechts = Ausdruck(stufe + 1);
-            return Baue(new Schema.Binaerausdruck(art, links, rechts), anfang);
+            return Baue(new Binaerausdruck(art, links, rechts), anfang);
         }
 
         if (t.Ist("OR") || t.Ist("AND"))
         {
             var rechts = Ausdruck(stufe + 1);
-            return Baue(new Schema.Binaerausdruck(t.Ist("OR") ? Schema.Binaerart.Oder : Schema.Binaerart.Und, links, rechts), anfang);
+            return Baue(new Binaerausdruck(t.Ist("OR") ? Binaerart.Oder : Binaerart.Und, links, rechts), anfang);
         }
 
         if (t.Ist("COLLATE"))
@@ -583,11 +583,11 @@ internal sealed class Parser
                 name.Art == Tokenart.Wort && Reserviert.Contains(name.Wert))
                 throw Syntaxfehler(name);
             _i++;
-            return Baue(new Schema.Kollationsausdruck(links, name.Wert), anfang);
+            return Baue(new Kollationsausdruck(links, name.Wert), anfang);
         }
 
-        if (t.Ist("ISNULL")) return Baue(new Schema.Nullausdruck(links, false), anfang);
-        if (t.Ist("NOTNULL")) return Baue(new Schema.Nullausdruck(links, true), anfang);
+        if (t.Ist("ISNULL")) return Baue(new Nullausdruck(links, false), anfang);
+        if (t.Ist("NOTNULL")) return Baue(new Nullausdruck(links, true), anfang);
 
         var negiert = false;
         if (t.Ist("NOT"))
@@ -596,7 +596,7 @@ internal sealed class Parser
             // Stufe has already confirmed this token exists and is NULL, LIKE, GLOB, IN, BETWEEN,
             // MATCH or REGEXP.
             t = _t[_i++];
-            if (t.Ist("NULL")) return Baue(new Schema.Nullausdruck(links, true), anfang);
+            if (t.Ist("NULL")) return Baue(new Nullausdruck(links, true), anfang);
         }
 
         if (t.Ist("IS"))
@@ -608,14 +608,14 @@ internal sealed class Parser
             if (IstWort("DISTINCT")) { _i++; Erwarte("FROM"); ungleich = !ungleich; }
             var rechts = Ausdruck(stufe + 1);
             // „x IS TRUE" und „x IS FALSE" sind Wahrheitsprüfungen.
-            if (rechts is Schema.Namensausdruck n && n.Schema is null && n.Tabelle is null && !n.DoppeltAngefuehrt)
+            if (rechts is Namensausdruck n && n.Schema is null && n.Tabelle is null && !n.DoppeltAngefuehrt)
             {
                 // Only a bare, unqualified and not double-quoted TRUE or FALSE is a truth test. "x
                 // IS \"TRUE\"" stays a comparison with a column.
                 if (Namen.Gleich(n.Name, "TRUE") || Namen.Gleich(n.Name, "FALSE"))
-                    return Baue(new Schema.Wahrheitsausdruck(links, Namen.Gleich(n.Name, "TRUE"), ungleich), anfang);
+                    return Baue(new Wahrheitsausdruck(links, Namen.Gleich(n.Name, "TRUE"), ungleich), anfang);
             }
-            return Baue(new Schema.Binaerausdruck(ungleich ? Schema.Binaerart.IstNicht : Schema.Binaerart.Ist, links, rechts), anfang);
+            return Baue(new Binaerausdruck(ungleich ? Binaerart.NichtIst : Binaerart.Ist, links, rechts), anfang);
         }
 
         if (t.Ist("IN"))
@@ -630,7 +630,7 @@ internal sealed class Parser
                     throw NichtUnterstuetzt("IN mit einer Tabelle", neben.Start);
                 throw Syntaxfehler(neben);
             }
-            var liste = new List<Schema.Ausdruck>();
+            var liste = new List<Ausdruck>();
             if (IstWort("SELECT") || IstWort("WITH") || IstWort("VALUES"))
                 throw NichtUnterstuetzt("Unterabfragen", Stelle);
             if (!NimmZeichen(")"))
@@ -638,7 +638,7 @@ internal sealed class Parser
                 do liste.Add(Ausdruck(0)); while (NimmZeichen(","));
                 ErwarteZeichen(")");
             }
-            return Baue(new Schema.Inausdruck(links, liste, negiert), anfang);
+            return Baue(new Inausdruck(links, liste, negiert), anfang);
         }
 
         if (t.Ist("BETWEEN"))
@@ -646,7 +646,7 @@ internal sealed class Parser
             var unten = Ausdruck(stufe + 1);
             Erwarte("AND");
             var oben = Ausdruck(stufe + 1);
-            return Baue(new Schema.Zwischenausdruck(links, unten, oben, negiert), anfang);
+            return Baue(new Zwischenausdruck(links, unten, oben, negiert), anfang);
         }
 
         if (t.Ist("LIKE") || t.Ist("GLOB"))
@@ -667,7 +667,7 @@ internal sealed class Parser
                     throw new SqliteException("Falsche Zahl von Argumenten für die Funktion GLOB().",
                         1, null, anker.Start + 1);
             }
-            return Baue(new Schema.Likeausdruck(links, muster, auswurf, negiert, glob), anfang);
+            return Baue(new Likeausdruck(links, muster, auswurf, negiert, glob), anfang);
         }
 
         if (t.Ist("MATCH") || t.Ist("REGEXP"))
@@ -694,13 +694,13 @@ internal sealed class Parser
                 return Baue(Ganzzahl(t), anfang);
             case Tokenart.Realzahl:
                 _i++;
-                return Baue(new Schema.Literal(Wert.Real(Umwandlung.RealAusText(Encoding.ASCII.GetBytes(Lexer.OhneTrenner(t.Wert))))), anfang);
+                return Baue(new Literal(Wert.Real(Umwandlung.RealAusText(Encoding.ASCII.GetBytes(Lexer.OhneTrenner(t.Wert))))), anfang);
             case Tokenart.Zeichenkette:
                 _i++;
-                return Baue(new Schema.Literal(Wert.Text(t.Wert)), anfang);
+                return Baue(new Literal(Wert.Text(t.Wert)), anfang);
             case Tokenart.Blob:
                 _i++;
-                return Baue(new Schema.Literal(Wert.Blob(Convert.FromHexString(t.Wert))), anfang);
+                return Baue(new Literal(Wert.Blob(Convert.FromHexString(t.Wert))), anfang);
             case Tokenart.Variable:
                 _i++;
                 return Baue(Parameter(t), anfang);
@@ -733,24 +733,24 @@ internal sealed class Parser
                     // Level 12 binds the operand tighter than every infix operator. "-a * b" gives
                     // "(-a) * b", and "-a COLLATE x" applies COLLATE to "-a".
                     var ziel = Ausdruck(12);
-                    var art = t.Wert == "-" ? Schema.Unaerart.Minus :
-                              t.Wert == "+" ? Schema.Unaerart.Plus :
-                              Schema.Unaerart.BitNicht;
-                    return Baue(new Schema.Unaerausdruck(art, ziel), anfang);
+                    var art = t.Wert == "-" ? Unaerart.Minus :
+                              t.Wert == "+" ? Unaerart.Plus :
+                              Unaerart.BitNicht;
+                    return Baue(new Unaerausdruck(art, ziel), anfang);
                 }
                 throw Syntaxfehler(t);
             case Tokenart.Wort:
                 if (t.Ist("NULL"))
                 {
                     _i++;
-                    return Baue(new Schema.Literal(Wert.Null), anfang);
+                    return Baue(new Literal(Wert.Null), anfang);
                 }
                 if (t.Ist("NOT"))
                 {
                     _i++;
                     // NOT hat die Stufe 3 (unter den Vergleichen, über AND).
                     var ziel = Ausdruck(3);
-                    return Baue(new Schema.Unaerausdruck(Schema.Unaerart.Nicht, ziel), anfang);
+                    return Baue(new Unaerausdruck(Unaerart.Nicht, ziel), anfang);
                 }
                 if (t.Ist("CASE")) return Fall();
                 if (t.Ist("CAST")) return Cast();
@@ -789,16 +789,16 @@ internal sealed class Parser
         // is left for the caller. Only a single double-quoted name is marked DoppeltAngefuehrt.
         return Baue(teile.Count switch
         {
-            1 => new Schema.Namensausdruck(null, null, t.Wert, t.Art == Tokenart.Bezeichner && _sql[t.Start] == '"'),
-            2 => new Schema.Namensausdruck(null, teile[0].Wert, teile[1].Wert, false),
-            _ => new Schema.Namensausdruck(teile[0].Wert, teile[1].Wert, teile[2].Wert, false),
+            1 => new Namensausdruck(null, null, t.Wert, t.Art == Tokenart.Bezeichner && _sql[t.Start] == '"'),
+            2 => new Namensausdruck(null, teile[0].Wert, teile[1].Wert, false),
+            _ => new Namensausdruck(teile[0].Wert, teile[1].Wert, teile[2].Wert, false),
         }, anfang, letztes.Ende);
     }
 
     private Ausdruck Aufruf(Token name)
     {
         var anfang = name.Start;
-        var argumente = new List<Schema.Ausdruck>();
+        var argumente = new List<Ausdruck>();
         var distinct = false;
         var stern = false;
 
@@ -831,7 +831,7 @@ internal sealed class Parser
         if (IstWort("FILTER")) throw NichtUnterstuetzt("FILTER", Stelle);
         if (IstWort("OVER")) throw NichtUnterstuetzt("Fensterfunktionen", Stelle);
 
-        return Baue(new Schema.Aufrufausdruck(name.Wert, argumente, distinct, stern), anfang, ende);
+        return Baue(new Aufrufausdruck(name.Wert, argumente, distinct, stern), anfang, ende);
     }
 
     private Ausdruck Fall()
@@ -840,8 +840,8 @@ internal sealed class Parser
         Ausdruck? operand = null;
         if (!IstWort("WHEN")) operand = Ausdruck(0);
 
-        var bedingungen = new List<Schema.Ausdruck>();
-        var ergebnisse = new List<Schema.Ausdruck>();
+        var bedingungen = new List<Ausdruck>();
+        var ergebnisse = new List<Ausdruck>();
         while (IstWort("WHEN"))
         {
             _i++;
@@ -855,7 +855,7 @@ internal sealed class Parser
         Ausdruck? sonst = null;
         if (IstWort("ELSE")) { _i++; sonst = Ausdruck(0); }
         Erwarte("END");
-        return Baue(new Schema.Fallausdruck(operand, bedingungen, ergebnisse, sonst), anfang, _t[_i - 1].Ende);
+        return Baue(new Fallausdruck(operand, bedingungen, ergebnisse, sonst), anfang, _t[_i - 1].Ende);
     }
 
     private Ausdruck Cast()
@@ -890,14 +890,14 @@ internal sealed class Parser
             }
         }
         ErwarteZeichen(")");
-        return Baue(new Schema.Castausdruck(ziel, art.ToString()), anfang, _t[_i - 1].Ende);
+        return Baue(new Castausdruck(ziel, art.ToString()), anfang, _t[_i - 1].Ende);
     }
 
     // ---------------------------------------------------------------
     // Zahlen und Parameter
     // ---------------------------------------------------------------
 
-    private static Schema.Literal Ganzzahl(Token t)
+    private static Literal Ganzzahl(Token t)
     {
         var o = Lexer.OhneTrenner(t.Wert);
         // Hex literals keep all 64 bits and are reinterpreted as signed. Example:
@@ -913,16 +913,16 @@ internal sealed class Parser
             var bits = ziffern.Length == 0
                 ? 0ul
                 : ulong.Parse(ziffern, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-            return new Schema.Literal(Wert.Ganzzahl((long)bits));
+            return new Literal(Wert.Ganzzahl((long)bits));
         }
         // A decimal literal that does not fit in a long falls back to a real value instead of
         // failing.
         if (long.TryParse(o, NumberStyles.None, CultureInfo.InvariantCulture, out var n))
-            return new Schema.Literal(Wert.Ganzzahl(n));
+            return new Literal(Wert.Ganzzahl(n));
         var r = Umwandlung.RealAusText(Encoding.ASCII.GetBytes(o));
         // IstGrenzwert marks a literal whose value is exactly 9223372036854775808, one past
         // long.MaxValue. Leading zeros are ignored, so "09223372036854775808" is marked as well.
-        return new Schema.Literal(Wert.Real(r))
+        return new Literal(Wert.Real(r))
         {
             IstGrenzwert = o.TrimStart('0') == "9223372036854775808",
         };
@@ -933,7 +933,7 @@ internal sealed class Parser
     /// more than the highest number so far. A named parameter gets the next number on first use and
     /// the same number on every later use. Example: "?5, ?, :x, :x" gives 5, 6, 7, 7.
     /// </summary>
-    private Schema.Parameterausdruck Parameter(Token t)
+    private Parameterausdruck Parameter(Token t)
     {
         int n;
         if (t.Wert.Length > 1 && t.Wert[0] == '?')
@@ -956,10 +956,10 @@ internal sealed class Parser
         // The highest number only ever grows. It covers explicit gaps too, so "?3" alone reports 3
         // parameters.
         _hoechsterParameter = Math.Max(_hoechsterParameter, n);
-        return new Schema.Parameterausdruck(n, t.Wert);
+        return new Parameterausdruck(n, t.Wert);
     }
 
-    private Schema.Ausdruck Baue(Schema.Ausdruck e, int start, int ende = -1)
+    private Ausdruck Baue(Ausdruck e, int start, int ende = -1)
     {
         e.Start = start;
         // By default an expression ends where the last consumed token ends. Berechne runs only

@@ -316,7 +316,7 @@ internal static class Planer {
         {
             null or Affinitaetsart.Blob => true,
             Affinitaetsart.Text => spalte is Affinitaetsart.Text,
-            _ => spalte is Affinitaetsart.Integer or Affinitaetsart.Real or Affinitaetsart.Zahl,
+            _ => spalte is Affinitaetsart.Integer or Affinitaetsart.Real or Affinitaetsart.Numeric,
         };
 
     // The side of an equality that stands against the searched column: the

@@ -4,17 +4,9 @@ using System;
 using System.Collections.Generic;
 using Wellavik.Data.Sqlite.Schema;
 
-// A source in a FROM clause (upstream SrcItem): table, view, pragma function
-// or the null row, together with alias, join type, USING columns and the
-// cursor used while running.
-internal enum Quellart
-{
-    Tabelle,
-    Sicht,
-    Nullzeile,
-    Pragma,
-}
-
+// A source in a FROM clause (upstream SrcItem): table, view or pragma function,
+// together with alias, join type, USING columns and the cursor used while
+// running. Its kind (Quellart) is built from Quellart.cs.
 // A column of a source: name, affinity and collation.
 internal sealed class Quellspalte
 {
