@@ -127,7 +127,7 @@ public sealed class IccMultiLut
         // The parser only keeps this matrix for three inputs and only when it is not the identity.
         if (matrix is not null && _inputChannels == 3)
         {
-            var v = IccColor.MultiplyVector(matrix, new IccXyz(c[0], c[1], c[2]));
+            var v = IccColor.ApplyMatrix(matrix, new IccXyz(c[0], c[1], c[2]));
             // The result is clamped again because a non-identity matrix can leave 0..1 before the
             // curves and the grid.
             c[0] = Math.Clamp(v.X, 0.0, 1.0);

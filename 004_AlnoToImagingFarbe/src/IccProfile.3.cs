@@ -175,7 +175,7 @@ public sealed class IccProfile
             string type = length >= 4 ? Ascii(data, offset, 4) : string.Empty;
             IccTag tag = new(signature, offset, length, type);
             order.Add(tag);
-            // TryAdd keeps the first entry for a repeated signature, and Tag and TagData use that
+            // TryAdd keeps the first entry for a repeated signature, and Tag and GetTagData use that
             // entry. The order list still keeps every entry.
             index.TryAdd(signature, tag);
         }
@@ -224,7 +224,7 @@ public sealed class IccProfile
     public IccTag? Tag(string signature) => _tags.TryGetValue(signature, out IccTag tag) ? tag : null;
 
     /// <summary>Die Rohbytes eines Tags; leer, wenn das Profil die Signatur nicht hat.</summary>
-    internal ReadOnlySpan<byte> TagData(string signature)
+    internal ReadOnlySpan<byte> GetTagData(string signature)
         => _tags.TryGetValue(signature, out IccTag tag) ? _bytes.AsSpan(tag.Offset, tag.Length) : ReadOnlySpan<byte>.Empty;
 
     /// <summary>
@@ -260,7 +260,7 @@ public sealed class IccProfile
     /// <summary>Liest ein <c>desc</c>-, <c>mluc</c>- oder <c>text</c>-Textfeld; <c>null</c> bei einem anderen Typ.</summary>
     private string? TextOf(string signature)
     {
-        ReadOnlySpan<byte> data = TagData(signature);
+        ReadOnlySpan<byte> data = GetTagData(signature);
         // Eight bytes cover the type signature and the reserved field that every text type starts
         // with.
         if (data.Length < 8)
@@ -370,7 +370,7 @@ public sealed class IccProfile
     /// <summary>Liest einen <c>XYZType</c>-Tag (eine 12-Byte XYZ-Nummer ab Byte 8); <c>null</c> bei einem anderen Typ.</summary>
     private IccXyz? XyzOf(string signature)
     {
-        ReadOnlySpan<byte> data = TagData(signature);
+        ReadOnlySpan<byte> data = GetTagData(signature);
         // Twenty bytes hold the type and reserved field, then three s15.16 words. Each word is
         // read as signed and divided by 65536, so 0x00010000 is 1.0 and 0xFFFF0000 is -1.0. The
         // type signature ends in a space.

@@ -41,7 +41,7 @@ public static class IccStandardProfiles
     ];
 
     /// <summary>sRGB: XYZ-&gt;lineare RGB-Matrix.</summary>
-    private static readonly double[] XyzToSrgb = IccColor.Invert( SrgbToXyz );
+    private static readonly double[] XyzToSrgb = IccColor.InvertMatrix( SrgbToXyz );
 
     // -----------------------------------------------------------------------------------------
     // Matrix-TRC-Profile
@@ -128,14 +128,14 @@ public static class IccStandardProfiles
         var blueXyz = XyToXyz( blue );
 
         // 2) Skalierung S so, dass S * (redXyz, greenXyz, blueXyz) = whiteXyz.
-        var m = IccColor.Invert( new [] { redXyz.X, greenXyz.X, blueXyz.X, redXyz.Y, greenXyz.Y, blueXyz.Y, redXyz.Z, greenXyz.Z, blueXyz.Z } );
-        var s = IccColor.MultiplyVector( m, whiteXyz );
+        var m = IccColor.InvertMatrix( new [] { redXyz.X, greenXyz.X, blueXyz.X, redXyz.Y, greenXyz.Y, blueXyz.Y, redXyz.Z, greenXyz.Z, blueXyz.Z } );
+        var s = IccColor.ApplyMatrix( m, whiteXyz );
 
         // Each column is multiplied by its weight, so the three columns sum to the source white
         // and equal RGB maps to that white.
-        var skewedR = redXyz.X * s.X, skewedG = greenXyz.X * s.Y, skewedB = blueXyz.X * s.Z;
-        var skewedRg = redXyz.Y * s.X, skewedGg = greenXyz.Y * s.Y, skewedBg = blueXyz.Y * s.Z;
-        var skewedBm = redXyz.Z * s.X, skewedGm = greenXyz.Z * s.Y, skewedBmm = blueXyz.Z * s.Z;
+        double skewedR = redXyz.X * s.X, skewedG = greenXyz.X * s.Y, skewedB = blueXyz.X * s.Z;
+        double skewedRg = redXyz.Y * s.X, skewedGg = greenXyz.Y * s.Y, skewedBg = blueXyz.Y * s.Z;
+        double skewedBm = redXyz.Z * s.X, skewedGm = greenXyz.Z * s.Y, skewedBmm = blueXyz.Z * s.Z;
 
         // 3) Bradford D(source)->D50.
         var source = whiteXyz;
@@ -144,7 +144,7 @@ public static class IccStandardProfiles
         // 4) Primaeren von D(source) auf D50 adaptieren.
         var primaries = new [] { skewedR, skewedG, skewedB, skewedRg, skewedGg, skewedBg, skewedBm, skewedGm, skewedBmm };
         // Multiplying from the left adapts every column, that is every primary, in one step.
-        var adapted = IccColor.Multiply( adaptation, primaries );
+        var adapted = IccColor.MultiplyMatrices( adaptation, primaries );
 
         // 5) Spalten bilden die primaeren XYZ-Werte im D50.
         return (
@@ -202,7 +202,7 @@ public static class IccStandardProfiles
             var (r, g, b) = NaiveCmykToRgb( c, m, y, k );
             // The naive RGB values enter SrgbToXyz without a tone curve. The matrix holds one
             // column per primary, so (1, 1, 1) gives the sum of the three primaries.
-            var lab = IccColor.XyzToLab( IccColor.MultiplyVector( SrgbToXyz, new IccXyz( r, g, b ) ), IccColor.D50 );
+            var lab = IccColor.XyzToLab( IccColor.ApplyMatrix( SrgbToXyz, new IccXyz( r, g, b ) ), IccColor.D50 );
             nodes.Add( EncodeLabNode( lab ) );
         }
 
@@ -230,7 +230,7 @@ public static class IccStandardProfiles
             // XyzToSrgb is initialised from SrgbToXyz, which is built from the three primary
             // arrays. Static initialisers run in declaration order, so reordering those fields
             // would leave a null array at type initialisation.
-            var rgb = IccColor.MultiplyVector( XyzToSrgb, rel );
+            var rgb = IccColor.ApplyMatrix( XyzToSrgb, rel );
             // Out-of-gamut Lab yields RGB outside [0,1]; clamping keeps the input of
             // NaiveRgbToCmyk inside its range.
             var cmyk = NaiveRgbToCmyk( Math.Clamp( rgb.X, 0d, 1d ), Math.Clamp( rgb.Y, 0d, 1d ), Math.Clamp( rgb.Z, 0d, 1d ) );
@@ -272,7 +272,7 @@ public static class IccStandardProfiles
     /// <summary>
     /// Maps L* 0..100 and a*, b* -128..127 onto 0..1; a* = 0 becomes 128/255, stored as 32896.
     /// </summary>
-    private static double [] EncodeLabNode( IccLab lab ) => [ Math.Clamp( lab.L / 100d, 0d, 1d ), Math.Clamp( (lab.A + 128d) / 255d, 0d, 1d ), Math.Clamp( (lab.B + 128d) / 255d, 0d, 1d ) ];
+    private static double [] EncodeLabNode( IccLab lab ) => [ Math.Clamp( lab.L / 100d, 0d, 1d ), Math.Clamp( (lab.A2 + 128d) / 255d, 0d, 1d ), Math.Clamp( (lab.B + 128d) / 255d, 0d, 1d ) ];
 
     // -----------------------------------------------------------------------------------------
     // Hilfsroutinen zum Zusammenstellen von ICC-Dateien
