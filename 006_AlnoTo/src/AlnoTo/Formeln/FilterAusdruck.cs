@@ -144,7 +144,7 @@ public abstract class FilterAusdruck
 
         // Conversion starts at depth 0. Only when the formula has no root or cannot be mapped to
         // nodes is it kept whole as a text filter.
-        if (formel.Root is { } wurzel && FilterConverter.BuildFilter(wurzel, 0) is { } filter)
+        if (formel.Wurzel is { } wurzel && Formelform.Lies(wurzel, 0) is { } filter)
         {
             return filter;
         }

@@ -173,9 +173,9 @@ public sealed class FilterBedingung : FilterAusdruck
         _ => null
     };
 
-    internal override void SammleFelder(List<string> ziel) => FuegeFeldHinzu(ziel, Feld);
+    internal override void CollectFields(List<string> ziel) => AddDistinctField(ziel, Feld);
 
-    internal override void SchreibeFormel(StringBuilder ziel)
+    internal override void AppendFormula(StringBuilder ziel)
     {
         if (Art == FilterArt.Enthaelt)
         {
@@ -230,23 +230,23 @@ public sealed class FilterBedingung : FilterAusdruck
         Formelform.SchreibeWert(ziel, wert);
     }
 
-    internal override void SchreibeJson(Utf8JsonWriter w)
+    internal override void WriteJson(Utf8JsonWriter w)
     {
         w.WriteStartObject();
         w.WriteString("feld", Feld);
-        w.WriteString("art", ArtName(Art));
+        w.WriteString("art", OperatorText(Art));
         // InListe writes a werte array, Leer and NichtLeer write no value, and Zwischen adds bis
         // after wert.
         if (Art == FilterArt.InListe)
         {
             w.WriteStartArray("werte");
-            foreach (var item in Werte) SchreibeWert(w, item);
+            foreach (var item in Werte) WriteValue(w, item);
             w.WriteEndArray();
         }
         else if (Art != FilterArt.Leer && Art != FilterArt.NichtLeer)
         {
-            w.WritePropertyName("wert"); SchreibeWert(w, Wert);
-            if (Art == FilterArt.Zwischen) { w.WritePropertyName("bis"); SchreibeWert(w, Bis); }
+            w.WritePropertyName("wert"); WriteValue(w, Wert);
+            if (Art == FilterArt.Zwischen) { w.WritePropertyName("bis"); WriteValue(w, Bis); }
         }
         w.WriteEndObject();
     }

@@ -583,7 +583,7 @@ public sealed partial class Formel
 
         private Knoten Vorzeichen()
         {
-            // A unary sign binds tighter than ^, so -2^2 is (-2)^2 = 4. Nested signs recurse
+            // A unary sign binds looser than ^, so -2^2 is -(2^2) = -4. Nested signs recurse
             // without passing through Ausdruck, so they are counted against MaxTiefe here.
             if (Aktuell.Art == Tokenart.Operator && Aktuell.Text is "-" or "+")
             {
