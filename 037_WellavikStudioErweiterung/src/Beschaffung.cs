@@ -93,7 +93,7 @@ public static class Beschaffung
     /// Liefert <c>null</c> bei Erfolg, sonst eine Fehlermeldung.
     /// </summary>
     public static async Task<string?> LadeHerunterAsync(HttpClient http, Uri quelle, string sha256, string ziel,
-        ArchivArt art, IProgress<double>? fortschritt, CancellationToken abbruch)
+        ArchivArt art = ArchivArt.Zip, IProgress<double>? fortschritt = null, CancellationToken abbruch = default)
     {
         ArgumentNullException.ThrowIfNull(http); ArgumentNullException.ThrowIfNull(quelle);
         ArgumentNullException.ThrowIfNull(sha256); ArgumentNullException.ThrowIfNull(ziel);
