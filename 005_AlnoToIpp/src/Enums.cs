@@ -45,8 +45,8 @@ public enum IppStatus : ushort
     /// <summary>
     /// Members are not in numeric order. Only the values go on the wire.
     /// </summary>
-    SuccessfulOk = 0x0000,
-    SuccessfulOkIgnoredOrSubstituted = 0x0001,
+    Ok = 0x0000,
+    OkIgnoredOrSubstitutedAttributes = 0x0001,
     ClientErrorBadRequest = 0x0400,
     ClientErrorNotPossible = 0x0404,
     ClientErrorForbidden = 0x0401,

@@ -262,7 +262,7 @@ public sealed class Woerterbuch
             if (!s.Bedingung.PasstHinten(stamm)) continue;
             if (_staemme.TryGetValue(stamm, out var flags) &&
                 flags.Any(f => f.Contains(s.Flag) &&
-                    Zulaessig(f, angepasst, ausserhalbZusammensetzung, brauchtFlag)))
+                    Zulaessig([.. f, .. s.DazuFlags], angepasst, ausserhalbZusammensetzung, brauchtFlag)))
                 return true;
             // Vor- und Endung zugleich - beide müssen sich
             // kreuzen dürfen.
@@ -275,7 +275,7 @@ public sealed class Woerterbuch
                 if (p.Bedingung.PasstVorne(innen) &&
                     _staemme.TryGetValue(innen, out var flags2) &&
                     flags2.Any(f => f.Contains(s.Flag) && f.Contains(p.Flag) &&
-                        Zulaessig(f, angepasst, ausserhalbZusammensetzung, brauchtFlag)))
+                        Zulaessig([.. f, .. s.DazuFlags, .. p.DazuFlags], angepasst, ausserhalbZusammensetzung, brauchtFlag)))
                     return true;
             }
         }
@@ -287,7 +287,7 @@ public sealed class Woerterbuch
             if (p.Bedingung.PasstVorne(stamm) &&
                 _staemme.TryGetValue(stamm, out var flags) &&
                 flags.Any(f => f.Contains(p.Flag) &&
-                    Zulaessig(f, angepasst, ausserhalbZusammensetzung, brauchtFlag)))
+                    Zulaessig([.. f, .. p.DazuFlags], angepasst, ausserhalbZusammensetzung, brauchtFlag)))
                 return true;
         }
         return false;

@@ -279,9 +279,9 @@ internal static class Baum
     private static string Affinitaetsname(Affinitaetsart a) => a switch
     {
         Affinitaetsart.Text => "TEXT",
-        Affinitaetsart.Numerisch => "NUMERIC",
-        Affinitaetsart.Ganzzahl => "INTEGER",
-        Affinitaetsart.Reell => "REAL",
+        Affinitaetsart.Numeric => "NUMERIC",
+        Affinitaetsart.Integer => "INTEGER",
+        Affinitaetsart.Real => "REAL",
         _ => "BLOB",
     };
 
@@ -428,9 +428,9 @@ internal static class Baum
                 : affinitaet switch
                 {
                     Affinitaetsart.Text => "TEXT",
-                    Affinitaetsart.Ganzzahl => "INT",
-                    Affinitaetsart.Reell => "REAL",
-                    Affinitaetsart.Numerisch => "NUM",
+                    Affinitaetsart.Integer => "INT",
+                    Affinitaetsart.Real => "REAL",
+                    Affinitaetsart.Numeric => "NUM",
                     Affinitaetsart.Blob => "BLOB",
                     _ => "",
                 };

@@ -29,12 +29,12 @@ internal static class Bearbeitung
         // With no affinity, "0x" plus an even number of hex digits becomes a blob literal:
         // "0xAB12" gives X'AB12', and "0x" alone gives X''. An odd digit count falls through to a
         // text literal.
-        if (art is Affinitaetsart.Keine && wert.Length >= 2 && wert.Length % 2 == 0 &&
+        if (art is Affinitaetsart.Blob && wert.Length >= 2 && wert.Length % 2 == 0 &&
             wert[0] == '0' && wert[1] is 'X' or 'x' &&
             !wert.AsSpan(2).ContainsAnyExcept(Hexziffern)) return "X'" + wert[2..] + "'";
         // Numeric affinities pass the value unquoted only if IstZahl accepts it; anything else,
         // such as "12 kg", is quoted as text.
-        if (art is Affinitaetsart.Numerisch or Affinitaetsart.Ganzzahl or Affinitaetsart.Reell && IstZahl(wert)) return wert;
+        if (art is Affinitaetsart.Numeric or Affinitaetsart.Integer or Affinitaetsart.Real && IstZahl(wert)) return wert;
         return SqliteText.Literal(wert);
     }
 

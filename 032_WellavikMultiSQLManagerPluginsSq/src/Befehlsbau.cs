@@ -46,18 +46,18 @@ internal static class Befehlsbau
                 liste.Add(Mit(faehigkeiten, Faehigkeit.Sicherheit, "dialog.berechtigungen", "Sicherheit…",
                     new DialogZiel(Dialogart.Berechtigungen)));
                 break;
-            case Knotenart.Tabellenordner:
+            case Knotenart.OrdnerTabellen:
                 liste.Add(Mit(faehigkeiten, Faehigkeit.Entwerfen, "dialog.neu", "Neue Tabelle…", new DialogZiel(Dialogart.Neu)));
                 break;
-            case Knotenart.Sichtenordner:
+            case Knotenart.OrdnerSichten:
                 liste.Add(Aus("dialog.neu", "Neue Sicht…", new DialogZiel(Dialogart.Neu),
                     "Stufe 1 liest nur: SQLite-Dateien werden nicht verändert."));
                 break;
             case Knotenart.Tabelle:
                 liste.Add(Zeilen(unlesbar, "abfrage.top1000", "Erste 1000 Zeilen auswählen",
-                    Skriptart.ErsteZeilen));
+                    Skriptart.ErsteZeilenAuswaehlen));
                 liste.Add(Zeilen(unlesbar, "abfrage.bearbeiten200", "Erste 200 Zeilen bearbeiten",
-                    Skriptart.Bearbeiten));
+                    Skriptart.ErsteZeilenBearbeiten));
                 liste.Add(Mit(faehigkeiten, Faehigkeit.Entwerfen, "dialog.entwerfen", "Entwerfen", new DialogZiel(Dialogart.Entwerfen)));
                 liste.Add(Aus("dialog.loeschen", "Löschen…", new DialogZiel(Dialogart.Loeschen),
                     "Stufe 1 liest nur: SQLite-Dateien werden nicht verändert."));
@@ -67,7 +67,7 @@ internal static class Befehlsbau
                 liste.Add(Ein("dialog.eigenschaften", "Eigenschaften", new DialogZiel(Dialogart.Eigenschaften)));
                 break;
             case Knotenart.Sicht:
-                liste.Add(Zeilen(unlesbar, "abfrage.top1000", "Erste 1000 Zeilen auswählen", Skriptart.ErsteZeilen));
+                liste.Add(Zeilen(unlesbar, "abfrage.top1000", "Erste 1000 Zeilen auswählen", Skriptart.ErsteZeilenAuswaehlen));
                 liste.Add(Aus("dialog.loeschen", "Löschen…", new DialogZiel(Dialogart.Loeschen),
                     "Stufe 1 liest nur: SQLite-Dateien werden nicht verändert."));
                 SkriptBefehle(knoten, "Sicht", unlesbar, liste);
@@ -175,7 +175,7 @@ internal static class Befehlsbau
     {
         Skriptart.Erstellen => "Erstellen (CREATE)", Skriptart.Aendern => "Ändern (DROP und CREATE)",
         Skriptart.Loeschen => "Löschen (DROP)", Skriptart.LoeschenUndErstellen => "Löschen und Erstellen (DROP und CREATE)",
-        Skriptart.Auswaehlen => "Auswählen (SELECT)", Skriptart.Einfuegen => "Einfügen (INSERT)",
+        Skriptart.DatenAuswaehlen => "Auswählen (SELECT)", Skriptart.Einfuegen => "Einfügen (INSERT)",
         Skriptart.Aktualisieren => "Aktualisieren (UPDATE)", _ => "Entfernen (DELETE)",
     };
 

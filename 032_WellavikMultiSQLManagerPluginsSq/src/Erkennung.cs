@@ -6,6 +6,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Wellavik.Data.Sqlite;
+using Wellavik.Data.Sqlite.Datei;
 using Wellavik.MultiSQLManager.Core;
 
 namespace Wellavik.MultiSQLManager.Plugins.Sqlite;

@@ -3,6 +3,7 @@ using System.Text;
 using Wellavik.Data.Sqlite;
 using Wellavik.Data.Sqlite.Sql;
 using Wellavik.MultiSQLManager.Core;
+using Ergebnismenge = Wellavik.MultiSQLManager.Core.Ergebnismenge;
 
 namespace Wellavik.MultiSQLManager.Plugins.Sqlite;
 
@@ -282,7 +283,7 @@ internal static class Profilabbildung
         }
 
         var quelle = Pfad(profil.Server, "Server");
-        var anmeldung = new SqliteConnectionStringBuilder { DataSource = quelle, Mode = SqliteOpenMode.ReadWriteCreate };
+        var anmeldung = new SqliteConnectionStringBuilder { DataSource = quelle, Mode = SqliteOpenMode.ReadOnly };
         IReadOnlyList<(string Name, string Pfad)> anhaenge = Array.Empty<(string, string)>();
         foreach (var (schluessel, wert) in profil.Optionen)
         {
@@ -419,7 +420,7 @@ internal static class Schutzpruefung
         try
         {
             token = Lexer.Zerlege(sql);
-            if (token.Any(x => x.Art == Tokenart.Fehlerhaft))
+            if (token.Any(x => x.Art == Tokenart.Fehler))
             {
                 return "Der Text enthält ein unvollständiges Literal oder ein unbekanntes Zeichen.";
             }

@@ -258,6 +258,18 @@ internal sealed partial class BBaumzeiger : IDisposable
         return vergleich.Vergleiche(_datensatz);
     }
 
+    /// <summary>Legt einen Rahmen für die Seite mit dem Zellindex und den Schranken auf den Stapel.</summary>
+    private ref Rahmen Lege(in BBaumseite seite, int index, Schranken schranken)
+    {
+        ref Rahmen rahmen = ref _stapel[_tiefe++];
+        rahmen.Seite = seite;
+        rahmen.Index = index;
+        rahmen.Schranken = schranken;
+        if (seite.IstBlatt)
+            _blatttiefe = _tiefe;
+        return ref rahmen;
+    }
+
     private BBaumseite Lade(uint nummer, uint eltern)
     {
         // _besucht counts every page loaded since Beginne. A cycle in child pointers therefore

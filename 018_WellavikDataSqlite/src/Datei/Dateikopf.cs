@@ -222,8 +222,7 @@ internal sealed class Dateikopf
             if (seitenzahl > ausVerlaengerung)
             {
                 throw Dateifehler.Korrupt(FormattableString.Invariant(
-                    $"der Kopf nennt {seitenzahl} Seiten, die Datei hat nur {dateilaenge} Byte " +
-                    $"({ausVerlaengerung} Seiten zu {seitengroesse} Byte)."));
+                    $"der Kopf nennt {seitenzahl} Seiten, die Datei hat nur {dateilaenge} Byte ({ausVerlaengerung} Seiten zu {seitengroesse} Byte)."));
             }
         }
         else

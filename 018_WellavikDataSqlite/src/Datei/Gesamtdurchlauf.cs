@@ -37,8 +37,9 @@ internal static class Gesamtdurchlauf
                         ? (Ptrmapart.Wurzel, 0)
                         : (Ptrmapart.BBaum, eltern);
             };
-        // Alle Wurzeln: der Haupt-Baum und jeder Baum aus dem Katalog.
-        var wurzeln = new List<uint> { 1 };
+        // Alle Wurzeln: der Haupt-Baum (hier gleich gelesen) und jeder Baum aus dem Katalog.
+        var wurzeln = new List<uint>();
+        ergebnis.Baeume++;
         // Page 1 is pre-registered, so a catalog row naming page 1, or a root named twice, adds no
         // further walk.
         var vergeben = new HashSet<uint> { 1 };

@@ -97,6 +97,29 @@ internal sealed class Momentaufnahme : IDisposable
     public void Dispose() => _walDatei?.Dispose();
 
     /// <summary>
+    /// Ist die Datei noch so, wie sie bei der Aufnahme war: Länge, Zeit und Kopf gleich, der WAL
+    /// unberührt (oder, ohne genutzten WAL, in demselben Zustand) und die Backfill-Marken gleich?
+    /// </summary>
+    internal bool Unveraendert()
+    {
+        var (laenge, zeit) = _datei.Stand();
+        if (laenge != _laenge || zeit != _zeit)
+            return false;
+        Span<byte> rohkopf = stackalloc byte[100];
+        rohkopf.Clear();
+        _datei.Lies(0, rohkopf);
+        if (!rohkopf.SequenceEqual(_rohkopf))
+            return false;
+        // Without a path there are no companion files to look at.
+        if (_pfad is null)
+            return true;
+        if (_wal is not null)
+            return WalUnberuehrt(_walDatei) && LiesShm(_pfad + "-shm") == _shm;
+        using var wal = Dateihandle.OeffneFallsVorhanden(_pfad + "-wal");
+        return Walzustand.Von(wal) == _walOhneIndex;
+    }
+
+    /// <summary>
     /// Ist der geliehene WAL noch der, aus dem gelesen wurde: Kopf unverändert
     /// und kein neuer Rahmen auf einer aus der Datei gelesenen Seite? Ein Rahmen
     /// für eine Seite, die nicht gelesen wurde, stört nicht.

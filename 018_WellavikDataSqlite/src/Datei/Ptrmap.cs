@@ -27,7 +27,7 @@ internal static class Ptrmap
         return stelle == sperrseite ? sperrseite + 1u : stelle;
     }
 
-    internal static (Ptrmapart Art, uint Elter) Eintrag(Seitenleser leser, uint seite)
+    internal static (Ptrmapart Art, uint Eltern) Eintrag(Seitenleser leser, uint seite)
     {
         var sperrseite = leser.Kopf.Sperrseite;
         // Pages 1 and 2 have no entry.

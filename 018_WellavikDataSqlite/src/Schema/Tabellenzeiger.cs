@@ -78,7 +78,7 @@ internal sealed class Tabellenzeiger : IDisposable
         // A negative position means either the rowid alias, whose value sits in the cell key, or a
         // column the record does not hold, which takes its default.
         if (stelle < 0)
-            return cid == _tabelle.RowidAlias ? Speicherklasse.Ganzzahl : spalte.Vorgabe.Klasse;
+            return cid == _tabelle.RowidAlias ? Speicherklasse.Ganzzahl : spalte.Vorgabe?.Klasse ?? Speicherklasse.Null;
 
         Speicherklasse klasse = _zeiger.Datensatz.Klasse(stelle);
         // Keeps the reported class in step with Wert, which turns such integers into Real.
@@ -124,7 +124,7 @@ internal sealed class Tabellenzeiger : IDisposable
         Spalte spalte = Spalte(cid, out int stelle);
         if (stelle < 0)
             return cid == _tabelle.RowidAlias
-                ? Wellavik.Data.Sqlite.Schema.Wert.Ganzzahl(_zeiger.Rowid) : spalte.Vorgabe;
+                ? Wellavik.Data.Sqlite.Schema.Wert.Ganzzahl(_zeiger.Rowid) : spalte.Vorgabe ?? Wellavik.Data.Sqlite.Schema.Wert.Null;
 
         Datensatz datensatz = _zeiger.Datensatz;
         return datensatz.Klasse(stelle) switch

@@ -1,3 +1,4 @@
+using Wellavik.Data.Sqlite.BBaum;
 using System.Globalization;
 using System.Text;
 

@@ -60,10 +60,12 @@ internal sealed class Binaerausdruck: Ausdruck
                 return Wert.Null;
             }
             default:
+            {
                 Wert a = Links.Werte( k );
                 Wert b = Rechts.Werte( k );
                 if( IstVergleich ) return Vergleiche( a, b );
                 return Rechne( Art, a, b );
+            }
         }
     }
     // Vergleiche: Null wird nur von Is/IsNot als vergleichbarer Wert

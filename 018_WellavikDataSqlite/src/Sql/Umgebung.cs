@@ -13,7 +13,7 @@ internal sealed class Umgebung
     /// <summary>
     /// Keys compare by Namen.Vergleicher, not default ordinal string equality.
     /// </summary>
-    internal Dictionary<string, (Seitenleser, Schemakatalog)> Offen { get; init; } = new(Namen.Vergleicher);
+    internal Dictionary<string, (Seitenleser Baum, Schemakatalog Katalog)> Offen { get; init; } = new(Namen.Vergleicher);
     internal List<string> Suchfolge { get; init; } = [];
     /// <summary>
     /// Views being resolved are tracked by instance identity, ignoring any equality Sichtdefinition

@@ -197,10 +197,10 @@ internal sealed class Extrem : Aggregatzustand
 		private set;
 	}
 
-	/// <summary>Legt den Zustand an; bei <paramref name="max"/> wird das Maximum gesucht, sonst das Minimum.</summary>
-	public Extrem(bool max)
+	/// <summary>Legt den Zustand an; bei <paramref name="groesste"/> wird das Maximum gesucht, sonst das Minimum.</summary>
+	public Extrem(bool groesste)
 	{
-		this._max = max;
+		this._max = groesste;
 	}
 
 	internal override void Schritt(System.ReadOnlySpan<Wert> a)
