@@ -92,11 +92,13 @@ public sealed record Faehigkeiten(Serverkennung Server, Faehigkeit Vorhanden, IR
 }
 
 /// <summary>Die Art eines Knotens im Objektbaum.</summary>
+/// <remarks>Der Wurzelknoten der Verbindung steht unter drei Namen: der Baum legt ihn als <see cref="Server"/> an,
+/// Befehle und Eigenschaften fragen ihn als <see cref="Verbindung"/> und <see cref="Ziel"/> ab.</remarks>
 public enum Knotenart
 {
     Server,
-    Verbindung,
-    Ziel,
+    Verbindung = Server,
+    Ziel = Server,
     Datenbank,
     Ordner,
     OrdnerTabellen,
