@@ -208,10 +208,10 @@ public static class LicenseCodec
                 }
                 expiry = parsedExpiry;
             }
-            // A missing binding, or any value other than "machine", becomes Tenant.
+            // A missing binding, or any value other than "machine", becomes Person.
             LicenseBinding binding = bindingField == "machine"
                 ? LicenseBinding.Machine
-                : LicenseBinding.Tenant;
+                : LicenseBinding.Person;
             // The machine field is ignored unless the binding is machine.
             string? machineId = binding is LicenseBinding.Machine
                 ? machineField

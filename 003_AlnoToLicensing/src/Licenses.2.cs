@@ -180,7 +180,7 @@ public static class Licenses
   var produkt = Produkt(FeatureIds.ProductOf(merkmal));
   var definition = produkt?.Features.FirstOrDefault(f => f.Id == merkmal);
   // These features are granted even when no token is present.
-  if (definition is { Requirement: LicenseRequirement.IncludedInOutput }) return true;
+  if (definition is { Requirement: LicenseRequirement.Free }) return true;
 
   var tokens = Tokens();
   // With no tokens, only the lowest edition's features are open. A feature of an unregistered

@@ -331,6 +331,43 @@ public static class Ed25519
     }
 
     /// <summary>
+    /// RFC 8032, 5.1.7: R and A must decode, S must lie below l, and [8][S]B = [8]R + [8][k]A
+    /// with k = SHA-512(R ∥ A ∥ M) mod l. Wrong lengths give false.
+    /// </summary>
+    public static bool Pruefe(ReadOnlySpan<byte> oeffentlich, ReadOnlySpan<byte> nachricht, ReadOnlySpan<byte> signatur)
+    {
+        if (oeffentlich.Length != SchluesselLaenge || signatur.Length != SignaturLaenge)
+            return false;
+        var r = signatur[..SchluesselLaenge];
+        var s = signatur[SchluesselLaenge..];
+        if (!Skalar25519.IstKanonisch(s))
+            return false;
+        if (!Punkt25519.TryDekodiere(oeffentlich, out var a) || !Punkt25519.TryDekodiere(r, out var rPunkt))
+            return false;
+        Span<byte> hash = stackalloc byte[HashLaenge];
+        Span<byte> k = stackalloc byte[SchluesselLaenge];
+        using (var h = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA512))
+        {
+            h.AppendData(r);
+            h.AppendData(oeffentlich);
+            h.AppendData(nachricht);
+            h.GetHashAndReset(hash);
+        }
+        Skalar25519.Reduziere(hash, k);
+        // [S]B − R − [k]A, times the cofactor 8, must be the neutral point.
+        var sB = Punkt25519.Vielfaches(Punkt25519.Basis, s);
+        var kA = Punkt25519.Vielfaches(a, k);
+        var differenz = Punkt25519.Addiere(sB, Punkt25519.Addiere(rPunkt, kA).Negiert());
+        for (var i = 0; i < 3; i++)
+            differenz = Punkt25519.Verdopple(differenz);
+        Span<byte> kodiert = stackalloc byte[SchluesselLaenge];
+        Span<byte> neutral = stackalloc byte[SchluesselLaenge];
+        differenz.Kodiere(kodiert);
+        Punkt25519.Neutral.Kodiere(neutral);
+        return kodiert.SequenceEqual(neutral);
+    }
+
+    /// <summary>
     /// Clearing the low three bits makes the scalar a multiple of 8. Clearing bit 255 and setting
     /// bit 254 fixes its highest bit.
     /// </summary>
