@@ -14,7 +14,7 @@ public static class Faerbung
 	{
 		switch (sprache)
 		{
-			case "j": HervorhebungXML(code, html);
+			case "j" or "xml": HervorhebungXML(code, html);
 				break;
 			case "w": HervorhebungWat(code, html);
 				break;
@@ -28,7 +28,7 @@ public static class Faerbung
 	{
 		b.Append("<h").Append(c).Append('>')
 		 .Append(MarkdownWebseite.Maskiere(d))
-		 .Append("</h>");
+		 .Append("</h").Append(c).Append('>');
 	}
 
 	/// <summary>Erstelle die <paramref name="c"/>-Hervorhebung aus dem <paramref name="b"/>.</summary>
@@ -158,7 +158,7 @@ public static class Faerbung
 			else if (char.IsLetter(e) || e == '_') // Identifier/Keyword.
 			{
 				int f = d;
-				while (f < b.Length && (char.IsLetterOrDigit(b[f]) || b[f] == '_'))
+				while (f < b.Length && (char.IsLetterOrDigit(b[f]) || b[f] is '_' or '.'))
 				{
 					f++;
 				}

@@ -510,7 +510,9 @@ public static class HtmlParser
         // name, even across a table cell.
         for (int i = open.Count - 1; i >= 0; i--)
         {
-            if (open[i].Name != name)
+            // SVG elements stand under their case-adjusted name (linearGradient); end tag names
+            // arrive lowercase.
+            if (!string.Equals(open[i].Name, name, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }

@@ -20,6 +20,10 @@ namespace App.Strings
     /// </summary>
     internal static string[] Cache;
     /// <summary>
+    /// The same slots under the name that the LoadString and GetCachedString accessors read.
+    /// </summary>
+    internal static string[] decodedStrings => Cache;
+    /// <summary>
     /// Decodes bytes [offset, offset + length) and stores the result in Cache[index]. The length is
     /// a byte count, not a character count, so a range holding multi-byte UTF-8 sequences gives a
     /// string shorter than its length. Encoding.UTF8 swaps malformed sequences for U+FFFD instead
