@@ -3,6 +3,7 @@ using System.Data.Common;
 using System.Runtime.CompilerServices;
 using Wellavik.Data.Tds;
 using Wellavik.Data.Tds.Protokoll;
+using Wellavik.Data.Ksql.Profil;
 
 namespace Wellavik.Data.Ksql;
 

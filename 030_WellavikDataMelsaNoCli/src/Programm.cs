@@ -63,7 +63,7 @@ internal static class Programm
         if (istShell)
             return await ShellAsync(baseArgs).ConfigureAwait(false);
 
-        var ergebnis = Argumente.Argumente.Lies(baseArgs, prueffrage: true);
+        var ergebnis = Argumente.Argumente.Lies(baseArgs, abfrageNoetig: true);
         if (ergebnis.Hilfe)
         {
             Hilfe(Console.Out);
@@ -83,14 +83,13 @@ internal static class Programm
 
         try
         {
-            // A file takes precedence over --query. When Datei is null, Abfrage is taken as
+            // A file takes precedence over --query. When Abfragedatei is null, Abfrage is taken as
             // non-null.
-            string abfrage = optionen.Datei is not null
-                ? await File.ReadAllTextAsync(optionen.Datei!).ConfigureAwait(false)
+            string abfrage = optionen.Abfragedatei is not null
+                ? await File.ReadAllTextAsync(optionen.Abfragedatei!).ConfigureAwait(false)
                 : optionen.Abfrage!;
-            using Stream ausgabe = Console.OpenStandardOutput();
-            await FuehreUndGibAusAsync(ausgabe, optionen, abfrage).ConfigureAwait(false);
-            return 0;
+            using Stream ausgabe = optionen.Ausgabedatei is { } datei ? File.Create(datei) : Console.OpenStandardOutput();
+            return await FuehreUndGibAusAsync(ausgabe, optionen, abfrage).ConfigureAwait(false) ? 1 : 0;
         }
         catch (Exception ex)
         {
@@ -127,7 +126,7 @@ internal static class Programm
 
         try
         {
-            BulkAusfuehrer.BulkErgebnis ergebnis2 = await BulkAusfuehrer.AusfuehrenAsync(optionen).ConfigureAwait(false);
+            BulkAusfuehrer.BulkErgebnis ergebnis2 = await BulkAusfuehrer.FuehreAsync(optionen, CancellationToken.None).ConfigureAwait(false);
             // Even the success summary goes to stderr, so stdout carries no import text.
             await Console.Error.WriteLineAsync(ergebnis2.Beschreibung).ConfigureAwait(false);
             return 0;
@@ -162,7 +161,7 @@ internal static class Programm
     /// </summary>
     private static async Task<int> ShellAsync(string[] args)
     {
-        var ergebnis = Argumente.Argumente.Lies(args, prueffrage: false);
+        var ergebnis = Argumente.Argumente.Lies(args, abfrageNoetig: false);
         if (ergebnis.Hilfe)
         {
             ShellHilfe(Console.Out);
@@ -247,18 +246,19 @@ internal static class Programm
 
     /// <summary>
     /// Führt die Abfrage aus und schreibt das Ergebnis auf <paramref name="stdout"/>. Meldungen der Zugänge
-    /// (Ablaufhinweise) gehören auf den Fehlerstrom.
+    /// (Ablaufhinweise) gehören auf den Fehlerstrom. Gibt zurück, ob eine Meldung einen Fehler meldet.
     /// </summary>
-    private static async Task FuehreUndGibAusAsync(Stream stdout, Optionen optionen, string abfrage)
+    private static async Task<bool> FuehreUndGibAusAsync(Stream stdout, Optionen optionen, string abfrage)
     {
         // Messages from the connection go to stderr before the result, so they never mix into the
         // formatted output.
-        Abfrageergebnis ergebnis = await Zugangsauswahl.AbfrageAsync(optionen, abfrage).ConfigureAwait(false);
-        foreach (var meldung in Zugangsauswahl.Meldungen(ergebnis))
+        Abfrageergebnis ergebnis = await ZugangsAusfuehrer.FuehreAsync(optionen, abfrage, CancellationToken.None).ConfigureAwait(false);
+        foreach (var meldung in ergebnis.Meldungen)
             await Console.Error.WriteLineAsync(meldung.Text).ConfigureAwait(false);
         // The whole result is built into one byte array and then written in a single call.
-        byte[] bildMenge = AusgabeAufbauer.FuerErgebnis(ergebnis, optionen.Format);
+        byte[] bildMenge = Formatierer.Schreibe(ergebnis, optionen.Format);
         await stdout.WriteAsync(bildMenge).ConfigureAwait(false);
+        return ergebnis.HatFehler;
     }
 
     /// <summary>Das für den Verbindungsaufbau nutzbare Kennwort: die übergebene Angabe, sonst Umgebungsvariable, sonst Eingabeaufforderung.</summary>

@@ -178,7 +178,7 @@ public static class GraphQlClient
                             .Select(x => x.ToString())) + ")";
                     }
 
-                    meldungen.Add(new Zugangsmeldung(nummer, nachricht, Fehler: true));
+                    meldungen.Add(new Zugangsmeldung(nummer, nachricht, IstFehler: true));
                 }
             }
         }
@@ -187,7 +187,7 @@ public static class GraphQlClient
             // A body that is not JSON, such as an error page, becomes a single message. It carries
             // the HTTP status as its number and a shortened copy of the body.
             meldungen.Add(new Zugangsmeldung(
-                status, $"HTTP {status}: {HttpZugang.Kurz(json)}", Fehler: true));
+                status, $"HTTP {status}: {HttpZugang.Kurz(json)}", IstFehler: true));
         }
 
         // Each reply yields at least one result set or message. This one counts as an error only
@@ -199,7 +199,7 @@ public static class GraphQlClient
                 HttpZugang.Abgelehnt(status)
                     ? $"HTTP {status}: die Anmeldung wurde abgelehnt."
                     : $"HTTP {status}: keine Antwortdaten.",
-                Fehler: status >= 400));
+                IstFehler: status >= 400));
         }
 
         return new Zugangsergebnis(mengen, meldungen, laufzeit);

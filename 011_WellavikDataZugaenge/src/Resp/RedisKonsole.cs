@@ -61,7 +61,7 @@ public static class RedisKonsole
             }
             catch (FormatException fehlform)
             {
-                meldungen.Add(new Zugangsmeldung(null, fehlform.Message, Abbruch: true));
+                meldungen.Add(new Zugangsmeldung(null, fehlform.Message, IstFehler: true));
                 zeilen.Add(new[] { befehlszeile, "(Fehler) " + fehlform.Message });
                 continue;
             }
@@ -73,7 +73,7 @@ public static class RedisKonsole
             {
                 var hinweis = teile[0].ToUpperInvariant()
                     + " liefert einen Datenstrom statt einer Antwort; die Konsole schickt ihn nicht.";
-                meldungen.Add(new Zugangsmeldung(null, hinweis, Abbruch: true));
+                meldungen.Add(new Zugangsmeldung(null, hinweis, IstFehler: true));
                 zeilen.Add(new[] { befehlszeile, "(Fehler) " + hinweis });
                 continue;
             }
@@ -86,7 +86,7 @@ public static class RedisKonsole
             // the loop goes on.
             if (antwort is RespFehler zurueck)
             {
-                meldungen.Add(new Zugangsmeldung(null, zurueck.Meldung, Abbruch: true));
+                meldungen.Add(new Zugangsmeldung(null, zurueck.Meldung, IstFehler: true));
                 zeilen.Add(new[] { befehlszeile, "(Fehler) " + zurueck.Meldung });
             }
             else

@@ -19,7 +19,7 @@ public abstract record RespWert
         RespWahrheit wahrheit => wahrheit.Wert ? "(true)" : "(false)",
         RespListe liste => "[" + string.Join(", ", liste.Elemente.Select(Format)) + "]",
         RespTabelle tabelle => "{" + string.Join(", ", tabelle.Paare.Select(
-            p => Format(p.Name) + ": " + Format(p.Wert))) + "}",
+            p => Format(p.Schluessel) + ": " + Format(p.Wert))) + "}",
         _ => wert.ToString() ?? string.Empty,
     };
 }

@@ -6,5 +6,6 @@ namespace Wellavik.Data.MelsaNo.Cli.Modell;
 internal enum Mengenart
 {
     Tabelle,
-    Verschachtelt
+    Verschachtelt,
+    Graph
 }

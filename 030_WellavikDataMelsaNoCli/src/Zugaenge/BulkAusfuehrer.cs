@@ -434,5 +434,9 @@ internal static class BulkAusfuehrer
     /// <summary>
     /// Das Ergebnis des Massenimports: die Zeilenzahl und die Laufzeit.
     /// </summary>
-    internal sealed record BulkErgebnis(long Zeilen, TimeSpan Laufzeit);
+    internal sealed record BulkErgebnis(long Zeilen, TimeSpan Laufzeit)
+    {
+        /// <summary>Die Zusammenfassung für die Konsole.</summary>
+        public string Beschreibung => string.Create(CultureInfo.InvariantCulture, $"{Zeilen} Zeilen importiert in {Laufzeit.TotalSeconds:0.###} s.");
+    }
 }
