@@ -438,9 +438,9 @@ public sealed record LocalAdjustment
                 {
                     // The mix is done in linear light, so the soft edge follows light intensity
                     // and not sRGB byte values.
-                    var originalLinear = BasicAdjustments.SrgbToLinear(original32[index + channel]);
-                    var adjustedLinear = BasicAdjustments.SrgbToLinear(adjusted32[index + channel]);
-                    pixels[index + channel] = BasicAdjustments.LinearToSrgb(
+                    var originalLinear = BasicAdjustments.ByteToLinear(original32[index + channel]);
+                    var adjustedLinear = BasicAdjustments.ByteToLinear(adjusted32[index + channel]);
+                    pixels[index + channel] = BasicAdjustments.LinearToByte(
                         originalLinear + c * (adjustedLinear - originalLinear));
                 }
             }

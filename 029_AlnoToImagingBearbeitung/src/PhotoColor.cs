@@ -15,9 +15,9 @@ internal static class PhotoColor
 
     internal static (double L, double A, double B) Lab(byte r, byte g, byte b)
     {
-        var lr = BasicAdjustments.SrgbToLinear(r);
-        var lg = BasicAdjustments.SrgbToLinear(g);
-        var lb = BasicAdjustments.SrgbToLinear(b);
+        var lr = BasicAdjustments.ByteToLinear(r);
+        var lg = BasicAdjustments.ByteToLinear(g);
+        var lb = BasicAdjustments.ByteToLinear(b);
 
         // XYZ, D65
         var x = 0.4124564 * lr + 0.3575761 * lg + 0.1804375 * lb;

@@ -141,7 +141,7 @@ public static class PhotoExport
         }
 
         var resampled = ImageResampler.ResizeWithAlpha(
-            new DecodedImage(image.Width, image.Height, JpegColorSpace.RGB, colors), alpha, width, height);
+            new DecodedImage(image.Width, image.Height, JpegColorSpace.Rgb, colors), alpha, width, height);
         var pixels = new byte[width * height * 4];
         for (var i = 0; i < width * height; i++)
         {

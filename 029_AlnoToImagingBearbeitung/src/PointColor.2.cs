@@ -73,7 +73,7 @@ public sealed record PointColor
 
         // HSV is taken from linear light. The luminance range uses the sRGB-encoded value, to
         // match the test in ApplyOne.
-        var (hue, saturation, value) = Hsv(BasicAdjustments.SrgbToLinear(red), BasicAdjustments.SrgbToLinear(green), BasicAdjustments.SrgbToLinear(blue));
+        var (hue, saturation, value) = Hsv(BasicAdjustments.ByteToLinear(red), BasicAdjustments.ByteToLinear(green), BasicAdjustments.ByteToLinear(blue));
         return new PointColor
         {
             SourceHue = hue,
@@ -128,7 +128,7 @@ public sealed record PointColor
         {
             // Alpha always passes through unchanged.
             output[index + 3] = source[index + 3];
-            var (hue, saturation, srgbValue) = Hsv(BasicAdjustments.SrgbToLinear(source[index]), BasicAdjustments.SrgbToLinear(source[index + 1]), BasicAdjustments.SrgbToLinear(source[index + 2]));
+            var (hue, saturation, srgbValue) = Hsv(BasicAdjustments.ByteToLinear(source[index]), BasicAdjustments.ByteToLinear(source[index + 1]), BasicAdjustments.ByteToLinear(source[index + 2]));
             // Signed shortest hue distance in [-3, 3). For example, hue 5.5 against source 0.5
             // gives -1.
             var signedHueSixths = Wrap(hue - SourceHue + 3) - 3;
@@ -162,9 +162,9 @@ public sealed record PointColor
             // LuminanceShift ±1 is ±1.15 stops (factor 2.22), applied in linear light.
             var targetLuminance = Decode(targetEncoded) * Math.Pow(2, weight * (luminanceShift >= 0 ? 1 : -1) * (1.39 * Math.Abs(luminanceShift) - 0.24 * luminanceShift * luminanceShift));
             var (red, green, blue) = Rgb(targetHue, targetSaturation, targetLuminance);
-            output[index] = BasicAdjustments.LinearToSrgb(red);
-            output[index + 1] = BasicAdjustments.LinearToSrgb(green);
-            output[index + 2] = BasicAdjustments.LinearToSrgb(blue);
+            output[index] = BasicAdjustments.LinearToByte(red);
+            output[index + 1] = BasicAdjustments.LinearToByte(green);
+            output[index + 2] = BasicAdjustments.LinearToByte(blue);
         }
 
         return new RgbaImage(image.Width, image.Height, output);

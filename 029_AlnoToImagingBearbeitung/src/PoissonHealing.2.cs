@@ -65,8 +65,8 @@ public static class PoissonHealing
                     neighbours[n * 4 + count++] = map[q];
                 else
                     for (var channel = 0; channel < 3; channel++)
-                        rhs[channel][n] += BasicAdjustments.SrgbToLinear(source[q * 4 + channel]) -
-                                           BasicAdjustments.SrgbToLinear(transferred[q * 4 + channel]);
+                        rhs[channel][n] += BasicAdjustments.ByteToLinear(source[q * 4 + channel]) -
+                                           BasicAdjustments.ByteToLinear(transferred[q * 4 + channel]);
             }
         }
 
@@ -79,8 +79,8 @@ public static class PoissonHealing
             for (var n = 0; n < masked; n++)
             {
                 var output_index = pixels[n] * 4 + channel;
-                output[output_index] = BasicAdjustments.LinearToSrgb(
-                    BasicAdjustments.SrgbToLinear(transferred[output_index]) + solved[n]);
+                output[output_index] = BasicAdjustments.LinearToByte(
+                    BasicAdjustments.ByteToLinear(transferred[output_index]) + solved[n]);
             }
         }
 

@@ -3,7 +3,7 @@ namespace AlnoTo.Imaging.Bearbeitung;
 /// <summary>
 ///     Eine <b>Reparatur</b> einer Bildstelle: Die Stelle ist ein Kreisgradient oder eine gemalte
 ///     Maske. Sie wird durch die Pixel der Quelle ersetzt, die um
-///     <c>(Offset-X, Offset-Y)</c> daneben liegen. <c>Repair</c> verblendet die Quelle mit der
+///     <c>(Offset-X, Offset-Y)</c> daneben liegen. <c>Heal</c> verblendet die Quelle mit der
 ///     Umgebung, die andere Methode mischt sie nach der Deckung ein.
 /// </summary>
 public sealed record class SpotRemoval
@@ -292,7 +292,7 @@ public sealed record class SpotRemoval
                 donor[at + 3] = source[from + 3];
             }
         }
-        RgbaImage result = this.Mode == SpotMode.Repair
+        RgbaImage result = this.Mode == SpotMode.Heal
             ? PoissonHealing.Blend(new(patchWidth, patchHeight, patch),
                 new(patchWidth, patchHeight, donor), cover)
             : LocalAdjustment.Blend(new(patchWidth, patchHeight, patch),

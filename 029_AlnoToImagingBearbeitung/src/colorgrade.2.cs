@@ -158,7 +158,7 @@ public sealed record ColorGrade
             {
                 // The colour shift runs on linear values. Result starts as the unchanged pixel and
                 // collects the pulls of all groups.
-                pixel[channel] = BasicAdjustments.SrgbToLinear(source[i + channel]);
+                pixel[channel] = BasicAdjustments.ByteToLinear(source[i + channel]);
                 result[channel] = pixel[channel];
             }
             // This is the linear luminance of the pixel. Each target is scaled to it, so a pull
@@ -187,7 +187,7 @@ public sealed record ColorGrade
             // Luminanzkorrektur der bearbeiteten Farbe (siehe Typkommentar).
             double gain = Math.Pow(2, 0.5 * luminanceShift);
             for (int channel = 0; channel < 3; channel++)
-                pixels[i + channel] = BasicAdjustments.LinearToSrgb(result[channel] * gain);
+                pixels[i + channel] = BasicAdjustments.LinearToByte(result[channel] * gain);
             // Alpha is copied unchanged.
             pixels[i + 3] = source[i + 3];
         }
@@ -198,7 +198,7 @@ public sealed record ColorGrade
     /// <summary>Linearer Farbton der Zielfarbe, auf Luminanz 1 gebracht, damit er mit der Luminanz des Pixels skaliert werden kann.</summary>
     private static (double r, double g, double b) Target(double hue)
     {
-        (double r, double g, double b) = BasicAdjustments.HueToLinear(hue);
+        (double r, double g, double b) = BasicAdjustments.HueToRgb(hue);
         // Dividing by this luminance gives the target a luminance of exactly 1, so scaling it by
         // the pixel luminance reproduces that luminance.
         double luminance = 0.2126 * r + 0.7152 * g + 0.0722 * b;

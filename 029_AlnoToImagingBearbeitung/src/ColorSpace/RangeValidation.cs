@@ -30,12 +30,12 @@ internal static class RangeValidation
     {
         if (tiefeSoll < lowerFull)
         {
-            // Example: lowerEdge 0.2, lowerFull 0.4 and depth 0.3 give Smoothstep(0.5).
-            return tiefeSoll > lowerEdge ? PhotoMask.Smoothstep((tiefeSoll - lowerEdge) / (lowerFull - lowerEdge)) : 0.0;
+            // Example: lowerEdge 0.2, lowerFull 0.4 and depth 0.3 give Smooth(0.5).
+            return tiefeSoll > lowerEdge ? PhotoMask.Smooth((tiefeSoll - lowerEdge) / (lowerFull - lowerEdge)) : 0.0;
         }
         if (tiefeSoll > upperFull)
         {
-            return tiefeSoll < upperEdge ? PhotoMask.Smoothstep((upperEdge - tiefeSoll) / (upperEdge - upperFull)) : 0.0;
+            return tiefeSoll < upperEdge ? PhotoMask.Smooth((upperEdge - tiefeSoll) / (upperEdge - upperFull)) : 0.0;
         }
         // Depths equal to lowerFull or upperFull count as fully covered.
         return 1.0;

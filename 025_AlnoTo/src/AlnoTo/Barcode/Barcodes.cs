@@ -93,7 +93,7 @@ public static class Codabar
         // No bar is extended, so FromLinear adds no guard height. The text is centred at half the
         // module count, which is 19.5 for 39 modules.
         return new LinearBarcodeSymbol(modules.ToArray(), new bool[modules.Count],
-            QuietZoneLeftModules: QuietZoneModules, QuietZoneRightModules: QuietZoneModules,
+            quietZoneLeftModules: QuietZoneModules, quietZoneRightModules: QuietZoneModules,
             data, data, new[] { new BarcodeTextSegment(data, modules.Count / 2.0) });
     }
 }

@@ -82,7 +82,7 @@ public static class Code11
         AppendCharacter(modules, StartStop);
         bool[] modules_ = modules.ToArray();
         return new LinearBarcodeSymbol(modules_, new bool[modules_.Length],
-            QuietZoneLeftModules: QuietZoneModules, QuietZoneRightModules: QuietZoneModules,
+            quietZoneLeftModules: QuietZoneModules, quietZoneRightModules: QuietZoneModules,
             data, data, new[] { new BarcodeTextSegment(data, modules_.Length / 2.0) });
     }
 

@@ -74,13 +74,13 @@ namespace AlnoTo.Barcode
             // Empty text yields no text segment. Otherwise there is one segment, placed at half
             // the module count.
             return new LinearBarcodeSymbol(
-                Modules: bars,
-                Spaces: new bool[bars.Length],
-                Left: QuietZoneModules,
-                Right: QuietZoneModules,
-                ContentRaw: asciiText,
-                ContentWithOutHRI: ascDesBuilder.ToString(),
-                AscDesTexts: asciiText.Length == 0
+                modules: bars,
+                extendedBars: new bool[bars.Length],
+                quietZoneLeftModules: QuietZoneModules,
+                quietZoneRightModules: QuietZoneModules,
+                text: asciiText,
+                encodedCharacters: ascDesBuilder.ToString(),
+                caption: asciiText.Length == 0
                     ? (IReadOnlyList<BarcodeTextSegment>)Array.Empty<BarcodeTextSegment>()
                     : new SingletonList<BarcodeTextSegment>(new BarcodeTextSegment(asciiText, bars.Length / 2.0)));
         }

@@ -108,10 +108,10 @@ public static class Plessey
         return new LinearBarcodeSymbol(
             [.. modules],
             new bool[modules.Count],
-            NarrowModules: 10,
-            PointsPerModule: 10,
-            DisplayText: display,
-            EncodedContent: display,
-            TextSegments: []);
+            quietZoneLeftModules: 10,
+            quietZoneRightModules: 10,
+            text: display,
+            encodedCharacters: display,
+            caption: []);
     }
 }

@@ -41,18 +41,18 @@ public static class Pzn
         // The encoded content is a '-' followed by the seven digits and the check digit. This may
         // differ from the display text.
         var encoded = $"-{padded}{(char)('0' + check)}";
-        var symbol = Code39.Encode(encoded, includeChecksum: null);
+        var symbol = Code39.Encode(encoded, options: null);
         var display = $"PZN - {padded}{(char)('0' + check)}";
         // An existing bool[] is reused as is; any other sequence is copied into an array.
         var modules = symbol.Modules is bool[] array ? array : [.. symbol.Modules];
         return new LinearBarcodeSymbol(
             modules,
             new bool[modules.Length],
-            NarrowModules: 10,
-            PointsPerModule: 10,
-            DisplayText: display,
-            EncodedContent: encoded,
-            TextSegments: [new BarcodeTextSegment(display, modules.Length / 2d)]);
+            quietZoneLeftModules: 10,
+            quietZoneRightModules: 10,
+            text: display,
+            encodedCharacters: encoded,
+            caption: [new BarcodeTextSegment(display, modules.Length / 2d)]);
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ internal static class QrMatrixBuilder
     /// Baut die Matrix aus den Codewörtern; ohne vorgegebene Maske wird die mit der
     /// geringsten Strafpunktzahl gewählt.
     /// </summary>
-    internal static (bool[,] Modules, int MaskUsed) Build(
+    internal static (bool[,] Modules, int Mask) Build(
         byte[] codewords,
         int version,
         QrErrorCorrectionLevel level,
@@ -326,6 +326,10 @@ internal static class QrMatrixBuilder
 /// <summary>Enthält die reine Modulmatrix eines erzeugten QR-Codes.</summary>
 public sealed class QrModuleMatrix
 {
+    /// <summary>Die kleinste und die groesste QR-Version.</summary>
+    public const int MinimumVersion = 1;
+    public const int MaximumVersion = 40;
+
     private readonly bool[,] _modules;
 
     internal QrModuleMatrix(

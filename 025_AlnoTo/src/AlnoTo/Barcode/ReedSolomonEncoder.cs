@@ -28,7 +28,7 @@ internal static class ReedSolomonEncoder
             // Runs downward so that each step still reads the old lower coefficient.
             for (var j = top; j >= 1; j--)
             {
-                result[j] ^= GaloisField256.Multiply(result[j - 1], factor);
+                result[j] ^= (byte)GaloisField256.Multiply(result[j - 1], factor);
             }
 
             top++;
@@ -64,7 +64,7 @@ internal static class ReedSolomonEncoder
             {
                 for (var i = 0; i < buffer.Length; i++)
                 {
-                    buffer[i] ^= GaloisField256.Multiply(generator[i + 1], factor);
+                    buffer[i] ^= (byte)GaloisField256.Multiply(generator[i + 1], factor);
                 }
             }
         }

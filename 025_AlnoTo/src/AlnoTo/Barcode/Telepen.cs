@@ -93,11 +93,11 @@ public static class Telepen
         var text = new bool[modules.Count];
         return new LinearBarcodeSymbol (
             modules: modules.ToArray(),
-            text: text,
-            leftMargin: 10,
-            rightMargin: 10,
-            data: data,
-            humanReadableText: data,
-            textSegments: []);
+            extendedBars: text,
+            quietZoneLeftModules: 10,
+            quietZoneRightModules: 10,
+            text: data,
+            encodedCharacters: data,
+            caption: []);
     }
 }

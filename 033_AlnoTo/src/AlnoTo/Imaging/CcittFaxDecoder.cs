@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using AlnoTo.Kompression;
-using Transforms;
 
 namespace AlnoTo.Imaging;
 
@@ -21,7 +20,7 @@ public static class CcittFaxDecoder
         // Each output row is padded to whole bytes, e.g. 1728 columns give 216 bytes and 10
         // columns give 2.
         var lineBytes = (columns + 7) / 8;
-        var reader = new BitReader2(data);
+        var reader = new BitReader(data);
         var output = new BudgetWriter(maxDecodedBytes);
         var runs = new List<int>(64);
         // A row count of zero or less means no limit, so decoding runs until the data ends or a
@@ -36,8 +35,8 @@ public static class CcittFaxDecoder
 
             // The end-of-line code is optional here, so lines with and without it are both
             // accepted.
-            reader.TryReadEndOfLine();
-            if (reader.IsEndOfData())
+            reader.TrySkipEndOfLine();
+            if (reader.Exhausted)
             {
                 break;
             }
@@ -60,7 +59,7 @@ public static class CcittFaxDecoder
     /// Fills runs with cumulative boundaries rather than lengths, alternating from white. For
     /// example, 3 white then 5 black gives 3, 8.
     /// </summary>
-    private static bool DecodeOneDLine(BitReader2 r, List<int> runs, int columns)
+    private static bool DecodeOneDLine(BitReader r, List<int> runs, int columns)
     {
         var pos = 0;
         var color = 0; // 0 = weiß, 1 = schwarz
@@ -72,7 +71,7 @@ public static class CcittFaxDecoder
                 return false;
             }
 
-            var run = r.ReadRunLength(color);
+            var run = r.ReadRun(color);
             if (run < 0)
             {
                 // A bad code after some pixels keeps the partial line, while one at the start of a
@@ -97,7 +96,7 @@ public static class CcittFaxDecoder
     {
         var columns = options.Columns;
         var lineBytes = (columns + 7) / 8;
-        var reader = new BitReader2(data);
+        var reader = new BitReader(data);
         var output = new BudgetWriter(maxDecodedBytes);
         // Every reference list ends with columns twice, so FindChanging always finds both b1 and
         // b2.
@@ -112,7 +111,7 @@ public static class CcittFaxDecoder
                 reader.AlignToByte();
             }
 
-            if (reader.IsEndOfData() || !DecodeTwoDLine(reader, reference, currentLine, columns))
+            if (reader.Exhausted || !DecodeTwoDLine(reader, reference, currentLine, columns))
             {
                 break;
             }
@@ -132,7 +131,7 @@ public static class CcittFaxDecoder
         return output.ToArray();
     }
 
-    private static bool DecodeTwoDLine(BitReader2 r, List<int> reference, List<int> current, int columns)
+    private static bool DecodeTwoDLine(BitReader r, List<int> reference, List<int> current, int columns)
     {
         // a0 starts at -1, before the first pixel, so a change at column 0 still lies right of a0.
         var a0 = -1;
@@ -157,8 +156,8 @@ public static class CcittFaxDecoder
                     break;
                 case CcittMode.Horizontal:
                     {
-                        var run1 = r.ReadRunLength(color);
-                        var run2 = r.ReadRunLength(1 - color);
+                        var run1 = r.ReadRun(color);
+                        var run2 = r.ReadRun(1 - color);
                         if (run1 < 0 || run2 < 0)
                         {
                             return false;
@@ -172,13 +171,13 @@ public static class CcittFaxDecoder
                         a0 = end;
                         break;
                     }
-                case CcittMode.Vertical0:
-                case CcittMode.VerticalRight1:
-                case CcittMode.VerticalRight2:
-                case CcittMode.VerticalRight3:
-                case CcittMode.VerticalLeft1:
-                case CcittMode.VerticalLeft2:
-                case CcittMode.VerticalLeft3:
+                case CcittMode.V0:
+                case CcittMode.VR1:
+                case CcittMode.VR2:
+                case CcittMode.VR3:
+                case CcittMode.VL1:
+                case CcittMode.VL2:
+                case CcittMode.VL3:
                     {
                         var offset = VerticalOffset(mode);
                         // Clamped so that a vertical offset near either edge stays inside the row.
@@ -222,13 +221,13 @@ public static class CcittFaxDecoder
 
     private static int VerticalOffset(CcittMode mode) => mode switch
     {
-        CcittMode.Vertical0 => 0,
-        CcittMode.VerticalRight1 => 1,
-        CcittMode.VerticalRight2 => 2,
-        CcittMode.VerticalRight3 => 3,
-        CcittMode.VerticalLeft1 => -1,
-        CcittMode.VerticalLeft2 => -2,
-        CcittMode.VerticalLeft3 => -3,
+        CcittMode.V0 => 0,
+        CcittMode.VR1 => 1,
+        CcittMode.VR2 => 2,
+        CcittMode.VR3 => 3,
+        CcittMode.VL1 => -1,
+        CcittMode.VL2 => -2,
+        CcittMode.VL3 => -3,
         _ => 0
     };
 

@@ -1,7 +1,7 @@
 namespace AlnoTo.Office.Mail {
 
    /// <summary>MAPI-Eigenschaftstypen (PT_*); Mehrwertigkeit liegt im Flag MV.</summary>
-   public static class MapiTyp {
+   public static partial class MapiTyp {
 
       public const ushort Short = 0x0002;
       public const ushort Long = 0x0003;

@@ -14,7 +14,7 @@ namespace AlnoTo.Office.Mail;
 /// Anlagen <c>__attach_version1.0_#XXXXXXXX</c> (mit PidTagAttachNumber je Index); die Wurzel
 /// bekommt ein PidTagStoreSupportMask passend zum Text-Modus.
 /// </summary>
-public static class MsgWriter
+public static partial class MsgWriter
 {
     private const ushort StoreSupportMask = 0x340D;
     private const uint StoreUnicodeOk = 0x00040000;

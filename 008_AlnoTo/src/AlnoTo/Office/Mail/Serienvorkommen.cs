@@ -12,8 +12,8 @@ namespace AlnoTo.Office.Mail;
 public sealed record Serienvorkommen(
     DateTime Beginn,
     DateTime Ende,
-    string Betreff,
-    string Ort)
+    string? Betreff = null,
+    string? Ort = null)
 {
     /// <summary>Der ursprüngliche Zeitpunkt des Vorkommens, sofern gesetzt.</summary>
     public DateTime? Original { get; init; }

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Localization;
-using PstStorage;
+using AlnoTo.Office.Mail.Pst;
 
 namespace AlnoTo.Office.Mail;
 
@@ -118,7 +118,7 @@ public static partial class VCard
             Firma = orgName.ElementAtOrDefault(0)?.Trim() ?? StringTable.GetString59(),
             Abteilung = orgName.ElementAtOrDefault(1)?.Trim() ?? StringTable.GetString59(),
             Position = Lese(StringTable.GetString325()),
-            Mails = new ReadOnlyListWrapper<string>(zeilen.Where(z => z.a() == StringTable.GetString774()).Select(z => ContentLineCodec.B(z.b()).Trim()).Where(s => s.Contains('@', StringComparison.Ordinal)).ToList()),
+            Mails = new Geteilt<string>(zeilen.Where(z => z.a() == StringTable.GetString774()).Select(z => ContentLineCodec.B(z.b()).Trim()).Where(s => s.Contains('@', StringComparison.Ordinal)).ToList()),
             Telefone = telefone,
             Geschaeftsadresse = geschaeft,
             Privatadresse = privat,

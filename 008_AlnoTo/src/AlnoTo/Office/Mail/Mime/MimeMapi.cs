@@ -173,9 +173,9 @@ public static class MimeMapi
         var entwurf = new MimeEntwurf(absender, an, cc, PstWert.Text(feld, 0x0037) ?? "", PstWert.Text(feld, 0x1000) ?? "", PstWert.Text(feld, 0x1013),
             anhaenge, zeitpunkt, messageId, PstWert.Text(feld, 0x1042)) { Bcc = bcc };
         // A missing priority means 1; out-of-range values are clamped, so 5 becomes 2.
-        entwurf.Wichtigkeit = feld.Any(e => e.PropertyId == 0x0017) ? Math.Clamp(PstWert.Zahl(feld, 0x0017), 0, 2) : 1;
+        entwurf = entwurf with { Wichtigkeit = feld.Any(e => e.PropertyId == 0x0017) ? Math.Clamp(PstWert.Zahl(feld, 0x0017), 0, 2) : 1 };
         // Set only when the value is the boolean true.
-        entwurf.Lesebestaetigung = feld.FirstOrDefault(e => e.PropertyId == 0x0029) is { Value: true };
+        entwurf = entwurf with { Lesebestaetigung = feld.FirstOrDefault(e => e.PropertyId == 0x0029) is { Value: true } };
         return entwurf;
     }
 

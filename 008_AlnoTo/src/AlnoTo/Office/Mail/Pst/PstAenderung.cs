@@ -146,7 +146,7 @@ internal sealed class PstAenderung : PstBlockSchreiber, IDisposable
         {
             if (bloecke[i] is { } block)
             {
-                if (block.Length is 0 or > BlockNutzlast)
+                if (block.Length == 0 || block.Length > BlockNutzlast)
                     throw new ArgumentException("Ein Block hat 1 bis 8176 Bytes.", nameof(bloecke));
                 // The old block at this index is freed before the new one is placed, so its space
                 // can be reused right away.

@@ -484,13 +484,13 @@ public sealed class PstBearbeiter : IDisposable
 
 		if (IstOst && (nid & 31) == 14)
 			foreach (var (tag, nr) in PstSpaltenHeaps.Feste.Where(f => spalten.Contains(f.Key)))
-				bau.Unterknoten(nr, _a.Daten(PstSpaltenHeaps.Leer(_a.Geometrie)), 0);
+				bau.Unterknoten(nr, _a.Daten(PstSpaltenHeaps.Leer(_a.Geometrie)), 0UL);
 
 		// The table node was just stored, so it exists. Its sub-block is set only after the column
 		// sub-nodes are added.
 		var k = _a.Knoten(nid)!.Value;
 
-		k.BidUnter = bau.UnterBlock();
+		k = k with { BidUnter = bau.UnterBlock() };
 		_a.SetzeKnoten(k);
 	}
 
@@ -722,7 +722,7 @@ public sealed class PstBearbeiter : IDisposable
 		if (_tabellen.TryGetValue(tabelle, out var stand))
 			return stand.Zeilen.FirstOrDefault(z => z.Kennung == nachricht).Zellen is { } z ? new(z) : null;
 
-		if (_a.Knoten(tabelle) is not { } e || PstLtp.Tabelle(new PstKnoten(_a.Lesen, e), alleSpalten: true, kennung: nachricht).FirstOrDefault() is not { } zeile)
+		if (_a.Knoten(tabelle) is not { } e || PstLtp.Tabelle(new PstKnoten(_a.Lesen, e), roh: true, nur: nachricht).FirstOrDefault() is not { } zeile)
 			return null;
 
 		// The two OST-specific columns are dropped, so the target table assigns its own values.
@@ -789,7 +789,7 @@ public sealed class PstBearbeiter : IDisposable
 			var kn = new PstKnoten(_a.Lesen, knoten);
 			var spalten = PstLtpAenderung.Spalten(kn);
 
-			stand = new(spalten, [.. spalten], [.. PstLtp.Tabelle(kn, alleSpalten: true).Select(z => (z.Kennung, z.Zellen.ToDictionary(c => c.Tag, c => (object?)c.Value)))]);
+			stand = new(spalten, [.. spalten], [.. PstLtp.Tabelle(kn, roh: true).Select(z => (z.Kennung, z.Zellen.ToDictionary(c => c.Tag, c => (object?)c.Value)))]);
 			_tabellen[nid] = stand;
 		}
 

@@ -44,7 +44,7 @@ public sealed class PstDatei : IDisposable
     /// <summary>Die Datei-Eigenschaften aus dem Speicher (Knoten 0x21). Darin
     /// stehen der Name und welcher Ordner das Postfach ist.</summary>
     public IReadOnlyList<MapiProperty> Speicher =>
-        this._speicher ??= PstLtp.Eigenschaften(this.Knoten(NidSpeicher), mitUnterknoten: false);
+        this._speicher ??= PstLtp.Eigenschaften(this.Knoten(NidSpeicher), roh: false);
 
     /// <summary>Der Name der Datei, wie ihn der Speicher führt.</summary>
     public string Name => PstWert.Text(this.Speicher, 0x3001) ?? "";
@@ -168,7 +168,7 @@ public sealed class PstOrdner
 
     /// <summary>Die Datei-Eigenschaften des Ordners.</summary>
     public IReadOnlyList<MapiProperty> Eigenschaften =>
-        this._eigenschaften ??= PstLtp.Eigenschaften(this._datei.Knoten(this.Nid), mitUnterknoten: false);
+        this._eigenschaften ??= PstLtp.Eigenschaften(this._datei.Knoten(this.Nid), roh: false);
 
     private IReadOnlyList<MapiProperty>? _eigenschaften;
 
@@ -255,7 +255,7 @@ public sealed class PstNachricht : IMapiMessage
 
     /// <inheritdoc/>
     public IReadOnlyList<MapiProperty> Properties =>
-        this._eigenschaften ??= this.Benenne(PstLtp.Eigenschaften(this._knoten, mitUnterknoten: false));
+        this._eigenschaften ??= this.Benenne(PstLtp.Eigenschaften(this._knoten, roh: false));
 
     /// <inheritdoc/>
     public IReadOnlyList<IReadOnlyList<MapiProperty>> Recipients => this._empfaenger ??=

@@ -28,7 +28,7 @@ internal static class PstLtpAenderung
       PstKnotenBau knoten = new PstKnotenBau(a);
       List<byte[]> seiten = PstLtpSchreiber.Tabelle(spalten,zeilen,knoten,spaltenHeap);
       foreach ((uint türCell, PstHeapBau heap) in spaltenHeap)
-         knoten.Unterknoten(PstSpaltenHeaps.Feste[türCell],a.Daten(heap.Seiten(0)),0);
+         knoten.Unterknoten(PstSpaltenHeaps.Feste[türCell],a.Daten(heap.Seiten(0)),0UL);
       a.Gib(alt.BidDaten);
       a.GibUnterknoten(alt.BidUnter,_=>false); // Alle alten Unterknoten fallen weg.
       return alt with { BidDaten = a.Daten(seiten),BidUnter = knoten.UnterBlock() };

@@ -150,7 +150,7 @@ internal static class PstLtpSchreiber
           blöcke.Add(block);
         }
 
-        zeilenNid = knoten.Unterknoten(knoten.Ndb.Daten(blöcke));
+        zeilenNid = knoten.Unterknoten(knoten.Ndb.Daten(blöcke), 0, 0x1F);
       }
     }
 

@@ -21,7 +21,7 @@ internal static class PstSpaltenHeaps
         {
             // Columns without a fixed node, a subnode or a valid heap are skipped.
             if (Feste.TryGetValue(spalte, out uint nid)
-                && tabelle.Unter.TryGetValue(nid, out NbtEintrag? kind)
+                && tabelle.Unter.TryGetValue(nid, out NbtEintrag kind)
                 && IstSpaltenHeap(new PstKnoten(tabelle.Ndb, kind)))
                 gefunden[spalte] = kind;
         }

@@ -133,7 +133,7 @@ internal static class PstTabellenAenderung
         /// Example: an existing nid 0x801F has index 1024, so the next nid is 0x803F.
         /// </summary>
         private uint _naechster = Math.Max(Knoten.Unter.Keys.Where(n => (n & 0x1F) == 0x1F)
-            .Select(n => (n >> 5) + 1).DefaultIfEmpty(1024).Max(), 1024);
+            .Select(n => (n >> 5) + 1).DefaultIfEmpty(1024u).Max(), 1024);
 
         public uint NaechsterUnterknoten() => _naechster++ << 5 | 0x1F;
     }
