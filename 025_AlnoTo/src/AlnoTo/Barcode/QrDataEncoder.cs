@@ -92,7 +92,7 @@ internal static class QrDataEncoder
         var contentBits = mode switch
         {
             // 3 Zeichen = 10 Bit, 2 Zeichen = 7 Bit, 1 Zeichen = 4 Bit
-            QrEncodingMode.Numeric => text.Length / 3 * 10 + text.Length % 3 switch
+            QrEncodingMode.Numeric => text.Length / 3 * 10 + (text.Length % 3) switch
             {
                 1 => 4,
                 2 => 7,

@@ -6,7 +6,7 @@ namespace AlnoTo.Barcode;
 /// <summary>
 /// Dekodiert rechteckige Micro QR (rMQR) anhand ihrer binären Matrix.
 /// </summary>
-public static class RectMicroQrReader
+public static partial class RectMicroQrReader
 {
     /// <summary>
     /// Codeword arithmetic runs in GF(256), with 285 as the primitive polynomial handed to RsField.
@@ -45,8 +45,8 @@ public static class RectMicroQrReader
     /// Width in bits of the character count that follows the 3-bit mode indicator, per version. The
     /// two tables below give the same for the other modes.
     /// </summary>
-    private static readonly int[] NumericCci = [4, 5, 6, 7, 7, 5, 6, 7, 7, 8, 5, 6, 7, 7, 8,
-        8, 5, 7, 7, 8, 8, 8, 7, 7, 8, 8, 9, 7, 8, 8, 8, 9];
+    private static readonly int[] NumericCci = [4, 5, 6, 7, 7, 5, 6, 7, 7, 8, 4, 6, 7, 7, 8,
+        8, 5, 6, 7, 7, 8, 8, 7, 7, 8, 8, 9, 7, 8, 8, 8, 9];
 
     private static readonly int[] AlphanumericCci = [3, 5, 5, 6, 6, 5, 5, 6, 6, 7, 4, 5, 6, 6,
         7, 7, 5, 6, 6, 7, 7, 8, 6, 7, 7, 7, 8, 6, 7, 7, 8, 8];
@@ -236,7 +236,7 @@ public static class RectMicroQrReader
 
         // Zigzag through two-column strips from the bottom-right corner, reading the right column
         // of each pair first. Each layer moves two columns left and reverses direction.
-        var column = width - 2;
+        var column = width - 3;
         var direction = 1;
         var layer = 0;
         var row = height - 1;
@@ -253,7 +253,7 @@ public static class RectMicroQrReader
                 bits[taken++] = SymbolBit(row, x + 1);
             }
 
-            // x drops below 0 in the last strip when the width is odd.
+            // The strips pair the columns width - 2 and width - 3 down to 1 and 0, so x stays at 0 or above.
             if (taken < totalBits && x >= 0 && (grid[rowOffset + x] & 0xF0) == 0)
             {
                 bits[taken++] = SymbolBit(row, x);
