@@ -38,7 +38,7 @@ public static class Jbig2Encoder
         return page != null && page.Length < genericPage.Length ? page : genericPage;
     }
 
-    internal static void AppendPageInformation(List<byte> stream, int width, int height, uint segmentNumber)
+    internal static void AppendPageInformation(List<byte> stream, int width, int height, uint segmentNumber = 0)
     {
         List<byte> payload = new();
         AddU32(payload, (uint)width);

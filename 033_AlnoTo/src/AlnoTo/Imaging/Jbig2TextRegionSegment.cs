@@ -113,7 +113,7 @@ public static class Jbig2TextRegionSegment {
         // RefCorner 1 here must match the REFCORNER written into the flags.
         var p = new Jbig2TextRegionParameters(width, height, placements.Count, Jbig2TextRegion.SymCodeLen(symbols.Count), 1, false);
         Jbig2TextRegion.Encode(encoder, p, symbols, placements);
-        output.AddRange(Jbig2Encoder.FinishMqData(encoder));
+        output.AddRange(Jbig2Encoder.FinishWithMarker(encoder));
 
         return output.ToArray();
     }

@@ -32,4 +32,40 @@ internal static class JpegFdct
 
     private static readonly double[] Cosines = BuildCosines();
     private static readonly double[] Normierung = Enumerable.Range(0, 8).Select(Normalization).ToArray();
+
+    /// <summary>
+    /// Transformiert einen 8x8-Block (Zeilen zu je 8 Byte) nach Abzug von 128 in 64 Koeffizienten,
+    /// natuerliche Reihenfolge (Zeile v, Spalte u):
+    /// F(v,u) = N(u) N(v) Summe ueber y, x von (f(y,x) - 128) cos((2x+1)u pi/16) cos((2y+1)v pi/16).
+    /// </summary>
+    public static void Transform(ReadOnlySpan<byte> pixels, Span<double> coefficients)
+    {
+        Span<double> rows = stackalloc double[64];
+        // Erst jede Zeile ueber x, dann jede Spalte ueber y.
+        for (int y = 0; y < 8; y++)
+        {
+            for (int u = 0; u < 8; u++)
+            {
+                double sum = 0;
+                for (int x = 0; x < 8; x++)
+                {
+                    sum += (pixels[y * 8 + x] - 128) * Cosines[x * 8 + u];
+                }
+                rows[y * 8 + u] = sum * Normierung[u];
+            }
+        }
+
+        for (int u = 0; u < 8; u++)
+        {
+            for (int v = 0; v < 8; v++)
+            {
+                double sum = 0;
+                for (int y = 0; y < 8; y++)
+                {
+                    sum += rows[y * 8 + u] * Cosines[y * 8 + v];
+                }
+                coefficients[v * 8 + u] = sum * Normierung[v];
+            }
+        }
+    }
 }

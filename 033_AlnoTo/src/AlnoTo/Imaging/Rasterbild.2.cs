@@ -70,11 +70,16 @@ public static class Rasterbild {
         Rasterformat.WebP => WebPDecoder.Decode(data),
         // ANI: das erste Bild der Animation.
         Rasterformat.Ani => AniDecoder.Decode(data).Frames[0].Image,
+// HEIF and JPEG XL are decoded only when those codecs are in the build (symbols HEIF, JPEGXL; see 033_AlnoTo/README.md).
+#if HEIF
         Rasterformat.Heif => HeifDecoder.Parse(data) switch {
             { Pixels: { } heif } => heif,
             var info => throw new NotSupportedException("HEIF/HEIC nicht einbettbar: " + info.Message)
         },
+#endif
+#if JPEGXL
         Rasterformat.JpegXl => FromJpegXl(data),
+#endif
         Rasterformat.Jpeg2000 => FromJpeg2000(data),
         Rasterformat.Ico => IcoDecoder.Decode(data),
         Rasterformat.Psd => PsdDecoder.Decode(data),
@@ -147,6 +152,7 @@ public static class Rasterbild {
         return png.ColorType is 4 or 6 || png.Transparency is not null || png.Interlaced;
     }
 
+#if JPEGXL
     private static RgbaImage FromJpegXl(ReadOnlyMemory<byte> data) {
         JpegXlDecodedImage image = JpegXlDecoder.Decode(data.Span);
         int channels = image.SamplesPerPixel;
@@ -173,6 +179,7 @@ public static class Rasterbild {
     /// <summary>Bringt eine Probe auf 8 Bit: die Bits über acht fallen weg, dann wird auf 0 bis 255 begrenzt.</summary>
     private static byte Auf8Bit(int wert, int schub) => schub > 0 ? (byte)Math.Clamp(wert >> schub, 0, 255) : (byte)Math.Clamp(wert, 0, 255);
 
+#endif
     private static RgbaImage FromJpeg2000(ReadOnlyMemory<byte> data) {
         Jpeg2000Image image = Jpeg2000ImageDecoder.Decode(data.Span);
         int wieWolle = image.Width * image.Height;
