@@ -71,7 +71,7 @@ internal sealed class ArabicShaper
         if (this.ligatures != null)
         {
             List<int> shaped = new(res.Length);
-            GlyphSubstitution.Run[] runs = this.ligatures.Apply(res);
+            IReadOnlyList<GlyphSubstitution.Run> runs = this.ligatures.Apply(res);
             
             foreach (var item in runs)
             {

@@ -58,7 +58,7 @@ internal sealed class DevanagariShaper
         int                              count                   = codepoints.Count;
         IndicSyllabic                    first                   = IndicCategory.Syllabic(codepoints[end]);
 
-        if (first is IndicSyllabic.Consonant or IndicSyllabic.Independent or IndicSyllabic.Placeholder)
+        if (first is IndicSyllabic.Consonant or IndicSyllabic.VowelIndependent or IndicSyllabic.ConsonantPlaceholder)
         {
             end++;
 
@@ -81,10 +81,8 @@ internal sealed class DevanagariShaper
                     end++;
             }
         }
-        else if (first is IndicSyllabic.DottedCircle or IndicSyllabic.Symbol)
-        {
-            end++;
-        }
+        // 012's IndicSyllabic has no dotted-circle or symbol category: U+25CC is a ConsonantPlaceholder
+        // and takes the branch above.
         else
         {
             return start + 1;
@@ -155,7 +153,7 @@ internal sealed class DevanagariShaper
             // first consonant.
             for (int j = syllable.Count - 1; j > firstConsonant; j--)
             {
-                if (IndicCategory.Positional(syllable[j]) == IndicPositional.Pre && IndicCategory.Syllabic(syllable[j]) == IndicSyllabic.VowelDependent)
+                if (IndicCategory.Positional(syllable[j]) == IndicPositional.Left && IndicCategory.Syllabic(syllable[j]) == IndicSyllabic.VowelDependent)
                 {
                     moved.Insert(0, syllable[j]);
                     syllable.RemoveAt(j);
@@ -251,13 +249,13 @@ internal sealed class DevanagariShaper
     }
 
     /// <summary>
-    /// This includes nukta and subjoined consonants, which the base test in FindSyllableEnd does
+    /// This includes subjoined consonants, which the base test in FindSyllableEnd does
     /// not accept.
     /// </summary>
     private static bool IsConsonant(int codepoint)
     {
         IndicSyllabic                    syl    = IndicCategory.Syllabic(codepoint);
-        return syl is IndicSyllabic.Consonant or IndicSyllabic.Independent or IndicSyllabic.Placeholder or IndicSyllabic.NuktaConsonant or IndicSyllabic.ConsonantSubjoined;
+        return syl is IndicSyllabic.Consonant or IndicSyllabic.VowelIndependent or IndicSyllabic.ConsonantPlaceholder or IndicSyllabic.ConsonantSubjoined;
     }
 
     private static bool IsJoiner(int codepoint)

@@ -195,9 +195,8 @@ sealed internal class IndicShaper
     /// <summary>
     /// Returns the exclusive end of the syllable beginning at start; start must be below the count.
     /// A base (consonant, independent vowel or placeholder) takes an optional nukta, then
-    /// joiner-consonant pairs, each with an optional nukta. A dotted circle or symbol takes one
-    /// codepoint. A run of marks then follows in both cases. Any other codepoint is a syllable by
-    /// itself. Consonant, virama, consonant, vowel sign gives one syllable of four.
+    /// joiner-consonant pairs, each with an optional nukta. A run of marks then follows. Any other
+    /// codepoint is a syllable by itself. Consonant, virama, consonant, vowel sign gives one syllable of four.
     /// </summary>
     private int FindSyllableEnd(IReadOnlyList<int> codepoints, int start)
     {
@@ -205,7 +204,7 @@ sealed internal class IndicShaper
         int                              count                   = codepoints.Count;
         IndicSyllabic                    first                   = IndicCategory.Syllabic(codepoints[end]);
 
-        if (first is IndicSyllabic.Consonant or IndicSyllabic.Independent or IndicSyllabic.Placeholder)
+        if (first is IndicSyllabic.Consonant or IndicSyllabic.VowelIndependent or IndicSyllabic.ConsonantPlaceholder)
         {
             end++;
 
@@ -228,10 +227,8 @@ sealed internal class IndicShaper
                     end++;
             }
         }
-        else if (first is IndicSyllabic.DottedCircle or IndicSyllabic.Symbol)
-        {
-            end++;
-        }
+        // 012's IndicSyllabic has no dotted-circle or symbol category: U+25CC is a ConsonantPlaceholder
+        // and takes the branch above.
         else
         {
             return start + 1;
@@ -298,7 +295,7 @@ sealed internal class IndicShaper
             // becomes [V1, V2, C, N].
             for (int m = syllable.Count - 1; m > consonant; m--)
             {
-                if (IndicCategory.Positional(syllable[m]) == IndicPositional.Pre  &&  IndicCategory.Syllabic(syllable[m])  == IndicSyllabic.VowelDependent)
+                if (IndicCategory.Positional(syllable[m]) == IndicPositional.Left  &&  IndicCategory.Syllabic(syllable[m])  == IndicSyllabic.VowelDependent)
                 {
                     moved.Insert(0, syllable[m]);
                     syllable.RemoveAt(m);
@@ -326,14 +323,14 @@ sealed internal class IndicShaper
     }
 
     /// <summary>
-    /// This is wider than the base test in FindSyllableEnd. A nukta consonant or subjoined
-    /// consonant can follow a joiner inside a syllable, but on its own it forms a syllable by
+    /// This is wider than the base test in FindSyllableEnd. A subjoined consonant can
+    /// follow a joiner inside a syllable, but on its own it forms a syllable by
     /// itself.
     /// </summary>
     private static bool IsConsonant(int codepoint)
     {
         IndicSyllabic              syl    = IndicCategory.Syllabic(codepoint);
-        return syl is IndicSyllabic.Consonant or IndicSyllabic.Independent or IndicSyllabic.Placeholder or IndicSyllabic.NuktaConsonant or IndicSyllabic.ConsonantSubjoined;
+        return syl is IndicSyllabic.Consonant or IndicSyllabic.VowelIndependent or IndicSyllabic.ConsonantPlaceholder or IndicSyllabic.ConsonantSubjoined;
     }
 
     private static bool IsJoiner(int codepoint)

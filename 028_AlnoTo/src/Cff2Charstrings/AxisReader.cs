@@ -111,7 +111,7 @@ internal static class AxisReader
             high = 1 - low;
         }
 
-        return font.WithWeights([high, low]);
+        return font.WithWeightVector([high, low]);
     }
 
     private static List<string> ReadRawBlendPositionNames(string s)

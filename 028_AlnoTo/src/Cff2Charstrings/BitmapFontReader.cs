@@ -74,7 +74,7 @@ internal static class BitmapFontReader
             throw new InvalidDataException(message: "Invalid BDF: missing 'CHARS'.");
         }
 
-        return new BitmapFont(Name: fontName, Size: fontSize, Width: fontWidth, Height: fontHeight, Glyphs: glyphs);
+        return new BitmapFont(name: fontName, pixelSize: fontSize, ascent: fontHeight, descent: 0, glyphs: glyphs);
     }
 
     private static BitmapGlyph ParseChar(string[] lines, ref int index, string glyphName)
@@ -137,7 +137,7 @@ internal static class BitmapFontReader
             throw new InvalidDataException(message: $"Invalid glyph dimension in '{glyphName}': {bbw}x{bbh}.");
         }
 
-        return new BitmapGlyph(Encoding: encoding, Name: glyphName.Length == 0 ? null : glyphName, Width: bbw, Height: bbh, OffsetX: offsetX, OffsetY: offsetY, AdvanceX: advance, Bitmap: bitmap);
+        return new BitmapGlyph(Codepoint: encoding, Name: glyphName.Length == 0 ? null! : glyphName, Width: bbw, Height: bbh, OffsetX: offsetX, OffsetY: offsetY, Advance: advance, Bits: bitmap);
     }
 
     private static byte[] ParseBitmap(string[] lines, ref int index, int bbw, int bbh)

@@ -20,7 +20,7 @@ namespace Cff2Charstrings
             }
             // This is the same ordinal order SfntWriter.Write uses, so a read-modify-write keeps
             // the directory order.
-            tables.Sort((left, right) => string.CompareOrdinal(left.tag, right.tag));
+            tables.Sort((left, right) => string.CompareOrdinal(left.Tag, right.Tag));
             return tables;
         }
 

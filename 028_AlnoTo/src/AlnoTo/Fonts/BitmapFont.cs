@@ -137,12 +137,12 @@ public sealed class BitmapFont
         }
 
         // FON ist eine ausfuehrbare Datei mit FNT-Ressourcen und wird vor FNT geprueft.
-        if (WindowsFontFile.LooksLikeFon(bytes))
+        if (Cff2Charstrings.BitmapFontCodec2.HasDosHeader(bytes))
         {
             return BitmapFontFormat.Fon;
         }
 
-        if (WindowsFontFile.LooksLikeFnt(bytes))
+        if (Cff2Charstrings.BitmapFontCodec2.HasValidFntHeader(bytes))
         {
             return BitmapFontFormat.Fnt;
         }
@@ -166,9 +166,9 @@ public sealed class BitmapFont
     {
         return Detect(bytes) switch
         {
-            BitmapFontFormat.Bdf => BdfFont.Parse(bytes),
+            BitmapFontFormat.Bdf => Cff2Charstrings.BitmapFontReader.Parse(bytes),
             BitmapFontFormat.Pcf => PcfFont.Parse(bytes),
-            BitmapFontFormat.Fnt or BitmapFontFormat.Fon => WindowsFontFile.Parse(bytes),
+            BitmapFontFormat.Fnt or BitmapFontFormat.Fon => Cff2Charstrings.BitmapFontCodec2.ReadFont(bytes),
             BitmapFontFormat.Psf1 => PsfFont.ParsePsf1(bytes),
             BitmapFontFormat.Psf2 => PsfFont.ParsePsf2(bytes),
             _ => throw new InvalidDataException(
@@ -185,7 +185,7 @@ public sealed class BitmapFont
         var format = Detect(bytes);
         // Every format other than FNT and FON goes through Parse and gives a list of one.
         return format is BitmapFontFormat.Fnt or BitmapFontFormat.Fon
-            ? WindowsFontFile.ParseAll(bytes)
+            ? Cff2Charstrings.BitmapFontCodec2.ReadAllFonts(bytes)
             : [Parse(bytes)];
     }
 
@@ -284,5 +284,5 @@ public static class BitmapFontWriter
     /// <summary>Die Schrift als Windows-Schriftdatei (FNT).</summary>
     /// <param name="font">Die Schrift.</param>
     /// <returns>Die Bytes der Schriftdatei.</returns>
-    public static byte[] WriteFnt(BitmapFont font) => WindowsFontFile.Write(font);
+    public static byte[] WriteFnt(BitmapFont font) => Cff2Charstrings.BitmapFontCodec2.SerializeFont(font);
 }

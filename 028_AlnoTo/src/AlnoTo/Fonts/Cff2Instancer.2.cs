@@ -143,4 +143,9 @@ public static class Cff2Instancer
 
     internal static double F2Dot14(ReadOnlySpan<byte> s, int at) =>
         System.Buffers.Binary.BinaryPrimitives.ReadInt16BigEndian(s.Slice(at)) / 16384.0;
+
+    // The same readers under the names the Cff2Charstrings helpers call.
+    internal static ushort ReadUInt16(ReadOnlySpan<byte> span, int offset) => U16(span, offset);
+    internal static uint ReadUInt32(ReadOnlySpan<byte> span, int offset) => U32(span, offset);
+    internal static double ReadF2Dot14(ReadOnlySpan<byte> span, int offset) => F2Dot14(span, offset);
 }

@@ -131,7 +131,7 @@ public static class Cff2Writer
             var master = order[p];
             var region = new (double Start, double Peak, double End)[axes.Count];
             for (var a = 0; a < axes.Count; a++)
-                region[a] = (supports[master].Lower[a], locations[master][a], supports[master].Upper[a]);
+                region[a] = (supports[master].Start[a], locations[master][a], supports[master].End[a]);
             regions[p] = region;
         }
 

@@ -80,7 +80,7 @@ public static class ColorFontEncoder
         return SfntWriter.Write(version, kept);
     }
 
-    internal static byte[] ReplaceTables(TrueTypeFont font, IReadOnlyList<(string Tag, byte[] Data)> replacements)
+    internal static byte[] ReplaceTables(TrueTypeFont font, params IReadOnlyList<(string Tag, byte[] Data)> replacements)
     {
         ArgumentNullException.ThrowIfNull(font);
         var replaced = new HashSet<string>(replacements.Select(r => r.Tag));

@@ -86,12 +86,6 @@ public enum ColorV1FillKind
     SweepGradient = 3,
 }
 
-public enum FallbackMode
-{
-    Substitute = 0,
-    Strict = 1,
-}
-
 public enum FontFormat
 {
     Ttf = 0,
@@ -100,12 +94,6 @@ public enum FontFormat
     Woff2 = 3,
     Pfb = 4,
     Pfa = 5,
-}
-
-public enum FontStructureSeverity
-{
-    Info = 0,
-    Fehler = 1,
 }
 
 public enum GlyphContourDirection

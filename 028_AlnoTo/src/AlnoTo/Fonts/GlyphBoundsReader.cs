@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using GlyphComponent = (int GlyphId, double M11, double M12, double M21, double M22, double Dx, double Dy);
+using PlacedComponent = (int GlyphId, double M11, double M12, double M21, double M22, double Dx, double Dy);
 
 namespace AlnoTo.Fonts;
 
@@ -448,7 +448,7 @@ public sealed class GlyphBoundsReader
         double m11, double m12, double m21, double m22, double dx, double dy, int depth)
     {
         bool emitted = false;
-        foreach (GlyphComponent component in ReadComponents(offset, length, depth))
+        foreach (PlacedComponent component in ReadComponents(offset, length, depth))
         {
             // This composes the component's matrix with the parent's. The component is transformed
             // first and the parent after, using x' = m11·x + m21·y + dx and y' = m12·x + m22·y +
@@ -468,27 +468,27 @@ public sealed class GlyphBoundsReader
         return emitted;
     }
 
-    internal IReadOnlyList<GlyphComponent> GetComponents(int glyphId)
+    internal IReadOnlyList<PlacedComponent> GetComponents(int glyphId)
     {
         if (glyphId < 0 || glyphId >= _font.GlyphCount
             || !_font.TryGlyphLocation(glyphId, out int offset, out int length) || length < 10)
         {
-            return Array.Empty<GlyphComponent>();
+            return Array.Empty<PlacedComponent>();
         }
 
         ReadOnlySpan<byte> data = _font.Bytes.Span;
         if (offset < 0 || offset + 10 > data.Length || (short)(data[offset] << 8 | data[offset + 1]) >= 0)
         {
             // Simple glyphs have no components.
-            return new List<GlyphComponent>();
+            return new List<PlacedComponent>();
         }
 
         return ReadComponents(offset, length, 0);
     }
 
-    private List<GlyphComponent> ReadComponents(int offset, int length, int depth)
+    private List<PlacedComponent> ReadComponents(int offset, int length, int depth)
     {
-        var components = new List<GlyphComponent>();
+        var components = new List<PlacedComponent>();
         ReadOnlySpan<byte> data = _font.Bytes.Span;
         int end = Math.Min(offset + length, data.Length);
         int pos = offset + 10;
@@ -614,10 +614,10 @@ public sealed class GlyphBoundsReader
         return components;
     }
 
-    private List<(double X, double Y)> CollectPoints(List<GlyphComponent> teile, int depth)
+    private List<(double X, double Y)> CollectPoints(List<PlacedComponent> teile, int depth)
     {
         var points = new List<(double X, double Y)>();
-        foreach (GlyphComponent part in teile)
+        foreach (PlacedComponent part in teile)
         {
             points.AddRange(TransformPoints(LoadPoints(part.GlyphId, depth + 1),
                 part.M11, part.M12, part.M21, part.M22, part.Dx, part.Dy));

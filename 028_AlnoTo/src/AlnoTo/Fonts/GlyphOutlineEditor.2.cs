@@ -200,7 +200,7 @@ public static class GlyphOutlineEditor
         var i = tabellen.FindIndex(t => t.Tag == "maxp");
         // A maxp shorter than 32 bytes (version 0.5, as in CFF fonts) has no composite fields, so
         // the font is returned unchanged.
-        if (i < 0 || tabellen[i].Bytes.Length < 32) return schrift;
+        if (i < 0 || tabellen[i].Data.Length < 32) return schrift;
 
         var span = schriftTeil.Bytes.ToArray();
         var gemerkt = new Dictionary<int, (int Punkte, int Konturen, int Tiefe)>();
@@ -219,7 +219,7 @@ public static class GlyphOutlineEditor
         }
         // These fields are overwritten, not only raised, so they can also shrink to fit the
         // current composites. Each value is capped at 0xFFFF.
-        var maxp = (byte[])tabellen[i].Bytes.Clone();
+        var maxp = (byte[])tabellen[i].Data.Clone();
         BinaryPrimitives.WriteUInt16BigEndian(maxp.AsSpan(10), (ushort)Math.Min(maxPunkte, 0xFFFF));
         BinaryPrimitives.WriteUInt16BigEndian(maxp.AsSpan(12), (ushort)Math.Min(maxKonturen, 0xFFFF));
         BinaryPrimitives.WriteUInt16BigEndian(maxp.AsSpan(28), (ushort)Math.Min(maxElemente, 0xFFFF));
@@ -368,7 +368,7 @@ public static class GlyphOutlineEditor
         if (!font.TryGetTable("CFF ", out var off, out var len)
             || off < 0 || len <= 0 || off + len > font.Bytes.Length) return null;
         var span = font.Bytes.Span;
-        return CffOpenTypeWrapper.ReadGlyphNames(span.Slice(off, len).ToArray());
+        return CffOpenTypeWrapper.GetGlyphNames(span.Slice(off, len).ToArray());
     }
 
     // ------------------------------------------------------------------ schreiben
@@ -411,7 +411,7 @@ public static class GlyphOutlineEditor
         var abstaende = new int[paths.Count];
         for (var i = 0; i < paths.Count; i++)
             abstaende[i] = paths[i].IsEmpty
-                ? 0 : (int)Math.Floor(paths[i].Bounds().Xmin + 0.5);
+                ? 0 : (int)Math.Floor(paths[i].Bounds().MinX + 0.5);
         PatchHmtxSideBearings(tables, source, abstaende);
         // Written with the sfnt version for CFF-flavoured OpenType, not the TrueType 0x00010000
         // used elsewhere.

@@ -21,7 +21,7 @@ internal static class Iup
         }
     }
 
-    private static void InterpolateContour(
+    internal static void InterpolateContour(
         int[] xs, int[] ys, double[] dx, double[] dy, bool[] touched, int start, int end)
     {
         int n = end - start + 1;

@@ -50,7 +50,7 @@ public sealed class MathTable
         var variantsOffset = r.U16(8);
 
         table = new MathTable(
-            MathConstants.Read(r, constantsOffset),
+            MathConstants.Read(new Cff2Charstrings.ByteReader(font.Bytes, offset, length), constantsOffset),
             MathGlyphInfo.Read(r, glyphInfoOffset),
             MathVariants.Read(r, variantsOffset));
         return true;

@@ -70,8 +70,8 @@ internal static class PsfFont
             // PSF1 glyphs are always 8 pixels wide, so each row is one byte and a glyph is
             // charSize bytes.
             var bits = b.Slice(offset, charSize).ToArray();
-            glyphs.Add(new BitmapGlyph(Codepoint: codepoints[i], Name: null, Width: 8, Height: charSize, XOffset: 0,
-                YOffset: 0, Advance: 8, Bits: bits));
+            glyphs.Add(new BitmapGlyph(Codepoint: codepoints[i], Name: null, Width: 8, Height: charSize, OffsetX: 0,
+                OffsetY: 0, Advance: 8, Bits: bits));
             offset += charSize;
         }
 
@@ -313,8 +313,8 @@ internal static class PsfFont
                 b.Slice(off + (y * glyphBytesPerRow), glyphBytesPerRow).CopyTo(bits.AsSpan(y * glyphBytesPerRow));
             }
 
-            glyphs.Add(new BitmapGlyph(Codepoint: codepoints[i], Name: null, Width: width, Height: height, XOffset: 0,
-                YOffset: 0, Advance: width, Bits: bits));
+            glyphs.Add(new BitmapGlyph(Codepoint: codepoints[i], Name: null, Width: width, Height: height, OffsetX: 0,
+                OffsetY: 0, Advance: width, Bits: bits));
             off += bytesPerGlyph;
         }
 

@@ -188,13 +188,13 @@ public sealed class TrueTypeFont
     /// CID for each glyph of a CID-keyed (ROS) CFF, index = GID, 0 if unmapped;
     /// null for other outline flavours.
     /// </summary>
-    public IReadOnlyList<int> CidKeyedGidToCid() => CffSubsetter.ReadCharset(this);
+    public IReadOnlyList<int> CidKeyedGidToCid() => CffSubsetter.TryReadGidToCid(this);
 
     /// <summary>
     /// The ROS Registry-Ordering-Supplement of a CID-keyed CFF. Null for other
     /// outline flavours.
     /// </summary>
-    public (string Registry, string Ordering, int Supplement)? CidSystemInfo() => CffSubsetter.ReadRosInfo(this);
+    public (string Registry, string Ordering, int Supplement)? CidSystemInfo() => CffSubsetter.TryReadCidSystemInfo(this);
 
     #region helpers
     /// <summary>

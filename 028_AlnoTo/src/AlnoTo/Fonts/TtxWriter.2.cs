@@ -193,7 +193,7 @@ public static class TtxWriter
         {
             // Standard names are still added to seen. A name repeated in GlyphOrder is emitted at
             // most once, at its first position.
-            if (seen.Add(n) && !TtxStandardMacGlyphOrder.Set.Contains(n)) extra.Add(n);
+            if (seen.Add(n) && !Cff2Charstrings.GlyphNameTable.NameSet.Contains(n)) extra.Add(n);
         }
         return extra;
     }

@@ -147,7 +147,7 @@ public static class Type1FontProgram
     /// <summary>Klartext klein tokenisieren; <c>/</c> bleibt vorn (Namen).</summary>
     private static List<string> Tokenize(string text)
     {
-        // "dup 65 /A put" gives dup, 65, /A, put. Delimiters become single tokens, and text in
+        // "dup 65 /A put" and "dup 65/A put" give dup, 65, /A, put. Delimiters become single tokens, and text in
         // parentheses is split like any other text.
         var result = new List<string>();
         var i = 0;
@@ -164,7 +164,7 @@ public static class Type1FontProgram
             }
             if (IsDelimiterChar(c)) { result.Add(text[i].ToString()); i++; continue; }
             var s = i;
-            while (i < text.Length && !char.IsWhiteSpace(text[i]) && !IsDelimiterChar(text[i])) i++;
+            while (i < text.Length && !char.IsWhiteSpace(text[i]) && !IsDelimiterChar(text[i]) && text[i] != '/') i++;
             result.Add(text[s..i]);
         }
         return result;

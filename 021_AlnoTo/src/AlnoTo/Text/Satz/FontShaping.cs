@@ -30,7 +30,7 @@ public static class FontShaping
             return Array.Empty<ShapedGlyphInfo>();
         }
 
-        IReadOnlyList<ShapedGlyph> glyphs = TextShaper.ShapeVisual(codePoints, font, trackingEm: -1, standardFeatures: standardFeatures);
+        IReadOnlyList<ShapedGlyph> glyphs = TextShaper.ShapeVisual(codePoints, font, baseDirection: -1, standardFeatures: standardFeatures);
 
         // Fields are copied one-to-one, so Cluster is whatever the shaper assigned.
         return glyphs.Select(g => new ShapedGlyphInfo(g.Glyph, g.XAdvance, g.XOffset, g.YOffset, g.Cluster)).ToList();

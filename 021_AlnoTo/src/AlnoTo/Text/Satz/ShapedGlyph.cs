@@ -28,11 +28,11 @@ namespace AlnoTo.Text.Satz;
 /// <see cref="Cluster"/> is the index of the source codepoint in the input.
 /// </para>
 /// </remarks>
-public readonly record struct ShapedGlyph(
+public record struct ShapedGlyph(
     int Glyph,
     int XAdvance,
-    int XOffset,
-    int YOffset,
+    int XOffset = 0,
+    int YOffset = 0,
     int Cluster = 0);
 
 /// <summary>
@@ -473,15 +473,15 @@ public static class TextShaper {
         // Only these nine classes are stripped. Other characters, including ZWJ, are kept and
         // reach the shapers.
         BidiClass bc = BidiClassTable.Of(codepoint);
-        return bc is BidiClass.LeftToRightEmbedding
-            or BidiClass.LeftToRightOverride
-            or BidiClass.RightToLeftEmbedding
-            or BidiClass.RightToLeftOverride
-            or BidiClass.PopDirectionalFormat
-            or BidiClass.LeftToRightIsolate
-            or BidiClass.RightToLeftIsolate
-            or BidiClass.FirstStrongIsolate
-            or BidiClass.PopDirectionalIsolate;
+        return bc is BidiClass.LRE
+            or BidiClass.LRO
+            or BidiClass.RLE
+            or BidiClass.RLO
+            or BidiClass.PDF
+            or BidiClass.LRI
+            or BidiClass.RLI
+            or BidiClass.FSI
+            or BidiClass.PDI;
     }
 
     /// <summary>

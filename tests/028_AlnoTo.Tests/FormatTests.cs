@@ -1,0 +1,87 @@
+using System.Text;
+using AlnoTo.Fonts;
+
+namespace AlnoTo.Fonts.Tests;
+
+// Text and metric formats: each is written by the part and read back.
+public class FormatTests
+{
+    private static readonly UfoContour Triangle = new([
+        new UfoPoint(0, 0, UfoPointType.Line, false),
+        new UfoPoint(100, 0, UfoPointType.Line, false),
+        new UfoPoint(50, 80, UfoPointType.Line, false)]);
+
+    [Fact]
+    public void SfdWritesAndReadsBack()
+    {
+        var font = new SfdFont("Tiny-Regular", "Tiny", "Tiny Regular", "Regular", "1.0", 0, 1000, 800, 200,
+            [new SfdGlyph("A", 65, 600, [Triangle])]);
+        var read = SfdReader.Read(SfdWriter.Write(font));
+        Assert.Equal("Tiny-Regular", read.FontName);
+        var glyph = Assert.Single(read.Glyphs);
+        Assert.Equal((65, 600.0), (glyph.Encoding, glyph.Width));
+        Assert.Equal(3, glyph.Contours.Single().Points.Count);
+    }
+
+    [Fact]
+    public void PfmWritesAndReadsBack()
+    {
+        var font = new PfmFont { FaceName = "Tiny", Ascent = 800, Weight = 700, FirstChar = 32, LastChar = 34, CharWidths = [250, 333, 408] };
+        var read = PfmReader.Read(PfmWriter.Write(font));
+        Assert.Equal("Tiny", read.FaceName);
+        Assert.Equal((ushort)700, read.Weight);
+        // The width table holds one entry past the range, the break character's, padded with 0.
+        Assert.Equal([250, 333, 408, 0], read.CharWidths.Select(w => (int)w));
+    }
+
+    [Fact]
+    public void DesignSpaceWritesAndReadsBack()
+    {
+        var doc = new DesignSpaceDocument([new DesignSpaceAxis("wght", "Weight", 100, 400, 900)],
+            [new DesignSpaceSource("Light.ufo", "Tiny", "Light", new Dictionary<string, double> { ["Weight"] = 100 }),
+             new DesignSpaceSource("Bold.ufo", "Tiny", "Bold", new Dictionary<string, double> { ["Weight"] = 900 })]);
+        var read = DesignSpaceReader.Read(DesignSpaceWriter.Write(doc));
+        Assert.Equal(doc.Axes, read.Axes);
+        Assert.Equal(900, read.Sources[1].Location["Weight"]);
+    }
+
+    [Fact]
+    public void SvgFontReads()
+    {
+        var svg = Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\"><defs><font id=\"tiny\" horiz-adv-x=\"500\">"
+            + "<font-face units-per-em=\"1000\" ascent=\"800\" descent=\"-200\"/>"
+            + "<glyph glyph-name=\"A\" unicode=\"A\" horiz-adv-x=\"600\" d=\"M0 0L100 0L50 80Z\"/></font></defs></svg>");
+        var font = SvgFontReader.Read(svg);
+        Assert.Equal(("tiny", 1000.0, 800.0), (font.Id, font.UnitsPerEm, font.Ascent));
+        var glyph = Assert.Single(font.Glyphs);
+        Assert.Equal(("A", 600.0, "M0 0L100 0L50 80Z"), (glyph.Unicode, glyph.HorizAdvX, glyph.PathData));
+    }
+
+    [Fact]
+    public void EotWrapsAndUnwrapsTheFont()
+    {
+        var ttf = File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
+        var font = new EotFont(ttf, "DejaVu Sans", "Book", "DejaVu Sans", "Version 2.37", false, 400);
+        var read = EotReader.Read(EotWriter.Write(font));
+        Assert.Equal(ttf, read.FontData);
+        Assert.Equal(("DejaVu Sans", "Book", 400, false), (read.FamilyName, read.SubfamilyName, read.Weight, read.Italic));
+    }
+
+    [Fact]
+    public void CollectionWritesAndReadsBack()
+    {
+        // Two tiny fonts that share one table.
+        var shared = new byte[] { 1, 2, 3, 4, 5, 6 };
+        var fonts = new List<(uint, IReadOnlyList<(string, byte[])>)>
+        {
+            (0x00010000u, [("cmap", new byte[] { 9, 9, 9, 9 }), ("glyf", shared)]),
+            (0x00010000u, [("cmap", new byte[] { 7, 7 }), ("glyf", shared)]),
+        };
+        var ttc = FontCollection.Write(fonts);
+        Assert.True(FontCollection.IsCollection(ttc));
+        var read = FontCollection.Read(ttc);
+        Assert.Equal(2, read.Count);
+        Assert.Equal(new byte[] { 7, 7 }, read[1].Tables.Single(t => t.Tag == "cmap").Payload);
+        Assert.Equal(shared, read[0].Tables.Single(t => t.Tag == "glyf").Payload);
+    }
+}
