@@ -5,8 +5,6 @@ using System.Numerics;
 using AlnoTo.Pdf.Content;
 using AlnoTo.Pdf.Objects;
 using AlnoTo.Pdf.Security;
-using AlnoTo.Pdf.Serialization;
-using AlnoTo.Pdf.Xmp;
 
 namespace AlnoTo.Pdf
 {

@@ -59,11 +59,12 @@ public abstract class AppearanceTextGeometry
         /// <inheritdoc />
         public override double SingleLineBaseline(double height, double fontSize, PhysicalFont font)
         {
-            // Example: height 20, font size 10 and a DescentFraction of −0.2 give 5 + 2 = 7.
+            // Example: height 20, font size 10 and a DescentFraction of 0.2 (below the baseline, as
+            // PhysicalFont gives it) give 5 + 2 = 7.
             ArgumentNullException.ThrowIfNull(font);
 
-            // Mitte des Rasters (height − fontSize) / 2 zuzueglich der Unterlaenge fontSize · (−Descent).
-            return (height - fontSize) / 2 + (fontSize * (-font.DescentFraction));
+            // Mitte des Rasters (height − fontSize) / 2 zuzueglich der Unterlaenge fontSize · Descent.
+            return (height - fontSize) / 2 + (fontSize * font.DescentFraction);
         }
 
         /// <inheritdoc />
@@ -105,11 +106,12 @@ public abstract class AppearanceTextGeometry
         public override double SingleLineBaseline(double height, double fontSize, PhysicalFont font)
         {
             // This centres the font's top-to-bottom extent in the height and ignores the border.
-            // Example: height 20, font size 10, top 0.9 and bottom −0.2 give 10 − 3.5 = 6.5.
+            // Example: height 20, font size 10, top 0.9 and bottom 0.2 (below the baseline, as
+            // PhysicalFont gives it) give 10 − 3.5 = 6.5.
             ArgumentNullException.ThrowIfNull(font);
 
-            // Halbe Hoehe abzueglich der halben Summe aus Ober- und Unterkante der Schrift.
-            return height / 2 - (fontSize * (font.ExtentTopFraction + font.ExtentBottomFraction) / 2);
+            // Halbe Hoehe abzueglich der halben Differenz aus Ober- und Unterkante der Schrift.
+            return height / 2 - (fontSize * (font.ExtentTopFraction - font.ExtentBottomFraction) / 2);
         }
 
         /// <inheritdoc />
@@ -127,9 +129,9 @@ public abstract class AppearanceTextGeometry
         public override double Leading(double fontSize, PhysicalFont font)
         {
             ArgumentNullException.ThrowIfNull(font);
-            // With a bottom fraction below zero this is the full glyph extent. Example: top 0.9,
-            // bottom −0.2 and size 10 give 11.
-            return fontSize * (font.ExtentTopFraction - font.ExtentBottomFraction);
+            // The full glyph extent, the bottom fraction counting below the baseline. Example: top
+            // 0.9, bottom 0.2 and size 10 give 11.
+            return fontSize * (font.ExtentTopFraction + font.ExtentBottomFraction);
         }
     }
 }

@@ -141,7 +141,7 @@ public sealed class FontResourceAllocator
         var captured = font;
         // The AF index advances only for embedded fonts. Registering Helv, then two embedded
         // fonts, yields Helv, AF0 and AF1.
-        var entry = new Entry(captured, captured.Kind == PhysicalFontKind.EmbeddedTrueType ? $"AF{_nextEmbeddedIndex++.ToString(System.Globalization.CultureInfo.InvariantCulture)}" : Standard14Fonts.ResourceName(captured.StandardFont), captured.Kind == PhysicalFontKind.EmbeddedTrueType ? [] : null);
+        var entry = new Entry(captured, captured.Kind == PhysicalFontKind.Embedded ? $"AF{_nextEmbeddedIndex++.ToString(System.Globalization.CultureInfo.InvariantCulture)}" : Standard14Fonts.ResourceName(captured.StandardFont), captured.Kind == PhysicalFontKind.Embedded ? [] : null);
         _byKey[key] = entry;
         _order.Add(entry);
         return entry;
@@ -161,7 +161,7 @@ public sealed class FontResourceAllocator
         // Registration order, not dictionary order, decides which font gets which object numbers.
         foreach (var entry in _order)
         {
-            if (entry.Font.Kind == PhysicalFontKind.Standard14)
+            if (entry.Font.Kind == PhysicalFontKind.Standard)
             {
                 fonts[entry.Name] = Standard14FontPdf.BuildFontDict(entry.Font.StandardFont);
                 continue;
@@ -189,8 +189,8 @@ public sealed class FontResourceAllocator
     /// </summary>
     private static string IdentityKey(PhysicalFont font) => font.Kind switch
     {
-        PhysicalFontKind.Standard14 => "S:" + font.StandardFont,
-        PhysicalFontKind.EmbeddedTrueType => (font.EmbedFull ? "EF:" : "E:") +
+        PhysicalFontKind.Standard => "S:" + font.StandardFont,
+        PhysicalFontKind.Embedded => (font.EmbedFull ? "EF:" : "E:") +
                                              Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(font.Program!.Bytes.Span)),
         _ => throw new UnreachableException(),
     };

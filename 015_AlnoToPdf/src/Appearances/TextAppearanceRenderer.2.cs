@@ -25,7 +25,7 @@ namespace AlnoTo.Pdf.Appearances
         {
             // Helvetica alone with no fallback subset, so characters it cannot cover have nowhere
             // else to go.
-            ResolvedFont font = new ResolvedFont(PhysicalFont.Standard(StandardFont.Helvetica), null, FallbackMode.ByKind);
+            ResolvedFont font = new ResolvedFont(PhysicalFont.Standard(StandardFont.Helvetica), null, FallbackMode.Strict);
             FontResourceAllocator allocator = new FontResourceAllocator(0);
             return Render(request, font, allocator, null, null).ToBytes();
         }

@@ -1,5 +1,4 @@
 using AlnoTo.Pdf.Objects;
-using AlnoTo.Pdf.Xmp;
 
 namespace AlnoTo.Pdf.Content
 {

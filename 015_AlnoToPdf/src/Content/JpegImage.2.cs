@@ -26,8 +26,26 @@ public sealed class JpegImage : IRasterImage
     {
         var information = JpegKopf.Lies(data.Span);
         return new JpegImage(data, information.Breite, information.Hoehe,
-            information.Komponenten, information.Bittiefe,
-            information.HatAdobe);
+            information.Komponenten, information.Bits,
+            HasAdobeSegment(data.Span));
+    }
+    /// <summary>Whether an APP14 segment beginning with "Adobe" precedes the scan; the header that
+    /// JpegKopf reads does not carry it.</summary>
+    private static bool HasAdobeSegment(ReadOnlySpan<byte> data)
+    {
+        int pos = 2;
+        while (pos + 3 < data.Length && data[pos] == 0xFF)
+        {
+            byte marker = data[pos + 1];
+            if (marker == 0xFF) { pos++; continue; }
+            if (marker is 0xD9 or 0xDA) break;
+            if (marker == 0x01 || marker is >= 0xD0 and <= 0xD7) { pos += 2; continue; }
+            int length = (data[pos + 2] << 8) | data[pos + 3];
+            if (marker == 0xEE && length >= 7 && pos + 9 <= data.Length && data.Slice(pos + 4, 5).SequenceEqual("Adobe"u8))
+                return true;
+            pos += 2 + length;
+        }
+        return false;
     }
     /// <summary>
     /// One component maps to gray and four to CMYK. Every other component count is treated as RGB.

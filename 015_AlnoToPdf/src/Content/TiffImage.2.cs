@@ -97,8 +97,8 @@ public sealed class TiffImage : IRasterImage
         // generation 0.
         var refId = new PdfObjectId(firstObjectNumber, 0);
         return new EmbeddedImage(
-            reference: new PdfReference(refId.Number, 0),
-            toWrite: new[] { ((PdfObjectId, PdfObject))(refId, BuildXObject()) },
-            nextObjectNumber: firstObjectNumber + 1);
+            new PdfReference(refId.Number, 0),
+            new[] { ((PdfObjectId, PdfObject))(refId, BuildXObject()) },
+            firstObjectNumber + 1);
     }
 }

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Concurrent;
-using AlnoTo.Kompression.Deflate;
+using AlnoTo.Kompression;
 using AlnoTo.Pdf.Objects;
 
 namespace AlnoTo.Pdf.Filters

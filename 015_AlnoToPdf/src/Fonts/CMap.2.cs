@@ -86,7 +86,7 @@ public sealed class CMap
                     break;
                 }
 
-                if (token.Type == PdfTokenType.End)
+                if (token.Type == PdfTokenType.EndOfInput)
                 {
                     break;
                 }
@@ -136,7 +136,7 @@ public sealed class CMap
         while (true)
         {
             PdfToken token = tokenizer.ReadToken();
-            if (token.Type == PdfTokenType.End || (token.Type == PdfTokenType.Keyword && token.Text == "endcodespacerange"))
+            if (token.Type == PdfTokenType.EndOfInput || (token.Type == PdfTokenType.Keyword && token.Text == "endcodespacerange"))
             {
                 return;
             }
@@ -182,7 +182,7 @@ public sealed class CMap
         while (budget > 0)
         {
             PdfToken token = tokenizer.ReadToken();
-            if (token.Type == PdfTokenType.End || (token.Type == PdfTokenType.Keyword && token.Text == "endbfchar"))
+            if (token.Type == PdfTokenType.EndOfInput || (token.Type == PdfTokenType.Keyword && token.Text == "endbfchar"))
             {
                 return;
             }
@@ -211,7 +211,7 @@ public sealed class CMap
         while (budget > 0)
         {
             PdfToken token = tokenizer.ReadToken();
-            if (token.Type == PdfTokenType.End || (token.Type == PdfTokenType.Keyword && token.Text == "endbfrange"))
+            if (token.Type == PdfTokenType.EndOfInput || (token.Type == PdfTokenType.Keyword && token.Text == "endbfrange"))
             {
                 return;
             }
@@ -250,7 +250,7 @@ public sealed class CMap
                 while (budget > 0)
                 {
                     PdfToken item = tokenizer.ReadToken();
-                    if (item.Type == PdfTokenType.End || item.Type == PdfTokenType.ArrayEnd)
+                    if (item.Type == PdfTokenType.EndOfInput || item.Type == PdfTokenType.ArrayEnd)
                     {
                         break;
                     }
@@ -282,7 +282,7 @@ public sealed class CMap
         while (budget > 0)
         {
             PdfToken token = tokenizer.ReadToken();
-            if (token.Type == PdfTokenType.End || (token.Type == PdfTokenType.Keyword && token.Text == "endcidchar"))
+            if (token.Type == PdfTokenType.EndOfInput || (token.Type == PdfTokenType.Keyword && token.Text == "endcidchar"))
             {
                 return;
             }
@@ -309,7 +309,7 @@ public sealed class CMap
         while (budget > 0)
         {
             PdfToken token = tokenizer.ReadToken();
-            if (token.Type == PdfTokenType.End || (token.Type == PdfTokenType.Keyword && token.Text == "endcidrange"))
+            if (token.Type == PdfTokenType.EndOfInput || (token.Type == PdfTokenType.Keyword && token.Text == "endcidrange"))
             {
                 return;
             }

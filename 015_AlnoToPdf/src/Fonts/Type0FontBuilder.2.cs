@@ -45,7 +45,7 @@ public static class Type0FontBuilder
         // CIDSystemInfo (§9.7.3): bei CID-keyed OpenType/CFF deren Registry/Ordering/Supplement,
         // sonst die Identity-Vorgabe Adobe-Identity-0.
         var cidSystemInfo = (gidToCid is not null ? font.CidSystemInfo() : null) is var cs && cs.HasValue
-            ? new PdfDictionary { ["Registry"] = new PdfString(System.Text.Encoding.ASCII.GetBytes(cs.Value.registry)), ["Ordering"] = new PdfString(System.Text.Encoding.ASCII.GetBytes(cs.Value.ordering)), ["Supplement"] = new PdfInteger(cs.Value.supplement) }
+            ? new PdfDictionary { ["Registry"] = new PdfString(System.Text.Encoding.ASCII.GetBytes(cs.Value.Registry)), ["Ordering"] = new PdfString(System.Text.Encoding.ASCII.GetBytes(cs.Value.Ordering)), ["Supplement"] = new PdfInteger(cs.Value.Supplement) }
             : new PdfDictionary { ["Registry"] = new PdfString("Adobe"u8.ToArray()), ["Ordering"] = new PdfString("Identity"u8.ToArray()), ["Supplement"] = new PdfInteger(0) };
 
         PdfArray widths;

@@ -16,7 +16,7 @@ public sealed class PdfString : PdfObject
    /// The memory is stored as passed and shares its buffer with the caller. isHex affects only the
    /// serialization form.
    /// </summary>
-   public PdfString( ReadOnlyMemory<byte> bytes , bool isHex )
+   public PdfString( ReadOnlyMemory<byte> bytes , bool isHex = false )
    {
       data = bytes;
       hex = isHex;

@@ -78,8 +78,8 @@ internal sealed class LegacySecurityEncryptor : ISecurityEncryptor
 			["R"] = new PdfInteger(_revision),
 			["Length"] = new PdfInteger(KeyLength * 8),
 			["P"] = new PdfInteger(_permissionValue),
-			["O"] = new PdfString(_o, hex: false),
-			["U"] = new PdfString(_u, hex: false),
+			["O"] = new PdfString(_o, isHex: false),
+			["U"] = new PdfString(_u, isHex: false),
 		};
 
 		// Only AES needs a crypt filter. RC4 with V 2 uses the top-level /Length and no /CF.

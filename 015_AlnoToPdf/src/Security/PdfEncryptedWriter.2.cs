@@ -39,7 +39,7 @@ public static class PdfEncryptedWriter
 		var legacyHandler = LegacySecurityEncryptor.Create(encryption, firstId, encryption.Algorithm);
 		PdfReference encryptRef = store.Add(legacyHandler.BuildEncryptDictionary());
 		return store.Write(root, info, new EncryptorAdapter(legacyHandler), encryptRef.Id,
-			firstDocumentId: firstId, version: "1.7");
+			documentId: firstId, headerVersion: "1.7");
 	}
 
 	/// <summary>Schreibt eine neue public-key-verschluesselte Datei (<c>/V 5 /SubFilter /adbe.pkcs7.s5</c>).</summary>

@@ -1,9 +1,9 @@
 using System;
 using System.Numerics;
 using System.Security.Cryptography;
-using AlnoTo.Kompression.Inflate;
+using AlnoTo.Kompression;
 using AlnoTo.Krypto;
-using AlnoTo.Krypto.Symmetric.Rc4;
+using AlnoTo.Krypto.Alt;
 using AlnoTo.Pdf.Objects;
 using CSPRNG = System.Security.Cryptography.RandomNumberGenerator;
 

@@ -8,6 +8,11 @@ namespace AlnoTo.Pdf.Syntax;
 public sealed class PdfSyntaxException : Exception
 {
     /// <summary>
+    /// Erstellt die Ausnahme mit Meldung und Byteposition.
+    /// </summary>
+    public PdfSyntaxException(string message, int position) : base(message) => Position = position;
+
+    /// <summary>
     /// Byteposition, an der der Fehler festgestellt wurde.
     /// </summary>
     public int Position { get; }
@@ -241,7 +246,7 @@ public sealed class PdfParser(ReadOnlyMemory<byte> data, int maxDepth = 64)
                 _tokenizer.ReadToken();
                 return array;
             }
-            if (token.Type == PdfTokenType.EndOfData)
+            if (token.Type == PdfTokenType.EndOfInput)
             {
                 throw new PdfSyntaxException("Nicht geschlossenes Array.", token.Position);
             }

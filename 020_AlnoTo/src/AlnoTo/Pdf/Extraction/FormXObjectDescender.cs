@@ -189,7 +189,7 @@ public sealed class FormXObjectDescender
         try
         {
             return PdfStreamDecoder.Decode(stream, _resolver.Resolve, FilterRegistry.Default,
-                maxOutputBytes: MaxDecodedBytesPerStream);
+                maxDecodedBytes: MaxDecodedBytesPerStream);
         }
         catch (Exception exception) when (IsRecoverable(exception))
         {

@@ -5,6 +5,7 @@ using AlnoTo.Pdf.Content;
 using AlnoTo.Pdf.Filters;
 using AlnoTo.Pdf.Objects;
 using AlnoTo.Pdf.Structure;
+using AlnoTo.Pdf.Pages;
 
 namespace AlnoTo.Pdf.Extraction;
 
@@ -246,7 +247,7 @@ public static class ImageExporter
                     gray[y * width + x] = black ? (byte)0 : (byte)255;
                 }
             }
-            var bilevelPng = PngEncoder.WriteTrueColor(width, height, gray, sourceChannels: 1);
+            var bilevelPng = PngEncoder.WriteTrueColor(width, height, gray, components: 1);
             return (new ExportedImage(pageIndex, number, $"bild-{pageIndex:D4}-{number}.png", "png", width, height, bilevelPng), null);
         }
 
@@ -261,7 +262,7 @@ public static class ImageExporter
                     var gray = new byte[checked(jp2.Width * jp2.Height)];
                     // Samples are clamped, not rescaled, so a value of 300 becomes 255.
                     for (int i = 0; i < gray.Length; i++) gray[i] = (byte)Math.Clamp(jp2.Samples[0][i], 0, 255);
-                    var encoded = PngEncoder.WriteTrueColor(jp2.Width, jp2.Height, gray, sourceChannels: 1);
+                    var encoded = PngEncoder.WriteTrueColor(jp2.Width, jp2.Height, gray, components: 1);
                     return (new ExportedImage(pageIndex, number, $"bild-{pageIndex:D4}-{number}.png", "png", jp2.Width, jp2.Height, encoded), null);
                 }
                 if (jp2.Components == 3)
@@ -274,7 +275,7 @@ public static class ImageExporter
                         interleaved[i * 3 + 1] = (byte)Math.Clamp(jp2.Samples[1][i], 0, 255);
                         interleaved[i * 3 + 2] = (byte)Math.Clamp(jp2.Samples[2][i], 0, 255);
                     }
-                    var encoded = PngEncoder.WriteTrueColor(jp2.Width, jp2.Height, interleaved, sourceChannels: 3);
+                    var encoded = PngEncoder.WriteTrueColor(jp2.Width, jp2.Height, interleaved, components: 3);
                     return (new ExportedImage(pageIndex, number, $"bild-{pageIndex:D4}-{number}.png", "png", jp2.Width, jp2.Height, encoded), null);
                 }
             }
@@ -606,6 +607,33 @@ public static class ImageExporter
             return decoded.Length >= (long)width * height ? decoded[..(width * height)] : null;
         }
         catch (Exception e) when (e is InvalidDataException or NotSupportedException or ArgumentException) { return null; }
+    }
+
+    /// <summary>
+    /// Alle Bild-XObjekte des Dokuments, Seite fuer Seite; ein Bild, das nicht herauskommt, steht als Befund
+    /// in <see cref="ImageExportResult.Issues"/>. Ein Dokument, das sich nicht laden laesst, ergibt ein leeres Ergebnis.
+    /// </summary>
+    public static ImageExportResult Export(ReadOnlyMemory<byte> pdf)
+    {
+        var images = new List<ExportedImage>();
+        var issues = new List<ImageExportIssue>();
+        var load = PdfDocument.Load(pdf);
+        if (load.Status is not (PdfLoadStatus.Success or PdfLoadStatus.Repaired) || load.Document is not { } document)
+            return new ImageExportResult(images, issues);
+
+        var resolver = document.Resolver;
+        var pageIds = PageEditing.EnumeratePages(resolver, document.Catalog);
+        for (int pageIndex = 0; pageIndex < pageIds.Count; pageIndex++)
+        {
+            if (resolver.GetObject(pageIds[pageIndex]) is not PdfDictionary page) continue;
+            foreach (var (number, stream) in CollectImageXObjects(resolver, page, 0))
+            {
+                var (image, issue) = Convert(resolver, pageIndex, number, stream);
+                if (image is not null) images.Add(image);
+                if (issue is not null) issues.Add(issue);
+            }
+        }
+        return new ImageExportResult(images, issues);
     }
 
     /// <summary>Bild-XObjekte einer Seite, rekursiv durch verschachtelte Formobjekte.</summary>

@@ -42,7 +42,7 @@ public static class DisplayListBuilder
         {
             var load    = PdfDocument.Load(pdf);
             // Recovered documents are rendered too; any other load status yields an empty page.
-            var document = load.Status is (PdfLoadStatus.Success or PdfLoadStatus.Recovered) ? load.Document : null;
+            var document = load.Status is (PdfLoadStatus.Success or PdfLoadStatus.Repaired) ? load.Document : null;
             return document is null ? Empty(pageIndex) : Build(document, pageIndex);
         }
         catch (Exception exception) when (IsRecoverable(exception))

@@ -288,21 +288,21 @@ internal static class DisplayListWalker
                     Paint(PathPaint.Fill, false);
                     break;
                 case "f*":
-                    Paint(PathPaint.FillEvenOdd, false);
+                    Paint(PathPaint.EoFill, false);
                     break;
                 case "B":
-                    Paint(PathPaint.FillThenStroke, false);
+                    Paint(PathPaint.FillStroke, false);
                     break;
                 case "b":
                     if (current is not null) current.Closed = true;
-                    Paint(PathPaint.FillThenStroke, false);
+                    Paint(PathPaint.FillStroke, false);
                     break;
                 case "B*":
-                    Paint(PathPaint.FillEvenOddThenStroke, false);
+                    Paint(PathPaint.EoFillStroke, false);
                     break;
                 case "b*":
                     if (current is not null) current.Closed = true;
-                    Paint(PathPaint.FillEvenOddThenStroke, false);
+                    Paint(PathPaint.EoFillStroke, false);
                     break;
                 case "n":
                     // n paints nothing but still applies a pending clip and ends the path.
@@ -516,12 +516,12 @@ internal static class DisplayListWalker
                     // A pattern fill adds a shading op right after the path op. It reuses the
                     // transformed path as its region and the fill's even-odd rule, and takes the
                     // pattern name from the fill colour's space name set by cs or scn.
-                    if ((paint == PathPaint.Fill || paint == PathPaint.FillEvenOdd || paint == PathPaint.FillThenStroke || paint == PathPaint.FillEvenOddThenStroke)
+                    if ((paint == PathPaint.Fill || paint == PathPaint.EoFill || paint == PathPaint.FillStroke || paint == PathPaint.EoFillStroke)
                         && state.Fill.Kind == DisplayColorSpaceKind.Pattern
                         && state.Fill.SpaceName is { } shPattern
                         && ops.Count < MaxOps)
                     {
-                        var evenOdd = paint == PathPaint.FillEvenOdd || paint == PathPaint.FillEvenOddThenStroke;
+                        var evenOdd = paint == PathPaint.EoFill || paint == PathPaint.EoFillStroke;
                         ops.Add(new ShadingDisplayOp(shPattern, true, state.Ctm, transformed, evenOdd, z.Next(), operationIndex, path, Snapshot(state)));
                     }
                 }

@@ -6,5 +6,5 @@ internal interface IShadingSampler
     /// <summary>
     /// Read rgb only when the call returns true.
     /// </summary>
-    bool TryColorAt(double x, double y, out (byte, byte, byte) rgb);
+    bool TryColorAt(double x, double y, out (byte R, byte G, byte B) rgb);
 }

@@ -118,6 +118,73 @@ internal sealed class MeshShadingSampler : IShadingSampler
         }
     }
 
+    /// <summary>
+    /// Baut den Abtaster fuer ein Gitter-Shading (Typ 4 bis 7) aus seinem Datenstrom. Mit /Function
+    /// traegt jeder Eckpunkt nur den Parameter t, die Funktion bildet daraus die Farbe. Ein nicht
+    /// lesbares Shading ergibt null.
+    /// </summary>
+    public static MeshShadingSampler? TryBuild(ObjectResolver resolver, PdfObject? shadingObj, PdfDictionary dict, int type)
+    {
+        if (shadingObj is not PdfStream stream)
+        {
+            return null;
+        }
+
+        var colorKind = ShadingColor.ReadKind(resolver, dict["ColorSpace"]);
+        if (colorKind is null)
+        {
+            return null;
+        }
+
+        var colorComponents = ShadingColor.Components(colorKind.Value);
+        PdfFunction? function = null;
+        if (dict["Function"] is not null)
+        {
+            function = PdfFunction.TryBuild(resolver, resolver.Resolve(dict["Function"]), colorComponents);
+            if (function is null)
+            {
+                return null;
+            }
+        }
+
+        var bitsPerCoordinate = ToInt(resolver.Resolve(dict["BitsPerCoordinate"]));
+        var bitsPerComponent = ToInt(resolver.Resolve(dict["BitsPerComponent"]));
+        var bitsPerFlag = ToInt(resolver.Resolve(dict["BitsPerFlag"])) ?? 0;
+        var verticesPerRow = ToInt(resolver.Resolve(dict["VerticesPerRow"]));
+        if (bitsPerCoordinate is null || bitsPerComponent is null)
+        {
+            return null;
+        }
+
+        byte[] data;
+        try
+        {
+            data = PdfStreamDecoder.Decode(stream, resolver.Resolve, resolver.Options.Filters, MaxDataBytes);
+        }
+        catch (Exception e) when (e is InvalidDataException or NotSupportedException)
+        {
+            return null;
+        }
+
+        var triangles = GitterZerlegung.Dreiecke(
+            type,
+            function is null ? colorComponents : 1,
+            bitsPerCoordinate.Value,
+            bitsPerComponent.Value,
+            bitsPerFlag,
+            ReadNumbers(resolver, dict["Decode"]),
+            verticesPerRow,
+            data,
+            values => ShadingColor.ToRgb(colorKind.Value, function is null ? values : function.Evaluate(values[0])));
+        var tris = new Tri[Math.Min(triangles.Count, MaxTriangles)];
+        for (var i = 0; i < tris.Length; i++)
+        {
+            tris[i] = new Tri(triangles[i]);
+        }
+
+        return new MeshShadingSampler(tris);
+    }
+
     public bool TryColorAt(double x, double y, out (byte R, byte G, byte B) rgb)
     {
         rgb = default;

@@ -1,6 +1,5 @@
 using AlnoTo.Imaging;
 using AlnoTo.Pdf.Content;
-using AlnoTo.Pdf.Graphics;
 using AlnoTo.Pdf.Structure;
 
 namespace AlnoTo.Pdf.Rendering;
@@ -271,16 +270,16 @@ public static class PathRasterizer {
 		var clip = ClipBox(path.State.Clip, mediaX0, mediaY1, scale, image.Width, image.Height);
 		var paint = path.Paint;
 		string blendMode = path.State.BlendMode;
-		if (paint is PathPaint.Fill or PathPaint.FillEvenOdd or PathPaint.FillStroke or PathPaint.FillStrokeEvenOdd) {
+		if (paint is PathPaint.Fill or PathPaint.EoFill or PathPaint.FillStroke or PathPaint.EoFillStroke) {
 			var color = Resolve(path.State.FillColor);
 			if (color is { } c) {
-				bool evenOdd = paint is PathPaint.FillEvenOdd or PathPaint.FillStrokeEvenOdd;
+				bool evenOdd = paint is PathPaint.EoFill or PathPaint.EoFillStroke;
 				var edges = BuildEdges(pixelPaths, true);
 				// The fill is drawn before the stroke, so the stroke paints over it.
 				FillCoverage(image, edges, evenOdd, c, path.State.FillAlpha, clip, blendMode, FillOverprint(path.State), softMask);
 			}
 		}
-		if (paint is PathPaint.Stroke or PathPaint.FillStroke or PathPaint.FillStrokeEvenOdd) {
+		if (paint is PathPaint.Stroke or PathPaint.FillStroke or PathPaint.EoFillStroke) {
 			var color = Resolve(path.State.StrokeColor);
 			if (color is { } c) {
 				double width = StrokeWidthPx(path.State, scale);

@@ -1,5 +1,6 @@
 using AlnoTo.Pdf.Objects;
 using AlnoTo.Pdf.Structure;
+using AlnoTo.Pdf.Filters;
 
 namespace AlnoTo.Pdf.Rendering;
 
@@ -378,9 +379,9 @@ public abstract class PdfFunction
             try
             {
                 // A decode failure declines this function instead of propagating the exception.
-                samples = stream.GetDecodedData(resolver).ToArray();
+                samples = PdfStreamDecoder.Decode(stream, resolver.Resolve, resolver.Options.Filters, MaxSampleBytes);
             }
-            catch (PdfException)
+            catch (Exception e) when (e is InvalidDataException or NotSupportedException)
             {
                 return null;
             }

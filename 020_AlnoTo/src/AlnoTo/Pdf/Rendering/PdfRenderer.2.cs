@@ -240,7 +240,7 @@ public static class PdfRenderer
         return (double)differing / pixels;
     }
 
-    private static PdfDocument? TryLoad(ReadOnlyMemory<byte> pdf)
+    internal static PdfDocument? TryLoad(ReadOnlyMemory<byte> pdf)
     {
         try
         {

@@ -18,7 +18,7 @@ public static partial class SeparationRenderer
         // Scale is pixels per PDF point, at 72 points per inch. A non-finite or non-positive dpi
         // falls back to 150. Example: 300 dpi gives 300/72 ≈ 4.17.
         var scale = double.IsFinite(dpi) && dpi > 0 ? dpi / 72d : 150d / 72d;
-        var doc = TryLoad(pdf);
+        var doc = PdfRenderer.TryLoad(pdf);
         if (doc is null)
         {
             // An unloadable document, like any failure below except out-of-memory or stack

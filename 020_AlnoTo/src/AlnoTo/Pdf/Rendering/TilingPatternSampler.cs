@@ -74,7 +74,7 @@ internal sealed class TilingPatternSampler : IShadingSampler
         }
 
         var content = ContentStreamParser.Parse(PdfStreamDecoder.Decode(
-            pattern, resolver.Resolve, resolver.Options.Filters, MaxCellContentBytes).DecodedData);
+            pattern, resolver.Resolve, resolver.Options.Filters, MaxCellContentBytes));
         var resources = resolver.Resolve(dict["Resources"]) as PdfDictionary;
         var widths = PageFontDecoders.WidthSource(PageFontDecoders.Build(resolver, resources));
         var display = DisplayListWalker.Walk(content, widths, null);

@@ -126,7 +126,7 @@ public static class Schwaerzungspruefung
         }
 
         store.Set(catalogRef, catalog);
-        return store.Write(catalogRef, final: null);
+        return store.Write(catalogRef, info: null);
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ public static class Schwaerzungspruefung
         // Only paint modes that fill count as covers. Fills without a FillGray value, or lighter
         // than HoechstensHell, never count.
         var darkRects = content.Paths
-            .Where(static path => path.Paint is PathPaint.Fill or PathPaint.StrokeFill or PathPaint.ClipFill or PathPaint.ClipStrokeFill
+            .Where(static path => path.Paint is PathPaint.Fill or PathPaint.FillStroke or PathPaint.EoFill or PathPaint.EoFillStroke
                 && path.FillGray is { } gray && gray <= HoechstensHell)
             .Select(static path => (Kasten: Hulle(path), Operation: path.OperationIndex))
             .ToList();
