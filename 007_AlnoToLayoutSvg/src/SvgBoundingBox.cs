@@ -15,7 +15,7 @@ public static class SvgBoundingBox
 	/// <param name="shape">Drawn shape whose <see cref="SvgShape.Rectangle"/> or
 	/// <see cref="SvgShape.Segments"/> are measured.</param>
 	/// <returns>The box, or <see langword="null"/> when the shape contributes no finite point.</returns>
-	public static (double X, double Y, double Breite, double Hoehe)? ComputeBounds(SvgShape shape)
+	public static (double X, double Y, double Breite, double Hoehe)? Of(SvgShape shape)
 	{
 		if (shape.Rectangle is { } rect)
 		{
@@ -33,13 +33,13 @@ public static class SvgBoundingBox
 		{
 			switch (segment.Kind)
 			{
-				case SvgSegmentKind.Gehen:
-				case SvgSegmentKind.Linie:
+				case SvgSegmentKind.MoveTo:
+				case SvgSegmentKind.LineTo:
 					Include(segment.X, segment.Y);
 					currentX = segment.X;
 					currentY = segment.Y;
 					break;
-				case SvgSegmentKind.QuadratischeKurve:
+				case SvgSegmentKind.CurveTo:
 					// The start is included as well, which covers a curve that begins at the
 					// origin with no preceding move.
 					Include(currentX, currentY);
@@ -48,7 +48,7 @@ public static class SvgBoundingBox
 					currentX = segment.X;
 					currentY = segment.Y;
 					break;
-				case SvgSegmentKind.Schliessen:
+				case SvgSegmentKind.Close:
 					break;
 			}
 		}

@@ -7,5 +7,7 @@ namespace AlnoTo.Layout.Svg;
 public enum SvgFindingSeverity
 {
     Info,
-    Warning
+    Warning,
+    /// <summary>The name under which the SVG renderer of the PDF tools reads <see cref="Info"/>.</summary>
+    Note = Info
 }

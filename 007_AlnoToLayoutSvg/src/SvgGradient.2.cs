@@ -534,6 +534,26 @@ namespace AlnoTo.Layout.Svg
         }
 
         /// <summary>
+        /// Die Stops als RGBA für den <see cref="SvgGradientSampler"/>; wie in <see cref="BuildShading"/>
+        /// kommt eine Kopie des ersten an 0 und des letzten an 1 dazu, damit die Stops 0..1 überspannen.
+        /// </summary>
+        private (double Offset, float R, float G, float B, float A)[] PadStopsRgba()
+        {
+            var values = Stops.Select(stop => (stop.Offset, (float)stop.Red, (float)stop.Green, (float)stop.Blue, (float)stop.Opacity)).ToList();
+            if (values[0].Offset > 0d)
+            {
+                values.Insert(0, (0d, values[0].Item2, values[0].Item3, values[0].Item4, values[0].Item5));
+            }
+
+            if (values[^1].Offset < 1d)
+            {
+                values.Add((1d, values[^1].Item2, values[^1].Item3, values[^1].Item4, values[^1].Item5));
+            }
+
+            return values.ToArray();
+        }
+
+        /// <summary>
         /// Farbe des einzigen Stops, wenn der Verlauf genau einen hat; sonst <c>null</c>.
         /// </summary>
         public SvgPaint? SingleStopColor =>

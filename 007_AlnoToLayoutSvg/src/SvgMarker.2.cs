@@ -178,7 +178,7 @@ public static class SvgMarker
                     break;
                 }
 
-                case SvgSegmentKind.CubicTo:
+                case SvgSegmentKind.CurveTo:
                     var firstDir = FirstDir(curX, curY, segment.X1, segment.Y1, segment.X2, segment.Y2, segment.X, segment.Y);
                     var lastDir = LastDir(curX, curY, segment.X1, segment.Y1, segment.X2, segment.Y2, segment.X, segment.Y);
                     SetLastOut(vertexList, firstDir);
@@ -187,7 +187,7 @@ public static class SvgMarker
                     curY = segment.Y;
                     break;
 
-                case SvgSegmentKind.ClosePath:
+                case SvgSegmentKind.Close:
                     // ClosePath adds no vertex and only sets the last vertex's Out towards the
                     // subpath start. A zero-length close gives Atan2(0, 0) = 0.
                     var outDir = Angle(curX, curY, subStartX, subStartY);

@@ -55,6 +55,14 @@ public readonly record struct SvgMatrix(double M11, double M12, double M21, doub
 	/// <summary>Shifts y.</summary>
 	public double OffsetY { get; init; } = OffsetY;
 
+	/// <summary>The components under SVG's names <c>a</c> to <c>f</c>: M11, M12, M21, M22, OffsetX, OffsetY.</summary>
+	public double A => M11;
+	public double B => M12;
+	public double C => M21;
+	public double D => M22;
+	public double E => OffsetX;
+	public double F => OffsetY;
+
 	/// <summary>
 	/// Returns the product of this matrix and <paramref name="inner"/>:
 	/// <paramref name="inner"/> is applied first, then this matrix.

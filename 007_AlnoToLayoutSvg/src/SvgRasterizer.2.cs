@@ -626,7 +626,7 @@ public static class SvgRasterizer
                     cx2 = seg.X;
                     cy2 = seg.Y;
                     break;
-                case SvgSegmentKind.ClosePath:
+                case SvgSegmentKind.Close:
                     cx2 = sx;
                     cy2 = sy;
                     Flush(closed: true);
@@ -718,7 +718,7 @@ public static class SvgRasterizer
                     cx2 = seg.X;
                     cy2 = seg.Y;
                     break;
-                case SvgSegmentKind.ClosePath:
+                case SvgSegmentKind.Close:
                     cx2 = sx;
                     cy2 = sy;
                     Flush();
@@ -851,7 +851,7 @@ public static class SvgRasterizer
 
         List<string> blocks = new List<string>();
         Collect(root, blocks);
-        return blocks.Count == 0 ? CssStylesheet.Empty : CssParser.Parse(string.Join("\n", blocks));
+        return blocks.Count == 0 ? CssStylesheet.Empty : CssParser.Parse(string.Join("\n", blocks), CssLimits.Default);
     }
 
     /// <summary>

@@ -1151,7 +1151,7 @@ public static class SvgZeichnung
       // centred.
       var fit = element.Attribute("preserveAspectRatio")?.Trim() is { } fitAttr
         ? fitAttr == "none" ? ImageFit.Stretch
-        : fitAttr.EndsWith("slice", StringComparison.Ordinal) ? ImageFit.CropCenter
+        : fitAttr.EndsWith("slice", StringComparison.Ordinal) ? ImageFit.Cover
         : ImageFit.Contain : ImageFit.Contain;
       _f.Save();
       // Same mirror as for filters: with y = 10 and height 20, y = 10 maps to 30 and y = 30 maps

@@ -59,7 +59,7 @@ public sealed record AnchoredPlacement(
             double right = (c.ColumnLeft + c.ColumnWidth) - (x + w);
             // Equal room picks Left. This writes into obj, so Place has a side effect whenever
             // LargestSide is set.
-            obj.TextWrap.Side = left >= right ? TextWrapSide.Left : TextWrapSide.Right;
+            obj.TextWrap.Side = left >= right ? TextWrapSide.LeftOnly : TextWrapSide.RightOnly;
         }
         // The returned position is the box's bottom edge.
         return (x, top - h);

@@ -15,4 +15,4 @@ using Grafik;
 /// <summary>
 /// Darstellung eines Gittervereinigungsverlaufs in Anzeige-Bezugsrahmen.
 /// </summary>
-public sealed record AnzeigeGitterVerlauf(IReadOnlyList<GitterDreieck> Dreiecke) : AnzeigeVerlauf;
+public sealed record AnzeigeGitterVerlauf(IReadOnlyList<GitterDreieck> Dreiecke) : AnzeigeVerlauf([], false, false);

@@ -24,7 +24,7 @@ public sealed class AufzeichnendeZeichenflaeche : IZeichenflaeche
     /// <summary>
     /// Stored and returned as given; nothing else in this class reads or changes it.
     /// </summary>
-    private (int geraet, int name)? _quellenSchluessel;
+    private (int SourceIndex, int LineIndex)? _quellenSchluessel;
 
     /// <summary>Richtet eine leere Szene ein; ohne Angabe auf ein DIN-A4-Blatt.</summary>
     /// <param name="schriften">Schriftbibliothek fuer gebettete Schnitte: der Satz auf dieser Flaeche setzt
@@ -63,7 +63,7 @@ public sealed class AufzeichnendeZeichenflaeche : IZeichenflaeche
     /// <inheritdoc />
     FontLibrary? IZeichenflaeche.FontLibraryForProjection => _schriften;
 
-    (int geraet, int name)? IZeichenflaeche.SourceKey
+    (int SourceIndex, int LineIndex)? IZeichenflaeche.SourceKey
     {
         get => _quellenSchluessel;
         set => _quellenSchluessel = value;
@@ -484,10 +484,10 @@ public sealed class AufzeichnendeZeichenflaeche : IZeichenflaeche
     void IZeichenflaeche.NoteNamed(string name, PlacedObjectKind kind, double px, double py, double pw, double ph) =>
         Auf("NoteNamed", name, kind, px, py, pw, ph);
 
-    void IZeichenflaeche.RecordSourceObject((int geraet, int name) key, double x, double baseline, double width,
+    void IZeichenflaeche.RecordSourceObject((int SourceIndex, int LineIndex) key, double x, double baseline, double width,
                                             double size) => Auf("RecordSourceObject", key, x, baseline, width, size);
 
-    (string Name, double X, double Y, double W, double H) IZeichenflaeche.RegisterImageForProjectivePlacement(
+    (string, double, double, double, double) IZeichenflaeche.RegisterImageForProjectivePlacement(
         ReadOnlyMemory<byte> imageBytes, ImageFit fit, ImageAnchor anchor, double frameWidth, double frameHeight)
     {
         var (name, breite, hoehe) = Bildressource(imageBytes);
@@ -504,7 +504,7 @@ public sealed class AufzeichnendeZeichenflaeche : IZeichenflaeche
         return (name, px, py, pb, ph);
     }
 
-    (string Name, int Breite, int Hoehe) IZeichenflaeche.RegisterImageForProjectiveTiling(ReadOnlyMemory<byte> imageBytes)
+    (string, int, int) IZeichenflaeche.RegisterImageForProjectiveTiling(ReadOnlyMemory<byte> imageBytes)
         => Bildressource(imageBytes);
 
     IZeichenflaeche IZeichenflaeche.Restore()

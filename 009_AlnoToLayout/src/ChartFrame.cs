@@ -1307,10 +1307,10 @@ public sealed class ChartFrame : LayoutObject
         var primary = percent && value.Min is null && value.Max is null && value.LogBase is null
             ? new ChartAxisScale(0, 1, value.MajorUnit is > 0 ? value.MajorUnit.Value : 0.1,
                 0.02, null, value.Reversed)
-            : ChartAxisScale.Compute(primaryMin, primaryMax, value, automatic: !threeD);
+            : ChartAxisScale.Compute(primaryMin, primaryMax, value, pad: !threeD);
 
         var (secMin, secMax) = ValueRange(true, categories);
-        var secondaryScale = ChartAxisScale.Compute(secMin, secMax, secondary, automatic: !threeD);
+        var secondaryScale = ChartAxisScale.Compute(secMin, secMax, secondary, pad: !threeD);
 
         string? valFormat = value.NumberFormat ?? (percent ? "0%" : null);
 
@@ -1335,7 +1335,7 @@ public sealed class ChartFrame : LayoutObject
 
             // Without any finite x the axis spans 0–1.
             xScale = ChartAxisScale.Compute(double.IsFinite(xMin) ? xMin : 0, double.IsFinite(xMax) ? xMax : 1,
-                category, automatic: true);
+                category, pad: true);
         }
 
         var primaryTicks = primary.MajorTicks();
@@ -2684,7 +2684,7 @@ public sealed class ChartFrame : LayoutObject
         var value = ValueAxis ?? new ChartAxis { MajorGridlines = true };
 
         // A radar's value axis is always linear.
-        var scale = ChartAxisScale.Compute(minValue, maxValue, value with { LogBase = null }, automatic: false, targetTicks: 5);
+        var scale = ChartAxisScale.Compute(minValue, maxValue, value with { LogBase = null }, pad: false, maxIntervals: 5);
 
         // Category 0 points to 12 o'clock; the others follow clockwise at equal angles.
         double Angle(int c) => (Math.PI / 2) - (c * 2 * Math.PI / n);

@@ -241,10 +241,10 @@ namespace AlnoTo.Layout
             double opacity = double.IsFinite(Opacity) ? Opacity : 1.0;
             // Save and Restore bracket only the opacity and dash settings. The flag is computed
             // once, so Restore always pairs with Save.
-            bool needsSave = opacity != 1.0 || Dash != TableLineDash.None;
+            bool needsSave = opacity != 1.0 || Dash != TableLineDash.Solid;
             if (needsSave) canvas.Save();
             if (opacity != 1.0) canvas.SetOpacity(opacity);
-            if (Dash != TableLineDash.None)
+            if (Dash != TableLineDash.Solid)
                 canvas.SetDashPattern(new TableLineStyle(LineWidth, null, Dash).DashPattern(), 0);
             // Without a colour, a single 0 component is used, which is black as a grey value.
             var stroke = StrokeColor ?? new double[] { 0 };

@@ -204,7 +204,7 @@ public sealed class ContourProfile
                 {
                     continue;
                 }
-                if (wrapSide == TextWrapSide.Both)
+                if (wrapSide == TextWrapSide.BothSides)
                 {
                     into.Add((start, end));
                 }
@@ -215,7 +215,7 @@ public sealed class ContourProfile
         // One-sided modes merge all overlapping ink into a single exclusion. LeftOnly blocks
         // everything from the leftmost ink start rightward, and the other side blocks everything
         // up to the rightmost ink end. A line with no ink adds nothing.
-        if (wrapSide == TextWrapSide.Both || double.IsInfinity(inkMinimum))
+        if (wrapSide == TextWrapSide.BothSides || double.IsInfinity(inkMinimum))
         {
             return;
         }

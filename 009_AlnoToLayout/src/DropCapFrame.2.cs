@@ -146,7 +146,7 @@ public sealed class DropCapFrame : LayoutObject
         var block = new Size(width, totalHeight);
         _lastWrapWidth = width;
 
-        if (Sizing == FrameSizing.Auto)
+        if (Sizing == SizingMode.AutoSize)
         {
             // In auto sizing the block takes its natural height and never returns a remainder.
             _lastDrawHeight = totalHeight;
@@ -275,7 +275,7 @@ public sealed class DropCapFrame : LayoutObject
             return NominalCapFraction;
         }
 
-        if (font.Kind == PhysicalFontKind.TrueType && font.Program is { UnitsPerEm: > 0 } face)
+        if (font.Kind == PhysicalFontKind.Embedded && font.Program is { UnitsPerEm: > 0 } face)
         {
             // Only the first character of the initial sets the cap height. Glyph 0 means the face
             // has no glyph for it.

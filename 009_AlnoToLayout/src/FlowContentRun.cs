@@ -12,11 +12,11 @@ namespace AlnoTo.Layout;
 /// <param name="FontSize">Font size in points.</param>
 public sealed record FlowContentRun(
     string Text,
-    bool Bold,
-    bool Italic,
-    bool Underline,
-    IReadOnlyList<double> Color,
-    double FontSize)
+    bool Bold = false,
+    bool Italic = false,
+    bool Underline = false,
+    IReadOnlyList<double>? Color = null,
+    double FontSize = 0)
 {
     /// <summary>
     /// The footnote number this run is associated with, or <see langword="null"/>.

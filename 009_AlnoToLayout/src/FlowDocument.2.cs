@@ -425,7 +425,7 @@ public sealed class FlowDocument
     public FlowDocument ParagraphLineSpacing(LineSpacingRule rule, double value)
     {
         // Single spacing is stored as null, so the frame keeps its own default spacing.
-        LastBlock().BlockLineSpacing = rule == LineSpacingRule.Single
+        LastBlock().BlockLineSpacing = rule == LineSpacingRule.Auto
             ? null
             : new LineSpacing(rule, value);
         return this;
@@ -2159,8 +2159,8 @@ public sealed class FlowDocument
         or StandardFont.TimesBoldItalic or StandardFont.CourierOblique or StandardFont.CourierBoldOblique;
 
     private static bool IsOrderedMarker(ListMarker marker) =>
-        marker is ListMarker.Number or ListMarker.LowerAlpha or ListMarker.UpperAlpha
-             or ListMarker.LowerRoman or ListMarker.UpperRoman;
+        marker is ListMarker.Decimal or ListMarker.LowercaseAlpha or ListMarker.UppercaseAlpha
+             or ListMarker.LowercaseRoman or ListMarker.UppercaseRoman;
 
     private FlowTableItem TranslateTable(TableFrame table)
     {

@@ -221,7 +221,7 @@ public sealed class ImageFrame : LayoutObject
 	// das Konturprofil.
 
 	/// <inheritdoc/>
-	protected override (double X, double Y, double Breite, double Hoehe) WrapContentBounds()
+	protected override (double, double, double, double) WrapContentBounds()
 	{
 		if (FrameSize.Width <= 0 || FrameSize.Height <= 0 || PixelWidth <= 0 || PixelHeight <= 0)
 		{

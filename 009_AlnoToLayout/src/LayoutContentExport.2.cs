@@ -96,7 +96,7 @@ namespace AlnoTo.Layout;
                 Annotations = document.TextAnnotations.IsEmpty ? null : document.TextAnnotations,
                 Metadata = MetadataOf(document),
                 PageSize = PageSizeOf(document, containers),
-                OriginalParts = document.OriginalParts,
+                OriginalParts = document.OriginalParts.AsReadOnly(),
                 OriginalPartsFormat = document.OriginalPartsFormat,
             };
         }
@@ -324,11 +324,11 @@ namespace AlnoTo.Layout;
         {
             return new FlowContentRun(
                 text,
-                bold: IsBoldFont(style.Font) || NameContains(style.FontName, "bold"),
-                italic: IsItalicFont(style.Font) || NameContains(style.FontName, "italic") || NameContains(style.FontName, "oblique"),
-                underline: style.Underline,
-                color: style.Color,
-                fontSize: style.FontSize > 0 ? style.FontSize : 12.0)
+                Bold: IsBoldFont(style.Font) || NameContains(style.FontName, "bold"),
+                Italic: IsItalicFont(style.Font) || NameContains(style.FontName, "italic") || NameContains(style.FontName, "oblique"),
+                Underline: style.Underline,
+                Color: style.Color,
+                FontSize: style.FontSize > 0 ? style.FontSize : 12.0)
             {
                 Strikethrough = style.LineThrough,
                 Rise = style.Rise,
@@ -383,7 +383,7 @@ namespace AlnoTo.Layout;
                 }
             }
 
-            return new FlowListItem(texts, ordered: IsOrdered(list.Marker), startNumber: list.StartNumber)
+            return new FlowListItem(texts, Ordered: IsOrdered(list.Marker), StartNumber: list.StartNumber)
             {
                 Levels = anyLevel ? levels : null,
                 ItemRuns = anyStyledItem ? itemRuns : null,
@@ -393,8 +393,8 @@ namespace AlnoTo.Layout;
 
         private static bool IsOrdered(ListMarker marker)
         {
-            // Every marker other than Unordered counts as ordered.
-            return marker != ListMarker.Unordered;
+            // Every marker other than Bullet counts as ordered.
+            return marker != ListMarker.Bullet;
         }
 
         private static FlowTableItem TranslateTable(TableFrame table)

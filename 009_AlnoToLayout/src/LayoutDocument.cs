@@ -747,7 +747,7 @@ public sealed partial class LayoutDocument
     /// <summary>Appends a spread page (two page halves).</summary>
     public LayoutPage AddSpread(PageSize size, int rotation = 0, PageBleed? bleed = null, PageBleed? pasteboard = null)
     {
-        var page = new LayoutPage(size, spread: true) { Rotation = rotation, Bleed = bleed, Pasteboard = pasteboard };
+        var page = new LayoutPage(size, isSpread: true) { Rotation = rotation, Bleed = bleed, Pasteboard = pasteboard };
         AttachPage(page);
         return page;
     }
@@ -1563,7 +1563,7 @@ public sealed partial class LayoutDocument
         // The float's own wrap settings are overwritten, so text flows past it on the opposite
         // side.
         obj.TextWrap.Mode = TextWrapMode.BoundingBox;
-        obj.TextWrap.Side = obj.Float == FloatSide.Left ? TextWrapSide.Right : TextWrapSide.Left;
+        obj.TextWrap.Side = obj.Float == FloatSide.Left ? TextWrapSide.RightOnly : TextWrapSide.LeftOnly;
         var element = OpenStructureElement(structureRoot, obj);
         DrawNamed(obj, surface, pageIndex, element, tagged);
         obj.EmitLinks(surface, output, pageIndex, 0d, 0d, collectors);
@@ -1744,7 +1744,7 @@ public sealed partial class LayoutDocument
         obj.Y = top - size.Height;
         obj.Layout(size);
         obj.TextWrap.Mode = TextWrapMode.BoundingBox;
-        obj.TextWrap.Side = obj.Float == FloatSide.Left ? TextWrapSide.Right : TextWrapSide.Left;
+        obj.TextWrap.Side = obj.Float == FloatSide.Left ? TextWrapSide.RightOnly : TextWrapSide.LeftOnly;
         var element = OpenStructureElement(structureRoot, obj);
         DrawNamed(obj, surface, pageIndex, element, tagged);
         obj.EmitLinks(surface, output, pageIndex, 0d, 0d, collectors);
@@ -1871,7 +1871,7 @@ public sealed partial class LayoutDocument
                 var cells = table.Row(row);
                 for (int col = 0; col < cells.Count; col++)
                 {
-                    var cellSetting = tableSetting.Override(table.ColumnHyphenation(col)).Override(cells[col].Hyphenation);
+                    var cellSetting = tableSetting.Override(table.ColumnHyphenation(col)).Override(cells[col].Hyphenation ?? default);
                     foreach (var child in cells[col].Objects) PrepareObject(child, fonts, depth + 1, cellSetting);
                 }
             }
@@ -1967,6 +1967,9 @@ public sealed partial class LayoutDocument
     }
 
     private bool HasPositionedFlow() => _flow.Any(IsPositionedContainer);
+
+    /// <summary>True when the flow container is inserted before a valid page.</summary>
+    private bool IsPositionedContainer(object container) => InsertPosition(container).HasValue;
 
     /// <summary>
     /// The output order of all pages: each flow container's pages before the page

@@ -123,8 +123,7 @@ public abstract class LayoutObject
     public LayoutObject AddIndexEntry(string term, string? subTerm = null,
         string? sortKey = null, string? subSortKey = null)
     {
-        IndexMarkers.Add(new IndexMarker(term, subTerm, sortKey, subSortKey,
-            TopicRangeStyle: null, PageNumberStyle: null, PageNumberOverride: null));
+        IndexMarkers.Add(new IndexMarker(term, subTerm, sortKey, subSortKey));
         return this;
     }
 

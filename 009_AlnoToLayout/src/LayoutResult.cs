@@ -9,7 +9,7 @@ namespace AlnoTo.Layout;
 /// <param name="PlacedSize">The object's placed size.</param>
 /// <param name="NeededSize">The size the object needed; it can exceed the frame.</param>
 /// <param name="Remainder">The remaining content that did not fit, or null.</param>
-public sealed record LayoutResult(Size PlacedSize, Size NeededSize, LayoutObject? Remainder);
+public sealed record LayoutResult(Size PlacedSize, Size NeededSize, LayoutObject? Remainder = null);
 
 /// <summary>One laid-out object.</summary>
 /// <param name="Object">The laid-out object.</param>

@@ -114,11 +114,11 @@ public sealed class ObjectGroup : LayoutObject
             // Intrinsic children get unlimited height and their own width if positive, otherwise
             // the group's available width, so they report their natural height. Other children are
             // laid out in their fixed frame.
-            var available2 = child.Sizing == SizingMode.Intrinsic
+            var available2 = child.Sizing == SizingMode.AutoSize
                 ? new Size(child.FrameSize.Width > 0 ? child.FrameSize.Width : available.Width, double.PositiveInfinity)
                 : child.FrameSize;
             var result = child.Layout(available2);
-            if (child.Sizing == SizingMode.Intrinsic)
+            if (child.Sizing == SizingMode.AutoSize)
                 child.FrameSize = result.NeededSize;
             // Extents start at 0 from the group origin, so negative child offsets never shrink the
             // box. A child at X=10 with width 50 gives maxX 60.

@@ -76,12 +76,12 @@ public static class ProjectedTextPainter
         if (style.FontName is {} catalogName && library is not null)
         {
                 var primary = StyleFontResolver.ResolveCatalogFont(catalogName, library).Primary;
-            return primary.Kind == PhysicalFontKind.TrueType ? primary.Program : StandardFontOutlineSource.TryGet(primary.StandardFont);
+            return primary.Kind == PhysicalFontKind.Embedded ? primary.Program : StandardFontOutlineSource.TryGet(primary.StandardFont);
         }
         // A non-TrueType embedded font is ignored here, and the style's standard font supplies the
         // outlines.
         PhysicalFont? fontUsed = style.EmbeddedFont;
-        if (fontUsed is not null && fontUsed.Kind == PhysicalFontKind.TrueType) return fontUsed.Program;
+        if (fontUsed is not null && fontUsed.Kind == PhysicalFontKind.Embedded) return fontUsed.Program;
         return StandardFontOutlineSource.TryGet(style.Font);
     }
 

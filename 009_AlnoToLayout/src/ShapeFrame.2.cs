@@ -226,7 +226,7 @@ namespace AlnoTo.Layout
 
         /// <summary>The shape at its <see cref="LayoutObject.FrameSize"/>, with nothing left over.</summary>
         public override LayoutResult Layout(Size available) =>
-            new(this.FrameSize, this.FrameSize, cutoff: null);
+            new(this.FrameSize, this.FrameSize, Remainder: null);
 
         /// <summary>
         /// Lines, bands, terminators and default outlines all take this fallback, so a missing
@@ -338,7 +338,7 @@ namespace AlnoTo.Layout
         /// carry over into whatever is drawn after this shape.
         /// </summary>
         bool NeedsStateWrap => Dash != TableLineDash.Solid || DashLengths?.Count > 0 || LineCap != LineCap.Butt
-                            || LineJoin != LineJoin.Mitre || FillOverprint || StrokeOverprint; 
+                            || LineJoin != LineJoin.Miter || FillOverprint || StrokeOverprint; 
 
         /// <summary>True when the fill and the stroke are painted in separate passes: a partly
         /// transparent fill or stroke, variable stroke bands, an image or hatch fill, or a
@@ -561,7 +561,7 @@ namespace AlnoTo.Layout
             {
                 canvas.SetLineCap(LineCap);
             }
-            if (LineJoin != LineJoin.Mitre)
+            if (LineJoin != LineJoin.Miter)
             {
                 canvas.SetLineJoin(LineJoin);
             }
@@ -620,7 +620,7 @@ namespace AlnoTo.Layout
             IReadOnlyList<(double x, double y)> punkte)
         {
             // The line is shortened at each end so the terminators cover its ends.
-            var shortened = LineEndRenderer.Shorten(punkte, StartLineEnd, EndLineEnd);
+            IReadOnlyList<(double x, double y)> shortened = LineEndRenderer.Shorten(punkte, StartLineEnd, EndLineEnd);
             // Callers always pass at least two points, which the terminator direction lookups
             // below index.
             canvas.MoveTo(shortened[0].x, shortened[0].y);

@@ -514,7 +514,7 @@ public sealed class SzenenAbspieler
                         Fund("Katalogschrift nicht auflösbar, Ersatzschrift");
                         // The width is measured as if no catalog name were set, so it matches the
                         // fallback font actually used.
-                        Lauf(text, x, grundlinie, stil, null, stil.Font, TextSatz.Breite(stil with { FontName = null }, text));
+                        Lauf(text, x, grundlinie, stil, null, stil.Font, TextSatz.Breite(stil with { FontName = null }, text, null));
                         return;
                   }
                   Laeufe(x, grundlinie, stil, wahl.Resolve(text).Runs);
@@ -526,7 +526,7 @@ public sealed class SzenenAbspieler
                   Laeufe(x, grundlinie, stil, [new FontRun(schrift, text)]);
                   return;
             }
-            Lauf(text, x, grundlinie, stil, null, stil.Font, TextSatz.Breite(stil, text));
+            Lauf(text, x, grundlinie, stil, null, stil.Font, TextSatz.Breite(stil, text, null));
       }
 
       private void Laeufe(double x, double grundlinie, TextStyle stil, IReadOnlyList<FontRun> laeufe)

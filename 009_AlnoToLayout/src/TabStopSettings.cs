@@ -28,7 +28,7 @@ namespace AlnoTo.Layout {
     /// </remarks>
     public sealed record TabStopSettings(
         IReadOnlyList<TabStop>? Stops = null,
-        double DefaultInterval = DefaultIntervalPoints)
+        double DefaultInterval = TabStopSettings.DefaultIntervalPoints)
     {
         /// <summary>
         /// Default tab interval in points, used when
@@ -47,7 +47,7 @@ namespace AlnoTo.Layout {
         /// Filled on the first read of SortedStops; Equals and GetHashCode leave it out, so a
         /// filled and an unfilled copy still compare equal.
         /// </summary>
-        private readonly IReadOnlyList<TabStop>? _sortedStops;
+        private IReadOnlyList<TabStop>? _sortedStops;
 
         /// <summary>
         /// Copies only Stops and DefaultInterval, never the sorted cache, so a with-expression that

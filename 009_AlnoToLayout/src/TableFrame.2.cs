@@ -1734,7 +1734,7 @@ public sealed class TableFrame : LayoutObject
         {
             // No-repeat, or tiling that cannot be done, falls back to one image placed by fit and
             // anchor.
-            if (fill.Repeat == BackgroundRepeat.NoRepeat || !TryTileImage(canvas, image, fill.Repeat, x, bottom, width, height))
+            if (fill.Repeat == BackgroundRepeat.None || !TryTileImage(canvas, image, fill.Repeat, x, bottom, width, height))
             {
                 canvas.DrawImageInFrame(image, x, bottom, width, height, fill.Fit, fill.Anchor);
             }

@@ -377,7 +377,7 @@ public sealed class TextFrame : LayoutObject
     /// Free horizontal lanes for a row band of the text area, minus every
     /// obstacle. Null (no provider) when no obstacles are stamped, when an
     /// input is not finite, or when <see cref="Sizing"/> is
-    /// <see cref="TextSizing.Fit"/>. Obstacle coordinates are translated by
+    /// <see cref="SizingMode.AutoSize"/>. Obstacle coordinates are translated by
     /// <paramref name="offsetX"/>/<paramref name="offsetY"/> into the area's.
     /// </summary>
     private TextLineBandProvider? MakeRowProvider(
@@ -392,7 +392,7 @@ public sealed class TextFrame : LayoutObject
             return null;
         }
         // Fit mode ignores obstacles and lays the text at full width.
-        if (Sizing == TextSizing.Fit)
+        if (Sizing == SizingMode.AutoSize)
         {
             return null;
         }
@@ -625,7 +625,7 @@ public sealed class TextFrame : LayoutObject
 
         // In Fit mode _fixedHeight includes the insets and _renderedHeight excludes them, so Draw
         // finds no spare height to align into.
-        if (Sizing == TextSizing.Fit)
+        if (Sizing == SizingMode.AutoSize)
         {
             // Shrink-to-fit: report the content height and never overflow.
             _fixedHeight = size.Height;
@@ -691,7 +691,7 @@ public sealed class TextFrame : LayoutObject
             ? HeightCap - block.Pieces[^1].Baseline + pad.Top // last line's baseline, measured from the top INSET of the box
             : null;
 
-        if (Sizing == TextSizing.Fit)
+        if (Sizing == SizingMode.AutoSize)
         {
             // Shrink-to-fit: report the content height and never overflow.
             _fixedHeight = size.Height;

@@ -55,7 +55,7 @@ public static class TextSatz
 
     public static (string Text, TextStyle Style) ApplyCasing(string text, TextStyle style)
     {
-        if (style.Casing == TextCase.AsIs) return (text, style);
+        if (style.Casing == TextCase.None) return (text, style);
         // Invariant upper-casing keeps the result the same under every current culture.
         string output = text.ToUpperInvariant();
         if (style.Casing == TextCase.SmallCaps)

@@ -98,7 +98,7 @@ public sealed class BarcodeCaption
 
         return new BarcodeCaption(symbol.Text)
         {
-            Segments = symbol.Caption, Placement = overlap ? BarcodeCaptionPlacement.Top : BarcodeCaptionPlacement.Bottom
+            Segments = symbol.Caption, Placement = overlap ? BarcodeCaptionPlacement.Above : BarcodeCaptionPlacement.Below
         };
     }
 }

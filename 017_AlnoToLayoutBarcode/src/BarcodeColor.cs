@@ -22,7 +22,7 @@ public sealed class BarcodeColor
 
     private readonly Farbraum? _space;
 
-    private BarcodeColor(IReadOnlyList<double> components, Farbraum? space, double alpha = 1.0)
+    private BarcodeColor(IReadOnlyList<double> components, Farbraum? space = null, double alpha = 1.0)
     {
         _components = components;
         _space = space;

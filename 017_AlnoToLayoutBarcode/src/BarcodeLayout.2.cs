@@ -71,7 +71,7 @@ public readonly record struct BarcodeLayout(
         {
             moduleSize = UnitConverter.Convert(
                 Require(options.ModuleSize!.Value, nameof(options.ModuleSize)),
-                options.Unit, LengthUnit.Point);
+                options.Unit, LengthUnit.Points);
         }
         else
         {
@@ -79,7 +79,7 @@ public readonly record struct BarcodeLayout(
             // kommt zur Zeichnung hinzu.
             var target = UnitConverter.Convert(
                 Require(options.TargetSize!.Value, nameof(options.TargetSize)),
-                options.Unit, LengthUnit.Point);
+                options.Unit, LengthUnit.Points);
             // The target spans only the modules across, never the quiet zone. For example, a
             // target of 100 pt over a 25-module symbol gives 4 pt per module.
             moduleSize = target / symbol.Width;

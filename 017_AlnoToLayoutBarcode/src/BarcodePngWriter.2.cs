@@ -124,7 +124,7 @@ public static class BarcodePngWriter
             // Negative gaps clamp to 0; 2 pt at 300 dpi rounds from 8.33 to 8 pixels.
             var gapPixels = Math.Max(0, (int)Math.Round(caption.Gap / 72 * dpi));
             var (textWidth, textHeight, coverage) =
-                BarcodeHriFont.Rasterize(text, emPixels);
+                DotMatrix.DotMatrixFont.RasterizeText(text, emPixels);
             // A strip is at least one pixel taller than its gap, even if the text rasterizes to
             // nothing.
             var stripHeight = gapPixels + Math.Max(1, textHeight);

@@ -12,7 +12,7 @@ namespace AlnoTo.Layout.Barcode;
 public sealed class BarcodeRenderOptions
 {
     /// <summary>Length unit in which <see cref="ModuleSize"/> and <see cref="TargetSize"/> are expressed.</summary>
-    public LengthUnit Unit { get; set; } = LengthUnit.Millimeter;
+    public LengthUnit Unit { get; set; } = LengthUnit.Millimeters;
 
     /// <summary>Width of one module in <see cref="Unit"/>, or <c>null</c>.</summary>
     public double? ModuleSize { get; set; }
@@ -53,7 +53,7 @@ public sealed class BarcodeRenderOptions
     /// <summary>Builds the render options for a Swiss QR bill.</summary>
     public static BarcodeRenderOptions SwissQrBill() => new()
     {
-        Unit = LengthUnit.Millimeter,
+        Unit = LengthUnit.Millimeters,
         TargetSize = 46,
         SwissCross = true,
         IncludeQuietZone = true,

@@ -372,16 +372,16 @@ public static class BarcodeZeichner
                 {
                     continue;
                 }
-                var breiteTeil = Standard14Fonts.Measure(caption.Font, teil.Text, caption.FontSize);
+                var breiteTeil = Standard14Fonts.Measure(caption.Font ?? default, teil.Text, caption.FontSize);
                 // CenterModule counts modules from the symbol's left edge. Quiet zone 10, module
                 // 0.5 and CenterModule 7 give cx = px + 13.5.
                 var cx = symbolLeft + teil.CenterModule * layout.ModuleSize;
-                flaeche.DrawText(teil.Text, cx - breiteTeil / 2, y, caption.Font, caption.FontSize, couleur.Components);
+                flaeche.DrawText(teil.Text, cx - breiteTeil / 2, y, caption.Font ?? default, caption.FontSize, couleur.Components);
             }
 
             return;
         }
-        var breite = Standard14Fonts.Measure(caption.Font, caption.Text, caption.FontSize);
+        var breite = Standard14Fonts.Measure(caption.Font ?? default, caption.Text, caption.FontSize);
         var baselineY = caption.Placement == BarcodeCaptionPlacement.Above
             ? py + ph + caption.Gap
             : py - caption.Gap - caption.FontSize;
@@ -390,7 +390,7 @@ public static class BarcodeZeichner
             caption.Text,
             px + (pw - breite) / 2,
             baselineY,
-            caption.Font,
+            caption.Font ?? default,
             caption.FontSize,
             couleur.Components);
     }

@@ -91,7 +91,7 @@ public sealed class Invoice
                 "Line totals need to be aggregated upstream. Failing entries: " + string.Join(", ", entryFailures) +
                 ".", null);
 
-        if (PaymentTerms.Count > 0 && PaymentTerms.All(t => t.DiscountPercent != 0))
+        if (PaymentTerms.Count > 0 && PaymentTerms.All(t => t.DiscountPercent == 0))
             report.AddIssue("swico.terms.discount", InvoiceIssueSeverity.Info,
                 "All payment terms have 0% conditional discount; the discount block (DBR) is optional anyway.", null);
         return report;

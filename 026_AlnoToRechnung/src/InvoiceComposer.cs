@@ -66,7 +66,7 @@ public static class InvoiceComposer
 	{
 		if (options.Logo is { } logo)
 		{
-			document.Image(logo, options.LogoWidth, options.LogoHeight, ImageFit.Fit);
+			document.Image(logo, options.LogoWidth, options.LogoHeight, ImageFit.Contain);
 		}
 		if (invoice.Seller is not { } seller)
 		{

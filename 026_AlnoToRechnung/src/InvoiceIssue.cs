@@ -1,15 +1,5 @@
 namespace AlnoTo.Rechnung;
 
-/// <summary>How serious an <see cref="InvoiceIssue"/> is.</summary>
-public enum InvoiceIssueSeverity
-{
- /// <summary>
- /// Only Error makes IsUsable false; a Warning is listed but leaves the invoice usable.
- /// </summary>
- Warning,
- Error,
-}
-
 /// <summary>
 /// One problem found while validating an invoice. <see cref="Code"/> is a machine identifier
 /// so callers can switch on it; <see cref="Message"/> is the human wording.

@@ -32,6 +32,18 @@ public static class SwicoBillingInformation
     /// <summary>Maximum length of the codeline (Swico: max. 140 characters).</summary>
     public const int MaxLength = 140;
 
+    /// <summary>Tag of the invoice number.</summary>
+    public const string KeyNumber = "10";
+
+    /// <summary>Tag of the invoice date.</summary>
+    public const string KeyDate = "11";
+
+    /// <summary>Tag of the customer reference.</summary>
+    public const string KeyCust = "20";
+
+    /// <summary>Tag of the biller's UID.</summary>
+    public const string KeyUidb = "30";
+
     /// <summary>
     /// Builds the codeline from the invoice and its computed totals.
     /// </summary>

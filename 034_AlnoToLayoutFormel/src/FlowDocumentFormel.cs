@@ -17,7 +17,7 @@ namespace AlnoTo.Layout.Formel
         /// <paramref name="latex"/> is the source as typed; it also serves as the frame's alternative
         /// text. When the context records text positions, the frame is keyed by its block index.
         /// </remarks>
-        public static FlowDocument Formula(this FlowDocument doc, string latex, FormulaOptions options, TextAlignment alignment = TextAlignment.Start)
+        public static FlowDocument Formula(this FlowDocument doc, string latex, FormulaOptions options, TextAlignment alignment = TextAlignment.Left)
         {
             // Both are checked here, before the callback is built, so a null source or null
             // options fails at this call and not later inside the callback.

@@ -1,6 +1,3 @@
-using AlnoTo.Layout.AutoSchritt;
-using AlnoTo.Layout.Schrift;
-
 namespace AlnoTo.Layout.Formel;
 
 public interface IFormelFlaeche

@@ -74,7 +74,7 @@ public static class FormelZeichnung {
 
             flaeche.MoveTo(x + contour.Start.X * size, y + contour.Start.Y * size);
             foreach (var segment in contour.Segments) {
-                if (segment.Kind is AlnoTo.Fonts.GlyphSegmentKind.CubicTo) {
+                if (segment.Kind is AlnoTo.Fonts.GlyphSegmentKind.Cubic) {
                     flaeche.CurveTo(
                         x + segment.Control1.X * size,
                         y + segment.Control1.Y * size,

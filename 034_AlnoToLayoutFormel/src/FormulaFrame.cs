@@ -17,7 +17,7 @@ public sealed class FormulaFrame : LayoutObject, IFormelRahmen
         // The formula is composed once here; Clone and the overflow rest compose it again from the
         // same LaTeX and options.
         _formula = MathFormula.Compose(latex, options);
-        Sizing = SizingMode.Natural;
+        Sizing = SizingMode.AutoSize;
     }
 
     public MathFormula Formula => _formula;
@@ -49,7 +49,7 @@ public sealed class FormulaFrame : LayoutObject, IFormelRahmen
 
         // In natural sizing a set FrameSize width replaces the formula width, but the height is
         // always the formula's total height.
-        if (Sizing == SizingMode.Natural)
+        if (Sizing == SizingMode.AutoSize)
         {
             var usedWidth = FrameSize.Width > 0 ? FrameSize.Width : natural.Width;
             var usedNatural = new Size(usedWidth, natural.Height);
@@ -57,8 +57,8 @@ public sealed class FormulaFrame : LayoutObject, IFormelRahmen
         }
 
         // The epsilon lets a frame that matches the available space up to rounding still fit.
-        if (FrameSize.Width <= available.Width + LayoutMath.Epsilon
-            && FrameSize.Height <= available.Height + LayoutMath.Epsilon)
+        if (FrameSize.Width <= available.Width + FitTolerance
+            && FrameSize.Height <= available.Height + FitTolerance)
         {
             return new LayoutResult(FrameSize, FrameSize);
         }

@@ -396,7 +396,7 @@ public static class LatexMathParser
             if (rows.Count == 0)
                 return null;
             var alignment = MathSymbols.AlignedEnvironments.Contains(name)
-                ? MatrixAlignment.RightLeft
+                ? MatrixAlignment.Aligned
                 : MatrixAlignment.Center;
             var content = new MathList();
             content.Add(new MathAtom(MathAtomType.Inner, new MatrixNucleus(rows, alignment)));

@@ -103,7 +103,7 @@ public static class MathTypesetter
     // Regel 5: Vorgaenger, nach dem ein Binaeratom als Ordinaeratom wirkt.
     private static bool IsPrecedingRuleContext(MathAtomType type) => type switch
     {
-        MathAtomType.Operator or MathAtomType.Binary or MathAtomType.Relation or MathAtomType.Opening
+        MathAtomType.Operator or MathAtomType.Binary or MathAtomType.Relation or MathAtomType.Open
             or MathAtomType.Punctuation => true,
         _ => false
     };
@@ -111,7 +111,7 @@ public static class MathTypesetter
     // Regel 6: Nachfolger, vor dem ein Binaeratom als Ordinaeratom wirkt.
     private static bool IsFollowingRuleContext(MathAtomType type) => type switch
     {
-        MathAtomType.Relation or MathAtomType.Closing or MathAtomType.Punctuation => true,
+        MathAtomType.Relation or MathAtomType.Close or MathAtomType.Punctuation => true,
         _ => false
     };
 

@@ -65,7 +65,7 @@ namespace Helpers
                 // In the inclusive branch VAT is the difference, so net plus VAT equals gross
                 // exactly. Example: 100.00 at 8.1% gives VAT 8.10 and gross 108.10; inclusive
                 // 108.10 gives net 100.00 and VAT 8.10.
-                if (invoice.VatMode == AlnoTo.Rechnung.VatMode.ExcludingVat)
+                if (invoice.VatMode == AlnoTo.Rechnung.VatMode.Exclusive)
                 {
                     net = taxable; // base
                     vat = RoundAmount(net * rate / 100m); // VAT

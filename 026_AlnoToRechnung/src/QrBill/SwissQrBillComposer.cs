@@ -119,7 +119,7 @@ internal sealed class SwissQrBillComposer
         // baseline derived from the 82 mm section top.
         _lines.Add(new SwissQrBillTextLine(
             Label(SwissQrBillLabel.AcceptancePoint), 57, FromTop(BaselineOf(82, heading)),
-            heading, Bold: true, VerticalCenter: true));
+            heading, IsBold: true, IsRightAligned: true));
     }
 
     // ------------------------------------------------------------------
@@ -256,7 +256,7 @@ internal sealed class SwissQrBillComposer
             }
 
             _lines.Add(new SwissQrBillTextLine(
-                line, left, FromTop(baseline), size, Bold: false, VerticalCenter: false));
+                line, left, FromTop(baseline), size, IsBold: false, IsRightAligned: false));
             cursor += spacing;
         }
     }
@@ -278,22 +278,22 @@ internal sealed class SwissQrBillComposer
 
         _lines.Add(new SwissQrBillTextLine(
             Label(SwissQrBillLabel.Currency), left, FromTop(labelBaseline),
-            heading, Bold: true, VerticalCenter: false));
+            heading, IsBold: true, IsRightAligned: false));
         // The amount column starts 12 mm to the right of the currency column.
         _lines.Add(new SwissQrBillTextLine(
             Label(SwissQrBillLabel.Amount), left + 12, FromTop(labelBaseline),
-            heading, Bold: true, VerticalCenter: false));
+            heading, IsBold: true, IsRightAligned: false));
 
         // The currency is always printed; only the amount can be left for the debtor to fill in.
         _lines.Add(new SwissQrBillTextLine(
             _bill.Currency, left, FromTop(valueBaseline), value,
-            Bold: false, VerticalCenter: false));
+            IsBold: false, IsRightAligned: false));
 
         if (_bill.Amount is { } amount)
         {
             _lines.Add(new SwissQrBillTextLine(
                 SwissQrBillFormatting.FormatAmount(amount), left + 12, FromTop(valueBaseline),
-                value, Bold: false, VerticalCenter: false));
+                value, IsBold: false, IsRightAligned: false));
             return;
         }
 
@@ -338,7 +338,7 @@ internal sealed class SwissQrBillComposer
         // Both titles take their baseline from a 5 mm top edge; only x differs.
         _lines.Add(new SwissQrBillTextLine(
             Label(label), left, FromTop(BaselineOf(5, SwissQrBillMetrics.TitleFontSize)),
-            SwissQrBillMetrics.TitleFontSize, Bold: true, VerticalCenter: false));
+            SwissQrBillMetrics.TitleFontSize, IsBold: true, IsRightAligned: false));
     }
 
     /// <param name="spacing">
@@ -373,7 +373,7 @@ internal sealed class SwissQrBillComposer
 
         _lines.Add(new SwissQrBillTextLine(
             headingText, left, FromTop(headingBaseline), headingSize,
-            Bold: true, VerticalCenter: false));
+            IsBold: true, IsRightAligned: false));
 
         var valueBaseline = headingBaseline;
         foreach (var value in values)
@@ -388,7 +388,7 @@ internal sealed class SwissQrBillComposer
             }
 
             _lines.Add(new SwissQrBillTextLine(
-                value, left, FromTop(valueBaseline), valueSize, Bold: false, VerticalCenter: false));
+                value, left, FromTop(valueBaseline), valueSize, IsBold: false, IsRightAligned: false));
         }
 
         // With an empty value list this is the heading baseline.
@@ -413,7 +413,7 @@ internal sealed class SwissQrBillComposer
         var headingBaseline = BaselineOf(cursor, headingSize);
         _lines.Add(new SwissQrBillTextLine(
             headingText, left, FromTop(headingBaseline), headingSize,
-            Bold: true, VerticalCenter: false));
+            IsBold: true, IsRightAligned: false));
 
         // The field starts half the heading size below the heading baseline, for example 8 pt ≈
         // 1.41 mm.

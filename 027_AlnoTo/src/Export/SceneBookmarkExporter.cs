@@ -82,7 +82,7 @@ internal sealed class SceneBookmarkExporter
     /// </summary>
     internal bool WriteResources(IDictionary<string, byte[]> quelle)
     {
-        foreach ((string name, byte[] daten) in GetObjectIds().Files())
+        foreach ((string name, byte[] daten) in GetObjectIds().Files)
         {
             quelle[name] = daten;
         }
@@ -101,7 +101,7 @@ internal sealed class SceneBookmarkExporter
         // A warning counted once shows only its text. One counted 3 times becomes "text [3×]", in
         // ordinal order of the text.
         eb.AddRange(GetWarningCounts().Select(k => k.Value == 1 ? k.Key : $"{k.Key} [{k.Value}×]"));
-        return new ReadOnlyListWrapper<string>(eb);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<string>(eb);
     }
 
     private static void WriteBookmarks(StringBuilder quelle, IReadOnlyList<SzenenLesezeichen> werte,

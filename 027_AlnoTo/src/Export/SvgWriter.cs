@@ -455,13 +455,13 @@ namespace Export
             {
                 switch (schritt.Art)
                 {
-                    case PfadSchrittArt.BewegungZu:
+                    case PfadSchrittArt.MoveTo:
                         z.Append('M').Append(Punkt(schritt.X3, schritt.Y3));
                         break;
-                    case PfadSchrittArt.LinieZu:
+                    case PfadSchrittArt.LineTo:
                         z.Append('L').Append(Punkt(schritt.X3, schritt.Y3));
                         break;
-                    case PfadSchrittArt.KurveZu:
+                    case PfadSchrittArt.CurveTo:
                         z.Append('C').Append(Punkt(schritt.X1, schritt.Y1)).Append(' ').Append(Punkt(schritt.X2, schritt.Y2)).Append(' ').Append(Punkt(schritt.X3, schritt.Y3));
                         break;
                     // Every step kind other than move, line and curve closes the subpath.
@@ -588,7 +588,7 @@ namespace Export
             // position, so stops at 0.25 and 1 become 0 and 0.75.
             var ie = !mh ? f.Halte.ToList() : Enumerable.Reverse(f.Halte).Select(punkt =>
             {
-                punkt.Position = 1 - punkt.Position;
+                punkt = punkt with { Position = 1 - punkt.Position };
                 return punkt;
             }).ToList();
             // When the start is not extended, an extra leading stop is written, except for radial
@@ -732,13 +732,13 @@ namespace Export
 
             switch (f.Darstellung)
             {
-                case TextRenderMode.Outline:
+                case TextRenderMode.Stroke:
                     _ausgabe.Append(StringTable.GetString311()).Append(ma).Append('"');
                     break;
-                case TextRenderMode.FillThenStroke:
+                case TextRenderMode.FillStroke:
                     _ausgabe.Append(StringTable.GetString270()).Append(ma).Append(StringTable.GetString304()).Append(ma).Append('"');
                     break;
-                case TextRenderMode.ClipAndFill:
+                case TextRenderMode.Invisible:
                     _ausgabe.Append(StringTable.GetString270()).Append(ma).Append(StringTable.GetString312());
                     break;
                 default:

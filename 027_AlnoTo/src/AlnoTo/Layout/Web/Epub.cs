@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Text;
-using AlnoTo.Imaging.Fallback;
 
 namespace AlnoTo.Layout.Web;
 
@@ -100,13 +99,13 @@ internal sealed class SchriftAblage
                 var untersatz = Fonts.TrueTypeSubsetter.Subset(eintrag.Programm, eintrag.Glyphen);
                 try
                 {
-                    daten = Fonts.FontConverter.Convert(untersatz, Fonts.FontFormat.WebOpenTypeFontStore, 0.5);
+                    daten = Fonts.FontConverter.Convert(untersatz, Fonts.FontFormat.Woff2, 0.5);
                     dateiendung = "woff2";
                 }
                 catch (NotSupportedException)
                 {
                     // Ohne WOFF2 liegt die Schrift als WOFF bei.
-                    daten = Fonts.FontConverter.Convert(untersatz, Fonts.FontFormat.WebOpenFont, 0.5);
+                    daten = Fonts.FontConverter.Convert(untersatz, Fonts.FontFormat.Woff, 0.5);
                     dateiendung = "woff";
                 }
             }
@@ -166,7 +165,7 @@ internal sealed class SeitenSatz
         Nummeriere(Lesezeichen);
     }
 
-    internal BildAblage Bilder { get; } = new();
+    internal Export.ImageAssetCache Bilder { get; } = new();
 
     internal SchriftAblage Schriften { get; } = new();
 
@@ -205,7 +204,7 @@ internal sealed class SeitenSatz
 
     internal bool Abschliessen(IDictionary<string, byte[]> dateien)
     {
-        foreach (var datei in Bilder.Dateien) dateien[datei.Key] = datei.Value;
+        foreach (var datei in Bilder.Files) dateien[datei.Key] = datei.Value;
         Ziele.Abschliessen(Funde);
         return Schriften.Abschliessen(dateien, Funde);
     }

@@ -17,7 +17,7 @@ internal sealed class SvgSeite
     private readonly Dictionary<AnzeigeMaske, string> _masken = new(ReferenceEqualityComparer.Instance);
     private readonly double _hoehe;
     private readonly int _nummer;
-    private readonly BildAblage _bilder;
+    private readonly Export.ImageAssetCache _bilder;
     private readonly SchriftAblage _schriften;
     private readonly IDictionary<string, int> _funde;
     private int _schnitt;
@@ -25,7 +25,7 @@ internal sealed class SvgSeite
     private int _muster;
     private double _breite;
 
-    private SvgSeite(double hoehe, int nummer, BildAblage bilder, SchriftAblage schriften, IDictionary<string, int> funde)
+    private SvgSeite(double hoehe, int nummer, Export.ImageAssetCache bilder, SchriftAblage schriften, IDictionary<string, int> funde)
     { _hoehe = hoehe; _nummer = nummer; _bilder = bilder; _schriften = schriften; _funde = funde; }
 
     /// <summary>Schreibt den Inhalt und die anklickbaren Verweise einer Seite.</summary>
@@ -91,7 +91,7 @@ internal sealed class SvgSeite
                 case AnzeigeBeschneidung b: _schnitte[b.Folge] = NaechsterSchnitt(); break;
                 case AnzeigeBild b: BildAblegen(b); break;
                 // Only Datei is used for SVG images; their box comes from the element itself.
-                case AnzeigeSvg s: _bildLagen[s.Folge] = (_bilder.AblegenSvg(s.Bytes), 0, 0, 0, 0, null); break;
+                case AnzeigeSvg s: _bildLagen[s.Folge] = (_bilder.StoreBytes(s.Bytes), 0, 0, 0, 0, null); break;
                 case AnzeigeText { Schrift: { } schrift } text: _familien[text.Folge] = _schriften.Familie(schrift, text.Text); break;
             }
     }
@@ -123,7 +123,7 @@ internal sealed class SvgSeite
     {
         // A non-null result is counted as a finding, and the image gets no entry in _bildLagen, so
         // the AnzeigeBild case in Schreibe draws nothing for it.
-        string? doppelt = _bilder.Ablegen(bild.Bytes, out string? belegt, out int pixelBreite, out int pixelHoehe);
+        string? doppelt = _bilder.ImportRaster(bild.Bytes, out string? belegt, out int pixelBreite, out int pixelHoehe);
         if (doppelt is not null)
         {
             Fund(doppelt);
@@ -291,9 +291,9 @@ internal sealed class SvgSeite
         foreach (PfadSchritt schritt in schritte)
             switch (schritt.Art)
             {
-                case PfadSchrittArt.Bewegung: weg.Append('M').Append(Punkt(schritt.X3, schritt.Y3)); break;
-                case PfadSchrittArt.Strich: weg.Append('L').Append(Punkt(schritt.X3, schritt.Y3)); break;
-                case PfadSchrittArt.Kurve: weg.Append('C').Append(Punkt(schritt.X1, schritt.Y1)).Append(' ').Append(Punkt(schritt.X2, schritt.Y2)).Append(' ').Append(Punkt(schritt.X3, schritt.Y3)); break;
+                case PfadSchrittArt.MoveTo: weg.Append('M').Append(Punkt(schritt.X3, schritt.Y3)); break;
+                case PfadSchrittArt.LineTo: weg.Append('L').Append(Punkt(schritt.X3, schritt.Y3)); break;
+                case PfadSchrittArt.CurveTo: weg.Append('C').Append(Punkt(schritt.X1, schritt.Y1)).Append(' ').Append(Punkt(schritt.X2, schritt.Y2)).Append(' ').Append(Punkt(schritt.X3, schritt.Y3)); break;
                 // Any other step kind closes the subpath.
                 default: weg.Append('Z'); break;
             }
@@ -306,10 +306,10 @@ internal sealed class SvgSeite
         string element = form.Art switch
         {
             AnzeigeFormArt.Rechteck => "<rect" + Rechteck(werte[0], werte[1], werte[2], werte[3]),
-            AnzeigeFormArt.Bogen => "<ellipse cx=\"" + Svg.Zahl(werte[0] + werte[2] / 2)
+            AnzeigeFormArt.Ellipse => "<ellipse cx=\"" + Svg.Zahl(werte[0] + werte[2] / 2)
                 + "\" cy=\"" + Svg.Zahl(_hoehe - werte[1] - werte[3] / 2)
                 + "\" rx=\"" + Svg.Zahl(Math.Abs(werte[2]) / 2) + "\" ry=\"" + Svg.Zahl(Math.Abs(werte[3]) / 2) + '"',
-            AnzeigeFormArt.Strecke => "<line x1=\"" + Svg.Zahl(werte[0]) + "\" y1=\"" + Svg.Zahl(_hoehe - werte[1]) + "\" x2=\"" + Svg.Zahl(werte[2]) + "\" y2=\"" + Svg.Zahl(_hoehe - werte[3]) + '"',
+            AnzeigeFormArt.Linie => "<line x1=\"" + Svg.Zahl(werte[0]) + "\" y1=\"" + Svg.Zahl(_hoehe - werte[1]) + "\" x2=\"" + Svg.Zahl(werte[2]) + "\" y2=\"" + Svg.Zahl(_hoehe - werte[3]) + '"',
             _ => Pfad(form.Pfad) + (form.GeradeUngerade ? " fill-rule=\"evenodd\"" : string.Empty),
         };
         AnzeigeStil stil = form.Stil;
@@ -339,10 +339,10 @@ internal sealed class SvgSeite
                 if (stil.StrichPhase != 0) _ziel.Append(" stroke-dashoffset=\"").Append(Svg.Zahl(stil.StrichPhase)).Append('"');
             }
             // Butt caps and miter joins are SVG defaults and are not written.
-            if (stil.Linienende != LineCap.Stumpf)
-                _ziel.Append(" stroke-linecap=\"").Append(stil.Linienende == LineCap.Rund ? "round" : "square").Append('"');
-            if (stil.Linienstoss != LineJoin.Spitz)
-                _ziel.Append(" stroke-linejoin=\"").Append(stil.Linienstoss == LineJoin.Rund ? "round" : "bevel").Append('"');
+            if (stil.Linienende != LineCap.Butt)
+                _ziel.Append(" stroke-linecap=\"").Append(stil.Linienende == LineCap.Round ? "round" : "square").Append('"');
+            if (stil.Linienstoss != LineJoin.Miter)
+                _ziel.Append(" stroke-linejoin=\"").Append(stil.Linienstoss == LineJoin.Round ? "round" : "bevel").Append('"');
         }
         _ziel.Append(Gemeinsam(stil)).Append("/>\n");
     }
@@ -468,13 +468,13 @@ internal sealed class SvgSeite
         if (f.schraeg) _ziel.Append(" font-style=\"italic\"");
         switch (text.Darstellung)
         {
-            case TextRenderMode.Umriss:
+            case TextRenderMode.Stroke:
                 _ziel.Append(" fill=\"none\" stroke=\"").Append(farbe).Append('"');
                 break;
-            case TextRenderMode.FuellenMitRand:
+            case TextRenderMode.FillStroke:
                 _ziel.Append(" fill=\"").Append(farbe).Append("\" stroke=\"").Append(farbe).Append('"');
                 break;
-            case TextRenderMode.UnsichtbarBleibend:
+            case TextRenderMode.Invisible:
                 // The text stays in the document but is painted fully transparent.
                 _ziel.Append(" fill=\"").Append(farbe).Append("\" fill-opacity=\"0\"");
                 break;
