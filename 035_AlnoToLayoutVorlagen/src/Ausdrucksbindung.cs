@@ -4,6 +4,8 @@ using System.Globalization;
 using AlnoTo.Formeln;
 
 namespace AlnoTo.Layout.Vorlagen;
+using Formel = AlnoTo.Formeln.Formel;
+using Resources = global::Resources;
 
 /// <summary>
 /// Ein Formelausdruck in einem Beschriftungstext: <c>=Kopf/Nr*Betrag</c>, optional mit Format und

@@ -10,7 +10,7 @@ public sealed class BildFeld : LayoutObject
     private readonly DatenPfad pfad;
     private readonly ImageFit einpassung;
 
-    public BildFeld(DatenPfad pfad, ImageFit einpassung = ImageFit.Meet)
+    public BildFeld(DatenPfad pfad, ImageFit einpassung = ImageFit.Contain)
     {
         this.pfad = pfad ?? throw new ArgumentNullException(nameof(pfad));
         this.einpassung = einpassung;

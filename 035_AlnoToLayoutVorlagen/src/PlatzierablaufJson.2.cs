@@ -460,13 +460,13 @@ public static class PlatzierablaufJson
         string? ausrichtung = Text(e, "ausrichtung", ort);
 
         // Null means the step sets no style of its own. Once any of the three keys is set, the
-        // style starts from TextStyle.Default, not from a style the step might have.
+        // style starts from a default TextStyle, not from a style the step might have.
         if (groesse is null && schrift is null && ausrichtung is null)
         {
             return null;
         }
 
-        var stil = TextStyle.Default;
+        var stil = new TextStyle();
 
         if (groesse is not null)
         {

@@ -3,7 +3,7 @@ namespace AlnoTo.Layout.Vorlagen
 	/// <summary>
 	/// Regel fuer den Umgang mit ueberlaufendem Text.
 	/// </summary>
-	public abstract record UeberlaufRegel
+	public abstract partial record UeberlaufRegel
 	{
 		/// <summary>
 		/// Cases are internal, so other assemblies see only the base type; records compare by

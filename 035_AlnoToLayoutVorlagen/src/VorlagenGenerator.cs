@@ -271,7 +271,7 @@ public static class VorlagenGenerator
                 Y = schritt.Y,
                 FrameSize = new Size(schritt.Breite, schritt.Hoehe),
                 // Ohne angegebene Höhe wächst das Feld mit seinem Text.
-                Sizing = schritt.Hoehe > 0 ? SizingMode.Fixed : SizingMode.Auto,
+                Sizing = schritt.Hoehe > 0 ? SizingMode.Fixed : SizingMode.AutoSize,
             };
             PruefeAbbildlage([f], "Feld " + schritt.Text);
             cursor.Add(f);
@@ -295,7 +295,7 @@ public static class VorlagenGenerator
                 var quelle = BarcodeSource.Create(schritt.Symbologie, text);
                 var optionen = new BarcodeRenderOptions
                 {
-                    Unit = LengthUnit.Point,
+                    Unit = LengthUnit.Points,
                     ModuleSize = schritt.Modul,
                     Caption = schritt.Klarschrift
                         ? BarcodeSourceCaption.CreateCaption(quelle)
@@ -410,7 +410,7 @@ public static class VorlagenGenerator
             foreach (var objekt in objekte)
             {
                 // Bei automatischer Größe ist die Höhe noch offen und bleibt ungeprüft.
-                var hoehe = objekt.Sizing == SizingMode.Auto ? 0d : objekt.FrameSize.Height;
+                var hoehe = objekt.Sizing == SizingMode.AutoSize ? 0d : objekt.FrameSize.Height;
                 if (objekt.X >= -Toleranz && objekt.Y >= -Toleranz
                     && objekt.X + objekt.FrameSize.Width <= seite.WidthPoints + Toleranz
                     && objekt.Y + hoehe <= seite.HeightPoints + Toleranz)

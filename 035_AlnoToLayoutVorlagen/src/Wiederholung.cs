@@ -703,7 +703,7 @@ public sealed class Wiederholung
                         aktuelleSeite = dokument.AddPage(startSeite.Size);
                         // Without a value from the rule, the new page uses the master page of the
                         // start page.
-                        aktuelleSeite.MasterPageName = c.GetValue() ?? startSeite.MasterPageName;
+                        aktuelleSeite.MasterPageName = c.Value ?? startSeite.MasterPageName;
                         seiten.Add(aktuelleSeite);
                         spaltenIndex = 0;
                         StartColumn();
@@ -739,15 +739,15 @@ public sealed class Wiederholung
         private void PlaceNotice(UeberlaufRegel.StyledTextRule Eintrag)
         {
             // An empty notice places nothing, but the round still stops.
-            if (Eintrag.GetValue().Length == 0)
+            if (Eintrag.Value.Length == 0)
             {
                 return;
             }
-            var Hinweis = new TextFrame(Eintrag.GetValue(), Eintrag.Style ?? new TextStyle(
+            var Hinweis = new TextFrame(Eintrag.Value, Eintrag.Style ?? new TextStyle(
                 default(StandardFont), 12, null, default(TextAlignment), 0, 0, null, null))
             {
                 FrameSize = new Size(AktuelleSpalte.Breite, 0),
-                Sizing = SizingMode.Auto,
+                Sizing = SizingMode.AutoSize,
             };
             LayoutBlock Platziert = Measure(new SingleItemList<LayoutObject>(Hinweis));
             double Luft = spaltenAnfang ? 0 : wiederholung.Abstand;
@@ -760,7 +760,7 @@ public sealed class Wiederholung
             else
             {
                 funde.Add(new VorlagenFund(VorlagenFundSchwere.Warnung, wiederholung.Element.Name + " für " + wiederholung.Pfad.Text,
-                    "Der Hinweis zu " + Eintrag.GetValue() + " passt nicht auf die Seite."));
+                    "Der Hinweis zu " + Eintrag.Value + " passt nicht auf die Seite."));
             }
         }
 
@@ -779,7 +779,7 @@ public sealed class Wiederholung
             {
                 // A width of zero or less means the column width.
                 double Breite = Rahmen2.FrameSize.Width > 0 ? Rahmen2.FrameSize.Width : AktuelleSpalte.Breite;
-                if (Rahmen2.Sizing == SizingMode.Auto)
+                if (Rahmen2.Sizing == SizingMode.AutoSize)
                 {
                     // The large height lets Auto frames report their natural height uncut. Fixed
                     // sizing then keeps that height for later layout.
