@@ -65,5 +65,5 @@ public sealed record KdocListItem( string Text, TextStyle Style)
     /// Items are at level 0 unless an initializer sets another.
     /// </summary>
     public int Level { get; init; }
-    public List<KdocRun>? Runs { get; init; }
+    public List<KdocRun>? Runs { get; set; }
 }

@@ -214,7 +214,7 @@ public static class KdocConverter
 			// still saved below.
 			if (floatingCount > 0)
 			{
-				report.Error(KdocFormat.DocumentPart, "FlowRegion " + regionIndex.ToString(CultureInfo.InvariantCulture) + "/", "Schwebende Objekte in Tabellenregionen werden nicht mehr unterstützt — in den universellen Layout-Fluss aufgegangen (im Programm gesetzt ohne expliziten Listenplatz). Beim Speichern gehen sie verloren.");
+				report.Error(KdocFormat.DocumentPartName, "FlowRegion " + regionIndex.ToString(CultureInfo.InvariantCulture) + "/", "Schwebende Objekte in Tabellenregionen werden nicht mehr unterstützt — in den universellen Layout-Fluss aufgegangen (im Programm gesetzt ohne expliziten Listenplatz). Beim Speichern gehen sie verloren.");
 			}
 
 			(IReadOnlyList<LayoutObject>, int) tuple = (objects, regionIndex);
@@ -222,7 +222,7 @@ public static class KdocConverter
 			for (int j = 0; j < tuple.Item1.Count; j++)
 			{
 				LayoutObject layoutObject = tuple.Item1[j];
-				KdocObject? kdocObject = ToKdocObject(layoutObject, report, KdocFormat.DocumentPart, "FlowRegion " + tuple.Item2.ToString(CultureInfo.InvariantCulture) + "/Object " + j.ToString(CultureInfo.InvariantCulture) + "/");
+				KdocObject? kdocObject = ToKdocObject(layoutObject, report, KdocFormat.DocumentPartName, "FlowRegion " + tuple.Item2.ToString(CultureInfo.InvariantCulture) + "/Object " + j.ToString(CultureInfo.InvariantCulture) + "/");
 				if (kdocObject != null)
 				{
 					kdocFlowRegion.Objects.Add(kdocObject);
@@ -264,7 +264,7 @@ public static class KdocConverter
 		};
 		// Each style kind is written in ordinal name order. A name whose lookup returns null is
 		// left out.
-		string[] source4 = objectStyles?.ObjectStyleNames ?? Array.Empty<string>();
+		IReadOnlyCollection<string> source4 = objectStyles?.ObjectStyleNames ?? Array.Empty<string>();
 		foreach (string item in source4.Order<string>(StringComparer.Ordinal))
 		{
 			ObjectStyle objectStyle = objectStyles.GetObjectStyle(item);
@@ -329,7 +329,7 @@ public static class KdocConverter
 			};
 			foreach (MasterPageItem item in masterPage.Items)
 			{
-				KdocObject? kdocObject = ToKdocObject(item.Object, report, KdocFormat.MasterPart, "Master '" + masterPage.Name + "'/Item '" + item.Name + "'/");
+				KdocObject? kdocObject = ToKdocObject(item.Object, report, KdocFormat.MastersPartName, "Master '" + masterPage.Name + "'/Item '" + item.Name + "'/");
 				if (kdocObject != null)
 				{
 					kdocMasterPage.Items.Add(new KdocMasterItem(item.Name, kdocObject));
@@ -910,7 +910,7 @@ public static class KdocConverter
 		{
 			target.FillImage = new KdocImageFill()
 			{
-				Source = KdocFormat.ContentResourceName("fillimage", "png", fillImage.ImageBytes), Mode = fillImage.Mode, SourceCrop = ToKdocInsets(fillImage.SourceCrop), FillRect = ToKdocInsets(fillImage.FillRect), TileOffsetX = fillImage.TileOffsetX, TileOffsetY = fillImage.TileOffsetY, TileScaleX = fillImage.TileScaleX, TileScaleY = fillImage.TileScaleY
+				Source = KdocFormat.ContentResourceName("resources/", "fill", fillImage.ImageBytes), Mode = fillImage.Mode, SourceCrop = ToKdocInsets(fillImage.SourceCrop), FillRect = ToKdocInsets(fillImage.FillRect), TileOffsetX = fillImage.TileOffsetX, TileOffsetY = fillImage.TileOffsetY, TileScaleX = fillImage.TileScaleX, TileScaleY = fillImage.TileScaleY
 			};
 		}
 
@@ -1040,6 +1040,24 @@ public static class KdocConverter
 		}
 
 		return list;
+	}
+
+	/// <summary>Checks the nesting depth and the number of parts of one object against the format limits; a breach is reported.</summary>
+	internal static bool CheckLimit(KdocValidationReport report, string part, string path, int depth, int parts)
+	{
+		if (depth > KdocFormat.MaxObjectDepth)
+		{
+			report.Error(part, path, "Objektbaum zu tief verschachtelt (mehr als " + KdocFormat.MaxObjectDepth.ToString(CultureInfo.InvariantCulture) + " Ebenen)");
+			return false;
+		}
+
+		if (parts > KdocFormat.MaxObjectsPerContainer)
+		{
+			report.Error(part, path, "Mehr als " + KdocFormat.MaxObjectsPerContainer.ToString(CultureInfo.InvariantCulture) + " Teile in einem Objekt");
+			return false;
+		}
+
+		return true;
 	}
 
 	private static KdocBox ToKdocBox(BoxFrame box, KdocValidationReport report, string part, string path)
@@ -1341,8 +1359,8 @@ public static class KdocConverter
 		FrameGradient frameGradient = gradient.Path switch
 		{
 			"outline" => FrameGradient.Outline(gradient.EndX, gradient.EndY, stops, gradient.LinearLight), 
-			"circle" => FrameGradient.Path(gradient.EndX, gradient.EndY, isCircle: true, stops, gradient.LinearLight, gradient.PathRotation, gradient.RingsRotate), 
-			"shape" => FrameGradient.Path(gradient.EndX, gradient.EndY, isCircle: false, stops, gradient.LinearLight, gradient.PathRotation, gradient.RingsRotate), 
+			"circle" => FrameGradient.Path(gradient.EndX, gradient.EndY, circle: true, stops, gradient.LinearLight, gradient.PathRotation, gradient.RingsRotate), 
+			"shape" => FrameGradient.Path(gradient.EndX, gradient.EndY, circle: false, stops, gradient.LinearLight, gradient.PathRotation, gradient.RingsRotate), 
 			_ => (!gradient.Radial) ? FrameGradient.Linear(gradient.StartX, gradient.StartY, gradient.EndX, gradient.EndY, farbraum, stops, gradient.ExtendStart, gradient.ExtendEnd) : FrameGradient.Radial(gradient.EndX, gradient.EndY, gradient.Radius, farbraum, stops, gradient.ExtendStart, gradient.ExtendEnd), 
 		};
 		IReadOnlyList<OpacityStop>? opacityStops = gradient.OpacityStops;
@@ -1430,8 +1448,8 @@ public static class KdocConverter
 				TableCell tableCell = readOnlyList[m];
 				KdocTableCell kdocTableCell = new KdocTableCell
 				{
-					HyphenationEnabled = tableCell.Hyphenation.Enabled,
-					HyphenationLanguage = tableCell.Hyphenation.Language,
+					HyphenationEnabled = tableCell.Hyphenation?.Enabled,
+					HyphenationLanguage = tableCell.Hyphenation?.Language,
 					Background = tableCell.Background,
 					Padding = tableCell.Padding,
 					Spacing = tableCell.Spacing,
@@ -1805,7 +1823,7 @@ public static class KdocConverter
 				}
 				else
 				{
-					report.Warning(KdocFormat.DocumentPart, "XlsxWorkbook/OriginalParts", "Teilressource '" + originalPart + "' (" + text + ") fehlt — der Teil wird beim Schreiben nicht wiederhergestellt und geht öffentlich in einem leeren Inhalt auf");
+					report.Warning(KdocFormat.DocumentPartName, "XlsxWorkbook/OriginalParts", "Teilressource '" + originalPart + "' (" + text + ") fehlt — der Teil wird beim Schreiben nicht wiederhergestellt und geht öffentlich in einem leeren Inhalt auf");
 				}
 			}
 
@@ -1819,7 +1837,7 @@ public static class KdocConverter
 
 		d.PptxTheme = ToPptx(document.PptxTheme);
 		d.XlsxWorkbook = document.XlsxWorkbook;
-		List<XlsxSheetInfo> list = d.XlsxWorkbook?.Sheets ?? new System.Collections.Generic.List<XlsxSheetInfo>();
+		IList<XlsxSheetInfo> list = d.XlsxWorkbook?.Sheets ?? new System.Collections.Generic.List<XlsxSheetInfo>();
 		foreach (XlsxSheetInfo item in list)
 		{
 			foreach (XlsxImageInfo image in item.Images)
@@ -1837,7 +1855,7 @@ public static class KdocConverter
 				}
 				else
 				{
-					report.Error(KdocFormat.DocumentPart, "XlsxWorkbook/Images", "Ressource '" + sourcePath + "' fehlt in den Ressourcen — Layout-Dokumente ohne aufgelöste Bild-Bytes werden nicht erzeugt");
+					report.Error(KdocFormat.DocumentPartName, "XlsxWorkbook/Images", "Ressource '" + sourcePath + "' fehlt in den Ressourcen — Layout-Dokumente ohne aufgelöste Bild-Bytes werden nicht erzeugt");
 				}
 			}
 		}
@@ -1867,7 +1885,7 @@ public static class KdocConverter
 			masterPage2.BasedOn = masterPage.BasedOn;
 			foreach (KdocMasterItem item2 in masterPage.Items)
 			{
-				LayoutObject? layoutObject = ToLayoutObject(item2.Object, resources, report, KdocFormat.MasterPart, masterPage.Name, d);
+				LayoutObject? layoutObject = ToLayoutObject(item2.Object, resources, report, KdocFormat.MastersPartName, masterPage.Name, d);
 				if (layoutObject != null)
 				{
 					masterPage2.Add(item2.Name, layoutObject);
@@ -2040,7 +2058,7 @@ public static class KdocConverter
 
 			foreach (KdocObject obj2 in flowRegion.Objects)
 			{
-				LayoutObject? x = ToLayoutObject(obj2, resources, report, KdocFormat.DocumentPart, null, d);
+				LayoutObject? x = ToLayoutObject(obj2, resources, report, KdocFormat.DocumentPartName, null, d);
 				if (x != null)
 				{
 					// A rejected member is reported and left out. The remaining objects of the
@@ -2051,7 +2069,7 @@ public static class KdocConverter
 					}
 					catch (ArgumentException ex)
 					{
-						report.Error(KdocFormat.DocumentPart, "FlowRegion/Memberschaft", ex.Message);
+						report.Error(KdocFormat.DocumentPartName, "FlowRegion/Memberschaft", ex.Message);
 					}
 				}
 			}
@@ -2070,7 +2088,7 @@ public static class KdocConverter
 			}
 			catch (ArgumentException ex2)
 			{
-				report.Error(KdocFormat.DocumentPart, "PageLabels", ex2.Message);
+				report.Error(KdocFormat.DocumentPartName, "PageLabels", ex2.Message);
 			}
 		}
 
@@ -2177,7 +2195,7 @@ public static class KdocConverter
 			// line.
 			if (points.Count < 2)
 			{
-				report.Error(KdocFormat.DocumentPart, "DieLine " + FormatIndex(i) + "/", "Stanzmessershapes mit weniger als zwei Stützpunkten werden nicht wiederhergestellt.");
+				report.Error(KdocFormat.DocumentPartName, "DieLine " + FormatIndex(i) + "/", "Stanzmessershapes mit weniger als zwei Stützpunkten werden nicht wiederhergestellt.");
 				continue;
 			}
 			// Any kind other than Cut or Crease loads as a perforation.
@@ -2212,7 +2230,7 @@ public static class KdocConverter
 		// An item with a blank title is reported and skipped together with all its children.
 		if (string.IsNullOrWhiteSpace(item.Title))
 		{
-			report.Error(KdocFormat.DocumentPart, "outline", "Lesezeichen ohne Titel wird nicht wiederhergestellt");
+			report.Error(KdocFormat.DocumentPartName, "outline", "Lesezeichen ohne Titel wird nicht wiederhergestellt");
 			return;
 		}
 		OutlineItem outlineItem = ((parent == null) ? document.AddOutline(item.Title, item.Page, item.X, item.Y) : parent.AddChild(item.Title, item.Page, item.X, item.Y));

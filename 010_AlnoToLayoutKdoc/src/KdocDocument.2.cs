@@ -88,7 +88,7 @@ public sealed class KdocDieLine
     public DieLineKind Kind { get; set; }
 
     /// <summary>Die Längeneinheit der Koordinaten.</summary>
-    public LengthUnit Unit { get; set; } = LengthUnit.Point;
+    public LengthUnit Unit { get; set; } = LengthUnit.Points;
 
     /// <summary>Strichmuster in Punkt, optional.</summary>
     public IReadOnlyList<double>? DashPattern { get; set; }

@@ -3,10 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 
 using AlnoTo.Layout;
-using AlnoTo.Layout.Editing;
-using AlnoTo.Layout.Hybrid;
-using AlnoTo.Layout.Document;
-using AlnoTo.Layout.Shared;
 
 namespace AlnoTo.Layout.Kdoc;
 

@@ -42,7 +42,7 @@ public sealed class KdocObject
     public double Height { get; set; }
 
     /// <summary>How <see cref="Width"/>/<see cref="Height"/> are turned into a drawing region.</summary>
-    public SizingMode Sizing { get; set; } = SizingMode.Uniform;
+    public SizingMode Sizing { get; set; } = SizingMode.Fixed;
 
     /// <summary>Rotation in degrees.</summary>
     public double Rotation { get; set; }

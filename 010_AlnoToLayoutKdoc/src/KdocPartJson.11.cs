@@ -98,9 +98,9 @@ public static partial class KdocPartJson
             {
                 writer.WriteStartObject();
                 writer.WriteString("name", field.Name);
-                // Text is the reader's default kind and is left out. Other kinds are stored by
+                // Unknown is the reader's default kind and is left out. Other kinds are stored by
                 // enum member name, so the member names are part of the file format.
-                if (field.Kind != DocumentFieldKind.Text)
+                if (field.Kind != DocumentFieldKind.Unknown)
                     writer.WriteString("kind", field.Kind.ToString());
                 // An empty instruction is written as no key, and the reader turns a missing
                 // instruction back into an empty string.
@@ -183,7 +183,7 @@ public static partial class KdocPartJson
             }
             part.DocumentFields.Add(new KdocDocumentField(
                 name,
-                fieldNode.Enum("kind", DocumentFieldKind.Text),
+                fieldNode.Enum("kind", DocumentFieldKind.Unknown),
                 fieldNode.String("instruction") ?? string.Empty,
                 fieldNode.String("cachedValue")));
         }
@@ -216,11 +216,11 @@ public static partial class KdocPartJson
                 writer.WriteString("id", row.Id);
                 WriteFlowAnchor(writer, row.Anchor);
                 writer.WriteString("text", row.Text);
-                // Each value equal to the reader's default is left out: an empty marker, Normal,
-                // FollowSection and number 0.
+                // Each value equal to the reader's default is left out: an empty marker, Footnote,
+                // Continuous and number 0.
                 if (row.Marker.Length > 0) writer.WriteString("marker", row.Marker);
-                if (row.Kind != FlowNoteKind.Normal) writer.WriteString("kind", row.Kind.ToString());
-                if (row.Numbering != FlowNoteNumbering.FollowSection) writer.WriteString("numbering", row.Numbering.ToString());
+                if (row.Kind != FlowNoteKind.Footnote) writer.WriteString("kind", row.Kind.ToString());
+                if (row.Numbering != FlowNoteNumbering.Continuous) writer.WriteString("numbering", row.Numbering.ToString());
                 if (row.Number != 0) writer.WriteNumber("number", row.Number);
                 writer.WriteEndObject();
             }
@@ -275,8 +275,8 @@ public static partial class KdocPartJson
             part.Notes.Add(new KdocFlowNote(row.String("id") ?? string.Empty,
                 ReadFlowAnchor(row), row.String("text") ?? string.Empty,
                 row.String("marker") ?? string.Empty,
-                row.Enum("kind", FlowNoteKind.Normal),
-                row.Enum("numbering", FlowNoteNumbering.FollowSection),
+                row.Enum("kind", FlowNoteKind.Footnote),
+                row.Enum("numbering", FlowNoteNumbering.Continuous),
                 row.Integer("number", 0)));
         foreach (var row in node.Items("comments"))
             part.Comments.Add(new KdocFlowComment(row.String("id") ?? string.Empty,
@@ -285,7 +285,7 @@ public static partial class KdocPartJson
                 row.String("replyTo"), row.Boolean("resolved", false)));
         foreach (var row in node.Items("revisions"))
             part.Revisions.Add(new KdocFlowRevision(row.String("id") ?? string.Empty,
-                ReadFlowAnchor(row), row.Enum("kind", FlowRevisionKind.Insertion),
+                ReadFlowAnchor(row), row.Enum("kind", FlowRevisionKind.Inserted),
                 row.String("text") ?? string.Empty, row.String("author") ?? string.Empty,
                 row.String("timestamp")));
         return part;
@@ -497,7 +497,7 @@ public static partial class KdocPartJson
                 if (region.InsertBeforePage is { } insertBefore) writer.WriteNumber("insertBeforePage", insertBefore);
                 if (region.PageFootnotes) writer.WriteBoolean("pageFootnotes", true);
                 // Gutter and column fill are written only with more than one column. Otherwise
-                // they are left out and read back as 12 and Equal.
+                // they are left out and read back as 12 and Balance.
                 if (region.ColumnCount > 1)
                 {
                     writer.WriteNumber("columns", region.ColumnCount);
@@ -539,8 +539,8 @@ public static partial class KdocPartJson
             Subject = node.String("subject"),
             Creator = node.String("creator"),
             Keywords = node.String("keywords"),
-            IncludeXmpMetadata = node.Boolean("xmp", defaultValue: false),
-            Trapped = node.Has("trapped") ? node.Boolean("trapped", defaultValue: false) : null,
+            IncludeXmpMetadata = node.Boolean("xmp", fallback: false),
+            Trapped = node.Has("trapped") ? node.Boolean("trapped", fallback: false) : null,
         };
         KdocDokumentErweiterungen.Lies(node, part, KdocDokumentStelle.Anzeigemodus);
         part.TaggingLanguage = node.String("taggingLanguage");
@@ -550,7 +550,7 @@ public static partial class KdocPartJson
         part.EditorPasteboardMargin = node.Number("editorPasteboardMargin", 0d);
         part.HyphenationLanguage = node.String("hyphenationLanguage");
         // Has keeps a missing key as null instead of reading it as false.
-        part.HyphenationEnabled = node.Has("hyphenate") ? node.Boolean("hyphenate", defaultValue: false) : null;
+        part.HyphenationEnabled = node.Has("hyphenate") ? node.Boolean("hyphenate", fallback: false) : null;
         part.DefaultMasterPage = node.String("defaultMasterPage");
         part.OutputIntentCondition = node.String("outputIntent");
         part.EmbeddedFormFieldFont = node.String("embeddedFormFieldFont");
@@ -583,17 +583,17 @@ public static partial class KdocPartJson
         {
             var pm = node.Child("printMarks");
             part.PrintMarks = new KdocPrintMarks(
-                pm.Boolean("cropMarks", defaultValue: false),
-                pm.Boolean("registrationMarks", defaultValue: false),
-                pm.Boolean("colorBar", defaultValue: false),
-                pm.Boolean("pageInformation", defaultValue: false));
+                pm.Boolean("cropMarks", fallback: false),
+                pm.Boolean("registrationMarks", fallback: false),
+                pm.Boolean("colorBar", fallback: false),
+                pm.Boolean("pageInformation", fallback: false));
         }
         foreach (var item in node.Items("outline"))
             part.Outline.Add(ReadOutlineItem(item));
         foreach (var label in node.Items("pageLabels"))
             part.PageLabels.Add(new KdocPageLabel(
                 label.Integer("page", 0),
-                label.Enum("style", PageLabelStyle.Arabic),
+                label.Enum("style", PageLabelStyle.Decimal),
                 label.String("prefix"),
                 label.Integer("startNumber", 1)));
         if (node.Has("openAt"))
@@ -646,7 +646,7 @@ public static partial class KdocPartJson
                 PageFootnotes = regionNode.Boolean("pageFootnotes", false),
                 ColumnCount = regionNode.Integer("columns", 1),
                 Gutter = regionNode.Number("gutter", 12),
-                Fill = regionNode.Enum("columnFill", ColumnFill.Equal),
+                Fill = regionNode.Enum("columnFill", ColumnFill.Balance),
             };
             // Objects are added in array order, which keeps the order they were written in.
             foreach (var objectNode in regionNode.Items("objects"))
@@ -691,7 +691,7 @@ public static partial class KdocPartJson
         node.Integer("page", 0),
         node.Number("x", 0),
         node.Number("y", 0),
-        node.Boolean("open", defaultValue: true),
+        node.Boolean("open", fallback: true),
         node.Items("children").Select(ReadOutlineItem).ToList());
 
     /// <summary>Schreibt den Stilkatalog (Absatz-, Zeichenstile) in den UTF-8-Text.</summary>

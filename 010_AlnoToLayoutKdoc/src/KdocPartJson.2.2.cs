@@ -489,7 +489,7 @@ public static partial class KdocPartJson
                     KdocStyleJson.WriteColor(writer, "strokeTints", strokeTints);
                 if (obj.LineWidth != 1)
                     writer.WriteNumber("lineWidth", KdocStyleJson.Round(obj.LineWidth));
-                if (obj.Dash != TableLineDash.None)
+                if (obj.Dash != TableLineDash.Solid)
                     writer.WriteString("dash", obj.Dash.ToString());
                 if (obj.LineCap != Grafik.LineCap.Butt)
                     writer.WriteString("lineCap", obj.LineCap.ToString());
@@ -521,7 +521,7 @@ public static partial class KdocPartJson
                     KdocStyleJson.WriteColor(writer, "strokeColor", connectorStroke);
                 if (obj.LineWidth != 1)
                     writer.WriteNumber("lineWidth", KdocStyleJson.Round(obj.LineWidth));
-                if (obj.Dash != TableLineDash.None)
+                if (obj.Dash != TableLineDash.Solid)
                     writer.WriteString("dash", obj.Dash.ToString());
                 // This default is the reverse of the source arrow. An arrow at the target is
                 // assumed and written only when switched off. An arrow at the source is written
@@ -540,7 +540,7 @@ public static partial class KdocPartJson
                 break;
             case KdocObjectKind.Image:
                 writer.WriteString("source", obj.Source ?? string.Empty);
-                if (obj.Fit != ImageFit.ScaleToFit)
+                if (obj.Fit != ImageFit.Contain)
                     writer.WriteString("fit", obj.Fit.ToString());
                 if (obj.Alignment != ImageAnchor.Center)
                     writer.WriteString("alignment", obj.Alignment.ToString());

@@ -252,7 +252,7 @@ public static partial class KdocPartJson
             ExtendEnd = node.Boolean("extendEnd", true),
         };
         foreach (KdocJson stop in node.Items("stops"))
-            gradient.Stops.Add(new KdocColorStop(stop.Number("at", 0), stop.Color("color", strict: false) ?? [0d]));
+            gradient.Stops.Add(new KdocColorStop(stop.Number("at", 0), stop.Color("color", anyCount: true) ?? [0d]));
         ReadGradientForm(node, gradient);
         return gradient;
     }
@@ -263,7 +263,7 @@ public static partial class KdocPartJson
         foreach (KdocJson item in node.Items(name))
             target.Add(new KdocAreaFill(
                 item.Integer("index", 0),
-                item.Color("color", strict: false),
+                item.Color("color", anyCount: true),
                 ReadGradient(item.Child("gradient"))));
     }
 
@@ -569,11 +569,11 @@ public static partial class KdocPartJson
         }
         return new KdocAnchor(
             node.Enum("horizontalReference", AnchorHorizontalReference.Page),
-            node.Enum("horizontalAlign", AnchorAlignment.Near),
+            node.Enum("horizontalAlign", AnchorAlignment.None),
             node.Number("horizontalOffset", 0),
             node.OptionalNumber("horizontalPercent"),
             node.Enum("verticalReference", AnchorVerticalReference.Paragraph),
-            node.Enum("verticalAlign", AnchorAlignment.Near),
+            node.Enum("verticalAlign", AnchorAlignment.None),
             node.Number("verticalOffset", 0),
             node.OptionalNumber("verticalPercent"),
             node.Number("width", 0),

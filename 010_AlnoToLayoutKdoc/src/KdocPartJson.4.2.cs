@@ -72,7 +72,7 @@ public static partial class KdocPartJson
 
     private static KdocTextWrap ReadTextWrap(KdocJson node) =>
         new(node.Enum("mode", TextWrapMode.None),
-            node.Enum("side", TextWrapSide.Both),
+            node.Enum("side", TextWrapSide.BothSides),
             node.Number("insetLeft", 0),
             node.Number("insetRight", 0),
             node.Number("insetTop", 0),
@@ -130,13 +130,13 @@ public static partial class KdocPartJson
             Y = node.Number("y", 0),
             Width = node.Number("width", 0),
             Height = node.Number("height", 0),
-            Sizing = node.Enum("sizing", SizingMode.Fill),
+            Sizing = node.Enum("sizing", SizingMode.Fixed),
             Rotation = node.Number("rotation", 0),
             FlipH = node.Boolean("flipH", false),
             FlipV = node.Boolean("flipV", false),
             Opacity = node.Number("opacity", 1),
             BlendMode = node.String("blendMode"),
-            GroupResize = ReadGroupResize(node.Child("groupResize")),
+            GroupResize = ReadGroupResize(node.Child("groupResize")) ?? default,
             DropShadow = ReadShadow(node.Child("dropShadow")),
             LinkUrl = node.String("linkUrl"),
             LinkTarget = node.String("linkTarget"),
@@ -145,7 +145,7 @@ public static partial class KdocPartJson
             LinkNext = node.String("linkNext"),
             StyleName = node.String("styleName"),
             CharacterStyleName = node.String("characterStyleName"),
-            StructureRole = node.Has("role") ? node.Enum("role", StructureTag.NoStructure) : null,
+            StructureRole = node.Has("role") ? node.Enum("role", StructureTag.Document) : null,
             AltText = node.String("altText"),
             ActualText = node.String("actualText"),
             TextWrap = node.Has("textWrap") ? ReadTextWrap(node.Child("textWrap")) : null,
@@ -204,9 +204,9 @@ public static partial class KdocPartJson
         // but a container at depth 9 reads none, so nesting in these kinds ends at depth 9. This
         // is checked after the common fields, footnotes, layers, index markers and the
         // format-specific readers, so a stopped object still carries all of those.
-        if (depth > KdocObjektarten.MaximaleVerschachtelung && kind is KdocObjectKind.Table or KdocObjectKind.List or KdocObjectKind.Group or KdocObjectKind.Box or KdocObjectKind.Flex or KdocObjectKind.Conditional)
+        if (depth > KdocFormat.MaxObjectDepth && kind is KdocObjectKind.Table or KdocObjectKind.List or KdocObjectKind.Group or KdocObjectKind.Box or KdocObjectKind.Flex or KdocObjectKind.Conditional)
         {
-            node.Error("Die Verschachtelung ist tiefer als " + KdocObjektarten.MaximaleVerschachtelung + " Ebenen. Tiefer wird nicht gelesen — eine .kdoc kann aus fremder Hand kommen.");
+            node.Error("Die Verschachtelung ist tiefer als " + KdocFormat.MaxObjectDepth + " Ebenen. Tiefer wird nicht gelesen — eine .kdoc kann aus fremder Hand kommen.");
 
             obj.Kind = kind;
             // A stopped table still gets an empty table and a stopped group an empty item list.
@@ -246,7 +246,7 @@ public static partial class KdocPartJson
                 }
                 break;
             case KdocObjectKind.Shape:
-                obj.Shape = node.Enum("shape", ShapeKind.Rect);
+                obj.Shape = node.Enum("shape", ShapeKind.Rectangle);
                 obj.Points = node.Numbers("points");
                 // A shape with no "closed" field counts as closed. Only an explicit value can open
                 // it.
@@ -498,9 +498,9 @@ public static partial class KdocPartJson
 
         foreach (KdocJson item in items)
         {
-            if (++count > KdocObjektarten.MaximaleKinderProBehaelter)
+            if (++count > KdocFormat.MaxObjectsPerContainer)
             {
-                owner.Error(name, "Ein Behaelter traegt hoechstens " + KdocObjektarten.MaximaleKinderProBehaelter.ToString(CultureInfo.InvariantCulture) + " Objekte. Der Rest wird nicht gelesen.");
+                owner.Error(name, "Ein Behaelter traegt hoechstens " + KdocFormat.MaxObjectsPerContainer.ToString(CultureInfo.InvariantCulture) + " Objekte. Der Rest wird nicht gelesen.");
                 yield break;
             }
             yield return item;
@@ -562,9 +562,9 @@ public static partial class KdocPartJson
             List<KdocTableCell> cells = [];
             foreach (KdocJson cellNode in row.SelfItems())
             {
-                if (++cellCount > KdocObjektarten.MaximaleTabellenzellen)
+                if (++cellCount > KdocFormat.MaxTableCells)
                 {
-                    node.Error("rows", "Eine Tabelle hat hoechstens " + KdocObjektarten.MaximaleTabellenzellen.ToString(CultureInfo.InvariantCulture) + " Zellen. Der Rest wird nicht gelesen.");
+                    node.Error("rows", "Eine Tabelle hat hoechstens " + KdocFormat.MaxTableCells.ToString(CultureInfo.InvariantCulture) + " Zellen. Der Rest wird nicht gelesen.");
                     table.Rows.Add(cells);
                     return table;
                 }
@@ -688,7 +688,7 @@ public static partial class KdocPartJson
             Shadow = ReadShadow(node.Child("shadow")),
             CollapseChildMargins = node.Boolean("collapseChildMargins", false),
             Width = node.Number("boxWidth", 0),
-            Alignment = node.Enum("alignment", BoxAlignment.Stack),
+            Alignment = node.Enum("alignment", BoxAlignment.Left),
             Spacing = node.Number("spacing", 0)
         });
 

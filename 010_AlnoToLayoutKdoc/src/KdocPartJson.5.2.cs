@@ -108,15 +108,15 @@ private static void WriteShadow(Utf8JsonWriter writer, string name, KdocShadow s
 }
 
 /// <summary>
-/// Absent keys give a column layout with start justification, stretch alignment and no gap.
+/// Absent keys give a row layout with start justification, start alignment and no gap.
 /// </summary>
 private static KdocFlex ReadFlex(KdocJson node)
 {
     return new KdocFlex
     {
-        Direction = node.Enum("direction", FlexDirection.Column),
+        Direction = node.Enum("direction", FlexDirection.Row),
         Justify = node.Enum("justify", FlexJustify.Start),
-        AlignItems = node.Enum("alignItems", FlexAlign.Stretch),
+        AlignItems = node.Enum("alignItems", FlexAlign.Start),
         Gap = node.Number("gap", 0d)
     };
 }
@@ -385,11 +385,11 @@ private static void ReadFliesstextA(KdocJson node, KdocObject obj)
         return;
     }
     KdocJson spacing = node.Child("lineSpacing");
-    LineSpacingRule rule = spacing.Enum("rule", LineSpacingRule.Single);
+    LineSpacingRule rule = spacing.Enum("rule", LineSpacingRule.Auto);
     double value = spacing.Number("value", 0d);
-    // Single needs no height, so its value is neither checked nor stored, and LineSpacing keeps
+    // Auto needs no height, so its value is neither checked nor stored, and LineSpacing keeps
     // whatever it held. Every other rule needs a finite value above 0.
-    if (rule == LineSpacingRule.Single)
+    if (rule == LineSpacingRule.Auto)
     {
         return;
     }
@@ -527,14 +527,14 @@ private static void WriteIdmlXml(Utf8JsonWriter writer, IdmlResourcesInfo bestan
         writer.WriteString("self", element.Self);
         writer.WriteString("tag", element.Tag);
         WriteOptional(writer, "parent", element.Parent);
-        if (element.ContentKind != IdmlXmlContentKind.Keiner)
+        if (element.ContentKind != IdmlXmlContentKind.None)
         {
             // Any kind other than Keiner, Geschichte and Grafik is written as "item", which the
             // reader maps to Eintrag.
             writer.WriteString("contentKind", element.ContentKind switch
             {
-                IdmlXmlContentKind.Geschichte => "story",
-                IdmlXmlContentKind.Grafik => "graphic",
+                IdmlXmlContentKind.Story => "story",
+                IdmlXmlContentKind.Graphic => "graphic",
                 _ => "item"
             });
         }
@@ -649,10 +649,10 @@ private static void ReadIdmlDocument(KdocJson node, KdocDocumentPart part)
             Parent = elementNode.String("parent", null),
             ContentKind = elementNode.String("contentKind", null) switch
             {
-                "story" => IdmlXmlContentKind.Geschichte,
-                "graphic" => IdmlXmlContentKind.Grafik,
-                "item" => IdmlXmlContentKind.Eintrag,
-                _ => IdmlXmlContentKind.Keiner
+                "story" => IdmlXmlContentKind.Story,
+                "graphic" => IdmlXmlContentKind.Graphic,
+                "item" => IdmlXmlContentKind.Item,
+                _ => IdmlXmlContentKind.None
             },
             ContentFrame = elementNode.String("contentFrame", null),
             HostFrame = elementNode.String("hostFrame", null),
@@ -857,7 +857,7 @@ private static void WritePath(Utf8JsonWriter writer, KdocObject obj)
                     writer.WriteString("op", "L");
                     KdocStyleJson.WriteColor(writer, "points", new[] { segment.X, segment.Y });
                     break;
-                case ShapePathOperation.CubicTo:
+                case ShapePathOperation.CurveTo:
                     writer.WriteString("op", "C");
                     KdocStyleJson.WriteColor(writer, "points",
                         new[] { segment.C1X, segment.C1Y, segment.C2X, segment.C2Y, segment.X, segment.Y });

@@ -56,7 +56,7 @@ public static partial class KdocPartJson
             obj.FillImage = new KdocImageFill
             {
                 Source = image.String("source"),
-                Mode = image.Enum("mode", ShapeImageFillMode.Fill),
+                Mode = image.Enum("mode", ShapeImageFillMode.Tile),
                 SourceCrop = image.Numbers("sourceCrop"),
                 FillRect = image.Numbers("fillRect"),
                 TileOffsetX = image.Number("tileOffsetX"),
@@ -74,10 +74,10 @@ public static partial class KdocPartJson
         if (node.Has("fillMesh"))
         {
             KdocJson mesh = node.Child("fillMesh");
-            obj.FillMeshShading = new AlnoTo.Layout.KdocMeshShading
+            obj.FillMeshShading = new AlnoTo.Layout.Kdoc.KdocMeshShading
             {
                 ShadingType = mesh.Integer("shadingType"),
-                ColorSpaceKind = mesh.Enum("colorSpace", MeshColorSpaceKind.DeviceRGB),
+                ColorSpaceKind = mesh.Enum("colorSpace", MeshColorSpaceKind.Rgb),
                 BitsPerCoordinate = mesh.Integer("bitsPerCoordinate"),
                 BitsPerComponent = mesh.Integer("bitsPerComponent"),
                 BitsPerFlag = mesh.Integer("bitsPerFlag"),
@@ -642,7 +642,7 @@ public static partial class KdocPartJson
                 Kind = line.Enum("kind", DieLineKind.Cut),
                 ColorantName = line.String("colorantName") ?? string.Empty,
                 DashPattern = line.Numbers("dashPattern"),
-                Unit = line.Enum("unit", LengthUnit.Point),
+                Unit = line.Enum("unit", LengthUnit.Points),
                 LineWidth = line.Number("lineWidth", 0.25),
                 Overprint = line.Boolean("overprint", true),
                 PreviewCmyk = line.Numbers("previewCmyk"),
@@ -720,8 +720,8 @@ public static partial class KdocPartJson
         {
             percent.Add(item.SelfBoolean());
         }
-        // A missing kind reads back as Rectangle.
-        return new ClipShape(node.Enum("kind", ClipShapeKind.Rectangle), values, percent);
+        // A missing kind reads back as Inset.
+        return new ClipShape(node.Enum("kind", ClipShapeKind.Inset), values, percent);
     }
 
     /// <summary>Schreibt die von den Boxen genutzten Eigenschaften, die noch nicht geschrieben werden.</summary>

@@ -255,9 +255,9 @@ namespace AlnoTo.Layout.Kdoc
             WriteXlsxBorder(writer, "borderRight", zelle.BorderRight);
             WriteXlsxBorder(writer, "borderTop", zelle.BorderTop);
             WriteXlsxBorder(writer, "borderBottom", zelle.BorderBottom);
-            // Default alignment is left out, and reading falls back to Default.
-            if (zelle.HorizontalAlign != XlsxAlignInfo.Default) writer.WriteString("hAlign", zelle.HorizontalAlign.ToString());
-            if (zelle.VerticalAlign != XlsxAlignInfo.Default) writer.WriteString("vAlign", zelle.VerticalAlign.ToString());
+            // Default alignment is left out, and reading falls back to Unset.
+            if (zelle.HorizontalAlign != XlsxAlignInfo.Unset) writer.WriteString("hAlign", zelle.HorizontalAlign.ToString());
+            if (zelle.VerticalAlign != XlsxAlignInfo.Unset) writer.WriteString("vAlign", zelle.VerticalAlign.ToString());
             writer.WriteEndObject();
         }
 
@@ -314,7 +314,7 @@ namespace AlnoTo.Layout.Kdoc
                 // dropped with an error rather than placed.
                 if (row < 1 || column < 1) { zelleNode.Error("Eine Zelle braucht eine 1-basierte Zeile und Spalte; der Eintrag wurde uebergangen."); continue; }
                 blatt.Cells.Add(new XlsxCellInfo(row, column, zelleNode.String("value", null) ?? string.Empty,
-                    LiesAufzaehlung(zelleNode, "type", XlsxCellTypeInfo.String))
+                    LiesAufzaehlung(zelleNode, "type", XlsxCellTypeInfo.Text))
                 {
                     Formula = zelleNode.String("formula", null),
                     NumberFormat = zelleNode.String("numberFormat", null),
@@ -325,8 +325,8 @@ namespace AlnoTo.Layout.Kdoc
                     BorderRight = ReadXlsxBorder(zelleNode, "borderRight"),
                     BorderTop = ReadXlsxBorder(zelleNode, "borderTop"),
                     BorderBottom = ReadXlsxBorder(zelleNode, "borderBottom"),
-                    HorizontalAlign = LiesAufzaehlung(zelleNode, "hAlign", XlsxAlignInfo.Default),
-                    VerticalAlign = LiesAufzaehlung(zelleNode, "vAlign", XlsxAlignInfo.Default)
+                    HorizontalAlign = LiesAufzaehlung(zelleNode, "hAlign", XlsxAlignInfo.Unset),
+                    VerticalAlign = LiesAufzaehlung(zelleNode, "vAlign", XlsxAlignInfo.Unset)
                 });
             }
             foreach (var bildNode in GedeckeltXlsx(node, "images"))
@@ -377,7 +377,7 @@ namespace AlnoTo.Layout.Kdoc
                 blatt.Validations.Add(new XlsxValidationInfo(node2.String("sqRef", null) ?? string.Empty,
                     node2.Strings("options"),
                     LiesAufzaehlung(node2, "kind", XlsxValidationTypeInfo.List),
-                    LiesAufzaehlung(node2, "compare", XlsxCompareInfo.None),
+                    LiesAufzaehlung(node2, "compare", XlsxCompareInfo.GreaterThan),
                     node2.String("formula1", null),
                     node2.String("formula2", null)));
             // value2 is read only when the key exists, so an absent value2 stays null, matching
@@ -408,8 +408,8 @@ namespace AlnoTo.Layout.Kdoc
         {
             if (!node.Has(name)) return null;
             var rand = node.Child(name);
-            // A border object whose style is missing or unknown reads as None.
-            return new XlsxBorderInfo(LiesAufzaehlung(rand, "style", XlsxBorderStyleInfo.None), rand.String("color", null));
+            // A border object whose style is missing or unknown reads as Thin.
+            return new XlsxBorderInfo(LiesAufzaehlung(rand, "style", XlsxBorderStyleInfo.Thin), rand.String("color", null));
         }
 
         /// <summary>Liest eine Auflistung tolerant: ein unbekannter Name fällt auf den vorgegebenen Wert.</summary>

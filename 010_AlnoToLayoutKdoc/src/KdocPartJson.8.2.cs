@@ -468,9 +468,9 @@ public static partial class KdocPartJson
 		{
 			writer.WriteStartObject("fillImage");
 			WriteOptionalString(writer, "source", image.Source);
-			// Repeat is not written, so a missing "mode" has to be read as Repeat. Other modes are
+			// Tile is not written, so a missing "mode" has to be read as Tile. Other modes are
 			// stored by their enum name, so renaming an enum member breaks older files.
-			if (image.Mode is not ShapeImageFillMode.Repeat) { writer.WriteString("mode", image.Mode.ToString()); }
+			if (image.Mode is not ShapeImageFillMode.Tile) { writer.WriteString("mode", image.Mode.ToString()); }
 			if (image.SourceCrop is { } sourceCrop) { KdocStyleJson.WriteColor(writer, "sourceCrop", sourceCrop); }
 			if (image.FillRect is { } fillRect) { KdocStyleJson.WriteColor(writer, "fillRect", fillRect); }
 			// Offsets are written only when they differ from 0, and scales only when they differ

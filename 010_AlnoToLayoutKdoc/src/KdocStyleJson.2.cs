@@ -251,7 +251,8 @@ public static class KdocStyleJson
             Rise = ReadNumberValue(node, "rise"),
             RenderMode = ReadEnumValue<TextRenderMode>(node, "renderMode"),
             HorizontalScaling = ReadNumberValue(node, "horizontalScaling"),
-            BasedOn = node.String("basedOn", null)
+            BasedOn = node.String("basedOn", null),
+            Casing = default, EmbeddedFont = default, OpenTypeFeatures = default, SmallCapsScale = default, Tracking = default, Underline = default
         };
 
     public static ParagraphStyle ReadParagraphStyle(KdocJson node) =>
@@ -270,7 +271,9 @@ public static class KdocStyleJson
             WordSpacing = ReadNumberValue(node, "wordSpacing"),
             Tabs = node.Has("tabs") ? StyleValue<TabStopSettings?>.Set(ReadTabs(node.Child("tabs"))) : default,
             BasedOn = node.String("basedOn", null),
-            NextStyle = node.String("nextStyle", null)
+            NextStyle = node.String("nextStyle", null),
+            Casing = default, EmbeddedFont = default, OpenTypeFeatures = default, SmallCapsScale = default, Tracking = default, Underline = default,
+            GrepStyles = default, KeepTogether = default, KeepWithNext = default, List = default, NestedStyles = default
         };
 
     /// <summary>

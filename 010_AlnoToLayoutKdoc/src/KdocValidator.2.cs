@@ -1,6 +1,5 @@
 using System.Globalization;
 using AlnoTo.Layout;
-using AlnoTo.Layout.Kdoc.Objekte;
 using AlnoTo.Text;
 
 namespace AlnoTo.Layout.Kdoc;
