@@ -383,7 +383,7 @@ namespace AlnoTo.Layout.Office.Docx
             }
 
             LineSpacing? spacing = item.LineSpacing;
-            if (spacing is null or { Rule: LineSpacingRule.None })
+            if (spacing is null or { Rule: LineSpacingRule.Auto })
             {
                 // No line rule.
             }
@@ -445,7 +445,7 @@ namespace AlnoTo.Layout.Office.Docx
         {
             TextAlignment.Center => "center",
             TextAlignment.Right => "right",
-            TextAlignment.Justified => "both",
+            TextAlignment.Justify => "both",
             _ => null
         };
 

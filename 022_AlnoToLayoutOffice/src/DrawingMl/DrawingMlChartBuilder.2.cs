@@ -227,7 +227,7 @@ public static class DrawingMlChartBuilder
         "bubbleChart" => ChartKind.Bubble,
         "radarChart" => ChartKind.Radar,
         "stockChart" => ChartKind.Stock,
-        _ => ChartKind.Column
+        _ => ChartKind.Bar
     };
 
     private static void ApplyPlotSettings(ChartFrame frame, XElement plot, List<string> approximations)
@@ -237,7 +237,7 @@ public static class DrawingMlChartBuilder
         {
             frame.BarDirection = ChartBarDirection.Bar;
         }
-        frame.Grouping = Val(plot, "grouping") switch { "stacked" => ChartGrouping.Stacked, "percentStacked" => ChartGrouping.PercentStacked, _ => ChartGrouping.Standard };
+        frame.Grouping = Val(plot, "grouping") switch { "stacked" => ChartGrouping.Stacked, "percentStacked" => ChartGrouping.PercentStacked, _ => ChartGrouping.Clustered };
         frame.VaryColors = Val(plot, "varyColors") == "1";
         // Only finite numbers replace the frame defaults.
         if (Number(Val(plot, "gapWidth")) is { } gap)
@@ -321,7 +321,7 @@ public static class DrawingMlChartBuilder
         }
 
         var crossesAt = Number(Val(other, "crossesAt"));
-        var crosses = Val(other, "crosses") switch { "min" => ChartAxisCrosses.Minimum, "max" => ChartAxisCrosses.Maximum, _ => ChartAxisCrosses.Automatic };
+        var crosses = Val(other, "crosses") switch { "min" => ChartAxisCrosses.Min, "max" => ChartAxisCrosses.Max, _ => ChartAxisCrosses.AutoZero };
         var title = Child(axis, "title");
         var shapeProperties = Child(axis, "spPr");
         var line = Child(shapeProperties, "ln");
@@ -341,7 +341,7 @@ public static class DrawingMlChartBuilder
             NumberFormat = formatCode,
             Deleted = Val(axis, "delete") == "1" || Val(axis, "tickLblPos") == "none",
             LineVisible = Child(line, "noFill") is null,
-            Crosses = isCategory ? ChartAxisCrosses.Automatic : crosses,
+            Crosses = isCategory ? ChartAxisCrosses.AutoZero : crosses,
             CrossesAt = isCategory ? null : crossesAt,
             BetweenCategories = !isCategory || Val(other, "crossBetween") != "midCat"
         };
@@ -355,7 +355,7 @@ public static class DrawingMlChartBuilder
             return null;
         }
         // A title made only of whitespace becomes null.
-        var text = string.Concat(DrawingMlTextReader.ReadTextBody(body, candidate: null, theme, sanitize).Runs.Select(r => r.Text)).Trim();
+        var text = string.Concat(DrawingMlTextReader.ReadTextBody(body, style: null, theme, sanitize).Runs.Select(r => r.Text)).Trim();
         return text.Length == 0 ? null : text;
     }
 
@@ -372,7 +372,7 @@ public static class DrawingMlChartBuilder
         var body = Child(Child(title, "tx"), "rich");
         if (body is not null)
         {
-            var read = DrawingMlTextReader.ReadTextBody(body, candidate: null, theme, sanitize);
+            var read = DrawingMlTextReader.ReadTextBody(body, style: null, theme, sanitize);
             if (read.Runs.Count > 0)
             {
                 frame.TitleRuns = read.Runs;
@@ -490,7 +490,7 @@ public static class DrawingMlChartBuilder
         {
             // Deleted or empty series labels become an all-off value instead of null, so the
             // series can be told apart from one without labels of its own.
-            dataLabels = ReadLabels(labels, approximations) ?? new ChartDataLabels(false, false, false, false, ChartLabelPosition.BestFit, null);
+            dataLabels = ReadLabels(labels, approximations) ?? new ChartDataLabels(false, false, false, false, ChartLabelPosition.Auto, null);
         }
 
         ChartTrendline? trendline = null;
@@ -525,7 +525,7 @@ public static class DrawingMlChartBuilder
             var kindValue = valueType switch { "percentage" => ChartErrorBarKind.Percentage, "stdDev" => ChartErrorBarKind.StandardDeviation, "stdErr" => ChartErrorBarKind.StandardError, _ => ChartErrorBarKind.FixedValue };
             // A missing amount gives 1.
             var amount = Number(Val(bars, "val")) ?? 1;
-            var direction = Val(bars, "errBarType") switch { "plus" => ChartErrorBarDirection.Positive, "minus" => ChartErrorBarDirection.Negative, _ => ChartErrorBarDirection.Both };
+            var direction = Val(bars, "errBarType") switch { "plus" => ChartErrorBarDirection.Plus, "minus" => ChartErrorBarDirection.Minus, _ => ChartErrorBarDirection.Both };
             errorBars = new ChartErrorBars(kindValue, amount, direction, Val(bars, "noEndCap") == "1");
         }
 
@@ -586,7 +586,7 @@ public static class DrawingMlChartBuilder
         var formatCode = numberFormat is not null && Attr(numberFormat, "sourceLinked") != "1" ? Attr(numberFormat, "formatCode") : null;
         var labels = new ChartDataLabels(
             Val(dLbls, "showVal") == "1", Val(dLbls, "showPercent") == "1", Val(dLbls, "showCatName") == "1", Val(dLbls, "showSerName") == "1",
-            Val(dLbls, "dLblPos") switch { "ctr" => ChartLabelPosition.Center, "inEnd" => ChartLabelPosition.InsideEnd, "inBase" => ChartLabelPosition.InsideBase, "outEnd" => ChartLabelPosition.OutsideEnd, "t" => ChartLabelPosition.Top, "b" => ChartLabelPosition.Bottom, "l" => ChartLabelPosition.Left, "r" => ChartLabelPosition.Right, _ => ChartLabelPosition.BestFit },
+            Val(dLbls, "dLblPos") switch { "ctr" => ChartLabelPosition.Center, "inEnd" => ChartLabelPosition.InsideEnd, "inBase" => ChartLabelPosition.InsideBase, "outEnd" => ChartLabelPosition.OutsideEnd, "t" => ChartLabelPosition.Above, "b" => ChartLabelPosition.Below, "l" => ChartLabelPosition.Left, "r" => ChartLabelPosition.Right, _ => ChartLabelPosition.Auto },
             formatCode);
         return labels.ShowsAnything ? labels : null;
     }
@@ -602,12 +602,12 @@ public static class DrawingMlChartBuilder
         "square" => ChartMarkerSymbol.Square,
         "diamond" => ChartMarkerSymbol.Diamond,
         "triangle" => ChartMarkerSymbol.Triangle,
-        "x" => ChartMarkerSymbol.Cross,
+        "x" => ChartMarkerSymbol.X,
         "star" => ChartMarkerSymbol.Star,
         "dash" => ChartMarkerSymbol.Dash,
         "dot" => ChartMarkerSymbol.Dot,
         "plus" => ChartMarkerSymbol.Plus,
-        _ => (position % 4) switch { 0 => ChartMarkerSymbol.Diamond, 1 => ChartMarkerSymbol.Square, 2 => ChartMarkerSymbol.Triangle, _ => ChartMarkerSymbol.Cross }
+        _ => (position % 4) switch { 0 => ChartMarkerSymbol.Diamond, 1 => ChartMarkerSymbol.Square, 2 => ChartMarkerSymbol.Triangle, _ => ChartMarkerSymbol.X }
     };
 
     private static IEnumerable<string> Categories(XElement? ser, ChartKind kind)

@@ -241,7 +241,7 @@ public static class DrawingMlGeometry
             var y = flipV ? 0 : height;
             var left = flipH ? width : 0;
             var right = flipH ? 0 : width;
-            var frame = new ShapeFrame(ShapeKind.Polyline)
+            var frame = new ShapeFrame(ShapeKind.Polygon)
             {
                 Points = [(left, y), (right, flipV ? height : 0)],
                 Closed = false,
@@ -306,7 +306,7 @@ public static class DrawingMlGeometry
             }
 
             var contours = DrawingMlGeometryEngine.Flatten(path, CurveTolerance)
-                .Select(s => ((IReadOnlyList<(double X, double Y)>)[.. s.Points.Select(p => (flipH ? width - p.X : p.X, flipV ? p.Y : height - p.Y))], s.Closed))
+                .Select(s => (Points: (IReadOnlyList<(double X, double Y)>)[.. s.Points.Select(p => (flipH ? width - p.X : p.X, flipV ? p.Y : height - p.Y))], s.Closed))
                 .ToList();
             if (contours.Count == 0)
             {
@@ -339,7 +339,7 @@ public static class DrawingMlGeometry
             {
                 foreach (var contour in contours)
                 {
-                    var frame = new ShapeFrame(ShapeKind.Polyline) { Points = contour.Points, Closed = contour.Closed };
+                    var frame = new ShapeFrame(ShapeKind.Polygon) { Points = contour.Points, Closed = contour.Closed };
                     Style(frame, properties, width, height, defaultStrokeWidth, DrawingMlPathFill.None, stroke: true);
                     frames.Add(frame);
                 }
@@ -352,8 +352,8 @@ public static class DrawingMlGeometry
     /// </summary>
     private static ShapeFrame Area(IReadOnlyList<IReadOnlyList<(double X, double Y)>> contours)
         => contours.Count == 1
-            ? new ShapeFrame(ShapeKind.Polyline) { Points = contours[0], Closed = true }
-            : new ShapeFrame(ShapeKind.Area) { Contours = contours };
+            ? new ShapeFrame(ShapeKind.Polygon) { Points = contours[0], Closed = true }
+            : new ShapeFrame(ShapeKind.CompoundPath) { Contours = contours };
 
     private static void Style(
         ShapeFrame frame,
@@ -514,15 +514,15 @@ public static class DrawingMlGeometry
         if (path.Subpaths.Count == 1)
         {
             var only = path.Subpaths[0];
-            return new ShapeFrame(ShapeKind.Polyline) { Points = Mapped(only), Closed = only.Closed };
+            return new ShapeFrame(ShapeKind.Polygon) { Points = Mapped(only), Closed = only.Closed };
         }
         if (contours.Count >= 1)
         {
-            return new ShapeFrame(ShapeKind.Area) { Contours = contours.Select(s => (IReadOnlyList<(double X, double Y)>)Mapped(s)).ToList() };
+            return new ShapeFrame(ShapeKind.CompoundPath) { Contours = contours.Select(s => (IReadOnlyList<(double X, double Y)>)Mapped(s)).ToList() };
         }
         // Ties keep the first subpath in order, and the result is always drawn open.
         var longest = path.Subpaths.OrderByDescending(s => s.Points.Count).First();
-        return new ShapeFrame(ShapeKind.Polyline) { Points = Mapped(longest), Closed = false };
+        return new ShapeFrame(ShapeKind.Polygon) { Points = Mapped(longest), Closed = false };
     }
 
     private static (double X, double Y) Map((double X, double Y) p, double width, double height, bool flipH, bool flipV)

@@ -89,6 +89,8 @@ public static partial class DrawingMlGeometryEngine
         if (Divisor(token, "wd") is { } wd) return w / wd;
         if (Divisor(token, "hd") is { } hd) return h / hd;
         if (Divisor(token, "ss") is { } ssd) return shortAxis / ssd;
+        // The preset definitions spell these angles cd2, 3cd4 ("circle divided"), read as /2 and 3/4.
+        token = token.Replace("cd", "/", StringComparison.Ordinal);
         var slash = token.IndexOf('/', StringComparison.Ordinal);
         // Example: 3/4 gives 16200000, and /4 counts as 1/4. A zero or unparsable numerator gives
         // null.

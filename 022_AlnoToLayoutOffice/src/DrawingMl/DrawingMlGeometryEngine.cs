@@ -100,7 +100,7 @@ public static partial class DrawingMlGeometryEngine
     }
 
     /// <summary>Flattens cubic Bezier segments with a deterministic output-unit tolerance and pen continuity.</summary>
-    public static List<(List<(double X, double Y)> Points, bool Close)> Flatten(
+    public static List<(List<(double X, double Y)> Points, bool Closed)> Flatten(
         DrawingMlGeometryPath path, double tolerance)
     {
         var contours = new List<(List<(double X, double Y)> Points, bool Close)>();

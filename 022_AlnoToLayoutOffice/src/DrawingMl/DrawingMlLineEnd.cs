@@ -1,4 +1,3 @@
-using AlnoTo.Formeln.Logik;
 
 namespace AlnoTo.Layout.Office.DrawingMl;
 

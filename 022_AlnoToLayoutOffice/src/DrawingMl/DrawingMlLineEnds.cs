@@ -1,4 +1,3 @@
-using AlnoTo.Formeln.Logik;
 
 namespace AlnoTo.Layout.Office.DrawingMl;
 
@@ -20,7 +19,7 @@ public static class DrawingMlLineEnds
         if (properties.HeadEnd == null && properties.TailEnd == null)
             return [];
         // Closed or shorter paths have no ends to decorate, and the frame is left as it is.
-        if (frame.Kind != ShapeKind.PolyLine || frame.Closed || frame.Points == null || frame.Points.Count < 2)
+        if (frame.Kind != ShapeKind.Polygon || frame.Closed || frame.Points == null || frame.Points.Count < 2)
             return [];
 
         var points = frame.Points.ToList();

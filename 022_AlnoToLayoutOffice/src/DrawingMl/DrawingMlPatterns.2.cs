@@ -90,6 +90,9 @@ public static class DrawingMlPatterns
         ["zigZag"] = [0x81, 0x42, 0x24, 0x18, 0x81, 0x42, 0x24, 0x18],
     };
 
+    /// <summary>The preset a pattFill without prst uses.</summary>
+    public const string DefaultPreset = "pct5";
+
     /// <summary>Every preset this class will build.</summary>
     public static IReadOnlyCollection<string> Names => Bits.Keys;
 

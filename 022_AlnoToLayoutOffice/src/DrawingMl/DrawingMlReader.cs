@@ -545,7 +545,7 @@ public static class DrawingMlReader
     private static (string? Hex, IReadOnlyList<DrawingMlColorModifier> Modifiers) ReadRawSchemeReference(XElement? e)
     {
         // Without a scheme reference, the modifiers are an empty array, not null.
-        return DrawingMlColors.ReadSchemeReference(e) is { } ref1 ? (ref1.SchemeColor, ref1.Modifiers) : (null, Array.Empty<DrawingMlColorModifier>());
+        return DrawingMlColors.ReadSchemeReference(e) is { } ref1 ? (ref1.Name, ref1.Modifiers) : (null, Array.Empty<DrawingMlColorModifier>());
     }
 
     private static string? Attr(XElement? element, string name)

@@ -16,6 +16,7 @@ public sealed class DrawingMlShapeObject : LayoutObject
     /// ContentHeight ignores any growth of this size or more.
     /// </summary>
     private const double unbounded = 1e6;
+    private const string LineSeparatorText = "\n";
 
     private readonly DrawingMlShapeProperties properties;
     private readonly IReadOnlyList<StyledRun> textRuns;
@@ -235,7 +236,7 @@ public sealed class DrawingMlShapeObject : LayoutObject
             {
                 if (!isFill || contour.Count < 3) continue;
                 result.Add(contour
-                    .Select(p => (p.X + frame.X, p.Y + frame.Y)).ToList());
+                    .Select(p => (p.x + frame.X, p.y + frame.Y)).ToList());
             }
         }
         return result;
@@ -520,7 +521,7 @@ public sealed class DrawingMlShapeObject : LayoutObject
                     text = new TextFrame(runs, paragraphStyle)
                     {
                         FrameSize = new Size(width, 1e6),
-                        Sizing = SizingMode.Fix
+                        Sizing = SizingMode.Fixed
                     };
                     heightPt = text.Layout(new Size(width, 1e6)).NeededSize.Height;
                     text.Sizing = SizingMode.AutoSize;

@@ -98,11 +98,11 @@ public static class DrawingMlTextReader {
                 var alignment = AttributeValue(paragraphProperties, "algn");
                 paragraphAlignment =
                     alignment == "ctr"
-                        ? TextAlignment.Centre
+                        ? TextAlignment.Center
                     : alignment == "r"
                     ? TextAlignment.Right
                 : alignment is "just" or "justLow" or "dist" or "thaiDist"
-                    ? TextAlignment.Justified : TextAlignment.Left;
+                    ? TextAlignment.Justify : TextAlignment.Left;
             }
             else {
                 // The paragraph-break run is styled like the incoming paragraph's first run.

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using AlnoTo.Imaging;
 using AlnoTo.Layout.Formel;
-using AlnoTo.Layout.Office.Ooxml;
 
 /* OdfWriter.cs — ODT-Exporter: schreibt ein Layout-Dokument in das
  * OpenDocument-Textformat .odt.
@@ -710,7 +709,7 @@ namespace AlnoTo.Layout.Office.Odf {
                 // "115%". Exact and AtLeast are given in points.
                 if (zeilenabstand is not null && zeilenabstand.Rule != default) {
                     switch (zeilenabstand.Rule) {
-                        case LineSpacingRule.Exact:
+                        case LineSpacingRule.Exactly:
                             sb.Append($"fo:line-height=\"{Laenge(zeilenabstand.Value)}\" ");
                             break;
                         case LineSpacingRule.AtLeast:

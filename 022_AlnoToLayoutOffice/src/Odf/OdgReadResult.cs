@@ -1,4 +1,3 @@
-using AlnoTo.Layout.Admin;
 using AlnoTo.Layout.Kdoc;
 using System.Collections.Generic;
 using System.IO.Compression;

@@ -722,7 +722,7 @@ public static class OdgReader
                 return [];
             }
 
-            var shape = new ShapeFrame(ShapeKind.Polyline) { Points = points, Closed = closed };
+            var shape = new ShapeFrame(ShapeKind.Polygon) { Points = points, Closed = closed };
             this.PlaceFrame(shape, element, geometry, pageHeight);
             this.ApplyFillAndLine(element, shape, !closed);
             // A polyline is handled as line-only, which leaves the fill alone, so the fill is

@@ -305,7 +305,7 @@ public static class OdgWriter
         string transform = FrameGeometry(shape, offsetX, offsetY, pageHeight);
         switch (shape.Kind)
         {
-            case ShapeKind.Polyline:
+            case ShapeKind.Polygon:
                 {
                     IReadOnlyList<(double, double)>? points = shape.Points;
                     // With fewer than two points the case breaks out, and the shape is written as
@@ -324,7 +324,7 @@ public static class OdgWriter
                     }
                     break;
                 }
-            case ShapeKind.MultiContour:
+            case ShapeKind.CompoundPath:
                 {
                     IReadOnlyList<IReadOnlyList<(double, double)>>? contours = shape.Contours;
                     if (contours is not null && contours.Count > 0)
@@ -597,7 +597,7 @@ public static class OdgWriter
             {
                 TextAlignment.Center => "center",
                 TextAlignment.Right => "end",
-                TextAlignment.Justified => "justify",
+                TextAlignment.Justify => "justify",
                 _ => "start"
             };
             if (paragraphStyles.TryGetValue(paragraphSignature, out string? existing))
@@ -891,7 +891,7 @@ public static class OdgWriter
                 _ = sb.Append(System.FormattableString.Invariant($" draw:stroke-opacity=\"{OdgWriter.FormatPercent(strokeOpacity)}\""));
             }
             // Multi-contour shapes always use even-odd, so inner contours cut holes.
-            if (shape.EvenOdd || shape.Kind == ShapeKind.MultiContour)
+            if (shape.EvenOdd || shape.Kind == ShapeKind.CompoundPath)
             {
                 _ = sb.Append(" draw:fill-rule=\"evenodd\"");
             }

@@ -673,11 +673,11 @@ public static class OdtReader
                 }
                 else if (part == "dashed")
                 {
-                    dash = TableLineDash.Dash;
+                    dash = TableLineDash.Dashed;
                 }
                 else if (part == "dotted")
                 {
-                    dash = TableLineDash.Dot;
+                    dash = TableLineDash.Dotted;
                 }
             }
             return new TableLineStyle(width, color, dash);
@@ -834,7 +834,7 @@ public static class OdtReader
             Underline = e.Underline || link,
             LineThrough = e.Strike,
             Rise = e.Position > 0 ? e.Size * 0.33 : e.Position < 0 ? -e.Size * 0.15 : 0,
-            Casing = e.SmallCaps ? TextCase.SmallCaps : TextCase.Normal
+            Casing = e.SmallCaps ? TextCase.SmallCaps : TextCase.None
         };
 
         private TextStyle ParagraphStyleOf(Effective e) => new(FontOf(e), e.Size, e.Color, e.Align, LineHeightOf(e), Math.Max(0, e.MarginBottom))
@@ -941,7 +941,9 @@ public static class OdtReader
                         RightIndent = style.MarginRight is double right ? Math.Max(0, right) : baseName == null ? 0.0 : default(StyleValue<double>),
                         FirstLineIndent = style.TextIndent is double indent ? indent : baseName == null ? 0.0 : default(StyleValue<double>),
                         LineHeight = style.LineHeight is double lineHeight ? lineHeight : baseName == null ? 0.0 : default(StyleValue<double>),
-                        Underline = style.Underline ?? (StyleValue<bool>)default
+                        Underline = style.Underline ?? (StyleValue<bool>)default,
+                        Casing = default, EmbeddedFont = default, FontName = default, HorizontalScaling = default, OpenTypeFeatures = default, RenderMode = default, Rise = default, SmallCapsScale = default, Tracking = default,
+                        GrepStyles = default, KeepTogether = default, KeepWithNext = default, List = default, NestedStyles = default, NextStyle = default
                     });
                 }
                 else
@@ -953,7 +955,8 @@ public static class OdtReader
                         FontSize = style.Size is not null || style.SizePercent is not null ? resolved.Size : default(StyleValue<double>),
                         Color = style.Color is null ? default : StyleValue<IReadOnlyList<double>>.Set(style.Color),
                         Underline = style.Underline ?? (StyleValue<bool>)default,
-                        Casing = style.SmallCaps is bool small ? small ? TextCase.SmallCaps : TextCase.Normal : default(StyleValue<TextCase>)
+                        Casing = style.SmallCaps is bool small ? small ? TextCase.SmallCaps : TextCase.None : default(StyleValue<TextCase>),
+                        EmbeddedFont = default, FontName = default, HorizontalScaling = default, OpenTypeFeatures = default, RenderMode = default, Rise = default, SmallCapsScale = default, Tracking = default
                     });
                 }
             }

@@ -89,7 +89,7 @@ public static class KdocToPptx
             case ShapeFrame sf when sf.Kind is ShapeKind.Rectangle or ShapeKind.Ellipse: shapes.Add(WithPlaceholder(ShapeShape(sf, pageHeightPt, x, y), o)); break;
             // Images without bytes, and shape frames other than rectangle or ellipse, fall through
             // to the default branch and are reported under their type name.
-            case ImageFrame imf when !imf.ImageBytes.IsEmpty: shapes.Add(WithPlaceholder(new PptxShape(PptxShapeKind.Picture, x, pageHeightPt - y - imf.FrameSize.Height, imf.FrameSize.Width, imf.FrameSize.Height, Array.Empty<PptxParagraph>(), imf.ImageBytes.ToArray(), rotationDeg: imf.Rotation),
+            case ImageFrame imf when !imf.ImageBytes.IsEmpty: shapes.Add(WithPlaceholder(new PptxShape(PptxShapeKind.Picture, x, pageHeightPt - y - imf.FrameSize.Height, imf.FrameSize.Width, imf.FrameSize.Height, Array.Empty<PptxParagraph>(), imf.ImageBytes.ToArray(), RotationDeg: imf.Rotation),
                 o)); break;
             case TableFrame tb: shapes.Add(WithPlaceholder(TableShape(tb, pageHeightPt, x, y), o)); break;
             case ChartFrame ch: shapes.Add(WithPlaceholder(ChartShape(ch, pageHeightPt, x, y), o)); break;
@@ -105,7 +105,7 @@ public static class KdocToPptx
                     // 5) sized 50×55.
                     double left = gchildren.Min(s => s.XPt), bottom = gchildren.Min(s => s.YPt);
                     double right = gchildren.Max(s => s.XPt + s.WidthPt), top = gchildren.Max(s => s.YPt + s.HeightPt);
-                    shapes.Add(new PptxShape(PptxShapeKind.Group, left, bottom, right - left, top - bottom, Array.Empty<PptxParagraph>(), children: gchildren));
+                    shapes.Add(new PptxShape(PptxShapeKind.Group, left, bottom, right - left, top - bottom, Array.Empty<PptxParagraph>(), Children: gchildren));
                 }
                 break;
             default: TrackUnsupported(unsupported, o.GetType().Name); break;
@@ -142,7 +142,7 @@ public static class KdocToPptx
         // bottom edge from the page bottom. Example: page height 540, top 100, frame height 50
         // gives 540 − 100 − 50 = 390.
         double yPdf = pageHeightPt - yTop - o.FrameSize.Height;
-        return new PptxShape(PptxShapeKind.Text, x, yPdf, o.FrameSize.Width, o.FrameSize.Height, MapDmlParagraphs(o.Paragraphs), geometry: geometry, rotationDeg: o.RotationDeg, flipH: o.FlipH, flipV: o.FlipV);
+        return new PptxShape(PptxShapeKind.Text, x, yPdf, o.FrameSize.Width, o.FrameSize.Height, MapDmlParagraphs(o.Paragraphs), Geometry: geometry, RotationDeg: o.RotationDeg, FlipH: o.FlipH, FlipV: o.FlipV);
     }
 
     private static PptxShape TextShape(TextFrame o, double pageHeightPt, double x, double yTop)
@@ -163,7 +163,7 @@ public static class KdocToPptx
                 paragraphs.Add(new PptxParagraph(lines[l].Length == 0 ? Array.Empty<PptxRun>() : new[] { MapTextRun(lines[l], o.Style) }, align));
         }
 
-        return new PptxShape(PptxShapeKind.Text, x, yPdf, o.FrameSize.Width, o.FrameSize.Height, paragraphs, rotationDeg: o.Rotation);
+        return new PptxShape(PptxShapeKind.Text, x, yPdf, o.FrameSize.Width, o.FrameSize.Height, paragraphs, RotationDeg: o.Rotation);
     }
 
     private static PptxRun MapTextRun(string text, TextStyle style)
@@ -200,7 +200,7 @@ public static class KdocToPptx
             PptxAlign align = p.Alignment switch { TextAlignment.Center => PptxAlign.Center, TextAlignment.Right => PptxAlign.Right, _ => PptxAlign.Left };
             // A line spacing factor of zero or below falls back to 100 %; a factor of 1.5 becomes
             // 150.
-            mapped.Add(new PptxParagraph(MapDmlRuns(p.Runs), align, p.Bullet is { Length: > 0 } ? PptxBulletKind.Char : PptxBulletKind.None, bulletChar: p.Bullet, indentPt: p.LeftIndentPt, lineSpacingPct: p.LineSpacingFactor > 0 ? p.LineSpacingFactor * 100.0 : 100.0));
+            mapped.Add(new PptxParagraph(MapDmlRuns(p.Runs), align, p.Bullet is { Length: > 0 } ? PptxBulletKind.Char : PptxBulletKind.None, BulletChar: p.Bullet, MarginLeftPt: p.LeftIndentPt, LineSpacingPercent: p.LineSpacingFactor > 0 ? p.LineSpacingFactor * 100.0 : 100.0));
         }
         return mapped;
     }
@@ -232,7 +232,7 @@ public static class KdocToPptx
     {
         double yPdf = pageHeightPt - yTop - o.FrameSize.Height;
         var geometry = new PptxShapeGeometry(o.Kind == ShapeKind.Ellipse ? PptxPresetGeometry.Ellipse : PptxPresetGeometry.Rectangle, RgbToHex(o.FillColor), RgbToHex(o.StrokeColor), o.LineWidth, null, null, false);
-        return new PptxShape(PptxShapeKind.Text, x, yPdf, o.FrameSize.Width, o.FrameSize.Height, Array.Empty<PptxParagraph>(), geometry: geometry, rotationDeg: o.Rotation);
+        return new PptxShape(PptxShapeKind.Text, x, yPdf, o.FrameSize.Width, o.FrameSize.Height, Array.Empty<PptxParagraph>(), Geometry: geometry, RotationDeg: o.Rotation);
     }
 
     private static PptxShape ChartShape(ChartFrame o, double pageHeightPt, double x, double yTop)
@@ -241,7 +241,7 @@ public static class KdocToPptx
         var series = o.Series.Select(s => new PptxChartSeries(s.Name, s.Values)).ToList();
         var categories = o.Categories.ToList();
         var data = new PptxChartData(o.Kind, series, categories) { Frame = o };
-        return new PptxShape(PptxShapeKind.Chart, x, yPdf, o.FrameSize.Width, o.FrameSize.Height, Array.Empty<PptxParagraph>(), chartData: data);
+        return new PptxShape(PptxShapeKind.Chart, x, yPdf, o.FrameSize.Width, o.FrameSize.Height, Array.Empty<PptxParagraph>(), Chart: data);
     }
 
     private static PptxPresetGeometry MapDmlPreset(Layout.Office.DrawingMl.DrawingMlPreset preset) => preset switch
@@ -270,14 +270,14 @@ public static class KdocToPptx
                 // Only text frames count toward cell text. Their text is joined without a
                 // separator and loses all formatting, and other cell objects are dropped.
                 string text = string.Concat(layoutCell.Objects.OfType<TextFrame>().Select(tf => tf.Runs.Count > 0 ? string.Concat(tf.Runs.Select(run => run.Text)) : tf.Text));
-                cells.Add(new PptxTableCell(text.Length == 0 ? Array.Empty<PptxParagraph>() : new[] { new PptxParagraph(new[] { new PptxRun(text, false) }, PptxAlign.Left) }));
+                cells.Add(new PptxTableCell(text.Length == 0 ? Array.Empty<PptxParagraph>() : new[] { new PptxParagraph(new[] { new PptxRun(text, false, false, 0, string.Empty) }, PptxAlign.Left) }));
             }
 
             rows.Add(cells);
         }
 
         double yPdf = pageHeightPt - yTop - o.FrameSize.Height;
-        return new PptxShape(PptxShapeKind.Table, x, yPdf, o.FrameSize.Width, o.FrameSize.Height, Array.Empty<PptxParagraph>(), table: new PptxTable(colWidths, rows));
+        return new PptxShape(PptxShapeKind.Table, x, yPdf, o.FrameSize.Width, o.FrameSize.Height, Array.Empty<PptxParagraph>(), Table: new PptxTable(colWidths, rows));
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ public sealed record PptxPresentation(
     public IReadOnlyList<PptxLayout> Layouts { get; init; } =
         Layouts is { Count: > 0 } ? Layouts :
         (LayoutPlaceholders is { Count: > 0 }
-            ? new[] { new PptxLayout(LayoutPath: "", Placeholders: LayoutPlaceholders, MasterPath: "") }
+            ? new[] { new PptxLayout(Name: "", Placeholders: LayoutPlaceholders) }
             : Array.Empty<PptxLayout>());
 
     /// <summary>

@@ -650,8 +650,8 @@ public static class PptxPresentationWriter
         ChartLabelPosition.OutsideEnd => "outEnd",
         ChartLabelPosition.Left => "l",
         ChartLabelPosition.Right => "r",
-        ChartLabelPosition.Top => "t",
-        ChartLabelPosition.Bottom => "b",
+        ChartLabelPosition.Above => "t",
+        ChartLabelPosition.Below => "b",
         _ => null,
     };
 
@@ -716,7 +716,7 @@ public static class PptxPresentationWriter
         if (axis?.CrossesAt is { } crossAt && double.IsFinite(crossAt))
             xml.Append($"<c:crossesAt val=\"{FormatDouble(crossAt)}\"/>");
         else
-            xml.Append($"<c:crosses val=\"{axis?.Crosses switch { ChartAxisCrosses.Minimum => "min", ChartAxisCrosses.Maximum => "max", _ => "autoZero" }}\"/>");
+            xml.Append($"<c:crosses val=\"{axis?.Crosses switch { ChartAxisCrosses.Min => "min", ChartAxisCrosses.Max => "max", _ => "autoZero" }}\"/>");
         // crossBetween and units exist only on value axes. An unset BetweenCategories counts as
         // between; only false gives midCat.
         if (axisName == "valAx")

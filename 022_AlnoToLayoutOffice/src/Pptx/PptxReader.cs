@@ -853,7 +853,7 @@ public static class PptxReader
 
     var sourceRect = fill?.Elements().FirstOrDefault(static e => e.Name.LocalName == "srcRect");
     var placeholderRef = PlaceholderRef(pic);
-    return new PptxShape(PptxShapeKind.Image, box.Value.X, box.Value.Y, box.Value.W, box.Value.H, [], image, null, null, box.Value.RotationDeg, box.Value.FlipH, box.Value.FlipV,
+    return new PptxShape(PptxShapeKind.Picture, box.Value.X, box.Value.Y, box.Value.W, box.Value.H, [], image, null, null, box.Value.RotationDeg, box.Value.FlipH, box.Value.FlipV,
       CropFraction(sourceRect, "l"), CropFraction(sourceRect, "t"), CropFraction(sourceRect, "r"), CropFraction(sourceRect, "b"),
       null, null, placeholderRef?.Type, placeholderRef?.Idx ?? 0, explicitBox is null && placeholderRef is not null);
   }

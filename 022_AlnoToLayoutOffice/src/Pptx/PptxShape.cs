@@ -36,7 +36,7 @@ public sealed record PptxShape(
     double WidthPt,
     double HeightPt,
     IReadOnlyList<PptxParagraph>? Paragraphs,
-    byte[]? ImageBytes,
+    byte[]? ImageBytes = null,
     PptxTable? Table = null,
     PptxShapeGeometry? Geometry = null,
     double RotationDeg = 0.0,
@@ -54,4 +54,26 @@ public sealed record PptxShape(
 {
     /// <summary>Gets the nested shapes of a group container; empty for every other shape so rendering code never null-checks.</summary>
     public IReadOnlyList<PptxShape> Children { get; init; } = Children ?? Array.Empty<PptxShape>();
+
+    /// <summary>A copy of the shape whose placeholder data can be set before it is handed back as a shape.</summary>
+    public PptxShapeMetadata WithMetadata() => new(this);
+}
+
+/// <summary>The placeholder data of a <see cref="PptxShape"/>, settable; converts back to the shape with it.</summary>
+public sealed class PptxShapeMetadata(PptxShape shape)
+{
+    public string? PlaceholderType { get; set; } = shape.PlaceholderType;
+
+    public int PlaceholderIndex { get; set; } = shape.PlaceholderIndex;
+
+    public bool InheritsFrame { get; set; } = shape.InheritsFrame;
+
+    private readonly PptxShape shape = shape;
+
+    public static implicit operator PptxShape(PptxShapeMetadata metadata) => metadata.shape with
+    {
+        PlaceholderType = metadata.PlaceholderType,
+        PlaceholderIndex = metadata.PlaceholderIndex,
+        InheritsFrame = metadata.InheritsFrame,
+    };
 }

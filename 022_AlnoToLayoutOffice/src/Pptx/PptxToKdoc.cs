@@ -52,7 +52,7 @@ public static class PptxToKdoc
                 "", "PPTX could not be read: " + ex.Message);
             return new PptxToKdocResult(
                 new KdocDocument(
-                    new LayoutDocument(), styleCatalog: null, objectStyleCatalog: null, tableStyleCatalog: null),
+                    new LayoutDocument(), styles: null, objectStyles: null, tableStyles: null),
                 report);
         }
 
@@ -154,7 +154,7 @@ public static class PptxToKdoc
         }
 
         return new PptxToKdocResult(
-            new KdocDocument(layout, styleCatalog: null, objectStyleCatalog: null, tableStyleCatalog: null),
+            new KdocDocument(layout, styles: null, objectStyles: null, tableStyles: null),
             report);
     }
 
@@ -243,7 +243,7 @@ public static class PptxToKdoc
                         X = shape.XPt,
                         Y = yBottom,
                         FrameSize = new Size(shape.WidthPt, shape.HeightPt),
-                        Sizing = SizingMode.Cropped,
+                        Sizing = SizingMode.Fixed,
                         SourcePath = RegisterImage(shape.ImageBytes, imageIdsByHash),
                     };
                     if (shape.RotationDeg != 0)
@@ -386,7 +386,7 @@ public static class PptxToKdoc
         var obj = new DrawingMlShapeObject(
             props,
             shape.WidthPt, shape.HeightPt,
-            effect: null, text: null, style: null, transform: transform)
+            textRuns: null, paragraphStyle: null, body: null, transform: transform)
         {
             X = shape.XPt,
             Y = yBottom,
@@ -437,12 +437,11 @@ public static class PptxToKdoc
         {
             PptxRun run = runs[i];
             TextStyle style = new(
-                baseFont: ToStandardFont(run.Bold, run.Italic),
-                sizePt: run.FontSizePt > 0 ? run.FontSizePt : 18,
-                colorRgb: ParseHexColor(run.ColorHex),
-                alignment: TextAlignment.Left,
-                paragraphSpacingBeforePt: 0,
-                paragraphSpacingAfterPt: 0);
+                Font: ToStandardFont(run.Bold, run.Italic),
+                FontSize: run.FontSizePt > 0 ? run.FontSizePt : 18,
+                Color: ParseHexColor(run.ColorHex),
+                Alignment: TextAlignment.Left,
+                ParagraphSpacing: 0);
             result[i] = new StyledRun(run.Text, style)
             {
                 ColorSchemeRef = run.ColorSchemeRef,

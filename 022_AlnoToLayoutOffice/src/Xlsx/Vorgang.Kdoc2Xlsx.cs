@@ -229,8 +229,8 @@ namespace AlnoTo.Layout.Office.Xlsx
         /// <summary>
         /// Alignments without a horizontal counterpart leave the alignment unset.
         /// </summary>
-        private static XlsxHorizontalAlign? ZuHorizontal(XlsxAlignInfo value) => value switch { XlsxAlignInfo.Left => XlsxHorizontalAlign.Left, XlsxAlignInfo.Center => XlsxHorizontalAlign.Center, XlsxAlignInfo.Right => XlsxHorizontalAlign.Right, _ => null };
-        private static XlsxVerticalAlign? ZuVertikal(XlsxAlignInfo value) => value switch { XlsxAlignInfo.Top => XlsxVerticalAlign.Top, XlsxAlignInfo.Center => XlsxVerticalAlign.Center, XlsxAlignInfo.Bottom => XlsxVerticalAlign.Bottom, _ => null };
+        private static XlsxHorizontalAlign? ZuHorizontal(XlsxAlignInfo value) => value switch { XlsxAlignInfo.Start => XlsxHorizontalAlign.Left, XlsxAlignInfo.Center => XlsxHorizontalAlign.Center, XlsxAlignInfo.End => XlsxHorizontalAlign.Right, _ => null };
+        private static XlsxVerticalAlign? ZuVertikal(XlsxAlignInfo value) => value switch { XlsxAlignInfo.Start => XlsxVerticalAlign.Top, XlsxAlignInfo.Center => XlsxVerticalAlign.Center, XlsxAlignInfo.End => XlsxVerticalAlign.Bottom, _ => null };
         /// <summary>
         /// The chart type is parsed case-insensitively. Null or unknown names become Bar.
         /// </summary>

@@ -79,12 +79,3 @@ public enum XlsxValidationType
     TextLength
 }
 
-/// <summary>
-/// Ok is the zero value, so an unset status reads as success.
-/// </summary>
-public enum XlsxRecalcStatus
-{
-    Ok,
-    Error,
-    CircularReference
-}

@@ -22,14 +22,14 @@ public static class XlsxFormula
     {
         ArgumentNullException.ThrowIfNull(sheet);
         if (formula is null) return new(false, 0, "Formel ist null.");
-        var ergebnis = Formel.Auswerten(formula, new Blatt(sheet, definedNames));
+        var ergebnis = global::AlnoTo.Formeln.Formel.Auswerten(formula, new Blatt(sheet, definedNames));
         // Dates come back as their Excel serial number; text results carry Value 0 with the string
         // in Text.
         return ergebnis.Art switch
         {
             FormelArt.Fehler => new(false, 0, ergebnis.Meldung),
             FormelArt.Text => new(true, 0, null) { Text = ergebnis.Text },
-            FormelArt.Datum => new(true, Formel.ExcelSeriennummer(ergebnis.Datum), null),
+            FormelArt.Datum => new(true, global::AlnoTo.Formeln.Formel.ExcelSeriennummer(ergebnis.Datum), null),
             _ => new(true, ergebnis.Zahl, null),
         };
     }
@@ -133,7 +133,7 @@ public static class XlsxFormula
     {
         if (formula is null) return [];
         var result = new List<(Int32, Int32)>();
-        foreach (var bezug in Formel.Parse(formula).AlleBezuege(new Namen(definedNames)))
+        foreach (var bezug in global::AlnoTo.Formeln.Formel.Parse(formula).AlleBezuege(new Namen(definedNames)))
         {
             // Grosse konstante Bereiche (z. B. SUMME(A1:J5000)) werden nicht zellweise expandiert
             // - das behandelt die Engine als konservative Kante auf die Bereichsgrenzen.

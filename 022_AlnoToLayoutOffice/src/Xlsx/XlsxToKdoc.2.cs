@@ -47,6 +47,24 @@ public static class XlsxToKdoc
 	}
 
 	/// <summary>
+	/// Reads a workbook into a .kdoc document: sheets, names and pivot tables travel as the layout's
+	/// XlsxWorkbook, the custom-properties part as an original part of format "xlsx", so that
+	/// KdocToXlsx writes both back.
+	/// </summary>
+	public static XlsxToKdocResult Convert(ReadOnlyMemory<byte> xlsx)
+	{
+		var report = new XlsxKdocReport();
+		var layout = new LayoutDocument { XlsxWorkbook = ToWorkbookInfo(XlsxReader.Read(xlsx), report) };
+		foreach (var (relationship, bytes) in LiesOriginalteile(xlsx))
+		{
+			layout.OriginalParts[relationship] = bytes;
+			layout.OriginalPartsFormat = "xlsx";
+		}
+
+		return new XlsxToKdocResult(new KdocDocument(layout), report);
+	}
+
+	/// <summary>
 	/// Pivot warnings are added to the given report. Each sheet's entries keep the order in which
 	/// the workbook lists them.
 	/// </summary>
@@ -259,17 +277,17 @@ public static class XlsxToKdoc
 			BorderBottom = ToBorderInfo(cell.BorderBottom),
 			HorizontalAlign = cell.HorizontalAlign switch
 			{
-				XlsxHorizontalAlign.Left => XlsxAlignInfo.Left,
+				XlsxHorizontalAlign.Left => XlsxAlignInfo.Start,
 				XlsxHorizontalAlign.Center => XlsxAlignInfo.Center,
-				XlsxHorizontalAlign.Right => XlsxAlignInfo.Right,
-				_ => XlsxAlignInfo.Default
+				XlsxHorizontalAlign.Right => XlsxAlignInfo.End,
+				_ => XlsxAlignInfo.Unset
 			},
 			VerticalAlign = cell.VerticalAlign switch
 			{
-				XlsxVerticalAlign.Top => XlsxAlignInfo.Top,
-				XlsxVerticalAlign.Center => XlsxAlignInfo.VCenter,
-				XlsxVerticalAlign.Bottom => XlsxAlignInfo.Bottom,
-				_ => XlsxAlignInfo.Default
+				XlsxVerticalAlign.Top => XlsxAlignInfo.Start,
+				XlsxVerticalAlign.Center => XlsxAlignInfo.Center,
+				XlsxVerticalAlign.Bottom => XlsxAlignInfo.End,
+				_ => XlsxAlignInfo.Unset
 			}
 		};
 	}

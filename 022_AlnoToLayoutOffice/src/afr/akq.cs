@@ -1,0 +1,102 @@
+namespace afr;
+
+/// <summary>
+/// The part's string table. Its data is not part of the source: every accessor reads its slot
+/// from <see cref="Table"/>, which holds no entries, so a call fails at run time.
+/// </summary>
+internal static class akq
+{
+    internal static string[] Table = [];
+
+    internal static string CS() => Table[0];
+    internal static string CU() => Table[1];
+    internal static string Cb() => Table[2];
+    internal static string Ci() => Table[3];
+    internal static string Ls() => Table[4];
+    internal static string NV() => Table[5];
+    internal static string NW() => Table[6];
+    internal static string NX() => Table[7];
+    internal static string NY() => Table[8];
+    internal static string NZ() => Table[9];
+    internal static string Nu() => Table[10];
+    internal static string Nv() => Table[11];
+    internal static string Nx() => Table[12];
+    internal static string Ny() => Table[13];
+    internal static string Nz() => Table[14];
+    internal static string OA() => Table[15];
+    internal static string OB() => Table[16];
+    internal static string OC() => Table[17];
+    internal static string OD() => Table[18];
+    internal static string OE() => Table[19];
+    internal static string OF() => Table[20];
+    internal static string OG() => Table[21];
+    internal static string OH() => Table[22];
+    internal static string Oa() => Table[23];
+    internal static string Ob() => Table[24];
+    internal static string Oc() => Table[25];
+    internal static string Od() => Table[26];
+    internal static string Oe() => Table[27];
+    internal static string Of() => Table[28];
+    internal static string Og() => Table[29];
+    internal static string SN() => Table[30];
+    internal static string aDX() => Table[31];
+    internal static string bn() => Table[32];
+    internal static string cE() => Table[33];
+    internal static string cd() => Table[34];
+    internal static string cg() => Table[35];
+    internal static string jT() => Table[36];
+    internal static string jt() => Table[37];
+    internal static string nA() => Table[38];
+    internal static string nB() => Table[39];
+    internal static string nC() => Table[40];
+    internal static string nD() => Table[41];
+    internal static string nE() => Table[42];
+    internal static string nF() => Table[43];
+    internal static string nG() => Table[44];
+    internal static string nH() => Table[45];
+    internal static string nI() => Table[46];
+    internal static string nJ() => Table[47];
+    internal static string nK() => Table[48];
+    internal static string nL() => Table[49];
+    internal static string nM() => Table[50];
+    internal static string nN() => Table[51];
+    internal static string nO() => Table[52];
+    internal static string nP() => Table[53];
+    internal static string nQ() => Table[54];
+    internal static string nR() => Table[55];
+    internal static string nS() => Table[56];
+    internal static string nT() => Table[57];
+    internal static string nU() => Table[58];
+    internal static string nV() => Table[59];
+    internal static string nW() => Table[60];
+    internal static string nX() => Table[61];
+    internal static string nY() => Table[62];
+    internal static string nZ() => Table[63];
+    internal static string na() => Table[64];
+    internal static string nb() => Table[65];
+    internal static string nc() => Table[66];
+    internal static string nd() => Table[67];
+    internal static string ne() => Table[68];
+    internal static string nf() => Table[69];
+    internal static string ng() => Table[70];
+    internal static string nh() => Table[71];
+    internal static string ni() => Table[72];
+    internal static string nj() => Table[73];
+    internal static string nk() => Table[74];
+    internal static string nl() => Table[75];
+    internal static string nm() => Table[76];
+    internal static string nn() => Table[77];
+    internal static string no() => Table[78];
+    internal static string np() => Table[79];
+    internal static string nq() => Table[80];
+    internal static string nr() => Table[81];
+    internal static string ns() => Table[82];
+    internal static string nt() => Table[83];
+    internal static string nu() => Table[84];
+    internal static string nv() => Table[85];
+    internal static string nw() => Table[86];
+    internal static string nx() => Table[87];
+    internal static string ny() => Table[88];
+    internal static string nz() => Table[89];
+    internal static string oK() => Table[90];
+}
