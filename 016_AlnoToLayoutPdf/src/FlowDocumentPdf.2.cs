@@ -123,13 +123,13 @@ public static class FlowDocumentPdf
     /// <param name="doc">The flow document to edit in place.</param>
     /// <param name="targetDpi">Effective-resolution ceiling in dots per inch.</param>
     /// <param name="quality">JPEG quality (1..100).</param>
-    /// <param name="subsampling">Chroma subsampling; <see cref="Imaging.JpegSubsampling.Cs420"/> halves
+    /// <param name="subsampling">Chroma subsampling; <see cref="Imaging.JpegSubsampling.Yuv420"/> halves
     /// the colour resolution — far smaller files, at a small cost on coloured text and lines.</param>
     /// <returns><paramref name="doc"/>, for chaining before
     /// <see cref="FlowDocumentPdf.Build(FlowDocument)"/>.</returns>
     public static FlowDocument DownsampleImages(
         this FlowDocument doc, double targetDpi, int quality = 80,
-        Imaging.JpegSubsampling subsampling = Imaging.JpegSubsampling.Cs420)
+        Imaging.JpegSubsampling subsampling = Imaging.JpegSubsampling.Yuv420)
         => PdfFlussAusgabe.Von(doc).DownsampleImages(targetDpi, quality, subsampling);
 
     /// <summary>

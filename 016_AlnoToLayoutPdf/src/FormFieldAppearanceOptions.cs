@@ -3,7 +3,7 @@ using AlnoTo.Pdf.Appearances;
 namespace AlnoTo.Layout.Pdf
 {
     /// <summary>
-    /// Shared widget options. BorderWidth defaults to zero and the colours to null. Actions starts
+    /// Shared widget options. BorderWidth defaults to zero and the colours to the empty colour. Actions starts
     /// as an empty list, so it is not null unless a caller sets it to null.
     /// </summary>
     public abstract class FormFieldAppearanceOptions
@@ -11,12 +11,12 @@ namespace AlnoTo.Layout.Pdf
         /// <summary>
         /// Optionale Hintergrundfarbe des Widgets.
         /// </summary>
-        public AppearanceColor? BackgroundColor { get; set; }
+        public AppearanceColor BackgroundColor { get; set; }
 
         /// <summary>
         /// Optionale Rahmenfarbe fuer das Widget.
         /// </summary>
-        public AppearanceColor? BorderColor { get; set; }
+        public AppearanceColor BorderColor { get; set; }
 
         /// <summary>
         /// Breite in PDF-Punkten fuer den Rahmen des Widgets.

@@ -128,7 +128,7 @@ public static class ImageColorFilter
                 Array.Copy(decoded.Color, work, Math.Min(work.Length, decoded.Color.Length));
                 break;
 
-            case PngColorSpace.Grayscale:
+            case PngColorSpace.Gray:
                 for (Int32 pixel = 0; pixel < width * height && pixel < decoded.Color.Length; pixel++)
                 {
                     Byte gray = decoded.Color[pixel];

@@ -24,7 +24,7 @@ public static class ImageDownsampler
     {
         // Shared result for "nothing to do": no replacement data, zero size and no reason, so the
         // caller keeps the stream unchanged.
-        DownsampleOutcome empty = new(resourceName, ManipulatedStreamData: null, ManipulatedBytes: null, 0, 0, null);
+        DownsampleOutcome empty = new(resourceName, Reason: null, NewBytes: null, 0, 0, null);
 
         if (placements.Count == 0)
         {
@@ -78,7 +78,7 @@ public static class ImageDownsampler
     /// <summary>TIFF-Derivat: Skalieren der Abtastwerte (16-Bit → 8-Bit) und neu aufbauen.</summary>
     private static DownsampleOutcome ProcessTiff(string resourceName, byte[] bytes, int width, int height, int newWidth, int newHeight)
     {
-        DownsampleOutcome empty = new(resourceName, ManipulatedStreamData: null, ManipulatedBytes: null, 0, 0, null);
+        DownsampleOutcome empty = new(resourceName, Reason: null, NewBytes: null, 0, 0, null);
         TiffImage source;
         try
         {
@@ -101,7 +101,7 @@ public static class ImageDownsampler
         byte[] samples;
         int components;
         TiffColorSpace colors;
-        if (source.ColorSpace == TiffColorSpace.IndexedRgb)
+        if (source.ColorSpace == TiffColorSpace.Indexed)
         {
             samples = Expand(source);
             components = 3;
@@ -122,13 +122,13 @@ public static class ImageDownsampler
 
         DecodedImage resized = ImageResampler.Resize(new DecodedImage(width, height, ToColorSpace(components), samples), newWidth, newHeight);
         TiffImage manipulated = TiffImage.FromSamples(newWidth, newHeight, colors, resized.Pixels.ToArray(), null);
-        return new DownsampleOutcome(resourceName, ManipulatedStreamData: null, ManipulatedBytes: null, newWidth, newHeight, manipulated);
+        return new DownsampleOutcome(resourceName, Reason: null, NewBytes: null, newWidth, newHeight, manipulated);
     }
 
     /// <summary>PNG-Derivat: Skalieren der Abtastwerte samt Alphakanal und neu aufbauen.</summary>
     private static DownsampleOutcome ProcessPng(string resourceName, byte[] bytes, int width, int height, int newWidth, int newHeight)
     {
-        DownsampleOutcome empty = new(resourceName, ManipulatedStreamData: null, ManipulatedBytes: null, 0, 0, null);
+        DownsampleOutcome empty = new(resourceName, Reason: null, NewBytes: null, 0, 0, null);
         PngDecodedSamples source;
         try
         {
@@ -149,7 +149,7 @@ public static class ImageDownsampler
         byte[] samples;
         int components;
         PngColorSpace colors;
-        if (source.ColorSpace == PngColorSpace.IndexedRgb)
+        if (source.ColorSpace == PngColorSpace.Indexed)
         {
             samples = Expand(source);
             components = 3;
@@ -175,7 +175,7 @@ public static class ImageDownsampler
         else
             resized = ImageResampler.Resize(new DecodedImage(width, height, ToColorSpace(components), samples), newWidth, newHeight);
         PngImage? manipulated = PngImage.FromSamples(new PngDecodedSamples(newWidth, newHeight, colors, resized.Pixels.ToArray(), resizedAlpha, null));
-        return new DownsampleOutcome(resourceName, ManipulatedStreamData: null, ManipulatedBytes: null, newWidth, newHeight, manipulated);
+        return new DownsampleOutcome(resourceName, Reason: null, NewBytes: null, newWidth, newHeight, manipulated);
     }
 
     /// <summary>Je-Abtastwert 16-Bit → 8 Bit durch Nehmen des ersten der beiden Bytes je Wert.</summary>
@@ -244,7 +244,7 @@ public static class ImageDownsampler
     /// <summary>JPEG: dekodieren → verkleinern → neu kodieren.</summary>
     private static DownsampleOutcome ProcessJpeg(string resourceName, byte[] bytes, int width, int height, int newWidth, int newHeight, JpegEncoderOptions options)
     {
-        DownsampleOutcome empty = new(resourceName, ManipulatedStreamData: null, ManipulatedBytes: null, 0, 0, null);
+        DownsampleOutcome empty = new(resourceName, Reason: null, NewBytes: null, 0, 0, null);
 
         // Reaching here means the bytes are neither PNG nor TIFF. Without a JPEG start marker they
         // are not decoded at all.
@@ -272,7 +272,7 @@ public static class ImageDownsampler
 
         DecodedImage resized = ImageResampler.Resize(decoded, newWidth, newHeight);
         byte[] manipulated = JpegEncoder.Encode(resized, options);
-        return new DownsampleOutcome(resourceName, ManipulatedStreamData: null, ManipulatedBytes: manipulated, newWidth, newHeight, null);
+        return new DownsampleOutcome(resourceName, Reason: null, NewBytes: manipulated, newWidth, newHeight, null);
     }
 
     /// <summary>

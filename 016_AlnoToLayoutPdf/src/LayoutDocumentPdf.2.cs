@@ -4,7 +4,6 @@ using AlnoTo.Krypto;
 using AlnoTo.Layout.Formel;
 using AlnoTo.Layout.Vorlagen;
 using AlnoTo.Pdf;
-using AlnoTo.Pdf.Documents;
 using AlnoTo.Pdf.Pages;
 using AlnoTo.Pdf.Security;
 using AlnoTo.Text.Satz;
@@ -354,7 +353,7 @@ public static class LayoutDocumentPdf
     /// </summary>
     public static byte[] Render(
         this LayoutDocument doc, out LayoutReport report,
-        out AlnoTo.Layout.Vorlagen.DocumentIndex index,
+        out AlnoTo.Layout.DocumentIndex index,
         System.Action<IZeichenflaeche, int, int>? perPageAfterContent = null)
         => PdfAusgabe.Von(doc).Render(out report, out index, perPageAfterContent);
 

@@ -47,8 +47,8 @@ public static class MusterPdf
                 case PatternOperation.FillEvenOdd: builder.FillEvenOdd(); break;
                 case PatternOperation.Stroke: builder.Stroke(); break;
                 case PatternOperation.FillThenStroke: builder.FillThenStroke(); break;
-                case PatternOperation.SaveState: builder.SaveState(); break;
-                case PatternOperation.RestoreState: builder.RestoreState(); break;
+                case PatternOperation.Save: builder.SaveState(); break;
+                case PatternOperation.Restore: builder.RestoreState(); break;
                 case PatternOperation.Transform: builder.Transform(values[0], values[1], values[2], values[3], values[4], values[5]); break;
                 case PatternOperation.Clip: builder.Clip(); break;
                 case PatternOperation.ClipEvenOdd: builder.ClipEvenOdd(); break;

@@ -1037,7 +1037,7 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
         byte code = 0;
         for (int i = 0; i < text.Length; i++)
         {
-            result[i] = WinAnsiEncoding.TryEncode(text[i], ref code) ? code : (byte)'?';
+            result[i] = WinAnsiEncoding.TryEncode(text[i], out code) ? code : (byte)'?';
         }
 
         return result;
@@ -1742,7 +1742,7 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
         ColorV1Fill fill = layer.Fill;
         // A sweep needs at least two stops; with fewer, it falls through to the solid branch and
         // uses the first stop or black.
-        if (fill.Kind == ColorV1FillKind.Sweep && fill.Stops.Count >= 2)
+        if (fill.Kind == ColorV1FillKind.SweepGradient && fill.Stops.Count >= 2)
         {
             DrawColorV1Sweep(fill, perEm);
             _builder.RestoreState();
@@ -1768,7 +1768,7 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
         else
         {
             List<ColorStop> stops = fill.Stops.Select(st => new ColorStop(st.Offset, [st.R, st.G, st.B])).ToList();
-            PdfShading shading = fill.Kind == ColorV1FillKind.Linear
+            PdfShading shading = fill.Kind == ColorV1FillKind.LinearGradient
                 ? PdfShading.Axial(fill.X0, fill.Y0, fill.X1, fill.Y1, PdfColorSpace.DeviceRgb, stops, true, true)
                 : PdfShading.Radial(fill.X0, fill.Y0, fill.R0, fill.X1, fill.Y1, fill.R1, PdfColorSpace.DeviceRgb, stops, true, true);
             // Gradient coordinates are already in the font-unit space set up above, so the shading
@@ -2203,7 +2203,7 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
             _builder.SetTextRise(style.Rise);
         }
 
-        if (style.RenderMode != TextRenderMode.FillText)
+        if (style.RenderMode != TextRenderMode.Fill)
         {
             _builder.SetTextRenderMode(style.RenderMode);
         }
@@ -2255,8 +2255,8 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
     }
 
     private static bool RequiresStrokeColor(TextRenderMode mode) =>
-        mode is TextRenderMode.StrokeText or TextRenderMode.FillThenStrokeText
-            or TextRenderMode.StrokeTextAndClip or TextRenderMode.FillThenStrokeTextAndClip;
+        mode is TextRenderMode.Stroke or TextRenderMode.FillStroke
+            or TextRenderMode.StrokeClip or TextRenderMode.FillStrokeClip;
 
     /// <summary>
     /// Features are set on the shared handle and only for embedded fonts; standard fonts ignore
@@ -2338,7 +2338,7 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
     }
 
     /// <summary>Zeichnet ein Bild in einen Rahmen mit Anpassung und Verankerung; siehe <see cref="DrawImage(ReadOnlyMemory{byte}, ImagePlacement)"/>.</summary>
-    public PageCanvas DrawImageInFrame(ReadOnlyMemory<byte> imageBytes, double x, double y, double width, double height, ImageFit fit = ImageFit.Fill, ImageAnchor anchor = ImageAnchor.Center)
+    public PageCanvas DrawImageInFrame(ReadOnlyMemory<byte> imageBytes, double x, double y, double width, double height, ImageFit fit = ImageFit.Stretch, ImageAnchor anchor = ImageAnchor.Center)
         => DrawImage(imageBytes, ImagePlacement.Frame(x, y, width, height).WithFit(fit).WithAnchor(anchor));
 
     /// <summary>Zeichnet Seite <paramref name="pageIndex"/> (0-basiert) eines PDF in den Zielrahmen.</summary>
@@ -2402,7 +2402,7 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
             .Transform(1, 0, 0, 1, px, py)
             .DrawXObject(entry.ResourceName)
             .RestoreState();
-        Note(PlacedObjectKind.PdfPage, px, py, placedWidth, placedHeight);
+        Note(PlacedObjectKind.ForeignPage, px, py, placedWidth, placedHeight);
         _referenceXObjects.Add(new ReferenceXObject(entry.ResourceName, fileName, targetPage, px, py, placedWidth, placedHeight, Index));
         _hasDrawn = true;
         return this;
@@ -2436,7 +2436,7 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
             .Transform(sx, 0, 0, sy, px, py)
             .DrawXObject(entry.ResourceName)
             .RestoreState();
-        Note(PlacedObjectKind.PdfPage, px, py, pw, ph);
+        Note(PlacedObjectKind.ForeignPage, px, py, pw, ph);
         _placedPages.Add(new PlacedPage(entry.ResourceName, entry.PageIndex, entry.Box,
             entry.Geometry.VisibleWidth, entry.Geometry.VisibleHeight, pw, ph, Index));
         _hasDrawn = true;
@@ -2956,6 +2956,29 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
         EndDieLineState();
     }
 
+    /// <summary>Zeichnet die dokumentweiten Stanzlinien auf dieser Seite, vom Schnitt-Ursprung aus
+    /// gemessen; eine Linie mit Ebenennamen liegt in ihrer Ebene.</summary>
+    internal void ApplyDocumentDieLines(IReadOnlyList<DieLineShape> dieLines, IReadOnlyDictionary<string, PdfLayer> layers)
+    {
+        double originX = _pasteboard.Left + _bleed.Left;
+        double originY = _pasteboard.Bottom + _bleed.Bottom;
+        foreach (DieLineShape shape in dieLines)
+        {
+            PdfLayer? layer = !string.IsNullOrEmpty(shape.DieLine.LayerName)
+                && layers.TryGetValue(shape.DieLine.LayerName, out PdfLayer? found) ? found : null;
+            if (layer is not null)
+            {
+                BeginLayer(layer);
+            }
+
+            DrawDieLineGroup([shape], originX, originY);
+            if (layer is not null)
+            {
+                EndLayer();
+            }
+        }
+    }
+
     /// <summary>
     /// Shape points are offsets in points from the given origin. A rectangle shape stores its
     /// corner in Points[0] and its size in Points[1].
@@ -3005,7 +3028,7 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
         // SetDashPattern and SetLineWidth.
         SetDashPatternPoints(dieLine.DashPatternPoints);
         _builder.SetLineWidth(dieLine.LineWidthPoints);
-        SetLineCap(LineCap.ButtCap);
+        SetLineCap(LineCap.Butt);
     }
 
     private void EndDieLineState()
@@ -3926,14 +3949,14 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
     void IZeichenflaeche.NoteNamed(string name, PlacedObjectKind kind, double px, double py, double pw, double ph)
         => NoteNamed(name, kind, px, py, pw, ph);
 
-    void IZeichenflaeche.RecordSourceObject((int Page, int Run) key, double x, double baseline, double width, double size)
+    void IZeichenflaeche.RecordSourceObject((int SourceIndex, int LineIndex) key, double x, double baseline, double width, double size)
         => RecordSourceObject(key, x, baseline, width, size);
 
-    (string ResourceName, double ImageX, double ImageY, double ImageWidth, double ImageHeight) IZeichenflaeche.RegisterImageForProjectivePlacement(
+    (string, double, double, double, double) IZeichenflaeche.RegisterImageForProjectivePlacement(
         ReadOnlyMemory<byte> imageBytes, ImageFit fit, ImageAnchor anchor, double frameWidth, double frameHeight)
         => RegisterImageForProjectivePlacement(imageBytes, fit, anchor, frameWidth, frameHeight);
 
-    (string ResourceName, int WidthPx, int HeightPx) IZeichenflaeche.RegisterImageForProjectiveTiling(ReadOnlyMemory<byte> imageBytes)
+    (string, int, int) IZeichenflaeche.RegisterImageForProjectiveTiling(ReadOnlyMemory<byte> imageBytes)
         => RegisterImageForProjectiveTiling(imageBytes);
 
     IZeichenflaeche IZeichenflaeche.Restore() => Restore();
@@ -3996,7 +4019,7 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
 
     PageSize IZeichenflaeche.Size => Size;
 
-    (int Page, int Run)? IZeichenflaeche.SourceKey
+    (int SourceIndex, int LineIndex)? IZeichenflaeche.SourceKey
     {
         get => SourceKey;
         set => SourceKey = value;

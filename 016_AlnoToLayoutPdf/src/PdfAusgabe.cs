@@ -8,7 +8,6 @@ using AlnoTo.Imaging;
 using AlnoTo.Layout;
 using AlnoTo.Layout.Vorlagen;
 using AlnoTo.Pdf;
-using AlnoTo.Pdf.Formulare;
 using AlnoTo.Pdf.Pages;
 using AlnoTo.Pdf.Security;
 

@@ -1,15 +1,10 @@
 using System.IO.Compression;
-using AlnoTo.Exceptions;
 using AlnoTo.Fonts;
-using AlnoTo.Imaging.Kodierung;
-using AlnoTo.Imaging.Rahmen;
-using AlnoTo.Imaging.Raster;
 using AlnoTo.Krypto;
 using AlnoTo.Layout.Formel;
 using AlnoTo.Layout.Vorlagen;
 using AlnoTo.Pdf.Colors;
 using AlnoTo.Pdf.Content;
-using AlnoTo.Pdf.Images;
 using AlnoTo.Pdf.Objects;
 using AlnoTo.Pdf.Pages;
 using AlnoTo.Pdf.Security;
@@ -142,7 +137,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 text,
                 -(estimatedTextWidth / 2d),
                 -(fontSize / 2d),
-                StandardFont.HelveticaBold,
+                AlnoTo.Fonts.StandardFont.HelveticaBold,
                 fontSize,
                 new[] { 0.55, 0.55, 0.55 });
             canvas.Restore();
@@ -298,7 +293,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         var seen = new HashSet<string>(StringComparer.Ordinal);
         void Collect(StandardFont font)
         {
-            string name = FontDictionaryBuilder.DictionaryName(font);
+            string name = Standard14Fonts.BaseFontName(font);
             // The seen set drops repeats while the list keeps first-use order.
             if (seen.Add(name))
                 names.Add(name);
@@ -316,7 +311,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         // Page-information marks add Helvetica once for the whole document, whatever the page
         // count.
         if (PrinterMarks is { PageInformation: true })
-            Collect(StandardFont.Helvetica);
+            Collect(AlnoTo.Fonts.StandardFont.Helvetica);
         return names;
     }
 }

@@ -9,7 +9,6 @@ using AlnoTo.Pdf.Objects;
 using AlnoTo.Pdf.Pages;
 using AlnoTo.Pdf.Security;
 using AlnoTo.Pdf.Writer;
-using AlnoTo.Text.Satz.Services;
 namespace AlnoTo.Layout.Pdf;
 
 /// <summary>
@@ -40,7 +39,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         }
 
         // PDF/VT is accepted only together with PDF/X-4.
-        if (PdfVtConformance is not null && PdfXConformance != AlnoTo.Pdf.Pages.PdfXVersion.X4)
+        if (PdfVtConformance is not null && PdfXConformance != PdfXVersion.X4)
             throw new System.InvalidOperationException(
                 "PdfVtConformance verlangt PdfXConformance = PdfXVersion.X4 (PDF/VT-1 baut auf PDF/X-4 auf, ISO 16612-2). "
                 + "Es wurde KEINE Datei geschrieben.");
@@ -423,7 +422,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             }
             // Transparenzgruppe der Seite nur für PDF/X-Fassungen, die Transparenz erlauben, und nur bei transparentem Inhalt;
             // der Blending-Farbraum folgt der Ausgabeintention.
-            if (PdfXConformance is { } __gx && __gx is not (PdfXVersion.X1_A or PdfXVersion.X3))
+            if (PdfXConformance is { } __gx && __gx is not (PdfXVersion.X1a or PdfXVersion.X3))
             {
                 if (PageUsesTransparency(page))
                     if (BlendingColorSpaceName() is { } __gcs) pageDicta["Group"] = new PdfDictionary
@@ -687,7 +686,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
 
         // Katalogversion nach PDF/X-Fassung: X-6 → 2.0, X-1a/X-3 → 1.4, übrige PDF/X → 1.6, sonst 1.7.
         string pdfVersion = PdfXConformance == PdfXVersion.X6 ? "2.0"
-            : PdfXConformance is PdfXVersion.X1_A or PdfXVersion.X3 ? "1.4"
+            : PdfXConformance is PdfXVersion.X1a or PdfXVersion.X3 ? "1.4"
             : PdfXConformance is not null ? "1.6"
             : "1.7";
         var catalog = new PdfDictionary
@@ -916,10 +915,10 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                     label["S"] = new PdfName(style switch
                     {
                         PageLabelStyle.Decimal => "D",
-                        PageLabelStyle.UpperRoman => "R",
-                        PageLabelStyle.LowerRoman => "r",
-                        PageLabelStyle.UpperLetters => "A",
-                        PageLabelStyle.LowerLetters => "a",
+                        PageLabelStyle.UppercaseRoman => "R",
+                        PageLabelStyle.LowercaseRoman => "r",
+                        PageLabelStyle.UppercaseLetters => "A",
+                        PageLabelStyle.LowercaseLetters => "a",
                         _ => throw new System.ArgumentOutOfRangeException(nameof(style), style, null),
                     });
                 }
@@ -942,7 +941,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         {
             // The XMP identifier is given only for PDF/X versions other than X-1a and X-3. Those
             // two carry the identifier in the Info dictionary instead.
-            string? xmpPdfXIdentifier = PdfXConformance is { } xmpX && xmpX is not (PdfXVersion.X1_A or PdfXVersion.X3)
+            string? xmpPdfXIdentifier = PdfXConformance is { } xmpX && xmpX is not (PdfXVersion.X1a or PdfXVersion.X3)
                 ? PdfXConformanceReport.IdentifierFor(xmpX)
                 : null;
             byte[] packet = XmpMetadataBuilder.BuildPacket(Title, Author, Subject, Creator, "Wellavik.PDFTools", creationUtcTime, Modified ?? creationUtcTime,
@@ -974,7 +973,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             // condition identifier.
             if (iccProfil is { Length: > 0 } && __outputIntent.IccComponents is { } __kanäle)
             {
-                intentDict["DestOutputProfile"] = objects.Add(AlnoTo.Pdf.Colors.IccProfileStream.Build(iccProfil, __kanäle));
+                intentDict["DestOutputProfile"] = objects.Add(AlnoTo.Pdf.Colors.IccProfileStream.Build(iccProfil, __kanäle, null));
             }
             else if (__outputIntent.ExternalProfileReference is { } ext)
             {
@@ -1008,7 +1007,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         info["CreationDate"] = new PdfString(PdfText.EncodeString(PdfDate.Format(creationUtcTime)));
         info["ModDate"] = new PdfString(PdfText.EncodeString(PdfDate.Format(Modified ?? creationUtcTime)));
         // PDF/X-Kennung im Info-Dictionary: für PDF/X-1a und PDF/X-3 immer, sonst nur auf Wunsch (PdfXInfoKey).
-        if (PdfXConformance is { } __xinfo && (PdfXInfoKey == PdfXInfoKeyMode.Write || __xinfo is PdfXVersion.X1_A or PdfXVersion.X3))
+        if (PdfXConformance is { } __xinfo && (PdfXInfoKey == PdfXInfoKeyMode.Write || __xinfo is PdfXVersion.X1a or PdfXVersion.X3))
         {
             info["GTS_PDFXVersion"] = new PdfString(PdfText.EncodeString(PdfXConformanceReport.IdentifierFor(__xinfo)));
             if (PdfXConformanceReport.ConformanceIdentifierFor(__xinfo) is { } __xzusatz)

@@ -12,16 +12,6 @@ namespace AlnoTo.Layout.Pdf;
 
 public sealed partial class PdfDocumentBuilder : ISprungziele
 {
-    // Form-field Ff flag bits beyond the common ReadOnly (1) and Required (2) flags.
-    private const int FfMultiline = 1 << 12;
-    private const int FfPassword = 1 << 13;
-    private const int FfComb = 1 << 24;
-    private const int FfNoToggleToOff = 1 << 14;
-    private const int FfRadio = 1 << 15;
-    private const int FfPushButton = 1 << 16;
-    private const int FfCombo = 1 << 17;
-    private const int FfComboEdit = 1 << 18;
-    private const int FfSort = 1 << 19;
 
     private static PdfDictionary EmitTextField(FormFieldEmitContext context, PendingTextField field, PdfReference pageRef)
     {
@@ -122,7 +112,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
 
         ApplyBorderStyle(dict, options.BorderColor, options.BorderWidth);
         ApplyTooltip(dict, options.Tooltip);
-        ApplyActions(dict, options.Actions, includeValidate: true);
+        ApplyActions(dict, options.Actions, allowPrimaryAction: true);
         ApplyAppearanceCharacteristics(dict, options.BackgroundColor, options.BorderColor);
         if (maxLen is int max)
         {
@@ -201,7 +191,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
 
         ApplyBorderStyle(dict, options.BorderColor, options.BorderWidth);
         ApplyTooltip(dict, options.Tooltip);
-        ApplyActions(dict, options.Actions, includeValidate: true);
+        ApplyActions(dict, options.Actions, allowPrimaryAction: true);
         ApplyAppearanceCharacteristics(dict, options.BackgroundColor, options.BorderColor);
         return dict;
     }
@@ -283,8 +273,8 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
 
         ApplyBorderStyle(dict, options.BorderColor, options.BorderWidth);
         ApplyTooltip(dict, options.Tooltip);
-        // Push buttons do not receive a validate action.
-        ApplyActions(dict, options.Actions, includeValidate: false);
+        // Push buttons keep their own /A action; an "A" script does not replace it.
+        ApplyActions(dict, options.Actions, allowPrimaryAction: false);
         return dict;
     }
 
@@ -335,9 +325,8 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             builder.ToBytes(),
             width,
             height,
-            resources: null,
-            xObjects: new Dictionary<string, PdfObject> { ["KIcon"] = embedded.ImageReference },
-            extGStates: null);
+            fontResources: null,
+            xObjectResources: new Dictionary<string, PdfObject> { ["KIcon"] = embedded.ImageReference });
         // The form stream is compressed only when the context asks for compressed streams.
         return store.Add(MaybeCompressApStream(form, context.CompressStreams));
     }
@@ -393,18 +382,18 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         // An empty caption still produces a CA entry; only a null caption leaves it out.
         if (caption is not null)
         {
-            (mk ??= []) ["CA"] = new PdfString(PdfText.EncodeString(caption));
+            (mk ??= new()) ["CA"] = new PdfString(PdfText.EncodeString(caption));
         }
 
         // A color with no components, or one bound to a named color space, is not written to MK.
         if (background.Space is null && background.Components is { Count: > 0 } backgroundComponents)
         {
-            (mk ??= []) ["BG"] = ColorArray(backgroundComponents);
+            (mk ??= new()) ["BG"] = ColorArray(backgroundComponents);
         }
 
         if (border.Space is null && border.Components is { Count: > 0 } borderComponents)
         {
-            (mk ??= []) ["BC"] = ColorArray(borderComponents);
+            (mk ??= new()) ["BC"] = ColorArray(borderComponents);
         }
 
         return mk;
@@ -519,7 +508,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             ["DV"] = new PdfName(selected),
         };
         ApplyTooltip(parent, group.Tooltip);
-        ApplyActions(parent, group.Actions, includeValidate: true);
+        ApplyActions(parent, group.Actions, allowPrimaryAction: true);
         store.Set(parentRef, parent);
         return parentRef;
     }
@@ -608,7 +597,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         ApplyBorderStyle(dict, options.BorderColor, options.BorderWidth);
         ApplyTooltip(dict, options.Tooltip);
         ApplyAppearanceCharacteristics(dict, options.BackgroundColor, options.BorderColor);
-        ApplyActions(dict, options.Actions, includeValidate: true);
+        ApplyActions(dict, options.Actions, allowPrimaryAction: true);
         if (value is not null)
         {
             var valueString = new PdfString(PdfText.EncodeString(value));

@@ -200,11 +200,11 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
 
         PdfFont font = perField;
         // There are no fallback fonts here, so a glyph the font lacks is substituted or throws, as
-        // FallbackMode.SubstituteOrThrowIfUnavailable dictates.
+        // FallbackMode.Substitute dictates.
         return new ResolvedFont(
             font.IsEmbedded ? PhysicalFont.Embedded(font.Program!.Bytes, font.EmbedFullFont) : PhysicalFont.Standard(font.StandardFontValue),
-            fallbackFonts: null,
-            fallbackMode: FallbackMode.SubstituteOrThrowIfUnavailable);
+            fallbacks: null,
+            mode: FallbackMode.Substitute);
     }
 
     /// <summary>

@@ -92,8 +92,8 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
     public DateTimeOffset? Modified { get; set; }
 
     // Seitenanzeigeeinstellungen und Ansichtsvorgabe
-    public PageLayout Layout { get; set; } = PageLayout.Default;
-    public PdfPageMode PageMode { get; set; } = PdfPageMode.Default;
+    public PageLayout Layout { get; set; } = PageLayout.SinglePage;
+    public PdfPageMode PageMode { get; set; } = PdfPageMode.UseNone;
     public ViewerPreferences? ViewerPreferences { get; set; }
 
     /// <summary>

@@ -29,17 +29,6 @@ public enum DuplexMode
     DuplexFlipLongEdge,
 }
 
-public enum ImageFilterKind
-{
-    Grayscale,
-    Sepia,
-    Invert,
-    Brightness,
-    Contrast,
-    Saturate,
-    Blur,
-}
-
 public enum PageLayout
 {
     SinglePage,

@@ -111,7 +111,7 @@ internal sealed class PdfFlussAusgabe
   /// Verkleinert verlustfrei abgelegte Bilder, deren effektive Auflösung im Layout die
   /// Zielauflösung überschreitet, beim Rendern (JPEG-Re-Encode mit Qualität 1–100).
   /// </summary>
-  internal FlowDocument DownsampleImages(double targetDpi, int quality = 80, AlnoTo.Imaging.JpegSubsampling subsampling = AlnoTo.Imaging.JpegSubsampling.Factor420)
+  internal FlowDocument DownsampleImages(double targetDpi, int quality = 80, AlnoTo.Imaging.JpegSubsampling subsampling = AlnoTo.Imaging.JpegSubsampling.Yuv420)
   {
     // NaN, infinities, zero and negative values are rejected here, at call time, because the
     // actual work is deferred to rendering.

@@ -59,7 +59,7 @@ public static class PdfPageSource
 
         // Eine verschluesselte Quelle verlangt ein Passwort, das dieser Weg nicht bekommt.
         PdfLoadStatus status = result.Status;
-        if (status is PdfLoadStatus.EncryptedNeedsPassword or PdfLoadStatus.EncryptedUnsupported)
+        if (status is PdfLoadStatus.PasswordRequired or PdfLoadStatus.Encrypted)
         {
             throw new ArgumentException(
                 "Die Quelle ist verschluesselt und laesst sich ohne Passwort nicht lesen.",
@@ -67,7 +67,7 @@ public static class PdfPageSource
         }
 
         // Nachweislich kein PDF oder kein Dokument: verwerfen.
-        if (result.Status == PdfLoadStatus.NotPdf || result.Document is null)
+        if (result.Status == PdfLoadStatus.Corrupt || result.Document is null)
         {
             throw new ArgumentException("Die Quelle ist kein ladbares PDF.", nameof(pdfBytes));
         }

@@ -56,10 +56,10 @@ public sealed record PdfVtPartMetadata(
 /// <remarks>
 /// <c>ResourceName</c> bezeichnet das betroffene Objekt so, dass ein Aufrufer den Treffer zuordnen kann.
 /// </remarks>
-public readonly record struct PdfXViolation(string Code, string Message, string ResourceName);
+public readonly record struct PdfXViolation(string Code, string Message, string? ResourceName = null);
 
 /// <summary>Ein Hinweis aus der lokalen PDF/X-Vorpruefung.</summary>
 /// <remarks>
 /// Nicht dasselbe wie <see cref="PdfXViolation"/>: ein Hinweis meldet etwas, das kein Verstoss ist.
 /// </remarks>
-public readonly record struct PdfXHint(string Code, string Message, string ResourceName);
+public readonly record struct PdfXHint(string Code, string Message, string? ResourceName = null);

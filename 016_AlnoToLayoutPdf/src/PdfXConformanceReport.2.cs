@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using AlnoTo.Pdf.Content;
 
 namespace AlnoTo.Layout.Pdf;
 

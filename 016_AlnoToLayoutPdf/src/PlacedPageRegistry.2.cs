@@ -54,13 +54,13 @@ public sealed class PlacedPageRegistry
     private static PdfDocument Load(byte[] bytes)
     {
         var loaded = PdfDocument.Load(bytes);
-        if (loaded.Status is AlnoTo.Pdf.PdfLoadStatus.EncryptedNeedsPassword
-            or AlnoTo.Pdf.PdfLoadStatus.EncryptedUnsupported)
+        if (loaded.Status is AlnoTo.Pdf.PdfLoadStatus.PasswordRequired
+            or AlnoTo.Pdf.PdfLoadStatus.Encrypted)
             throw new ArgumentException(
                 "Die Quelle ist verschluesselt und laesst sich ohne Passwort nicht platzieren. "
                 + "Entschluesseln Sie das Dokument zuerst.", nameof(bytes));
 
-        if (loaded.Status == AlnoTo.Pdf.PdfLoadStatus.Invalid || loaded.Document is null)
+        if (loaded.Status == AlnoTo.Pdf.PdfLoadStatus.Corrupt || loaded.Document is null)
             throw new ArgumentException("Die Quelle ist kein ladbares PDF.", nameof(bytes));
         return loaded.Document;
     }

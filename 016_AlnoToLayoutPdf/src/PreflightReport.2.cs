@@ -189,7 +189,7 @@ public sealed class PreflightReport
                 continue;
             }
 
-            string colorName = color == PreflightImageColorSpace.Grayscale ? "Graustufen" : "RGB";
+            string colorName = color == PreflightImageColorSpace.Gray ? "Graustufen" : "RGB";
             issues.Add(new PreflightIssue(
                 PreflightSeverity.Warning,
                 "IMAGE_RGB_IN_CMYK_JOB",
@@ -205,20 +205,20 @@ public sealed class PreflightReport
 
     private static void AddDeviceColorIssue(PreflightInput input, List<PreflightIssue> issues)
     {
-        if (input.IntendedColorSpace == IntendedColorSpace.Unknown)
+        if (input.IntendedColorSpace == IntendedColorSpace.Unspecified)
         {
             return;
         }
 
         // Graustufen-Geraetefarben bleiben zulaessig.
         DeviceColorSpaces effective = input.DeviceColorSpaces
-            & ~DeviceColorSpaces.DeviceGray;
+            & ~DeviceColorSpaces.Gray;
         // A Grayscale intent allows no device colour, so RGB and CMYK are both reported. Example:
         // intent Cmyk with Rgb|Gray|Cmyk in use leaves only Rgb as offending.
         DeviceColorSpaces allowed = input.IntendedColorSpace switch
         {
-            IntendedColorSpace.Rgb => DeviceColorSpaces.DeviceRgb,
-            IntendedColorSpace.Cmyk => DeviceColorSpaces.DeviceCmyk,
+            IntendedColorSpace.Rgb => DeviceColorSpaces.Rgb,
+            IntendedColorSpace.Cmyk => DeviceColorSpaces.Cmyk,
             _ => DeviceColorSpaces.None,
         };
 
@@ -229,12 +229,12 @@ public sealed class PreflightReport
         }
 
         List<string> names = [];
-        if (offending.HasFlag(DeviceColorSpaces.DeviceRgb))
+        if (offending.HasFlag(DeviceColorSpaces.Rgb))
         {
             names.Add("RGB");
         }
 
-        if (offending.HasFlag(DeviceColorSpaces.DeviceCmyk))
+        if (offending.HasFlag(DeviceColorSpaces.Cmyk))
         {
             names.Add("CMYK");
         }
@@ -252,7 +252,7 @@ public sealed class PreflightReport
             string.Format(CultureInfo.InvariantCulture,
                 "Vektorflaechen oder Text setzen {0} als Geraetefarbe, das Dokument ist aber als {1}-Auftrag erklaert — die Druckerei muss dann selbst konvertieren (Farbabweichung moeglich). Graustufen bleiben zulaessig.",
                 string.Join(" und ", names),
-                target)));
+                target), PageIndex: null, ResourceName: null));
     }
 
     private static void AddFontIssues(PreflightInput input, List<PreflightIssue> issues)
@@ -266,7 +266,7 @@ public sealed class PreflightReport
                 string.Format(CultureInfo.InvariantCulture,
                     "Die benutzte Schrift '{0}' ist nicht eingebettet (Standard-14) — Druckereien verlangen die Einbettung, sonst ersetzt der RIP sie durch eine andere Schrift.",
                     name),
-                ResourceName: name));
+                ResourceName: name, PageIndex: null));
         }
     }
 
@@ -285,14 +285,14 @@ public sealed class PreflightReport
             + "koennen das aus /DA neu berechnete Feld-Aussehen dann nicht zeichnen — ein "
             + "vorbefuellter Wert erscheint leer oder falsch. Feldschrift ueber FormFieldFont "
             + "einbetten (builder.EmbedFont(...)) oder das Feld fuer feste Werte flach machen "
-            + "(PdfFlattener.Flatten)."));
+            + "(PdfFlattener.Flatten).", PageIndex: null, ResourceName: null));
     }
 
     private static void AddOutputIntentIssue(PreflightInput input, List<PreflightIssue> issues)
     {
         // With an Unknown intent there is no colour target, so a missing output intent is not
         // reported.
-        if (input.IntendedColorSpace == IntendedColorSpace.Unknown || input.OutputIntent is not null)
+        if (input.IntendedColorSpace == IntendedColorSpace.Unspecified || input.OutputIntent is not null)
         {
             return;
         }
@@ -300,7 +300,7 @@ public sealed class PreflightReport
         issues.Add(new PreflightIssue(
             PreflightSeverity.Info,
             "NO_OUTPUT_INTENT",
-            "Das Dokument hat kein /OutputIntent — die Druckbedingung (gestrichenes/ungestrichenes Papier) ist damit unbestimmt und muss mit der Druckerei abgesprochen werden."));
+            "Das Dokument hat kein /OutputIntent — die Druckbedingung (gestrichenes/ungestrichenes Papier) ist damit unbestimmt und muss mit der Druckerei abgesprochen werden.", PageIndex: null, ResourceName: null));
     }
 
     private static void AddOutputIntentProfileIssue(PreflightInput input, List<PreflightIssue> issues)
@@ -319,7 +319,7 @@ public sealed class PreflightReport
                 "Die Druckbedingung '{0}' gibt {1} Farbkanaele an, das eingebettete ICC-Profil beschreibt aber {2}. Auf dieser Zahl stehen die Farbraum-Pruefungen; nimm OutputIntent.FromProfile, dann wird sie aus dem Profil gelesen statt behauptet.",
                 input.OutputIntent.ConditionIdentifier,
                 input.OutputIntent.IccComponents,
-                channels)));
+                channels), PageIndex: null, ResourceName: null));
     }
 
     private static void AddOutputIntentMismatchIssue(
@@ -332,7 +332,7 @@ public sealed class PreflightReport
         }
 
         // An RGB or grayscale intent gets one document-level warning, with no list of images.
-        if (input.IntendedColorSpace is IntendedColorSpace.Rgb or IntendedColorSpace.Grayscale)
+        if (input.IntendedColorSpace is IntendedColorSpace.Rgb or IntendedColorSpace.Gray)
         {
             issues.Add(new PreflightIssue(
                 PreflightSeverity.Warning,
@@ -340,7 +340,7 @@ public sealed class PreflightReport
                 string.Format(CultureInfo.InvariantCulture,
                     "Das Dokument deklariert die CMYK-Druckbedingung '{0}', ist aber als {1}-Auftrag erklaert (IntendedColorSpace). Ein /OutputIntent konvertiert nichts — er sagt nur, wie die Farbzahlen zu lesen sind; hier widerspricht die Auszeichnung der Absicht.",
                     input.OutputIntent.ConditionIdentifier,
-                    input.IntendedColorSpace == IntendedColorSpace.Grayscale ? "Graustufen" : "RGB")));
+                    input.IntendedColorSpace == IntendedColorSpace.Gray ? "Graustufen" : "RGB"), PageIndex: null, ResourceName: null));
             return;
         }
 
@@ -372,7 +372,7 @@ public sealed class PreflightReport
                 "Das Dokument deklariert die CMYK-Druckbedingung '{0}', enthaelt aber {1} Bild(er) in RGB/Graustufen: {2}. Ein /OutputIntent konvertiert nichts — die Druckerei muss selbst trennen (Farbabweichung moeglich).",
                 input.OutputIntent.ConditionIdentifier,
                 names.Count,
-                string.Join(", ", names))));
+                string.Join(", ", names)), PageIndex: null, ResourceName: null));
     }
 
     private static void AddSpotColorIssue(PreflightInput input, List<PreflightIssue> issues)
@@ -412,7 +412,7 @@ public sealed class PreflightReport
         issues.Add(new PreflightIssue(
             PreflightSeverity.Info,
             "SPOT_COLORS_USED",
-            "Das Dokument verwendet " + string.Join("; ", parts) + "."));
+            "Das Dokument verwendet " + string.Join("; ", parts) + ".", PageIndex: null, ResourceName: null));
     }
 
     // Erweiterungspunkt: jede registrierte Zusatzpruefung laeuft ueber jede Seite.
@@ -452,7 +452,7 @@ public sealed class PreflightReport
                 "Das Dokument enthaelt {0} {1} fremder PDF-Seiten ({2} verschiedene) — deren Inhalt wurde NICHT geprueft. Eine platzierte Fremdseite bringt ihre eigenen Schriften, Bilder und Farbraeume mit; Aufloesung, Farbraum und Schrift-Einbettung darin sind diesem Bericht unbekannt. Pruefen Sie die Quelldateien separat.",
                 placements,
                 placements == 1 ? "Platzierung" : "Platzierungen",
-                distinct)));
+                distinct), PageIndex: null, ResourceName: null));
     }
 
     private static void AddNotDownsampledIssues(PreflightInput input, List<PreflightIssue> issues)
@@ -467,7 +467,7 @@ public sealed class PreflightReport
                     "Bild '{0}' liegt ueber der angeforderten Zielaufloesung, konnte aber nicht heruntergerechnet werden: {1}",
                     name,
                     reason),
-                ResourceName: name));
+                ResourceName: name, PageIndex: null));
         }
     }
 
@@ -507,7 +507,7 @@ public sealed class PreflightReport
                         page.PageIndex + 1,
                         imageEdge ? "Bildinhalt" : "eine gefuellte Flaeche",
                         nameof(PdfDocumentBuilder)),
-                    page.PageIndex));
+                    page.PageIndex, ResourceName: null));
             }
         }
     }

@@ -3,8 +3,6 @@ namespace AlnoTo.Layout.Pdf
     using System;
     using System.Collections.Generic;
     using System.Globalization;
-    using AlnoTo.Grafik.Pfad;
-    using AlnoTo.Layout.Formel.Zeichnung;
     using AlnoTo.Pdf.Filters;
     using AlnoTo.Pdf.Objects;
 

@@ -1,6 +1,5 @@
 namespace AlnoTo.Layout.Pdf
 {
-    using AlnoTo.Layout.Formel.Zeichnung;
 
     /// <summary>
     /// A registered tiling pattern and its resource name.

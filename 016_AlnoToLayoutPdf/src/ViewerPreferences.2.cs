@@ -59,4 +59,11 @@ public sealed class ViewerPreferences
     }
 
     private int? _numCopies;
+
+    /// <summary>Ob mindestens eine Vorgabe gesetzt ist; sonst entfaellt <c>/ViewerPreferences</c>.</summary>
+    public bool HasAnyValue =>
+        HideToolbar is not null || HideMenubar is not null || HideWindowUI is not null
+        || FitWindow is not null || CenterWindow is not null || DisplayDocTitle is not null
+        || NonFullScreenPageMode is not null || Direction is not null || PrintScaling is not null
+        || Duplex is not null || _numCopies is not null;
 }

@@ -192,7 +192,7 @@ public static class CgatsReader
       // XYZ (0–100) unter D50 nach Lab umrechnen.
       AlnoTo.Imaging.Farbe.IccLab rein = AlnoTo.Imaging.Farbe.IccColor.XyzToLab(
           new AlnoTo.Imaging.Farbe.IccXyz(x.Value / 100d, y.Value / 100d, z.Value / 100d), AlnoTo.Imaging.Farbe.IccColor.D50);
-      return new LabColor(rein.L, rein.A, rein.B);
+      return new LabColor(rein.L, rein.A2, rein.B);
     }
 
     return null;

@@ -1,16 +1,13 @@
 using AlnoTo.Pdf;
-using AlnoTo.Pdf.Boxes;
 using AlnoTo.Pdf.Forms;
 using AlnoTo.Pdf.Structure;
 using AlnoTo.Pdf.Syntax;
-using AlnoTo.Pdf.Prepress;
 using AlnoTo.Imaging;
 using AlnoTo.Pdf.Fonts;
 using AlnoTo.Pdf.Content;
 using AlnoTo.Pdf.Colors;
 
 using AlnoTo.Imaging.Farbe;
-using AlnoTo.Layout.Farbe;
 
 namespace AlnoTo.Layout.Pdf.Prepress;
 
