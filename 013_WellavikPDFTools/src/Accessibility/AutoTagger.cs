@@ -39,7 +39,7 @@ public static class AutoTagger
 		var result = PdfDocument.Load(pdf);
 		var document = result.Document;
 		// Encrypted or unreadable input yields an empty plan instead of an error.
-		return result.Status == PdfLoadStatus.Ok && document is not null
+		return result.Status == PdfLoadStatus.Success && document is not null
 			       && !document.Trailer.ContainsKey("Encrypt")
 			? BuildPlan(document, new AutoTagOptions())
 			: [];
@@ -51,7 +51,7 @@ public static class AutoTagger
 		options ??= new AutoTagOptions();
 		var result = PdfDocument.Load(pdf);
 		var document = result.Document;
-		return result.Status != PdfLoadStatus.Ok || document is null
+		return result.Status != PdfLoadStatus.Success || document is null
 			       || document.Trailer.ContainsKey("Encrypt")
 			? new AutoTagResult(pdf.ToArray(), false, 0, 0, 0, ["Das Dokument ist nicht lesbar oder verschluesselt."])
 			: Apply(pdf, BuildPlan(document, options), options);

@@ -465,7 +465,7 @@ public static class PdfShapeAnnotator
     {
         PdfLoadResult result = PdfDocument.Load(original);
         // Only unencrypted files are updated. Nothing here encrypts the new objects.
-        if (result.Status != PdfLoadStatus.Loaded || result.Document is null || result.Document.Trailer.ContainsKey("Encrypt"))
+        if (result.Status != PdfLoadStatus.Success || result.Document is null || result.Document.Trailer.ContainsKey("Encrypt"))
         {
             return original.ToArray();
         }

@@ -84,7 +84,7 @@ public static partial class ArchiveReader
     public static IReadOnlyList<ArchiveEntry> List(ArchiveVolumeSet teile, string? password = null)
     {
         ArgumentNullException.ThrowIfNull(teile);
-        if (teile.IsMultiPart && teile.Scheme is ArchiveVolumeScheme.Rar or ArchiveVolumeScheme.RarLegacy)
+        if (teile.IsMultiPart && teile.Scheme is ArchiveVolumeScheme.RarPart or ArchiveVolumeScheme.RarOld)
         {
             return RarVerbundListe(teile.Parts);
         }
@@ -100,7 +100,7 @@ public static partial class ArchiveReader
     {
         ArgumentNullException.ThrowIfNull(teile);
         ArgumentNullException.ThrowIfNull(eintrag);
-        if (teile.IsMultiPart && teile.Scheme is ArchiveVolumeScheme.Rar or ArchiveVolumeScheme.RarLegacy)
+        if (teile.IsMultiPart && teile.Scheme is ArchiveVolumeScheme.RarPart or ArchiveVolumeScheme.RarOld)
         {
             return Rar.RarVerbund.Entpacke(teile.Parts, eintrag, password);
         }
@@ -117,8 +117,8 @@ public static partial class ArchiveReader
         foreach (CabEintrag e in CabArchiveReader.Liste(kabinette))
         {
             ergebnis.Add(new ArchiveEntry(e.Name.Replace('\\', '/'), e.Groesse, e.Geaendert,
-                istOrdner: false, gepackteGroesse: -1, kryptoSalt: null, istVerschluesselt: false,
-                verfahren: null, kompression: e.Kompression, attribute: (uint)e.Attribute));
+                IsDirectory: false, PackedSize: -1, CryptoSalt: null, IsEncrypted: false,
+                EncryptionMethod: null, CompressionMethod: e.Kompression, Attributes: (uint)e.Attribute));
         }
         return ergebnis;
     }
@@ -131,9 +131,9 @@ public static partial class ArchiveReader
         {
             RarEintrag e = ve.Eintrag;
             ergebnis.Add(new ArchiveEntry(e.Name, e.Groesse, e.Geaendert ?? default,
-                e.IstOrdner, e.GepackteGroesse, kryptoSalt: null,
-                istVerschluesselt: e.IstVerschluesselt, verfahren: null, e.VerfahrenName,
-                attribute: e.Attribute));
+                e.IstOrdner, e.GepackteGroesse, CryptoSalt: null,
+                IsEncrypted: e.IstVerschluesselt, EncryptionMethod: null, e.VerfahrenName,
+                Attributes: e.Attribute));
         }
         return ergebnis;
     }
@@ -141,7 +141,7 @@ public static partial class ArchiveReader
     private static byte[] Zusammensetzen(ArchiveVolumeSet teile) => teile.IsMultiPart
         ? teile.Scheme switch
         {
-            ArchiveVolumeScheme.TarSplit or ArchiveVolumeScheme.SevenZipSplit => teile.Combined,
+            ArchiveVolumeScheme.NumericSplit => teile.Combined,
             ArchiveVolumeScheme.ZipSplit => Zip.ZipSplit.Vereinige(teile.Parts),
             _ => throw new NotSupportedException($"Der mehrteilige Verbund ({teile.Scheme}) mit {teile.Parts.Count} Teilen wird noch nicht " +
                 "zusammengesetzt; seine Teile sind keine reinen Byte-Stuecke."),
@@ -281,7 +281,7 @@ public static partial class ArchiveReader
         ArgumentNullException.ThrowIfNull(teile);
         ArchiveBudget wirksam = budget ?? ArchiveBudget.Standard;
         long gesamt = 0;
-        if (teile.IsMultiPart && teile.Scheme is not (ArchiveVolumeScheme.TarSplit or ArchiveVolumeScheme.SevenZipSplit))
+        if (teile.IsMultiPart && teile.Scheme is not (ArchiveVolumeScheme.NumericSplit))
         {
             // Ein Verbund, dessen Teile nicht bloss aneinandergereiht sind: jeder
             // Eintrag wird über den Verbund geholt.
@@ -370,9 +370,9 @@ public static partial class ArchiveReader
         foreach (RarEintrag e in info.Eintraege)
         {
             ergebnis.Add(new ArchiveEntry(e.Name, e.Groesse, e.Geaendert ?? default,
-                e.IstOrdner, e.GepackteGroesse, kryptoSalt: null,
-                istVerschluesselt: e.IstVerschluesselt, verfahren: null, e.VerfahrenName,
-                attribute: e.Attribute));
+                e.IstOrdner, e.GepackteGroesse, CryptoSalt: null,
+                IsEncrypted: e.IstVerschluesselt, EncryptionMethod: null, e.VerfahrenName,
+                Attributes: e.Attribute));
         }
         return ergebnis;
     }
@@ -392,8 +392,8 @@ public static partial class ArchiveReader
         foreach (CabEintrag e in CabArchiveReader.Liste(daten))
         {
             ergebnis.Add(new ArchiveEntry(e.Name.Replace('\\', '/'), e.Groesse, e.Geaendert,
-                istOrdner: false, gepackteGroesse: -1, kryptoSalt: null, istVerschluesselt: false,
-                verfahren: null, kompression: e.Kompression, attribute: (uint)e.Attribute));
+                IsDirectory: false, PackedSize: -1, CryptoSalt: null, IsEncrypted: false,
+                EncryptionMethod: null, CompressionMethod: e.Kompression, Attributes: (uint)e.Attribute));
         }
         return ergebnis;
     }
@@ -453,14 +453,14 @@ public static partial class ArchiveReader
                     null,
                     false,
                     null,
-                    attribute: (uint)eintrag.Mode << 16,
-                    unixModus: eintrag.Mode,
-                    eigner: posix?.UserName,
-                    gruppe: posix?.GroupName,
-                    kennungEigner: eintrag.Uid,
-                    kennungGruppe: eintrag.Gid,
-                    linkziel: eintrag.LinkName,
-                    istLink: link));
+                    Attributes: (uint)eintrag.Mode << 16,
+                    UnixMode: eintrag.Mode,
+                    Owner: posix?.UserName,
+                    Group: posix?.GroupName,
+                    Uid: eintrag.Uid,
+                    Gid: eintrag.Gid,
+                    SymlinkTarget: eintrag.LinkName,
+                    IsSymlink: link));
             }
             return ergebnis;
         }

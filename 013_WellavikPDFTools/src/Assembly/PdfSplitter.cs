@@ -23,6 +23,13 @@ public static class PdfSplitter
     /// <param name="Bytes">Bytes des Ergebnisdokuments fuer dieses Stueck.</param>
     public sealed record BookmarkSplitPart(string Title, int StartPage, int PageCount, byte[] Bytes);
 
+    /// <summary>Ein Stueck aus <see cref="SplitBySize"/>.</summary>
+    /// <param name="StartPage">0-basierter Startseitenindex im Quelldokument.</param>
+    /// <param name="PageCount">Anzahl Seiten dieses Stuecks.</param>
+    /// <param name="Bytes">Bytes des Ergebnisdokuments fuer dieses Stueck.</param>
+    /// <param name="ExceedsLimit">Die einzelne Seite ist allein schon groesser als das Limit.</param>
+    public sealed record SizeSplitPart(int StartPage, int PageCount, byte[] Bytes, bool ExceedsLimit);
+
     /// <summary>Teilt <paramref name="document"/> an Seitenindex <paramref name="pageIndex"/> (0-basiert) in ein PDF mit den Seiten 0..pageIndex-1
     /// und ein PDF mit den Seiten pageIndex..Ende. <paramref name="pageIndex"/> muss zwischen 0 (einschliesslich) und der Seitenanzahl (einschliesslich)
     /// liegen. Jedes Ergebnis ist ein vollstaendiges, unabhaengiges PDF-Dokument.</summary>
@@ -168,7 +175,7 @@ public static class PdfSplitter
         PdfLoadResult result = PdfDocument.Load(document);
         // A partially loaded document is accepted as well as a fully loaded one. Every public call
         // loads the input again.
-        if ((result.Status == PdfLoadStatus.Full || result.Status == PdfLoadStatus.Partial) && result.Document is { } doc)
+        if ((result.Status == PdfLoadStatus.Success || result.Status == PdfLoadStatus.Repaired) && result.Document is { } doc)
         {
             IReadOnlyList<PdfObjectId> pageIds = PageEditing.EnumeratePages(doc.Resolver, doc.Catalog);
             return (doc, pageIds);

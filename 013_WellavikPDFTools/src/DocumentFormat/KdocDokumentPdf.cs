@@ -69,11 +69,11 @@ internal sealed class KdocDokumentPdf : KdocDokumentErweiterung
           writer.WriteString("pdfXConformance", conformance.ToString());
         if (teil.PdfXInfoKey != PdfXInfoKeyMode.None)
           writer.WriteString("pdfXInfoKey", teil.PdfXInfoKey.ToString());
-        if (teil.IntendedColorSpace != Global.Pdf.Pages.IntendedColorSpace.None)
+        if (teil.IntendedColorSpace != AlnoTo.Pdf.Pages.IntendedColorSpace.Unspecified)
           writer.WriteString("intendedColorSpace", teil.IntendedColorSpace.ToString());
         return;
       case KdocDokumentStelle.Seitenlayout:
-        if (teil.PageLayout != PageLayout.Default)
+        if (teil.PageLayout != PageLayout.SinglePage)
           writer.WriteString("pageLayout", teil.PageLayout.ToString());
         return;
       case KdocDokumentStelle.Noten:
@@ -115,10 +115,10 @@ internal sealed class KdocDokumentPdf : KdocDokumentErweiterung
         teil.PdfXConformance = knoten.Has("pdfXConformance")
             ? knoten.Enum("pdfXConformance", default(PdfXVersion)) : null;
         teil.PdfXInfoKey = knoten.Enum("pdfXInfoKey", PdfXInfoKeyMode.None);
-        teil.IntendedColorSpace = knoten.Enum("intendedColorSpace", Global.Pdf.Pages.IntendedColorSpace.None);
+        teil.IntendedColorSpace = knoten.Enum("intendedColorSpace", AlnoTo.Pdf.Pages.IntendedColorSpace.Unspecified);
         return;
       case KdocDokumentStelle.Seitenlayout:
-        teil.PageLayout = knoten.Enum("pageLayout", PageLayout.Default);
+        teil.PageLayout = knoten.Enum("pageLayout", PageLayout.SinglePage);
         return;
       case KdocDokumentStelle.Noten:
         KdocMusikJson.ReadMusicDocument(knoten, teil);
@@ -207,7 +207,7 @@ internal sealed class KdocDokumentPdf : KdocDokumentErweiterung
     ziel.OutputIntent = OutputIntent.NamedCondition(teil.OutputIntentCondition);
     ziel.PageMode = teil.PageMode;
     if (teil.ViewerPreferences is { } viewer)
-      ziel.ViewerPreferences = new Global.Layout.Pdf.ViewerPreferences
+      ziel.ViewerPreferences = new AlnoTo.Layout.Pdf.ViewerPreferences
       {
         HideToolbar = viewer.HideToolbar,
         HideMenubar = viewer.HideMenubar,

@@ -400,7 +400,7 @@ internal sealed class KdocDrawingMlArt : KdocObjektart
         KdocPartJson.WriteOptionalNumber(writer, "fillAlpha", p.FillAlpha, 1);
         KdocPartJson.WriteOptionalNumber(writer, "strokeAlpha", p.StrokeAlpha, 1);
         if (p.DashPattern is { } dash) KdocStyleJson.WriteColor(writer, "dashPattern", dash);
-        if (p.LineCap != LineCap.Flat) writer.WriteString("lineCap", p.LineCap.ToString());
+        if (p.LineCap != LineCap.Butt) writer.WriteString("lineCap", p.LineCap.ToString());
         if (p.LineJoin != LineJoin.Miter) writer.WriteString("lineJoin", p.LineJoin.ToString());
         if (p.CompoundLine != DrawingMlCompoundLine.Single) writer.WriteString("compoundLine", p.CompoundLine.ToString());
         KdocPartJson.WriteOptionalString(writer, "pattern", p.PatternPreset);
@@ -633,7 +633,7 @@ internal sealed class KdocDrawingMlArt : KdocObjektart
                 StrokeHex = d.String("stroke"), StrokeWidthPt = d.Number("strokeWidth"),
                 HasShadow = d.Boolean("shadow"), UnsupportedFeatures = unsupported, CustomGeometry = customGeometry,
                 FillAlpha = d.Number("fillAlpha", 1), StrokeAlpha = d.Number("strokeAlpha", 1),
-                DashPattern = d.Numbers("dashPattern"), LineCap = d.Enum("lineCap", LineCap.Flat),
+                DashPattern = d.Numbers("dashPattern"), LineCap = d.Enum("lineCap", LineCap.Butt),
                 LineJoin = d.Enum("lineJoin", LineJoin.Miter),
                 CompoundLine = d.Enum("compoundLine", DrawingMlCompoundLine.Single),
                 PatternPreset = d.String("pattern"), PatternBackgroundHex = d.String("patternBackground"),

@@ -27,7 +27,7 @@ namespace Wellavik.PDFTools.DocumentFormat
             // GS1-128 stores its application identifiers as "elements" and never writes "content",
             // so such a barcode reads back with an empty Content. ReadBarcode reads "elements" for
             // every symbology.
-            if (code.Symbology == BarcodeSymbology.Gs1128)
+            if (code.Symbology == BarcodeSymbology.Gs1_128)
             {
                 writer.WriteStartArray("elements");
                 foreach (var element in code.Elements)
@@ -50,7 +50,7 @@ namespace Wellavik.PDFTools.DocumentFormat
             {
                 writer.WriteNumber("barHeightModules", code.BarHeightModules);
             }
-            if (code.Unit != LengthUnit.Millimetre)
+            if (code.Unit != LengthUnit.Millimeters)
             {
                 writer.WriteString("unit", code.Unit.ToString());
             }
@@ -109,7 +109,7 @@ namespace Wellavik.PDFTools.DocumentFormat
                 // written as "12.50".
                 writer.WriteString("amount", amount.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
-            if (bill.ReferenceType != SwissQrReferenceType.None)
+            if (bill.ReferenceType != SwissQrReferenceType.NoReference)
             {
                 writer.WriteString("referenceType", bill.ReferenceType.ToString());
             }
@@ -299,7 +299,7 @@ namespace Wellavik.PDFTools.DocumentFormat
                 Symbology = node.Enum("symbology", BarcodeSymbology.Code128),
                 Content = node.String("content") ?? string.Empty,
                 BarHeightModules = node.Integer("barHeightModules", 40),
-                Unit = node.Enum("unit", LengthUnit.Millimetre),
+                Unit = node.Enum("unit", LengthUnit.Millimeters),
                 ModuleSize = node.OptionalNumber("moduleSize"),
                 TargetSize = node.OptionalNumber("targetSize"),
                 IncludeQuietZone = node.Boolean("includeQuietZone", true),
@@ -326,7 +326,7 @@ namespace Wellavik.PDFTools.DocumentFormat
                 Iban = node.String("iban"),
                 Currency = node.String("currency", "CHF") ?? "CHF",
                 Amount = KdocPartJson.ReadDecimal(node, "amount"),
-                ReferenceType = node.Enum("referenceType", SwissQrReferenceType.None),
+                ReferenceType = node.Enum("referenceType", SwissQrReferenceType.NoReference),
                 Reference = node.String("reference"),
                 UnstructuredMessage = node.String("message"),
                 BillingInformation = node.String("billingInformation"),

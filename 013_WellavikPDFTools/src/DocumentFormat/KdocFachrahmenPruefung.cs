@@ -22,7 +22,7 @@ namespace Wellavik.PDFTools.DocumentFormat
                 report.Error(part, path, "Einem Barcode-Rahmen fehlen die Nutzdaten.");
                 return;
             }
-            if (code.Symbology == BarcodeSymbology.Gs1128)
+            if (code.Symbology == BarcodeSymbology.Gs1_128)
             {
                 if (code.Elements.Count == 0)
                 {

@@ -435,11 +435,11 @@ internal static class KdocFachrahmenUmwandlung
     {
         // Without components the colour is None, even if a spot entry exists.
         if (components == null) return AlnoTo.Pdf.Appearances.AppearanceColor.None;
-        if (spot is null) return new AlnoTo.Pdf.Appearances.AppearanceColor(components);
+        if (spot is null) return new AlnoTo.Pdf.Appearances.AppearanceColor(components, null);
         // If the stored spot data is rejected with an ArgumentException, the colour falls back to
         // the plain device colour with no report.
         try { return new AlnoTo.Pdf.Appearances.AppearanceColor(components, PdfColorSpace.Spot(spot.Colorant, spot.Cmyk)); }
-        catch (ArgumentException) { return new AlnoTo.Pdf.Appearances.AppearanceColor(components); }
+        catch (ArgumentException) { return new AlnoTo.Pdf.Appearances.AppearanceColor(components, null); }
     }
 
     // MARK: Notensatz

@@ -41,7 +41,7 @@ internal static partial class KdocFachrahmenarten
             // exception types become a report entry and a null frame; any other exception
             // propagates.
             try { return new BarcodeFrame(KdocFachrahmenUmwandlung.FromBarcodeSource(material), KdocFachrahmenUmwandlung.FromBarcodeOptions(material), material.BarHeightModules); }
-            catch (Exception ex) when (ex is ArgumentException or Global.Barcode.BarcodeEncodingException or Global.Barcode.QrEncodingException)
+            catch (Exception ex) when (ex is ArgumentException or AlnoTo.Barcode.BarcodeEncodingException or AlnoTo.Barcode.QrEncodingException)
             {
                 kontext.Report.Error(kontext.Part, kontext.Where, $"Die Barcode-Nutzdaten liessen sich nicht kodieren: {ex.Message}");
                 return null;

@@ -187,7 +187,7 @@ internal static partial class KdocFachrahmenarten
             writer.WriteString("source", obj.Source ?? string.Empty);
             if (obj.PageIndex != 0)
                 writer.WriteNumber("pageIndex", obj.PageIndex);
-            if (obj.PageBox != PdfPageBox.MediaBox)
+            if (obj.PageBox != PdfPageBox.Media)
                 writer.WriteString("pageBox", obj.PageBox.ToString());
             if (!obj.PreserveAspectRatio)
                 writer.WriteBoolean("preserveAspectRatio", false);
@@ -196,7 +196,7 @@ internal static partial class KdocFachrahmenarten
         {
             obj.Source = node.String("source");
             obj.PageIndex = node.Integer("pageIndex", 0);
-            obj.PageBox = node.Enum("pageBox", PdfPageBox.MediaBox);
+            obj.PageBox = node.Enum("pageBox", PdfPageBox.Media);
             obj.PreserveAspectRatio = node.Boolean("preserveAspectRatio", true);
         }
         public override LayoutObject? ZuLayout(KdocObject dto, KdocZuLayout kontext)
@@ -264,15 +264,15 @@ internal static partial class KdocFachrahmenarten
         }
     }
 
-    /// <summary>Der Swiss QR-Bill-Beleg (<see cref="Global.Rechnung.QrBill.SwissQrBillFrame"/>).</summary>
+    /// <summary>Der Swiss QR-Bill-Beleg (<see cref="AlnoTo.Rechnung.QrBill.SwissQrBillFrame"/>).</summary>
     private sealed class QrRechnungArt : KdocObjektart
     {
         public override string Name => "qrBill";
         public override bool Erkennt(LayoutObject quelle)
-            => quelle is Global.Rechnung.QrBill.SwissQrBillFrame;
+            => quelle is AlnoTo.Rechnung.QrBill.SwissQrBillFrame;
         public override bool AusLayout(LayoutObject quelle, KdocObject dto, KdocAusLayout kontext)
         {
-            Global.Rechnung.QrBill.SwissQrBillFrame frame = (Global.Rechnung.QrBill.SwissQrBillFrame)quelle;
+            AlnoTo.Rechnung.QrBill.SwissQrBillFrame frame = (AlnoTo.Rechnung.QrBill.SwissQrBillFrame)quelle;
             // The bill data and the layout options are both converted into the stored object.
             dto.QrBill = KdocFachrahmenUmwandlung.ToQrBill(frame.Bill, frame.LayoutOptions);
             return true;
@@ -287,13 +287,13 @@ internal static partial class KdocFachrahmenarten
             // Only Language, DrawSeparationLines and DrawScissors are restored. Any other layout
             // option gets the default of a new options object.
             try
-            { return new Global.Rechnung.QrBill.SwissQrBillFrame(KdocFachrahmenUmwandlung.FromQrBill(material), new()
+            { return new AlnoTo.Rechnung.QrBill.SwissQrBillFrame(KdocFachrahmenUmwandlung.FromQrBill(material), new()
                 {
                 Language = material.Language,
                 DrawSeparationLines = material.DrawSeparationLines,
                 DrawScissors = material.DrawScissors
                 }); }
-            catch (Exception ex) when (ex is ArgumentException or Global.Barcode.SwissQrBillException)
+            catch (Exception ex) when (ex is ArgumentException or AlnoTo.Barcode.SwissQrBillException)
             {
                 kontext.Report.Error(kontext.Part, kontext.Where, $"Der Zahlungsdatensatz liess sich nicht setzen: {ex.Message}");
                 return null;
@@ -345,7 +345,7 @@ internal static partial class KdocFachrahmenarten
             if (kontext.LadeRessource(material.MathFont, "Mathe-Schrift") is not { } mathProgram)
                 return null;
             try
-            { return new FormulaFrame(material.Latex, new Global.Layout.Formel.FormulaOptions(mathProgram, material.SizePt, material.Display, material.Color))
+            { return new FormulaFrame(material.Latex, new AlnoTo.Layout.Formel.FormulaOptions(mathProgram, material.SizePt, material.Display, material.Color))
                 {
                 MathFontPath = material.MathFont,
                 Alignment = material.Alignment

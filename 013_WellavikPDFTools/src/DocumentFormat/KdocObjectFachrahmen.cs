@@ -286,7 +286,7 @@ internal sealed class KdocBarcode
     /// <summary>
     /// Sizes are read in millimetres unless another unit is chosen.
     /// </summary>
-    public LengthUnit Unit { get; set; } = LengthUnit.Millimeter;
+    public LengthUnit Unit { get; set; } = LengthUnit.Millimeters;
 
     public int? QuietZoneModules { get; set; }
 

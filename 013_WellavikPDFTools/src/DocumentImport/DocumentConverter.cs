@@ -208,7 +208,7 @@ public static class DocumentConverter
         var width = svg.WidthPoints > 0 ? svg.WidthPoints : 595.28;
         var height = svg.HeightPoints > 0 ? svg.HeightPoints : 841.89;
         var doc = new DocumentModel();
-        var page = doc.AddPage(PageSize.Custom(width, height, LengthUnit.Point));
+        var page = doc.AddPage(PageSize.Custom(width, height, LengthUnit.Points));
         var options = new SvgOptions { FontDirectories = SystemFonts.DefaultDirectories() };
         // The frame covers the whole page at origin 0,0, and the graphic is fitted into it.
         page.Add(new SvgFrame(bytes, options)

@@ -110,7 +110,7 @@ public static class LayoutSvgWriter
         var fill = shape.FillColor is { Count: > 0 } ? Hex(shape.FillColor) : "none";
         var stroke = shape.StrokeColor is { Count: > 0 } ? Hex(shape.StrokeColor) : "none";
         var style = $" fill=\"{fill}\" stroke=\"{stroke}\" stroke-width=\"{N(shape.LineWidth)}\"" +
-            Opacity(shape) + (shape.EvenOdd || shape.Kind == ShapeKind.ZusammengesetzterPfad ? " fill-rule=\"evenodd\"" : "");
+            Opacity(shape) + (shape.EvenOdd || shape.Kind == ShapeKind.CompoundPath ? " fill-rule=\"evenodd\"" : "");
         var transform = Transform(shape, x, y);
         // The gradient is only reported; the shape is still drawn with its plain fill, or none.
         if (shape.FillGradient is not null)
@@ -123,7 +123,7 @@ public static class LayoutSvgWriter
                 break;
             // The line runs from the frame's bottom-left to its top-right corner and gets no
             // rotation. Without a stroke colour it is drawn black so it stays visible.
-            case ShapeKind.Linie:
+            case ShapeKind.Line:
                 var y1 = originY + shape.Y;
                 var y2 = originY + shape.Y + h;
                 xml.Append($"<line x1=\"{N(originX + shape.X)}\" y1=\"{N(pageHeight - y1)}\" " +
@@ -134,22 +134,22 @@ public static class LayoutSvgWriter
             // A polygon with fewer than two points, or a path without contours or segments, falls
             // through to default and is drawn as its frame rectangle.
             case ShapeKind.Polygon when shape.Points is { Count: >= 2 } points:
-                var poly = string.Join(' ', points.Select(p => $"{N(x + p.X)},{N(y + h - p.Y)}"));
+                var poly = string.Join(' ', points.Select(p => $"{N(x + p.dx)},{N(y + h - p.dy)}"));
                 xml.Append($"<{(shape.Closed ? "polygon" : "polyline")} points=\"{poly}\"{style}{transform}/>");
                 break;
-            case ShapeKind.ZusammengesetzterPfad when shape.Contours is { Count: > 0 } contours:
+            case ShapeKind.CompoundPath when shape.Contours is { Count: > 0 } contours:
                 var builder = new StringBuilder();
                 // Contours with fewer than two points are left out; every kept contour is closed
                 // with Z.
                 foreach (var contour in contours.Where(k => k.Count >= 2))
                 {
                     for (var i = 0; i < contour.Count; i++)
-                        builder.Append((i == 0 ? 'M' : 'L') + $"{N(x + contour[i].X)} {N(y + h - contour[i].Y)} ");
+                        builder.Append((i == 0 ? 'M' : 'L') + $"{N(x + contour[i].dx)} {N(y + h - contour[i].dy)} ");
                     builder.Append("Z ");
                 }
                 xml.Append($"<path d=\"{builder.ToString().Trim()}\"{style}{transform}/>");
                 break;
-            case ShapeKind.Pfad when shape.PathSegments is { Count: > 0 } segments:
+            case ShapeKind.Path when shape.PathSegments is { Count: > 0 } segments:
                 var path = new StringBuilder();
                 // Non-finite segments are dropped. Any operation other than MoveTo, LineTo or
                 // CubicTo closes the subpath.
@@ -158,7 +158,7 @@ public static class LayoutSvgWriter
                     {
                         ShapePathOperation.MoveTo => $"M{Px(seg.X)} {Py(seg.Y)} ",
                         ShapePathOperation.LineTo => $"L{Px(seg.X)} {Py(seg.Y)} ",
-                        ShapePathOperation.CubicTo => FormattableString.Invariant(
+                        ShapePathOperation.CurveTo => FormattableString.Invariant(
                             $"C{Px(seg.C1X)} {Py(seg.C1Y)} {Px(seg.C2X)} {Py(seg.C2Y)} {Px(seg.X)} {Py(seg.Y)} "),
                         _ => "Z ",
                     });
@@ -185,14 +185,14 @@ public static class LayoutSvgWriter
         var fontSize = style.FontSize > 0 ? style.FontSize : 12.0;
         var anchor = style.Alignment switch
         {
-            TextAlignment.Zentriert => "middle",
-            TextAlignment.Rechts => "end",
+            TextAlignment.Center => "middle",
+            TextAlignment.Right => "end",
             _ => "start",
         };
         var anchorX = style.Alignment switch
         {
-            TextAlignment.Zentriert => x + text.FrameSize.Width / 2,
-            TextAlignment.Rechts => x + text.FrameSize.Width,
+            TextAlignment.Center => x + text.FrameSize.Width / 2,
+            TextAlignment.Right => x + text.FrameSize.Width,
             _ => x,
         };
         // The first baseline is placed one font size below the frame's top edge.

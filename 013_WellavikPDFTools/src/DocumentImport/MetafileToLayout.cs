@@ -89,7 +89,7 @@ public static class MetafileToLayout
                 // Sizes outside the open range 0 to 1000 fall back to 12 pt.
                 var fontSize = operation.FontSize is > 0 and < 1000 ? operation.FontSize : 12d;
                 // The stroke colour takes precedence over the fill colour for text.
-                var style = new TextStyle(Global.Fonts.StandardFont.Helvetica, fontSize, operation.Stroke ?? operation.Fill);
+                var style = new TextStyle(AlnoTo.Fonts.StandardFont.Helvetica, fontSize, operation.Stroke ?? operation.Fill);
                 var lineHeight = fontSize * 1.25;
                 // This is a rough width estimate of 0.6 em per character and at least one em, e.g.
                 // 10 characters at 12 pt give 72 wide and 15 high.

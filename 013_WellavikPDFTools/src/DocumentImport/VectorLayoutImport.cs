@@ -51,7 +51,7 @@ public static class VectorLayoutImport
         frame.Y = 0;
         frame.FrameSize = new Size(width, height);
         var document = new LayoutDocument();
-        var page = document.AddPage(PageSize.Custom(width, height, LengthUnit.Point));
+        var page = document.AddPage(PageSize.Custom(width, height, LengthUnit.Points));
         page.Add(frame);
         return document;
     }
@@ -67,7 +67,7 @@ public static class VectorLayoutImport
         frame.Y = 0;
         frame.FrameSize = new Size(width, height);
         var document = new LayoutDocument();
-        var page = document.AddPage(PageSize.Custom(width, height, LengthUnit.Point));
+        var page = document.AddPage(PageSize.Custom(width, height, LengthUnit.Points));
         page.Add(frame);
         return document;
     }

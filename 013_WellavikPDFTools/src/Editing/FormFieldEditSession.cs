@@ -331,7 +331,7 @@ public sealed class FormFieldEditSession
         var fill = PdfFormFiller.Fill(saved, values);
         // If filling fails, the saved bytes are returned without the pending values and without an
         // error.
-        return fill is { Status: PdfFillStatus.Ok, Bytes: { } bytes } ? bytes : saved;
+        return fill is { Status: FillStatus.Success, Bytes: { } bytes } ? bytes : saved;
     }
 
     /// <summary>Das im AcroForm gefundene Feld mit der gegebenen Objektnummer.</summary>

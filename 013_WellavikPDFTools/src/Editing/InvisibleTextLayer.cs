@@ -52,7 +52,7 @@ public static class InvisibleTextLayer
         PdfLoadResult loaded = PdfDocument.Load(pdf);
         // Encrypted documents come back unchanged, like unreadable ones. ToArray copies, so the
         // caller always gets a new array.
-        if (loaded.Status != PdfLoadStatus.Ok || loaded.Document is null
+        if (loaded.Status != PdfLoadStatus.Success || loaded.Document is null
             || loaded.Document.Trailer.ContainsKey("Encrypt"))
         {
             return pdf.ToArray();
@@ -190,7 +190,7 @@ public static class InvisibleTextLayer
         ArgumentNullException.ThrowIfNull(perPage);
 
         PdfLoadResult loaded = PdfDocument.Load(pdf);
-        if (loaded.Status != PdfLoadStatus.Ok || loaded.Document is null
+        if (loaded.Status != PdfLoadStatus.Success || loaded.Document is null
             || loaded.Document.Trailer.ContainsKey("Encrypt"))
         {
             return pdf.ToArray();

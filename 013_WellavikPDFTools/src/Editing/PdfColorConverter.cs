@@ -22,7 +22,7 @@ public static class PdfColorConverter
     /// </summary>
     public static PdfColorConversionResult ConvertRgbToCmyk(ReadOnlyMemory<byte> pdf,
         ReadOnlyMemory<byte> sourceRgbProfile, ReadOnlyMemory<byte> destinationProfile,
-        IccRenderingIntent intent = IccRenderingIntent.RelativeColorimetric)
+        IccRenderingIntent intent = IccRenderingIntent.MediaRelativeColorimetric)
     {
         // A copy is taken up front so every early return hands back the input bytes unchanged.
         var original = pdf.ToArray();

@@ -414,13 +414,13 @@ public static class EpubWriter
             // Faktor ohne Einheit.
             if (frame.LineSpacing is { } schwelle)
             {
-                // AtLeast and Exact become a length in points, while Fixed is written as a
+                // AtLeast and Exactly become a length in points, while Multiple is written as a
                 // unitless factor, so 1.5 becomes line-height:1.5.
                 style.Append(schwelle.Rule switch
                 {
-                    LineSpacingRule.AtLeast or LineSpacingRule.Exact
+                    LineSpacingRule.AtLeast or LineSpacingRule.Exactly
                         => string.Create(CultureInfo.InvariantCulture, $"line-height:{schwelle.Value:0.##}pt;"),
-                    LineSpacingRule.Fixed
+                    LineSpacingRule.Multiple
                         => string.Create(CultureInfo.InvariantCulture, $"line-height:{schwelle.Value:0.##};"),
                     _ => string.Empty
                 });
@@ -650,7 +650,7 @@ public static class EpubWriter
 
         private static bool IstNummeriert(ListMarker marke)
         {
-            return marke is ListMarker.Decimal or ListMarker.LowerAlpha or ListMarker.UpperAlpha or ListMarker.LowerRoman or ListMarker.UpperRoman;
+            return marke is ListMarker.Decimal or ListMarker.LowercaseAlpha or ListMarker.UppercaseAlpha or ListMarker.LowercaseRoman or ListMarker.UppercaseRoman;
         }
 
         private static bool IstFett(TextStyle stil)

@@ -85,28 +85,28 @@ public static class PdfACompliance
         // The document is loaded without a password. An encrypted file that cannot be opened is
         // therefore reported as an encryption violation rather than as a load failure.
         var attempt = PdfDocument.Load(pdf, null);
-        if (attempt.Status == PdfLoadStatus.EncryptedUnsupported)
+        if (attempt.Status == PdfLoadStatus.PasswordRequired)
         {
             issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_ENCRYPTED",
-                "PDF/A verbietet Verschluesselung; das Dokument ist passwortgeschuetzt.", pageNumber: null));
+                "PDF/A verbietet Verschluesselung; das Dokument ist passwortgeschuetzt.", PageIndex: null, ResourceName: null));
             // No other check runs here. The page count is 0 and both XMP values are null.
             return new PdfAComplianceResult(issues, 0, attempt.Status, null, null);
         }
 
         // For any other failed load the issue list comes back empty. Callers must read the load
         // status rather than treat an empty list as compliant.
-        if (attempt.Status is not (PdfLoadStatus.Ok or PdfLoadStatus.Repaired) || attempt.Document is not { } doc)
+        if (attempt.Status is not (PdfLoadStatus.Success or PdfLoadStatus.Repaired) || attempt.Document is not { } doc)
             return new PdfAComplianceResult(issues, 0, attempt.Status, null, null);
 
         // This covers a document that loaded despite carrying /Encrypt, which still violates
         // PDF/A.
         if (doc.Trailer.ContainsKey("Encrypt"))
             issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_ENCRYPTED",
-                "PDF/A verbietet Verschluesselung; das Dokument traegt ein /Encrypt.", pageNumber: null));
+                "PDF/A verbietet Verschluesselung; das Dokument traegt ein /Encrypt.", PageIndex: null, ResourceName: null));
 
         if (!doc.Trailer.ContainsKey("ID"))
             issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_NO_DOCUMENT_ID",
-                "PDF/A verlangt einen Dokument-Identifikator (/ID im Trailer); er fehlt.", pageNumber: null));
+                "PDF/A verlangt einen Dokument-Identifikator (/ID im Trailer); er fehlt.", PageIndex: null, ResourceName: null));
 
         var resolver = doc.Resolver;
         var pageIds = PageEditing.EnumeratePages(resolver, doc.Catalog);
@@ -125,7 +125,7 @@ public static class PdfACompliance
         var (detectedPart, detectedConformance) = CheckXmpIdentification(pdf, issues);
 
         // The page count is the number of pages enumerated from the catalog.
-        return new PdfAComplianceResult(issues, pageIds.Count, PdfLoadStatus.Ok, detectedPart,
+        return new PdfAComplianceResult(issues, pageIds.Count, PdfLoadStatus.Success, detectedPart,
             detectedConformance);
     }
 
@@ -153,7 +153,7 @@ public static class PdfACompliance
                     issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_FONT_NOT_EMBEDDED",
                         $"PDF/A verlangt jede Schrift eingebettet — »{baseName}« ist es nicht " +
                         "(auch die Standard-14 muessen in PDF/A eingebettet sein).",
-                        pageNumber: p, context: resName));
+                        PageIndex: p, ResourceName: resName));
             }
         }
     }
@@ -239,7 +239,7 @@ public static class PdfACompliance
                 if (Array.IndexOf(forbidden, name) >= 0 && reported.Add(name))
                     issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_FORBIDDEN_FILTER",
                         $"PDF/A-1 verbietet den Filter »{name}«; ein Stream verwendet ihn.",
-                        pageNumber: null));
+                        PageIndex: null, ResourceName: null));
             }
         }
     }
@@ -260,7 +260,7 @@ public static class PdfACompliance
         if (!doc.Catalog.ContainsKey("StructTreeRoot"))
             issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_NO_STRUCTTREE",
                 "PDF/A Ebene A verlangt einen logischen Strukturbaum (/StructTreeRoot); er fehlt.",
-                pageNumber: null));
+                PageIndex: null, ResourceName: null));
 
         // Marking requires /Marked to be a boolean true. A missing /MarkInfo, /Marked false, or a
         // non-boolean value all count as unmarked.
@@ -269,13 +269,13 @@ public static class PdfACompliance
         if (!marked)
             issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_NOT_MARKED",
                 "PDF/A Ebene A verlangt die Kennzeichnung als getaggt (/MarkInfo /Marked true); sie fehlt.",
-                pageNumber: null));
+                PageIndex: null, ResourceName: null));
 
         // Only the presence of /Lang is tested; its value is not examined.
         if (!doc.Catalog.ContainsKey("Lang"))
             issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_NO_LANG",
                 "PDF/A Ebene A verlangt eine Dokumentsprache (/Lang im Katalog); sie fehlt.",
-                pageNumber: null));
+                PageIndex: null, ResourceName: null));
     }
 
     /// <summary>
@@ -298,7 +298,7 @@ public static class PdfACompliance
         if (found)
             issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_ADDITIONAL_ACTIONS",
                 "PDF/A verbietet zusaetzliche Aktionen (/AA) am Katalog oder an einer Seite.",
-                pageNumber: null));
+                PageIndex: null, ResourceName: null));
     }
 
     /// <summary>
@@ -322,7 +322,7 @@ public static class PdfACompliance
                 {
                     issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_IMAGE_INTERPOLATION",
                         "PDF/A-1 verbietet Bildinterpolation; ein Bild traegt /Interpolate true.",
-                        pageNumber: null));
+                        PageIndex: null, ResourceName: null));
                     return;
                 }
         }
@@ -356,7 +356,7 @@ public static class PdfACompliance
             && names.ContainsKey("EmbeddedFiles"))
             issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_EMBEDDED_FILE",
                 "PDF/A-1 verbietet eingebettete Dateien; das Dokument fuehrt einen /Names /EmbeddedFiles-Namensbaum.",
-                pageNumber: null));
+                PageIndex: null, ResourceName: null));
     }
 
     /// <summary>
@@ -376,7 +376,7 @@ public static class PdfACompliance
         if (js)
             issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_JAVASCRIPT",
                 "PDF/A verbietet JavaScript; das Dokument fuehrt eine JavaScript-Aktion (/Names /JavaScript oder /OpenAction /S /JavaScript).",
-                pageNumber: null));
+                PageIndex: null, ResourceName: null));
     }
 
     /// <summary>
@@ -400,7 +400,7 @@ public static class PdfACompliance
                 {
                     issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_TRANSPARENCY",
                         "PDF/A-1 verbietet Transparenz; ein Grafikzustand (/ExtGState) nutzt eine konstante Alpha < 1, einen Mischmodus oder eine weiche Maske.",
-                        pageNumber: p));
+                        PageIndex: p, ResourceName: null));
                     // Only the first transparent graphics state is reported, with the zero-based
                     // index of its page.
                     return; // ein Fund genügt
@@ -495,7 +495,7 @@ public static class PdfACompliance
         if (!ok)
             issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_NO_OUTPUT_INTENT",
                 "PDF/A verlangt eine Ausgabeabsicht mit eingebettetem Zielprofil (/OutputIntents mit /DestOutputProfile); sie fehlt.",
-                pageNumber: null));
+                PageIndex: null, ResourceName: null));
     }
 
     /// <summary>
@@ -515,7 +515,7 @@ public static class PdfACompliance
         if (detectedPart is null || detectedConformance is null)
             issues.Add(new PreflightIssue(PreflightSeverity.Error, "PDFA_NO_XMP_IDENTIFICATION",
                 "PDF/A verlangt die XMP-Kennzeichnung (pdfaid:part und pdfaid:conformance im /Metadata-Paket); sie fehlt oder ist unvollstaendig.",
-                pageNumber: null));
+                PageIndex: null, ResourceName: null));
 
         return (detectedPart, detectedConformance);
     }

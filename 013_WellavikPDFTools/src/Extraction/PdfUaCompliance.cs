@@ -32,7 +32,7 @@ public static class PdfUaCompliance
         
         // Every status other than Loaded or Repaired returns an empty issue list and page count 0,
         // so the caller has to read the status from the result.
-        if (load.Status != PdfLoadStatus.Loaded && load.Status != PdfLoadStatus.Repaired)
+        if (load.Status != PdfLoadStatus.Success && load.Status != PdfLoadStatus.Repaired)
         {
             return new PdfUaComplianceResult(issues, 0, load.Status, null);
         }
@@ -117,7 +117,7 @@ public static class PdfUaCompliance
 
         IReadOnlyList<PdfObjectId> allPages = PageEditing.EnumeratePages(resolver, doc.Catalog);
         // The page count is taken afresh here, apart from the list the font and tab checks used.
-        return new PdfUaComplianceResult(issues, allPages.Count, PdfLoadStatus.Loaded, xmpPart);
+        return new PdfUaComplianceResult(issues, allPages.Count, PdfLoadStatus.Success, xmpPart);
     }
 
     private static void CheckTitle(ObjectResolver resolver, PdfDocument doc, List<PreflightIssue> issues)

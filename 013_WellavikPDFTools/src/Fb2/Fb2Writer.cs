@@ -586,14 +586,14 @@ public static class Fb2Writer
 
         private static string Zeichen(ListMarker marke, int nummer) => marke switch
         {
-            ListMarker.Plain => string.Empty,
+            ListMarker.None => string.Empty,
             ListMarker.Decimal => nummer.ToString(CultureInfo.InvariantCulture) + ".",
-            ListMarker.LowerAlpha => Buchstabe(nummer, 'a') + ")",
-            ListMarker.UpperAlpha => Buchstabe(nummer, 'A') + ")",
-            ListMarker.LowerRoman => Roemisch(nummer).ToLowerInvariant() + ".",
-            ListMarker.UpperRoman => Roemisch(nummer) + ".",
-            ListMarker.Dash => "◦",
-            ListMarker.Arrow => "▪",
+            ListMarker.LowercaseAlpha => Buchstabe(nummer, 'a') + ")",
+            ListMarker.UppercaseAlpha => Buchstabe(nummer, 'A') + ")",
+            ListMarker.LowercaseRoman => Roemisch(nummer).ToLowerInvariant() + ".",
+            ListMarker.UppercaseRoman => Roemisch(nummer) + ".",
+            ListMarker.CircleBullet => "◦",
+            ListMarker.SquareBullet => "▪",
             _ => "•",
         };
 

@@ -83,7 +83,7 @@ public sealed class FontCatalog
                 {
                     extras.Add(embedded);
                 }
-                else if (Standard14Fonts.TryResolve(extra, ref builtIn))
+                else if (Standard14Fonts.TryResolve(extra, out builtIn))
                 {
                     extras.Add(PhysicalFont.Standard(builtIn));
                 }
@@ -163,13 +163,13 @@ public sealed class FontCatalog
             if (entry != null)
             {
                 PdfName baseFont = _resolver.Resolve(entry["BaseFont"]) as PdfName;
-                if (baseFont != null && Standard14Fonts.TryResolve(baseFont.Value, ref standard))
+                if (baseFont != null && Standard14Fonts.TryResolve(baseFont.Value, out standard))
                 {
                     found = true;
                 }
             }
         }
-        if (!found && !Standard14Fonts.TryResolve(daFontName, ref standard))
+        if (!found && !Standard14Fonts.TryResolve(daFontName, out standard))
         {
             resolved = null;
             return false;

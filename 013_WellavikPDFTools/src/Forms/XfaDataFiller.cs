@@ -47,7 +47,7 @@ public static class XfaDataFiller
         byte[] original = pdf.ToArray();
         PdfLoadResult load = PdfDocument.Load(pdf);
         // Recovered documents are filled as well; any other load status returns no bytes at all.
-        if (load.Status is not (PdfLoadStatus.Success or PdfLoadStatus.Recovered)
+        if (load.Status is not (PdfLoadStatus.Success or PdfLoadStatus.Repaired)
             || load.Document is not { } document)
             return new XfaFillResult(null, XfaFillStatus.DocumentNotLoadable,
                 XfaClassification.None, []);
@@ -108,7 +108,7 @@ public static class XfaDataFiller
             PdfFillResult acro = PdfFormFiller.Fill(result, values);
             // If the AcroForm fill does not succeed, the XFA-only update is still returned with
             // Success.
-            if (acro.Status == PdfFillStatus.Success
+            if (acro.Status == FillStatus.Success
                 && acro.Bytes is { } acroBytes)
                 result = acroBytes;
         }

@@ -248,11 +248,11 @@ public static partial class DocumentGenerator
             // Marken ohne eigene Seitenluft bekommen 20 mm.
             if (request.Document.BleedMm is { } bleedMm && bleedMm > 0)
             {
-                layoutDocument.DefaultBleed = PageBleed.Uniform(bleedMm, LengthUnit.Millimeter);
+                layoutDocument.DefaultBleed = PageBleed.Uniform(bleedMm, LengthUnit.Millimeters);
             }
             if (request.Document.PasteboardMm is { } pasteboardMm && pasteboardMm > 0)
             {
-                layoutDocument.DefaultPasteboard = PageBleed.Uniform(pasteboardMm, LengthUnit.Millimeter);
+                layoutDocument.DefaultPasteboard = PageBleed.Uniform(pasteboardMm, LengthUnit.Millimeters);
             }
             if (request.Document.PrintMarks is { } marks)
             {
@@ -265,7 +265,7 @@ public static partial class DocumentGenerator
                 };
                 if (layoutDocument.DefaultPasteboard.IsNone)
                 {
-                    layoutDocument.DefaultPasteboard = PageBleed.Uniform(20, LengthUnit.Millimeter);
+                    layoutDocument.DefaultPasteboard = PageBleed.Uniform(20, LengthUnit.Millimeters);
                 }
             }
 
@@ -657,7 +657,7 @@ public static partial class DocumentGenerator
                 }
 
             case "rect":
-                built = new ShapeFrame(ShapeKind.Rect)
+                built = new ShapeFrame(ShapeKind.Rectangle)
                 {
                     FillColor = spec.Fill,
                     StrokeColor = spec.Stroke,
@@ -1003,7 +1003,7 @@ public static partial class DocumentGenerator
         frame.X = spec.X;
         frame.Y = spec.Y;
         frame.FrameSize = new Size(Math.Max(spec.Width, 0), Math.Max(spec.Height, 0));
-        frame.Sizing = spec.Height > 0 ? SizingMode.Fixed : SizingMode.Dynamic;
+        frame.Sizing = spec.Height > 0 ? SizingMode.Fixed : SizingMode.AutoSize;
         frame.FrameName = spec.FrameName;
         ApplyLinks(frame, spec);
         frame.Opacity = spec.Opacity;
@@ -1044,7 +1044,7 @@ public static partial class DocumentGenerator
         frame.X = spec.X;
         frame.Y = spec.Y;
         frame.FrameSize = new Size(Math.Max(spec.Width, 0), Math.Max(spec.Height, 0));
-        frame.Sizing = spec.Height > 0 ? SizingMode.Fixed : SizingMode.Dynamic;
+        frame.Sizing = spec.Height > 0 ? SizingMode.Fixed : SizingMode.AutoSize;
         frame.FrameName = spec.FrameName;
         frame.Opacity = spec.Opacity;
         frame.Rotation = spec.Rotation;
@@ -1065,7 +1065,7 @@ public static partial class DocumentGenerator
         string text = sub(spec.Text) ?? string.Empty;
         BarcodeRenderOptions options = new()
         {
-            Unit = LengthUnit.Point,
+            Unit = LengthUnit.Points,
             SwissCross = spec.SwissCross,
         };
         if (spec.ModuleSize > 0)
@@ -1235,8 +1235,8 @@ public static partial class DocumentGenerator
 
     private static SwissQrReferenceType ParseReferenceType(string? name) => name?.ToLowerInvariant() switch
     {
-        "qrr" => SwissQrReferenceType.QrReference,
-        "scor" => SwissQrReferenceType.CreditorReference,
+        "qrr" => SwissQrReferenceType.Qrr,
+        "scor" => SwissQrReferenceType.Scor,
         _ => SwissQrReferenceType.NoReference
     };
 
@@ -1377,7 +1377,7 @@ public static partial class DocumentGenerator
         "h4" => StructureTag.H4,
         "h5" => StructureTag.H5,
         "h6" => StructureTag.H6,
-        _ => StructureTag.Paragraph
+        _ => StructureTag.P
     };
 
     private static PdfXVersion? ParsePdfXVersion(string raw)
@@ -1385,8 +1385,8 @@ public static partial class DocumentGenerator
         string value = new(raw.Where(char.IsLetterOrDigit).ToArray());
         return value.ToUpperInvariant() switch
         {
-            "PDFX1A" or "X1A" or "PDFX1A2003" or "X1A2003" => PdfXVersion.X1a2003,
-            "X32003" or "PDFX32003" or "PDFX3" or "X3" => PdfXVersion.X32003,
+            "PDFX1A" or "X1A" or "PDFX1A2003" or "X1A2003" => PdfXVersion.X1a,
+            "X32003" or "PDFX32003" or "PDFX3" or "X3" => PdfXVersion.X3,
             "PDFX4" or "X4" => PdfXVersion.X4,
             "PDFX5G" or "X5G" or "PDFX5" or "X5" => PdfXVersion.X5g,
             "PDFX5N" or "X5N" => PdfXVersion.X5n,
@@ -1498,8 +1498,8 @@ public static partial class DocumentGenerator
     private static ReadingDirection? ParseReadingDirection(string? value, List<string> warnings)
         => value?.ToLowerInvariant() switch
         {
-            "l2r" => ReadingDirection.LeftToRight,
-            "r2l" => ReadingDirection.RightToLeft,
+            "l2r" => ReadingDirection.L2R,
+            "r2l" => ReadingDirection.R2L,
             null => null,
             _ => Warn<ReadingDirection>($"viewerPreferences.direction: unbekannter Wert '{value}' — ignoriert.", warnings),
         };
@@ -1634,7 +1634,7 @@ public static partial class DocumentGenerator
             return;
         }
         target.TextWrap.Mode = w.Mode?.ToLowerInvariant() switch { "boundingbox" => TextWrapMode.BoundingBox, "jumpbelow" => TextWrapMode.JumpBelow, "contour" => TextWrapMode.Contour, _ => TextWrapMode.None };
-        target.TextWrap.Side = w.Side?.ToLowerInvariant() switch { "left" => TextWrapSide.Left, "right" => TextWrapSide.Right, _ => TextWrapSide.Both };
+        target.TextWrap.Side = w.Side?.ToLowerInvariant() switch { "left" => TextWrapSide.LeftOnly, "right" => TextWrapSide.RightOnly, _ => TextWrapSide.BothSides };
         target.TextWrap.InsetLeft = w.InsetLeft;
         target.TextWrap.InsetRight = w.InsetRight;
         target.TextWrap.InsetTop = w.InsetTop;
@@ -1767,7 +1767,7 @@ public static partial class DocumentGenerator
         frame.X = spec.X;
         frame.Y = spec.Y;
         frame.FrameSize = new Size(columns.Sum(), Math.Max(spec.Height, 0));
-        frame.Sizing = spec.Height > 0 ? SizingMode.Fixed : SizingMode.Dynamic;
+        frame.Sizing = spec.Height > 0 ? SizingMode.Fixed : SizingMode.AutoSize;
         frame.FrameName = spec.FrameName;
         ApplyLinks(frame, spec);
         frame.Opacity = spec.Opacity;
@@ -1802,7 +1802,7 @@ public static partial class DocumentGenerator
         }
         group.X = spec.X;
         group.Y = spec.Y;
-        group.Sizing = SizingMode.Dynamic;
+        group.Sizing = SizingMode.AutoSize;
         // Fehlt eine der beiden Angaben, gilt dort die Ausdehnung des Gruppeninhalts.
         if (spec.Width > 0 || spec.Height > 0)
         {
@@ -1831,7 +1831,7 @@ public static partial class DocumentGenerator
             case "start":
                 return GroupResizeMode.AnchorStart;
             case "end":
-                return GroupResizeMode.AnchorEnd;
+                return GroupResizeMode.End;
             case "center":
                 return GroupResizeMode.AnchorCenter;
             case "stretch":
@@ -1920,7 +1920,7 @@ public static partial class DocumentGenerator
             error = "Einband: 'spineWidthMm' muss groesser als 0 sein.";
             return null;
         }
-        PageBleed bleed = spec.BleedMillimeters > 0 ? PageBleed.Uniform(spec.BleedMillimeters, LengthUnit.Millimeter) : PageBleed.None;
+        PageBleed bleed = spec.BleedMillimeters > 0 ? PageBleed.Uniform(spec.BleedMillimeters, LengthUnit.Millimeters) : PageBleed.None;
         string variant = (spec.Variant ?? "outerInner").ToLowerInvariant();
         try
         {

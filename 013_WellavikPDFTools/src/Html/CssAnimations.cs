@@ -623,8 +623,8 @@ internal static class CssAnimations
         var mixed = CssColorSpaces.Interpolate(a, b, t);
         // A fully transparent mix is written as the keyword. Colour channels are scaled by 255
         // while alpha stays as is.
-        return mixed.A <= 0 ? "transparent"
-            : $"rgba({Format(mixed.R * 255)},{Format(mixed.G * 255)},{Format(mixed.B * 255)},{Format(mixed.A)})";
+        return mixed.Alpha <= 0 ? "transparent"
+            : $"rgba({Format(mixed.R * 255)},{Format(mixed.G * 255)},{Format(mixed.B * 255)},{Format(mixed.Alpha)})";
     }
 
     /// <summary>

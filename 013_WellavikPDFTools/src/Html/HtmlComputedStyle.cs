@@ -188,7 +188,7 @@ internal sealed record HtmlComputedStyle
     public bool BreakInsideAvoid { get; init; }
 
     // ── images ─────────────────────────────────────────────────────────────
-    public ImageFit ObjectFit { get; init; } = ImageFit.Fill;
+    public ImageFit ObjectFit { get; init; } = ImageFit.Stretch;
 
     /// CSS <c>filter</c> functions applied to images.
     public IReadOnlyList<ImageFilterOp> Filter { get; init; }

@@ -476,7 +476,7 @@ internal sealed class HtmlFlowConverter(
             case "video":
             case "audio":
             case "embed":
-                _findings.Add(HtmlFindingSeverity.Error, "HTML_ELEMENT_SKIPPED",
+                _findings.Add(HtmlFindingSeverity.Missing, "HTML_ELEMENT_SKIPPED",
                     "<" + node.Name + "> hat im PDF kein Gegenstueck und wurde uebergangen. Der Inhalt fehlt im Ergebnis.", null);
                 return true;
             case "select":
@@ -536,7 +536,7 @@ internal sealed class HtmlFlowConverter(
         {
             if (!isButton)
             {
-                _findings.Add(HtmlFindingSeverity.Error, "HTML_ELEMENT_SKIPPED",
+                _findings.Add(HtmlFindingSeverity.Missing, "HTML_ELEMENT_SKIPPED",
                     "<" + node.Name + "> hat keinen Namen (name/id) und wurde uebergangen — ein PDF-Formularfeld ohne Namen ist nicht ausfuellbar.", null);
                 return;
             }
@@ -575,7 +575,7 @@ internal sealed class HtmlFlowConverter(
                     .ToList();
                 if (options.Count == 0)
                 {
-                    _findings.Add(HtmlFindingSeverity.Error, "HTML_ELEMENT_SKIPPED", "<select> ohne <option> wurde uebergangen.", null);
+                    _findings.Add(HtmlFindingSeverity.Missing, "HTML_ELEMENT_SKIPPED", "<select> ohne <option> wurde uebergangen.", null);
                     return;
                 }
                 var values = options.Select(o => o.Text).ToList();
@@ -692,7 +692,7 @@ internal sealed class HtmlFlowConverter(
             case "color":
             case "image":
             case "file":
-                _findings.Add(HtmlFindingSeverity.Error, "HTML_ELEMENT_SKIPPED",
+                _findings.Add(HtmlFindingSeverity.Missing, "HTML_ELEMENT_SKIPPED",
                     "<input type=\"" + type + "\"> hat in AcroForm kein ehrliches Gegenstueck und wurde uebergangen.", null);
                 return;
             case "hidden":
@@ -770,13 +770,13 @@ internal sealed class HtmlFlowConverter(
         return type switch
         {
             "decimal" => ListMarker.Decimal,
-            "lower-roman" => ListMarker.LowerRoman,
-            "upper-roman" => ListMarker.UpperRoman,
-            "lower-alpha" or "lower-latin" => ListMarker.LowerAlpha,
-            "upper-alpha" or "upper-latin" => ListMarker.UpperAlpha,
+            "lower-roman" => ListMarker.LowercaseRoman,
+            "upper-roman" => ListMarker.UppercaseRoman,
+            "lower-alpha" or "lower-latin" => ListMarker.LowercaseAlpha,
+            "upper-alpha" or "upper-latin" => ListMarker.UppercaseAlpha,
             "none" => ListMarker.None,
-            "circle" => ListMarker.Circle,
-            "square" => ListMarker.Square,
+            "circle" => ListMarker.CircleBullet,
+            "square" => ListMarker.SquareBullet,
             _ => ListMarker.Bullet,
         };
     }
@@ -1597,7 +1597,7 @@ internal sealed class HtmlFlowConverter(
             }
             catch (Exception ex) when (ex is ArgumentException or InvalidDataException or NotSupportedException)
             {
-                _findings.AddResource(HtmlResourceKind.Image, url, HtmlMissingReason.Unsupported);
+                _findings.AddResource(HtmlResourceKind.Image, url, HtmlMissingReason.UnsupportedFormat);
                 _findings.Add(HtmlFindingSeverity.Warning, "HTML_IMAGE_UNSUPPORTED", "Das SVG-Hintergrundbild '" + url + "' liess sich nicht lesen.", null);
                 return null;
             }
@@ -1611,7 +1611,7 @@ internal sealed class HtmlFlowConverter(
         }
         catch (Exception ex) when (ex is InvalidDataException or NotSupportedException)
         {
-            _findings.AddResource(HtmlResourceKind.Image, url, HtmlMissingReason.Unsupported);
+            _findings.AddResource(HtmlResourceKind.Image, url, HtmlMissingReason.UnsupportedFormat);
             _findings.Add(HtmlFindingSeverity.Warning, "HTML_IMAGE_UNSUPPORTED",
                 "Das Hintergrundbild '" + url + "' liegt in einem Format vor, das diese Bibliothek nicht liest.", null);
             return null;
@@ -2459,15 +2459,15 @@ internal sealed class HtmlFlowConverter(
         }
         catch (InvalidDataException)
         {
-            _findings.AddResource(HtmlResourceKind.Image, src, HtmlMissingReason.Unsupported);
-            _findings.Add(HtmlFindingSeverity.Error, "HTML_IMAGE_UNSUPPORTED",
+            _findings.AddResource(HtmlResourceKind.Image, src, HtmlMissingReason.UnsupportedFormat);
+            _findings.Add(HtmlFindingSeverity.Missing, "HTML_IMAGE_UNSUPPORTED",
                 "Das Bild '" + src + "' liegt in einem Format vor, das diese Bibliothek nicht liest (gelesen werden JPEG, PNG, TIFF und SVG). Es fehlt im PDF.", null);
             return;
         }
         catch (NotSupportedException)
         {
-            _findings.AddResource(HtmlResourceKind.Image, src, HtmlMissingReason.Unsupported);
-            _findings.Add(HtmlFindingSeverity.Error, "HTML_IMAGE_UNSUPPORTED",
+            _findings.AddResource(HtmlResourceKind.Image, src, HtmlMissingReason.UnsupportedFormat);
+            _findings.Add(HtmlFindingSeverity.Missing, "HTML_IMAGE_UNSUPPORTED",
                 "Das Bild '" + src + "' benutzt eine Spielart, die diese Bibliothek nicht umsetzt. Es fehlt im PDF.", null);
             return;
         }
@@ -2481,7 +2481,7 @@ internal sealed class HtmlFlowConverter(
         // MathML needs a usable math font. Without one, the formula is reported and left out.
         if (_options.MathFont is not { } font || font.Length == 0 || !MathFormula.IsUsableMathFont(font))
         {
-            _findings.Add(HtmlFindingSeverity.Error, "HTML_INLINE_MATH_SKIPPED",
+            _findings.Add(HtmlFindingSeverity.Missing, "HTML_INLINE_MATH_SKIPPED",
                 "Ein <math> (MathML) wurde nicht gesetzt: es ist keine brauchbare Mathe-Schrift angegeben (HtmlConversionOptions.MathFont). Es fehlt im PDF.", null);
             return;
         }
@@ -2489,7 +2489,7 @@ internal sealed class HtmlFlowConverter(
         string latex = MathMlToLatex.Translate(node);
         if (string.IsNullOrWhiteSpace(latex))
         {
-            _findings.Add(HtmlFindingSeverity.Error, "HTML_INLINE_MATH_SKIPPED",
+            _findings.Add(HtmlFindingSeverity.Missing, "HTML_INLINE_MATH_SKIPPED",
                 "Ein <math> liess sich nicht in eine setzbare Formel uebersetzen und fehlt im PDF.", null);
             return;
         }
@@ -2522,12 +2522,12 @@ internal sealed class HtmlFlowConverter(
         }
         catch (InvalidDataException)
         {
-            _findings.Add(HtmlFindingSeverity.Error, "HTML_INLINE_SVG_SKIPPED",
+            _findings.Add(HtmlFindingSeverity.Missing, "HTML_INLINE_SVG_SKIPPED",
                 "Ein eingebettetes <svg> liess sich nicht als gueltiges SVG lesen und fehlt im PDF.", null);
         }
         catch (NotSupportedException)
         {
-            _findings.Add(HtmlFindingSeverity.Error, "HTML_INLINE_SVG_SKIPPED",
+            _findings.Add(HtmlFindingSeverity.Missing, "HTML_INLINE_SVG_SKIPPED",
                 "Ein eingebettetes <svg> benutzt eine Spielart, die diese Bibliothek nicht umsetzt, und fehlt im PDF.", null);
         }
     }
@@ -2588,19 +2588,19 @@ internal sealed class HtmlFlowConverter(
         switch (status)
         {
             case HtmlResourceStatus.Remote:
-                _findings.Add(HtmlFindingSeverity.Error, "HTML_RESOURCE_REMOTE",
+                _findings.Add(HtmlFindingSeverity.Missing, "HTML_RESOURCE_REMOTE",
                     what + " liegt unter einer URL ('" + reference + "'). Diese Umsetzung geht nie ins Netz; die Ressource fehlt im PDF.", null);
                 return;
             case HtmlResourceStatus.Outside:
-                _findings.Add(HtmlFindingSeverity.Error, "HTML_RESOURCE_OUTSIDE_DOCUMENT",
+                _findings.Add(HtmlFindingSeverity.Missing, "HTML_RESOURCE_OUTSIDE_DOCUMENT",
                     what + " verweist mit '" + reference + "' aus dem Dokumentverzeichnis heraus. Aus Sicherheitsgruenden wird ausserhalb davon nichts gelesen; die Ressource fehlt im PDF.", null);
                 return;
             case HtmlResourceStatus.TooLarge:
-                _findings.Add(HtmlFindingSeverity.Error, "HTML_RESOURCE_MISSING",
+                _findings.Add(HtmlFindingSeverity.Missing, "HTML_RESOURCE_MISSING",
                     what + " ('" + reference + "') ueberschreitet die Groessengrenze und wurde nicht gelesen.", null);
                 return;
             default:
-                _findings.Add(HtmlFindingSeverity.Error, "HTML_RESOURCE_MISSING",
+                _findings.Add(HtmlFindingSeverity.Missing, "HTML_RESOURCE_MISSING",
                     what + " ('" + reference + "') wurde im Dokumentverzeichnis nicht gefunden und fehlt im PDF.", null);
                 return;
         }

@@ -349,7 +349,7 @@ internal sealed class HtmlStyleResolver
                 : $"zum Zeitpunkt {now.ToString("0.###", CultureInfo.InvariantCulture)} s nach dem Laden";
             // The information finding is added for every animation with keyframes, including those
             // that contribute no value at this time.
-            _findings.Add(HtmlFindingSeverity.Information, "HTML_CSS_ANIMATION_STILL",
+            _findings.Add(HtmlFindingSeverity.Info, "HTML_CSS_ANIMATION_STILL",
                 $"Die CSS-Animation »{spec.Name}« wurde als Standbild {moment} ausgewertet "
                 + "(HtmlConversionOptions.AnimationTime)."
                 + (endless ? " Sie laeuft endlos und hat kein Ende; gezeigt ist nach Uebereinkunft das "
@@ -485,7 +485,7 @@ internal sealed class HtmlStyleResolver
         // recorded.
         if (composed.BehindViewer)
         {
-            _findings.Add(HtmlFindingSeverity.Error, "HTML_CSS_TRANSFORM_BEHIND_VIEWER",
+            _findings.Add(HtmlFindingSeverity.Missing, "HTML_CSS_TRANSFORM_BEHIND_VIEWER",
                 "Ein Element liegt nach seiner 3D-Transformation mit seinem transform-origin hinter dem Betrachter "
                 + "(perspektivische Tiefe nicht positiv). Ein Browser zeichnet es nicht; es fehlt auch im PDF.");
             return style with { Hidden = true };
@@ -880,9 +880,9 @@ internal sealed class HtmlStyleResolver
                 {
                     ObjectFit = v.Trim().ToLowerInvariant() switch
                     {
-                        "cover" => ImageFit.Crop,
+                        "cover" => ImageFit.Cover,
                         "fill" => ImageFit.Stretch,
-                        _ => ImageFit.Fit,
+                        _ => ImageFit.Contain,
                     },
                 };
             case "filter":
@@ -1295,10 +1295,10 @@ internal sealed class HtmlStyleResolver
                 // Sizes other than contain and cover leave the fit unchanged.
                 if (value.Trim().Equals("contain", StringComparison.OrdinalIgnoreCase))
                 {
-                    return box with { BackgroundImageFit = ImageFit.Fit };
+                    return box with { BackgroundImageFit = ImageFit.Contain };
                 }
                 return value.Trim().Equals("cover", StringComparison.OrdinalIgnoreCase)
-                    ? box with { BackgroundImageFit = ImageFit.Crop }
+                    ? box with { BackgroundImageFit = ImageFit.Cover }
                     : box;
             case "background-position":
                 return ParseBackgroundPosition(value) is { } anchor ? box with { BackgroundImageAnchor = anchor } : box;
@@ -1943,20 +1943,20 @@ internal sealed class HtmlStyleResolver
             // round and space are treated as repeat, per axis.
             bool x = Rep(tokens[0]), y = Rep(tokens[1]);
             return x && y ? AlnoTo.Layout.BackgroundRepeat.Both
-                : x ? AlnoTo.Layout.BackgroundRepeat.Horizontal
-                : y ? AlnoTo.Layout.BackgroundRepeat.Vertical
-                : AlnoTo.Layout.BackgroundRepeat.Once;
+                : x ? AlnoTo.Layout.BackgroundRepeat.RepeatX
+                : y ? AlnoTo.Layout.BackgroundRepeat.RepeatY
+                : AlnoTo.Layout.BackgroundRepeat.None;
         }
         return tokens.Length switch
         {
             1 => tokens[0] switch
             {
-                "repeat-x" => AlnoTo.Layout.BackgroundRepeat.Horizontal,
-                "repeat-y" => AlnoTo.Layout.BackgroundRepeat.Vertical,
+                "repeat-x" => AlnoTo.Layout.BackgroundRepeat.RepeatX,
+                "repeat-y" => AlnoTo.Layout.BackgroundRepeat.RepeatY,
                 "repeat" or "round" or "space" => AlnoTo.Layout.BackgroundRepeat.Both,
-                _ => AlnoTo.Layout.BackgroundRepeat.Once, // no-repeat
+                _ => AlnoTo.Layout.BackgroundRepeat.None, // no-repeat
             },
-            _ => AlnoTo.Layout.BackgroundRepeat.Once,
+            _ => AlnoTo.Layout.BackgroundRepeat.None,
         };
     }
 
@@ -2023,9 +2023,9 @@ internal sealed class HtmlStyleResolver
         }
         return (horizontal, vertical) switch
         {
-            (0, 0) => ImageAnchor.TopLeft, (1, 0) => ImageAnchor.Top, (2, 0) => ImageAnchor.TopRight,
-            (0, 1) => ImageAnchor.Left, (1, 1) => ImageAnchor.Center, (2, 1) => ImageAnchor.Right,
-            (0, 2) => ImageAnchor.BottomLeft, (1, 2) => ImageAnchor.Bottom, (2, 2) => ImageAnchor.BottomRight,
+            (0, 0) => ImageAnchor.TopLeft, (1, 0) => ImageAnchor.TopCenter, (2, 0) => ImageAnchor.TopRight,
+            (0, 1) => ImageAnchor.MiddleLeft, (1, 1) => ImageAnchor.Center, (2, 1) => ImageAnchor.MiddleRight,
+            (0, 2) => ImageAnchor.BottomLeft, (1, 2) => ImageAnchor.BottomCenter, (2, 2) => ImageAnchor.BottomRight,
             _ => ImageAnchor.Center,
         };
     }
@@ -2231,12 +2231,12 @@ internal sealed class HtmlStyleResolver
     private static (double X, double Y) AnchorToFractions(ImageAnchor anchor) => anchor switch
     {
         ImageAnchor.TopLeft => (0, 0),
-        ImageAnchor.Top => (0.5, 0),
+        ImageAnchor.TopCenter => (0.5, 0),
         ImageAnchor.TopRight => (1, 0),
-        ImageAnchor.Left => (0, 0.5),
-        ImageAnchor.Right => (1, 0.5),
+        ImageAnchor.MiddleLeft => (0, 0.5),
+        ImageAnchor.MiddleRight => (1, 0.5),
         ImageAnchor.BottomLeft => (0, 1),
-        ImageAnchor.Bottom => (0.5, 1),
+        ImageAnchor.BottomCenter => (0.5, 1),
         ImageAnchor.BottomRight => (1, 1),
         _ => (0.5, 0.5),
     };

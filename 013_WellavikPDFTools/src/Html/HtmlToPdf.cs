@@ -94,19 +94,19 @@ public sealed class HtmlConversionReport
 			// Unlisted kinds fall back to a generic label, so new enum values still print.
 			string art = ressource.Kind switch
 			{
-				HtmlResourceKind.Bild => "Bild",
-				HtmlResourceKind.Stilbogen => "Stilbogen",
-				HtmlResourceKind.Schrift => "Schrift",
+				HtmlResourceKind.Image => "Bild",
+				HtmlResourceKind.StyleSheet => "Stilbogen",
+				HtmlResourceKind.Font => "Schrift",
 				_ => "Ressource"
 			};
 			// Unlisted reasons fall back to a generic wording instead of throwing.
 			string grund = ressource.Reason switch
 			{
-				HtmlMissingReason.NichtGefunden => "nicht gefunden",
-				HtmlMissingReason.UrlVonBridgeErwartet => "liegt unter einer URL (es wird nie ins Netz gegangen)",
-				HtmlMissingReason.AusserhalbDesDokumentverzeichnisses => "liegt ausserhalb des Dokumentverzeichnisses",
-				HtmlMissingReason.GroessengrenzeUeberschritten => "ueberschreitet die Groessengrenze",
-				HtmlMissingReason.NichtLesbaresFormat => "liegt in einem nicht lesbaren Format vor",
+				HtmlMissingReason.NotFound => "nicht gefunden",
+				HtmlMissingReason.Remote => "liegt unter einer URL (es wird nie ins Netz gegangen)",
+				HtmlMissingReason.OutsideDocument => "liegt ausserhalb des Dokumentverzeichnisses",
+				HtmlMissingReason.TooLarge => "ueberschreitet die Groessengrenze",
+				HtmlMissingReason.UnsupportedFormat => "liegt in einem nicht lesbaren Format vor",
 				_ => "nicht verfuegbar"
 			};
 			zeilen.Add($"- [{art}] {ressource.Reference} — {grund}");
@@ -115,10 +115,10 @@ public sealed class HtmlConversionReport
 	}
 
 	/// <summary>Mindestens ein Inhalt fehlt sichtbar.</summary>
-	public bool HasMissingContent => _findings.Any(finding => finding.Severity == HtmlFindingSeverity.InhaltFehlt);
+	public bool HasMissingContent => _findings.Any(finding => finding.Severity == HtmlFindingSeverity.Missing);
 
 	/// <summary>Mindestens eine Abweichung beeinflusst das Aussehen.</summary>
-	public bool HasVisibleDeviation => _findings.Any(finding => finding.Severity != HtmlFindingSeverity.Hinweis);
+	public bool HasVisibleDeviation => _findings.Any(finding => finding.Severity != HtmlFindingSeverity.Info);
 
 	/// <summary>Laenge des sichtbaren Textes im HTML-Eingangsdokument (ohne Markup).</summary>
 	public int SourceTextLength { get; internal set; }
@@ -147,8 +147,8 @@ public sealed class HtmlConversionReport
 			// across rows.
 			string stufe = finding.Severity switch
 			{
-				HtmlFindingSeverity.InhaltFehlt => "FEHLT  ",
-				HtmlFindingSeverity.SichtbareAbweichung => "ABWEICH",
+				HtmlFindingSeverity.Missing => "FEHLT  ",
+				HtmlFindingSeverity.Warning => "ABWEICH",
 				_ => "HINWEIS"
 			};
 			zeilen.Add($"[{stufe}] {finding.Code} ({finding.Count}x): {finding.Message}");

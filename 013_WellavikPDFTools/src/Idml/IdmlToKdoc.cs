@@ -1077,7 +1077,7 @@ public static class IdmlToKdoc
         {
             "BoundingBoxTextWrap" => TextWrapMode.BoundingBox,
             "Contour" => TextWrapMode.Contour,
-            "JumpObjectTextWrap" or "NextColumnTextWrap" => TextWrapMode.JumpObject,
+            "JumpObjectTextWrap" or "NextColumnTextWrap" => TextWrapMode.JumpBelow,
             _ => TextWrapMode.None,
         };
     }
@@ -1086,9 +1086,9 @@ public static class IdmlToKdoc
     {
         return side switch
         {
-            "LeftSide" => TextWrapSide.Left,
-            "RightSide" => TextWrapSide.Right,
-            _ => TextWrapSide.Both,
+            "LeftSide" => TextWrapSide.LeftOnly,
+            "RightSide" => TextWrapSide.RightOnly,
+            _ => TextWrapSide.BothSides,
         };
     }
 
@@ -1150,7 +1150,7 @@ public static class IdmlToKdoc
         {
             try
             {
-                return new ImageFrame(item.ImageBytes, ImageFit.Fit);
+                return new ImageFrame(item.ImageBytes, ImageFit.Contain);
             }
             catch (ArgumentException)
             {

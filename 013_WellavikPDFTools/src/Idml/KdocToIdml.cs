@@ -398,7 +398,7 @@ public static class KdocToIdml
         // Paths with at least two segments are traced. A CompoundPath is always reported, because
         // only its first subpath is kept. With fewer segments, the hull rectangle is written and
         // reported.
-        if (form.Kind is ShapeKind.CompoundPath or ShapeKind.BezierPath && form.PathSegments is { Count: >= 2 } segmente)
+        if (form.Kind is ShapeKind.CompoundPath or ShapeKind.Path && form.PathSegments is { Count: >= 2 } segmente)
         {
             var punkte = Pfadpunkte(segmente, links, unten, out pfadOffen, out var weitereTeilpfade);
             if (weitereTeilpfade || form.Kind == ShapeKind.CompoundPath)
@@ -407,7 +407,7 @@ public static class KdocToIdml
             }
             geometrie = punkte;
         }
-        else if (form.Kind is ShapeKind.CompoundPath or ShapeKind.BezierPath)
+        else if (form.Kind is ShapeKind.CompoundPath or ShapeKind.Path)
         {
             report.Add(IdmlKdocFindingSeverity.Warning, "IDML_KDOC_PATH_FLATTENED", "Ein freier Pfad ohne brauchbare Abschnitte wird als Rechteck seiner Huelle geschrieben.");
         }
@@ -453,7 +453,7 @@ public static class KdocToIdml
             : objekt.TextWrap.Mode switch
               {
                   TextWrapMode.BoundingBox => "BoundingBoxTextWrap",
-                  TextWrapMode.Jump => "JumpObjectTextWrap",
+                  TextWrapMode.JumpBelow => "JumpObjectTextWrap",
                   TextWrapMode.Contour => "Contour",
                   _ => "None"
               };
@@ -467,8 +467,8 @@ public static class KdocToIdml
             ? nameSeite
             : objekt.TextWrap.Side switch
               {
-                  TextWrapSide.Left => "LeftSide",
-                  TextWrapSide.Right => "RightSide",
+                  TextWrapSide.LeftOnly => "LeftSide",
+                  TextWrapSide.RightOnly => "RightSide",
                   _ => "BothSides",
               };
         return "<TextWrapPreference Inverse=\"false\" ApplyToMasterPageOnly=\"false\" "
@@ -1520,7 +1520,7 @@ public static class KdocToIdml
                 }
 
                 elementeNachKennung.TryAdd(element.Self, element);
-                if (element.ContentKind != IdmlXmlContentKind.TextFrameStory)
+                if (element.ContentKind != IdmlXmlContentKind.Story)
                 {
                     continue;
                 }
@@ -1634,7 +1634,7 @@ public static class KdocToIdml
             // story reference is written only for an element that actually wraps the story.
             var art = element.ContentKind switch
             {
-                IdmlXmlContentKind.TextFrameStory when _umschliesst.Contains(element) => 'S'
+                IdmlXmlContentKind.Story when _umschliesst.Contains(element) => 'S'
                 , IdmlXmlContentKind.Graphic => 'B'
                 , IdmlXmlContentKind.GraphicStoryFallback => 'I'
                 , _ => '\0'

@@ -1763,7 +1763,7 @@ public static class LatexConverter
                     RenderList(tokens, ref i, ListMarker.Bullet);
                     return;
                 case "enumerate":
-                    RenderList(tokens, ref i, ListMarker.Numbered);
+                    RenderList(tokens, ref i, ListMarker.Decimal);
                     return;
                 // These environments are set as plain body text. Their content ends the paragraph,
                 // and no alignment or indent is applied.
@@ -1907,7 +1907,7 @@ public static class LatexConverter
                     // its own list, and the outer one resumes with its next \item. Text between
                     // the nested end and that \item is dropped.
                     _unsupported.Add("verschachtelte Liste (als eigener Block)");
-                    var nested = PeekEnvName(tokens, i) == "enumerate" ? ListMarker.Numbered : ListMarker.Bullet;
+                    var nested = PeekEnvName(tokens, i) == "enumerate" ? ListMarker.Decimal : ListMarker.Bullet;
                     i = SkipToAfterGroup(tokens, i + 1);
                     Flush();
                     started = false;
@@ -2931,7 +2931,7 @@ public static class LatexConverter
             try
             {
                 data = File.ReadAllBytes(fullPath);
-                var probe = new ImageFrame(data, ImageFit.Fill);
+                var probe = new ImageFrame(data, ImageFit.Stretch);
                 // The image is decoded only to read its pixel size. A zero width gives a 3:4
                 // height-to-width ratio.
                 ratio = probe.PixelWidth > 0 ? (double)probe.PixelHeight / probe.PixelWidth : 0.75;
@@ -2964,7 +2964,7 @@ public static class LatexConverter
             if (scale.HasValue) { w *= scale.Value; h *= scale.Value; }
             FlushParagraph();
             // Each side is at least 1 pt. ImageFit.Fill stretches the image to exactly this box.
-            _flow.Image(data, Math.Max(1, w), Math.Max(1, h), ImageFit.Fill, name);
+            _flow.Image(data, Math.Max(1, w), Math.Max(1, h), ImageFit.Stretch, name);
         }
 
         private void AddText(string text, Style style)

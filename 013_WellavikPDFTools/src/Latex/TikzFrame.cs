@@ -21,7 +21,7 @@ internal sealed class TikzFrame : LayoutObject
         _operations = picture.Operations;
         // Negative picture width or height is clamped to zero.
         FrameSize = new Size(Math.Max(0, picture.Width), Math.Max(0, picture.Height));
-        Sizing = SizingMode.FixedSize;
+        Sizing = SizingMode.Fixed;
     }
 
     public IReadOnlyList<TikzOperation> Operations => _operations;
@@ -30,7 +30,7 @@ internal sealed class TikzFrame : LayoutObject
     {
         _operations = operations;
         FrameSize = size;
-        Sizing = SizingMode.FixedSize;
+        Sizing = SizingMode.Fixed;
     }
 
     public override LayoutObject Clone()

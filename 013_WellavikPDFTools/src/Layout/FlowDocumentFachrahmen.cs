@@ -73,7 +73,7 @@ public static class FlowDocumentFachrahmen
         int pageIndex,
         double width,
         double height,
-        PdfPageBox box = PdfPageBox.CropBox)
+        PdfPageBox box = PdfPageBox.Crop)
     {
         if (pdfBytes.IsEmpty)
         {

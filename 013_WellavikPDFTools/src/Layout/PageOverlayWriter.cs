@@ -86,7 +86,7 @@ internal static class PageOverlayWriter
     private static int? PredictNextObjectNumber(byte[] pdf)
     {
         var loaded = PdfDocument.Load(pdf);
-        return loaded.Status == PdfLoadStatus.Ok && loaded.Document is { } d
+        return loaded.Status == PdfLoadStatus.Success && loaded.Document is { } d
             ? PageEditing.NextObjectNumber(d, d.Resolver)
             : null;
     }
@@ -251,7 +251,7 @@ internal static class PageOverlayWriter
     }
 
     private static byte[] WriteSignatureField(byte[] pdf, int pageIndex, LayoutSignatureField field, double dx,
-        double dy, Dictionary<string, Global.Pdf.Objects.PdfObjectId> fieldIdsByName)
+        double dy, Dictionary<string, AlnoTo.Pdf.Objects.PdfObjectId> fieldIdsByName)
     {
         var x0 = Math.Min(field.X0, field.X1) + dx;
         var y0 = Math.Min(field.Y0, field.Y1) + dy;
@@ -279,23 +279,23 @@ internal static class PageOverlayWriter
             }
 
             var pageId = pageIds[pageIndex];
-            if (editor.Get(pageId) is not Global.Pdf.Objects.PdfDictionary pageDictionary)
+            if (editor.Get(pageId) is not AlnoTo.Pdf.Objects.PdfDictionary pageDictionary)
             {
                 return pdf;
             }
 
             // F 4 is the Print flag of the pdf annotation flags.
-            var widget = new Global.Pdf.Objects.PdfDictionary
+            var widget = new AlnoTo.Pdf.Objects.PdfDictionary
             {
-                ["Type"] = new Global.Pdf.Objects.PdfName("Annot"),
-                ["Subtype"] = new Global.Pdf.Objects.PdfName("Widget"),
-                ["F"] = new Global.Pdf.Objects.PdfInteger(4),
-                ["Rect"] = new Global.Pdf.Objects.PdfArray
+                ["Type"] = new AlnoTo.Pdf.Objects.PdfName("Annot"),
+                ["Subtype"] = new AlnoTo.Pdf.Objects.PdfName("Widget"),
+                ["F"] = new AlnoTo.Pdf.Objects.PdfInteger(4),
+                ["Rect"] = new AlnoTo.Pdf.Objects.PdfArray
                 {
-                    new Global.Pdf.Objects.PdfReal(x0), new Global.Pdf.Objects.PdfReal(y0),
-                    new Global.Pdf.Objects.PdfReal(x1), new Global.Pdf.Objects.PdfReal(y1),
+                    new AlnoTo.Pdf.Objects.PdfReal(x0), new AlnoTo.Pdf.Objects.PdfReal(y0),
+                    new AlnoTo.Pdf.Objects.PdfReal(x1), new AlnoTo.Pdf.Objects.PdfReal(y1),
                 },
-                ["P"] = new Global.Pdf.Objects.PdfReference(pageId.Number, pageId.Generation),
+                ["P"] = new AlnoTo.Pdf.Objects.PdfReference(pageId.Number, pageId.Generation),
             };
             // the map holds the first widget of each name, and that widget also acts as the field,
             // since it carries FT and T. later widgets only point at it.
@@ -304,14 +304,14 @@ internal static class PageOverlayWriter
             {
                 // a field with this name already exists (an earlier page): join as a sibling widget via /Parent, so the merged
                 // document keeps one field per name; the new widget is added to the parent's Kids below.
-                widget["Parent"] = new Global.Pdf.Objects.PdfReference(parentId.Number, parentId.Generation);
+                widget["Parent"] = new AlnoTo.Pdf.Objects.PdfReference(parentId.Number, parentId.Generation);
             }
             else
             {
                 // FT and T are set only on the first widget. siblings inherit them through Parent,
                 // so every widget of a name belongs to one field.
-                widget["FT"] = new Global.Pdf.Objects.PdfName("Sig");
-                widget["T"] = new Global.Pdf.Objects.PdfString(PdfText.EncodeString(field.FieldName), false);
+                widget["FT"] = new AlnoTo.Pdf.Objects.PdfName("Sig");
+                widget["T"] = new AlnoTo.Pdf.Objects.PdfString(PdfText.EncodeString(field.FieldName), false);
             }
 
             var widgetReference = editor.Add(widget);
@@ -320,14 +320,14 @@ internal static class PageOverlayWriter
             editor.Touch(pageId);
             if (hasParent)
             {
-                if (editor.Get(parentId) is Global.Pdf.Objects.PdfDictionary parent)
+                if (editor.Get(parentId) is AlnoTo.Pdf.Objects.PdfDictionary parent)
                 {
                     // a first widget is created without Kids, so the array is made on the first
                     // sibling that joins.
-                    var kids = editor.Document.Resolver.Resolve<Global.Pdf.Objects.PdfArray>(parent["Kids"]);
+                    var kids = editor.Document.Resolver.Resolve<AlnoTo.Pdf.Objects.PdfArray>(parent["Kids"]);
                     if (kids == null)
                     {
-                        kids = new Global.Pdf.Objects.PdfArray();
+                        kids = new AlnoTo.Pdf.Objects.PdfArray();
                         parent["Kids"] = kids;
                     }
 

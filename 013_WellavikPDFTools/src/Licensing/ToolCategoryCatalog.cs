@@ -31,3 +31,6 @@ public static class ToolCategoryCatalog
 		new("System", "Arbeitsordner, Fassung, Update und Lizenz; Programme starten und Dateien oeffnen; Rechner schlafen legen, abmelden, neu starten oder herunterfahren (opt-in, erhoehte Rechte).", ["set_workdir", "get_workdir", "mcp_version", "check_update", "license_status", "get_license", "set_license", "run_process", "open_path", "system_power_status", "system_sleep", "system_hibernate", "system_logoff", "system_restart", "system_shutdown", "system_power_cancel"])
 	];
 }
+
+/// <summary>Eine Werkzeugkategorie: Name, Beschreibung und die Namen ihrer Werkzeuge.</summary>
+public sealed record ToolCategory(string Name, string Description, IReadOnlyList<string> Tools);

@@ -233,12 +233,12 @@ public static class MusicPdf
             double[] array = DashPatternFor(line);
             if (array.Length != 0)
             {
-                canvas.SetDashPattern(array);
+                canvas.SetDashPattern(array, 0);
             }
             canvas.DrawLine(x + line.X1, staffTopY - line.Y1, x + line.X2, staffTopY - line.Y2);
             if (array.Length != 0)
             {
-                canvas.SetDashPattern([]);
+                canvas.SetDashPattern([], 0);
             }
         }
         foreach (EngravedDot dot in system.Dots)

@@ -81,6 +81,6 @@ public static class MusicJumps
 
 	/// <summary>Taktstrich mit Wiederholungspunkten?</summary>
 	public static bool HasRepeatDots(BarlineStyle style) =>
-		style is BarlineStyle.RepeatBegin or BarlineStyle.RepeatEnd;
+		style is BarlineStyle.RepeatStart or BarlineStyle.RepeatEnd;
 }
 #endregion

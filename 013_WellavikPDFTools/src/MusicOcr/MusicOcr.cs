@@ -214,7 +214,7 @@ public static class MusicOcr {
             return new MusicRecognitionResult(new Music.Score(), report);
         }
         RasterCanvas page;
-        try { page = PdfRenderer.RenderPageToCanvas(pdf, pageIndex, dpi, enableAnnotations: false); }
+        try { page = PdfRenderer.RenderPageToCanvas(pdf, pageIndex, dpi); }
         catch (Exception ex) when (ex is InvalidDataException or NotSupportedException) {
             report.Add("OMR_PDF_UNLESBAR", "Das PDF liess sich nicht rastern.");
             return new MusicRecognitionResult(new Music.Score(), report);

@@ -924,13 +924,13 @@ internal static class StaffContentReader
             // already holds the opposite end becomes StopStart.
             if (heads[von].DiatonicIndex == heads[bis].DiatonicIndex && !dazwischen)
             {
-                heads[von] = heads[von] with { Halte = heads[von].Halte == TieMode.Stop ? TieMode.StopStart : TieMode.Start };
-                heads[bis] = heads[bis] with { Halte = heads[bis].Halte == TieMode.Start ? TieMode.StopStart : TieMode.Stop };
+                heads[von] = heads[von] with { Halte = heads[von].Halte == TieMode.Stop ? TieMode.StopAndStart : TieMode.Start };
+                heads[bis] = heads[bis] with { Halte = heads[bis].Halte == TieMode.Start ? TieMode.StopAndStart : TieMode.Stop };
             }
             else
             {
-                heads[von] = heads[von] with { Binde = heads[von].Binde == SlurMode.Stop ? SlurMode.StopStart : SlurMode.Start };
-                heads[bis] = heads[bis] with { Binde = heads[bis].Binde == SlurMode.Start ? SlurMode.StopStart : SlurMode.Stop };
+                heads[von] = heads[von] with { Binde = heads[von].Binde == SlurMode.Stop ? SlurMode.StopAndStart : SlurMode.Start };
+                heads[bis] = heads[bis] with { Binde = heads[bis].Binde == SlurMode.Start ? SlurMode.StopAndStart : SlurMode.Stop };
             }
         }
     }

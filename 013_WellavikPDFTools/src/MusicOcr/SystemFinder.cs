@@ -247,13 +247,13 @@ internal static class SystemFinder
         // note that receives a start becomes Both.
         TieMode neuerTie = halte
             ? anfang
-                ? alt.Tie == TieMode.Stop ? TieMode.Both : TieMode.Start
-                : alt.Tie == TieMode.Start ? TieMode.Both : TieMode.Stop
+                ? alt.Tie == TieMode.Stop ? TieMode.StopAndStart : TieMode.Start
+                : alt.Tie == TieMode.Start ? TieMode.StopAndStart : TieMode.Stop
             : alt.Tie;
         SlurMode neuerSlur = !halte
             ? anfang
-                ? alt.Slur == SlurMode.Stop ? SlurMode.Both : SlurMode.Start
-                : alt.Slur == SlurMode.Start ? SlurMode.Both : SlurMode.Stop
+                ? alt.Slur == SlurMode.Stop ? SlurMode.StopAndStart : SlurMode.Start
+                : alt.Slur == SlurMode.Start ? SlurMode.StopAndStart : SlurMode.Stop
             : alt.Slur;
 
         // A new Note object replaces the old one in place. Entries in offen still refer to the old

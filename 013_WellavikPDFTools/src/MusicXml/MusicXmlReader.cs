@@ -1158,7 +1158,7 @@ public static partial class MusicXmlReader
         public Volta? BauVolta()
         {
             if (!VoltaBeginnt && !VoltaEndet) return null;
-            var position = VoltaBeginnt && VoltaEndet ? VoltaPosition.StartAndStop
+            var position = VoltaBeginnt && VoltaEndet ? VoltaPosition.StartStop
                 : VoltaBeginnt ? VoltaPosition.Start : VoltaPosition.Stop;
             return new Volta(VoltaNummern, position) { OpenEnd = VoltaEndet && VoltaOffen };
         }

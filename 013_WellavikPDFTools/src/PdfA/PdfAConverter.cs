@@ -86,14 +86,14 @@ public static partial class PdfAConverter
             var unprotected = PdfUnprotector.Unprotect(pdf, password);
             // A wrong password ends the conversion with no output and with empty fixup and issue
             // lists.
-            if (unprotected.Status == PdfLoadStatus.WrongPassword)
+            if (unprotected.Status == PdfLoadStatus.PasswordRequired)
             {
                 return new(null, false, "Falsches Passwort — das PDF liess sich nicht entschluesseln.",
                     [], [], false);
             }
             // Any other status keeps the original bytes, so the sanitizer's status decides the
             // outcome.
-            if (unprotected.Status is PdfLoadStatus.Ok or PdfLoadStatus.Encrypted)
+            if (unprotected.Status is PdfLoadStatus.Success or PdfLoadStatus.Encrypted)
             {
                 effective = unprotected.Bytes;
             }
@@ -108,7 +108,7 @@ public static partial class PdfAConverter
             StripJavaScript: false,
             StripNamedActions: false);
         var sanitized = PdfSanitizer.Sanitize(effective, sanitizeOptions);
-        if (sanitized.Status != PdfLoadStatus.Ok)
+        if (sanitized.Status != PdfLoadStatus.Success)
         {
             return new(null, false,
                 $"Das PDF ist nicht ladbar oder verschluesselt ({sanitized.Status}) — " +
@@ -148,7 +148,7 @@ public static partial class PdfAConverter
             ["Type"] = new PdfName("OutputIntent"),
             ["S"] = new PdfName("GTS_PDFA1"),
             ["OutputConditionIdentifier"] = new PdfString(PdfText.EncodeString(outputIntent.ConditionIdentifier)),
-            ["DestOutputProfile"] = editor.Add(IccProfileStream.Build(iccBytes, iccComponents)),
+            ["DestOutputProfile"] = editor.Add(IccProfileStream.Build(iccBytes, iccComponents, null)),
         };
         AddIfMeaningful(intentDict, "OutputCondition", outputIntent.Condition);
         AddIfMeaningful(intentDict, "RegistryName", outputIntent.RegistryName);

@@ -103,7 +103,7 @@ public static class PdfToFlowDocument
     {
         if (items is not null && items.Count > 0)
         {
-            flow.List(items, ordered ? ListMarker.Ordered : ListMarker.Bullet);
+            flow.List(items, ordered ? ListMarker.Decimal : ListMarker.Bullet);
         }
 
         // Always reset, even when the list was empty, so the next list item starts a fresh list.

@@ -40,7 +40,7 @@ public static partial class PdfToLayoutDocument
                 continue;
             // Vertices are kept only for polygon and polyline kinds, even if other annotations
             // carry them.
-            bool geometry = mapped is LayoutAnnotationKind.Polygon or LayoutAnnotationKind.Polyline;
+            bool geometry = mapped is LayoutAnnotationKind.Polygon or LayoutAnnotationKind.PolyLine;
             // All coordinates are shifted by the page origin (x0, y0). A rect left of 100 with x0
             // 36 gives X0 64.
             layoutPage.Annotations.Add(new LayoutAnnotation
@@ -97,7 +97,7 @@ public static partial class PdfToLayoutDocument
     /// <summary>/Subtype name → layout kind; widgets, links, and the rest stay out.</summary>
     private static LayoutAnnotationKind? MapAnnotationKind(string subtype) => subtype switch
     {
-        "Text" => LayoutAnnotationKind.Text,
+        "Text" => LayoutAnnotationKind.Note,
         "Highlight" => LayoutAnnotationKind.Highlight,
         "Underline" => LayoutAnnotationKind.Underline,
         "StrikeOut" => LayoutAnnotationKind.StrikeOut,
@@ -107,7 +107,7 @@ public static partial class PdfToLayoutDocument
         "Circle" => LayoutAnnotationKind.Circle,
         "Line" => LayoutAnnotationKind.Line,
         "Polygon" => LayoutAnnotationKind.Polygon,
-        "PolyLine" => LayoutAnnotationKind.Polyline,
+        "PolyLine" => LayoutAnnotationKind.PolyLine,
         _ => null,
     };
 

@@ -199,9 +199,9 @@ public static partial class PdfToLayoutDocument
     {
         return paint switch
         {
-            PathPaint.Fill or PathPaint.EvenOdd => (true, false),
+            PathPaint.Fill or PathPaint.EoFill => (true, false),
             PathPaint.Stroke => (false, true),
-            PathPaint.FillAndStroke or PathPaint.EvenOddFillAndStroke => (true, true),
+            PathPaint.FillStroke or PathPaint.EoFillStroke => (true, true),
             _ => (false, false)
         };
     }
@@ -290,7 +290,7 @@ public static partial class PdfToLayoutDocument
                     {
                         X = minX - x0, Y = minY - y0, FrameSize = new Size(width, height),
                         PathSegments = segments,
-                        EvenOdd = path.Paint is PathPaint.EvenOdd or PathPaint.EvenOddFillAndStroke
+                        EvenOdd = path.Paint is PathPaint.EoFill or PathPaint.EoFillStroke
                     }, fillColor, strokeColor, path.State.LineWidth);
                 }
             }

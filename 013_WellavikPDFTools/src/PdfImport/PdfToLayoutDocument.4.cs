@@ -4,14 +4,8 @@ using AlnoTo.Imaging;
 using AlnoTo.Layout;
 using AlnoTo.Layout.Formel;
 using AlnoTo.Layout.Pdf;
-using AlnoTo.Layout.Pdf.Ocg;
-using AlnoTo.Layout.Werkstatt;
-using AlnoTo.Pdf.Builder;
-using AlnoTo.Pdf.Building;
-using AlnoTo.Pdf.Contents;
 using AlnoTo.Pdf.Extraction;
 using AlnoTo.Pdf.Filters;
-using AlnoTo.Pdf.Images;
 using AlnoTo.Pdf.Objects;
 using AlnoTo.Pdf.Pages;
 using AlnoTo.Pdf.Rendering;
@@ -300,7 +294,7 @@ public static partial class PdfToLayoutDocument
 					}
 					else
 					{
-						structureRole2 = StructureTag.Paragraph;
+						structureRole2 = StructureTag.P;
 					}
 					layoutObject2.StructureRole = structureRole2;
 				}
@@ -382,10 +376,10 @@ public static partial class PdfToLayoutDocument
 			PageLabelStyle style = (((resolver.Resolve(pdfDictionary["S"]) is PdfName pdfName) ? pdfName.Value : null) switch
 			{
 				"D" => PageLabelStyle.Decimal, 
-				"R" => PageLabelStyle.RomanUpper, 
-				"r" => PageLabelStyle.RomanLower, 
-				"A" => PageLabelStyle.LetterUpper, 
-				"a" => PageLabelStyle.LetterLower, 
+				"R" => PageLabelStyle.UppercaseRoman, 
+				"r" => PageLabelStyle.LowercaseRoman, 
+				"A" => PageLabelStyle.UppercaseLetters, 
+				"a" => PageLabelStyle.LowercaseLetters, 
 				_ => PageLabelStyle.None, 
 			});
 			PdfString pdfString = resolver.Resolve(pdfDictionary["P"]) as PdfString;

@@ -45,8 +45,8 @@ public static partial class PdfToLayoutDocument
             Direction = resolver.Resolve(vp["Direction"]) is PdfName direction
                 && direction.Value is "L2R" or "R2L"
                 ? direction.Value == "R2L"
-                    ? ReadingDirection.RightToLeft
-                    : ReadingDirection.LeftToRight
+                    ? ReadingDirection.R2L
+                    : ReadingDirection.L2R
                 : null,
             PrintScaling = resolver.Resolve(vp["PrintScaling"]) is PdfName scaling
                 && scaling.Value is "None" or "AppDefault"
@@ -199,15 +199,15 @@ public static partial class PdfToLayoutDocument
             : 0.1;
         frame.LineCap = state.LineCap switch
         {
-            DisplayLineCap.Round => Global.Grafik.LineCap.Round,
-            DisplayLineCap.Square => Global.Grafik.LineCap.Square,
-            _ => Global.Grafik.LineCap.Butt
+            DisplayLineCap.Round => AlnoTo.Grafik.LineCap.Round,
+            DisplayLineCap.Square => AlnoTo.Grafik.LineCap.Square,
+            _ => AlnoTo.Grafik.LineCap.Butt
         };
         frame.LineJoin = state.LineJoin switch
         {
-            DisplayLineJoin.Round => Global.Grafik.LineJoin.Round,
-            DisplayLineJoin.Bevel => Global.Grafik.LineJoin.Bevel,
-            _ => Global.Grafik.LineJoin.Miter
+            DisplayLineJoin.Round => AlnoTo.Grafik.LineJoin.Round,
+            DisplayLineJoin.Bevel => AlnoTo.Grafik.LineJoin.Bevel,
+            _ => AlnoTo.Grafik.LineJoin.Miter
         };
         if (state.DashArray is { Count: > 0 } dashArray && frame.LineWidth > 0)
         {
@@ -513,7 +513,7 @@ public static partial class PdfToLayoutDocument
                 return null;
             }
             TextMatrix matrix = Matrix(resolver, dict["Matrix"]);
-            List<Global.Grafik.ColorStop> stops = SampleStops(resolver, sh, function, kind);
+            List<AlnoTo.Grafik.ColorStop> stops = SampleStops(resolver, sh, function, kind);
             // A gradient needs at least two stops.
             if (stops.Count < 2)
             {

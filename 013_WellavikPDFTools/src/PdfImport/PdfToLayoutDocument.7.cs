@@ -358,7 +358,7 @@ public static partial class PdfToLayoutDocument
         }
     }
 
-    internal readonly record struct PageGeometry(
+    internal readonly partial record struct PageGeometry(
         double TrimX0,
         double TrimY0,
         double TrimWidth,

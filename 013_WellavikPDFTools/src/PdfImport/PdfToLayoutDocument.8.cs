@@ -91,7 +91,7 @@ public static partial class PdfToLayoutDocument
         private static PageBleed Sides(Rect outer, Rect inner)
             => PageBleed.Sides(
                 top: Math.Max(0, outer.Y1 - inner.Y1), right: Math.Max(0, outer.X1 - inner.X1),
-                bottom: Math.Max(0, inner.Y0 - outer.Y0), left: Math.Max(0, inner.X0 - outer.X0), LengthUnit.Point);
+                bottom: Math.Max(0, inner.Y0 - outer.Y0), left: Math.Max(0, inner.X0 - outer.X0), LengthUnit.Points);
 
         /// <summary>Climbs the page tree (at most 64 levels) rather than reading only the leaf, in case /Rotate isn't written directly on a page.</summary>
         private static long InheritedInteger(ObjectResolver resolver, PdfDictionary page, string key)

@@ -184,7 +184,7 @@ public static partial class PdfToLayoutDocument
             PdfLoadResult loaded = PdfDocument.Load(pdf, null);
             // A repaired load is accepted like a clean one. Any other status yields an empty
             // document.
-            PdfDocument? source = loaded.Status is PdfLoadStatus.Ok or PdfLoadStatus.Repaired ? loaded.Document : null;
+            PdfDocument? source = loaded.Status is PdfLoadStatus.Success or PdfLoadStatus.Repaired ? loaded.Document : null;
             if (source == null)
             {
                 return document;

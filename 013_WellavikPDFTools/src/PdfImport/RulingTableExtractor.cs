@@ -45,7 +45,7 @@ internal static class RulingTableExtractor
             }
             // Only filled paths with a device color can be cell backgrounds. Stroke-only paths
             // still supply rules below.
-            if (op.Paint is PathPaint.Fill or PathPaint.FillEvenOdd or PathPaint.FillAndStroke or PathPaint.FillAndStrokeEvenOdd
+            if (op.Paint is PathPaint.Fill or PathPaint.EoFill or PathPaint.FillStroke or PathPaint.EoFillStroke
                 && op.State.FillAlpha > 0.001
                 && PdfToLayoutDocument.DeviceColor(op.State.FillColor) is { } paintFill)
             {

@@ -1,5 +1,6 @@
 using AlnoTo.Fonts;
 using AlnoTo.Imaging;
+using AlnoTo.Layout;
 using AlnoTo.Layout.Pdf;
 using AlnoTo.Pdf.Rendering;
 
@@ -34,7 +35,7 @@ public static class PhotoTextWatermark
         // baseline sits a quarter of the size above the padding, which leaves room below it.
         page.DrawText(options.Text, PaddingPt, PaddingPt + options.SizePt * 0.25, options.Font, options.SizePt, [1, 1, 1]);
 
-        return Einfaerben(PdfRenderer.RenderPageToCanvas(document.Build(), 0, options.Dpi, alpha: true), options);
+        return Einfaerben(PdfRenderer.RenderPageToCanvas(document.Build(), 0, options.Dpi, transparentBackground: true), options);
     }
 
     private static double Messe(PhotoTextWatermarkOptions options)

@@ -100,7 +100,7 @@ public static class PptxToPdf
                     DrawTable(page, slideHeightPt, shape, table);
                 }
                 break;
-            case PptxShapeKind.AutoShape:
+            case PptxShapeKind.Text:
                 if (shape.Geometry is { } geometry)
                 {
                     // Geometry is drawn before the text so the text lies on top of the fill.
@@ -294,7 +294,7 @@ public static class PptxToPdf
             {
                 lineSize = 18.0;
             }
-            if (paragraph.Bullet == PptxBulletKind.Numbered)
+            if (paragraph.Bullet == PptxBulletKind.AutoNumber)
             {
                 // The counter runs across the whole shape and is not reset by other paragraphs, so
                 // a numbered list interrupted by plain text continues its count.
@@ -315,8 +315,8 @@ public static class PptxToPdf
     {
         var markerText = paragraph.Bullet switch
         {
-            PptxBulletKind.Buchstabe => (paragraph.BulletChar ?? "•") + " ",
-            PptxBulletKind.Numbered => autoNumber.ToString(CultureInfo.InvariantCulture) + ". ",
+            PptxBulletKind.Char => (paragraph.BulletChar ?? "•") + " ",
+            PptxBulletKind.AutoNumber => autoNumber.ToString(CultureInfo.InvariantCulture) + ". ",
             _ => string.Empty,
         };
 
@@ -328,8 +328,8 @@ public static class PptxToPdf
         // left margin instead of left of the shape.
         var x = paragraph.Align switch
         {
-            PptxAlign.Zentriert => contentX + Math.Max(0, (shape.WidthPt - paragraph.MarginLeftPt - contentWidth) / 2),
-            PptxAlign.Rechts => contentX + Math.Max(0, shape.WidthPt - paragraph.MarginLeftPt - contentWidth),
+            PptxAlign.Center => contentX + Math.Max(0, (shape.WidthPt - paragraph.MarginLeftPt - contentWidth) / 2),
+            PptxAlign.Right => contentX + Math.Max(0, shape.WidthPt - paragraph.MarginLeftPt - contentWidth),
             _ => contentX,
         };
 
@@ -468,8 +468,8 @@ public static class PptxToPdf
         {
             Preset = geometry.Preset switch
             {
-                PptxPresetGeometry.Rechteck => DrawingMlPreset.Rectangle,
-                PptxPresetGeometry.RoundedRectangle => DrawingMlPreset.RoundedRectangle,
+                PptxPresetGeometry.Rectangle => DrawingMlPreset.Rectangle,
+                PptxPresetGeometry.RoundRect => DrawingMlPreset.RoundRect,
                 PptxPresetGeometry.Ellipse => DrawingMlPreset.Ellipse,
                 PptxPresetGeometry.Triangle => DrawingMlPreset.Triangle,
                 PptxPresetGeometry.RightArrow => DrawingMlPreset.RightArrow,

@@ -8,6 +8,14 @@ namespace Wellavik.PDFTools.Printing;
 /// </summary>
 public abstract record HpglOp;
 
+internal sealed record HpglLineOp(
+    double X1,
+    double Y1,
+    double X2,
+    double Y2,
+    double LineWidthPt,
+    IReadOnlyList<double> Color) : HpglOp;
+
 internal sealed record HpglRectOp(
     double X,
     double Y,

@@ -164,9 +164,9 @@ public sealed class IppPrintService
     private static ReadOnlyMemory<byte> ImageToPdf(ReadOnlyMemory<byte> image)
     {
         byte[] content = image.ToArray();
-        Global.Pdf.Content.IRasterImage raster = Global.Pdf.Content.RasterImage.Parse(content);
-        double width = Global.Layout.PageSize.A4.WidthPoints;
-        double height = Global.Layout.PageSize.A4.HeightPoints;
+        AlnoTo.Pdf.Content.IRasterImage raster = AlnoTo.Pdf.Content.RasterImage.Parse(content);
+        double width = AlnoTo.Layout.PageSize.A4.WidthPoints;
+        double height = AlnoTo.Layout.PageSize.A4.HeightPoints;
         double imageRatio = raster.Height / (double)raster.Width;
         if (imageRatio <= height / width)
         {
@@ -176,9 +176,9 @@ public sealed class IppPrintService
         {
             width = height / imageRatio;
         }
-        Global.Layout.Pdf.PdfDocumentBuilder builder = new();
-        Global.Layout.Pdf.PdfPageContentBuilder page = builder.AddPage(
-            Global.Layout.PageSize.Custom(width, height));
+        AlnoTo.Layout.Pdf.PdfDocumentBuilder builder = new();
+        AlnoTo.Layout.Pdf.PageCanvas page = builder.AddPage(
+            AlnoTo.Layout.PageSize.Custom(width, height));
         page.DrawImageInFrame(content, 0, 0, width, height);
         return builder.Build();
     }

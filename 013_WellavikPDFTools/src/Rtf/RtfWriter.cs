@@ -406,7 +406,7 @@ public static class RtfWriter
             {
                 TextAlignment.Center => "\\qc",
                 TextAlignment.Right => "\\qr",
-                TextAlignment.Justified => "\\qj",
+                TextAlignment.Justify => "\\qj",
                 _ => "\\ql",
             });
             void Wenn(string befehl, double punkte)
@@ -938,8 +938,8 @@ public static class RtfWriter
         /// </summary>
         private static string Familie(StandardFont font) => font switch
         {
-            StandardFont.TimesRoman or StandardFont.TimesRomanBold or StandardFont.TimesRomanItalic
-                or StandardFont.TimesRomanBoldItalic => "Times New Roman",
+            StandardFont.TimesRoman or StandardFont.TimesBold or StandardFont.TimesItalic
+                or StandardFont.TimesBoldItalic => "Times New Roman",
             StandardFont.Courier or StandardFont.CourierBold or StandardFont.CourierOblique
                 or StandardFont.CourierBoldOblique => "Courier New",
             _ => "Arial",
@@ -951,8 +951,8 @@ public static class RtfWriter
         /// </summary>
         private static bool IstFett(TextStyle stil) => stil.Font is StandardFont.HelveticaBold
                                                            or StandardFont.HelveticaBoldOblique
-                                                           or StandardFont.TimesRomanBold
-                                                           or StandardFont.TimesRomanBoldItalic
+                                                           or StandardFont.TimesBold
+                                                           or StandardFont.TimesBoldItalic
                                                            or StandardFont.CourierBold
                                                            or StandardFont.CourierBoldOblique
                                                        || (stil.FontName?.Contains("bold", StringComparison.OrdinalIgnoreCase)
@@ -960,8 +960,8 @@ public static class RtfWriter
 
         private static bool IstKursiv(TextStyle stil) => stil.Font is StandardFont.HelveticaOblique
                                                              or StandardFont.HelveticaBoldOblique
-                                                             or StandardFont.TimesRomanItalic
-                                                             or StandardFont.TimesRomanBoldItalic
+                                                             or StandardFont.TimesItalic
+                                                             or StandardFont.TimesBoldItalic
                                                              or StandardFont.CourierOblique
                                                              or StandardFont.CourierBoldOblique
                                                          || (stil.FontName?.Contains("italic", StringComparison.OrdinalIgnoreCase)
@@ -973,13 +973,13 @@ public static class RtfWriter
         private static string Zeichen(ListMarker marke, int nummer) => marke switch
         {
             ListMarker.None => string.Empty,
-            ListMarker.Numbered => nummer.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".",
-            ListMarker.LowerLetters => Buchstabe(nummer, 'a') + ")",
-            ListMarker.UpperLetters => Buchstabe(nummer, 'A') + ")",
-            ListMarker.LowerRoman => Roemisch(nummer).ToLowerInvariant() + ".",
-            ListMarker.UpperRoman => Roemisch(nummer) + ".",
-            ListMarker.Circle => "◦",
-            ListMarker.Square => "▪",
+            ListMarker.Decimal => nummer.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".",
+            ListMarker.LowercaseAlpha => Buchstabe(nummer, 'a') + ")",
+            ListMarker.UppercaseAlpha => Buchstabe(nummer, 'A') + ")",
+            ListMarker.LowercaseRoman => Roemisch(nummer).ToLowerInvariant() + ".",
+            ListMarker.UppercaseRoman => Roemisch(nummer) + ".",
+            ListMarker.CircleBullet => "◦",
+            ListMarker.SquareBullet => "▪",
             _ => "•",
         };
 

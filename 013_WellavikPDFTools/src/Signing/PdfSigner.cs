@@ -77,7 +77,7 @@ public static class PdfSigner
         }
 
         PdfLoadResult load = PdfDocument.Load(pdf);
-        if (load.Status != PdfLoadStatus.Ok || load.Document is not { } document)
+        if (load.Status != PdfLoadStatus.Success || load.Document is not { } document)
         {
             throw new ArgumentException("Das PDF konnte nicht geladen werden.", nameof(pdf));
         }

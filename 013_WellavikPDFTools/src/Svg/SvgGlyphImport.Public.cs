@@ -95,20 +95,20 @@ public static class SvgGlyphImport
         {
             switch (s.Kind)
             {
-                case SvgSegmentKind.Move:
+                case SvgSegmentKind.MoveTo:
                     Abschliessen(pfad, kontur, start, jetzt);
                     start = new(s.X, s.Y);
                     jetzt = start;
                     kontur = new(start);
                     break;
-                case SvgSegmentKind.Line:
+                case SvgSegmentKind.LineTo:
                     if (kontur is not null)
                     {
                         jetzt = new(s.X, s.Y);
                         kontur.Segments.Add(GlyphSegment.Line(jetzt));
                     }
                     break;
-                case SvgSegmentKind.Cubic:
+                case SvgSegmentKind.CurveTo:
                     if (kontur is not null)
                     {
                         jetzt = new(s.X, s.Y);

@@ -697,7 +697,7 @@ internal sealed class SvgRenderer
 
             var width = MeasureText(font, embedded, text, glyphStyle.FontSize);
             var fill = glyphStyle.ResolvedFill;
-            if (fill.Kind == SvgPaintKind.Srgb)
+            if (fill.Kind == SvgPaintKind.Color)
             {
                 // An empty rotate list turns nothing. Past its end the last value holds, so
                 // rotate="0 90" turns the first glyph by 0° and every later one by 90°.
@@ -774,7 +774,7 @@ internal sealed class SvgRenderer
 
             var (x, y, tx, ty) = PointAtLength(polyline, mid);
             var fill = glyphStyle.ResolvedFill;
-            if (fill.Kind == SvgPaintKind.Srgb)
+            if (fill.Kind == SvgPaintKind.Color)
             {
                 // Anchor each glyph on its own baseline start, leaning with the tangent,
                 // and step back half its width so the glyph's middle sits on the arc.
@@ -872,7 +872,7 @@ internal sealed class SvgRenderer
                     current = (segment.X, segment.Y);
                     Add(current.X, current.Y);
                     break;
-                case SvgSegmentKind.CubicTo:
+                case SvgSegmentKind.CurveTo:
                     // Each cubic is cut into 24 straight pieces. Counting starts at step 1 because
                     // the curve's start point was already added.
                     for (var step = 1; step <= 24; step++)
@@ -1375,7 +1375,7 @@ internal sealed class SvgRenderer
             penY += run.Dy;
             var fill = run.Style.ResolvedFill;
             // Runs whose fill is not a plain color are not drawn, but they still advance the pen.
-            if (fill.Kind != SvgPaintKind.Srgb)
+            if (fill.Kind != SvgPaintKind.Color)
             {
                 penX += MeasureText(run.Font, run.Embedded, run.Text, run.Size);
                 continue;
@@ -2423,7 +2423,7 @@ internal sealed class SvgRenderer
     {
         switch (paint.Kind)
         {
-            case SvgPaintKind.Srgb:
+            case SvgPaintKind.Color:
                 // A plain color needs no server lookup.
                 return new ResolvedPaint(paint, null);
 
@@ -2443,7 +2443,7 @@ internal sealed class SvgRenderer
                         _findings.Add(SvgFindingSeverity.Note, "SVG_PATTERN_SKIPPED",
                             "Ein <pattern> wird als 'stroke' (Konturfarbe) verwendet. Gekachelt wird nur die FUELLUNG "
                             + "einer Form; eine gemusterte Kontur bleibt ungezeichnet.");
-                        return paint.Fallback is { Kind: SvgPaintKind.Srgb } strokeFallback
+                        return paint.Fallback is { Kind: SvgPaintKind.Color } strokeFallback
                             ? new ResolvedPaint(strokeFallback, null)
                             : null;
                     }
@@ -2455,7 +2455,7 @@ internal sealed class SvgRenderer
                     + "nicht umgesetzt; die Flaeche bleibt ungefuellt. Eine stillschweigend einfarbig gefuellte "
                     + "Flaeche waere schlimmer — sie saehe aus wie Absicht.");
                 // A fallback after the url() is used only when it is a plain color.
-                return paint.Fallback is { Kind: SvgPaintKind.Srgb } fallback
+                return paint.Fallback is { Kind: SvgPaintKind.Color } fallback
                     ? new ResolvedPaint(fallback, null)
                     : null;
 
@@ -2797,7 +2797,7 @@ internal sealed class SvgRenderer
                     _builder.LineTo(x, y);
                     break;
                 }
-                case SvgSegmentKind.CubicTo:
+                case SvgSegmentKind.CurveTo:
                 {
                     var (x1, y1) = Map(transform, segment.X1, segment.Y1);
                     var (x2, y2) = Map(transform, segment.X2, segment.Y2);

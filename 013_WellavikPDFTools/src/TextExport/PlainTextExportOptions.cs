@@ -6,8 +6,8 @@ namespace Wellavik.PDFTools.TextExport;
 /// Einstellungen fuer den Export in reinen Text.
 /// </summary>
 public sealed record PlainTextExportOptions(
-  TextEncodingKind Target = TextEncodingKind.WINDOWS_1252,
-  LineEndingStyle LineEndings = LineEndingStyle.CRLF,
+  TextEncodingKind Target = TextEncodingKind.Windows1252,
+  LineEndingStyle LineEndings = LineEndingStyle.Crlf,
   bool ByteOrderMark = false,
   char Replacement = '?',
   string BulletPrefix = "• ");

@@ -373,7 +373,7 @@ public static class KdocToVsdx
             .Where(s => s.IsFinite)
             .Select(s => s.Operation switch
             {
-                ShapePathOperation.Curve => ShapePathSegment.Curve(
+                ShapePathOperation.CurveTo => ShapePathSegment.Curve(
                     s.C1X + x,
                     s.C1Y + y,
                     s.C2X + x,
@@ -397,7 +397,7 @@ public static class KdocToVsdx
         }
 
         if (form.EvenOdd
-            && verschoben.Count(s => s.Operation == ShapePathOperation.Move) > 1)
+            && verschoben.Count(s => s.Operation == ShapePathOperation.MoveTo) > 1)
         {
             // Visio füllt nach seiner eigenen Regel — Löcher der Gerade-Ungerade-Regel können
             // verloren gehen.
@@ -407,7 +407,7 @@ public static class KdocToVsdx
 
         // Pfeilenden nur an einem einzigen, nicht geschlossenen Teilpfad.
         var einfach = verschoben.All(s => s.Operation != ShapePathOperation.Close)
-                      && verschoben.Count(s => s.Operation == ShapePathOperation.Move) == 1;
+                      && verschoben.Count(s => s.Operation == ShapePathOperation.MoveTo) == 1;
         ziel.Add(new VsdxDrawShape(
             VsdxShapeKind.Path,
             punkte,
@@ -703,7 +703,7 @@ public static class KdocToVsdx
             {
                 TextAlignment.Left => VsdxTextAlign.Left,
                 TextAlignment.Right => VsdxTextAlign.Right,
-                TextAlignment.Justified => VsdxTextAlign.Justify,
+                TextAlignment.Justify => VsdxTextAlign.Justify,
                 _ => VsdxTextAlign.Center
             },
             IndentFirst = stil.TextIndent,
@@ -1142,7 +1142,7 @@ public static class KdocToVsdx
         foreach (var anmerkung in seite.Annotations)
         {
             // Only text comments with content are written.
-            if (anmerkung.Kind != LayoutAnnotationKind.Text || string.IsNullOrEmpty(anmerkung.Contents))
+            if (anmerkung.Kind != LayoutAnnotationKind.Note || string.IsNullOrEmpty(anmerkung.Contents))
             {
                 continue;
             }

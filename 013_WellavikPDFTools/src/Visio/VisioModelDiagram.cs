@@ -254,13 +254,13 @@ public static class VisioModelDiagram
             if (!string.IsNullOrEmpty(entitaet.SideText))
             {
                 var (textBreite, textHoehe) = SeitentextMass(entitaet.SideText);
-                seitentexte.Add(new TextFrame(entitaet.SideText, new TextStyle { Font = StandardFont.Helvetica, SizePt = FieldFontSize })
+                seitentexte.Add(new TextFrame(entitaet.SideText, new TextStyle { Font = StandardFont.Helvetica, FontSize = FieldFontSize })
                 {
                     X = x + breite + SeitentextAbstand,
                     Y = y + (hoehe - textHoehe) / 2.0,
                     FrameSize = new Size(textBreite, textHoehe),
                     Padding = new BoxInsets(0, 0, 0, 0),
-                    VerticalAlignment = VerticalAlignment.Center
+                    VerticalAlignment = VerticalAlignment.Middle
                 });
             }
 
@@ -378,7 +378,7 @@ public static class VisioModelDiagram
                 uebrige.Add(new TextFrame(beziehung.Label, new TextStyle
                 {
                     Font = StandardFont.Helvetica,
-                    SizePt = FieldFontSize,
+                    FontSize = FieldFontSize,
                     Alignment = TextAlignment.Center
                 })
                 {
@@ -411,7 +411,7 @@ public static class VisioModelDiagram
             uebrige.Add(new TextFrame(text.Text, new TextStyle
             {
                 Font = schrift,
-                SizePt = GueltigeGroesse(text),
+                FontSize = GueltigeGroesse(text),
                 Color = text.Color is { Length: >= 3 } k ? k : null,
                 Alignment = text.Align
             })
@@ -420,7 +420,7 @@ public static class VisioModelDiagram
                 Y = blattHoehe - text.YMm / MmPerPoint - textHoehe,
                 FrameSize = new Size(textBreite, textHoehe),
                 Padding = new BoxInsets(0.0, 0.0, 0.0, 0.0),
-                VerticalAlignment = VerticalAlignment.Start
+                VerticalAlignment = VerticalAlignment.Top
             });
         }
 
@@ -640,7 +640,7 @@ public static class VisioModelDiagram
         ergebnis.Add(new TextFrame(rahmenText, new TextStyle
         {
             Font = kopfSchrift,
-            SizePt = TitleFontSize,
+            FontSize = TitleFontSize,
             Color = entitaet.HeaderTextColor is { Length: >= 3 } hc ? hc : null,
             Alignment = TextAlignment.Center
         })
@@ -649,7 +649,7 @@ public static class VisioModelDiagram
             Y = basisY + hoehe - kopfHoehe,
             FrameSize = new Size(breite, kopfHoehe),
             Padding = new BoxInsets(0.0, Padding, 0.0, Padding),
-            VerticalAlignment = VerticalAlignment.Center
+            VerticalAlignment = VerticalAlignment.Middle
         });
 
         // Field text is written only when there is a body to hold it.
@@ -683,16 +683,16 @@ public static class VisioModelDiagram
                 // A line break follows only the last run of each field, and not after the last
                 // field, so all runs of one field stay on one line.
                 var text = teil.Text + (letzterAbschnitt && !letzteZeile ? "\n" : string.Empty);
-                abschnitte.Add(new StyledRun(text, new TextStyle { SizePt = FieldFontSize, Color = farbe }));
+                abschnitte.Add(new StyledRun(text, new TextStyle { FontSize = FieldFontSize, Color = farbe }));
             }
         }
-        return new TextFrame(abschnitte, new TextStyle { SizePt = FieldFontSize, Color = vorgabeFarbe })
+        return new TextFrame(abschnitte, new TextStyle { FontSize = FieldFontSize, Color = vorgabeFarbe })
         {
             X = x,
             Y = y,
             FrameSize = new Size(breite, koerperHoehe),
             Padding = new BoxInsets(Padding, Padding, Padding, Padding),
-            VerticalAlignment = VerticalAlignment.Start
+            VerticalAlignment = VerticalAlignment.Top
         };
     }
 
@@ -739,7 +739,7 @@ public static class VisioModelDiagram
         var tiefe = new Dictionary<string, int>(StringComparer.Ordinal);
         var queue = new Queue<string>();
         // Conditions and sources are always roots, even if they have a parent.
-        foreach (var name in namen.Where(n => eltern[n] is null || entitaetVon[n].Role != ModelEntityRole.Entity))
+        foreach (var name in namen.Where(n => eltern[n] is null || entitaetVon[n].Role != ModelEntityRole.None))
         {
             tiefe[name] = 0;
             queue.Enqueue(name);
@@ -819,8 +819,8 @@ public static class VisioModelDiagram
         {
             // Only Entity-to-Entity relations without self-reference form the tree, and the first
             // parent found wins.
-            if (entitaetVon[beziehung.To].Role == ModelEntityRole.Entity
-                && entitaetVon[beziehung.From].Role == ModelEntityRole.Entity
+            if (entitaetVon[beziehung.To].Role == ModelEntityRole.None
+                && entitaetVon[beziehung.From].Role == ModelEntityRole.None
                 && beziehung.From != beziehung.To
                 && eltern[beziehung.To] is null)
             {
@@ -878,21 +878,21 @@ public static class VisioModelDiagram
 
         // Wurzeln sind Entitaeten ohne Eltern; was danach noch unbesucht ist,
         // wird als weitere Wurzel angehaengt.
-        var wurzeln = namen.Where(n => entitaetVon[n].Role == ModelEntityRole.Entity && eltern[n] is null).ToList();
+        var wurzeln = namen.Where(n => entitaetVon[n].Role == ModelEntityRole.None && eltern[n] is null).ToList();
         foreach (var wurzel in wurzeln)
         {
             BaumMessung(wurzel, 0);
         }
         // Entities that are reachable only inside a cycle have no root, so they are measured as
         // extra roots.
-        foreach (var name in namen.Where(n => entitaetVon[n].Role == ModelEntityRole.Entity && !besucht.Contains(n)))
+        foreach (var name in namen.Where(n => entitaetVon[n].Role == ModelEntityRole.None && !besucht.Contains(n)))
         {
             wurzeln.Add(name);
             BaumMessung(name, 0);
         }
 
         // Bedingungen und Quellen liegen in einer eigenen Zeile ueber den Baeumen.
-        var prozesse = namen.Where(n => entitaetVon[n].Role != ModelEntityRole.Entity).ToList();
+        var prozesse = namen.Where(n => entitaetVon[n].Role != ModelEntityRole.None).ToList();
         var prozessHoehe = prozesse.Count == 0 ? 0.0 : prozesse.Max(n => groessen[n].Hoehe);
         // When there are no tree entities the value is -1, which leaves the level array empty.
         var hoechsteTiefe = tiefe.Count == 0 ? -1 : tiefe.Values.Max();

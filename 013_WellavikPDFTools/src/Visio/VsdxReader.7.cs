@@ -1,15 +1,8 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Xml;
-using AlnoTo.Layout.Geometry;
-using AlnoTo.Layout.Images;
 using AlnoTo.Layout.Office.DrawingMl;
-using AlnoTo.Pdf.Document;
-using AlnoTo.Pdf.Drawing;
-using AlnoTo.Pdf.Images;
 using AlnoTo.Pdf.Rendering;
-using AlnoTo.Pdf.Text;
-using PdfVector = AlnoTo.Pdf.Drawing.PdfVector;
 
 namespace Wellavik.PDFTools.Visio;
 

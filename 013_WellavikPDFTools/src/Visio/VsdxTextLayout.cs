@@ -177,7 +177,7 @@ internal static class VsdxTextLayout
         {
             Underline = lauf.Underline,
             LineThrough = lauf.Strikethrough,
-            Casing = lauf.AllCaps ? TextCase.AllCaps : lauf.SmallCaps ? TextCase.SmallCaps : TextCase.None,
+            Casing = lauf.AllCaps ? TextCase.Uppercase : lauf.SmallCaps ? TextCase.SmallCaps : TextCase.None,
         };
 
     /// <summary>Der Absatzstil: Schrift des ersten Laufs, die kleinste Zeilenhoehe aller

@@ -171,7 +171,7 @@ public static class VsdxToKdoc
     {
         // The resource name's extension comes from the image bytes, and its stem from their hash,
         // so identical data maps to the same name.
-        var frame = new ImageFrame(daten, ImageFit.StretchFill)
+        var frame = new ImageFrame(daten, ImageFit.Stretch)
         {
             SourcePath = Ressourcenname(daten, VsdxBildformat.Endung(daten)),
         };
@@ -270,7 +270,7 @@ public static class VsdxToKdoc
             var breitePt = Math.Clamp(vPage.Width, 0.1, GroessteSeiteZoll) * ZollInPunkt;
             // For example, 8.5 in becomes 612 pt, and 0.01 in is raised to 0.1 in (7.2 pt).
             var hoehePt = Math.Clamp(vPage.Height, 0.1, GroessteSeiteZoll) * ZollInPunkt;
-            var seite = layout.AddPage(PageSize.Custom(breitePt, hoehePt, LengthUnit.Point));
+            var seite = layout.AddPage(PageSize.Custom(breitePt, hoehePt, LengthUnit.Points));
 
             // Je Form merken wir den Bereich der Objekte, die sie in der Zielseite
             // ergeben hat, und bauen die Gruppen erst danach.
@@ -1039,7 +1039,7 @@ public static class VsdxToKdoc
             // Each note is a NotizKante square with the comment position as its first corner.
             ziel.Annotations.Add(new LayoutAnnotation
             {
-                Kind = LayoutAnnotationKind.Text,
+                Kind = LayoutAnnotationKind.Note,
                 X0 = x,
                 Y0 = y,
                 X1 = x + NotizKante,

@@ -99,7 +99,7 @@ public static class VsdxToPdf
                 // Both branches use the same six numbers. For the metafile page they become the
                 // canvas matrix, and the page drawn at unit size lands on the image area.
                 leinwand.ConcatMatrix(sx, ky, kx, sy, e, f);
-                leinwand.DrawPdfPage(einzelseite, 0, 0, 0, 1, 1, PdfPageBox.MediaBox);
+                leinwand.DrawPdfPage(einzelseite, 0, 0, 0, 1, 1, PdfPageBox.Media);
             }
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidDataException or NotSupportedException)

@@ -656,7 +656,7 @@ public static partial class VsdxWriter
                     lageFormel = bezug + "*" + Faktor(mitte / gruppenGroesse);
                     groessenFormel = bezug + "*" + Faktor(groesse / gruppenGroesse);
                     break;
-                case GroupResizeMode.AnchorEnd:
+                case GroupResizeMode.End:
                     // AnchorEnd keeps the distance from the centre to the group's far edge, and
                     // the size stays fixed. E.g. group 200 and centre 70 give
                     // Sheet.g!Width-1.805556.

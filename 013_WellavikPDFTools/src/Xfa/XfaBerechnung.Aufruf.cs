@@ -248,7 +248,7 @@ internal sealed class XfaSchriften(AlnoTo.Layout.Pdf.PdfDocumentBuilder builder)
         // Only embedded fonts carry a program with these metrics.
         if (schrift.IsEmbedded && Hhea(schrift.Program) is { } werte) return werte;
         var neutral = schrift.Neutral;
-        double a = neutral.AscentFraction, d = -neutral.DescentFraction;
+        double a = neutral.AscentFraction, d = neutral.DescentFraction;
         if (a <= .2 || a > 2) a = 0.9;
         if (d < 0 || d > 1) d = 0.25;
         return (a, d);

@@ -801,8 +801,8 @@ internal sealed class XfaFormCalc: IXfaSkriptMotor
     private static IEnumerable<object?> Ausbreiten(object? w)
     {
       // Only subforms and data groups expand, and only into their field and data node children.
-      if (w is Bezug b&&b.Eigenschaft==null&&b.Knoten.Knoten.Art is XfaArt.Teilformular or XfaArt.Datengruppe)
-        return b.Knoten.Kinder.Where(k => k.Knoten.Art is XfaArt.Feld or XfaArt.Datenknoten).Select(k => FeldWert(k));
+      if (w is Bezug b&&b.Eigenschaft==null&&b.Knoten.Knoten.Art is XfaArt.Unterformular)
+        return b.Knoten.Kinder.Where(k => k.Knoten.Art is XfaArt.Feld).Select(k => FeldWert(k));
       return [w is Bezug bb ? Eigenschaft(bb) : w];
     }
 

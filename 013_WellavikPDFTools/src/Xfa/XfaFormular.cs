@@ -2,7 +2,6 @@ using System.Text;
 using System.Xml;
 using System.Text.RegularExpressions;
 using AlnoTo.Pdf.Structure;
-using Wellavik.PDFTools.Style;
 
 namespace Wellavik.PDFTools.Xfa;
 

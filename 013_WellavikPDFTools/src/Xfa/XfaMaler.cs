@@ -310,8 +310,8 @@ internal sealed class XfaMaler
         {
             c.Save();
             c.SetLineWidth(0.5);
-            if (rund) c.DrawEllipse(r.X, ph - (r.Y + r.H), r.W, r.H, filled: false, stroked: true);
-            else c.DrawRectangle(r.X, ph - (r.Y + r.H), r.W, r.H, filled: false, stroked: true);
+            if (rund) c.DrawEllipse(r.X, ph - (r.Y + r.H), r.W, r.H, fill: false, stroke: true);
+            else c.DrawRectangle(r.X, ph - (r.Y + r.H), r.W, r.H, fill: false, stroke: true);
             c.Restore();
         }
         if (!an) return;
@@ -336,10 +336,10 @@ internal sealed class XfaMaler
                 c.DrawLine(l, t, o, u);
                 break;
             case "circle":
-                c.DrawEllipse(l, u, o - l, t - u, filled: true, stroked: false);
+                c.DrawEllipse(l, u, o - l, t - u, fill: true, stroke: false);
                 break;
             case "square":
-                c.DrawRectangle(l, u, o - l, t - u, filled: true, stroked: false);
+                c.DrawRectangle(l, u, o - l, t - u, fill: true, stroke: false);
                 break;
             case "diamond":
                 c.MoveTo((l + o) / 2, t).LineTo(o, (t + u) / 2).LineTo((l + o) / 2, u).LineTo(l, (t + u) / 2).ClosePath().FillPath();
@@ -384,7 +384,7 @@ internal sealed class XfaMaler
             return;
         try
         {
-            var opt = new BarcodeRenderOptions { Unit = LengthUnit.Point, IncludeQuietZone = false };
+            var opt = new BarcodeRenderOptions { Unit = LengthUnit.Points, IncludeQuietZone = false };
             if (modul > 0)
             {
                 // mit festem Modulmaß, im Feld zentriert
@@ -454,10 +454,10 @@ internal sealed class XfaMaler
         switch (k.Strich)
         {
             // Dash lengths grow with the line thickness. A 1 pt dashed line gives [5, 3.5].
-            case "dashed": c.SetDashPattern([3 * k.Dicke + 2, 2 * k.Dicke + 1.5]); break;
-            case "dotted": c.SetDashPattern([k.Dicke, k.Dicke + 1]); break;
-            case "dashDot": c.SetDashPattern([3 * k.Dicke + 2, k.Dicke + 1, k.Dicke, k.Dicke + 1]); break;
-            case "dashDotDot": c.SetDashPattern([3 * k.Dicke + 2, k.Dicke + 1, k.Dicke, k.Dicke + 1, k.Dicke, k.Dicke + 1]); break;
+            case "dashed": c.SetDashPattern([3 * k.Dicke + 2, 2 * k.Dicke + 1.5], 0); break;
+            case "dotted": c.SetDashPattern([k.Dicke, k.Dicke + 1], 0); break;
+            case "dashDot": c.SetDashPattern([3 * k.Dicke + 2, k.Dicke + 1, k.Dicke, k.Dicke + 1], 0); break;
+            case "dashDotDot": c.SetDashPattern([3 * k.Dicke + 2, k.Dicke + 1, k.Dicke, k.Dicke + 1, k.Dicke, k.Dicke + 1], 0); break;
         }
     }
 
@@ -472,7 +472,7 @@ internal sealed class XfaMaler
             {
                 c.Save();
                 c.SetFillColor(farbe);
-                c.DrawRectangle(r.X, ph - (r.Y + r.H), r.W, r.H, filled: true, stroked: false);
+                c.DrawRectangle(r.X, ph - (r.Y + r.H), r.W, r.H, fill: true, stroke: false);
                 c.Restore();
             }
         // The direct fill above is drawn even when the border itself is hidden.
@@ -490,7 +490,7 @@ internal sealed class XfaMaler
             c.Save();
             c.SetFillColor(farbe1);
             if (radius > 0.01) { Gerundet(c, ph, r, radius); c.FillPath(); }
-            else c.DrawRectangle(r.X, ph - (r.Y + r.H), r.W, r.H, filled: true, stroked: false);
+            else c.DrawRectangle(r.X, ph - (r.Y + r.H), r.W, r.H, fill: true, stroke: false);
             c.Restore();
         }
         var kanten = Kanten(rahmen);
@@ -503,7 +503,7 @@ internal sealed class XfaMaler
             c.Save();
             Stift(c, kanten[0]);
             if (radius > 0.01) { Gerundet(c, ph, r, radius); c.StrokePath(); }
-            else c.DrawRectangle(r.X, ph - (r.Y + r.H), r.W, r.H, filled: false, stroked: true);
+            else c.DrawRectangle(r.X, ph - (r.Y + r.H), r.W, r.H, fill: false, stroke: true);
             c.Restore();
             return;
         }

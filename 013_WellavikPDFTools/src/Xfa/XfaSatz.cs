@@ -730,7 +730,7 @@ internal sealed partial class XfaSatz
     /// keep intact.
     /// </summary>
     private static bool Teilbar(XfaKnoten k) =>
-        k.Art is XfaArt.Subform or XfaArt.SubformSet && Layout(k.Element) == "tb" && !k.Element.HasAttribute("h")
+        k.Art is XfaArt.Unterformular && Layout(k.Element) == "tb" && !k.Element.HasAttribute("h")
         && XfaVorlage.Kind(k.Element, "border") == null && !Unteilbar(k.Element);
 
     /// <summary>
@@ -925,7 +925,7 @@ internal sealed partial class XfaSatz
                     double gesamtBreite = 0;
                     foreach (var kind in kinder)
                     {
-                        XfaBox kindBox = (kind.Art == XfaArt.Subform && Layout(kind.Element) == "row")
+                        XfaBox kindBox = (kind.Art == XfaArt.Unterformular && Layout(kind.Element) == "row")
                             ? Box(kind, spaltenListe.Count > 0 ? spaltenListe.Where(v => v >= 0).Sum() : null, null, innenW, einbettung, spaltenListe)
                             : Box(kind, null, null, innenW, einbettung);
                         box.Kinder.Add((kindBox, raender.Links, raender.Oben + gesamtBreite));

@@ -82,7 +82,7 @@ internal sealed class XfaSkriptKnoten
                 return;
             }
             // Only fields and choices take a value; setting any other kind does nothing.
-            if (Knoten.Art is XfaArt.Feld or XfaArt.Auswahl && Knoten.Wert != value)
+            if (Knoten.Art is XfaArt.Feld && Knoten.Wert != value)
             {
                 Knoten.Wert = value;
                 _welt.Geaendert = true;

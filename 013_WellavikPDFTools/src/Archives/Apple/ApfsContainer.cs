@@ -889,7 +889,7 @@ internal static class ApfsContainer
         /// </summary>
         public byte[] Inhalt(Fund f)
         {
-            if (f.Eintrag.IsDirectory || f.Eintrag.IsSymbolicLink)
+            if (f.Eintrag.IsDirectory || f.Eintrag.IsSymlink)
             {
                 return Array.Empty<byte>();
             }

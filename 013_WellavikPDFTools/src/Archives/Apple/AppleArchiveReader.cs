@@ -428,21 +428,21 @@ internal static class AppleArchiveReader
             : null;
         ArchiveEntry eintrag = new(
             Name: name,
-            OriginalSize: entpackt,
-            LastWrite: zeit,
+            Size: entpackt,
+            Modified: zeit,
             IsDirectory: typ == 'D',
-            CompressedSize: dataLaenge,
-            Crc32: null,
-            Utf8Flag: false,
-            ExternalAttributesRaw: null,
-            CompressionMethodName: "Store",
-            Files: null,
+            PackedSize: dataLaenge,
+            CryptoSalt: null,
+            IsEncrypted: false,
+            EncryptionMethod: null,
+            CompressionMethod: "Store",
+            Attributes: null,
             UnixMode: unixMode,
-            ExternalAttributes: null,
-            Comment: null,
+            Owner: null,
+            Group: null,
             Uid: uid,
             Gid: gid,
-            LinkTarget: verweisZiel,
+            SymlinkTarget: verweisZiel,
             IsSymlink: typ == 'L');
 
         // The payload offset points into the unwrapped stream, which is why Hole and Extract slice

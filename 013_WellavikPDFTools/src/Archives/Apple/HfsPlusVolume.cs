@@ -406,7 +406,7 @@ internal static partial class HfsPlusVolume
                         continue; // der Ordner der harten Verknuepfungen
                     }
                     eintraege.Add(new(new(
-                        voll, 0, datum, IsDirectory: true, Mode: rechte, Uid: (int)besitzer, Gid: (int)gruppe),
+                        voll, 0, datum, IsDirectory: true, UnixMode: rechte, Uid: (int)besitzer, Gid: (int)gruppe),
                         0, null, false));
                     continue;
                 }
@@ -467,7 +467,7 @@ internal static partial class HfsPlusVolume
                     continue;
                 }
                 eintraege.Add(new(new(voll, laenge, datum, IsDirectory: false,
-                    Mode: rechte, Remark: komprimiert ? "decmpfs" : null, Uid: (int)besitzer, Gid: (int)gruppe), erste,
+                    UnixMode: rechte, CompressionMethod: komprimiert ? "decmpfs" : null, Uid: (int)besitzer, Gid: (int)gruppe), erste,
                     datenzweig.ToArray(), komprimiert, ressourcenzweig.ToArray()));
             }
             return (bandName, eintraege);

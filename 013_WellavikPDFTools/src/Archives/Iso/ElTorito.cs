@@ -230,7 +230,7 @@ namespace Wellavik.PDFTools.Archives.Iso
             // An image of 1474560 bytes gives 2880 sectors. The count is capped at 65535.
             var anzahl = optionen.SectorCount is not 0
                 ? optionen.SectorCount
-                : optionen.Media is IsoBootMedia.None
+                : optionen.Media is IsoBootMedia.NoEmulation
                     ? VorgabeSektoren
                     : (ushort)Math.Min((groesse + 511) / 512, ushort.MaxValue);
 

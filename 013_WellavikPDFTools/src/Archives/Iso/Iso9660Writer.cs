@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Wellavik.PDFTools.Archives.ArchiveWriter;
+using static Wellavik.PDFTools.Archives.ArchiveWriter;
 
 namespace Wellavik.PDFTools.Archives.Iso;
 

@@ -59,20 +59,20 @@ public static class ArReader
       // "Store".
       ergebnis.Add(new ArchiveEntry(
         Name: m.Name,
-        Groesse: m.Laenge,
-        Mtime: m.Mtime,
-        Istordner: false,
-        StoreGroesse: m.Laenge,
-        Unix: null,
-        Verschlüsselt: false,
-        Kryptokopf: null,
-        Verfahren: "Store",
-        Crc32: null,
-        Unixmodus: m.Rechte,
-        Tarmodus: null,
-        ZipDosRechte: null,
-        KopfUid: m.Uid,
-        KopfGid: m.Gid));
+        Size: m.Laenge,
+        Modified: m.Mtime,
+        IsDirectory: false,
+        PackedSize: m.Laenge,
+        CryptoSalt: null,
+        IsEncrypted: false,
+        EncryptionMethod: null,
+        CompressionMethod: "Store",
+        Attributes: null,
+        UnixMode: m.Rechte,
+        Owner: null,
+        Group: null,
+        Uid: m.Uid,
+        Gid: m.Gid));
     }
     return ergebnis;
   }

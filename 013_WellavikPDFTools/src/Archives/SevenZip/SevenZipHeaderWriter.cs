@@ -65,19 +65,19 @@ internal static class SevenZipKopfSchreiber
         SevenZipByteSchreiber s = new();
         // The streams section is written before the file list, because the reader checks the
         // entries against the streams it already has.
-        s.Zahl(SevenZipStrukturkennungen.Header);
+        s.Zahl(SevenZipKennungen.Kopf);
         // Without folders the streams section is omitted, and then no entry may have a data
         // stream.
         if (ordner.Count > 0) {
-            s.Zahl(SevenZipStrukturkennungen.MainStreamsInfo);
+            s.Zahl(SevenZipKennungen.HauptStroeme);
             // The main header always gives 0 as the pack position.
             SchreibeStroemeInfo(s, ordner, 0);
         }
         if (dateien.Count > 0) {
-            s.Zahl(SevenZipStrukturkennungen.FilesInfo);
+            s.Zahl(SevenZipKennungen.Dateien);
             SchreibeDateien(s, dateien);
         }
-        s.Zahl(SevenZipStrukturkennungen.End);
+        s.Zahl(SevenZipKennungen.Ende);
         return s.Bytes();
     }
 
@@ -92,7 +92,7 @@ internal static class SevenZipKopfSchreiber
     public static byte[] SchreibeKodiertenKopf(SevenZipSchreibOrdner ordner, long packStelle)
     {
         SevenZipByteSchreiber s = new();
-        s.Zahl(SevenZipStrukturkennungen.EncodedHeader);
+        s.Zahl(SevenZipKennungen.KodierterKopf);
         // With no substream section, the reader treats the folder as one substream whose checksum
         // is the one written in CodersUnpackCrCs.
         SchreibeStroemeInfo(s, new[] { ordner }, packStelle, true);
@@ -102,25 +102,25 @@ internal static class SevenZipKopfSchreiber
     /// <summary>Der Strom- und Ordner-Abschnitt — PackInfo, UnpackInfo und bei Bedarf der Teilstrom-Abschnitt.</summary>
     private static void SchreibeStroemeInfo(SevenZipByteSchreiber s, IReadOnlyList<SevenZipSchreibOrdner> ordner, long packStelle, bool ohneTeilstroeme = false)
     {
-        s.Zahl(SevenZipStrukturkennungen.PackInfo);
+        s.Zahl(SevenZipKennungen.PackInfo);
         s.Zahl((ulong)packStelle);
         // Each folder gets exactly one pack stream, and the pack sizes follow folder order. No
         // pack checksums are written.
         s.Zahl((ulong)ordner.Count);
-        s.Zahl(SevenZipStrukturkennungen.PackSizes);
+        s.Zahl(SevenZipKennungen.Groesse);
         foreach (SevenZipSchreibOrdner o in ordner) {
             s.Zahl((ulong)o.PackGroesse);
         }
-        s.Zahl(SevenZipStrukturkennungen.End);
-        s.Zahl(SevenZipStrukturkennungen.UnpackInfo);
-        s.Zahl(SevenZipStrukturkennungen.Folder);
+        s.Zahl(SevenZipKennungen.Ende);
+        s.Zahl(SevenZipKennungen.EntpackInfo);
+        s.Zahl(SevenZipKennungen.Ordner);
         s.Zahl((ulong)ordner.Count);
         // 0 marks the folder list as inline, and the reader rejects anything else.
         s.Byte(0);
         foreach (SevenZipSchreibOrdner o in ordner) {
             SchreibeOrdner(s, o);
         }
-        s.Zahl(SevenZipStrukturkennungen.CodersUnpackSize);
+        s.Zahl(SevenZipKennungen.OrdnerAusgangsGroessen);
         foreach (SevenZipSchreibOrdner o in ordner) {
             // One size is written per coder output, which with these simple coders means one per
             // coder.
@@ -129,7 +129,7 @@ internal static class SevenZipKopfSchreiber
             }
         }
         if (ohneTeilstroeme) {
-            s.Zahl(SevenZipStrukturkennungen.CodersUnpackCrCs);
+            s.Zahl(SevenZipKennungen.Pruefsumme);
             // 1 marks every folder as defined, so a checksum follows for each folder with no bit
             // vector.
             s.Byte(1);
@@ -137,13 +137,13 @@ internal static class SevenZipKopfSchreiber
                 s.Fest32(o.Pruefsumme);
             }
         }
-        s.Zahl(SevenZipStrukturkennungen.End);
+        s.Zahl(SevenZipKennungen.Ende);
         // The main header leaves folder checksums out, so the reader expects a checksum for every
         // substream.
         if (!ohneTeilstroeme) {
             SchreibeTeilstroeme(s, ordner);
         }
-        s.Zahl(SevenZipStrukturkennungen.End);
+        s.Zahl(SevenZipKennungen.Ende);
     }
 
     /// <summary>Schreibt den Teilstrom-Abschnitt: Anzahl, Größen und Prüfsummen der Teilströme.</summary>
@@ -158,13 +158,13 @@ internal static class SevenZipKopfSchreiber
                 break;
             }
         }
-        s.Zahl(SevenZipStrukturkennungen.SubStreamsInfo);
+        s.Zahl(SevenZipKennungen.TeilstromInfo);
         if (!jederVorgabe) {
-            s.Zahl(SevenZipStrukturkennungen.NumUnpackStream);
+            s.Zahl(SevenZipKennungen.TeilstromAnzahl);
             foreach (SevenZipSchreibOrdner o in ordner) {
                 s.Zahl((ulong)o.TeilstromGroessen.Length);
             }
-            s.Zahl(SevenZipStrukturkennungen.Size);
+            s.Zahl(SevenZipKennungen.Groesse);
             foreach (SevenZipSchreibOrdner o in ordner) {
                 // Each folder's last size is omitted because the reader derives it. The sizes must
                 // add up to the folder's final output size for that derived value to match.
@@ -180,13 +180,13 @@ internal static class SevenZipKopfSchreiber
             pruefsummen.AddRange(o.TeilstromPruefsummen);
         }
         if (pruefsummen.Count > 0) {
-            s.Zahl(SevenZipStrukturkennungen.Crc);
+            s.Zahl(SevenZipKennungen.Pruefsumme);
             s.Byte(1);
             foreach (uint feld in pruefsummen) {
                 s.Fest32(feld);
             }
         }
-        s.Zahl(SevenZipStrukturkennungen.End);
+        s.Zahl(SevenZipKennungen.Ende);
     }
 
     private static void SchreibeOrdner(SevenZipByteSchreiber s, SevenZipSchreibOrdner ordner)
@@ -227,7 +227,7 @@ internal static class SevenZipKopfSchreiber
             }
         }
         if (leere > 0) {
-            SchreibeMerkmal(s, SevenZipStrukturkennungen.EmptyStream, inhalt => inhalt.Bits(leereStroeme));
+            SchreibeMerkmal(s, SevenZipKennungen.LeererStrom, inhalt => inhalt.Bits(leereStroeme));
             List<bool> leereDateien = new(leere);
             bool nichtNurDirs = false;
             foreach (SevenZipSchreibDatei datei in dateien) {
@@ -239,10 +239,10 @@ internal static class SevenZipKopfSchreiber
             // EmptyFile is written only when some stream-less entry is an empty file. Without it
             // the reader marks no stream-less entry as an empty file.
             if (nichtNurDirs) {
-                SchreibeMerkmal(s, SevenZipStrukturkennungen.EmptyFile, inhalt => inhalt.Bits(leereDateien));
+                SchreibeMerkmal(s, SevenZipKennungen.LeereDatei, inhalt => inhalt.Bits(leereDateien));
             }
         }
-        SchreibeMerkmal(s, SevenZipStrukturkennungen.Name, inhalt => {
+        SchreibeMerkmal(s, SevenZipKennungen.Name, inhalt => {
             // After external flag 0, each name is written as UTF-16 little-endian followed by a
             // two-byte zero terminator.
             inhalt.Byte(0);
@@ -261,7 +261,7 @@ internal static class SevenZipKopfSchreiber
         // Only the last write time is written: the defined vector, external flag 0, then eight
         // bytes per entry that has a time.
         if (mitZeit > 0) {
-            SchreibeMerkmal(s, SevenZipStrukturkennungen.LastWriteTime, inhalt => {
+            SchreibeMerkmal(s, SevenZipKennungen.GeaendertAm, inhalt => {
                 SchreibeGesetzt(inhalt, dateien, d => d.GeaendertAm is not null);
                 inhalt.Byte(0);
                 foreach (SevenZipSchreibDatei datei in dateien) {
@@ -278,7 +278,7 @@ internal static class SevenZipKopfSchreiber
             }
         }
         if (attribute > 0) {
-            SchreibeMerkmal(s, SevenZipStrukturkennungen.Attributes, inhalt => {
+            SchreibeMerkmal(s, SevenZipKennungen.Attribute, inhalt => {
                 SchreibeGesetzt(inhalt, dateien, d => d.Attribute is not null);
                 inhalt.Byte(0);
                 foreach (SevenZipSchreibDatei datei in dateien) {
@@ -288,7 +288,7 @@ internal static class SevenZipKopfSchreiber
                 }
             });
         }
-        s.Zahl(SevenZipStrukturkennungen.End);
+        s.Zahl(SevenZipKennungen.Ende);
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ internal static class SevenZipKopfLeser
         // Only a plain header is accepted here, and a mismatch throws. LiesKodiertenKopf returns
         // null instead when its marker is absent.
         ulong kennung = leser.Zahl();
-        if (kennung != SevenZipStrukturkennungen.Header) {
+        if (kennung != SevenZipKennungen.Kopf) {
             throw new InvalidDataException($"7z: der Kopf beginnt mit 0x{kennung:X2} statt mit kHeader (0x01).");
         }
         return LiesKopfInhalt(leser);
@@ -40,7 +40,7 @@ internal static class SevenZipKopfLeser
         SevenZipByteLeser leser = new(bytes);
         // Returning null lets a caller test whether the bytes start with an encoded header. Only a
         // streams section follows that marker, never a file list.
-        if (leser.Zahl() != SevenZipStrukturkennungen.EncodedHeader) {
+        if (leser.Zahl() != SevenZipKennungen.KodierterKopf) {
             return null;
         }
         return LiesStroemeInfo(leser);
@@ -56,17 +56,17 @@ internal static class SevenZipKopfLeser
         for (;;) {
             ulong bereich = leser.Zahl();
             switch (bereich) {
-                case SevenZipStrukturkennungen.End:
+                case SevenZipKennungen.Ende:
                     return kopf;
-                case SevenZipStrukturkennungen.ArchiveProperties:
+                case SevenZipKennungen.ArchivEigenschaften:
                     UeberspringeEigenschaften(leser);
                     break;
-                case SevenZipStrukturkennungen.AdditionalStreamsInfo:
+                case SevenZipKennungen.ZusatzStroeme:
                     throw new NotSupportedException("7z: zusaetzliche Stroeme (kAdditionalStreamsInfo) sind nicht umgesetzt — sie kommen nur in sehr alten Archiven vor.");
-                case SevenZipStrukturkennungen.MainStreamsInfo:
+                case SevenZipKennungen.HauptStroeme:
                     kopf.Stroeme = LiesStroemeInfo(leser);
                     break;
-                case SevenZipStrukturkennungen.FilesInfo:
+                case SevenZipKennungen.Dateien:
                     kopf.Dateien = LiesDateien(leser, kopf.Stroeme);
                     break;
                 default:
@@ -82,7 +82,7 @@ internal static class SevenZipKopfLeser
         // The remaining byte count is passed as the bound for the length.
         for (;;) {
             ulong eigenschaft = leser.Zahl();
-            if (eigenschaft == SevenZipStrukturkennungen.End) {
+            if (eigenschaft == SevenZipKennungen.Ende) {
                 return;
             }
             int laenge = leser.Anzahl(leser.Rest, "die Laenge einer Archiv-Eigenschaft");
@@ -103,19 +103,19 @@ internal static class SevenZipKopfLeser
         for (;;) {
             ulong kennung = leser.Zahl();
             switch (kennung) {
-                case SevenZipStrukturkennungen.End:
+                case SevenZipKennungen.Ende:
                     // Ohne Teilstrom-Abschnitt: je Ordner genau ein Teilstrom.
                     if (!hatTeilstrominformation) {
                         SetzeTeilstroemeAufVorgabe(info);
                     }
                     return info;
-                case SevenZipStrukturkennungen.PackInfo:
+                case SevenZipKennungen.PackInfo:
                     LiesPackInfo(leser, info);
                     break;
-                case SevenZipStrukturkennungen.UnpackInfo:
+                case SevenZipKennungen.EntpackInfo:
                     LiesEntpackInfo(leser, info);
                     break;
-                case SevenZipStrukturkennungen.SubStreamsInfo:
+                case SevenZipKennungen.TeilstromInfo:
                     LiesTeilstromInfo(leser, info);
                     hatTeilstrominformation = true;
                     break;
@@ -155,16 +155,16 @@ internal static class SevenZipKopfLeser
         for (;;) {
             ulong feld = leser.Zahl();
             switch (feld) {
-                case SevenZipStrukturkennungen.End:
+                case SevenZipKennungen.Ende:
                     return;
-                case SevenZipStrukturkennungen.PackSizes:
+                case SevenZipKennungen.Groesse:
                     for (int p = 0; p < anzahl; p++) {
                         info.PackGroessen[p] = (long)Sicher(leser.Zahl(), "eine Packstrom-Groesse");
                     }
                     break;
                 // Pack checksums are not kept. Each defined one is still consumed as four bytes so
                 // the next field is read from the right place.
-                case SevenZipStrukturkennungen.PackCrCs:
+                case SevenZipKennungen.Pruefsumme:
                     bool[] hat = leser.BitsMitAlleGesetzt(anzahl);
                     for (int p = 0; p < anzahl; p++) {
                         if (hat[p]) {
@@ -187,11 +187,11 @@ internal static class SevenZipKopfLeser
         for (;;) {
             ulong feld = leser.Zahl();
             switch (feld) {
-                case SevenZipStrukturkennungen.End:
+                case SevenZipKennungen.Ende:
                     info.Ordner = ordner;
                     VerteilePackStroeme(info);
                     return;
-                case SevenZipStrukturkennungen.Folder:
+                case SevenZipKennungen.Ordner:
                     int anzahl = leser.Anzahl(leser.Rest + 1, "die Zahl der Ordner");
                     // The byte after the count marks an external folder list, and only the inline
                     // form (0) is read.
@@ -202,7 +202,7 @@ internal static class SevenZipKopfLeser
                         ordner.Add(LiesOrdner(leser));
                     }
                     break;
-                case SevenZipStrukturkennungen.CodersUnpackSize:
+                case SevenZipKennungen.OrdnerAusgangsGroessen:
                     // One size is read per coder output, folder by folder, so CodersUnpackSize
                     // must come after Folder. Folders added later get no sizes from it.
                     foreach (SevenZipOrdner oeffentlich in ordner) {
@@ -213,7 +213,7 @@ internal static class SevenZipKopfLeser
                         }
                     }
                     break;
-                case SevenZipStrukturkennungen.CodersUnpackCrCs:
+                case SevenZipKennungen.Pruefsumme:
                     // There is one defined bit per folder. A folder without a bit keeps a null
                     // checksum, which later decides whether SubStreamsInfo must supply one.
                     bool[] hat = leser.BitsMitAlleGesetzt(ordner.Count);
@@ -362,9 +362,9 @@ internal static class SevenZipKopfLeser
         long?[]? groessenFeld = null;
         uint?[]? pruefsummenFeld = null;
         ulong feld;
-        while ((feld = leser.Zahl()) != SevenZipStrukturkennungen.End) {
+        while ((feld = leser.Zahl()) != SevenZipKennungen.Ende) {
             switch (feld) {
-                case SevenZipStrukturkennungen.NumUnpackStream:
+                case SevenZipKennungen.TeilstromAnzahl:
                     for (int o = 0; o < ordnerAnzahl; o++) {
                         // A count of 0 is accepted, and such a folder contributes no sizes and no
                         // checksums.
@@ -372,7 +372,7 @@ internal static class SevenZipKopfLeser
                     }
                     angegeben = true;
                     break;
-                case SevenZipStrukturkennungen.Size:
+                case SevenZipKennungen.Groesse:
                     // Size uses the counts known at this point, so it has to follow
                     // NumUnpackStream.
                     int ohneDeckel = SummeMitDeckel(anzahl);
@@ -389,7 +389,7 @@ internal static class SevenZipKopfLeser
                         t += anzahl[o];
                     }
                     break;
-                case SevenZipStrukturkennungen.Crc:
+                case SevenZipKennungen.Pruefsumme:
                     // Checksum bits exist only for substreams that don't inherit a folder
                     // checksum. Example: counts 1 (folder checksum known), 3 and 1 (none) give 5
                     // entries but only 4 bits.
@@ -493,7 +493,7 @@ internal static class SevenZipKopfLeser
         bool[]? loeschmarken = null;
         for (;;) {
             ulong art = leser.Zahl();
-            if (art == SevenZipStrukturkennungen.End) {
+            if (art == SevenZipKennungen.Ende) {
                 break;
             }
             int laenge = leser.Anzahl(leser.Rest, "die Laenge eines Datei-Merkmals");
@@ -501,26 +501,26 @@ internal static class SevenZipKopfLeser
             // consumed. Unknown properties and unread trailing bytes are skipped through it.
             int ende = leser.Stelle + laenge;
             switch (art) {
-                case SevenZipStrukturkennungen.EmptyStream:
+                case SevenZipKennungen.LeererStrom:
                     leereStroeme = leser.Bits(anzahl);
                     break;
-                case SevenZipStrukturkennungen.EmptyFile:
+                case SevenZipKennungen.LeereDatei:
                     // EmptyFile and Anti have one bit per entry without a stream, so they rely on
                     // EmptyStream coming first. Read before it, their vectors are empty.
                     leereDateien = leser.Bits(ZaehleWahr(leereStroeme));
                     break;
-                case SevenZipStrukturkennungen.Anti:
+                case SevenZipKennungen.Loeschmarke:
                     loeschmarken = leser.Bits(ZaehleWahr(leereStroeme));
                     break;
-                case SevenZipStrukturkennungen.Name:
+                case SevenZipKennungen.Name:
                     LiesNamen(leser, dateien, laenge);
                     break;
-                case SevenZipStrukturkennungen.CreationTime:
-                case SevenZipStrukturkennungen.LastAccessTime:
-                case SevenZipStrukturkennungen.LastWriteTime:
+                case SevenZipKennungen.ErzeugtAm:
+                case SevenZipKennungen.ZugegriffenAm:
+                case SevenZipKennungen.GeaendertAm:
                     LiesZeiten(leser, dateien, (int)art);
                     break;
-                case SevenZipStrukturkennungen.Attributes:
+                case SevenZipKennungen.Attribute:
                     LiesAttribute(leser, dateien);
                     break;
                 default:
@@ -621,10 +621,10 @@ internal static class SevenZipKopfLeser
                 // The 64 bits are kept as they are, so values above long.MaxValue become negative.
                 long zeit = (long)leser.Fest64();
                 switch (art) {
-                    case SevenZipStrukturkennungen.CreationTime:
+                    case SevenZipKennungen.ErzeugtAm:
                         dateien[d].ErzeugtAm = zeit;
                         break;
-                    case SevenZipStrukturkennungen.LastWriteTime:
+                    case SevenZipKennungen.GeaendertAm:
                         dateien[d].GeaendertAm = zeit;
                         break;
                     // Only the three time kinds reach this method, so this branch handles

@@ -1,0 +1,7 @@
+namespace Wellavik.PDFTools.Html;
+
+/// <summary>Das Ergebnis von <see cref="HtmlWriter"/>: das HTML als UTF-8 (ohne BOM) und der Bericht.</summary>
+public sealed record HtmlWriteResult(byte[] Bytes, HtmlWriteReport Report);
+
+/// <summary>Was beim Schreiben nicht nach HTML ging, eine Meldung je Verlust.</summary>
+public sealed record HtmlWriteReport(IReadOnlyList<string> Warnings);
