@@ -539,7 +539,7 @@ public static class PdfShapeAnnotator
         annot["AP"] = new PdfDictionary { ["N"] = new PdfReference(apId.Number, apId.Generation) };
 
         // The form's box is the same as /Rect, and the content is written in page coordinates.
-        PdfStream appearance = AnnotationAppearance.BuildFormXObject(contentBytes, box.Left, box.Bottom, box.Right, box.Top);
+        PdfStream appearance = AnnotationAppearance.BuildFormXObject(contentBytes, box.Left, box.Bottom, box.Right, box.Top, null);
         // The page is changed on a copy. That copy is then written under the same object id, which
         // makes it replace the page in the update.
         PdfDictionary pageCopy = PageEditing.Copy(page);

@@ -76,7 +76,7 @@ public static class ArchiveDetector
         if (CompressLzwCodec.IsCompressStream(daten)) return ArchiveFormat.Compress;
         if (ArReader.IstAr(daten)) return ArchiveFormat.Ar;
         if (StuffItReader.IstStuffIt(daten) || StuffItReader.IstStuffItX(daten)) return ArchiveFormat.StuffIt;
-        if (CpioReader.IstCpio(daten)) return ArchiveFormat.Cpio;
+        if (CpioReader.ErkenneFormat(daten) is not null) return ArchiveFormat.Cpio;
 
         // Roher LZMA-Strom hat keine Kennung; hier bleibt nur der Dateiname.
         if (dateiname is not null && dateiname.EndsWith(".lzma", StringComparison.OrdinalIgnoreCase))

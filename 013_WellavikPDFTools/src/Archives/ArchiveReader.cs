@@ -406,6 +406,28 @@ public static partial class ArchiveReader
             : null;
     }
 
+    private static List<ArchiveEntry> ZipListe(byte[] daten)
+    {
+        try
+        {
+            using ZipArchiveReader zip = new(daten);
+            List<ArchiveEntry> ergebnis = new(zip.Entries.Count);
+            foreach (ZipCentralEntry e in zip.Entries)
+            {
+                ergebnis.Add(new ArchiveEntry(e.Name, e.UncompressedSize, e.ModifiedTime, e.IsDirectory, e.CompressedSize,
+                    CryptoSalt: null, IsEncrypted: e.IsEncrypted,
+                    EncryptionMethod: e.IsEncrypted ? e.EncryptionMethod.ToString() : null,
+                    CompressionMethod: (e.IsWinZipAes ? e.ActualCompressionMethod : e.CompressionMethod).ToString(),
+                    Attributes: e.ExternalAttributes));
+            }
+            return ergebnis;
+        }
+        catch (Exception ex) when (ex is ArgumentException or IOException or OverflowException)
+        {
+            throw new InvalidDataException("Das ZIP ist unlesbar.", ex);
+        }
+    }
+
     private static byte[]? ZipHolen(byte[] daten, string name, string? password, ArchiveBudget? budget)
     {
         try

@@ -36,13 +36,13 @@ internal sealed class KdocDokumentPdf : KdocDokumentErweiterung
     // Any other position writes nothing.
     switch (stelle)
     {
-      case KdocDokumentStelle.Seitenmodus:
+      case KdocDokumentStelle.Anzeigemodus:
         // Default values are not written. Lies uses the same defaults, so leaving them out changes
         // nothing on the round trip.
         if (teil.PageMode != PdfPageMode.UseNone)
           writer.WriteString("pageMode", teil.PageMode.ToString());
         return;
-      case KdocDokumentStelle.Ansichtseinstellungen:
+      case KdocDokumentStelle.Betrachter:
         KdocViewerPreferences viewer = teil.ViewerPreferences;
         if (viewer != null)
         {
@@ -64,15 +64,15 @@ internal sealed class KdocDokumentPdf : KdocDokumentErweiterung
           writer.WriteEndObject();
         }
         return;
-      case KdocDokumentStelle.Konformitaet:
+      case KdocDokumentStelle.Normkennung:
         if (teil.PdfXConformance is { } conformance)
           writer.WriteString("pdfXConformance", conformance.ToString());
-        if (teil.PdfXInfoKey != PdfXInfoKeyMode.None)
+        if (teil.PdfXInfoKey != PdfXInfoKeyMode.Write)
           writer.WriteString("pdfXInfoKey", teil.PdfXInfoKey.ToString());
         if (teil.IntendedColorSpace != AlnoTo.Pdf.Pages.IntendedColorSpace.Unspecified)
           writer.WriteString("intendedColorSpace", teil.IntendedColorSpace.ToString());
         return;
-      case KdocDokumentStelle.Seitenlayout:
+      case KdocDokumentStelle.Seitenanordnung:
         if (teil.PageLayout != PageLayout.SinglePage)
           writer.WriteString("pageLayout", teil.PageLayout.ToString());
         return;
@@ -88,10 +88,10 @@ internal sealed class KdocDokumentPdf : KdocDokumentErweiterung
     // Any other position leaves the part unchanged.
     switch (stelle)
     {
-      case KdocDokumentStelle.Seitenmodus:
+      case KdocDokumentStelle.Anzeigemodus:
         teil.PageMode = knoten.Enum<PdfPageMode>("pageMode", PdfPageMode.UseNone);
         return;
-      case KdocDokumentStelle.Ansichtseinstellungen:
+      case KdocDokumentStelle.Betrachter:
         // Without the object, any ViewerPreferences already on the part stay as they are.
         if (knoten.Has("viewerPreferences"))
         {
@@ -109,15 +109,15 @@ internal sealed class KdocDokumentPdf : KdocDokumentErweiterung
               viewer.Has("numCopies") ? viewer.Integer("numCopies", 0) : null);
         }
         return;
-      case KdocDokumentStelle.Konformitaet:
+      case KdocDokumentStelle.Normkennung:
         // The Has check keeps a missing value null instead of turning it into
         // default(PdfXVersion).
         teil.PdfXConformance = knoten.Has("pdfXConformance")
             ? knoten.Enum("pdfXConformance", default(PdfXVersion)) : null;
-        teil.PdfXInfoKey = knoten.Enum("pdfXInfoKey", PdfXInfoKeyMode.None);
+        teil.PdfXInfoKey = knoten.Enum("pdfXInfoKey", PdfXInfoKeyMode.Write);
         teil.IntendedColorSpace = knoten.Enum("intendedColorSpace", AlnoTo.Pdf.Pages.IntendedColorSpace.Unspecified);
         return;
-      case KdocDokumentStelle.Seitenlayout:
+      case KdocDokumentStelle.Seitenanordnung:
         teil.PageLayout = knoten.Enum("pageLayout", PageLayout.SinglePage);
         return;
       case KdocDokumentStelle.Noten:
@@ -292,7 +292,7 @@ internal sealed class KdocDokumentPdf : KdocDokumentErweiterung
   }
 
   /// <inheritdoc/>
-  public override IEnumerable<(string Resource, ReadOnlyMemory<byte> Ball)> Ressourcen(LayoutDocument quelle)
+  public override IEnumerable<(string Name, ReadOnlyMemory<byte> Inhalt)> Ressourcen(LayoutDocument quelle)
   {
     // Das Profil der vollständigen Ausgabeabsicht wird als Ressource mitgeführt;
     // ihr Name entsteht aus den Bytes selbst.

@@ -91,7 +91,7 @@ internal static class KdocFachrahmenUmwandlung
     {
         // Only this symbology is rebuilt from the GS1 elements, and its Content is ignored. Every
         // other symbology uses Content and ignores Elements.
-        if (dto.Symbology != BarcodeSymbology.Gs1DataBarEAN14)
+        if (dto.Symbology != BarcodeSymbology.Gs1_128)
             return BarcodeSource.Create(dto.Symbology, dto.Content);
         return BarcodeSource.Gs1(dto.Elements.Select(e => new Gs1Element(e.ApplicationIdentifier, e.Value)));
     }

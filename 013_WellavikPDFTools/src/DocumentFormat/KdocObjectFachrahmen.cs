@@ -255,7 +255,7 @@ internal static class KdocObjectFachrahmen
         {
             get
             {
-                return (obj.Nutzlast as KdocFachrahmenDaten ?? KdocFachrahmenDaten.Leer).PageBox;
+                return (obj.Nutzlast as KdocFachrahmenDaten ?? KdocFachrahmenDaten.Leer).PageBox.GetValueOrDefault();
             }
             set
             {

@@ -138,7 +138,7 @@ public static class DocumentConverter
         {
             var visio = VsdxToKdoc.Convert(bytes);
             FundgrubeAndockung.MeldeVisio(bytes, fileName, ext, visio.Report);
-            var kdoc = visio.Kdoc;
+            var kdoc = visio.Document;
             return kdoc.Layout.Pages.Count > 0 ? kdoc : null;
         }
 
@@ -216,7 +216,7 @@ public static class DocumentConverter
             X = 0,
             Y = 0,
             FrameSize = new Size(width, height),
-            Sizing = SizingMode.Fit,
+            Sizing = SizingMode.Fixed,
         });
         return LayoutDocumentPdf.Render(doc);
     }

@@ -71,8 +71,8 @@ internal static class FundgrubeExportAndockung
         FundgrubeAblage.AusUmgebung().Lege(paket, new FundgrubeBefund(
             Format: format,
             Richtung: FundgrubeRichtung.Export,
-            Paketdatei: PaketDateiname,
-            Fassung: FundgrubeAblage.Fassung,
+            Quelldateiname: PaketDateiname,
+            Version: FundgrubeAblage.Fassung,
             Luecken: luecken));
     }
 

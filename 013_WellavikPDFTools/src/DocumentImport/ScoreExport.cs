@@ -63,6 +63,6 @@ public static class ScoreExport
             PageIndex = block,
             UseDocumentScore = true,
             FrameSize = new Size(breite, hoehe),
-            Sizing = SizingMode.Fill
+            Sizing = SizingMode.Fixed
         };
 }

@@ -43,7 +43,7 @@ public static class VectorLayoutImport
     {
         // The first 8 bytes of the SHA-256 hash give 16 lowercase hex characters, so identical
         // input always gets the same resource name.
-        var frame = new SvgFrame(bytes) { Sizing = SizingMode.Fill, SourcePath = "resources/grafik-" + Convert.ToHexString(SHA256.HashData(bytes), 0, 8).ToLowerInvariant() + ".svg" };
+        var frame = new SvgFrame(bytes) { Sizing = SizingMode.Fixed, SourcePath = "resources/grafik-" + Convert.ToHexString(SHA256.HashData(bytes), 0, 8).ToLowerInvariant() + ".svg" };
         // A missing or invalid source size falls back to A4 portrait in points.
         var width = frame.SourceWidth > 0 && double.IsFinite(frame.SourceWidth) ? frame.SourceWidth : 595.28;
         var height = frame.SourceHeight > 0 && double.IsFinite(frame.SourceHeight) ? frame.SourceHeight : 841.89;
@@ -58,7 +58,7 @@ public static class VectorLayoutImport
 
     private static LayoutDocument FromMetafile(byte[] bytes)
     {
-        var frame = new MetafileFrame(bytes) { Sizing = SizingMode.Fill };
+        var frame = new MetafileFrame(bytes) { Sizing = SizingMode.Fixed };
         // The file extension follows the detected format, .emf or .wmf.
         frame.SourcePath = "resources/zeichnung-" + Convert.ToHexString(SHA256.HashData(bytes), 0, 8).ToLowerInvariant() + (frame.IsEmf ? ".emf" : ".wmf");
         var width = frame.SourceWidth;

@@ -64,28 +64,28 @@ public sealed class FormFieldEditSession
             var resolver = _editor.Document.Resolver;
             var pageMap = PageMap.Build(resolver, _editor.Document.Catalog);
             var list = new List<EditableFormField>();
-            foreach (var field in new AcroFormFieldLocator(resolver).Locate(_acroForm))
+            foreach (var @field in new AcroFormFieldLocator(resolver).Locate(_acroForm))
             {
                 // The first widget supplies page, position, MK colours, border and on-value for
                 // the whole field. A field with no widgets gets page 0 and no rectangle.
-                var first = field.Widgets.Count > 0 ? field.Widgets[0].Dictionary : null;
+                var first = @field.Widgets.Count > 0 ? @field.Widgets[0].Dictionary : null;
                 var pageIndex = first is null ? -1 : pageMap.IndexOf(first);
-                var flags = ReadFlags(resolver, field.Node);
-                var appearance = ReadAppearance(resolver, field.Node, _acroForm);
+                var flags = ReadFlags(resolver, @field.Node);
+                var appearance = ReadAppearance(resolver, @field.Node, _acroForm);
                 var mk = first is null ? null : resolver.Resolve(first["MK"]) as PdfDictionary;
                 // A pending value is shown in place of the stored /V, so the view reflects edits
                 // not yet written.
-                var value = _pendingValues.TryGetValue(field.Id.Number, out var pending)
-                    ? pending.Value : ReadValue(resolver, field.Node["V"]);
+                var value = _pendingValues.TryGetValue(@field.Id.Number, out var pending)
+                    ? pending.Value : ReadValue(resolver, @field.Node["V"]);
                 // Bit 1 (value 2) is passed before bit 0 (value 1). SetFlag maps ReadOnly to bit 0
                 // and the other flag to bit 1. Page numbers are 1-based; 0 means there is no first
                 // widget or it lies on no page.
-                list.Add(new EditableFormField(field.Id, field.FullyQualifiedName, field.Type,
+                list.Add(new EditableFormField(@field.Id, @field.FullyQualifiedName, @field.Type,
                     pageIndex >= 0 ? pageIndex + 1 : 0,
                     first is null ? null : ReadRect(resolver, first["Rect"]),
-                    value, ReadOptions(resolver, field.Node),
+                    value, ReadOptions(resolver, @field.Node),
                     (flags & (1 << 1)) != 0, (flags & (1 << 0)) != 0, flags,
-                    InheritedInteger(resolver, field.Node, "MaxLen") ?? 0,
+                    InheritedInteger(resolver, @field.Node, "MaxLen") ?? 0,
                     appearance.FontSize,
                     appearance.ColorComponents.Count > 0 ? appearance.ColorComponents : null,
                     ReadColor(resolver, mk?["BG"]),
@@ -93,8 +93,8 @@ public sealed class FormFieldEditSession
                     ReadBorderWidth(resolver, first),
                     ReadOnValue(resolver, first))
                 {
-                    Actions = ReadFieldActions(resolver, field.Node),
-                    AdditionalWidgets = ReadAdditionalWidgets(resolver, pageMap, field.Widgets),
+                    Actions = ReadFieldActions(resolver, @field.Node),
+                    AdditionalWidgets = ReadAdditionalWidgets(resolver, pageMap, @field.Widgets),
                 });
             }
             return list;
@@ -354,7 +354,7 @@ public sealed class FormFieldEditSession
 
     /// <summary>Bearbeitbare Feldart?</summary>
     private static bool IsFillable(PdfFieldType type)
-        => type is PdfFieldType.Text or PdfFieldType.Choice or PdfFieldType.CheckBox
+        => type is PdfFieldType.Text or PdfFieldType.ComboBox or PdfFieldType.ListBox or PdfFieldType.CheckBox
             or PdfFieldType.RadioButton or PdfFieldType.PushButton;
 
     /// <summary>AcroForm-Objekt als Änderung markieren (der /Fields-Eintrag hängt daran).</summary>

@@ -380,7 +380,7 @@ public static class FoToPdf
     private static void EmitColumnGroup(FlowDocument flow, IEnumerable<XmlElement> children, int count,
         double gap, FoStyle style, FoContext ctx)
     {
-        flow.Columns(count, gap, ColumnFill.Sequential);
+        flow.Columns(count, gap, ColumnFill.Auto);
         foreach (XmlElement child in children)
             EmitBlockLevel(flow, child, style, ctx);
     }
@@ -484,10 +484,10 @@ public static class FoToPdf
                 flow.FloatToTop(box);
                 break;
             case "end" or "right":
-                flow.FloatToSide(box, FloatSide.End);
+                flow.FloatToSide(box, FloatSide.Right);
                 break;
             default:
-                flow.FloatToSide(box, FloatSide.Start);
+                flow.FloatToSide(box, FloatSide.Left);
                 break;
         }
     }
@@ -762,7 +762,7 @@ public static class FoToPdf
         }
         try
         {
-            flow.Image(File.ReadAllBytes(source), width, height, ImageFit.Adaptive);
+            flow.Image(File.ReadAllBytes(source), width, height, ImageFit.Contain);
             FlushPending(flow, ctx);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -1121,7 +1121,7 @@ public static class FoToPdf
             // FO-BIDIFIX: direction=rtl ohne text-align rechts/justify default rechts.
             TextAlignment alignment = _rtl && _align == TextAlignment.Left ? TextAlignment.Right : _align;
             return new TextStyle(font, _fontSize <= 0 ? 11d : _fontSize,
-                Color: _color, Align: alignment) { TextIndent = _indent };
+                Color: _color, Alignment: alignment) { TextIndent = _indent };
         }
 
         private static double ParseSize(string? raw, double fallback) => Measure(raw, fallback);

@@ -120,14 +120,13 @@ public static class PdfFormFiller
             switch (field.Type)
             {
                 case PdfFieldType.RadioButton:
-                case PdfFieldType.Checkbox:
+                case PdfFieldType.CheckBox:
                     // Buttons write their updates immediately and take object numbers before any
                     // font is numbered.
                     ApplyButton(document, field, text, updates, ref nextObjectNumber);
                     filled.Add(name);
                     break;
-                case PdfFieldType.SingleLineText:
-                case PdfFieldType.MultilineText:
+                case PdfFieldType.Text:
                 case PdfFieldType.ListBox:
                     pending.Add(PrepareText(document,
                         field,

@@ -601,7 +601,7 @@ public static partial class DocumentGenerator
                         Title = Sub(idx.Title),
                         AutoLink = idx.AutoLink,
                         GroupByLetter = idx.GroupByLetter
-                    }, ref report, ref documentIndex);
+                    }, out report, out documentIndex);
             }
             else
             {
@@ -1586,9 +1586,9 @@ public static partial class DocumentGenerator
         List<StyledRun> result = new(runs.Count);
         foreach (GenerationRun run in runs)
         {
-            TextStyle style = frameStyle with { Font = PickStandardFont(run.Bold, run.Italic) };
-            style.FontSize = run.FontSize > 0 ? run.FontSize : frameStyle.FontSize;
-            style.Color = run.Color ?? frameStyle.Color;
+            TextStyle style = frameStyle with { Font = PickStandardFont(run.Bold, run.Italic),
+                FontSize = run.FontSize > 0 ? run.FontSize : frameStyle.FontSize,
+                Color = run.Color ?? frameStyle.Color };
             result.Add(new StyledRun(sub(run.Text),
                 style)
             { Hyphenate = run.Hyphenate, HyphenationLanguage = run.HyphenationLanguage });
@@ -1829,11 +1829,11 @@ public static partial class DocumentGenerator
             case "proportional":
                 return GroupResizeMode.Proportional;
             case "start":
-                return GroupResizeMode.AnchorStart;
+                return GroupResizeMode.Start;
             case "end":
                 return GroupResizeMode.End;
             case "center":
-                return GroupResizeMode.AnchorCenter;
+                return GroupResizeMode.Center;
             case "stretch":
                 return GroupResizeMode.Stretch;
             default:
@@ -1926,8 +1926,8 @@ public static partial class DocumentGenerator
         {
             return variant switch
             {
-                "outerinner" => CoverLayout.Create(size, spec.SpineWidthMillimeters, CoverLayoutVariant.OuterInner, bleed),
-                "fourpages" => CoverLayout.Create(size, spec.SpineWidthMillimeters, CoverLayoutVariant.FourPages, bleed),
+                "outerinner" => CoverLayout.Create(size, spec.SpineWidthMillimeters, CoverLayoutVariant.OuterAndInnerSheet, bleed),
+                "fourpages" => CoverLayout.Create(size, spec.SpineWidthMillimeters, CoverLayoutVariant.FourSinglePages, bleed),
                 "flaps" => spec.FlapWidthMillimeters > 0
                     ? CoverLayout.CreateWithFlaps(size, spec.SpineWidthMillimeters, spec.FlapWidthMillimeters, bleed)
                     : CoverError(out error, "Einband: 'flaps' braucht 'flapWidthMm' groesser als 0."),

@@ -41,7 +41,7 @@ namespace Wellavik.PDFTools.Html
         /// Any non-null URL makes HasVisibleBox true, whatever its content.
         /// </summary>
         public string? BackgroundImageUrl { get; init; }
-        public ImageFit BackgroundImageFit { get; init; } = ImageFit.None;
+        public ImageFit BackgroundImageFit { get; init; } = ImageFit.Cover;
         public ImageAnchor BackgroundImageAnchor { get; init; } = ImageAnchor.Center;
         public BackgroundRepeat BackgroundImageRepeat { get; init; }
         /// <summary>

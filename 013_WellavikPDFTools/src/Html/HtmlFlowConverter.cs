@@ -1567,7 +1567,7 @@ internal sealed class HtmlFlowConverter(
     }
 
     private TableAreaFill? TryLoadBackgroundImage(string url, ImageFit fit = ImageFit.Cover,
-        ImageAnchor anchor = ImageAnchor.Center, BackgroundRepeat repeat = BackgroundRepeat.NoRepeat)
+        ImageAnchor anchor = ImageAnchor.Center, BackgroundRepeat repeat = BackgroundRepeat.None)
     {
         byte[] bytes;
         if (HtmlDataUri.IsDataUri(url))
@@ -1781,7 +1781,7 @@ internal sealed class HtmlFlowConverter(
         for (int i = 0; i < chars.Count; i++)
         {
             if (chars[i] is '\t' or '\n') continue;
-            if (!WinAnsiEncoding.TryEncode(chars[i], ref encoded) && _pending[source[i]].Inline == null)
+            if (!WinAnsiEncoding.TryEncode(chars[i], out encoded) && _pending[source[i]].Inline == null)
             {
                 chars[i] = ' ';
                 replaced++;
@@ -2546,7 +2546,7 @@ internal sealed class HtmlFlowConverter(
             return pixels * 0.75;
 
         double length = 0;
-        if (!CssLength.TryParse(value, ref context, ref length) || !(length > 0)) return null;
+        if (!CssLength.TryParse(value, ref context, out length) || !(length > 0)) return null;
         return length;
     }
 
@@ -2580,7 +2580,7 @@ internal sealed class HtmlFlowConverter(
         _findings.AddResource(kind, reference, status switch
         {
             HtmlResourceStatus.Remote => HtmlMissingReason.Remote,
-            HtmlResourceStatus.Outside => HtmlMissingReason.Outside,
+            HtmlResourceStatus.Outside => HtmlMissingReason.OutsideDocument,
             HtmlResourceStatus.TooLarge => HtmlMissingReason.TooLarge,
             _ => HtmlMissingReason.NotFound,
         });
@@ -2668,6 +2668,7 @@ internal sealed class HtmlFlowConverter(
                 : StyleValue<IReadOnlyList<double>>.Unset,
             Alignment = alignment,
             LineHeight = style.LineHeight > 0 ? StyleValue<double>.Set(style.LineHeight) : StyleValue<double>.Unset,
+            Font = default, EmbeddedFont = default, FontName = default, Rise = default, RenderMode = default, HorizontalScaling = default, Casing = default, SmallCapsScale = default, Tracking = default, Underline = default, OpenTypeFeatures = default,
         };
     }
 
@@ -2749,7 +2750,7 @@ internal sealed class HtmlFlowConverter(
         foreach (char c in text)
         {
             // Tab and line feed pass through for line breaking.
-            if (c is '\t' or '\n' || WinAnsiEncoding.TryEncode(c, ref encoded))
+            if (c is '\t' or '\n' || WinAnsiEncoding.TryEncode(c, out encoded))
             {
                 builder.Append(c);
             }

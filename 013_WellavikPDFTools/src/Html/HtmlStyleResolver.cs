@@ -1043,7 +1043,7 @@ internal sealed class HtmlStyleResolver
                 var fontContext = context;
                 // em and percent in font-size refer to the parent's size. Example: 1.5em under a
                 // 12pt parent gives 18pt. Zero or negative sizes fall through to the named sizes.
-                fontContext.FontSize = parent.FontSize;
+                fontContext = fontContext with { FontSize = parent.FontSize };
                 return AlnoTo.Html.Css.CssLength.TryParse(v, ref fontContext, out var fontSize) && fontSize > 0
                     ? style with { FontSize = fontSize, FontSizeIsExplicit = true }
                     : ApplyNamedFontSize(v, style, parent);
@@ -1240,11 +1240,11 @@ internal sealed class HtmlStyleResolver
         {
             // Margins, paddings and widths resolve percentages against the width, heights against
             // the height. Any other property keeps the context's base.
-            context.PercentageBase = context.ViewportWidth;
+            context = context with { PercentageBase = context.ViewportWidth };
         }
         else if (property is "height" or "min-height" or "max-height")
         {
-            context.PercentageBase = context.ViewportHeight;
+            context = context with { PercentageBase = context.ViewportHeight };
         }
         switch (property)
         {
@@ -2936,7 +2936,7 @@ internal sealed class HtmlStyleResolver
             // ignored.
             var t = tokens[i].Split('/')[0]; // "12px/1.5" --> "12px"
             var ctx = context;
-            ctx.FontSize = parent.FontSize;
+            ctx = ctx with { FontSize = parent.FontSize };
             if (AlnoTo.Html.Css.CssLength.TryParse(t, ref ctx, out var probe) && probe > 0 || IsNamedFontSize(t))
             {
                 sizeIndex = i;
@@ -2965,7 +2965,7 @@ internal sealed class HtmlStyleResolver
         }
         var sizeToken = tokens[sizeIndex].Split('/')[0];
         var sctx = context;
-        sctx.FontSize = parent.FontSize;
+        sctx = sctx with { FontSize = parent.FontSize };
         result = AlnoTo.Html.Css.CssLength.TryParse(sizeToken, ref sctx, out var size) && size > 0
             ? result with { FontSize = size, FontSizeIsExplicit = true }
             : ApplyNamedFontSize(sizeToken, result, parent);

@@ -243,7 +243,7 @@ public static partial class HtmlWriter
         => "abschnitt" + (sectionIndex + 1).ToString(CultureInfo.InvariantCulture);
 
     private static IReadOnlyList<FlowComment> AnchoredComments(FlowAnnotations? annotations, FlowContentItem item)
-        => AnchoredComments(annotations, item.FrameName!);
+        => FlowDocumentLevel.CommentsFor(annotations, item.FrameName);
 
     /// <summary>Die Zeichen-Anker der Kommentare, gefolgt von denen der verankerten Notizen.</summary>
     private static List<int> MarkOffsets(IReadOnlyList<FlowComment> comments, IReadOnlyList<FlowNote> anchoredNotes)
@@ -916,7 +916,7 @@ public static partial class HtmlWriter
         IReadOnlyDictionary<string, int> noteNumbers,
         IReadOnlyDictionary<string, int>? crossReferencePages = null)
     {
-        var comments = AnchoredComments(annotations, frameName);
+        var comments = FlowDocumentLevel.CommentsFor(annotations, frameName);
         var notices = FlowDocumentLevel.NotesFor(annotations, frameName);
         if (comments.Count == 0 && notices.Count == 0)
         {

@@ -199,12 +199,12 @@ public static class IdmlToKdoc
                 }
                 else if (bildRahmen.TryGetValue(inhalt, out string bild))
                 {
-                    info.ContentKind = IdmlXmlContentKind.Image;
+                    info.ContentKind = IdmlXmlContentKind.Graphic;
                     info.ContentFrame = bild;
                 }
                 else if (elemente.Contains(inhalt))
                 {
-                    info.ContentKind = IdmlXmlContentKind.PageItem;
+                    info.ContentKind = IdmlXmlContentKind.Item;
                     info.ContentFrame = inhalt;
                 }
                 else

@@ -23,7 +23,7 @@ public static class IdmlToPdf
             readReport.Add(
                 finding.Severity == IdmlKdocFindingSeverity.Warning
                     ? IdmlFindingSeverity.Warning
-                    : IdmlFindingSeverity.Information,
+                    : IdmlFindingSeverity.Info,
                 finding.Code,
                 finding.Message);
         }

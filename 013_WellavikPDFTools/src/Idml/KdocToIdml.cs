@@ -1636,7 +1636,7 @@ public static class KdocToIdml
             {
                 IdmlXmlContentKind.Story when _umschliesst.Contains(element) => 'S'
                 , IdmlXmlContentKind.Graphic => 'B'
-                , IdmlXmlContentKind.GraphicStoryFallback => 'I'
+                , IdmlXmlContentKind.Item => 'I'
                 , _ => '\0'
             };
 

@@ -20,6 +20,48 @@ namespace Wellavik.PDFTools.Latex {
             return names;
         }
 
+        /// <summary>Liest eine .bib-Datei: @string-Definitionen werden aufgeloest, @comment und
+        /// @preamble uebergangen; was sich nicht lesen laesst, steht in <see cref="BibTexDatabase.Unsupported"/>.</summary>
+        public static BibTexDatabase Parse(string source) {
+            System.ArgumentNullException.ThrowIfNull(source);
+            var entries = new List<BibTexEntry>();
+            var unsupported = new List<string>();
+            var strings = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+            int i = 0;
+            while ((i = source.IndexOf('@', i)) >= 0) {
+                i++;
+                int typeStart = i;
+                while (i < source.Length && char.IsLetter(source[i])) i++;
+                var type = source[typeStart..i].ToLowerInvariant();
+                SkipWhitespace(source, ref i);
+                if (type.Length == 0 || i >= source.Length || (source[i] != '{' && source[i] != '(')) continue;
+                char close = source[i] == '{' ? '}' : ')';
+                int end = FindMatchingClose(source, i + 1, close);
+                if (end < 0) {
+                    unsupported.Add($"@{type}: nicht geschlossener Eintrag");
+                    break;
+                }
+                var body = source[(i + 1)..end];
+                i = end + 1;
+                switch (type) {
+                    case "comment":
+                        break;
+                    case "preamble":
+                        unsupported.Add("@preamble");
+                        break;
+                    case "string":
+                        ParseStringDefinition(body, strings);
+                        break;
+                    default:
+                        var entry = ParseEntryBody(type, body, strings);
+                        if (entry is null) unsupported.Add($"@{type}: Eintrag ohne Schluessel");
+                        else entries.Add(entry);
+                        break;
+                }
+            }
+            return new BibTexDatabase(entries, unsupported);
+        }
+
         /// <summary>
         /// The first top-level comma piece is the entry key. An entry with an empty key yields null
         /// instead of an entry.

@@ -58,7 +58,7 @@ public static class LatexConverter
             // Only the listed exception types are turned into an empty PDF with a single report
             // entry, so the caller still gets a result. Any other exception leaves Convert.
             return new LatexConversionResult(
-                FlowDocumentPdf.Build(new FlowDocument()),
+                FlowDocumentPdf.Build(new FlowDocument(PageSize.A4)),
                 new LatexConversionReport(null, [], ["Interner Fehler beim Satz"], 0, 0));
         }
     }
@@ -258,7 +258,7 @@ public static class LatexConverter
         public Renderer(LatexConversionOptions options)
         {
             _options = options;
-            _flow = new FlowDocument { GenerateOutline = true };
+            _flow = new FlowDocument(PageSize.A4) { GenerateOutline = true };
             _runs = new List<StyledRun>();
             _unsupported = new List<string>();
             _packages = new List<string>();
@@ -338,7 +338,7 @@ public static class LatexConverter
                 pdf = FlowDocumentPdf.BuildWithFootnotes(_flow, out footnoteReport);
             }
             else
-            pdf = _hasToc ? FlowDocumentPdf.BuildWithTableOfContents(_flow, ref tocResult) : FlowDocumentPdf.Build(_flow);
+            pdf = _hasToc ? FlowDocumentPdf.BuildWithTableOfContents(_flow, out tocResult) : FlowDocumentPdf.Build(_flow);
 
             // Beamer-Vorlagen (Zyklus 60): ausdrueckliche Vorlagen-Texte treten
             // an die Stelle der Standard-Fusszeile.
@@ -1158,7 +1158,7 @@ public static class LatexConverter
             // An explicit biblatex sorting wins over the style's default. Only citation order
             // skips the sort.
             var sorting = BibliographyFormatter.SortingFromName(_bibSortingName, BibliographyFormatter.DefaultSorting(_bibStyle));
-            if (sorting != BibliographySorting.CitationOrder)
+            if (sorting != BibliographySorting.None)
             {
                 var sorted = new List<string>(selected);
                 sorted.Sort((x, y) => BibliographyFormatter.CompareForSorting(_bibDatabase[x], _bibDatabase[y], sorting));
@@ -1180,7 +1180,7 @@ public static class LatexConverter
             _bibYearSuffix = _bibStyle == BibliographyStyle.AuthorYear
                 ? BibliographyFormatter.DisambiguationSuffixes(selected.Select(k => _bibDatabase[k]))
                 : new Dictionary<string, string>(StringComparer.Ordinal);
-            if (_bibStyle == BibliographyStyle.Ieee)
+            if (_bibStyle == BibliographyStyle.Numeric)
             {
                 var numbers = new Dictionary<string, int>(StringComparer.Ordinal);
                 // IEEE numbers follow the final order, starting at 1.
@@ -1205,7 +1205,7 @@ public static class LatexConverter
                 var fromStyle = keys.Select(k => _bstLabels.GetValueOrDefault(k, "?"));
                 return "[" + string.Join(", ", fromStyle) + "]";
             }
-            if (_bibStyle == BibliographyStyle.Ieee)
+            if (_bibStyle == BibliographyStyle.Numeric)
             {
                 var numbers = keys.Select(k => _bibNumberByKey is not null && _bibNumberByKey.TryGetValue(k, out var number)
                     ? number.ToString() : "?");
@@ -1232,7 +1232,7 @@ public static class LatexConverter
                 var text = BibliographyFormatter.FormatReference(_bibDatabase[key], SuffixFor(key));
                 // Only the IEEE style puts a numeric marker before each entry. Other styles print
                 // the formatted reference alone.
-                var marker = _bibStyle == BibliographyStyle.Ieee
+                var marker = _bibStyle == BibliographyStyle.Numeric
                     ? BibliographyFormatter.FormatCiteNumeric(_bibNumberByKey?.GetValueOrDefault(key)) + "  " : string.Empty;
                 _flow.Paragraph(marker + text, new TextStyle(StandardFont.Helvetica, 10, [0]));
             }

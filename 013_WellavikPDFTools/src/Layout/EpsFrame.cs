@@ -52,7 +52,7 @@ public sealed class EpsFrame : LayoutObject
     {
         // Natural size: a set frame width fixes the height by aspect ratio, e.g. source 200×100
         // with width 50 gives 50×25; otherwise the bounding box size is used as is.
-        if (Sizing == SizingMode.None)
+        if (Sizing == SizingMode.AutoSize)
         {
             Size size = FrameSize.Width > 0
                 ? new Size(FrameSize.Width, FrameSize.Width * SourceHeight / SourceWidth)

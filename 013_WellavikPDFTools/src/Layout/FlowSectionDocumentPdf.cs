@@ -79,12 +79,12 @@ public static class FlowSectionDocumentPdf
                 gesamtJeSeite[i] = physischeGesamtzahl;
             }
         }
-        var linksMarker = Marker(FlowSectionZone.Left);
-        var mitteMarker = Marker(FlowSectionZone.Center);
-        var rechtsMarker = Marker(FlowSectionZone.Right);
-        var obenMarker = Marker(FlowSectionZone.Top);
-        var untenMarker = Marker(FlowSectionZone.Bottom);
-        var innenMarker = Marker(FlowSectionZone.Inner);
+        var linksMarker = Marker(FlowSectionZone.HeaderLeft);
+        var mitteMarker = Marker(FlowSectionZone.HeaderCenter);
+        var rechtsMarker = Marker(FlowSectionZone.HeaderRight);
+        var obenMarker = Marker(FlowSectionZone.FooterLeft);
+        var untenMarker = Marker(FlowSectionZone.FooterCenter);
+        var innenMarker = Marker(FlowSectionZone.FooterRight);
         var kolumnentitelGroesse = doc.RunningTextFontSize;
         var offset = doc.RunningTextMargin;
         var schrift = StandardFont.Helvetica;

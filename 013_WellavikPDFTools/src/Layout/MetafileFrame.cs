@@ -123,7 +123,7 @@ namespace Wellavik.PDFTools.Layout
         {
             // Free frame: described at its drawn size, which is the page size
             // when no frame size was set.
-            if (Sizing == SizingMode.Free)
+            if (Sizing == SizingMode.AutoSize)
             {
                 // In free sizing only FrameSize.Width is used, and the height follows the page
                 // proportion. For example, width 100 on a 400 × 200 page gives 100 × 50.

@@ -129,7 +129,7 @@ namespace Wellavik.PDFTools.Layout
         {
             // frei: Das Stueck wird in ganzer Breite gesetzt; die Hoehe folgt
             // aus der Satzung.
-            if (Sizing == SizingMode.Free)
+            if (Sizing == SizingMode.AutoSize)
             {
                 // In free sizing the width comes from the frame or the available area, and the
                 // available height is the page height for the engraving. The frame height is then

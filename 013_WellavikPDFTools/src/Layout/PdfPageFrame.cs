@@ -100,7 +100,7 @@ namespace Wellavik.PDFTools.Layout
         {
             // Free frame: described at its drawn size, which is the page size
             // when no frame size was set.
-            if (Sizing == SizingMode.Free)
+            if (Sizing == SizingMode.AutoSize)
             {
                 // In free sizing the height follows the page proportion. For example, width 297.5
                 // on a 595 × 842 page gives 297.5 × 421.

@@ -118,7 +118,7 @@ namespace Wellavik.PDFTools.Layout
         {
             // Free frame: described at its drawn size, which is the SVG's own
             // size when no frame size was set.
-            if (Sizing == SizingMode.Free)
+            if (Sizing == SizingMode.AutoSize)
             {
                 // In free sizing the height follows the SVG's proportion. For example, width 150
                 // on a 300 × 200 graphic gives 150 × 100.

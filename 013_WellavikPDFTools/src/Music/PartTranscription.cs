@@ -26,7 +26,7 @@ public static class PartTranscription
         var befunde = new List<TranscriptionNote>();
         // Zuerst klingend ausziehen, dann jede Zeile fuer sich fuer das Ziel schreiben.
         var extracted = PartExtractor.Extract(
-            score, partIndex, transpose: true, collapseRests, staffCount: 2).Parts[0];
+            score, partIndex, concertPitch: true, collapseRests, minimumRestSpan: 2).Parts[0];
 
         // One list per staff of the extracted part, in staff order. Index 0 becomes the main staff
         // and the rest become ExtraStaves.
@@ -287,7 +287,7 @@ public static class PartTranscription
                     {
                         // Pedal marks and directions are checked on every element, rests included,
                         // which is why this comes before the Note filter below.
-                        if (!sustain && element.Pedal != PedalMark.None)
+                        if (!sustain && element.Pedal != PedalMode.None)
                             befunde.Add(new TranscriptionNote("MUSIK_TECHNIK_UNPASSEND",
                                 $"Takt {measure.Number}: eine Pedalangabe ({element.Pedal}) steht weiter da, "
                                 + $"obwohl {target.Name} kein Haltepedal hat."));
@@ -319,7 +319,7 @@ public static class PartTranscription
                                     + $"obwohl {target.Name} sie nicht kennt."));
                         }
                         // Both the measured and the unmeasured two-note tremolo count.
-                        if (!doppeltremolo && note.Tremolo is TremoloMode.Double or TremoloMode.DoubleUnmeasured)
+                        if (!doppeltremolo && note.Tremolo is TremoloMode.Start or TremoloMode.Stop)
                             befunde.Add(new TranscriptionNote("MUSIK_TECHNIK_UNPASSEND",
                                 $"Takt {measure.Number}: ein zweistimmiges Tremolo steht weiter da, "
                                 + $"obwohl {target.Name} nur einen Ton zugleich hervorbringt."));

@@ -197,7 +197,7 @@ public static class MusicPlayback
 
                     // A grace note is skipped without moving time forward, so the next element
                     // starts where the grace note stood.
-                    if (element is Note { Grace: not GraceMode.None })
+                    if (element is Note { Grace: not GraceKind.None })
                     {
                         report.Add("MUSIK_VORSCHLAGSNOTE_NICHT_GESPIELT",
                             $"Takt {takt.Number}: eine Vorschlagsnote wird nicht gespielt — sie hat im " +

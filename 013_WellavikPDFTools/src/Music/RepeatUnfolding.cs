@@ -203,13 +203,13 @@ public static class RepeatUnfolding
     private static int EndeDerVolte(IList<Measure> measures, int start)
     {
         // Stops at the first measure without a volta, or just after the one marked Stop or
-        // Discontinue; a second ending that directly follows is therefore not skipped.
+        // StartStop; a second ending that directly follows is therefore not skipped.
         for (int i = start; i < measures.Count; i++)
         {
             Volta? volta = measures[i].Volta;
             if (volta == null)
                 return i;
-            if (volta.Position is VoltaPosition.Stop or VoltaPosition.Discontinue)
+            if (volta.Position is VoltaPosition.Stop or VoltaPosition.StartStop)
                 return i + 1;
         }
         return measures.Count;

@@ -656,10 +656,10 @@ public static class ScoreEngraver
             for (var i = 0; i < elements.Count;)
             {
                 // Eine Folge von Vorschlagsnoten bekommt je Note eine eigene Spalte vor der Hauptnote.
-                if (elements[i] is Note n2 && n2.Grace != Grace.None)
+                if (elements[i] is Note n2 && n2.Grace != GraceKind.None)
                 {
                     var grace = i;
-                    while (grace < elements.Count && elements[grace] is Note n2a && n2a.Grace != Grace.None)
+                    while (grace < elements.Count && elements[grace] is Note n2a && n2a.Grace != GraceKind.None)
                     {
                         grace++;
                     }
@@ -878,13 +878,13 @@ public static class ScoreEngraver
     {
         var r = ctx.Rules;
         var staffSpace = r.StaffSpacePoints;
-        var scale = note.Grace == Grace.None && !note.Cue ? 1.0 : r.GraceScale;
+        var scale = note.Grace == GraceKind.None && !note.Cue ? 1.0 : r.GraceScale;
         var headWidth = r.ToPoints(r.NoteheadWidth) * scale;
 
         // Die Stufen zaehlen ab der untersten Linie des Schluessels; die Mittellinie liegt vier Stufen darueber.
         var bottomDiatonic = clef.BottomLineDiatonic;
         var middle = bottomDiatonic + 4;
-        if (note.Grace != Grace.None)
+        if (note.Grace != GraceKind.None)
         {
             ctx.Report.Add(
                 "MUSIK_VORSCHLAGSNOTE_VEREINFACHT",
@@ -990,7 +990,7 @@ public static class ScoreEngraver
             : headX + r.ToPoints(r.StemThickness) / 2;
         var stemLength = r.ToPoints(r.StemLength) * scale;
         double stemEndY;
-        if (r.ExtendStemsToCenter && note.Grace == Grace.None)
+        if (r.ExtendStemsToCenter && note.Grace == GraceKind.None)
         {
             var centerY = 2 * staffSpace;
             // With ExtendStemsToCenter, a stem pointing into the staff from a head beyond it
@@ -1195,13 +1195,13 @@ public static class ScoreEngraver
         {
             // Rests, grace notes, notes without flags and notes marked BeamMode.None end the
             // current group. Grace notes still take a note index but add no time.
-            if (element is not Note note || note.Grace != Grace.None || note.Duration.FlagCount == 0 || note.Beam == BeamMode.None)
+            if (element is not Note note || note.Grace != GraceKind.None || note.Duration.FlagCount == 0 || note.Beam == BeamMode.None)
             {
                 Flush();
                 if (element is Note n)
                 {
                     noteIndex++;
-                    if (n.Grace != Grace.None)
+                    if (n.Grace != GraceKind.None)
                     {
                         continue;
                     }
@@ -1556,7 +1556,7 @@ public static class ScoreEngraver
         // The row is computed once for each event, so a dynamic and a hairpin starting there share
         // the same y.
         var dynamicsRow = DynamicsRow(ctx, x);
-        if (element.Dynamic != Dynamic.None)
+        if (element.Dynamic != DynamicLevel.None)
         {
             ctx.Text(DynamicText.For(element.Dynamic), x, dynamicsRow, r.ToPoints(r.DynamicsSize), EngravedTextRole.Dynamics);
         }
@@ -2048,7 +2048,7 @@ public static class ScoreEngraver
             }
 
             var opens = volta.Position is VoltaPosition.Start or VoltaPosition.StartStop;
-            var closes = volta.Position is VoltaPosition.Stop or VoltaPosition.StopDiscontinue;
+            var closes = volta.Position is VoltaPosition.Stop or VoltaPosition.StartStop;
             // A volta measure also opens a bracket when none is running, even if its position only
             // says Stop. Such a bracket has no start hook.
             if (opens || start is null)
@@ -2216,7 +2216,7 @@ public static class ScoreEngraver
     private static PlacedNote EngraveTabNote(SystemContext ctx, Note note, int voiceIndex)
     {
         var r = ctx.Rules;
-        var scale = note.Grace == Grace.None && !note.Cue ? 1.0 : r.GraceScale;
+        var scale = note.Grace == GraceKind.None && !note.Cue ? 1.0 : r.GraceScale;
         var fretSize = r.ToPoints(r.TabFretSize) * scale;
         var x = ctx.X;
 

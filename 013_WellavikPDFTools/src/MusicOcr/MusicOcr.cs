@@ -599,8 +599,8 @@ public static class MusicOcr {
             Pitches = [.. paare.Select(t => t.Pitch)],
             Accidental = paare[0].Accidental,
             ChordAccidentals = [.. paare.Select(t => t.Accidental)],
-            Tie = bisher.Tie != TieType.None ? bisher.Tie : dazu.Tie,
-            Slur = bisher.Slur != SlurType.None ? bisher.Slur : dazu.Slur,
+            Tie = bisher.Tie != TieMode.None ? bisher.Tie : dazu.Tie,
+            Slur = bisher.Slur != SlurMode.None ? bisher.Slur : dazu.Slur,
         };
     }
 

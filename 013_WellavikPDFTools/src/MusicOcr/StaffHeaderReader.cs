@@ -34,7 +34,7 @@ internal static class StaffHeaderReader
 			}
 			// Barlinien und kompakte Taktziffern können die Form eines kurzen Schlüssels haben
 			if (TimeSignatureReader.LiesBei(headerImage, staff, candidates, candidates[i].Box.X - 1,
-				options.InkThreshold, singleGap: false) != null)
+				options.InkThreshold, auchUngelesen: false) != null)
 			{
 				break;
 			}
@@ -50,7 +50,7 @@ internal static class StaffHeaderReader
 			double headerEnd = key == null ? clefEnd : keyEnd;
 			// Ohne erkanntes Vorzeichenfeld folgt eine Taktart oft direkt auf den Schlüssel
 			ReadTimeSignature? timeFromHeader = TimeSignatureReader.LiesBei(headerImage, staff, candidates,
-				headerEnd, options.InkThreshold, singleGap: true);
+				headerEnd, options.InkThreshold, auchUngelesen: true);
 			// The header ends at the first column after the time signature, or at the clef or key
 			// end if there is none.
 			return new ReadStaffHeader(clef, key, timeFromHeader?.Time,
@@ -58,7 +58,7 @@ internal static class StaffHeaderReader
 		}
 		// Ohne erkannten Schlüssel kann der Kopfbereich dennoch eine Taktart enthalten
 		ReadTimeSignature? directTime = TimeSignatureReader.LiesBei(headerImage, staff, candidates,
-			staff.Left, options.InkThreshold, singleGap: false);
+			staff.Left, options.InkThreshold, auchUngelesen: false);
 		// Without a clef or time signature the header is empty and ends at staff.Left.
 		return new ReadStaffHeader(null, null, directTime?.Time,
 			directTime == null ? staff.Left : directTime.Right + 1, directTime);
@@ -164,7 +164,7 @@ internal static class StaffHeaderReader
 			{
 				timeSignatureFound = !IstTaktangabe(candidate, staff) &&
 									 TimeSignatureReader.LiesBei(image, staff, candidates,
-										 candidate.Box.X - 1, threshold, singleGap: false) == null;
+										 candidate.Box.X - 1, threshold, auchUngelesen: false) == null;
 				break;
 			}
 			accidentals.Add(candidate);

@@ -258,9 +258,9 @@ public static partial class MusicXmlReader
             Kind = staffDisplay.Kind,
             StringTuning = staffDisplay.Tuning,
             Percussion = MitAnzeigestellen(percussion, perStaff),
+            Measures = perStaff.Count > 0 ? perStaff[0] : new List<Measure>(),
+            ExtraStaves = [.. perStaff.Skip(1).Select(list => (IList<Measure>)list)],
         };
-        part.Measures = perStaff.Count > 0 ? perStaff[0] : new List<Measure>();
-        part.ExtraStaves = [.. perStaff.Skip(1).Select(list => (IList<Measure>)list)];
         return part;
     }
 
@@ -816,7 +816,7 @@ public static partial class MusicXmlReader
         var hidden = IstVersteckt(element);
         var grace = isGrace
             ? (string.Equals(Child(element, "grace")?.Attribute("slash")?.Value, "yes", StringComparison.Ordinal)
-                ? GraceKind.Slashed : GraceKind.Unslashed)
+                ? GraceKind.Acciaccatura : GraceKind.Appoggiatura)
             : GraceKind.None;
         var notations = Child(element, "notations");
         MeldeUnbekannteKopfform(element, meldungen);

@@ -42,7 +42,7 @@ public static class MusicXmlWriter
         foreach (var part in score.Parts)
         {
             // An Unknown family is not reported, since nothing is lost.
-            if (part.Instrument.Family != InstrumentFamily.Unknown)
+            if (part.Instrument.Family != InstrumentFamily.Unspecified)
             {
                 Melde("MUSICXML_FAMILIE_VERLOREN", "Die Instrumentenfamilie der Stimme '" + part.Name + "' geht verloren: "
                     + "MusicXML hat keinen Begriff dafuer (score-instrument nennt den Klang, nicht die Familie). "

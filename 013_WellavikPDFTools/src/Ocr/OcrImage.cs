@@ -40,6 +40,9 @@ public sealed class OcrImage
             Array.Copy(Ink, ((y0 + y) * Width) + x0, teil, y * w, w);
         return new OcrImage(w, h, teil);
     }
+
+    /// <summary>Das Bild als Glyphenraster fuer die Klassifikatoren: Tintendichte als Deckung.</summary>
+    public static implicit operator AlnoTo.Fonts.GlyphBitmap(OcrImage image) => new(image.Width, image.Height, image.Ink, 0, 0);
 }
 
 /// <summary>Ein achsenparalleles Rechteck in Pixeln; <see cref="Right"/> und <see cref="Bottom"/> liegen ausserhalb.</summary>

@@ -173,10 +173,10 @@ public static partial class PdfAConverter
             metadata.Producer ?? "Wellavik.PDFTools",
             metadata.Created ?? now,
             metadata.Modified ?? now,
-            pdfxVersion: null,
+            pdfXVersion: null,
             keywords: metadata.Keywords,
-            pdfaPart: part,
-            pdfaConformance: conformance);
+            pdfAPart: part,
+            pdfAConformance: conformance);
         var xmpDict = new PdfDictionary
         {
             ["Type"] = new PdfName("Metadata"),

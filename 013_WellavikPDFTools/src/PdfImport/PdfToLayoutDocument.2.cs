@@ -400,7 +400,7 @@ public static partial class PdfToLayoutDocument
     {
         // The first non-null options object is the one the frame's kind filled in.
         FormFieldAppearanceOptions? look = frame.TextOptions ?? frame.CheckBoxOptions ?? frame.RadioOptions
-            ?? frame.ComboOptions ?? frame.ListOptions;
+            ?? (FormFieldAppearanceOptions?)frame.ComboOptions ?? frame.ListOptions;
         if (look is null)
             return;
         // Source values override only when present, and border width only when positive.
@@ -587,7 +587,7 @@ public static partial class PdfToLayoutDocument
         // and (140,230) give X = 100 - x0, local points (0,0), (40,0) and (40,30), and size 40 x
         // 30.
         var local = raw.Select(p => (p.Item1 - minX, p.Item2 - minY)).ToList();
-        return Configure(new ShapeFrame(ShapeKind.Polyline)
+        return Configure(new ShapeFrame(ShapeKind.Polygon)
         {
             X = minX - x0,
             Y = minY - y0,

@@ -386,7 +386,7 @@ public static partial class PdfToLayoutDocument
     internal static IReadOnlyList<double>? DeviceColor(DisplayColor color)
     {
         if (color.Kind == DisplayColorSpaceKind.Pattern) { return null; }
-        if (color.Kind == DisplayColorSpaceKind.Separation)
+        if (color.Kind == DisplayColorSpaceKind.SeparationTint)
         {
             if (color.Components.Count < 1 || !double.IsFinite(color.Components[0])) { return null; }
             double ink = Math.Clamp(color.Components[0], 0, 1);

@@ -101,7 +101,7 @@ public static partial class PdfToLayoutDocument
                 return null;
             }
 
-            byte[] content = PdfStreamDecoder.Decode(stream, resolver.Resolve, resolver.Options.Filters);
+            byte[] content = PdfStreamDecoder.Decode(stream, resolver.Resolve, resolver.Options.Filters, 64L * 1024 * 1024);
             return TilingPattern.FromContent(width, height, xStep, yStep, content);
         }
         catch (Exception ex) when (IsRecoverable(ex))
@@ -191,7 +191,7 @@ public static partial class PdfToLayoutDocument
                 return null;
             }
 
-            byte[] content = PdfStreamDecoder.Decode(stream, resolver.Resolve, resolver.Options.Filters);
+            byte[] content = PdfStreamDecoder.Decode(stream, resolver.Resolve, resolver.Options.Filters, 64L * 1024 * 1024);
             if (content.Length == 0)
             {
                 return null;
@@ -495,7 +495,7 @@ public static partial class PdfToLayoutDocument
         PdfDictionary? propertyResources;
         try
         {
-            byte[] contentBytes = PageEditing.CollectContentBytes(resolver, page);
+            byte[] contentBytes = PageEditing.CollectContentBytes(resolver, page, MaxAltTextContentBytes, MaxAltTextDecodedBytes);
             propertyResources = resolver.Resolve(PageEditing.EffectiveResources(resolver, page)?["Properties"])
                 as PdfDictionary;
             operations = ContentStreamParser.Parse(contentBytes);

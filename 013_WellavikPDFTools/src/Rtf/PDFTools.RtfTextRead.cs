@@ -519,6 +519,8 @@ public static partial class RtfReader
                 LeftIndent = stil.LeftIndent,
                 RightIndent = stil.RightIndent,
                 FirstLineIndent = stil.FirstLineIndent,
+                Color = default, EmbeddedFont = default, FontName = default, Rise = default, RenderMode = default, HorizontalScaling = default, Casing = default, SmallCapsScale = default, Tracking = default, Underline = default, OpenTypeFeatures = default,
+                BasedOn = null, NextStyle = null, NestedStyles = null, GrepStyles = null, KeepWithNext = false, KeepTogether = false, List = null,
               });
           }
 

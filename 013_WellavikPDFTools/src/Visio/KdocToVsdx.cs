@@ -327,7 +327,7 @@ public static class KdocToVsdx
 
                 break;
 
-            case ShapeKind.Curve:
+            case ShapeKind.CompoundPath:
                 Verbund(form, x, y, fuellung, kontur, staerke, ziel, anmerkungen);
                 break;
 
@@ -463,7 +463,7 @@ public static class KdocToVsdx
         }
 
         ziel.Add(new VsdxDrawShape(
-            VsdxShapeKind.Composite,
+            VsdxShapeKind.CompoundPath,
             [.. konturen.SelectMany(r => r)],
             fuellung,
             kontur,
@@ -1180,7 +1180,7 @@ public static class KdocToVsdx
         var wulst = form.Bevel;
         if (wulst is { Blur: > 0 })
         {
-            schaetzung = new DrawingMlShape3D("orthographicFront", new DrawingMlBevel(wulst.Blur, wulst.Depth, "circle"));
+            schaetzung = new DrawingMlShape3D("orthographicFront", new DrawingMlBevel(wulst.Blur, wulst.Depth, "circle"), null!, 0, null, 0, null);
         }
 
         // Reported before the early return, so these effects are noted even when nothing else is
@@ -1405,7 +1405,7 @@ public static class KdocToVsdx
             }
 
             var art = verlauf.IsOutlinePath
-                ? VsdxGradientKind.Outline
+                ? VsdxGradientKind.Shape
                 : verlauf.IsCirclePath
                     ? VsdxGradientKind.Radial
                     : VsdxGradientKind.Shape;

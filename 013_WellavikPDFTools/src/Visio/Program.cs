@@ -49,21 +49,21 @@ public static class VisioModelDiagramJson
             var model = new ModelDiagram(entityList, relationList) { Group = GetBool(root, "group") ?? false };
             // Only "attach": "center" sets this here; "attach": "edges" or any other value falls
             // through to 'attach_center' and then to false.
-            model.AttachCenter = GetAttach(root) ?? GetBool(root, "attach_center") ?? false;
+            model = model with { AttachCenter = GetAttach(root) ?? GetBool(root, "attach_center") ?? false };
             // attach "edges" gilt als Standard fuer jede Beziehung des Modells.
-            model.AttachEdges = GetString(root, "attach") == "edges";
-            model.Behind = GetBool(root, "behind") ?? false;
-            model.Page = ParsePage(root);     // die Seite: Groesse, Wachstum, Mindestmass, Seitenrand
-            model.View = ParseView(root);     // die Ansicht: Raster, Hilfslinien, Anschlusspunkte, Seitengrenzen
+            model = model with { AttachEdges = GetString(root, "attach") == "edges" };
+            model = model with { Behind = GetBool(root, "behind") ?? false };
+            model = model with { Page = ParsePage(root) };     // die Seite: Groesse, Wachstum, Mindestmass, Seitenrand
+            model = model with { View = ParseView(root) };     // die Ansicht: Raster, Hilfslinien, Anschlusspunkte, Seitengrenzen
             // Any value other than "tree", including a missing field, gives the grid layout.
-            model.Layout = GetString(root, "layout") == "tree" ? ModelLayoutKind.Tree : ModelLayoutKind.Grid;
-            model.Wrap = GetBool(root, "wrap") ?? true;
+            model = model with { Layout = GetString(root, "layout") == "tree" ? ModelLayoutKind.Tree : ModelLayoutKind.Grid };
+            model = model with { Wrap = GetBool(root, "wrap") ?? true };
 
             // Freie Texte und Rahmen des Planes.
-            model.Texts = Liste(root, "texts", ParseText);
+            model = model with { Texts = Liste(root, "texts", ParseText) };
             // Texts and frames are optional, but a present entry without 'x_mm' or 'y_mm' stops
             // the parse with an ArgumentException.
-            model.Frames = Liste(root, "frames", ParseFrame);
+            model = model with { Frames = Liste(root, "frames", ParseFrame) };
             return model;
         }
     }

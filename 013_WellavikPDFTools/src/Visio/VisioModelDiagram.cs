@@ -359,7 +359,7 @@ public static class VisioModelDiagram
                 var faktor = ziel.Hoehe > 0.0
                     ? Math.Clamp(1.0 - ziel.KopfHoehe / (2.0 * ziel.Hoehe), 0.0, 1.0)
                     : 0.5;
-                linie.SourceGlue = GluePoint.RechteckMitte;
+                linie.SourceGlue = GluePoint.Center;
                 linie.TargetOffsetXFraction = 0.5;
                 linie.TargetOffsetYFraction = faktor;
                 linie.TargetConnectionPointName = "X1";
@@ -1198,9 +1198,9 @@ public static class VisioModelDiagram
     /// <summary>Beziehungsarten als Linienenden.</summary>
     private static (LineEnd? SourceEnd, LineEnd? TargetEnd) Enden(ModelRelationKind kind) => kind switch
     {
-        ModelRelationKind.OneToOne => (LineEnd.Of(LineEndKind.ElementBoundary), LineEnd.Of(LineEndKind.ElementBoundary)),
-        ModelRelationKind.OneToMany => (LineEnd.Of(LineEndKind.ElementBoundary), LineEnd.Of(LineEndKind.CrowFoot)),
-        ModelRelationKind.ManyToMany => (LineEnd.Of(LineEndKind.CrowFoot), LineEnd.Of(LineEndKind.CrowFoot)),
+        ModelRelationKind.OneToOne => (LineEnd.Of(LineEndKind.One), LineEnd.Of(LineEndKind.One)),
+        ModelRelationKind.OneToMany => (LineEnd.Of(LineEndKind.One), LineEnd.Of(LineEndKind.Many)),
+        ModelRelationKind.ManyToMany => (LineEnd.Of(LineEndKind.Many), LineEnd.Of(LineEndKind.Many)),
         _ => (null, null)
     };
 }

@@ -54,9 +54,7 @@ internal static class VsdxLineEnds
         // negative widths as 0.
         var faktor = Faktor(strichPt);
         // Aus builds a new value on each call, so scaling leaves the table unchanged.
-        ende.Length *= faktor;
-        ende.Width *= faktor;
-        return ende;
+        return ende with { Length = ende.Length * faktor, Width = ende.Width * faktor };
     }
 
     /// <summary>Visios Faktor: 0,7388 am Haarstrich, je Punkt um 0,2613 mehr, bis höchstens 72 Punkte; ohne endliche Stärke 1.</summary>

@@ -191,7 +191,7 @@ public static partial class VsdxReader
             Text: text,
             Geometries: geometrien,
             Fill: füllung,
-            Line: umriss,
+            Stroke: umriss,
             LineWidth: Math.Clamp(strichstärke, 0, 1),
             TextAnchor: textanker,
             FontSize: Math.Clamp(textKonstante, 1d / 72, 4))

@@ -760,11 +760,11 @@ public static partial class VsdxReader
         double yAnfang = obereinheit.C + obereinheit.S * grundmass.C;
         // quer is the P-part distance between pin and local pin and hoch is the C-part distance,
         // both measured after substituting the size form. Example: with size P 0, pin P 1 and
-        // local pin P 0, quer is 1, which yields SizeRatio.
+        // local pin P 0, quer is 1, which yields End.
         double quer = xEnde - xAnfang;
         double hoch = yEnde - yAnfang;
-        // massstab is only tested in the CenterPos case. With quer 0 it equals grundmass.P, so
-        // CenterPos needs a size P of 1.
+        // massstab is only tested in the Stretch case. With quer 0 it equals grundmass.P, so
+        // Stretch needs a size P of 1.
         double massstab = quer + grundmass.P;
         // All comparisons go through Gleich rather than ==, so values that only come close to 0,
         // 0.5 or 1 still match. The branch on grundmass.P decides which group of modes is possible
@@ -773,15 +773,15 @@ public static partial class VsdxReader
         {
             if (Gleich(quer, 0.0))
             {
-                return GroupResizeMode.Fixed;
+                return GroupResizeMode.Start;
             }
             if (Gleich(quer, 1.0))
             {
-                return GroupResizeMode.SizeRatio;
+                return GroupResizeMode.End;
             }
             if (Gleich(quer, 0.5))
             {
-                return GroupResizeMode.RelativePos;
+                return GroupResizeMode.Center;
             }
         }
         else
@@ -792,7 +792,7 @@ public static partial class VsdxReader
             }
             if (Gleich(quer, 0.0) && Gleich(massstab, 1.0))
             {
-                return GroupResizeMode.CenterPos;
+                return GroupResizeMode.Stretch;
             }
         }
         // Any combination not listed above, for example size P 0 with quer 0.25, stays

@@ -13,7 +13,7 @@ public static partial class VsdxReader
         return Math.Abs(a - b) < 1e-06;
     }
 
-    private static Form? Linear(XmlElement blatt, string zelle, string achsGroesse, GruppenKontext eltern, Form? vorgabe)
+    private static Form? Linear(XmlElement blatt, string zelle, string achsGroesse, GruppenKontext eltern, Form? vorgabe = null)
     {
         XmlElement? roh = ZelleMitNamen(blatt, zelle);
         if (roh == null)
@@ -53,7 +53,7 @@ public static partial class VsdxReader
 
         // Raw cells are only inspected for VSDX packages. Other formats get the built-shape checks
         // only.
-        if (VisioFormatErkennung.Erkenne(vsdx.Span) == VisioFormat.Vsdx)
+        if (VisioFormatErkennung.Erkenne(vsdx.Span) == VisioDateiFormat.Vsdx)
         {
             PruefeRoheZellen(vsdx, befunde);
         }

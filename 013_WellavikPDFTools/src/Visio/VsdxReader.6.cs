@@ -489,7 +489,7 @@ public static partial class VsdxReader
     private static readonly string[] KantenVorlagen = ["circle", "relaxedInset", "cross", "coolSlant", "angle", "softRound", "convex", "slope", "divot", "riblet", "hardEdge", "artDeco"];
 
     /// <summary>Die aelteren Verlaufsmuster 25 bis 40: Art, Winkel, Mittelpunkt und ob der Verlauf gespiegelt ist.</summary>
-    private static readonly Dictionary<int, (VsdxGradientKind Art, double Wind, double X, double Y, bool Gespiegelt)> AlteVerlaeufe = new()
+    private static readonly Dictionary<int, (VsdxGradientKind Kind, double Angle, double X, double Y, bool Rings)> AlteVerlaeufe = new()
     {
         [25] = (VsdxGradientKind.Linear, 0, .5, .5, false), [26] = (VsdxGradientKind.Linear, 0, .5, .5, true),
         [27] = (VsdxGradientKind.Linear, 180, .5, .5, false), [28] = (VsdxGradientKind.Linear, 270, .5, .5, false),

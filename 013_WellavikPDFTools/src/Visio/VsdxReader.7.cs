@@ -259,11 +259,11 @@ public static partial class VsdxReader
         {
             // The own value (shape, else master) is used only if it parses as a number; otherwise
             // the search moves on to the style chain.
-            if (zellen.Text(zelle) is { } eigen && LiesZahl(eigen) is { } eigenZahl)
+            if (zellen.Text(zelle) is { } eigen && ZahlAus(eigen) is { } eigenZahl)
                 return eigenZahl;
             var masstab = VisioMassstab.IstLaengenZelle(zelle) ? _seitenFaktor : 1;
             foreach (var link in Kette(shape, stilAttribut))
-                if (LiesZahl(ZelleAlsText(link, zelle)) is { } wert)
+                if (ZahlAus(ZelleAlsText(link, zelle)) is { } wert)
                     return wert * masstab;
             return null;
         }
@@ -415,7 +415,7 @@ public static partial class VsdxReader
                         // The 6.0 fallback is already in points and bypasses Laenge.
                         var breite = Erster(zellen, shape, "BevelTopWidth") is (_, { } b2, _) && b2 > 0 ? Laenge(b2) : 6.0;
                         var hoehe = Erster(zellen, shape, "BevelTopHeight") is (_, { } h, _) && h > 0 ? Laenge(h) : 6.0;
-                        dreiD = new DrawingMlShape3D("orthographicFront", new DrawingMlBevel(breite, hoehe, vorlage), null);
+                        dreiD = new DrawingMlShape3D("orthographicFront", new DrawingMlBevel(breite, hoehe, vorlage), null!, 0, null, 0, null);
                     }
 
                     break;

@@ -552,7 +552,7 @@ public static class VsdxToKdoc
         }
         else
         {
-            seite.Add(Stelle(new ShapeFrame(ShapeKind.Polyline)
+            seite.Add(Stelle(new ShapeFrame(ShapeKind.Polygon)
             {
                 X = minX,
                 Y = minY,
@@ -1553,7 +1553,7 @@ public static class VsdxToKdoc
         // The angle is converted from radians to degrees for Rotation.
         var objekt = new TextFrame(laeufe, stil)
         {
-            Sizing = SizingMode.AutoHeight,
+            Sizing = SizingMode.AutoSize,
             X = mittelX - (breite / 2d),
             Y = bangunten,
             FrameSize = new Size(breite, hoehe),

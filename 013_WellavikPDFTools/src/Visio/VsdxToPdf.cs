@@ -742,7 +742,7 @@ public static class VsdxToPdf
             FillHex = shape.Fill is { } fl ? Hex(fl) : null,
         };
         // 1. Vor den Flaechen: nur der Versatz-Schatten.
-        DrawingMlEffectPainter.DrawBehind(leinwand, eigen, umriss);
+        DrawingMlEffectPainter.DrawBehind(leinwand, eigen, umriss, 0);
         // 2. Die Flaechen, deren Umriss fuer die Weichkante verschoben bleibt.
         var lokal = umriss
             .Select(k => (IReadOnlyList<(double X, double Y)>)k
@@ -761,14 +761,14 @@ public static class VsdxToPdf
             flaechen(leinwand);
             // DrawFront gets the shifted outlines, so the origin moves to the frame corner again.
             leinwand.Translate(x0, y0);
-            DrawingMlEffectPainter.DrawFront(leinwand, eigen, lokal);
+            DrawingMlEffectPainter.DrawFront(leinwand, eigen, lokal, 0);
             leinwand.ClearSoftMask();
             leinwand.Restore();
         }
         else
         {
             flaechen(leinwand);
-            DrawingMlEffectPainter.DrawFront(leinwand, eigen, umriss);
+            DrawingMlEffectPainter.DrawFront(leinwand, eigen, umriss, 0);
         }
         if (effekte.Reflection is { } spiegel)
         {

@@ -649,8 +649,8 @@ public static partial class VsdxWriter
         {
             switch (modus)
             {
-                case GroupResizeMode.Scale:
-                    // Scale: position and size become fractions of the group size. E.g. group 200
+                case GroupResizeMode.Proportional:
+                    // Proportional: position and size become fractions of the group size. E.g. group 200
                     // pt and child from 50 with size 40: centre 70, PinX = Sheet.g!Width*0.35,
                     // Width = Sheet.g!Width*0.2.
                     lageFormel = bezug + "*" + Faktor(mitte / gruppenGroesse);

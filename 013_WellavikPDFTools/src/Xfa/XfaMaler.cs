@@ -261,7 +261,7 @@ internal sealed class XfaMaler
         try
         {
             c.DrawImageInFrame(bytes, r.X, ph - (r.Y + r.H), r.W, r.H,
-                ImageFit.OneToOne, ImageAnchor.Center);
+                ImageFit.Contain, ImageAnchor.Center);
         }
         catch (Exception ex) when (ex is InvalidDataException or NotSupportedException or ArgumentException)
         {
@@ -393,14 +393,14 @@ internal sealed class XfaMaler
                 // The symbol is centred horizontally. Its bottom lies r.Y + max(bh, (H+bh)/2)
                 // below the page top. With H 50 and bh 30 that is 40, leaving 10 above and below.
                 // A symbol taller than the box hangs down from the top edge.
-                PageCanvasBarcode.DrawBarcode(c, sym, r.X + Math.Max(0, (r.W - bw) / 2), ph - (r.Y + Math.Max(bh, (r.H + bh) / 2)), opt);
+                BarcodeZeichner.Zeichne(c, sym, opt, r.X + Math.Max(0, (r.W - bw) / 2), ph - (r.Y + Math.Max(bh, (r.H + bh) / 2)));
             }
             else
             {
                 // Without a module size the symbol is scaled to the box width and anchored at its
                 // bottom-left corner.
                 opt.TargetSize = r.W;
-                PageCanvasBarcode.DrawBarcode(c, sym, r.X, ph - (r.Y + r.H), opt);
+                BarcodeZeichner.Zeichne(c, sym, opt, r.X, ph - (r.Y + r.H));
             }
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or NotSupportedException)

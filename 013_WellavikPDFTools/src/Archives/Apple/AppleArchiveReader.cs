@@ -18,7 +18,7 @@ internal static class AppleArchiveReader
     {
         List<ArchiveEntry> ergebnis = new();
         ergebnis.AddRange(Lies(Auswickeln(daten)).Select(f => f.Eintrag));
-        return new SchreibgeschuetzteListe<ArchiveEntry>(ergebnis);
+        return ergebnis.AsReadOnly();
     }
 
     /// <summary>Liefert die Nutzlast des genannten Eintrags, gesucht über den ganzen Stromnamen wie im Strom.</summary>
@@ -61,6 +61,9 @@ internal static class AppleArchiveReader
         return null;
     }
     // ---------------------------------------------------------------- Erkennung und Mäntel
+
+    /// <summary>Ob die Bytes ein Apple Archive sind, roh oder im <c>pbz</c>-Mantel.</summary>
+    internal static bool IstAppleArchive(ReadOnlySpan<byte> d) => IstRoherStrom(d) || MantelArt(d) is not null;
 
     private static bool IstRoherStrom(ReadOnlySpan<byte> d) =>
         d.Length >= KennungLaenge && ((d[0] == (byte)'A' && d[1] == (byte)'A' && d[2] == (byte)'0' && d[3] == (byte)'1')

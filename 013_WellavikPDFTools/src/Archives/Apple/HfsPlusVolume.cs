@@ -445,7 +445,7 @@ internal static partial class HfsPlusVolume
                 else if (typ.SequenceEqual("fdrp"u8) && creator.SequenceEqual("MACS"u8))
                 {
                     // Eine harte Verknuepfung auf einen Ordner (fdrp/MACS) wird nicht aufgeloest.
-                    eintraege.Add(new(new(voll, 0, datum, true, -1, "harte Verknuepfung auf einen Ordner (nicht aufgeloest)"),
+                    eintraege.Add(new(new(voll, 0, datum, true, -1, SymlinkTarget: "harte Verknuepfung auf einen Ordner (nicht aufgeloest)"),
                         0, null, false));
                     continue;
                 }
@@ -748,5 +748,28 @@ internal static partial class HfsPlusVolume
     }
 
     /// <summary>Ein vorbereiteter Vergleich gegen den Teil des Schlüssels, der zählt.</summary>
+    /// <summary>
+    /// Vergleicht einen Schluessel des Ausdehnungs-Ueberlaufs (Laenge, Zweigart, Fuellbyte,
+    /// Dateikennung, Startblock) mit dem gesuchten: erst nach Dateikennung, dann Zweigart, dann
+    /// Startblock. Positiv, wenn der Schluessel hinter dem gesuchten liegt.
+    /// </summary>
+    private static int VergleicheUeberlauf(ReadOnlySpan<byte> schluessel, byte zweigArt, uint dateiKennung, uint startBlock)
+    {
+        if (schluessel.Length < 12)
+        {
+            throw new InvalidDataException("Ein Schluessel im Ausdehnungs-Ueberlauf ist zu kurz.");
+        }
+        var kennung = BinaryPrimitives.ReadUInt32BigEndian(schluessel.Slice(4));
+        if (kennung != dateiKennung)
+        {
+            return kennung.CompareTo(dateiKennung);
+        }
+        if (schluessel[2] != zweigArt)
+        {
+            return schluessel[2].CompareTo(zweigArt);
+        }
+        return BinaryPrimitives.ReadUInt32BigEndian(schluessel.Slice(8)).CompareTo(startBlock);
+    }
+
     private delegate int SchluesselVergleich(ReadOnlySpan<byte> schluessel);
 }

@@ -187,7 +187,7 @@ internal sealed class ZipArchiveWriter {
                     var codec = new LzmaOptionen();
                     // No end-of-stream marker is written, so bit 1 of the general purpose flags
                     // stays clear and readers stop at the uncompressed size.
-                    byte[] rohLzma = LzmaCodec.PackeRoh(rohcontent, codec, produziereEopMarker: false);
+                    byte[] rohLzma = LzmaCodec.PackeRoh(rohcontent, codec, endmarke: false);
 
                     // Das Aufbereitungsformat ist: Lzma-Version (2 Byte), Eigenschaftsgroesse (2 Byte),
                     // dann die fuenf LZMA-Eigenschaftsdaten (1 Byte Eigenschaften + 4 Byte Woerterbuch).

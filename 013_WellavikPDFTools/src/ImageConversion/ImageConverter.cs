@@ -1,0 +1,15 @@
+using AlnoTo.Imaging;
+
+namespace Wellavik.PDFTools.ImageConversion;
+
+/// <summary>
+/// Converts image files between the formats of <see cref="ImageFormat"/>.
+/// </summary>
+public static class ImageConverter
+{
+    /// <summary>Decodes an image file of any format the imaging part reads to RGBA.</summary>
+    /// <param name="data">The bytes of the image file.</param>
+    /// <returns>The decoded image.</returns>
+    /// <exception cref="InvalidDataException">The format is unknown or the file is damaged.</exception>
+    public static RgbaImage ToRgba(byte[] data) => Rasterbild.Dekodiere(Rasterbild.Erkenne(data), data);
+}
