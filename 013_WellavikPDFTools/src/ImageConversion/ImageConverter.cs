@@ -11,5 +11,5 @@ public static class ImageConverter
     /// <param name="data">The bytes of the image file.</param>
     /// <returns>The decoded image.</returns>
     /// <exception cref="InvalidDataException">The format is unknown or the file is damaged.</exception>
-    public static RgbaImage ToRgba(byte[] data) => Rasterbild.Dekodiere(Rasterbild.Erkenne(data), data);
+    public static RgbaImage ToRgba(ReadOnlyMemory<byte> data) => Rasterbild.Dekodiere(Rasterbild.Erkenne(data.Span), data);
 }
