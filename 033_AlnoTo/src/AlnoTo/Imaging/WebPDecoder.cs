@@ -18,7 +18,7 @@ public static class WebPDecoder
     private static readonly int[] CodeLengthCodeOrder = [17, 18, 0, 1, 2, 3, 4, 5, 16, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15];
 
     /// <summary>The (dx, dy) of the 120 short distance codes (VP8L specification, section 4.2.2).</summary>
-    private static readonly (int X, int Y)[] DistanceMap =
+    internal static readonly (int X, int Y)[] DistanceMap =
     [
         (0, 1), (1, 0), (1, 1), (-1, 1), (0, 2), (2, 0), (1, 2), (-1, 2),
         (2, 1), (-2, 1), (2, 2), (-2, 2), (0, 3), (3, 0), (1, 3), (-1, 3),
