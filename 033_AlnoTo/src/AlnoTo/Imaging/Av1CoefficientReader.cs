@@ -34,7 +34,7 @@ internal static class Av1CoefficientReader
         var height = Av1TransformSizeInfo.Height(size);
         // 16x64 and 64x16 code only a 32x16 region, so their end of block is limited to 512. Other
         // sizes get at most 1024; for example, 8x8 gives 64.
-        var is64 = size is Av1TransformSize.Size16x64 or Av1TransformSize.Size64x16;
+        var is64 = size is Av1TransformSize.Tx16x64 or Av1TransformSize.Tx64x16;
         var segEob = is64 ? 512 : Math.Min(1024, width * height);
         // quant uses the adjusted (at most 32x32) layout, matching the row stride used by the
         // context derivation.

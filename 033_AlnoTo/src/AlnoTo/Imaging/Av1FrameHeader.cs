@@ -693,7 +693,7 @@ public sealed class Av1FrameHeader
         {
             // When CDEF is skipped: damping 3, zero index bits, and one zero strength per list.
             return new CdefParams(Av1ReducedCdefDamping, Av1ReducedCdefBits,
-                new Transforms.SingleItemList<int>(0), new Transforms.SingleItemList<int>(0), new Transforms.SingleItemList<int>(0), new Transforms.SingleItemList<int>(0));
+                [0], [0], [0], [0]);
         }
         // The damping range is 3..6.
         var damping = (int)reader.Read(Av1FrameHeader.CdefDampingBits) + Av1FrameHeader.CdefDampingBias;

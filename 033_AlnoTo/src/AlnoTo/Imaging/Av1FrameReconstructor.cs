@@ -1059,7 +1059,7 @@ internal sealed class Av1FrameReconstructor
             _lrSgrSet[plane][unitIndex] = set;
             for (var pass = 0; pass < 2; pass++)
             {
-                var radius = AlnoTo.Imaging.Av1LoopRestoration.Satzparameter(set, pass).Radius;
+                var radius = AlnoTo.Imaging.Av1LoopRestoration.Satzparameter(set, pass).r;
                 var min = SgrprojXqdMin[pass];
                 var max = SgrprojXqdMax[pass];
                 int value;

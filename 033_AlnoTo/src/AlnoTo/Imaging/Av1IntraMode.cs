@@ -1,7 +1,7 @@
 namespace AlnoTo.Imaging;
 
 /// <summary>
-/// The values 0–12 follow declaration order, and Dc is the default.
+/// The values 0–13 follow declaration order, and Dc is the default.
 /// </summary>
 public enum Av1IntraMode
 {
@@ -18,4 +18,5 @@ public enum Av1IntraMode
     SmoothVertical,
     SmoothHorizontal,
     Paeth,
+    Invalid,
 }

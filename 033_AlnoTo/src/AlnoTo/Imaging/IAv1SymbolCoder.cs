@@ -7,7 +7,7 @@ internal interface IAv1SymbolCoder
     /// </summary>
     int Symbol(Span<ushort> cdf, int value);
 
-    bool Bool(bool value);
+    bool Bool(bool value = false);
 
-    uint Literal(int bits, uint value);
+    uint Literal(int bits, uint value = 0);
 }
