@@ -2678,7 +2678,7 @@ internal sealed class Av1FrameReconstructor
 
     /// <summary>
     /// Filters one 8x8 luma area of a plane (4x4 for 4:2:0 chroma) from the planes into cdef,
-    /// within the tile that holds it.
+    /// within the frame.
     /// </summary>
     private void CdefPlane(int[][] cdef, int plane, int r, int c, int priStr, int secStr,
         int damping, int dir)
@@ -2690,12 +2690,11 @@ internal sealed class Av1FrameReconstructor
         var y = (r * 4) >> subY;
         var w = 8 >> subX;
         var h = 8 >> subY;
-        // The tile bounds are handed on in plane samples.
-        var (rowStart, rowEnd, colStart, colEnd) = TileBoundsFor(r, c);
+        // The taps reach across tile edges; only the frame's 4x4 grid bounds them (spec
+        // is_inside_filter_region), handed on in plane samples.
         AlnoTo.Imaging.Av1Cdef.FiltereBlock(samples.Samples, cdef[plane], samples.Width,
             samples.Height, x, y, w, h, priStr, secStr, damping, dir, _bitDepth,
-            (colStart * 4) >> subX, (rowStart * 4) >> subY,
-            (colEnd * 4) >> subX, (rowEnd * 4) >> subY);
+            0, 0, (_miCols * 4) >> subX, (_miRows * 4) >> subY);
     }
 
     /// <summary>Die Kachelgrenzen (in 4x4-Feldern) um ein Feld.</summary>
