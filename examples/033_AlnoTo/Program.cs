@@ -4,7 +4,7 @@ using AlnoTo.Imaging;
 //   detect FILE                  format and size
 //   decode FILE OUT.png          decode any readable format, write it as PNG
 //   decode-as FORMAT FILE OUT.png  decode with the named decoder (bmp|ico|psd|pnm|tga|icns|gif|dng|j2k), no detection
-//   encode FORMAT FILE OUT       decode FILE, encode as jpeg|jpeg-progressive|png|apng|gif|bmp|tga|pnm|psd|ico|jbig2|ccitt|j2k|j2k-lossy
+//   encode FORMAT FILE OUT       decode FILE, encode as jpeg|jpeg-progressive|png|apng|gif|bmp|tga|pnm|psd|ico|jbig2|ccitt|j2k|j2k-lossy|webp|webp-lossless|webp-animation
 //   lossless FILE                decode a lossless JPEG (SOF3), print size and sample range
 //   jbig2 FILE OUT.png           decode a JBIG2 stream
 //   meta FILE                    read EXIF, IPTC and XMP of a JPEG, PNG or TIFF
@@ -72,6 +72,9 @@ switch (args[0])
             "j2k" => Jpeg2000Encoder.Encode(image, new Jpeg2000EncodeOptions(DecompositionLevels: 3, UseMct: true)),
             "j2k-lossy" => Jpeg2000Encoder.Encode(image, new Jpeg2000EncodeOptions(DecompositionLevels: 3, UseMct: true, Lossy: true, Quality: 90)),
             "ccitt" => CcittFaxEncoder.EncodeGroup4(image.Width, image.Height, Ink(image)),
+            "webp" => WebPEncoder.EncodeLossy(image, 75),
+            "webp-lossless" => WebPEncoder.EncodeLossless(image),
+            "webp-animation" => WebPEncoder.EncodeAnimation([new AnimationFrame(image, 100), new AnimationFrame(Invert(image), 100)]),
             _ => throw new ArgumentException("unknown format " + args[1]),
         };
         File.WriteAllBytes(args[3], output);

@@ -496,6 +496,50 @@ internal sealed class Vp8Encoder
         return sum;
     }
 
+    /// <summary>
+    /// Picks the 16×16 luma mode with the least prediction error, then transforms the residual:
+    /// the sixteen block DCs go through the Walsh-Hadamard transform into the Y2 block (slot 24),
+    /// the blocks keep their AC coefficients, and the reconstruction lands in the working buffer.
+    /// Returns the coded mode and its SAD.
+    /// </summary>
+    private (int Mode, int Cost) EncodeLuma16(int srcYOff, int mbX, int mbY)
+    {
+        byte[] yuv = _yuv;
+        int bestMode = 0;
+        int bestSad = int.MaxValue;
+        for (int mode = 0; mode < 4; mode++)
+        {
+            Vp8Prediction.Luma16(CheckMode(mbX, mbY, mode), yuv, YOff);
+            int sad = Sad(_srcY, srcYOff, _strideY, yuv, YOff, Bps, 16);
+            if (sad < bestSad)
+            {
+                bestSad = sad;
+                bestMode = mode;
+            }
+        }
+
+        Vp8Prediction.Luma16(CheckMode(mbX, mbY, bestMode), yuv, YOff);
+
+        for (int i = 0; i < 16; i++)
+        {
+            int srcOff = srcYOff + ((i & 3) * 4) + ((i >> 2) * 4 * _strideY);
+            Vp8Fdct.Forward(_srcY, srcOff, _strideY, yuv, YOff + KScan[i], Bps, _coeffs, i * 16);
+            _dc[i] = _coeffs[i * 16];
+            _nzCount[i] = Vp8Fdct.Quantize(_coeffs, i * 16, _levels.AsSpan(i * 16, 16), _y1Dc, _y1Ac, 1);
+        }
+
+        Vp8Fdct.ForwardWht(_dc, _dc);
+        _nzCount[24] = Vp8Fdct.Quantize(_dc, 0, _levels.AsSpan(24 * 16, 16), _y2Dc, _y2Ac, 0);
+        InverseWht(_dc, _coeffs);
+
+        for (int i = 0; i < 16; i++)
+        {
+            TransformBlock(_coeffs, i * 16, yuv, YOff + KScan[i]);
+        }
+
+        return (bestMode, bestSad);
+    }
+
     /// <summary>Transforms and quantizes chroma and picks its 8×8 intra mode.</summary>
     private int EncodeChroma(int mbX, int mbY)
     {
