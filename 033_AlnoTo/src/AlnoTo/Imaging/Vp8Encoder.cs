@@ -926,7 +926,7 @@ internal sealed class Vp8Encoder
 
     // --- inverse transforms used during encoding ---
 
-    private static void InverseWht(short[] input, short[] output)
+    internal static void InverseWht(short[] input, short[] output)
     {
         // Each result lands in the DC slot of one luma block (16 apart, 64 per block row). Adding
         // 3 before >> 3 rounds the result.
@@ -959,7 +959,7 @@ internal sealed class Vp8Encoder
         }
     }
 
-    private static void TransformBlock(short[] coeffs, int baseIdx, byte[] dst, int dstOff)
+    internal static void TransformBlock(short[] coeffs, int baseIdx, byte[] dst, int dstOff)
     {
         // All-zero blocks leave the prediction unchanged.
         for (int n = 0; n < 16; n++)

@@ -3,10 +3,10 @@ using System.Buffers.Binary;
 namespace AlnoTo.Imaging;
 
 /// <summary>
-/// WebP decoder for the lossless bitstream (VP8L): the RIFF container (simple or extended with a
-/// VP8L chunk), the transforms (predictor, colour, subtract green, colour indexing), the colour
-/// cache, meta prefix codes and LZ77 backward references. Lossy (VP8) images are refused with
-/// <see cref="NotSupportedException"/>.
+/// WebP decoder: the RIFF container (simple or extended), the lossless bitstream (VP8L: the
+/// transforms predictor, colour, subtract green and colour indexing, the colour cache, meta
+/// prefix codes and LZ77 backward references), lossy key frames (VP8, through
+/// <see cref="Vp8Decoder"/>) with their ALPH chunk, and the first frame of an animation.
 /// </summary>
 public static class WebPDecoder
 {
@@ -43,24 +43,143 @@ public static class WebPDecoder
         ReadOnlySpan<byte> span = data.Span;
         if (span.Length < 12 || !span[..4].SequenceEqual("RIFF"u8) || !span.Slice(8, 4).SequenceEqual("WEBP"u8))
             throw new InvalidDataException("WebP: RIFF/WEBP header missing.");
-        int position = 12;
+        return DecodeChunks(span, 12, 0, 0);
+    }
+
+    /// <summary>
+    /// Walks the chunks of <paramref name="span"/> from <paramref name="position"/> and decodes the
+    /// first image: VP8L, VP8 (with a preceding ALPH chunk) or the first ANMF frame on the canvas
+    /// that VP8X sets.
+    /// </summary>
+    private static RgbaImage DecodeChunks(ReadOnlySpan<byte> span, int position, int canvasWidth, int canvasHeight)
+    {
+        ReadOnlySpan<byte> alpha = default;
+        bool hasAlpha = false;
         while (position + 8 <= span.Length)
         {
             ReadOnlySpan<byte> fourCc = span.Slice(position, 4);
             long size = BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(position + 4, 4));
             if (size > span.Length - position - 8)
                 throw new InvalidDataException("WebP: chunk runs past the end of the file.");
+            ReadOnlySpan<byte> payload = span.Slice(position + 8, (int)size);
             if (fourCc.SequenceEqual("VP8L"u8))
-                return DecodeLossless(span.Slice(position + 8, (int)size));
+                return DecodeLossless(payload);
             if (fourCc.SequenceEqual("VP8 "u8))
-                throw new NotSupportedException("WebP: lossy (VP8) images are not decoded, only lossless (VP8L).");
-            if (fourCc.SequenceEqual("ANMF"u8))
-                throw new NotSupportedException("WebP: animated images are not decoded.");
+            {
+                RgbaImage image = Vp8Decoder.Decode(payload);
+                if (hasAlpha)
+                    ApplyAlpha(image, alpha);
+                return image;
+            }
+
+            if (fourCc.SequenceEqual("ALPH"u8))
+            {
+                alpha = payload;
+                hasAlpha = true;
+            }
+            else if (fourCc.SequenceEqual("VP8X"u8) && size >= 10)
+            {
+                canvasWidth = Read24(payload, 4) + 1;
+                canvasHeight = Read24(payload, 7) + 1;
+            }
+            else if (fourCc.SequenceEqual("ANMF"u8))
+            {
+                return DecodeFrame(payload, canvasWidth, canvasHeight);
+            }
+
             // Chunks are padded to an even size.
             position += 8 + (int)size + (int)(size & 1);
         }
 
         throw new InvalidDataException("WebP: no image chunk found.");
+    }
+
+    private static int Read24(ReadOnlySpan<byte> s, int at) => s[at] | (s[at + 1] << 8) | (s[at + 2] << 16);
+
+    /// <summary>
+    /// Places one ANMF frame on a transparent canvas. It is the first frame, so blending with the
+    /// empty canvas leaves the frame's own pixels.
+    /// </summary>
+    private static RgbaImage DecodeFrame(ReadOnlySpan<byte> anmf, int canvasWidth, int canvasHeight)
+    {
+        if (canvasWidth == 0 || anmf.Length < 16)
+            throw new InvalidDataException("WebP: animation frame without VP8X canvas or frame header.");
+        if ((long)canvasWidth * canvasHeight > RgbaImage.MaxPixels)
+            throw new InvalidDataException($"WebP: {canvasWidth}x{canvasHeight} is above the pixel limit.");
+        int x = Read24(anmf, 0) * 2;
+        int y = Read24(anmf, 3) * 2;
+        int width = Read24(anmf, 6) + 1;
+        int height = Read24(anmf, 9) + 1;
+        RgbaImage frame = DecodeChunks(anmf, 16, canvasWidth, canvasHeight);
+        if (frame.Width != width || frame.Height != height || x + width > canvasWidth || y + height > canvasHeight)
+            throw new InvalidDataException("WebP: animation frame does not fit its header or the canvas.");
+
+        var canvas = new byte[canvasWidth * canvasHeight * 4];
+        ReadOnlySpan<byte> pixels = frame.Pixels;
+        for (int row = 0; row < height; row++)
+            pixels.Slice(row * width * 4, width * 4).CopyTo(canvas.AsSpan((((y + row) * canvasWidth) + x) * 4));
+        return new RgbaImage(canvasWidth, canvasHeight, canvas);
+    }
+
+    /// <summary>
+    /// Puts the ALPH chunk into the alpha bytes of <paramref name="image"/>: raw or a header-less
+    /// VP8L stream (alpha in green), then the horizontal, vertical or gradient filter undone.
+    /// </summary>
+    private static void ApplyAlpha(RgbaImage image, ReadOnlySpan<byte> chunk)
+    {
+        if (chunk.Length < 1)
+            throw new InvalidDataException("WebP: empty ALPH chunk.");
+        int width = image.Width, height = image.Height;
+        int method = chunk[0] & 3;
+        int filter = (chunk[0] >> 2) & 3;
+        var alpha = new byte[width * height];
+        if (method == 0)
+        {
+            if (chunk.Length - 1 < alpha.Length)
+                throw new InvalidDataException("WebP: ALPH chunk too short.");
+            chunk.Slice(1, alpha.Length).CopyTo(alpha);
+        }
+        else if (method == 1)
+        {
+            uint[] argb = DecodeArgb(new BitReader(chunk.ToArray(), 1), width, height);
+            for (int i = 0; i < alpha.Length; i++)
+                alpha[i] = (byte)(argb[i] >> 8);
+        }
+        else
+        {
+            throw new InvalidDataException("WebP: unknown alpha compression.");
+        }
+
+        // Each value was stored as the difference to its predictor: left (1), above (2) or
+        // left + above - above-left (3). The first row predicts from the left, the first column
+        // from above, and the top-left pixel from 0.
+        if (filter != 0)
+        {
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    int i = (y * width) + x;
+                    int predictor;
+                    if (y == 0)
+                        predictor = x == 0 ? 0 : alpha[i - 1];
+                    else if (x == 0)
+                        predictor = alpha[i - width];
+                    else
+                        predictor = filter switch
+                        {
+                            1 => alpha[i - 1],
+                            2 => alpha[i - width],
+                            _ => Math.Clamp(alpha[i - 1] + alpha[i - width] - alpha[i - width - 1], 0, 255),
+                        };
+                    alpha[i] = (byte)(alpha[i] + predictor);
+                }
+            }
+        }
+
+        byte[] rgba = image.ToRgbaBytes();
+        for (int i = 0; i < alpha.Length; i++)
+            rgba[(i * 4) + 3] = alpha[i];
     }
 
     private static RgbaImage DecodeLossless(ReadOnlySpan<byte> chunk)
@@ -76,6 +195,23 @@ public static class WebPDecoder
         if ((long)width * height > RgbaImage.MaxPixels)
             throw new InvalidDataException($"WebP: {width}x{height} is above the pixel limit.");
 
+        uint[] pixels = DecodeArgb(reader, width, height);
+        var rgba = new byte[width * height * 4];
+        for (int i = 0; i < width * height; i++)
+        {
+            uint argb = pixels[i];
+            rgba[i * 4] = (byte)(argb >> 16);
+            rgba[i * 4 + 1] = (byte)(argb >> 8);
+            rgba[i * 4 + 2] = (byte)argb;
+            rgba[i * 4 + 3] = (byte)(argb >> 24);
+        }
+
+        return new RgbaImage(width, height, rgba);
+    }
+
+    /// <summary>The transforms and the main image of a VP8L stream after its header, as ARGB.</summary>
+    private static uint[] DecodeArgb(BitReader reader, int width, int height)
+    {
         var transforms = new List<Transform>();
         int codedWidth = width;
         while (reader.Read(1) == 1)
@@ -91,18 +227,7 @@ public static class WebPDecoder
         uint[] pixels = DecodeImageStream(reader, codedWidth, height, true);
         for (int i = transforms.Count - 1; i >= 0; i--)
             pixels = transforms[i].Inverse(pixels, height);
-
-        var rgba = new byte[width * height * 4];
-        for (int i = 0; i < width * height; i++)
-        {
-            uint argb = pixels[i];
-            rgba[i * 4] = (byte)(argb >> 16);
-            rgba[i * 4 + 1] = (byte)(argb >> 8);
-            rgba[i * 4 + 2] = (byte)argb;
-            rgba[i * 4 + 3] = (byte)(argb >> 24);
-        }
-
-        return new RgbaImage(width, height, rgba);
+        return pixels;
     }
 
     private static Transform ReadTransform(BitReader reader, int width, int height)
