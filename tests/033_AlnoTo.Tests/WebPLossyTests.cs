@@ -26,23 +26,34 @@ public sealed class WebPLossyTests : IDisposable
         RgbaImage erwartet = Dwebp(webp);
         RgbaImage dekodiert = Rasterbild.Dekodiere(Rasterformat.WebP, webp);
 
-        Assert.True(Psnr(erwartet, dekodiert) >= 50, $"PSNR {Psnr(erwartet, dekodiert):F1} dB");
+        // A VP8 decoder is exact; the 9-3-3-1 chroma upsampling gives dwebp's RGB exactly too.
+        Assert.True(Gleich(erwartet, dekodiert), $"PSNR {Psnr(erwartet, dekodiert):F1} dB");
         Assert.Equal((45, 37), Rasterbild.Masse(webp));
     }
 
     [Theory]
-    [InlineData("-q 60 -alpha_filter best")] // alpha as a VP8L stream, with a prediction filter
-    [InlineData("-q 60 -alpha_method 0")] // raw alpha
-    public void LossyWithAlpha_KeepsAlphaLikeDwebp(string options)
+    [InlineData("-q 60 -alpha_filter best", 0, 1)] // alpha as a VP8L stream, horizontal filter
+    [InlineData("-q 60 -alpha_filter best", 1, 2)] // vertical filter
+    [InlineData("-q 60 -alpha_q 50 -alpha_filter best", 2, 3)] // gradient filter
+    [InlineData("-q 60 -alpha_method 0", 2, 0)] // raw alpha
+    public void LossyWithAlpha_KeepsAlphaLikeDwebp(string options, int muster, int filter)
     {
         RgbaImage bild = Bild(40, 24, alpha: true);
-        byte[] webp = Cwebp(bild, options);
+        byte[] p = bild.Pixels.ToArray();
+        for (int y = 0; y < 24; y++)
+            for (int x = 0; x < 40; x++)
+                if (muster < 2)
+                    p[(y * 40 + x) * 4 + 3] = (byte)(muster == 0 ? x * 255 / 39 : y * 255 / 23);
+        byte[] webp = Cwebp(new RgbaImage(40, 24, p), options);
+        // The ALPH chunk's header byte names the filter that cwebp chose (bits 2-3).
+        int alph = Encoding.ASCII.GetString(webp).IndexOf("ALPH", StringComparison.Ordinal);
+        Assert.Equal(filter, (webp[alph + 8] >> 2) & 3);
 
         RgbaImage erwartet = Dwebp(webp);
         RgbaImage dekodiert = WebPDecoder.Decode(webp);
 
         Assert.Equal(Alpha(erwartet), Alpha(dekodiert));
-        Assert.True(Psnr(erwartet, dekodiert) >= 50, $"PSNR {Psnr(erwartet, dekodiert):F1} dB");
+        Assert.True(Gleich(erwartet, dekodiert), $"PSNR {Psnr(erwartet, dekodiert):F1} dB");
     }
 
     [Fact]
@@ -59,21 +70,31 @@ public sealed class WebPLossyTests : IDisposable
         RgbaImage dekodiert = WebPDecoder.Decode(File.ReadAllBytes(anim));
 
         Assert.Equal((34, 20), (dekodiert.Width, dekodiert.Height));
-        Assert.Equal(Alpha(erwartet), Alpha(dekodiert));
-        Assert.True(Psnr(erwartet, dekodiert) >= 50, $"PSNR {Psnr(erwartet, dekodiert):F1} dB");
+        Assert.True(Gleich(erwartet, dekodiert), $"PSNR {Psnr(erwartet, dekodiert):F1} dB");
     }
 
     [Fact]
     public void EncodeLossy_IsReadByDwebp()
     {
+        // Grey noise on the left, where the 16×16 modes win (their Y2 block carries the DCs),
+        // smooth colour on the right, where the 4×4 modes win.
         RgbaImage bild = Bild(45, 37, alpha: false, rauschen: false, felder: false);
+        byte[] p = bild.Pixels.ToArray();
+        uint zufall = 12345;
+        for (int i = 0; i < 45 * 37; i++)
+        {
+            zufall = zufall * 1103515245 + 12345;
+            if (i % 45 < 24)
+                p[i * 4] = p[i * 4 + 1] = p[i * 4 + 2] = (byte)(zufall >> 24);
+        }
+        bild = new RgbaImage(45, 37, p);
         byte[] webp = WebPEncoder.EncodeLossy(bild, 75);
 
         RgbaImage referenz = Dwebp(webp);
 
         // dwebp and the part's own decoder read the same picture, and it is about as close to the
-        // source as cwebp's at the same quality (4:2:0 chroma at the disc's edge bounds both).
-        Assert.True(Psnr(referenz, WebPDecoder.Decode(webp)) >= 50);
+        // source as cwebp's at the same quality.
+        Assert.True(Gleich(referenz, WebPDecoder.Decode(webp)));
         double cwebp = Psnr(bild, Dwebp(Cwebp(bild, "-q 75")));
         Assert.True(Psnr(bild, referenz) >= cwebp - 2, $"PSNR {Psnr(bild, referenz):F1} dB, cwebp {cwebp:F1} dB");
     }
@@ -200,6 +221,8 @@ public sealed class WebPLossyTests : IDisposable
         Assert.True(prozess.ExitCode == 0, $"{programm} failed: {fehler.Result}");
         return ausgabe + fehler.Result;
     }
+
+    private static bool Gleich(RgbaImage a, RgbaImage b) => a.Pixels.SequenceEqual(b.Pixels);
 
     private static byte[] Alpha(RgbaImage bild) => Enumerable.Range(0, bild.Width * bild.Height).Select(i => bild.Pixels[i * 4 + 3]).ToArray();
 
