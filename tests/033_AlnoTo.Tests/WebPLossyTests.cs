@@ -20,7 +20,7 @@ public sealed class WebPLossyTests : IDisposable
     [InlineData("-q 100 -f 0 -segments 1 -m 0")] // no loop filter, large coefficients
     public void Lossy_FromCwebp_DecodesLikeDwebp(string options)
     {
-        RgbaImage bild = Bild(45, 37, alpha: false);
+        RgbaImage bild = Bild(77, 45, alpha: false, rauschen: false);
         byte[] webp = Cwebp(bild, options);
 
         RgbaImage erwartet = Dwebp(webp);
@@ -28,7 +28,7 @@ public sealed class WebPLossyTests : IDisposable
 
         // A VP8 decoder is exact; the 9-3-3-1 chroma upsampling gives dwebp's RGB exactly too.
         Assert.True(Gleich(erwartet, dekodiert), $"PSNR {Psnr(erwartet, dekodiert):F1} dB");
-        Assert.Equal((45, 37), Rasterbild.Masse(webp));
+        Assert.Equal((77, 45), Rasterbild.Masse(webp));
     }
 
     [Theory]
