@@ -158,14 +158,6 @@ internal sealed class Vp8Decoder
         return decoder.ToRgba();
     }
 
-    /// <summary>Width and height from the frame header.</summary>
-    public static (int Width, int Height) ReadSize(ReadOnlySpan<byte> data)
-    {
-        if (data.Length < 10 || data[3] != 0x9d || data[4] != 0x01 || data[5] != 0x2a)
-            throw new InvalidDataException("VP8: start code missing.");
-        return ((data[6] | (data[7] << 8)) & 0x3fff, (data[8] | (data[9] << 8)) & 0x3fff);
-    }
-
     // --- frame header (RFC 6386 §9, §19.2) ---
 
     private void ReadHeader()
