@@ -1,5 +1,5 @@
-// Steht für den Protokollteil des TDS-Treibers Wellavik.Data.Tds (Sitzung und Spaltenbeschreibung),
-// soweit SqlClient ihn zeigt: den LOGINACK-Programmnamen und den TDS-Benutzertyp zeigt er nicht.
+// Steht für den Protokollteil des TDS-Treibers Wellavik.Data.Tds (Sitzung und Spaltenbeschreibung); den
+// LOGINACK-Programmnamen und den TDS-Benutzertyp, die SqlClient nicht zeigt, liest Mitschnitt vom Draht.
 namespace Wellavik.Data.Tds.Protokoll;
 
 /// <summary>Eine angemeldete Sitzung.</summary>

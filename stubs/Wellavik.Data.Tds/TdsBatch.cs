@@ -85,7 +85,8 @@ public class TdsBatch : DbBatch
         var batch = Baue();
         try
         {
-            return new TdsDataReader(await batch.ExecuteReaderAsync(behavior, cancellationToken).ConfigureAwait(false));
+            var start = Connection?.Mitschnitt?.Anzahl ?? 0;
+            return new TdsDataReader(await batch.ExecuteReaderAsync(behavior, cancellationToken).ConfigureAwait(false), Connection?.Mitschnitt, start);
         }
         catch (SqlException fehler)
         {

@@ -95,7 +95,8 @@ public class TdsCommand : DbCommand
         Uebertrage();
         try
         {
-            return new TdsDataReader(await _innen.ExecuteReaderAsync(behavior, cancellationToken).ConfigureAwait(false));
+            var start = Connection?.Mitschnitt?.Anzahl ?? 0;
+            return new TdsDataReader(await _innen.ExecuteReaderAsync(behavior, cancellationToken).ConfigureAwait(false), Connection?.Mitschnitt, start);
         }
         catch (SqlException fehler)
         {

@@ -12,6 +12,8 @@ public class TdsConnection : DbConnection
 {
     private readonly SqlConnection _innen = new();
     private TdsSitzung? _sitzung;
+    private Mitschnitt? _mitschnitt;
+    private string _text = string.Empty;
 
     public TdsConnection()
     {
@@ -22,18 +24,26 @@ public class TdsConnection : DbConnection
     /// <summary>Die Verbindung von SqlClient, auf der alles läuft.</summary>
     internal SqlConnection Innen => _innen;
 
+    /// <summary>Was der Vermittler von den Antworten des Servers mitliest.</summary>
+    internal Mitschnitt? Mitschnitt => _mitschnitt;
+
     /// <summary>Die Sitzung der offenen Verbindung; eine neue je Öffnen.</summary>
     protected internal TdsSitzung Sitzung => _sitzung ?? throw new InvalidOperationException("Die Verbindung ist nicht geöffnet.");
 
     [System.Diagnostics.CodeAnalysis.AllowNull]
     public override string ConnectionString
     {
-        get => _innen.ConnectionString;
-        set => _innen.ConnectionString = value ?? string.Empty;
+        // SqlClient bekommt beim Öffnen den Text zum Vermittler; hier steht der des Aufrufers.
+        get => _text;
+        set
+        {
+            _text = value ?? string.Empty;
+            _innen.ConnectionString = _text;
+        }
     }
 
     public override string Database => _innen.Database;
-    public override string DataSource => _innen.DataSource;
+    public override string DataSource => new SqlConnectionStringBuilder(_text).DataSource;
     public override string ServerVersion => _innen.ServerVersion;
     public override ConnectionState State => _innen.State;
 
@@ -43,22 +53,31 @@ public class TdsConnection : DbConnection
 
     public override async Task OpenAsync(CancellationToken cancellationToken)
     {
+        _mitschnitt?.Dispose();
+        _mitschnitt = new Mitschnitt(_text);
         try
         {
+            _innen.ConnectionString = _mitschnitt.Innen;
             await _innen.OpenAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (SqlException fehler)
         {
-            throw new TdsException(fehler);
+            var grund = _mitschnitt.Fehler;
+            _mitschnitt.Dispose();
+            _mitschnitt = null;
+            _innen.ConnectionString = _text;
+            throw grund is null ? new TdsException(fehler) : new TdsException(grund, fehler);
         }
-        // SqlClient nennt den Programmnamen aus LOGINACK nicht.
-        _sitzung = new TdsSitzung(string.Empty);
+        // SqlClient nennt den Programmnamen aus LOGINACK nicht; der Vermittler hat ihn mitgelesen.
+        _sitzung = new TdsSitzung(_mitschnitt.ServerProgramm ?? string.Empty);
     }
 
     public override void Close()
     {
         _sitzung = null;
         _innen.Close();
+        _mitschnitt?.Dispose();
+        _mitschnitt = null;
     }
 
     public override DataTable GetSchema() => _innen.GetSchema();
@@ -90,6 +109,7 @@ public class TdsConnection : DbConnection
         {
             _sitzung = null;
             _innen.Dispose();
+            _mitschnitt?.Dispose();
         }
         base.Dispose(disposing);
     }
@@ -98,6 +118,7 @@ public class TdsConnection : DbConnection
     {
         _sitzung = null;
         await _innen.DisposeAsync().ConfigureAwait(false);
+        _mitschnitt?.Dispose();
         await base.DisposeAsync().ConfigureAwait(false);
     }
 }

@@ -15,8 +15,17 @@ namespace Wellavik.Data.Tds;
 public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
 {
     private readonly SqlDataReader _innen;
+    private readonly Mitschnitt? _mitschnitt;
+    private readonly int _start;
+    private int _menge;
 
-    internal TdsDataReader(SqlDataReader innen) => _innen = innen;
+    /// <param name="start">die Nummer der ersten Spaltenbeschreibung dieses Befehls im Mitschnitt.</param>
+    internal TdsDataReader(SqlDataReader innen, Mitschnitt? mitschnitt = null, int start = 0)
+    {
+        _innen = innen;
+        _mitschnitt = mitschnitt;
+        _start = start;
+    }
 
     public override int Depth => _innen.Depth;
     public override int FieldCount => _innen.FieldCount;
@@ -68,31 +77,38 @@ public sealed class TdsDataReader : DbDataReader, IDbColumnSchemaGenerator
 
     public override bool NextResult()
     {
-        try { return _innen.NextResult(); }
+        try { return Weiter(_innen.NextResult()); }
         catch (SqlException fehler) { throw new TdsException(fehler); }
     }
 
     public override async Task<bool> NextResultAsync(CancellationToken cancellationToken)
     {
-        try { return await _innen.NextResultAsync(cancellationToken).ConfigureAwait(false); }
+        try { return Weiter(await _innen.NextResultAsync(cancellationToken).ConfigureAwait(false)); }
         catch (SqlException fehler) { throw new TdsException(fehler); }
+    }
+
+    private bool Weiter(bool weiter)
+    {
+        if (weiter) _menge++;
+        return weiter;
     }
 
     public override void Close() => _innen.Close();
 
     public override Task CloseAsync() => _innen.CloseAsync();
 
-    /// <summary>Der Wert der Spalte als rohe Bytes: Binäres wie geliefert, alles andere als UTF-8 seines Textes.</summary>
-    public byte[] Roh(int ordinal) => _innen.GetValue(ordinal) switch
+    /// <summary>Der Wert der Spalte als rohe Bytes: ein UDT und Binäres wie geliefert, alles andere als UTF-8 seines Textes.</summary>
+    public byte[] Roh(int ordinal) => Spalte(ordinal)?.Art == TdsArt.Udt ? _innen.GetSqlBytes(ordinal).Value : _innen.GetValue(ordinal) switch
     {
         byte[] bytes => bytes,
         var wert => Encoding.UTF8.GetBytes(Convert.ToString(wert, CultureInfo.InvariantCulture) ?? string.Empty),
     };
 
-    /// <summary>Die Beschreibung der Spalte, soweit SqlClient sie nennt (ohne TDS-Benutzertyp).</summary>
+    /// <summary>Die Beschreibung der Spalte: wie der Vermittler sie mitlas, sonst soweit SqlClient sie nennt (ohne TDS-Benutzertyp).</summary>
     public TdsSpalte? Spalte(int ordinal)
     {
         if ((uint)ordinal >= (uint)_innen.FieldCount) return null;
+        if (_mitschnitt?.Menge(_start + _menge) is { } menge && menge.Length == _innen.FieldCount) return menge[ordinal];
         var spalte = _innen.GetColumnSchema()[ordinal];
         var art = spalte.UdtAssemblyQualifiedName is not null ? TdsArt.Udt
             : _innen.GetDataTypeName(ordinal).ToLowerInvariant() switch
