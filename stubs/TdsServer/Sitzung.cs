@@ -173,12 +173,13 @@ internal sealed partial class Sitzung(Stream netz, Einstellungen einstellungen)
     [GeneratedRegex(@"^\s*insert\s+bulk\s+(?<ziel>\S+)", RegexOptions.IgnoreCase)]
     private static partial Regex Massenkopf();
 
-    [GeneratedRegex(@"SET\s+FMTONLY\s+ON\s+select\s+(?<spalten>.*?)\s+from\s+(?<ziel>\S+)\s+SET\s+FMTONLY\s+OFF", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
+    [GeneratedRegex(@"^\s*SELECT\s+@@TRANCOUNT\b.*\bsp_tablecollations_100\s+N'(?<ziel>[^']+)'", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex Massenfrage();
 
     /// <summary>Ein SQL-Stapel.</summary>
     private void Stapel(string sql, Antwort aus)
     {
+        if (Environment.GetEnvironmentVariable("TDS_SPUR") is not null) Console.Error.WriteLine("Stapel: " + sql);
         // Sitzungsoptionen (SET TEXTSIZE, SET ANSI_NULLS ...) kennt SQLite nicht; sie gelten als gesetzt.
         while (Sitzungsoption().Match(sql) is { Success: true } option) sql = sql[option.Length..];
         if (NurLesen().IsMatch(sql))
@@ -341,7 +342,7 @@ internal sealed partial class Sitzung(Stream netz, Einstellungen einstellungen)
         aus.Fertig(0, 0, 0);
     }
 
-    /// <summary>Was der Massenkopierer vor dem Laden fragt: @@TRANCOUNT, die Spalten der Zieltabelle ohne Zeilen und ihre Sortierfolgen.</summary>
+    /// <summary>Was der Massenkopierer vor dem Laden fragt: @@TRANCOUNT, die Spalten der Zieltabelle ohne Zeilen, ihre Sortierfolgen und ihre Decknamen.</summary>
     private void Massenbeschreibung(string tabelle, Antwort aus)
     {
         aus.Spaltenbeschreibung([(string.Empty, new Spaltentyp(Spaltentyp.IntN, 4))]);
@@ -357,11 +358,18 @@ internal sealed partial class Sitzung(Stream netz, Einstellungen einstellungen)
         aus.Spaltenbeschreibung(spalten);
         aus.Fertig(Antwort.Mehr, 0xC1, 0);
         var kollation = new Spaltentyp(Spaltentyp.VarBinary, 5);
-        aus.Spaltenbeschreibung([("colid", new Spaltentyp(Spaltentyp.IntN, 4)), ("name", new Spaltentyp(Spaltentyp.NVarChar, 256)), ("tds_collation_28", kollation), ("tds_collation_29", kollation)]);
+        var text = new Spaltentyp(Spaltentyp.NVarChar, 256);
+        aus.Spaltenbeschreibung([("colid", new Spaltentyp(Spaltentyp.IntN, 4)), ("name", text), ("tds_collation_100", kollation), ("collation_name", text)]);
         for (var i = 0; i < spalten.Count; i++)
-            aus.Zeile([new Spaltentyp(Spaltentyp.IntN, 4), new Spaltentyp(Spaltentyp.NVarChar, 256), kollation, kollation],
-                [i + 1, spalten[i].Name, spalten[i].Typ.Tds == Spaltentyp.NVarChar ? new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 } : null, null]);
-        aus.Fertig(Antwort.Zaehlung, 0xC1, spalten.Count);
+        {
+            var zeichen = spalten[i].Typ.Tds == Spaltentyp.NVarChar;
+            aus.Zeile([new Spaltentyp(Spaltentyp.IntN, 4), text, kollation, text],
+                [i + 1, spalten[i].Name, zeichen ? new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 } : null, zeichen ? "SQL_Latin1_General_CP1_CI_AS" : null]);
+        }
+        aus.Fertig(Antwort.Mehr | Antwort.Zaehlung, 0xC1, spalten.Count);
+        // Die Spalten mit anderem Namen (Graph-Tabellen): hier keine.
+        aus.Spaltenbeschreibung([("Canonical_Column_Name", new Spaltentyp(Spaltentyp.NVarChar, 256)), ("Aliased_Column_Name", new Spaltentyp(Spaltentyp.NVarChar, 256))]);
+        aus.Fertig(Antwort.Zaehlung, 0xC1, 0);
     }
 
     /// <summary>Die Massenlast: Spaltenbeschreibung und Zeilen des Treibers gehen als INSERT in die Zieltabelle.</summary>
