@@ -17,15 +17,36 @@ internal sealed class Mitschnitt : IDisposable
     private readonly TcpListener _lauscher = new(IPAddress.Loopback, 0);
     private readonly List<TdsSpalte[]> _mengen = [];
     private readonly SqlConnectionStringBuilder _ziel;
-    private TcpClient? _server;
+    private readonly TcpClient _server;
     private TcpClient? _client;
 
-    /// <summary>Startet den Vermittler zum Server des Verbindungstexts.</summary>
-    public Mitschnitt(string verbindungstext)
+    private Mitschnitt(SqlConnectionStringBuilder ziel, TcpClient server)
     {
-        _ziel = new SqlConnectionStringBuilder(verbindungstext);
+        _ziel = ziel;
+        _server = server;
         _lauscher.Start();
         _ = Task.Run(LaufeAsync);
+    }
+
+    /// <summary>Startet den Vermittler zum Server des Verbindungstexts; null, wenn der Server nicht zu erreichen
+    /// ist (dann meldet SqlClient selbst, warum).</summary>
+    public static async Task<Mitschnitt?> StarteAsync(string verbindungstext, CancellationToken abbruch)
+    {
+        var ziel = new SqlConnectionStringBuilder(verbindungstext);
+        var (rechner, port) = Datenort(ziel.DataSource);
+        var server = new TcpClient();
+        try
+        {
+            using var frist = CancellationTokenSource.CreateLinkedTokenSource(abbruch);
+            frist.CancelAfter(TimeSpan.FromSeconds(Math.Max(ziel.ConnectTimeout, 1)));
+            await server.ConnectAsync(rechner, port, frist.Token).ConfigureAwait(false);
+            return new Mitschnitt(ziel, server);
+        }
+        catch (Exception fehler) when (fehler is SocketException or OperationCanceledException or FormatException)
+        {
+            server.Dispose();
+            return null;
+        }
     }
 
     /// <summary>Der Verbindungstext, mit dem SqlClient den Vermittler erreicht.</summary>
@@ -63,9 +84,7 @@ internal sealed class Mitschnitt : IDisposable
             _client = await _lauscher.AcceptTcpClientAsync().ConfigureAwait(false);
             _lauscher.Stop();
             var client = _client.GetStream();
-            var (rechner, port) = Datenort(_ziel.DataSource);
-            _server = new TcpClient();
-            await _server.ConnectAsync(rechner, port).ConfigureAwait(false);
+            var rechner = Datenort(_ziel.DataSource).Rechner;
             Stream server = _server.GetStream();
 
             // PRELOGIN: der Server bekommt die Verschlüsselung, die der Verbindungstext verlangt;
@@ -110,7 +129,7 @@ internal sealed class Mitschnitt : IDisposable
         finally
         {
             _client?.Dispose();
-            _server?.Dispose();
+            _server.Dispose();
         }
     }
 
@@ -154,7 +173,7 @@ internal sealed class Mitschnitt : IDisposable
     {
         _lauscher.Stop();
         _client?.Dispose();
-        _server?.Dispose();
+        _server.Dispose();
     }
 
     /// <summary>Liest die Token der Antworten mit: LOGINACK und COLMETADATA; die Zeilen nur, um über sie hinwegzukommen.</summary>

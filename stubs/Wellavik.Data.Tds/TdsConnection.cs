@@ -54,22 +54,22 @@ public class TdsConnection : DbConnection
     public override async Task OpenAsync(CancellationToken cancellationToken)
     {
         _mitschnitt?.Dispose();
-        _mitschnitt = new Mitschnitt(_text);
+        _mitschnitt = await Mitschnitt.StarteAsync(_text, cancellationToken).ConfigureAwait(false);
         try
         {
-            _innen.ConnectionString = _mitschnitt.Innen;
+            _innen.ConnectionString = _mitschnitt?.Innen ?? _text;
             await _innen.OpenAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (SqlException fehler)
         {
-            var grund = _mitschnitt.Fehler;
-            _mitschnitt.Dispose();
+            var grund = _mitschnitt?.Fehler;
+            _mitschnitt?.Dispose();
             _mitschnitt = null;
             _innen.ConnectionString = _text;
-            throw grund is null ? new TdsException(fehler) : new TdsException(grund, fehler);
+            throw new TdsException(fehler, grund);
         }
         // SqlClient nennt den Programmnamen aus LOGINACK nicht; der Vermittler hat ihn mitgelesen.
-        _sitzung = new TdsSitzung(_mitschnitt.ServerProgramm ?? string.Empty);
+        _sitzung = new TdsSitzung(_mitschnitt?.ServerProgramm ?? string.Empty);
     }
 
     public override void Close()

@@ -28,7 +28,7 @@ public class TdsException : DbException
         _sqlState = fehler.SqlState;
     }
 
-    internal TdsException(SqlException fehler) : base(fehler.Message, fehler)
+    internal TdsException(SqlException fehler, string? grund = null) : base(grund is null ? fehler.Message : $"{fehler.Message} ({grund})", fehler)
     {
         Number = fehler.Number;
         _sqlState = fehler.SqlState;
