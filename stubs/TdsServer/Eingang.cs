@@ -11,6 +11,7 @@ internal sealed class Eingang(byte[] daten)
 {
     public int Stelle;
     public bool Ende => Stelle >= daten.Length;
+    public byte Naechstes => daten[Stelle];
 
     public byte B() => daten[Stelle++];
     public ushort U16() { var w = BinaryPrimitives.ReadUInt16LittleEndian(daten.AsSpan(Stelle)); Stelle += 2; return w; }

@@ -53,7 +53,7 @@ while (true)
             }
             catch (Exception fehler)
             {
-                Console.Error.WriteLine("Verbindung beendet: " + (Environment.GetEnvironmentVariable("TDS_SPUR") is null ? fehler.Message : fehler.ToString()));
+                Console.Error.WriteLine("Verbindung beendet: " + fehler.Message);
             }
         }
     });

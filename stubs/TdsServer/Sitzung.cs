@@ -43,12 +43,9 @@ internal sealed partial class Sitzung(Stream netz, Einstellungen einstellungen)
             tls = new SslStream(huelle);
             await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = einstellungen.Zertifikat, EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12 });
             huelle.Verpackt = false;
-            if (Environment.GetEnvironmentVariable("TDS_SPUR") is not null) Console.Error.WriteLine("TLS " + tls.SslProtocol);
             _pakete.Strom = tls;
         }
-        var erste = await _pakete.LiesAsync();
-        if (Environment.GetEnvironmentVariable("TDS_SPUR") is not null) Console.Error.WriteLine("Anmeldung " + erste?.Art);
-        if (erste is not { Art: Paketstrom.Anmeldung } anmeldung) return;
+        if (await _pakete.LiesAsync() is not { Art: Paketstrom.Anmeldung } anmeldung) return;
         // Nur die Anmeldung verschlüsselt: danach geht es ohne TLS weiter.
         if (antwort == 0) _pakete.Strom = netz;
         if (!await AnmeldenAsync(anmeldung.Inhalt)) return;
@@ -179,7 +176,6 @@ internal sealed partial class Sitzung(Stream netz, Einstellungen einstellungen)
     /// <summary>Ein SQL-Stapel.</summary>
     private void Stapel(string sql, Antwort aus)
     {
-        if (Environment.GetEnvironmentVariable("TDS_SPUR") is not null) Console.Error.WriteLine("Stapel: " + sql);
         // Sitzungsoptionen (SET TEXTSIZE, SET ANSI_NULLS ...) kennt SQLite nicht; sie gelten als gesetzt.
         while (Sitzungsoption().Match(sql) is { Success: true } option) sql = sql[option.Length..];
         if (NurLesen().IsMatch(sql))
@@ -224,8 +220,9 @@ internal sealed partial class Sitzung(Stream netz, Einstellungen einstellungen)
     }
 
     /// <summary>Führt SQL aus und schreibt seine Ergebnismengen; ein Fehler von SQLite wird ein TDS-Fehler.</summary>
-    private void Ergebnisse(string sql, IReadOnlyList<SqliteParameter> parameter, Antwort aus, bool prozedur)
+    private void Ergebnisse(string sql, IReadOnlyList<SqliteParameter> parameter, Antwort aus, bool prozedur, bool mehr = false)
     {
+        var folgt = mehr ? Antwort.Mehr : (ushort)0;
         var endtoken = prozedur ? (byte)0xFE : (byte)0xFD;
         try
         {
@@ -252,14 +249,14 @@ internal sealed partial class Sitzung(Stream netz, Einstellungen einstellungen)
             } while (leser.NextResult());
             var betroffen = leser.RecordsAffected;
             if (prozedur) { aus.Rueckgabe(0); }
-            aus.Fertig(betroffen >= 0 ? Antwort.Zaehlung : (ushort)0, betroffen >= 0 ? (ushort)0xC3 : (ushort)0, Math.Max(betroffen, 0), endtoken);
+            aus.Fertig((ushort)(folgt | (betroffen >= 0 ? Antwort.Zaehlung : 0)), betroffen >= 0 ? (ushort)0xC3 : (ushort)0, Math.Max(betroffen, 0), endtoken);
         }
         catch (SqliteException fehler)
         {
             var (nummer, zeile) = Fehlernummer(fehler, sql);
             aus.Meldung(true, nummer, 1, 16, Text(fehler), einstellungen.Programm, zeile);
             if (prozedur) aus.Rueckgabe(-6);
-            aus.Fertig(Antwort.Fehlerstand, 0, 0, endtoken);
+            aus.Fertig((ushort)(Antwort.Fehlerstand | folgt), 0, 0, endtoken);
         }
     }
 
@@ -290,28 +287,35 @@ internal sealed partial class Sitzung(Stream netz, Einstellungen einstellungen)
         return (nummer, zeile);
     }
 
-    /// <summary>Ein RPC-Aufruf: sp_executesql mit seinen Parametern.</summary>
+    /// <summary>RPC-Aufrufe (sp_executesql mit seinen Parametern); mehrere in einer Nachricht trennt 0xFF.</summary>
     private void Aufruf(Eingang ein, Antwort aus)
     {
-        var laenge = ein.U16();
-        var name = laenge == 0xFFFF ? (ein.U16() == 10 ? "sp_executesql" : "?") : ein.Utf16(laenge);
-        ein.U16();
-        var werte = new List<(string Name, object? Wert)>();
-        while (!ein.Ende)
+        while (true)
         {
-            var pname = ein.BText();
-            ein.B();
-            var typ = ein.Typinfo();
-            werte.Add((pname, ein.Wert(typ)));
+            var laenge = ein.U16();
+            var name = laenge == 0xFFFF ? (ein.U16() == 10 ? "sp_executesql" : "?") : ein.Utf16(laenge);
+            ein.U16();
+            var werte = new List<(string Name, object? Wert)>();
+            while (!ein.Ende && ein.Naechstes is not (0xFF or 0x80))
+            {
+                var pname = ein.BText();
+                ein.B();
+                var typ = ein.Typinfo();
+                werte.Add((pname, ein.Wert(typ)));
+            }
+            var weiter = !ein.Ende && ein.B() is 0xFF or 0x80;
+            if (!name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || werte.Count == 0 || werte[0].Wert is not string sql)
+            {
+                aus.Meldung(true, 2812, 62, 16, $"Could not find stored procedure '{name}'.", einstellungen.Programm, 1);
+                aus.Fertig((ushort)(Antwort.Fehlerstand | (weiter ? Antwort.Mehr : 0)), 0, 0, 0xFE);
+            }
+            else
+            {
+                var parameter = werte.Skip(2).Select(w => new SqliteParameter(w.Name, w.Wert ?? DBNull.Value)).ToList();
+                Ergebnisse(sql, parameter, aus, true, weiter);
+            }
+            if (!weiter) return;
         }
-        if (!name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || werte.Count == 0 || werte[0].Wert is not string sql)
-        {
-            aus.Meldung(true, 2812, 62, 16, $"Could not find stored procedure '{name}'.", einstellungen.Programm, 1);
-            aus.Fertig(Antwort.Fehlerstand, 0, 0, 0xFE);
-            return;
-        }
-        var parameter = werte.Skip(2).Select(w => new SqliteParameter(w.Name, w.Wert ?? DBNull.Value)).ToList();
-        Ergebnisse(sql, parameter, aus, true);
     }
 
     /// <summary>Ein Transaktionsauftrag (TM_BEGIN_XACT 5, TM_COMMIT_XACT 7, TM_ROLLBACK_XACT 8).</summary>
