@@ -36,11 +36,11 @@ internal sealed partial class Sitzung(Stream netz, Einstellungen einstellungen)
         var antwort = verschluesselung switch { 2 => (byte)2, 0 => (byte)0, _ => (byte)1 };
         await _pakete.SchreibeAsync(Paketstrom.Antwort, Vorspannantwort(antwort));
         SslStream? tls = null;
-        Vorspannstrom? huelle = null;
         if (antwort != 2)
         {
-            huelle = new Vorspannstrom(netz);
+            var huelle = new Vorspannstrom(netz);
             tls = new SslStream(huelle);
+            // TLS 1.2 wie bei TDS 7.x üblich; mit 1.3 geraten manche Treiber nach dem Handschlag aus dem Tritt.
             await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = einstellungen.Zertifikat, EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12 });
             huelle.Verpackt = false;
             _pakete.Strom = tls;
@@ -326,7 +326,7 @@ internal sealed partial class Sitzung(Stream netz, Einstellungen einstellungen)
         BinaryPrimitives.WriteUInt64LittleEndian(kennung, _transaktionen);
         switch (art)
         {
-            case 5:
+            case 5 when _transaktion is null:
                 _transaktion = _sqlite!.BeginTransaction();
                 BinaryPrimitives.WriteUInt64LittleEndian(kennung, ++_transaktionen);
                 aus.UmgebungBytes(8, kennung, []);
