@@ -810,7 +810,7 @@ public static class KdocToVsdx
         }
 
         // The second size is 0.4 of the first. For example, 10 gives 10 and 4.
-        return VsdxLineEnds.Nummer(new LineEnd(LineEndKind.Arrow, groesse, groesse * 0.4));
+        return VsdxLineEnds.Nummer(new LineEnd(LineEndKind.FilledArrow, groesse, groesse * 0.4));
     }
 
     /// <summary>
