@@ -8,12 +8,23 @@ public static class DynamicText
 }
 
 /// <summary>
-/// Die mitgelieferte Notenschrift. Ihr Schriftprogramm liegt nicht im Quellstand; ohne sie setzt der
-/// Notensatz nur die Vektoranteile (<see cref="Font"/> ist null).
+/// Die mitgelieferte Notenschrift: Bravura (SMuFL, SIL Open Font License 1.1, Lizenz in Fonts/OFL.txt),
+/// eingebettet in die Baugruppe und beim ersten Gebrauch geladen.
 /// </summary>
 public static class BundledMusicFont
 {
-    public static SmuflMusicFont? Font => null;
+    private static readonly Lazy<SmuflMusicFont> Geladen = new(Laden);
+
+    public static SmuflMusicFont? Font => Geladen.Value;
+
+    private static SmuflMusicFont Laden()
+    {
+        using Stream quelle = typeof(BundledMusicFont).Assembly.GetManifestResourceStream("Wellavik.PDFTools.Music.Bravura.ttf")
+            ?? throw new InvalidOperationException("Die eingebettete Notenschrift fehlt.");
+        using MemoryStream daten = new();
+        quelle.CopyTo(daten);
+        return SmuflMusicFont.Load(daten.ToArray());
+    }
 }
 
 /// <summary>Die Lage der Vorzeichen einer Tonart auf dem Notensystem.</summary>
