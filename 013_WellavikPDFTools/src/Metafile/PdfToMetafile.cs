@@ -15,6 +15,8 @@ public sealed record PdfToMetafileOptions(int PageIndex = 0, int CurveSteps = 16
 /// </summary>
 public static class PdfToMetafile
 {
+    private static readonly Encoding WinAnsi = CodePagesEncodingProvider.Instance.GetEncoding(1252)!;
+
     public static MetafileDrawing Convert(ReadOnlyMemory<byte> pdf, PdfToMetafileOptions? options = null)
     {
         options ??= new PdfToMetafileOptions();
@@ -62,7 +64,7 @@ public static class PdfToMetafile
                     break;
                 case TextDisplayOp text when options.IncludeText && text.State.TextRenderMode != 3:
                     // Simple fonts: one byte per character in WinAnsi order; the metafile has no font programs.
-                    string zeichen = Encoding.Latin1.GetString(text.Codes);
+                    string zeichen = new(WinAnsi.GetString(text.Codes).Where(c => c >= ' ').ToArray());
                     if (zeichen.Trim().Length == 0) break;
                     TextMatrix m = text.RenderMatrix;
                     double groesse = Math.Sqrt(Math.Abs(m.A * m.D - m.B * m.C)); // the render matrix holds the font size

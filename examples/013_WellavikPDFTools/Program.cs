@@ -1,0 +1,310 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using AlnoTo.Ipp;
+using AlnoTo.Layout;
+using AlnoTo.Layout.Kdoc;
+using AlnoTo.Layout.Pdf;
+using Wellavik.PDFTools.Accessibility;
+using Wellavik.PDFTools.Annotations;
+using Wellavik.PDFTools.Archives;
+using Wellavik.PDFTools.Assembly;
+using Wellavik.PDFTools.Authoring;
+using Wellavik.PDFTools.DocumentImport;
+using Wellavik.PDFTools.Docx;
+using Wellavik.PDFTools.Editing;
+using Wellavik.PDFTools.Epub;
+using Wellavik.PDFTools.Extraction;
+using Wellavik.PDFTools.Fb2;
+using Wellavik.PDFTools.Fo;
+using Wellavik.PDFTools.Forms;
+using Wellavik.PDFTools.Fundgrube;
+using Wellavik.PDFTools.Generation;
+using Wellavik.PDFTools.Html;
+using Wellavik.PDFTools.Idml;
+using Wellavik.PDFTools.Latex;
+using Wellavik.PDFTools.Markdown;
+using Wellavik.PDFTools.Mdns;
+using Wellavik.PDFTools.Metafile;
+using Wellavik.PDFTools.MidiNotation;
+using Wellavik.PDFTools.Music;
+using Wellavik.PDFTools.MusicOcr;
+using Wellavik.PDFTools.MusicXml;
+using Wellavik.PDFTools.Odf;
+using Wellavik.PDFTools.PdfA;
+using Wellavik.PDFTools.PdfImport;
+using Wellavik.PDFTools.Pptx;
+using Wellavik.PDFTools.Printing;
+using Wellavik.PDFTools.Rtf;
+using Wellavik.PDFTools.Signing;
+using Wellavik.PDFTools.Visio;
+
+// dotnet run --project examples/013_WellavikPDFTools -- JOB INPUT... (each job writes OUT or prints its result)
+if (args.Length < 1)
+{
+    Console.Error.WriteLine("JOB: archives list|extract|create ... | visio VSDX|MODEL.json OUT | music MUSICXML OUT.pdf | musicxml MUSICXML OUTDIR"
+        + " | midi MID OUT.pdf | omr IMAGE|PDF | forms PDF NAME=VALUE... OUT | fdf PDF OUT.fdf | edit PDF FIND REPLACE OUT"
+        + " | annotate PDF OUT | sign PDF OUT | verify PDF | pdfa PDF ICC OUT | pdfua PDF | tag PDF OUT | split PDF PAGE OUT1 OUT2"
+        + " | merge OUT PDF... | import PDF OUTDIR | convert FILE OUT.pdf | html HTML OUT.pdf | writers TEXTFILE OUTBASE | idml IDML|PDF OUT"
+        + " | latex TEX OUT.pdf | fo FO OUT.pdf | generate JSON OUT.pdf | office FILE OUT | postscript PS OUT.pdf | metafile EMF|WMF|PDF OUT"
+        + " | svg SVG|PDF OUT | ipp-serve PORT | mdns NAME | fundgrube");
+    return 2;
+}
+byte[] In(int i) => File.ReadAllBytes(args[i]);
+void Out(int i, byte[] bytes) { File.WriteAllBytes(args[i], bytes); Console.WriteLine($"wrote {args[i]}: {bytes.Length} bytes"); }
+string Ext(string name) => Path.GetExtension(name).ToLowerInvariant();
+
+switch (args[0])
+{
+    case "archives" when args[1] == "list":
+        foreach (ArchiveEntry e in ArchiveReader.List(In(2), args[2], args.Length > 3 ? args[3] : null))
+            Console.WriteLine($"{e.Size,10} {e.Modified:yyyy-MM-dd HH:mm} {e.Name}{(e.IsDirectory ? "/" : "")}");
+        break;
+    case "archives" when args[1] == "extract":
+        foreach (var (e, inhalt) in ArchiveReader.ExtractAll(In(2), args[2], args.Length > 4 ? args[4] : null))
+        {
+            if (e.IsDirectory) continue;
+            string ziel = Path.GetFullPath(Path.Combine(args[3], e.Name));
+            if (!ziel.StartsWith(Path.GetFullPath(args[3]), StringComparison.Ordinal)) continue;
+            Directory.CreateDirectory(Path.GetDirectoryName(ziel)!);
+            File.WriteAllBytes(ziel, inhalt);
+            Console.WriteLine($"{inhalt.Length,10} {e.Name}");
+        }
+        break;
+    case "archives" when args[1] == "create":
+        // archives create FORMAT FOLDER OUT (FORMAT: Zip, Tar, TarGZip, SevenZip, Cpio, Iso ...)
+        File.WriteAllBytes(args[4], ArchiveWriter.CreateFromFolder(args[3], Enum.Parse<ArchiveFormat>(args[2], true)));
+        Console.WriteLine($"wrote {args[4]}");
+        break;
+    case "visio" when Ext(args[1]) == ".json":
+        var modell = VisioModelDiagramJson.Parse(File.ReadAllText(args[1]));
+        foreach (var befund in VisioModelDiagram.Pruefe(modell).Findings) Console.WriteLine("check: " + befund);
+        Out(2, VisioModelDiagram.ToVsdx(modell));
+        break;
+    case "visio":
+        var visio = VsdxToPdf.Convert(In(1));
+        Out(2, visio.Pdf);
+        foreach (var f in visio.Report.Findings) Console.WriteLine($"  {f.Severity} {f.Code}: {f.Message}");
+        break;
+    case "music":
+        var partitur = MusicXmlReader.Read(In(1)).Score;
+        var musik = MusicPdf.Render(partitur);
+        Out(2, musik.Pdf);
+        Console.WriteLine($"music font: {(BundledMusicFont.Font is { } font ? font.KnownGlyphCount + " SMuFL glyphs" : "none")}, report: {musik.Report}");
+        break;
+    case "musicxml":
+    {
+        // MusicXML → .kdoc folder (through 010, with 013's music frame kind registered) and back to MusicXML.
+        var kdoc = MusicXmlToKdoc.Convert(In(1)).Kdoc;
+        KdocFolder.Save(kdoc, args[2]);
+        var geladen = KdocFolder.Load(args[2]);
+        var zurueck = KdocToMusicXml.Convert(geladen.Layout);
+        Console.WriteLine($"saved {args[2]}; music frames after reload: {geladen.Layout.Pages.SelectMany(p => p.Objects).OfType<Wellavik.PDFTools.Layout.MusicFrame>().Count()}");
+        if (zurueck is not null) File.WriteAllBytes(Path.Combine(args[2], "zurueck.musicxml"), zurueck.MusicXml);
+        break;
+    }
+    case "midi":
+        Out(2, MidiToPdf.Convert(In(1)).Pdf);
+        break;
+    case "omr":
+        var erkannt = Ext(args[1]) == ".pdf" ? MusicOcr.RecognizeFromPdf(In(1)) : MusicOcr.Recognize(In(1));
+        Console.WriteLine($"staves {erkannt.StaffCount}, parts {erkannt.Score.Parts.Count}");
+        foreach (var n in erkannt.Report.Notes) Console.WriteLine($"  {n.Code}: {n.Message}");
+        break;
+    case "forms":
+    {
+        var werte = args[2..^1].Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a[1]);
+        var gefuellt = PdfFormFiller.Fill(In(1), werte);
+        Console.WriteLine($"{gefuellt.Status}: filled {string.Join(",", gefuellt.Filled)}; missed {string.Join(",", gefuellt.Missed)}");
+        if (gefuellt.Bytes is { } b) Out(args.Length - 1, b);
+        Console.WriteLine(FormDataExport.ToJson(gefuellt.Bytes ?? In(1)));
+        break;
+    }
+    case "fdf":
+    {
+        FormDataSet daten = new();
+        foreach (var feld in System.Text.Json.JsonDocument.Parse(FormDataExport.ToJson(In(1))).RootElement.EnumerateArray())
+            daten.Set(feld.GetProperty("name").GetString()!, feld.GetProperty("value").ToString());
+        Out(2, FdfWriter.Write(daten));
+        foreach (var (name, wert) in FdfReader.Read(In(2)).Fields) Console.WriteLine($"  {name} = {wert}");
+        break;
+    }
+    case "edit":
+        var bearbeitet = PdfTextEditor.EditText(In(1), args[2], args[3]);
+        Console.WriteLine($"replacements {bearbeitet.Replacements}; {string.Join("; ", bearbeitet.Notes)}");
+        Out(4, bearbeitet.Pdf);
+        break;
+    case "annotate":
+        Out(2, PdfShapeAnnotator.AddRectangle(In(1), 0, 72, 72, 288, 144, new ShapeOptions(Color: [1, 0, 0], Contents: "Beispiel")));
+        break;
+    case "sign":
+    {
+        // A self-signed RSA certificate made here; a real signer passes its own.
+        using RSA schluessel = RSA.Create(2048);
+        CertificateRequest anfrage = new("CN=Wellavik Beispiel", schluessel, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using X509Certificate2 zertifikat = anfrage.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        Out(2, PdfSigner.Sign(In(1), new SignatureOptions { Certificate = zertifikat }));
+        break;
+    }
+    case "verify":
+        var stempel = TimestampVerifier.Verify(In(1));
+        Console.WriteLine($"document timestamps: {stempel.Count}");
+        foreach (var s in stempel) Console.WriteLine($"  {s.FieldName}: {s.TsaSubject} valid={s.SignatureValid} imprint={s.ImprintMatches}");
+        break;
+    case "pdfa":
+    {
+        var absicht = new OutputIntent("sRGB IEC61966-2.1") { IccProfile = In(2), IccComponents = 3, RegistryName = OutputIntent.IccRegistryName };
+        var pdfa = PdfAConverter.Convert(In(1), absicht);
+        Console.WriteLine($"success {pdfa.Success} {pdfa.Error}; fixups: {string.Join("; ", pdfa.Fixups)}");
+        if (pdfa.Pdf is { } p)
+        {
+            Out(3, p);
+            var pruefung = PdfACompliance.Check(p);
+            Console.WriteLine($"check: part {pruefung.DetectedPart}{pruefung.DetectedConformance}, compliant {pruefung.IsCompliant}");
+            foreach (var i in pruefung.Issues) Console.WriteLine($"  {i.Severity} {i.Message}");
+        }
+        break;
+    }
+    case "pdfua":
+        var ua = PdfUaCompliance.Check(In(1));
+        Console.WriteLine($"pages {ua.PageCount}, part {ua.DetectedPart ?? "-"}, issues {ua.Issues.Count}");
+        foreach (var i in ua.Issues) Console.WriteLine($"  {i.Severity} {i.Message}");
+        break;
+    case "tag":
+        var getaggt = AutoTagger.Tag(In(1));
+        Console.WriteLine($"tagged {getaggt.Tagged}: {getaggt.HeadingCount} headings, {getaggt.ParagraphCount} paragraphs, {getaggt.FigureCount} figures");
+        Out(2, getaggt.Pdf);
+        break;
+    case "split":
+        var (erster, zweiter) = PdfSplitter.SplitAt(In(1), int.Parse(args[2]));
+        Out(3, erster);
+        Out(4, zweiter);
+        break;
+    case "merge":
+        Out(1, PdfMerger.Merge(args[2..].Select(a => (ReadOnlyMemory<byte>)File.ReadAllBytes(a)).ToList(), new MergeOptions()));
+        break;
+    case "import":
+        var layout = PdfToLayoutDocument.Convert(In(1));
+        KdocFolder.Save(new KdocDocument(layout), args[2]);
+        Console.WriteLine($"{layout.Pages.Count} pages, {layout.Pages.Sum(p => p.Objects.Count)} objects -> {args[2]}");
+        break;
+    case "convert":
+        var pdf = DocumentConverter.ToPdf(In(1), args[1]);
+        if (pdf is null) { Console.Error.WriteLine("not converted"); return 1; }
+        Out(2, pdf);
+        break;
+    case "html":
+        var html = HtmlConverter.Convert(File.ReadAllText(args[1]), null, Path.GetDirectoryName(Path.GetFullPath(args[1])));
+        Out(2, html.Pdf);
+        Console.WriteLine(html.Report);
+        break;
+    case "writers":
+    {
+        FlowDocument fluss = FlowKdocImport.ReadText(In(1));
+        File.WriteAllBytes(args[2] + ".html", HtmlWriter.Write(fluss).Bytes);
+        File.WriteAllBytes(args[2] + ".md", MarkdownWriter.Write(fluss).Bytes);
+        File.WriteAllBytes(args[2] + ".epub", EpubWriter.Write(fluss));
+        File.WriteAllBytes(args[2] + ".fb2", Fb2Writer.Write(fluss));
+        File.WriteAllBytes(args[2] + ".rtf", RtfWriter.Write(fluss));
+        Console.WriteLine($"wrote {args[2]}.html/.md/.epub/.fb2/.rtf");
+        break;
+    }
+    case "idml" when Ext(args[1]) == ".idml":
+        Out(2, IdmlToPdf.Convert(In(1)).Pdf);
+        break;
+    case "idml":
+        Out(2, KdocToIdml.Write(PdfToLayoutDocument.Convert(In(1))).Idml);
+        break;
+    case "latex":
+        var latex = LatexConverter.Convert(File.ReadAllText(args[1]));
+        Out(2, latex.Pdf);
+        break;
+    case "fo":
+        var fo = FoToPdf.Convert(File.ReadAllText(args[1]));
+        foreach (var m in fo.Report.Messages) Console.WriteLine("  " + m);
+        Out(2, fo.Pdf);
+        break;
+    case "generate":
+        var erzeugt = DocumentGenerator.GenerateFromJson(File.ReadAllText(args[1]));
+        foreach (var w in erzeugt.Warnings) Console.WriteLine("  " + w);
+        if (erzeugt.Pdf is null) { Console.Error.WriteLine(erzeugt.Error); return 1; }
+        Out(2, erzeugt.Pdf);
+        break;
+    case "office" when Ext(args[1]) == ".docx":
+        Out(2, DocxToPdf.Convert(In(1)).Pdf);
+        break;
+    case "office" when Ext(args[1]) == ".pptx":
+        Out(2, PptxToPdf.Convert(In(1)));
+        break;
+    case "office" when Ext(args[2]) == ".docx":
+        var docx = PdfToDocx.Convert(In(1));
+        foreach (var n in docx.Skipped) Console.WriteLine("  " + n);
+        Out(2, docx.Docx);
+        break;
+    case "office":
+        Out(2, PdfToOdf.Convert(In(1)).Odf);
+        break;
+    case "postscript":
+        Out(2, PostScriptToPdf.Convert(File.ReadAllText(args[1])));
+        break;
+    case "metafile" when Ext(args[1]) == ".pdf":
+        var zeichnung = PdfToMetafile.Convert(In(1));
+        foreach (var n in zeichnung.Notes) Console.WriteLine("  " + n);
+        Out(2, MetafileWriter.WriteEmf(zeichnung));
+        break;
+    case "metafile":
+        Out(2, MetafileToPdf.Convert(In(1)));
+        break;
+    case "svg" when Ext(args[1]) == ".pdf":
+        Out(2, LayoutSvgWriter.Write(PdfToLayoutDocument.Convert(In(1)), 0, out var svgNotes));
+        foreach (var n in svgNotes) Console.WriteLine("  " + n);
+        break;
+    case "svg":
+        Out(2, DocumentConverter.ToPdf(In(1), args[1]) ?? throw new InvalidDataException("SVG not readable"));
+        break;
+    case "ipp-serve":
+        await IppServe(int.Parse(args[1]));
+        break;
+    case "mdns":
+    {
+        // One mDNS question for NAME (PTR), written and read back.
+        DnsMessage frage = new(new DnsMessageHeader(0, false, 0, false, false, false, false, 0),
+            [new DnsQuestion(DnsName.Parse(args[1]), DnsRecordType.PTR, DnsRecordClass.Internet, false)], [], [], []);
+        byte[] draht = DnsMessageWriter.Write(frage);
+        Console.WriteLine(Convert.ToHexString(draht));
+        foreach (var q in DnsMessageReader.Read(draht).Questions) Console.WriteLine($"  {q.Name} {q.Type} {q.Class}");
+        break;
+    }
+    case "fundgrube":
+        foreach (var fund in FundgrubeAblage.AusUmgebung().Auflisten()) Console.WriteLine($"{fund.Kennung} {fund.Bytes} {fund.Geaendert:u} {fund.Akte}");
+        break;
+    default:
+        Console.Error.WriteLine("unknown job " + args[0]);
+        return 2;
+}
+return 0;
+
+// The host's part for IPP: an HTTP listener on loopback that hands each request to IppPrintService.Handle.
+static async Task IppServe(int port)
+{
+    IppPrintService dienst = new(new IppPrinterAttributes("wellavik"));
+    using HttpListener listener = new();
+    // Loopback only; IPP clients name the host "localhost" or "127.0.0.1".
+    listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+    listener.Prefixes.Add($"http://localhost:{port}/");
+    listener.Start();
+    Console.WriteLine($"IPP on http://127.0.0.1:{port}/ (Ctrl+C ends)");
+    while (true)
+    {
+        HttpListenerContext kontext = await listener.GetContextAsync();
+        using MemoryStream anfrage = new();
+        await kontext.Request.InputStream.CopyToAsync(anfrage);
+        IppMessage antwort = dienst.Handle(IppReader.Read(anfrage.ToArray()), kontext.Request.RemoteEndPoint?.Address.ToString());
+        byte[] bytes = IppWriter.Write(antwort);
+        kontext.Response.ContentType = "application/ipp";
+        kontext.Response.ContentLength64 = bytes.Length;
+        await kontext.Response.OutputStream.WriteAsync(bytes);
+        kontext.Response.Close();
+    }
+}
