@@ -46,7 +46,7 @@ if (args.Length < 1)
     Console.Error.WriteLine("JOB: archives list|extract|create ... | visio VSDX|MODEL.json OUT | music MUSICXML OUT.pdf | musicxml MUSICXML OUTDIR"
         + " | midi MID OUT.pdf | omr IMAGE|PDF | forms PDF NAME=VALUE... OUT | fdf PDF OUT.fdf | edit PDF FIND REPLACE OUT"
         + " | annotate PDF OUT | sign PDF OUT | verify PDF | pdfa PDF ICC OUT | pdfua PDF | tag PDF OUT | split PDF PAGE OUT1 OUT2"
-        + " | merge OUT PDF... | import PDF OUTDIR | convert FILE OUT.pdf | html HTML OUT.pdf | writers TEXTFILE OUTBASE | idml IDML|PDF OUT"
+        + " | merge OUT PDF... | import PDF OUTDIR | convert FILE OUT.pdf | html HTML OUT.pdf | writers FILE OUTBASE | idml IDML|PDF OUT"
         + " | latex TEX OUT.pdf | fo FO OUT.pdf | generate JSON OUT.pdf | office FILE OUT | postscript PS OUT.pdf | metafile EMF|WMF|PDF OUT"
         + " | svg SVG|PDF OUT | ipp-serve PORT | mdns NAME | fundgrube");
     return 2;
@@ -201,13 +201,11 @@ switch (args[0])
         break;
     case "writers":
     {
-        FlowDocument fluss = FlowKdocImport.ReadText(In(1));
-        File.WriteAllBytes(args[2] + ".html", HtmlWriter.Write(fluss).Bytes);
-        File.WriteAllBytes(args[2] + ".md", MarkdownWriter.Write(fluss).Bytes);
-        File.WriteAllBytes(args[2] + ".epub", EpubWriter.Write(fluss));
-        File.WriteAllBytes(args[2] + ".fb2", Fb2Writer.Write(fluss));
-        File.WriteAllBytes(args[2] + ".rtf", RtfWriter.Write(fluss));
-        Console.WriteLine($"wrote {args[2]}.html/.md/.epub/.fb2/.rtf");
+        // Any supported file as the one layout document model, written through the export hub into each format.
+        LayoutDocument dokument = DocumentConverter.ToLayoutDocument(In(1), args[1]) ?? throw new InvalidDataException("not readable");
+        foreach (string endung in new[] { ".pdf", ".html", ".md", ".epub", ".fb2", ".rtf", ".svg", ".idml", ".vsdx" })
+            File.WriteAllBytes(args[2] + endung, DocumentExporter.Export(dokument, endung));
+        Console.WriteLine($"wrote {args[2]}.pdf/.html/.md/.epub/.fb2/.rtf/.svg/.idml/.vsdx");
         break;
     }
     case "idml" when Ext(args[1]) == ".idml":
