@@ -26,7 +26,7 @@ public static class PdfMerger
         PdfReference outlinesRoot = target.Reserve();
         PdfReference structRoot = target.Reserve();
         List<PdfReference> kids = [];
-        List<PdfReference> outlineItems = [];
+        List<(PdfReference Ref, PdfDictionary Dict)> outlineItems = [];
         PdfArray structKids = [];
         PdfArray parentTree = [];
         PdfDictionary roleMap = new();
@@ -44,12 +44,10 @@ public static class PdfMerger
             if (tree is not null && source.Catalog["StructTreeRoot"] is PdfReference alteWurzel) memo[alteWurzel.Id.Number] = structRoot;
             long versatz = naechsterSchluessel;
 
+            int ersteSeite = kids.Count;
             foreach (PdfObjectId pageId in PageEditing.EnumeratePages(source.Resolver, source.Catalog))
-            {
-                PdfReference seite = PdfObjectGraphCopier.CopyPage(source, pageId, target, pagesRoot, memo);
-                kids.Add(seite);
-                if (tree is not null && versatz > 0) Verschieben(target, seite, versatz);
-            }
+                kids.Add(PdfObjectGraphCopier.CopyPage(source, pageId, target, pagesRoot, memo));
+            if (tree is not null && versatz > 0) Verschieben(target, kids.Skip(ersteSeite), versatz);
 
             if (tree is not null)
             {
@@ -84,11 +82,11 @@ public static class PdfMerger
             target.Set(outlinesRoot, new PdfDictionary
             {
                 ["Type"] = new PdfName("Outlines"),
-                ["First"] = outlineItems[0],
-                ["Last"] = outlineItems[^1],
+                ["First"] = outlineItems[0].Ref,
+                ["Last"] = outlineItems[^1].Ref,
                 ["Count"] = new PdfInteger(outlineItems.Count),
             });
-            Verketten(target, outlineItems);
+            Verketten(outlineItems);
             catalog["Outlines"] = outlinesRoot;
         }
         else target.Set(outlinesRoot, new PdfDictionary());
@@ -123,25 +121,28 @@ public static class PdfMerger
                 foreach (var eintrag in Zahlenbaum(source, kind, tiefe + 1)) yield return eintrag;
     }
 
-    /// <summary>Schiebt /StructParents der kopierten Seite und /StructParent ihrer Anmerkungen um den Versatz.</summary>
-    private static void Verschieben(PdfObjectStore target, PdfReference seite, long versatz)
+    /// <summary>Schiebt /StructParents der kopierten Seiten und /StructParent ihrer Anmerkungen um den Versatz.</summary>
+    private static void Verschieben(PdfObjectStore target, IEnumerable<PdfReference> seiten, long versatz)
     {
         Dictionary<int, PdfObject> objekte = target.Objects.ToDictionary(o => o.Id.Number, o => o.Value);
-        if (objekte.GetValueOrDefault(seite.Id.Number) is not PdfDictionary dict) return;
-        if (dict["StructParents"] is PdfInteger sp) dict["StructParents"] = new PdfInteger(sp.Value + versatz);
-        PdfObject? annots = dict["Annots"] is PdfReference r ? objekte.GetValueOrDefault(r.Id.Number) : dict["Annots"];
-        if (annots is not PdfArray liste) return;
-        foreach (PdfObject eintrag in liste)
-            if ((eintrag is PdfReference a ? objekte.GetValueOrDefault(a.Id.Number) : eintrag) is PdfDictionary annot
-                && annot["StructParent"] is PdfInteger p)
-                annot["StructParent"] = new PdfInteger(p.Value + versatz);
+        foreach (PdfReference seite in seiten)
+        {
+            if (objekte.GetValueOrDefault(seite.Id.Number) is not PdfDictionary dict) continue;
+            if (dict["StructParents"] is PdfInteger sp) dict["StructParents"] = new PdfInteger(sp.Value + versatz);
+            PdfObject? annots = dict["Annots"] is PdfReference r ? objekte.GetValueOrDefault(r.Id.Number) : dict["Annots"];
+            if (annots is not PdfArray liste) continue;
+            foreach (PdfObject eintrag in liste)
+                if ((eintrag is PdfReference a ? objekte.GetValueOrDefault(a.Id.Number) : eintrag) is PdfDictionary annot
+                    && annot["StructParent"] is PdfInteger p)
+                    annot["StructParent"] = new PdfInteger(p.Value + versatz);
+        }
     }
 
     /// <summary>Kopiert eine Geschwisterkette der Gliederung samt Kindern; Ziele und Aktionen laufen über die Memo-Map auf die kopierten Seiten.</summary>
-    private static List<PdfReference> Gliederung(PdfDocument source, PdfObject? erster, PdfObjectStore target,
+    private static List<(PdfReference Ref, PdfDictionary Dict)> Gliederung(PdfDocument source, PdfObject? erster, PdfObjectStore target,
         PdfReference eltern, Dictionary<int, PdfReference> memo)
     {
-        List<PdfReference> eintraege = [];
+        List<(PdfReference, PdfDictionary)> eintraege = [];
         HashSet<int> gesehen = [];
         PdfObject? aktuell = erster;
         while (aktuell is PdfReference verweis && gesehen.Add(verweis.Id.Number) && source.Resolver.Resolve(verweis) is PdfDictionary item)
@@ -150,28 +151,27 @@ public static class PdfMerger
             PdfDictionary kopie = new() { ["Parent"] = eltern };
             foreach (string schluessel in new[] { "Title", "Dest", "A", "C", "F", "Count" })
                 if (item[schluessel] is { } wert) kopie[schluessel] = ObjectGraphCopy.CopyValue(source, wert, target, memo, 0);
-            List<PdfReference> kinder = Gliederung(source, item["First"], target, neu, memo);
+            var kinder = Gliederung(source, item["First"], target, neu, memo);
             if (kinder.Count > 0)
             {
-                kopie["First"] = kinder[0];
-                kopie["Last"] = kinder[^1];
-                Verketten(target, kinder);
+                kopie["First"] = kinder[0].Ref;
+                kopie["Last"] = kinder[^1].Ref;
+                Verketten(kinder);
             }
             target.Set(neu, kopie);
-            eintraege.Add(neu);
+            eintraege.Add((neu, kopie));
             aktuell = item["Next"];
         }
         return eintraege;
     }
 
-    private static void Verketten(PdfObjectStore target, List<PdfReference> eintraege)
+    /// <summary>Verkettet Geschwister über /Prev und /Next; die Wörterbücher liegen schon im Speicher.</summary>
+    private static void Verketten(List<(PdfReference Ref, PdfDictionary Dict)> eintraege)
     {
-        Dictionary<int, PdfObject> objekte = target.Objects.ToDictionary(o => o.Id.Number, o => o.Value);
         for (int i = 0; i < eintraege.Count; i++)
         {
-            if (objekte.GetValueOrDefault(eintraege[i].Id.Number) is not PdfDictionary dict) continue;
-            if (i > 0) dict["Prev"] = eintraege[i - 1];
-            if (i + 1 < eintraege.Count) dict["Next"] = eintraege[i + 1];
+            if (i > 0) eintraege[i].Dict["Prev"] = eintraege[i - 1].Ref;
+            if (i + 1 < eintraege.Count) eintraege[i].Dict["Next"] = eintraege[i + 1].Ref;
         }
     }
 }

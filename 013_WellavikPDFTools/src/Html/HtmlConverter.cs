@@ -1,4 +1,5 @@
 using System.Text;
+using AlnoTo.Fonts;
 using AlnoTo.Html;
 using AlnoTo.Html.Css;
 using AlnoTo.Layout;
@@ -57,9 +58,19 @@ public static class HtmlConverter
         double referenceWidth = options.ReferenceWidth ?? document.ContentWidth;
         CssStylesheet sheet = CssParser.Parse(css, CssLimits.Default, "print", referenceWidth * 96 / 72);
         HtmlStyleResolver styles = new(sheet, style.BodySize, referenceWidth, findings, document.ContentHeight, options.AnimationTime);
-        IReadOnlySet<string> families = options.Fonts is { } fonts
-            ? new HashSet<string>(fonts.Keys, StringComparer.OrdinalIgnoreCase)
-            : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // Fonts given by name are handed to the document; their names count as available families.
+        HashSet<string> families = new(StringComparer.OrdinalIgnoreCase);
+        if (options.Fonts is { Count: > 0 } || options.FontProvider is not null)
+        {
+            FontLibrary library = new();
+            foreach (var (name, bytes) in options.Fonts ?? new Dictionary<string, ReadOnlyMemory<byte>>())
+            {
+                library.Add(name, bytes);
+                families.Add(name);
+            }
+            if (options.FontProvider is { } provider) library.UseProvider(provider);
+            document.UseFonts(library);
+        }
         HtmlFlowConverter converter = new(document, styles, resources, options, findings, families);
         converter.Convert(root, HtmlComputedStyle.Root(style.BodySize));
 

@@ -36,8 +36,8 @@ public static class TaggedPdfImport
         Lauf lauf = new(source, seiten, TaggedContentExtractor.ExtractPerPage(source), document);
         lauf.Kinder(wurzel, null, 0);
         if (lauf.Bloecke == 0) return false;
-        if (source.Resolver.Resolve(source.Catalog["Lang"]!) is PdfString lang && lang.ToString() is { Length: > 0 } sprache)
-            document.EnableTagging(sprache.Trim('(', ')'));
+        if (source.Resolver.Resolve(source.Catalog["Lang"]!) is PdfString lang && PdfText.DecodeString(lang.Bytes) is { Length: > 0 } sprache)
+            document.EnableTagging(sprache);
         return true;
     }
 
