@@ -256,4 +256,13 @@ public class PdfToolsTests
         Assert.Equal(2, gelesen.Score.Parts[0].Measures[0].Voices[0].Elements.Count);
         Assert.Equal(1, Pages(MusicPdf.Render(gelesen.Score, new MusicPdfOptions { SuppressMusicFont = true }).Pdf));
     }
+
+    [Fact]
+    public void ExportHubWritesTheLayoutModelInTheNamedFormat()
+    {
+        LayoutDocument layout = DocumentConverter.ToLayoutDocument(Pdf("Ausfuhr", "Der Inhalt"), "a.pdf")!;
+        DocumentExportOptions still = new() { MeldeWeggelassenes = false };
+        Assert.Contains("Der Inhalt", Encoding.UTF8.GetString(DocumentExporter.Export(layout, "ziel.md", still)));
+        Assert.Throws<NotSupportedException>(() => DocumentExporter.Export(layout, ".xyz", still));
+    }
 }
