@@ -137,7 +137,7 @@ public static partial class DocxReader
 
     private static void AddRun(List<StyledRun> runs, XmlElement run, bool linked, IReadOnlySet<string> knownFonts,
         bool deleted = false, IReadOnlyList<double> color = null, bool? underline = null, bool strike = false,
-        DocxStyles styles = null, string paragraphStyleId = null, string linkUrl = null)
+        StyleContext styles = null, string paragraphStyleId = null, string linkUrl = null)
     {
         string text = deleted ? ConcatDeletedText(run) : ConcatRunText(run);
         // Empty runs are dropped before any style work, so no StyledRun ever has empty text.
@@ -146,9 +146,9 @@ public static partial class DocxReader
         XmlElement rpr = Child(run, afr.akq.Sd());
         string use = ResolveFont(rpr, knownFonts);
         TextStyle style;
-        if (styles != null && styles.HasStyles)
+        if (styles != null && styles.HasDefinitions)
         {
-            style = ApplyRunOverrides(styles.Resolve(paragraphStyleId, Attr(Child(rpr, afr.akq.si()), afr.akq.Cb()), rpr), linked, color, underline, strike) with
+            style = CreateRunStyle(styles.Resolve(paragraphStyleId, Attr(Child(rpr, afr.akq.si()), afr.akq.Cb()), rpr), linked, color, underline, strike) with
             { FontName = use };
         }
         else

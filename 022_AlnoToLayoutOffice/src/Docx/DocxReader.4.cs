@@ -10,13 +10,14 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using AlnoTo.Fonts;
+using V = afr.akq;
 
 namespace AlnoTo.Layout.Office.Docx;
 
 public static partial class DocxReader
 {
     /// <summary>Liest einen Zeichenbereich (Form, Gruppe oder eingebettete Grafik) und liefert ihn als Lauf.</summary>
-    static StyledRun? ReadDrawing(JpgLayoutState p, XmlElement drawing, List<FloatEntry> floats)
+    static StyledRun? ReadDrawing(ReadContext p, XmlElement drawing, List<FloatingObject> floats)
     {
         var placement = ChildElements(drawing).FirstOrDefault(IsDrawingPlacement);
         if (placement == null)
@@ -36,7 +37,7 @@ public static partial class DocxReader
             var code = graphicObject != null ? V.TL() : V.To();
             if (w <= 0 || h <= 0)
             {
-                p.Findings().Add(DocxFindingSeverity.Warning, code, V.Tz());
+                p.Findings.Add(DocxFindingSeverity.Warning, code, V.Tz());
                 return null;
             }
             LayoutObject? content;
@@ -46,7 +47,7 @@ public static partial class DocxReader
             }
             catch (Exception ex) when (ex is XmlException or InvalidOperationException or ArgumentException)
             {
-                p.Findings().Add(DocxFindingSeverity.Warning, code, V.tA() + ex.Message);
+                p.Findings.Add(DocxFindingSeverity.Warning, code, V.tA() + ex.Message);
                 return null;
             }
             if (content != null)
@@ -59,7 +60,7 @@ public static partial class DocxReader
         // size is not positive and it is not a line.
         if (shape == null && group == null || (w <= 0 || h <= 0) && !isLine)
         {
-            p.Findings().Add(DocxFindingSeverity.Warning, V.To(), shape == null && group == null ? V.tB() : V.ta());
+            p.Findings.Add(DocxFindingSeverity.Warning, V.To(), shape == null && group == null ? V.tB() : V.ta());
             return null;
         }
         LayoutObject drawn;
@@ -72,7 +73,7 @@ public static partial class DocxReader
         }
         catch (Exception ex) when (ex is XmlException or InvalidOperationException or ArgumentException)
         {
-            p.Findings().Add(DocxFindingSeverity.Warning, V.To(), V.tb() + ex.Message);
+            p.Findings.Add(DocxFindingSeverity.Warning, V.To(), V.tb() + ex.Message);
             return null;
         }
         return CombineInterpretationCanvasLayout(p, placement, drawn, w, h, floats);
@@ -86,7 +87,7 @@ public static partial class DocxReader
     }
 
     /// <summary>Setzt die Rahmengröße und platziert den Inhalt eingebettet oder schwebend.</summary>
-    static StyledRun CombineInterpretationCanvasLayout(JpgLayoutState p, XmlElement dg, LayoutObject content, double defW, double defH, List<FloatEntry> localFonts)
+    static StyledRun CombineInterpretationCanvasLayout(ReadContext p, XmlElement dg, LayoutObject content, double defW, double defH, List<FloatingObject> localFonts)
     {
         // The frame size must be set before Layout so the content is laid out into the drawing
         // extent.
@@ -100,42 +101,42 @@ public static partial class DocxReader
     }
 
     /// <summary>Liest eine einzelne Form mit Eigenschaften, Textrahmen und Transformation.</summary>
-    static DrawingMlShapeObject ReadShape(JpgLayoutState p, XElement shape, XmlElement shapeDom, double w, double h, ShapeTransform? parent = null)
+    static DrawingMlShapeObject ReadShape(ReadContext p, XElement shape, XmlElement shapeDom, double w, double h, ShapeTransform? parent = null)
     {
         var spPr = Child(shape, V.mE());
-        var properties = DrawingMlReader.ReadShapeProperties(spPr, Child(shape, V.BT()), p.Theme(), w, h, relId => LoadMediaBytes(p, relId));
+        var properties = DrawingMlReader.ReadShapeProperties(spPr, Child(shape, V.BT()), p.Theme, w, h, relId => LoadMediaBytes(p, relId));
         ReportShapeFindings(p, properties);
         var xfrm = DrawingMlReader.ReadTransform(Child(spPr, V.Kg()));
         var body = DrawingMlReader.ReadBodyProperties(Child(shape, V.Tn()));
         // Text width is the shape width minus the left and right insets, never below 1pt.
         var text = ReadTextbox(p, shapeDom, Math.Max(1d, w - body.LeftInsetPt - body.RightInsetPt));
-        if (text.Paragraphs().Count > 0 && body.UnsupportedFeatures.Count > 0)
+        if (text.Paragraphs.Count > 0 && body.UnsupportedFeatures.Count > 0)
         {
-            p.Findings().Add(DocxFindingSeverity.Info, V.tc(), V.tD() + string.Join(V.MJ(), body.UnsupportedFeatures) + V.aC());
+            p.Findings.Add(DocxFindingSeverity.Info, V.tc(), V.tD() + string.Join(V.MJ(), body.UnsupportedFeatures) + V.aC());
         }
         // Rotation and flips compose onto the parent group's transform, so nested shapes inherit
         // them.
-        var transform = (parent ?? ShapeTransform.Identity()).Then(xfrm?.RotationDeg ?? 0d, xfrm?.FlipH ?? false, xfrm?.FlipV ?? false);
-        return new DrawingMlShapeObject(properties, w, h, text.Runs(), text.Style(), body,
-            new DrawingMlTransform(0d, 0d, w, h, transform.Rotation(), transform.FlipH(), transform.FlipV()))
-        { Paragraphs = text.Paragraphs(), OuterParagraphSpacing = true };
+        var transform = (parent ?? ShapeTransform.Identity).Then(xfrm?.RotationDeg ?? 0d, xfrm?.FlipH ?? false, xfrm?.FlipV ?? false);
+        return new DrawingMlShapeObject(properties, w, h, text.Runs, text.Style, body,
+            new DrawingMlTransform(0d, 0d, w, h, transform.ArcDegrees, transform.FlipH, transform.FlipV))
+        { Paragraphs = text.Paragraphs, OuterParagraphSpacing = true };
     }
 
     /// <summary>Meldet nicht unterstützte Geometrien und Merkmale einer Form.</summary>
-    static void ReportShapeFindings(JpgLayoutState p, DrawingMlShapeProperties properties)
+    static void ReportShapeFindings(ReadContext p, DrawingMlShapeProperties properties)
     {
         if (properties.Preset == DrawingMlPreset.Other)
         {
-            p.Findings().Add(DocxFindingSeverity.Info, V.td(), V.tE() + properties.PresetName + V.te());
+            p.Findings.Add(DocxFindingSeverity.Info, V.td(), V.tE() + properties.PresetName + V.te());
         }
         if (properties.UnsupportedFeatures.Count > 0)
         {
-            p.Findings().Add(DocxFindingSeverity.Info, V.Tt(), V.tF() + string.Join(V.MJ(), properties.UnsupportedFeatures) + V.aC());
+            p.Findings.Add(DocxFindingSeverity.Info, V.Tt(), V.tF() + string.Join(V.MJ(), properties.UnsupportedFeatures) + V.aC());
         }
     }
 
     /// <summary>Liest den Inhalt eines Textrahmens als Läufe und Absätze.</summary>
-    static TextboxContent ReadTextbox(JpgLayoutState p, XmlElement shapeDom, double width)
+    static TextboxContent ReadTextbox(ReadContext p, XmlElement shapeDom, double width)
     {
         // Only the first matching descendant is read. Without one, the textbox is empty with an
         // 11pt left-aligned style.
@@ -162,7 +163,7 @@ public static partial class DocxReader
             }
             else if (name == V.tf())
             {
-                p.Findings().Add(DocxFindingSeverity.Info, V.tc(), V.tG());
+                p.Findings.Add(DocxFindingSeverity.Info, V.tc(), V.tG());
             }
             else if (name == V.SN())
             {
@@ -197,10 +198,10 @@ public static partial class DocxReader
     }
 
     /// <summary>Liest die Standard-Absatzeigenschaften aus den Dokumentvorlagen.</summary>
-    static DrawingMlTextParagraph ReadDefaultParagraph(JpgLayoutState p)
+    static DrawingMlTextParagraph ReadDefaultParagraph(ReadContext p)
     {
         var result = new DrawingMlTextParagraph(Array.Empty<StyledRun>(), TextAlignment.Left);
-        var entry = FindEntry(p.Archive(), V.tg());
+        var entry = FindEntry(p.Archive, V.tg());
         if (entry == null)
             return result;
         try
@@ -283,12 +284,12 @@ public static partial class DocxReader
     }
 
     /// <summary>Liest eine Gruppe von Formen samt verschachtelten Gruppen in ihr Kind-Koordinatensystem.</summary>
-    static ObjectGroup ReadGroup(JpgLayoutState p, XElement group, XmlElement? groupDom, double w, double h, int depth, bool detached = false, ShapeTransform? parent = null)
+    static ObjectGroup ReadGroup(ReadContext p, XElement group, XmlElement? groupDom, double w, double h, int depth, bool detached = false, ShapeTransform? parent = null)
     {
         var result = new ObjectGroup();
         var xfrm = Child(Child(group, V.tM()), V.Kg());
         var (childX, childY, childW, childH) = ChildFrame(xfrm, w, h);
-        var transform = (parent ?? ShapeTransform.Identity()).Then(RotationDeg(xfrm), IsFlipped(xfrm, V.Qt()), IsFlipped(xfrm, V.QU()));
+        var transform = (parent ?? ShapeTransform.Identity).Then(RotationDeg(xfrm), IsFlipped(xfrm, V.Qt()), IsFlipped(xfrm, V.QU()));
         // Scales child coordinates to the group frame. Example: w=200 and childW=100 give
         // scaleX=2. A non-positive child extent leaves the scale at 1.
         var scaleX = childW > 0d ? w / childW : 1d;
@@ -303,7 +304,7 @@ public static partial class DocxReader
             // Caps each group at 5000 items and reports it instead of reading on.
             if (result.Items.Count >= 5000)
             {
-                p.Findings().Add(DocxFindingSeverity.Warning, V.To(), V.tm());
+                p.Findings.Add(DocxFindingSeverity.Warning, V.To(), V.tm());
                 break;
             }
             var child = children[i];
@@ -317,7 +318,7 @@ public static partial class DocxReader
             // skipped with an info finding.
             if (detached && (name == V.jg() || name == V.jh()))
             {
-                p.Findings().Add(DocxFindingSeverity.Info, V.To(), V.tn());
+                p.Findings.Add(DocxFindingSeverity.Info, V.To(), V.tn());
                 continue;
             }
             XElement? childXfrm;
@@ -339,7 +340,7 @@ public static partial class DocxReader
                 // bounds the recursion.
                 if (depth >= 16)
                 {
-                    p.Findings().Add(DocxFindingSeverity.Warning, V.To(), V.tO());
+                    p.Findings.Add(DocxFindingSeverity.Warning, V.To(), V.tO());
                     continue;
                 }
                 item = ReadGroup(p, child, detached ? null : domChildren[i], itemW, itemH, depth + 1, detached, transform);
@@ -362,7 +363,7 @@ public static partial class DocxReader
                 // Only the item's centre goes through the group transform. The item keeps its size
                 // and is re-placed around the mapped centre, so its own rotation and flip are
                 // applied by the item, not here.
-                var (centerX, centerY) = transform.Map(x + itemW / 2d, y + itemH / 2d, w, h);
+                var (centerX, centerY) = transform.Apply(x + itemW / 2d, y + itemH / 2d, w, h);
                 item.FrameSize = new Size(itemW, itemH);
                 item.X = centerX - itemW / 2d;
                 item.Y = centerY - itemH / 2d;

@@ -11,7 +11,7 @@ using AlnoTo.Layout.Office.DrawingMl;
 namespace AlnoTo.Layout.Office.Docx;
 public static partial class DocxReader
 {
-    private static StyledRun? DrawInlineImage(DocxReader.ReadContext context, XmlElement drawing, LayoutObject page, double areaYTop, double areaHeight, List<DocxReader.ajj> floating)
+    private static StyledRun? DrawInlineImage(DocxReader.ReadContext context, XmlElement drawing, LayoutObject page, double areaYTop, double areaHeight, List<DocxReader.FloatingObject> floating)
     {
         DocxReader.ajl horizontal = DocxReader.ReadAnchorPosition(context, B(drawing, afr.akq.tp()), horizontal: true);
         DocxReader.ajl vertical = DocxReader.ReadAnchorPosition(context, B(drawing, afr.akq.tQ()), horizontal: false);
@@ -123,10 +123,10 @@ public static partial class DocxReader
         bool layoutInCell = wrap == afr.akq.tu() && string.Equals(DocxReader.C(drawing, afr.akq.UE()), afr.akq.P(), StringComparison.Ordinal);
         // A missing or non-integer stacking value falls back to 0.
         long relativeHeight = long.TryParse(DocxReader.C(drawing, afr.akq.Ue()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedRelativeHeight) ? parsedRelativeHeight : 0L;
-        AnchoredPlacement placement = new AnchoredPlacement(DocxReader.ToHorizontalReference(horizontal.a()), DocxReader.ToAnchorAlignment(horizontal.a, horizontal: true), horizontal.B(), horizontal.C(), DocxReader.ToVerticalReference(vertical.a()), DocxReader.ToAnchorAlignment(vertical.a, horizontal: false), vertical.B(), vertical.C(), areaYTop, areaHeight, layoutInCell, relativeHeight, wantBothSides);
+        AnchoredPlacement placement = new AnchoredPlacement(DocxReader.ToHorizontalReference(horizontal.a()), DocxReader.ToAnchorAlignment(horizontal.Align, horizontal: true), horizontal.B(), horizontal.C(), DocxReader.ToVerticalReference(vertical.a()), DocxReader.ToAnchorAlignment(vertical.Align, horizontal: false), vertical.B(), vertical.C(), areaYTop, areaHeight, layoutInCell, relativeHeight, wantBothSides);
         // Anchored pictures only join the floating list and never produce an inline run, so the
         // result is always null.
-        floating.Add(new DocxReader.ajj(page, FloatSide.Top, null, placement));
+        floating.Add(new DocxReader.FloatingObject(page, FloatSide.Top, null, placement));
         return null;
     }
 
@@ -320,20 +320,20 @@ public static partial class DocxReader
     /// default to blue and underlined unless the overrides say otherwise. Small caps wins over all
     /// caps.
     /// </summary>
-    private static TextStyle CreateRunStyle(DocxReader.ajm run, bool isHyperlink, IReadOnlyList<double>? colorOverride, bool? underlineOverride, bool strikeThrough) => new TextStyle(Standard14FamilyMap.Map(run.e(), run.A(), run.a(), null), run.D() == 0 ? run.E() : run.E() * 0.58, colorOverride ?? (isHyperlink ? [0.0, 0.0, 0.8] : run.d()), TextAlignment.Left, 0.0, 0.0, null, null)
+    private static TextStyle CreateRunStyle(RunFormatting run, bool isHyperlink, IReadOnlyList<double>? colorOverride, bool? underlineOverride, bool strikeThrough) => new TextStyle(Standard14FamilyMap.Map(run.Color, run.Bold, run.Italic, null), run.Level == 0 ? run.Size : run.Size * 0.58, colorOverride ?? (isHyperlink ? [0.0, 0.0, 0.8] : run.Values), TextAlignment.Left, 0.0, 0.0, null, null)
     {
-        Underline = underlineOverride ?? (isHyperlink || run.B()),
-        LineThrough = strikeThrough || run.b(),
-        Rise = run.D() > 0 ? run.E() * 0.33 : run.D() < 0 ? -run.E() * 0.15 : 0.0,
-        Casing = run.C() ? TextCase.SmallCaps : run.c() ? TextCase.AllCaps : TextCase.Normal
+        Underline = underlineOverride ?? (isHyperlink || run.Underline),
+        LineThrough = strikeThrough || run.Strike,
+        Rise = run.Level > 0 ? run.Size * 0.33 : run.Level < 0 ? -run.Size * 0.15 : 0.0,
+        Casing = run.Superscript ? TextCase.SmallCaps : run.Subscript ? TextCase.Uppercase : TextCase.None
     };
 
-    private static TextStyle CreateParagraphStyle(DocxReader.ajn paragraph, DocxReader.ajm run) => new TextStyle(Standard14FamilyMap.Map(run.e(), run.A(), run.a(), null), run.E(), run.d(), paragraph.A(), 0.0, 0.0, null, null)
+    private static TextStyle CreateParagraphStyle(ParagraphFormatting paragraph, RunFormatting run) => new TextStyle(Standard14FamilyMap.Map(run.Color, run.Bold, run.Italic, null), run.Size, run.Values, paragraph.Alignment, 0.0, 0.0, null, null)
     {
-        LeftIndent = paragraph.a(),
-        RightIndent = paragraph.B(),
-        TextIndent = paragraph.b(),
-        SpaceBefore = paragraph.C()
+        LeftIndent = paragraph.LeftIndent,
+        RightIndent = paragraph.RightIndent,
+        TextIndent = paragraph.FirstLineIndent,
+        SpaceBefore = paragraph.SpacingAfter
     };
 
     /// <summary>
@@ -390,27 +390,5 @@ public static partial class DocxReader
     /// accepted.
     /// </summary>
     internal static double? ParseTwips(string value) => !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || !double.IsFinite(d) || !(Math.Abs(d) < 10_000_000.0) ? null : d / 20.0;
-
-    private sealed partial record ReadContext(
-        FlowDocument Document,
-        DocxReadReport Report,
-        ZipArchive Package,
-        Dictionary<string, string> Relationships,
-        Dictionary<string, bool> RelationshipIsExternal,
-        Dictionary<string, string> StyleNames,
-        Dictionary<string, string> StyleParents,
-        Dictionary<string, int> Counters,
-        IReadOnlySet<string> KnownNames,
-        ReadOnlyMemory<byte>? MathFont,
-        DocxTrackChangesMode TrackChanges,
-        DocxReader.ajg Settings,
-        DrawingMlTheme Theme,
-        DocxReader.ajp State)
-    {
-        private bool _flag;
-        private int _firstCounter;
-        private int _secondCounter;
-        private readonly List<(int, string)> _entries = [];
-    }
 
 }

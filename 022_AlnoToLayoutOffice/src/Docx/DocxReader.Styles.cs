@@ -125,7 +125,7 @@ public static partial class DocxReader
             }
         }
 
-        public RunFormat Resolve(string? paragraphStyle, string? characterStyle, XmlElement? inline)
+        public RunFormatting Resolve(string? paragraphStyle, string? characterStyle, XmlElement? inline)
         {
             // List order sets precedence: inline properties first, then the character style chain,
             // then the paragraph style chain, then the document defaults. Each chain runs nearest
@@ -159,7 +159,7 @@ public static partial class DocxReader
             }
 
             // Size falls back to 11 when no element in the list supplies one.
-            return new RunFormat(HasFlag(afr.akq.CU()), HasFlag(afr.akq.jS()), HasFlag(afr.akq.sJ()), HasFlag(afr.akq.aEi()) || HasFlag(afr.akq.aEJ()), HasFlag(afr.akq.aEj()), HasFlag(afr.akq.aEK()), verticalPosition, color, size ?? 11, fontFamily);
+            return new RunFormatting(HasFlag(afr.akq.CU()), HasFlag(afr.akq.jS()), HasFlag(afr.akq.sJ()), HasFlag(afr.akq.aEi()) || HasFlag(afr.akq.aEJ()), HasFlag(afr.akq.aEj()), HasFlag(afr.akq.aEK()), verticalPosition, color, size ?? 11, fontFamily);
 
             // The nearest element that contains the property decides, so an explicit false there
             // overrides a true further down the list.
@@ -177,7 +177,7 @@ public static partial class DocxReader
             }
         }
 
-        public ParagraphFormat ResolveParagraph(string? paragraphStyle, XmlElement? paragraph)
+        public ParagraphFormatting ResolveParagraph(string? paragraphStyle, XmlElement? paragraph)
         {
             List<XmlElement?> propertyElements = [paragraph];
             propertyElements.AddRange(Lineage(paragraphStyle).Select(static definition => definition.ParagraphProperties));
@@ -209,7 +209,7 @@ public static partial class DocxReader
             }
 
             // Spacing and indent are clamped to zero or more, while hanging keeps its sign.
-            return new ParagraphFormat(alignment ?? default, Math.Max(0, before ?? 0), Math.Max(0, after ?? 0), hanging ?? 0, Math.Max(0, indent ?? 0), autoIndent);
+            return new ParagraphFormatting(alignment ?? default, Math.Max(0, before ?? 0), Math.Max(0, after ?? 0), hanging ?? 0, Math.Max(0, indent ?? 0), autoIndent);
         }
 
         public static bool HasParagraphStart(XmlElement? paragraph)
@@ -227,14 +227,14 @@ public static partial class DocxReader
                 {
                     // The style's own id goes into the paragraph or character slot according to
                     // its type, so its chain resolves as if applied with no inline formatting.
-                    RunFormat runStyle = Resolve(definition.Type == afr.akq.UK() ? definition.StyleId : null, definition.Type == afr.akq.tR() ? definition.StyleId : null, null);
+                    RunFormatting runStyle = Resolve(definition.Type == afr.akq.UK() ? definition.StyleId : null, definition.Type == afr.akq.tR() ? definition.StyleId : null, null);
                     XmlElement? properties = definition.RunProperties;
                     bool explicitFormatting = properties is not null && (Child(properties, afr.akq.CU()) is not null || Child(properties, afr.akq.jS()) is not null || Child(properties, afr.akq.sP()) is not null);
 
                     // The parent is referenced by its display name. A parent id with no definition
                     // gives null, and the style is then handled as a root.
                     string? basedOn = definition.BasedOn is not null && _Definitions.TryGetValue(definition.BasedOn, out StyleDefinition? value) ? value.Name : null;
-                    StandardFont font = Standard14FamilyMap.Map(runStyle.FontFamily, runStyle.Bold, runStyle.Italic);
+                    StandardFont font = Standard14FamilyMap.Map(runStyle.Color, runStyle.Bold, runStyle.Italic);
                     if (definition.Type == afr.akq.tR())
                     {
                         _Styles.DefineCharacterStyle(definition.Name, new CharacterStyle
@@ -244,24 +244,24 @@ public static partial class DocxReader
                             FontSize = GetPoints(properties) is { } size ? size : default(StyleValue<double>),
                             Color = GetColor(properties) is { } color ? StyleValue<IReadOnlyList<double>>.Set(color) : default,
                             Underline = properties is not null && Child(properties, afr.akq.sJ()) is not null ? true : default(StyleValue<bool>),
-                            Casing = properties is not null && Child(properties, afr.akq.aEj()) is not null ? (GetBoolean(properties, afr.akq.aEj()) ? TextCase.Upper : TextCase.None) : default(StyleValue<TextCase>)
+                            Casing = properties is not null && Child(properties, afr.akq.aEj()) is not null ? (GetBoolean(properties, afr.akq.aEj()) ? TextCase.Uppercase : TextCase.None) : default(StyleValue<TextCase>)
                         });
                     }
                     else
                     {
-                        ParagraphFormat resolvedParameters = ResolveParagraph(definition.StyleId, null);
+                        ParagraphFormatting resolvedParameters = ResolveParagraph(definition.StyleId, null);
                         XmlElement? indentation = definition.ParagraphProperties;
 
                         _Styles.DefineParagraphStyle(definition.Name, new ParagraphStyle
                         {
                             BasedOn = basedOn,
                             Font = basedOn is null || explicitFormatting ? font : default(StyleValue<StandardFont>),
-                            FontSize = GetPoints(properties) is { } size ? size : basedOn is not null ? default(StyleValue<double>) : runStyle.FontSize,
+                            FontSize = GetPoints(properties) is { } size ? size : basedOn is not null ? default(StyleValue<double>) : runStyle.Size,
                             Color = GetColor(properties) is { } color ? StyleValue<IReadOnlyList<double>>.Set(color) : default,
                             Alignment = indentation is not null && GetAlignment(indentation) is { } alignment ? alignment : basedOn is not null ? default(StyleValue<TextAlignment>) : resolvedParameters.Alignment,
-                            LeftIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.Indent : basedOn is not null ? default(StyleValue<double>) : 0d,
-                            RightIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.Right : basedOn is not null ? default(StyleValue<double>) : 0d,
-                            FirstLineIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.Hanging : basedOn is not null ? default(StyleValue<double>) : 0d, 
+                            LeftIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.LeftIndent : basedOn is not null ? default(StyleValue<double>) : 0d,
+                            RightIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.RightIndent : basedOn is not null ? default(StyleValue<double>) : 0d,
+                            FirstLineIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.FirstLineIndent : basedOn is not null ? default(StyleValue<double>) : 0d, 
                         });
                     }
                 }

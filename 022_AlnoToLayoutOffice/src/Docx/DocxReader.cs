@@ -129,12 +129,12 @@ public static partial class DocxReader
                 }
             }
             Dictionary<string, int> counters = new(StringComparer.Ordinal);
-            DocxNumberingContext numberingContext = DocxNumberingContext.Read(archive);
-            if (numberingContext.HasNumbering)
+            StyleContext numberingContext = StyleContext.Create(archive);
+            if (numberingContext.HasDefinitions)
             {
-                document.UseStyles(numberingContext.Styles);
+                document.UseStyles(numberingContext.Catalog);
             }
-            DocxReadContext context = new(document, report, archive, targets, orderedListByNumberingId, footnoteTextById, endnoteTextById, counters, fontFileNames, mathFont, trackChangesMode, layout, ReadCommentExtendedPropertiesStatus(archive), numberingContext);
+            ReadContext context = new(document, report, archive, targets, orderedListByNumberingId, footnoteTextById, endnoteTextById, counters, fontFileNames, mathFont, trackChangesMode, layout, ReadCommentExtendedPropertiesStatus(archive), numberingContext);
             List<XmlElement> bodyChildren = Children(body).ToList();
             IReadOnlySet<int> keepWithNextBlockIndexes = BlockIndexesBeforeKeepWithNextParagraphs(bodyChildren);
             for (int bodyChildIndex = 0; bodyChildIndex < bodyChildren.Count; bodyChildIndex++)
@@ -142,7 +142,7 @@ public static partial class DocxReader
                 XmlElement child = bodyChildren[bodyChildIndex];
                 switch (LocalName(child))
                 {
-                    case DocxStrings.ParagraphElementName:
+                    case var name when name == DocxStrings.ParagraphElementName:
                         ReadParagraph(context, child);
                         // The indexes were computed before the loop, and the mark goes on the last
                         // block. It has to follow ReadParagraph so that it lands on the block that
@@ -152,7 +152,7 @@ public static partial class DocxReader
                             context.Document.MarkLastBlockKeepWithNext();
                         }
                         break;
-                    case DocxStrings.TableElementName:
+                    case var name when name == DocxStrings.TableElementName:
                         {
                             ReadTable(context, child);
                             // A table always counts as content, so a page break on the next
@@ -319,7 +319,7 @@ public static partial class DocxReader
     /// Renders each Office Math element of a paragraph as a formula with the document's math font, or reports a
     /// warning when no usable math font was supplied or an element cannot be translated.
     /// </summary>
-    private static void ReadMathParagraph(DocxReadContext context, List<XmlElement> mathElements)
+    private static void ReadMathParagraph(ReadContext context, List<XmlElement> mathElements)
     {
         // A missing, empty or unusable math font gives one warning for the whole paragraph, and
         // none of its formulas are rendered.
@@ -511,7 +511,7 @@ public static partial class DocxReader
     /// Reads one body paragraph: a page break before it, its Office Math, floating objects, list marker,
     /// heading level or paragraph style, footnotes and hyperlink.
     /// </summary>
-    private static void ReadParagraph(DocxReadContext context, XmlElement paragraph)
+    private static void ReadParagraph(ReadContext context, XmlElement paragraph)
     {
         XmlElement? properties = FirstChild(paragraph, DocxStrings.ParagraphPropertiesElementName);
         int headingLevel = HeadingLevel(properties);
@@ -532,28 +532,28 @@ public static partial class DocxReader
             return;
         }
         bool emittedDrawings = ReadParagraphDrawings(context, paragraph);
-        List<DocxFloatingObject> floatingObjects = new();
+        List<FloatingObject> floatingObjects = new();
         IReadOnlyList<StyledRun> runs = ReadParagraphRuns(context, paragraph, out string? linkTarget, out bool wholeParagraphIsLink, out List<(int, string)> footnotes, floatingObjects);
         // Floating objects are emitted before the paragraph's own text. Each is placed by its
         // anchor if it has one, else shown as its fallback run in its own paragraph, else floated
         // to its side.
-        foreach (DocxFloatingObject floatingObject in floatingObjects)
+        foreach (FloatingObject floatingObject in floatingObjects)
         {
             AnchoredPlacement? placement = floatingObject.Placement;
             if (placement is not null)
             {
-                context.Document.AnchoredObject(floatingObject.Content, placement);
+                context.Document.AnchoredObject(floatingObject.Object, placement);
             }
             else
             {
-                StyledRun? fallbackRun = floatingObject.FallbackRun;
+                StyledRun? fallbackRun = floatingObject.Run;
                 if (fallbackRun is not null)
                 {
                     context.Document.Paragraph(new[] { fallbackRun }, new TextStyle(FontSize: 11));
                 }
                 else
                 {
-                    context.Document.FloatObject(floatingObject.Content, floatingObject.Side);
+                    context.Document.FloatObject(floatingObject.Object, floatingObject.Side);
                 }
             }
             context.HasContent = true;
@@ -629,7 +629,7 @@ public static partial class DocxReader
     /// <summary>
     /// Applies a paragraph's keep-lines-together, keep-with-next and line-spacing properties to the last emitted block.
     /// </summary>
-    private static void ApplyParagraphProperties(DocxReadContext context, XmlElement? properties)
+    private static void ApplyParagraphProperties(ReadContext context, XmlElement? properties)
     {
         if (properties is null)
         {
@@ -652,8 +652,8 @@ public static partial class DocxReader
             string lineRule = Val(spacing, DocxStrings.LineRuleAttributeName) ?? DocxStrings.AutoLineRule;
             (LineSpacingRule rule, double amount) = lineRule switch
             {
-                DocxStrings.ExactLineRule => (LineSpacingRule.Exact, lineValue / 20.0),
-                DocxStrings.AtLeastLineRule => (LineSpacingRule.AtLeast, lineValue / 20.0),
+                _ when lineRule == DocxStrings.ExactLineRule => (LineSpacingRule.Exact, lineValue / 20.0),
+                _ when lineRule == DocxStrings.AtLeastLineRule => (LineSpacingRule.AtLeast, lineValue / 20.0),
                 _ => (LineSpacingRule.Multiple, lineValue / 240.0),
             };
             context.Document.ParagraphLineSpacing(rule, amount);
@@ -662,25 +662,25 @@ public static partial class DocxReader
     /// <summary>
     /// The paragraph's text style and, when it maps unchanged onto a named document style, that style's name.
     /// </summary>
-    private static (TextStyle Style, string? StyleName) ResolveParagraphStyle(DocxReadContext context, XmlElement? properties, bool isListItem)
+    private static (TextStyle Style, string? StyleName) ResolveParagraphStyle(ReadContext context, XmlElement? properties, bool isListItem)
     {
         // Style mapping depends on the numbering context. Without it every paragraph gets a plain
         // 11 pt style.
-        if (!context.NumberingContext.HasNumbering)
+        if (!context.NumberingContext.HasDefinitions)
         {
             return (new TextStyle(FontSize: 11), null);
         }
         string? styleId = Val(FirstChild(properties, DocxStrings.ParagraphStyleElementName), DocxStrings.ValAttributeName);
-        string? styleName = context.NumberingContext.ResolveStyleName(styleId);
+        string? styleName = context.NumberingContext.GetName(styleId);
         // The named style is used unchanged only for a non-list paragraph without direct
         // formatting. Otherwise formatting is resolved from the style id and the paragraph
         // properties, and no style name is returned.
-        if (styleName is not null && !isListItem && !DocxNumberingContext.HasDirectFormatting(properties))
+        if (styleName is not null && !isListItem && !StyleContext.HasParagraphStart(properties))
         {
-            return (context.NumberingContext.Styles.Resolve(styleName, null, null).Style, styleName);
+            return (context.NumberingContext.Catalog.Resolve(styleName, null, null).Style, styleName);
         }
-        ParagraphFormatting paragraphFormatting = context.NumberingContext.ResolveParagraphFormatting(styleId, properties);
-        RunFormatting runFormatting = context.NumberingContext.ResolveRunFormatting(styleId, null, null);
+        ParagraphFormatting paragraphFormatting = context.NumberingContext.ResolveParagraph(styleId, properties);
+        RunFormatting runFormatting = context.NumberingContext.Resolve(styleId, null, null);
         return (BuildTextStyle(paragraphFormatting, runFormatting), null);
     }
     private static IReadOnlyList<StyledRun> PrependRun(IReadOnlyList<StyledRun> runs, string text)
@@ -694,7 +694,7 @@ public static partial class DocxReader
     /// <see langword="null"/> when the paragraph carries no numbering properties. Each list paragraph is reported
     /// as an approximation.
     /// </summary>
-    private static string? ReadListMarker(DocxReadContext context, XmlElement? properties)
+    private static string? ReadListMarker(ReadContext context, XmlElement? properties)
     {
         XmlElement? numberingProperties = properties is null ? null : FirstChild(properties, DocxStrings.NumberingPropertiesElementName);
         if (numberingProperties is null)
