@@ -23,6 +23,18 @@ public enum AnchorHorizontalReference
 
     /// <summary>Bezug auf den Außenrand.</summary>
     OutsideMargin,
+
+    /// <summary>Bezug auf das Zeichen.</summary>
+    Character,
+
+    /// <summary>Bezug auf den Absatz.</summary>
+    Paragraph,
+
+    /// <summary>Bezug auf die Zeile.</summary>
+    Line,
+
+    /// <summary>Kein Bezug angegeben.</summary>
+    Unspecified,
 }
 
 /// <summary>Vertikaler Ankerbezugsbereich.</summary>
@@ -48,6 +60,12 @@ public enum AnchorVerticalReference
 
     /// <summary>Bezug auf den Außenrand.</summary>
     OutsideMargin,
+
+    /// <summary>Bezug auf die Zeile.</summary>
+    Line,
+
+    /// <summary>Kein Bezug angegeben.</summary>
+    Unspecified,
 }
 
 /// <summary>Gespeicherter Ausrichtungswert.</summary>

@@ -11,6 +11,9 @@ public enum FloatSide
 
     /// <summary>Rechts.</summary>
     Right,
+
+    /// <summary>Oben.</summary>
+    Top,
 }
 
 /// <summary>Art einer Anmerkung im Textfluss.</summary>

@@ -102,7 +102,7 @@ public static partial class DocxReader
                         // Only Markup mode colours inserted text with cgg and forces underline.
                         // Otherwise it reads like ordinary text.
                         if (p.TrackChangesMode == DocxTrackChangesMode.Markup)
-                            AddRun(runs, ch, false, p.KnownFonts, false, cgg, true, false, p.Styles, paragraphStyleId);
+                            AddRun(runs, ch, false, p.KnownFonts, false, GreenColor, true, false, p.Styles, paragraphStyleId);
                         else
                             AddRun(runs, ch, false, p.KnownFonts, false, null, null, false, p.Styles, paragraphStyleId);
                         if (HasContent(ch))
@@ -118,7 +118,7 @@ public static partial class DocxReader
                     foreach (XmlElement ch in Children(child))
                         if (Local(ch) == afr.akq.bn())
                         {
-                            AddRun(runs, ch, false, p.KnownFonts, true, cgh, null, true, p.Styles, paragraphStyleId);
+                            AddRun(runs, ch, false, p.KnownFonts, true, RedColor, null, true, p.Styles, paragraphStyleId);
                             if (HasDeletedContent(ch))
                                 hadContent = true;
                         }
@@ -457,7 +457,7 @@ public static partial class DocxReader
         // An invalid or missing colour leaves rgb null rather than failing the edge.
         if (color != null && color.Length == 6 && Hex(color, 0, out int rr) && Hex(color, 2, out int gg) && Hex(color, 4, out int bb))
             rgb = new double[] { rr / 255.0, gg / 255.0, bb / 255.0 };
-        TableLineDash dash = val == afr.akq.sx() || val == afr.akq.sY() || val == afr.akq.sy() ? TableLineDash.Hair
+        TableLineDash dash = val == afr.akq.sx() || val == afr.akq.sY() || val == afr.akq.sy() ? TableLineDash.Dotted
             : val == afr.akq.sZ() ? TableLineDash.Dashed
             : TableLineDash.Solid;
         return new TableLineStyle(width, rgb, dash);
@@ -563,9 +563,9 @@ public static partial class DocxReader
             XmlElement blip = BlipOf(drawing);
             XmlElement extent = Descendant(drawing, afr.akq.TB());
             // Nested drawings are skipped so each image is placed once, by its outermost drawing.
-            if (IsInsideOtherDrawing(drawing, q) || blip == null || !IsAnchored(drawing))
+            if (IsNested(drawing, q) || blip == null || !IsAnchored(drawing))
                 continue;
-            (byte[] Data, string Name)? image = LoadImage(p, blip);
+            (byte[] Data, string Name)? image = TryRelationshipImage(p, blip);
             if (!image.HasValue)
                 continue;
             (byte[] data, string name) = image.Value;

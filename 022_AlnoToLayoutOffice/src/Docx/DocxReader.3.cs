@@ -80,7 +80,7 @@ public static partial class DocxReader
         Dictionary<string, ReadOnlyMemory<byte>>? pictures = null;
         // Each listed entry is read on its own, so one that fails to read is skipped and the rest
         // still load.
-        foreach (var suffix in cgi)
+        foreach (var suffix in DefaultNames)
         {
             var entry = Entry(archive, suffix);
             if (entry is null)
@@ -100,7 +100,7 @@ public static partial class DocxReader
         }
         // The dictionary is created only once an entry has been read. Otherwise the shared cgj is
         // returned.
-        return pictures ?? cgj;
+        return pictures ?? EmptyParts;
     }
 
     private static string? PictureKey(ReadContext context, XmlElement pict)
@@ -299,7 +299,7 @@ public static partial class DocxReader
                     break;
                 }
                 // Blank paragraphs are neither marked nor counted.
-                if (Text(elements[previous]).Trim().Length != 0)
+                if (CellText(elements[previous]).Trim().Length != 0)
                 {
                     // At most four non-blank paragraphs are marked, and reaching a fifth stops the
                     // walk.
@@ -442,7 +442,7 @@ public static partial class DocxReader
             {
                 try
                 {
-                    var group = ShapeGroup(context, shapeTree, null, width, height, 0, true, null);
+                    var group = ReadGroup(context, shapeTree, null, width, height, 0, true, null);
                     // An empty group or a parse failure falls through to the plain-text outline
                     // below.
                     if (group.Items.Count > 0)
@@ -522,7 +522,7 @@ public static partial class DocxReader
         var shapeProperties = Child(shape, afr.akq.mE());
         var style = Child(shape, afr.akq.BT());
         var properties = DrawingMlReader.ReadShapeProperties(shapeProperties, style, context.Theme, width, height, null);
-        ReportShapeProperties(context, properties);
+        ReportShapeFindings(context, properties);
         var transform = DrawingMlReader.ReadTransform(Child(shapeProperties, afr.akq.Kg()));
         var textBody = Child(shape, afr.akq.jI());
         var body = DrawingMlReader.ReadBodyProperties(Child(textBody, afr.akq.Tn()));
@@ -644,7 +644,7 @@ public static partial class DocxReader
         }
     }
 
-    private static LayoutObject? PictureFrame(ReadContext context, XElement picture, double width, double height, GraphicPlacement placement)
+    private static LayoutObject? PictureFrame(ReadContext context, XElement picture, double width, double height, ShapeTransform placement)
     {
         var blip = picture.Descendants().FirstOrDefault(element => element.Name.LocalName == "blip");
         var relationshipId = blip?.Attributes().FirstOrDefault(attribute => attribute.Name.LocalName == "embed")?.Value;
@@ -669,7 +669,7 @@ public static partial class DocxReader
             return new ImageFrame(bytes, ImageFit.Stretch)
             {
                 FrameSize = new Size(width, height),
-                Rotation = placement.RotationDeg == 0 ? 0 : -placement.RotationDeg,
+                Rotation = placement.ArcDegrees == 0 ? 0 : -placement.ArcDegrees,
                 StructureAltText = afr.akq.Tb()
             };
         }

@@ -43,7 +43,7 @@ public static partial class DocxReader
             LayoutObject? content;
             try
             {
-                content = graphicObject != null ? ReadGraphicObject(p, graphicObject, w, h) : ReadAlternateObject(p, alternateObject, w, h);
+                content = graphicObject != null ? DiagramFrame(p, graphicObject, w, h) : ChartFrame(p, alternateObject, w, h);
             }
             catch (Exception ex) when (ex is XmlException or InvalidOperationException or ArgumentException)
             {
@@ -97,7 +97,7 @@ public static partial class DocxReader
         // CombineFloat.
         if (LocalName(dg) == V.tC())
             return new AnchoredObject(content, defW, defH, 0d).ToRun(null);
-        return CombineFloat(p, dg, content, defW, defH, localFonts);
+        return DrawInlineImage(p, dg, content, defW, defH, localFonts);
     }
 
     /// <summary>Liest eine einzelne Form mit Eigenschaften, Textrahmen und Transformation.</summary>
@@ -155,7 +155,7 @@ public static partial class DocxReader
             var name = LocalName(child);
             if (name == V.jP())
             {
-                var table = ReadTableFrame(child, width);
+                var table = BuildTable(child, width);
                 if (table != null)
                 {
                     paragraphs.Add(new DrawingMlTextParagraph(Array.Empty<StyledRun>(), TextAlignment.Left) { Block = table });
@@ -184,7 +184,7 @@ public static partial class DocxReader
                 runs.AddRange(paragraphRuns);
                 first = false;
                 var paragraph = ApplyParagraphProperties(pPr, defaults);
-                var bullet = BulletText(p, pPr)?.TrimEnd();
+                var bullet = ReadListMarker(p, pPr)?.TrimEnd();
                 paragraphs.Add(paragraph with { Runs = paragraphRuns, Bullet = bullet });
             }
         }
@@ -201,7 +201,7 @@ public static partial class DocxReader
     static DrawingMlTextParagraph ReadDefaultParagraph(ReadContext p)
     {
         var result = new DrawingMlTextParagraph(Array.Empty<StyledRun>(), TextAlignment.Left);
-        var entry = FindEntry(p.Archive, V.tg());
+        var entry = Entry(p.Archive, V.tg());
         if (entry == null)
             return result;
         try
@@ -346,11 +346,11 @@ public static partial class DocxReader
                 item = ReadGroup(p, child, detached ? null : domChildren[i], itemW, itemH, depth + 1, detached, transform);
             }
             else if (detached)
-                item = ReadDetachedShape(p, child, itemW, itemH, scaleX, scaleY);
+                item = ShapeObject(p, child, itemW, itemH, scaleX, scaleY);
             else if (name == V.jg())
-                item = ReadGroupPicture(p, child, itemW, itemH, transform.Then(frame.RotationDeg, frame.FlipH, frame.FlipV));
+                item = PictureFrame(p, child, itemW, itemH, transform.Then(frame.RotationDeg, frame.FlipH, frame.FlipV));
             else if (name == V.jh())
-                item = ReadGraphicFrame(p, domChildren[i], itemW, itemH);
+                item = GraphicFrame(p, domChildren[i], itemW, itemH);
             else
                 item = ReadShape(p, child, domChildren[i], itemW, itemH, transform);
             if (item != null)

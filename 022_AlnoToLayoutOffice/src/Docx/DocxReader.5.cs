@@ -59,7 +59,7 @@ public static partial class DocxReader
             case var _ when wrap == afr.akq.tu():
                 break;
             case var _ when wrap == afr.akq.tY():
-                page.TextWrap.Mode = TextWrapMode.Rectangle;
+                page.TextWrap.Mode = TextWrapMode.BoundingBox;
                 page.TextWrap.InsetTop = DocxReader.ClampInset(ysT);
                 page.TextWrap.InsetBottom = DocxReader.ClampInset(ysB);
                 page.TextWrap.InsetLeft = DocxReader.ClampInset(ysL);
@@ -71,7 +71,7 @@ public static partial class DocxReader
                 page.TextWrap.InsetLeft = DocxReader.ClampInset(ysL);
                 page.TextWrap.InsetRight = DocxReader.ClampInset(ysR);
                 page.WrapPolygon = DocxReader.ReadWrapPolygon(B(wrapElement!, afr.akq.UA()));
-                page.TextWrap.Mode = page.WrapPolygon == null ? TextWrapMode.Rectangle : TextWrapMode.Polygon;
+                page.TextWrap.Mode = page.WrapPolygon == null ? TextWrapMode.BoundingBox : TextWrapMode.Contour;
                 if (page.WrapPolygon == null)
                 {
                     context.Report.Add(DocxFindingSeverity.Info, afr.akq.Ua(), afr.akq.UB() + wrap + afr.akq.Ub());
@@ -85,7 +85,7 @@ public static partial class DocxReader
             case var _ when wrap == afr.akq.tz():
                 // This mode takes only the top and bottom distances. The side selection below
                 // skips it.
-                page.TextWrap.Mode = TextWrapMode.SquareEither;
+                page.TextWrap.Mode = TextWrapMode.JumpBelow;
                 page.TextWrap.InsetTop = DocxReader.ClampInset(ysT);
                 page.TextWrap.InsetBottom = DocxReader.ClampInset(ysB);
                 break;
@@ -100,21 +100,21 @@ public static partial class DocxReader
         bool wantBothSides = false;
         // Sides are set only when wrapping is active. One value only raises a flag for the
         // placement and leaves Side as it was. Any unlisted value means both sides.
-        if (page.TextWrap.IsActive && page.TextWrap.Mode != TextWrapMode.SquareEither)
+        if (page.TextWrap.IsActive && page.TextWrap.Mode != TextWrapMode.JumpBelow)
         {
             switch (wrapText)
             {
                 case var _ when wrapText == afr.akq.Bo():
-                    page.TextWrap.Side = TextWrapSide.Left;
+                    page.TextWrap.Side = TextWrapSide.LeftOnly;
                     break;
                 case var _ when wrapText == afr.akq.BP():
-                    page.TextWrap.Side = TextWrapSide.Right;
+                    page.TextWrap.Side = TextWrapSide.RightOnly;
                     break;
                 case var _ when wrapText == afr.akq.Ud():
                     wantBothSides = true;
                     break;
                 default:
-                    page.TextWrap.Side = TextWrapSide.Both;
+                    page.TextWrap.Side = TextWrapSide.BothSides;
                     break;
             }
         }
@@ -165,8 +165,8 @@ public static partial class DocxReader
         _ when align == afr.akq.Bw() => AnchorAlignment.Center,
         _ when align == afr.akq.Ui() => AnchorAlignment.Inside,
         _ when align == afr.akq.UJ() => AnchorAlignment.Outside,
-        _ when (align == afr.akq.Bo() && horizontal) || (align == afr.akq.Bp() && !horizontal) => AnchorAlignment.Left,
-        _ when (align == afr.akq.BP() && horizontal) || (align == afr.akq.BQ() && !horizontal) => AnchorAlignment.Right,
+        _ when (align == afr.akq.Bo() && horizontal) || (align == afr.akq.Bp() && !horizontal) => AnchorAlignment.Start,
+        _ when (align == afr.akq.BP() && horizontal) || (align == afr.akq.BQ() && !horizontal) => AnchorAlignment.End,
         _ => AnchorAlignment.None,
     };
 

@@ -15,18 +15,17 @@ public static partial class DocxReader
             IReadOnlyDictionary<string, bool> orderedListByNumberingId, IReadOnlyDictionary<string, string> footnoteTextById,
             IReadOnlyDictionary<string, string> endnoteTextById, Dictionary<string, int> counters, IReadOnlySet<string> knownFonts,
             ReadOnlyMemory<byte>? mathFont, DocxTrackChangesMode trackChangesMode, DocxSectionLayout layout,
-            IReadOnlyDictionary<string, bool> commentsDone, StyleContext numberingContext)
+            DrawingMlTheme theme, StyleContext numberingContext)
             : this(document, report, archive, new Dictionary<string, string>(targets, StringComparer.Ordinal),
                 new Dictionary<string, bool>(orderedListByNumberingId, StringComparer.Ordinal), new Dictionary<string, string>(StringComparer.Ordinal),
                 new Dictionary<string, string>(StringComparer.Ordinal), new Dictionary<string, int>(StringComparer.Ordinal), knownFonts, mathFont,
                 trackChangesMode, new SectionSetup(layout.PageSize, 0, null, null, layout.MarginLeftPoints, layout.MarginTopPoints, layout.MarginRightPoints, layout.MarginBottomPoints),
-                ReadTheme(archive), new ajp())
+                theme, new ajp())
         {
             FootnoteTexts = footnoteTextById;
             EndnoteTexts = endnoteTextById;
             Counters = counters;
             Layout = layout;
-            CommentsDone = commentsDone;
             NumberingContext = numberingContext;
         }
 
@@ -38,7 +37,6 @@ public static partial class DocxReader
         public IReadOnlySet<string> KnownFonts => RefFields;
         public DocxReadReport Findings => Report;
         public DocxSectionLayout? Layout { get; }
-        public IReadOnlyDictionary<string, bool> CommentsDone { get; } = new Dictionary<string, bool>(StringComparer.Ordinal);
         public StyleContext NumberingContext { get; } = StyleContext.Create(Archive);
         public StyleContext Styles => NumberingContext;
         public bool HasContent { get; set; }
@@ -67,9 +65,6 @@ public static partial class DocxReader
 
     /// <summary>A table cell's place in the grid: its column, span and vertical merge.</summary>
     private sealed record GridCell(XmlElement Element, int Column, int Span, bool HasVerticalMerge, bool IsContinuation);
-
-    /// <summary>The turn and flips of a picture placed in a group.</summary>
-    private readonly record struct GraphicPlacement(double RotationDeg, bool FlipH, bool FlipV);
 
     /// <summary>A text box's runs, its style and its paragraphs.</summary>
     private sealed record TextboxContent(IReadOnlyList<StyledRun> Runs, TextStyle Style, IReadOnlyList<DrawingMlTextParagraph> Paragraphs);

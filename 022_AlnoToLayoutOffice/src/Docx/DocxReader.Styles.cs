@@ -16,6 +16,9 @@ public static partial class DocxReader
         /// paragraph style.
         /// </summary>
         public string Type = afr.akq.UK();
+        public string? BasedOn;
+        public XmlElement? RunProperties;
+        public XmlElement? ParagraphProperties;
     }
 
     private sealed class StyleContext
@@ -45,7 +48,7 @@ public static partial class DocxReader
         public static StyleContext Create(ZipArchive archive)
         {
             StyleContext context = new();
-            ZipArchiveEntry? entry = GetEntry(archive, afr.akq.tg());
+            ZipArchiveEntry? entry = Entry(archive, afr.akq.tg());
             if (entry is null)
             {
                 return context;
@@ -54,7 +57,7 @@ public static partial class DocxReader
             XmlElement? root;
             try
             {
-                root = GetXmlDocument(entry).DocumentElement;
+                root = LoadXml(entry).DocumentElement;
             }
             catch (Exception exception) when (exception is XmlException or InvalidOperationException or IOException or InvalidDataException)
             {
@@ -70,7 +73,7 @@ public static partial class DocxReader
 
             foreach (XmlElement styleElement in Elements(root))
             {
-                string name = GetLocalName(styleElement);
+                string name = LocalName(styleElement);
                 if (name == afr.akq.tH())
                 {
                     context.DocumentDefaultRunProperties = Child(Child(styleElement, afr.akq.aEf()), afr.akq.Sd());
@@ -215,7 +218,7 @@ public static partial class DocxReader
         public static bool HasParagraphStart(XmlElement? paragraph)
         {
             // True when any direct child has one of the four listed local names.
-            return paragraph is not null && Elements(paragraph).Any(static child => GetLocalName(child) is var name && (name == afr.akq.tk() || name == afr.akq.tI() || name == afr.akq.sA() || name == afr.akq.Sd()));
+            return paragraph is not null && Elements(paragraph).Any(static child => LocalName(child) is var name && (name == afr.akq.tk() || name == afr.akq.tI() || name == afr.akq.sA() || name == afr.akq.Sd()));
         }
 
         private void Consolidate()
@@ -244,7 +247,8 @@ public static partial class DocxReader
                             FontSize = GetPoints(properties) is { } size ? size : default(StyleValue<double>),
                             Color = GetColor(properties) is { } color ? StyleValue<IReadOnlyList<double>>.Set(color) : default,
                             Underline = properties is not null && Child(properties, afr.akq.sJ()) is not null ? true : default(StyleValue<bool>),
-                            Casing = properties is not null && Child(properties, afr.akq.aEj()) is not null ? (GetBoolean(properties, afr.akq.aEj()) ? TextCase.Uppercase : TextCase.None) : default(StyleValue<TextCase>)
+                            Casing = properties is not null && Child(properties, afr.akq.aEj()) is not null ? (GetBoolean(properties, afr.akq.aEj()) ? TextCase.Uppercase : TextCase.None) : default(StyleValue<TextCase>),
+                            EmbeddedFont = default, FontName = default, HorizontalScaling = default, OpenTypeFeatures = default, RenderMode = default, Rise = default, SmallCapsScale = default, Tracking = default
                         });
                     }
                     else
@@ -261,7 +265,9 @@ public static partial class DocxReader
                             Alignment = indentation is not null && GetAlignment(indentation) is { } alignment ? alignment : basedOn is not null ? default(StyleValue<TextAlignment>) : resolvedParameters.Alignment,
                             LeftIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.LeftIndent : basedOn is not null ? default(StyleValue<double>) : 0d,
                             RightIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.RightIndent : basedOn is not null ? default(StyleValue<double>) : 0d,
-                            FirstLineIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.FirstLineIndent : basedOn is not null ? default(StyleValue<double>) : 0d, 
+                            FirstLineIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.FirstLineIndent : basedOn is not null ? default(StyleValue<double>) : 0d,
+                            Underline = default, Casing = default, EmbeddedFont = default, FontName = default, HorizontalScaling = default, OpenTypeFeatures = default, RenderMode = default, Rise = default, SmallCapsScale = default, Tracking = default,
+                            GrepStyles = default, KeepTogether = default, KeepWithNext = default, List = default, NestedStyles = default, NextStyle = default
                         });
                     }
                 }

@@ -77,7 +77,7 @@ public static partial class DocxReader
         // From here the archive is disposed on every return path.
         using (archive)
         {
-            ZipArchiveEntry? mainPart = GetEntryCaseInsensitive(archive, DocxStrings.MainDocumentPartPath);
+            ZipArchiveEntry? mainPart = Entry(archive, DocxStrings.MainDocumentPartPath);
             if (mainPart is null)
             {
                 report.Add(DocxFindingSeverity.Warning, DocxStrings.MissingMainDocumentPartCode, DocxStrings.MissingMainDocumentPartMessage);
@@ -86,7 +86,7 @@ public static partial class DocxReader
             XmlElement? body;
             try
             {
-                body = ReadBody(mainPart);
+                body = DocumentBody(mainPart);
             }
             catch (Exception ex) when (ex is XmlException or InvalidOperationException or IOException or InvalidDataException)
             {
@@ -98,8 +98,8 @@ public static partial class DocxReader
                 report.Add(DocxFindingSeverity.Warning, DocxStrings.MalformedMainDocumentXmlCode, DocxStrings.MissingMainDocumentBodyMessage);
                 return new(document, report);
             }
-            IReadOnlyDictionary<string, string> targets = ReadRelationshipTargets(archive);
-            IReadOnlyDictionary<string, bool> orderedListByNumberingId = ReadNumberingOrderedFlags(archive);
+            IReadOnlyDictionary<string, string> targets = RelationshipTargets(archive);
+            IReadOnlyDictionary<string, bool> orderedListByNumberingId = NumberedLists(archive);
             IReadOnlyDictionary<string, string> footnoteTextById = ReadFootnoteTexts(archive);
             IReadOnlyDictionary<string, string> endnoteTextById = ReadEndnoteTexts(archive);
             DocxSectionLayout layout = ReadSectionLayout(archive, body, targets);
@@ -113,7 +113,7 @@ public static partial class DocxReader
             }
             if (layout.Columns > 1)
             {
-                document.Columns(layout.Columns, layout.ColumnSpacingPoints, ColumnFill.Balanced);
+                document.Columns(layout.Columns, layout.ColumnSpacingPoints, ColumnFill.Balance);
             }
             if (layout.HasMirrorMargins)
             {
@@ -134,9 +134,9 @@ public static partial class DocxReader
             {
                 document.UseStyles(numberingContext.Catalog);
             }
-            ReadContext context = new(document, report, archive, targets, orderedListByNumberingId, footnoteTextById, endnoteTextById, counters, fontFileNames, mathFont, trackChangesMode, layout, ReadCommentExtendedPropertiesStatus(archive), numberingContext);
+            ReadContext context = new(document, report, archive, targets, orderedListByNumberingId, footnoteTextById, endnoteTextById, counters, fontFileNames, mathFont, trackChangesMode, layout, ReadTheme(archive), numberingContext);
             List<XmlElement> bodyChildren = Children(body).ToList();
-            IReadOnlySet<int> keepWithNextBlockIndexes = BlockIndexesBeforeKeepWithNextParagraphs(bodyChildren);
+            IReadOnlySet<int> keepWithNextBlockIndexes = LeadInParagraphs(bodyChildren);
             for (int bodyChildIndex = 0; bodyChildIndex < bodyChildren.Count; bodyChildIndex++)
             {
                 XmlElement child = bodyChildren[bodyChildIndex];
@@ -154,7 +154,7 @@ public static partial class DocxReader
                         break;
                     case var name when name == DocxStrings.TableElementName:
                         {
-                            ReadTable(context, child);
+                            AddTable(context, child);
                             // A table always counts as content, so a page break on the next
                             // paragraph is honoured.
                             context.HasContent = true;
@@ -174,7 +174,7 @@ public static partial class DocxReader
                     context.Document.Paragraph(new[] { new StyledRun(number.ToString(System.Globalization.CultureInfo.InvariantCulture) + DocxStrings.EndnoteLinePrefixSeparator + noteText) }, new TextStyle(FontSize: 10));
                 }
             }
-            ReadComments(archive, document);
+            Metadata(archive, document);
             return new(document, report)
             {
                 HasFootnotes = context.FootnoteCount > 0,
@@ -182,7 +182,7 @@ public static partial class DocxReader
                 Comments = ReadComments(archive),
                 HeaderText = layout.HeaderText,
                 FooterText = layout.FooterText,
-                OriginalParts = ReadOriginalParts(archive),
+                OriginalParts = Pictures(archive),
             };
         }
     }
@@ -255,7 +255,7 @@ public static partial class DocxReader
     /// </summary>
     private static (bool HasMirrorMargins, bool HasGutterAtTop) ReadDocumentSettingsFlags(ZipArchive archive)
     {
-        ZipArchiveEntry? part = GetEntryCaseInsensitive(archive, DocxStrings.SettingsPartPath);
+        ZipArchiveEntry? part = Entry(archive, DocxStrings.SettingsPartPath);
         if (part is null)
         {
             return (false, false);
@@ -293,7 +293,7 @@ public static partial class DocxReader
         // The relationship target is tried first under the word folder prefix and then as a
         // package-root path. Leading slashes are stripped in both cases.
         ZipArchiveEntry? part = new[] { DocxStrings.WordFolderPrefix + target.TrimStart('/'), target.TrimStart('/') }
-            .Select(path => GetEntryCaseInsensitive(archive, path))
+            .Select(path => Entry(archive, path))
             .FirstOrDefault(entry => entry is not null);
         if (part is null)
         {
@@ -307,7 +307,7 @@ public static partial class DocxReader
                 return null;
             }
             // Only top-level paragraphs are read, and empty lines are dropped before joining.
-            string text = string.Join(DocxStrings.LineSeparator, Children(root).Where(child => LocalName(child) == DocxStrings.ParagraphElementName).Select(ExtractPartParagraphText).Where(line => !string.IsNullOrEmpty(line)));
+            string text = string.Join(DocxStrings.LineSeparator, Children(root).Where(child => LocalName(child) == DocxStrings.ParagraphElementName).Select(CellText).Where(line => !string.IsNullOrEmpty(line)));
             return text.Length == 0 ? null : text;
         }
         catch (Exception ex) when (ex is XmlException or InvalidOperationException or IOException)
@@ -348,7 +348,7 @@ public static partial class DocxReader
     private static Dictionary<string, string> ReadFootnoteTexts(ZipArchive archive)
     {
         Dictionary<string, string> texts = new(StringComparer.Ordinal);
-        ZipArchiveEntry? part = GetEntryCaseInsensitive(archive, DocxStrings.FootnotesPartPath);
+        ZipArchiveEntry? part = Entry(archive, DocxStrings.FootnotesPartPath);
         if (part is null)
         {
             return texts;
@@ -399,7 +399,7 @@ public static partial class DocxReader
     private static Dictionary<string, string> ReadEndnoteTexts(ZipArchive archive)
     {
         Dictionary<string, string> texts = new(StringComparer.Ordinal);
-        ZipArchiveEntry? part = GetEntryCaseInsensitive(archive, DocxStrings.EndnotesPartPath);
+        ZipArchiveEntry? part = Entry(archive, DocxStrings.EndnotesPartPath);
         if (part is null)
         {
             return texts;
@@ -443,12 +443,12 @@ public static partial class DocxReader
     /// Reads <paramref name="archive"/>'s comments part (<c>word/comments.xml</c>) and returns
     /// one entry per <c>&lt;w:comment&gt;</c> — its author (<c>w:author</c> when present, otherwise
     /// <see cref="DocxStrings.UnknownCommentAuthor"/>) and its plain text, the non-empty paragraphs as
-    /// <see cref="ExtractPartParagraphText"/> extracts them, joined by line separators. A missing or
+    /// <see cref="CellText"/> extracts them, joined by line separators. A missing or
     /// unparseable part contributes nothing.
     /// </summary>
     private static IReadOnlyList<DocxComment> ReadComments(ZipArchive archive)
     {
-        ZipArchiveEntry? part = GetEntryCaseInsensitive(archive, DocxStrings.CommentsPartPath);
+        ZipArchiveEntry? part = Entry(archive, DocxStrings.CommentsPartPath);
         if (part is null)
         {
             return Array.Empty<DocxComment>();
@@ -466,7 +466,7 @@ public static partial class DocxReader
             foreach (XmlElement comment in Children(root).Where(child => LocalName(child) == DocxStrings.CommentElementName))
             {
                 string author = Val(comment, DocxStrings.CommentAuthorAttributeName) ?? DocxStrings.UnknownCommentAuthor;
-                string text = string.Join(DocxStrings.LineSeparator, Children(comment).Where(child => LocalName(child) == DocxStrings.ParagraphElementName).Select(ExtractPartParagraphText).Where(line => !string.IsNullOrEmpty(line)));
+                string text = string.Join(DocxStrings.LineSeparator, Children(comment).Where(child => LocalName(child) == DocxStrings.ParagraphElementName).Select(CellText).Where(line => !string.IsNullOrEmpty(line)));
                 comments.Add(new DocxComment(author, text));
             }
             return comments;
@@ -485,7 +485,7 @@ public static partial class DocxReader
     {
         if (fontProvider is null)
         {
-            return (null, cgf);
+            return (null, EmptyNames);
         }
         FontLibrary fonts = new();
         // Names compare case-insensitively. Blank names and names the provider cannot resolve are
@@ -505,7 +505,7 @@ public static partial class DocxReader
         {
             return (fonts, fontNames);
         }
-        return (null, cgf);
+        return (null, EmptyNames);
     }
     /// <summary>
     /// Reads one body paragraph: a page break before it, its Office Math, floating objects, list marker,
@@ -531,7 +531,7 @@ public static partial class DocxReader
             context.HasContent = true;
             return;
         }
-        bool emittedDrawings = ReadParagraphDrawings(context, paragraph);
+        bool emittedDrawings = AddAnchoredImages(context, paragraph);
         List<FloatingObject> floatingObjects = new();
         IReadOnlyList<StyledRun> runs = ReadParagraphRuns(context, paragraph, out string? linkTarget, out bool wholeParagraphIsLink, out List<(int, string)> footnotes, floatingObjects);
         // Floating objects are emitted before the paragraph's own text. Each is placed by its
@@ -559,8 +559,8 @@ public static partial class DocxReader
             context.HasContent = true;
         }
         // Image runs are left out, so a paragraph holding only images has empty text.
-        string text = string.Concat(runs.Where(run => run.Image is null).Select(run => run.Text));
-        bool hasImages = runs.Any(run => run.Image is not null);
+        string text = string.Concat(runs.Where(run => run.Inline is null).Select(run => run.Text));
+        bool hasImages = runs.Any(run => run.Inline is not null);
         if (text.Length == 0 && hasImages)
         {
             context.Document.Paragraph(runs, new TextStyle(FontSize: 11));
@@ -594,7 +594,7 @@ public static partial class DocxReader
             if (hasImages)
             {
                 // Images inside a heading follow it as a separate paragraph.
-                context.Document.Paragraph([.. runs.Where(run => run.Image is not null)], new TextStyle(FontSize: 11));
+                context.Document.Paragraph([.. runs.Where(run => run.Inline is not null)], new TextStyle(FontSize: 11));
             }
             return;
         }
@@ -652,7 +652,7 @@ public static partial class DocxReader
             string lineRule = Val(spacing, DocxStrings.LineRuleAttributeName) ?? DocxStrings.AutoLineRule;
             (LineSpacingRule rule, double amount) = lineRule switch
             {
-                _ when lineRule == DocxStrings.ExactLineRule => (LineSpacingRule.Exact, lineValue / 20.0),
+                _ when lineRule == DocxStrings.ExactLineRule => (LineSpacingRule.Exactly, lineValue / 20.0),
                 _ when lineRule == DocxStrings.AtLeastLineRule => (LineSpacingRule.AtLeast, lineValue / 20.0),
                 _ => (LineSpacingRule.Multiple, lineValue / 240.0),
             };
@@ -681,7 +681,7 @@ public static partial class DocxReader
         }
         ParagraphFormatting paragraphFormatting = context.NumberingContext.ResolveParagraph(styleId, properties);
         RunFormatting runFormatting = context.NumberingContext.Resolve(styleId, null, null);
-        return (BuildTextStyle(paragraphFormatting, runFormatting), null);
+        return (CreateParagraphStyle(paragraphFormatting, runFormatting), null);
     }
     private static IReadOnlyList<StyledRun> PrependRun(IReadOnlyList<StyledRun> runs, string text)
     {
