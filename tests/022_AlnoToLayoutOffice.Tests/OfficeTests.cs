@@ -49,6 +49,21 @@ public class OfficeTests
     }
 
     [Fact]
+    public void DocxReader_reads_until_the_first_hidden_string()
+    {
+        var docx = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "small.docx"));
+        // The reader's strings stand in a table whose data is not in the source (afr.akq.Table is empty).
+        // DocxReader's static fields read one of them (DefaultNames = [akq.cD()]), so the first call runs
+        // off the empty array: IndexOutOfRangeException, which the runtime wraps in a
+        // TypeInitializationException because it is thrown in DocxReader's type initializer.
+        var ex = Assert.Throws<TypeInitializationException>(() => DocxReader.Read(docx));
+        Assert.Equal(typeof(DocxReader).FullName, ex.TypeName);
+        Assert.IsType<IndexOutOfRangeException>(ex.InnerException);
+        // DocxToKdoc goes through Read and stops at the same place.
+        Assert.Throws<TypeInitializationException>(() => DocxToKdoc.Convert(docx));
+    }
+
+    [Fact]
     public void OdfWriter_writes_the_flow_text_into_content_xml()
     {
         var bytes = OdfWriter.Write(Flow(), out _);
