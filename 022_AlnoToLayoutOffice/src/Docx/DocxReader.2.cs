@@ -102,7 +102,7 @@ public static partial class DocxReader
                         // Only Markup mode colours inserted text with cgg and forces underline.
                         // Otherwise it reads like ordinary text.
                         if (p.TrackChangesMode == DocxTrackChangesMode.Markup)
-                            AddRun(runs, ch, false, p.KnownFonts, false, cgg, true, false, p.Styles, paragraphStyleId);
+                            AddRun(runs, ch, false, p.KnownFonts, false, GreenColor, true, false, p.Styles, paragraphStyleId);
                         else
                             AddRun(runs, ch, false, p.KnownFonts, false, null, null, false, p.Styles, paragraphStyleId);
                         if (HasContent(ch))
@@ -118,7 +118,7 @@ public static partial class DocxReader
                     foreach (XmlElement ch in Children(child))
                         if (Local(ch) == afr.akq.bn())
                         {
-                            AddRun(runs, ch, false, p.KnownFonts, true, cgh, null, true, p.Styles, paragraphStyleId);
+                            AddRun(runs, ch, false, p.KnownFonts, true, RedColor, null, true, p.Styles, paragraphStyleId);
                             if (HasDeletedContent(ch))
                                 hadContent = true;
                         }
@@ -137,7 +137,7 @@ public static partial class DocxReader
 
     private static void AddRun(List<StyledRun> runs, XmlElement run, bool linked, IReadOnlySet<string> knownFonts,
         bool deleted = false, IReadOnlyList<double> color = null, bool? underline = null, bool strike = false,
-        DocxStyles styles = null, string paragraphStyleId = null, string linkUrl = null)
+        StyleContext styles = null, string paragraphStyleId = null, string linkUrl = null)
     {
         string text = deleted ? ConcatDeletedText(run) : ConcatRunText(run);
         // Empty runs are dropped before any style work, so no StyledRun ever has empty text.
@@ -146,9 +146,9 @@ public static partial class DocxReader
         XmlElement rpr = Child(run, afr.akq.Sd());
         string use = ResolveFont(rpr, knownFonts);
         TextStyle style;
-        if (styles != null && styles.HasStyles)
+        if (styles != null && styles.HasDefinitions)
         {
-            style = ApplyRunOverrides(styles.Resolve(paragraphStyleId, Attr(Child(rpr, afr.akq.si()), afr.akq.Cb()), rpr), linked, color, underline, strike) with
+            style = CreateRunStyle(styles.Resolve(paragraphStyleId, Attr(Child(rpr, afr.akq.si()), afr.akq.Cb()), rpr), linked, color, underline, strike) with
             { FontName = use };
         }
         else
@@ -457,7 +457,7 @@ public static partial class DocxReader
         // An invalid or missing colour leaves rgb null rather than failing the edge.
         if (color != null && color.Length == 6 && Hex(color, 0, out int rr) && Hex(color, 2, out int gg) && Hex(color, 4, out int bb))
             rgb = new double[] { rr / 255.0, gg / 255.0, bb / 255.0 };
-        TableLineDash dash = val == afr.akq.sx() || val == afr.akq.sY() || val == afr.akq.sy() ? TableLineDash.Hair
+        TableLineDash dash = val == afr.akq.sx() || val == afr.akq.sY() || val == afr.akq.sy() ? TableLineDash.Dotted
             : val == afr.akq.sZ() ? TableLineDash.Dashed
             : TableLineDash.Solid;
         return new TableLineStyle(width, rgb, dash);
@@ -563,9 +563,9 @@ public static partial class DocxReader
             XmlElement blip = BlipOf(drawing);
             XmlElement extent = Descendant(drawing, afr.akq.TB());
             // Nested drawings are skipped so each image is placed once, by its outermost drawing.
-            if (IsInsideOtherDrawing(drawing, q) || blip == null || !IsAnchored(drawing))
+            if (IsNested(drawing, q) || blip == null || !IsAnchored(drawing))
                 continue;
-            (byte[] Data, string Name)? image = LoadImage(p, blip);
+            (byte[] Data, string Name)? image = TryRelationshipImage(p, blip);
             if (!image.HasValue)
                 continue;
             (byte[] data, string name) = image.Value;

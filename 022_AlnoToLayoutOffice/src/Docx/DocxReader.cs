@@ -77,7 +77,7 @@ public static partial class DocxReader
         // From here the archive is disposed on every return path.
         using (archive)
         {
-            ZipArchiveEntry? mainPart = GetEntryCaseInsensitive(archive, DocxStrings.MainDocumentPartPath);
+            ZipArchiveEntry? mainPart = Entry(archive, DocxStrings.MainDocumentPartPath);
             if (mainPart is null)
             {
                 report.Add(DocxFindingSeverity.Warning, DocxStrings.MissingMainDocumentPartCode, DocxStrings.MissingMainDocumentPartMessage);
@@ -86,7 +86,7 @@ public static partial class DocxReader
             XmlElement? body;
             try
             {
-                body = ReadBody(mainPart);
+                body = DocumentBody(mainPart);
             }
             catch (Exception ex) when (ex is XmlException or InvalidOperationException or IOException or InvalidDataException)
             {
@@ -98,8 +98,8 @@ public static partial class DocxReader
                 report.Add(DocxFindingSeverity.Warning, DocxStrings.MalformedMainDocumentXmlCode, DocxStrings.MissingMainDocumentBodyMessage);
                 return new(document, report);
             }
-            IReadOnlyDictionary<string, string> targets = ReadRelationshipTargets(archive);
-            IReadOnlyDictionary<string, bool> orderedListByNumberingId = ReadNumberingOrderedFlags(archive);
+            IReadOnlyDictionary<string, string> targets = RelationshipTargets(archive);
+            IReadOnlyDictionary<string, bool> orderedListByNumberingId = NumberedLists(archive);
             IReadOnlyDictionary<string, string> footnoteTextById = ReadFootnoteTexts(archive);
             IReadOnlyDictionary<string, string> endnoteTextById = ReadEndnoteTexts(archive);
             DocxSectionLayout layout = ReadSectionLayout(archive, body, targets);
@@ -113,7 +113,7 @@ public static partial class DocxReader
             }
             if (layout.Columns > 1)
             {
-                document.Columns(layout.Columns, layout.ColumnSpacingPoints, ColumnFill.Balanced);
+                document.Columns(layout.Columns, layout.ColumnSpacingPoints, ColumnFill.Balance);
             }
             if (layout.HasMirrorMargins)
             {
@@ -129,20 +129,20 @@ public static partial class DocxReader
                 }
             }
             Dictionary<string, int> counters = new(StringComparer.Ordinal);
-            DocxNumberingContext numberingContext = DocxNumberingContext.Read(archive);
-            if (numberingContext.HasNumbering)
+            StyleContext numberingContext = StyleContext.Create(archive);
+            if (numberingContext.HasDefinitions)
             {
-                document.UseStyles(numberingContext.Styles);
+                document.UseStyles(numberingContext.Catalog);
             }
-            DocxReadContext context = new(document, report, archive, targets, orderedListByNumberingId, footnoteTextById, endnoteTextById, counters, fontFileNames, mathFont, trackChangesMode, layout, ReadCommentExtendedPropertiesStatus(archive), numberingContext);
+            ReadContext context = new(document, report, archive, targets, orderedListByNumberingId, footnoteTextById, endnoteTextById, counters, fontFileNames, mathFont, trackChangesMode, layout, ReadTheme(archive), numberingContext);
             List<XmlElement> bodyChildren = Children(body).ToList();
-            IReadOnlySet<int> keepWithNextBlockIndexes = BlockIndexesBeforeKeepWithNextParagraphs(bodyChildren);
+            IReadOnlySet<int> keepWithNextBlockIndexes = LeadInParagraphs(bodyChildren);
             for (int bodyChildIndex = 0; bodyChildIndex < bodyChildren.Count; bodyChildIndex++)
             {
                 XmlElement child = bodyChildren[bodyChildIndex];
                 switch (LocalName(child))
                 {
-                    case DocxStrings.ParagraphElementName:
+                    case var name when name == DocxStrings.ParagraphElementName:
                         ReadParagraph(context, child);
                         // The indexes were computed before the loop, and the mark goes on the last
                         // block. It has to follow ReadParagraph so that it lands on the block that
@@ -152,9 +152,9 @@ public static partial class DocxReader
                             context.Document.MarkLastBlockKeepWithNext();
                         }
                         break;
-                    case DocxStrings.TableElementName:
+                    case var name when name == DocxStrings.TableElementName:
                         {
-                            ReadTable(context, child);
+                            AddTable(context, child);
                             // A table always counts as content, so a page break on the next
                             // paragraph is honoured.
                             context.HasContent = true;
@@ -174,7 +174,7 @@ public static partial class DocxReader
                     context.Document.Paragraph(new[] { new StyledRun(number.ToString(System.Globalization.CultureInfo.InvariantCulture) + DocxStrings.EndnoteLinePrefixSeparator + noteText) }, new TextStyle(FontSize: 10));
                 }
             }
-            ReadComments(archive, document);
+            Metadata(archive, document);
             return new(document, report)
             {
                 HasFootnotes = context.FootnoteCount > 0,
@@ -182,7 +182,7 @@ public static partial class DocxReader
                 Comments = ReadComments(archive),
                 HeaderText = layout.HeaderText,
                 FooterText = layout.FooterText,
-                OriginalParts = ReadOriginalParts(archive),
+                OriginalParts = Pictures(archive),
             };
         }
     }
@@ -255,7 +255,7 @@ public static partial class DocxReader
     /// </summary>
     private static (bool HasMirrorMargins, bool HasGutterAtTop) ReadDocumentSettingsFlags(ZipArchive archive)
     {
-        ZipArchiveEntry? part = GetEntryCaseInsensitive(archive, DocxStrings.SettingsPartPath);
+        ZipArchiveEntry? part = Entry(archive, DocxStrings.SettingsPartPath);
         if (part is null)
         {
             return (false, false);
@@ -293,7 +293,7 @@ public static partial class DocxReader
         // The relationship target is tried first under the word folder prefix and then as a
         // package-root path. Leading slashes are stripped in both cases.
         ZipArchiveEntry? part = new[] { DocxStrings.WordFolderPrefix + target.TrimStart('/'), target.TrimStart('/') }
-            .Select(path => GetEntryCaseInsensitive(archive, path))
+            .Select(path => Entry(archive, path))
             .FirstOrDefault(entry => entry is not null);
         if (part is null)
         {
@@ -307,7 +307,7 @@ public static partial class DocxReader
                 return null;
             }
             // Only top-level paragraphs are read, and empty lines are dropped before joining.
-            string text = string.Join(DocxStrings.LineSeparator, Children(root).Where(child => LocalName(child) == DocxStrings.ParagraphElementName).Select(ExtractPartParagraphText).Where(line => !string.IsNullOrEmpty(line)));
+            string text = string.Join(DocxStrings.LineSeparator, Children(root).Where(child => LocalName(child) == DocxStrings.ParagraphElementName).Select(CellText).Where(line => !string.IsNullOrEmpty(line)));
             return text.Length == 0 ? null : text;
         }
         catch (Exception ex) when (ex is XmlException or InvalidOperationException or IOException)
@@ -319,7 +319,7 @@ public static partial class DocxReader
     /// Renders each Office Math element of a paragraph as a formula with the document's math font, or reports a
     /// warning when no usable math font was supplied or an element cannot be translated.
     /// </summary>
-    private static void ReadMathParagraph(DocxReadContext context, List<XmlElement> mathElements)
+    private static void ReadMathParagraph(ReadContext context, List<XmlElement> mathElements)
     {
         // A missing, empty or unusable math font gives one warning for the whole paragraph, and
         // none of its formulas are rendered.
@@ -348,7 +348,7 @@ public static partial class DocxReader
     private static Dictionary<string, string> ReadFootnoteTexts(ZipArchive archive)
     {
         Dictionary<string, string> texts = new(StringComparer.Ordinal);
-        ZipArchiveEntry? part = GetEntryCaseInsensitive(archive, DocxStrings.FootnotesPartPath);
+        ZipArchiveEntry? part = Entry(archive, DocxStrings.FootnotesPartPath);
         if (part is null)
         {
             return texts;
@@ -399,7 +399,7 @@ public static partial class DocxReader
     private static Dictionary<string, string> ReadEndnoteTexts(ZipArchive archive)
     {
         Dictionary<string, string> texts = new(StringComparer.Ordinal);
-        ZipArchiveEntry? part = GetEntryCaseInsensitive(archive, DocxStrings.EndnotesPartPath);
+        ZipArchiveEntry? part = Entry(archive, DocxStrings.EndnotesPartPath);
         if (part is null)
         {
             return texts;
@@ -443,12 +443,12 @@ public static partial class DocxReader
     /// Reads <paramref name="archive"/>'s comments part (<c>word/comments.xml</c>) and returns
     /// one entry per <c>&lt;w:comment&gt;</c> — its author (<c>w:author</c> when present, otherwise
     /// <see cref="DocxStrings.UnknownCommentAuthor"/>) and its plain text, the non-empty paragraphs as
-    /// <see cref="ExtractPartParagraphText"/> extracts them, joined by line separators. A missing or
+    /// <see cref="CellText"/> extracts them, joined by line separators. A missing or
     /// unparseable part contributes nothing.
     /// </summary>
     private static IReadOnlyList<DocxComment> ReadComments(ZipArchive archive)
     {
-        ZipArchiveEntry? part = GetEntryCaseInsensitive(archive, DocxStrings.CommentsPartPath);
+        ZipArchiveEntry? part = Entry(archive, DocxStrings.CommentsPartPath);
         if (part is null)
         {
             return Array.Empty<DocxComment>();
@@ -466,7 +466,7 @@ public static partial class DocxReader
             foreach (XmlElement comment in Children(root).Where(child => LocalName(child) == DocxStrings.CommentElementName))
             {
                 string author = Val(comment, DocxStrings.CommentAuthorAttributeName) ?? DocxStrings.UnknownCommentAuthor;
-                string text = string.Join(DocxStrings.LineSeparator, Children(comment).Where(child => LocalName(child) == DocxStrings.ParagraphElementName).Select(ExtractPartParagraphText).Where(line => !string.IsNullOrEmpty(line)));
+                string text = string.Join(DocxStrings.LineSeparator, Children(comment).Where(child => LocalName(child) == DocxStrings.ParagraphElementName).Select(CellText).Where(line => !string.IsNullOrEmpty(line)));
                 comments.Add(new DocxComment(author, text));
             }
             return comments;
@@ -485,7 +485,7 @@ public static partial class DocxReader
     {
         if (fontProvider is null)
         {
-            return (null, cgf);
+            return (null, EmptyNames);
         }
         FontLibrary fonts = new();
         // Names compare case-insensitively. Blank names and names the provider cannot resolve are
@@ -505,13 +505,13 @@ public static partial class DocxReader
         {
             return (fonts, fontNames);
         }
-        return (null, cgf);
+        return (null, EmptyNames);
     }
     /// <summary>
     /// Reads one body paragraph: a page break before it, its Office Math, floating objects, list marker,
     /// heading level or paragraph style, footnotes and hyperlink.
     /// </summary>
-    private static void ReadParagraph(DocxReadContext context, XmlElement paragraph)
+    private static void ReadParagraph(ReadContext context, XmlElement paragraph)
     {
         XmlElement? properties = FirstChild(paragraph, DocxStrings.ParagraphPropertiesElementName);
         int headingLevel = HeadingLevel(properties);
@@ -531,36 +531,36 @@ public static partial class DocxReader
             context.HasContent = true;
             return;
         }
-        bool emittedDrawings = ReadParagraphDrawings(context, paragraph);
-        List<DocxFloatingObject> floatingObjects = new();
+        bool emittedDrawings = AddAnchoredImages(context, paragraph);
+        List<FloatingObject> floatingObjects = new();
         IReadOnlyList<StyledRun> runs = ReadParagraphRuns(context, paragraph, out string? linkTarget, out bool wholeParagraphIsLink, out List<(int, string)> footnotes, floatingObjects);
         // Floating objects are emitted before the paragraph's own text. Each is placed by its
         // anchor if it has one, else shown as its fallback run in its own paragraph, else floated
         // to its side.
-        foreach (DocxFloatingObject floatingObject in floatingObjects)
+        foreach (FloatingObject floatingObject in floatingObjects)
         {
             AnchoredPlacement? placement = floatingObject.Placement;
             if (placement is not null)
             {
-                context.Document.AnchoredObject(floatingObject.Content, placement);
+                context.Document.AnchoredObject(floatingObject.Object, placement);
             }
             else
             {
-                StyledRun? fallbackRun = floatingObject.FallbackRun;
+                StyledRun? fallbackRun = floatingObject.Run;
                 if (fallbackRun is not null)
                 {
                     context.Document.Paragraph(new[] { fallbackRun }, new TextStyle(FontSize: 11));
                 }
                 else
                 {
-                    context.Document.FloatObject(floatingObject.Content, floatingObject.Side);
+                    context.Document.FloatObject(floatingObject.Object, floatingObject.Side);
                 }
             }
             context.HasContent = true;
         }
         // Image runs are left out, so a paragraph holding only images has empty text.
-        string text = string.Concat(runs.Where(run => run.Image is null).Select(run => run.Text));
-        bool hasImages = runs.Any(run => run.Image is not null);
+        string text = string.Concat(runs.Where(run => run.Inline is null).Select(run => run.Text));
+        bool hasImages = runs.Any(run => run.Inline is not null);
         if (text.Length == 0 && hasImages)
         {
             context.Document.Paragraph(runs, new TextStyle(FontSize: 11));
@@ -594,7 +594,7 @@ public static partial class DocxReader
             if (hasImages)
             {
                 // Images inside a heading follow it as a separate paragraph.
-                context.Document.Paragraph([.. runs.Where(run => run.Image is not null)], new TextStyle(FontSize: 11));
+                context.Document.Paragraph([.. runs.Where(run => run.Inline is not null)], new TextStyle(FontSize: 11));
             }
             return;
         }
@@ -629,7 +629,7 @@ public static partial class DocxReader
     /// <summary>
     /// Applies a paragraph's keep-lines-together, keep-with-next and line-spacing properties to the last emitted block.
     /// </summary>
-    private static void ApplyParagraphProperties(DocxReadContext context, XmlElement? properties)
+    private static void ApplyParagraphProperties(ReadContext context, XmlElement? properties)
     {
         if (properties is null)
         {
@@ -652,8 +652,8 @@ public static partial class DocxReader
             string lineRule = Val(spacing, DocxStrings.LineRuleAttributeName) ?? DocxStrings.AutoLineRule;
             (LineSpacingRule rule, double amount) = lineRule switch
             {
-                DocxStrings.ExactLineRule => (LineSpacingRule.Exact, lineValue / 20.0),
-                DocxStrings.AtLeastLineRule => (LineSpacingRule.AtLeast, lineValue / 20.0),
+                _ when lineRule == DocxStrings.ExactLineRule => (LineSpacingRule.Exactly, lineValue / 20.0),
+                _ when lineRule == DocxStrings.AtLeastLineRule => (LineSpacingRule.AtLeast, lineValue / 20.0),
                 _ => (LineSpacingRule.Multiple, lineValue / 240.0),
             };
             context.Document.ParagraphLineSpacing(rule, amount);
@@ -662,26 +662,26 @@ public static partial class DocxReader
     /// <summary>
     /// The paragraph's text style and, when it maps unchanged onto a named document style, that style's name.
     /// </summary>
-    private static (TextStyle Style, string? StyleName) ResolveParagraphStyle(DocxReadContext context, XmlElement? properties, bool isListItem)
+    private static (TextStyle Style, string? StyleName) ResolveParagraphStyle(ReadContext context, XmlElement? properties, bool isListItem)
     {
         // Style mapping depends on the numbering context. Without it every paragraph gets a plain
         // 11 pt style.
-        if (!context.NumberingContext.HasNumbering)
+        if (!context.NumberingContext.HasDefinitions)
         {
             return (new TextStyle(FontSize: 11), null);
         }
         string? styleId = Val(FirstChild(properties, DocxStrings.ParagraphStyleElementName), DocxStrings.ValAttributeName);
-        string? styleName = context.NumberingContext.ResolveStyleName(styleId);
+        string? styleName = context.NumberingContext.GetName(styleId);
         // The named style is used unchanged only for a non-list paragraph without direct
         // formatting. Otherwise formatting is resolved from the style id and the paragraph
         // properties, and no style name is returned.
-        if (styleName is not null && !isListItem && !DocxNumberingContext.HasDirectFormatting(properties))
+        if (styleName is not null && !isListItem && !StyleContext.HasParagraphStart(properties))
         {
-            return (context.NumberingContext.Styles.Resolve(styleName, null, null).Style, styleName);
+            return (context.NumberingContext.Catalog.Resolve(styleName, null, null).Style, styleName);
         }
-        ParagraphFormatting paragraphFormatting = context.NumberingContext.ResolveParagraphFormatting(styleId, properties);
-        RunFormatting runFormatting = context.NumberingContext.ResolveRunFormatting(styleId, null, null);
-        return (BuildTextStyle(paragraphFormatting, runFormatting), null);
+        ParagraphFormatting paragraphFormatting = context.NumberingContext.ResolveParagraph(styleId, properties);
+        RunFormatting runFormatting = context.NumberingContext.Resolve(styleId, null, null);
+        return (CreateParagraphStyle(paragraphFormatting, runFormatting), null);
     }
     private static IReadOnlyList<StyledRun> PrependRun(IReadOnlyList<StyledRun> runs, string text)
     {
@@ -694,7 +694,7 @@ public static partial class DocxReader
     /// <see langword="null"/> when the paragraph carries no numbering properties. Each list paragraph is reported
     /// as an approximation.
     /// </summary>
-    private static string? ReadListMarker(DocxReadContext context, XmlElement? properties)
+    private static string? ReadListMarker(ReadContext context, XmlElement? properties)
     {
         XmlElement? numberingProperties = properties is null ? null : FirstChild(properties, DocxStrings.NumberingPropertiesElementName);
         if (numberingProperties is null)
