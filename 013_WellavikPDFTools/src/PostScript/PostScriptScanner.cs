@@ -19,14 +19,30 @@ internal static class PostScriptScanner
     /// </summary>
     public static IReadOnlyList<PostScriptToken> Scan(string text)
     {
-        // Throws InvalidDataException for a lone '>' or ')', an unterminated string, a bad hex
-        // digit or "<~". All other non-blank, non-comment text ends up in some token.
+        // Throws InvalidDataException for a lone '>' or ')', an unterminated string or a bad hex
+        // digit. All other non-blank, non-comment text ends up in some token.
         ArgumentNullException.ThrowIfNull(text);
 
         var tokens = new List<PostScriptToken>();
         int i = 0;
-        int n = text.Length;
+        while (Next(text, ref i) is { } token)
+        {
+            tokens.Add(token);
+        }
 
+        return tokens;
+    }
+
+    /// <summary>
+    /// Liest ab <paramref name="i"/> ein einzelnes Token und setzt <paramref name="i"/> dahinter;
+    /// <c>null</c> am Ende des Textes. Wie der PostScript-Scanner verbraucht es das eine Leerzeichen
+    /// (oder CR LF), das einen Namen oder eine Zahl beendet, damit ein folgendes <c>readstring</c>
+    /// genau am ersten Datenbyte beginnt.
+    /// </summary>
+    internal static PostScriptToken? Next(string text, ref int i)
+    {
+        int n = text.Length;
+        List<PostScriptToken> tokens = new(1);
         while (i < n)
         {
             char c = text[i];
@@ -103,9 +119,18 @@ internal static class PostScriptScanner
                 // here on a with-copy. For example, "/Foo bar" gives 0..4 and 5..8.
                 tokens[^1] = tokens[^1] with { SourceStart = tokenStart, SourceEnd = i };
             }
+            if (tokens.Count > 0)
+            {
+                if (tokens[0].Kind is PostScriptTokenKind.Integer or PostScriptTokenKind.Real
+                        or PostScriptTokenKind.LiteralName or PostScriptTokenKind.ExecutableName
+                    && i < n && IsWhitespace(text[i]))
+                {
+                    i += text[i] == '\r' && i + 1 < n && text[i + 1] == '\n' ? 2 : 1;
+                }
+                return tokens[0];
+            }
         }
-
-        return tokens;
+        return null;
     }
 
     // ------------------------------------------------------------------
@@ -328,7 +353,7 @@ internal static class PostScriptScanner
         throw new InvalidDataException("PostScript: nicht abgeschlossene Zeichenkette '(...'.");
     }
 
-    // "<"-Folgen: "<<" als Ausfuehrungsname, sonst hexadezimale Zeichenkette bis ">"; ASCII85 wird abgelehnt.
+    // "<"-Folgen: "<<" als Ausfuehrungsname, "<~" als ASCII85-Zeichenkette, sonst hexadezimale Zeichenkette bis ">".
     private static PostScriptToken ScanAngleString(string text, ref int i)
     {
         // "<<" is checked first so that a dictionary opener is not read as a hex string.
@@ -339,7 +364,16 @@ internal static class PostScriptScanner
         }
         if (i + 1 < text.Length && text[i + 1] == '~')
         {
-            throw new InvalidDataException("PostScript: ASCII85-Zeichenketten (<~ ~>) werden noch nicht gelesen.");
+            // ASCII85-Zeichenkette bis "~>", dekodiert wie der ASCII85Decode-Filter.
+            int ende = text.IndexOf("~>", i + 2, StringComparison.Ordinal);
+            if (ende < 0)
+            {
+                throw new InvalidDataException("PostScript: nicht abgeschlossene ASCII85-Zeichenkette '<~...'.");
+            }
+            byte[] roh = System.Text.Encoding.Latin1.GetBytes(text[(i + 2)..ende]);
+            i = ende + 2;
+            return new PostScriptToken(PostScriptTokenKind.HexString, "",
+                Bytes: AlnoTo.Kompression.Ascii85Decoder.Decode(roh, long.MaxValue));
         }
 
         i++; // '<'
