@@ -82,18 +82,30 @@ internal sealed partial class PostScriptInterpreter
             throw new NotSupportedException($"PostScript: Ausgabefilter {name} wird nicht unterstuetzt.");
         }
         PostScriptValue quelle = Pop();
-        byte[] daten = quelle switch
+        if (quelle is PsString s)
         {
-            PsString s => s.Value,
-            PsFilterFile f => RestVon(f),
-            PsArray proc => AusProzedur(proc),
-            PsFile => AusDatei(name, parameter),
-            _ => throw new PsFehler("typecheck", "filter")
+            Push(new PsFilterFile(name, Dekodiere(name, parameter, s.Value, false)));
+            return;
+        }
+        if (quelle is not (PsFilterFile or PsArray or PsFile))
+        {
+            throw new PsFehler("typecheck", "filter");
+        }
+        var datei = new PsFilterFile(name, []);
+        Zustand(datei).Lader = () => quelle switch
+        {
+            PsFilterFile f => Dekodiere(name, parameter, RestVon(f), false),
+            PsArray proc => Dekodiere(name, parameter, AusProzedur(proc), false),
+            _ => Dekodiere(name, parameter, AusDatei(name, parameter), true)
         };
-        byte[] ergebnis;
+        Push(datei);
+    }
+
+    private static byte[] Dekodiere(string name, PsDict parameter, byte[] daten, bool ausDatei)
+    {
         try
         {
-            ergebnis = name switch
+            return name switch
             {
                 "ASCIIHexDecode" => AsciiHexDecoder.Decode(daten, MaxFilterBytes),
                 "ASCII85Decode" => Ascii85Decoder.Decode(daten, MaxFilterBytes),
@@ -101,7 +113,7 @@ internal sealed partial class PostScriptInterpreter
                 "LZWDecode" => Vorhersage(LzwDecoder.Decode(daten, MaxFilterBytes, Zahl(Hole(parameter, "EarlyChange"), 1) != 0), parameter),
                 "FlateDecode" => Vorhersage(Zlib.Inflate(daten, MaxFilterBytes), parameter),
                 "DCTDecode" => JpegDecoder.Decode(daten).Pixels.ToArray(),
-                "SubFileDecode" => quelle is PsFile ? daten : Unterdatei(daten, parameter),
+                "SubFileDecode" => ausDatei ? daten : Unterdatei(daten, parameter),
                 _ => throw new NotSupportedException($"PostScript: Filter {name} wird nicht unterstuetzt.")
             };
         }
@@ -109,7 +121,6 @@ internal sealed partial class PostScriptInterpreter
         {
             throw new PsFehler("ioerror", name);
         }
-        Push(new PsFilterFile(name, ergebnis));
     }
 
     private static byte[] Vorhersage(byte[] daten, PsDict parameter)
@@ -553,7 +564,7 @@ internal sealed partial class PostScriptInterpreter
         byte[] daten = Hole(dict, "DataSource") switch
         {
             PsString s => s.Value,
-            PsFilterFile f => f.EagerBytes,
+            PsFilterFile f => Daten(f),
             _ => throw new PsFehler("typecheck", "DataSource")
         };
         double e = encode[0] + (x - domain[0]) * (encode[1] - encode[0]) / (domain[1] - domain[0]);

@@ -43,7 +43,7 @@ internal sealed partial class PostScriptInterpreter
     private readonly PsDict _fontDir = new(new Dictionary<string, PostScriptValue>(StringComparer.Ordinal));
     private readonly Dictionary<string, PsDict> _ressourcen = new(StringComparer.Ordinal);
     private readonly List<PostScriptRenderedPage> _seiten = [];
-    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<PsFilterFile, int[]> _filterPos = new();
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<PsFilterFile, Filterzustand> _filter = new();
     private int _saveZaehler;
     private Random _zufall = new(0);
 
@@ -1060,7 +1060,7 @@ internal sealed partial class PostScriptInterpreter
         D("flushfile", p =>
         {
             PostScriptValue datei = p.Pop();
-            if (datei is PsFilterFile f) p.Position(f)[0] = f.EagerBytes.Length;
+            if (datei is PsFilterFile f) p.RestVon(f);
         });
         D("read", p =>
         {
@@ -1137,7 +1137,7 @@ internal sealed partial class PostScriptInterpreter
             PostScriptValue datei = p.Pop();
             p.PushInt(datei switch
             {
-                PsFilterFile f => f.EagerBytes.Length - p.Position(f)[0],
+                PsFilterFile f => p.Daten(f).Length - p.Zustand(f).Pos,
                 PsFile => p.AktuelleQuelle().Text.Length - p.AktuelleQuelle().Pos,
                 _ => -1
             });
@@ -1440,13 +1440,38 @@ internal sealed partial class PostScriptInterpreter
         }
     }
 
-    private int[] Position(PsFilterFile datei) => _filterPos.GetValue(datei, _ => new int[1]);
+    /// <summary>
+    /// Lese-Zustand einer Filterdatei. Liest der Filter aus <c>currentfile</c> (oder aus einem solchen
+    /// Filter), werden seine Daten erst beim ersten Lesen geholt, denn erst dann steht die Datei
+    /// hinter dem Operator, der sie liest (etwa <c>image</c>).
+    /// </summary>
+    private sealed class Filterzustand
+    {
+        public int Pos;
+        public byte[]? Daten;
+        public Func<byte[]>? Lader;
+    }
+
+    private Filterzustand Zustand(PsFilterFile datei) => _filter.GetValue(datei, _ => new Filterzustand());
+
+    private byte[] Daten(PsFilterFile datei)
+    {
+        Filterzustand zustand = Zustand(datei);
+        if (zustand.Daten is null)
+        {
+            Func<byte[]>? lader = zustand.Lader;
+            zustand.Lader = null;
+            zustand.Daten = lader is null ? datei.EagerBytes : lader();
+        }
+        return zustand.Daten;
+    }
 
     private byte[] RestVon(PsFilterFile datei)
     {
-        int[] pos = Position(datei);
-        byte[] rest = datei.EagerBytes[Math.Min(pos[0], datei.EagerBytes.Length)..];
-        pos[0] = datei.EagerBytes.Length;
+        byte[] daten = Daten(datei);
+        Filterzustand zustand = Zustand(datei);
+        byte[] rest = daten[Math.Min(zustand.Pos, daten.Length)..];
+        zustand.Pos = daten.Length;
         return rest;
     }
 
@@ -1462,8 +1487,9 @@ internal sealed partial class PostScriptInterpreter
             }
             case PsFilterFile f:
             {
-                int[] pos = Position(f);
-                return pos[0] < f.EagerBytes.Length ? f.EagerBytes[pos[0]++] : -1;
+                byte[] daten = Daten(f);
+                Filterzustand zustand = Zustand(f);
+                return zustand.Pos < daten.Length ? daten[zustand.Pos++] : -1;
             }
             default:
                 throw new PsFehler("typecheck", "read");
@@ -1481,8 +1507,9 @@ internal sealed partial class PostScriptInterpreter
             }
             case PsFilterFile f:
             {
-                int[] pos = Position(f);
-                return pos[0] < f.EagerBytes.Length ? f.EagerBytes[pos[0]] : -1;
+                byte[] daten = Daten(f);
+                Filterzustand zustand = Zustand(f);
+                return zustand.Pos < daten.Length ? daten[zustand.Pos] : -1;
             }
             default:
                 return -1;
@@ -1502,7 +1529,7 @@ internal sealed partial class PostScriptInterpreter
     {
         if (datei is PsFilterFile filter)
         {
-            FuehreEexecAus(filter.EagerBytes[Math.Min(Position(filter)[0], filter.EagerBytes.Length)..], null, null);
+            FuehreEexecAus(RestVon(filter), null, null);
             return;
         }
         Quelle quelle = AktuelleQuelle();

@@ -532,19 +532,19 @@ internal sealed partial class PostScriptInterpreter
         }
         else
         {
-            // Standardschrift: Umrisse aus der Ersatzschrift des Schriftenteils.
+            // Standardschrift: gemalt als Textlauf, fuer charpath die Umrisse aus der Ersatzschrift des Schriftenteils.
             char? zeichen = name is null ? null : GlyphZeichen(name);
             breite = zeichen is char c ? Standard14Fonts.GlyphWidth(font.Font, c) : 0;
+            if (!anPfad)
+            {
+                if (malen && zeichen is char t) TextLauf(schrift, font, t.ToString(), punkt);
+                return Linear(fm).Apply(breite, 0);
+            }
             if (zeichen is char z && StandardFontOutlineSource.TryGet(font.Font) is { } sfnt)
             {
                 double upem = sfnt.UnitsPerEm;
                 glyphMatrix = PostScriptMatrix.Scale(1000 / upem, 1000 / upem).Then(zuGeraet);
                 GlyphBoundsReader.Create(sfnt).TryGetOutline(sfnt.GidForCodepoint(z), senke);
-            }
-            if (malen && !anPfad)
-            {
-                if (zeichen is char t) TextLauf(schrift, font, t.ToString(), punkt);
-                return Linear(fm).Apply(breite, 0);
             }
         }
         senke.Fertig();
