@@ -607,8 +607,9 @@ internal sealed partial class PostScriptInterpreter
         }
         double xs = Math.Abs(muster.XStep), ys = Math.Abs(muster.YStep);
         double[] bbox = muster.BBox;
-        int i0 = (int)Math.Floor((x0 - Math.Max(bbox[0], bbox[2])) / xs), i1 = (int)Math.Ceiling((x1 - Math.Min(bbox[0], bbox[2])) / xs);
-        int j0 = (int)Math.Floor((y0 - Math.Max(bbox[1], bbox[3])) / ys), j1 = (int)Math.Ceiling((y1 - Math.Min(bbox[1], bbox[3])) / ys);
+        // Kachel i deckt [i*xs + bx0, i*xs + bx1]; nur Kacheln, die die Flaeche schneiden.
+        int i0 = (int)Math.Floor((x0 - Math.Max(bbox[0], bbox[2])) / xs) + 1, i1 = (int)Math.Ceiling((x1 - Math.Min(bbox[0], bbox[2])) / xs) - 1;
+        int j0 = (int)Math.Floor((y0 - Math.Max(bbox[1], bbox[3])) / ys) + 1, j1 = (int)Math.Ceiling((y1 - Math.Min(bbox[1], bbox[3])) / ys) - 1;
         if ((long)(i1 - i0 + 1) * (j1 - j0 + 1) > 10_000) throw new PsFehler("limitcheck", "pattern");
         PostScriptValue untenRaum = _gs.Farbraum is PsArray { Items.Count: > 1 } r ? r.Items[1] : new PsName("DeviceGray", false);
         double[] untenFarbe = _gs.Farbe;
