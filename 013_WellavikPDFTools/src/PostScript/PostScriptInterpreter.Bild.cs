@@ -344,7 +344,7 @@ internal sealed partial class PostScriptInterpreter
             }
             wert.CopyTo(proben, pixel * aus);
         }
-        _elemente.Add(PostScriptElement.OfImage(new PostScriptImage(breite, hoehe, !grau, proben,
+        Male(PostScriptElement.OfImage(new PostScriptImage(breite, hoehe, !grau, proben,
             Einheitsquadrat(breite, hoehe, bildMatrix, _gs.Ctm, this), [.. _gs.Clips])));
     }
 
@@ -368,7 +368,7 @@ internal sealed partial class PostScriptInterpreter
                 alpha[pixel] = eins == polaritaet ? (byte)255 : (byte)0;
             }
         }
-        _elemente.Add(PostScriptElement.OfImage(new PostScriptImage(breite, hoehe, true, proben,
+        Male(PostScriptElement.OfImage(new PostScriptImage(breite, hoehe, true, proben,
             Einheitsquadrat(breite, hoehe, bildMatrix, _gs.Ctm, this), [.. _gs.Clips], alpha)));
     }
 
@@ -458,7 +458,7 @@ internal sealed partial class PostScriptInterpreter
                     double s = m.ScaleMagnitude;
                     geraeteCoords = [x0, y0, coords[2] * s, x1, y1, coords[5] * s];
                 }
-                _elemente.Add(PostScriptElement.OfShading(new PostScriptShading(typ == 3, geraeteCoords, komponenten, stops,
+                Male(PostScriptElement.OfShading(new PostScriptShading(typ == 3, geraeteCoords, komponenten, stops,
                     extend.Length > 0 && extend[0], extend.Length > 1 && extend[1], clips)));
                 break;
             }
@@ -475,7 +475,7 @@ internal sealed partial class PostScriptInterpreter
                     PsFilterFile f => RestVon(f),
                     _ => throw new NotSupportedException("PostScript: Gitterverlauf ohne Zeichenkette oder Datei als Datenquelle.")
                 };
-                _elemente.Add(PostScriptElement.OfMesh(new PostScriptMeshShading(typ, Komponenten(raum),
+                Male(PostScriptElement.OfMesh(new PostScriptMeshShading(typ, Komponenten(raum),
                     (int)Zahl(Hole(dict, "BitsPerCoordinate"), 8), (int)Zahl(Hole(dict, "BitsPerComponent"), 8),
                     (int)Zahl(Hole(dict, "BitsPerFlag"), 8), Zahlen(Hole(dict, "Decode")),
                     typ == 5 ? (int)Zahl(Hole(dict, "VerticesPerRow"), 2) : null, daten, m, clips)));
@@ -617,11 +617,10 @@ internal sealed partial class PostScriptInterpreter
         {
             for (int i = i0; i <= i1; i++)
             {
-                _gsStapel.Add(_gs.Kopie(false));
-                int tiefe = _gsStapel.Count;
-                try
+                int spalte = i, zeile = j;
+                ImEigenenZustand(() =>
                 {
-                    PostScriptMatrix kachel = PostScriptMatrix.Translate(i * xs, j * ys).Then(muster.DeviceMatrix);
+                    PostScriptMatrix kachel = PostScriptMatrix.Translate(spalte * xs, zeile * ys).Then(muster.DeviceMatrix);
                     _gs.Ctm = kachel;
                     _gs.Clips = [.. clips];
                     NeuerPfad();
@@ -641,15 +640,7 @@ internal sealed partial class PostScriptInterpreter
                     }
                     Push(muster.Dict);
                     FuehreProzedurAus(muster.PaintProc);
-                }
-                finally
-                {
-                    if (_gsStapel.Count >= tiefe)
-                    {
-                        _gs = _gsStapel[tiefe - 1];
-                        _gsStapel.RemoveRange(tiefe - 1, _gsStapel.Count - tiefe + 1);
-                    }
-                }
+                });
             }
         }
     }

@@ -27,12 +27,17 @@ internal sealed partial class PostScriptInterpreter
         public PsDict? Schrift;
         /// <summary>Von <c>save</c> angelegt: <c>grestore</c> geht nicht darueber hinaus.</summary>
         public bool AusSave;
+        /// <summary>Nach <c>nulldevice</c>: gemalt wird nichts.</summary>
+        public bool Nullgeraet;
+        /// <summary>Die mit <c>clipsave</c> gesicherten Beschneidungen.</summary>
+        public List<List<PostScriptClip>> ClipStapel = [];
 
         public Grafikzustand Kopie(bool ausSave)
         {
             var kopie = (Grafikzustand)MemberwiseClone();
             kopie.Pfad = KopiePfad(Pfad);
             kopie.Clips = [.. Clips];
+            kopie.ClipStapel = [.. ClipStapel];
             kopie.AusSave = ausSave;
             return kopie;
         }
@@ -378,6 +383,38 @@ internal sealed partial class PostScriptInterpreter
         D("clip", p => p._gs.Clips.Add(new PostScriptClip(KopiePfad(p._gs.Pfad), false)));
         D("eoclip", p => p._gs.Clips.Add(new PostScriptClip(KopiePfad(p._gs.Pfad), true)));
         D("initclip", p => p._gs.Clips = []);
+        D("clipsave", p => p._gs.ClipStapel.Add([.. p._gs.Clips]));
+        D("cliprestore", p =>
+        {
+            if (p._gs.ClipStapel.Count == 0) return;
+            p._gs.Clips = p._gs.ClipStapel[^1];
+            p._gs.ClipStapel.RemoveAt(p._gs.ClipStapel.Count - 1);
+        });
+        D("nulldevice", p =>
+        {
+            p._gs.Nullgeraet = true;
+            p._gs.Ctm = PostScriptMatrix.Identity;
+            p._gs.Clips = [];
+        });
+        D("execform", p =>
+        {
+            PsDict form = p.PopDict();
+            PsArray proc = Hole(form, "PaintProc") as PsArray ?? throw new PsFehler("undefined", "PaintProc");
+            double[] box = Zahlen(Hole(form, "BBox"));
+            p.ImEigenenZustand(() =>
+            {
+                if (Hole(form, "Matrix") is PsArray matrix) p._gs.Ctm = AlsMatrix(matrix).Then(p._gs.Ctm);
+                if (box.Length == 4)
+                {
+                    p.NeuerPfad();
+                    p.Rechteck(box[0], box[1], box[2] - box[0], box[3] - box[1], p._gs.Ctm);
+                    p._gs.Clips.Add(new PostScriptClip(KopiePfad(p._gs.Pfad), false));
+                }
+                p.NeuerPfad();
+                p.Push(form);
+                p.FuehreProzedurAus(proc);
+            });
+        });
         D("rectfill", p => p.Rechtecke(() => p.Fuelle(PostScriptPaint.Fill)));
         D("rectstroke", p =>
         {
@@ -427,6 +464,30 @@ internal sealed partial class PostScriptInterpreter
             dict.Entries["PageSize"] = ZahlenFeld(p._seitenBreite, p._seitenHoehe);
             p.Push(dict);
         });
+    }
+
+    /// <summary>Wie <c>gsave</c> … <c>grestore</c> um die Aktion, auch wenn sie mit einem Fehler endet.</summary>
+    private void ImEigenenZustand(Action aktion)
+    {
+        _gsStapel.Add(_gs.Kopie(false));
+        int tiefe = _gsStapel.Count;
+        try
+        {
+            aktion();
+        }
+        finally
+        {
+            if (_gsStapel.Count >= tiefe)
+            {
+                _gs = _gsStapel[tiefe - 1];
+                _gsStapel.RemoveRange(tiefe - 1, _gsStapel.Count - tiefe + 1);
+            }
+        }
+    }
+
+    private void Male(PostScriptElement element)
+    {
+        if (!_gs.Nullgeraet) _elemente.Add(element);
     }
 
     private void InitGraphics()
@@ -736,7 +797,7 @@ internal sealed partial class PostScriptInterpreter
             }
             else
             {
-                _elemente.Add(PostScriptElement.OfPath(new PostScriptPaintedPath(
+                Male(PostScriptElement.OfPath(new PostScriptPaintedPath(
                     KopiePfad(_gs.Pfad), art, Geraetefarbe(), _gs.Linienbreite, [.. _gs.Clips])));
             }
         }
@@ -749,7 +810,7 @@ internal sealed partial class PostScriptInterpreter
         {
             double faktor = _gs.Ctm.ScaleMagnitude;
             double[] strich = _gs.Strich.Select(s => s * faktor).ToArray();
-            _elemente.Add(PostScriptElement.OfPath(new PostScriptPaintedPath(
+            Male(PostScriptElement.OfPath(new PostScriptPaintedPath(
                 KopiePfad(_gs.Pfad), PostScriptPaint.Stroke, Geraetefarbe(), _gs.Linienbreite * faktor,
                 [.. _gs.Clips], strich, _gs.StrichPhase * faktor)));
         }

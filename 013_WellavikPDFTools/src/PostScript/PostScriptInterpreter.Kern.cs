@@ -44,7 +44,7 @@ internal sealed partial class PostScriptInterpreter
     private readonly Dictionary<string, PsDict> _ressourcen = new(StringComparer.Ordinal);
     private readonly List<PostScriptRenderedPage> _seiten = [];
     private readonly System.Runtime.CompilerServices.ConditionalWeakTable<PsFilterFile, Filterzustand> _filter = new();
-    private int _saveZaehler;
+    private readonly PsDict _internalDict = NeuesDict();
     private Random _zufall = new(0);
 
     private PostScriptInterpreter()
@@ -59,6 +59,9 @@ internal sealed partial class PostScriptInterpreter
         _systemDict.Entries["errordict"] = NeuesDict();
         _systemDict.Entries["$error"] = NeuesDict();
         _systemDict.Entries["FontDirectory"] = _fontDir;
+        PsDict serverDict = NeuesDict();
+        serverDict.Entries["exitserver"] = new PsOperator("exitserver", p => p.Pop());
+        _systemDict.Entries["serverdict"] = serverDict;
         _systemDict.Entries["GlobalFontDirectory"] = _fontDir;
         _systemDict.Entries["StandardEncoding"] = NamenFeld(StandardEncodingNamen);
         _systemDict.Entries["ISOLatin1Encoding"] = NamenFeld(IsoLatin1Namen);
@@ -243,12 +246,27 @@ internal sealed partial class PostScriptInterpreter
 
     private readonly HashSet<PostScriptValue> Ausfuehrbar = new(ReferenceEqualityComparer.Instance);
 
+    /// <summary>Tiefe der geschachtelten Prozeduren; wie der Ausfuehrungsstapel einer Level-2-Maschine auf 250 begrenzt.</summary>
+    private int _tiefe;
+
     private void FuehreProzedurAus(PsArray proc)
     {
-        IReadOnlyList<PostScriptValue> items = proc.Items;
-        for (int i = 0; i < items.Count; i++)
+        if (++_tiefe > 250)
         {
-            Behandle(items[i]);
+            _tiefe--;
+            throw new PsFehler("execstackoverflow", "exec");
+        }
+        try
+        {
+            IReadOnlyList<PostScriptValue> items = proc.Items;
+            for (int i = 0; i < items.Count; i++)
+            {
+                Behandle(items[i]);
+            }
+        }
+        finally
+        {
+            _tiefe--;
         }
     }
 
@@ -630,7 +648,6 @@ internal sealed partial class PostScriptInterpreter
         D("stopped", p =>
         {
             PostScriptValue proc = p.Pop();
-            int gsTiefe = p._gsStapel.Count;
             try
             {
                 p.Rufe(proc);
@@ -642,12 +659,10 @@ internal sealed partial class PostScriptInterpreter
             }
             catch (PsFehler fehler)
             {
-                if (Hole((PsDict)p._systemDict.Entries["$error"], "") is null)
-                {
-                    var fehlerDict = (PsDict)p._systemDict.Entries["$error"];
-                    fehlerDict.Entries["errorname"] = new PsName(fehler.Name, false);
-                    fehlerDict.Entries["command"] = new PsName(fehler.Befehl, false);
-                }
+                var fehlerDict = (PsDict)p._systemDict.Entries["$error"];
+                fehlerDict.Entries["newerror"] = new PsBool(true);
+                fehlerDict.Entries["errorname"] = new PsName(fehler.Name, false);
+                fehlerDict.Entries["command"] = new PsName(fehler.Befehl, false);
                 p.Push(true);
             }
         });
@@ -1014,7 +1029,6 @@ internal sealed partial class PostScriptInterpreter
         // VM: save/restore bewahren den Grafikzustand
         D("save", p =>
         {
-            p._saveZaehler++;
             p._gsStapel.Add(p._gs.Kopie(true));
             PsDict save = NeuesDict();
             save.Entries[".gstiefe"] = new PsInt(p._gsStapel.Count);
@@ -1040,6 +1054,26 @@ internal sealed partial class PostScriptInterpreter
         D("revision", p => p.PushInt(1));
         D("usertime", p => p.PushInt(Environment.TickCount & int.MaxValue));
         D("realtime", p => p.PushInt(Environment.TickCount & int.MaxValue));
+
+        // Geraeteparameter (Raster, Transfer, Farbaufbereitung) wirken auf das Seitenmodell nicht
+        foreach ((string name, int anzahl) in new[]
+        {
+            ("sethalftone", 1), ("setscreen", 3), ("setcolorscreen", 12), ("settransfer", 1), ("setcolortransfer", 4),
+            ("setblackgeneration", 1), ("setundercolorremoval", 1), ("setcolorrendering", 1), ("setdevparams", 2),
+            ("setucacheparams", 1), ("setvmthreshold", 1), ("setdistillerparams", 1), ("setobjectformat", 1)
+        })
+        {
+            D(name, p => { for (int i = 0; i < anzahl; i++) p.Pop(); });
+        }
+        foreach (string name in new[] { "currenttransfer", "currentblackgeneration", "currentundercolorremoval" })
+        {
+            D(name, p => p.Push(new PsArray([], true)));
+        }
+        D("currentscreen", p => { p.Push(60.0); p.Push(0.0); p.Push(new PsArray([new PsName("pop", true), new PsReal(0)], true)); });
+        D("currenthalftone", p => p.Push(NeuesDict()));
+        D("currentcolorrendering", p => p.Push(NeuesDict()));
+        D("internaldict", p => { p.PopInt(); p.Push(p._internalDict); });
+        D("startjob", p => { p.Pop(); p.Pop(); p.Push(true); });
 
         // Ausgabe auf die Standardausgabe: ohne Geraet verworfen
         foreach (string name in new[] { "print", "=", "==", "=print", "==print" })
@@ -1171,6 +1205,11 @@ internal sealed partial class PostScriptInterpreter
             if (p._ressourcen.TryGetValue(kategorie, out PsDict? dict) && dict.Entries.TryGetValue(name, out PostScriptValue? wert))
             {
                 p.Push(wert);
+                return;
+            }
+            if (kategorie == "Encoding" && name is "StandardEncoding" or "ISOLatin1Encoding")
+            {
+                p.Push(p._systemDict.Entries[name]);
                 return;
             }
             if (kategorie == "CMap" && name is "Identity-H" or "Identity-V")

@@ -466,7 +466,7 @@ internal sealed partial class PostScriptInterpreter
         PostScriptMatrix m = SchriftMatrix(schrift).Then(Linear(_gs.Ctm));
         double groesse = m.ScaleMagnitude * 1000;
         double drehung = Math.Atan2(m.B, m.A) * 180 / Math.PI;
-        _elemente.Add(PostScriptElement.OfText(new PostScriptTextRun(text, font.Font, groesse, start.X, start.Y,
+        Male(PostScriptElement.OfText(new PostScriptTextRun(text, font.Font, groesse, start.X, start.Y,
             drehung, Geraetefarbe(), [.. _gs.Clips])));
     }
 
@@ -564,7 +564,7 @@ internal sealed partial class PostScriptInterpreter
         }
         if (malen && pfad.Count > 0)
         {
-            _elemente.Add(PostScriptElement.OfPath(new PostScriptPaintedPath(pfad, PostScriptPaint.Fill,
+            Male(PostScriptElement.OfPath(new PostScriptPaintedPath(pfad, PostScriptPaint.Fill,
                 Geraetefarbe(), _gs.Linienbreite, [.. _gs.Clips])));
         }
     }
@@ -574,10 +574,8 @@ internal sealed partial class PostScriptInterpreter
     {
         PsArray? buildGlyph = Hole(t3.FontDict, "BuildGlyph") as PsArray;
         PsArray? buildChar = Hole(t3.FontDict, "BuildChar") as PsArray;
-        _gsStapel.Add(_gs.Kopie(false));
-        int tiefe = _gsStapel.Count;
         _type3Breite = (0, 0);
-        try
+        ImEigenenZustand(() =>
         {
             _gs.Ctm = zuGeraet;
             NeuerPfad();
@@ -601,15 +599,7 @@ internal sealed partial class PostScriptInterpreter
             {
                 Pop();
             }
-        }
-        finally
-        {
-            if (_gsStapel.Count >= tiefe)
-            {
-                _gs = _gsStapel[tiefe - 1];
-                _gsStapel.RemoveRange(tiefe - 1, _gsStapel.Count - tiefe + 1);
-            }
-        }
+        });
         return Linear(fm).Apply(_type3Breite.X, _type3Breite.Y);
     }
 
