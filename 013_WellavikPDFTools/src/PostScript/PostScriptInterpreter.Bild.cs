@@ -76,7 +76,19 @@ internal sealed partial class PostScriptInterpreter
     private void Filter()
     {
         string name = Schluessel(Pop());
-        PsDict parameter = Peek() is PsDict d ? (PsDict)Pop() : NeuesDict();
+        PsDict? unterdatei = null;
+        if (name == "SubFileDecode" && Peek() is PsString)
+        {
+            // source [dict] EODCount EODString /SubFileDecode filter
+            unterdatei = NeuesDict();
+            unterdatei.Entries["EODString"] = Pop();
+            unterdatei.Entries["EODCount"] = new PsInt(PopInt());
+        }
+        PsDict parameter = Peek() is PsDict ? PopDict() : unterdatei ?? NeuesDict();
+        if (unterdatei is not null && !ReferenceEquals(parameter, unterdatei))
+        {
+            foreach (var paar in unterdatei.Entries) parameter.Entries[paar.Key] = paar.Value;
+        }
         if (name is "ASCIIHexEncode" or "ASCII85Encode" or "RunLengthEncode" or "LZWEncode" or "FlateEncode" or "DCTEncode" or "NullEncode")
         {
             throw new NotSupportedException($"PostScript: Ausgabefilter {name} wird nicht unterstuetzt.");
@@ -114,13 +126,27 @@ internal sealed partial class PostScriptInterpreter
                 "FlateDecode" => Vorhersage(Zlib.Inflate(daten, MaxFilterBytes), parameter),
                 "DCTDecode" => JpegDecoder.Decode(daten).Pixels.ToArray(),
                 "SubFileDecode" => ausDatei ? daten : Unterdatei(daten, parameter),
-                _ => throw new NotSupportedException($"PostScript: Filter {name} wird nicht unterstuetzt.")
+                "CCITTFaxDecode" => Fax(daten, parameter),
+                _ => throw new PsFehler("undefined", name)
             };
         }
         catch (InvalidDataException)
         {
             throw new PsFehler("ioerror", name);
         }
+    }
+
+    private static byte[] Fax(byte[] daten, PsDict parameter)
+    {
+        var optionen = new CcittFaxOptions((int)Zahl(Hole(parameter, "K"), 0), (int)Zahl(Hole(parameter, "Columns"), 1728),
+            (int)Zahl(Hole(parameter, "Rows"), 0), Hole(parameter, "BlackIs1") is PsBool { Value: true },
+            Hole(parameter, "EncodedByteAlign") is PsBool { Value: true });
+        return optionen.K switch
+        {
+            < 0 => CcittFaxDecoder.DecodeGroup4(daten, optionen, MaxFilterBytes),
+            0 => CcittFaxDecoder.DecodeGroup3OneDimensional(daten, optionen, MaxFilterBytes),
+            _ => throw new NotSupportedException("PostScript: CCITTFaxDecode mit K > 0 wird nicht unterstuetzt.")
+        };
     }
 
     private static byte[] Vorhersage(byte[] daten, PsDict parameter)

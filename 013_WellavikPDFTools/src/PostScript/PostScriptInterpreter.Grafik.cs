@@ -45,6 +45,7 @@ internal sealed partial class PostScriptInterpreter
 
     private Grafikzustand _gs;
     private readonly List<Grafikzustand> _gsStapel = [];
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<PsDict, Grafikzustand> _gstates = new();
     private List<PostScriptElement> _elemente;
     private double _seitenBreite = 595;
     private double _seitenHoehe = 842;
@@ -85,6 +86,25 @@ internal sealed partial class PostScriptInterpreter
             }
         });
         D("initgraphics", p => p.InitGraphics());
+        // Ein gstate-Objekt: ein Woerterbuch, zu dem der gesicherte Zustand gemerkt wird.
+        D("gstate", p =>
+        {
+            PsDict objekt = NeuesDict();
+            p._gstates.AddOrUpdate(objekt, p._gs.Kopie(false));
+            p.Push(objekt);
+        });
+        D("currentgstate", p =>
+        {
+            PsDict objekt = p.PopDict();
+            p._gstates.AddOrUpdate(objekt, p._gs.Kopie(false));
+            p.Push(objekt);
+        });
+        D("setgstate", p =>
+        {
+            PsDict objekt = p.PopDict();
+            if (!p._gstates.TryGetValue(objekt, out Grafikzustand? zustand)) throw new PsFehler("typecheck", "setgstate");
+            p._gs = zustand.Kopie(false);
+        });
         D("setlinewidth", p => p._gs.Linienbreite = p.PopNum());
         D("currentlinewidth", p => p.Push(p._gs.Linienbreite));
         D("setlinecap", p => p._gs.Linienende = p.PopInt());
@@ -380,8 +400,8 @@ internal sealed partial class PostScriptInterpreter
         D("fill", p => p.Fuelle(PostScriptPaint.Fill));
         D("eofill", p => p.Fuelle(PostScriptPaint.EoFill));
         D("stroke", p => p.Konturiere());
-        D("clip", p => p._gs.Clips.Add(new PostScriptClip(KopiePfad(p._gs.Pfad), false)));
-        D("eoclip", p => p._gs.Clips.Add(new PostScriptClip(KopiePfad(p._gs.Pfad), true)));
+        D("clip", p => p.Beschneide(false));
+        D("eoclip", p => p.Beschneide(true));
         D("initclip", p => p._gs.Clips = []);
         D("clipsave", p => p._gs.ClipStapel.Add([.. p._gs.Clips]));
         D("cliprestore", p =>
@@ -483,6 +503,13 @@ internal sealed partial class PostScriptInterpreter
                 _gsStapel.RemoveRange(tiefe - 1, _gsStapel.Count - tiefe + 1);
             }
         }
+    }
+
+    /// <summary>Beschneidet auf den aktuellen Pfad; ein leerer Pfad laesst nichts mehr durch.</summary>
+    private void Beschneide(bool geradeUngerade)
+    {
+        List<PostScriptSubpath> pfad = _gs.Pfad.Count > 0 ? KopiePfad(_gs.Pfad) : [new PostScriptSubpath(0, 0)];
+        _gs.Clips.Add(new PostScriptClip(pfad, geradeUngerade));
     }
 
     private void Male(PostScriptElement element)

@@ -13,11 +13,13 @@ namespace Wellavik.PDFTools.PostScript;
 internal sealed partial class PostScriptInterpreter
 {
     /// <summary>Ein PostScript-Fehler (<c>typecheck</c>, <c>undefined</c> …); <c>stopped</c> faengt ihn.</summary>
-    internal sealed class PsFehler(string name, string befehl)
+    internal sealed class PsFehler(string name, string befehl, bool beimOperator = false)
         : Exception($"PostScript: {name} in {befehl}")
     {
         public string Name { get; } = name;
         public string Befehl { get; } = befehl;
+        /// <summary>Befehl ist der Operator, in dem der Fehler auftrat.</summary>
+        public bool BeimOperator { get; } = beimOperator;
     }
 
     private sealed class ExitSignal : Exception;
@@ -189,7 +191,7 @@ internal sealed partial class PostScriptInterpreter
                 // "//name" wird sofort durch seinen Wert ersetzt.
                 if (token.SourceEnd > token.SourceStart && text[token.SourceStart] == '/')
                 {
-                    return Suche(token.Text) ?? throw new PsFehler("undefined", token.Text);
+                    return Suche(token.Text) ?? throw new PsFehler("undefined", token.Text, true);
                 }
                 return new PsName(token.Text, true);
             case PostScriptTokenKind.StringLiteral:
@@ -210,14 +212,27 @@ internal sealed partial class PostScriptInterpreter
         switch (wert)
         {
             case PsName { Executable: true } name:
-                Rufe(Suche(name.Value) ?? throw new PsFehler("undefined", name.Value));
+                Rufe(Suche(name.Value) ?? throw new PsFehler("undefined", name.Value, true));
                 break;
             case PsOperator op:
-                op.Run(this);
+                RufeOperator(op);
                 break;
             default:
                 _ops.Add(wert);
                 break;
+        }
+    }
+
+    /// <summary>Fuehrt einen Operator aus; ein Fehler nennt den innersten Operator, in dem er auftrat.</summary>
+    private void RufeOperator(PsOperator op)
+    {
+        try
+        {
+            op.Run(this);
+        }
+        catch (PsFehler fehler) when (!fehler.BeimOperator)
+        {
+            throw new PsFehler(fehler.Name, op.Name, true);
         }
     }
 
@@ -230,10 +245,10 @@ internal sealed partial class PostScriptInterpreter
                 FuehreProzedurAus(proc);
                 break;
             case PsName { Executable: true } name:
-                Rufe(Suche(name.Value) ?? throw new PsFehler("undefined", name.Value));
+                Rufe(Suche(name.Value) ?? throw new PsFehler("undefined", name.Value, true));
                 break;
             case PsOperator op:
-                op.Run(this);
+                RufeOperator(op);
                 break;
             case PsFilterFile datei when Ausfuehrbar.Contains(datei):
                 FuehreAus(new Quelle(Encoding.Latin1.GetString(RestVon(datei))));
@@ -1069,6 +1084,12 @@ internal sealed partial class PostScriptInterpreter
         {
             D(name, p => p.Push(new PsArray([], true)));
         }
+        D("currentcolortransfer", p => { for (int i = 0; i < 4; i++) p.Push(new PsArray([], true)); });
+        D("currentcolorscreen", p =>
+        {
+            for (int i = 0; i < 4; i++) { p.Push(60.0); p.Push(0.0); p.Push(new PsArray([new PsName("pop", true), new PsReal(0)], true)); }
+        });
+        D("currentsmoothness", p => p.Push(0.02));
         D("currentscreen", p => { p.Push(60.0); p.Push(0.0); p.Push(new PsArray([new PsName("pop", true), new PsReal(0)], true)); });
         D("currenthalftone", p => p.Push(NeuesDict()));
         D("currentcolorrendering", p => p.Push(NeuesDict()));
