@@ -474,9 +474,10 @@ internal sealed partial class PostScriptInterpreter
             {
                 p._seitenBreite = groesse[0];
                 p._seitenHoehe = groesse[1];
-                p._elemente.Clear();
-                p.InitGraphics();
             }
+            // Wie beim Einrichten eines Geraets: die Seite wird geloescht, der Grafikzustand neu gesetzt.
+            p._elemente.Clear();
+            p.InitGraphics();
         });
         D("currentpagedevice", p =>
         {

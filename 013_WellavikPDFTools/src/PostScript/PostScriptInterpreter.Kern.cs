@@ -146,16 +146,25 @@ internal sealed partial class PostScriptInterpreter
         {
             throw new PsFehler("syntaxerror", "scanner");
         }
-        if (token is null)
-        {
-            return null;
-        }
+        return token is null ? null : AusToken(token, quelle);
+    }
+
+    private PostScriptValue AusToken(PostScriptToken token, Quelle quelle)
+    {
         if (token.Kind == PostScriptTokenKind.ProcedureOpen)
         {
             var teile = new List<PostScriptValue>();
             while (true)
             {
-                PostScriptToken? naechstes = PostScriptScanner.Next(quelle.Text, ref quelle.Pos);
+                PostScriptToken? naechstes;
+                try
+                {
+                    naechstes = PostScriptScanner.Next(quelle.Text, ref quelle.Pos);
+                }
+                catch (InvalidDataException)
+                {
+                    throw new PsFehler("syntaxerror", "scanner");
+                }
                 if (naechstes is null)
                 {
                     throw new PsFehler("syntaxerror", "{");
@@ -164,8 +173,7 @@ internal sealed partial class PostScriptInterpreter
                 {
                     return new PsArray(teile.ToArray(), true);
                 }
-                quelle.Pos = naechstes.SourceStart;
-                teile.Add(LiesObjekt(quelle)!);
+                teile.Add(AusToken(naechstes, quelle));
             }
         }
         if (token.Kind == PostScriptTokenKind.ProcedureClose)
