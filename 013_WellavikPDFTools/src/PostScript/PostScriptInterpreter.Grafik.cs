@@ -283,10 +283,10 @@ internal sealed partial class PostScriptInterpreter
             PostScriptMatrix m = AlsMatrix(p.PopArray());
             p.Push(p.FuelleMatrix(ziel, p.Invertiere(m)));
         });
-        D("transform", p => p.Punktwandlung((m, x, y) => m.Apply(x, y), false));
-        D("itransform", p => p.Punktwandlung((m, x, y) => p.Invertiere(m).Apply(x, y), false));
-        D("dtransform", p => p.Punktwandlung((m, x, y) => Linear(m).Apply(x, y), false));
-        D("idtransform", p => p.Punktwandlung((m, x, y) => Linear(p.Invertiere(m)).Apply(x, y), false));
+        D("transform", p => p.Punktwandlung((m, x, y) => m.Apply(x, y)));
+        D("itransform", p => p.Punktwandlung((m, x, y) => p.Invertiere(m).Apply(x, y)));
+        D("dtransform", p => p.Punktwandlung((m, x, y) => Linear(m).Apply(x, y)));
+        D("idtransform", p => p.Punktwandlung((m, x, y) => Linear(p.Invertiere(m)).Apply(x, y)));
 
         // Pfade
         D("newpath", p => p.NeuerPfad());
@@ -578,7 +578,7 @@ internal sealed partial class PostScriptInterpreter
         _gs.Ctm = bau(tx, ty).Then(_gs.Ctm);
     }
 
-    private void Punktwandlung(Func<PostScriptMatrix, double, double, (double, double)> wandlung, bool _)
+    private void Punktwandlung(Func<PostScriptMatrix, double, double, (double, double)> wandlung)
     {
         PostScriptMatrix m = _gs.Ctm;
         if (Peek() is PsArray)

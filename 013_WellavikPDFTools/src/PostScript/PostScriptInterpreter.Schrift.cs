@@ -526,7 +526,6 @@ internal sealed partial class PostScriptInterpreter
             glyphMatrix = PostScriptMatrix.Scale(1 / upem, 1 / upem).Then(cidFm).Then(zuGeraet);
             breite = cid.DrawGlyph(cid.GlyphIdForCid(code), senke) / upem;
             (double bx, double by) = Linear(cidFm).Apply(breite, 0);
-            senke.Fertig();
             Uebernimm(senke, glyphMatrix, malen, anPfad);
             return Linear(fm).Apply(bx, by);
         }
@@ -547,7 +546,6 @@ internal sealed partial class PostScriptInterpreter
                 GlyphBoundsReader.Create(sfnt).TryGetOutline(sfnt.GidForCodepoint(z), senke);
             }
         }
-        senke.Fertig();
         Uebernimm(senke, glyphMatrix, malen, anPfad);
         return Linear(fm).Apply(breite, 0);
     }
@@ -630,10 +628,6 @@ internal sealed partial class PostScriptInterpreter
         public void QuadraticTo(double cx, double cy, double x, double y)
         {
             CurveTo(_x + 2.0 / 3 * (cx - _x), _y + 2.0 / 3 * (cy - _y), x + 2.0 / 3 * (cx - x), y + 2.0 / 3 * (cy - y), x, y);
-        }
-
-        public void Fertig()
-        {
         }
 
         public List<PostScriptSubpath> Pfad(PostScriptMatrix m)
