@@ -6,4 +6,4 @@ namespace AlnoTo.Imaging;
 /// <param name="Lossless">Verlustfrei kodieren (Index 0).</param>
 /// <param name="LoopFilters">Deblocking, CDEF und Restaurierung waehlen.</param>
 /// <param name="BitDepth">Farbtiefe 8, 10 oder 12.</param>
-public sealed record Av1EncodeOptions(int QIndex, Av1ChromaFormat ChromaFormat, bool Lossless, bool LoopFilters, int BitDepth);
+public sealed record Av1EncodeOptions(int QIndex, Av1ChromaFormat ChromaFormat, bool Lossless, bool LoopFilters, int BitDepth = 8);

@@ -39,8 +39,8 @@ public static class AvifEncoder
       new Av1EncodeOptions(
         Math.Max(1, alphaQIndex),
         Av1ChromaFormat.Monochrome,
-        StillFrame: alphaQIndex is 0,
-        ItuFullRange: true));
+        Lossless: alphaQIndex is 0,
+        LoopFilters: true));
 
     return HeifWriter.WriteWithAlpha(color, AvifEncoder.AlsItem(alphaStream));
   }
@@ -62,8 +62,8 @@ public static class AvifEncoder
     options ??= new Av1EncodeOptions(
       96,
       Av1ChromaFormat.Yuv420,
-      StillFrame: false,
-      ItuFullRange: true,
+      Lossless: false,
+      LoopFilters: true,
       BitDepth: Av1BitDepth.Ten);
 
     HeifWriteItem color = AvifEncoder.AlsItem(Av1Encoder.Encode(image, options));
@@ -92,8 +92,8 @@ public static class AvifEncoder
       new Av1EncodeOptions(
         Math.Max(1, alphaQIndex),
         Av1ChromaFormat.Monochrome,
-        StillFrame: alphaQIndex is 0,
-        ItuFullRange: true,
+        Lossless: alphaQIndex is 0,
+        LoopFilters: true,
         // Die Maske trägt die Farbtiefe des Farbbildes.
         options.BitDepth));
 

@@ -24,6 +24,9 @@ public static partial class HeifDecoder
     /// <summary>Auxiliary-Typ fuer eine Deckkraftebene (ISO/IEC 23008-12).</summary>
     private const string AlphaUrn = "urn:mpeg:hevc:2015:auxid:1";
 
+    /// <summary>Alpha-Urn der AVIF-Deckkraftebene.</summary>
+    private const string AvifAlphaUrn = "urn:mpeg:mpegB:cicp:systems:auxiliary:alpha";
+
     /// <summary>Auxiliary-Typ fuer eine Entfernungsebene (ISO/IEC 23008-12).</summary>
     private const string DepthUrn = "urn:mpeg:hevc:2015:auxid:2";
 
@@ -849,6 +852,33 @@ public static partial class HeifDecoder
                 var (w, h) = IspeOderNull(span, auxId, properties, associations);
                 return TryDecodeHevcPicture(span, auxId, metaChildren,
                     properties, associations, auxSps, w, h);
+            }
+        }
+        catch (Exception ex) when (ex is InvalidDataException or NotSupportedException)
+        {
+            return null;
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Deckkraftebene eines AVIF-Bildes: das erste <c>auxl</c>-Item mit Alpha-Urn (AVIF- oder
+    /// HEVC-Schreibweise), als AV1-Einzelbild dekodiert; sonst null.
+    /// </summary>
+    private static Av1DecodedFrame? TryDecodeAv1Auxiliary(
+        ReadOnlySpan<byte> span, int imageId, List<Box> metaChildren,
+        List<Box> properties, Dictionary<int, List<int>> associations)
+    {
+        try
+        {
+            foreach (int auxId in ReadReferencesTo(span, metaChildren, "auxl", imageId))
+            {
+                string? urn = ReadAuxiliaryUrn(span, auxId, properties, associations);
+                if (urn != AvifAlphaUrn && urn != AlphaUrn)
+                {
+                    continue;
+                }
+                return TryDecodeAv1Frame(span, auxId, metaChildren, out _);
             }
         }
         catch (Exception ex) when (ex is InvalidDataException or NotSupportedException)

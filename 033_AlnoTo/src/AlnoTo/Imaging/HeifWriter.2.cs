@@ -199,7 +199,7 @@ public static class HeifWriter
         ArgumentNullException.ThrowIfNull(item);
         // The fixed part of an hvcC record is 23 bytes and that of av1C is 4 bytes, so shorter
         // input cannot hold a complete record.
-        if (item.Codec == HeifCodec.H265 && item.DecoderConfiguration.Length < 23)
+        if (item.Codec == HeifCodec.Hevc && item.DecoderConfiguration.Length < 23)
         {
             throw new ArgumentException("Der hvcC-Konfigurationsdatensatz ist zu kurz (mindestens 23 Bytes).", name);
         }

@@ -353,4 +353,12 @@ public sealed partial class HevcCabacEncoder
     // Geschätzte Bits je Verteilungszahl; Spalte 0 für den wahrscheinlicheren,
     // Spalte 1 für den unwahrscheinlicheren Wert.
     private static readonly double[,] BitsJeZustand = BaueBitsJeZustand();
+
+    /// <summary>
+    /// Geschaetzte Bits fuer <paramref name="bin"/> im Zustand des Kontexts: Spalte 0 fuer den
+    /// wahrscheinlicheren Wert, Spalte 1 fuer den anderen. Der Kontext bleibt unveraendert.
+    /// </summary>
+    internal static double GeschaetzteBits(HevcCabacContext context, int bin)
+        => BitsJeZustand[context.StateIndex, bin == context.ValMps ? 0 : 1];
+
 }

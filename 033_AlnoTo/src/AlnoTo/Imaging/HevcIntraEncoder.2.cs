@@ -183,7 +183,7 @@ public static partial class HevcIntraEncoder
         private readonly HevcCabacEncoder _cabac = new();
 
         public int BitDepth => _bitDepth;
-        private int[] Quant(int[] koeff, int groesse, int qp) => HevcQuant.Quantize(koeff, groesse: groesse, qp: qp + _qpBd, bitDepth: _bitDepth);
+        private int[] Quant(int[] koeff, int groesse, int qp) => HevcQuant.Quantize(koeff, size: groesse, qp: qp + _qpBd, bitDepth: _bitDepth);
 
         private int[] Fwd(int[] rest, int groesse, bool useDst) => HevcFdct.Forward(rest, groesse, useDst, _bitDepth);
 

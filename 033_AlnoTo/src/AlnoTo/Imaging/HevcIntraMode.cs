@@ -13,7 +13,8 @@ public static class HevcIntraMode
     /// <summary>
     /// Vertical is the third fallback candidate in BuildCandidateList.
     /// </summary>
-    private const int Planar = 0, Dc = 1, Vertical = 26;
+    private const int Planar = 0, Vertical = 26;
+    internal const int Dc = 1;
 
     // Drei wahrscheinlichste Modi (8.4.2).
     public static int[] BuildCandidateList(int candModeA, int candModeB)

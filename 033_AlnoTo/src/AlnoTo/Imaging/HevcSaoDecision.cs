@@ -38,8 +38,8 @@ public static class HevcSaoDecision
             throw new ArgumentException("Pufferlängen passen nicht zur Bildgröße", nameof(original));
         }
 
-        HevcSaoChoice best = HevcSaoChoice.Disabled;
-        // A candidate replaces Disabled only with a score above 63. With the default lambda of 0
+        HevcSaoChoice best = HevcSaoChoice.Aus;
+        // A candidate replaces Aus only with a score above 63. With the default lambda of 0
         // that means a gain of at least 64, so smaller gains leave SAO off.
         double bestScore = MindestGewinn - 1;
 
@@ -92,7 +92,7 @@ public static class HevcSaoDecision
             throw new ArgumentException("Pufferlängen passen nicht zur Bildgröße", nameof(originalCb));
         }
 
-        var best = (HevcSaoChoice.Disabled, HevcSaoChoice.Disabled);
+        var best = (HevcSaoChoice.Aus, HevcSaoChoice.Aus);
         double bestScore = MindestGewinn - 1;
 
         // Cb and Cr must share one class index, so each class is scored on their summed gain

@@ -4,7 +4,7 @@ namespace AlnoTo.Imaging;
 
 /// <summary>
 /// Ganzzahlige HEVC-Rücktransformationen mit den genormten Matrizen:
-/// DST-VII für 4x4, DCT-II für 4x4, 8x8 und 16x16.
+/// DST-VII für 4x4, DCT-II für 4x4, 8x8, 16x16 und 32x32.
 /// </summary>
 public static class HevcTransform
 {
@@ -60,18 +60,57 @@ public static class HevcTransform
         new[] { 9, -25, 43, -57, 70, -80, 87, -90, 90, -87, 80, -70, 57, -43, 25, -9 }
     ];
 
+    // Ungerade Zeilen der DCT-II 32x32: die Werte für cos((2j+1)·π/64), j = 0..15.
+    private static readonly int[] Dct32Odd = [90, 90, 88, 85, 82, 78, 73, 67, 61, 54, 46, 38, 31, 22, 13, 4];
+
+    // DCT-II 32x32.
+    private static readonly int[][] Dct32 = BuildDct32();
+
+    /// <summary>
+    /// Zeile 2k ist die 16-Punkt-Zeile k, gespiegelt auf die rechte Hälfte; Zeile 2k+1 hat an
+    /// Spalte n den Wert zu cos((2n+1)(2k+1)·π/64), über die Symmetrien des Kosinus auf einen
+    /// der 16 Werte in <see cref="Dct32Odd"/> zurückgeführt.
+    /// </summary>
+    private static int[][] BuildDct32()
+    {
+        var matrix = new int[32][];
+        for (int k = 0; k < 16; k++)
+        {
+            int[] even = new int[32];
+            int[] odd = new int[32];
+            for (int n = 0; n < 16; n++)
+            {
+                even[n] = Dct16[k][n];
+                even[31 - n] = Dct16[k][n];
+            }
+            for (int n = 0; n < 32; n++)
+            {
+                // Winkel in Einheiten von π/64, auf 0..64 gefaltet; über 32 kehrt das Vorzeichen.
+                int m = (2 * n + 1) * (2 * k + 1) % 128;
+                if (m > 64) m = 128 - m;
+                int sign = 1;
+                if (m > 32) { m = 64 - m; sign = -1; }
+                odd[n] = sign * Dct32Odd[(m - 1) / 2];
+            }
+            matrix[2 * k] = even;
+            matrix[2 * k + 1] = odd;
+        }
+        return matrix;
+    }
+
     /// <summary>Exakte Transformationsmatrix: DST-VII nur für 4x4,
-    /// DCT-II für 4x4, 8x8 und 16x16.</summary>
+    /// DCT-II für 4x4, 8x8, 16x16 und 32x32.</summary>
     public static int[][] Matrix(int size, bool useDst)
     {
         // These are the shared static tables, not copies, so writing to them changes every later
-        // transform. DST exists only at 4x4; size 32, or DST at 8 or 16, throws.
+        // transform. DST exists only at 4x4; DST at 8, 16 or 32 throws.
         return size switch
         {
             4 when useDst => Dst7,
             4 => Dct4,
             8 when !useDst => Dct8,
             16 when !useDst => Dct16,
+            32 when !useDst => Dct32,
             _ => throw new ArgumentException($"Transformation für Größe {size} (DST: {useDst}) ist nicht vorgesehen", nameof(size))
         };
     }
