@@ -3,7 +3,7 @@ using AlnoTo.Imaging;
 // Runs the jobs of AlnoTo.Imaging on files named on the command line:
 //   detect FILE                  format and size
 //   decode FILE OUT.png          decode any readable format, write it as PNG
-//   decode-as FORMAT FILE OUT.png  decode with the named decoder (bmp|ico|psd|pnm|tga|icns|gif|dng|j2k), no detection
+//   decode-as FORMAT FILE OUT.png  decode with the named decoder (bmp|ico|psd|pnm|tga|icns|gif|dng|j2k|heic|avif), no detection
 //   encode FORMAT FILE OUT       decode FILE, encode as jpeg|jpeg-progressive|png|apng|gif|bmp|tga|pnm|psd|ico|jbig2|ccitt|j2k|j2k-lossy
 //   lossless FILE                decode a lossless JPEG (SOF3), print size and sample range
 //   jbig2 FILE OUT.png           decode a JBIG2 stream
@@ -47,6 +47,7 @@ switch (args[0])
             "gif" => GifDecoder.Decode(data),
             "dng" => DngReader.Decode(data),
             "j2k" => FromJpeg2000(Jpeg2000ImageDecoder.Decode(data)),
+            "heic" or "avif" => Rasterbild.Dekodiere(Rasterformat.Heif, data),
             _ => throw new ArgumentException("unknown format " + args[1]),
         };
         File.WriteAllBytes(args[3], ToPng(image));
