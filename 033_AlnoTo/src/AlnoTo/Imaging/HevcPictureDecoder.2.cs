@@ -27,7 +27,7 @@ public sealed partial class HevcPictureDecoder
     HevcContextModels _ctx;
     /// <summary>WPP: die CABAC-Staende, die ein Zeilenanfang vom darueber stehenden zweiten CTB uebernimmt.</summary>
     HevcContextModels? _wppSyncContext;
-    /// <summary>QP-Wert je CTB, spaeter im Deblocking gebraucht.</summary>
+    /// <summary>QP-Wert des letzten CU je CTB; das Deblocking liest die QP je 4x4-Block (_qpMap).</summary>
     int[] _ctbQp = [];
     readonly bool[] _reconstructed;
     readonly bool[] _reconstructedC;
@@ -76,6 +76,7 @@ public sealed partial class HevcPictureDecoder
         _edgeVertical = new bool[_edgeStride * ((_height + 3) / 4)];
         _edgeHorizontal = new bool[_edgeVertical.Length];
         _cuDepth = new int[_edgeVertical.Length];
+        _qpMap = new int[_edgeVertical.Length];
 
         // SeparateColourPlane und andere Bittiefen als 8/10 bleiben abgelehnt,
         // denn beide wuerden subtil falsche Bilder liefern, keine Fehlermeldung.
@@ -386,6 +387,14 @@ public sealed partial class HevcPictureDecoder
 
     void DecodeCodingQuadtree(int x0, int y0, int log2CbSize, int cqtDepth)
     {
+        // Beginn einer Quantisierungsgruppe: neuer QP-Vorhersager, CU-QP-Delta noch offen.
+        if (_pps.CuQpDeltaEnabled && log2CbSize >= _log2CtbSize - _pps.DiffCuQpDeltaDepth)
+        {
+            _cuQpDeltaCoded = false;
+            _qpYPred = PredictQp(x0, y0);
+            _qpY = _qpYPred;
+        }
+
         bool split = false;
         int minCb = _sps.Log2MinCbSize;
         if (log2CbSize > minCb && x0 + (1 << log2CbSize) <= _width && y0 + (1 << log2CbSize) <= _height)
@@ -418,6 +427,7 @@ public sealed partial class HevcPictureDecoder
         else
         {
             DecodeCodingUnit(x0, y0, log2CbSize, cqtDepth);
+            StoreQp(x0, y0, log2CbSize);
         }
     }
 
@@ -460,7 +470,8 @@ public sealed partial class HevcPictureDecoder
         if (log2CbSize == _sps.Log2MinCbSize
             && _cabac.DecodeDecision(ref _ctx.PartMode[0]) == 0)
         {
-            throw new InvalidDataException("HEVC-Intra mit NxN-Aufteilung (part_mode) wird nicht unterstuetzt.");
+            DecodeCodingUnitNxN(x0, y0, log2CbSize);
+            return;
         }
 
         bool prevIntraLumaPredFlag = _cabac.DecodeDecision(ref _ctx.PrevIntraLumaPredFlag[0]) == 1;
@@ -687,7 +698,7 @@ public sealed partial class HevcPictureDecoder
         MarkTransformEdges(x0, y0, size);
         bool filterFlag = ReferenceFilterFlag(mode, size);
         HevcReferenceSamples.References refs = HevcReferenceSamples.Build(_luma, _width, _height,
-            x0, y0, size, IsReconstructed, filterFlag, _bitDepth);
+            x0, y0, size, IsReconstructed, filterFlag, _bitDepth, _sps.StrongIntraSmoothingEnabled);
 
         int[] pred;
         if (coeffs == null)
@@ -789,7 +800,7 @@ public sealed partial class HevcPictureDecoder
 
     int QpAt(int x, int y)
     {
-        return _ctbQp[(y >> _log2CtbSize) * _picWidthInCtbs + (x >> _log2CtbSize)];
+        return _qpMap[(y >> 2) * _edgeStride + (x >> 2)];
     }
 
     void ApplyDeblocking()

@@ -23,8 +23,9 @@ public static class HevcReferenceSamples
     /// <param name="size">TB-Groesse N.</param>
     /// <param name="isAvailable">Verfügbarkeit block-relativer Koordinaten (z-order).</param>
     /// <param name="filterFlag">Ob [1,2,1]-Glättung angewandt wird (nTbS und IntraPredMode abhängig).</param>
+    /// <param name="strongSmoothing">strong_intra_smoothing_enabled_flag; nur fuer Luma zu setzen. Greift bei 32x32 statt der [1,2,1]-Glättung, wenn beide Leisten fast linear verlaufen (8.4.4.2.3).</param>
     public static References Build(int[] plane, int planeWidth, int planeHeight, int x0, int y0, int size,
-        Func<int, int, bool> isAvailable, bool filterFlag, int bitDepth = 8)
+        Func<int, int, bool> isAvailable, bool filterFlag, int bitDepth = 8, bool strongSmoothing = false)
     {
         ArgumentNullException.ThrowIfNull(plane);
         ArgumentNullException.ThrowIfNull(isAvailable);
@@ -72,7 +73,9 @@ public static class HevcReferenceSamples
         // entries.
         Substitute(combined, available, bitDepth);
 
-        if (filterFlag)
+        if (filterFlag && strongSmoothing && n == 32 && IsNearlyLinear(combined, n, bitDepth))
+            combined = Bilinear(combined, n);
+        else if (filterFlag)
             combined = Smooth(combined);
 
         // Zerlegung: Left[i] = combined[2n-1-i], Corner, Top[i] = combined[2n+1+i]
@@ -116,6 +119,32 @@ public static class HevcReferenceSamples
                 available[i] = true;
             }
         }
+    }
+
+    /// <summary>
+    /// Beide Leisten weichen in der Mitte um weniger als 2^(bitDepth − 5) von der Geraden
+    /// zwischen Ecke und Ende ab.
+    /// </summary>
+    private static bool IsNearlyLinear(int[] combined, int n, int bitDepth)
+    {
+        int threshold = 1 << (bitDepth - 5);
+        int corner = combined[2 * n], bottomLeft = combined[0], topRight = combined[4 * n];
+        return Math.Abs(corner + topRight - 2 * combined[3 * n]) < threshold
+            && Math.Abs(corner + bottomLeft - 2 * combined[n]) < threshold;
+    }
+
+    /// <summary>Lineare Interpolation zwischen Ecke und den Enden beider Leisten (64 Samples je Leiste).</summary>
+    private static int[] Bilinear(int[] combined, int n)
+    {
+        var result = (int[])combined.Clone();
+        int corner = combined[2 * n], bottomLeft = combined[0], topRight = combined[4 * n];
+        for (int i = 0; i < 2 * n - 1; i++)
+        {
+            // Links: p[-1][i] liegt bei 2n-1-i; oben: p[i][-1] bei 2n+1+i.
+            result[2 * n - 1 - i] = ((63 - i) * corner + (i + 1) * bottomLeft + 32) >> 6;
+            result[2 * n + 1 + i] = ((63 - i) * corner + (i + 1) * topRight + 32) >> 6;
+        }
+        return result;
     }
 
     private static int[] Smooth(int[] combined)
