@@ -126,6 +126,17 @@ public static partial class HeifDecoder
                 picture = grid;
                 width = grid.Width;
                 height = grid.Height;
+                // Die Deckkraftebene eines Gitters ist selbst ein Gitter (oder ein HEVC-Bild).
+                var gridAlpha = TryDecodeGridAlpha(span, primaryId, metaChildren, properties, associations,
+                    itemTypes, out Rgba64Image? gridAlphaHigh);
+                if (gridAlpha is not null)
+                {
+                    picture = ApplyAlphaAuxiliary(picture, gridAlpha);
+                    if (high is not null && gridAlphaHigh is not null)
+                    {
+                        high = ApplyAlphaAuxiliary64(high, gridAlphaHigh);
+                    }
+                }
             }
         }
         else if (primaryType == "av01")
@@ -500,7 +511,8 @@ public static partial class HeifDecoder
     }
 
     /// <summary>Erster Datenbereich des Items aus der <c>iloc</c>-Box als absolute Dateiposition; nur construction_method 0.</summary>
-    private static Extent? ReadPrimaryItemExtent(ReadOnlySpan<byte> span, Box iloc, int primaryId)
+    private static Extent? ReadPrimaryItemExtent(ReadOnlySpan<byte> span, Box iloc, int primaryId,
+        int idatStart = -1)
     {
         int p = iloc.ContentStart;
         RequireBytes(p, 4, iloc.End);
@@ -580,8 +592,14 @@ public static partial class HeifDecoder
             // box end throws InvalidDataException from RequireBytes.
             if (id == primaryId)
             {
-                // Construction methods other than 0 do not address the file directly, so they
-                // yield null. The range checks make the casts to int below lossless.
+                // Construction method 1 addresses the item data box (idat), when the caller
+                // passes its content start; other methods do not address the file directly, so
+                // they yield null. The range checks make the casts to int below lossless.
+                if (constructionMethod == 1 && idatStart >= 0)
+                {
+                    firstOffset += idatStart;
+                    constructionMethod = 0;
+                }
                 if (constructionMethod != 0 || firstOffset < 0 ||
                     firstOffset > int.MaxValue || firstLength > int.MaxValue)
                 {
@@ -688,7 +706,9 @@ public static partial class HeifDecoder
             }
             // Gitterbeschreibung: Version, Flags, Zeilen-/Spaltenzahl minus 1 (je 8 Bit),
             // Breite/Hoehe mit 16 oder 32 Bit (Flags Bit 0).
-            var grid = ReadGridDescriptor(span, iloc, gridId);
+            // The grid descriptor usually lies in idat (construction method 1).
+            var idat = metaChildren.Find(b => b.Type == "idat");
+            var grid = ReadGridDescriptor(span, iloc, gridId, idat.Type is null ? -1 : idat.ContentStart);
             if (grid is not { } g)
             {
                 return null;
@@ -862,6 +882,39 @@ public static partial class HeifDecoder
     }
 
     /// <summary>
+    /// Deckkraftebene eines Gitterbildes: das erste <c>auxl</c>-Item mit Alpha-Urn, als Gitter
+    /// zusammengesetzt oder als HEVC-Bild dekodiert; sonst null.
+    /// </summary>
+    private static RgbaImage? TryDecodeGridAlpha(ReadOnlySpan<byte> span, int gridId,
+        List<Box> metaChildren, List<Box> properties, Dictionary<int, List<int>> associations,
+        Dictionary<int, string> itemTypes, out Rgba64Image? high)
+    {
+        high = null;
+        try
+        {
+            foreach (int auxId in ReadReferencesTo(span, metaChildren, "auxl", gridId))
+            {
+                if (ReadAuxiliaryUrn(span, auxId, properties, associations) != AlphaUrn)
+                {
+                    continue;
+                }
+                if (itemTypes.TryGetValue(auxId, out string? type) && type == "grid")
+                {
+                    return TryComposeGrid(span, auxId, metaChildren, properties, associations, out high);
+                }
+                var picture = TryDecodeAuxiliaryPicture(span, gridId, AlphaUrn, metaChildren, properties, associations);
+                high = picture is { BitDepth: > 8 } p ? p.ToRgba64() : null;
+                return picture?.ToRgba();
+            }
+        }
+        catch (Exception ex) when (ex is InvalidDataException or NotSupportedException)
+        {
+            return null;
+        }
+        return null;
+    }
+
+    /// <summary>
     /// Deckkraftebene eines AVIF-Bildes: das erste <c>auxl</c>-Item mit Alpha-Urn (AVIF- oder
     /// HEVC-Schreibweise), als AV1-Einzelbild dekodiert; sonst null.
     /// </summary>
@@ -1005,9 +1058,10 @@ public static partial class HeifDecoder
     /// <summary>
     /// The grid description is the item's own data located through iloc, not a property box.
     /// </summary>
-    private static GridDescriptor? ReadGridDescriptor(ReadOnlySpan<byte> span, Box iloc, int gridId)
+    private static GridDescriptor? ReadGridDescriptor(ReadOnlySpan<byte> span, Box iloc, int gridId,
+        int idatStart)
     {
-        var extent = ReadPrimaryItemExtent(span, iloc, gridId);
+        var extent = ReadPrimaryItemExtent(span, iloc, gridId, idatStart);
         // Eight bytes is the minimum for the 16-bit layout; the 32-bit layout is checked for 12
         // below.
         if (extent is not { Length: >= 8 } found || !LiegtImPuffer(found, span.Length))
