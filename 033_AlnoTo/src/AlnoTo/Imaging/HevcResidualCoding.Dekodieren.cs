@@ -38,6 +38,7 @@ public static partial class HevcResidualCoding
         int c1 = 1;
         Span<bool> sig = stackalloc bool[16];
         Span<int> absLevel = stackalloc int[16];
+        Span<bool> negative = stackalloc bool[16];
 
         for (int i = lastSubBlock; i >= 0; i--)
         {
@@ -137,7 +138,7 @@ public static partial class HevcResidualCoding
                     absLevel[lastGreater1ScanPos] = 3;
             }
 
-            Span<bool> negative = stackalloc bool[16];
+            negative.Clear();
             for (int n = 15; n >= 0; n--)
             {
                 if (sig[n] && (!signHidden || n != firstSigScanPos))
