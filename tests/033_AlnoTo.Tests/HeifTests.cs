@@ -25,13 +25,17 @@ public class HeifTests
     [InlineData(96, 64, false, "chroma=422", 8)]
     // Main 10 from a 16-bit PNG.
     [InlineData(96, 64, false, "", 10)]
+    // Lossless: every CU with cu_transquant_bypass, untouched by deblocking and SAO.
+    [InlineData(96, 64, false, "lossless", 8)]
     public void Heic_FromHeifEnc_DecodesLikeDec265(int w, int h, bool glatt, string parameter, int bitDepth)
     {
         using var ordner = new Ordner();
         string png = ordner.Datei("quelle.png"), heic = ordner.Datei("bild.heic"), strom = ordner.Datei("strom.265"), yuv = ordner.Datei("referenz.yuv");
         File.WriteAllBytes(png, Png(w, h, glatt, alpha: false, sechzehn: bitDepth > 8));
         var argumente = new List<string> { "-q", glatt ? "30" : "50", "-b", bitDepth.ToString(), "-o", heic, png };
-        if (parameter.Length > 0)
+        if (parameter == "lossless")
+            argumente.InsertRange(0, ["-L", "-p", "chroma=444"]);
+        else if (parameter.Length > 0)
             argumente.InsertRange(0, ["-p", parameter]);
         Werkzeug("heif-enc", [.. argumente]);
 

@@ -467,6 +467,12 @@ public sealed partial class HevcPictureDecoder
     void DecodeCodingUnit(int x0, int y0, int log2CbSize, int cqtDepth)
     {
         StoreDepth(x0, y0, log2CbSize, cqtDepth);
+        _cuTransquantBypass = _pps.TransquantBypassEnabled
+            && _cabac.DecodeDecision(ref _ctx.CuTransquantBypassFlag[0]) == 1;
+        if (_cuTransquantBypass)
+        {
+            MarkBypass(x0, y0, log2CbSize);
+        }
         if (log2CbSize == _sps.Log2MinCbSize
             && _cabac.DecodeDecision(ref _ctx.PartMode[0]) == 0)
         {
@@ -545,7 +551,7 @@ public sealed partial class HevcPictureDecoder
         {
             int scanIdx = HevcResidualCoding.ScanIndex(log2TrafoSize, lumaMode, 0, false);
             int[] coeffs = HevcResidualCoding.DecodeResidual(_cabac, _ctx, log2TrafoSize, 0, scanIdx,
-                _pps.SignDataHidingEnabled, _pps.TransformSkipEnabled, out bool tsLuma);
+                _pps.SignDataHidingEnabled && !_cuTransquantBypass, _pps.TransformSkipEnabled && !_cuTransquantBypass, out bool tsLuma);
             ReconstructLumaBlock(x0, y0, 1 << log2TrafoSize, lumaMode, coeffs, tsLuma);
         }
         else
@@ -592,7 +598,7 @@ public sealed partial class HevcPictureDecoder
             if (((cbfCb >> block) & 1) != 0)
             {
                 cbCoeffs[block] = HevcResidualCoding.DecodeResidual(_cabac, _ctx, log2C, 1, scan,
-                    _pps.SignDataHidingEnabled, _pps.TransformSkipEnabled, out tsCb[block]);
+                    _pps.SignDataHidingEnabled && !_cuTransquantBypass, _pps.TransformSkipEnabled && !_cuTransquantBypass, out tsCb[block]);
             }
         }
         for (int block = 0; block < chromaBlocks; block++)
@@ -600,7 +606,7 @@ public sealed partial class HevcPictureDecoder
             if (((cbfCr >> block) & 1) != 0)
             {
                 crCoeffs[block] = HevcResidualCoding.DecodeResidual(_cabac, _ctx, log2C, 2, scan,
-                    _pps.SignDataHidingEnabled, _pps.TransformSkipEnabled, out tsCr[block]);
+                    _pps.SignDataHidingEnabled && !_cuTransquantBypass, _pps.TransformSkipEnabled && !_cuTransquantBypass, out tsCr[block]);
             }
         }
 
@@ -649,6 +655,9 @@ public sealed partial class HevcPictureDecoder
 
         int[] pred = coeffs == null
             ? HevcIntraPrediction.Predict(_chromaMode, cs, refs.Top, refs.Left, refs.Corner, 1, _bitDepth)
+            : _cuTransquantBypass
+            ? HevcReconstruction.AddResidual(
+                HevcIntraPrediction.Predict(_chromaMode, cs, refs.Top, refs.Left, refs.Corner, 1, _bitDepth), coeffs, _bitDepth)
             : HevcIntraReconstruction.ReconstructIntraBlock(_chromaMode, cs, refs.Top, refs.Left, refs.Corner,
                 coeffs, qp + _qpBdOffset, false, 1, _bitDepth, transformSkip);
 
@@ -704,6 +713,12 @@ public sealed partial class HevcPictureDecoder
         if (coeffs == null)
         {
             pred = HevcIntraPrediction.Predict(mode, size, refs.Top, refs.Left, refs.Corner, 0, _bitDepth);
+        }
+        else if (_cuTransquantBypass)
+        {
+            // cu_transquant_bypass: die Koeffizienten sind das Residuum.
+            pred = HevcReconstruction.AddResidual(
+                HevcIntraPrediction.Predict(mode, size, refs.Top, refs.Left, refs.Corner, 0, _bitDepth), coeffs, _bitDepth);
         }
         else
         {
@@ -885,7 +900,7 @@ public sealed partial class HevcPictureDecoder
                 // Starker Filter: alle sechs Samples.
                 for (int k = 1; k <= 6; k++)
                 {
-                    _luma[Index(k - 4, along)] = filtered[k];
+                    SetFiltered(Index(k - 4, along), filtered[k]);
                 }
             }
             else
@@ -893,7 +908,7 @@ public sealed partial class HevcPictureDecoder
                 // Schwacher Filter: P1..Q1.
                 for (int k = 2; k <= 5; k++)
                 {
-                    _luma[Index(k - 4, along)] = filtered[k];
+                    SetFiltered(Index(k - 4, along), filtered[k]);
                 }
             }
         }
@@ -960,8 +975,14 @@ public sealed partial class HevcPictureDecoder
         int q0 = plane[index(0)], q1 = plane[index(1)];
         int delta = Math.Clamp((((q0 - p0) << 2) + p1 - q1 + 4) >> 3, -tc, tc);
         int maxValue = (1 << _bitDepth) - 1;
-        plane[index(-1)] = Math.Clamp(p0 + delta, 0, maxValue);
-        plane[index(0)] = Math.Clamp(q0 - delta, 0, maxValue);
+        if (!IsBypassChroma(index(-1)))
+        {
+            plane[index(-1)] = Math.Clamp(p0 + delta, 0, maxValue);
+        }
+        if (!IsBypassChroma(index(0)))
+        {
+            plane[index(0)] = Math.Clamp(q0 - delta, 0, maxValue);
+        }
     }
 
     void ApplySao()
@@ -989,7 +1010,10 @@ public sealed partial class HevcPictureDecoder
                 {
                     for (int x = x0; x < x0 + _ctbSize && x < _width; x++)
                     {
-                        _luma[y * _width + x] = filtered[y * _width + x];
+                        if (!IsBypass(x, y))
+                        {
+                            _luma[y * _width + x] = filtered[y * _width + x];
+                        }
                     }
                 }
             }
@@ -1037,7 +1061,10 @@ public sealed partial class HevcPictureDecoder
                 {
                     for (int x = x0; x < x0 + chromaCtbW && x < _chromaWidth; x++)
                     {
-                        plane[y * _chromaWidth + x] = filtered[y * _chromaWidth + x];
+                        if (!IsBypass(x * _subW, y * _subH))
+                        {
+                            plane[y * _chromaWidth + x] = filtered[y * _chromaWidth + x];
+                        }
                     }
                 }
             }

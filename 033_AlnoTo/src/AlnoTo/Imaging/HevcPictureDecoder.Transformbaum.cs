@@ -31,6 +31,37 @@ public sealed partial class HevcPictureDecoder
         }
     }
 
+    /// <summary>cu_transquant_bypass_flag des laufenden CU.</summary>
+    bool _cuTransquantBypass;
+    /// <summary>Je 4x4-Luma-Block: CU ohne Quantisierung und Transformation; die Schleifenfilter lassen ihn unberuehrt.</summary>
+    bool[]? _bypass;
+
+    void MarkBypass(int x0, int y0, int log2CbSize)
+    {
+        _bypass ??= new bool[_edgeVertical.Length];
+        int size = 1 << log2CbSize;
+        for (int y = y0; y < y0 + size && y < _height; y += 4)
+        {
+            for (int x = x0; x < x0 + size && x < _width; x += 4)
+            {
+                _bypass[(y >> 2) * _edgeStride + (x >> 2)] = true;
+            }
+        }
+    }
+
+    bool IsBypass(int x, int y) => _bypass is not null && _bypass[(y >> 2) * _edgeStride + (x >> 2)];
+
+    bool IsBypassChroma(int index) => IsBypass(index % _chromaWidth * _subW, index / _chromaWidth * _subH);
+
+    /// <summary>Schreibt ein Deblocking-Ergebnis in die Luma, ausser in Bypass-Bloecke.</summary>
+    void SetFiltered(int index, int value)
+    {
+        if (!IsBypass(index % _width, index / _width))
+        {
+            _luma[index] = value;
+        }
+    }
+
     /// <summary>NxN-Aufteilung des laufenden CU (IntraSplitFlag).</summary>
     bool _intraSplit;
     int _cuX, _cuY, _cuHalf;
