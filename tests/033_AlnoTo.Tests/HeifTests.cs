@@ -25,6 +25,10 @@ public class HeifTests
     [InlineData(96, 64, false, "chroma=422", 8)]
     // Main 10 from a 16-bit PNG.
     [InlineData(96, 64, false, "", 10)]
+    // Quantisation groups of 8x8 nested in 32x32 and 16x16 coding quadtree levels.
+    [InlineData(200, 136, false, "x265:qg-size=8", 8)]
+    // Neither deblocking (PPS) nor SAO (no sao() syntax in the CTUs).
+    [InlineData(96, 64, false, "x265:no-deblock=1 x265:no-sao=1", 8)]
     // Lossless: every CU with cu_transquant_bypass, untouched by deblocking and SAO.
     [InlineData(96, 64, false, "lossless", 8)]
     public void Heic_FromHeifEnc_DecodesLikeDec265(int w, int h, bool glatt, string parameter, int bitDepth)
@@ -36,7 +40,8 @@ public class HeifTests
         if (parameter == "lossless")
             argumente.InsertRange(0, ["-L", "-p", "chroma=444"]);
         else if (parameter.Length > 0)
-            argumente.InsertRange(0, ["-p", parameter]);
+            foreach (string p in parameter.Split(' '))
+                argumente.InsertRange(0, ["-p", p]);
         Werkzeug("heif-enc", [.. argumente]);
 
         (HevcConfiguration konfiguration, byte[] daten) = HevcItem(File.ReadAllBytes(heic));

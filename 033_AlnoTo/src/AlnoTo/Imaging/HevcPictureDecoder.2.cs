@@ -166,10 +166,14 @@ public sealed partial class HevcPictureDecoder
     void DecodeAndFilter()
     {
         DecodeAllCtbs();
-        ApplyDeblocking();
-        if (_hasChroma)
+        // pps_deblocking_filter_disabled_flag schaltet das Deblocking ab.
+        if (!_pps.DeblockingDisabled)
         {
-            ApplyChromaDeblocking();
+            ApplyDeblocking();
+            if (_hasChroma)
+            {
+                ApplyChromaDeblocking();
+            }
         }
 
         ApplySao();
@@ -212,7 +216,11 @@ public sealed partial class HevcPictureDecoder
 
             for (int ctbX = 0; ctbX < _picWidthInCtbs; ctbX++)
             {
-                DecodeSao(ctbX, ctbY);
+                // sao() steht nur im Strom, wenn der Slice SAO fuer Luma oder Farbe einschaltet.
+                if (_header.SaoLuma || _header.SaoChroma)
+                {
+                    DecodeSao(ctbX, ctbY);
+                }
                 _cuQpDeltaCoded = false;
                 int ctbIndex = ctbY * _picWidthInCtbs + ctbX;
                 _qpYPred = _qpPrev;
@@ -392,7 +400,6 @@ public sealed partial class HevcPictureDecoder
         {
             _cuQpDeltaCoded = false;
             _qpYPred = PredictQp(x0, y0);
-            _qpY = _qpYPred;
         }
 
         bool split = false;
@@ -426,6 +433,11 @@ public sealed partial class HevcPictureDecoder
         }
         else
         {
+            // Bis zum ersten CU-QP-Delta der Gruppe gilt der vorhergesagte QP.
+            if (_pps.CuQpDeltaEnabled && !_cuQpDeltaCoded)
+            {
+                _qpY = _qpYPred;
+            }
             DecodeCodingUnit(x0, y0, log2CbSize, cqtDepth);
             StoreQp(x0, y0, log2CbSize);
         }
