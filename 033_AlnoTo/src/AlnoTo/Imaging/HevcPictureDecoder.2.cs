@@ -27,7 +27,7 @@ public sealed partial class HevcPictureDecoder
     HevcContextModels _ctx;
     /// <summary>WPP: die CABAC-Staende, die ein Zeilenanfang vom darueber stehenden zweiten CTB uebernimmt.</summary>
     HevcContextModels? _wppSyncContext;
-    /// <summary>QP-Wert je CTB, spaeter im Deblocking gebraucht.</summary>
+    /// <summary>QP-Wert des letzten CU je CTB; das Deblocking liest die QP je 4x4-Block (_qpMap).</summary>
     int[] _ctbQp = [];
     readonly bool[] _reconstructed;
     readonly bool[] _reconstructedC;
@@ -76,6 +76,7 @@ public sealed partial class HevcPictureDecoder
         _edgeVertical = new bool[_edgeStride * ((_height + 3) / 4)];
         _edgeHorizontal = new bool[_edgeVertical.Length];
         _cuDepth = new int[_edgeVertical.Length];
+        _qpMap = new int[_edgeVertical.Length];
 
         // SeparateColourPlane und andere Bittiefen als 8/10 bleiben abgelehnt,
         // denn beide wuerden subtil falsche Bilder liefern, keine Fehlermeldung.
@@ -165,10 +166,14 @@ public sealed partial class HevcPictureDecoder
     void DecodeAndFilter()
     {
         DecodeAllCtbs();
-        ApplyDeblocking();
-        if (_hasChroma)
+        // pps_deblocking_filter_disabled_flag schaltet das Deblocking ab.
+        if (!_pps.DeblockingDisabled)
         {
-            ApplyChromaDeblocking();
+            ApplyDeblocking();
+            if (_hasChroma)
+            {
+                ApplyChromaDeblocking();
+            }
         }
 
         ApplySao();
@@ -211,7 +216,11 @@ public sealed partial class HevcPictureDecoder
 
             for (int ctbX = 0; ctbX < _picWidthInCtbs; ctbX++)
             {
-                DecodeSao(ctbX, ctbY);
+                // sao() steht nur im Strom, wenn der Slice SAO fuer Luma oder Farbe einschaltet.
+                if (_header.SaoLuma || _header.SaoChroma)
+                {
+                    DecodeSao(ctbX, ctbY);
+                }
                 _cuQpDeltaCoded = false;
                 int ctbIndex = ctbY * _picWidthInCtbs + ctbX;
                 _qpYPred = _qpPrev;
@@ -386,6 +395,13 @@ public sealed partial class HevcPictureDecoder
 
     void DecodeCodingQuadtree(int x0, int y0, int log2CbSize, int cqtDepth)
     {
+        // Beginn einer Quantisierungsgruppe: neuer QP-Vorhersager, CU-QP-Delta noch offen.
+        if (_pps.CuQpDeltaEnabled && log2CbSize >= _log2CtbSize - _pps.DiffCuQpDeltaDepth)
+        {
+            _cuQpDeltaCoded = false;
+            _qpYPred = PredictQp(x0, y0);
+        }
+
         bool split = false;
         int minCb = _sps.Log2MinCbSize;
         if (log2CbSize > minCb && x0 + (1 << log2CbSize) <= _width && y0 + (1 << log2CbSize) <= _height)
@@ -417,7 +433,13 @@ public sealed partial class HevcPictureDecoder
         }
         else
         {
+            // Bis zum ersten CU-QP-Delta der Gruppe gilt der vorhergesagte QP.
+            if (_pps.CuQpDeltaEnabled && !_cuQpDeltaCoded)
+            {
+                _qpY = _qpYPred;
+            }
             DecodeCodingUnit(x0, y0, log2CbSize, cqtDepth);
+            StoreQp(x0, y0, log2CbSize);
         }
     }
 
@@ -457,10 +479,17 @@ public sealed partial class HevcPictureDecoder
     void DecodeCodingUnit(int x0, int y0, int log2CbSize, int cqtDepth)
     {
         StoreDepth(x0, y0, log2CbSize, cqtDepth);
+        _cuTransquantBypass = _pps.TransquantBypassEnabled
+            && _cabac.DecodeDecision(ref _ctx.CuTransquantBypassFlag[0]) == 1;
+        if (_cuTransquantBypass)
+        {
+            MarkBypass(x0, y0, log2CbSize);
+        }
         if (log2CbSize == _sps.Log2MinCbSize
             && _cabac.DecodeDecision(ref _ctx.PartMode[0]) == 0)
         {
-            throw new InvalidDataException("HEVC-Intra mit NxN-Aufteilung (part_mode) wird nicht unterstuetzt.");
+            DecodeCodingUnitNxN(x0, y0, log2CbSize);
+            return;
         }
 
         bool prevIntraLumaPredFlag = _cabac.DecodeDecision(ref _ctx.PrevIntraLumaPredFlag[0]) == 1;
@@ -534,7 +563,7 @@ public sealed partial class HevcPictureDecoder
         {
             int scanIdx = HevcResidualCoding.ScanIndex(log2TrafoSize, lumaMode, 0, false);
             int[] coeffs = HevcResidualCoding.DecodeResidual(_cabac, _ctx, log2TrafoSize, 0, scanIdx,
-                _pps.SignDataHidingEnabled, _pps.TransformSkipEnabled, out bool tsLuma);
+                _pps.SignDataHidingEnabled && !_cuTransquantBypass, _pps.TransformSkipEnabled && !_cuTransquantBypass, out bool tsLuma);
             ReconstructLumaBlock(x0, y0, 1 << log2TrafoSize, lumaMode, coeffs, tsLuma);
         }
         else
@@ -581,7 +610,7 @@ public sealed partial class HevcPictureDecoder
             if (((cbfCb >> block) & 1) != 0)
             {
                 cbCoeffs[block] = HevcResidualCoding.DecodeResidual(_cabac, _ctx, log2C, 1, scan,
-                    _pps.SignDataHidingEnabled, _pps.TransformSkipEnabled, out tsCb[block]);
+                    _pps.SignDataHidingEnabled && !_cuTransquantBypass, _pps.TransformSkipEnabled && !_cuTransquantBypass, out tsCb[block]);
             }
         }
         for (int block = 0; block < chromaBlocks; block++)
@@ -589,7 +618,7 @@ public sealed partial class HevcPictureDecoder
             if (((cbfCr >> block) & 1) != 0)
             {
                 crCoeffs[block] = HevcResidualCoding.DecodeResidual(_cabac, _ctx, log2C, 2, scan,
-                    _pps.SignDataHidingEnabled, _pps.TransformSkipEnabled, out tsCr[block]);
+                    _pps.SignDataHidingEnabled && !_cuTransquantBypass, _pps.TransformSkipEnabled && !_cuTransquantBypass, out tsCr[block]);
             }
         }
 
@@ -638,6 +667,9 @@ public sealed partial class HevcPictureDecoder
 
         int[] pred = coeffs == null
             ? HevcIntraPrediction.Predict(_chromaMode, cs, refs.Top, refs.Left, refs.Corner, 1, _bitDepth)
+            : _cuTransquantBypass
+            ? HevcReconstruction.AddResidual(
+                HevcIntraPrediction.Predict(_chromaMode, cs, refs.Top, refs.Left, refs.Corner, 1, _bitDepth), coeffs, _bitDepth)
             : HevcIntraReconstruction.ReconstructIntraBlock(_chromaMode, cs, refs.Top, refs.Left, refs.Corner,
                 coeffs, qp + _qpBdOffset, false, 1, _bitDepth, transformSkip);
 
@@ -687,12 +719,18 @@ public sealed partial class HevcPictureDecoder
         MarkTransformEdges(x0, y0, size);
         bool filterFlag = ReferenceFilterFlag(mode, size);
         HevcReferenceSamples.References refs = HevcReferenceSamples.Build(_luma, _width, _height,
-            x0, y0, size, IsReconstructed, filterFlag, _bitDepth);
+            x0, y0, size, IsReconstructed, filterFlag, _bitDepth, _sps.StrongIntraSmoothingEnabled);
 
         int[] pred;
         if (coeffs == null)
         {
             pred = HevcIntraPrediction.Predict(mode, size, refs.Top, refs.Left, refs.Corner, 0, _bitDepth);
+        }
+        else if (_cuTransquantBypass)
+        {
+            // cu_transquant_bypass: die Koeffizienten sind das Residuum.
+            pred = HevcReconstruction.AddResidual(
+                HevcIntraPrediction.Predict(mode, size, refs.Top, refs.Left, refs.Corner, 0, _bitDepth), coeffs, _bitDepth);
         }
         else
         {
@@ -789,7 +827,7 @@ public sealed partial class HevcPictureDecoder
 
     int QpAt(int x, int y)
     {
-        return _ctbQp[(y >> _log2CtbSize) * _picWidthInCtbs + (x >> _log2CtbSize)];
+        return _qpMap[(y >> 2) * _edgeStride + (x >> 2)];
     }
 
     void ApplyDeblocking()
@@ -874,7 +912,7 @@ public sealed partial class HevcPictureDecoder
                 // Starker Filter: alle sechs Samples.
                 for (int k = 1; k <= 6; k++)
                 {
-                    _luma[Index(k - 4, along)] = filtered[k];
+                    SetFiltered(Index(k - 4, along), filtered[k]);
                 }
             }
             else
@@ -882,7 +920,7 @@ public sealed partial class HevcPictureDecoder
                 // Schwacher Filter: P1..Q1.
                 for (int k = 2; k <= 5; k++)
                 {
-                    _luma[Index(k - 4, along)] = filtered[k];
+                    SetFiltered(Index(k - 4, along), filtered[k]);
                 }
             }
         }
@@ -949,8 +987,14 @@ public sealed partial class HevcPictureDecoder
         int q0 = plane[index(0)], q1 = plane[index(1)];
         int delta = Math.Clamp((((q0 - p0) << 2) + p1 - q1 + 4) >> 3, -tc, tc);
         int maxValue = (1 << _bitDepth) - 1;
-        plane[index(-1)] = Math.Clamp(p0 + delta, 0, maxValue);
-        plane[index(0)] = Math.Clamp(q0 - delta, 0, maxValue);
+        if (!IsBypassChroma(index(-1)))
+        {
+            plane[index(-1)] = Math.Clamp(p0 + delta, 0, maxValue);
+        }
+        if (!IsBypassChroma(index(0)))
+        {
+            plane[index(0)] = Math.Clamp(q0 - delta, 0, maxValue);
+        }
     }
 
     void ApplySao()
@@ -978,7 +1022,10 @@ public sealed partial class HevcPictureDecoder
                 {
                     for (int x = x0; x < x0 + _ctbSize && x < _width; x++)
                     {
-                        _luma[y * _width + x] = filtered[y * _width + x];
+                        if (!IsBypass(x, y))
+                        {
+                            _luma[y * _width + x] = filtered[y * _width + x];
+                        }
                     }
                 }
             }
@@ -1026,7 +1073,10 @@ public sealed partial class HevcPictureDecoder
                 {
                     for (int x = x0; x < x0 + chromaCtbW && x < _chromaWidth; x++)
                     {
-                        plane[y * _chromaWidth + x] = filtered[y * _chromaWidth + x];
+                        if (!IsBypass(x * _subW, y * _subH))
+                        {
+                            plane[y * _chromaWidth + x] = filtered[y * _chromaWidth + x];
+                        }
                     }
                 }
             }
