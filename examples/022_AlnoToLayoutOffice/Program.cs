@@ -11,7 +11,7 @@ if (args.Length < 2)
     Console.Error.WriteLine("JOB: odt-read ODT | odt-write ODT OUT.odt | odt-docx ODT OUT.docx | text-docx TEXTFILE OUT.docx"
         + " | xlsx-read XLSX | xlsx-write XLSX OUT.xlsx | xlsx-recalc XLSX | formula XLSX FORMULA | xlsx-docx XLSX OUT.docx"
         + " | text-pptx TEXTFILE OUT.pptx | pptx-read PPTX | pptx-write PPTX OUT.pptx | pptx-kdoc PPTX | kdoc-pptx PPTX OUT.pptx | odg-read ODG | odg-pptx ODG OUT.pptx | odg-write ODG OUT.odg"
-        + " | latex-omml LATEX | omml-latex LATEX");
+        + " | latex-omml LATEX | omml-latex LATEX | docx-read DOCX | docx-kdoc DOCX");
     return 2;
 }
 var inv = CultureInfo.InvariantCulture;
@@ -124,6 +124,21 @@ switch (args[0])
         var bytes = PptxPresentationWriter.Write(presentation, out var report);
         File.WriteAllBytes(args[2], bytes);
         Console.WriteLine($"wrote {args[2]}: {bytes.Length} bytes");
+        break;
+    }
+    case "docx-read":
+    {
+        var result = DocxReader.Read(File.ReadAllBytes(args[1]));
+        Console.WriteLine($"footnotes: {result.HasFootnotes}, endnotes: {result.HasEndnotes}, comments: {result.Comments.Count}");
+        foreach (var f in result.Report.Findings) Console.WriteLine($"  {f.Severity} {f.Code}: {f.Message}");
+        break;
+    }
+    case "docx-kdoc":
+    {
+        var result = DocxToKdoc.Convert(File.ReadAllBytes(args[1]));
+        var layout = result.Kdoc.Layout;
+        Console.WriteLine($"LayoutDocument: {layout.Pages.Count} pages, {layout.FlowRegions.Count} flow regions");
+        foreach (var f in result.Report.Findings) Console.WriteLine($"  {f.Severity} {f.Code}: {f.Message}");
         break;
     }
     case "pptx-kdoc":

@@ -53,9 +53,9 @@ public class OfficeTests
     {
         var docx = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "small.docx"));
         // The reader's strings stand in a table whose data is not in the source (afr.akq.Table is empty).
-        // DocxReader's static fields read one of them (DefaultNames = [akq.cD()]), so the first call runs
-        // off the empty array: IndexOutOfRangeException, which the runtime wraps in a
-        // TypeInitializationException because it is thrown in DocxReader's type initializer.
+        // Read's body starts, and its first use of a static field (PrepareFonts' EmptyNames) runs the
+        // type initializer, whose DefaultNames = [akq.cD()] reads the table and runs off the empty array:
+        // IndexOutOfRangeException, wrapped by the runtime in a TypeInitializationException.
         var ex = Assert.Throws<TypeInitializationException>(() => DocxReader.Read(docx));
         Assert.Equal(typeof(DocxReader).FullName, ex.TypeName);
         Assert.IsType<IndexOutOfRangeException>(ex.InnerException);
