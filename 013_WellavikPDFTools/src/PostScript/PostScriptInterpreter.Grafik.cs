@@ -344,7 +344,15 @@ internal sealed partial class PostScriptInterpreter
             }
             p.Push(x0); p.Push(y0); p.Push(x1); p.Push(y1);
         });
-        D("flattenpath", _ => { });
+        D("flattenpath", p =>
+        {
+            p._gs.Pfad = p._gs.Pfad.Select(teil =>
+            {
+                var flach = new PostScriptSubpath(teil.StartX, teil.StartY) { Closed = teil.Closed };
+                foreach ((double X, double Y) punkt in Polygon(teil).Skip(1)) flach.Segments.Add(PostScriptSegment.Line(punkt.X, punkt.Y));
+                return flach;
+            }).ToList();
+        });
         D("reversepath", p =>
         {
             foreach (PostScriptSubpath teil in p._gs.Pfad.ToArray())
@@ -353,7 +361,7 @@ internal sealed partial class PostScriptInterpreter
                 p._gs.Pfad[i] = Umgekehrt(teil);
             }
         });
-        D("strokepath", _ => { });
+        D("strokepath", p => p.Konturpfad());
         D("clippath", p =>
         {
             p.NeuerPfad();
@@ -793,6 +801,78 @@ internal sealed partial class PostScriptInterpreter
                 yield return (seg.X, seg.Y);
             }
         }
+    }
+
+    /// <summary>Die Punkte eines Teilpfads, Kurven in kurze Strecken zerlegt (in Geraetekoordinaten).</summary>
+    private static List<(double X, double Y)> Polygon(PostScriptSubpath teil)
+    {
+        var punkte = new List<(double X, double Y)> { (teil.StartX, teil.StartY) };
+        foreach (PostScriptSegment seg in teil.Segments)
+        {
+            (double x0, double y0) = punkte[^1];
+            if (!seg.IsCurve)
+            {
+                punkte.Add((seg.X, seg.Y));
+                continue;
+            }
+            double laenge = Math.Abs(seg.X1 - x0) + Math.Abs(seg.Y1 - y0) + Math.Abs(seg.X2 - seg.X1) + Math.Abs(seg.Y2 - seg.Y1)
+                + Math.Abs(seg.X - seg.X2) + Math.Abs(seg.Y - seg.Y2);
+            int schritte = Math.Clamp((int)Math.Ceiling(laenge / 2), 4, 64);
+            for (int i = 1; i <= schritte; i++)
+            {
+                double t = (double)i / schritte, u = 1 - t;
+                punkte.Add((u * u * u * x0 + 3 * u * u * t * seg.X1 + 3 * u * t * t * seg.X2 + t * t * t * seg.X,
+                    u * u * u * y0 + 3 * u * u * t * seg.Y1 + 3 * u * t * t * seg.Y2 + t * t * t * seg.Y));
+            }
+        }
+        if (teil.Closed) punkte.Add((teil.StartX, teil.StartY));
+        return punkte;
+    }
+
+    /// <summary>
+    /// <c>strokepath</c>: ersetzt den Pfad durch den Umriss seiner Kontur, aus einem Viereck je Strecke
+    /// und runden Verbindungen, alle gleich orientiert, so dass die Nonzero-Regel ihre Vereinigung fuellt.
+    /// </summary>
+    private void Konturpfad()
+    {
+        double halb = Math.Max(_gs.Linienbreite * _gs.Ctm.ScaleMagnitude, 0.1) / 2;
+        var umriss = new List<PostScriptSubpath>();
+        void Vieleck(List<(double X, double Y)> ecken)
+        {
+            double flaeche = 0;
+            for (int i = 0; i < ecken.Count; i++)
+            {
+                (double ax, double ay) = ecken[i];
+                (double bx, double by) = ecken[(i + 1) % ecken.Count];
+                flaeche += ax * by - bx * ay;
+            }
+            if (flaeche < 0) ecken.Reverse();
+            var teil = new PostScriptSubpath(ecken[0].X, ecken[0].Y) { Closed = true };
+            foreach ((double X, double Y) ecke in ecken.Skip(1)) teil.Segments.Add(PostScriptSegment.Line(ecke.X, ecke.Y));
+            umriss.Add(teil);
+        }
+        void Kreis(double x, double y)
+        {
+            var ecken = new List<(double X, double Y)>();
+            for (int i = 0; i < 16; i++) ecken.Add((x + halb * Math.Cos(i * Math.PI / 8), y + halb * Math.Sin(i * Math.PI / 8)));
+            Vieleck(ecken);
+        }
+        foreach (PostScriptSubpath teil in _gs.Pfad)
+        {
+            List<(double X, double Y)> punkte = Polygon(teil);
+            for (int i = 1; i < punkte.Count; i++)
+            {
+                (double x0, double y0) = punkte[i - 1];
+                (double x1, double y1) = punkte[i];
+                double dx = x1 - x0, dy = y1 - y0, laenge = Math.Sqrt(dx * dx + dy * dy);
+                if (laenge == 0) continue;
+                double nx = -dy / laenge * halb, ny = dx / laenge * halb;
+                Vieleck([(x0 + nx, y0 + ny), (x1 + nx, y1 + ny), (x1 - nx, y1 - ny), (x0 - nx, y0 - ny)]);
+                if (i < punkte.Count - 1 || teil.Closed) Kreis(x1, y1);
+            }
+        }
+        _gs.Pfad = umriss;
+        _gs.Punkt = umriss.Count > 0 ? (umriss[^1].StartX, umriss[^1].StartY) : null;
     }
 
     private static PostScriptSubpath Umgekehrt(PostScriptSubpath teil)
