@@ -86,6 +86,31 @@ public class PostScriptTests
     }
 
     [Fact]
+    public void Restore_NimmtDefinitionenSeitSaveZurueck()
+    {
+        // An embedded EPS is wrapped in save/restore and may redefine showpage; after restore the
+        // page must be output again.
+        const string ps = """
+            %!PS
+            /Helvetica findfont 10 scalefont setfont
+            /vorher save def
+            /showpage {} def
+            /x 5 def
+            10 30 moveto (eingebettet) show
+            vorher restore
+            /x where { pop (x bleibt) } { (x weg) } ifelse 10 10 moveto show
+            showpage
+            10 10 moveto (zwei) show showpage
+            """;
+
+        string inhalt = Inflated(PostScriptToPdf.Convert(ps));
+
+        Assert.Contains("(eingebettet) Tj", inhalt);
+        Assert.Contains("(x weg) Tj", inhalt);
+        Assert.Equal(2, Regex.Matches(inhalt, @"/Type\s*/Page\b").Count);
+    }
+
+    [Fact]
     public void PsToDocx_UnlesbaresPostScript_GibtLeeresDocxMitHinweis()
     {
         var ergebnis = PostScriptToDocx.Convert("%!PS\n1 2 3 unbekannt\n");

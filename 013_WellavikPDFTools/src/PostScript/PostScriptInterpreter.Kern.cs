@@ -373,6 +373,52 @@ internal sealed partial class PostScriptInterpreter
         return new PsName(schluessel, false);
     }
 
+    /// <summary>Die Aenderungen an Woerterbuechern, Feldern und Zeichenketten seit dem aeltesten offenen <c>save</c>, als Rueckgaengig-Schritte.</summary>
+    private readonly List<Action> _protokoll = [];
+    private int _saves;
+
+    private void Setze(PsDict dict, string schluessel, PostScriptValue wert)
+    {
+        if (_saves > 0)
+        {
+            bool hatte = dict.Entries.TryGetValue(schluessel, out PostScriptValue? alt);
+            _protokoll.Add(() =>
+            {
+                if (hatte) dict.Entries[schluessel] = alt!;
+                else dict.Entries.Remove(schluessel);
+            });
+        }
+        dict.Entries[schluessel] = wert;
+    }
+
+    private void Entferne(PsDict dict, string schluessel)
+    {
+        if (_saves > 0 && dict.Entries.TryGetValue(schluessel, out PostScriptValue? alt))
+        {
+            _protokoll.Add(() => dict.Entries[schluessel] = alt);
+        }
+        dict.Entries.Remove(schluessel);
+    }
+
+    private void SetzeFeld(IList<PostScriptValue> feld, int index, PostScriptValue wert)
+    {
+        if (_saves > 0)
+        {
+            PostScriptValue alt = feld[index];
+            _protokoll.Add(() => feld[index] = alt);
+        }
+        feld[index] = wert;
+    }
+
+    private void MerkeBytes(byte[] ziel, int start, int anzahl)
+    {
+        if (_saves > 0 && anzahl > 0)
+        {
+            byte[] alt = ziel[start..(start + anzahl)];
+            _protokoll.Add(() => alt.CopyTo(ziel, start));
+        }
+    }
+
     private static PsDict NeuesDict() => new(new Dictionary<string, PostScriptValue>(StringComparer.Ordinal));
 
     private static PsArray NamenFeld(string?[] namen)
@@ -463,7 +509,7 @@ internal sealed partial class PostScriptInterpreter
                     PsArray quelle = p.PopArray();
                     IList<PostScriptValue> z = Schreibbar(ziel);
                     if (quelle.Items.Count > z.Count) throw new PsFehler("rangecheck", "copy");
-                    for (int i = 0; i < quelle.Items.Count; i++) z[i] = quelle.Items[i];
+                    for (int i = 0; i < quelle.Items.Count; i++) p.SetzeFeld(z, i, quelle.Items[i]);
                     p.Push(new PsArray(new ArraySegment<PostScriptValue>(ToArray(z), 0, quelle.Items.Count), ziel.Executable));
                     break;
                 }
@@ -471,6 +517,7 @@ internal sealed partial class PostScriptInterpreter
                 {
                     PsString quelle = p.PopString();
                     if (quelle.Value.Length > ziel.Value.Length) throw new PsFehler("rangecheck", "copy");
+                    p.MerkeBytes(ziel.Value, 0, quelle.Value.Length);
                     quelle.Value.CopyTo(ziel.Value, 0);
                     p.Push(new PsString(ziel.Value[..quelle.Value.Length]));
                     break;
@@ -478,7 +525,7 @@ internal sealed partial class PostScriptInterpreter
                 case PsDict ziel:
                 {
                     PsDict quelle = p.PopDict();
-                    foreach (var paar in quelle.Entries) ziel.Entries[paar.Key] = paar.Value;
+                    foreach (var paar in quelle.Entries) p.Setze(ziel, paar.Key, paar.Value);
                     p.Push(ziel);
                     break;
                 }
@@ -827,18 +874,19 @@ internal sealed partial class PostScriptInterpreter
                     int i = (int)(schluessel.AsNumber ?? throw new PsFehler("typecheck", "put"));
                     IList<PostScriptValue> z = Schreibbar(a);
                     if (i < 0 || i >= z.Count) throw new PsFehler("rangecheck", "put");
-                    z[i] = wert;
+                    p.SetzeFeld(z, i, wert);
                     break;
                 }
                 case PsString s:
                 {
                     int i = (int)(schluessel.AsNumber ?? throw new PsFehler("typecheck", "put"));
                     if (i < 0 || i >= s.Value.Length) throw new PsFehler("rangecheck", "put");
+                    p.MerkeBytes(s.Value, i, 1);
                     s.Value[i] = (byte)(wert.AsNumber ?? throw new PsFehler("typecheck", "put"));
                     break;
                 }
                 case PsDict d:
-                    d.Entries[Schluessel(schluessel)] = wert;
+                    p.Setze(d, Schluessel(schluessel), wert);
                     break;
                 default:
                     throw new PsFehler("typecheck", "put");
@@ -874,11 +922,12 @@ internal sealed partial class PostScriptInterpreter
                 {
                     IList<PostScriptValue> liste = Schreibbar(z);
                     if (start < 0 || start + q.Items.Count > liste.Count) throw new PsFehler("rangecheck", "putinterval");
-                    for (int i = 0; i < q.Items.Count; i++) liste[start + i] = q.Items[i];
+                    for (int i = 0; i < q.Items.Count; i++) p.SetzeFeld(liste, start + i, q.Items[i]);
                     break;
                 }
                 case (PsString z, PsString q):
                     if (start < 0 || start + q.Value.Length > z.Value.Length) throw new PsFehler("rangecheck", "putinterval");
+                    p.MerkeBytes(z.Value, start, q.Value.Length);
                     q.Value.CopyTo(z.Value, start);
                     break;
                 default:
@@ -896,7 +945,7 @@ internal sealed partial class PostScriptInterpreter
             PsArray a = p.PopArray();
             IList<PostScriptValue> z = Schreibbar(a);
             if (p._ops.Count < z.Count) throw new PsFehler("stackunderflow", "astore");
-            for (int i = z.Count - 1; i >= 0; i--) z[i] = p.Pop();
+            for (int i = z.Count - 1; i >= 0; i--) p.SetzeFeld(z, i, p.Pop());
             p.Push(a);
         });
         D("packedarray", p =>
@@ -934,7 +983,7 @@ internal sealed partial class PostScriptInterpreter
         {
             PostScriptValue wert = p.Pop();
             string schluessel = Schluessel(p.Pop());
-            p._dicts[^1].Entries[schluessel] = wert;
+            p.Setze(p._dicts[^1], schluessel, wert);
         });
         D("load", p =>
         {
@@ -949,11 +998,11 @@ internal sealed partial class PostScriptInterpreter
             {
                 if (p._dicts[i].Entries.ContainsKey(schluessel))
                 {
-                    p._dicts[i].Entries[schluessel] = wert;
+                    p.Setze(p._dicts[i], schluessel, wert);
                     return;
                 }
             }
-            p._dicts[^1].Entries[schluessel] = wert;
+            p.Setze(p._dicts[^1], schluessel, wert);
         });
         D("known", p =>
         {
@@ -963,7 +1012,7 @@ internal sealed partial class PostScriptInterpreter
         D("undef", p =>
         {
             string schluessel = Schluessel(p.Pop());
-            p.PopDict().Entries.Remove(schluessel);
+            p.Entferne(p.PopDict(), schluessel);
         });
         D("where", p =>
         {
@@ -1049,19 +1098,29 @@ internal sealed partial class PostScriptInterpreter
             p.Push(true);
         });
 
-        // VM: save/restore bewahren den Grafikzustand
+        // VM: save merkt Grafikzustand und Protokollstand; restore nimmt die Aenderungen seither zurueck
         D("save", p =>
         {
             p._gsStapel.Add(p._gs.Kopie(true));
             PsDict save = NeuesDict();
             save.Entries[".gstiefe"] = new PsInt(p._gsStapel.Count);
+            save.Entries[".protokoll"] = new PsInt(p._protokoll.Count);
+            save.Entries[".ebene"] = new PsInt(p._saves);
+            p._saves++;
             p.Push(save);
         });
         D("restore", p =>
         {
             PsDict save = p.PopDict();
             int tiefe = (int)Zahl(Hole(save, ".gstiefe"), 0);
-            if (tiefe <= 0 || tiefe > p._gsStapel.Count) throw new PsFehler("invalidrestore", "restore");
+            int stand = (int)Zahl(Hole(save, ".protokoll"), -1);
+            if (tiefe <= 0 || tiefe > p._gsStapel.Count || stand < 0 || stand > p._protokoll.Count)
+            {
+                throw new PsFehler("invalidrestore", "restore");
+            }
+            for (int i = p._protokoll.Count - 1; i >= stand; i--) p._protokoll[i]();
+            p._protokoll.RemoveRange(stand, p._protokoll.Count - stand);
+            p._saves = (int)Zahl(Hole(save, ".ebene"), 0);
             p._gs = p._gsStapel[tiefe - 1];
             p._gsStapel.RemoveRange(tiefe - 1, p._gsStapel.Count - tiefe + 1);
         });
@@ -1264,7 +1323,7 @@ internal sealed partial class PostScriptInterpreter
                 dict = NeuesDict();
                 p._ressourcen[kategorie] = dict;
             }
-            dict.Entries[name] = wert;
+            p.Setze(dict, name, wert);
             p.Push(wert);
         });
         D("undefineresource", p =>

@@ -23,7 +23,7 @@ internal sealed partial class PostScriptInterpreter
             string name = Schluessel(p.Pop());
             p.Push(p.DefiniereSchrift(name, dict));
         });
-        D("undefinefont", p => p._fontDir.Entries.Remove(Schluessel(p.Pop())));
+        D("undefinefont", p => p.Entferne(p._fontDir, Schluessel(p.Pop())));
         D("scalefont", p =>
         {
             double s = p.PopNum();
@@ -183,7 +183,7 @@ internal sealed partial class PostScriptInterpreter
         dict.Entries["PaintType"] = new PsInt(0);
         dict.Entries[".StandardFont"] = new PsName(Standard14Fonts.BaseFontName(standard), false);
         dict.Entries["FID"] = new PsFont(standard, 1);
-        _fontDir.Entries[name] = dict;
+        Setze(_fontDir, name, dict);
         return dict;
     }
 
@@ -278,7 +278,7 @@ internal sealed partial class PostScriptInterpreter
         }
         dict.Entries["FID"] = font;
         if (!dict.Entries.ContainsKey("FontName")) dict.Entries["FontName"] = new PsName(name, false);
-        _fontDir.Entries[name] = dict;
+        Setze(_fontDir, name, dict);
         return dict;
     }
 
