@@ -258,7 +258,7 @@ internal sealed partial class PostScriptInterpreter
             case PsOperator op:
                 RufeOperator(op);
                 break;
-            case PsFilterFile datei when Ausfuehrbar.Contains(datei):
+            case PsFilterFile datei when _ausfuehrbar.Contains(datei):
                 FuehreAus(new Quelle(Encoding.Latin1.GetString(RestVon(datei))));
                 break;
             default:
@@ -267,7 +267,8 @@ internal sealed partial class PostScriptInterpreter
         }
     }
 
-    private readonly HashSet<PostScriptValue> Ausfuehrbar = new(ReferenceEqualityComparer.Instance);
+    /// <summary>Die mit <c>cvx</c> ausfuehrbar gemachten Filterdateien (der Werttyp traegt kein Ausfuehrbar-Merkmal).</summary>
+    private readonly HashSet<PostScriptValue> _ausfuehrbar = new(ReferenceEqualityComparer.Instance);
 
     /// <summary>Tiefe der geschachtelten Prozeduren; wie der Ausfuehrungsstapel einer Level-2-Maschine auf 250 begrenzt.</summary>
     private int _tiefe;
@@ -1539,7 +1540,7 @@ internal sealed partial class PostScriptInterpreter
 
     private PostScriptValue MarkiereAusfuehrbar(PsFilterFile datei)
     {
-        Ausfuehrbar.Add(datei);
+        _ausfuehrbar.Add(datei);
         return datei;
     }
 }
