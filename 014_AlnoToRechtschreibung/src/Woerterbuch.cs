@@ -379,12 +379,12 @@ public sealed class Woerterbuch
         int i = 0, n = text?.Length ?? 0;
         while (i < n)
         {
-            while (i < n && !Wortzeichen(text![i])) i++;
+            while (i < n && (!Wortzeichen(text![i]) || text[i] is '\'' or '-' or '.' or '’')) i++;
             int anfang = i;
             // Apostrophe, hyphen, period and typographic apostrophe stay in a word only between
-            // two letters or digits. So "don't" is one word, "z.B." yields "z.B", and "a--b" gives
-            // two words.
-            while (i < n && (Wortzeichen(text![i]) ||
+            // two letters or digits, even where WORDCHARS lists them. So "don't" is one word,
+            // "z.B." yields "z.B", and "a--b" gives two words.
+            while (i < n && (Wortzeichen(text![i]) && text[i] is not ('\'' or '-' or '.' or '’') ||
                 (text[i] is '\'' or '-' or '.' or '’' &&
                  i + 1 < n && char.IsLetterOrDigit(text[i + 1]) &&
                  i > anfang && char.IsLetterOrDigit(text[i - 1]))))

@@ -92,13 +92,13 @@ public sealed class BarcodeCaption
         // A null symbol throws before any of its members is read.
         ArgumentNullException.ThrowIfNull(symbol);
 
-        // One extended bar is enough to move the caption to the top. An empty ExtendedBars
-        // sequence yields false and keeps it at the bottom.
+        // One extended bar is enough to set the caption into the strip beside the guard bars. An
+        // empty ExtendedBars sequence yields false and keeps it at the bottom.
         var overlap = symbol.ExtendedBars.Any(extended => extended);
 
         return new BarcodeCaption(symbol.Text)
         {
-            Segments = symbol.Caption, Placement = overlap ? BarcodeCaptionPlacement.Above : BarcodeCaptionPlacement.Below
+            Segments = symbol.Caption, Placement = overlap ? BarcodeCaptionPlacement.InGuardBarStrip : BarcodeCaptionPlacement.Below
         };
     }
 }

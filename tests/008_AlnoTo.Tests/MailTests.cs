@@ -75,6 +75,14 @@ public class MailTests
     }
 
     [Fact]
+    public void CompressedRtfReferencingTheInitialDictionaryDecodes()
+    {
+        var gepackt = Convert.FromHexString("2d0000005a0000004c5a4675b4f7fa7db7000f011f022f20071302807d0afc0c2048074009002057656c0a740aa27d1290");
+        Assert.Equal("{\\rtf1\\ansi\\mac\\deff0\\deftab720{\\fonttbl;}{\\f0\\fnil Arial;}}\\pard\\plain\\f0 Hallo Welt\\par}",
+            Encoding.ASCII.GetString(RtfMail.Entpacke(gepackt)));
+    }
+
+    [Fact]
     public void CompressedRtfWithAShortHeaderOrForeignMagicIsRefused()
     {
         var gepackt = RtfMail.Verpacke("{\\rtf1 Hallo Welt hallo Welt}"u8.ToArray());

@@ -185,6 +185,7 @@ public class WoerterbuchTests
         Woerterbuch w = Woerterbuch.AusText("WORDCHARS _\n", "");
 
         Assert.Equal([(0, 5), (6, 3), (11, 1), (14, 1), (16, 7)], w.Woerter("don't z.B. a--b snake_x."));
+        Assert.Equal([(0, 4), (6, 3)], Woerterbuch.AusText("WORDCHARS .-\n", "").Woerter("Welt. z.B. -"));
     }
 
     [Fact]

@@ -48,11 +48,11 @@ public class BarcodeColorAndCaptionTests
     }
 
     [Fact]
-    public void ForLinear_ExtendedGuardBarsMoveTheCaptionAbove()
+    public void ForLinear_ExtendedGuardBarsSetTheCaptionInTheGuardBarStrip()
     {
         var ean = BarcodeSource.Create(BarcodeSymbology.Ean13, "400638133393").EncodeLinear()!;
 
-        Assert.Equal(BarcodeCaptionPlacement.Above, BarcodeCaption.ForLinear(ean).Placement);
+        Assert.Equal(BarcodeCaptionPlacement.InGuardBarStrip, BarcodeCaption.ForLinear(ean).Placement);
     }
 
     private static (int, int, int) ToInts((byte R, byte G, byte B) c) => (c.R, c.G, c.B);

@@ -68,6 +68,16 @@ public class RenderingTests
         Assert.True(TestPdf.MeanDifference(canvas, reference) < 3);
     }
 
+    [Fact]
+    public void Stroke_CurveAndCorner_SolidLikePdftoppm()
+    {
+        var pdf = TestPdf.Page("0 G 10 w 1 j 20 100 m 60 180 140 20 180 100 c S 20 20 m 100 60 l 180 20 l S");
+        var canvas = PdfRenderer.RenderPageToCanvas(pdf, 0, 72);
+
+        Assert.True(TestPdf.MeanDifference(canvas, TestPdf.Poppler(pdf)) < 3);
+        TestPdf.Near((0, 0, 0), canvas.GetPixel(100, 140), 0);
+    }
+
     [Theory]
     [InlineData("f", 0)]
     [InlineData("f*", 255)]

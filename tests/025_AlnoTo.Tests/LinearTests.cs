@@ -122,4 +122,11 @@ public class LinearTests
         }));
         Assert.Equal(expected, text);
     }
+
+    [Fact]
+    public void BarcodeSourceEncodesAPostalSymbologyAsPostalBars()
+    {
+        var symbol = BarcodeSource.Create(BarcodeSymbology.Postnet, "12345").Encode();
+        Assert.Equal((63, 9), (symbol.Width, symbol.Height));
+    }
 }

@@ -121,6 +121,7 @@ public sealed class BarcodeSource
             BarcodeSymbology.Rmqr => null,
             BarcodeSymbology.Gs1DataBarStacked => null,
             BarcodeSymbology.Gs1DataBarStackedOmnidirectional => null,
+            BarcodeSymbology.Postnet or BarcodeSymbology.Planet or BarcodeSymbology.Rm4scc or BarcodeSymbology.Kix => null,
             BarcodeSymbology.Code39 => Code39.Encode(Content),
             BarcodeSymbology.Ean13 => EanUpc.EncodeEan13(Content),
             BarcodeSymbology.Ean8 => EanUpc.EncodeEan8(Content),

@@ -263,7 +263,7 @@ public static class RtfMail
     /// </summary>
     private static readonly byte[] AnfangDictionary =
         Encoding.ASCII.GetBytes(
-            "{\\rtf1\\ansi\\mac\\deffont0\\fonttbl{\\f0\\fnil \\froman \\fswiss \\fmodern " +
+            "{\\rtf1\\ansi\\mac\\deff0\\deftab720{\\fonttbl;}{\\f0\\fnil \\froman \\fswiss \\fmodern " +
             "\\fscript \\fdecor MS Sans SerifSymbolArialTimes New RomanCourier{\\colortbl\\red0" +
             "\\green0\\blue0\r\n\\par \\pard\\plain\\f0\\fs20\\b\\i\\u\\tab\\tx");
 

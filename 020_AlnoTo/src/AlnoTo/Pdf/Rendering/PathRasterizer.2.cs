@@ -640,8 +640,9 @@ public static class PathRasterizer {
 		// The unit normal is scaled to half the width. From (0,0) to (10,0) with half = 2, the
 		// offset is (0, 2).
 		double nx = -dy / len * half, ny = dx / len * half;
+		// Wound the same way round as the discs, so overlaps add up under the non-zero rule.
 		var quad = new List<(double X, double Y)> {
-			(a.X + nx, a.Y + ny), (b.X + nx, b.Y + ny), (b.X - nx, b.Y - ny), (a.X - nx, a.Y - ny)
+			(a.X - nx, a.Y - ny), (b.X - nx, b.Y - ny), (b.X + nx, b.Y + ny), (a.X + nx, a.Y + ny)
 		};
 		output.Add(new PixelPath(quad, true));
 		return true;
