@@ -182,6 +182,14 @@ public class RenderingTests
     }
 
     [Fact]
+    public void Separation_CmykThroughANamedColourSpace_InksItsPlate()
+    {
+        var pdf = TestPdf.Page("/CS1 cs 0.2 0.9 0 0.1 scn 50 50 100 100 re f", "/ColorSpace << /CS1 /DeviceCMYK >>");
+
+        Assert.Equal(25, SeparationRenderer.RenderSeparationToCanvas(pdf, 0, InkChannel.Magenta, 72).GetPixel(100, 100).R);
+    }
+
+    [Fact]
     public void DisplayList_HoldsOneOpPerDrawingOperator()
     {
         var pdf = TestPdf.Page("q 10 10 50 50 re W n 1 0 0 rg 0 0 100 100 re f Q BT /F1 12 Tf 10 10 Td (A) Tj ET /Sh1 sh",

@@ -107,9 +107,13 @@ public static partial class SeparationRenderer
             case DisplayColorSpaceKind.DeviceGray when components.Count >= 1:
                 // Grau druckt nur auf der schwarzen Platte.
                 return ink == InkChannel.Black ? Clamp01(1d - components[0]) : 0d;
+            case DisplayColorSpaceKind.Other when components.Count is 1 or 3 or 4:
+                // A space named through a resource is read by its component count, as the
+                // composite renderer reads it: 1 grey, 3 RGB, 4 CMYK.
+                return Coverage(color with { Kind = components.Count switch { 1 => DisplayColorSpaceKind.DeviceGray, 3 => DisplayColorSpaceKind.DeviceRgb, _ => DisplayColorSpaceKind.DeviceCmyk } }, ink);
             default:
-                // Other colour spaces, or too few components, carry no ink and render white on
-                // every plate.
+                // Separation tints and other colour spaces, or too few components, carry no ink
+                // and render white on every plate.
                 return 0d;
         }
     }
