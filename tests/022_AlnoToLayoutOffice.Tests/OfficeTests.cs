@@ -56,6 +56,21 @@ public class OfficeTests
         Assert.Contains("Hallo Welt äöü", Entry(bytes, "content.xml"));
     }
 
+    [Fact]
+    public void OdtReader_and_OdfWriter_write_a_footnote_number_once_in_its_place()
+    {
+        var stream = new MemoryStream();
+        using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, true))
+        {
+            using var writer = new StreamWriter(archive.CreateEntry("content.xml").Open());
+            writer.Write("""<office:document-content xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0" xmlns:text="urn:oasis:names:tc:opendocument:xmlns:text:1.0"><office:body><office:text><text:p>Haus<text:note text:note-class="footnote"><text:note-citation>1</text:note-citation><text:note-body><text:p>Ein Gebäude.</text:p></text:note-body></text:note> steht.</text:p></office:text></office:body></office:document-content>""");
+        }
+
+        var content = Entry(OdfWriter.Write(OdtReader.Read(stream.ToArray()).Document, out _), "content.xml");
+        var text = System.Text.RegularExpressions.Regex.Replace(content[content.IndexOf("<office:text>")..], "<[^>]+>", "");
+        Assert.Equal("Haus1Ein Gebäude. steht.", text);
+    }
+
     private static byte[] Workbook()
     {
         var workbook = new XlsxWriteWorkbook();
@@ -75,6 +90,27 @@ public class OfficeTests
         Assert.Contains(sheet.Cells, c => c.Row == 1 && c.Column == 1 && c.Value == "Wert");
         var sum = Assert.Single(sheet.Cells, c => c.Row == 4);
         Assert.Equal("SUM(A2:A3)", sum.Formula);
+    }
+
+    [Fact]
+    public void XlsxReader_keeps_a_formula_without_cached_value_and_reads_error_cells_as_text()
+    {
+        var bytes = Workbook();
+        var sheetXml = Entry(bytes, "xl/worksheets/sheet1.xml").Replace("<v>5</v>", "")
+            .Replace("</sheetData>", "<row r=\"5\"><c r=\"A5\" t=\"e\"><v>#DIV/0!</v></c></row></sheetData>");
+        var stream = new MemoryStream();
+        stream.Write(bytes);
+        using (var archive = new ZipArchive(stream, ZipArchiveMode.Update, true))
+        {
+            archive.GetEntry("xl/worksheets/sheet1.xml")!.Delete();
+            using var writer = new StreamWriter(archive.CreateEntry("xl/worksheets/sheet1.xml").Open());
+            writer.Write(sheetXml);
+        }
+
+        var cells = Assert.Single(XlsxReader.Read(stream.ToArray()).Sheets).Cells;
+        Assert.Equal("SUM(A2:A3)", Assert.Single(cells, c => c.Row == 4).Formula);
+        var error = Assert.Single(cells, c => c.Row == 5);
+        Assert.Equal(("#DIV/0!", XlsxCellType.Text), (error.Value, error.Type));
     }
 
     [Fact]

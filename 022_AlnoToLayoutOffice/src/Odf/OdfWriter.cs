@@ -177,8 +177,13 @@ namespace AlnoTo.Layout.Office.Odf {
                                               OdfBridge b,
                                               FlowContentItem item = null) {
             // Without an item there is no note placement, and no comments, bookmarks or style.
+            // A run that marks a footnote (FootnoteNumber) is written as that note, in its place;
+            // the notes no run marks follow the text.
+            var fussnoten = (item as FlowParagraphItem)?.Footnotes ?? [];
             string inhalt = item is null
                 ? string.Concat(runs.Select(r => FormatRun(r, b)))
+                : fussnoten.Count > 0 && b.NotenFuer(item).Count == 0
+                ? string.Concat(runs.Select(r => r.FootnoteNumber is { } nr && fussnoten.Any(f => f.Item1 == nr) ? FormatNote(nr, fussnoten.First(f => f.Item1 == nr).Item2) : FormatRun(r, b)))
                 : FormatRuns(runs, item, b);
 
             // A link wrapper is added only around non-empty content.
@@ -196,7 +201,7 @@ namespace AlnoTo.Layout.Office.Odf {
             }
 
             if (item is FlowParagraphItem p && p.Footnotes is { Count: > 0 }) {
-                inhalt += FormatFootnotes(p.Footnotes, b);
+                inhalt += FormatFootnotes(p.Footnotes.Where(f => !runs.Any(r => r.FootnoteNumber == f.Item1)).ToList(), b);
             }
 
             // Items always get a style name, "Standard" at least. Only calls without an item write

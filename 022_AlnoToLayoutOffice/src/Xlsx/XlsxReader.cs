@@ -1135,7 +1135,7 @@ public static class XlsxReader
     }
 
     // <c> cell XML → XlsxCell: r="A1" ref; optional style index s="N" → cellXfs index; t type ("s" shared-string index,
-    // "inlineStr" <is> text, "str"/"n" plain value, "b" "1"/"0" boolean, "d" explicit date text, absent = "n"); a <f>
+    // "inlineStr" <is> text, "str"/"n" plain value, "e" error text, "b" "1"/"0" boolean, "d" explicit date text, absent = "n"); a <f>
     // formula element's own text → XlsxCell.Formula (not evaluated).
     private static XlsxCell? ReadCell(XElement c, int fallbackRow, List<string> sharedStrings, List<bool> dateStyles, List<CellFormat> cellFormats)
     {
@@ -1193,6 +1193,8 @@ public static class XlsxReader
                 // Without an <is> child the cell is still kept, with empty text.
                 return new XlsxCell(row, column, text, XlsxCellType.Text);
             case "str":
+            case "e":
+                // An error value such as #DIV/0! is kept as its text.
                 return new XlsxCell(row, column, value ?? string.Empty, XlsxCellType.Text);
             case "b":
                 // Only "1" reads as true; any other value, absence included, yields "false".
@@ -1205,7 +1207,9 @@ public static class XlsxReader
             default:
                 // "n" (or absent) — numeric; if the cell's style resolves to a date-display number format and the raw
                 // value is a plain serial double, the cell holds a date (serial + style format is the date's encoding).
-                if (value is null || value.Length == 0) return null;
+                // A formula without a cached value is kept as an empty cell that carries it.
+                if (value is null || value.Length == 0)
+                    return c.Elements().Any(e => e.Name.LocalName == "f" && e.Value.Length > 0) ? new XlsxCell(row, column, string.Empty, XlsxCellType.Empty) : null;
                 // A date-styled value that does not parse as a double stays a Number cell with its
                 // raw text.
                 if (IsDateStyled(c, dateStyles) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double serial))
