@@ -9,7 +9,8 @@ namespace AlnoTo.Layout;
 /// limit (spaces · spaceWidth · <see cref="StretchFactor"/>) or, for an overfull line, by the shrink limit
 /// (spaces · spaceWidth · <see cref="ShrinkFactor"/>); shrinking past the limit is inadmissible (+∞).
 /// The last line is exempt from badness while it fits. A single word alone on a line costs
-/// (LinePenalty + ForcedPenalty)² when it overflows the column and LinePenalty² otherwise.
+/// (LinePenalty + ForcedPenalty)² when it overflows the column or leaves a gap before the last line,
+/// and LinePenalty² otherwise.
 /// Ties resolve to the first predecessor encountered (strict <c>&lt;</c>). Spaces between words stay fixed.
 /// </remarks>
 public static class KnuthPlassLineBreaker
@@ -166,12 +167,13 @@ public static class KnuthPlassLineBreaker
         double remaining = lineWidth - textWidth;
         double ratio;
 
-        // With no spaces there is nothing to stretch. An underfull lone word costs only 10² = 100,
-        // however wide the gap.
+        // With no spaces there is nothing to stretch. A lone word costs only 10² = 100 where it
+        // fits as the last line or fills the column exactly.
         if (spaces == 0)
         {
-            // A single word on a line: overflowing the column costs like a forced break.
-            double penalty = textWidth > lineWidth ? ForcedPenalty : 0d;
+            // A single word on a line: overflowing the column, or leaving a gap that no space can
+            // stretch over before the last line, costs like a forced break.
+            double penalty = textWidth > lineWidth || (!isLast && remaining > 0d) ? ForcedPenalty : 0d;
             return (LinePenalty + penalty) * (LinePenalty + penalty);
         }
 

@@ -127,6 +127,7 @@ public class TextCompositionTests
     [InlineData(new[] { 30d, 40d, 50d }, 10, 100, new[] { 1, 2 })]
     [InlineData(new[] { 40d, 45d }, 10, 97, new[] { 2 })]
     [InlineData(new double[0], 10, 100, new int[0])]
+    [InlineData(new[] { 40d, 40d, 40d, 40d, 40d, 40d }, 10, 100, new[] { 2, 2, 2 })]
     public void Knuth_plass_breaks_minimise_the_demerits(double[] breiten, double raum, double zeile, int[] erwartet)
     {
         Assert.Equal(erwartet, KnuthPlassLineBreaker.Break(breiten, raum, zeile));
