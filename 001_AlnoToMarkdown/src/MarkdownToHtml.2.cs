@@ -716,7 +716,8 @@ public static class MarkdownToHtml
 
         labelEnd = close;
         label = text[(bracketOpen + 1)..close];
-        url = text[(close + 2)..closeParen].Trim();
+        // The destination ends at the first blank; a title after it ("[a](u "T")") is not part of it.
+        url = text[(close + 2)..closeParen].Trim().Split(' ', '\t', '\n')[0];
         afterUrl = closeParen + 1;
         return true;
     }

@@ -25,6 +25,7 @@ public class MarkdownTests
     [Theory]
     [InlineData("[a](javascript:alert)", "<p>a</p>")]
     [InlineData("[a](https://x.de/?q=\"1\")", "<p><a href=\"https://x.de/?q=&quot;1&quot;\">a</a></p>")]
+    [InlineData("[a](https://x.de \"Titel\")", "<p><a href=\"https://x.de\">a</a></p>")]
     [InlineData("![bild](b.png)", "<p><img src=\"b.png\" alt=\"bild\" /></p>")]
     [InlineData("`` `x` ``", "<p><code>`x`</code></p>")]
     public void ConvertInlineRules(string markdown, string body)
