@@ -57,6 +57,7 @@ public class FormelTests
     [InlineData("AVERAGE(Tab)", "16.5")]
     [InlineData("IF([Netto]>100, \"gross\", 1/0)", "gross")]
     [InlineData("ROUND(-2.5)", "-3")]
+    [InlineData("ROUND(1234.567,-2)", "1200")]
     [InlineData("VLOOKUP(4, Tab, 2, 1)", "30")]
     [InlineData("MID(\"abcdef\",3,2)", "cd")]
     [InlineData("SUBSTITUTE(\"a-b-c\",\"-\",\"+\",2)", "a-b+c")]

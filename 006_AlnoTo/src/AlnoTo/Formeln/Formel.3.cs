@@ -846,10 +846,12 @@ public sealed partial class Formel
                 case "ROUND":
                     Argumente(a, 1, 2);
                     // Digits are truncated toward zero and clamped to 0..15, the range Math.Round
-                    // accepts, so negative digits round to whole numbers. Midpoints round away
-                    // from zero: ROUND(2.5) is 3 and ROUND(-2.5) is -3.
+                    // accepts; negative digits round to tens, hundreds and so on, as a spreadsheet
+                    // does: ROUND(1234.567,-2) is 1200. Midpoints round away from zero: ROUND(2.5)
+                    // is 3 and ROUND(-2.5) is -3.
                     var stellen = a.Argumente.Count == 2 ? (int)Zahl(a.Argumente[1]) : 0;
-                    return FormelWert.Aus(Math.Round(Zahl(a.Argumente[0]), Math.Clamp(stellen, 0, 15), MidpointRounding.AwayFromZero));
+                    var faktor = Math.Pow(10, Math.Clamp(-stellen, 0, 15));
+                    return FormelWert.Aus(Math.Round(Zahl(a.Argumente[0]) / faktor, Math.Clamp(stellen, 0, 15), MidpointRounding.AwayFromZero) * faktor);
                 case "ABS":
                     Argumente(a, 1, 1);
                     return FormelWert.Aus(Math.Abs(Zahl(a.Argumente[0])));
