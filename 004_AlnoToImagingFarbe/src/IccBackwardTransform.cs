@@ -66,12 +66,14 @@ return _lut.Evaluate(input);
 
 private static double[] EncodeLab(IccLab lab,bool encodedLabV2) {
 // L=50 encodes as 50/100.390625 ≈ 0.4981 in the older encoding and 0.5 otherwise. a*=0 encodes as
-// 128/255 ≈ 0.502. Out-of-range values are clamped, not rejected.
+// 0x8000/65535 in the older encoding and 128/255 ≈ 0.502 otherwise. Out-of-range values are
+// clamped, not rejected.
 var divisor=encodedLabV2?100.390625d:100d;
+var ab=encodedLabV2?65535d/256:255d;
 return new[]{
 Math.Clamp(lab.L/divisor,0d,1d),
-Math.Clamp((lab.A2+128d)/255d,0d,1d),
-Math.Clamp((lab.B+128d)/255d,0d,1d)
+Math.Clamp((lab.A2+128d)/ab,0d,1d),
+Math.Clamp((lab.B+128d)/ab,0d,1d)
 };
 }
 

@@ -147,9 +147,11 @@ _=>"A2B1"
 
 private static IccLab DecodeLab(double[] values,bool encodedLabV2) {
 var multiplier=encodedLabV2?100.390625d:100d;
-// (0.5, 128/255, 128/255) decodes to Lab (50, 0, 0) in the newer encoding and about (50.195, 0, 0)
-// in the older one.
-return new IccLab(values[0]*multiplier,values[1]*255-128,values[2]*255-128);
+// The older 16-bit encoding has a* = 0 at 0x8000, so a*, b* scale by 65535/256 there.
+var ab=encodedLabV2?65535d/256:255d;
+// (0.5, 128/255, 128/255) decodes to Lab (50, 0, 0) in the newer encoding; (0.5, 0x8000/65535,
+// 0x8000/65535) to about (50.195, 0, 0) in the older one.
+return new IccLab(values[0]*multiplier,values[1]*ab-128,values[2]*ab-128);
 }
 
 private static IccXyz DecodeXyz(double[] values) {

@@ -216,8 +216,8 @@ public static class IccStandardProfiles
     /// </summary>
     private static byte [] BuildLabToCmykLut()
     {
-        // Grid values 0, 0.5 and 1 stand for L* 0, 50, 100 and for a*, b* -128, -0.5, 127. This is
-        // the same encoding EncodeLabNode uses.
+        // Grid values 0, 0.5 and 1 stand for L* 0, 50.2, 100.4 and for a*, b* -128, 0, 128 in the
+        // version 2 encoding. This is the same encoding EncodeLabNode uses.
         double [] steps = [ 0d, 0.5d, 1d ];
         var nodes = new List<double []>( 27 );
         // b varies fastest; 3^3 gives 27 nodes of four values each.
@@ -226,7 +226,7 @@ public static class IccStandardProfiles
         foreach ( var bValue in steps )
         {
             // Lab -> D50-XYZ -> sRGB-Naeherung.
-            var rel = IccColor.LabToXyz( new IccLab( l * 100d, aValue * 255d - 128, bValue * 255d - 128 ), IccColor.D50 );
+            var rel = IccColor.LabToXyz( new IccLab( l * 100.390625d, aValue * 65535d / 256d - 128, bValue * 65535d / 256d - 128 ), IccColor.D50 );
             // XyzToSrgb is initialised from SrgbToXyz, which is built from the three primary
             // arrays. Static initialisers run in declaration order, so reordering those fields
             // would leave a null array at type initialisation.
@@ -270,9 +270,10 @@ public static class IccStandardProfiles
     }
 
     /// <summary>
-    /// Maps L* 0..100 and a*, b* -128..127 onto 0..1; a* = 0 becomes 128/255, stored as 32896.
+    /// Maps Lab onto 0..1 in the 16-bit encoding of a version 2 table: L* 100 is 0xFF00 and
+    /// a* = 0 is 0x8000.
     /// </summary>
-    private static double [] EncodeLabNode( IccLab lab ) => [ Math.Clamp( lab.L / 100d, 0d, 1d ), Math.Clamp( (lab.A2 + 128d) / 255d, 0d, 1d ), Math.Clamp( (lab.B + 128d) / 255d, 0d, 1d ) ];
+    private static double [] EncodeLabNode( IccLab lab ) => [ Math.Clamp( lab.L / 100.390625d, 0d, 1d ), Math.Clamp( (lab.A2 + 128d) * 256d / 65535d, 0d, 1d ), Math.Clamp( (lab.B + 128d) * 256d / 65535d, 0d, 1d ) ];
 
     // -----------------------------------------------------------------------------------------
     // Hilfsroutinen zum Zusammenstellen von ICC-Dateien

@@ -108,4 +108,13 @@ public class ConversionTests
             Assert.True(Math.Abs(expected[i] - actual[i]) <= tolerance, $"[{i}] expected {expected[i]}, got {actual[i]}");
         }
     }
+
+    [Fact]
+    public void BuiltInCmykWhiteIsL100AndGreyIsNeutralInTheVersion2Encoding()
+    {
+        var toLab = IccColorTransform.Create(Cmyk, IccRenderingIntent.MediaRelativeColorimetric)!;
+        Assert.Equal(100.0, toLab.ToLab([0.0, 0.0, 0.0, 0.0]).L, 1);
+        var grey = toLab.ToLab([0.0, 0.0, 0.0, 0.5]);
+        Assert.Equal((0.0, 0.0), (Math.Round(grey.A2, 1), Math.Round(grey.B, 1)));
+    }
 }
