@@ -105,7 +105,7 @@ internal static class JavaDebugQuelle
         try
         {
             return Directory.EnumerateFiles(ordner, Muster)
-                .OrderDescending(StringComparer.Ordinal)
+                .OrderByDescending(JavaErweiterung.JarFassung).ThenByDescending(d => d, StringComparer.Ordinal)
                 .FirstOrDefault();
         }
         catch (Exception ausnahme) when (ausnahme is IOException or UnauthorizedAccessException)

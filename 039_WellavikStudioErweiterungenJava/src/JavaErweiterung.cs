@@ -182,8 +182,21 @@ public sealed class JavaErweiterung : IErweiterung
     {
         var plugins = Path.Combine(jdtls, "plugins");
         return Directory.Exists(plugins)
-            ? Directory.EnumerateFiles(plugins, "org.eclipse.equinox.launcher_*.jar").Order(StringComparer.Ordinal).LastOrDefault()
+            ? Directory.EnumerateFiles(plugins, "org.eclipse.equinox.launcher_*.jar").OrderBy(JarFassung).ThenBy(d => d, StringComparer.Ordinal).LastOrDefault()
             : null;
+    }
+
+    /// <summary>Die Fassung im Dateinamen eines Jars: die erste Folge aus Ziffern und Punkten
+    /// (<c>…plugin-0.53.1.jar</c> gibt 0.53.1); 0.0, wenn sie keine Fassung ist.</summary>
+    internal static Version JarFassung(string pfad)
+    {
+        var name = Path.GetFileNameWithoutExtension(pfad);
+        var anfang = name.AsSpan().IndexOfAnyInRange('0', '9');
+        if (anfang < 0) return new Version(0, 0);
+        var ende = anfang;
+        while (ende < name.Length && (char.IsAsciiDigit(name[ende]) || name[ende] == '.')) ende++;
+        var text = name[anfang..ende].Trim('.');
+        return Version.TryParse(text.Contains('.') ? text : text + ".0", out var fassung) ? fassung : new Version(0, 0);
     }
 
     /// <summary>Der Konfigurationsordner je Betriebssystem (config_linux, config_linux_arm, config_mac, config_mac_arm, config_win).</summary>
