@@ -188,6 +188,10 @@ public class FontJobTests
             Assert.Equal(contour.Points, a.Contours.Single().Points);
             // "A" and "a" must not share a file on a case-insensitive file system.
             Assert.Equal(2, Directory.GetFiles(Path.Combine(dir, "glyphs"), "*.glif").Length);
+            // Without layercontents.plist the folder is UFO 2, whose glyph files are GLIF 1.
+            Assert.False(File.Exists(Path.Combine(dir, "layercontents.plist")));
+            Assert.Contains("<integer>2</integer>", File.ReadAllText(Path.Combine(dir, "metainfo.plist")));
+            Assert.All(Directory.GetFiles(Path.Combine(dir, "glyphs"), "*.glif"), f => Assert.Contains("format=\"1\"", File.ReadAllText(f)));
         }
         finally
         {
