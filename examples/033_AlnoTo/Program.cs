@@ -46,7 +46,7 @@ switch (args[0])
             "icns" => IcnsDecoder.Decode(data),
             "gif" => GifDecoder.Decode(data),
             "dng" => DngReader.Decode(data),
-            "j2k" => FromJpeg2000(Jpeg2000ImageDecoder.Decode(data)),
+            "j2k" => FromJpeg2000(Jpeg2000ImageDecoder.Decode(data), data),
             _ => throw new ArgumentException("unknown format " + args[1]),
         };
         File.WriteAllBytes(args[3], ToPng(image));
@@ -194,16 +194,20 @@ static RgbaImage FromDecoded(DecodedImage image)
     return new RgbaImage(image.Width, image.Height, rgba);
 }
 
-static RgbaImage FromJpeg2000(Jpeg2000Image image)
+static RgbaImage FromJpeg2000(Jpeg2000Image image, byte[] data)
 {
+    // The sample depth is Ssiz of the first component in the SIZ marker (FF 51), 40 bytes on:
+    // (Ssiz & 0x7F) + 1 bits. Deeper samples are shifted down to 8 bits.
+    int siz = data.AsSpan().IndexOf([(byte)0xFF, (byte)0x51]);
+    int shift = siz >= 0 && siz + 40 < data.Length ? Math.Max((data[siz + 40] & 0x7F) + 1 - 8, 0) : 0;
     var rgba = new byte[image.Width * image.Height * 4];
     for (int i = 0; i < image.Width * image.Height; i++)
     {
         int c = image.Components >= 3 ? 1 : 0;
-        rgba[i * 4] = (byte)Math.Clamp(image.Samples[0][i], 0, 255);
-        rgba[i * 4 + 1] = (byte)Math.Clamp(image.Samples[c][i], 0, 255);
-        rgba[i * 4 + 2] = (byte)Math.Clamp(image.Samples[2 * c][i], 0, 255);
-        rgba[i * 4 + 3] = image.Components == 4 ? (byte)Math.Clamp(image.Samples[3][i], 0, 255) : (byte)255;
+        rgba[i * 4] = (byte)Math.Clamp(image.Samples[0][i] >> shift, 0, 255);
+        rgba[i * 4 + 1] = (byte)Math.Clamp(image.Samples[c][i] >> shift, 0, 255);
+        rgba[i * 4 + 2] = (byte)Math.Clamp(image.Samples[2 * c][i] >> shift, 0, 255);
+        rgba[i * 4 + 3] = image.Components == 4 ? (byte)Math.Clamp(image.Samples[3][i] >> shift, 0, 255) : (byte)255;
     }
     return new RgbaImage(image.Width, image.Height, rgba);
 }
