@@ -28,7 +28,7 @@ public sealed class PgConnection : DbConnection
     public override void Open() => _innen.Open();
     public override Task OpenAsync(CancellationToken cancellationToken) => _innen.OpenAsync(cancellationToken);
     public override void Close() => _innen.Close();
-    protected override DbCommand CreateDbCommand() => _innen.CreateCommand();
+    protected override DbCommand CreateDbCommand() => new PgCommand(_innen.CreateCommand());
     protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => _innen.BeginTransaction(isolationLevel);
 
     /// <summary>

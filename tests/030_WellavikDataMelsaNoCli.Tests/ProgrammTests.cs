@@ -24,6 +24,14 @@ public sealed class ProgrammTests
     }
 
     [Fact]
+    public void QueryPostgresGibtArraysInIhrerTextform()
+    {
+        var lauf = Melsano.Starte(Mit(["query", .. Postgres], "--format", "csv", "--query", "SELECT ARRAY[1,2,3] AS a, ARRAY['x y',NULL] AS t"));
+
+        Assert.Equal("a,t\r\n\"{1,2,3}\",\"{\"\"x y\"\",NULL}\"\r\n", lauf.Aus);
+    }
+
+    [Fact]
     public void QueryPostgresLiefertJson()
     {
         var lauf = Melsano.Starte(Mit(["query", .. Postgres], "--format", "json", "--query", "SELECT 1 AS nr, NULL::text AS leer, 'ä' AS text"));
@@ -244,6 +252,14 @@ public sealed class WebzugangTests(Knotendienste dienste) : IClassFixture<Knoten
     }
 
     [Fact]
+    public void QuerySparqlSelectIstEineTabelle()
+    {
+        var csv = Melsano.Starte([.. Sparql, "--db", Server.Tabelle("select"), "--format", "csv", "--query", "SELECT ?s ?n WHERE { ?s <http://example.org/name> ?n } ORDER BY ?n"]);
+
+        Assert.Equal("s,n\r\nhttp://example.org/anna,Anna\r\nhttp://example.org/bo,Bo\r\n", csv.Aus);
+    }
+
+    [Fact]
     public void QuerySparqlFragtAenderungUndGraph()
     {
         var datenbank = Server.Tabelle("graph");
@@ -251,7 +267,7 @@ public sealed class WebzugangTests(Knotendienste dienste) : IClassFixture<Knoten
         var aenderung = Melsano.Starte([.. Sparql, "--db", datenbank, "--query", "INSERT DATA { <http://example.org/cem> <http://example.org/name> \"Cem\" }"]);
         var graph = Melsano.Starte([.. Sparql, "--db", datenbank, "--query", "CONSTRUCT { ?s <http://example.org/name> \"Cem\" } WHERE { ?s <http://example.org/name> \"Cem\" }"]);
 
-        Assert.Equal("false", frage.Aus);
+        Assert.Contains("\"ergebnis\": \"false\"", frage.Aus);
         Assert.Equal(0, aenderung.Code);
         Assert.Contains("<http://example.org/cem> <http://example.org/name> \"Cem\"", graph.Aus);
         Assert.StartsWith("graph\n", graph.Aus);

@@ -26,8 +26,8 @@ internal static class SparqlZugang
         bool Aenderung = SparqlForm.IstAenderung(abfrage);
         Zugangsergebnis Antwort = await SparqlClient.AusfuehrenAsync(Ziel, abfrage, abbruch, Aenderung, optionen.Token).ConfigureAwait(false);
         // Graph-shaped queries and updates are shown as graphs; every other answer, such as
-        // variable bindings, is shown nested.
-        Mengenart Art = SparqlForm.IstGraph(abfrage) || Aenderung ? Mengenart.Graph : Mengenart.Verschachtelt;
+        // variable bindings, is the table of columns and rows the client makes of it.
+        Mengenart Art = SparqlForm.IstGraph(abfrage) || Aenderung ? Mengenart.Graph : Mengenart.Tabelle;
         List<Abfragemenge> Mengen = [.. Antwort.Ergebnismengen.Select(m => new Abfragemenge(m.Spalten, m.Zeilen, Art))];
         List<Meldung> Meldungen = [.. Antwort.Meldungen.Select(m => new Meldung(m.Nummer, m.Text, m.IstFehler))];
         return new Abfrageergebnis(Mengen, Meldungen, Antwort.Laufzeit);
