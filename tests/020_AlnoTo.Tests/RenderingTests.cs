@@ -68,6 +68,16 @@ public class RenderingTests
         Assert.True(TestPdf.MeanDifference(canvas, reference) < 3);
     }
 
+    [Fact]
+    public void Stroke_CurveAndCorner_SolidLikePdftoppm()
+    {
+        var pdf = TestPdf.Page("0 G 10 w 1 j 20 100 m 60 180 140 20 180 100 c S 20 20 m 100 60 l 180 20 l S");
+        var canvas = PdfRenderer.RenderPageToCanvas(pdf, 0, 72);
+
+        Assert.True(TestPdf.MeanDifference(canvas, TestPdf.Poppler(pdf)) < 3);
+        TestPdf.Near((0, 0, 0), canvas.GetPixel(100, 140), 0);
+    }
+
     [Theory]
     [InlineData("f", 0)]
     [InlineData("f*", 255)]
@@ -169,6 +179,14 @@ public class RenderingTests
 
         Assert.Equal(value, canvas.GetPixel(100, 100).R);
         Assert.Equal(255, canvas.GetPixel(10, 10).R);
+    }
+
+    [Fact]
+    public void Separation_CmykThroughANamedColourSpace_InksItsPlate()
+    {
+        var pdf = TestPdf.Page("/CS1 cs 0.2 0.9 0 0.1 scn 50 50 100 100 re f", "/ColorSpace << /CS1 /DeviceCMYK >>");
+
+        Assert.Equal(25, SeparationRenderer.RenderSeparationToCanvas(pdf, 0, InkChannel.Magenta, 72).GetPixel(100, 100).R);
     }
 
     [Fact]
