@@ -215,7 +215,9 @@ switch (args[0])
         Out(2, KdocToIdml.Write(PdfToLayoutDocument.Convert(In(1))).Idml);
         break;
     case "latex":
-        var latex = LatexConverter.Convert(File.ReadAllText(args[1]));
+        var latex = LatexConverter.Convert(File.ReadAllText(args[1]),
+            new LatexConversionOptions { BaseDirectory = Path.GetDirectoryName(Path.GetFullPath(args[1])) });
+        foreach (var u in latex.Report.Unsupported) Console.WriteLine("  " + u);
         Out(2, latex.Pdf);
         break;
     case "fo":

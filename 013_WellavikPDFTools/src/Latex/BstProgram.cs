@@ -13,7 +13,8 @@ public sealed record BstCommand(BstCommandKind Kind, string FunctionName);
 /// </summary>
 public sealed class BstProgram
 {
-    public List<string> EntryFields { get; } = [];
+    /// <summary>Enthaelt immer <c>crossref</c>, das BibTeX jedem Stil als Feld vorgibt.</summary>
+    public List<string> EntryFields { get; } = ["crossref"];
     public List<string> EntryIntegers { get; } = [];
     /// <summary>Enthaelt immer <c>sort.key$</c>, das BibTeX jedem Eintrag mitgibt.</summary>
     public List<string> EntryStrings { get; } = ["sort.key$"];

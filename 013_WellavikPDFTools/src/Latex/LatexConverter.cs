@@ -3233,8 +3233,8 @@ public static class LatexConverter
         };
 
         /// <summary>
-        /// Advances past one token. A group is flattened to its raw source text, so commands inside
-        /// keep their backslash form.
+        /// Advances past one token. A group is flattened to its plain text, as <see cref="PlainText"/>
+        /// gives it.
         /// </summary>
         private string InlineText(IReadOnlyList<TexToken> tokens, ref int i)
         {
@@ -3253,7 +3253,7 @@ public static class LatexConverter
 
         private string InlineGroupText(IReadOnlyList<TexToken> tokens, ref int i)
         {
-            var sb = new System.Text.StringBuilder();
+            var inner = new List<TexToken>();
             var depth = 1;
             while (i < tokens.Count && depth > 0)
             {
@@ -3264,10 +3264,10 @@ public static class LatexConverter
                     depth--;
                     if (depth == 0) { i++; break; }
                 }
-                else sb.Append(RawText(t));
+                else inner.Add(t);
                 i++;
             }
-            return sb.ToString();
+            return PlainText(inner);
         }
 
         /// <summary>
