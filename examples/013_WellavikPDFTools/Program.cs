@@ -47,7 +47,7 @@ if (args.Length < 1)
         + " | midi MID OUT.pdf | omr IMAGE|PDF | forms PDF NAME=VALUE... OUT | fdf PDF OUT.fdf | edit PDF FIND REPLACE OUT"
         + " | annotate PDF OUT | sign PDF OUT | verify PDF | pdfa PDF ICC OUT | pdfua PDF | tag PDF OUT | split PDF PAGE OUT1 OUT2"
         + " | merge OUT PDF... | import PDF OUTDIR | convert FILE OUT.pdf | html HTML OUT.pdf | writers FILE OUTBASE | idml IDML|PDF OUT"
-        + " | latex TEX OUT.pdf | fo FO OUT.pdf | generate JSON OUT.pdf | office FILE OUT | postscript PS OUT.pdf | metafile EMF|WMF|PDF OUT"
+        + " | latex TEX OUT.pdf | fo FO|XML XSL OUT.pdf | generate JSON|XML OUT.pdf | office FILE OUT | postscript PS OUT.pdf | metafile EMF|WMF|PDF OUT"
         + " | svg SVG|PDF OUT | ipp-serve PORT | mdns NAME | fundgrube");
     return 2;
 }
@@ -221,12 +221,13 @@ switch (args[0])
         Out(2, latex.Pdf);
         break;
     case "fo":
-        var fo = FoToPdf.Convert(File.ReadAllText(args[1]));
+        // fo FO OUT.pdf, or fo XML XSL OUT.pdf (the stylesheet turns the XML into XSL-FO)
+        var fo = args.Length > 3 ? FoToPdf.ConvertXml(File.ReadAllText(args[1]), File.ReadAllText(args[2])) : FoToPdf.Convert(File.ReadAllText(args[1]));
         foreach (var m in fo.Report.Messages) Console.WriteLine("  " + m);
-        Out(2, fo.Pdf);
+        Out(args.Length - 1, fo.Pdf);
         break;
     case "generate":
-        var erzeugt = DocumentGenerator.GenerateFromJson(File.ReadAllText(args[1]));
+        var erzeugt = Ext(args[1]) == ".xml" ? DocumentGenerator.GenerateFromXml(File.ReadAllText(args[1])) : DocumentGenerator.GenerateFromJson(File.ReadAllText(args[1]));
         foreach (var w in erzeugt.Warnings) Console.WriteLine("  " + w);
         if (erzeugt.Pdf is null) { Console.Error.WriteLine(erzeugt.Error); return 1; }
         Out(2, erzeugt.Pdf);
