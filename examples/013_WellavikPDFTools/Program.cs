@@ -47,7 +47,7 @@ if (args.Length < 1)
         + " | midi MID OUT.pdf | omr IMAGE|PDF | forms PDF NAME=VALUE... OUT | fdf PDF OUT.fdf | edit PDF FIND REPLACE OUT"
         + " | annotate PDF OUT | sign PDF OUT | verify PDF | pdfa PDF ICC OUT | pdfua PDF | tag PDF OUT | split PDF PAGE OUT1 OUT2"
         + " | merge OUT PDF... | import PDF OUTDIR | convert FILE OUT.pdf | html HTML OUT.pdf | writers FILE OUTBASE | idml IDML|PDF OUT"
-        + " | latex TEX OUT.pdf | fo FO|XML XSL OUT.pdf | generate JSON|XML OUT.pdf | office FILE OUT | postscript PS OUT.pdf | metafile EMF|WMF|PDF OUT"
+        + " | latex TEX OUT.pdf | fo FO|XML XSL OUT.pdf | generate JSON|XML OUT.pdf | office FILE OUT | postscript PS OUT.pdf | flow EPS SVG OUT.pdf | kdoc EPS SVG MUSICXML OUTDIR [MATHFONT] | kdoc-pdf DIR|KDOCX [PASSWORD] OUT.pdf | overlay OUT.pdf | watermark TEXT OUT.png | metafile EMF|WMF|PDF OUT"
         + " | svg SVG|PDF OUT | ipp-serve PORT | mdns NAME | fundgrube");
     return 2;
 }
@@ -264,6 +264,59 @@ switch (args[0])
     case "svg":
         Out(2, DocumentConverter.ToPdf(In(1), args[1]) ?? throw new InvalidDataException("SVG not readable"));
         break;
+    case "flow":
+    {
+        // flow EPS SVG OUT.pdf: a flow document with 013's special frames (layer, QR barcode, SVG, EPS, form fields)
+        FlowDocument fluss = new(PageSize.A4);
+        var ebene = Wellavik.PDFTools.Layout.FlowDocumentFachrahmen.AddLayer(fluss, "Hinweise");
+        fluss.Heading("Fachrahmen", 1).Paragraph("Ein Absatz vor den Rahmen.");
+        Wellavik.PDFTools.Layout.FlowDocumentFachrahmen.Barcode(fluss, AlnoTo.Barcode.BarcodeSymbol.FromQr(AlnoTo.Barcode.QrCodeEncoder.Encode("https://example.org/fluss", new AlnoTo.Barcode.QrEncodeOptions())),
+            new AlnoTo.Layout.Barcode.BarcodeRenderOptions { ModuleSize = 1 });
+        Wellavik.PDFTools.Layout.FlowDocumentFachrahmen.Svg(fluss, In(2), 120, 80, altText: "SVG-Grafik");
+        Wellavik.PDFTools.Layout.FlowDocumentFachrahmen.Eps(fluss, File.ReadAllText(args[1]), 150, 75, "EPS-Grafik");
+        Wellavik.PDFTools.Layout.FlowDocumentFachrahmen.FormField(fluss, Wellavik.PDFTools.Layout.FormFieldFrame.TextField("name", 200, 20, new TextFieldOptions { Value = "Muster" }));
+        Wellavik.PDFTools.Layout.FlowDocumentFachrahmen.FormField(fluss, Wellavik.PDFTools.Layout.FormFieldFrame.CheckBox("ok", 14));
+        Wellavik.PDFTools.Layout.FlowDocumentFachrahmen.FormField(fluss, Wellavik.PDFTools.Layout.FormFieldFrame.ComboBox("farbe", 120, 20, ["rot", "gruen"], new ComboBoxOptions { SelectedValue = "gruen" }));
+        fluss.Paragraph("Ende; Ebene " + ebene.Name + ".");
+        Out(3, FlowDocumentPdf.Build(fluss));
+        break;
+    }
+    case "kdoc":
+        return KdocFachrahmen(args[1], args[2], args[3], args[4], args.Length > 5 ? args[5] : null);
+    case "kdoc-pdf":
+    {
+        // kdoc-pdf DIR OUT.pdf | kdoc-pdf FILE.kdocx PASSWORD OUT.pdf: loads a KDOC through 010 and draws it to PDF
+        var geladen = args.Length > 3 ? KdocFolder.LoadEncrypted(args[1], args[2]) : KdocFolder.Load(args[1]);
+        foreach (var fund in geladen.LoadReport.Findings) Console.WriteLine($"  {fund}");
+        Console.WriteLine($"  {string.Join(", ", geladen.Layout.Pages.SelectMany(p => p.Objects).Select(o => o.GetType().Name))}");
+        Out(args.Length - 1, LayoutDocumentPdf.Render(geladen.Layout));
+        break;
+    }
+    case "overlay":
+    {
+        // overlay OUT.pdf: a layout page with bleed and pasteboard, notes, a highlight, a square, a redaction mark and a
+        // signature field; 016 renders it and hands it to 013's registered post-processor (PageOverlayWriter.Apply)
+        LayoutDocument auflage = new() { Title = "Overlays", DefaultBleed = PageBleed.Uniform(3, LengthUnit.Millimeters), DefaultPasteboard = PageBleed.Uniform(10, LengthUnit.Millimeters) };
+        LayoutPage blatt = auflage.AddPage(PageSize.A5);
+        blatt.Add(new TextFrame("Text mit Anmerkungen", new TextStyle(Font: AlnoTo.Fonts.StandardFont.Helvetica, FontSize: 14)) { X = 40, Y = 500, FrameSize = new Size(300, 30) });
+        blatt.Annotations.Add(new LayoutAnnotation { Kind = LayoutAnnotationKind.Note, X0 = 40, Y0 = 450, X1 = 60, Y1 = 470, Contents = "Notiz", Author = "J31", Id = "n1" });
+        blatt.Annotations.Add(new LayoutAnnotation { Kind = LayoutAnnotationKind.Note, X0 = 80, Y0 = 450, X1 = 100, Y1 = 470, Contents = "Antwort", ReplyToId = "n1" });
+        blatt.Annotations.Add(new LayoutAnnotation { Kind = LayoutAnnotationKind.Highlight, X0 = 40, Y0 = 500, X1 = 200, Y1 = 520, Color = [1, 1, 0] });
+        blatt.Annotations.Add(new LayoutAnnotation { Kind = LayoutAnnotationKind.Square, X0 = 40, Y0 = 300, X1 = 200, Y1 = 400, Color = [1, 0, 0], Contents = "Kasten" });
+        blatt.RedactionMarks.Add(new LayoutRedactionMark { X0 = 220, Y0 = 300, X1 = 300, Y1 = 340, FillColor = [0, 0, 0] });
+        blatt.SignatureFields.Add(new LayoutSignatureField { FieldName = "Unterschrift", X0 = 40, Y0 = 100, X1 = 240, Y1 = 150, Reason = "Freigabe" });
+        Out(1, LayoutDocumentPdf.Render(auflage));
+        break;
+    }
+    case "watermark":
+    {
+        // watermark TEXT OUT.png: the text as a white-on-transparent raster (PhotoTextWatermark.Render)
+        var marke = Wellavik.PDFTools.PhotoRendering.PhotoTextWatermark.Render(new(args[1], Red: 200, Green: 0, Blue: 0));
+        byte[] rgb = new byte[marke.Width * marke.Height * 3], alpha = new byte[marke.Width * marke.Height];
+        for (int i = 0; i < alpha.Length; i++) { rgb[i * 3] = marke.Pixels[i * 4]; rgb[i * 3 + 1] = marke.Pixels[i * 4 + 1]; rgb[i * 3 + 2] = marke.Pixels[i * 4 + 2]; alpha[i] = marke.Pixels[i * 4 + 3]; }
+        Out(2, AlnoTo.Imaging.PngEncoder.WriteTrueColor(marke.Width, marke.Height, rgb, 3, alpha));
+        break;
+    }
     case "ipp-serve":
         await IppServe(int.Parse(args[1]));
         break;
@@ -285,6 +338,73 @@ switch (args[0])
         return 2;
 }
 return 0;
+
+// kdoc EPS SVG MUSICXML OUTDIR [MATHFONT]: one page with each special frame of 013 (barcode, QR bill, form fields, SVG,
+// EPS, music, formula), saved as a KDOC folder and as an encrypted .kdocx through 010, each loaded back and drawn to PDF.
+// A frame that cannot be set here is named and left out.
+static int KdocFachrahmen(string eps, string svg, string musicXml, string ziel, string? matheSchrift)
+{
+    LayoutDocument dokument = new() { Title = "Fachrahmen" };
+    dokument.PageMode = PdfPageMode.UseOutlines;
+    dokument.ViewerPreferences = new ViewerPreferences { DisplayDocTitle = true, FitWindow = true };
+    LayoutPage seite = dokument.AddPage(PageSize.A4);
+    void Setze(string art, Func<LayoutObject> rahmen, double x, double y, double b, double h)
+    {
+        try
+        {
+            LayoutObject Neu() { LayoutObject o = rahmen(); o.X = x; o.Y = y; o.FrameSize = new Size(b, h); return o; }
+            // Drawn once alone first, so that a frame that fails only when drawn is named here.
+            LayoutDocument probe = new();
+            probe.AddPage(PageSize.A4).Add(Neu());
+            LayoutDocumentPdf.Render(probe);
+            seite.Add(Neu());
+            Console.WriteLine($"  {art}: set");
+        }
+        catch (Exception e) { Console.WriteLine($"  {art}: left out ({e.GetType().Name}: {e.Message.Split('\n')[0]} {e.StackTrace?.Split('\n')[0].Trim()})"); }
+    }
+    Setze("barcode", () => new AlnoTo.Layout.Barcode.BarcodeFrame(AlnoTo.Barcode.BarcodeSource.Create(AlnoTo.Barcode.BarcodeSymbology.Qr, "https://example.org/kdoc"), new AlnoTo.Layout.Barcode.BarcodeRenderOptions { ModuleSize = 1 }), 40, 700, 100, 100);
+    Setze("qrBill", () => new AlnoTo.Rechnung.QrBill.SwissQrBillFrame(new AlnoTo.Barcode.SwissQrBill
+    {
+        Iban = "CH4431999123000889012", Amount = 12.50m, ReferenceType = AlnoTo.Barcode.SwissQrReferenceType.NoReference,
+        Creditor = AlnoTo.Barcode.SwissQrAddress.Structured("Lieferant GmbH", "Bahnhofstrasse", "1", "8001", "Zuerich", "CH"),
+    }), 0, 0, 595, 298);
+    Setze("formField text", () => Wellavik.PDFTools.Layout.FormFieldFrame.TextField("name", 200, 20, new TextFieldOptions { Value = "Muster" }), 160, 760, 200, 20);
+    Setze("formField checkbox", () => Wellavik.PDFTools.Layout.FormFieldFrame.CheckBox("ok", 14), 160, 730, 14, 14);
+    Setze("svg", () => new Wellavik.PDFTools.Layout.SvgFrame(File.ReadAllBytes(svg)) { SourcePath = "resources/bild.svg" }, 380, 700, 120, 80);
+    Setze("eps", () => new Wellavik.PDFTools.Layout.EpsFrame(File.ReadAllText(eps)) { SourcePath = "resources/grafik.eps" }, 40, 560, 150, 75);
+    var partitur = MusicXmlReader.Read(File.ReadAllBytes(musicXml)).Score;
+    Setze("music (bare staves)", () => new Wellavik.PDFTools.Layout.MusicFrame(partitur) { SuppressMusicFont = true }, 220, 520, 330, 120);
+    Setze("music (bundled font)", () => new Wellavik.PDFTools.Layout.MusicFrame(partitur), 220, 380, 330, 120);
+    if (matheSchrift is not null)
+        Setze("formula", () => new AlnoTo.Layout.Formel.FormulaFrame("E = mc^2", new AlnoTo.Layout.Formel.FormulaOptions(File.ReadAllBytes(matheSchrift), 14)) { MathFontPath = "resources/math.otf" }, 40, 400, 150, 40);
+    KdocDocument kdoc = new(dokument);
+    string ordner = Path.Combine(ziel, "fachrahmen.kdoc"), behaelter = Path.Combine(ziel, "fachrahmen.kdocx");
+    try
+    {
+        KdocFolder.Save(kdoc, ordner);
+        foreach (var datei in Directory.GetFiles(ordner, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
+            Console.WriteLine($"  {Path.GetRelativePath(ordner, datei)} {new FileInfo(datei).Length} bytes");
+        KdocDocument geladen = KdocFolder.Load(ordner);
+        foreach (var fund in geladen.LoadReport.Findings) Console.WriteLine($"  load: {fund}");
+        Console.WriteLine($"  loaded: {string.Join(", ", geladen.Layout.Pages[0].Objects.Select(o => o.GetType().Name))}");
+        File.WriteAllBytes(Path.Combine(ziel, "kdoc.pdf"), LayoutDocumentPdf.Render(geladen.Layout));
+        KdocFolder.SaveEncrypted(kdoc, behaelter, "geheim");
+        Console.WriteLine($"  {Path.GetFileName(behaelter)} {new FileInfo(behaelter).Length} bytes");
+        try { KdocFolder.LoadEncrypted(behaelter, "falsch"); Console.WriteLine("  wrong password: accepted"); }
+        catch (Exception e) { Console.WriteLine($"  wrong password: {e.GetType().Name}"); }
+        KdocDocument entschluesselt = KdocFolder.LoadEncrypted(behaelter, "geheim");
+        Console.WriteLine($"  decrypted: {string.Join(", ", entschluesselt.Layout.Pages[0].Objects.Select(o => o.GetType().Name))}");
+        File.WriteAllBytes(Path.Combine(ziel, "kdocx.pdf"), LayoutDocumentPdf.Render(entschluesselt.Layout));
+        Console.WriteLine($"wrote {Path.Combine(ziel, "kdoc.pdf")} and {Path.Combine(ziel, "kdocx.pdf")}");
+        return 0;
+    }
+    catch (KdocException e)
+    {
+        Console.WriteLine($"refused: {e.Message}");
+        foreach (var fund in e.Report?.Findings ?? []) Console.WriteLine($"  {fund}");
+        return 1;
+    }
+}
 
 // The host's part for IPP: an HTTP listener on loopback that hands each request to IppPrintService.Handle.
 static async Task IppServe(int port)
