@@ -78,6 +78,10 @@ public class AuthoringTests
             Assert.Contains("Beschriftung", text);
             Assert.Contains("Donald Knuth. The TeXbook. 1984.", text);
             Assert.DoesNotContain("\\em", text);
+
+            // Without a .bst file of that name the built-in formatter sets the entry.
+            string eingebaut = Text(LatexConverter.Convert(tex.Replace("{mini}", "{plain}"), new LatexConversionOptions { BaseDirectory = dir }).Pdf);
+            Assert.Contains("Knuth, D. (1984). The TeXbook.", eingebaut);
         }
         finally
         {

@@ -131,8 +131,12 @@ internal static class BibliographyFormatter
     private static string Field(BibTexEntry entry, string name)
         => entry.Fields.TryGetValue(name, out var value) ? Plain(value).Trim() : string.Empty;
 
-    /// <summary>Der Text ohne Schutzklammern.</summary>
-    private static string Plain(string text) => text.Replace("{", string.Empty).Replace("}", string.Empty);
+    /// <summary>
+    /// Der Text ohne Schutzklammern. Ein Befehl, den eine Klammer beendet, behaelt ein Leerzeichen
+    /// als Ende ("{\TeX}book" wird "\TeX book"), damit er nicht mit dem folgenden Wort verschmilzt.
+    /// </summary>
+    private static string Plain(string text)
+        => System.Text.RegularExpressions.Regex.Replace(text, @"(\\[A-Za-z]+)\}", "$1 }").Replace("{", string.Empty).Replace("}", string.Empty);
 
     private static int Compare(string a, string b) => string.Compare(a, b, CultureInfo.InvariantCulture, CompareOptions.IgnoreCase);
 

@@ -1229,7 +1229,8 @@ public static class LatexConverter
             _flow.Heading("Literatur", 1);
             foreach (var key in _bibOrderedKeys)
             {
-                var text = BibliographyFormatter.FormatReference(_bibDatabase[key], SuffixFor(key));
+                // The fields are TeX text ("The {\TeX}book"), so the entry is flattened like body text.
+                var text = PlainText(TexTokenizer.Tokenize(BibliographyFormatter.FormatReference(_bibDatabase[key], SuffixFor(key))));
                 // Only the IEEE style puts a numeric marker before each entry. Other styles print
                 // the formatted reference alone.
                 var marker = _bibStyle == BibliographyStyle.Numeric
