@@ -43,7 +43,7 @@ using Wellavik.PDFTools.Visio;
 // dotnet run --project examples/013_WellavikPDFTools -- JOB INPUT... (each job writes OUT or prints its result)
 if (args.Length < 1)
 {
-    Console.Error.WriteLine("JOB: archives list|extract|create ... | visio VSDX|MODEL.json OUT | music MUSICXML OUT.pdf | musicxml MUSICXML OUTDIR"
+    Console.Error.WriteLine("JOB: archives list|extract|create|split|detect ... | visio VSDX|MODEL.json OUT | music MUSICXML OUT.pdf | musicxml MUSICXML OUTDIR"
         + " | midi MID OUT.pdf | omr IMAGE|PDF | forms PDF NAME=VALUE... OUT | fdf PDF OUT.fdf | edit PDF FIND REPLACE OUT"
         + " | annotate PDF OUT | sign PDF OUT | verify PDF | pdfa PDF ICC OUT | pdfua PDF | tag PDF OUT | split PDF PAGE OUT1 OUT2"
         + " | merge OUT PDF... | import PDF OUTDIR | convert FILE OUT.pdf | html HTML OUT.pdf | writers FILE OUTBASE | idml IDML|PDF OUT"
@@ -58,11 +58,12 @@ string Ext(string name) => Path.GetExtension(name).ToLowerInvariant();
 switch (args[0])
 {
     case "archives" when args[1] == "list":
-        foreach (ArchiveEntry e in ArchiveReader.List(In(2), args[2], args.Length > 3 ? args[3] : null))
+        // A part of a split archive (E.z01 … E.zip, E.7z.001, E.part1.rar, a CAB chain) brings in its neighbours.
+        foreach (ArchiveEntry e in ArchiveReader.List(ArchiveVolumeSet.FromFile(args[2]), args.Length > 3 ? args[3] : null))
             Console.WriteLine($"{e.Size,10} {e.Modified:yyyy-MM-dd HH:mm} {e.Name}{(e.IsDirectory ? "/" : "")}");
         break;
     case "archives" when args[1] == "extract":
-        foreach (var (e, inhalt) in ArchiveReader.ExtractAll(In(2), args[2], args.Length > 4 ? args[4] : null))
+        foreach (var (e, inhalt) in ArchiveReader.ExtractAll(ArchiveVolumeSet.FromFile(args[2]), args.Length > 4 ? args[4] : null))
         {
             if (e.IsDirectory) continue;
             string ziel = Path.GetFullPath(Path.Combine(args[3], e.Name));
@@ -73,10 +74,28 @@ switch (args[0])
         }
         break;
     case "archives" when args[1] == "create":
-        // archives create FORMAT FOLDER OUT (FORMAT: Zip, Tar, TarGZip, SevenZip, Cpio, Iso ...)
-        File.WriteAllBytes(args[4], ArchiveWriter.CreateFromFolder(args[3], Enum.Parse<ArchiveFormat>(args[2], true)));
+        // archives create FORMAT FOLDER OUT [PASSWORD] (FORMAT: Zip, Tar, TarGZip, SevenZip, Cpio, Iso ...; PASSWORD: 7z, or zip as AES-256)
+        File.WriteAllBytes(args[4], args.Length > 5 && Enum.Parse<ArchiveFormat>(args[2], true) == ArchiveFormat.Zip
+            ? ArchiveWriter.CreateZip(args[3], new Wellavik.PDFTools.Archives.Zip.ZipWriteOptions { Password = args[5], Encryption = Wellavik.PDFTools.Archives.Zip.ZipEncryptionMethod.WinZipAes256 })
+            : ArchiveWriter.CreateFromFolder(args[3], Enum.Parse<ArchiveFormat>(args[2], true), args.Length > 5 ? args[5] : null));
         Console.WriteLine($"wrote {args[4]}");
         break;
+    case "archives" when args[1] == "detect":
+        Console.WriteLine(ArchiveDetector.Detect(In(2), args[2]));
+        break;
+    case "archives" when args[1] == "split":
+    {
+        // archives split FOLDER SIZE OUT.zip: a zip of FOLDER cut into OUT.z01, OUT.z02 … and OUT.zip
+        IReadOnlyList<byte[]> teile = ArchiveWriter.SplitZip(ArchiveWriter.CreateZip(args[2]), int.Parse(args[3]));
+        string basis = args[4][..^4];
+        for (int i = 0; i < teile.Count; i++)
+        {
+            string teil = i == teile.Count - 1 ? args[4] : $"{basis}.z{i + 1:00}";
+            File.WriteAllBytes(teil, teile[i]);
+            Console.WriteLine($"wrote {teil}: {teile[i].Length} bytes");
+        }
+        break;
+    }
     case "visio" when Ext(args[1]) == ".json":
         var modell = VisioModelDiagramJson.Parse(File.ReadAllText(args[1]));
         foreach (var befund in VisioModelDiagram.Pruefe(modell).Findings) Console.WriteLine("check: " + befund);

@@ -50,7 +50,7 @@ public static partial class ArchiveReader
             case ArchiveFormat.Lzma:
                 return new[] { new ArchiveEntry(OhneEndung(dateiname, ".lzma"), -1, default, false, -1, null, false) };
             case ArchiveFormat.SevenZip:
-                return SiebenZipListe(daten);
+                return SiebenZipListe(daten, password);
             case ArchiveFormat.Rar:
                 return RarListe(daten, password);
             case ArchiveFormat.Cab:
@@ -345,10 +345,10 @@ public static partial class ArchiveReader
 
     // ----- 7z ----------------------------------------------------------------
 
-    private static List<ArchiveEntry> SiebenZipListe(byte[] daten)
+    private static List<ArchiveEntry> SiebenZipListe(byte[] daten, string? password)
     {
         List<ArchiveEntry> ergebnis = new();
-        foreach (SevenZipEintrag e in SevenZipLeser.Liste(daten))
+        foreach (SevenZipEintrag e in SevenZipLeser.Liste(daten, password))
         {
             ergebnis.Add(new ArchiveEntry(e.Name, e.IstOrdner ? 0 : e.Groesse, e.Geaendert ?? default, e.IstOrdner, -1, null, e.Verfahren?.Contains("AES", StringComparison.OrdinalIgnoreCase) ?? false, null, e.Verfahren, e.Attribute));
         }
@@ -357,7 +357,7 @@ public static partial class ArchiveReader
 
     private static byte[]? SiebenZipHolen(byte[] daten, string name, string? password)
     {
-        bool vorhanden = SevenZipLeser.Liste(daten).Any(e => !e.IstOrdner && string.Equals(e.Name, name, StringComparison.Ordinal));
+        bool vorhanden = SevenZipLeser.Liste(daten, password).Any(e => !e.IstOrdner && string.Equals(e.Name, name, StringComparison.Ordinal));
         return vorhanden ? SevenZipLeser.LiesEintrag(daten, name, 512 * 1024 * 1024, password) : null;
     }
 
