@@ -48,7 +48,7 @@ if (args.Length < 1)
         + " | annotate PDF OUT | sign PDF OUT | verify PDF | pdfa PDF ICC OUT | pdfua PDF | tag PDF OUT | split PDF PAGE OUT1 OUT2"
         + " | merge OUT PDF... | import PDF OUTDIR | convert FILE OUT.pdf | html HTML OUT.pdf | writers FILE OUTBASE | idml IDML|PDF OUT"
         + " | latex TEX OUT.pdf | fo FO OUT.pdf | generate JSON OUT.pdf | office FILE OUT | postscript PS OUT.pdf | metafile EMF|WMF|PDF OUT"
-        + " | svg SVG|PDF OUT | ipp-serve PORT | mdns NAME | fundgrube");
+        + " | svg SVG|PDF OUT | ipp-serve PORT | mdns NAME | mdns read WIRE.bin | fundgrube [FILE]");
     return 2;
 }
 byte[] In(int i) => File.ReadAllBytes(args[i]);
@@ -283,17 +283,45 @@ switch (args[0])
     case "ipp-serve":
         await IppServe(int.Parse(args[1]));
         break;
+    case "mdns" when args.Length > 2:
+    {
+        // mdns read WIRE.bin: a DNS message from another tool, read and printed.
+        DnsMessage m = DnsMessageReader.Read(In(2));
+        Console.WriteLine($"id={m.Header.Id} response={m.Header.IsResponse} aa={m.Header.AuthoritativeAnswer} rcode={m.Header.ResponseCode}");
+        foreach (var q in m.Questions) Console.WriteLine($"  Q {q.Name} {q.Type} {q.Class} QU={q.UnicastResponseRequested}");
+        foreach (var r in m.Answers.Concat(m.Authority).Concat(m.Additional))
+            Console.WriteLine($"  RR {r.Name} {r.Type} {r.Class} flush={r.CacheFlush} ttl={r.Ttl} {(r.Data is DnsTxtData t ? string.Join(" | ", t.Entries) : r.Data)}");
+        break;
+    }
     case "mdns":
     {
-        // One mDNS question for NAME (PTR), written and read back.
+        // One mDNS question for NAME (PTR), written and read back; then an answer with PTR, SRV, TXT, A and AAAA
+        // records for the instance "wellavik.NAME" (both messages as hex, the answer also as mdns-answer.bin).
         DnsMessage frage = new(new DnsMessageHeader(0, false, 0, false, false, false, false, 0),
             [new DnsQuestion(DnsName.Parse(args[1]), DnsRecordType.PTR, DnsRecordClass.Internet, false)], [], [], []);
         byte[] draht = DnsMessageWriter.Write(frage);
         Console.WriteLine(Convert.ToHexString(draht));
         foreach (var q in DnsMessageReader.Read(draht).Questions) Console.WriteLine($"  {q.Name} {q.Type} {q.Class}");
+        DnsName dienst = DnsName.Parse(args[1]), instanz = DnsName.Parse("wellavik." + args[1]), rechner = DnsName.Parse("wellavik.local");
+        DnsMessage antwort = new(new DnsMessageHeader(0, true, 0, true, false, false, false, 0), [],
+            [new DnsResourceRecord(dienst, DnsRecordClass.Internet, false, 4500, new DnsPtrData(instanz)),
+             new DnsResourceRecord(instanz, DnsRecordClass.Internet, true, 120, new DnsSrvData(0, 0, 631, rechner)),
+             new DnsResourceRecord(instanz, DnsRecordClass.Internet, true, 4500, new DnsTxtData(["txtvers=1", "rp=ipp/print", "pdl=application/pdf"]))],
+            [],
+            [new DnsResourceRecord(rechner, DnsRecordClass.Internet, true, 120, new DnsAData(IPAddress.Parse("127.0.0.1"))),
+             new DnsResourceRecord(rechner, DnsRecordClass.Internet, true, 120, new DnsAaaaData(IPAddress.IPv6Loopback))]);
+        byte[] antwortDraht = DnsMessageWriter.Write(antwort);
+        File.WriteAllBytes("mdns-answer.bin", antwortDraht);
+        Console.WriteLine(Convert.ToHexString(antwortDraht));
+        foreach (var r in DnsMessageReader.Read(antwortDraht) is var g ? g.Answers.Concat(g.Additional) : [])
+            Console.WriteLine($"  {r.Name} {r.Type} {r.Class} flush={r.CacheFlush} ttl={r.Ttl} {(r.Data is DnsTxtData t ? string.Join(" | ", t.Entries) : r.Data)}");
         break;
     }
     case "fundgrube":
+        // fundgrube [FILE]: FILE is first converted to KDOC; an input whose conversion leaves gaps is kept in the
+        // Fundgrube (folder from WELLAVIK_PDFTOOLS_FUNDGRUBE). Then every kept input is listed.
+        if (args.Length > 1)
+            Console.WriteLine(DocumentConverter.ToKdocDocument(In(1), args[1]) is null ? "no document" : "converted");
         foreach (var fund in FundgrubeAblage.AusUmgebung().Auflisten()) Console.WriteLine($"{fund.Kennung} {fund.Bytes} {fund.Geaendert:u} {fund.Akte}");
         break;
     default:
@@ -311,6 +339,7 @@ static async Task IppServe(int port)
     listener.Prefixes.Add($"http://127.0.0.1:{port}/");
     listener.Prefixes.Add($"http://localhost:{port}/");
     listener.Start();
+    HashSet<int> geschrieben = [];
     Console.WriteLine($"IPP on http://127.0.0.1:{port}/ (Ctrl+C ends)");
     while (true)
     {
@@ -318,6 +347,9 @@ static async Task IppServe(int port)
         using MemoryStream anfrage = new();
         await kontext.Request.InputStream.CopyToAsync(anfrage);
         IppMessage antwort = dienst.Handle(IppReader.Read(anfrage.ToArray()), kontext.Request.RemoteEndPoint?.Address.ToString());
+        // The host delivers each finished job: here as ipp-job-N.pdf in the current folder.
+        foreach (IppJob fertig in dienst.Queue.List().Where(j => j.State == IppJobState.Completed && geschrieben.Add(j.JobId)))
+            File.WriteAllBytes($"ipp-job-{fertig.JobId}.pdf", fertig.Document.ToArray());
         byte[] bytes = IppWriter.Write(antwort);
         kontext.Response.ContentType = "application/ipp";
         kontext.Response.ContentLength64 = bytes.Length;

@@ -37,10 +37,10 @@ public enum IppJobState
     Completed = 9,
 
     /// <summary>Abgebrochen durch den Anwender.</summary>
-    Canceled = 8,
+    Canceled = 7,
 
     /// <summary>Abgebrochen durch das System.</summary>
-    Aborted = 7,
+    Aborted = 8,
 }
 
 /// <summary>Ergebnis eines Statuswechsels.</summary>
