@@ -1,0 +1,120 @@
+using System.Net;
+using System.Text;
+using AlnoTo.Ipp;
+using Wellavik.PDFTools.Archives;
+using Wellavik.PDFTools.Fundgrube;
+using Wellavik.PDFTools.Mdns;
+using Wellavik.PDFTools.Printing;
+
+namespace Wellavik.PDFTools.Tests;
+
+public class ArchivesIppMdnsTests
+{
+    // A 7z written by Debian's 7zip (7zz a -t7z -pgeheim -mhe=on) holding g.txt = "geheimer Inhalt\n": its header is encrypted too.
+    private const string KopfVerschluesselt7z =
+        "N3q8ryccAAQ7fWi4kAAAAAAAAAAuAAAAAAAAAPRVOHaiEpgs9JCHUOd8GyF/hpT8lzzzTSCKnu2FVbFYmQ2kbSxhRNAkbs4Qoxd/m78IQfLng5mdvdl8Yy9UnEm78zSd7+aUF8w0t9xupWojtG7FUdcHRBP7kJWI3qDJpvF/itshLA8ByxBVaGd/H8SwEOk6UEcSKR7Sz0yuWmnbwwdnBOcnwTXNiSrC2n9clea2KGoXBiABCXAABwsBAAEkBvEHARJTDzf1iu/4A+x3oX0uuqzrgBQMYgoB2l/KfAAA";
+
+    [Fact]
+    public void SevenZipWithEncryptedHeaderListsAndExtractsWithThePassword()
+    {
+        byte[] archiv = Convert.FromBase64String(KopfVerschluesselt7z);
+        Assert.Equal(ArchiveFormat.SevenZip, ArchiveDetector.Detect(archiv));
+        Assert.Equal("g.txt", Assert.Single(ArchiveReader.List(archiv, "g.7z", "geheim")).Name);
+        Assert.Equal("geheimer Inhalt\n", Encoding.UTF8.GetString(ArchiveReader.Extract(archiv, "g.txt", "g.7z", "geheim")!));
+        var (eintrag, inhalt) = Assert.Single(ArchiveReader.ExtractAll(archiv, "g.7z", "geheim"));
+        Assert.Equal(16, inhalt.Length);
+        Assert.ThrowsAny<Exception>(() => ArchiveReader.List(archiv, "g.7z"));
+    }
+
+    [Fact]
+    public void SplitZipPartsReadBackAsOneArchive()
+    {
+        string ordner = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            byte[] zufall = new byte[50_000];
+            new Random(7).NextBytes(zufall);
+            File.WriteAllBytes(Path.Combine(ordner, "zufall.bin"), zufall);
+            IReadOnlyList<byte[]> teile = ArchiveWriter.SplitZip(ArchiveWriter.CreateZip(ordner), 20_000);
+            Assert.Equal(3, teile.Count);
+            ArchiveVolumeSet verbund = ArchiveVolumeSet.FromParts("a.zip", ArchiveVolumeScheme.ZipSplit, teile);
+            Assert.Equal(zufall, Assert.Single(ArchiveReader.ExtractAll(verbund)).Inhalt);
+        }
+        finally
+        {
+            Directory.Delete(ordner, true);
+        }
+    }
+
+    private static IppMessage Anfrage(IppOperation operation, int? jobId)
+    {
+        IppMessage anfrage = new(operation, 1);
+        IppAttributeGroup gruppe = anfrage.AddGroup(IppDelimiterTag.OperationAttributes)
+            .Add(IppAttribute.Text(IppValueTag.Charset, "attributes-charset", "utf-8"))
+            .Add(IppAttribute.Text(IppValueTag.NaturalLanguage, "attributes-natural-language", "en"))
+            .Add(IppAttribute.Text(IppValueTag.Uri, "printer-uri", "ipp://localhost/ipp/print"));
+        if (jobId is int id) gruppe.Add(IppAttribute.Integer("job-id", id));
+        return IppReader.Read(IppWriter.Write(anfrage));
+    }
+
+    [Fact]
+    public void IppCancelJobLeavesTheJobInStateCanceled()
+    {
+        IppPrintService dienst = new(new IppPrinterAttributes("test"));
+        IppMessage angelegt = dienst.Handle(Anfrage(IppOperation.CreateJob, null));
+        int jobId = angelegt.Find(IppDelimiterTag.JobAttributes, "job-id")!.AsInteger()!.Value;
+        Assert.Equal(IppStatus.Ok, dienst.Handle(Anfrage(IppOperation.CancelJob, jobId)).Status);
+        IppMessage antwort = IppReader.Read(IppWriter.Write(dienst.Handle(Anfrage(IppOperation.GetJobAttributes, jobId))));
+        // RFC 8011 5.3.7: canceled is 7, aborted 8.
+        Assert.Equal(7, antwort.Find(IppDelimiterTag.JobAttributes, "job-state")!.AsInteger());
+        Assert.Equal(IppStatus.ClientErrorNotFound, dienst.Handle(Anfrage(IppOperation.CancelJob, 99)).Status);
+    }
+
+    // A DNS-SD answer written by python3-dnspython: PTR, SRV, TXT in the answers, A and AAAA in the additionals.
+    private const string DnspythonAntwort =
+        "123484000001000300000002045f697070045f746370056c6f63616c00000c0001c00c000c000100001194000a07647275636b6572c00cc02d002100010000007800100000000521b707647275636b6572c016c02d0010000100001194001609747874766572733d310b6e6f74653d5261756d2032c04900010001000000780004c0000207c049001c000100000078001020010db8000000000000000000000007";
+
+    [Fact]
+    public void DnsAnswerFromAnotherToolReadsAndWritesBackToTheSameRecords()
+    {
+        DnsMessage gelesen = DnsMessageReader.Read(Convert.FromHexString(DnspythonAntwort));
+        Assert.True(gelesen.Header.IsResponse && gelesen.Header.AuthoritativeAnswer);
+        Assert.Equal("drucker._ipp._tcp.local", Assert.IsType<DnsPtrData>(gelesen.Answers[0].Data).Target.ToString());
+        DnsSrvData srv = Assert.IsType<DnsSrvData>(gelesen.Answers[1].Data);
+        Assert.Equal((ushort)8631, srv.Port);
+        Assert.Equal((ushort)5, srv.Weight);
+        Assert.Equal(["txtvers=1", "note=Raum 2"], Assert.IsType<DnsTxtData>(gelesen.Answers[2].Data).Entries);
+        Assert.Equal(IPAddress.Parse("192.0.2.7"), Assert.IsType<DnsAData>(gelesen.Additional[0].Data).Address);
+        Assert.Equal(IPAddress.Parse("2001:db8::7"), Assert.IsType<DnsAaaaData>(gelesen.Additional[1].Data).Address);
+
+        DnsMessage wieder = DnsMessageReader.Read(DnsMessageWriter.Write(gelesen));
+        Assert.Equal(gelesen.Questions, wieder.Questions);
+        Assert.Equal(gelesen.Answers.Select(r => (r.Name, r.Type, r.Ttl, r.CacheFlush)), wieder.Answers.Select(r => (r.Name, r.Type, r.Ttl, r.CacheFlush)));
+        Assert.Equal(srv, wieder.Answers[1].Data);
+        Assert.Equal(gelesen.Additional[1].Data, wieder.Additional[1].Data);
+    }
+
+    [Fact]
+    public void FundgrubeKeepsTheInputOnceAndListsIt()
+    {
+        string ordner = Path.Combine(Path.GetTempPath(), "fundgrube-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            FundgrubeAblage ablage = new(new FundgrubeEinstellungen(true, ordner, long.MaxValue, 90));
+            byte[] eingabe = Encoding.UTF8.GetBytes("<VisioDocument><Pages><Page");
+            FundgrubeBefund befund = new(".vdx", FundgrubeRichtung.Import, "kaputt.vdx", "1",
+                [new FundgrubeLuecke("VDX_UNLESBAR", "kein lesbares Visio-XML")]);
+            Guid? kennung = ablage.Lege(eingabe, befund);
+            Assert.Equal(kennung, ablage.Lege(eingabe, befund));
+            FundgrubeFund fund = Assert.Single(ablage.Auflisten());
+            Assert.Equal(kennung!.Value.ToString("D"), fund.Kennung);
+            Assert.Equal(eingabe, File.ReadAllBytes(Path.Combine(ordner, fund.Kopie!)));
+            Assert.Contains("VDX_UNLESBAR", fund.Akte);
+            Assert.Null(ablage.Lege(eingabe, befund with { Luecken = [] }));
+        }
+        finally
+        {
+            if (Directory.Exists(ordner)) Directory.Delete(ordner, true);
+        }
+    }
+}
