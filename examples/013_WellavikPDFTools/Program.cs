@@ -60,7 +60,7 @@ switch (args[0])
     case "archives" when args[1] == "list":
         // A part of a split archive (E.z01 … E.zip, E.7z.001, E.part1.rar, a CAB chain) brings in its neighbours.
         foreach (ArchiveEntry e in ArchiveReader.List(ArchiveVolumeSet.FromFile(args[2]), args.Length > 3 ? args[3] : null))
-            Console.WriteLine($"{e.Size,10} {e.Modified:yyyy-MM-dd HH:mm} {e.Name}{(e.IsDirectory ? "/" : "")}");
+            Console.WriteLine($"{e.Size,10} {e.Modified:yyyy-MM-dd HH:mm} {e.Name}{(e.IsDirectory && !e.Name.EndsWith('/') ? "/" : "")}");
         break;
     case "archives" when args[1] == "extract":
         foreach (var (e, inhalt) in ArchiveReader.ExtractAll(ArchiveVolumeSet.FromFile(args[2]), args.Length > 4 ? args[4] : null))
