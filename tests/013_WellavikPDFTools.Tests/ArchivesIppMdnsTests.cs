@@ -46,6 +46,31 @@ public class ArchivesIppMdnsTests
         }
     }
 
+    // A classic StuffIt archive (made for these tests and checked with unar's lsar -t): a.txt stored (method 0),
+    // z.txt = the lines 1..300 packed with LZW (method 2).
+    private const string StuffItKlassisch =
+        "U0lUIQACAAADZXJMYXUBAAAAAAAAAAAABWEudHh0AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAFRF"
+        + "WFR0dHh0AADQAAAA0AAAAAAAAAAAAAALAAAAAAAAAAsAANlCAAAAAAAA7t5IYWxsbyBXZWx0CgACBXoudHh0AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA"
+        + "AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAFRFWFR0dHh0AADQAAAA0AAAAAAAAAAAAAREAAAAAAAAAmQAAO5ZAAAAAAAAdJQxFMhQMEMBDQU1FNhQ"
+        + "cEMBDgU5FMSAITFgjIExCsY4GCNhjIUxGsZ4GCOiDIoyAsoYKKOgjIMyEspYKKOhjIcyIs6gOCPgjIEzCs44OCPhjIUzGs54OCMiDYo0AtIYSKMgjYM0EtJY"
+        + "SKMhjYc0ItagWCNgjYE1CtY4WCNhjYU1GtZ4WCOiDYo2AtoYaKOgjYM2EtpYaKOhjYc2It6geCPgjYE3Ct44eCPhjYU3Gt54eCMiDoo4AuIYiKMgjoM4EuJY"
+        + "iKMhjoc4IuagmCNgjoE5CuY4mCNhjoU5GuZ4mCPiRIoTLcLACEMjDI4wPMIACUMkDJIwjE+saPFiRY0bK3r8WFHkyIrGT0pMuR5jy/UcY64HWXM9yZwSd+a3"
+        + "+DO/xqH5eXRUfiItlZ9xT0kUlYIYVaUgR1kpCFJXCpIUlkRjYWjRWRhqtBaGHr2FoUhzYWjcXRLllSJGfaXIUWApglRYiiQlJtFiN1r02I0aTXajR5fdKNJm"
+        + "Nxr3mUShIYlRaUhylBqSILWGJEmxSTSblRbdZqVGu1np0W9WijSclSbBgBIMKi0nUHNrwhTdmjRVtyZO2Qm0XUoqeZeSS+GlJBN5Kdl0XkomqbeSSisJ9N5K"
+        + "MMm3Ek31rYQTfi2h1JNA/bXkEoAtyTRgSzYZ2JJJCb6k0lQCOfgSTBG+RBOFL+F0YUwolSUQhzG59GFMMokYk00lxmQSijOptJdALc4EE4wz0TTjTDjZWBNK"
+        + "jQm0Y00u+ViTTEHWZBORNZl05E0qjSYQkzfB9ORNNEl5E05V5oRSbQJpmZNLXeYkE5g52TRmTjqZqQA=";
+
+    [Fact]
+    public void StuffItClassicArchiveListsAndExtractsStoredAndLzwEntries()
+    {
+        byte[] archiv = Convert.FromBase64String(StuffItKlassisch);
+        Assert.Equal(ArchiveFormat.StuffIt, ArchiveDetector.Detect(archiv));
+        Assert.Equal(["a.txt", "z.txt"], ArchiveReader.List(archiv, "t.sit").Select(e => e.Name));
+        Assert.Equal("Hallo Welt\n", Encoding.ASCII.GetString(ArchiveReader.Extract(archiv, "a.txt", "t.sit")!));
+        string zeilen = string.Concat(Enumerable.Range(1, 300).Select(i => i + "\n"));
+        Assert.Equal(zeilen, Encoding.ASCII.GetString(ArchiveReader.Extract(archiv, "z.txt", "t.sit")!));
+    }
+
     private static IppMessage Anfrage(IppOperation operation, int? jobId)
     {
         IppMessage anfrage = new(operation, 1);
