@@ -71,6 +71,32 @@ public class ArchivesIppMdnsTests
         Assert.Equal(zeilen, Encoding.ASCII.GetString(ArchiveReader.Extract(archiv, "z.txt", "t.sit")!));
     }
 
+    [Fact]
+    public void CabChainNamesInEachCabinetOnlyTheFilesWhoseBytesItHolds()
+    {
+        string ordner = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            byte[] zufall = new byte[100_000];
+            new Random(3).NextBytes(zufall);
+            File.WriteAllBytes(Path.Combine(ordner, "a.bin"), zufall);
+            File.WriteAllText(Path.Combine(ordner, "b.txt"), "Ende");
+            IReadOnlyList<byte[]> kette = ArchiveWriter.SplitCabFromFolder(ordner, 40_000);
+            Assert.Equal(3, kette.Count);
+            // cFiles (offset 28): a.bin begins in the first cabinet and runs on; b.txt lies in the last one only.
+            Assert.Equal(1, BitConverter.ToUInt16(kette[0], 28));
+            Assert.Equal(1, BitConverter.ToUInt16(kette[1], 28));
+            Assert.Equal(2, BitConverter.ToUInt16(kette[2], 28));
+            ArchiveVolumeSet verbund = ArchiveVolumeSet.FromParts("kette1.cab", ArchiveVolumeScheme.CabChain, kette);
+            Assert.Equal(zufall, ArchiveReader.Extract(verbund, "a.bin"));
+            Assert.Equal("Ende", Encoding.ASCII.GetString(ArchiveReader.Extract(verbund, "b.txt")!));
+        }
+        finally
+        {
+            Directory.Delete(ordner, true);
+        }
+    }
+
     private static IppMessage Anfrage(IppOperation operation, int? jobId)
     {
         IppMessage anfrage = new(operation, 1);

@@ -232,12 +232,28 @@ internal static class CabArchiveWriter
 		if (!istErstes)  cabinetFlags |= 0x0001;   // PREV_CABINET
 		if (!istLetztes) cabinetFlags |= 0x0002;   // NEXT_CABINET
 
-		// iFolder der Dateien: Fortsetzung nach vorn, nach hinten oder beides
-		var iFolderFortsetzung = gesamtKabinette == 1
-			? (ushort)0
-			: istErstes  ? (ushort)0xFFFE
-			  : istLetztes ? (ushort)0xFFFD
-			               : (ushort)0xFFFF;
+		// Das Kabinett nennt nur die Dateien, deren Bytes in seinen Bloecken liegen; iFolder sagt,
+		// ob eine Datei im vorigen Kabinett beginnt (0xFFFD), im naechsten endet (0xFFFE) oder
+		// beides (0xFFFF). Eine leere Datei steht dort, wo ihr Versatz liegt.
+		long anfang = 0, ende = 0;
+		for (var b = 0; b < bloecke[^1] + 1; b++)
+		{
+			if (b < bloecke[0]) anfang += v.Laengen[b].CbUncomp;
+			ende += v.Laengen[b].CbUncomp;
+		}
+		var dateien = new List<(int Index, ushort IFolder)>();
+		for (var i = 0; i < v.Namen.Length; i++)
+		{
+			long von = v.Versaetze[i], bis = von + v.Groessen[i];
+			var hier = v.Groessen[i] == 0
+				? von >= anfang && (von < ende || istLetztes)
+				: von < ende && bis > anfang;
+			if (!hier) continue;
+			bool vorher = von < anfang, nachher = bis > ende;
+			dateien.Add((i, vorher && nachher ? (ushort)0xFFFF
+				: vorher ? (ushort)0xFFFD : nachher ? (ushort)0xFFFE : (ushort)0));
+		}
+		var verzeichnisLaenge = dateien.Sum(d => 16 + v.Namen[d.Index].Length + 1);
 
 		// Nachbarkabinette je nach Lage: Name und Disk-Bezeichnung
 		var nachbarn = new List<byte[]>();
@@ -262,7 +278,7 @@ internal static class CabArchiveWriter
 		// The CFFOLDER sits behind the neighbour strings, so the directory starts at 44 plus their
 		// length.
 		var offsetFiles = resultatLaenge + nachbarLaenge;
-		var blockBeginn = offsetFiles + v.VerzeichnisLaenge;
+		var blockBeginn = offsetFiles + verzeichnisLaenge;
 		var gesamt = blockBeginn;
 		foreach (var i in bloecke)
 			gesamt += 8 + v.Bloecke[i].Length;
@@ -277,7 +293,7 @@ internal static class CabArchiveWriter
 		ausgabe.WriteByte(3);
 		ausgabe.WriteByte(1);
 		SchreibeU16(ausgabe, 1);                        // ein Ordner je Kabinett
-		SchreibeU16(ausgabe, (ushort)v.Namen.Length);   // ALLE Dateien der Kette, je Kabinett gleich
+		SchreibeU16(ausgabe, (ushort)dateien.Count);    // die Dateien dieses Kabinetts
 		SchreibeU16(ausgabe, cabinetFlags);
 		// All cabinets write the same value so a reader can tell they belong to one set.
 		SchreibeU16(ausgabe, 0x4B55);                   // SetID der Kette
@@ -291,17 +307,13 @@ internal static class CabArchiveWriter
 		SchreibeU32(ausgabe, (uint)blockBeginn);
 		SchreibeU16(ausgabe, (ushort)bloecke.Count);
 		SchreibeU16(ausgabe, v.TypeCompress);
-		// Every cabinet repeats the full directory with identical records, so VerzeichnisLaenge is
-		// the same in each one.
-		for (var i = 0; i < v.Namen.Length; i++)
+		foreach (var (i, iFolder) in dateien)
 		{
 			SchreibeU32(ausgabe, v.Groessen[i]);
 			// Offsets stay relative to the whole folder stream across the chain, not to this
 			// cabinet's blocks.
 			SchreibeU32(ausgabe, (uint)v.Versaetze[i]);
-			// 0xFFFE continues into the next cabinet, 0xFFFD continues from the previous one, and
-			// 0xFFFF does both. A chain of one cabinet uses folder 0.
-			SchreibeU16(ausgabe, iFolderFortsetzung);
+			SchreibeU16(ausgabe, iFolder);
 			SchreibeU16(ausgabe, v.Datum[i]);
 			SchreibeU16(ausgabe, v.Zeit[i]);
 			SchreibeU16(ausgabe, v.Attribute[i]);
