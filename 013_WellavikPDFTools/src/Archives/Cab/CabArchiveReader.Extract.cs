@@ -95,7 +95,7 @@ internal static partial class CabArchiveReader
                     switch ( ordner.Art )
                     {
                         case CabKompression.Store:
-                            if ( gepackt != ungepackt ) throw new InvalidDataException("Ein unkomprimierter CFDATA-Block nennt verschiedene gepackte und ausgepackte Laengen.");
+                            if ( nutzdaten.Length != ungepackt ) throw new InvalidDataException("Ein unkomprimierter CFDATA-Block nennt verschiedene gepackte und ausgepackte Laengen.");
                             ausgepackt = nutzdaten.ToArray();
                             break;
                         case CabKompression.MsZip:

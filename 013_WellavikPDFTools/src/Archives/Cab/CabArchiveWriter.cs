@@ -159,7 +159,7 @@ internal static class CabArchiveWriter
 	/// <summary>Packt die Dateien als eine <b>Kette</b> von CAB-Dateien (Kabinetten).
 	/// Die Datenbloecke werden der Reihe nach auf Kabinette verteilt, so dass jedes
 	/// Kabinett hoechstens @|hoechstensJeKabinett| Bytes an Bloecken (je 8 Byte Kopf
-	/// plus Nutzdaten) traegt; ein einzelner groesserer Block bekommt ein eigenes Kabinett.
+	/// plus Nutzdaten) traegt; ein Block an der Grenze wird auf zwei Kabinette geteilt.
 	/// Die Namen der Kabinette entstehen aus @|namensVorlage| mit der Nummer ab 1.
 	/// </summary>
 	public static IReadOnlyList<byte[]> SchreibeKette(
@@ -179,24 +179,40 @@ internal static class CabArchiveWriter
 		// Bloecke EINMAL packen
 		var v = Bereite(eintraege.ToList(), einstellungen);
 
-		// die Kabinette nehmen die Bloecke in ihrer Reihenfolge;
-		// je Kabinett hoechstens @|hoechstensJeKabinett| Byte, 8 Byte Kopf je Block
-		var gruppen = new List<List<int>> { new() };
-		var belegt = 0;
+		// Die Kabinette nehmen die Bloecke als fortlaufenden Strom: je Kabinett hoechstens
+		// @|hoechstensJeKabinett| Byte, 8 Byte Kopf je Stueck. Ein Block, der an der Grenze nicht
+		// mehr ganz hineinpasst, wird geteilt; sein erstes Stueck nennt 0 ausgepackte Bytes. So
+		// endet jedes Kabinett ausser dem letzten in einem geteilten Block, wie es Leser einer
+		// Kette erwarten.
+		var gruppen = new List<List<(int Block, int Von, int Laenge)>> { new() };
+		var frei = hoechstensJeKabinett;
 		for (var i = 0; i < v.Bloecke.Count; i++)
 		{
-			// Each block also costs its 8-byte CFDATA header.
-			var nutz = 8 + v.Bloecke[i].Length;
-			// The Count check lets a block larger than the limit open its own cabinet instead of
-			// leaving an empty one. With a limit of 100 and two 60-byte blocks (68 bytes each with
-			// header), the second would make 136, so it starts cabinet two.
-			if (gruppen[^1].Count > 0 && belegt + nutz > hoechstensJeKabinett)
+			var laenge = v.Bloecke[i].Length;
+			var von = 0;
+			do
 			{
-				gruppen.Add(new List<int>());
-				belegt = 0;
+				// Each piece carries at least one byte, so a tiny limit still moves on.
+				if (gruppen[^1].Count > 0 && frei <= 8)
+				{
+					gruppen.Add(new List<(int, int, int)>());
+					frei = hoechstensJeKabinett;
+				}
+				var teil = Math.Min(laenge - von, Math.Max(1, frei - 8));
+				// A block that would end just where the cabinet is full, with more blocks to come,
+				// leaves its last byte for the next cabinet, so the boundary still splits a block.
+				if (teil > 1 && von + teil == laenge && frei - 8 - teil <= 8 && i < v.Bloecke.Count - 1)
+				{
+					gruppen[^1].Add((i, von, teil - 1));
+					von += teil - 1;
+					frei = 0;
+					continue;
+				}
+				gruppen[^1].Add((i, von, teil));
+				von += teil;
+				frei -= 8 + teil;
 			}
-			gruppen[^1].Add(i);
-			belegt += nutz;
+			while (von < laenge);
 		}
 		// The limit comes from the 16-bit iCabinet field.
 		if (gruppen.Count > ushort.MaxValue)
@@ -223,7 +239,7 @@ internal static class CabArchiveWriter
 	/// Vorgaenger, die mittleren <b>beide</b>.
 	/// </summary>
 	static byte[] SchreibeKabinett(
-		Vorbereitet v, List<int> bloecke, int nummer, int gesamtKabinette, string[] namen)
+		Vorbereitet v, List<(int Block, int Von, int Laenge)> stuecke, int nummer, int gesamtKabinette, string[] namen)
 	{
 		var istErstes  = nummer == 0;
 		var istLetztes = nummer == gesamtKabinette - 1;
@@ -235,12 +251,16 @@ internal static class CabArchiveWriter
 		// Das Kabinett nennt nur die Dateien, deren Bytes in seinen Bloecken liegen; iFolder sagt,
 		// ob eine Datei im vorigen Kabinett beginnt (0xFFFD), im naechsten endet (0xFFFE) oder
 		// beides (0xFFFF). Eine leere Datei steht dort, wo ihr Versatz liegt.
-		long anfang = 0, ende = 0;
-		for (var b = 0; b < bloecke[^1] + 1; b++)
-		{
-			if (b < bloecke[0]) anfang += v.Laengen[b].CbUncomp;
-			ende += v.Laengen[b].CbUncomp;
-		}
+		// anfang/ende: der ausgepackte Bereich der Bloecke, die hier ein Stueck haben; eigenAnfang/
+		// eigenEnde: ohne die Bloecke, die ins vorige oder naechste Kabinett reichen.
+		var beginn = new long[v.Bloecke.Count + 1];
+		for (var b = 0; b < v.Bloecke.Count; b++)
+			beginn[b + 1] = beginn[b] + v.Laengen[b].CbUncomp;
+		var (ersterBlock, ersterVon, _) = stuecke[0];
+		var (letzterBlock, letzterVon, letzteLaenge) = stuecke[^1];
+		long anfang = beginn[ersterBlock], ende = beginn[letzterBlock + 1];
+		var eigenAnfang = ersterVon > 0 ? beginn[ersterBlock + 1] : anfang;
+		var eigenEnde = letzterVon + letzteLaenge < v.Bloecke[letzterBlock].Length ? beginn[letzterBlock] : ende;
 		var dateien = new List<(int Index, ushort IFolder)>();
 		for (var i = 0; i < v.Namen.Length; i++)
 		{
@@ -249,7 +269,7 @@ internal static class CabArchiveWriter
 				? von >= anfang && (von < ende || istLetztes)
 				: von < ende && bis > anfang;
 			if (!hier) continue;
-			bool vorher = von < anfang, nachher = bis > ende;
+			bool vorher = v.Groessen[i] > 0 && von < eigenAnfang, nachher = v.Groessen[i] > 0 && bis > eigenEnde;
 			dateien.Add((i, vorher && nachher ? (ushort)0xFFFF
 				: vorher ? (ushort)0xFFFD : nachher ? (ushort)0xFFFE : (ushort)0));
 		}
@@ -280,8 +300,8 @@ internal static class CabArchiveWriter
 		var offsetFiles = resultatLaenge + nachbarLaenge;
 		var blockBeginn = offsetFiles + verzeichnisLaenge;
 		var gesamt = blockBeginn;
-		foreach (var i in bloecke)
-			gesamt += 8 + v.Bloecke[i].Length;
+		foreach (var stueck in stuecke)
+			gesamt += 8 + stueck.Laenge;
 
 		var ausgabe = new MemoryStream(gesamt);
 		ausgabe.Write(CabKonstanten.Signatur);
@@ -305,7 +325,7 @@ internal static class CabArchiveWriter
 		}
 		// CFFOLDER: Bloecke hinter dem Verzeichnis, die Bloecke dieses Kabinetts
 		SchreibeU32(ausgabe, (uint)blockBeginn);
-		SchreibeU16(ausgabe, (ushort)bloecke.Count);
+		SchreibeU16(ausgabe, (ushort)stuecke.Count);
 		SchreibeU16(ausgabe, v.TypeCompress);
 		foreach (var (i, iFolder) in dateien)
 		{
@@ -320,14 +340,16 @@ internal static class CabArchiveWriter
 			ausgabe.Write(v.Namen[i]);
 			ausgabe.WriteByte(0);
 		}
-		// die Bloecke dieses Kabinetts, jeder mit seiner Pruefsumme
-		foreach (var i in bloecke)
+		// die Stuecke dieses Kabinetts, jedes mit seiner Pruefsumme; nur das letzte Stueck eines
+		// Blocks nennt dessen ausgepackte Laenge
+		foreach (var (block, von, laenge) in stuecke)
 		{
-			var (cbData, cbUncomp) = v.Laengen[i];
-			SchreibeU32(ausgabe, CabChecksum.FuerBlock(v.Bloecke[i], cbData, cbUncomp));
-			SchreibeU16(ausgabe, cbData);
+			var daten = v.Bloecke[block].AsSpan(von, laenge).ToArray();
+			var cbUncomp = von + laenge == v.Bloecke[block].Length ? v.Laengen[block].CbUncomp : (ushort)0;
+			SchreibeU32(ausgabe, CabChecksum.FuerBlock(daten, (ushort)laenge, cbUncomp));
+			SchreibeU16(ausgabe, (ushort)laenge);
 			SchreibeU16(ausgabe, cbUncomp);
-			ausgabe.Write(v.Bloecke[i]);
+			ausgabe.Write(daten);
 		}
 
 		return ausgabe.ToArray();
