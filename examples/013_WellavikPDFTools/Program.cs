@@ -82,6 +82,22 @@ switch (args[0])
         foreach (var befund in VisioModelDiagram.Pruefe(modell).Findings) Console.WriteLine("check: " + befund);
         Out(2, VisioModelDiagram.ToVsdx(modell));
         break;
+    case "visio-read":
+    {
+        // visio-read VSDX|VDX|VSD OUT.vsdx: read, inspect (check, describe, verify the first shape), and VSDX → KDOC → VSDX.
+        var gelesen = Ext(args[1]) switch { ".vdx" => VdxReader.Read(In(1)), ".vsd" => VsdReader.Read(In(1)), _ => VsdxReader.Read(In(1)) };
+        foreach (var f in gelesen.Report.Findings) Console.WriteLine($"  read {f.Severity} {f.Code}: {f.Message}");
+        foreach (var seite in gelesen.Document.Pages) Console.WriteLine($"page {seite.Name}: {seite.Shapes.Count} shapes: {string.Join(" | ", seite.Shapes.Select(s => s.Text))}");
+        if (Ext(args[1]) != ".vsdx") break;
+        foreach (var f in VsdxInspector.Check(In(1)).Findings) Console.WriteLine($"  check {f.Severity} {f.Code}: {f.Message}");
+        var beschrieben = VsdxInspector.Describe(In(1));
+        foreach (var form in beschrieben.Pages.SelectMany(p => p.Shapes)) Console.WriteLine($"  shape {form.Id} {form.Name} [{string.Join("/", form.TextLines)}] arrows {form.BeginArrow}/{form.EndArrow}");
+        if (beschrieben.Pages.SelectMany(p => p.Shapes).FirstOrDefault(s => s.TextLines.Count > 0) is { } erste)
+            Console.WriteLine($"verify: {VsdxInspector.Verify(In(1), [new VsdxExpectation(TextStartsWith: erste.TextLines[0])]).AllMatched}");
+        var alsKdoc = VsdxToKdoc.Convert(In(1)).Document;
+        Out(2, KdocToVsdx.Convert(alsKdoc));
+        break;
+    }
     case "visio":
         var visio = VsdxToPdf.Convert(In(1));
         Out(2, visio.Pdf);
