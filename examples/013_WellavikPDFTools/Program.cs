@@ -230,6 +230,19 @@ switch (args[0])
     case "idml":
         Out(2, KdocToIdml.Write(PdfToLayoutDocument.Convert(In(1))).Idml);
         break;
+    case "idml-more" when Ext(args[1]) == ".idml":
+        // IDML → KDOC (with the reader's findings) → IDML
+        var idmlKdoc = IdmlToKdoc.ConvertWithReport(In(1));
+        foreach (var f in idmlKdoc.Report.Findings) Console.WriteLine($"  {f.Severity} {f.Code}: {f.Message}");
+        Out(2, KdocToIdml.Convert(idmlKdoc.Kdoc));
+        break;
+    case "idml-more" when Ext(args[1]) == ".pdf":
+        Out(2, PdfToIdml.Convert(In(1)));
+        break;
+    case "idml-more":
+        // plain text as a flow document, written by IdmlWriter
+        Out(2, IdmlWriter.Write(FlowKdocImport.ReadText(In(1))));
+        break;
     case "latex":
         var latex = LatexConverter.Convert(File.ReadAllText(args[1]));
         Out(2, latex.Pdf);

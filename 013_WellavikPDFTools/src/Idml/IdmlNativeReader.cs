@@ -1151,7 +1151,7 @@ public static class IdmlNativeReader
         {
             // With no resolver and DTDs prohibited, a part with a DOCTYPE fails as malformed XML,
             // and nothing outside the archive is loaded.
-            var document = new XmlDocument { XmlResolver = null };
+            var document = new XmlDocument { XmlResolver = null, PreserveWhitespace = true };
             using var stream = entry.Open();
             using var reader = XmlReader.Create(stream, new XmlReaderSettings
             {

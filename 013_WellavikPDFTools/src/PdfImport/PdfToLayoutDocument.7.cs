@@ -179,6 +179,9 @@ public static partial class PdfToLayoutDocument
             // The frame's bottom sits BaselineToBottomFactor font sizes below the last baseline,
             // measured from the (x0, y0) origin.
             double y = _lineY - y0 - _size * BaselineToBottomFactor;
+            // The height reaches one font size above the first baseline, so writers that take the
+            // frame as it stands (IDML) hold every line.
+            double height = FirstY - _lineY + _size * (1d + BaselineToBottomFactor);
             // A language on any segment also forces styled runs, because only StyledRun carries a
             // language.
             if (_mixed || _hasLanguage)
@@ -208,7 +211,7 @@ public static partial class PdfToLayoutDocument
                 return new TextFrame(runs, baseStyle)
                 {
                     Sizing = SizingMode.AutoSize,
-                    FrameSize = new Size(width, 0d),
+                    FrameSize = new Size(width, height),
                     X = x,
                     Y = y,
                 };
@@ -216,7 +219,7 @@ public static partial class PdfToLayoutDocument
             return new TextFrame(string.Join("\n", _lines.Select(line => line.ToString())), baseStyle)
             {
                 Sizing = SizingMode.AutoSize,
-                FrameSize = new Size(width, 0d),
+                FrameSize = new Size(width, height),
                 X = x,
                 Y = y,
             };
