@@ -264,6 +264,12 @@ switch (args[0])
     case "office" when Ext(args[1]) == ".pptx":
         Out(2, PptxToPdf.Convert(In(1)));
         break;
+    case "office" when Ext(args[1]) is ".ps" or ".eps":
+        Out(2, PostScriptToDocx.Convert(File.ReadAllText(args[1])).Docx);
+        break;
+    case "office" when Ext(args[2]) == ".odg":
+        Out(2, PdfToOdg.Convert(In(1)).Odg);
+        break;
     case "office" when Ext(args[2]) == ".docx":
         var docx = PdfToDocx.Convert(In(1));
         foreach (var n in docx.Skipped) Console.WriteLine("  " + n);

@@ -1,0 +1,57 @@
+using System.Text;
+using AlnoTo.Layout;
+using AlnoTo.Layout.Pdf;
+using AlnoTo.Pdf.Extraction;
+using Wellavik.PDFTools.DocumentImport;
+using Wellavik.PDFTools.Idml;
+using Wellavik.PDFTools.PdfImport;
+using Wellavik.PDFTools.Visio;
+
+namespace Wellavik.PDFTools.Tests;
+
+public class DocumentConversionTests
+{
+    private static string Text(byte[] pdf) => string.Join(" ", PageTextExtractor.Extract(pdf).Select(r => r.Text));
+
+    private static byte[] MarkdownPdf() =>
+        DocumentConverter.ToPdf(Encoding.UTF8.GetBytes("# Titel\n\nHallo Welt, dies ist ein **Test** mit Text.\n\n- eins\n- zwei\n"), "a.md")!;
+
+    [Fact]
+    public void PdfImportedAsLayoutRendersItsTextAgain()
+    {
+        LayoutDocument layout = PdfToLayoutDocument.Convert(MarkdownPdf());
+
+        string text = Text(LayoutDocumentPdf.Render(layout));
+
+        Assert.Contains("Titel", text);
+        Assert.Contains("zwei", text);
+    }
+
+    [Fact]
+    public void PdfToIdmlKeepsEveryLineAndTheWordSpaces()
+    {
+        byte[] idml = PdfToIdml.Convert(MarkdownPdf());
+
+        string text = Text(IdmlToPdf.Convert(idml).Pdf);
+        string absatz = string.Concat(IdmlToKdoc.Convert(idml).Layout.Pages.SelectMany(p => p.Objects).OfType<TextFrame>()
+            .Select(f => f.Text + string.Concat(f.Runs.Select(r => r.Text))));
+
+        Assert.Contains("zwei", text);
+        Assert.Contains("Hallo Welt, dies", absatz);
+    }
+
+    [Fact]
+    public void VdxShapeTextIsRead()
+    {
+        byte[] vdx = Encoding.UTF8.GetBytes("""
+            <VisioDocument xmlns="http://schemas.microsoft.com/visio/2003/core"><Pages><Page ID="0" NameU="S1" Name="S1">
+            <PageSheet><PageProps><PageWidth>8.5</PageWidth><PageHeight>11</PageHeight></PageProps></PageSheet><Shapes>
+            <Shape ID="1" NameU="Box" Name="Box" Type="Shape"><XForm><PinX>2</PinX><PinY>9</PinY><Width>2</Width><Height>1</Height>
+            <LocPinX>1</LocPinX><LocPinY>0.5</LocPinY></XForm><Text>Hallo VDX</Text></Shape></Shapes></Page></Pages></VisioDocument>
+            """);
+
+        var gelesen = VdxReader.Read(vdx);
+
+        Assert.Equal("Hallo VDX", Assert.Single(Assert.Single(gelesen.Document.Pages).Shapes).Text.Trim());
+    }
+}
