@@ -210,6 +210,14 @@ switch (args[0])
         if (pdf is null) { Console.Error.WriteLine("not converted"); return 1; }
         Out(2, pdf);
         break;
+    case "kdoc":
+    {
+        // kdoc FILE OUTDIR: any supported file straight into a .kdoc folder
+        var alsKdoc = DocumentConverter.ToKdocDocument(In(1), args[1]) ?? throw new InvalidDataException("not readable");
+        KdocFolder.Save(alsKdoc, args[2]);
+        Console.WriteLine($"saved {args[2]}: {alsKdoc.Layout.Pages.Count} pages, {alsKdoc.Layout.FlowRegions.Count} flow regions");
+        break;
+    }
     case "html":
         var html = HtmlConverter.Convert(File.ReadAllText(args[1]), null, Path.GetDirectoryName(Path.GetFullPath(args[1])));
         Out(2, html.Pdf);
