@@ -301,6 +301,14 @@ switch (args[0])
         Out(2, LayoutSvgWriter.Write(PdfToLayoutDocument.Convert(In(1)), 0, out var svgNotes));
         foreach (var n in svgNotes) Console.WriteLine("  " + n);
         break;
+    case "svg-glyph":
+    {
+        // svg-glyph SVG: the drawn shapes as one glyph outline in font units (1000 per em)
+        var glyphe = Wellavik.PDFTools.Svg.SvgGlyphImport.FromSvg(In(1));
+        var (minX, minY, maxX, maxY) = glyphe.Bounds();
+        Console.WriteLine($"contours {glyphe.Contours.Count}, segments {glyphe.Contours.Sum(c => c.Segments.Count)}, advance {glyphe.AdvanceWidth}, bounds {minX:0.#} {minY:0.#} {maxX:0.#} {maxY:0.#}");
+        break;
+    }
     case "svg":
         Out(2, DocumentConverter.ToPdf(In(1), args[1]) ?? throw new InvalidDataException("SVG not readable"));
         break;

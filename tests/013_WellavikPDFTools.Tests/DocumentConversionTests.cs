@@ -5,6 +5,7 @@ using AlnoTo.Pdf.Extraction;
 using Wellavik.PDFTools.DocumentImport;
 using Wellavik.PDFTools.Idml;
 using Wellavik.PDFTools.PdfImport;
+using Wellavik.PDFTools.Rtf;
 using Wellavik.PDFTools.Visio;
 
 namespace Wellavik.PDFTools.Tests;
@@ -38,6 +39,14 @@ public class DocumentConversionTests
 
         Assert.Contains("zwei", text);
         Assert.Contains("Hallo Welt, dies", absatz);
+    }
+
+    [Fact]
+    public void RtfWriterBreaksTheLinesOfAFrame()
+    {
+        byte[] rtf = RtfWriter.Write(PdfToLayoutDocument.Convert(MarkdownPdf()), out _);
+
+        Assert.Contains("eins\\line ", Encoding.ASCII.GetString(rtf));
     }
 
     [Fact]

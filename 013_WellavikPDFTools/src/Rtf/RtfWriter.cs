@@ -78,6 +78,10 @@ public static class RtfWriter
                 case '}':
                     sb.Append("\\}");
                     break;
+                case '\n':
+                    // A bare line end is no break in RTF; the line break inside a paragraph is \line.
+                    sb.Append("\\line ");
+                    break;
                 default:
                     if (c < 128)
                     {
