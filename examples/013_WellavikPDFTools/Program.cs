@@ -101,6 +101,22 @@ switch (args[0])
         foreach (var befund in VisioModelDiagram.Pruefe(modell).Findings) Console.WriteLine("check: " + befund);
         Out(2, VisioModelDiagram.ToVsdx(modell));
         break;
+    case "visio-read":
+    {
+        // visio-read VSDX|VDX|VSD OUT.vsdx: read, inspect (check, describe, verify the first shape), and VSDX → KDOC → VSDX.
+        var gelesen = Ext(args[1]) switch { ".vdx" => VdxReader.Read(In(1)), ".vsd" => VsdReader.Read(In(1)), _ => VsdxReader.Read(In(1)) };
+        foreach (var f in gelesen.Report.Findings) Console.WriteLine($"  read {f.Severity} {f.Code}: {f.Message}");
+        foreach (var seite in gelesen.Document.Pages) Console.WriteLine($"page {seite.Name}: {seite.Shapes.Count} shapes: {string.Join(" | ", seite.Shapes.Select(s => s.Text))}");
+        if (Ext(args[1]) != ".vsdx") break;
+        foreach (var f in VsdxInspector.Check(In(1)).Findings) Console.WriteLine($"  check {f.Severity} {f.Code}: {f.Message}");
+        var beschrieben = VsdxInspector.Describe(In(1));
+        foreach (var form in beschrieben.Pages.SelectMany(p => p.Shapes)) Console.WriteLine($"  shape {form.Id} {form.Name} [{string.Join("/", form.TextLines)}] arrows {form.BeginArrow}/{form.EndArrow}");
+        if (beschrieben.Pages.SelectMany(p => p.Shapes).FirstOrDefault(s => s.TextLines.Count > 0) is { } erste)
+            Console.WriteLine($"verify: {VsdxInspector.Verify(In(1), [new VsdxExpectation(TextStartsWith: erste.TextLines[0])]).AllMatched}");
+        var alsKdoc = VsdxToKdoc.Convert(In(1)).Document;
+        Out(2, KdocToVsdx.Convert(alsKdoc));
+        break;
+    }
     case "visio":
         var visio = VsdxToPdf.Convert(In(1));
         Out(2, visio.Pdf);
@@ -213,6 +229,14 @@ switch (args[0])
         if (pdf is null) { Console.Error.WriteLine("not converted"); return 1; }
         Out(2, pdf);
         break;
+    case "kdoc":
+    {
+        // kdoc FILE OUTDIR: any supported file straight into a .kdoc folder
+        var alsKdoc = DocumentConverter.ToKdocDocument(In(1), args[1]) ?? throw new InvalidDataException("not readable");
+        KdocFolder.Save(alsKdoc, args[2]);
+        Console.WriteLine($"saved {args[2]}: {alsKdoc.Layout.Pages.Count} pages, {alsKdoc.Layout.FlowRegions.Count} flow regions");
+        break;
+    }
     case "html":
         var html = HtmlConverter.Convert(File.ReadAllText(args[1]), null, Path.GetDirectoryName(Path.GetFullPath(args[1])));
         Out(2, html.Pdf);
@@ -232,6 +256,19 @@ switch (args[0])
         break;
     case "idml":
         Out(2, KdocToIdml.Write(PdfToLayoutDocument.Convert(In(1))).Idml);
+        break;
+    case "idml-more" when Ext(args[1]) == ".idml":
+        // IDML → KDOC (with the reader's findings) → IDML
+        var idmlKdoc = IdmlToKdoc.ConvertWithReport(In(1));
+        foreach (var f in idmlKdoc.Report.Findings) Console.WriteLine($"  {f.Severity} {f.Code}: {f.Message}");
+        Out(2, KdocToIdml.Convert(idmlKdoc.Kdoc));
+        break;
+    case "idml-more" when Ext(args[1]) == ".pdf":
+        Out(2, PdfToIdml.Convert(In(1)));
+        break;
+    case "idml-more":
+        // plain text as a flow document, written by IdmlWriter
+        Out(2, IdmlWriter.Write(FlowKdocImport.ReadText(In(1))));
         break;
     case "latex":
         var latex = LatexConverter.Convert(File.ReadAllText(args[1]),
@@ -257,6 +294,12 @@ switch (args[0])
     case "office" when Ext(args[1]) == ".pptx":
         Out(2, PptxToPdf.Convert(In(1)));
         break;
+    case "office" when Ext(args[1]) is ".ps" or ".eps":
+        Out(2, PostScriptToDocx.Convert(File.ReadAllText(args[1])).Docx);
+        break;
+    case "office" when Ext(args[2]) == ".odg":
+        Out(2, PdfToOdg.Convert(In(1)).Odg);
+        break;
     case "office" when Ext(args[2]) == ".docx":
         var docx = PdfToDocx.Convert(In(1));
         foreach (var n in docx.Skipped) Console.WriteLine("  " + n);
@@ -280,6 +323,14 @@ switch (args[0])
         Out(2, LayoutSvgWriter.Write(PdfToLayoutDocument.Convert(In(1)), 0, out var svgNotes));
         foreach (var n in svgNotes) Console.WriteLine("  " + n);
         break;
+    case "svg-glyph":
+    {
+        // svg-glyph SVG: the drawn shapes as one glyph outline in font units (1000 per em)
+        var glyphe = Wellavik.PDFTools.Svg.SvgGlyphImport.FromSvg(In(1));
+        var (minX, minY, maxX, maxY) = glyphe.Bounds();
+        Console.WriteLine($"contours {glyphe.Contours.Count}, segments {glyphe.Contours.Sum(c => c.Segments.Count)}, advance {glyphe.AdvanceWidth}, bounds {minX:0.#} {minY:0.#} {maxX:0.#} {maxY:0.#}");
+        break;
+    }
     case "svg":
         Out(2, DocumentConverter.ToPdf(In(1), args[1]) ?? throw new InvalidDataException("SVG not readable"));
         break;
