@@ -150,10 +150,12 @@ public static class AutoTagger
 	}
 
 	/// <summary>Liefert je Operation die Nummer des <c>BT</c>-Blocks; ausserhalb eines Textes: -1.</summary>
-	static int[] TextObjectIds(ObjectResolver resolver, PdfDictionary page)
+	static int[] TextObjectIds(ObjectResolver resolver, PdfDictionary page) =>
+		TextObjectIds(ContentStreamParser.Parse(
+			PageEditing.CollectContentBytes(resolver, page, MaxPageContentBytes, MaxBytesPerStream)));
+
+	static int[] TextObjectIds(IReadOnlyList<ContentOperation> ops)
 	{
-		var ops = ContentStreamParser.Parse(
-			PageEditing.CollectContentBytes(resolver, page, MaxPageContentBytes, MaxBytesPerStream));
 		var ids = new int[ops.Count];
 		var current = -1;
 		var counter = 0;
@@ -209,7 +211,10 @@ public static class AutoTagger
 					var o = items[j];
 					// -1 stops any join. The 5 % tolerance is measured against the first item: at
 					// 10 pt, 9.5 to 10.5 pt still belong.
-					if (!o.IsText || o.TextObjectId != it.TextObjectId || it.TextObjectId < 0
+					// Writers that set each word in a BT block of its own (016's DrawTextBlock) continue
+					// in the next block.
+					var previousId = items[last].TextObjectId;
+					if (!o.IsText || previousId < 0 || (o.TextObjectId != previousId && o.TextObjectId != previousId + 1)
 					    || Math.Abs(o.FontSize - it.FontSize) > it.FontSize * 0.05)
 						break;
 
@@ -221,7 +226,7 @@ public static class AutoTagger
 						break;
 
 					// Within 0.5 units counts as the same line and is joined without a separator.
-					text += step > 0.5 ? "\n" + o.Text : o.Text;
+					text += step > 0.5 ? "\n" + o.Text : o.TextObjectId != previousId ? " " + o.Text : o.Text;
 					previousY = o.Y;
 					last = j;
 				}
@@ -285,6 +290,7 @@ public static class AutoTagger
 				continue;
 
 			var list = new List<ContentOperation>(editor2.Read());
+			var ids = TextObjectIds(list);
 			// Blocks are bracketed from the highest first index down, so each insertion only
 			// shifts operations after every block still to be bracketed.
 			foreach (var block in blocksX.Where(b => b.PageIndex == pageIndex).OrderByDescending(b => b.FirstOperationIndex))
@@ -295,6 +301,21 @@ public static class AutoTagger
 				{
 					notes.Add($"Ein Block auf Seite {pageIndex + 1} liess sich nicht klammern (Bereich ausserhalb).");
 					continue;
+				}
+
+				// A block over several BT blocks is bracketed around them whole, with their q/Q, so
+				// that BDC/EMC do not cross BT/ET.
+				if (ids[start] >= 0 && ids[end] >= 0 && ids[start] != ids[end])
+				{
+					var s = start;
+					while (s > 0 && ids[s - 1] == ids[start] && list[s].Operator != "BT") s--;
+					var e = end;
+					while (e + 1 < list.Count && ids[e + 1] == ids[end] && list[e].Operator != "ET") e++;
+					if (list[s].Operator == "BT" && list[e].Operator == "ET")
+					{
+						start = s > 0 && list[s - 1].Operator == "q" ? s - 1 : s;
+						end = e + 1 < list.Count && list[e + 1].Operator == "Q" ? e + 1 : e;
+					}
 				}
 
 				// EMC goes in after the block's last operation before BDC goes in at its first, so
