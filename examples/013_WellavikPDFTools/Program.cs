@@ -119,6 +119,15 @@ switch (args[0])
         Console.WriteLine($"{gefuellt.Status}: filled {string.Join(",", gefuellt.Filled)}; missed {string.Join(",", gefuellt.Missed)}");
         if (gefuellt.Bytes is { } b) Out(args.Length - 1, b);
         Console.WriteLine(FormDataExport.ToJson(gefuellt.Bytes ?? In(1)));
+        Console.WriteLine(FormDataExport.ToCsv(gefuellt.Bytes ?? In(1)));
+        break;
+    }
+    case "xfa":
+    {
+        var werte = args[2..^1].Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a[1]);
+        var xfa = XfaDataFiller.Fill(In(1), werte);
+        Console.WriteLine($"{xfa.Status} {xfa.Classification}: filled {string.Join(",", xfa.Filled)}; {string.Join("; ", xfa.Warnings)}");
+        if (xfa.Pdf is { } b) Out(args.Length - 1, b);
         break;
     }
     case "fdf":
@@ -135,9 +144,57 @@ switch (args[0])
         Console.WriteLine($"replacements {bearbeitet.Replacements}; {string.Join("; ", bearbeitet.Notes)}");
         Out(4, bearbeitet.Pdf);
         break;
-    case "annotate":
-        Out(2, PdfShapeAnnotator.AddRectangle(In(1), 0, 72, 72, 288, 144, new ShapeOptions(Color: [1, 0, 0], Contents: "Beispiel")));
+    case "pdfedit":
+    {
+        // pdfedit PDF OUTBASE [SRC.icc CMYK.icc]: each editing tool on PDF, one file OUTBASE-TOOL.pdf each.
+        void Teil(string name, byte[] bytes) { File.WriteAllBytes($"{args[2]}-{name}.pdf", bytes); Console.WriteLine($"wrote {args[2]}-{name}.pdf: {bytes.Length} bytes"); }
+        foreach (var bild in PdfImageEditor.ListImages(In(1), 0)) Console.WriteLine($"  image op {bild.OperationIndex} at {bild.X},{bild.Y} {bild.Width}x{bild.Height}");
+        if (args.Length > 4)
+        {
+            var cmyk = PdfColorConverter.ConvertRgbToCmyk(In(1), In(3), In(4));
+            Console.WriteLine($"cmyk: {cmyk.Status}, {cmyk.Converted} colours, {cmyk.Images} images");
+            Teil("cmyk", cmyk.Pdf);
+        }
+        var felder = FormFieldEditor.Read(In(1));
+        foreach (var f in felder.Fields) Console.WriteLine($"  field {f.FieldName} {f.FieldType} page {f.Page} = {f.Value}");
+        if (felder.Fields.FirstOrDefault(f => f.FieldType == PdfFieldType.Text) is { } textfeld) felder.SetValue(textfeld.Id, "edited");
+        Teil("fields", felder.Write());
+        var kasten = PdfEditor.TryOpen(In(1))!;
+        PageBoxEditor.SetBox(kasten, 0, PageBoxKind.Crop, new AlnoTo.Pdf.Pages.PdfRectangle(36, 36, 576, 756));
+        MetadataEditor.Write(kasten, MetadataEditor.Read(kasten) with { Title = "Wellavik Beispiel", Author = "Beispiel" });
+        Teil("box-meta", kasten.Save());
+        Teil("invisible", InvisibleTextLayer.Add(In(1), new Dictionary<int, string> { [0] = "unsichtbarer Text" }));
+        var notizen = AnnotationEditor.Read(PdfShapeAnnotator.AddRectangle(In(1), 0, 72, 72, 288, 144, new ShapeOptions(Contents: "alt")));
+        foreach (var a in notizen.Annotations) { Console.WriteLine($"  annot {a.Subtype} page {a.Page} {a.Contents}"); if (a.Subtype == "Square") notizen.SetContents(a.Id, "neu"); }
+        Teil("annots", notizen.Write());
+        // OutlineLinkEditSession has no public entry; its link view is read through LinkExtractor.
+        foreach (var l in LinkExtractor.Extract(In(1))) Console.WriteLine($"  link page {l.PageIndex} {l.Rect} {l.Url}{l.DestinationPageIndex}");
+        Teil("stamp", HeaderFooterStamper.Stamp(In(1), new HeaderFooterOptions("Kopf", null, null, null, "Seite {page}", null, 9, 24)));
+        Teil("watermark", PdfWatermarker.AddTextWatermark(In(1), "ENTWURF", new WatermarkOptions()));
+        var sauber = PdfSanitizer.Sanitize(In(1), new SanitizeOptions());
+        Console.WriteLine($"sanitize {sauber.Status}: removed {string.Join(", ", sauber.Removed)}");
+        Teil("sanitized", sauber.Bytes);
         break;
+    }
+    case "annotate":
+    {
+        var markiert = PdfShapeAnnotator.AddRectangle(In(1), 0, 72, 72, 288, 144, new ShapeOptions(Color: [1, 0, 0], Contents: "Beispiel"));
+        markiert = PdfShapeAnnotator.AddLine(markiert, 0, 72, 200, 288, 260, new ShapeOptions(Color: [0, 0, 1]), LineEnding.None, LineEnding.OpenArrow);
+        markiert = PdfShapeAnnotator.AddPolygon(markiert, 0, [(320, 72), (420, 72), (370, 160)], new ShapeOptions(Color: [0, 0.5, 0]));
+        markiert = PdfShapeAnnotator.AddInk(markiert, 0, [[(320, 200), (360, 240), (400, 200)]], new ShapeOptions(Color: [0, 0, 0]));
+        Out(2, markiert);
+        break;
+    }
+    case "sign" when args.Length > 4:
+    {
+        // sign PDF OUT CERT.pem KEY.pem: RSA or EC key from PEM; an Ed25519 key goes in as its 32-byte seed.
+        string pem = File.ReadAllText(args[4]);
+        bool ed = pem.Contains("BEGIN PRIVATE KEY") && Convert.FromBase64String(string.Concat(pem.Split('\n').Where(z => !z.StartsWith("-----")))) is { Length: 48 };
+        using X509Certificate2 zertifikat = ed ? X509CertificateLoader.LoadCertificateFromFile(args[3]) : X509Certificate2.CreateFromPemFile(args[3], args[4]);
+        ReadOnlyMemory<byte>? seed = ed ? Convert.FromBase64String(string.Concat(pem.Split('\n').Where(z => !z.StartsWith("-----"))))[16..] : null;
+        Out(2, PdfSigner.Sign(In(1), new SignatureOptions { Certificate = zertifikat, Ed25519PrivateKey = seed, Reason = "Beispiel" }));
+        break;
+    }
     case "sign":
     {
         // A self-signed RSA certificate made here; a real signer passes its own.
@@ -145,6 +202,14 @@ switch (args[0])
         CertificateRequest anfrage = new("CN=Wellavik Beispiel", schluessel, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using X509Certificate2 zertifikat = anfrage.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         Out(2, PdfSigner.Sign(In(1), new SignatureOptions { Certificate = zertifikat }));
+        break;
+    }
+    case "dss":
+    {
+        // dss SIGNED.pdf OUT CERT.pem...: the certificates into the Document Security Store, read back.
+        Out(2, DocumentSecurityStore.AddValidationInfo(In(1), new ValidationInfo { Certificates = args[3..].Select(c => (ReadOnlyMemory<byte>)X509CertificateLoader.LoadCertificateFromFile(c).RawData).ToList() }));
+        var dss = DocumentSecurityStore.ExtractValidationInfo(In(2));
+        Console.WriteLine($"DSS: {dss?.Certificates.Count ?? 0} certificates ({string.Join(", ", dss?.Certificates.Select(c => c.Subject) ?? [])}), {dss?.OcspResponses.Count ?? 0} OCSP, {dss?.Crls.Count ?? 0} CRLs");
         break;
     }
     case "verify":
@@ -181,8 +246,25 @@ switch (args[0])
         Out(3, erster);
         Out(4, zweiter);
         break;
+    case "splitx":
+    {
+        // splitx PDF OUTBASE MAXBYTES: ExtractPages (last page), SplitByBookmarks (one part a page), SplitBySize.
+        int seiten = PdfEditor.TryOpen(In(1))!.PageIds.Count;
+        Out(2, PdfSplitter.ExtractPages(In(1), seiten - 1, 1));
+        foreach (var teil in PdfSplitter.SplitByBookmarks(In(1), Enumerable.Range(0, seiten).Select(i => new PdfSplitter.BookmarkSplitPoint("Teil " + (i + 1), i)).ToList()))
+        { File.WriteAllBytes($"{args[2]}-{teil.StartPage}.pdf", teil.Bytes); Console.WriteLine($"bookmark part {teil.Title}: pages {teil.StartPage}+{teil.PageCount}, {teil.Bytes.Length} bytes"); }
+        foreach (var teil in PdfSplitter.SplitBySize(In(1), long.Parse(args[3])))
+            Console.WriteLine($"size part: pages {teil.StartPage}+{teil.PageCount}, {teil.Bytes.Length} bytes, exceeds {teil.ExceedsLimit}");
+        break;
+    }
     case "merge":
         Out(1, PdfMerger.Merge(args[2..].Select(a => (ReadOnlyMemory<byte>)File.ReadAllBytes(a)).ToList(), new MergeOptions()));
+        break;
+    case "import" when Ext(args[2]) == ".pdf":
+        // import PDF OUT.pdf: the flow document read from PDF, set again by 016.
+        var fluss = PdfToFlowDocument.Convert(In(1), out var ausgelassen, out int flussSeiten);
+        Console.WriteLine($"{flussSeiten} pages; skipped: {string.Join("; ", ausgelassen)}");
+        Out(2, FlowDocumentPdf.Build(fluss));
         break;
     case "import":
         var layout = PdfToLayoutDocument.Convert(In(1));
