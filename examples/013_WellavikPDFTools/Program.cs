@@ -191,7 +191,7 @@ switch (args[0])
         string pem = File.ReadAllText(args[4]);
         bool ed = pem.Contains("BEGIN PRIVATE KEY") && Convert.FromBase64String(string.Concat(pem.Split('\n').Where(z => !z.StartsWith("-----")))) is { Length: 48 };
         using X509Certificate2 zertifikat = ed ? X509CertificateLoader.LoadCertificateFromFile(args[3]) : X509Certificate2.CreateFromPemFile(args[3], args[4]);
-        ReadOnlyMemory<byte>? seed = ed ? Convert.FromBase64String(string.Concat(pem.Split('\n').Where(z => !z.StartsWith("-----"))))[16..] : null;
+        ReadOnlyMemory<byte>? seed = ed ? (ReadOnlyMemory<byte>?)Convert.FromBase64String(string.Concat(pem.Split('\n').Where(z => !z.StartsWith("-----"))))[16..] : null;
         Out(2, PdfSigner.Sign(In(1), new SignatureOptions { Certificate = zertifikat, Ed25519PrivateKey = seed, Reason = "Beispiel" }));
         break;
     }
@@ -250,7 +250,7 @@ switch (args[0])
     {
         // splitx PDF OUTBASE MAXBYTES: ExtractPages (last page), SplitByBookmarks (one part a page), SplitBySize.
         int seiten = PdfEditor.TryOpen(In(1))!.PageIds.Count;
-        Out(2, PdfSplitter.ExtractPages(In(1), seiten - 1, 1));
+        File.WriteAllBytes($"{args[2]}-last.pdf", PdfSplitter.ExtractPages(In(1), seiten - 1, 1));
         foreach (var teil in PdfSplitter.SplitByBookmarks(In(1), Enumerable.Range(0, seiten).Select(i => new PdfSplitter.BookmarkSplitPoint("Teil " + (i + 1), i)).ToList()))
         { File.WriteAllBytes($"{args[2]}-{teil.StartPage}.pdf", teil.Bytes); Console.WriteLine($"bookmark part {teil.Title}: pages {teil.StartPage}+{teil.PageCount}, {teil.Bytes.Length} bytes"); }
         foreach (var teil in PdfSplitter.SplitBySize(In(1), long.Parse(args[3])))

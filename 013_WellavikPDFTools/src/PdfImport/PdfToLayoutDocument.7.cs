@@ -207,7 +207,7 @@ public static partial class PdfToLayoutDocument
                 }
                 return new TextFrame(runs, baseStyle)
                 {
-                    Sizing = SizingMode.Fixed,
+                    Sizing = SizingMode.AutoSize,
                     FrameSize = new Size(width, 0d),
                     X = x,
                     Y = y,
@@ -215,7 +215,7 @@ public static partial class PdfToLayoutDocument
             }
             return new TextFrame(string.Join("\n", _lines.Select(line => line.ToString())), baseStyle)
             {
-                Sizing = SizingMode.Fixed,
+                Sizing = SizingMode.AutoSize,
                 FrameSize = new Size(width, 0d),
                 X = x,
                 Y = y,
