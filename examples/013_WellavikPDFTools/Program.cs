@@ -297,9 +297,9 @@ switch (args[0])
         break;
     case "import" when Ext(args[2]) == ".pdf":
         // import PDF OUT.pdf: the flow document read from PDF, set again by 016.
-        var fluss = PdfToFlowDocument.Convert(In(1), out var ausgelassen, out int flussSeiten);
+        var gelesen = PdfToFlowDocument.Convert(In(1), out var ausgelassen, out int flussSeiten);
         Console.WriteLine($"{flussSeiten} pages; skipped: {string.Join("; ", ausgelassen)}");
-        Out(2, FlowDocumentPdf.Build(fluss));
+        Out(2, FlowDocumentPdf.Build(gelesen));
         break;
     case "import":
         var layout = PdfToLayoutDocument.Convert(In(1));
@@ -311,9 +311,9 @@ switch (args[0])
         if (pdf is null) { Console.Error.WriteLine("not converted"); return 1; }
         Out(2, pdf);
         break;
-    case "kdoc":
+    case "to-kdoc":
     {
-        // kdoc FILE OUTDIR: any supported file straight into a .kdoc folder
+        // to-kdoc FILE OUTDIR: any supported file straight into a .kdoc folder
         var alsKdoc = DocumentConverter.ToKdocDocument(In(1), args[1]) ?? throw new InvalidDataException("not readable");
         KdocFolder.Save(alsKdoc, args[2]);
         Console.WriteLine($"saved {args[2]}: {alsKdoc.Layout.Pages.Count} pages, {alsKdoc.Layout.FlowRegions.Count} flow regions");
