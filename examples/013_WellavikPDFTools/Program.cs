@@ -297,9 +297,9 @@ switch (args[0])
         break;
     case "import" when Ext(args[2]) == ".pdf":
         // import PDF OUT.pdf: the flow document read from PDF, set again by 016.
-        var gelesen = PdfToFlowDocument.Convert(In(1), out var ausgelassen, out int flussSeiten);
+        var importiert = PdfToFlowDocument.Convert(In(1), out var ausgelassen, out int flussSeiten);
         Console.WriteLine($"{flussSeiten} pages; skipped: {string.Join("; ", ausgelassen)}");
-        Out(2, FlowDocumentPdf.Build(gelesen));
+        Out(2, FlowDocumentPdf.Build(importiert));
         break;
     case "import":
         var layout = PdfToLayoutDocument.Convert(In(1));
