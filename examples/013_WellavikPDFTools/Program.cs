@@ -88,25 +88,65 @@ switch (args[0])
         foreach (var f in visio.Report.Findings) Console.WriteLine($"  {f.Severity} {f.Code}: {f.Message}");
         break;
     case "music":
-        var partitur = MusicXmlReader.Read(In(1)).Score;
-        var musik = MusicPdf.Render(partitur);
+    {
+        // music MUSICXML OUT.pdf [--no-font]: read, write and read again, engrave, PDF, playback, parts.
+        // --no-font draws bare staves (the bundled Bravura font loads through 028's TrueType parser).
+        var gelesen = MusicXmlReader.Read(In(1));
+        var partitur = gelesen.Score;
+        foreach (var n in gelesen.Report.Notes) Console.WriteLine($"  read {n.Code}: {n.Message}");
+        byte[] geschrieben = MusicXmlWriter.Write(partitur);
+        File.WriteAllBytes(Path.ChangeExtension(args[2], ".musicxml"), geschrieben);
+        string vorher = Beschreibe(partitur), nachher = Beschreibe(MusicXmlReader.Read(geschrieben).Score);
+        Console.Write(vorher);
+        Console.WriteLine(vorher == nachher ? "round trip: same score" : "round trip differs:\n" + nachher);
+        var gesetzt = ScoreEngraver.Engrave(partitur);
+        Console.WriteLine($"engraved: {gesetzt.Systems.Count} systems on {gesetzt.Pages.Count} pages, glyphs {string.Join(" ", gesetzt.Systems.SelectMany(s => s.Glyphs).GroupBy(g => g.GlyphName).Select(g => g.Key + "×" + g.Count()))}");
+        bool ohneSchrift = args.Contains("--no-font");
+        var musik = MusicPdf.Render(partitur, new MusicPdfOptions { SuppressMusicFont = ohneSchrift });
         Out(2, musik.Pdf);
-        Console.WriteLine($"music font: {(BundledMusicFont.Font is { } font ? font.KnownGlyphCount + " SMuFL glyphs" : "none")}, report: {musik.Report}");
+        if (!ohneSchrift) Console.WriteLine($"music font: {(BundledMusicFont.Font is { } font ? font.KnownGlyphCount + " SMuFL glyphs" : "none")}");
+        foreach (var n in musik.Report.Notes) Console.WriteLine($"  engraving {n.Code}: {n.Message}");
+        var spiel = MusicPlayback.Build(partitur);
+        Console.WriteLine($"playback: measure order {string.Join(",", spiel.MeasureOrder.Select(m => m + 1))}, {spiel.TotalQuarters} quarters, {spiel.Tones.Count} tones");
+        foreach (var t in spiel.Tones) Console.WriteLine($"  part {t.PartIndex} at {t.StartQuarters:0.###} len {t.DurationQuarters:0.###} midi {t.MidiNumber} vel {t.Velocity}");
+        foreach (var n in spiel.Report.Notes) Console.WriteLine($"  playback {n.Code}: {n.Message}");
+        for (int i = 0; i < partitur.Parts.Count; i++)
+        {
+            var stimme = PartExtractor.Extract(partitur, i, concertPitch: true);
+            Console.Write($"part {i} at concert pitch:\n{Beschreibe(stimme)}");
+            File.WriteAllBytes(Path.ChangeExtension(args[2], $".part{i}.musicxml"), MusicXmlWriter.Write(stimme));
+        }
+        var bratsche = new Instrument("Viola", "Va.", Clef.Alto, new Pitch(Step.C, 3), new Pitch(Step.E, 6), Transposition.None, 1) { Family = InstrumentFamily.Strings };
+        var umgeschrieben = PartTranscription.Transcribe(partitur, partitur.Parts.Count - 1, bratsche);
+        Console.Write($"last part for viola:\n{Beschreibe(umgeschrieben.Score)}");
+        foreach (var n in umgeschrieben.Report.Notes) Console.WriteLine($"  transcription {n.Code}: {n.Message}");
         break;
+    }
     case "musicxml":
     {
         // MusicXML → .kdoc folder (through 010, with 013's music frame kind registered) and back to MusicXML.
-        var kdoc = MusicXmlToKdoc.Convert(In(1)).Kdoc;
+        // --no-font: the score's .kdoc from ScoreExport with bare staves (MusicXmlToKdoc takes the bundled font).
+        var kdoc = args.Contains("--no-font")
+            ? new KdocDocument(ScoreExport.ToDocument(MusicXmlReader.Read(In(1)).Score, new MusicPdfOptions { SuppressMusicFont = true }))
+            : MusicXmlToKdoc.Convert(In(1)).Kdoc;
         KdocFolder.Save(kdoc, args[2]);
         var geladen = KdocFolder.Load(args[2]);
         var zurueck = KdocToMusicXml.Convert(geladen.Layout);
         Console.WriteLine($"saved {args[2]}; music frames after reload: {geladen.Layout.Pages.SelectMany(p => p.Objects).OfType<Wellavik.PDFTools.Layout.MusicFrame>().Count()}");
         if (zurueck is not null) File.WriteAllBytes(Path.Combine(args[2], "zurueck.musicxml"), zurueck.MusicXml);
+        foreach (var hinweis in zurueck?.Weggelassen ?? []) Console.WriteLine($"  left out: {hinweis}");
+        if (zurueck is not null) Console.WriteLine(Beschreibe(MusicXmlReader.Read(In(1)).Score) == Beschreibe(MusicXmlReader.Read(zurueck.MusicXml).Score) ? "score after .kdoc: same" : "score after .kdoc differs");
         break;
     }
     case "midi":
-        Out(2, MidiToPdf.Convert(In(1)).Pdf);
+    {
+        // midi MID OUT.pdf [--no-font]: the score MidiScoreConverter makes, then its PDF (MidiToPdf takes the bundled font).
+        var ausMidi = MidiScoreConverter.Convert(Wellavik.PDFTools.Midi.MidiFileReader.Read(In(1)));
+        Console.Write(Beschreibe(ausMidi.Score));
+        foreach (var n in ausMidi.Report.Notes) Console.WriteLine($"  {n.Code}: {n.Message}");
+        Out(2, args.Contains("--no-font") ? MusicPdf.Render(ausMidi.Score, new MusicPdfOptions { SuppressMusicFont = true }).Pdf : MidiToPdf.Convert(In(1)).Pdf);
         break;
+    }
     case "omr":
         var erkannt = Ext(args[1]) == ".pdf" ? MusicOcr.RecognizeFromPdf(In(1)) : MusicOcr.Recognize(In(1));
         Console.WriteLine($"staves {erkannt.StaffCount}, parts {erkannt.Score.Parts.Count}");
@@ -305,4 +345,28 @@ static async Task IppServe(int port)
         await kontext.Response.OutputStream.WriteAsync(bytes);
         kontext.Response.Close();
     }
+}
+
+// A score as text, one measure a line: clef, key, time, barlines, volta, then each voice's notes and rests.
+static string Beschreibe(Score score)
+{
+    var text = new StringBuilder();
+    foreach (var part in score.Parts)
+    {
+        text.AppendLine($"  {part.Name} ({part.Instrument.Transposition.DiatonicSteps}/{part.Instrument.Transposition.Semitones})");
+        foreach (var m in part.Measures)
+        {
+            text.Append($"    {m.Number}: {m.Clef?.Kind} {m.Key?.Fifths} {m.Time?.Beats}/{m.Time?.BeatType} |{m.BarlineLeft}..{m.BarlineRight}| x{m.RepeatTimes} {m.Volta}");
+            foreach (var v in m.Voices)
+                text.Append(" [" + string.Join(" ", v.Elements.Select(e => e switch
+                {
+                    Note n => string.Join("+", n.Pitches.Select(p => $"{p.Step}{(p.Alter > 0 ? "#" : p.Alter < 0 ? "b" : "")}{p.Octave}")) + $":{n.Duration.Value}{new string('.', n.Duration.Dots)}"
+                        + (n.Tie != TieMode.None ? "~" + n.Tie : "") + string.Concat(n.Tuplets.Select(t => $"({t.ActualNotes}:{t.NormalNotes} {t.Position})")),
+                    MusicRest r => $"r:{r.Duration.Value}{(r.FullMeasure ? " full" : "")}{(r.MultiMeasureCount > 1 ? " x" + r.MultiMeasureCount : "")}",
+                    _ => e.GetType().Name,
+                })) + "]");
+            text.AppendLine();
+        }
+    }
+    return text.ToString();
 }

@@ -11,5 +11,10 @@ public static class ImageConverter
     /// <param name="data">The bytes of the image file.</param>
     /// <returns>The decoded image.</returns>
     /// <exception cref="InvalidDataException">The format is unknown or the file is damaged.</exception>
-    public static RgbaImage ToRgba(ReadOnlyMemory<byte> data) => Rasterbild.Dekodiere(Rasterbild.Erkenne(data.Span), data);
+    public static RgbaImage ToRgba(ReadOnlyMemory<byte> data) => Rasterbild.Erkenne(data.Span) switch
+    {
+        // The imaging part's Dekodiere leaves PNG to PngDecoder.
+        Rasterformat.Png => PngDecoder.Decode(data.Span),
+        var format => Rasterbild.Dekodiere(format, data),
+    };
 }
