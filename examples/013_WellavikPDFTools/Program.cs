@@ -152,6 +152,39 @@ switch (args[0])
         Console.WriteLine($"staves {erkannt.StaffCount}, parts {erkannt.Score.Parts.Count}");
         foreach (var n in erkannt.Report.Notes) Console.WriteLine($"  {n.Code}: {n.Message}");
         break;
+    case "ocr":
+    {
+        // ocr FONT.t1 MODEL.json [STEPS [RATE]]: trains a small CRNN line model (Ocr/Sequence) on lines of random letters
+        // rendered with a Type 1 font, saves and loads it, then reads sentences it did not train on.
+        var schrift = AlnoTo.Fonts.Type1FontProgram.TryParse(In(1), null, null) ?? throw new InvalidDataException("no Type 1 font program");
+        int schritte = args.Length > 3 ? int.Parse(args[3]) : 3000;
+        const string Buchstaben = "abcdefghijklmnopqrstuvwxyz ";
+        const int Hoehe = 24;
+        var zufall = new Wellavik.PDFTools.Ocr.DeterministicRandom(7);
+        var netz = new Wellavik.PDFTools.Ocr.Sequence.CrnnConvLineModel(Buchstaben.Select(c => (int)c).ToArray(), Hoehe, 12, 4, 3, 2, 1, 48);
+        double[][] Zeile(string text) => Wellavik.PDFTools.Ocr.Sequence.CrnnConvLineModel.NormalizeHeight(Wellavik.PDFTools.Ocr.Sequence.LineRasterizer.Render(schrift, text, 24), Hoehe);
+        double verlust = 0, lernrate = args.Length > 4 ? double.Parse(args[4], System.Globalization.CultureInfo.InvariantCulture) : 0.02;
+        for (int i = 1; i <= schritte; i++)
+        {
+            string text = new(Enumerable.Range(0, 4 + (int)(zufall.NextDouble() * 8)).Select(_ => Buchstaben[(int)(zufall.NextDouble() * Buchstaben.Length)]).ToArray());
+            text = text.Trim() is { Length: > 0 } t ? t : "a";
+            verlust += Wellavik.PDFTools.Ocr.Sequence.SequenceTrainer.TrainStep(netz, Zeile(text), netz.ToLabels(text), lernrate);
+            if (i % 500 == 0) { Console.WriteLine($"step {i}: mean CTC loss {verlust / 500:0.###}"); verlust = 0; }
+        }
+        using (var ziel = File.Create(args[2])) netz.Save(ziel);
+        Wellavik.PDFTools.Ocr.Sequence.CrnnConvLineModel geladen;
+        using (var quelle = File.OpenRead(args[2])) geladen = Wellavik.PDFTools.Ocr.Sequence.CrnnConvLineModel.Load(quelle);
+        int fehler = 0, zeichen = 0;
+        foreach (string satz in new[] { "the quick brown fox", "jumps over a lazy dog", "wellavik reads lines" })
+        {
+            string gelesen = geladen.Recognize(Zeile(satz));
+            int abstand = Abstand(satz, gelesen);
+            fehler += abstand; zeichen += satz.Length;
+            Console.WriteLine($"  '{satz}' -> '{gelesen}' ({abstand} edits)");
+        }
+        Console.WriteLine($"saved and loaded {args[2]} ({new FileInfo(args[2]).Length} bytes, {geladen.ParameterCount} parameters); character accuracy {100.0 * (zeichen - fehler) / zeichen:0.#} %");
+        break;
+    }
     case "forms":
     {
         var werte = args[2..^1].Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a[1]);
@@ -369,4 +402,20 @@ static string Beschreibe(Score score)
         }
     }
     return text.ToString();
+}
+
+// Levenshtein distance: the character edits between what was written and what was read.
+static int Abstand(string a, string b)
+{
+    var zeile = Enumerable.Range(0, b.Length + 1).ToArray();
+    for (int i = 1; i <= a.Length; i++)
+    {
+        int links = zeile[0]++, neu;
+        for (int j = 1; j <= b.Length; j++, links = neu)
+        {
+            neu = zeile[j];
+            zeile[j] = Math.Min(Math.Min(zeile[j] + 1, zeile[j - 1] + 1), links + (a[i - 1] == b[j - 1] ? 0 : 1));
+        }
+    }
+    return zeile[b.Length];
 }

@@ -5,7 +5,7 @@ namespace Wellavik.PDFTools.Ocr;
 /// fuer die Initialisierung, ohne <c>System.Random</c>. Der zweite Wert eines
 /// Box-Muller-Paares wird fuer den naechsten Aufruf aufgehoben.
 /// </summary>
-internal sealed class DeterministicRandom
+public sealed class DeterministicRandom
 {
   private const double TwoPi = 2.0 * Math.PI;
 

@@ -8,7 +8,7 @@ namespace Wellavik.PDFTools.Ocr.Sequence;
 /// Forward: Conv → BiGRU → Head; TrainStep: analytische Gradienten für
 /// alle Parameter.
 /// </summary>
-internal sealed class CrnnConvLineModel
+public sealed class CrnnConvLineModel
 {
     /// <summary>
     /// Each layer's input width must match the output width of the layer before it; the constructor

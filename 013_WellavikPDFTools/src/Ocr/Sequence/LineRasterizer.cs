@@ -86,6 +86,92 @@ namespace Wellavik.PDFTools.Ocr.Sequence
         }
 
         /// <summary>
+        /// Wie <see cref="Render(TrueTypeFont, string, double)"/> mit einer
+        /// Type-1-Schrift (etwa einer der Standard-14-Schriften): die Glyphen
+        /// kommen &#252;ber ihr Encoding und <see cref="Type1Font.DrawGlyph"/>,
+        /// gef&#252;llt mit <see cref="GlyphRasterizer.Fill"/>; gleiche Ma&#223;e.
+        /// </summary>
+        /// <param name="font">Type-1-Schrift.</param>
+        /// <param name="text">Zu rasternder Text.</param>
+        /// <param name="pixelSize">Pixelcap-H&#246;he in Pixeln.</param>
+        /// <returns>Graustufenbitmap mit weissem Hintergrund.</returns>
+        public static OcrImage Render(Type1Font font, string text, double pixelSize)
+        {
+            ArgumentNullException.ThrowIfNull(font);
+            ArgumentNullException.ThrowIfNull(text);
+            ArgumentOutOfRangeException.ThrowIfNegativeOrZero(pixelSize);
+
+            // The font matrix maps charstring units to the em (0.001 for the usual 1000-unit fonts).
+            double Scale = pixelSize * font.FontMatrix[0];
+            int Baseline = Margin + (int)(pixelSize * 0.8);
+            var Contours = new List<(double X, double Y)[]>();
+            double Pen = Margin;
+            foreach (char C in text)
+            {
+                // A character outside the encoding draws nothing and advances nothing, like a
+                // missing glyph.
+                string Name = C < font.Encoding.Length ? font.Encoding[C] : ".notdef";
+                var Sink = new KonturSammler();
+                double Advance = font.DrawGlyph(Name, Sink);
+                foreach (var Contour in Sink.Fertig())
+                {
+                    Contours.Add(Contour.Select(P => (Pen + (P.X * Scale), Baseline - (P.Y * Scale))).ToArray());
+                }
+                Pen += Advance * Scale;
+            }
+            int Width = Math.Max(1, (int)Pen + Margin);
+            int Height = Margin + (int)(pixelSize * 1.4) + Margin;
+            return new OcrImage(Width, Height, GlyphRasterizer.Fill(Contours, Width, Height, 0, 0));
+        }
+
+        // Collects a glyph outline as polygons (the next MoveTo or Fertig closes one); each curve becomes eight line pieces.
+        private sealed class KonturSammler : IGlyphOutlineSink
+        {
+            private List<(double X, double Y)>? _aktuell;
+            private (double X, double Y) _letzter;
+
+            private readonly List<(double X, double Y)[]> _konturen = new();
+
+            public void MoveTo(double x, double y)
+            {
+                Schliessen();
+                _aktuell = new List<(double X, double Y)> { (x, y) };
+                _letzter = (x, y);
+            }
+
+            public void LineTo(double x, double y)
+            {
+                _aktuell ??= new List<(double X, double Y)> { _letzter };
+                _aktuell.Add((x, y));
+                _letzter = (x, y);
+            }
+
+            public void CurveTo(double x1, double y1, double x2, double y2, double x3, double y3)
+            {
+                var (x0, y0) = _letzter;
+                for (int i = 1; i <= 8; i++)
+                {
+                    double t = i / 8.0, u = 1 - t;
+                    LineTo((u * u * u * x0) + (3 * u * u * t * x1) + (3 * u * t * t * x2) + (t * t * t * x3),
+                        (u * u * u * y0) + (3 * u * u * t * y1) + (3 * u * t * t * y2) + (t * t * t * y3));
+                }
+            }
+
+            private void Schliessen()
+            {
+                if (_aktuell is { Count: > 2 })
+                { _konturen.Add(_aktuell.ToArray()); }
+                _aktuell = null;
+            }
+
+            public List<(double X, double Y)[]> Fertig()
+            {
+                Schliessen();
+                return _konturen;
+            }
+        }
+
+        /// <summary>
         /// Rastert <paramref name="text"/> per <see cref="TextShaper"/> (Arabisch,
         /// Ligaturen, GPOS) in ein weisses Bitmap.
         /// </summary>

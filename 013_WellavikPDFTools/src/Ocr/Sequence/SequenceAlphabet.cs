@@ -9,7 +9,7 @@ namespace Wellavik.PDFTools.Ocr.Sequence
     /// CTC-Label-Zeichen-Abbildung mit Klasse 0 = "kein Zeichen" (CTC-blank).
     /// Alphabet-Klasse <c>c + 1</c> f&#252;r den <c>c</c>-ten Codepoint.
     /// </summary>
-    internal sealed class SequenceAlphabet
+    public sealed class SequenceAlphabet
     {
         private readonly int[] _codes;
         private readonly Dictionary<int, int> _codeToClass;

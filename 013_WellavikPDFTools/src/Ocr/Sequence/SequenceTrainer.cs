@@ -7,7 +7,7 @@ namespace Wellavik.PDFTools.Ocr.Sequence
     /// deterministische <see cref="LineDegradation.Degrade"/>-Augmentierung und
     /// genau ein <see cref="CrnnConvLineModel.TrainStep"/>-Schritt.
     /// </summary>
-    internal static class SequenceTrainer
+    public static class SequenceTrainer
     {
         /// <summary>
         /// Ein Schritt: optional degradieren, dann

@@ -9,7 +9,7 @@ namespace Wellavik.PDFTools.Ocr.Sequence
     /// <summary>
     /// Wortliste als Trie f&#252;r die lexikonbasierte Nachkorrektur.
     /// </summary>
-    internal sealed class WordDictionary
+    public sealed class WordDictionary
     {
         private readonly Node _root = new();
 
