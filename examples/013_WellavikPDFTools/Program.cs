@@ -123,30 +123,103 @@ switch (args[0])
         foreach (var f in visio.Report.Findings) Console.WriteLine($"  {f.Severity} {f.Code}: {f.Message}");
         break;
     case "music":
-        var partitur = MusicXmlReader.Read(In(1)).Score;
-        var musik = MusicPdf.Render(partitur);
+    {
+        // music MUSICXML OUT.pdf [--no-font]: read, write and read again, engrave, PDF, playback, parts.
+        // --no-font draws bare staves (the bundled Bravura font loads through 028's TrueType parser).
+        var gelesen = MusicXmlReader.Read(In(1));
+        var partitur = gelesen.Score;
+        foreach (var n in gelesen.Report.Notes) Console.WriteLine($"  read {n.Code}: {n.Message}");
+        byte[] geschrieben = MusicXmlWriter.Write(partitur);
+        File.WriteAllBytes(Path.ChangeExtension(args[2], ".musicxml"), geschrieben);
+        string vorher = Beschreibe(partitur), nachher = Beschreibe(MusicXmlReader.Read(geschrieben).Score);
+        Console.Write(vorher);
+        Console.WriteLine(vorher == nachher ? "round trip: same score" : "round trip differs:\n" + nachher);
+        var gesetzt = ScoreEngraver.Engrave(partitur);
+        Console.WriteLine($"engraved: {gesetzt.Systems.Count} systems on {gesetzt.Pages.Count} pages, glyphs {string.Join(" ", gesetzt.Systems.SelectMany(s => s.Glyphs).GroupBy(g => g.GlyphName).Select(g => g.Key + "×" + g.Count()))}");
+        bool ohneSchrift = args.Contains("--no-font");
+        var musik = MusicPdf.Render(partitur, new MusicPdfOptions { SuppressMusicFont = ohneSchrift });
         Out(2, musik.Pdf);
-        Console.WriteLine($"music font: {(BundledMusicFont.Font is { } font ? font.KnownGlyphCount + " SMuFL glyphs" : "none")}, report: {musik.Report}");
+        if (!ohneSchrift) Console.WriteLine($"music font: {(BundledMusicFont.Font is { } font ? font.KnownGlyphCount + " SMuFL glyphs" : "none")}");
+        foreach (var n in musik.Report.Notes) Console.WriteLine($"  engraving {n.Code}: {n.Message}");
+        var spiel = MusicPlayback.Build(partitur);
+        Console.WriteLine($"playback: measure order {string.Join(",", spiel.MeasureOrder.Select(m => m + 1))}, {spiel.TotalQuarters} quarters, {spiel.Tones.Count} tones");
+        foreach (var t in spiel.Tones) Console.WriteLine($"  part {t.PartIndex} at {t.StartQuarters:0.###} len {t.DurationQuarters:0.###} midi {t.MidiNumber} vel {t.Velocity}");
+        foreach (var n in spiel.Report.Notes) Console.WriteLine($"  playback {n.Code}: {n.Message}");
+        for (int i = 0; i < partitur.Parts.Count; i++)
+        {
+            var stimme = PartExtractor.Extract(partitur, i, concertPitch: true);
+            Console.Write($"part {i} at concert pitch:\n{Beschreibe(stimme)}");
+            File.WriteAllBytes(Path.ChangeExtension(args[2], $".part{i}.musicxml"), MusicXmlWriter.Write(stimme));
+        }
+        var bratsche = new Instrument("Viola", "Va.", Clef.Alto, new Pitch(Step.C, 3), new Pitch(Step.E, 6), Transposition.None, 1) { Family = InstrumentFamily.Strings };
+        var umgeschrieben = PartTranscription.Transcribe(partitur, partitur.Parts.Count - 1, bratsche);
+        Console.Write($"last part for viola:\n{Beschreibe(umgeschrieben.Score)}");
+        foreach (var n in umgeschrieben.Report.Notes) Console.WriteLine($"  transcription {n.Code}: {n.Message}");
         break;
+    }
     case "musicxml":
     {
         // MusicXML → .kdoc folder (through 010, with 013's music frame kind registered) and back to MusicXML.
-        var kdoc = MusicXmlToKdoc.Convert(In(1)).Kdoc;
+        // --no-font: the score's .kdoc from ScoreExport with bare staves (MusicXmlToKdoc takes the bundled font).
+        var kdoc = args.Contains("--no-font")
+            ? new KdocDocument(ScoreExport.ToDocument(MusicXmlReader.Read(In(1)).Score, new MusicPdfOptions { SuppressMusicFont = true }))
+            : MusicXmlToKdoc.Convert(In(1)).Kdoc;
         KdocFolder.Save(kdoc, args[2]);
         var geladen = KdocFolder.Load(args[2]);
         var zurueck = KdocToMusicXml.Convert(geladen.Layout);
         Console.WriteLine($"saved {args[2]}; music frames after reload: {geladen.Layout.Pages.SelectMany(p => p.Objects).OfType<Wellavik.PDFTools.Layout.MusicFrame>().Count()}");
         if (zurueck is not null) File.WriteAllBytes(Path.Combine(args[2], "zurueck.musicxml"), zurueck.MusicXml);
+        foreach (var hinweis in zurueck?.Weggelassen ?? []) Console.WriteLine($"  left out: {hinweis}");
+        if (zurueck is not null) Console.WriteLine(Beschreibe(MusicXmlReader.Read(In(1)).Score) == Beschreibe(MusicXmlReader.Read(zurueck.MusicXml).Score) ? "score after .kdoc: same" : "score after .kdoc differs");
         break;
     }
     case "midi":
-        Out(2, MidiToPdf.Convert(In(1)).Pdf);
+    {
+        // midi MID OUT.pdf [--no-font]: the score MidiScoreConverter makes, then its PDF (MidiToPdf takes the bundled font).
+        var ausMidi = MidiScoreConverter.Convert(Wellavik.PDFTools.Midi.MidiFileReader.Read(In(1)));
+        Console.Write(Beschreibe(ausMidi.Score));
+        foreach (var n in ausMidi.Report.Notes) Console.WriteLine($"  {n.Code}: {n.Message}");
+        Out(2, args.Contains("--no-font") ? MusicPdf.Render(ausMidi.Score, new MusicPdfOptions { SuppressMusicFont = true }).Pdf : MidiToPdf.Convert(In(1)).Pdf);
         break;
+    }
     case "omr":
         var erkannt = Ext(args[1]) == ".pdf" ? MusicOcr.RecognizeFromPdf(In(1)) : MusicOcr.Recognize(In(1));
         Console.WriteLine($"staves {erkannt.StaffCount}, parts {erkannt.Score.Parts.Count}");
         foreach (var n in erkannt.Report.Notes) Console.WriteLine($"  {n.Code}: {n.Message}");
         break;
+    case "ocr":
+    {
+        // ocr FONT.t1 MODEL.json [STEPS [RATE]]: trains a small CRNN line model (Ocr/Sequence) on lines of random letters
+        // rendered with a Type 1 font, saves and loads it, then reads sentences it did not train on.
+        var schrift = AlnoTo.Fonts.Type1FontProgram.TryParse(In(1), null, null) ?? throw new InvalidDataException("no Type 1 font program");
+        int schritte = args.Length > 3 ? int.Parse(args[3]) : 3000;
+        const string Buchstaben = "abcdefghijklmnopqrstuvwxyz ";
+        const int Hoehe = 24;
+        var zufall = new Wellavik.PDFTools.Ocr.DeterministicRandom(7);
+        var netz = new Wellavik.PDFTools.Ocr.Sequence.CrnnConvLineModel(Buchstaben.Select(c => (int)c).ToArray(), Hoehe, 12, 4, 3, 2, 1, 48);
+        double[][] Zeile(string text) => Wellavik.PDFTools.Ocr.Sequence.CrnnConvLineModel.NormalizeHeight(Wellavik.PDFTools.Ocr.Sequence.LineRasterizer.Render(schrift, text, 24), Hoehe);
+        double verlust = 0, lernrate = args.Length > 4 ? double.Parse(args[4], System.Globalization.CultureInfo.InvariantCulture) : 0.02;
+        for (int i = 1; i <= schritte; i++)
+        {
+            string text = new(Enumerable.Range(0, 4 + (int)(zufall.NextDouble() * 8)).Select(_ => Buchstaben[(int)(zufall.NextDouble() * Buchstaben.Length)]).ToArray());
+            text = text.Trim() is { Length: > 0 } t ? t : "a";
+            verlust += Wellavik.PDFTools.Ocr.Sequence.SequenceTrainer.TrainStep(netz, Zeile(text), netz.ToLabels(text), lernrate);
+            if (i % 500 == 0) { Console.WriteLine($"step {i}: mean CTC loss {verlust / 500:0.###}"); verlust = 0; }
+        }
+        using (var ziel = File.Create(args[2])) netz.Save(ziel);
+        Wellavik.PDFTools.Ocr.Sequence.CrnnConvLineModel geladen;
+        using (var quelle = File.OpenRead(args[2])) geladen = Wellavik.PDFTools.Ocr.Sequence.CrnnConvLineModel.Load(quelle);
+        int fehler = 0, zeichen = 0;
+        foreach (string satz in new[] { "the quick brown fox", "jumps over a lazy dog", "wellavik reads lines" })
+        {
+            string gelesen = geladen.Recognize(Zeile(satz));
+            int abstand = Abstand(satz, gelesen);
+            fehler += abstand; zeichen += satz.Length;
+            Console.WriteLine($"  '{satz}' -> '{gelesen}' ({abstand} edits)");
+        }
+        Console.WriteLine($"saved and loaded {args[2]} ({new FileInfo(args[2]).Length} bytes, {geladen.ParameterCount} parameters); character accuracy {100.0 * (zeichen - fehler) / zeichen:0.#} %");
+        break;
+    }
     case "forms":
     {
         var werte = args[2..^1].Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a[1]);
@@ -612,4 +685,44 @@ static async Task IppServe(int port)
         await kontext.Response.OutputStream.WriteAsync(bytes);
         kontext.Response.Close();
     }
+}
+
+// A score as text, one measure a line: clef, key, time, barlines, volta, then each voice's notes and rests.
+static string Beschreibe(Score score)
+{
+    var text = new StringBuilder();
+    foreach (var part in score.Parts)
+    {
+        text.AppendLine($"  {part.Name} ({part.Instrument.Transposition.DiatonicSteps}/{part.Instrument.Transposition.Semitones})");
+        foreach (var m in part.Measures)
+        {
+            text.Append($"    {m.Number}: {m.Clef?.Kind} {m.Key?.Fifths} {m.Time?.Beats}/{m.Time?.BeatType} |{m.BarlineLeft}..{m.BarlineRight}| x{m.RepeatTimes} {m.Volta}");
+            foreach (var v in m.Voices)
+                text.Append(" [" + string.Join(" ", v.Elements.Select(e => e switch
+                {
+                    Note n => string.Join("+", n.Pitches.Select(p => $"{p.Step}{(p.Alter > 0 ? "#" : p.Alter < 0 ? "b" : "")}{p.Octave}")) + $":{n.Duration.Value}{new string('.', n.Duration.Dots)}"
+                        + (n.Tie != TieMode.None ? "~" + n.Tie : "") + string.Concat(n.Tuplets.Select(t => $"({t.ActualNotes}:{t.NormalNotes} {t.Position})")),
+                    MusicRest r => $"r:{r.Duration.Value}{(r.FullMeasure ? " full" : "")}{(r.MultiMeasureCount > 1 ? " x" + r.MultiMeasureCount : "")}",
+                    _ => e.GetType().Name,
+                })) + "]");
+            text.AppendLine();
+        }
+    }
+    return text.ToString();
+}
+
+// Levenshtein distance: the character edits between what was written and what was read.
+static int Abstand(string a, string b)
+{
+    var zeile = Enumerable.Range(0, b.Length + 1).ToArray();
+    for (int i = 1; i <= a.Length; i++)
+    {
+        int links = zeile[0]++, neu;
+        for (int j = 1; j <= b.Length; j++, links = neu)
+        {
+            neu = zeile[j];
+            zeile[j] = Math.Min(Math.Min(zeile[j] + 1, zeile[j - 1] + 1), links + (a[i - 1] == b[j - 1] ? 0 : 1));
+        }
+    }
+    return zeile[b.Length];
 }
