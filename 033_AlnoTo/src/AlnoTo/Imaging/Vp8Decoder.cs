@@ -257,7 +257,7 @@ internal sealed class Vp8Decoder
             Array.Clear(_nzLeftU);
             Array.Clear(_nzLeftV);
             _nzLeftDc = 0;
-            PrepareRow(mbY);
+            Vp8Encoder.PrepareRow(_yuv, mbY);
             BoolDecoder tokens = _parts![mbY & (_parts.Length - 1)];
             for (int mbX = 0; mbX < _mbW; mbX++)
             {
@@ -520,32 +520,6 @@ internal sealed class Vp8Decoder
     }
 
     // --- reconstruction ---
-
-    /// <summary>Borders of the working buffer for a macroblock row, as Vp8Encoder.PrepareRow sets them.</summary>
-    private void PrepareRow(int mbY)
-    {
-        byte[] yuv = _yuv;
-        for (int i = 0; i < 16; i++)
-            yuv[YOff + (i * Bps) - 1] = 129;
-        for (int i = 0; i < 8; i++)
-        {
-            yuv[UOff + (i * Bps) - 1] = 129;
-            yuv[VOff + (i * Bps) - 1] = 129;
-        }
-
-        if (mbY > 0)
-        {
-            yuv[YOff - 1 - Bps] = 129;
-            yuv[UOff - 1 - Bps] = 129;
-            yuv[VOff - 1 - Bps] = 129;
-        }
-        else
-        {
-            Array.Fill(yuv, (byte)127, YOff - Bps - 1, 16 + 4 + 1);
-            Array.Fill(yuv, (byte)127, UOff - Bps - 1, 8 + 1);
-            Array.Fill(yuv, (byte)127, VOff - Bps - 1, 8 + 1);
-        }
-    }
 
     private void Reconstruct(int mbX, int mbY, bool isI4x4, int modeY, int modeUv)
     {

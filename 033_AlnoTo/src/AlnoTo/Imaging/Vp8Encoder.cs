@@ -219,7 +219,7 @@ internal sealed class Vp8Encoder
             Array.Clear(_intraL);
             _nz[0] = 0;
             _nzDc[0] = 0;
-            PrepareRow(mbY);
+            PrepareRow(_yuv, mbY);
             for (int mbX = 0; mbX < _mbW; mbX++)
             {
                 EncodeMacroblock(mbX, mbY);
@@ -296,9 +296,8 @@ internal sealed class Vp8Encoder
     /// border column is set to 129; on the first row the top border is filled with
     /// 127, otherwise only the top-left corner is set to 129.
     /// </summary>
-    private void PrepareRow(int mbY)
+    internal static void PrepareRow(byte[] yuv, int mbY)
     {
-        byte[] yuv = _yuv;
         for (int i = 0; i < 16; i++)
         {
             yuv[YOff + (i * Bps) - 1] = 129;
