@@ -190,7 +190,8 @@ switch (args[0])
     case "ocr":
     {
         // ocr FONT.t1 MODEL.json [STEPS [RATE]]: trains a small CRNN line model (Ocr/Sequence) on lines of random letters
-        // rendered with a Type 1 font, saves and loads it, then reads sentences it did not train on.
+        // rendered with a Type 1 font, saves and loads it, then reads sentences it did not train on; then reads them again
+        // with an OcrModel harvested from the font's letters (OcrRecognizer.Recognize).
         var schrift = AlnoTo.Fonts.Type1FontProgram.TryParse(In(1), null, null) ?? throw new InvalidDataException("no Type 1 font program");
         int schritte = args.Length > 3 ? int.Parse(args[3]) : 3000;
         const string Buchstaben = "abcdefghijklmnopqrstuvwxyz ";
@@ -210,7 +211,8 @@ switch (args[0])
         Wellavik.PDFTools.Ocr.Sequence.CrnnConvLineModel geladen;
         using (var quelle = File.OpenRead(args[2])) geladen = Wellavik.PDFTools.Ocr.Sequence.CrnnConvLineModel.Load(quelle);
         int fehler = 0, zeichen = 0;
-        foreach (string satz in new[] { "the quick brown fox", "jumps over a lazy dog", "wellavik reads lines" })
+        string[] saetze = ["the quick brown fox", "jumps over a lazy dog", "wellavik reads lines"];
+        foreach (string satz in saetze)
         {
             string gelesen = geladen.Recognize(Zeile(satz));
             int abstand = Abstand(satz, gelesen);
@@ -218,6 +220,17 @@ switch (args[0])
             Console.WriteLine($"  '{satz}' -> '{gelesen}' ({abstand} edits)");
         }
         Console.WriteLine($"saved and loaded {args[2]} ({new FileInfo(args[2]).Length} bytes, {geladen.ParameterCount} parameters); character accuracy {100.0 * (zeichen - fehler) / zeichen:0.#} %");
+        // The learned model: the letters' glyphs harvested from one line of the same font, then OcrRecognizer reads the lines.
+        var vorlagen = Wellavik.PDFTools.Ocr.OcrModel.Harvest(Wellavik.PDFTools.Ocr.Sequence.LineRasterizer.Render(schrift, string.Join(" ", Buchstaben.Trim().ToCharArray()), 24), Buchstaben);
+        fehler = 0; zeichen = 0;
+        foreach (string satz in saetze)
+        {
+            string gelesen = Wellavik.PDFTools.Ocr.OcrRecognizer.Recognize(Wellavik.PDFTools.Ocr.Sequence.LineRasterizer.Render(schrift, satz, 24), vorlagen).ToString();
+            int abstand = Abstand(satz, gelesen);
+            fehler += abstand; zeichen += satz.Length;
+            Console.WriteLine($"  '{satz}' -> '{gelesen}' ({abstand} edits)");
+        }
+        Console.WriteLine($"learned model of {vorlagen.Count} harvested glyphs; character accuracy {100.0 * (zeichen - fehler) / zeichen:0.#} %");
         break;
     }
     case "forms":

@@ -1,3 +1,4 @@
+using System.Text;
 using AlnoTo.Fonts;
 
 namespace Wellavik.PDFTools.Ocr;
@@ -19,6 +20,35 @@ public sealed class OcrModel : IOcrClassifier
         {
             _vorlagen.Add((Raster(g.Bitmap), g.Codepoint, g.Vertical));
         }
+    }
+
+    /// <summary>
+    /// Erntet ein Modell aus dem Bild bekannter Zeilen (etwa mit einer Schrift gerastert): die Glyphen der Zerlegung,
+    /// von oben und von links, gehoeren der Reihe nach zu den Zeichen von <paramref name="text"/> ohne Leerraum; die
+    /// vertikale Lage misst jede Zeile wie die Erkennung (hoechste Glyphe, unterste Kante).
+    /// </summary>
+    public static OcrModel Harvest(OcrImage image, string text, OcrSegmentationOptions? segmentation = null)
+    {
+        ArgumentNullException.ThrowIfNull(image);
+        ArgumentNullException.ThrowIfNull(text);
+        var zeichen = text.EnumerateRunes().Where(r => !Rune.IsWhiteSpace(r)).Select(r => r.Value).ToList();
+        var glyphs = new List<OcrHarvestedGlyph>();
+        foreach (var line in OcrSegmenter.Segment(image, segmentation).Lines)
+        {
+            var boxen = line.Words.SelectMany(w => w.Glyphs).Select(g => g.Box).ToList();
+            int hoehe = boxen.Max(b => b.Height), grundlinie = boxen.Max(b => b.Bottom);
+            foreach (var box in boxen)
+            {
+                int codepoint = glyphs.Count < zeichen.Count ? zeichen[glyphs.Count] : -1;
+                glyphs.Add(new OcrHarvestedGlyph(image.Crop(box), codepoint,
+                    new OcrVerticalMetric((double)box.Height / hoehe, (double)(grundlinie - box.Y) / hoehe)));
+            }
+        }
+        if (glyphs.Count != zeichen.Count)
+        {
+            throw new ArgumentException($"Das Bild zerfaellt in {glyphs.Count} Glyphen, der Text hat {zeichen.Count} Zeichen.", nameof(text));
+        }
+        return new OcrModel(glyphs);
     }
 
     /// <summary>Die Zahl der Vorlagen.</summary>
