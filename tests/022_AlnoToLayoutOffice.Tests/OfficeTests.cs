@@ -169,6 +169,7 @@ public class OfficeTests
     public void XlsxToKdoc_and_KdocToXlsx_round_trip_a_workbook_and_warn_without_one()
     {
         var kdoc = XlsxToKdoc.Convert(Workbook());
+        Assert.True(AlnoTo.Layout.Kdoc.KdocFolder.Validate(kdoc.Kdoc).IsValid);
         var back = XlsxReader.Read(KdocToXlsx.Convert(kdoc.Kdoc.Layout).Xlsx).Sheets[0];
         Assert.Equal("Daten", back.Name);
         Assert.Equal("SUM(A2:A3)", Assert.Single(back.Cells, c => c.Row == 4).Formula);

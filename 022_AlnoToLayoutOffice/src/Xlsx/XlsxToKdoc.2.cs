@@ -47,14 +47,16 @@ public static class XlsxToKdoc
 	}
 
 	/// <summary>
-	/// Reads a workbook into a .kdoc document: sheets, names and pivot tables travel as the layout's
-	/// XlsxWorkbook, the custom-properties part as an original part of format "xlsx", so that
-	/// KdocToXlsx writes both back.
+	/// Reads a workbook into a .kdoc document: the sheets set as XlsxFlow's tables give the flow
+	/// regions; sheets, names and pivot tables travel as the layout's XlsxWorkbook, the
+	/// custom-properties part as an original part of format "xlsx", so that KdocToXlsx writes both back.
 	/// </summary>
 	public static XlsxToKdocResult Convert(ReadOnlyMemory<byte> xlsx)
 	{
 		var report = new XlsxKdocReport();
-		var layout = new LayoutDocument { XlsxWorkbook = ToWorkbookInfo(XlsxReader.Read(xlsx), report) };
+		XlsxWorkbook workbook = XlsxReader.Read(xlsx);
+		LayoutDocument layout = XlsxFlow.BuildFlow(workbook).ToUnrenderedLayout(out _);
+		layout.XlsxWorkbook = ToWorkbookInfo(workbook, report);
 		foreach (var (relationship, bytes) in LiesOriginalteile(xlsx))
 		{
 			layout.OriginalParts[relationship] = bytes;
