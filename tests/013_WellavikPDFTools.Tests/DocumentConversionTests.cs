@@ -29,6 +29,17 @@ public class DocumentConversionTests
     }
 
     [Fact]
+    public void PdfOfProseImportsAsParagraphsNotAsATableOfWords()
+    {
+        byte[] pdf = DocumentConverter.ToPdf(Encoding.UTF8.GetBytes("Zeile eins des Textes\nZeile zwei des Textes\nZeile drei des Textes\n"), "a.txt")!;
+
+        var objekte = PdfToLayoutDocument.Convert(pdf).Pages.SelectMany(p => p.Objects).ToList();
+
+        Assert.DoesNotContain(objekte, o => o is TableFrame);
+        Assert.Contains(objekte.OfType<TextFrame>(), f => (f.Text + string.Concat(f.Runs.Select(r => r.Text))).Contains("Zeile eins des Textes"));
+    }
+
+    [Fact]
     public void PdfToIdmlKeepsEveryLineAndTheWordSpaces()
     {
         byte[] idml = PdfToIdml.Convert(MarkdownPdf());

@@ -23,7 +23,7 @@ internal sealed class ExtractedTable(int rowCount, int columnCount, IReadOnlyLis
 
 /// <summary>
 /// Erkennt eine Tabelle in den Textlaeufen einer Seite: Laeufe auf einer Grundlinie (innerhalb
-/// der halben Schriftgroesse) bilden eine Zeile, Laeufe mit gleichem linken Rand (innerhalb der
+/// der halben Schriftgroesse) bilden eine Zeile, Zellen mit gleichem linken Rand (innerhalb der
 /// halben mittleren Schriftgroesse) eine Spalte. Mit einem Linienraster geben dessen Linien die
 /// Zeilen und Spalten vor.
 /// </summary>
@@ -42,15 +42,28 @@ internal static class PdfTableExtractor
         List<double> rows = grid is not null
             ? [.. grid.RowY.OrderByDescending(y => y)]
             : Cluster(text.Select(r => r.Y).OrderByDescending(y => y), meanFont / 2);
+        // Ohne Raster beginnt eine Zelle erst hinter einer Luecke von mehr als einer Schriftgroesse;
+        // naeher folgende Laeufe (Woerter eines Satzes) setzen sie fort, so bleibt Fliesstext eine Spalte.
+        var cellX = new Dictionary<TextRun, double>(ReferenceEqualityComparer.Instance);
+        foreach (var line in text.GroupBy(r => Nearest(rows, r.Y)))
+        {
+            TextRun? previous = null;
+            foreach (TextRun run in line.OrderBy(r => r.X))
+            {
+                bool continues = previous is not null && run.X - (previous.X + previous.AdvanceWidth * previous.VisibleFontSize) <= meanFont;
+                cellX[run] = continues ? cellX[previous!] : run.X;
+                previous = run;
+            }
+        }
         List<double> columns = grid is not null
             ? [.. grid.ColumnX.OrderBy(x => x)]
-            : Cluster(text.Select(r => r.X).OrderBy(x => x), meanFont / 2);
+            : Cluster(cellX.Values.OrderBy(x => x), meanFont / 2);
 
         var cells = new Dictionary<(int Row, int Column), List<TextRun>>();
         foreach (TextRun run in text)
         {
             int row = grid is not null ? Band(rows, run.Y, descending: true) : Nearest(rows, run.Y);
-            int column = grid is not null ? Band(columns, run.X, descending: false) : Nearest(columns, run.X);
+            int column = grid is not null ? Band(columns, run.X, descending: false) : Nearest(columns, cellX[run]);
             if (!cells.TryGetValue((row, column), out List<TextRun>? list))
             {
                 cells[(row, column)] = list = [];
