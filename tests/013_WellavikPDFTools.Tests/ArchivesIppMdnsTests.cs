@@ -46,6 +46,24 @@ public class ArchivesIppMdnsTests
         }
     }
 
+    [Fact]
+    public void EmptyFileInZipIsAnEmptyDeflateStreamAndInTarExtracts()
+    {
+        string ordner = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            File.WriteAllBytes(Path.Combine(ordner, "leer.txt"), []);
+            using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(ArchiveWriter.CreateZip(ordner)));
+            // Deflate (method 8) needs at least its final block, even for no content.
+            Assert.NotEqual(0, Assert.Single(zip.Entries).CompressedLength);
+            Assert.Empty(Assert.Single(ArchiveReader.ExtractAll(ArchiveWriter.CreateTar(ordner), "a.tar")).Inhalt);
+        }
+        finally
+        {
+            Directory.Delete(ordner, true);
+        }
+    }
+
     // A classic StuffIt archive (made for these tests and checked with unar's lsar -t): a.txt stored (method 0),
     // z.txt = the lines 1..300 packed with LZW (method 2).
     private const string StuffItKlassisch =

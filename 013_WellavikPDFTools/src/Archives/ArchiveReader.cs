@@ -500,10 +500,12 @@ public static partial class ArchiveReader
             using System.Formats.Tar.TarReader tar = new(ms, leaveOpen: false);
             while (tar.GetNextEntry() is { } eintrag)
             {
-                if (string.Equals(eintrag.Name, name, StringComparison.Ordinal) && eintrag.DataStream is { } strom)
+                // An empty regular file has no data stream; it still extracts, as zero bytes.
+                if (string.Equals(eintrag.Name, name, StringComparison.Ordinal)
+                    && (eintrag.DataStream is not null || eintrag.EntryType is System.Formats.Tar.TarEntryType.RegularFile or System.Formats.Tar.TarEntryType.V7RegularFile))
                 {
                     using MemoryStream ziel = new();
-                    strom.CopyTo(ziel);
+                    eintrag.DataStream?.CopyTo(ziel);
                     return ziel.ToArray();
                 }
             }

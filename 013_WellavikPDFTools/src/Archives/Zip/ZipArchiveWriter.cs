@@ -179,7 +179,9 @@ internal sealed class ZipArchiveWriter {
                     using (var deflate = new DeflateStream(memStream, CompressionLevel.Optimal, leaveOpen: true)) {
                         deflate.Write(rohcontent);
                     }
-                    komprimiert = memStream.ToArray();
+                    // Empty content gives no deflate output at all; the empty stream is one final
+                    // fixed-Huffman block holding only the end code (03 00).
+                    komprimiert = memStream.Length > 0 ? memStream.ToArray() : [0x03, 0x00];
                     kompMethode = 8;
                     break;
                 }
