@@ -28,6 +28,15 @@ public class AuthoringTests
     }
 
     [Fact]
+    public void LatexItalicCorrectionPrintsNothing()
+    {
+        string text = Text(LatexConverter.Convert("\\documentclass{article}\\begin{document}\\textit{kursiv\\/} und {\\itshape schief\\/}.\\end{document}").Pdf);
+
+        Assert.Contains("schief", text);
+        Assert.DoesNotContain("/", text);
+    }
+
+    [Fact]
     public void LatexWithListTableTikzAndBibliographyRunsTheBstStyle()
     {
         string dir = TempDir();

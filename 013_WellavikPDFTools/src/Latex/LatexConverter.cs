@@ -3289,8 +3289,8 @@ public static class LatexConverter
         };
 
         /// <summary>
-        /// "\\" becomes a line break and "\-" a soft hyphen. Any other control symbol stands for
-        /// itself.
+        /// "\\" becomes a line break, "\-" a soft hyphen and "\/" (italic correction) nothing. Any
+        /// other control symbol stands for itself.
         /// </summary>
         private static string SpecialSymbol(string symbol) => symbol switch
         {
@@ -3304,6 +3304,7 @@ public static class LatexConverter
             " " => " ",
             "\\" => "\n",
             "-" => "\u00AD",
+            "/" => string.Empty,
             _ => symbol
         };
 
