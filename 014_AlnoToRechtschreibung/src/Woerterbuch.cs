@@ -362,8 +362,10 @@ public sealed class Woerterbuch
         foreach (var (anfang, laenge) in Woerter(text))
         {
             string wort = text.Substring(anfang, laenge);
-            // Tokens without any letter, such as numbers, are never reported.
-            if (wort.Any(char.IsLetter) && !Pruefe(wort))
+            // Tokens without any letter, such as numbers, are never reported. A word that a '.'
+            // follows is also right with its '.' ("usw." in the dictionary).
+            if (wort.Any(char.IsLetter) && !Pruefe(wort) &&
+                !(anfang + laenge < text.Length && text[anfang + laenge] == '.' && Pruefe(wort + ".")))
                 ergebnis.Add(new Rechtschreibfehler(anfang, laenge, wort));
             if (ergebnis.Count >= maxFehler) break;
         }
@@ -383,7 +385,7 @@ public sealed class Woerterbuch
             int anfang = i;
             // Apostrophe, hyphen, period and typographic apostrophe stay in a word only between
             // two letters or digits, even where WORDCHARS lists them. So "don't" is one word,
-            // "z.B." yields "z.B", and "a--b" gives two words.
+            // "z.B." yields "z.B" (which PruefeText also checks as "z.B."), and "a--b" gives two words.
             while (i < n && (Wortzeichen(text![i]) && text[i] is not ('\'' or '-' or '.' or '’') ||
                 (text[i] is '\'' or '-' or '.' or '’' &&
                  i + 1 < n && char.IsLetterOrDigit(text[i + 1]) &&

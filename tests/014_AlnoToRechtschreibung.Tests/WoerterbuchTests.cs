@@ -180,6 +180,14 @@ public class WoerterbuchTests
     }
 
     [Fact]
+    public void PruefeTextChecksAWordThatAPeriodFollowsWithItsPeriod()
+    {
+        Woerterbuch w = Woerterbuch.AusText("WORDCHARS .\n", "2\nusw.\nNr.\n");
+
+        Assert.Equal(["Nr", "usw"], w.PruefeText("Nr. 5, usw. Nr usw").Select(f => f.Wort));
+    }
+
+    [Fact]
     public void WoerterSplitsTextByWordCharactersAndInnerMarks()
     {
         Woerterbuch w = Woerterbuch.AusText("WORDCHARS _\n", "");
