@@ -85,12 +85,14 @@ switch (args[0])
         break;
     case "archives" when args[1] == "split":
     {
-        // archives split FOLDER SIZE OUT.zip: a zip of FOLDER cut into OUT.z01, OUT.z02 … and OUT.zip
-        IReadOnlyList<byte[]> teile = ArchiveWriter.SplitZip(ArchiveWriter.CreateZip(args[2]), int.Parse(args[3]));
+        // archives split FOLDER SIZE OUT.zip|OUT.cab: a zip of FOLDER cut into OUT.z01, OUT.z02 … and OUT.zip, or a CAB chain OUT1.cab, OUT2.cab …
         string basis = args[4][..^4];
+        bool cab = Ext(args[4]) == ".cab";
+        IReadOnlyList<byte[]> teile = cab ? ArchiveWriter.SplitCabFromFolder(args[2], int.Parse(args[3]), Path.GetFileName(basis) + "{0}.cab")
+            : ArchiveWriter.SplitZip(ArchiveWriter.CreateZip(args[2]), int.Parse(args[3]));
         for (int i = 0; i < teile.Count; i++)
         {
-            string teil = i == teile.Count - 1 ? args[4] : $"{basis}.z{i + 1:00}";
+            string teil = cab ? $"{basis}{i + 1}.cab" : i == teile.Count - 1 ? args[4] : $"{basis}.z{i + 1:00}";
             File.WriteAllBytes(teil, teile[i]);
             Console.WriteLine($"wrote {teil}: {teile[i].Length} bytes");
         }
@@ -103,18 +105,18 @@ switch (args[0])
         break;
     case "visio-read":
     {
-        // visio-read VSDX|VDX|VSD OUT.vsdx: read, inspect (check, describe, verify the first shape), and VSDX → KDOC → VSDX.
+        // visio-read VSDX|VDX|VSD OUT.vsdx: read, inspect a VSDX (check, describe, verify the first shape), and VSDX|VDX|VSD → KDOC → VSDX.
         var gelesen = Ext(args[1]) switch { ".vdx" => VdxReader.Read(In(1)), ".vsd" => VsdReader.Read(In(1)), _ => VsdxReader.Read(In(1)) };
         foreach (var f in gelesen.Report.Findings) Console.WriteLine($"  read {f.Severity} {f.Code}: {f.Message}");
         foreach (var seite in gelesen.Document.Pages) Console.WriteLine($"page {seite.Name}: {seite.Shapes.Count} shapes: {string.Join(" | ", seite.Shapes.Select(s => s.Text))}");
+        var alsKdoc = VsdxToKdoc.Convert(In(1)).Document;
+        Out(2, KdocToVsdx.Convert(alsKdoc));
         if (Ext(args[1]) != ".vsdx") break;
         foreach (var f in VsdxInspector.Check(In(1)).Findings) Console.WriteLine($"  check {f.Severity} {f.Code}: {f.Message}");
         var beschrieben = VsdxInspector.Describe(In(1));
         foreach (var form in beschrieben.Pages.SelectMany(p => p.Shapes)) Console.WriteLine($"  shape {form.Id} {form.Name} [{string.Join("/", form.TextLines)}] arrows {form.BeginArrow}/{form.EndArrow}");
         if (beschrieben.Pages.SelectMany(p => p.Shapes).FirstOrDefault(s => s.TextLines.Count > 0) is { } erste)
             Console.WriteLine($"verify: {VsdxInspector.Verify(In(1), [new VsdxExpectation(TextStartsWith: erste.TextLines[0])]).AllMatched}");
-        var alsKdoc = VsdxToKdoc.Convert(In(1)).Document;
-        Out(2, KdocToVsdx.Convert(alsKdoc));
         break;
     }
     case "visio":
@@ -130,7 +132,7 @@ switch (args[0])
         var partitur = gelesen.Score;
         foreach (var n in gelesen.Report.Notes) Console.WriteLine($"  read {n.Code}: {n.Message}");
         byte[] geschrieben = MusicXmlWriter.Write(partitur);
-        File.WriteAllBytes(Path.ChangeExtension(args[2], ".musicxml"), geschrieben);
+        File.WriteAllBytes(Path.ChangeExtension(args[2], ".written.musicxml"), geschrieben);
         string vorher = Beschreibe(partitur), nachher = Beschreibe(MusicXmlReader.Read(geschrieben).Score);
         Console.Write(vorher);
         Console.WriteLine(vorher == nachher ? "round trip: same score" : "round trip differs:\n" + nachher);
@@ -254,9 +256,21 @@ switch (args[0])
         break;
     case "pdfedit":
     {
-        // pdfedit PDF OUTBASE [SRC.icc CMYK.icc]: each editing tool on PDF, one file OUTBASE-TOOL.pdf each.
+        // pdfedit PDF OUTBASE [SRC.icc CMYK.icc] [PASSWORD]: each editing tool on PDF, one file OUTBASE-TOOL.pdf each.
+        // An encrypted PDF is first decrypted (PASSWORD, else the empty one) into OUTBASE-unprotected.pdf, which the tools then edit.
         void Teil(string name, byte[] bytes) { File.WriteAllBytes($"{args[2]}-{name}.pdf", bytes); Console.WriteLine($"wrote {args[2]}-{name}.pdf: {bytes.Length} bytes"); }
+        var offen = PdfUnprotector.Unprotect(In(1), args.Length is 4 or 6 ? args[^1] : "");
+        if (offen.Status is AlnoTo.Pdf.PdfLoadStatus.Encrypted) { Teil("unprotected", offen.Bytes); args[1] = $"{args[2]}-unprotected.pdf"; }
+        else if (offen.Status is not AlnoTo.Pdf.PdfLoadStatus.Success) { Console.Error.WriteLine($"{args[1]}: {(offen.Status is AlnoTo.Pdf.PdfLoadStatus.PasswordRequired ? "encrypted, PASSWORD wrong or missing" : "no PDF")}"); return 1; }
         foreach (var bild in PdfImageEditor.ListImages(In(1), 0)) Console.WriteLine($"  image op {bild.OperationIndex} at {bild.X},{bild.Y} {bild.Width}x{bild.Height}");
+        if (PdfImageEditor.ListImages(In(1), 0).FirstOrDefault() is { } erstes)
+        {
+            // The first image of page 1 replaced by a 2x2 PNG made here, moved to half its size, and deleted.
+            byte[] png = AlnoTo.Imaging.PngEncoder.WriteTrueColor(2, 2, [255, 0, 0, 0, 255, 0, 0, 0, 255, 255, 255, 0], 3);
+            foreach (var (name, bearbeitung) in new[] { ("image-replace", PdfImageEditor.ReplaceImage(In(1), 0, erstes.OperationIndex, png)),
+                ("image-move", PdfImageEditor.MoveImage(In(1), 0, erstes.OperationIndex, 36, 36, erstes.Width / 2, erstes.Height / 2)), ("image-delete", PdfImageEditor.DeleteImage(In(1), 0, erstes.OperationIndex)) })
+                if (bearbeitung.Changed) Teil(name, bearbeitung.Pdf); else Console.WriteLine($"{name}: {bearbeitung.Message}");
+        }
         if (args.Length > 4)
         {
             var cmyk = PdfColorConverter.ConvertRgbToCmyk(In(1), In(3), In(4));
@@ -275,8 +289,10 @@ switch (args[0])
         var notizen = AnnotationEditor.Read(PdfShapeAnnotator.AddRectangle(In(1), 0, 72, 72, 288, 144, new ShapeOptions(Contents: "alt")));
         foreach (var a in notizen.Annotations) { Console.WriteLine($"  annot {a.Subtype} page {a.Page} {a.Contents}"); if (a.Subtype == "Square") notizen.SetContents(a.Id, "neu"); }
         Teil("annots", notizen.Write());
+        byte[] verlinkt = PdfLinkAnnotator.AddUrlLink(In(1), 0, new AlnoTo.Pdf.Pages.PdfRectangle(72, 36, 288, 60), "https://example.org/wellavik");
+        Teil("link", verlinkt);
         // OutlineLinkEditSession has no public entry; its link view is read through LinkExtractor.
-        foreach (var l in LinkExtractor.Extract(In(1))) Console.WriteLine($"  link page {l.PageIndex} {l.Rect} {l.Url}{l.DestinationPageIndex}");
+        foreach (var l in LinkExtractor.Extract(verlinkt)) Console.WriteLine($"  link page {l.PageIndex} {l.Rect} {l.Url}{l.DestinationPageIndex}");
         Teil("stamp", HeaderFooterStamper.Stamp(In(1), new HeaderFooterOptions("Kopf", null, null, null, "Seite {page}", null, 9, 24)));
         Teil("watermark", PdfWatermarker.AddTextWatermark(In(1), "ENTWURF", new WatermarkOptions()));
         var sauber = PdfSanitizer.Sanitize(In(1), new SanitizeOptions());
@@ -327,7 +343,9 @@ switch (args[0])
         break;
     case "pdfa":
     {
-        var absicht = new OutputIntent("sRGB IEC61966-2.1") { IccProfile = In(2), IccComponents = 3, RegistryName = OutputIntent.IccRegistryName };
+        // The intent's name and components come from the profile (3 for RGB, 4 for CMYK, 1 for grey).
+        if (!AlnoTo.Imaging.Farbe.IccProfile.TryParse(In(2), out var profil) || profil is null) { Console.Error.WriteLine($"{args[2]}: no ICC profile"); return 1; }
+        var absicht = new OutputIntent(profil.Description ?? "Custom") { IccProfile = In(2), IccComponents = profil.ChannelCount, RegistryName = OutputIntent.IccRegistryName };
         var pdfa = PdfAConverter.Convert(In(1), absicht);
         Console.WriteLine($"success {pdfa.Success} {pdfa.Error}; fixups: {string.Join("; ", pdfa.Fixups)}");
         if (pdfa.Pdf is { } p)
@@ -464,7 +482,7 @@ switch (args[0])
         Out(2, PdfToOdf.Convert(In(1)).Odf);
         break;
     case "postscript":
-        Out(2, PostScriptToPdf.Convert(File.ReadAllText(args[1])));
+        Out(2, PostScriptToPdf.Convert(File.ReadAllText(args[1], Encoding.Latin1)));
         break;
     case "metafile" when Ext(args[1]) == ".pdf":
         var zeichnung = PdfToMetafile.Convert(In(1));
@@ -675,7 +693,16 @@ static async Task IppServe(int port)
         HttpListenerContext kontext = await listener.GetContextAsync();
         using MemoryStream anfrage = new();
         await kontext.Request.InputStream.CopyToAsync(anfrage);
-        IppMessage antwort = dienst.Handle(IppReader.Read(anfrage.ToArray()), kontext.Request.RemoteEndPoint?.Address.ToString());
+        IppMessage antwort;
+        // A request that is no IPP message (a plain GET, a cut body) is answered 400 Bad Request; serving goes on.
+        try { antwort = dienst.Handle(IppReader.Read(anfrage.ToArray()), kontext.Request.RemoteEndPoint?.Address.ToString()); }
+        catch (IppProtocolException e)
+        {
+            Console.WriteLine($"{kontext.Request.HttpMethod} {kontext.Request.Url?.AbsolutePath}: 400, {e.Message}");
+            kontext.Response.StatusCode = 400;
+            kontext.Response.Close();
+            continue;
+        }
         // The host delivers each finished job: here as ipp-job-N.pdf in the current folder.
         foreach (IppJob fertig in dienst.Queue.List().Where(j => j.State == IppJobState.Completed && geschrieben.Add(j.JobId)))
             File.WriteAllBytes($"ipp-job-{fertig.JobId}.pdf", fertig.Document.ToArray());
