@@ -86,6 +86,19 @@ public class HeifTests
             Assert.True(Bilder.MaxAbweichung(Kanal(bild, 3), Kanal(erwartet, 3)) <= 1);
     }
 
+    [Fact]
+    public void Heic_Wpp_EntryPointsAfterEmulationPrevention_MatchHeifConvert()
+    {
+        // heif-enc (x265, WPP) of 320x384 white with circles at the right edge: the CABAC rows that
+        // start on white begin with zero runs, so 00 00 03 stands before the later entry points.
+        using var ordner = new Ordner();
+        string heic = Path.Combine(AppContext.BaseDirectory, "Heif", "wpp.heic"), referenz = ordner.Datei("referenz.png");
+        Werkzeug("heif-convert", [heic, referenz]);
+
+        RgbaImage bild = Rasterbild.Dekodiere(Rasterformat.Heif, File.ReadAllBytes(heic));
+        Assert.True(Psnr(bild.ToRgbaBytes(), PngDecoder.Decode(File.ReadAllBytes(referenz)).ToRgbaBytes(), 3) > 45);
+    }
+
     [Theory]
     [InlineData("plain")]
     [InlineData("rd")]

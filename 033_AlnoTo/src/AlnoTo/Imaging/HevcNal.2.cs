@@ -9,9 +9,10 @@ namespace AlnoTo.Imaging;
 public static class HevcNal
 {
     /// <summary>
-    /// Entfernt die Emulationsverhuetungs-Bytes (00 00 03 -> 00 00) und liefert die rohe Bitfolge.
+    /// Entfernt die Emulationsverhuetungs-Bytes (00 00 03 -> 00 00) und liefert die rohe Bitfolge;
+    /// <paramref name="removed"/> nimmt ihre Lage in <paramref name="bytes"/> auf.
     /// </summary>
-    public static byte[] RemoveEmulationPrevention(ReadOnlySpan<byte> bytes)
+    public static byte[] RemoveEmulationPrevention(ReadOnlySpan<byte> bytes, List<int>? removed = null)
     {
         byte[] output = new byte[bytes.Length];
         int outputPosition = 0;
@@ -23,6 +24,7 @@ public static class HevcNal
             // the end stays. Resetting the run means 00 00 03 00 00 03 01 drops both 0x03.
             if (zeroRun >= 2 && value == 0x03 && i + 1 < bytes.Length && bytes[i + 1] <= 0x03)
             {
+                removed?.Add(i);
                 zeroRun = 0;      // Das 3er ist ein Verhuetungs-Byte; nicht ausgeben.
                 continue;
             }

@@ -159,7 +159,17 @@ public sealed partial class HevcPictureDecoder
             throw new InvalidDataException("Nur I-Slices werden unterstuetzt.");
         }
 
-        byte[] rbsp = HevcNal.RemoveEmulationPrevention(sliceNal.AsSpan(2));
+        var removed = new List<int>();
+        byte[] rbsp = HevcNal.RemoveEmulationPrevention(sliceNal.AsSpan(2), removed);
+        // Die Einsprungpunkte zaehlen die Verhuetungs-Bytes mit, die CABAC-Daten nicht: jeder
+        // Abschnitt verliert die, die in ihm lagen.
+        int raw = header.CabacDataByteOffset;
+        foreach (int p in removed)
+            raw += p <= raw ? 1 : 0;
+        var offsets = new int[header.EntryPointOffsets.Count];
+        for (int k = 0; k < offsets.Length; k++, raw += header.EntryPointOffsets[k - 1])
+            offsets[k] = header.EntryPointOffsets[k] - removed.Count(p => p >= raw && p < raw + header.EntryPointOffsets[k]);
+        header = header with { EntryPointOffsets = offsets };
         return new HevcPictureDecoder(sps, pps, header, rbsp[header.CabacDataByteOffset..]);
     }
 
