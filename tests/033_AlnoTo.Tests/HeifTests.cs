@@ -67,6 +67,8 @@ public class HeifTests
     // Below 64 lines heif-enc codes 80x64 and writes a 1x1 grid (descriptor in idat) that crops
     // to 80x48; the alpha plane is a second grid, tied to the first by auxl.
     [InlineData(80, 48, true)]
+    // Coded 152x104: picture and alpha plane are cropped to the ispe size.
+    [InlineData(150, 100, true)]
     public void Heic_FromHeifEnc_ThroughRasterbild_MatchesHeifConvert(int w, int h, bool alpha)
     {
         using var ordner = new Ordner();

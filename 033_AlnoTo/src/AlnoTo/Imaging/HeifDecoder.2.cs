@@ -271,8 +271,11 @@ public static partial class HeifDecoder
             }
 
             // Only the first SPS, the first PPS and the first slice unit are passed on.
-            return HevcPictureDecoder.DecodePicture(
+            var bild = HevcPictureDecoder.DecodePicture(
                 hevc.SequenceParameterSets[0], hevc.PictureParameterSets[0], slice);
+            // Die kodierte Groesse kann die ispe-Groesse uebersteigen; geliefert wird die ispe-Groesse.
+            return ispeWidth > 0 && ispeHeight > 0 && (ispeWidth, ispeHeight) != (bild.Width, bild.Height)
+                ? Zuschneiden(bild, ispeWidth, ispeHeight) : bild;
         }
         catch (Exception ex) when (ex is InvalidDataException or NotSupportedException
             or ArgumentException or IndexOutOfRangeException or OverflowException
@@ -280,6 +283,23 @@ public static partial class HeifDecoder
         {
             // v1-Schnitt-Grenze: nicht unterstuetzte Bitstroeme liefern kein Bild.
             return null;
+        }
+    }
+
+    /// <summary>Schneidet die Ebenen eines Bildes links oben auf <paramref name="w"/> x <paramref name="h"/> zu.</summary>
+    private static HevcPictureDecoder.Picture Zuschneiden(HevcPictureDecoder.Picture p, int w, int h)
+    {
+        int cw = p.ChromaWidth == p.Width ? w : Math.Min(p.ChromaWidth, (w + 1) / 2);
+        int ch = p.ChromaHeight == p.Height ? h : Math.Min(p.ChromaHeight, (h + 1) / 2);
+        return p with { Luma = Ebene(p.Luma, p.Width, w, h), Cb = p.Cb is null ? null : Ebene(p.Cb, p.ChromaWidth, cw, ch),
+            Cr = p.Cr is null ? null : Ebene(p.Cr, p.ChromaWidth, cw, ch), Width = w, Height = h, ChromaWidth = cw, ChromaHeight = ch };
+
+        static int[] Ebene(int[] quelle, int breite, int w, int h)
+        {
+            var ziel = new int[w * h];
+            for (int y = 0; y < h; y++)
+                Array.Copy(quelle, y * breite, ziel, y * w, w);
+            return ziel;
         }
     }
 
