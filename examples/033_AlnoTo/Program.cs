@@ -4,7 +4,7 @@ using AlnoTo.Imaging;
 //   detect FILE                  format and size
 //   decode FILE OUT.png          decode any readable format, write it as PNG
 //   decode-as FORMAT FILE OUT.png  decode with the named decoder (bmp|ico|psd|pnm|tga|icns|gif|dng|j2k|jxl|heic|avif), no detection
-//   encode FORMAT FILE OUT       decode FILE, encode as jpeg|jpeg-progressive|png|apng|gif|bmp|tga|pnm|psd|ico|jbig2|ccitt|j2k|j2k-lossy|webp|webp-lossless|webp-animation
+//   encode FORMAT FILE OUT       decode FILE, encode as jpeg|jpeg-progressive|png|apng|gif|bmp|tga|pnm|psd|ico|jbig2|ccitt|j2k|j2k-lossy|webp|webp-lossless|webp-animation|avif|heic
 //   lossless FILE                decode a lossless JPEG (SOF3), print size and sample range
 //   jbig2 FILE OUT.png           decode a JBIG2 stream
 //   meta FILE                    read EXIF, IPTC and XMP of a JPEG, PNG or TIFF
@@ -77,6 +77,8 @@ switch (args[0])
             "webp" => WebPEncoder.EncodeLossy(image, 75),
             "webp-lossless" => WebPEncoder.EncodeLossless(image),
             "webp-animation" => WebPEncoder.EncodeAnimation([new AnimationFrame(image, 100), new AnimationFrame(Invert(image), 100)]),
+            "avif" => AvifEncoder.Encode(image),
+            "heic" => HeifEncoder.Encode(image),
             _ => throw new ArgumentException("unknown format " + args[1]),
         };
         File.WriteAllBytes(args[3], output);
