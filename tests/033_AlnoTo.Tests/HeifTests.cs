@@ -67,6 +67,8 @@ public class HeifTests
     // Below 64 lines heif-enc codes 80x64 and writes a 1x1 grid (descriptor in idat) that crops
     // to 80x48; the alpha plane is a second grid, tied to the first by auxl.
     [InlineData(80, 48, true)]
+    // Coded 152x104: picture and alpha plane are cropped to the ispe size.
+    [InlineData(150, 100, true)]
     public void Heic_FromHeifEnc_ThroughRasterbild_MatchesHeifConvert(int w, int h, bool alpha)
     {
         using var ordner = new Ordner();
@@ -84,6 +86,19 @@ public class HeifTests
         Assert.True(Psnr(bild.ToRgbaBytes(), erwartet.ToRgbaBytes(), 3) > 45);
         if (alpha)
             Assert.True(Bilder.MaxAbweichung(Kanal(bild, 3), Kanal(erwartet, 3)) <= 1);
+    }
+
+    [Fact]
+    public void Heic_Wpp_EntryPointsAfterEmulationPrevention_MatchHeifConvert()
+    {
+        // heif-enc (x265, WPP) of 320x384 white with circles at the right edge: the CABAC rows that
+        // start on white begin with zero runs, so 00 00 03 stands before the later entry points.
+        using var ordner = new Ordner();
+        string heic = Path.Combine(AppContext.BaseDirectory, "Heif", "wpp.heic"), referenz = ordner.Datei("referenz.png");
+        Werkzeug("heif-convert", [heic, referenz]);
+
+        RgbaImage bild = Rasterbild.Dekodiere(Rasterformat.Heif, File.ReadAllBytes(heic));
+        Assert.True(Psnr(bild.ToRgbaBytes(), PngDecoder.Decode(File.ReadAllBytes(referenz)).ToRgbaBytes(), 3) > 45);
     }
 
     [Theory]
