@@ -26,7 +26,7 @@ public class EditingSigningTests
 
     private static string Text(byte[] pdf) => string.Join(" ", PageTextExtractor.Extract(pdf).Select(r => r.Text));
 
-    private static byte[] Hand(params string[] objekte)
+    internal static byte[] Hand(params string[] objekte)
     {
         StringBuilder pdf = new("%PDF-1.7\n");
         List<int> stellen = [];

@@ -213,18 +213,7 @@ public class PdfToolsTests
             "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name) /Rect [72 700 300 724] /P 3 0 R /DA (/Helv 12 Tf 0 g) /F 4 >>",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
         ];
-        StringBuilder pdf = new("%PDF-1.7\n");
-        List<int> stellen = [];
-        for (int i = 0; i < objekte.Length; i++)
-        {
-            stellen.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objekte[i]}\nendobj\n");
-        }
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objekte.Length + 1}\n0000000000 65535 f \n");
-        foreach (int s in stellen) pdf.Append($"{s:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objekte.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
+        return EditingSigningTests.Hand(objekte);
     }
 
     [Fact]
