@@ -5,6 +5,7 @@ using AlnoTo.Imaging;
 //   decode FILE OUT.png          decode any readable format, write it as PNG
 //   decode-as FORMAT FILE OUT.png  decode with the named decoder (bmp|ico|psd|pnm|tga|icns|gif|dng|j2k|jxl|heic|avif), no detection
 //   encode FORMAT FILE OUT       decode FILE, encode as jpeg|jpeg-progressive|png|apng|gif|bmp|tga|pnm|psd|ico|jbig2|ccitt|j2k|j2k-lossy|webp|webp-lossless|webp-animation|avif|heic
+//                                (heic: width and height whole multiples of 16, as HevcParameterSetEncoder.WriteSps asks)
 //   lossless FILE                decode a lossless JPEG (SOF3), print size and sample range
 //   jbig2 FILE OUT.png           decode a JBIG2 stream
 //   meta FILE                    read EXIF, IPTC and XMP of a JPEG, PNG or TIFF
