@@ -471,7 +471,7 @@ public static class MarkdownToHtml
         if (digits > 0 && i < line.Length && (line[i] == ')' || line[i] == '.') && i + 1 < line.Length && line[i + 1] == ' ')
         {
             ordered = true;
-            number = int.Parse(line.AsSpan(indent, digits), CultureInfo.InvariantCulture);
+            int.TryParse(line.AsSpan(indent, digits), NumberStyles.None, CultureInfo.InvariantCulture, out number);
             contentStart = i + 2;
             return true;
         }
@@ -490,7 +490,9 @@ public static class MarkdownToHtml
         if (hashes < trimmed.Length && trimmed[hashes] != ' ') return false;
         level = hashes;
         // A closing run of '#' is removed, e.g. "## Title ##" gives "Title".
-        text = trimmed[hashes..].Trim().TrimEnd('#').TrimEnd();
+        text = trimmed[hashes..].Trim();
+        var stripped = text.TrimEnd('#');
+        if (stripped.Length == 0 || stripped.EndsWith(' ')) text = stripped.TrimEnd();
         return true;
     }
 
@@ -632,7 +634,10 @@ public static class MarkdownToHtml
         // skipped.
         int close = text.IndexOf(fence, start + runLength, StringComparison.Ordinal);
         while (close >= 0 && close + runLength < text.Length && text[close + runLength] == '`')
-            close = text.IndexOf(fence, close + runLength, StringComparison.Ordinal);
+        {
+            while (close < text.Length && text[close] == '`') close++;
+            close = text.IndexOf(fence, close, StringComparison.Ordinal);
+        }
         if (close < 0) return false;
 
         var content = text[(start + runLength)..close];
@@ -729,7 +734,7 @@ public static class MarkdownToHtml
         consumed = 0;
 
         char marker = text[start];
-        if (marker == '~') return TryDelimited(text, start, "~~", "del", out html, out consumed);
+        if (marker == '~') return start + 1 < text.Length && text[start + 1] == '~' && TryDelimited(text, start, "~~", "del", out html, out consumed);
 
         bool strong = start + 1 < text.Length && text[start + 1] == marker;
         // `_` öffnet nur an Wortgrenzen.
@@ -763,6 +768,9 @@ public static class MarkdownToHtml
                     searchFrom = close + delimiter.Length;
                     continue;
                 }
+                // A combined marker run such as "***x***" closes at the end of the run, so the inner
+                // text keeps its own single marker on both sides.
+                if (text[contentStart] == delimiter[0] && close + delimiter.Length < text.Length && text[close + delimiter.Length] == delimiter[0]) close++;
                 var inner = text[contentStart..close];
                 // The inner text is rendered again so emphasis nests, e.g. "**bold _it_**" gives
                 // <strong>bold <em>it</em></strong>.
