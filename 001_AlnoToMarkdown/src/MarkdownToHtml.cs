@@ -62,7 +62,7 @@ public static class MarkdownToHtml
     private static List<string> SplitLines(string markdown)
     {
         return markdown
-            .Replace("”", " ", StringComparison.Ordinal)
+            .Replace("\r\n", "\n", StringComparison.Ordinal)
             .Replace('\r', '\n')
             .Split('\n')
             .Select(line => ExpandTabs(line))
@@ -552,7 +552,13 @@ public static class MarkdownToHtml
         }
 
         level = hashes;
-        text = line.Substring(hashes).Trim().TrimEnd('#').TrimEnd();
+        text = line.Substring(hashes).Trim();
+        string withoutClosing = text.TrimEnd('#');
+        if (withoutClosing.Length == 0 || withoutClosing.EndsWith(' '))
+        {
+            text = withoutClosing.TrimEnd();
+        }
+
         return true;
     }
 
@@ -619,7 +625,7 @@ public static class MarkdownToHtml
                 return true;
             case "(wink)":
             case ";-)":
-                replacement = "<span style=\"font-family: AppleColorEmoji\">\U0001F604";
+                replacement = "<span style=\"font-family: AppleColorEmoji\">\U0001F609";
                 return true;
         }
 
@@ -857,10 +863,7 @@ public static class MarkdownToHtml
         int contentStart = start + delimiter.Length;
         if (contentStart >= text.Length || text[contentStart] == ' ')
         {
-            if (contentStart >= text.Length)
-            {
-                return false;
-            }
+            return false;
         }
 
         int position = contentStart;
