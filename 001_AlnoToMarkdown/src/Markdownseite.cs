@@ -130,7 +130,7 @@ namespace AlnoTo.Markdown
                     }
                     a.Append(sprache.Length > 0
                         ? "<pre class=\"quelltext\"><code data-lang=\"" + Maskiere(Sprache(sprache)) + "\">"
-                        : "<pre class=\"quelltext\">");
+                        : "<pre class=\"quelltext\"><code>");
                     Faerbung.Schreibe(Sprache(sprache), kern.ToString().TrimEnd('\n'), a);
                     a.Append("</code></pre>");
                     // An unclosed fence takes every line up to the block end. Math.Min keeps i
@@ -365,7 +365,9 @@ namespace AlnoTo.Markdown
             // Dieselbe Blockadresse, aber mehrfach vorhanden: die Folgestellen erhalten
             // eine ``-2``-, ``-3``-...-Fortsetzung.
             int nächster = _anker.TryGetValue(basis, out int gezählt) ? gezählt + 1 : 1;
+            while (nächster > 1 && _anker.ContainsKey($"{basis}-{nächster}")) nächster++;
             _anker[basis] = nächster;
+            if (nächster > 1) _anker[$"{basis}-{nächster}"] = 1;
             // "Größe & Maße" becomes "groesse-masse"; its second occurrence becomes
             // "groesse-masse-2". A title with no letters or digits becomes "abschnitt".
             return nächster == 1 ? basis : $"{basis}-{nächster}";
