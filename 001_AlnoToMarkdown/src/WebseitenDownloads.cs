@@ -148,9 +148,9 @@ public sealed class WebseitenDownloads
         ArgumentNullException.ThrowIfNull(installer);
         if (installer.Count == 0) return "_Installationspakete je Plattform werden für die Veröffentlichung bereitgestellt._\n";
         var t = new StringBuilder("| Plattform | Oberfläche (.exe) | Linux-Paket (.sh) | Mac-Kennung (.pkg) |\n|---|---|---|---|\n");
-        // Only these three platform values get rows; installers with any other value are not
+        // Only these platform values get rows; installers with any other value are not
         // rendered.
-        foreach (var plattform in new[] { "Windows x64", "macOS", "macOS Intel" })
+        foreach (var plattform in new[] { "Windows x64", "Linux x64", "Linux ARM", "macOS", "macOS Intel" })
         {
             if (!installer.Any(a => a.Plattform == plattform)) continue;
             t.Append("| ").Append(plattform).Append(" |");
@@ -204,7 +204,7 @@ public sealed class WebseitenDownloads
         // highest version of either is kept.
         if (welt.Success && Version.TryParse(welt.Groups["Fassung"].Value, out var fassungwelt)) return ("Oberfläche", "Windows x64", fassungwelt);
         var libra = this.installerMusterLinux?.Match(name);
-        if (libra is not null && libra.Success && Version.TryParse(libra.Groups["Fassung"].Value, out var fassunglibra)) return ("Linux-Paket", libra.Groups["Architektur"].Value == "arm64" ? "macOS" : "macOS Intel", fassunglibra);
+        if (libra is not null && libra.Success && Version.TryParse(libra.Groups["Fassung"].Value, out var fassunglibra)) return ("Linux-Paket", libra.Groups["Architektur"].Value == "arm64" ? "Linux ARM" : "Linux x64", fassunglibra);
         var apfel = this.installerMustermacOS?.Match(name);
         if (apfel is not null && apfel.Success && Version.TryParse(apfel.Groups["Fassung"].Value, out var fassungapfel)) return ("Mac-Kennung", apfel.Groups["Architektur"].Value == "arm64" ? "macOS" : "macOS Intel", fassungapfel);
         return null;
