@@ -118,9 +118,11 @@ public sealed partial class MarkdownWebseite
             int ueberschrift = Ebene(braun);
             if (ueberschrift > 0)
             {
-                // Closing hashes are removed: "## Titel ##" gives "Titel". The second Trim removes
-                // the space that stood before them.
-                var titel = braun[(ueberschrift + 1)..].Trim().TrimEnd('#').Trim();
+                // Closing hashes preceded by a space are removed: "## Titel ##" gives "Titel". The
+                // second Trim removes the space that stood before them.
+                var titel = braun[(ueberschrift + 1)..].Trim();
+                var ohneSchluss = titel.TrimEnd('#');
+                if (ohneSchluss.Length == 0 || char.IsWhiteSpace(ohneSchluss[^1])) titel = ohneSchluss.Trim();
                 // Only the first level-1 heading becomes the title, and it writes no HTML. Any
                 // later level-1 heading is written as h2. Only h2 headings enter the section list.
                 if (ueberschrift == 1 && _titel is null)
@@ -316,7 +318,9 @@ public sealed partial class MarkdownWebseite
         // Repeated anchors are numbered: three headings "Beispiel" give "beispiel", "beispiel-2"
         // and "beispiel-3".
         int zaehl = _anker.TryGetValue(ziel, out var vorher) ? vorher + 1 : 1;
+        while (zaehl > 1 && _anker.ContainsKey($"{ziel}-{zaehl}")) zaehl++;
         _anker[ziel] = zaehl;
+        if (zaehl > 1) _anker[$"{ziel}-{zaehl}"] = 1;
         return zaehl == 1 ? ziel : $"{ziel}-{zaehl}";
     }
 
