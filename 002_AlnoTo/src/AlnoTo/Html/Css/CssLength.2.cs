@@ -171,10 +171,11 @@ public static class CssLength
             var arguments = SplitArgs(text[6..^1]);
             if (arguments.Count is 3 && EvalArg(arguments[0], in context, out var minimum) && EvalArg(arguments[1], in context, out var preferred) && EvalArg(arguments[2], in context, out var maximum))
             {
-                // Math.Clamp throws when its minimum exceeds its maximum, so the bounds are
-                // ordered first. With a 40pt percentage base, clamp(10px, 50%, 30px) evaluates to
-                // 7.5, 20 and 22.5, giving 20 points.
-                points = Math.Clamp(preferred, Math.Min(minimum, maximum), Math.Max(minimum, maximum));
+                // Math.Clamp throws when its minimum exceeds its maximum, so the value is computed
+                // as max(minimum, min(preferred, maximum)) and the minimum wins, as in CSS. With a
+                // 40pt percentage base, clamp(10px, 50%, 30px) evaluates to 7.5, 20 and 22.5,
+                // giving 20 points.
+                points = Math.Max(minimum, Math.Min(preferred, maximum));
 
                 return double.IsFinite(points);
             }
