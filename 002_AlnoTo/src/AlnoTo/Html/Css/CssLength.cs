@@ -58,10 +58,10 @@ public static class CssLength
             "mm" => 72.0 / 25.4,
             "cm" => 72.0 / 2.54,
             "q" => 72.0 / (25.4 * 4.0),
-            "em" => context.FontSize,
-            "rem" => context.RootFontSize,
-            "ex" => context.FontSize / 2.0,
-            "ch" => context.FontSize / 2.0,
+            "em" => context.FontSize * PixelsToPoints,
+            "rem" => context.RootFontSize * PixelsToPoints,
+            "ex" => context.FontSize * PixelsToPoints / 2.0,
+            "ch" => context.FontSize * PixelsToPoints / 2.0,
             "%" => context.PercentageBase / 100.0,
             "vw" => context.ViewportWidth > 0 ? context.ViewportWidth / 100.0 : double.NaN,
             "vh" => context.ViewportHeight > 0 ? context.ViewportHeight / 100.0 : double.NaN,
@@ -111,9 +111,9 @@ public static class CssLength
                 && TryParseFunctionArgument(arguments[1], in context, out var preferred)
                 && TryParseFunctionArgument(arguments[2], in context, out var upper))
             {
-                // The bounds are ordered before clamping because Math.Clamp throws when its
-                // minimum exceeds its maximum. For example, clamp(20pt, 5pt, 10pt) gives 10pt.
-                points = Math.Clamp(preferred, Math.Min(lower, upper), Math.Max(lower, upper));
+                // The minimum is applied last so that it wins when it exceeds the maximum.
+                // For example, clamp(20pt, 5pt, 10pt) gives 20pt.
+                points = Math.Max(lower, Math.Min(preferred, upper));
                 return double.IsFinite(points);
             }
             return false;
