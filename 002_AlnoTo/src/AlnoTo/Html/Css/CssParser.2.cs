@@ -40,17 +40,21 @@ public static class CssParser
             // past that brace. The step is clamped because an unclosed block's end is
             // source.Length. Media ends and starting-style ends are two separate stacks, each
             // popped on its own.
-            while (mediaEnds.Count > 0 && position >= mediaEnds[^1])
+            while ((mediaEnds.Count > 0 && position >= mediaEnds[^1])
+                || (startingStyleEnds.Count > 0 && position >= startingStyleEnds[^1]))
             {
-                mediaEnds.RemoveAt(mediaEnds.Count - 1);
-                position = Math.Min(position + 1, source.Length);
-                SkipWhitespace(source, ref position);
-            }
-            while (startingStyleEnds.Count > 0 && position >= startingStyleEnds[^1])
-            {
-                startingStyleEnds.RemoveAt(startingStyleEnds.Count - 1);
-                position = Math.Min(position + 1, source.Length);
-                SkipWhitespace(source, ref position);
+                while (mediaEnds.Count > 0 && position >= mediaEnds[^1])
+                {
+                    mediaEnds.RemoveAt(mediaEnds.Count - 1);
+                    position = Math.Min(position + 1, source.Length);
+                    SkipWhitespace(source, ref position);
+                }
+                while (startingStyleEnds.Count > 0 && position >= startingStyleEnds[^1])
+                {
+                    startingStyleEnds.RemoveAt(startingStyleEnds.Count - 1);
+                    position = Math.Min(position + 1, source.Length);
+                    SkipWhitespace(source, ref position);
+                }
             }
             if (position >= source.Length)
             {
