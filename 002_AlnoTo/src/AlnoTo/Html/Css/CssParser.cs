@@ -50,11 +50,12 @@ public static class CssParser
                 SkipWhitespace(source, ref index);
             }
 
-            while (supportsDepth.Count > 0 && index >= supportsDepth[^1])
+            if (supportsDepth.Count > 0 && index >= supportsDepth[^1])
             {
                 supportsDepth.RemoveAt(supportsDepth.Count - 1);
                 index = Math.Min(index + 1, source.Length);
                 SkipWhitespace(source, ref index);
+                continue;
             }
 
             if (index >= source.Length)
