@@ -30,7 +30,7 @@ public static class CssColorSpaces
         // Four- and eight-digit hex forms carry alpha in the last digit or pair. A single digit is
         // doubled, so "#f008" gives 0x88 / 255.
         if (value.StartsWith('#') && value.Length is 5 or 9 && int.TryParse(value.Length == 5 ? new string(value[4],2) : value.Substring(7,2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int a)) alpha = a/255d;
-        else if (value.StartsWith("rgba", StringComparison.OrdinalIgnoreCase)) alpha = ParseLegacyAlpha(value);
+        else if (value.StartsWith("rgb", StringComparison.OrdinalIgnoreCase)) alpha = ParseLegacyAlpha(value);
         color = new CssColor(c[0], c[1], c[2], alpha, true);
         return true;
     }
@@ -44,6 +44,7 @@ public static class CssColorSpaces
         ColorFunction? function = value[..open].ToLowerInvariant() switch { "hsl" or "hsla" => ColorFunction.Hsl, "hwb" => ColorFunction.Hwb, "lab" => ColorFunction.Lab, "lch" => ColorFunction.Lch, "oklab" => ColorFunction.Oklab, "oklch" => ColorFunction.Oklch, _ => null };
         if (function is null) return false;
         var (parts, alphaText) = SplitComponents(value[(open + 1)..^1]);
+        if (function == ColorFunction.Hsl && alphaText is null && parts.Length == 4 && value.Contains(',')) { alphaText = parts[3]; parts = parts[..3]; }
         if (parts.Length != 3) return false;
         // A missing alpha is opaque. A percentage uses basis 1, and "none" gives 0.
         double alpha = 1; if (alphaText is not null && !TryParseNumber(alphaText, 1, out alpha)) return false; alpha = Math.Clamp(alpha, 0, 1);
