@@ -104,7 +104,7 @@ public sealed class HtmlFindingCollector
             {
                 // The suffix appears only when there are more findings than listed locations, e.g.
                 // 14 findings with 10 locations.
-                string mehr = count > stellen.Count ? $" … +{count}{StringTable.GetString4306()}" : string.Empty;
+                string mehr = count > stellen.Count ? $" … +{count - stellen.Count}{StringTable.GetString4306()}" : string.Empty;
                 message = baseMessage + VbString.Doppelpunkt + string.Join(VbString.aGQ, stellen) + mehr + VbString.Punkt;
             }
 
