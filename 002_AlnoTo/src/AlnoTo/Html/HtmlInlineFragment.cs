@@ -173,10 +173,10 @@ public static class HtmlInlineFragment
 
             case "td":
             case "th":
-                // The dash markers use the outer formatting, not the cell's own tag or style.
-                builder.AddText("—", formatting, blockKind);
+                // The separator spaces use the outer formatting, not the cell's own tag or style.
+                builder.AddText(" ", formatting, blockKind);
                 Walk(node, AddStyle(node, formatting), blockKind, listKind, builder);
-                builder.AddText("—", formatting, blockKind);
+                builder.AddText(" ", formatting, blockKind);
                 return;
 
             case "ul":
