@@ -488,7 +488,7 @@ public static class HtmlParser
         string name = token.Name;
         // End tags of void elements, for example </br>, are ignored; those elements are never
         // opened.
-        if (name.Length == 0 || HtmlTags.IsVoid(name))
+        if (name.Length == 0 || HtmlTags.IsVoid(name) || name is "body" or "html")
         {
             return;
         }
@@ -793,7 +793,7 @@ public static class HtmlParser
                 return;
             }
 
-            if (outerLoop > 0)
+            if (outerLoop == 0)
             {
                 findings.Add(HtmlFindingSeverity.Info, "HTML_MISNESTED_MARKUP",
                     "Eine Auszeichnung umschliesst einen Block; sie wurde nach WHATWG-Regel umgehaengt. " +
@@ -812,9 +812,9 @@ public static class HtmlParser
             HtmlNode lastNode = furthest;
             int cursor = furthestIndex;
             const int nextNodeIndex = 3;
-            // At most three levels above the furthest block are rebuilt; reaching the formatting
-            // element ends the walk early.
-            for (int inner = 0; inner < nextNodeIndex; inner++)
+            // The walk goes up to the formatting element; active entries beyond the third level
+            // are dropped from the list instead of being cloned.
+            for (int inner = 0; ; inner++)
             {
                 cursor--;
                 current = open[cursor];
