@@ -738,7 +738,7 @@ public static class HtmlParser
 				return;
 			}
 
-			if (outer > 0)
+			if (outer == 0)
 			{
 				findings.Add(HtmlFindingSeverity.Info, StringTable.GetString4383(), StringTable.GetString4389(), StringTable.GetString4385() + offset + StringTable.GetString4386() + name + StringTable.GetString4387() + formattingElement.ElementPath() + StringTable.GetString4390() + furthestBlock.ElementPath());
 			}
