@@ -332,6 +332,7 @@ public sealed class IccMultiLut
         var offsetM = ReadUInt32(tag, 20);
         var offsetClut = (int)ReadUInt32(tag, 24);
         var offsetA = (int)ReadUInt32(tag, 28);
+        if (offsetA < 0 || offsetA > tag.Length || offsetClut < 0 || offsetClut > tag.Length || offsetMatrix < 0 || offsetMatrix > tag.Length || offsetM > tag.Length || offsetB > tag.Length) throw new InvalidDataException("mAB: ein Zeiger liegt ausserhalb des Tags.");
 
         // The A curves and the CLUT are mandatory. A zero pointer for M curves, matrix or B curves
         // leaves that step out of Evaluate.
@@ -359,6 +360,7 @@ public sealed class IccMultiLut
             if (cursor + 8 > tag.Length) throw new InvalidDataException("mAB: eine Kurve reicht ueber den Tag hinaus.");
             var type = Encoding.ASCII.GetString(tag.Slice(cursor, 4));
             var length = CurveLength(tag, cursor, type);
+            if (length < 12 || length > tag.Length - cursor) throw new InvalidDataException("mAB: eine Kurve reicht ueber den Tag hinaus.");
             curves[i] = IccToneCurve.Parse(tag.Slice(cursor, length));
             cursor += length;
             // The next curve starts on a four-byte boundary, so a 14-byte curv with one entry
