@@ -297,7 +297,7 @@ public sealed class IccProfile
 
         int length = ReadInt32(data, 8);
         // A length of 0 or 1 yields null, as does text that runs past the end of the tag.
-        return length <= 1 || 12 + length > data.Length
+        return length <= 1 || 12L + length > data.Length
             ? null
             : Encoding.ASCII.GetString(data.Slice(12, length)).TrimEnd('\0');
     }
