@@ -274,7 +274,7 @@ public sealed class IccProfile
         }
         int length = ReadInt32(in element, 8);
         // The count includes the terminating nul, so a count of 0 or 1 holds no text.
-        if (length <= 1 || 12 + length > element.Length)
+        if (length <= 1 || 12L + length > element.Length)
         {
             return null;
         }
