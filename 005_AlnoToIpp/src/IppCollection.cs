@@ -129,6 +129,11 @@ public sealed class IppCollection
                         stack.Peek().AddCollection(pendingMemberName, newCollection);
                         pendingMemberName = null;
                     }
+                    else if (stack.Count > 0 && stack.Peek().members.Count > 0 && stack.Peek().members[^1].Nested is not null)
+                    {
+                        // A later unnamed collection value of a nested member is kept as another member with the same name.
+                        stack.Peek().AddCollection(stack.Peek().members[^1].Name, newCollection);
+                    }
                     stack.Push(newCollection);
                     continue;
 
