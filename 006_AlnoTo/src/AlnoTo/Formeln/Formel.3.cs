@@ -610,7 +610,16 @@ public sealed partial class Formel
             {
                 _pos++;
                 // Rechts-assoziativ; der Exponent darf ein Vorzeichen tragen (2^-1).
-                return new OperatorKnoten("^", basis, Vorzeichen());
+                if (++_tiefe > MaxTiefe)
+                    throw new FormelAusnahme(FormelFehler.Wert, "Die Formel ist zu tief verschachtelt.", Aktuell.Stelle);
+                try
+                {
+                    return new OperatorKnoten("^", basis, Vorzeichen());
+                }
+                finally
+                {
+                    _tiefe--;
+                }
             }
             return basis;
         }
@@ -1389,7 +1398,8 @@ public sealed partial class Formel
                     letzte = kleingeschrieben;
                 }
             }
-            return net.ToString();
+            // A single character would be read as a standard format; '%' marks it as custom.
+            return net.Length == 1 ? "%" + net : net.ToString();
         }
 
         private static char NaechsterBuchstabe(string muster, int ab)
