@@ -47,10 +47,14 @@ public sealed class SvgElement : ICssElement
 			{
 				return null;
 			}
-			// Siblings come from the parent's children including text nodes, so a text node can be
-			// the previous or next sibling seen by style matching.
-			var i = Parent.Children.IndexOf(this);
-			return i > 0 ? Parent.Children[i - 1] : null;
+			// Siblings come from the parent's children, skipping text nodes, so only elements are
+			// seen as the previous or next sibling by style matching.
+			var i = Parent.Children.IndexOf(this) - 1;
+			while (i >= 0 && Parent.Children[i].Name == TextNodeName)
+			{
+				i--;
+			}
+			return i >= 0 ? Parent.Children[i] : null;
 		}
 	}
 	ICssElement? ICssElement.CssNextSibling
@@ -64,7 +68,12 @@ public sealed class SvgElement : ICssElement
 			var i = Parent.Children.IndexOf(this);
 			// If the parent's list no longer holds this node, IndexOf gives -1 and null is
 			// returned.
-			return i >= 0 && i + 1 < Parent.Children.Count ? Parent.Children[i + 1] : null;
+			var j = i + 1;
+			while (i >= 0 && j < Parent.Children.Count && Parent.Children[j].Name == TextNodeName)
+			{
+				j++;
+			}
+			return i >= 0 && j < Parent.Children.Count ? Parent.Children[j] : null;
 		}
 	}
 	string? ICssElement.GetAttribute(string name)
