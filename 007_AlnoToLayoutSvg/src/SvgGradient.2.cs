@@ -288,10 +288,12 @@ namespace AlnoTo.Layout.Svg
                     return Verlauf.Kreis(fx, fy, 0d, cx, cy, r, colorSpace, colorStops, true, true);
                 }
 
-                // The focus stays put; only the end radius grows by whole multiples of r.
+                // The focus stays put; the end radius grows by whole multiples of r, and the end
+                // centre moves away from the focus by the same factor.
                 if (TryTileRadius(cx, cy, r, boxInGradientSpace, baseStops, out var extendedRadius, out var tiledStops))
                 {
-                    return Verlauf.Kreis(fx, fy, 0d, cx, cy, extendedRadius, colorSpace, tiledStops, true, true);
+                    var factor = extendedRadius / r;
+                    return Verlauf.Kreis(fx, fy, 0d, fx + (cx - fx) * factor, fy + (cy - fy) * factor, extendedRadius, colorSpace, tiledStops, true, true);
                 }
 
                 spreadApproximated = true;
@@ -478,7 +480,7 @@ namespace AlnoTo.Layout.Svg
                 // spans 0.5..0.75.
                 var originOffset = (double)tile / total;
                 var span = 1d / total;
-                foreach (var stop in baseStops)
+                foreach (var stop in flipped ? Enumerable.Reverse(baseStops) : baseStops)
                 {
                     var relative = flipped ? 1d - stop.Offset : stop.Offset;
                     // The clamp catches rounding that pushes an offset marginally outside 0..1.
