@@ -247,7 +247,7 @@ public sealed partial class SvgGradient
             // alternately.
             var i = k - lo; var refl = reflect && ((i % 2) + 2) % 2 == 1;
             var baseLength = (double)k / n; var intervalLength = 1.0 / n;
-            foreach (var (o, c) in baseStops)
+            foreach (var (o, c) in refl ? Enumerable.Reverse(baseStops) : baseStops)
             {
                 var cc = refl ? 1 - o : o;
                 // The clamp keeps rounding at tile edges within [0,1]. Example: n = 3, k = 1 maps
