@@ -244,6 +244,14 @@ internal static class SvgMaskenzelle
     // Vom Endkreis zum Anfangskreis: jeder folgende Kreis ueberdeckt das Innere des vorigen.
     private static void Kreis(PatternCell zelle, KreisVerlauf v, double deckkraft, bool alpha)
     {
+        // Without a start extension the inside of the start circle stays unpainted.
+        bool aussparen = !v.ErweiterungAnfang && v.R0 > 0;
+        if (aussparen)
+        {
+            zelle.Save().Rectangle(v.X1 - Weit, v.Y1 - Weit, 20_000, 20_000);
+            Ellipse(zelle, v.X0, v.Y0, v.R0, v.R0);
+            zelle.ClipEvenOdd();
+        }
         if (v.ErweiterungEnde)
         {
             // This is a 20000 × 20000 square centred on the end circle, filled with the end colour
@@ -269,6 +277,7 @@ internal static class SvgMaskenzelle
             Ellipse(zelle, v.X0, v.Y0, v.R0, v.R0);
             Male(FarbeBei(v.Stopps, 0));
         }
+        if (aussparen) zelle.Restore();
         void Male(double[] farbe)
         {
             var (r, g, b) = Sichtbar(farbe, deckkraft, alpha);
