@@ -92,6 +92,11 @@ public static class SvgPaintParser
 			throw new System.IO.InvalidDataException($"Paréntesis rgb() no cerrado: {text}");
 		}
 
+		if (close != text.Length - 1)
+		{
+			throw new System.IO.InvalidDataException($"Texto sobrante tras rgb(): {text}");
+		}
+
 		// The arguments start after the four characters of "rgb(".
 		var args = text.AsSpan(4, close - 4);
 		var scanner = new AlnoTo.Grafik.SvgNumberScanner(args);
