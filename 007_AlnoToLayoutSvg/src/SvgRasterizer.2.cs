@@ -17,6 +17,8 @@ namespace AlnoTo.Layout.Svg;
 /// </summary>
 public static class SvgRasterizer
 {
+    private static readonly ConditionalWeakTable<RasterContext, HashSet<SvgElement>> ActiveUses = new();
+    private static readonly ConditionalWeakTable<RasterContext, StrongBox<int>> DrawnElements = new();
     /// <summary>
     /// Rasterisiert ein SVG-Dokument in einen RGBA-Bitmap der angegebenen Pixelgröße.
     /// </summary>
@@ -62,6 +64,12 @@ public static class SvgRasterizer
         RasterContext ctx, RgbaBitmap target, SvgElement element, SvgStyle style, SvgMatrix matrix, int depth)
     {
         if (depth > ctx.Limits.MaxDepth || !style.Visible || IsDisplayNone(element))
+        {
+            return;
+        }
+
+        // Copies made by nested use references count too; past MaxDrawnElements nothing more is drawn.
+        if (++DrawnElements.GetValue(ctx, _ => new StrongBox<int>()).Value > ctx.Limits.MaxDrawnElements)
         {
             return;
         }
@@ -253,8 +261,21 @@ public static class SvgRasterizer
         double y = SvgLength.ParseUserUnitsOrDefault(element.Attribute("y"), 0, 0);
         SvgMatrix translate = SvgMatrix.Translate(x, y);
         SvgMatrix local = matrix.Concat(translate);
-        RenderElement(ctx, target, referenced, style.Inherit(referenced, ctx.Stylesheet),
-            local, depth + 1);
+        HashSet<SvgElement> active = ActiveUses.GetValue(ctx, _ => new HashSet<SvgElement>(ReferenceEqualityComparer.Instance));
+        if (!active.Add(referenced))
+        {
+            return;
+        }
+
+        try
+        {
+            RenderElement(ctx, target, referenced, style.Inherit(referenced, ctx.Stylesheet),
+                local, depth + 1);
+        }
+        finally
+        {
+            active.Remove(referenced);
+        }
     }
 
     private static void RenderShape(
