@@ -145,7 +145,10 @@ public sealed class SvgStyle
             case "fill-rule": FillEvenOdd = value.Equals("evenodd", StringComparison.OrdinalIgnoreCase); break;
             case "clip-rule": ClipEvenOdd = value.Equals("evenodd", StringComparison.OrdinalIgnoreCase); break;
             // Negative widths become 0.
-            case "stroke-width": StrokeWidth = Math.Max(0, SvgLength.ParseUserUnits(value)); break;
+            case "stroke-width":
+                if (TryParseValue(() => SvgLength.ParseUserUnits(value), out double strokeWidth))
+                    StrokeWidth = Math.Max(0, strokeWidth);
+                break;
             case "stroke-linecap":
                 // Keywords are matched case-sensitively here, and any unrecognized value falls
                 // back to butt.
@@ -155,12 +158,23 @@ public sealed class SvgStyle
                 LineJoin = value switch { "round" => LineJoin.Round, "bevel" => LineJoin.Bevel, _ => LineJoin.Miter };
                 break;
             // A miter limit below 1 is raised to 1.
-            case "stroke-miterlimit": MiterLimit = Math.Max(1, SvgLength.ParseUserUnits(value)); break;
+            case "stroke-miterlimit":
+                if (TryParseValue(() => SvgLength.ParseUserUnits(value), out double miterLimit))
+                    MiterLimit = Math.Max(1, miterLimit);
+                break;
             case "stroke-dasharray": DashArray = ParseDashArray(value); break;
-            case "stroke-dashoffset": DashOffset = SvgLength.ParseUserUnits(value); break;
-            case "fill-opacity": FillOpacity = ParseOpacity(value); break;
-            case "stroke-opacity": StrokeOpacity = ParseOpacity(value); break;
-            case "opacity": Opacity = ParseOpacity(value); break;
+            case "stroke-dashoffset":
+                if (TryParseValue(() => SvgLength.ParseUserUnits(value), out double dashOffset)) DashOffset = dashOffset;
+                break;
+            case "fill-opacity":
+                if (TryParseValue(() => ParseOpacity(value), out double fillOpacity)) FillOpacity = fillOpacity;
+                break;
+            case "stroke-opacity":
+                if (TryParseValue(() => ParseOpacity(value), out double strokeOpacity)) StrokeOpacity = strokeOpacity;
+                break;
+            case "opacity":
+                if (TryParseValue(() => ParseOpacity(value), out double opacity)) Opacity = opacity;
+                break;
             case "display":
                 if (value.Equals("none", StringComparison.OrdinalIgnoreCase)) Visible = false;
                 break;
@@ -169,6 +183,21 @@ public sealed class SvgStyle
                     || value.Equals("collapse", StringComparison.OrdinalIgnoreCase))
                     Visible = false;
                 break;
+        }
+    }
+
+    private static bool TryParseValue(Func<double> parse, out double result)
+    {
+        try
+        {
+            result = parse();
+            return true;
+        }
+        catch (InvalidDataException)
+        {
+            // Keep the inherited value.
+            result = 0;
+            return false;
         }
     }
 
