@@ -135,16 +135,16 @@ public sealed class SvgStyle
             case "fill-rule": FillEvenOdd = value.Equals("evenodd", StringComparison.OrdinalIgnoreCase); break;
             case "clip-rule": ClipEvenOdd = value.Equals("evenodd", StringComparison.OrdinalIgnoreCase); break;
             // Negative widths become 0.
-            case "stroke-width": StrokeWidth = Math.Max(0, SvgLength.ParseUserUnits(value, 0)); break;
+            case "stroke-width": try { StrokeWidth = Math.Max(0, SvgLength.ParseUserUnits(value, 0)); } catch (InvalidDataException) { } break;
             case "stroke-linecap": LineCap = value == "round" ? LineCap.Round : value == "square" ? LineCap.Square : LineCap.Butt; break;
             case "stroke-linejoin": LineJoin = value == "round" ? LineJoin.Round : value == "bevel" ? LineJoin.Bevel : LineJoin.Miter; break;
             // Values below 1 are raised to 1.
-            case "stroke-miterlimit": MiterLimit = Math.Max(1, SvgLength.ParseUserUnits(value, 0)); break;
+            case "stroke-miterlimit": try { MiterLimit = Math.Max(1, SvgLength.ParseUserUnits(value, 0)); } catch (InvalidDataException) { } break;
             case "stroke-dasharray": DashArray = ParseDashArray(value); break;
-            case "stroke-dashoffset": DashOffset = SvgLength.ParseUserUnits(value, 0); break;
-            case "fill-opacity": FillOpacity = ParseOpacity(value); break;
-            case "stroke-opacity": StrokeOpacity = ParseOpacity(value); break;
-            case "opacity": Opacity = ParseOpacity(value); break;
+            case "stroke-dashoffset": try { DashOffset = SvgLength.ParseUserUnits(value, 0); } catch (InvalidDataException) { } break;
+            case "fill-opacity": try { FillOpacity = ParseOpacity(value); } catch (InvalidDataException) { } break;
+            case "stroke-opacity": try { StrokeOpacity = ParseOpacity(value); } catch (InvalidDataException) { } break;
+            case "opacity": try { Opacity = ParseOpacity(value); } catch (InvalidDataException) { } break;
             // This only ever hides. Visible is reset to true for each element in Inherit.
             case "visibility": if (value.Equals("hidden", StringComparison.OrdinalIgnoreCase) || value.Equals("visibility:hidden", StringComparison.OrdinalIgnoreCase)) Visible = false; break;
             case "display": if (value.Equals("none", StringComparison.OrdinalIgnoreCase)) Visible = false; break;
