@@ -79,6 +79,8 @@ public static class SvgZeichnung
     // Every matrix and clip of the run lives between this Save and the Restore below, so none of
     // it reaches the caller's later drawing.
     flaeche.Save();
+    try
+    {
     // The clip is set in page coordinates, before any scaling, so anything drawn outside the inner
     // box is cut off.
     flaeche.ClipRectangle(x, y, breite, hoehe);
@@ -88,7 +90,11 @@ public static class SvgZeichnung
     var matrix = fenster.Matrix;
     flaeche.ConcatMatrix(matrix.A, matrix.B, matrix.C, matrix.D, matrix.E, matrix.F);
     new Lauf(flaeche, grenzen, funde, wurzel, fenster).Zeichne(wurzel);
-    flaeche.Restore();
+    }
+    finally
+    {
+      flaeche.Restore();
+    }
 
     return funde.Build();
   }
@@ -444,8 +450,8 @@ public static class SvgZeichnung
         if (maske != null) Maskiere(element, maske);
       }
 
-      zeichne();
-      if (nachzeichnung) _f.Restore();
+      try { zeichne(); }
+      finally { if (nachzeichnung) _f.Restore(); }
     }
 
     /// <summary>Setzt die <c>mask</c> hinter <paramref name="verweis"/> als weiche
