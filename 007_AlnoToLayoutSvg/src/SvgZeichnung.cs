@@ -62,18 +62,24 @@ public static partial class SvgZeichnung
         // Paired with the Restore below, so the clip and matrices do not reach the caller's
         // drawing state.
         flaeche.Save();
-        // Der Inhalt bleibt im Rahmen; die Welt-Abbildung kommt in SvgViewport.Matrix.
-        flaeche.ClipRectangle(x, y, breite, hoehe);
-        // Rahmen-Einpassung und viewBox → preserveAspectRatio werden nacheinander angewendet.
-        flaeche.ConcatMatrix(breite / naturalWidth, 0, 0, hoehe / naturalHeight, x, y);
-        // The frame scale is concatenated first, so the viewport matrix works in natural-size
-        // units. For example, natural width 200 in a frame 100 wide gives a factor of 0.5 before
-        // the viewBox mapping.
-        var coordinateMatrix = viewport.Matrix;
-        flaeche.ConcatMatrix(coordinateMatrix.M11, coordinateMatrix.M12, coordinateMatrix.M21, coordinateMatrix.M22, coordinateMatrix.OffsetX, coordinateMatrix.OffsetY);
+        try
+        {
+            // Der Inhalt bleibt im Rahmen; die Welt-Abbildung kommt in SvgViewport.Matrix.
+            flaeche.ClipRectangle(x, y, breite, hoehe);
+            // Rahmen-Einpassung und viewBox → preserveAspectRatio werden nacheinander angewendet.
+            flaeche.ConcatMatrix(breite / naturalWidth, 0, 0, hoehe / naturalHeight, x, y);
+            // The frame scale is concatenated first, so the viewport matrix works in natural-size
+            // units. For example, natural width 200 in a frame 100 wide gives a factor of 0.5 before
+            // the viewBox mapping.
+            var coordinateMatrix = viewport.Matrix;
+            flaeche.ConcatMatrix(coordinateMatrix.M11, coordinateMatrix.M12, coordinateMatrix.M21, coordinateMatrix.M22, coordinateMatrix.OffsetX, coordinateMatrix.OffsetY);
 
-        new Renderer(flaeche, grenzen, befunde, wurzel, viewport).RenderRoot(wurzel);
-        flaeche.Restore();
+            new Renderer(flaeche, grenzen, befunde, wurzel, viewport).RenderRoot(wurzel);
+        }
+        finally
+        {
+            flaeche.Restore();
+        }
         return befunde.Build();
     }
 
@@ -399,10 +405,16 @@ public static partial class SvgZeichnung
                     ApplyMask(element, mask);
                 }
             }
-            draw();
-            if (isolated)
+            try
             {
-                _flaeche.Restore();
+                draw();
+            }
+            finally
+            {
+                if (isolated)
+                {
+                    _flaeche.Restore();
+                }
             }
         }
 
