@@ -83,8 +83,8 @@ public static class ICalendar
                     : beginn + (serienTermin.Ende - serienTermin.Beginn);
             // A subject or place equal to the series value is passed as null, meaning it is
             // inherited from the series.
-            string betreff = Inhaltszeilen.Text(Zeile("SUMMARY")?.Wert ?? serienTermin.Betreff).Trim();
-            string ort = Inhaltszeilen.Text(Zeile("LOCATION")?.Wert ?? serienTermin.Ort).Trim();
+            string betreff = Zeile("SUMMARY") is { } summary ? Inhaltszeilen.Text(summary.Wert).Trim() : serienTermin.Betreff;
+            string ort = Zeile("LOCATION") is { } location ? Inhaltszeilen.Text(location.Wert).Trim() : serienTermin.Ort;
             ereignisse[index] = serienTermin with
             {
                 Serie = serie.MitAusnahme(original.Zeitpunkt, beginn, ende, betreff != serienTermin.Betreff ? betreff : null, ort != serienTermin.Ort ? ort : null)
