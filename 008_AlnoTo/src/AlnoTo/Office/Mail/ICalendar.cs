@@ -177,11 +177,13 @@ public static class ICalendar
 		// attendees are read only from that block.
 		List<ContentLine> vDergleichen = [];
 		bool imEreignis = false;
+		int tiefe = 0;
 		foreach (ContentLine z in zeilen)
 		{
 			if (z.a() == StringTable.GetString73() && z.b().Trim().Equals(StringTable.GetString74(), StringComparison.OrdinalIgnoreCase))
 			{
 				imEreignis = true;
+				tiefe = 0;
 				vDergleichen.Clear();
 			}
 			else if (imEreignis && z.a() == StringTable.GetString75() && z.b().Trim().Equals(StringTable.GetString74(), StringComparison.OrdinalIgnoreCase))
@@ -192,7 +194,15 @@ public static class ICalendar
 				}
 				imEreignis = false;
 			}
-			else if (imEreignis)
+			else if (imEreignis && z.a() == StringTable.GetString73())
+			{
+				tiefe++;
+			}
+			else if (imEreignis && z.a() == StringTable.GetString75() && tiefe > 0)
+			{
+				tiefe--;
+			}
+			else if (imEreignis && tiefe == 0)
 			{
 				vDergleichen.Add(z);
 			}
