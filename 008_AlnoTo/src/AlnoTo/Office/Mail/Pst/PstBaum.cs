@@ -68,6 +68,12 @@ namespace AlnoTo.Office.Mail.Pst
             if (eintrag.Length != BlattGroesse)
                 throw new ArgumentException(
                     $"Ein Eintrag hat {BlattGroesse} Bytes.", nameof(eintrag));
+            // An inner root emptied by Entferne is replaced by a new empty leaf.
+            if (_wurzel.Ebene > 0 && _wurzel.Schluessel.Count == 0)
+            {
+                if (_wurzel.Ort >= 0) _platz.Gib(_wurzel.Ort, _g.Seite);
+                _wurzel = new Seite(0, -1);
+            }
             Seite über = Setze(_wurzel, schluessel, eintrag);
             if (über != null)
             {
