@@ -78,7 +78,7 @@ internal abstract class PstBlockSchreiber
         if (bloecke.Count == 1) return this.Daten(bloecke[0]);
         // Every piece here becomes its own data block, so each must fit BlockNutzlast or Block
         // throws.
-        return this.XBaum(bloecke.Select(this.DatenBlock).ToList(), bloecke.Sum(b => (long)b.Length));
+        return this.XBaum(bloecke.Select(this.DatenBlock).ToList(), bloecke.Sum(b => (long)b.Length), bloecke);
     }
 
     /// <summary>Legt die Unterknoten eines Knotens ab. Passen sie in einen
@@ -187,19 +187,26 @@ internal abstract class PstBlockSchreiber
     protected ulong XBlock(List<ulong> bloecke, long gesamt)
         => this.XBlock(0x01, bloecke, gesamt);
 
-    private ulong XBaum(List<ulong> bloecke, long gesamt)
+    private ulong XBaum(List<ulong> bloecke, long gesamt) => this.XBaum(bloecke, gesamt, null);
+
+    private ulong XBaum(List<ulong> bloecke, long gesamt, IReadOnlyList<byte[]> stuecke)
     {
         // Up to BidsProXBlock data blocks are covered by one level-1 reference block.
         if (bloecke.Count <= this.BidsProXBlock) return this.XBlock(0x01, bloecke, gesamt);
         var bids = new List<ulong>();
         var verbleibend = gesamt;
+        var erster = 0;
         foreach (var teil in bloecke.Chunk(this.BidsProXBlock))
         {
-            // Each group's byte count assumes full data blocks, and the last group takes what
-            // remains. For example, 1021 ids × 8176 bytes = 8,347,696 bytes per group.
-            var von = Math.Min(verbleibend, (long)teil.Length * this.BlockNutzlast);
+            // Without known pieces, each group's byte count assumes full data blocks, and the last
+            // group takes what remains. For example, 1021 ids × 8176 bytes = 8,347,696 bytes per
+            // group. With known pieces, their actual lengths are summed.
+            var von = stuecke is null
+                ? Math.Min(verbleibend, (long)teil.Length * this.BlockNutzlast)
+                : stuecke.Skip(erster).Take(teil.Length).Sum(b => (long)b.Length);
             bids.Add(this.XBlock(0x01, teil.ToList(), von));
             verbleibend -= von;
+            erster += teil.Length;
         }
         // Only two levels exist, so the limit is BidsProXBlock groups of BidsProXBlock blocks
         // each.
