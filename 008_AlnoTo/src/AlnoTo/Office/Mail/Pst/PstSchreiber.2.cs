@@ -147,6 +147,8 @@ public sealed class PstSchreiber : IDisposable
         if (_fertig)
             return;
         _fertig = true;
+        try
+        {
 
         // The store properties point at the top level, Deleted Items and the search root through
         // 24-byte entry IDs.
@@ -188,9 +190,13 @@ public sealed class PstSchreiber : IDisposable
         // The second value is the messages written plus the next folder index; after 3 messages
         // with next folder 0x406 it is 0x409.
         _ndb.Abschliessen(indizes, _naechsteNachricht - 0x10000 + _naechsterOrdner);
-        // The stream is closed only when the writer owns it.
-        if (_besitzt)
-            _ziel.Dispose();
+        }
+        finally
+        {
+            // The stream is closed only when the writer owns it.
+            if (_besitzt)
+                _ziel.Dispose();
+        }
     }
 
     /// <inheritdoc/>
