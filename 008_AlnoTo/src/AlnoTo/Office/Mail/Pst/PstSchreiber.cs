@@ -178,6 +178,8 @@ public sealed class PstSchreiber : IDisposable
         if (abgeschlossen)
             return;
         abgeschlossen = true;
+        try
+        {
 
         SchreibeEigenschaften(
             33u,
@@ -257,8 +259,12 @@ public sealed class PstSchreiber : IDisposable
         zaehler[4] = naechsteNachricht;
         zaehler[8] = 32768u;
         schreiber.WriteHeader(zaehler, naechsteNachricht - 65536u + naechsterOrdner);
-        if (schliessen)
-            ziel.Dispose();
+        }
+        finally
+        {
+            if (schliessen)
+                ziel.Dispose();
+        }
     }
 
     /// <summary>
