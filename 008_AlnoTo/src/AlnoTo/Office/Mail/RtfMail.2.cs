@@ -450,7 +450,7 @@ public static class RtfMail
                 case "bin" when zahl is { } b:
                     // \binN skips N raw bytes, capped at the end of the input. A negative N skips
                     // nothing.
-                    _i = (int)System.Math.Min((long)_rtf.Length, _i + System.Math.Max(0, b));
+                    _i = (int)System.Math.Min((long)_rtf.Length, (long)_i + System.Math.Max(0, b));
                     return;
             }
             if (Uebergehen.Contains(wort))
