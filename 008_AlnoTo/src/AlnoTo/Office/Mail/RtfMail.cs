@@ -586,10 +586,13 @@ public static class RtfMail
                     break;
 
                 case "htmltag":
-                    // \htmltag also clears Ignored, which a preceding \* may have set, and makes
-                    // the rest of the group output even under \htmlrtf.
+                    // In HTML mode \htmltag also clears Ignored, which a preceding \* may have set,
+                    // and makes the rest of the group output even under \htmlrtf.
                     _bereich.Visible = true;
-                    _bereich.Ignored = false;
+                    if (_html)
+                    {
+                        _bereich.Ignored = false;
+                    }
                     break;
 
                 case "htmlrtf":
