@@ -85,7 +85,7 @@ internal abstract class BlockHashTree
 
         return s.Count == 1
             ? this.ComputeHash(s[0])
-            : this.WriteTree([.. s.Select(this.WriteBuffer)], s.Sum(static q => (long)q.Length));
+            : this.WriteTree([.. s.Select(this.WriteBuffer)], s.Sum(static q => (long)q.Length), s);
     }
 
     /// <summary>
@@ -228,19 +228,25 @@ internal abstract class BlockHashTree
     /// <exception cref="InvalidOperationException">
     /// Wenn mehr als zwei Zwischenstufen noetig waeren.
     /// </exception>
-    private ulong WriteTree(List<ulong> s, long t)
+    private ulong WriteTree(List<ulong> s, long t) => this.WriteTree(s, t, null);
+
+    private ulong WriteTree(List<ulong> s, long t, IReadOnlyList<byte[]>? u)
     {
         if (s.Count <= this.PointerCapacity)
             return this.WriteIntermediate(1, s, t);
 
         List<ulong> blaetter = [];
         var rest = t;
+        var anfang = 0;
         foreach (var gruppe in s.Chunk(this.PointerCapacity))
         {
-            // Full groups cover their block count times BlockSize, and the last group takes
-            // whatever remains. With 124 pointers per block and 1000-byte blocks, a full group
-            // covers 124000 bytes.
-            var umfang = Math.Min(rest, (long)gruppe.Length * this.BlockSize);
+            // Without buffer lengths, full groups cover their block count times BlockSize, and
+            // the last group takes whatever remains. With 124 pointers per block and 1000-byte
+            // blocks, a full group covers 124000 bytes. With buffers, a group covers their lengths.
+            var umfang = u is null
+                ? Math.Min(rest, (long)gruppe.Length * this.BlockSize)
+                : u.Skip(anfang).Take(gruppe.Length).Sum(static q => (long)q.Length);
+            anfang += gruppe.Length;
             blaetter.Add(this.WriteIntermediate(1, [.. gruppe], umfang));
             rest -= umfang;
         }
