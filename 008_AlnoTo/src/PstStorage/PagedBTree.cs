@@ -97,6 +97,15 @@ internal sealed class PagedBTree
             throw new ArgumentException(string.Concat(StringTable.GetString502(), this.EntrySize(), StringTable.GetString503()), StringTable.GetString504());
         }
 
+        if (this.root.GetLevel() > 0 && this.root.GetKeys().Count == 0)
+        {
+            if (this.root.GetOffset() >= 0)
+            {
+                this.allocator.QueueRelease(this.root.GetOffset(), this.layout.PageSize());
+            }
+            this.root = new Node(0, -1);
+        }
+
         Node sibling = this.Insert(this.root, key, value);
         if (sibling != null)
         {
