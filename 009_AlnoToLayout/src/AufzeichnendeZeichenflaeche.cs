@@ -637,7 +637,7 @@ namespace AlnoTo.Layout
             // An empty image is rejected before the counter advances, so failed registrations do
             // not use up a number.
             if (bild.IsEmpty)
-                throw new ArgumentNullException(nameof(bild), "Das Bild ist leer.");
+                throw new ArgumentException("Das Bild ist leer.", nameof(bild));
             int pixelBreite;
             int pixelHoehe;
             try
