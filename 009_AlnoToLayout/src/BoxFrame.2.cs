@@ -932,7 +932,11 @@ namespace AlnoTo.Layout
                     continue;
                 }
                 var fragment = (BoxFrame)child.Clone();
-                fragment.Layout(new Size(opw, oph));
+                double slackUsed = child._drawHOffset - child.Margin.Left;
+                fragment.Layout(new Size(
+                    opw + child.Margin.Left + child.Margin.Right
+                        + (child.Alignment == BoxAlignment.Center ? 2 * slackUsed : slackUsed),
+                    child._drawOuterHeight));
                 // Scene clip points are offsets from the child's transform origin with y pointing
                 // down, which matches how Draw turns them back into (cx + x, cy − y).
                 fragment.SceneClip = polygon.Vertices
@@ -1267,7 +1271,8 @@ namespace AlnoTo.Layout
                 // A uniform double border comes first, then a uniform rounded solid border.
                 // Anything else is drawn side by side with square corners, even when the corners
                 // are rounded.
-                if (_drawOuterWidth > 0 && areaHeight > 0 && TryUniformDoubleBorder(out doubleBorder))
+                if (!_isContinuation && _drawIsLastFragment
+                    && _drawOuterWidth > 0 && areaHeight > 0 && TryUniformDoubleBorder(out doubleBorder))
                     StrokeDoubleBorder(canvas, doubleBorder!, frameBasisX, areaBottom, _drawOuterWidth, areaHeight);
                 else if (hasRadius && TryUniformSolidBorder(out TableLineStyle? roundedBorder))
                     StrokeRoundedBorder(
@@ -1333,12 +1338,36 @@ namespace AlnoTo.Layout
                             (transformCx + p.X, transformCy - p.Y)).ToList());
                     if (TryUniformSolidBorder(out TableLineStyle? projectedUniformBorder) && projectedRounded is not null)
                     {
-                        var borderPolygon = ProjectRelativePolygonToCanvas(projectedRounded, _drawOuterWidth, areaHeight, transformCx, transformCy);
-                        if (borderPolygon is not null)
+                        // A split fragment strokes a rectangle pushed past its omitted edges and
+                        // clips exactly at those edges, so only the drawn sides remain.
+                        bool splitFragment = _isContinuation || !_drawIsLastFragment;
+                        double bw = projectedUniformBorder!.Width;
+                        double extendTop = _isContinuation ? bw : 0;
+                        double extendBottom = _drawIsLastFragment ? 0 : bw;
+                        var strokeRelative = splitFragment
+                            ? RoundedRectRelativePoints(
+                                frameBasisX, areaBottom - extendBottom,
+                                _drawOuterWidth, areaHeight + extendBottom + extendTop,
+                                null, transformCx, transformCy, _drawOuterWidth, areaHeight)
+                            : projectedRounded;
+                        var borderPolygon = ProjectRelativePolygonToCanvas(strokeRelative, _drawOuterWidth, areaHeight, transformCx, transformCy);
+                        var fragmentClip = splitFragment
+                            ? ProjectRelativePolygonToCanvas(
+                                RoundedRectRelativePoints(
+                                    frameBasisX - bw, areaBottom - bw + extendBottom,
+                                    _drawOuterWidth + 2 * bw, areaHeight + 2 * bw - extendTop - extendBottom,
+                                    null, transformCx, transformCy, _drawOuterWidth, areaHeight),
+                                _drawOuterWidth, areaHeight, transformCx, transformCy)
+                            : null;
+                        if (borderPolygon is not null && (!splitFragment || fragmentClip is not null))
                         {
-                            canvas.SetStrokeColor(projectedUniformBorder!.Color ?? [0d]);
+                            canvas.Save();
+                            if (fragmentClip is not null)
+                                ClipToProjectedPolygon(canvas, fragmentClip);
+                            canvas.SetStrokeColor(projectedUniformBorder.Color ?? [0d]);
                             canvas.SetLineWidth(projectedUniformBorder.Width);
                             StrokeProjectedPolygon(canvas, borderPolygon);
+                            canvas.Restore();
                         }
                     }
                     if (strokedOutline is { IsVisible: true } projectedOutline)
