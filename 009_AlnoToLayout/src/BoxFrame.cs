@@ -909,7 +909,10 @@ public sealed class BoxFrame : LayoutObject
     {
       this.Commit(new List<(LayoutObject Child, double Top, double Height)>(), 0.0, preFramePadding, contentOriginX,
         renderedContentWidth, borderLeftWidth, true);
-      Size blank = new Size(availableWidth, preFramePadding + secondPack.Height + postFramePadding);
+      double unplacedHeight = secondPack.Remainder.Count > 0
+        ? secondPack.Remainder[0].Layout(new Size(childInnerWidth, double.PositiveInfinity)).NeededSize.Height
+        : 0.0;
+      Size blank = new Size(availableWidth, preFramePadding + secondPack.Height + unplacedHeight + postFramePadding);
       return new LayoutResult(new Size(0.0, 0.0), blank, null);
     }
 
@@ -1370,7 +1373,9 @@ public sealed class BoxFrame : LayoutObject
       // The clone is laid out fresh, because clones carry no layout state. The piece's vertices,
       // divided by z, become a pivot-relative scene clip in the same frame that Draw uses when it
       // applies SceneClip.
-      slice.Layout(new Size(entry.Width, entry.Height));
+      slice.Layout(new Size(entry.Width + origin.Margin.Left + origin.Margin.Right
+        + (origin.Alignment == BoxAlignment.Center ? 2.0 : 1.0) * (origin.contentOffsetX - origin.Margin.Left),
+        origin.usedHeight));
       slice.SceneClip = polygon.Vertices
         .Select(vertex => (vertex.X / vertex.Z - entry.PivotX, entry.PivotY - vertex.Y / vertex.Z))
         .ToList();
