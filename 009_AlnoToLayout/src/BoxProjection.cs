@@ -94,6 +94,10 @@ public sealed partial class BoxProjection
     {
         (double X, double Y) middle = CubicPoint(p0, c1, c2, p3, 0.5);
         (double mappedX, double mappedY, double mappedDepth) = ProjectHomogeneous(middle.X, middle.Y, width, height);
+        (double X, double Y) quarter = CubicPoint(p0, c1, c2, p3, 0.25);
+        (double X, double Y) threeQuarter = CubicPoint(p0, c1, c2, p3, 0.75);
+        (double q1X, double q1Y, double q1Depth) = ProjectHomogeneous(quarter.X, quarter.Y, width, height);
+        (double q3X, double q3Y, double q3Depth) = ProjectHomogeneous(threeQuarter.X, threeQuarter.Y, width, height);
         (double p0X, double p0Y, double p0Depth) = ProjectHomogeneous(p0.X, p0.Y, width, height);
         (double p3X, double p3Y, double p3Depth) = ProjectHomogeneous(p3.X, p3.Y, width, height);
 
@@ -112,8 +116,9 @@ public sealed partial class BoxProjection
             return;
         }
 
-        // Tolerance is measured in projected units, as the distance from the projected curve
-        // midpoint to the projected chord.
+        // Tolerance is measured in projected units, as the largest distance from the projected curve
+        // points at t = 0.25, 0.5 and 0.75 to the projected chord. A quarter point that cannot be
+        // projected makes the piece split, so its halves test it as their midpoint.
         double mid = PointLineDistance(
             mappedX / mappedDepth,
             mappedY / mappedDepth,
@@ -121,6 +126,11 @@ public sealed partial class BoxProjection
             p0Y / p0Depth,
             p3X / p3Depth,
             p3Y / p3Depth);
+        bool quartersFinite = double.IsFinite(q1X) && double.IsFinite(q1Y) && Math.Abs(q1Depth) > 1e-9
+                              && double.IsFinite(q3X) && double.IsFinite(q3Y) && Math.Abs(q3Depth) > 1e-9;
+        mid = !quartersFinite ? double.PositiveInfinity : Math.Max(mid, Math.Max(
+            PointLineDistance(q1X / q1Depth, q1Y / q1Depth, p0X / p0Depth, p0Y / p0Depth, p3X / p3Depth, p3Y / p3Depth),
+            PointLineDistance(q3X / q3Depth, q3Y / q3Depth, p0X / p0Depth, p0Y / p0Depth, p3X / p3Depth, p3Y / p3Depth)));
         if (mid <= tolerance)
         {
             into.Add(p3);
