@@ -32,7 +32,7 @@ public sealed record ChartAxisScale(
         // Zero is the baseline unless the data sits close to its top: 90..100 keeps 90 as min (90
         // > 83.3), but 50..100 starts at 0.
         if (dataMin >= 0) { min = dataMax > 0 && dataMin > dataMax * 5 / 6 ? dataMin : 0; max = dataMax; }
-        else if (dataMax <= 0) { max = dataMin < dataMax * 5 / 6 && dataMax != 0 ? dataMax : 0; min = dataMin; }
+        else if (dataMax <= 0) { max = dataMax < dataMin * 5 / 6 && dataMax != 0 ? dataMax : 0; min = dataMin; }
         else { min = dataMin; max = dataMax; }
         min = explicitMin ?? min;
         max = explicitMax ?? max;
