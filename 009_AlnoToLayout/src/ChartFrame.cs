@@ -2214,7 +2214,8 @@ public sealed class ChartFrame : LayoutObject
         double sizeMax = 0;
         foreach (int i in group)
         {
-            var sizes = Series[i].BubbleSizes ?? Array.Empty<double>();
+            var sizes = Series[i].BubbleSizes
+                ?? (KindOf(Series[i]) == ChartKind.Bubble ? new double[] { 1 } : Array.Empty<double>());
             foreach (double s in sizes)
             {
                 if (double.IsFinite(s))
@@ -2584,7 +2585,7 @@ public sealed class ChartFrame : LayoutObject
                 {
                     // The shaded side face of the slice.
                     canvas.SetFillColor(Shade(color, 0.7));
-                    canvas.MoveTo(x, y - depth);
+                    canvas.MoveTo(x + (ro * Math.Cos(a)), y - depth + (ro * Math.Sin(a) * yScale));
                     AppendArc(canvas, x, y - depth, ro, a, a - sweep, yScale);
                     canvas.LineTo(x + (ro * Math.Cos(a - sweep)), y + (ro * Math.Sin(a - sweep) * yScale));
                     AppendArc(canvas, x, y, ro, a - sweep, a, yScale);
