@@ -330,13 +330,16 @@ public static class ChartNumberFormat {
             }
 
             i += run - 1;
+            var beforeSeconds = tokens.Skip(i + 1)
+                .FirstOrDefault(t => !t.Literal && "dhmsy".Contains(char.ToLowerInvariant(t.Value[0])))
+                .Value is string next && char.ToLowerInvariant(next[0]) == 's';
             // Only d, dd, m, mm, yy, yyyy, h, hh, s and ss are supported; any other run length,
             // such as ddd or yyy, rejects the section.
             var direct = letter switch {
                 'd' => run switch { 1 => ChartNumberFormat_sD.MQ, 2 => ChartNumberFormat_sD.OC, _ => null },
                 'm' => run switch {
-                    1 => twelveHour ? ChartNumberFormat_sD.rw : ChartNumberFormat_sD.aV,
-                    2 => twelveHour ? ChartNumberFormat_sD.rw : ChartNumberFormat_sD.OF,
+                    1 => twelveHour || beforeSeconds ? ChartNumberFormat_sD.rw : ChartNumberFormat_sD.aV,
+                    2 => twelveHour || beforeSeconds ? ChartNumberFormat_sD.rw : ChartNumberFormat_sD.OF,
                     _ => null
                 },
                 'y' => run switch { 2 => ChartNumberFormat_sD.OG, 4 => ChartNumberFormat_sD.OY, _ => null },
