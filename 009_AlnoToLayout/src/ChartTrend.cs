@@ -161,6 +161,11 @@ public static class ChartTrend {
             }
         }
 
+        var tolerance = new double[n];
+        for (var r = 0; r < n; r++) {
+            tolerance[r] = Math.Abs(normal[r, r]) * n * xs.Count * (Math.BitIncrement(1.0) - 1.0);
+        }
+
         // Gauss-Jordan elimination with partial pivoting.
         for (var col = 0; col < n; col++) {
             var pivot = col;
@@ -172,7 +177,7 @@ public static class ChartTrend {
 
             // A pivot this small means the system is singular, for example when all x are equal,
             // so no fit is returned.
-            if (Math.Abs(normal[pivot, col]) < 1e-300) {
+            if (Math.Abs(normal[pivot, col]) < Math.Max(1e-300, tolerance[col])) {
                 return null;
             }
 
