@@ -179,19 +179,76 @@ public static class ConnectorGeometry
         var minimumY = double.PositiveInfinity;
         var maximumX = double.NegativeInfinity;
         var maximumY = double.NegativeInfinity;
-        foreach (var (x, y) in path.Points)
+        var curve = path.IsCurve && path.Points.Count >= 4 && (path.Points.Count - 1) % 3 == 0;
+        for (var index = 0; index < path.Points.Count; index++)
         {
+            var (x, y) = path.Points[index];
             // Any non-finite point makes the whole result null.
             if (!double.IsFinite(x) || !double.IsFinite(y))
             {
                 return null;
+            }
+            // Curve control handles are not on the curve, so only segment ends are taken here.
+            if (curve && index % 3 != 0)
+            {
+                continue;
             }
             minimumX = Math.Min(minimumX, x);
             minimumY = Math.Min(minimumY, y);
             maximumX = Math.Max(maximumX, x);
             maximumY = Math.Max(maximumY, y);
         }
+        if (curve)
+        {
+            for (var index = 0; index + 3 < path.Points.Count; index += 3)
+            {
+                var (x0, y0) = path.Points[index];
+                var (x1, y1) = path.Points[index + 1];
+                var (x2, y2) = path.Points[index + 2];
+                var (x3, y3) = path.Points[index + 3];
+                ExtendCubic(x0, x1, x2, x3, ref minimumX, ref maximumX);
+                ExtendCubic(y0, y1, y2, y3, ref minimumY, ref maximumY);
+            }
+        }
         // A single point gives zero width and height.
         return new Box(minimumX, minimumY, maximumX - minimumX, maximumY - minimumY);
+    }
+
+    private static void ExtendCubic(double p0, double p1, double p2, double p3, ref double minimum, ref double maximum)
+    {
+        var a = p1 - p0;
+        var b = p2 - p1;
+        var c = p3 - p2;
+        var qa = a - 2 * b + c;
+        var qb = 2 * (b - a);
+        var roots = new List<double>();
+        if (qa == 0)
+        {
+            if (qb != 0)
+            {
+                roots.Add(-a / qb);
+            }
+        }
+        else
+        {
+            var discriminant = qb * qb - 4 * qa * a;
+            if (discriminant >= 0)
+            {
+                var root = Math.Sqrt(discriminant);
+                roots.Add((-qb + root) / (2 * qa));
+                roots.Add((-qb - root) / (2 * qa));
+            }
+        }
+        foreach (var t in roots)
+        {
+            if (!(t > 0 && t < 1))
+            {
+                continue;
+            }
+            var mt = 1 - t;
+            var value = mt * mt * mt * p0 + 3 * mt * mt * t * p1 + 3 * mt * t * t * p2 + t * t * t * p3;
+            minimum = Math.Min(minimum, value);
+            maximum = Math.Max(maximum, value);
+        }
     }
 }
