@@ -113,7 +113,7 @@ public sealed class CoverLayout
                     bleed,
                     [trimSize, trimSize, trimSize, trimSize],
                     panels,
-                    [(0, "Vorderseite"), (1, "Aussenseite"), (2, "Innenseite - Vorderseite"), (3, "Innenseite - Rueckseite")]);
+                    [(0, "Vorderseite"), (1, "Innenseite - Vorderseite"), (2, "Innenseite - Rueckseite"), (3, "Rueckseite")]);
             }
 
             default:
