@@ -76,7 +76,7 @@ public sealed class DropCapFrame : LayoutObject
         FontLibrary library = Fonts ?? new FontLibrary();
         // CharacterCount is clamped into 1..Text.Length, so the initial takes at least one
         // character and at most the whole text.
-        int cap = Math.Clamp(Cap.CharacterCount, 1, Text.Length);
+        int cap = Math.Clamp(Cap.CharacterCount, 1, Math.Max(1, Text.Length));
 
         // Unter einer Zeilenzahl von 2 ist das Initial nur ein größerer erster Buchstabe —
         // das Objekt verhält sich dann wie ein gewöhnlicher Textrahmen.
