@@ -180,7 +180,7 @@ public sealed class DropCapFrame : LayoutObject
         _contentHeight = maxHeight;
 
         LayoutObject? remainer = null;
-        if (rest.RemainingText.Length > 0 && rest.ConsumedHeight > 0)
+        if (rest.RemainingText.Length > 0 && maxHeight > 0)
         {
             // Was nicht mehr passt, läuft als gewöhnlicher Textrahmen weiter.
             remainer = new TextFrame(rest.RemainingText, Style)
