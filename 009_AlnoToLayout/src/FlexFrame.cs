@@ -35,6 +35,10 @@ public sealed class FlexFrame : LayoutObject
       new List<(double Grow, double Shrink, double Basis)>();
    private readonly List<int> orders = new List<int>();
    private readonly List<FlexAlign?> alignOverrides = new List<FlexAlign?>();
+   // The extent set from outside, kept apart from the extent this frame writes
+   // into FrameSize at the end of a layout pass.
+   private Size declaredFrameSize;
+   private Size? writtenFrameSize;
    // Whether the last Layout call produced a fitting result. A frame that
    // doesn't fit draws nothing.
    private bool lastLayoutFit = true;
@@ -131,6 +135,8 @@ public sealed class FlexFrame : LayoutObject
          Gap = Gap,
          Wrap = Wrap,
          lastLayoutFit = lastLayoutFit,
+         declaredFrameSize = declaredFrameSize,
+         writtenFrameSize = writtenFrameSize,
       };
       for (int i = 0; i < items.Count; i++)
          copy.Add(items[i].Clone(), metrics[i].Grow, metrics[i].Shrink,
@@ -158,14 +164,17 @@ public sealed class FlexFrame : LayoutObject
       // A positive declared extent is used as is; otherwise the main extent
       // comes from the available width (row) or the content (column), and the
       // cross extent from the tallest/widest child.
-      bool declaredMain = row ? FrameSize.Width > 0d : FrameSize.Height > 0d;
-      bool declaredCross = row ? FrameSize.Height > 0d : FrameSize.Width > 0d;
+      if (!(writtenFrameSize is Size written)
+         || FrameSize.Width != written.Width || FrameSize.Height != written.Height)
+         declaredFrameSize = FrameSize;
+      bool declaredMain = row ? declaredFrameSize.Width > 0d : declaredFrameSize.Height > 0d;
+      bool declaredCross = row ? declaredFrameSize.Height > 0d : declaredFrameSize.Width > 0d;
 
       int n = items.Count;
       // The width offered to children is the declared width if there is one, otherwise the
       // available width, for both directions.
-      double definiteMain = FrameSize.Width > 0d
-         ? FrameSize.Width : main;
+      double definiteMain = declaredFrameSize.Width > 0d
+         ? declaredFrameSize.Width : main;
 
       // Measure each child for the current width (needed for text reflow).
       double[] childMain = new double[n];
@@ -194,8 +203,8 @@ public sealed class FlexFrame : LayoutObject
       // An undeclared column takes its height from the bases plus gaps, so its free space is zero
       // and nothing grows or shrinks.
       double mainExtent = row
-         ? (declaredMain ? FrameSize.Width : main)
-         : (declaredMain ? FrameSize.Height : sumBase + totalGap);
+         ? (declaredMain ? declaredFrameSize.Width : main)
+         : (declaredMain ? declaredFrameSize.Height : sumBase + totalGap);
 
       // Wrapping: greedy line breaking by the items' base sizes, each wrapped
       // line then distributed, justified and cross-sized independently.
@@ -257,8 +266,8 @@ public sealed class FlexFrame : LayoutObject
       }
 
       double crossExtent = row
-         ? (declaredCross ? FrameSize.Height : maxCross)
-         : (declaredCross ? FrameSize.Width : maxCross);
+         ? (declaredCross ? declaredFrameSize.Height : maxCross)
+         : (declaredCross ? declaredFrameSize.Width : maxCross);
       if (row)
       {
          FrameSize = new Size(mainExtent, crossExtent);
@@ -267,6 +276,7 @@ public sealed class FlexFrame : LayoutObject
       {
          FrameSize = new Size(crossExtent, mainExtent);
       }
+      writtenFrameSize = FrameSize;
 
       // Read back from FrameSize, so a declared cross extent wins over the tallest or widest
       // child.
@@ -443,6 +453,7 @@ public sealed class FlexFrame : LayoutObject
       // The frame is as wide as the line extent even when every line is shorter. Its height is the
       // sum of the line heights plus gaps between lines.
       FrameSize = new Size(frameWidth, frameHeight);
+      writtenFrameSize = FrameSize;
       drawPlan.Clear();
       double lineCursor = 0d;
       for (int li = 0; li < lines.Count; li++)
