@@ -106,7 +106,7 @@ public sealed class FlowAnnotations
         // text. For example, with "abcdef", offset 4 and length 5 give end 6, so the segment is
         // "ef".
         var end = Math.Clamp(start + revision.Anchor.Length, start, finalText.Length);
-        segments.Add(new FlowRevisionSegment(finalText[start..end], FlowRevisionKind.Inserted, revision.Id, revision.Author));
+        segments.Add(new FlowRevisionSegment(finalText[start..end], revision.Kind, revision.Id, revision.Author));
         position = end;
       }
     }
