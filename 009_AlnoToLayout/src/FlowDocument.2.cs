@@ -1970,10 +1970,14 @@ public sealed class FlowDocument
         {
             obj.BlendMode = block.BlockBlendMode;
         }
-        // Markers are appended, not replaced, to the object's list.
+        // Markers are appended, not replaced, to the object's list. A marker instance already
+        // there from an earlier build of the same object is not added again.
         foreach (IndexMarker marker in block.IndexMarkers)
         {
-            obj.IndexMarkers.Add(marker);
+            if (!obj.IndexMarkers.Any(m => ReferenceEquals(m, marker)))
+            {
+                obj.IndexMarkers.Add(marker);
+            }
         }
         if (block.BlockKeepTogether)
         {
