@@ -270,7 +270,7 @@ namespace AlnoTo.Layout
                         ? run
                         : run with { Text = piece.Text, FootnoteNumber = null });
                 }
-                else if (noteNumbers.TryGetValue(anchoredNotes[piece.MarkIndex].Id, out int number))
+                else if (anchoredNotes[piece.MarkIndex].Id is { } noteId && noteNumbers.TryGetValue(noteId, out int number))
                 {
                     markedRuns.Add(new FlowContentRun(string.Empty) { FootnoteNumber = number });
                 }
