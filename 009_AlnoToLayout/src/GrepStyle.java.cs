@@ -11,8 +11,8 @@ public sealed record GrepStyle
     private readonly string pattern;
     private readonly string characterStyle;
     /// <summary>
-    /// Record equality compares this field too. Regex does not override Equals, so two GrepStyles
-    /// built from the same pattern and style compare unequal.
+    /// Record equality leaves this field out, since it follows from the pattern and Regex does
+    /// not override Equals; two GrepStyles built from the same pattern and style compare equal.
     /// </summary>
     private readonly Regex regex;
 
@@ -38,6 +38,11 @@ public sealed record GrepStyle
         this.pattern = pattern;
         this.characterStyle = characterStyle;
     }
+
+    public bool Equals(GrepStyle? other) =>
+        other is not null && pattern == other.pattern && characterStyle == other.characterStyle;
+
+    public override int GetHashCode() => HashCode.Combine(pattern, characterStyle);
     /// <summary>
     /// Klassenmethode: Erstellt eine neue GrepStyle und ordnet sie einem GREP-Ausdruck und einer Zeichenformatvorlage zu.
     /// </summary>
