@@ -17,6 +17,8 @@ public sealed class GridFrame : LayoutObject
     private readonly List<LayoutObject> _children = new();
     private readonly List<int> _columnSpans = new();
     private bool _lastLayoutFits = true;
+    private Size _ownFrameSize = new Size(0, 0);
+    private Size _laidOutFrameSize = new Size(0, 0);
     private readonly List<(LayoutObject Child, double X, double Y, double Width, double Height)> _placed = new();
 
     public GridFrame(IEnumerable<GridTrack> columns)
@@ -98,6 +100,8 @@ public sealed class GridFrame : LayoutObject
             // Der letzte Layout-Zustand ist Teil der Frame-Zustandsmaschine;
             // ein geklonter Clip-Frame muss denselben Sichtbarkeitsgrund tragen.
             _lastLayoutFits = _lastLayoutFits,
+            _ownFrameSize = _ownFrameSize,
+            _laidOutFrameSize = _laidOutFrameSize,
         };
         copy._rows.AddRange(_rows);
         for (var index = 0; index < _children.Count; index++)
@@ -117,8 +121,10 @@ public sealed class GridFrame : LayoutObject
     {
         // Die feste Breite des Rasters; bei Fraction-Spuren gibt die verfuegbare
         // Breite den Rest fuer die Aufteilung vor.
-        var gridWidth = FrameSize.Width > 0
-            ? FrameSize.Width
+        if (FrameSize.Width != _laidOutFrameSize.Width || FrameSize.Height != _laidOutFrameSize.Height)
+            _ownFrameSize = FrameSize;
+        var gridWidth = _ownFrameSize.Width > 0
+            ? _ownFrameSize.Width
             : (double.IsFinite(available.Width) ? Math.Max(0, available.Width) : 0);
 
         // 1) Spaltenbreiten und kumulierte Spalten-X. Fixe Spuren erhalten ihr
@@ -209,6 +215,7 @@ public sealed class GridFrame : LayoutObject
         // 6) Abmasse merken und jedes Kind positionieren (relativ zur
         //    Raster-Origin; Zeile nach unten, Spalte nach rechts).
         FrameSize = new Size(gridWidth, totalHeight);
+        _laidOutFrameSize = FrameSize;
         _placed.Clear();
         for (var index = 0; index < _children.Count; index++)
         {
@@ -272,7 +279,7 @@ public sealed class GridFrame : LayoutObject
     {
         // Fraction rows share space only against an own finite, positive frame height. Without
         // one, the remainder is 0 and they keep their measured height.
-        var ownHeight = FrameSize.Height > 0 && double.IsFinite(FrameSize.Height) ? FrameSize.Height : 0d;
+        var ownHeight = _ownFrameSize.Height > 0 && double.IsFinite(_ownFrameSize.Height) ? _ownFrameSize.Height : 0d;
         var basis = ownHeight;
 
         var fixedSum = 0d;
