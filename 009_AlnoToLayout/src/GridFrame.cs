@@ -254,7 +254,7 @@ public sealed class GridFrame : LayoutObject
     {
         double availableHeight = FrameSize.Height > 0 && double.IsFinite(FrameSize.Height)
             ? FrameSize.Height
-            : 0;
+            : (double.IsFinite(available) ? Math.Max(0, available) : 0);
         double fixedHeight = 0;
         double fractionTotal = 0;
         for (int i = 0; i < computed.Length; i++)
