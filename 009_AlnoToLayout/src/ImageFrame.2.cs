@@ -118,6 +118,8 @@ public sealed class ImageFrame : LayoutObject
 		ImageBytes = imageBytes;
 		PixelWidth = masse.width;
 		PixelHeight = masse.height;
+		alpha = null;
+		alphaSchonVersucht = false;
 	}
 
 	/// <inheritdoc/>
