@@ -23,7 +23,7 @@ namespace AlnoTo.Layout;
 public sealed class ImageFrame : LayoutObject
 {
     /// <summary>
-    /// The alpha mask is read lazily and at most once; after that the mask fields stay null and
+    /// The alpha mask is read lazily and at most once per image; after that the mask fields stay null and
     /// zero if the bytes gave no mask.
     /// </summary>
     private bool _silhouetteReady;
@@ -165,6 +165,10 @@ public sealed class ImageFrame : LayoutObject
         ImageBytes = imageBytes;
         PixelWidth = size.Width;
         PixelHeight = size.Height;
+        _silhouetteReady = false;
+        _silhouetteAlpha = null;
+        _silhouetteAlphaWidth = 0;
+        _silhouetteAlphaHeight = 0;
     }
 
     /// <summary>
