@@ -114,7 +114,7 @@ public sealed class IndexCollector
             }
             else
             {
-                CheckSortKey(subAccumulator, marker.EffectiveSubSortKey, conflict, reported);
+                CheckSortKey(subAccumulator, marker.EffectiveSubSortKey, conflict, accumulator.ReportedChildren);
             }
 
             subAccumulator.Pages.Add(pageIndex);
@@ -165,7 +165,7 @@ public sealed class IndexCollector
             return;
         }
 
-        // Each term text is reported at most once, however many differing keys follow.
+        // Each term text is reported at most once per set, however many differing keys follow.
         if (!reported.Add(accumulator.Term))
         {
             return;
@@ -234,6 +234,8 @@ public sealed class IndexCollector
         public Dictionary<string, TermAccumulator> Children { get; } = new(StringComparer.Ordinal);
 
         public List<TermAccumulator> ChildList { get; } = [];
+
+        public HashSet<string> ReportedChildren { get; } = new(StringComparer.Ordinal);
 
         public HashSet<string> SeeTargets { get; } = new(StringComparer.Ordinal);
 
