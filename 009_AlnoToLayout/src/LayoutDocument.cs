@@ -287,7 +287,7 @@ public sealed partial class LayoutDocument
         // like an untagged one.
         var layers = obj.LayerNames.Select(FindLayer).OfType<PdfLayer>().ToList();
         if (layers.Count == 0) return (true, null);
-        return (layers.Exists(l => l.Visible) && layers.Exists(l => l.Printable), layers.Find(l => l.Visible && l.Printable));
+        return (layers.Exists(l => l.Visible && l.Printable), layers.Find(l => l.Visible && l.Printable));
     }
 
     private void BerechneEbenenWirkung()
@@ -1374,13 +1374,15 @@ public sealed partial class LayoutDocument
                     bool moveToNextPage = false;
                     if (obj.KeepTogether)
                     {
-                        if (!FlowLayout.HasOwnFrameSize(obj)) obj.FrameSize = box.FrameSize;
+                        bool keepOwnSize = FlowLayout.HasOwnFrameSize(obj);
+                        if (!keepOwnSize) obj.FrameSize = box.FrameSize;
                         // Kept together: it splits here but fits whole on a full page, so it
                         // moves.
                         if (obj.Layout(box.FrameSize).Remainder != null)
                         {
                             obj.FrameSize = new Size(region.Width, region.Height);
                             if (obj.Layout(obj.FrameSize).Remainder == null) moveToNextPage = true;
+                            if (keepOwnSize) obj.FrameSize = savedSize;
                         }
                     }
                     if (!moveToNextPage && obj.KeepWithNext && NextFlowObject(region.Objects, t) != null)
@@ -1891,7 +1893,7 @@ public sealed partial class LayoutDocument
         if (!overflow.Exists(e => ReferenceEquals(e.Object, obj) && e.PageIndex == pageIndex)) return;
         double size = obj.Overflow.Size;
         double x = obj.X + obj.FrameSize.Width - size;
-        double y = obj.Y;
+        double y = obj.Y + obj.FrameSize.Height - size;
         if (!double.IsFinite(x) || !double.IsFinite(y) || !double.IsFinite(size) || size <= 0d) return;
         if (tagged) surface.BeginArtifact();
         surface.Save();
@@ -2187,6 +2189,9 @@ public sealed partial class LayoutDocument
                 if (ReachesCrossReferences(obj, 0)) return true;
         foreach (var region in _flowRegions)
             foreach (var obj in region.Objects)
+                if (ReachesCrossReferences(obj, 0)) return true;
+        foreach (var columns in _columnRegions)
+            foreach (var obj in columns.Objects)
                 if (ReachesCrossReferences(obj, 0)) return true;
         return false;
     }
