@@ -711,11 +711,16 @@ public abstract class LayoutObject
         clone.FrameSize = FrameSize;
         clone.Sizing = Sizing;
         clone.Rotation = Rotation;
+        clone.FlipH = FlipH;
+        clone.FlipV = FlipV;
         clone.Opacity = Opacity;
         clone.BlendMode = BlendMode;
         clone.GroupResize = GroupResize;
         clone.KeepTogether = KeepTogether;
         clone.KeepWithNext = KeepWithNext;
+        clone.AbstandDanach = AbstandDanach;
+        clone.PageFloatTop = PageFloatTop;
+        clone.PageFloatBottom = PageFloatBottom;
         clone.DropShadow = DropShadow;
         clone.InnerShadow = InnerShadow;
         clone.Glow = Glow;
