@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace AlnoTo.Layout;
 
@@ -41,6 +42,6 @@ public sealed class LayoutReport
 	/// <summary>Per-object fit/overflow information, in the order supplied.</summary>
 	public IReadOnlyList<OverflowEntry> Overflows => _overflows;
 
-	/// <summary><c>true</c> when any overflow entry was reported.</summary>
-	public bool HasOverflow => Overflows.Count > 0;
+	/// <summary><c>true</c> when any reported entry does not fit its frame.</summary>
+	public bool HasOverflow => Overflows.Any(e => !e.Fits);
 }
