@@ -18,9 +18,9 @@ public sealed record LineSpacing(LineSpacingRule Rule, double Value)
     /// <param name="styleLineHeight">Die Vorgabe des Schnitts, oder <c>0</c> wenn er noch keine Zahl trägt.</param>
     public double? Resolve(double fontSize, double styleLineHeight)
     {
-        // Single, a non-finite value or a value of zero or less all yield null, that is, the usual
+        // A non-finite value or a value of zero or less yields null, that is, the usual
         // line height.
-        if (Rule == LineSpacingRule.Single || !double.IsFinite(Value) || Value <= 0)
+        if (!double.IsFinite(Value) || Value <= 0)
             return null;
         // The usual height is the style's own value, or else 1.2 × the font size (10 pt gives 12).
         // With neither, it is 0.
