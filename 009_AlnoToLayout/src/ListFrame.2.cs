@@ -148,6 +148,9 @@ public sealed class ListFrame : LayoutObject
             : (_levelStartOverrides.TryGetValue(level, out int o) ? o
                 : ((level < Levels.Count && Levels[level] is { } cfg) ? cfg.StartNumber : 1));
 
+    private int ConfiguredStart(int level)
+        => (level < Levels.Count && Levels[level] is { } cfg) ? cfg.StartNumber : 1;
+
     private ListMarker LevelMarker(int level)
         => level < Levels.Count && Levels[level] is { } cfg ? cfg.Marker : Marker;
 
@@ -178,7 +181,7 @@ public sealed class ListFrame : LayoutObject
             c[lvl]++;
             for (int deeper = lvl + 1; deeper <= MaxLevel; deeper++)
             {
-                c[deeper] = LevelStart(deeper);
+                c[deeper] = ConfiguredStart(deeper);
             }
         }
         return c;
@@ -202,7 +205,7 @@ public sealed class ListFrame : LayoutObject
             c[lvl]++;
             for (int deeper = lvl + 1; deeper <= MaxLevel; deeper++)
             {
-                c[deeper] = LevelStart(deeper);
+                c[deeper] = ConfiguredStart(deeper);
             }
         }
         return nums;
