@@ -82,7 +82,12 @@ public sealed class ObjectGroup : LayoutObject
             throw new ArgumentException("Eine Gruppe kann nicht sich selbst als Kind enthalten.", nameof(child));
         // An index outside the list is ignored without an exception.
         if (index >= 0 && index < _items.Count)
+        {
+            var existing = _items.IndexOf(child);
+            if (existing >= 0 && existing != index)
+                throw new ArgumentException("Dieses Objekt ist bereits ein Kind dieser Gruppe.", nameof(child));
             _items[index] = child;
+        }
     }
 
     /// <summary>Legt die Kindobjekte aus und prüft, ob die Gruppe in den erlaubten Bereich passt; sonst ein leeres Ergebnis mit der vollständigen Gruppe als Rest.</summary>
