@@ -150,10 +150,10 @@ public readonly record struct PageSize(double WidthPoints, double HeightPoints)
         // ISO codes are tried before photo sizes.
         if (IsoSpecs.TryGetValue(normalized, out var iso)) return FromMillimeters(iso.Width, iso.Height);
         if (PhotoSpecs.TryGetValue(normalized, out var photo)) return FromMillimeters(photo.Width, photo.Height);
-        if (normalized == "ARCH_E") return Letter;
-        if (normalized == "ARCH_E1") return Legal;
-        if (normalized == "ARCH_E2") return Tabloid;
-        if (normalized == "ARCHITECTURAL_E1") return Executive;
+        if (normalized == "LETTER") return Letter;
+        if (normalized == "LEGAL") return Legal;
+        if (normalized == "TABLOID") return Tabloid;
+        if (normalized == "EXECUTIVE") return Executive;
         throw new ArgumentException($"Page code '{code}' is not recognized.", nameof(code));
     }
 
