@@ -226,9 +226,14 @@ public static class Pathfinder
             node = node.Next!;
         } while (!ReferenceEquals(node, sOriginal[0]));
 
+        var clipNodes = 0;
+        var clipNode = starts.Count > 0 ? starts[0].Neighbor! : null;
+        if (clipNode != null)
+            do { clipNodes++; clipNode = clipNode.Next!; } while (!ReferenceEquals(clipNode, starts[0].Neighbor));
+
         // This is a step limit per contour. Exceeding it throws rather than looping when the links
-        // never lead back to s0. Example: 4 subject vertices and 2 crossings give 40.
-        var guard = 4 * (sOriginal.Length + starts.Count + 4);
+        // never lead back to s0. Example: 4 subject vertices, 2 crossings and 6 clip ring nodes give 64.
+        var guard = 4 * (sOriginal.Length + starts.Count + clipNodes + 4);
         foreach (var s0 in starts)
         {
             if (s0.Visited) continue;
