@@ -268,9 +268,23 @@ public static class Pathfinder
 			n = n.Next!;
 		} while (!ReferenceEquals(n, arena[0]));
 
-		// Guards against an endless walk. With 4 subject vertices and 2 crossings the limit is 4 ×
-		// (4 + 2 + 4) = 40 steps per face.
-		var stepBudgetPerFace = 4 * (arena.Length + crossingEntries.Count + 4);
+		// The clip loop is reached through the crossing partners, so its nodes count toward the
+		// budget as well.
+		var clipNodeCount = 0;
+		if (crossingEntries.Count > 0)
+		{
+			var clipStart = crossingEntries[0].Partner!;
+			var c = clipStart;
+			do
+			{
+				clipNodeCount++;
+				c = c.Next!;
+			} while (!ReferenceEquals(c, clipStart));
+		}
+
+		// Guards against an endless walk. With 4 subject vertices, 2 crossings and a 4-vertex clip
+		// (6 clip nodes) the limit is 4 × (4 + 2 + 6 + 4) = 64 steps per face.
+		var stepBudgetPerFace = 4 * (arena.Length + crossingEntries.Count + clipNodeCount + 4);
 		foreach (var entry in crossingEntries)
 		{
 			if (entry.Visited) continue;
