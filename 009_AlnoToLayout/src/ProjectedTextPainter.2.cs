@@ -232,9 +232,9 @@ public static class ProjectedTextPainter
             // pen 8 pt right of startX.
             double penX = startX + advance * horizontal;
             GlyphPath outline = GlyphOutlineEditor.ReadOutline(font, reader, glyphId);
-            // Rise lifts only this run's baseline. The same scale goes to both glyph axes through
-            // Absolute.
-            DrawGlyph(canvas, outline, penX, baselineY + rise, emScale * horizontal, projective, cx, cy, percentWidth, percentHeight);
+            // Rise lifts only this run's baseline. Horizontal scaling goes to the glyph's X axis
+            // only; the Y axis keeps the plain em scale.
+            DrawGlyph(canvas, outline, penX, baselineY + rise, emScale * horizontal, emScale, projective, cx, cy, percentWidth, percentHeight);
 
             advance += font.AdvanceWidth(glyphId) * emScale + charSpacing;
             previous = glyphId;
@@ -357,8 +357,8 @@ public static class ProjectedTextPainter
     /// plane; contours with fewer than three remaining points are dropped. All contours are filled once.
     /// </summary>
     private static void DrawGlyph(
-        IZeichenflaeche canvas, GlyphPath outline, double penX, double baselineY, double scale, BoxProjection projective,
-        double cx, double cy, double percentWidth, double percentHeight)
+        IZeichenflaeche canvas, GlyphPath outline, double penX, double baselineY, double scale, double verticalScale,
+        BoxProjection projective, double cx, double cy, double percentWidth, double percentHeight)
     {
         // A glyph without contours, such as a space, draws nothing, but the caller still advances
         // the pen past it.
@@ -369,7 +369,7 @@ public static class ProjectedTextPainter
 
         // An outline point relative to the viewport centre, Y pointing down.
         (double X, double Y) Absolute(GlyphPoint p) =>
-            (penX + p.X * scale - cx, -(baselineY + p.Y * scale - cy));
+            (penX + p.X * scale - cx, -(baselineY + p.Y * verticalScale - cy));
 
         bool any = false;
         foreach (GlyphContour contour in outline.Contours)
