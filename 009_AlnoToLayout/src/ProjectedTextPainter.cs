@@ -108,7 +108,7 @@ public static class ProjectedTextPainter
             if (previousGlyph >= 0) kernOffset += font.Kerning(previousGlyph, glyph) * scale;
             // The running offset, including character spacing, is stretched by horizontal scaling.
             double gx = x + kernOffset * horizontalScaling;
-            Outline(b, GlyphOutlineEditor.ReadOutline(font, reader, glyph), gx, baseline + rise, scale * horizontalScaling, p, originX, originY, percentWidth, percentHeight);
+            Outline(b, GlyphOutlineEditor.ReadOutline(font, reader, glyph), gx, baseline + rise, scale * horizontalScaling, scale, p, originX, originY, percentWidth, percentHeight);
             kernOffset += font.AdvanceWidth(glyph) * scale + charSpacing;
             previousGlyph = glyph;
         }
@@ -163,9 +163,9 @@ public static class ProjectedTextPainter
     /// Flattens each contour in local space, then clips and projects it. All contours of the glyph
     /// go into one path with a single fill, so holes follow the fill rule.
     /// </summary>
-    private static void Outline(IZeichenflaeche b, GlyphPath path, double x, double baseline, double scale, BoxProjection projection, double originX, double originY, double percentWidth, double percentHeight)
+    private static void Outline(IZeichenflaeche b, GlyphPath path, double x, double baseline, double scale, double yScale, BoxProjection projection, double originX, double originY, double percentWidth, double percentHeight)
     {
-        (double X,double Y) Local(GlyphPoint point)=>(x+point.X*scale-originX,-(baseline+point.Y*scale-originY));
+        (double X,double Y) Local(GlyphPoint point)=>(x+point.X*scale-originX,-(baseline+point.Y*yScale-originY));
         if (path.Contours.Count == 0) return; bool visible=false;
         // control holds the end of the previous segment, which starts a quadratic segment.
         foreach(var contour in path.Contours) {if(contour.Segments.Count==0)continue;var points=new List<(double X,double Y)>{Local(contour.Start)};var control=contour.Start;
