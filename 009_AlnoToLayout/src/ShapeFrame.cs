@@ -421,7 +421,7 @@ public sealed class ShapeFrame : LayoutObject
 		f.Save();
 		AppendContours(f, originX, originY, contours);
 		// Compound paths clip even-odd, so their holes stay free of the image.
-		if (Kind == ShapeKind.CompoundPath) f.ClipPathEvenOdd();
+		if (Kind == ShapeKind.CompoundPath || EvenOdd) f.ClipPathEvenOdd();
 		else f.ClipPath();
 		image.Draw(f, originX, originY, FrameSize.Width, FrameSize.Height);
 		f.Restore();
