@@ -33,7 +33,7 @@ public sealed class ShapeImageFill
     /// <summary>Verschiebung der Kachelgrenze gegenüber dem linken Rand, in Punkt.</summary>
     public double TileOffsetX { get; init; }
 
-    /// <summary>Verschiebung der Kachelgrenze gegenüber dem unteren Rand, in Punkt.</summary>
+    /// <summary>Verschiebung der Kachelgrenze gegenüber dem oberen Rand nach unten, in Punkt.</summary>
     public double TileOffsetY { get; init; }
 
     /// <summary>Zeichnet das Bild in das angegebene Rechteck.</summary>
@@ -88,7 +88,7 @@ public sealed class ShapeImageFill
     /// <summary>Harte Obergrenze der Kacheln je Figur (Schutz gegen Speicherproblem bei winzigem Kachelmaß).</summary>
     private const int MaxTiles = 4096;
 
-    /// <summary>Kachelung in Pixelmaß (96 dpi), links unten ausgerichtet.</summary>
+    /// <summary>Kachelung in Pixelmaß (96 dpi), links oben ausgerichtet.</summary>
     private void DrawTiles(IZeichenflaeche canvas, double x, double y, double width, double height)
     {
         var (bildPixelBreite, bildPixelHoehe) = Rasterbild.Masse(ImageBytes);
