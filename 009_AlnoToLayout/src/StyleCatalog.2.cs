@@ -484,6 +484,7 @@ public sealed class StyleCatalog
             try
             {
                 matches = rule.Regex.Matches(text);
+                _ = matches.Count;
             }
             catch (RegexMatchTimeoutException)
             {
