@@ -485,6 +485,7 @@ public sealed class StyleCatalog
             try
             {
                 matches = entry.Regex.Matches(text);
+                _ = matches.Count; // evaluates every match here, so a timeout is caught below
             }
             catch (RegexMatchTimeoutException)
             {
