@@ -23,14 +23,12 @@ public sealed record TabStopSettings(
 
 	public static TabStopSettings Default { get; } = new();
 
-	private IReadOnlyList<TabStop>? _sorted;
-
 	/// <summary>
-	/// Computed once on first access. Null stops and stops with non-finite or negative positions
+	/// Computed on each access. Null stops and stops with non-finite or negative positions
 	/// are dropped.
 	/// </summary>
 	public IReadOnlyList<TabStop> SortedStops =>
-		_sorted ??= (Stops ?? Array.Empty<TabStop>())
+		(Stops ?? Array.Empty<TabStop>())
 			.Where(s => s is not null && double.IsFinite(s.Position) && s.Position >= 0)
 			.OrderBy(s => s.Position)
 			.ToArray();
