@@ -537,6 +537,7 @@ public sealed class TableFrame : LayoutObject
             HeaderBackground = HeaderBackground,
             HeaderColumnBackground = HeaderColumnBackground,
             RepeatHeader = RepeatHeader,
+            Hyphenation = Hyphenation,
         };
         foreach (TableCell[] row in _rows)
         {
@@ -610,6 +611,11 @@ public sealed class TableFrame : LayoutObject
             int row = kvp.Key;
             bool repeat = kvp.Value;
             copy.SetHeaderRowRepeat(row, repeat);
+        }
+
+        foreach (KeyValuePair<int, HyphenationSetting> kvp in _columnHyphenation)
+        {
+            copy.SetColumnHyphenation(kvp.Key, kvp.Value);
         }
 
         this.CopyBaseTo(copy);
@@ -1080,6 +1086,8 @@ public sealed class TableFrame : LayoutObject
             OuterLeft = OuterLeft,
             InnerHorizontal = InnerHorizontal,
             InnerVertical = InnerVertical,
+            FooterRowCount = FooterRowCount,
+            Hyphenation = Hyphenation,
         };
         // Maps each repeated header row to its place at the top of the remainder. Rows from
         // fittedRowCount on follow after them. Example: with headers 0 and 1 repeated and 5 rows
@@ -1130,6 +1138,11 @@ public sealed class TableFrame : LayoutObject
             int col = kvp.Key;
             TableShadow shadow = kvp.Value;
             remainder.SetColumnShadow(col, shadow);
+        }
+
+        foreach (KeyValuePair<int, HyphenationSetting> kvp in _columnHyphenation)
+        {
+            remainder.SetColumnHyphenation(kvp.Key, kvp.Value);
         }
 
         // Row-scoped overrides follow their rows into the remainder; rows already shown
