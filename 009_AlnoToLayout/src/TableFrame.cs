@@ -546,6 +546,7 @@ public sealed class TableFrame : LayoutObject
             HeaderBackground = this.HeaderBackground,
             HeaderColumnBackground = this.HeaderColumnBackground,
             RepeatHeader = this.RepeatHeader,
+            Hyphenation = this.Hyphenation,
         };
         foreach (TableCell[] cells in this.rows) {
             TableCell[] cloned = [.. from cell in cells select cell.Clone()];
@@ -578,6 +579,9 @@ public sealed class TableFrame : LayoutObject
         }
         foreach (KeyValuePair<int, bool> kvp in this.headerRowRepeat) {
             copy.SetHeaderRowRepeat(kvp.Key, kvp.Value);
+        }
+        foreach (KeyValuePair<int, HyphenationSetting> kvp in this.columnHyphenation) {
+            copy.SetColumnHyphenation(kvp.Key, kvp.Value);
         }
         this.CopyBaseTo(copy);
         return copy;
@@ -972,6 +976,8 @@ public sealed class TableFrame : LayoutObject
             BorderColor = this.BorderColor,
             BorderSpacing = this.BorderSpacing,
             HeaderRowCount = headerCount,
+            FooterRowCount = this.FooterRowCount,
+            Hyphenation = this.Hyphenation,
             HeaderColumnCount = this.HeaderColumnCount,
             HeaderBackground = this.HeaderBackground,
             HeaderColumnBackground = this.HeaderColumnBackground,
@@ -1008,6 +1014,9 @@ public sealed class TableFrame : LayoutObject
         }
         foreach (KeyValuePair<int, TableShadow> kvp in this.columnShadows) {
             clone.SetColumnShadow(kvp.Key, kvp.Value);
+        }
+        foreach (KeyValuePair<int, HyphenationSetting> kvp in this.columnHyphenation) {
+            clone.SetColumnHyphenation(kvp.Key, kvp.Value);
         }
         // Row settings move to the new indices; settings of rows that stay on this page are
         // dropped.
