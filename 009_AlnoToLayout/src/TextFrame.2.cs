@@ -349,6 +349,13 @@ public sealed class TextFrame : LayoutObject
             copy = new TextFrame(substitute(Text), Style);
         }
         copy.Fonts = Fonts;
+        copy.Padding = Padding;
+        copy.LineSpacing = LineSpacing;
+        copy.BreakBefore = BreakBefore;
+        copy.BreakAfter = BreakAfter;
+        copy.Hyphenator = Hyphenator;
+        copy.HyphenationEnabled = HyphenationEnabled;
+        copy.HyphenationLanguage = HyphenationLanguage;
         copy.LineNumbers = LineNumbers;
         CopyBaseTo(copy);
         return copy;
@@ -364,6 +371,11 @@ public sealed class TextFrame : LayoutObject
         copy.MinLinesTogether = MinLinesTogether;
         copy.LineSpacing = LineSpacing;
         copy.SourceKey = SourceKey;
+        copy.Padding = Padding;
+        copy.VerticalAlignment = VerticalAlignment;
+        copy.Hyphenator = Hyphenator;
+        copy.DocumentTabStops = DocumentTabStops;
+        copy.WrapObstacles = WrapObstacles;
         CopyBaseTo(copy);
         return copy;
     }
@@ -405,6 +417,10 @@ public sealed class TextFrame : LayoutObject
             LineSpacing = LineSpacing,
             MinLinesTogether = MinLinesTogether,
             SourceKey = SourceKey,
+            Padding = Padding,
+            VerticalAlignment = VerticalAlignment,
+            WrapObstacles = WrapObstacles,
+            _resolvedStyle = _resolvedStyle,
         };
 
     public override LayoutResult Layout(Size available)
@@ -510,6 +526,7 @@ public sealed class TextFrame : LayoutObject
                 LineSpacing = LineSpacing,
                 MinLinesTogether = MinLinesTogether,
                 SourceKey = SourceKey,
+                CrossReferencePages = CrossReferencePages,
             };
         }
         return new LayoutResult(new Size(wrapWidth, fitted.ConsumedHeight + padding.Top + padding.Bottom), naturalSize, rest);
