@@ -507,6 +507,17 @@ public sealed class TextFrame : LayoutObject
         }
         resolved.Fonts = Fonts;
         resolved.LineNumbers = LineNumbers;
+        resolved.LineSpacing = LineSpacing;
+        resolved.BreakBefore = BreakBefore;
+        resolved.BreakAfter = BreakAfter;
+        resolved.Padding = Padding;
+        resolved.DocumentTabStops = DocumentTabStops;
+        resolved.Hyphenator = Hyphenator;
+        resolved.HyphenationEnabled = HyphenationEnabled;
+        resolved.HyphenationLanguage = HyphenationLanguage;
+        resolved.InheritedHyphenation = InheritedHyphenation;
+        resolved.DocumentHyphenator = DocumentHyphenator;
+        resolved.SourceKey = SourceKey;
         CopyBaseTo(resolved);
         return resolved;
     }
@@ -523,6 +534,16 @@ public sealed class TextFrame : LayoutObject
         c.MinLinesTogether = MinLinesTogether;
         c.LineSpacing = LineSpacing;
         c.SourceKey = SourceKey;
+        c.Padding = Padding;
+        c.DocumentTabStops = DocumentTabStops;
+        c.Hyphenator = Hyphenator;
+        c.HyphenationEnabled = HyphenationEnabled;
+        c.HyphenationLanguage = HyphenationLanguage;
+        c.InheritedHyphenation = InheritedHyphenation;
+        c.DocumentHyphenator = DocumentHyphenator;
+        c.DocumentTextTransform = DocumentTextTransform;
+        c.CrossReferencePages = CrossReferencePages;
+        c.WrapObstacles = WrapObstacles;
         CopyBaseTo(c);
         return c;
     }
@@ -717,6 +738,7 @@ public sealed class TextFrame : LayoutObject
             overflow = new TextFrame(natural.RemainingRuns, Style)
             {
                 Fonts = Fonts,
+                CrossReferencePages = CrossReferencePages,
                 DocumentTabStops = DocumentTabStops,
                 LinkUrl = LinkUrl,
                 LinkTarget = LinkTarget,
