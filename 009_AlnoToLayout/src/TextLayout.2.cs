@@ -1374,7 +1374,7 @@ namespace AlnoTo.Layout
 
                 while (index < words.Count)
                 {
-                    if (_lineCount >= MaxLines || _iterations >= MaxLines)
+                    if (_lineCount >= MaxLines || _iterations >= MaxLines || (!_firstLine && _previousBaseline < _y))
                     {
                         // The offset points at the rest of a broken word, so the remainder resumes
                         // exactly where this frame stopped.
@@ -1424,7 +1424,8 @@ namespace AlnoTo.Layout
                     }
 
                     // A word that fits the full width but not this narrowed line waits for a wider line.
-                    if (!broken && _bands != null && widest < _width - 0.5 && wordWidth > widest && wordWidth <= _width)
+                    double indentedWidth = _width - _leftIndent - _rightIndent - (_paragraphStart ? _firstLineIndent : 0);
+                    if (!broken && _bands != null && widest < indentedWidth - 0.5 && wordWidth > widest && wordWidth <= indentedWidth)
                     {
                         SkipDisplacedLine();
                         continue;
@@ -1519,7 +1520,7 @@ namespace AlnoTo.Layout
             {
                 while (true)
                 {
-                    if (_lineCount >= MaxLines || _iterations >= MaxLines)
+                    if (_lineCount >= MaxLines || _iterations >= MaxLines || (!_firstLine && _previousBaseline < _y))
                     {
                         _overflowOffset = start;
                         return;
