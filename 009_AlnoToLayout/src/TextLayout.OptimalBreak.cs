@@ -129,8 +129,8 @@ namespace AlnoTo.Layout
                         {
                             string piece = words[index];
                             double pieceWidth = measure(piece);
-                            // Filling uses the plain space width; placement below uses interWord.
-                            double added = lineWidth + (pieces.Count > 0 ? space : 0) + pieceWidth;
+                            // Filling uses interWord, as placement below does.
+                            double added = lineWidth + (pieces.Count > 0 ? interWord : 0) + pieceWidth;
 
                             // The first word is always taken, even when it is wider than the band,
                             // so every line makes progress. Nothing is hyphenated on this path.
@@ -549,11 +549,10 @@ namespace AlnoTo.Layout
                     }
                     else
                     {
-                        // Bands are filled using the plain space width; placement below uses
-                        // interWord.
+                        // Bands are filled using interWord, as placement below does.
                         var layout = LayoutLineWithFittingBands(fit, index, words.Length,
                             WidthAt,
-                            _ => space);
+                            _ => interWord);
 
                         List<BandRange> ranges = layout.Ranges;
                         int next = layout.NextWord;
