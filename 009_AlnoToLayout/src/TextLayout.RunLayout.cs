@@ -316,7 +316,10 @@ namespace AlnoTo.Layout
                     if (_cutAt >= 0)
                         break;
 
-                    _lastBaseline -= _style.ParagraphSpacing;
+                    if (_atTop)
+                        _top -= _style.ParagraphSpacing;
+                    else
+                        _lastBaseline -= _style.ParagraphSpacing;
                     _used += _style.ParagraphSpacing;
 
                     if (end >= text.Length)
@@ -428,17 +431,18 @@ namespace AlnoTo.Layout
                         }
                     }
 
-                    // A word that would fit the full width, but not the
+                    // A word that would fit the full indented width, but not the
                     // bands at this line, sinks to a later line.
-                    if (!split && _bands is not null && widest < _width - 0.5)
+                    double indentedWidth = _width - _leftIndent - _rightIndent - (_firstLineOfParagraph ? _firstLineIndent : 0);
+                    if (!split && _bands is not null && widest < indentedWidth - 0.5)
                     {
-                        // This applies only with bands narrower than the area by more than half a
-                        // unit. A word that fits the full width but no band here sinks to a later
-                        // line in search of a wider band. A word wider than the whole area is not
-                        // sunk.
+                        // This applies only with bands narrower than the indented area by more than
+                        // half a unit. A word that fits the full indented width but no band here
+                        // sinks to a later line in search of a wider band. A word wider than the
+                        // whole indented area is not sunk.
                         if (MeasureSpan(wordStart, wordEnd) > widest)
                         {
-                            if (MeasureSpan(wordStart, wordEnd) <= _width)
+                            if (MeasureSpan(wordStart, wordEnd) <= indentedWidth)
                             {
                                 SinkLine();
                                 continue;
