@@ -204,7 +204,7 @@ namespace AlnoTo.Layout
                             string word = fromCarry ? rewindCarry! : words[rewindPara];
                             string piece = StripSoftHyphens(word);
 
-                            double sep = (lineWords.Count > 0 ? space : 0);
+                            double sep = (lineWords.Count > 0 ? interWord : 0);
                             double added = lineWidth + sep + measure(piece);
 
                             if (added <= capacity)
