@@ -277,12 +277,12 @@ public static class UnitNotation
         // zero: minus 3 picas 6 points gives "-3p6".
         double picas = Math.Floor(absolutePoints / picaPoints);
         double remaining = absolutePoints - picas * picaPoints;
-        // Floating-point rounding can leave a remainder of a full pica. It is moved into the pica
-        // count so the points part never shows a whole pica.
-        if (remaining >= picaPoints)
+        // Floating-point rounding can leave a remainder of a full pica, or one that formats as a
+        // full pica. It is moved into the pica count so the points part never shows a whole pica.
+        if (remaining >= picaPoints || FormatNumber(remaining) == FormatNumber(picaPoints))
         {
             picas++;
-            remaining -= picaPoints;
+            remaining = Math.Max(0, remaining - picaPoints);
         }
         string sign = negative ? "-" : string.Empty;
         string picasText = FormatNumber(picas);
