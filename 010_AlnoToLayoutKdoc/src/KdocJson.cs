@@ -367,6 +367,12 @@ public readonly struct KdocJson
             return null;
         }
 
+        if (child.element.ValueKind != JsonValueKind.Array)
+        {
+            child.Error("expected an array but found " + Kind(child.element.ValueKind));
+            return null;
+        }
+
         var numbers = new List<double>(4);
         // Reading stops at the first non-finite or non-number item, so later items are not
         // checked.
