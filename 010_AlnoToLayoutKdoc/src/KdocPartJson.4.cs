@@ -99,7 +99,7 @@ public static partial class KdocPartJson
         // and conditions, and only its content is left out. Other kinds at that depth are still
         // read in full.
         if (depth > MaxDepth && kindValue is KdocObjectKind.Table or KdocObjectKind.Group or KdocObjectKind.Box
-                or KdocObjectKind.Flex or KdocObjectKind.Grid or KdocObjectKind.Conditional)
+                or KdocObjectKind.Flex or KdocObjectKind.Grid or KdocObjectKind.Conditional or KdocObjectKind.Columns)
         {
             n.Error($"{KdocMeldungen.VerschachtelungsTiefe}{MaxDepth}{KdocMeldungen.UeberschritteBlock}" + KdocMeldungen.BlockLeer);
             part.Kind = kindValue;
