@@ -442,11 +442,12 @@ public static partial class KdocPartJson
         KdocJson spacingNode = node.Child(nz.IE());
         LineSpacingRule rule = spacingNode.Enum(nz.Ie(), LineSpacingRule.Fixed);
         double value = spacingNode.Number(nz.V(), 0);
-        // A Fixed rule, which is also the fallback when the rule is missing, leaves LineSpacing
-        // unassigned, and its value is never checked. Other rules need a finite value above 0. Any
-        // other value reports an error and also leaves LineSpacing unassigned.
+        // A Fixed rule, which is also the fallback when the rule is missing, is assigned as read,
+        // and its value is never checked. Other rules need a finite value above 0. Any other value
+        // reports an error and leaves LineSpacing unassigned.
         if (rule == LineSpacingRule.Fixed)
         {
+            obj.LineSpacing = new LineSpacing(rule, value);
             return;
         }
         if (!double.IsFinite(value) || value <= 0)
