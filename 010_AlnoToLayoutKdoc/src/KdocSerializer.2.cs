@@ -92,7 +92,7 @@ public static class KdocSerializer
         KdocMastersPart mastersPart = ParseAndRead(parts, "masters.json", report,
             KdocPartJson.ReadMasters) ?? new KdocMastersPart();
 
-        documentPart.FormatVersion = 1;
+        documentPart.FormatVersion = PeekVersion(parts) ?? 1;
 
         List<KdocPage> pages = [];
         List<string> pageNames = [];
