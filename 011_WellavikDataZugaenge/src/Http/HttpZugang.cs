@@ -38,7 +38,7 @@ internal static class HttpZugang
     /// </summary>
     internal static async Task<Antwort> SendeAsync(Zugangsziel ziel, Func<string, HttpRequestMessage> bau, Action<HttpRequestMessage>? anmelden, CancellationToken abbruch)
     {
-        var mitTls = Verbindungsaufbau.WähleVermutung(ziel, MitTls.TryGetValue(ziel.Endpunkt, out var gemerkt), out var genauDieseProbieren);
+        var mitTls = Verbindungsaufbau.WähleVermutung(ziel, MitTls.TryGetValue(ziel.Endpunkt, out var gemerkt) && !gemerkt, out var genauDieseProbieren);
 
         try
         {
