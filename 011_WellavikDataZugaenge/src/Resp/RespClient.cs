@@ -53,7 +53,16 @@ public sealed class RespClient : IAsyncDisposable
             string[] anmeldung = string.IsNullOrEmpty(ziel.Benutzer)
                 ? ["AUTH", kennwort]
                 : ["AUTH", ziel.Benutzer, kennwort];
-            var antwort = await verbindung.BefehlAsync(anmeldung, abbruch).ConfigureAwait(false);
+            RespWert antwort;
+            try
+            {
+                antwort = await verbindung.BefehlAsync(anmeldung, abbruch).ConfigureAwait(false);
+            }
+            catch
+            {
+                await verbindung.DisposeAsync().ConfigureAwait(false);
+                throw;
+            }
 
             // The caller never receives the connection after a refusal, so it is closed here
             // before throwing.
