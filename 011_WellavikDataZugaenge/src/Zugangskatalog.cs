@@ -27,7 +27,8 @@ public static class Zugangskatalog
         // Only a positive number switches the database. Other values stay on the connection's
         // default database.
         if (int.TryParse(ziel.Datenbank, out var datenbank) && datenbank > 0)
-            await verbindung.BefehlAsync(new[] { "SELECT", datenbank.ToString(System.Globalization.CultureInfo.InvariantCulture) }, abbruch).ConfigureAwait(false);
+            if (await verbindung.BefehlAsync(new[] { "SELECT", datenbank.ToString(System.Globalization.CultureInfo.InvariantCulture) }, abbruch).ConfigureAwait(false) is Resp.RespFehler auswahlFehler)
+                throw new ZugangProtokollException("SELECT wurde abgelehnt: " + auswahlFehler.Meldung);
 
         // SCAN can report a key more than once, so the set removes duplicates and gives the
         // ordinal order that decides which keys get a type.
