@@ -62,8 +62,8 @@ public sealed class Hyphenator
         var newline = Array.IndexOf(dicBytes, (byte)'\n');
         // The header is read as ASCII up to the first LF; without any LF the whole buffer counts
         // as header.
-        var header = System.Text.Encoding.ASCII.GetString(dicBytes, 0,
-            newline < 0 ? dicBytes.Length : newline);
+        var header = System.Text.Encoding.ASCII.GetString(dicBytes
+            .Take(newline < 0 ? dicBytes.Length : newline).Where(b => b is > 0 and < 0x80).ToArray());
         // Trim drops a trailing CR from CRLF files before the charset name is matched.
         var encoding = ResolveEncoding(header.Trim());
         // The whole buffer is decoded, header included; Skip(1) then drops the header line.
