@@ -157,7 +157,7 @@ public static class LargeTextFile
         }
 
         int first = DecodeLineIndex(index, startLine);
-        int last = Min(index.LineCount, first + count - 1);
+        int last = (int)Min(index.LineCount, (long)first + count - 1);
 
         using var stream = new FileStream(index.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         var result = new List<string>(last - first + 1);
