@@ -23,14 +23,14 @@ public static class TextEncodingConverter
         // encoding, whatever the target is.
         if (data.Length == 0)
             return new TextConversionResult(false, input, TextEncodingDetector.Detect(data), default, [], 0,
-                SourceWasAlreadyTarget: true, "Die Datei ist leer — es gibt nichts zu wandeln.");
+                true, "Die Datei ist leer — es gibt nichts zu wandeln.");
 
         var detection = TextEncodingDetector.Detect(data);
         // Binary-looking content is refused only when the source is detected. A caller who names
         // the source with SourceOverride forces conversion.
         if (detection.LooksBinary && options.SourceOverride is null)
             return new TextConversionResult(false, input, detection, default, [], 0,
-                SourceWasAlreadyTarget: true, "Der Inhalt sieht nach Binaerdaten aus — es wurde nichts gewandelt.");
+                true, "Der Inhalt sieht nach Binaerdaten aus — es wurde nichts gewandelt.");
 
         var sourceKind = options.SourceOverride ?? detection.Kind;
         // With SourceOverride no byte order mark is stripped. The override decides how every byte,
