@@ -56,6 +56,7 @@ public static class ScriptItemizer
                 int cp = codepoints[j];
                 Script s = ScriptTable.Of(cp);
                 int pi = PairIndex.TryGetValue(cp, out int idx) ? idx : -1;
+                int pop = -1;
                 if (pi >= 0)
                 {
                     // An opener records the run's script at the moment it opens.
@@ -64,10 +65,11 @@ public static class ScriptItemizer
                     {
                         int key = pi & ~1, k = stack.Count - 1;
                         while (k >= 0 && stack[k].Bracket != key) k--;
-                        if (k >= 0) { s = stack[k].Script; stack.RemoveRange(k, stack.Count - k); }
+                        if (k >= 0) { s = stack[k].Script; pop = k; }
                     }
                 }
                 if (!SameScript(runScript, s)) break;
+                if (pop >= 0) stack.RemoveRange(pop, stack.Count - pop);
                 if (IsCommonOrInherited(runScript) && !IsCommonOrInherited(s))
                 {
                     runScript = s;
