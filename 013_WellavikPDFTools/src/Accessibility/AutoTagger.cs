@@ -283,13 +283,15 @@ public static class AutoTagger
 		}
 
 		// Je Seite die Bloecke von hinten her mit BDC/EMC klammern, damit die Indizes gueltig bleiben
-		foreach (var pageIndex in countsPerPage.Keys)
+		var placed = new HashSet<TaggedBlock>();
+		foreach (var pageIndex in countsPerPage.Keys.ToList())
 		{
 			var editor2 = PageContentEditor.TryOpenPage(editor, pageIndex);
 			if (editor2 is null)
 				continue;
 
 			var list = new List<ContentOperation>(editor2.Read());
+			var mcid = 0;
 			var ids = TextObjectIds(list);
 			// Blocks are bracketed from the highest first index down, so each insertion only
 			// shifts operations after every block still to be bracketed.
@@ -318,6 +320,8 @@ public static class AutoTagger
 					}
 				}
 
+				perPage[block] = mcid++;
+				placed.Add(block);
 				// EMC goes in after the block's last operation before BDC goes in at its first, so
 				// inserting EMC never shifts `start`.
 				list.Insert(end + 1, new ContentOperation("EMC", []));
@@ -328,7 +332,10 @@ public static class AutoTagger
 			}
 
 			editor2.Write(list, true);
+			countsPerPage[pageIndex] = mcid;
 		}
+
+		blocksX = blocksX.Where(placed.Contains).ToList();
 
 		// Struktur-Dict und Baum
 		var documentDict = editor.Add(new PdfDictionary());
