@@ -625,7 +625,7 @@ public static class PdfShapeAnnotator
     /// <summary>
     /// The PDF 1.7 §12.9.3 <c>/NumberFormat</c> dictionary for a measurement
     /// unit: <c>/U</c> label, <c>/C</c> conversion factor, decimal format
-    /// (<c>/F /D</c>), displayed with precision 2 (<c>/D 2</c>).
+    /// (<c>/F /D</c>), displayed to two decimal places (<c>/D 100</c>).
     /// </summary>
     internal static PdfDictionary fmk(string unitLabel, double factor)
     {
@@ -635,7 +635,7 @@ public static class PdfShapeAnnotator
             ["U"] = new PdfString(PdfText.EncodeString(unitLabel)),
             ["C"] = new PdfReal(factor),
             ["F"] = new PdfName("D"),
-            ["D"] = new PdfInteger(2)
+            ["D"] = new PdfInteger(100)
         };
     }
 }
