@@ -522,11 +522,12 @@ public static partial class ArchiveReader
         // .NET liest den FNAME-Strom nicht; ohne ihn nackter Name.
         if (daten.Length > 10 && (daten[3] & 0x08) != 0) // FNAME
         {
-            // Strom Name\0 hinter dem 10-Byte-Kopf.
-            int de = Array.IndexOf(daten, (byte)0, 10);
-            if (de > 10)
+            // Strom Name\0 hinter dem 10-Byte-Kopf und einem etwaigen FEXTRA-Feld.
+            int start = (daten[3] & 0x04) == 0 ? 10 : daten.Length > 12 ? 12 + (daten[10] | (daten[11] << 8)) : daten.Length;
+            int de = start < daten.Length ? Array.IndexOf(daten, (byte)0, start) : -1;
+            if (de > start)
             {
-                return Encoding.Latin1.GetString(daten, 10, de - 10);
+                return Encoding.Latin1.GetString(daten, start, de - start);
             }
         }
         return dateiname != null && dateiname.EndsWith(".gz", StringComparison.OrdinalIgnoreCase)
