@@ -190,7 +190,11 @@ internal sealed class LzxDecoder
         // Hat das Byte 0xE8 einen Code, beginnt die Sprungumrechnung.
         if (_hauptLaengen[0xE8] != 0) _intelBegonnen = true;
         LiesLaengen(_laengenLaengen, 0, LaengenbaumElemente);
-        _laengenbaum = Huffman.Baue(_laengenLaengen, "LZX-Laengenbaum");
+        // A block without long matches may leave the length tree empty. It stays unset and is
+        // only missed if a long match asks for it.
+        _laengenbaum = Array.Exists(_laengenLaengen, l => l != 0)
+            ? Huffman.Baue(_laengenLaengen, "LZX-Laengenbaum")
+            : null;
         if (_blockRest <= 0) throw new InvalidDataException("Ein LZX-Block nennt die Laenge null.");
     }
 
