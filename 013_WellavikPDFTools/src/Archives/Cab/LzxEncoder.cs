@@ -465,10 +465,12 @@ internal static class LzxEncoder
 
         if (belegt.Count == 0)
             return laengen;
-        // A single used symbol still gets length 1, so it has a code to be written with.
+        // A single used symbol still gets length 1, so it has a code to be written with. A second
+        // symbol gets length 1 as well, so the tree is complete.
         if (belegt.Count == 1)
         {
             laengen[belegt[0]] = 1;
+            laengen[belegt[0] == 0 ? 1 : 0] = 1;
             return laengen;
         }
 
