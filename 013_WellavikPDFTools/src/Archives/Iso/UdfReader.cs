@@ -289,6 +289,12 @@ namespace Wellavik.PDFTools.Archives.Iso
             // Values beyond ±1440 minutes, including the unspecified marker, become an offset of
             // zero.
             var versatz = tz is < -1440 or > 1440 ? TimeSpan.Zero : TimeSpan.FromMinutes(tz);
+            // DateTimeOffset carries at most ±14 hours; larger offsets are given as the same instant in UTC.
+            if (versatz.Duration() > TimeSpan.FromHours(14))
+            {
+                var utcTicks = new DateTime(jahr, monat, tag, stunde, minute, sekunde).Ticks - versatz.Ticks;
+                return utcTicks < DateTime.MinValue.Ticks || utcTicks > DateTime.MaxValue.Ticks ? default : new DateTimeOffset(utcTicks, TimeSpan.Zero);
+            }
             return new DateTimeOffset(jahr, monat, tag, stunde, minute, sekunde, versatz);
         }
 
