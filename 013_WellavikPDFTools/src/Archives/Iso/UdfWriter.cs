@@ -20,7 +20,7 @@ public static class UdfWriter
     /// Larger contents are rejected in BaueBaum, because a file entry records its data in a single
     /// short allocation descriptor.
     /// </summary>
-    public const long MaxDateiGroesse = 1 << 30;
+    public const long MaxDateiGroesse = (1 << 30) - 1;
 
     /// <summary>
     /// Every sector of the image and every block of the partition is this size, so partition block
@@ -108,7 +108,9 @@ public static class UdfWriter
                 var name = teile[i];
                 // Only folders are reused. Each intermediate segment is created once and shared by
                 // all later paths under it.
-                var vorhanden = ordner.Kinder.Find(k => k.IstOrdner && k.Name == name);
+                var vorhanden = ordner.Kinder.Find(k => k.Name == name);
+                if (vorhanden is { IstOrdner: false })
+                    throw new ArgumentException($"Der Name '{name}' in '{pfad}' ist schon eine Datei.", nameof(dateien));
                 if (vorhanden is null)
                 {
                     vorhanden = new Knoten { Name = name, IstOrdner = true, Eltern = ordner };
@@ -116,6 +118,8 @@ public static class UdfWriter
                 }
                 ordner = vorhanden;
             }
+            if (ordner.Kinder.Exists(k => k.Name == teile[^1]))
+                throw new ArgumentException($"Der Pfad '{pfad}' ist schon ein Ordner.", nameof(dateien));
             ordner.Kinder.Add(new Knoten { Name = teile[^1], Inhalt = inhalt, Eltern = ordner });
         }
 
@@ -318,7 +322,7 @@ public static class UdfWriter
         var d = new byte[134];
         Zeitstempel(d.AsSpan(16, 12), zeit);
         BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(28), 1);              // Integritätstyp: geschlossen
-        BinaryPrimitives.WriteUInt64LittleEndian(d.AsSpan(40), 16UL);
+        BinaryPrimitives.WriteUInt64LittleEndian(d.AsSpan(40), Math.Max(16UL, (ulong)partitionsLaenge));
         BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(72), 1);              // Anzahl Partitionen
         BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(76), 46);             // Länge der Implementierungsnutzung
         // No free blocks, because the partition is exactly as long as the allocated blocks.
