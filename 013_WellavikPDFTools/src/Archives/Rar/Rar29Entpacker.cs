@@ -59,7 +59,7 @@ internal static class Rar29Entpacker
         {
             0, 0, 0, 0, 1, 1, 2, 2, 3, 3, 4, 4, 5, 5, 6, 6, 7, 7, 8, 8, 9, 9, 10, 10, 11, 11, 12, 12, 13, 13, 14, 14, 15, 15, NiederAbstandWiederholungen, NiederAbstandWiederholungen,
             NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen,
-            NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen, 18, 18, 18, 18, 18, 18, 18, 18, 18, 18, 18, 18,
+            NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen, NiederAbstandWiederholungen, 18, 18, 18, 18, 18, 18, 18, 18, 18, 18, 18, 18,
         };
     }
     private static ReadOnlySpan<byte> KurzAbstandTabelle
