@@ -88,11 +88,11 @@ namespace Wellavik.PDFTools.Archives.Rar
                 switch (typ)
                 {
                     case TypHaupt:
-                        // Bits 0x1 and 0x4 of the main-header flags give mehrteilig and
-                        // mehrteilVorne.
+                        // Bit 0x1 of the main-header flags gives mehrteilig; the part-number field
+                        // (bit 0x2) stands in every part after the first, mehrteilVorne.
                         long hkz = LiesVint(daten, ref p);
                         mehrteilig = (hkz & 0x1) != 0;
-                        mehrteilVorne = (hkz & 0x4) != 0;
+                        mehrteilVorne = (hkz & 0x2) != 0;
                         break;
                     case TypVerschluesselung:
                         // A different exception type than for damaged data, so callers can tell
