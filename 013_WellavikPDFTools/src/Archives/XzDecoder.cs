@@ -31,6 +31,8 @@ public static class XzDecoder
     private const int CheckCrc32 = 1;
     private const int CheckCrc64 = 4;
     private const int CheckSha256 = 10;
+    private static readonly bool[] X86ErlaubterStatus = [true, true, true, false, true, false, false, false];
+    private static readonly int[] X86BitNummer = [0, 1, 2, 2, 3, 3, 3, 3];
 
     /// <summary>
     /// The default limit is 536870912 bytes (2^29). Exceeding the limit throws.
@@ -253,20 +255,47 @@ public static class XzDecoder
         // Fewer than 5 bytes cannot hold an opcode plus a 32-bit operand.
         if (output.Length < 5) return output;
         int last = output.Length - 5;
+        uint prevMask = 0;
+        int prevPosition = -5;
         for (int position = 0; position <= last; position++)
         {
             byte opcode = output[position];
             if (opcode is not 0xE8 and not 0xE9) continue;
+            int offset = position - prevPosition;
+            prevPosition = position;
+            if (offset > 5) prevMask = 0;
+            else for (int i = 0; i < offset; i++) prevMask = (prevMask & 0x77) << 1;
+            byte high = output[position + 4];
+            if (!IstX86HighByte(high) || !X86ErlaubterStatus[(prevMask >> 1) & 0x7] || (prevMask >> 1) >= 0x10)
+            {
+                prevMask |= 1;
+                if (IstX86HighByte(high)) prevMask |= 0x10;
+                continue;
+            }
             uint displacement = (uint)(output[position + 1] | (output[position + 2] << 8) | (output[position + 3] << 16) | (output[position + 4] << 24));
-            displacement -= startOffset + (uint)position + 5;
-            output[position + 1] = (byte)displacement;
-            output[position + 2] = (byte)(displacement >> 8);
-            output[position + 3] = (byte)(displacement >> 16);
-            output[position + 4] = (byte)(displacement >> 24);
+            uint dest;
+            while (true)
+            {
+                dest = displacement - (startOffset + (uint)position + 5);
+                if (prevMask == 0) break;
+                int bit = X86BitNummer[prevMask >> 1];
+                if (!IstX86HighByte((byte)(dest >> (24 - bit * 8)))) break;
+                displacement = dest ^ ((1u << (32 - bit * 8)) - 1);
+            }
+            output[position + 1] = (byte)dest;
+            output[position + 2] = (byte)(dest >> 8);
+            output[position + 3] = (byte)(dest >> 16);
+            output[position + 4] = (byte)~(((dest >> 24) & 1) - 1);
+            prevMask = 0;
             // Skips the 4 operand bytes so they are not read as opcodes.
             position += 4;
         }
         return output;
+    }
+
+    private static bool IstX86HighByte(byte value)
+    {
+        return value == 0x00 || value == 0xFF;
     }
 
     /// <summary>
