@@ -330,7 +330,8 @@ internal sealed class ZipArchiveReader : IDisposable
         string norm = name.Replace('\\', '/').TrimStart('/');
         ZipCentralEntry? entry = _entries.FirstOrDefault(e =>
             string.Equals(e.Name.TrimStart('/'), norm, StringComparison.Ordinal)
-            || string.Equals(e.Name.TrimStart('/'), norm, StringComparison.OrdinalIgnoreCase)
+        ) ?? _entries.FirstOrDefault(e =>
+            string.Equals(e.Name.TrimStart('/'), norm, StringComparison.OrdinalIgnoreCase)
         );
 
         return entry == null ? null : ExtractEntry(entry, password);
