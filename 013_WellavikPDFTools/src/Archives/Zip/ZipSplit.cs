@@ -273,11 +273,9 @@ internal static class ZipSplit
         ushort ztScheibe = (ushort)(schnitte.Count - 1);
         BinaryPrimitives.WriteUInt16LittleEndian(span[(eocd + 4)..], ztScheibe);
         BinaryPrimitives.WriteUInt16LittleEndian(span[(eocd + 6)..], (ushort)zdScheibe);
-        // aufDisk counts only the entries whose local header lies on the last part. The total
-        // count at offset 10 is left as it was.
-        ushort aufDisk = 0;
-        foreach (long versatz in versaetze)
-            if (Scheibe(versatz) == ztScheibe) aufDisk++;
+        // aufDisk counts the directory entries on the last part, which holds the whole central
+        // directory. The total count at offset 10 is left as it was.
+        ushort aufDisk = (ushort)eintraege;
         if (BinaryPrimitives.ReadUInt16LittleEndian(span[(eocd + 8)..]) != 0xFFFF)
             BinaryPrimitives.WriteUInt16LittleEndian(span[(eocd + 8)..], aufDisk);
         // As when joining, the placeholders 0xFFFF and 0xFFFFFFFF are kept.
@@ -287,7 +285,7 @@ internal static class ZipSplit
         {
             BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(z64 + 16), (uint)ztScheibe);
             BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(z64 + 20), (uint)zdScheibe);
-            BinaryPrimitives.WriteUInt64LittleEndian(span.Slice(z64 + 24), aufDisk);
+            BinaryPrimitives.WriteUInt64LittleEndian(span.Slice(z64 + 24), (ulong)eintraege);
             BinaryPrimitives.WriteUInt64LittleEndian(span.Slice(z64 + 48), (ulong)(zd - schnitte[zdScheibe]));
             // Der ZIP64-EOCD-Lokator nennt Scheibe und Versatz des ZIP64-EOCD-Satzes sowie die Zahl
             // der Teile.
