@@ -168,7 +168,7 @@ internal sealed class ZstdHuffmanTabelle
         var anzahl = 0;
         while (true)
         {
-            if (anzahl >= 255)
+            if (anzahl >= 254)
             {
                 throw new InvalidDataException("Zu viele Huffman-Gewichte im Strom.");
             }
