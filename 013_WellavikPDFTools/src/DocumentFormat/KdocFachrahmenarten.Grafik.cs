@@ -150,6 +150,8 @@ internal static partial class KdocFachrahmenarten
                 return null;
             }
         }
+        public override void Pruefe(KdocObject obj, KdocPruefKontext kontext)
+            => KdocValidator.ValidateResourceReference(kontext.Report, kontext.Part, kontext.Path, obj.Source, kontext.Context, "source", "Eine EPS-Grafik", "resources/grafik.eps");
     }
 
     /// <summary>Die fremde PDF-Seite (<see cref="PdfPageFrame"/>) als eigene Datei neben dem JSON; die Vorlage liest und platziert sie wie die SVG-Grafik, mit Seitenindex und -feld.</summary>
