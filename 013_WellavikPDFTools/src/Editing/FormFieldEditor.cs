@@ -105,9 +105,11 @@ public static class FormFieldEditor
         // visited is shared across targets, so a subtree reachable from two matching roots is
         // collected once.
         var visited = new HashSet<int>();
+        var idsByNumber = new Dictionary<int, PdfObjectId>();
         foreach (PdfReference target in targets)
         {
             Collect(editor, target, 0, visited, deadWidgets, deadNodes);
+            MapIds(editor, target, 0, idsByNumber);
         }
 
         var targetNumbers = targets.Select(t => t.Id.Number).ToHashSet();
@@ -166,10 +168,34 @@ public static class FormFieldEditor
         // 3. Delete the collected widgets and field nodes.
         foreach (int number in deadWidgets.Concat(deadNodes))
         {
-            editor.Delete(new PdfObjectId(number, 0));
+            editor.Delete(idsByNumber[number]);
         }
 
         return true;
+    }
+
+    // Walks the same nodes as Collect and records the full id seen for each object number.
+    private static void MapIds(
+        PdfEditor editor,
+        PdfReference reference,
+        int depth,
+        Dictionary<int, PdfObjectId> ids
+    )
+    {
+        if (depth > MaxDepth || !ids.TryAdd(reference.Id.Number, reference.Id)
+            || editor.Get(reference) is not PdfDictionary node
+            || editor.Document.Resolver.Resolve(node["Kids"]) is not PdfArray kids)
+        {
+            return;
+        }
+
+        foreach (PdfObject raw in kids)
+        {
+            if (raw is PdfReference child)
+            {
+                MapIds(editor, child, depth + 1, ids);
+            }
+        }
     }
 
     // Cycle- and depth-safe walk: visited nodes are skipped after the
