@@ -71,6 +71,7 @@ public static class PdfColorConverter
             // unchanged.
             var fillSpace = (string?)null;
             var strokeSpace = (string?)null;
+            var spaceStack = new Stack<(string?, string?)>();
             foreach (ContentOperation op in operations)
             {
                 switch (op.Operator)
@@ -78,6 +79,7 @@ public static class PdfColorConverter
                     // Operands that are not exactly three numbers fall through, and the operator
                     // is kept as written.
                     case "rg" or "RG":
+                        if (op.Operator == "RG") strokeSpace = null; else fillSpace = null;
                         if (TryReadRgb(op.Operands, out var r, out var g, out var b))
                         {
                             var cmyk = converter.Convert(
@@ -97,6 +99,13 @@ public static class PdfColorConverter
                         break;
                     case "cs": fillSpace = NameOperand(op.Operands); rewritten.Add(op); continue;
                     case "CS": strokeSpace = NameOperand(op.Operands); rewritten.Add(op); continue;
+                    case "g" or "k": fillSpace = null; break;
+                    case "G" or "K": strokeSpace = null; break;
+                    case "q": spaceStack.Push((fillSpace, strokeSpace)); rewritten.Add(op); continue;
+                    case "Q":
+                        if (spaceStack.Count > 0) (fillSpace, strokeSpace) = spaceStack.Pop();
+                        rewritten.Add(op);
+                        continue;
                     case "sc" or "scn":
                         if (fillSpace is not null && spaces.TryGetValue(fillSpace, out ScnToCmyk? fillConv)
                             && fillConv(op.Operands) is { } fillCmyk)
@@ -383,6 +392,12 @@ public static class PdfColorConverter
             {
                 continue;            // stencil masks carry no color
             }
+            // A color-key Mask refers to the original color values, so such images are left as they are.
+            if (dictionary.TryGetValue("Mask", out PdfObject? explicitMask)
+                && Resolve(editor, explicitMask) is not PdfStream)
+            {
+                continue;
+            }
             ValueTuple<int, int, byte[]>? decoded;
             // Any of these exceptions skips the image and leaves the original stream as it is.
             try { decoded = ImageExporter.TryDecodeRgba(resolver, stream); }
@@ -392,6 +407,8 @@ public static class PdfColorConverter
             }
             // A null result or a non-positive size leaves the image unchanged.
             if (decoded is not var (width, height, rgba) || width <= 0 || height <= 0) continue;
+            // Alpha carried in the image data has no place in the replacement without an SMask.
+            if (!dictionary.TryGetValue("SMask", out _) && explicitMask is null && HasTranslucentPixel(rgba, (long)width * height)) continue;
 
             // The pixel count is computed in long so that width times height cannot overflow int,
             // and the checked multiply by four throws rather than wrapping. For example, 50000 by
@@ -410,7 +427,7 @@ public static class PdfColorConverter
                 cmyk[c + 2] = ToByte(out4, 2);
                 cmyk[c + 3] = ToByte(out4, 3);
             }
-            // Only these entries and SMask are carried over. Any other entry of the old image
+            // Only these entries, SMask and Mask are carried over. Any other entry of the old image
             // dictionary is not copied into the replacement.
             var updated = new PdfDictionary
             {
@@ -426,12 +443,25 @@ public static class PdfColorConverter
             {
                 updated["SMask"] = sMask;        // the soft mask is colorspace-neutral alpha
             }
+            if (explicitMask is not null)
+            {
+                updated["Mask"] = explicitMask;
+            }
             // Replacing the object under its existing id makes every reference to it, on any page,
             // see the CMYK version.
             editor.Update(id, new PdfStream(updated, FlateEncoder.Encode(cmyk)));
             converted++;
         }
         return converted;
+    }
+
+    private static bool HasTranslucentPixel(byte[] rgba, long pixelCount)
+    {
+        for (long p = 0; p < pixelCount; p++)
+        {
+            if (rgba[p * 4 + 3] != 255) return true;
+        }
+        return false;
     }
 
     private static byte ToByte(double[] cmyk, int i)
@@ -450,7 +480,12 @@ public static class PdfColorConverter
         var seen = new HashSet<int>();
         foreach (PdfObjectId id in editor.PageIds)
         {
-            if (editor.Get(id) is PdfDictionary page) CollectFrom(editor, page, result, seen, 0);
+            if (editor.Get(id) is PdfDictionary page)
+            {
+                PdfDictionary? inherited = PageEditing.EffectiveResources(editor.Document.Resolver, page);
+                CollectFrom(editor, inherited is null ? page : new PdfDictionary { ["Resources"] = inherited },
+                    result, seen, 0);
+            }
         }
         return result;
     }
