@@ -506,7 +506,7 @@ internal abstract partial class TintFunctionEvaluator
                 case "cvi": case "truncate": stack.Add(Math.Truncate(Pop(stack))); break;
                 case "floor": stack.Add(Math.Floor(Pop(stack))); break;
                 case "ceiling": stack.Add(Math.Ceiling(Pop(stack))); break;
-                case "round": stack.Add(Math.Round(Pop(stack), MidpointRounding.AwayFromZero)); break;
+                case "round": { double v = Pop(stack), r = Math.Floor(v); stack.Add(v - r >= 0.5 ? r + 1 : r); break; }
                 case "cvr": /* no-op: all values are already reals */ break;
                 case "dup": { double v = Peek(stack); stack.Add(v); break; }
                 case "pop": Pop(stack); break;
