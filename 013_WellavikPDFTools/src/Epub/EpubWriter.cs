@@ -450,6 +450,8 @@ public static class EpubWriter
             int stelle = 0;
             foreach (var lauf in laeufe)
             {
+                // An empty run writes nothing, and its notes are marked before the next run.
+                if (lauf.Text.Length == 0) continue;
                 var ende = stelle + lauf.Text.Length;
                 // A note whose offset equals a run's start is marked before that run. With runs
                 // "Hello" (0..5) and " world" (5..11), an offset of 5 lands before " world", not
@@ -604,17 +606,24 @@ public static class EpubWriter
 
                 // Leaving a nested list also closes the item that holds it.
                 while (offen.Count > ebene + 1) { html.Append(CultureInfo.InvariantCulture, $"</{offen.Pop()}>"); html.Append("</li>"); }
+                var geoeffnet = false;
                 while (offen.Count < ebene + 1)
                 {
                     // Going one level deeper removes the previous item's closing tag, so the
                     // nested list opens inside that item. Levels 0, 1, 0 for a, b, c give
                     // <ul><li>a<ul><li>b</li></ul></li><li>c</li></ul>.
-                    if (offen.Count > 0) html.Length -= "</li>".Length;
+                    // A list opened without a previous item at that level gets its own holding item.
+                    if (offen.Count > 0)
+                    {
+                        if (geoeffnet) html.Append("<li>");
+                        else html.Length -= "</li>".Length;
+                    }
                     // The start number goes on each newly opened ordered list at the item's own
                     // level, not on the lists opened above it.
                     var anlauf = offen.Count == ebene && list.StartNumber != 1 && tag == "ol" ? string.Create(CultureInfo.InvariantCulture, $" start=\"{list.StartNumber}\"") : string.Empty;
                     html.Append(CultureInfo.InvariantCulture, $"<{tag}{anlauf}>");
                     offen.Push(tag);
+                    geoeffnet = true;
                 }
 
                 var eintraege = list.ItemRuns(i);
