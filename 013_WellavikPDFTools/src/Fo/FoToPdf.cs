@@ -160,6 +160,8 @@ public static class FoToPdf
         string? title = null, author = null, subject = null, keywords = null;
         foreach (XmlElement element in Descendants(declarations))
         {
+            if (element.LocalName == "Description" && element.ChildNodes.OfType<XmlElement>().Any())
+                continue;
             string name = element.LocalName.ToLowerInvariant();
             string value = element.InnerText.Trim();
             if (string.IsNullOrWhiteSpace(value))
@@ -399,8 +401,19 @@ public static class FoToPdf
             .ToList();
         if (nestedStructures.Count > 0)
         {
-            foreach (XmlElement child in nestedStructures)
-                EmitBlockLevel(flow, child, style, ctx);
+            XmlElement segment = (XmlElement)block.CloneNode(false);
+            foreach (XmlNode child in block.ChildNodes)
+            {
+                if (child is XmlElement nested && nestedStructures.Contains(nested))
+                {
+                    EmitTextSegment(flow, segment, style, ctx);
+                    segment = (XmlElement)block.CloneNode(false);
+                    EmitBlockLevel(flow, nested, style, ctx);
+                }
+                else
+                    segment.AppendChild(child.CloneNode(true));
+            }
+            EmitTextSegment(flow, segment, style, ctx);
             return;
         }
         List<StyledRun> runs = new();
@@ -446,6 +459,23 @@ public static class FoToPdf
             if (linkUrl is { Length: > 0 })
                 flow.Link(linkUrl);
         }
+    }
+
+    private static void EmitTextSegment(FlowDocument flow, XmlElement segment, FoStyle style, FoContext ctx)
+    {
+        List<StyledRun> runs = new();
+        string? linkUrl = null;
+        LeaderState leader = new();
+        CollectInline(segment, style, runs, ref linkUrl, ctx, leader);
+        if (runs.Count == 0)
+            return;
+        if (leader.Footnotes.Count > 0)
+            flow.ParagraphWithFootnotes(runs, leader.Footnotes, style.ToTextStyle());
+        else
+            flow.Paragraph(runs, style.ToTextStyle());
+        FlushPending(flow, ctx);
+        if (linkUrl is { Length: > 0 })
+            flow.Link(linkUrl);
     }
 
     /// <summary>FO-FLOAT-FIX: float ohne Engine-Fliessbuendelung portieren — das Element
@@ -617,7 +647,10 @@ public static class FoToPdf
     {
         List<XmlElement> columns = Descendants(table).Where(e => e.LocalName == "table-column").ToList();
         List<List<FoCell>> headerRows = TableRows(FindByLocalName(table, "table-header"));
-        List<List<FoCell>> bodyRows = table.ChildNodes.OfType<XmlElement>()
+        XmlElement bodyParent = table.LocalName == "table-and-caption"
+            ? table.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.LocalName == "table") ?? table
+            : table;
+        List<List<FoCell>> bodyRows = bodyParent.ChildNodes.OfType<XmlElement>()
             .Where(e => e.LocalName == "table-body")
             .SelectMany(TableRows)
             .ToList();
@@ -872,9 +905,11 @@ public static class FoToPdf
     /// <summary>FO-INDEXPG-FIX: index-key an beliebiger Block-Ebene einsammeln.</summary>
     private static void CollectIndexKeys(XmlElement block, FoContext ctx)
     {
-        // index-key am Block selbst und an allen Nachfahren; doppelte Terme werden uebersprungen.
+        // index-key am Block selbst und an Nachfahren ausserhalb direkt verschachtelter Bloecke; doppelte Terme werden uebersprungen.
         foreach (XmlElement element in Descendants(block).Prepend(block))
         {
+            if (InsideNestedBlock(element, block))
+                continue;
             string key = element.GetAttribute("index-key");
             if (key.Length > 0 && !ctx.PendingIndexTerms.Contains(key, StringComparer.Ordinal))
             {
@@ -882,6 +917,15 @@ public static class FoToPdf
                 ctx.HasIndexKeys = true;
             }
         }
+    }
+
+    private static bool InsideNestedBlock(XmlElement element, XmlElement block)
+    {
+        // Only a direct child block is emitted by EmitBlock and collects its own keys.
+        XmlNode? node = element;
+        while (node is not null && node.ParentNode != block)
+            node = node.ParentNode;
+        return node?.LocalName is "block" or "block-container";
     }
 
     private static void CollectId(XmlElement element, FoContext ctx)
@@ -1100,9 +1144,11 @@ public static class FoToPdf
             // numerisch 100..900 (ab 600 fett).
             double fontSize = ParseSize(element.GetAttribute("font-size"), _fontSize);
             string weight = element.GetAttribute("font-weight");
-            bool bold = weight is "bold" or "bolder" || (int.TryParse(weight, out int numeric) && numeric >= 600) || _bold;
+            bool bold = weight is "" or "inherit"
+                ? _bold
+                : weight is "bold" or "bolder" || (int.TryParse(weight, out int numeric) && numeric >= 600);
             string slant = element.GetAttribute("font-style");
-            bool italic = slant is "italic" or "oblique" || _italic;
+            bool italic = slant is "" or "inherit" ? _italic : slant is "italic" or "oblique";
             double[]? color = ParseColor(element.GetAttribute("color")) ?? _color;
             TextAlignment align = ParseAlign(element.GetAttribute("text-align"), _align);
             double indent = ParseSize(element.GetAttribute("text-indent"), _indent);
