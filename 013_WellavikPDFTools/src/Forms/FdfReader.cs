@@ -54,7 +54,7 @@ public static class FdfReader
         Dictionary<PdfObjectId, PdfObject> objects = BuildObjectTable(fdf);
         result.SourceFile = AsFileSpecName(Resolve(fdfDict["F"], objects));
         result.Status = AsText(Resolve(fdfDict["Status"], objects));
-        PdfArray rootFields = fdfDict["Fields"] as PdfArray;
+        PdfArray rootFields = Resolve(fdfDict["Fields"], objects) as PdfArray;
         if (rootFields != null)
         {
             WalkFields(rootFields, "", 0, result, objects);
