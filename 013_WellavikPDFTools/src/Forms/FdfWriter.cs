@@ -120,7 +120,12 @@ public static class FdfWriter
             // Each encoded byte is carried as a char from 0 to 255 until the Latin1 step in Write.
             char ch = (char)b;
             bool needsEscape;
-            // Only parentheses and backslash are escaped. Every other byte is written raw.
+            // Parentheses and backslash are escaped, and CR is written as \r. Every other byte is written raw.
+            if (ch == '\r')
+            {
+                sink.Append("\\r");
+                continue;
+            }
             if (ch != '(' && ch != ')')
             {
                 needsEscape = ch == '\\';
