@@ -251,6 +251,10 @@ public static class XfaDataFiller
                 {
                     return null;
                 }
+                catch (ArgumentNullException)
+                {
+                    return null;
+                }
 
                 parent.AppendChild(next);
             }
