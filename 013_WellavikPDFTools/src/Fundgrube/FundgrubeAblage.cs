@@ -64,7 +64,11 @@ public sealed class FundgrubeAblage
             // Cleanup runs before the new files exist, so this call never removes the new find.
             // The folder can then exceed MaxBytes by this one find.
             Aufraeumen();                  // erst aufraeumen …
-            var koerperdatei = Path.Combine(_einstellungen.Ordner, name + Endung(befund.Format, befund.Quelldateiname));
+            var endung = Endung(befund.Format, befund.Quelldateiname);
+            // The report owns ".txt", so a copy with that extension is stored as ".bin".
+            if (string.Equals(endung, ".txt", StringComparison.Ordinal))
+                endung = ".bin";
+            var koerperdatei = Path.Combine(_einstellungen.Ordner, name + endung);
             // The checksum covers the raw input, not the key body.
             var pruefsumme = FundgrubeSchluessel.Pruefsumme(inhalt.Span);
             var akteInhalt = FundgrubeText.Schreiben(befund, koerper, pruefsumme, kennung, inhalt.Length, DateTimeOffset.UtcNow);
