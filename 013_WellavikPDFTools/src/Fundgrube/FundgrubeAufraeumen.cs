@@ -21,7 +21,10 @@ public static class FundgrubeAufraeumen
         var behalten = new List<FundgrubeAblageEintrag>();
         // A day limit of zero or less switches the age rule off, and a byte limit of zero or less
         // does the same below.
-        DateTimeOffset grenze = maxTage > 0 ? jetzt - TimeSpan.FromDays(maxTage) : DateTimeOffset.MinValue;
+        // A day limit reaching back past the earliest representable date removes nothing by age.
+        DateTimeOffset grenze = maxTage > 0 && maxTage < (jetzt.UtcDateTime - DateTime.MinValue).TotalDays
+            ? new DateTimeOffset(jetzt.UtcDateTime - TimeSpan.FromDays(maxTage), TimeSpan.Zero)
+            : DateTimeOffset.MinValue;
         foreach (var eintrag in reihe)
         {
             if (maxTage > 0 && eintrag.Geaendert < grenze)
