@@ -446,7 +446,7 @@ public static class GenerationXml
                 {
                     var cell = new GenerationCell
                     {
-                        Text = Attr(cellEl, "text") ?? (cellEl.Elements("objects").Any() ? null : cellEl.Value.Trim()),
+                        Text = Attr(cellEl, "text") ?? (cellEl.Elements("objects").Any() ? null : string.Concat(cellEl.Nodes().OfType<XText>().Select(t => t.Value)).Trim()),
                         FontSize = NumberAttr(cellEl, "fontSize"),
                         Align = Attr(cellEl, "align"),
                         Background = NumbersAttr(cellEl, "background"),
