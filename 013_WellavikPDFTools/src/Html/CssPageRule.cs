@@ -48,7 +48,7 @@ internal sealed record CssPageRule(
             var selektor = text[(position + 5)..auf].Trim();
             var ende = BlockEnde(text, auf);
             var block = text[(auf + 1)..ende];
-            position = ende + 1;
+            position = Math.Min(ende + 1, text.Length);
             if (selektor.Length > 0)
             {
                 // Named or pseudo-class pages such as ":first" are recorded as a whole and their
@@ -145,7 +145,7 @@ internal sealed record CssPageRule(
         }
 
         // An unclosed block runs to the end of the text.
-        return text.Length - 1;
+        return text.Length;
     }
 
     private static IEnumerable<(string name, string wert)> Deklarationen(string block, List<string> ignoriert)
