@@ -53,7 +53,7 @@ internal static class CssTransformInterpolation
     {
         result = a;
         // These two never blend argument by argument; they always take the matrix path.
-        if (a.Name != b.Name || a.Name is "matrix3d" or "perspective") return false;
+        if (a.Name != b.Name || a.Name is "matrix3d" or "perspective" || a.Args.Count != b.Args.Count) return false;
 
         if (a.Name == "rotate3d")
         {
