@@ -351,7 +351,7 @@ internal static class CssTransforms
         if (t.EndsWith('%')) {
             bool ok = CssLength.TryParseNumber(t[..^1], out number);
             number /= 100d;
-            return ok;
+            return ok && double.IsFinite(number);
         }
         return CssLength.TryParseNumber(t, out number) && double.IsFinite(number);
     }
