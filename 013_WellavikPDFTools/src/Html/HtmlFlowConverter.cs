@@ -483,6 +483,7 @@ internal sealed class HtmlFlowConverter(
             case "button":
             case "textarea":
             case "input":
+                Flush();
                 ConvertFormField(node, computed);
                 return true;
             default:
@@ -1361,6 +1362,7 @@ internal sealed class HtmlFlowConverter(
         foreach (var child in children)
         {
             var childStyle = _styles.Resolve(child, computed);
+            if (childStyle.Hidden) continue;
             string? childLink = child.Name == "a" ? ResolveLinkTarget(child) ?? linkUrl : linkUrl;
             items.Add((BuildContainerItem(child, childStyle, childLink), childStyle));
         }
@@ -2335,7 +2337,7 @@ internal sealed class HtmlFlowConverter(
         bool inHead = true;
         foreach (var tr in table.Descendants())
         {
-            if (tr.Kind != HtmlNodeKind.Element || tr.Name != "tr") continue;
+            if (tr.Kind != HtmlNodeKind.Element || tr.Name != "tr" || !BelongsToTable(tr, table)) continue;
             var rowStyle = _styles.Resolve(tr, style);
             if (rowStyle.Hidden) continue;
 
@@ -2364,6 +2366,14 @@ internal sealed class HtmlFlowConverter(
             rows.Add(cells);
         }
         return rows;
+    }
+
+    private static bool BelongsToTable(HtmlNode row, HtmlNode table)
+    {
+        var parent = row.Parent;
+        while (parent != null && parent.Name != "table")
+            parent = parent.Parent;
+        return ReferenceEquals(parent, table);
     }
 
     /// <summary>
