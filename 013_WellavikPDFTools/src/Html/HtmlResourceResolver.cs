@@ -118,7 +118,7 @@ internal sealed class HtmlResourceResolver {
         }
         // The link target is checked rather than the link's own path. A link inside the root that
         // points outside is reported as Outside.
-        candidate = ResolveLink(candidate);
+        candidate = ResolveLink(candidate, _root);
         return IsInsideRoot(candidate) ? Ok(candidate, out fullPath) : HtmlResourceStatus.Outside;
     }
 
@@ -166,13 +166,23 @@ internal sealed class HtmlResourceResolver {
 
     // Ein symbolischer Link wird auf sein endgueltiges Ziel zurueckgefuehrt, damit dieses
     // gegen die Verzeichnisgrenze geprueft wird und kein Zugriff auf Dateien ausserhalb entsteht.
-    private static String ResolveLink(String path) {
+    private static String ResolveLink(String path, String root) {
         try {
-            var info = new FileInfo(path);
-            // Chains of links are followed to the last target. A path that is not a link gives
-            // null and is kept as it is.
-            var target = info.ResolveLinkTarget(returnFinalTarget: true);
-            return target is null ? path : Path.GetFullPath(target.FullName);
+            // Every component of the path below the root is checked in turn, so a linked folder on
+            // the way is replaced by its target; the root itself stays as given. Chains of links are
+            // followed to the last target. A component that is not a link gives null and is kept as it is.
+            var current = path.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? root : Path.GetPathRoot(path) ?? String.Empty;
+            var parts = path.Substring(current.Length)
+                .Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries);
+            for (var i = 0; i < parts.Length; i++) {
+                current = Path.Combine(current, parts[i]);
+                FileSystemInfo info = i < parts.Length - 1 ? new DirectoryInfo(current) : new FileInfo(current);
+                var target = info.ResolveLinkTarget(returnFinalTarget: true);
+                if (target is not null) {
+                    current = Path.GetFullPath(target.FullName);
+                }
+            }
+            return current;
         }
         catch (IOException) {
             return path;
