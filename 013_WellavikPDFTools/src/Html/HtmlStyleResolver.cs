@@ -321,9 +321,9 @@ internal sealed class HtmlStyleResolver
         IReadOnlyList<CssDeclaration> normal, IReadOnlyList<CssDeclaration> important, IReadOnlyList<CssDeclaration> inline)
     {
         var result = new List<(CssAnimationSpec, CssKeyframesRule, double)>();
-        // Quick exit when no animation declaration exists in normal or stylesheet-important
-        // declarations.
-        if (!normal.Concat(important).Any(d => d.Property.StartsWith("animation", StringComparison.Ordinal)))
+        // Quick exit when no animation declaration exists in normal, stylesheet-important or
+        // inline declarations.
+        if (!normal.Concat(important).Concat(inline).Any(d => d.Property.StartsWith("animation", StringComparison.Ordinal)))
         {
             return result;
         }
