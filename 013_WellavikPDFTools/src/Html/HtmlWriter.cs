@@ -576,6 +576,16 @@ public static partial class HtmlWriter
             case FlowTableItem table:
                 WriteTable(sb, table, baseSize, notes,
                     annotations, noteNumbers, crossReferencePages);
+                foreach (var cell in table.Cells)
+                {
+                    foreach (var note in FlowDocumentLevel.NotesFor(annotations, cell.FrameName!))
+                    {
+                        if (noteNumbers.TryGetValue(note.Id, out var number))
+                        {
+                            footnotes.Add((number, note.Text));
+                        }
+                    }
+                }
                 break;
             case FlowImageItem image:
                 WriteImage(sb, image, item.LinkUrl, notes);
