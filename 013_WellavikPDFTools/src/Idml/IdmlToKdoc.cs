@@ -642,6 +642,8 @@ public static class IdmlToKdoc
             {
                 ItemTransform = Multiply(item.ItemTransform, kind.ItemTransform),
                 ParentStory = kind.ParentStory,
+                PreviousTextFrame = kind.PreviousTextFrame,
+                NextTextFrame = kind.NextTextFrame,
                 FillColor = kind.FillColor,
                 StrokeColor = kind.StrokeColor,
                 StrokeWeight = kind.StrokeWeight,
