@@ -74,10 +74,20 @@ public static class KdocToIdml
             foreach (var eintrag in masterSeite.Items)
             {
                 var name = eintrag.Name;
-                // Here the item's name is returned wherever Element asks for a new identifier, and
-                // master frames never join a chain.
+                var ersteKennung = eintrag.Object.IdmlInfo?.Self is not { Length: > 0 };
+                // Here the item's name is returned for the item's own identifier when none was
+                // read, later requests draw from the counter, and master frames never join a chain.
                 mx.Append(Element(eintrag.Object, masterSeite.Size.HeightPoints, 0, 0,
-                    () => name, stories, storyPfade, absatzformate, farbfelder, verlaeufe, ebenenKennung, LeererKettenplan, report, xml));
+                    () =>
+                    {
+                        if (ersteKennung)
+                        {
+                            ersteKennung = false;
+                            return name;
+                        }
+
+                        return Kennung();
+                    }, stories, storyPfade, absatzformate, farbfelder, verlaeufe, ebenenKennung, LeererKettenplan, report, xml));
             }
             var aktPfad = "MasterSpreads/MasterSpread_" + akt + ".xml";
             masterSpreads.Add((aktPfad, Kopf("MasterSpread")
@@ -109,7 +119,7 @@ public static class KdocToIdml
                     "Die Seite nennt eine Musterseite, die das Dokument nicht fuehrt; sie wird ohne Musterseite geschrieben.");
             }
             // Without a read name, the page is named after its 1-based position in the document.
-            sp.Append("<Page Self=\"" + spreadSelf + "p\" Name=\"" + (seite.IdmlInfo?.Name ?? (layout.Pages.ToList().IndexOf(seite) + 1).ToString(System.Globalization.CultureInfo.InvariantCulture))
+            sp.Append("<Page Self=\"" + spreadSelf + "p\" Name=\"" + Escape(seite.IdmlInfo?.Name ?? (layout.Pages.ToList().IndexOf(seite) + 1).ToString(System.Globalization.CultureInfo.InvariantCulture))
                 + "\" " + "GeometricBounds=\"0 0 " + Z(hoehe) + " " + Z(breite) + "\"" + musterZuordnung + " ItemTransform=\"1 0 0 1 0 0\"/>");
 
             foreach (var objekt in seite.Objects)
