@@ -676,7 +676,7 @@ public static class BstInterpreter
             {
                 BstValueKind.String => v.Text.All(char.IsWhiteSpace),
                 BstValueKind.Missing => true,
-                _ => true                      // eine Zahl oder Funktion gilt hier als leer
+                _ => false                     // eine Zahl oder Funktion gilt hier als nicht leer
             };
             Push(BstValue.FromInt(leer ? 1 : 0));
         }
