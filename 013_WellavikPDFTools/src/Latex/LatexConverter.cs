@@ -853,6 +853,7 @@ public static class LatexConverter
             }
             var current = string.Empty;
             var anonymous = 0;
+            bool Starred(int at) => at < tokens.Count && tokens[at].Kind == TexTokenKind.ControlSymbol && tokens[at].Value == "*";
             for (var index = 0; index < tokens.Count; index++)
             {
                 var token = tokens[index];
@@ -861,10 +862,10 @@ public static class LatexConverter
                 {
                     // A chapter resets all section levels. From then on, section numbers carry the
                     // chapter number in front.
-                    case "chapter": hasChapters = true; chapterCounter++; for (var j = 0; j < pre.Length; j++) pre[j] = 0; current = chapterCounter.ToString(CultureInfo.InvariantCulture); break;
-                    case "section": current = NumberOf(1); break;
-                    case "subsection": current = NumberOf(2); break;
-                    case "subsubsection": current = NumberOf(3); break;
+                    case "chapter": hasChapters = true; if (!Starred(index + 1)) chapterCounter++; for (var j = 0; j < pre.Length; j++) pre[j] = 0; current = chapterCounter.ToString(CultureInfo.InvariantCulture); break;
+                    case "section": if (!Starred(index + 1)) current = NumberOf(1); break;
+                    case "subsection": if (!Starred(index + 1)) current = NumberOf(2); break;
+                    case "subsubsection": if (!Starred(index + 1)) current = NumberOf(3); break;
                     case "label":
                         {
                             var at = index + 1;
@@ -2087,9 +2088,11 @@ public static class LatexConverter
             var rows = new List<List<(string Text, int Span)>>();
             var current = new List<(string Text, int Span)>();
             var cell = new System.Text.StringBuilder();
+            var pendingSpan = 1;
             void EndCell(int span)
             {
-                current.Add((cell.ToString().Trim(), span));
+                current.Add((cell.ToString().Trim(), Math.Max(span, pendingSpan)));
+                pendingSpan = 1;
                 cell.Clear();
             }
             void EndRow()
@@ -2146,7 +2149,7 @@ public static class LatexConverter
                                 if (int.TryParse(PlainText(ReadGroupArg(tokens, ref i)).Trim(), out var n)) span = Math.Clamp(n, 1, columns);
                                 if (PlainSpec(ReadGroupArg(tokens, ref i)).Contains('|')) hasRules = true;
                                 cell.Append(PlainText(ReadGroupArg(tokens, ref i)).Trim());
-                                EndCell(span);
+                                pendingSpan = span;
                                 continue;
                             }
                         // \multirow's row count and width are dropped. Its text becomes part of
@@ -2247,6 +2250,25 @@ public static class LatexConverter
                     case '|':
                         rules = true;
                         break;
+                    case '*':
+                        {
+                            var open = spec.IndexOf('{', k);
+                            var close = open < 0 ? -1 : spec.IndexOf('}', open);
+                            var bodyOpen = close < 0 ? -1 : spec.IndexOf('{', close);
+                            if (bodyOpen < 0 || !int.TryParse(spec.Substring(open + 1, close - open - 1).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var repeat)) break;
+                            var depth = 0;
+                            var end = bodyOpen;
+                            for (; end < spec.Length; end++)
+                            {
+                                if (spec[end] == '{') depth++;
+                                else if (spec[end] == '}' && --depth == 0) break;
+                            }
+                            var (innerColumns, innerRules) = ParseColumnSpec(spec.Substring(bodyOpen + 1, Math.Min(end, spec.Length) - bodyOpen - 1));
+                            columns += Math.Max(0, repeat) * innerColumns;
+                            rules |= innerRules;
+                            k = end;
+                            break;
+                        }
                     case '{':
                         {
                             var close = spec.IndexOf('}', k);
@@ -2548,7 +2570,7 @@ public static class LatexConverter
                 case "url" or "href":
                     {
                         i++;
-                        var url = PlainText(ReadGroupArg(tokens, ref i)).Trim();
+                        var url = UrlText(ReadGroupArg(tokens, ref i)).Trim();
                         var shown = name == "href" ? PlainText(ReadGroupArg(tokens, ref i)) : url;
                         var linkStyle = style.Clone();
                         linkStyle.Color = [0, 0, 0.8];
@@ -2684,14 +2706,15 @@ public static class LatexConverter
 
         private int ReadIntArg(IReadOnlyList<TexToken> tokens, ref int i)
         {
-            var text = PlainText(ReadGroupArg(tokens, ref i)).Trim();
-            if (text.StartsWith("\\value", StringComparison.Ordinal))
+            var arg = ReadGroupArg(tokens, ref i);
+            var at = 0;
+            SkipSpaceTokens(arg, ref at);
+            if (at < arg.Count && arg[at].Kind == TexTokenKind.ControlWord && arg[at].Value == "value")
             {
-                var open = text.IndexOf('{');
-                var close = text.IndexOf('}');
-                if (open >= 0 && close > open)
-                    return _userCounters.GetValueOrDefault(text.Substring(open + 1, close - open - 1).Trim());
+                at++;
+                return _userCounters.GetValueOrDefault(PlainText(ReadGroupArg(arg, ref at)).Trim());
             }
+            var text = PlainText(arg).Trim();
             // Plain integers only. Anything else gives 0.
             return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : 0;
         }
@@ -2997,9 +3020,17 @@ public static class LatexConverter
                 var tabs = new TabStopSettings(
                     new[] { new TabStop(_flow.ContentWidth, TabStopAlignment.Right, '.', _fillLeader) },
                     36);
-                _flow.Paragraph(before + "\t" + after, baseStyle with { Tabs = tabs });
+                var fillStyle = baseStyle with { Tabs = tabs };
+                if (_pendingFootnotes.Count > 0)
+                {
+                    _flow.ParagraphWithFootnotes(new[] { new StyledRun(before + "\t" + after, fillStyle) }, _pendingFootnotes.ToArray(), fillStyle);
+                    _pendingFootnotes.Clear();
+                }
+                else
+                    _flow.Paragraph(before + "\t" + after, fillStyle);
                 _fillPending = false;
                 _fillLeader = null;
+                _inlineLinks.AddRange(_paraLinks);
                 _paraLinks.Clear();
                 _paraLinkUrl = null;
                 _paraLinkCount = 0;
@@ -3131,14 +3162,23 @@ public static class LatexConverter
         /// </summary>
         private bool TryOptimalPreBreakMixed()
         {
-            var tokens = new List<(string Word, TextStyle Style)>();
+            var tokens = new List<List<(string Word, TextStyle Style)>>();
+            var joinNext = false;
             foreach (var r in _runs)
             {
                 // Inline boxes or forced line breaks leave the runs unchanged. Only the ASCII
                 // space splits words, so a no-break space from ~ keeps its word together.
                 if (r.Inline is not null || r.Text.IndexOf('\n', StringComparison.Ordinal) >= 0 || r.Style is not { } s) return false;
-                foreach (var w in r.Text.Split(' ', StringSplitOptions.RemoveEmptyEntries))
-                    tokens.Add((w, s));
+                // Pieces with no space between them, also across runs, stay one word.
+                var parts = r.Text.Split(' ');
+                for (var p = 0; p < parts.Length; p++)
+                {
+                    if (p > 0) joinNext = false;
+                    if (parts[p].Length == 0) continue;
+                    if (joinNext && tokens.Count > 0) tokens[^1].Add((parts[p], s));
+                    else tokens.Add(new List<(string Word, TextStyle Style)> { (parts[p], s) });
+                    joinNext = true;
+                }
             }
             if (tokens.Count < 3) return false; // einzelne Woerter ohne Bruchnutzen
             var width = _flow.ContentWidth;
@@ -3146,11 +3186,11 @@ public static class LatexConverter
             var widths = new double[tokens.Count];
             for (var i = 0; i < tokens.Count; i++)
             {
-                widths[i] = Standard14Fonts.Measure(tokens[i].Style.Font, tokens[i].Word, tokens[i].Style.FontSize);
+                widths[i] = tokens[i].Sum(t => Standard14Fonts.Measure(t.Style.Font, t.Word, t.Style.FontSize));
                 if (widths[i] > width) return false; // Ueberlangwort — voller Pfad
             }
             // The inter-word space is measured in the first word's style and used for every gap.
-            var space = Standard14Fonts.Measure(tokens[0].Style.Font, " ", tokens[0].Style.FontSize);
+            var space = Standard14Fonts.Measure(tokens[0][0].Style.Font, " ", tokens[0][0].Style.FontSize);
             // Each entry of breaks is the number of words on that line. The entries add up to the
             // word count.
             var breaks = KnuthPlassLineBreaker.Break(widths, space, width);
@@ -3167,7 +3207,9 @@ public static class LatexConverter
                     // Words are joined by spaces, and each line except the last ends in "\n".
                     // Example: breaks [4, 3] puts a newline after the fourth of seven words.
                     var suffix = k == count - 1 ? (i < breaks.Count - 1 ? "\n" : string.Empty) : " ";
-                    replacement.Add(new StyledRun(tokens[tokenIndex].Word + suffix, tokens[tokenIndex].Style));
+                    var pieces = tokens[tokenIndex];
+                    for (var q = 0; q < pieces.Count; q++)
+                        replacement.Add(new StyledRun(pieces[q].Word + (q == pieces.Count - 1 ? suffix : string.Empty), pieces[q].Style));
                     tokenIndex++;
                 }
             }
@@ -3176,9 +3218,10 @@ public static class LatexConverter
             return true;
         }
 
-        /// <summary>Gleiche Schrift, Groesse, Ausrichtung, Hochstellung und Farbe?</summary>
+        /// <summary>Gleiche Schrift, Groesse, Ausrichtung, Hochstellung, Unterstreichung und Farbe?</summary>
         private static bool SameSimpleStyle(TextStyle a, TextStyle b)
             => a.Font == b.Font
+                && a.Underline == b.Underline
                 && a.FontSize.Equals(b.FontSize)
                 && a.Alignment == b.Alignment
                 && a.Rise.Equals(b.Rise)
@@ -3221,6 +3264,20 @@ public static class LatexConverter
             // Typographic replacements apply to the flattened text. ~ becomes an ordinary space
             // and unknown commands vanish.
             return ApplyTypography(sb.ToString());
+        }
+
+        /// <summary>Address text of \url and \href, kept as written.</summary>
+        private static string UrlText(IReadOnlyList<TexToken> tokens)
+        {
+            var sb = new System.Text.StringBuilder();
+            foreach (var t in tokens)
+                sb.Append(t.Kind switch
+                {
+                    TexTokenKind.ControlSymbol => t.Value,
+                    TexTokenKind.ControlWord => ControlWordText(t.Value),
+                    _ => RawText(t)
+                });
+            return sb.ToString();
         }
 
         private static string ControlWordText(string name) => name switch
