@@ -132,10 +132,10 @@ internal sealed class TikzExpression
             }
         }
 
-        // Produkt: Potenz ( (*|/) Potenz )*
+        // Produkt: Vorzeichen ( (*|/) Vorzeichen )*
         private Func<double, double>? Produkt()
         {
-            var links = Potenz();
+            var links = Vorzeichen();
             if (links is null)
             {
                 return null;
@@ -149,7 +149,7 @@ internal sealed class TikzExpression
                 }
                 var mal = _s[_pos] == '*';
                 _pos++;
-                var rechts = Potenz();
+                var rechts = Vorzeichen();
                 if (rechts is null)
                 {
                     return null;
@@ -165,7 +165,7 @@ internal sealed class TikzExpression
         // Potenz ist rechtsassoziativ: 2^3^2 == 2^(3^2).
         private Func<double, double>? Potenz()
         {
-            var basis = Vorzeichen();
+            var basis = Grundform();
             if (basis is null)
             {
                 return null;
@@ -176,9 +176,9 @@ internal sealed class TikzExpression
                 return basis;
             }
             _pos++;
-            // Recursing into Potenz makes ^ right-associative and lets the exponent carry a sign:
+            // Recursing through Vorzeichen into Potenz makes ^ right-associative and lets the exponent carry a sign:
             // 2^-1 gives 0.5.
-            var exponent = Verschachtelt(Potenz);
+            var exponent = Verschachtelt(Vorzeichen);
             if (exponent is null)
             {
                 return null;
@@ -204,7 +204,7 @@ internal sealed class TikzExpression
                 }
                 return minus ? (Func<double, double>)(x => -innen(x)) : innen;
             }
-            return Grundform();
+            return Potenz();
         }
 
         private Func<double, double>? Grundform()
