@@ -102,8 +102,12 @@ internal sealed class TikzFrame : LayoutObject
     {
         if (op.Dash != null && op.Dash.Count > 0)
         {
-            // The dash pattern is set only when one is given, always with phase 0.
+            // The dash pattern is set when one is given, always with phase 0; otherwise it is reset to solid.
             canvas.SetDashPattern(op.Dash, 0);
+        }
+        else
+        {
+            canvas.SetDashPattern(Array.Empty<double>(), 0);
         }
     }
 
