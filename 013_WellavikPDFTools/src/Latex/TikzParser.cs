@@ -224,9 +224,10 @@ internal static class TikzParser
         // Options apply to a clone, so one statement never alters the ambient style of later
         // statements.
         Style style = ApplyOptions(st.Ambient.Clone(), optionsRaw);
-        // A fill= option makes a \draw paint as well. \path counts as stroking here.
+        // A fill= option makes a \draw paint as well. \path strokes only with a draw option.
         bool paints = command == "fill" || command == "filldraw" || style.HasFillOption;
-        bool strokes = command == "draw" || command == "filldraw" || command == "path";
+        bool strokes = command == "draw" || command == "filldraw"
+            || (command == "path" && SplitTopLevel(optionsRaw).Any(o => o.Trim() == "draw" || o.Trim().StartsWith("draw=", StringComparison.OrdinalIgnoreCase)));
 
         SkipTrivia(st);
         // A statement whose first coordinate cannot be read is skipped whole, up to its
@@ -378,6 +379,7 @@ internal static class TikzParser
                     Emit(st, new TikzOperation(TikzOperationKind.Arc, new[] { new TikzPoint(startX, startY) }, null, style.StrokeColor ?? new double[1], style.LineWidth, false, style.Opacity, style.Dash, false, false, null, radiusPt, 0, startDeg, endDeg, TikzTextAnchor.Center, TikzArrowTip.Simple, TikzArrowTip.Simple));
                     chain.Clear();
                     chain.Add(new(endX, endY));
+                    cur = (cur.X + (radius / CmToPt * (Math.Cos(endAngle) - Math.Cos(startAngle))), cur.Y + (radius / CmToPt * (Math.Sin(endAngle) - Math.Sin(startAngle))));
                 }
             }
             else if (Match(st, "grid"))
@@ -2476,15 +2478,17 @@ internal static class TikzParser
             }
 
             // The value must contain "of " followed by the reference node, with an optional
-            // distance before it (unitless = cm, default 1 cm).
-            int of = value.IndexOf("of ", StringComparison.OrdinalIgnoreCase);
-            if (of < 0)
+            // distance before it (unitless = cm, default 1 cm). A key ending in " of" takes the
+            // whole value as the reference node.
+            bool keyOf = key.EndsWith(" of", StringComparison.Ordinal);
+            int of = keyOf ? -1 : value.IndexOf("of ", StringComparison.OrdinalIgnoreCase);
+            if (of < 0 && !keyOf)
             {
                 continue;
             }
 
-            string distanceRaw = value[..of].Trim();
-            string reference = value[(of + 3)..].Trim();
+            string distanceRaw = keyOf ? string.Empty : value[..of].Trim();
+            string reference = keyOf ? value : value[(of + 3)..].Trim();
             double distanceCm = 1;
             if (distanceRaw.Length > 0 && TryParseTikzLength(distanceRaw, true, out double distancePt))
             {
