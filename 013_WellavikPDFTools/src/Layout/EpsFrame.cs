@@ -65,7 +65,8 @@ public sealed class EpsFrame : LayoutObject
         if (FrameSize.Width > available.Width + 0.001
             || FrameSize.Height > available.Height + 0.001)
         {
-            var rest = new EpsFrame(PostScript) { PreserveAspectRatio = PreserveAspectRatio };
+            var rest = new EpsFrame(PostScript) { PreserveAspectRatio = PreserveAspectRatio, SourcePath = SourcePath };
+            CopyBaseTo(rest);
             return new LayoutResult(new Size(0, 0), FrameSize, rest);
         }
         return new LayoutResult(FrameSize, FrameSize);
