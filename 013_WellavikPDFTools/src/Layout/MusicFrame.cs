@@ -16,14 +16,20 @@ namespace Wellavik.PDFTools.Layout
         private Score _score;
 
         /// <summary>
-        /// Cache of the last engraving. It is keyed only by the width and height in _gesetztBreite
-        /// and _gesetztHoehe, and the Score setter clears it.
+        /// Cache of the last engraving. It is keyed by the width, height, rules and font settings
+        /// it was made with, and the Score setter clears it.
         /// </summary>
         private EngravedScore? _gesetzt;
 
         private double _gesetztBreite;
 
         private double _gesetztHoehe;
+
+        private EngravingRules? _gesetztRegeln;
+
+        private ReadOnlyMemory<byte>? _gesetztSchrift;
+
+        private bool _gesetztOhneSchrift;
 
         /// <summary>
         /// Creates a music frame for one score.
@@ -284,7 +290,10 @@ namespace Wellavik.PDFTools.Layout
             // measuring and drawing passes reuses the engraving.
             if (schon is not null
                 && Math.Abs(_gesetztBreite - breite) < 0.001
-                && Math.Abs(_gesetztHoehe - hoehe) < 0.001)
+                && Math.Abs(_gesetztHoehe - hoehe) < 0.001
+                && Equals(_gesetztRegeln, Rules)
+                && Nullable.Equals(_gesetztSchrift, MusicFont)
+                && _gesetztOhneSchrift == SuppressMusicFont)
                 return schon;
 
             // The same font that Draw uses is passed in, so the engraving measures with the glyphs
@@ -293,6 +302,9 @@ namespace Wellavik.PDFTools.Layout
             _gesetzt = noch;
             _gesetztBreite = breite;
             _gesetztHoehe = hoehe;
+            _gesetztRegeln = Rules;
+            _gesetztSchrift = MusicFont;
+            _gesetztOhneSchrift = SuppressMusicFont;
             // Each new engraving replaces Report. Entries that Draw adds afterwards go into that
             // engraving's report.
             Report = noch.Report;
