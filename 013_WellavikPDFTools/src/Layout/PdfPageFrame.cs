@@ -120,9 +120,11 @@ namespace Wellavik.PDFTools.Layout
             var whole = new PdfPageFrame(PdfBytes, PageIndex, Box)
             {
                 PreserveAspectRatio = PreserveAspectRatio,
+                SourcePath = SourcePath,
             };
+            CopyBaseTo(whole);
             // Reached only when the frame exceeds the area by more than 0.001. A fresh frame with
-            // the same page, box and PreserveAspectRatio is handed on as the remainder.
+            // the same page, box and settings is handed on as the remainder.
             return new LayoutResult(new Size(0, 0), FrameSize, whole);
         }
 
