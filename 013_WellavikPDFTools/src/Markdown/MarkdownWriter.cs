@@ -211,7 +211,7 @@ public static class MarkdownWriter
         }
 
         var sb = new StringBuilder("---\n");
-        foreach (var (key, value) in fields) sb.Append(key).Append(": ").Append(value).Append('\n');
+        foreach (var (key, value) in fields) sb.Append(key).Append(": \"").Append(value.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal).Replace("\n", "\\n", StringComparison.Ordinal).Replace("\r", "\\r", StringComparison.Ordinal)).Append("\"\n");
         sb.Append("---");
         blocks.Add(sb.ToString());
     }
@@ -348,9 +348,8 @@ public static class MarkdownWriter
             }
             sb.Append('\n');
 
-            // The delimiter row after the last header row.
-            int headerRows = table.HeaderRows < 1 ? 1 : table.HeaderRows;
-            if (row == headerRows - 1)
+            // The delimiter row after the first row; a pipe table has one header row.
+            if (row == 0)
             {
                 sb.Append('|');
                 // One " --- |" per column, so three columns give "| --- | --- | --- |".
@@ -435,7 +434,7 @@ public static class MarkdownWriter
         if (run.RunLinkUrl is { Length: > 0 } url)
             text = "[" + text + "](" + Url(url) + ")";
         else if (run.LinkTarget is { Length: > 0 } target)
-            text = "[" + text + "](#" + Url(target) + ")";
+            text = "[" + text + "](" + Url("#" + target) + ")";
         if (run.Anchor is { Length: > 0 } anchor)
         {
             RawHtml(notes);
@@ -513,6 +512,7 @@ public static class MarkdownWriter
     private static string LineStart(string text)
     {
         if (text.Length == 0) return text;
+        if (text.Contains('\n')) return string.Join('\n', text.Split('\n').Select(LineStart));
         // '*' and '_' need nothing here because Inline has already escaped them.
         if (text[0] is '#' or '+' or '-' or '=') return "\\" + text;
         int i = 0;
