@@ -298,6 +298,9 @@ public static class DnsMessageReader
                 // pointer bytes.
                 IReadOnlyList<string> tail = ReadNameLabels(data, ref target, hopsRemaining - 1);
                 labels.AddRange(tail);
+                if (labels.Count > MaxNameLabels)
+                    throw new InvalidDataException(
+                        "Ein DNS-Name enthaelt mehr Bezeichner, als dieser Leser zulaesst.");
 
                 // Nach einem Zeiger endet der Name; pos steht hinter den zwei Zeiger-Bytes.
                 return labels;
