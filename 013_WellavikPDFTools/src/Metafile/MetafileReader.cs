@@ -34,7 +34,7 @@ public static class MetafileReader
         // ordinary 18-byte WMF header, so the first record of such a file sits at offset 40.
         if (span.Length >= 4 && ReadU32(span, 0) == PlaceableKey)
             return ReadWmf(span, placeable: true);
-        if (span.Length >= 4 && ReadU16(span, 0) == 1 && span.Length >= 18 && ReadU16(span, 4) == 768)
+        if (span.Length >= 4 && (ReadU16(span, 0) == 1 || ReadU16(span, 0) == 2) && span.Length >= 18 && ReadU16(span, 4) == 768)
             return ReadWmf(span, placeable: false);
         if (IsEmf(span))
             return ReadEmf(span);
@@ -70,7 +70,7 @@ public static class MetafileReader
         var operations = new List<MetafileOperation>();
         var notes = new List<string>();
         var state = new GraphicsState();
-        var objects = new List<MetaObject>();
+        var objects = new List<MetaObject?>();
 
         while (offset + 6 <= span.Length)
         {
@@ -99,24 +99,37 @@ public static class MetafileReader
                 }
                 case 0x02FC: // META_CREATEBRUSHINDIRECT
                     // The style comes first and the colour follows. The table index is the
-                    // position of the object in creation order.
-                    objects.Add(new MetaObject(MetaObjectKind.Brush, ReadU16(span, arg) == BrushNull ? null : ColourFrom(ReadU32(span, arg + 2))));
+                    // lowest free slot at the time the object is created.
+                    AddObject(objects, new MetaObject(MetaObjectKind.Brush, ReadU16(span, arg) == BrushNull ? null : ColourFrom(ReadU32(span, arg + 2))));
                     break;
                 case 0x02FA: // META_CREATEPENINDIRECT: Stil, Breite (x), Farbe
                     // The width x is at arg+2, and the colour follows the two width values at
                     // arg+6.
-                    objects.Add(new MetaObject(MetaObjectKind.Pen, ReadU16(span, arg) == PenNull ? null : ColourFrom(ReadU32(span, arg + 6)), Math.Abs((short)ReadU16(span, arg + 2))));
+                    AddObject(objects, new MetaObject(MetaObjectKind.Pen, ReadU16(span, arg) == PenNull ? null : ColourFrom(ReadU32(span, arg + 6)), Math.Abs((short)ReadU16(span, arg + 2))));
                     break;
                 case 0x02FB: // META_CREATEFONTINDIRECT: Höhe ist der erste Wert
-                    objects.Add(new MetaObject(MetaObjectKind.Font, null, 1, Math.Abs((short)ReadU16(span, arg))));
+                    AddObject(objects, new MetaObject(MetaObjectKind.Font, null, 1, Math.Abs((short)ReadU16(span, arg))));
                     break;
                 case 0x012D: // META_SELECTOBJECT
                 {
                     var index = ReadU16(span, arg);
-                    if (index < objects.Count)
-                        state.Apply(objects[index]);
+                    if (index < objects.Count && objects[index] is { } obj)
+                        state.Apply(obj);
                     break;
                 }
+                case 0x01F0: // META_DELETEOBJECT
+                {
+                    var index = ReadU16(span, arg);
+                    if (index < objects.Count)
+                        objects[index] = null;
+                    break;
+                }
+                case 0x00F7: // META_CREATEPALETTE
+                case 0x06FF: // META_CREATEREGION
+                case 0x01F9: // META_CREATEPATTERNBRUSH
+                case 0x0142: // META_DIBCREATEPATTERNBRUSH
+                    AddObject(objects, new MetaObject(MetaObjectKind.Other, null));
+                    break;
                 // WMF stores these arguments in reverse order. arg+6 and arg+4 give the top-left
                 // point (left, top), and arg+2 and arg give the bottom-right point (right,
                 // bottom).
@@ -233,9 +246,17 @@ public static class MetafileReader
                     objects[ReadU32(span, data)] = new MetaObject(MetaObjectKind.Font, null, 1, Math.Abs(ReadI32(span, data + 4)));
                     break;
                 case 37: // EMR_SELECTOBJECT
-                    if (objects.TryGetValue(ReadU32(span, data), out var selected))
+                {
+                    var handle = ReadU32(span, data);
+                    if ((handle & 0x80000000u) != 0)
+                    {
+                        if (StockObject(handle) is { } stock)
+                            state.Apply(stock);
+                    }
+                    else if (objects.TryGetValue(handle, out var selected))
                         state.Apply(selected);
                     break;
+                }
                 case 43: // EMR_RECTANGLE
                     operations.Add(new MetafileOperation(MetafileOperationKind.Rectangle,
                         new[] { new MetafilePoint(ReadI32(span, data), ReadI32(span, data + 4)), new MetafilePoint(ReadI32(span, data + 8), ReadI32(span, data + 12)) },
@@ -315,6 +336,27 @@ public static class MetafileReader
     private static double[] ColourFrom(uint colour)
         => new[] { (colour & 0xFF) / 255.0, ((colour >> 8) & 0xFF) / 255.0, ((colour >> 16) & 0xFF) / 255.0 };
 
+    private static void AddObject(List<MetaObject?> objects, MetaObject item)
+    {
+        var free = objects.IndexOf(null);
+        if (free < 0) objects.Add(item);
+        else objects[free] = item;
+    }
+
+    private static MetaObject? StockObject(uint handle) => (handle & 0x7FFFFFFFu) switch
+    {
+        0 => new MetaObject(MetaObjectKind.Brush, ColourFrom(0xFFFFFF)),
+        1 => new MetaObject(MetaObjectKind.Brush, ColourFrom(0xC0C0C0)),
+        2 => new MetaObject(MetaObjectKind.Brush, ColourFrom(0x808080)),
+        3 => new MetaObject(MetaObjectKind.Brush, ColourFrom(0x404040)),
+        4 => new MetaObject(MetaObjectKind.Brush, ColourFrom(0x000000)),
+        5 => new MetaObject(MetaObjectKind.Brush, null),
+        6 => new MetaObject(MetaObjectKind.Pen, ColourFrom(0xFFFFFF)),
+        7 => new MetaObject(MetaObjectKind.Pen, ColourFrom(0x000000)),
+        8 => new MetaObject(MetaObjectKind.Pen, null),
+        _ => null,
+    };
+
     /// <summary>
     /// Reads outside the span yield 0 instead of throwing, so a truncated record produces zero
     /// values rather than an exception.
@@ -356,7 +398,7 @@ public static class MetafileReader
 
     // ---------------------------------------------------------------- Malzustand
 
-    private enum MetaObjectKind { Brush, Pen, Font }
+    private enum MetaObjectKind { Brush, Pen, Font, Other }
 
     /// <summary>Ein von der Datei in die Objekttabelle gelegtes Werkzeug; eine fehlende Farbe meint einen leeren Pinsel bzw. Stift.</summary>
     private readonly record struct MetaObject(MetaObjectKind Kind, double[]? Colour, double Width = 1, double FontHeight = 0);
