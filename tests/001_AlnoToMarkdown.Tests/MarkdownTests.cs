@@ -28,6 +28,11 @@ public class MarkdownTests
     [InlineData("[a](https://x.de \"Titel\")", "<p><a href=\"https://x.de\">a</a></p>")]
     [InlineData("![bild](b.png)", "<p><img src=\"b.png\" alt=\"bild\" /></p>")]
     [InlineData("`` `x` ``", "<p><code>`x`</code></p>")]
+    [InlineData("12345678901. x", "<ol>\n<li>x</li>\n</ol>")]
+    [InlineData("## C#", "<h2>C#</h2>")]
+    [InlineData("***x***", "<p><strong><em>x</em></strong></p>")]
+    [InlineData("`a``b`", "<p><code>a``b</code></p>")]
+    [InlineData("~12 ~~x~~", "<p>~12 <del>x</del></p>")]
     public void ConvertInlineRules(string markdown, string body)
     {
         Assert.Contains("<body>\n" + body + "\n</body>", MarkdownToHtml.Convert(markdown));
