@@ -52,6 +52,15 @@ public class MarkdownTests
     }
 
     [Fact]
+    public void UmsetzeKeepsHashInTitleAndNumbersAnchorsUniquely()
+    {
+        Markdownseite seite = new MarkdownWebseite().Umsetze("# Haupt\n\n## A\n\n## A\n\n## A 2\n\n## C#");
+
+        Assert.Equal(new[] { ("a", "A"), ("a-2", "A"), ("a-2-2", "A 2"), ("c", "C#") },
+            seite.Abschnitte.Select(a => (a.Item1, a.Item2)));
+    }
+
+    [Fact]
     public void UmsetzeBlocks()
     {
         string html = new MarkdownWebseite().Umsetze("3. drei\n4. vier\n\n| a \\| b | c |\n|---|--:|\n| `x` | **y** |\n\n```html\n<b>\n```").Html;
