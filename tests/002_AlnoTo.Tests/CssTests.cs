@@ -82,6 +82,7 @@ public class CssTests
     [InlineData("calc(100% - 2em)", 180)]
     [InlineData("calc((10px + 6px) * 2)", 24)]
     [InlineData("max(1pt, 5pt)", 5)]
+    [InlineData("clamp(20pt, 5pt, 10pt)", 20)]
     public void LengthsResolveToPoints(string value, double points)
     {
         var context = new CssLengthContext(10, 12, 200);
