@@ -120,6 +120,8 @@ public class CssTests
     [InlineData("rgba(255, 0, 0, 50%)", 1, 0, 0, 0.5)]
     [InlineData("rgb(0 100% 0)", 0, 1, 0, 1)]
     [InlineData("hsl(240 100% 50%)", 0, 0, 1, 1)]
+    [InlineData("rgb(255 0 0 / 50%)", 1, 0, 0, 0.5)]
+    [InlineData("hsla(240, 100%, 50%, 0.5)", 0, 0, 1, 0.5)]
     [InlineData("transparent", 0, 0, 0, 0)]
     public void ColoursParse(string value, double r, double g, double b, double alpha)
     {
