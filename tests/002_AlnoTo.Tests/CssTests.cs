@@ -31,6 +31,16 @@ public class CssTests
     }
 
     [Fact]
+    public void ParseLeavesStartingStyleInsideMedia()
+    {
+        CssStylesheet sheet = CssParser.Parse("@media print { @starting-style { p { color: red } } } b { color: blue } i { color: green }", CssLimits.Default, "print");
+
+        Assert.Single(sheet.StartingRules);
+        Assert.Equal(2, sheet.Rules.Count);
+        Assert.Empty(sheet.UnsupportedSelectors);
+    }
+
+    [Fact]
     public void ParseKeepsUnsupportedSelectorsAndHonoursLimits()
     {
         CssStylesheet sheet = CssParser.Parse("a:hover { color: red } b { x: 1 } i { y: 2 }", new CssLimits { MaxRules = 1 });
