@@ -74,6 +74,24 @@ public class HtmlTests
     }
 
     [Fact]
+    public void AdoptionReportsMisnestingAndClosesDeepFormatting()
+    {
+        var findings = new HtmlFindingCollector();
+        HtmlNode root = Parse("<b><i><u><s><em><p>x</b></p></em></s></u>y", findings);
+
+        Assert.Contains(findings.Findings(), f => f.Code == HtmlFindingCodes.MisnestedMarkup);
+        Assert.Equal("", First(root, "b").CollectText());
+    }
+
+    [Fact]
+    public void ContentAfterBodyEndStaysInBody()
+    {
+        HtmlNode root = Parse("<p>a</p></body></html><script>x</script>");
+
+        Assert.Equal("body", First(root, "script").Parent!.Name);
+    }
+
+    [Fact]
     public void LimitsCutTheDocumentAndReportIt()
     {
         var findings = new HtmlFindingCollector();
