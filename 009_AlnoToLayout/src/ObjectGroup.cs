@@ -106,6 +106,11 @@ public sealed class ObjectGroup : LayoutObject
         // An out-of-range index is ignored without an error.
         if (index >= 0 && index < items.Count)
         {
+            int existing = items.IndexOf(child);
+            if (existing >= 0 && existing != index)
+            {
+                throw new ArgumentException(og.sg.Nw(), nameof(child));
+            }
             items[index] = child;
         }
     }
