@@ -160,6 +160,9 @@ namespace AlnoTo.Layout
                 ? s : Levels.Count > level && Levels[level] is { } l ? l.StartNumber : 1;
         }
 
+        private int ConfiguredStartAt(int level) =>
+            Levels.Count > level && Levels[level] is { } l ? l.StartNumber : 1;
+
         /// <summary>
         /// Levels may be shorter than MaxLevel or hold null entries; either case falls back to the
         /// list's own marker.
@@ -197,7 +200,7 @@ namespace AlnoTo.Layout
                 c[level]++;
                 // Each item restarts every deeper level, so a sublist that follows a new parent
                 // counts from its own start again.
-                for (int deeper = level + 1; deeper <= MaxLevel; deeper++) c[deeper] = StartAt(deeper);
+                for (int deeper = level + 1; deeper <= MaxLevel; deeper++) c[deeper] = ConfiguredStartAt(deeper);
             }
             return c;
         }
@@ -216,7 +219,7 @@ namespace AlnoTo.Layout
                 int level = _levels[i];
                 prefixes[i] = c[level];
                 c[level]++;
-                for (int deeper = level + 1; deeper <= MaxLevel; deeper++) c[deeper] = StartAt(deeper);
+                for (int deeper = level + 1; deeper <= MaxLevel; deeper++) c[deeper] = ConfiguredStartAt(deeper);
             }
             return prefixes;
         }
