@@ -408,7 +408,7 @@ namespace AlnoTo.Layout
             // Every contour is closed for the clip, including open polygons and paths, so the clip
             // encloses an area.
             AppendContours(canvas, absX, absY, contours, closeAll: true);
-            if (Kind == ShapeKind.CompoundPath) canvas.ClipPathEvenOdd();
+            if (Kind == ShapeKind.CompoundPath || EvenOdd) canvas.ClipPathEvenOdd();
             else canvas.ClipPath();
             image.Draw(canvas, absX, absY, FrameSize.Width, FrameSize.Height);
             canvas.Restore();
@@ -420,7 +420,7 @@ namespace AlnoTo.Layout
             if (contours.Count == 0 || FrameSize.Width <= 0 || FrameSize.Height <= 0) return;
             canvas.Save();
             AppendContours(canvas, absX, absY, contours, closeAll: true);
-            // Unlike the image clip, the hatch clip also honours EvenOdd.
+            // Like the image clip, the hatch clip also honours EvenOdd.
             if (Kind == ShapeKind.CompoundPath || EvenOdd) canvas.ClipPathEvenOdd();
             else canvas.ClipPath();
             hatch.Draw(canvas, absX, absY, FrameSize.Width, FrameSize.Height, opacity);
