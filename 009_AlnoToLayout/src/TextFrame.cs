@@ -535,6 +535,7 @@ public sealed class TextFrame : LayoutObject
         c.LineSpacing = LineSpacing;
         c.SourceKey = SourceKey;
         c.Padding = Padding;
+        c.VerticalAlignment = VerticalAlignment;
         c.DocumentTabStops = DocumentTabStops;
         c.Hyphenator = Hyphenator;
         c.HyphenationEnabled = HyphenationEnabled;
@@ -576,7 +577,8 @@ public sealed class TextFrame : LayoutObject
     /// <summary>
     /// Continuation frame for overflow text, carrying the state the follow-on
     /// box needs to measure and draw exactly like the original: fonts, tabs,
-    /// hyphenation, link, line numbering, line spacing and source key.
+    /// hyphenation, link, line numbering, line spacing, source key, padding,
+    /// vertical alignment, wrap obstacles and resolved style.
     /// </summary>
     public TextFrame Continuation(string text) =>
         new(text, Style)
@@ -593,7 +595,11 @@ public sealed class TextFrame : LayoutObject
             LineNumbers = LineNumbers,
             LineSpacing = LineSpacing,
             MinLinesTogether = MinLinesTogether,
-            SourceKey = SourceKey
+            SourceKey = SourceKey,
+            Padding = Padding,
+            VerticalAlignment = VerticalAlignment,
+            WrapObstacles = WrapObstacles,
+            _resolvedStyle = _resolvedStyle
         };
 
     public override LayoutResult Layout(Size available)
