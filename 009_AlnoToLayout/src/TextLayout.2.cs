@@ -230,7 +230,7 @@ namespace AlnoTo.Layout
                             var startsACarriedWord = carried != null;
                             string raw = startsACarriedWord ? carried! : paragraphWords[placedWords];
                             string stripped = StripSoftHyphens(raw);
-                            double separatorLeading = lineWords.Count > 0 ? spaceWidth : 0;
+                            double separatorLeading = lineWords.Count > 0 ? wrapWidth : 0;
                             double candidate = lineLast + separatorLeading + measure(stripped);
 
                             if (candidate <= segWidth)
@@ -753,7 +753,7 @@ namespace AlnoTo.Layout
                     {
                         string candidate = words[wordIndex];
                         double candidateWidth = measure(candidate);
-                        double lineAdvance = lineWidth + (lineWords.Count > 0 ? spaceWidth : 0) + candidateWidth;
+                        double lineAdvance = lineWidth + (lineWords.Count > 0 ? wrapWidth : 0) + candidateWidth;
                         // The first word of a line is always taken, even when wider than the band,
                         // so every placed line advances.
                         if (lineWords.Count > 0 && lineAdvance > band.Width)
@@ -1112,7 +1112,7 @@ namespace AlnoTo.Layout
                         continue;
                     }
 
-                    var (packed, next) = PackLine(segments, index, paragraphWords.Length, WidthAt, _ => spaceWidth);
+                    var (packed, next) = PackLine(segments, index, paragraphWords.Length, WidthAt, _ => wrapWidth);
                     bool lineComplete = next >= paragraphWords.Length;
                     foreach (var piece in packed)
                     {
