@@ -380,7 +380,7 @@ namespace AlnoTo.Layout
 
                 while (index < words.Count)
                 {
-                    if (_lines >= MaxLines || _attempts >= MaxLines)
+                    if (_lines >= MaxLines || _attempts >= MaxLines || (!_atTop && _lastBaseline < _y))
                     {
                         // The rest starts at the carried tail when there is one, so the split word
                         // is reported only from its unplaced part.
@@ -545,7 +545,7 @@ namespace AlnoTo.Layout
             {
                 while (true)
                 {
-                    if (_lines >= MaxLines || _attempts >= MaxLines)
+                    if (_lines >= MaxLines || _attempts >= MaxLines || (!_atTop && _lastBaseline < _y))
                     {
                         // A tabbed paragraph that gets no line is reported whole as the rest.
                         _cutAt = start;
