@@ -97,6 +97,15 @@ public class FrameTests
         Assert.NotNull(ergebnis.Remainder);
         Assert.True(ergebnis.PlacedSize.Height <= 30);
     }
+
+    [Fact]
+    public void Continued_list_restarts_a_sublist_under_a_new_item()
+    {
+        var stil = new TextStyle(FontSize: 10);
+        var vorher = new ListFrame(ListMarker.Decimal, stil).AddItem("A", 0).AddItem("B", 1).AddItem("C", 1);
+        var liste = new ListFrame(ListMarker.Decimal, stil).AddItem("D", 0).AddItem("E", 1).ContinueAfter(vorher);
+        Assert.Equal("D 2. E 1.", Texte(Spiele(liste)));
+    }
 }
 
 public class TextCompositionTests
