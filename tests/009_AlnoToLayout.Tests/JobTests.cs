@@ -132,6 +132,14 @@ public class TextCompositionTests
         Assert.Equal("bb cc dd ee ff", satz.RemainingText);
     }
 
+    [Fact]
+    public void Wrapped_lines_with_wider_word_spacing_stay_inside_the_width()
+    {
+        Func<string, double> mass = w => w.Length * 5.0;
+        var satz = TextLayout.Layout("aa bb cc", 0, 0, 30, 100, new TextStyle(FontSize: 10) { WordSpacing = 10 }, mass);
+        Assert.All(satz.Words, w => Assert.True(w.X + mass(w.Text) <= 30 + 0.01));
+    }
+
     [Theory]
     [InlineData(new[] { 30d, 40d, 50d }, 10, 100, new[] { 1, 2 })]
     [InlineData(new[] { 40d, 45d }, 10, 97, new[] { 2 })]
