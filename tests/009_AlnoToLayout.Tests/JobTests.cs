@@ -140,6 +140,16 @@ public class TextCompositionTests
         Assert.All(satz.Words, w => Assert.True(w.X + mass(w.Text) <= 30 + 0.01));
     }
 
+    [Fact]
+    public void Run_layout_stops_at_the_bottom_when_the_lower_bands_are_skipped()
+    {
+        TextLineBandProvider baender = (oben, unten) => [new TextLineBand(0, 100, unten < 60)];
+        var satz = TextLayout.LayoutRuns([new StyledRun(string.Join(" ", Enumerable.Repeat("Wort", 100)))], 0, 0, 100, 100,
+            new TextStyle(FontSize: 10), (s, t) => t.Length * 5.0, baender);
+        Assert.True(satz.LineCount > 0);
+        Assert.True(satz.ConsumedHeight <= 100 + 12, $"{satz.ConsumedHeight}");
+    }
+
     [Theory]
     [InlineData(new[] { 30d, 40d, 50d }, 10, 100, new[] { 1, 2 })]
     [InlineData(new[] { 40d, 45d }, 10, 97, new[] { 2 })]
