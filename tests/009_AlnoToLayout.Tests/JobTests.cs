@@ -214,6 +214,15 @@ public class GraphicsTests
     }
 
     [Fact]
+    public void Pathfinder_follows_a_clip_ring_with_many_vertices()
+    {
+        var kreis = Enumerable.Range(0, 100).Select(i => (50 * Math.Cos(i * Math.PI / 50), 50 * Math.Sin(i * Math.PI / 50))).ToArray();
+        (double X, double Y)[] dreieck = [(0, 0), (200, -20), (200, 20)];
+        var teil = Assert.Single(Pathfinder.Combine(dreieck, kreis, PathfinderOperation.Union));
+        Assert.True(Flaeche(teil) > 7800);
+    }
+
+    [Fact]
     public void Offset_moves_a_square_outward()
     {
         Assert.Equal([(-5, -5), (105, -5), (105, 105), (-5, 105)], PathOffset.Offset(A, true, 5));
