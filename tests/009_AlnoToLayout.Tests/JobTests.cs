@@ -348,6 +348,12 @@ public class UnitTests
         Assert.Equal("3p6", UnitNotation.Format(42, LengthUnit.Picas));
         Assert.False(UnitNotation.TryFormat(42, LengthUnit.Mils, out _));
     }
+
+    [Fact]
+    public void Picas_just_below_a_whole_pica_are_written_as_whole_picas()
+    {
+        Assert.Equal("3p", UnitNotation.Format(35.99999999999999, LengthUnit.Picas));
+    }
 }
 
 public class ExportTests
