@@ -354,6 +354,13 @@ public class UnitTests
     {
         Assert.Equal("3p", UnitNotation.Format(35.99999999999999, LengthUnit.Picas));
     }
+
+    [Fact]
+    public void Us_paper_names_give_their_sizes()
+    {
+        var letter = PageSize.FromName("letter");
+        Assert.Equal((612d, 792d), (letter.WidthPoints, letter.HeightPoints));
+    }
 }
 
 public class ExportTests
