@@ -161,9 +161,9 @@ public sealed class DropCapFrame : LayoutObject
         _lastDrawHeight = height;
 
         LayoutObject? remainder = null;
-        // A remainder is only returned if some text was placed. If nothing fits, the result has no
-        // follow-up object.
-        if (fitted.RemainingText.Length > 0 && fitted.ConsumedHeight > 0)
+        // A remainder is only returned if the frame has height to place the initial. With no
+        // height, the result has no follow-up object.
+        if (fitted.RemainingText.Length > 0 && height > 0)
         {
             // The follow-up is a plain TextFrame because the initial stays in this frame. It takes
             // style, fonts and link but no position or size.
