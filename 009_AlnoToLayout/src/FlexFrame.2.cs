@@ -23,6 +23,9 @@ namespace AlnoTo.Layout
         private readonly List<int> _order = new List<int>();
         private readonly List<FlexAlign?> _align = new List<FlexAlign?>();
         private bool _lastLayoutFits = true;
+        // The size set from outside, kept apart from the size Layout writes back into FrameSize.
+        private Size _declaredFrameSize;
+        private Size? _writtenFrameSize;
 
         // Auto-placements recorded by `Layout`, consumed by `Draw`/`EmitLinks`.
         private readonly List<(LayoutObject Child, double LeftOffset, double TopOffset, double Width, double Height)> _placed =
@@ -131,7 +134,9 @@ namespace AlnoTo.Layout
                 AlignItems = AlignItems,
                 Gap = Gap,
                 Wrap = Wrap,
-                _lastLayoutFits = _lastLayoutFits
+                _lastLayoutFits = _lastLayoutFits,
+                _declaredFrameSize = _declaredFrameSize,
+                _writtenFrameSize = _writtenFrameSize
             };
             for (int i = 0; i < _children.Count; i++)
                 copy.Add(_children[i].Clone(), _flex[i].Grow, _flex[i].Shrink, _flex[i].Basis, _order[i], _align[i]);
@@ -164,13 +169,16 @@ namespace AlnoTo.Layout
             // a wrapping child (text) report its true needed height, reflowing it to this box's
             // resolved width.
             double W = double.IsFinite(available.Width) ? Math.Max(0.0, available.Width) : 0.0;
-            bool hasW = FrameSize.Width > 0.0;
-            bool hasH = FrameSize.Height > 0.0;
+            if (_writtenFrameSize is not Size written
+                || FrameSize.Width != written.Width || FrameSize.Height != written.Height)
+                _declaredFrameSize = FrameSize;
+            bool hasW = _declaredFrameSize.Width > 0.0;
+            bool hasH = _declaredFrameSize.Height > 0.0;
             int n = _children.Count;
 
             // Lay the children in this fixed box: their available width is FrameSize.Width if
             // the box has one, else this box's own (resolved / available) width.
-            double hostW = hasW ? FrameSize.Width : W;
+            double hostW = hasW ? _declaredFrameSize.Width : W;
 
             var baseMain = new double[n];
             var baseCross = new double[n];
@@ -194,7 +202,7 @@ namespace AlnoTo.Layout
 
             // A column with no pinned height takes the sum of its bases plus gaps, so its free
             // space is 0 and grow has no effect.
-            double mainLength = isRow ? (hasW ? FrameSize.Width : W) : (hasH ? FrameSize.Height : sumBasis + totalGaps);
+            double mainLength = isRow ? (hasW ? _declaredFrameSize.Width : W) : (hasH ? _declaredFrameSize.Height : sumBasis + totalGaps);
 
             // Step 2: multi-line wrap mode is a separate entry (CSS-Flex-Wrap).
             if (Wrap && isRow && n > 0)
@@ -250,16 +258,17 @@ namespace AlnoTo.Layout
             if (isRow)
             {
                 boxW = mainLength;
-                boxH = hasH ? FrameSize.Height : maxCrossExtent;
+                boxH = hasH ? _declaredFrameSize.Height : maxCrossExtent;
             }
             else
             {
-                boxW = hasW ? FrameSize.Width : maxCrossExtent;
+                boxW = hasW ? _declaredFrameSize.Width : maxCrossExtent;
                 boxH = mainLength;
             }
-            // Writing the resolved size back to FrameSize makes hasW and hasH true on any later
-            // Layout call. That call then keeps this size instead of sizing from available.
+            // The resolved size written back to FrameSize is remembered, so a later Layout call
+            // does not take it as a declared size and sizes from available again.
             FrameSize = new Size(boxW, boxH);
+            _writtenFrameSize = FrameSize;
             double crossLength = isRow ? boxH : boxW;
 
             // Step 4: cross-axis sizing (and per-child align).
@@ -409,6 +418,7 @@ namespace AlnoTo.Layout
             // The box height is always the sum of the line heights, whatever FrameSize.Height was
             // before.
             FrameSize = new Size(boxW, boxH);
+            _writtenFrameSize = FrameSize;
             _placed.Clear();
             double rowOffset = 0.0;
             for (int li = 0; li < lines.Count; li++)
