@@ -224,7 +224,7 @@ public static class FlowDocumentLevel
       var note = anchoredNotes[piece.MarkIndex];
       // A note missing from noteNumbers gets no mark run. The text around its anchor is still
       // split there.
-      if (noteNumbers.TryGetValue(note.Id, out var number)) result.Add(new FlowContentRun(string.Empty, false) { FootnoteNumber = number });
+      if (note.Id is { } noteId && noteNumbers.TryGetValue(noteId, out var number)) result.Add(new FlowContentRun(string.Empty, false) { FootnoteNumber = number });
     }
 
     return result;
