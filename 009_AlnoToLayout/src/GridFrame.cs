@@ -26,6 +26,10 @@ public sealed class GridFrame : LayoutObject
     /// </summary>
     private bool placed = true;
 
+    // The frame size set from outside, kept apart from the size the last layout wrote.
+    private Size ownFrameSize = new Size(0, 0);
+    private Size laidOutFrameSize = new Size(0, 0);
+
     private readonly List<(LayoutObject Item, double X, double Y, double Width, double Height)> arrangements = new();
 
     public GridFrame(IEnumerable<GridTrack> columns)
@@ -99,7 +103,7 @@ public sealed class GridFrame : LayoutObject
     {
         // The copy gets its own track lists and cloned children, so changing it leaves this frame
         // untouched.
-        GridFrame copy = new(columnTracks) { ColumnGap = ColumnGap, RowGap = RowGap, placed = placed };
+        GridFrame copy = new(columnTracks) { ColumnGap = ColumnGap, RowGap = RowGap, placed = placed, ownFrameSize = ownFrameSize, laidOutFrameSize = laidOutFrameSize };
         copy.rowTracks.AddRange(rowTracks);
         for (int i = 0; i < items.Count; i++)
         {
@@ -119,9 +123,11 @@ public sealed class GridFrame : LayoutObject
     private LayoutResult LayoutCore(Size available)
     {
         // An explicit frame width wins. Otherwise the available width is used, and an infinite
-        // width gives 0. Layout stores FrameSize, so later passes keep the first resolved width.
-        double width = FrameSize.Width > 0
-            ? FrameSize.Width
+        // width gives 0. The size Layout stores in FrameSize is not taken as the frame's own.
+        if (FrameSize.Width != laidOutFrameSize.Width || FrameSize.Height != laidOutFrameSize.Height)
+            ownFrameSize = FrameSize;
+        double width = ownFrameSize.Width > 0
+            ? ownFrameSize.Width
             : (double.IsFinite(available.Width) ? Math.Max(0, available.Width) : 0);
         double[] cols = ResolveColumnWidths(width);
         double[] xs = new double[columnTracks.Count];
@@ -179,8 +185,7 @@ public sealed class GridFrame : LayoutObject
 
         if (rowTracks.Count > 0)
         {
-            // Fraction rows share the frame height from an earlier layout or from the caller,
-            // because FrameSize is overwritten only afterwards.
+            // Fraction rows share the frame's own height or the caller's.
             ApplyRowTracks(rowHeights, available.Height);
         }
 
@@ -198,6 +203,7 @@ public sealed class GridFrame : LayoutObject
 
         contentHeight += layoutRows > 1 ? RowGap * (layoutRows - 1) : 0;
         FrameSize = new Size(width, contentHeight);
+        laidOutFrameSize = FrameSize;
         arrangements.Clear();
         for (int i = 0; i < items.Count; i++)
         {
@@ -252,8 +258,8 @@ public sealed class GridFrame : LayoutObject
 
     private void ApplyRowTracks(double[] computed, double available)
     {
-        double availableHeight = FrameSize.Height > 0 && double.IsFinite(FrameSize.Height)
-            ? FrameSize.Height
+        double availableHeight = ownFrameSize.Height > 0 && double.IsFinite(ownFrameSize.Height)
+            ? ownFrameSize.Height
             : (double.IsFinite(available) ? Math.Max(0, available) : 0);
         double fixedHeight = 0;
         double fractionTotal = 0;
