@@ -547,14 +547,17 @@ namespace AlnoTo.Layout
             var fit = StackChildren(contentWidth, fitHeight);
 
             // A placed size of (0, 0) with no remainder comes back while the needed size still
-            // reports the chrome. This is the only branch where PlacedSize and NeededSize differ
-            // like this.
+            // reports the chrome and the first unplaced child. This is the only branch where
+            // PlacedSize and NeededSize differ like this.
             if (fit.ContentHeight <= Tolerance || fit.Placed.Count == 0)
             {
                 // Schon das erste Kind passt nicht: nichts platzieren,
                 // der Kasten wandert als Ganzes auf die nächste Seite.
                 CacheForDraw([], 0, innerTop, outerContentX, frameWidth, borderLeft, isLast: true);
-                Size ownedSize = new(aw, innerTop + fit.ContentHeight + outerBottomRest);
+                double unplacedHeight = fit.RemainderChildren.Count > 0
+                    ? fit.RemainderChildren[0].Layout(new Size(contentWidth, double.PositiveInfinity)).NeededSize.Height
+                    : 0;
+                Size ownedSize = new(aw, innerTop + fit.ContentHeight + unplacedHeight + outerBottomRest);
                 return new LayoutResult(new Size(0, 0), ownedSize, null);
             }
 
