@@ -106,6 +106,13 @@ public class FrameTests
         var liste = new ListFrame(ListMarker.Decimal, stil).AddItem("D", 0).AddItem("E", 1).ContinueAfter(vorher);
         Assert.Equal("D 2. E 1.", Texte(Spiele(liste)));
     }
+
+    [Fact]
+    public void Drop_cap_frame_with_empty_text_lays_out_as_a_plain_frame()
+    {
+        var ergebnis = new DropCapFrame("", new DropCap(3), new TextStyle(FontSize: 10)).Layout(new Size(200, 100));
+        Assert.Null(ergebnis.Remainder);
+    }
 }
 
 public class TextCompositionTests
