@@ -113,6 +113,13 @@ public class FrameTests
         var ergebnis = new DropCapFrame("", new DropCap(3), new TextStyle(FontSize: 10)).Layout(new Size(200, 100));
         Assert.Null(ergebnis.Remainder);
     }
+
+    [Fact]
+    public void Drop_cap_frame_too_narrow_for_text_hands_on_the_text()
+    {
+        var ergebnis = new DropCapFrame("Wort Wort Wort", new DropCap(3), new TextStyle(FontSize: 10)).Layout(new Size(5, 100));
+        Assert.NotNull(ergebnis.Remainder);
+    }
 }
 
 public class TextCompositionTests
