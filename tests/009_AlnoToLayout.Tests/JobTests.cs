@@ -120,6 +120,15 @@ public class FrameTests
         var ergebnis = new DropCapFrame("Wort Wort Wort", new DropCap(3), new TextStyle(FontSize: 10)).Layout(new Size(5, 100));
         Assert.NotNull(ergebnis.Remainder);
     }
+
+    [Fact]
+    public void Box_that_places_nothing_reports_the_height_its_content_needs()
+    {
+        var raster = new GridFrame([GridTrack.Fraction()]).Add(new TextFrame("Alpha Beta", new TextStyle(FontSize: 10)));
+        var ergebnis = new BoxFrame().Add(raster).Layout(new Size(200, 3));
+        Assert.Equal(0, ergebnis.PlacedSize.Height);
+        Assert.True(ergebnis.NeededSize.Height > 3);
+    }
 }
 
 public class TextCompositionTests
