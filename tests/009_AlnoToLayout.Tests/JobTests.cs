@@ -129,6 +129,14 @@ public class FrameTests
         Assert.Equal(0, ergebnis.PlacedSize.Height);
         Assert.True(ergebnis.NeededSize.Height > 3);
     }
+
+    [Fact]
+    public void Note_without_id_gets_no_mark()
+    {
+        var laeufe = FlowDocumentLevel.InsertNoteMarks([new FlowContentRun("abc")],
+            [new FlowNote(null, new FlowAnchor("f", 1), "x")], new Dictionary<string, int>());
+        Assert.Equal("abc", string.Concat(laeufe.Select(l => l.Text)));
+    }
 }
 
 public class TextCompositionTests
