@@ -649,11 +649,11 @@ public sealed class AufzeichnendeZeichenflaeche : IZeichenflaeche
     /// <summary>Prueft die Bildressource ueber den Rasteradapter und notiert sie unter einem fortlaufenden Namen.</summary>
     private (string Name, int Breite, int Hoehe) Bildressource(ReadOnlyMemory<byte> bild)
     {
-        // Empty image data is rejected with an ArgumentNullException before any decoding is
+        // Empty image data is rejected with an ArgumentException before any decoding is
         // attempted.
         if (bild.IsEmpty)
         {
-            throw new ArgumentNullException(nameof(bild), "Bilddaten sind leer.");
+            throw new ArgumentException("Bilddaten sind leer.", nameof(bild));
         }
 
         (int Breite, int Hoehe) masse;
