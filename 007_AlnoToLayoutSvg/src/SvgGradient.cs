@@ -147,7 +147,7 @@ public sealed partial class SvgGradient
         // https://www.w3.org/TR/SVG11/pservers.html#RadialGradientElement
         if (spread is SvgSpreadMethod.Pad) return Verlauf.Kreis(rfx, rfy, 0, rcx, rcy, r, gradientColorSpace, colorstops, true, true);
         if (TryTileRadial(rcx, rcy, r, stopBox, tagged, out var tileR, out var tiledRadial))
-            return Verlauf.Kreis(rfx, rfy, 0, rcx, rcy, tileR, gradientColorSpace, tiledRadial, true, true);
+            return Verlauf.Kreis(rfx, rfy, 0, rfx + (rcx - rfx) * tileR / r, rfy + (rcy - rfy) * tileR / r, tileR, gradientColorSpace, tiledRadial, true, true);
         spreadApproximated = true;   // Box unauflösbar oder zu viele Kacheln ⇒ pad
         return Verlauf.Kreis(rfx, rfy, 0, rcx, rcy, r, gradientColorSpace, colorstops, true, true);
     }
