@@ -408,7 +408,7 @@ public static class RtfMail
                     }
                 case "htmltag":
                     _z.HtmlTag = true;
-                    _z.Ueberspringen = false;
+                    if (_html) _z.Ueberspringen = false;
                     return;
                 case "htmlrtf":
                     Leere();
