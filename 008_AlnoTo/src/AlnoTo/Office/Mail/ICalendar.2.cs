@@ -111,11 +111,13 @@ public static class ICalendar
         KalenderEreignis ereignis = ereignisse[0];
         List<Inhaltszeile> block = [];
         bool imEreignis = false;
+        int tiefe = 0;
         foreach (Inhaltszeile zeile in zeilen)
         {
             if (zeile.Name == "BEGIN" && zeile.Wert.Trim().Equals("VEVENT", StringComparison.OrdinalIgnoreCase))
             {
                 imEreignis = true;
+                tiefe = 0;
                 block.Clear();
             }
             else if (imEreignis && zeile.Name == "END" && zeile.Wert.Trim().Equals("VEVENT", StringComparison.OrdinalIgnoreCase))
@@ -128,7 +130,15 @@ public static class ICalendar
                 }
                 imEreignis = false;
             }
-            else if (imEreignis)
+            else if (imEreignis && zeile.Name == "BEGIN")
+            {
+                tiefe++;
+            }
+            else if (imEreignis && zeile.Name == "END" && tiefe > 0)
+            {
+                tiefe--;
+            }
+            else if (imEreignis && tiefe == 0)
             {
                 block.Add(zeile);
             }
