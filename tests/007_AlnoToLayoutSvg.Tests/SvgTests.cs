@@ -161,6 +161,15 @@ public class SvgTests
         Assert.Equal(0.5, style.FillOpacity);
     }
 
+    [Fact]
+    public void Style_MalformedStrokeWidthKeepsInheritedValue()
+    {
+        var root = Load("<g stroke-width='4'><rect stroke-width='dick'/></g>");
+        var sheet = CssParser.Parse("", CssLimits.Default);
+        var style = SvgStyle.Initial.Inherit(root, sheet).Inherit(First(root, "g"), sheet).Inherit(First(root, "rect"), sheet);
+        Assert.Equal(4, style.StrokeWidth);
+    }
+
     [Theory]
     [InlineData("#f80", 1, 0x88 / 255.0, 0)]
     [InlineData("#FF0000", 1, 0, 0)]
