@@ -170,6 +170,16 @@ public class SvgTests
         Assert.Equal(4, style.StrokeWidth);
     }
 
+    [Fact]
+    public void Style_SiblingCombinatorSkipsTextNodes()
+    {
+        var root = Load("<text><tspan>Hallo</tspan> und <tspan>Welt</tspan></text>");
+        var sheet = CssParser.Parse("tspan + tspan { fill: #00ff00 }", CssLimits.Default);
+        var text = First(root, "text");
+        var style = SvgStyle.Initial.Inherit(root, sheet).Inherit(text, sheet).Inherit(text.Children.Last(c => c.Name == "tspan"), sheet);
+        Assert.Equal(SvgPaint.Rgb(0, 1, 0), style.ResolvedFill);
+    }
+
     [Theory]
     [InlineData("#f80", 1, 0x88 / 255.0, 0)]
     [InlineData("#FF0000", 1, 0, 0)]
