@@ -75,6 +75,13 @@ public class MailTests
     }
 
     [Fact]
+    public void RtfTextLeavesOutEmbeddedHtmlTags()
+    {
+        var rtf = Encoding.ASCII.GetBytes("{\\rtf1\\ansi\\fromhtml1 {\\*\\htmltag <p>}Hallo{\\*\\htmltag </p>}}");
+        Assert.Equal("Hallo", RtfMail.TextAus(rtf).Trim());
+    }
+
+    [Fact]
     public void CompressedRtfReferencingTheInitialDictionaryDecodes()
     {
         var gepackt = Convert.FromHexString("2d0000005a0000004c5a4675b4f7fa7db7000f011f022f20071302807d0afc0c2048074009002057656c0a740aa27d1290");
