@@ -55,6 +55,13 @@ public class KalenderTests
     }
 
     [Fact]
+    public void InvitationReminderRecipientIsNoAttendee()
+    {
+        var ics = "BEGIN:VCALENDAR\r\nMETHOD:REQUEST\r\nBEGIN:VEVENT\r\nUID:abc@example.com\r\nDTSTART:20270110T090000Z\r\nDTEND:20270110T100000Z\r\nSUMMARY:Planung\r\nATTENDEE;CN=Otto;PARTSTAT=NEEDS-ACTION:mailto:otto@example.com\r\nBEGIN:VALARM\r\nACTION:EMAIL\r\nTRIGGER:-PT15M\r\nSUMMARY:Erinnerung\r\nDESCRIPTION:Gleich\r\nATTENDEE:mailto:frieda@example.com\r\nEND:VALARM\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+        Assert.Equal("otto@example.com", ICalendar.LiesEinladung(ics).Teilnehmer.Single().Adresse);
+    }
+
+    [Fact]
     public void RecurrenceRuleToBlobAndBackKeepsRuleOccurrencesAndExceptions()
     {
         var beginn = new DateTime(2027, 1, 29, 14, 0, 0);
