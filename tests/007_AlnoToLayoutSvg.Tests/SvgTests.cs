@@ -82,6 +82,17 @@ public class SvgTests
     }
 
     [Fact]
+    public void Zeichne_LimitThrowLeavesSavesBalanced()
+    {
+        var surface = new AufzeichnendeZeichenflaeche();
+        var body = "<g transform='translate(1,1)'>" + string.Concat(Enumerable.Repeat("<rect width='1' height='1'/>", 5)) + "</g>";
+        Assert.Throws<InvalidDataException>(() =>
+            SvgZeichnung.Zeichne(Svg(body), surface, 0, 0, 10, 10, false, new SvgLimits { MaxDrawnElements = 4 }));
+        var befehle = surface.Szene.Befehle.Select(b => b.Befehl).ToList();
+        Assert.Equal(befehle.Count(b => b == "Save"), befehle.Count(b => b == "Restore"));
+    }
+
+    [Fact]
     public void Zeichne_InvalidFrameDrawsNothing()
     {
         var surface = new AufzeichnendeZeichenflaeche();
