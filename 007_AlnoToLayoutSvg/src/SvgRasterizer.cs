@@ -10,6 +10,8 @@ namespace AlnoTo.Layout.Svg
     // SVG static renderer.
     public static class SvgRasterizer
     {
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<RasterContext, System.Runtime.CompilerServices.StrongBox<int>> DrawnElements = new();
+
         public static RgbaBitmap RasterizeDocument(System.ReadOnlyMemory<byte> svgBytes, int pixelWidth, int pixelHeight)
         {
             if (pixelWidth <= 0 || pixelHeight <= 0)
@@ -60,6 +62,12 @@ namespace AlnoTo.Layout.Svg
             if (depth > ctx.Limits.MaxDepth)
             {
                 // Depth limit exceeded — skip the subtree.
+                return;
+            }
+
+            // Copies made by nested use references count too; past MaxDrawnElements nothing more is drawn.
+            if (++DrawnElements.GetValue(ctx, _ => new()).Value > ctx.Limits.MaxDrawnElements)
+            {
                 return;
             }
 
