@@ -369,6 +369,15 @@ internal static class SceneRenderer
         double deckkraft,
         bool graustufen)
     {
+        // Without a start extension the inside of the start circle stays unpainted.
+        bool aussparen = !verlauf.ErweiterungAnfang && verlauf.R0 > 0;
+        if (aussparen)
+        {
+            _ = zelle.Save().Rectangle(verlauf.X1 - randweite, verlauf.Y1 - randweite, 2 * randweite, 2 * randweite);
+            GebeEllipseAus(zelle, verlauf.X0, verlauf.Y0, verlauf.R0, verlauf.R0);
+            _ = zelle.ClipEvenOdd();
+        }
+
         if (verlauf.ErweiterungEnde)
         {
             // The end extension fills a square of side 2*randweite around the outer centre. It is
@@ -403,6 +412,11 @@ internal static class SceneRenderer
         {
             GebeEllipseAus(zelle, verlauf.X0, verlauf.Y0, verlauf.R0, verlauf.R0);
             GebeKreisElementAus(gebeAus(verlauf.Stopps, 0d));
+        }
+
+        if (aussparen)
+        {
+            _ = zelle.Restore();
         }
 
         void GebeKreisElementAus(double[] farbe)
