@@ -135,8 +135,8 @@ public static class ICalendar
 
 			// Subject and place are stored only when they differ from the base after decoding and
 			// trimming. A null keeps the occurrence following the base entry.
-			string betreff = ContentLineCodec.B(ErsteEigenschaft(eigenschaften, StringTable.GetString82())?.b() ?? basis.Betreff).Trim();
-			string ort = ContentLineCodec.B(ErsteEigenschaft(eigenschaften, StringTable.GetString83())?.b() ?? basis.Ort).Trim();
+			string betreff = ErsteEigenschaft(eigenschaften, StringTable.GetString82()) is { } summary ? ContentLineCodec.B(summary.b()).Trim() : basis.Betreff;
+			string ort = ErsteEigenschaft(eigenschaften, StringTable.GetString83()) is { } location ? ContentLineCodec.B(location.b()).Trim() : basis.Ort;
 			ergebnis[index] = basis with
 			{
 				Serie = serie.MitAusnahme(gegriffen.Value.an, ursprung, ende,
