@@ -115,6 +115,27 @@ public class ArchivesIppMdnsTests
         }
     }
 
+    [Fact]
+    public void SplitZipEndRecordCountsEveryDirectoryEntryOnTheLastPart()
+    {
+        string ordner = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            byte[] zufall = new byte[30_000];
+            new Random(5).NextBytes(zufall);
+            File.WriteAllBytes(Path.Combine(ordner, "a.bin"), zufall);
+            File.WriteAllBytes(Path.Combine(ordner, "b.bin"), zufall);
+            byte[] letzter = ArchiveWriter.SplitZip(ArchiveWriter.CreateZip(ordner), 20_000)[^1];
+            int eocd = letzter.Length - 22;
+            Assert.Equal(2, BitConverter.ToUInt16(letzter, eocd + 8));
+            Assert.Equal(2, BitConverter.ToUInt16(letzter, eocd + 10));
+        }
+        finally
+        {
+            Directory.Delete(ordner, true);
+        }
+    }
+
     private static IppMessage Anfrage(IppOperation operation, int? jobId)
     {
         IppMessage anfrage = new(operation, 1);
