@@ -136,6 +136,19 @@ public class ArchivesIppMdnsTests
         }
     }
 
+    [Fact]
+    public void GzipNameBehindAnExtraFieldIsListed()
+    {
+        var gepackt = new MemoryStream();
+        using (var gz = new System.IO.Compression.GZipStream(gepackt, System.IO.Compression.CompressionLevel.Optimal, true))
+            gz.Write("Hallo"u8);
+        byte[] ohneName = gepackt.ToArray();
+        // FEXTRA (4 bytes) and FNAME behind the 10-byte header.
+        byte[] gzip = [.. ohneName[..10], 4, 0, 1, 2, 3, 4, .. "a.txt\0"u8, .. ohneName[10..]];
+        gzip[3] = 0x0C;
+        Assert.Equal("a.txt", Assert.Single(ArchiveReader.List(gzip, "x.gz")).Name);
+    }
+
     private static IppMessage Anfrage(IppOperation operation, int? jobId)
     {
         IppMessage anfrage = new(operation, 1);
