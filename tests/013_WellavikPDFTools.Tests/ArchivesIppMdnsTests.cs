@@ -149,6 +149,15 @@ public class ArchivesIppMdnsTests
         Assert.Equal("a.txt", Assert.Single(ArchiveReader.List(gzip, "x.gz")).Name);
     }
 
+    [Fact]
+    public void XzWithX86FilterExtracts()
+    {
+        // Made with Python's lzma (filters x86 and LZMA2): twelve times nop and a call.
+        byte[] xz = Convert.FromBase64String("/Td6WFoAAAFpIt42AgEEACEBFgANhjUf4ABHAEZdAEg6Go2UmJHFE00kQ0nNXEXxZl7L5lUAKBJSd3EPCMpU+L27AxjFmlJDVKdSY2l6swu0n7d5PZu69nRQW1+WUEDcoQUX/wAAAACBE/wIAAFeSFMMuXyQQpkNAQAAAAABWVo=");
+        Assert.Equal(Convert.FromHexString("90e8f4dcf2d990e80e17155c90e8d52bbccf90e8abda4e4090e89b369b0990e894ae28ff90e86ea364cd90e8b9dcfe8290e8f35f8bef90e8718044e690e809de075d90e877ee51e8"),
+            ArchiveReader.Extract(xz, "k.bin", "k.bin.xz"));
+    }
+
     private static IppMessage Anfrage(IppOperation operation, int? jobId)
     {
         IppMessage anfrage = new(operation, 1);
