@@ -59,6 +59,7 @@ public class PlainTextTests
             Assert.Equal(4, index.LineCount);
             Assert.Equal("zweite Zeile", LargeTextFile.GetLine(index, 2));
             Assert.Equal(["dritte", "vierte zeile"], LargeTextFile.GetLines(index, 3, 10));
+            Assert.Equal(["dritte", "vierte zeile"], LargeTextFile.GetLines(index, 3, int.MaxValue));
             Assert.Equal([new LargeTextMatch(2, 8, 5), new LargeTextMatch(4, 8, 5)], matches);
         }
         finally

@@ -141,7 +141,7 @@ public static class LargeTextFile
 		}
 
 		var from = ClampLine(index, startLine);
-		var through = Math.Min(index.LineCount, from + count - 1);
+		var through = (int)Math.Min(index.LineCount, (long)from + count - 1);
 
 		using var fs = new FileStream(index.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 		var result = new List<string>(through - from + 1);
