@@ -140,6 +140,27 @@ public class IppTests
         Assert.Null(collections[1].Integer("media-type"));
     }
 
+    [Fact]
+    public void CollectionParseKeepsEveryValueOfANestedSetOfCollections()
+    {
+        IppAttribute attribute = IppAttribute.Tagged("media-col",
+        [
+            (IppValueTag.BeginCollection, []),
+            (IppValueTag.MemberAttrName, "media-size"u8.ToArray()),
+            (IppValueTag.BeginCollection, []),
+            (IppValueTag.MemberAttrName, "x-dimension"u8.ToArray()), (IppValueTag.Integer, [0, 0, 0x52, 0x08]),
+            (IppValueTag.EndCollection, []),
+            (IppValueTag.BeginCollection, []),                   // second value, no member name
+            (IppValueTag.MemberAttrName, "x-dimension"u8.ToArray()), (IppValueTag.Integer, [0, 0, 0x74, 0x04]),
+            (IppValueTag.EndCollection, []),
+            (IppValueTag.EndCollection, []),
+        ]);
+
+        IppCollection parsed = Assert.Single(IppCollection.Parse(attribute));
+
+        Assert.Equal([21000, 29700], parsed.Members.Select(m => m.Nested!.Integer("x-dimension")!.Value));
+    }
+
     [Theory]
     [InlineData(1, 0, 1, 1)]
     [InlineData(1, 1, 1, 1)]
