@@ -66,6 +66,7 @@ public class FormelTests
     [InlineData("EDATE(DATE(2024,1,31),1)", "2024-02-29")]
     [InlineData("DATEDIF(DATE(2020,5,10),DATE(2024,5,9),\"Y\")", "3")]
     [InlineData("TEXT(DATE(2024,3,5),\"dd.mm.yyyy\")", "05.03.2024")]
+    [InlineData("TEXT(DATE(2024,3,5),\"d\")", "5")]
     [InlineData("TEXT(1234.5,\"#,##0.00\")", "1,234.50")]
     [InlineData("WEEKDAY(TODAY(),2)", "3")]
     [InlineData("NETWORKDAYS(DATE(2025,1,6),DATE(2025,1,10),DATE(2025,1,8))", "4")]
