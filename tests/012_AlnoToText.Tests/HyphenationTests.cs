@@ -39,6 +39,8 @@ public class HyphenationTests
         var hyphenator = Hyphenator.FromHunspellDic(bytes);
 
         Assert.Equal([2], hyphenator.Positions("Süben"));
+        // A UTF-16 file with byte order mark names its own encoding in UTF-16.
+        Assert.Equal([2], Hyphenator.FromHunspellDic([.. Encoding.Unicode.GetPreamble(), .. Encoding.Unicode.GetBytes("UTF-16\nLEFTHYPHENMIN 1\nü1b\n")]).Positions("Süben"));
         Assert.Throws<NotSupportedException>(() => Hyphenator.FromHunspellDic(Encoding.ASCII.GetBytes("KOI8-R\na1b\n")));
     }
 
