@@ -229,4 +229,24 @@ public class ArchivesIppMdnsTests
             if (Directory.Exists(ordner)) Directory.Delete(ordner, true);
         }
     }
+
+    [Fact]
+    public void FundgrubeKeepsATextInputBesideItsReport()
+    {
+        string ordner = Path.Combine(Path.GetTempPath(), "fundgrube-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            FundgrubeAblage ablage = new(new FundgrubeEinstellungen(true, ordner, long.MaxValue, 90));
+            byte[] eingabe = Encoding.UTF8.GetBytes("Zeile ohne Ende");
+            FundgrubeBefund befund = new(".txt", FundgrubeRichtung.Import, "notiz.txt", "1",
+                [new FundgrubeLuecke("TXT_UNLESBAR", "kein lesbarer Text")]);
+            ablage.Lege(eingabe, befund);
+            FundgrubeFund fund = Assert.Single(ablage.Auflisten());
+            Assert.Equal(eingabe, File.ReadAllBytes(Path.Combine(ordner, fund.Kopie!)));
+        }
+        finally
+        {
+            if (Directory.Exists(ordner)) Directory.Delete(ordner, true);
+        }
+    }
 }
