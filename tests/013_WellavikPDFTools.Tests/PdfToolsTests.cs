@@ -169,6 +169,16 @@ public class PdfToolsTests
     }
 
     [Fact]
+    public void PlainDiskWmfReadsItsRectangle()
+    {
+        // 18-byte header of type 2 (disk), then META_RECTANGLE (bottom, right, top, left) and META_EOF.
+        byte[] wmf = [2, 0, 9, 0, 0, 3, 16, 0, 0, 0, 0, 0, 7, 0, 0, 0, 0, 0,
+            7, 0, 0, 0, 0x1B, 0x04, 50, 0, 100, 0, 10, 0, 10, 0,
+            3, 0, 0, 0, 0, 0];
+        Assert.Contains(MetafileReader.Read(wmf).Operations, o => o.Kind == MetafileOperationKind.Rectangle);
+    }
+
+    [Fact]
     public void TaggedPdfImportFeedsPdfToDocx()
     {
         AutoTagResult getaggt = AutoTagger.Tag(Pdf("Bericht", "Der erste Absatz."));
