@@ -37,6 +37,14 @@ public class AuthoringTests
     }
 
     [Fact]
+    public void LatexTabularWithRepeatedColumnsKeepsItsCells()
+    {
+        string text = Text(LatexConverter.Convert("\\documentclass{article}\\begin{document}\\begin{tabular}{*{2}{c}}Alpha & Beta \\\\\\end{tabular}\\end{document}").Pdf);
+
+        Assert.Contains("Beta", text);
+    }
+
+    [Fact]
     public void LatexWithListTableTikzAndBibliographyRunsTheBstStyle()
     {
         string dir = TempDir();
