@@ -164,6 +164,7 @@ namespace Wellavik.PDFTools.Layout
                 PageIndex = PageIndex,
                 UseDocumentScore = UseDocumentScore,
             };
+            CopyBaseTo(whole);
             // Reached only when the frame exceeds the area by more than 0.001. A fresh frame with
             // the same score and settings is handed on as the remainder.
             return new LayoutResult(new Size(0, 0), FrameSize, whole);
