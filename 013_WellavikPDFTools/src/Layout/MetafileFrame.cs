@@ -141,9 +141,10 @@ namespace Wellavik.PDFTools.Layout
             // Larger than the available area: no boundary inside the drawing;
             // the containing cell moves it or shrinks it.
             var whole = new MetafileFrame(MetafileBytes) { PreserveAspectRatio = PreserveAspectRatio };
+            CopyBaseTo(whole);
             // Reached when the frame exceeds the area by more than 0.001 in either direction.
             // Nothing is placed here (fitted size 0 × 0), and a fresh frame carrying the bytes and
-            // PreserveAspectRatio is handed on as the remainder.
+            // settings is handed on as the remainder.
             return new LayoutResult(new Size(0, 0), FrameSize, whole);
         }
 
