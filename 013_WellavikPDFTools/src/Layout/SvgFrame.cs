@@ -136,8 +136,9 @@ namespace Wellavik.PDFTools.Layout
             // Larger than the available area: no boundary inside the drawing;
             // the containing cell moves it or shrinks it.
             var whole = new SvgFrame(SvgBytes, Options) { PreserveAspectRatio = PreserveAspectRatio };
+            CopyBaseTo(whole);
             // Reached only when the frame exceeds the area by more than 0.001. A fresh frame with
-            // the same bytes, options and PreserveAspectRatio is handed on as the remainder.
+            // the same bytes, options and settings is handed on as the remainder.
             return new LayoutResult(new Size(0, 0), FrameSize, whole);
         }
 
