@@ -62,6 +62,7 @@ namespace Wellavik.PDFTools.Layout
             // Groesser als der Bereich: keine Umbruchstelle im Bild; das
             // umschliessende Feld verschiebt ihn oder verkleinert ihn.
             var whole = new ReferenceXObjectFrame(FileName, TargetPage);
+            CopyBaseTo(whole);
             return new LayoutResult(new Size(0, 0), FrameSize, whole);
         }
 
