@@ -403,6 +403,8 @@ public static class MidiScoreConverter
         public void AddChord(IReadOnlyList<int> midiNumbers, int duration, ref int cursor)
         {
             int barEnd = (_index + 1) * _measureTicks;
+            // A note starting on the bar line is only cut to the bar length.
+            if (cursor == barEnd - _measureTicks) duration = Math.Min(duration, _measureTicks);
 
             // Ein Ton passt nicht mehr in den angebrochenen Takt: den Takt voll
             // machen und den Ton im naechsten beginnen.
