@@ -48,7 +48,7 @@ public static class MusicPdf
         EngravedScore engravedScore = ScoreEngraver.Engrave(score, engravingRules, musicFont);
         // A passed font that is empty or fails to load leaves musicFont null, so only the vector
         // noteheads are drawn; this warning records that.
-        if (options2.MusicFont.HasValue && musicFont == null)
+        if (!options2.SuppressMusicFont && options2.MusicFont.HasValue && musicFont == null)
         {
             engravedScore.Report.Add("MUSIK_NOTENSCHRIFT_FEHLT", "Die uebergebene Notenschrift liess sich nicht lesen — nur die Vektoranteile werden gesetzt.");
         }
