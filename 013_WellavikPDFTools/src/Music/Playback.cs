@@ -92,7 +92,7 @@ public static class MusicPlayback
                 // Jedes Liniensystem läuft einen eigenen Spielablauf ab; die Tempostellen sammelt
                 // nur das erste Liniensystem (ein Tempowechsel gilt für alle Stimmen gleich).
                 var dauer = SpieleZeile(part, p, staff, part.MeasuresOfStaff(staff), reihenfolge,
-                    toene, pedale, staff == 0 ? tempoStellen : null, report);
+                    toene, pedale, p == 0 && staff == 0 ? tempoStellen : null, report);
                 // The total length is the end of the longest staff timeline.
                 ende = Math.Max(ende, dauer);
             }
@@ -145,6 +145,7 @@ public static class MusicPlayback
         var uebertragung = part.Instrument.Transposition;
         double beginn = 0;
         var taktart = TimeSignature.CommonTime;
+        var ottavaJeStimme = new Dictionary<int, int>();
 
         foreach (var taktIndex in reihenfolge)
         {
@@ -158,11 +159,14 @@ public static class MusicPlayback
             var taktlaenge = taktart.QuartersPerMeasure;
             var taktbeginn = beginn;
             var taktende = beginn;
+            var stimmenNr = -1;
 
             foreach (var voice in takt.Voices)
             {
                 var quelle = beginn;
-                var ottavaVersatz = 0;
+                stimmenNr++;
+                // An octave line stays in force across barlines until it is stopped.
+                ottavaJeStimme.TryGetValue(stimmenNr, out var ottavaVersatz);
                 // Open ties are tracked per voice within one measure. A tie that crosses the
                 // barline is never joined and ends up in the report below.
                 var offeneHaltebogen = new Dictionary<int, int>();
@@ -267,6 +271,7 @@ public static class MusicPlayback
                         "den Taktstrich oder bleibt offen); der Ton klingt nur seine eigene Dauer.");
                 }
                 taktende = Math.Max(taktende, quelle);
+                ottavaJeStimme[stimmenNr] = ottavaVersatz;
             }
             // A measure with no voices still moves time on by one full measure. For example, an
             // empty 3/4 measure adds 3 quarters. Otherwise time moves to the end of the longest
