@@ -185,9 +185,9 @@ internal static class SystemFinder
             return;
         }
 
-        // An unmatched note open on the left is reported. In the last section, a note still open
-        // on the right is reported as well.
-        if (rechts.HasValue ||
+        // An unmatched note open on either side of the break is reported. In the last section, a
+        // note still open on the right is reported as well.
+        if (links.HasValue || rechts.HasValue ||
             (letzter && jetzt.Count > 0 && OffeneNote(jetzt[^1], rechts: true, offen).HasValue))
         {
             report.Add("OMR_BOGEN_OHNE_NOTE",
