@@ -504,7 +504,7 @@ public static partial class MusicXmlReader
             var sprung = LiesSprungAttribute(sound, wiederholung);
             if (LiesTempo(sound) is { } bpm)
                 pending.TempoBpm = bpm;
-            else if (!sprung || sound.Attribute("dynamics") is not null)
+            if (sound.Attribute("dynamics") is not null)
                 Melde(notes, "MUSICXML_ZAHLWERT_VERWORFEN",
                     $"Takt {number}: 'sound' traegt eine Lautstaerke als Zahl; das Notenmodell fuehrt sie nicht.");
         }
@@ -719,7 +719,7 @@ public static partial class MusicXmlReader
                 FullMeasure = rest.FullMeasure, MultiMeasureCount = rest.MultiMeasureCount,
                 Dynamic = dynamic, Wedge = wedge, Ottava = ottava, Pedal = pedal,
                 BreathAfter = rest.BreathAfter, Directions = directions, Hidden = rest.Hidden,
-                TempoBpm = tempo, TempoRamp = ramp,
+                TempoBpm = tempo, TempoRamp = ramp, Tuplets = rest.Tuplets,
             };
         if (element is not Note note) return element;
         var chord = note.ChordSymbol.Length > 0 && pending.ChordSymbol.Length > 0
