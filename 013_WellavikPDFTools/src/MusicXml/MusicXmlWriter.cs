@@ -62,12 +62,15 @@ public static class MusicXmlWriter
 
                     foreach (var note in measure.Voices.SelectMany(v => v.Elements).OfType<Note>())
                     {
-                        // A diagram is reported lost only when the note has no chord name. With a
-                        // name, the diagram is written into the harmony's frame.
-                        if (note.ChordDiagram is not null && note.ChordSymbol.Length == 0)
+                        // A diagram is reported lost when the note has no chord name starting with an
+                        // upper-case A to G, or when it has fewer than two strings. Otherwise the
+                        // diagram is written into the harmony's frame.
+                        if (note.ChordDiagram is not null && (note.ChordSymbol.Length == 0 || note.ChordSymbol[0] < 'A'
+                            || note.ChordSymbol[0] > 'G' || note.ChordDiagram.Frets.Count < 2))
                         {
                             Melde("MUSICXML_GRIFFBILD_VERLOREN", $"Ein Griffbild in Takt {measure.Number} geht verloren: MusicXMLs 'harmony' "
-                                + "verlangt einen Grundton, und die Note nennt keinen Akkordnamen. Einen zu erfinden waere eine "
+                                + "verlangt einen Grundton und ein 'frame' mindestens zwei Saiten, und die Note nennt keinen Akkordnamen "
+                                + "mit Grundton A bis G oder das Griffbild hat weniger als zwei Saiten. Einen zu erfinden waere eine "
                                 + "Falschaussage ueber den Akkord.");
                         }
 
@@ -517,10 +520,6 @@ public static class MusicXmlWriter
             // is read at the wrong scale. Only the first measure of the part declares it, because
             // it holds for all later measures.
             text.Append("        <divisions>").Append(3360).Append("</divisions>\n");
-            if (staffCount > 1)
-            {
-                text.Append("        <staves>").Append(staffCount).Append("</staves>\n");
-            }
         }
 
         if (measure.Key is KeySignature key)
@@ -532,6 +531,11 @@ public static class MusicXmlWriter
         {
             text.Append("        <time>\n          <beats>").Append(time.Beats).Append("</beats>\n          <beat-type>")
                 .Append(time.BeatType).Append("</beat-type>\n        </time>\n");
+        }
+
+        if (isFirst && staffCount > 1)
+        {
+            text.Append("        <staves>").Append(staffCount).Append("</staves>\n");
         }
 
         foreach (var (staff, clef) in clefs)
