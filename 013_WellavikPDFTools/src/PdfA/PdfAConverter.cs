@@ -104,8 +104,8 @@ public static partial class PdfAConverter
         var sanitizeOptions = new SanitizeOptions(
             StripPageOpenAction: false,
             StripUriActions: true,
-            StripLaunchActions: part == "1",
-            StripJavaScript: false,
+            StripLaunchActions: true,
+            StripJavaScript: true,
             StripNamedActions: false);
         var sanitized = PdfSanitizer.Sanitize(effective, sanitizeOptions);
         if (sanitized.Status != PdfLoadStatus.Success)
@@ -131,6 +131,15 @@ public static partial class PdfAConverter
 
         var catalog = editor.Document.Catalog;
         var resolver = editor.Document.Resolver;
+
+        // The sanitizer keeps the document's /OpenAction; one that runs JavaScript or launches a
+        // program is forbidden by every PDF/A part as well.
+        if (resolver.Resolve(catalog["OpenAction"]) is PdfDictionary openAction
+            && resolver.Resolve(openAction["S"]) is PdfName { Value: "JavaScript" or "Launch" } openKind
+            && catalog.Remove("OpenAction"))
+        {
+            fixups.Add($"{openKind.Value}-Aktion (/OpenAction) des Dokuments entfernt.");
+        }
 
         FixReencodableViolations(editor, fixups);
 
