@@ -168,9 +168,11 @@ public static class PdfToFlowDocument
                 topCandidates.Add((topmost, topmost.Text.Trim(), p));
             }
 
-            // A page with a single qualifying line supplies it only as a header candidate. The
-            // bottom edge must lie in the lower 20 %, at most 168.4 on an 842pt page.
-            if (bottommost is not null && bottommost != topmost && minBottom <= pageHeight * 0.2)
+            // A page with a single qualifying line supplies it as a header candidate when it lies
+            // high enough, else as a footer candidate. The bottom edge must lie in the lower 20 %,
+            // at most 168.4 on an 842pt page.
+            if (bottommost is not null && (bottommost != topmost || maxTop < pageHeight * 0.8)
+                && minBottom <= pageHeight * 0.2)
             {
                 bottomCandidates.Add((bottommost, bottommost.Text.Trim(), p));
             }
