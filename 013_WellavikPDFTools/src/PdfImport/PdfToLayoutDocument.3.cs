@@ -129,7 +129,11 @@ public static partial class PdfToLayoutDocument
             // The index is looked up again each time because earlier moves can shift positions.
             int currentIndex = IndexOfObject(layoutPage, target[i].Object);
             if (currentIndex < 0 || currentIndex == desiredIndex) { continue; }
-            layoutPage.MoveObject(currentIndex, desiredIndex);
+            // Swap the two entries so that the objects between them keep their places.
+            int low = Math.Min(currentIndex, desiredIndex);
+            int high = Math.Max(currentIndex, desiredIndex);
+            layoutPage.MoveObject(high, low);
+            layoutPage.MoveObject(low + 1, high);
         }
     }
 
