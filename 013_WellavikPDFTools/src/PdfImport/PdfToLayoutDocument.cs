@@ -473,6 +473,12 @@ public static partial class PdfToLayoutDocument
     private static void ImportLayerOrder(ObjectResolver resolver, PdfArray order, IReadOnlyDictionary<int, PdfLayer> layerByObjectNumber,
         PdfLayer? parent)
     {
+        ImportLayerOrder(resolver, order, layerByObjectNumber, parent, new HashSet<int>());
+    }
+
+    private static void ImportLayerOrder(ObjectResolver resolver, PdfArray order, IReadOnlyDictionary<int, PdfLayer> layerByObjectNumber,
+        PdfLayer? parent, HashSet<int> visitedArrays)
+    {
         // A nested array before any layer gets a null parent, so its layers stay top level.
         PdfLayer? previous = null;
         foreach (PdfObject item in order)
@@ -491,7 +497,13 @@ public static partial class PdfToLayoutDocument
 
             if (resolver.Resolve(item) is PdfArray nested)
             {
-                ImportLayerOrder(resolver, nested, layerByObjectNumber, previous);
+                // Each indirectly referenced array is descended only once.
+                if (item is PdfReference nestedReference && !visitedArrays.Add(nestedReference.Id.Number))
+                {
+                    continue;
+                }
+
+                ImportLayerOrder(resolver, nested, layerByObjectNumber, previous, visitedArrays);
             }
         }
     }
