@@ -210,10 +210,16 @@ public static class PptxToPdf
         double bottom = yBottom + h + cropTop * totalH - totalH;
         double imageLeft = x - cropLeft * totalW;
         page.Save();
-        // The clip holds until Restore, so the part of the image outside the frame is not painted.
-        page.ClipRectangle(x, yBottom, w, h);
-        page.DrawImage(bytes, imageLeft, bottom, totalW, totalH);
-        page.Restore();
+        try
+        {
+            // The clip holds until Restore, so the part of the image outside the frame is not painted.
+            page.ClipRectangle(x, yBottom, w, h);
+            page.DrawImage(bytes, imageLeft, bottom, totalW, totalH);
+        }
+        finally
+        {
+            page.Restore();
+        }
     }
 
     /// <summary>spiegelt die aktuelle Canvas-Matrix horizontal und/oder vertikal um den Punkt (cx, cy)</summary>
