@@ -205,7 +205,7 @@ internal static class HpglInterpreter
                     {
                         int pen = (int)values[0];
                         if (values.Count >= 4)
-                            penPercentages[pen] = new[] { Math.Clamp(values[1] / 100.0, 0, 1), Math.Clamp(values[2] / 100.0, 0, 1), Math.Clamp(values[3] / 100.0, 0, 1) };
+                            penPercentages[pen] = new[] { Math.Clamp(values[1] / 255.0, 0, 1), Math.Clamp(values[2] / 255.0, 0, 1), Math.Clamp(values[3] / 255.0, 0, 1) };
                         else
                             penPercentages.Remove(pen);
                     }
@@ -514,8 +514,8 @@ internal static class HpglInterpreter
             foreach (char c in text)
                 width += Standard14Fonts.GlyphWidth(StandardFont.Helvetica, c) / 1000.0 * labelSizePt;
             double height = labelSizePt;
-            int column = (labelOrigin - 1) % 3;
-            int row = (labelOrigin - 1) / 3;
+            int column = (labelOrigin - 1) / 3;
+            int row = (labelOrigin - 1) % 3;
             double fractionX = column / 2.0;
             double fractionY = row / 2.0;
             double shiftX = -fractionX * width;
