@@ -97,7 +97,7 @@ public sealed class IppPrintQueue
             {
                 return IppCancelResult.NotFound;
             }
-            if (job.State is not (IppJobState.Pending or IppJobState.Processing))
+            if (job.State is not (IppJobState.Pending or IppJobState.Processing or IppJobState.Held))
             {
                 return IppCancelResult.AlreadyDone;
             }
