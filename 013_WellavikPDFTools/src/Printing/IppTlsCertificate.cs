@@ -33,7 +33,7 @@ public static class IppTlsCertificate
         DateTimeOffset now = DateTimeOffset.UtcNow;
         DateTimeOffset notBefore = now.AddMinutes(-5);
         DateTimeOffset notAfter = notBefore + (validity ?? TimeSpan.FromDays(825));
-        X509Certificate2 certificate = request.CreateSelfSigned(notBefore, notAfter);
+        using X509Certificate2 certificate = request.CreateSelfSigned(notBefore, notAfter);
         return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null,
             X509KeyStorageFlags.Exportable);
     }
