@@ -140,6 +140,7 @@ internal static class PclInterpreter
         double rasterStartX = 0, rasterStartY = 0;
         List<byte[]>? rasterRows = null;
         int? rasterWidthPixels = null;
+        int? rasterWidthSetting = null;
         int rasterCompression = 0;
         byte[]? deltaPreviousRow = null;
         double rasterDpiSetting = 300;
@@ -244,7 +245,7 @@ internal static class PclInterpreter
             }
 
             rasterActive = false;
-            rasterWidthPixels = null;
+            rasterWidthPixels = rasterWidthSetting;
             rasterRows = null;
         }
 
@@ -445,7 +446,7 @@ internal static class PclInterpreter
                             switch (term)
                             {
                                 case 'S':
-                                    rasterWidthPixels = (int)value;
+                                    rasterWidthPixels = rasterWidthSetting = (int)value;
                                     break;
                                 case 'A': // Start Raster Graphics at the current cursor
                                     StartRaster();
@@ -547,6 +548,7 @@ internal static class PclInterpreter
             cursorX = leftMarginPt;
             cursorY = topMarginPt;
             lineHeightPt = 12.0;
+            dotsPerInch = 300.0;
             activeFont = new PclFontState();
             activeSymbolSet = null;
             activeSoftFontId = null;
@@ -826,9 +828,9 @@ internal static class PclInterpreter
     /// <summary>
     /// Decodes the HP PCL "delta row" raster compression (Method 3): a command byte's
     /// low five bits count how many bytes of the previous row to keep, and its top three
-    /// bits count how many literal bytes from <paramref name="raw"/> replace the bytes
-    /// that follow; a count at its maximum (31 or 7) is extended by following bytes
-    /// until one that isn't 255.
+    /// bits hold one less than the number of literal bytes from <paramref name="raw"/> that
+    /// replace the bytes that follow; a keep count at its maximum (31) is extended by
+    /// following bytes until one that isn't 255.
     /// </summary>
     private static byte[] DecodeDeltaRow(ReadOnlySpan<byte> raw, byte[]? previousRow, int rowByteWidth)
     {
@@ -844,16 +846,7 @@ internal static class PclInterpreter
         while (i < raw.Length && o < rowByteWidth)
         {
             byte b = raw[i++];
-            int literalCount = (b >> 5) & 0x07;
-            if (literalCount == 7)
-            {
-                while (i < raw.Length)
-                {
-                    byte ext = raw[i++];
-                    literalCount += ext;
-                    if (ext != 255) break;
-                }
-            }
+            int literalCount = ((b >> 5) & 0x07) + 1;
 
             int copyCount = b & 0x1F;
             if (copyCount == 31)
