@@ -347,6 +347,13 @@ public static partial class RtfReader
                 case "pard":
                   ResetParagraph();
                   break;
+                case "plain":
+                  _st.Bold = _st.Italic = _st.Underline = _st.Strike = _st.SmallCaps = false;
+                  _st.Vertical = 0;
+                  _st.Size = 12;
+                  _st.R = _st.G = _st.B = 0;
+                  _st.FontId = 0;
+                  break;
                 case "line":
                   AppendByte('\n');
                   break;
@@ -439,7 +446,8 @@ public static partial class RtfReader
                   break;
                 // Ignore suppresses only running text. Control words in the group still change its
                 // state, which is discarded when the group closes.
-                case "header" or "footer" or "footnote":
+                case "header" or "footer" or "footnote" or "headerl" or "headerr" or "headerf"
+                    or "footerl" or "footerr" or "footerf":
                   _st.Ignore = true;
                   NoteFor(word);
                   break;
@@ -582,7 +590,8 @@ public static partial class RtfReader
         {
         switch (wort)
         {
-            case "header" or "footer":
+            case "header" or "footer" or "headerl" or "headerr" or "headerf"
+                or "footerl" or "footerr" or "footerf":
                 _notes.Add("Kopf-/Fusszeilen wurden uebergangen.");
                 break;
             case "footnote":
@@ -618,7 +627,7 @@ public static partial class RtfReader
               }
             if (InFontTable)
               {
-                if (zeichen == ';') { return; }
+                if (zeichen == ';' || _st.Ignore) { return; }
                 // Font records are immutable, so the name grows by replacing the record one
                 // character at a time while keeping its generic class.
                 RtfFont? schrift = _fonts.GetValueOrDefault(_st.FontId);
@@ -732,7 +741,9 @@ public static partial class RtfReader
                 if (stammsatz.Alignment == stil.Alignment
                     && Math.Abs(stammsatz.LeftIndent - stil.LeftIndent) < 0.01
                     && Math.Abs(stammsatz.RightIndent - stil.RightIndent) < 0.01
-                    && Math.Abs(stammsatz.TextIndent - stil.TextIndent) < 0.01)
+                    && Math.Abs(stammsatz.TextIndent - stil.TextIndent) < 0.01
+                    && Math.Abs(stammsatz.SpaceBefore - stil.SpaceBefore) < 0.01
+                    && _paraAfter <= 0 && LineHeightFor(groesste) == 0)
                   {
                     stil = stammsatz;
                     belegt = absatzStil.Name;
