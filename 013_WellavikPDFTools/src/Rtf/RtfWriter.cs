@@ -773,11 +773,22 @@ public static class RtfWriter
                 for (var spalte = 0; spalte < spalten; spalte++)
                 {
                     sb.Append("\\pard\\intbl ");
+                    var ersterAbsatz = true;
                     foreach (var zellobjekt in tabelle.Cell(zeile, spalte).Objects)
                     {
                         if (zellobjekt is TextFrame absatz)
                         {
+                            if (!ersterAbsatz)
+                            {
+                                sb.Append("\\par ");
+                            }
+
+                            ersterAbsatz = false;
                             sb.Append(Inhalt(absatz, LayoutFlowWalk.Runs(absatz)));
+                        }
+                        else if (!LayoutFlowWalk.IstAbstandhalter(zellobjekt))
+                        {
+                            _befunde.Add($"„{zellobjekt.GetType().Name}\" in einer Tabellenzelle laesst sich in RTF nicht abbilden und wurde uebergangen.");
                         }
                     }
 
