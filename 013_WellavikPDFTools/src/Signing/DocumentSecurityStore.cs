@@ -76,9 +76,19 @@ public static class DocumentSecurityStore
             ["OCSPs"] = BuildPool(document, existingDss, "OCSPs", ocsps, ocspRegistry, ref nextNumber, updates),
             ["CRLs"] = BuildPool(document, existingDss, "CRLs", crls, crlRegistry, ref nextNumber, updates)
         };
+        // Earlier /VRI entries are carried over. A new entry for the same key replaces the earlier one.
+        var previousVri = existingDss != null ? document.Resolver.Resolve<PdfDictionary>(existingDss["VRI"]) : null;
+        var vri = previousVri != null ? ShallowCopy(previousVri) : new PdfDictionary();
         if (info.SignatureValidations.Count > 0)
         {
-            dss["VRI"] = BuildVri(document, info.SignatureValidations, certRegistry, ocspRegistry, crlRegistry);
+            foreach (var (key, value) in BuildVri(document, info.SignatureValidations, certRegistry, ocspRegistry, crlRegistry).Entries)
+            {
+                vri[key] = value;
+            }
+        }
+        if (vri.Entries.Any())
+        {
+            dss["VRI"] = vri;
         }
         updates.Add(new IncrementalWriter.PdfUpdate(dssId, dss));
 
