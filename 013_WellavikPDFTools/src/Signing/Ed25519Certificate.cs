@@ -196,7 +196,7 @@ public static class Ed25519Certificate
         }
         else
         {
-            writer.WriteGeneralizedTime(utc);
+            writer.WriteGeneralizedTime(utc, omitFractionalSeconds: true);
         }
     }
 
