@@ -110,6 +110,15 @@ public static class PdfSigner
         int nextNumber = size is not null ? (int)size.Value : 1;
         PdfObjectId signatureId = new(nextNumber++, 0);
         PdfObjectId fieldId = new(nextNumber++, 0);
+        // The first signature is "Signature1"; a later one takes the next number no signed field
+        // carries yet, so no two signature fields share a name.
+        HashSet<string> takenNames = SignatureFieldLocator.Locate(document).Select(f => f.FieldName).ToHashSet();
+        int fieldNumber = 1;
+        while (takenNames.Contains("Signature" + fieldNumber.ToString(CultureInfo.InvariantCulture)))
+        {
+            fieldNumber++;
+        }
+        string fieldName = "Signature" + fieldNumber.ToString(CultureInfo.InvariantCulture);
         // The signature dictionary is kept as raw bytes so the "/ByteRange [" and "/Contents <"
         // texts appear verbatim in the output. That is what lets them be found and patched after
         // writing.
@@ -155,7 +164,7 @@ public static class PdfSigner
                 apId,
                 BuildAppearanceStream(appearance, options, signingTime, fontId, image, imageReference)));
 
-            field = BuildVisibleSignatureField(signatureId, pageId, appearance, apId);
+            field = BuildVisibleSignatureField(signatureId, pageId, appearance, apId, fieldName);
         }
         else
         {
@@ -165,7 +174,7 @@ public static class PdfSigner
                 throw new ArgumentException("Das PDF enthaelt keine Seite.", nameof(pdf));
             }
             pageId = defaultPageId;
-            field = BuildSignatureField(signatureId, pageId);
+            field = BuildSignatureField(signatureId, pageId, fieldName);
         }
 
         List<PdfUpdate> newUpdates =
@@ -399,13 +408,13 @@ public static class PdfSigner
         return false;
     }
 
-    internal static PdfDictionary BuildSignatureField(PdfObjectId sigId, PdfObjectId pageId)
+    internal static PdfDictionary BuildSignatureField(PdfObjectId sigId, PdfObjectId pageId, string fieldName)
     {
         PdfDictionary field = new();
         field["Type"] = new PdfName("Annot");
         field["Subtype"] = new PdfName("Widget");
         field["FT"] = new PdfName("Sig");
-        field["T"] = new PdfString(Encoding.ASCII.GetBytes("Signature1"), false);
+        field["T"] = new PdfString(Encoding.ASCII.GetBytes(fieldName), false);
         // F = Print (4) | NoView (128) = 132.
         field["F"] = new PdfInteger(4 | 128);
         // An invisible signature gets a zero-size rectangle together with the NoView flag.
@@ -419,13 +428,14 @@ public static class PdfSigner
         PdfObjectId sigId,
         PdfObjectId pageId,
         SignatureAppearance appearance,
-        PdfObjectId apId)
+        PdfObjectId apId,
+        string fieldName)
     {
         PdfDictionary field = new();
         field["Type"] = new PdfName("Annot");
         field["Subtype"] = new PdfName("Widget");
         field["FT"] = new PdfName("Sig");
-        field["T"] = new PdfString(Encoding.ASCII.GetBytes("Signature1"), false);
+        field["T"] = new PdfString(Encoding.ASCII.GetBytes(fieldName), false);
         field["F"] = new PdfInteger(4); // Print
         field["Rect"] = new PdfArray(
         [
