@@ -200,9 +200,9 @@ public static class TimestampVerifier
             }
 
             X509Certificate2 signer = certificates[signerIndex];
-            bool signatureValid = messageDigestMatches && VerifySignature(signer, signatureAlgorithmOid, digestAlgorithm, signedAttrsSet, signature);
-
             TstInfoFields info = ParseTstInfo(tstInfoBytes);
+            bool signatureValid = messageDigestMatches && VerifySignature(signer, signatureAlgorithmOid, digestAlgorithm, signedAttrsSet, signature)
+                && ChainsToTrustedTsa(signer, certificates, info.GenTime);
             return new TokenResult(signatureValid, signer.Subject, info.ImprintHash, info.ImprintAlgorithm, info.GenTime, info.SerialNumber, info.PolicyOid);
         }
         finally
@@ -232,6 +232,20 @@ public static class TimestampVerifier
 
         using ECDsa? ecdsa = signer.GetECDsaPublicKey();
         return ecdsa is not null && ecdsa.VerifyData(signedAttrsSet, signature, hash, DSASignatureFormat.Rfc3279DerSequence);
+    }
+
+    private static bool ChainsToTrustedTsa(X509Certificate2 signer, List<X509Certificate2> certificates, DateTimeOffset? genTime)
+    {
+        using X509Chain chain = new();
+        chain.ChainPolicy.ExtraStore.AddRange(certificates.ToArray());
+        chain.ChainPolicy.ApplicationPolicy.Add(new Oid("1.3.6.1.5.5.7.3.8"));
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        if (genTime is { } time)
+        {
+            chain.ChainPolicy.VerificationTime = time.UtcDateTime;
+        }
+
+        return chain.Build(signer);
     }
 
     private static TstInfoFields ParseTstInfo(byte[] tstInfoBytes)
