@@ -184,7 +184,7 @@ internal static class SvgGlyphFormen
             Ecke(x, y + ry - dy, x + rx - dx, y, x + rx, y);
         }
         var last = k.Segments[k.Segments.Count - 1];
-        if (last.End == k.Start)
+        if (last.Kind == GlyphSegmentKind.Line && last.End == k.Start)
         {
             k.Segments.RemoveAt(k.Segments.Count - 1);
         }
