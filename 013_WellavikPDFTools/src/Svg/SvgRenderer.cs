@@ -150,6 +150,11 @@ internal sealed class SvgRenderer
         _embeddedFontFaces = parent._embeddedFontFaces;
         _systemFonts = parent._systemFonts;
         _systemFaces = parent._systemFaces;
+        // Counters continue from the parent's values, so nesting limits and the element budget
+        // hold across child renderers.
+        _drawnElements = parent._drawnElements;
+        _patternDepth = parent._patternDepth;
+        _markerDepth = parent._markerDepth;
     }
 
     public static (byte[] Content, IReadOnlyList<SvgAlphaState> AlphaStates, IReadOnlyList<SvgShadingPattern> Patterns,
@@ -522,6 +527,7 @@ internal sealed class SvgRenderer
         // Children render at alpha 1.0 because the group's alpha is applied once, by the
         // ExtGState, when the group is composited. This avoids applying it twice.
         inner.RenderChildren(element, style, 1.0, useDepth);
+        _drawnElements = inner._drawnElements;
 
         var groupName = $"SvgGrp{_groups.Count + 1}";
         // Fill and stroke alpha are both the group's alpha, because this state only composites the
@@ -558,7 +564,7 @@ internal sealed class SvgRenderer
 
     private void RenderUse(SvgElement element, SvgStyle style, double inheritedAlpha, int useDepth)
     {
-        var href = element.Attribute("href")?.Trim() ?? string.Empty;
+        var href = (element.Attribute("href") ?? element.Attribute("xlink:href"))?.Trim() ?? string.Empty;
         if (!href.StartsWith('#') || href.Length < 2 || !_byId.TryGetValue(href[1..], out var target))
         {
             _findings.Add(SvgFindingSeverity.Note, "SVG_USE_UNRESOLVED",
@@ -623,7 +629,13 @@ internal sealed class SvgRenderer
         var pen = (X: Coordinate(FirstNumber(element.Attribute("x")), _viewportWidth),
                    Y: Coordinate(FirstNumber(element.Attribute("y")), _viewportHeight));
         // The first chunk is added even when nothing ends up in it.
-        var current = new SvgTextChunk { X = pen.X, Y = pen.Y, Anchor = style.TextAnchor };
+        // A single dx/dy on the text element offsets the first chunk's start.
+        var current = new SvgTextChunk
+        {
+            X = pen.X + Coordinate(FirstNumber(element.Attribute("dx")), _viewportWidth),
+            Y = pen.Y + Coordinate(FirstNumber(element.Attribute("dy")), _viewportHeight),
+            Anchor = style.TextAnchor,
+        };
         chunks.Add(current);
 
         CollectRuns(element, style, chunks, ref current, ref pen, 0);
@@ -815,7 +827,7 @@ internal sealed class SvgRenderer
                 var trefStyle = style.Inherit(child, _stylesheet);
                 var run = MakeRun(ResolveTrefText(child), trefStyle, 0, 0);
                 foreach (var ch in run.Text)
-                    glyphs.Add((ch.ToString(), style, run.Font, run.Embedded));
+                    glyphs.Add((ch.ToString(), trefStyle, run.Font, run.Embedded));
             }
             else if (child.Name == "tspan")
             {
@@ -866,7 +878,8 @@ internal sealed class SvgRenderer
             {
                 case SvgSegmentKind.MoveTo:
                     start = current = (segment.X, segment.Y);
-                    Add(current.X, current.Y);
+                    // A move starts a new subpath; the jump adds no length.
+                    Add(current.X, current.Y, jump: true);
                     break;
                 case SvgSegmentKind.LineTo:
                     current = (segment.X, segment.Y);
@@ -901,7 +914,7 @@ internal sealed class SvgRenderer
         }
         return points;
 
-        void Add(double x, double y)
+        void Add(double x, double y, bool jump = false)
         {
             // The transform folds in as each point is added, because arc length is the
             // on-screen distance — flattening first and transforming after would weight
@@ -909,7 +922,7 @@ internal sealed class SvgRenderer
             if (!identity)
                 (x, y) = transform.Apply(x, y);
 
-            if (points.Count > 0)
+            if (points.Count > 0 && !jump)
             {
                 var previous = points[^1];
                 length += Math.Sqrt(((x - previous.X) * (x - previous.X)) + ((y - previous.Y) * (y - previous.Y)));
@@ -1532,6 +1545,7 @@ internal sealed class SvgRenderer
             }
 
             EndElement(wrapping);
+            RenderMarkers(element, shape, style);
             return;
         }
 
@@ -1566,6 +1580,7 @@ internal sealed class SvgRenderer
             }
 
             EndElement(wrapping);
+            RenderMarkers(element, shape, style);
             return;
         }
 
@@ -2710,6 +2725,7 @@ internal sealed class SvgRenderer
                 maskTransform.D, maskTransform.E, maskTransform.F);
         // useDepth passes through, so use elements inside the mask count against the same limit.
         renderer.RenderChildren(mask, SvgStyle.Initial.Inherit(mask, _stylesheet), 1.0, useDepth);
+        _drawnElements = renderer._drawnElements;
 
         var groupName = $"SvgGrp{_groups.Count + 1}";
         _groups.Add(new SvgTransparencyGroup(
@@ -2729,6 +2745,7 @@ internal sealed class SvgRenderer
         // Only the core is drawn, so the mask is not resolved again. The content becomes its own
         // group, drawn under the mask's ExtGState.
         inner.RenderElementCore(element, style, inheritedAlpha, useDepth);
+        _drawnElements = inner._drawnElements;
 
         var groupName = $"SvgGrp{_groups.Count + 1}";
         _groups.Add(new SvgTransparencyGroup(
