@@ -286,7 +286,9 @@ public static class VisioModelDiagramJson
         // Array entries are taken as they stand; this path does not check their count or their
         // range.
         if (v.ValueKind == JsonValueKind.Array)
-            return v.EnumerateArray().Select(x => x.GetDouble()).ToArray();
+            return v.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.Number
+                ? x.GetDouble()
+                : throw new ArgumentException($"Die Farbe bei '{key}' enthaelt einen Eintrag, der keine Zahl ist.")).ToArray();
 
         if (v.ValueKind != JsonValueKind.String) return null;
         // TrimStart removes every leading '#', so "1F4E79" and "#1F4E79" are both accepted.
