@@ -479,9 +479,9 @@ public static class VisioModelDiagram
 
         // Blattgrenzen als Marken an den Linien.
         var page = model.Page;
-        // Page-break marks are added whenever the page has Grow = Pages, which is the same
-        // condition that makes ToLayout round the height to whole pages.
-        if (page is { Grow: ModelPageGrow.Pages })
+        // Page-break marks are added when the page has Grow = Pages and FitContent is off, which
+        // is the same condition that makes ToLayout round the height to whole pages.
+        if (page is { Grow: ModelPageGrow.Pages, FitContent: false })
         {
             var proSeitePt = Math.Max(1.0, page.HeightMm) / MmPerPoint;
             drawing = drawing with
@@ -1016,7 +1016,7 @@ public static class VisioModelDiagram
 
     /// <summary>
     /// Marken an den Stellen, an denen eine Linie eine Seitengrenze kreuzt:
-    /// 'n.⟨Buchstabe⟩' unter und 'n+1.⟨Buchstabe⟩' ueber der Grenze.
+    /// 'n.⟨Buchstabe⟩' ueber und 'n+1.⟨Buchstabe⟩' unter der Grenze.
     /// </summary>
     private static VsdxDrawPage MitUebergangsmarken(VsdxDrawPage seite, double proSeitePt)
     {
@@ -1065,10 +1065,11 @@ public static class VisioModelDiagram
                     // (100, 900) with the boundary at 841.9, the factor is 0.419 and x is 41.9.
                     var faktor = (kante - a.Y) / (b.Y - a.Y);
                     var x = a.X + faktor * (b.X - a.X);
-                    // The mark for page n+1 goes 2 pt above the boundary and the mark for page n
-                    // goes 12 pt below it, leaving room for the 7 pt text.
-                    marken.Add(Marke($"{n + 1}.{name}", x, kante + 2.0));
-                    marken.Add(Marke($"{n}.{name}", x, kante - TitleFontSize));
+                    // Pages count from the top, so boundary n from the bottom lies between page
+                    // seiten-n above and page seiten-n+1 below. The upper mark goes 2 pt above the
+                    // boundary and the lower mark goes 12 pt below it, leaving room for the 7 pt text.
+                    marken.Add(Marke($"{seiten - n}.{name}", x, kante + 2.0));
+                    marken.Add(Marke($"{seiten - n + 1}.{name}", x, kante - TitleFontSize));
                 }
             }
         }
