@@ -13,6 +13,7 @@ namespace Wellavik.PDFTools.Visio
         internal static readonly XNamespace M = "http://schemas.microsoft.com/office/visio/2012/main";
         internal static readonly XNamespace R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         private static readonly XNamespace Pr = "http://schemas.openxmlformats.org/package/2006/relationships";
+        private static readonly XNamespace Ct = "http://schemas.openxmlformats.org/package/2006/content-types";
         private const string DokumentTyp = "http://schemas.microsoft.com/visio/2010/relationships/document";
         private const string BildTyp = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/image";
 
@@ -112,6 +113,25 @@ namespace Wellavik.PDFTools.Visio
                 }
                 Schreibe(zip, "visio/pages/pages.xml", pages);
                 Schreibe(zip, "visio/pages/_rels/pages.xml.rels", Beziehungen(pageRels.ToArray()));
+
+                XElement typen = new(Ct + "Types",
+                    new XElement(Ct + "Default", new XAttribute("Extension", "rels"),
+                        new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")),
+                    new XElement(Ct + "Default", new XAttribute("Extension", "xml"),
+                        new XAttribute("ContentType", "application/xml")),
+                    Inhaltstyp("/visio/document.xml", "application/vnd.ms-visio.drawing.main+xml"),
+                    Inhaltstyp("/visio/masters/masters.xml", "application/vnd.ms-visio.masters+xml"),
+                    Inhaltstyp("/visio/pages/pages.xml", "application/vnd.ms-visio.pages+xml"));
+                for (int i = 0; i < _master.Count; i++)
+                    typen.Add(Inhaltstyp("/visio/masters/master" + (i + 1).ToString() + ".xml",
+                        "application/vnd.ms-visio.master+xml"));
+                for (int i = 0; i < _seiten.Count; i++)
+                    typen.Add(Inhaltstyp("/visio/pages/page" + (i + 1).ToString() + ".xml",
+                        "application/vnd.ms-visio.page+xml"));
+                foreach (string datei in _master.SelectMany(x => x.Medien)
+                    .Concat(_seiten.SelectMany(x => x.Medien)).Select(x => x.Datei).Distinct())
+                    typen.Add(Inhaltstyp("/visio/media/" + datei, BildInhaltstyp(datei)));
+                Schreibe(zip, "[Content_Types].xml", typen);
             }
             // This must stay after the using block. Read earlier, the bytes would lack the central
             // directory and not open as a zip.
@@ -135,6 +155,23 @@ namespace Wellavik.PDFTools.Visio
             Schreibe(zip, relPfad, Beziehungen(
                 medien.Select(m => (m.RelId, BildTyp, "../media/" + m.Datei)).ToArray()));
         }
+
+        private static XElement Inhaltstyp(string teil, string typ) =>
+            new(Ct + "Override", new XAttribute("PartName", teil), new XAttribute("ContentType", typ));
+
+        private static string BildInhaltstyp(string datei) =>
+            Path.GetExtension(datei).ToLowerInvariant() switch
+            {
+                ".png" => "image/png",
+                ".jpg" or ".jpeg" => "image/jpeg",
+                ".gif" => "image/gif",
+                ".bmp" => "image/bmp",
+                ".tif" or ".tiff" => "image/tiff",
+                ".emf" => "image/x-emf",
+                ".wmf" => "image/x-wmf",
+                ".svg" => "image/svg+xml",
+                _ => "application/octet-stream"
+            };
 
         private static XElement Beziehungen(params (string Id, string Typ, string Ziel)[] eintraege) =>
             new(Pr + "Relationships", eintraege.Select(e => new XElement(Pr + "Relationship",
