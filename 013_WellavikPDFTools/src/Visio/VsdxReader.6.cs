@@ -149,6 +149,10 @@ public static partial class VsdxReader
         {
             absaetze.Add(aktuell);
         }
+        else if (aktuell.Stuecke.Count > 0)
+        {
+            gekappt = true;
+        }
         if (gekappt)
         {
             bericht.Add(
@@ -258,7 +262,7 @@ public static partial class VsdxReader
         };
     }
 
-    private static double Laenge(double? wert) => Math.Clamp(wert ?? 0, -100, 100);
+    private static double Laenge(double? wert) => Math.Clamp(wert is double w && !double.IsNaN(w) ? w : 0, -100, 100);
 
     /// <summary>
     /// Der Textrahmen einer Form: die Mitte entsteht aus <c>TxtPinX/TxtPinY</c> gegen die
