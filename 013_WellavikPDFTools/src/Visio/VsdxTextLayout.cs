@@ -290,7 +290,7 @@ internal static class VsdxTextLayout
         var spalte = breite - links - unten;
         // A column under 1 pt (for example a width of 0 from a non-finite value) is replaced by
         // the widest unbroken line plus one point, never less than 1.
-        if (spalte < 1) spalte = System.Math.Max(1, NatuerlicheBreite(block, messen, bericht, schriften) + 1);
+        if (spalte < 1) spalte = System.Math.Max(1, NatuerlicheBreite(block, messen, null, schriften) + 1);
         var absaetze = new List<GesetzterAbsatz>(block.Paragraphs.Count);
         foreach (var absatz in block.Paragraphs)
         {
