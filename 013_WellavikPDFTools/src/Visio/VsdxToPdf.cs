@@ -38,7 +38,7 @@ public static class VsdxToPdf
         // Zuerst die Flaeche ohne Linie und Text: ein transparentes Bild
         // verdeckt nichts, und die Fuellung des Fremdobjekts gehoert unter
         // das Bild.
-        MaleShape(leinwand, shape with { Image = null, Stroke = null, TextBody = null }, bericht, schriften);
+        MaleShape(leinwand, shape with { Image = null, Stroke = null, TextBody = null, Shadow = null }, bericht, schriften);
         MaleBild(leinwand, shape.Image!, bericht);
         // Die Umrandung zuletzt: die Linie des OLE-Objekts gehoert ueber
         // das Bild, seine Fuellung bleibt unter ihm.
