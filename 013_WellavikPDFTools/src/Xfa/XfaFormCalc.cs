@@ -28,7 +28,14 @@ internal sealed class XfaFormCalc: IXfaSkriptMotor
     Lauf lauf = new Lauf(dies);
     // The script's value is that of its last top-level expression, read through any node
     // reference.
-    return Text(lauf.Lesen(lauf.Liste(programm, lauf.Global)));
+    try
+    {
+      return Text(lauf.Lesen(lauf.Liste(programm, lauf.Global)));
+    }
+    catch (Abbruch a)
+    {
+      throw new XfaSkriptFehler("FormCalc: '" + a.Art + "' außerhalb einer Schleife");
+    }
   }
 
   // FormCalc: Zahlen ohne Nachkommastellen ohne Punkt
@@ -910,9 +917,11 @@ internal sealed class XfaFormCalc: IXfaSkriptMotor
       {
         // exists is 1 for any node reference, even an empty field. hasValue needs a value that is
         // not blank.
-        object? wert = a.Argumente.Count==0 ? null : Aus(a.Argumente[0], u);
+        object? wert = a.Argumente.Count==0 ? null
+          : kurz=="exists"&&a.Argumente[0] is Name n&&!u.Hat(n.Text, out _) ? Bezug(n.Text, 0)
+          : Aus(a.Argumente[0], u);
         if (kurz=="exists")
-          return wert==null ? 0d : 1d;
+          return wert==null||wert is Bezug { Eigenschaft: not (null or "value" or "rawValue" or "formattedValue" or "name" or "presence" or "index" or "isNull" or "className") } ? 0d : 1d;
         object? g = Lesen(wert);
         return g is not null&&(g is not string s||s.Trim().Length>0) ? 1d : 0d;
       }
