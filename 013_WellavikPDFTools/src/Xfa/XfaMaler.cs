@@ -303,7 +303,11 @@ internal sealed class XfaMaler
         {
             // A round button passes its border element to Bogen, which reads that element's edges
             // and fill.
-            if (rund) Bogen(c, ph, rand, r);
+            if (rund)
+            {
+                if (rand.GetAttribute("presence") is not ("hidden" or "invisible" or "inactive"))
+                    Bogen(c, ph, rand, r);
+            }
             else Rahmen(c, ph, rand, r, null);
         }
         else
