@@ -926,7 +926,7 @@ internal sealed partial class XfaSatz
                     foreach (var kind in kinder)
                     {
                         XfaBox kindBox = (kind.Art == XfaArt.Unterformular && Layout(kind.Element) == "row")
-                            ? Box(kind, spaltenListe.Count > 0 ? spaltenListe.Where(v => v >= 0).Sum() : null, null, innenW, einbettung, spaltenListe)
+                            ? Box(kind, spaltenListe.Count > 0 ? (spaltenListe.Any(v => v < 0) ? innenW : spaltenListe.Where(v => v >= 0).Sum()) : null, null, innenW, einbettung, spaltenListe)
                             : Box(kind, null, null, innenW, einbettung);
                         box.Kinder.Add((kindBox, raender.Links, raender.Oben + gesamtBreite));
                         // gesamtBreite accumulates the stacked height of the children.
