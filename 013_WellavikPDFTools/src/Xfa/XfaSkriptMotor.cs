@@ -230,8 +230,14 @@ internal static class XfaStrichcode
     private static byte[] Bytes(string zeichensatz, string text)
     {
         string bezeichnung = zeichensatz.Trim().ToLowerInvariant();
-        // All five labels, windows-1252 included, use the character code itself as the byte.
-        if (bezeichnung is "iso-8859-1" or "iso8859-1" or "latin1" or "latin-1" or "windows-1252")
+        // windows-1252 uses its own code page, so 0x80–0x9F hold its printable characters.
+        if (bezeichnung == "windows-1252")
+        {
+            return CodePagesEncodingProvider.Instance.GetEncoding(1252,
+                EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback)!.GetBytes(text);
+        }
+        // The four Latin-1 labels use the character code itself as the byte.
+        if (bezeichnung is "iso-8859-1" or "iso8859-1" or "latin1" or "latin-1")
         {
             var ergebnis = new byte[text.Length];
             for (int i = 0; i < text.Length; i++)
