@@ -78,7 +78,15 @@ internal sealed class XfaSkriptKnoten
             {
                 // Chosen only when the value equals the first item; with no items AnWert is null
                 // and the field is never chosen.
-                Knoten.Gewaehlt = value is not null && value == AnWert(Knoten.Element);
+                bool an = value is not null && value == AnWert(Knoten.Element);
+                if (an && Eltern is not null && Eltern.Knoten.Art == XfaArt.Gruppe)
+                {
+                    foreach (XfaKnoten geschwister in Eltern.Knoten.Kinder)
+                    {
+                        geschwister.Gewaehlt = false;
+                    }
+                }
+                Knoten.Gewaehlt = an;
                 return;
             }
             // Only fields and choices take a value; setting any other kind does nothing.
