@@ -79,7 +79,8 @@ internal static class XfaText
                 {
                     // A br always adds a paragraph, even an empty one, so consecutive br tags give
                     // empty lines.
-                    absaetze.Add(new XfaAbsatz(Bereinigen(laeufe), aktuellePara));
+                    absaetze.Add(new XfaAbsatz(Bereinigen(laeufe), aktuellePara with { Unten = 0 }));
+                    aktuellePara = aktuellePara with { Oben = 0, Einzug = 0 };
                     laeufe = [];
                 }
                 else if (Bloecke.Contains(e.LocalName))
@@ -94,7 +95,7 @@ internal static class XfaText
                     XfaPara paraInnen = paraE;
                     Block(e, schriftE, paraE, leerraumE, absaetze, ref innen, ref paraInnen);
                     // p and li always produce a paragraph, even when empty.
-                    if (innen.Count > 0 || e.LocalName is "p" or "li") absaetze.Add(new XfaAbsatz(Bereinigen(innen), paraInnen));
+                    if (Bereinigen(innen) is { } rein && (rein.Count > 0 || e.LocalName is "p" or "li")) absaetze.Add(new XfaAbsatz(rein, paraInnen));
                     // Restores the outer settings for text following the block.
                     aktuellePara = para;
                 }
