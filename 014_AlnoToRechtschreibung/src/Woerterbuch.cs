@@ -135,10 +135,16 @@ public sealed class Woerterbuch
             string z = zeile.Trim();
             if (!z.StartsWith("SET ", StringComparison.Ordinal)) continue;
             string name = z[4..].Trim().ToUpperInvariant();
-            // Any other SET name is read as Latin-1; a file without SET is read as UTF-8.
+            // Any other SET name is looked up as a code page, falling back to Latin-1; a file
+            // without SET is read as UTF-8.
             return name is "UTF-8" or "UTF8"
                 ? new UTF8Encoding(false)
-                : Encoding.Latin1;
+                : CodePagesEncodingProvider.Instance.GetEncoding(
+                    name.Replace("MICROSOFT-CP", "WINDOWS-", StringComparison.Ordinal)
+                        .Replace("ISO8859-", "ISO-8859-", StringComparison.Ordinal)
+                        .Replace("TIS620-2533", "TIS-620", StringComparison.Ordinal)
+                        .Replace("ISCII-DEVANAGARI", "X-ISCII-DE", StringComparison.Ordinal))
+                    ?? Encoding.Latin1;
         }
         return new UTF8Encoding(false);
     }
