@@ -33,9 +33,9 @@ public static class ColorMath
         return text == "-0" ? "0" : text; // -0.0 ist in PDF unzulässig
     }
 
-    /// <summary>Verbindet die formatierten Werte mit Kommas.</summary>
+    /// <summary>Verbindet die formatierten Werte mit Leerzeichen.</summary>
     public static string Join(System.Collections.Generic.IReadOnlyList<double> values) =>
-        string.Join(",", values.Select(Num));
+        string.Join(" ", values.Select(Num));
 
     /// <summary>Baut ein PDF-Array aus den geklemmten Werten.</summary>
     /// <param name="values">
