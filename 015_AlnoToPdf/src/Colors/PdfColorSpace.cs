@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using AlnoTo.Grafik;
@@ -457,7 +458,7 @@ public abstract class PdfColorSpace
         new(values.Select(v => (PdfObject)new PdfReal(v)));
 
     private static string Key(double[] values) =>
-        string.Join(",", values);
+        string.Join(",", values.Select(v => v.ToString(CultureInfo.InvariantCulture)));
 
     /// <summary>
     /// The bare name serves as both the resource key and the PDF object. Origin links it to the
