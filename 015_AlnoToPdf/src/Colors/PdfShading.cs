@@ -307,7 +307,7 @@ public abstract class PdfShading
             {
                 ["FunctionType"] = new PdfInteger(0),
                 ["Domain"] = new PdfArray([new PdfReal(x0), new PdfReal(x1), new PdfReal(y0), new PdfReal(y1)]),
-                ["Encode"] = decode,
+                ["Range"] = decode,
                 ["Size"] = new PdfArray([new PdfInteger(columns), new PdfInteger(rows)]),
                 ["BitsPerSample"] = new PdfInteger(8)
             }, samples));
