@@ -248,7 +248,7 @@ public sealed class ContentStreamBuilder
     public ContentStreamBuilder SetTextRenderMode(AlnoTo.Grafik.TextRenderMode mode) => Append($"{(int)mode}{StringTable.ContentOperatorSetTextRenderMode()}");
 
     /// <summary>
-    /// Text is escaped the same way as in ShowBytes, and each char is written with its own code.
+    /// Parentheses and backslash are escaped as in ShowBytes, and each char is written with its own code.
     /// </summary>
     public ContentStreamBuilder ShowText(string text) => Append(StringTable.ContentOperatorShowText() + EscapeString(text) + StringTable.ContentOperatorShowTextEnd());
 
@@ -259,8 +259,10 @@ public sealed class ContentStreamBuilder
         sb.Append('(');
         foreach (var c in bytes)
         {
-            // Only parentheses and backslash need escaping inside a literal string. All other byte
+            // Parentheses and backslash need escaping inside a literal string, and a carriage
+            // return is written as \r so readers keep it as code 13. All other byte
             // values are written raw.
+            if (c == '\r') { sb.Append("\\r"); continue; }
             if (c == '(' || c == ')' || c == '\\') sb.Append('\\');
             sb.Append((char)c);
         }
