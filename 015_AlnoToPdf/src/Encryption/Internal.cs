@@ -123,7 +123,15 @@ namespace Encryption
 
         public byte[] Decode(ReadOnlySpan<byte> data, int objectNumber, int generation)
         {
-            return this.EncryptInternal(data, objectNumber, generation);
+            if (!this._aes)
+            {
+                return this.EncryptInternal(data, objectNumber, generation);
+            }
+
+            byte[] key = KeyDerivation.ComputeObjectKey(this._fileKey, objectNumber, generation, this._aes);
+            using Aes aes = Aes.Create();
+            aes.Key = key;
+            return aes.DecryptCbc(data.Slice(KeyLength), data.Slice(0, KeyLength), PaddingMode.PKCS7);
         }
 
         private byte[] EncryptInternal(ReadOnlySpan<byte> data, int objectNumber, int generation)
