@@ -468,12 +468,15 @@ public sealed class CMap
             }
         }
 
-        // Only that single candidate's Hi is checked. An earlier, wider range that overlaps the
-        // code is not consulted.
-        if (candidate >= 0 && sorted[candidate].Hi >= code)
+        // Ranges are checked from that candidate backwards, so an earlier, wider range that
+        // overlaps the code is also found.
+        for (int i = candidate; i >= 0; i--)
         {
-            match = sorted[candidate];
-            return true;
+            if (sorted[i].Hi >= code)
+            {
+                match = sorted[i];
+                return true;
+            }
         }
 
         match = default;
