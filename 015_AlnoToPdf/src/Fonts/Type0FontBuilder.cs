@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using AlnoTo.Fonts;
 using AlnoTo.Pdf.Filters;
@@ -329,14 +330,17 @@ public static class Type0FontBuilder
         cMap.Append("/CMapName /Wellavik-Identity-UCS def\n");
         cMap.Append("/CMapType 2 def\n");
         cMap.Append("1 begincodespacerange <0000> <FFFF> endcodespacerange\n");
-        // The count written here must equal the number of bfchar lines that follow.
-        cMap.Append(ordered.Count.ToString(CultureInfo.InvariantCulture)).Append(" beginbfchar\n");
-        foreach (var (cid, hex) in ordered)
+        // The count written for each block must equal the number of bfchar lines that follow it.
+        foreach (var block in ordered.Chunk(100))
         {
-            cMap.Append('<').Append(cid.ToString("X4", CultureInfo.InvariantCulture)).Append("> <").Append(hex).Append(">\n");
-        }
+            cMap.Append(block.Length.ToString(CultureInfo.InvariantCulture)).Append(" beginbfchar\n");
+            foreach (var (cid, hex) in block)
+            {
+                cMap.Append('<').Append(cid.ToString("X4", CultureInfo.InvariantCulture)).Append("> <").Append(hex).Append(">\n");
+            }
 
-        cMap.Append("endbfchar\n");
+            cMap.Append("endbfchar\n");
+        }
         cMap.Append("endcmap\n");
         cMap.Append("CMapName currentdict /CMap defineresource pop\n");
         cMap.Append("end\n");
