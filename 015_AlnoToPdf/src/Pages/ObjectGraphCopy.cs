@@ -93,7 +93,10 @@ public static class ObjectGraphCopy
             case PdfStream stream: // Stream reached inside a dictionary or array graph.
                 // The stream dictionary is copied one level deeper, so its references are remapped
                 // into the target like any other entry.
-                return new PdfStream((PdfDictionary)CopyNode(source, stream.Dictionary, target, map, depth + 1), stream.RawData.ToArray());
+                // Past the limit the dictionary comes back as PdfNull, and the stream is dropped with it.
+                return CopyNode(source, stream.Dictionary, target, map, depth + 1) is PdfDictionary copiedDictionary
+                    ? new PdfStream(copiedDictionary, stream.RawData.ToArray())
+                    : PdfNull.Instance;
             default:
                 return value; // numbers, strings, names, booleans, null — they do not need copying.
         }
