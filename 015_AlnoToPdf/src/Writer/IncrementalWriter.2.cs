@@ -61,6 +61,9 @@ public static class IncrementalWriter
             WriteAscii(ms, "\nendobj\n");
         }
 
+        // Objects of the original keep their numbers, so Size and the self entry lie above them.
+        maxNumber = (int)Math.Max(maxNumber, OriginalSize(original.Span, startXref) - 1);
+
         // This offset points at the xref keyword or at the xref stream object, and the new
         // startxref names it.
         var xrefOffset = ms.Length;
@@ -268,6 +271,33 @@ public static class IncrementalWriter
     /// </summary>
     private static long SizeOf(PdfDictionary trailer)
         => trailer["Size"] is PdfInteger size ? size.Value : 0;
+
+    /// <summary>
+    /// Reads the Size of the original's last cross-reference section, or 0 if none is found.
+    /// </summary>
+    private static long OriginalSize(ReadOnlySpan<byte> original, int startXref)
+    {
+        var at = startXref < original.Length ? original[startXref..].IndexOf("/Size"u8) : -1;
+        if (at < 0)
+        {
+            return 0;
+        }
+
+        var pos = startXref + at + 5;
+        while (pos < original.Length && original[pos] is (byte)' ' or (byte)'\t' or (byte)'\r' or (byte)'\n')
+        {
+            pos++;
+        }
+
+        long value = 0;
+        while (pos < original.Length && original[pos] is >= (byte)'0' and <= (byte)'9')
+        {
+            value = (value * 10) + (original[pos] - '0');
+            pos++;
+        }
+
+        return value;
+    }
 
     private static void WriteAscii(Stream output, string text)
     {
