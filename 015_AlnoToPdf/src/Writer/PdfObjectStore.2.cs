@@ -9,6 +9,7 @@ namespace AlnoTo.Pdf.Writer;
 public sealed class PdfObjectStore
 {
     private readonly Dictionary<int, PdfObject?> _objects = new();
+    private readonly Dictionary<int, PdfObjectId> _ids = new();
     /// <summary>
     /// Numbering starts at 1 because object 0 heads the free list in the PDF cross-reference table.
     /// </summary>
@@ -62,6 +63,7 @@ public sealed class PdfObjectStore
                 $"Objektnummer {id.Number} ist bereits belegt (Kollision in AddWithId).");
         }
         _objects[id.Number] = value;
+        _ids[id.Number] = id;
     }
 
     /// <summary>
@@ -106,13 +108,13 @@ public sealed class PdfObjectStore
     }
 
     /// <summary>
-    /// This list is rebuilt on every access and sorted by ascending number. Generation is always
-    /// written as 0.
+    /// This list is rebuilt on every access and sorted by ascending number. Generation is the one
+    /// given to AddWithId, otherwise 0.
     /// </summary>
     public IReadOnlyList<(PdfObjectId Id, PdfObject Value)> Objects =>
         _objects.Where(kv => kv.Value is not null)
             .OrderBy(kv => kv.Key)
-            .Select(kv => (new PdfObjectId(kv.Key, 0), kv.Value!))
+            .Select(kv => (_ids.TryGetValue(kv.Key, out PdfObjectId stored) ? stored : new PdfObjectId(kv.Key, 0), kv.Value!))
             .ToList();
 
     /// <summary>
