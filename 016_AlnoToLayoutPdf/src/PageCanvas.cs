@@ -159,8 +159,9 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
     /// <summary>Wie <see cref="Note"/>, aber mit Objektnamen.</summary>
     public void NoteNamed(string name, PlacedObjectKind kind, double px, double py, double pw, double ph)
     {
+        int countBefore = _placements.Count;
         Note(kind, px, py, pw, ph);
-        if (name is { Length: > 0 } && _placements.Count > 0)
+        if (name is { Length: > 0 } && _placements.Count > countBefore)
         {
             _placements[^1] = _placements[^1] with { Name = name };
         }
@@ -1580,7 +1581,7 @@ public sealed class PageCanvas : IFormelFlaeche, IPdfZeichenflaeche, IZeichenfla
         font.RecordGlyphUsage(used);
         // The noted box is one column wide and as tall as the pen travelled in the last column,
         // since penY is reset at every newline.
-        Note(PlacedObjectKind.Text, originX, originY, columnWidth, originY - penY);
+        Note(PlacedObjectKind.Text, originX, originY, columnWidth, penY - originY);
         _hasDrawn = true;
         return this;
     }
