@@ -52,7 +52,7 @@ namespace AlnoTo.Layout.Pdf
             string formText = formula.Latex;
             // The LaTeX source becomes the actual text of the span. Save and restore of the
             // graphics state sit inside the span and must stay nested that way.
-            _ = canvas.BeginMarkedContent(StructureTag.CaptionLine, formText);
+            _ = canvas.BeginMarkedContent(StructureTag.Formula, formText);
             canvas.Inhalt.SaveState();
             // Without a colour, a one-component value of 0 is used for both the rules and the
             // glyphs.
