@@ -69,7 +69,12 @@ public sealed class PageTransition
         var dictionary = new PdfDictionary
         {
             ["Type"] = new PdfName("Trans"),
-            ["S"] = new PdfName(Style == PageTransitionStyle.Split ? "Split" : Style.ToString()),
+            ["S"] = new PdfName(Style switch
+            {
+                PageTransitionStyle.Split => "Split",
+                PageTransitionStyle.Replace => "R",
+                _ => Style.ToString(),
+            }),
             ["D"] = new PdfReal(Duration),
         };
         if (Dimension is { } dimension)
