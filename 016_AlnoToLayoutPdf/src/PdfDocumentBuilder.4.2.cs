@@ -174,10 +174,10 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         if (element.Headers.Count > 0)
         {
             headerIds = new PdfArray();
-            // Only headers that AssignStructureIds reached carry an EmittedId. Any others are
-            // dropped here, and the array can end up empty.
+            // A header's explicit Id is used when set, else the EmittedId from AssignStructureIds.
+            // Headers with neither are dropped here, and the array can end up empty.
             foreach (StructureElement header in element.Headers)
-                if (header.EmittedId is { } headerId)
+                if ((header.Id is { Length: > 0 } ? header.Id : header.EmittedId) is { } headerId)
                     headerIds.Add(new PdfString(System.Text.Encoding.ASCII.GetBytes(headerId)));
         }
         // M-4.1: Alt, ActualText, Lang und E nur, wenn gesetzt.
