@@ -85,7 +85,7 @@ public sealed partial class PdfDocumentBuilder
             ["Type"] = new PdfName("StructTreeRoot"),
             ["K"] = new PdfArray { rootRefResult },
             ["ParentTree"] = parentTreeRef,
-            ["ParentTreeNextKey"] = new PdfDictionary(),
+            ["ParentTreeNextKey"] = new PdfInteger(structParentByPage.Count == 0 ? 0 : structParentByPage.Values.Max() + 1),
         };
         // An empty /Namespaces array is left out.
         if (nsArray.Count > 0) rootDict["Namespaces"] = nsArray;
@@ -127,7 +127,9 @@ public sealed partial class PdfDocumentBuilder
         // ku1, ku2 and so on in depth-first order. A header not reachable from the root never gets
         // one.
         if (pending.Contains(element) && element.EmittedId is null)
-            element.EmittedId = string.Create(CultureInfo.InvariantCulture, $"ku{++seed}");
+            element.EmittedId = element.Id is { Length: > 0 } callerId
+                ? callerId
+                : string.Create(CultureInfo.InvariantCulture, $"ku{++seed}");
         foreach (var child in element.Children) AssignHeaderIds(child, pending, ref seed);
     }
 
