@@ -29,6 +29,7 @@ public static class CgatsReader
       if (line.Equals("BEGIN_DATA_FORMAT", System.StringComparison.OrdinalIgnoreCase))
       {
         inFormat = true;
+        format = null;
         continue;
       }
 
@@ -52,7 +53,10 @@ public static class CgatsReader
 
       if (inFormat)
       {
-        format = Tokenize(line);
+        // Column names may span several lines; they are appended in order.
+        format = format == null
+            ? Tokenize(line)
+            : System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(format, Tokenize(line)));
       }
       else if (inData)
       {
@@ -251,8 +255,40 @@ public static class CgatsReader
   }
 
   /// <summary>
-  /// Splits on any run of whitespace; empty entries are dropped.
+  /// Splits on any run of whitespace outside double quotes; empty entries are dropped. Quotes
+  /// stay part of the token.
   /// </summary>
-  private static string[] Tokenize(string line) =>
-      line.Split(default(char[]?), System.StringSplitOptions.RemoveEmptyEntries);
+  private static string[] Tokenize(string line)
+  {
+    var tokens = new System.Collections.Generic.List<string>();
+    var current = new System.Text.StringBuilder();
+    bool inQuotes = false;
+    foreach (char ch in line)
+    {
+      if (ch == '"')
+      {
+        inQuotes = !inQuotes;
+        current.Append(ch);
+      }
+      else if (!inQuotes && char.IsWhiteSpace(ch))
+      {
+        if (current.Length > 0)
+        {
+          tokens.Add(current.ToString());
+          current.Clear();
+        }
+      }
+      else
+      {
+        current.Append(ch);
+      }
+    }
+
+    if (current.Length > 0)
+    {
+      tokens.Add(current.ToString());
+    }
+
+    return tokens.ToArray();
+  }
 }
