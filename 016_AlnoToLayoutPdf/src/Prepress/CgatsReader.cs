@@ -246,5 +246,30 @@ public static class CgatsReader
     }
 
     private static string[] Tokens(string line)
-        => line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+    {
+        List<string> tokens = new();
+        int start = -1;
+        bool quoted = false;
+        for (int i = 0; i <= line.Length; i++)
+        {
+            if (i == line.Length || (!quoted && char.IsWhiteSpace(line[i])))
+            {
+                if (start >= 0)
+                {
+                    tokens.Add(line[start..i]);
+                    start = -1;
+                }
+                continue;
+            }
+            if (start < 0)
+            {
+                start = i;
+            }
+            if (line[i] == '"')
+            {
+                quoted = !quoted;
+            }
+        }
+        return tokens.ToArray();
+    }
 }
