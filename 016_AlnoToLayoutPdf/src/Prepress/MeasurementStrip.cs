@@ -92,9 +92,9 @@ public sealed class MeasurementStrip
             }
         }
 
-        patches.Add(new MeasurementPatch(1d, 1d, 0d, 0d, "Rot (C+M)"));
+        patches.Add(new MeasurementPatch(1d, 1d, 0d, 0d, "Blau (C+M)"));
         patches.Add(new MeasurementPatch(1d, 0d, 1d, 0d, "Gruen (C+Y)"));
-        patches.Add(new MeasurementPatch(0d, 1d, 1d, 0d, "Blau (M+Y)"));
+        patches.Add(new MeasurementPatch(0d, 1d, 1d, 0d, "Rot (M+Y)"));
         patches.Add(new MeasurementPatch(1d, 1d, 1d, 0d, "Dreifarbschwarz"));
         patches.Add(new MeasurementPatch(0.5d, 0.4d, 0.4d, 0d, "Graubalance"));
 
