@@ -53,7 +53,7 @@ public sealed class ReferenceXObjectRegistry
         // Invariant culture keeps the decimal separator a point, as content-stream operators
         // require.
         string ops = string.Create(CultureInfo.InvariantCulture,
-                    $"q 0.75 w 0 0 0 RG {width - 1d:0.###} {height - 1d:0.###} m {width:0.###} {height:0.###} l {width:0.###} {height:0.###} l h S Q");
+                    $"q 0.75 w 0 0 0 RG 0.5 0.5 {width - 1d:0.###} {height - 1d:0.###} re S Q");
 
         byte[] content = Encoding.Latin1.GetBytes(ops);
         // TargetPage is one-based, while the Page entry written below is zero-based: target page 3
@@ -68,11 +68,11 @@ public sealed class ReferenceXObjectRegistry
                 new PdfReal(0d), new PdfReal(0d), new PdfReal(width), new PdfReal(height)
             },
             ["Resources"] = new PdfDictionary(),
-            ["REF"] = new PdfDictionary
+            ["Ref"] = new PdfDictionary
             {
                 ["F"] = new PdfDictionary
                 {
-                    ["Type"] = new PdfName("ReferenceXObject"),
+                    ["Type"] = new PdfName("Filespec"),
                     ["F"] = new PdfString(PdfText.EncodeString(entry.FileName), false),
                     ["UF"] = new PdfString(PdfText.EncodeString(entry.FileName), false)
                 },
