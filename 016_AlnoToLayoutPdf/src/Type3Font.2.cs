@@ -170,7 +170,8 @@ public sealed class Type3Font
                     "Eine Type-3-Schrift braucht mindestens eine Glyphe.");
             }
 
-            return new Type3Font(_fontMatrix, _fontBBox, _glyphs);
+            return new Type3Font(_fontMatrix, _fontBBox,
+                new SortedDictionary<byte, (double Width, byte[] Content)>(_glyphs));
         }
 
         private readonly double[] _fontMatrix;
