@@ -102,9 +102,9 @@ public sealed class Type3Font {
 		/// </summary>
 		public Type3Font Build() {
 			if (_glyphs.Count == 0) { throw new InvalidOperationException(ku.ns.kl()); }
-			// The builder's dictionary is handed over without copying, so glyphs added after Build
-			// also show up in the built font.
-			return new Type3Font(_fontMatrix, _fontBBox, _glyphs);
+			// The builder's dictionary is copied, so glyphs added after Build do not show up in the
+			// built font.
+			return new Type3Font(_fontMatrix, _fontBBox, new SortedDictionary<byte, (double Width, byte[] Proc)>(_glyphs));
 		}
 	}
 }
