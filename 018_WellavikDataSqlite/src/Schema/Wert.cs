@@ -89,7 +89,7 @@ internal readonly struct Wert : IEquatable<Wert>
         Speicherklasse.Ganzzahl => _ganz == other._ganz,
         // Bitvergleich: 0.0 und −0.0 gelten als verschieden.
         Speicherklasse.Real => BitConverter.DoubleToInt64Bits(_real) == BitConverter.DoubleToInt64Bits(other._real),
-        _ => _bytes.AsSpan().SequenceEqual(other._bytes),
+        _ => _ganz == other._ganz && (_bytes is null) == (other._bytes is null) && _bytes.AsSpan().SequenceEqual(other._bytes),
     };
 
     public override bool Equals(object? obj) => obj is Wert w && Equals(w);
