@@ -825,7 +825,7 @@ internal sealed class Abfrage
 
     private List<Wert[]> Sammle()
     {
-        var bedarf = _uebrig == long.MaxValue ? long.MaxValue : _uebrig + _ueberspringen;
+        var bedarf = _uebrig == long.MaxValue || _uebrig > long.MaxValue - _ueberspringen ? long.MaxValue : _uebrig + _ueberspringen;
         // Without DISTINCT and with LIMIT+OFFSET below HoechstZeilen, a bounded heap keeps only
         // the needed rows.
         if (!_a.Distinct && bedarf < HoechstZeilen) return Halde((int)bedarf);
