@@ -354,5 +354,5 @@ internal static class Lexer
 
     // Der Wert eines Tokens für eine Meldung, in Anführung und auf 40 Zeichen gekürzt.
     internal static string Zeige( Token t ) =>
-        string.Create( CultureInfo.InvariantCulture, $"„{( t.Laenge > 40 ? t.Wert[..Math.Min( 40, t.Wert.Length )] + "…" : t.Wert )}“" );
+        string.Create( CultureInfo.InvariantCulture, $"„{( t.Wert.Length > 40 ? t.Wert[..Math.Min( 40, t.Wert.Length )] + "…" : t.Wert )}“" );
 }
