@@ -412,6 +412,7 @@ internal sealed class Parser
             if (t.IstZeichen("(")) tiefe++;
             else if (t.IstZeichen(")")) tiefe--;
             else if (tiefe == 0 && t.IstZeichen(";")) break;
+            else if (tiefe == 0 && t.Ist("SELECT")) break;
             else if (tiefe == 0 && t.Art == Tokenart.Wort && Schreibverben.Contains(t.Wert))
             {
                 UeberspringeAnweisung(istTrigger: false);
