@@ -258,9 +258,11 @@ internal sealed class Ergebnismenge : IDisposable
                     e._vorgeholt = e.HatZeilen;
                     if (!e.HatZeilen)
                     {
-                        // With no rows, ending now runs the post-result check and releases an own
-                        // read state.
-                        e.Beende();
+                        // With no rows, the post-result check runs here while the read state is
+                        // still open, so a changed state can still lead to a new binding; ending
+                        // then closes the query and releases an own read state.
+                        c.PruefeNachErgebnis();
+                        e.Beende(false);
                     }
 
                     return e;
