@@ -464,12 +464,12 @@ public sealed class SqliteDataReader : DbDataReader, IDbColumnSchemaGenerator
         if (typeof(T) == typeof(TextReader)) { return (T)(object)GetTextReader(ordinal); }
         if (typeof(T) == typeof(object))
         {
-            return (T)(Wert(ordinal).Klasse == Speicherklasse.Blob ? GetString(ordinal) : GetValue(ordinal));
+            return (T)GetValue(ordinal);
         }
         if (Nullable.GetUnderlyingType(typeof(T)) is { } innen)
         {
             // Nullable types go through the typed getter of their underlying type.
-            return (T)Innen(innen, ordinal);
+            return IsDBNull(ordinal) ? default! : (T)Innen(innen, ordinal);
         }
         // Alle übrigen Typen: der Wert wird nur umgecastet.
         return (T)GetValue(ordinal);
