@@ -78,6 +78,7 @@ internal sealed class Chiffrierzustand
     private readonly byte[] _schluessel = new byte[32];
     public bool HatSchluessel { get; private set; }
     public ulong Nonce { get; private set; }
+    private bool _geloescht;
 
     public ReadOnlySpan<byte> Schluessel => _schluessel;
 
@@ -86,11 +87,14 @@ internal sealed class Chiffrierzustand
         // Takes the first 32 bytes; a shorter span throws. Every new key restarts its nonces at 0.
         schluessel[..32].CopyTo(_schluessel);
         HatSchluessel = true;
+        _geloescht = false;
         Nonce = 0;
     }
 
     public int Verschluessele(ReadOnlySpan<byte> zusatz, ReadOnlySpan<byte> klar, Span<byte> ziel)
     {
+        if (_geloescht)
+            throw new ObjectDisposedException(nameof(Chiffrierzustand));
         if (!HatSchluessel) // Unverschlüsselt: schlicht durchreichen.
         {
             klar.CopyTo(ziel);
@@ -130,6 +134,7 @@ internal sealed class Chiffrierzustand
     {
         CryptographicOperations.ZeroMemory(_schluessel);
         HatSchluessel = false;
+        _geloescht = true;
     }
 
     private void NaechsteNonce(Span<byte> nonce)
