@@ -389,7 +389,7 @@ public static partial class Sntrup761
     {
         int gewicht = 0;
         for (int i = 0; i < P; i++)
-            gewicht += (int)(((uint)(-v[i])) >> 31);
+            gewicht += (int)(((uint)(v[i] | -v[i])) >> 31);
         return (-(gewicht ^ W)) >> 31;
     }
 
