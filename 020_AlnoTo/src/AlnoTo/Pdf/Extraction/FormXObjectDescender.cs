@@ -167,15 +167,26 @@ public sealed class FormXObjectDescender
 
         // Each non-null result must be paired with exactly one Leave. That pops this scope and
         // releases its number.
+        FormXObjectDescent descent;
+        try
+        {
+            descent = new FormXObjectDescent(
+                ContentStreamParser.Parse(content),
+                ReadMatrix(_resolver, form.Dictionary["Matrix"]),
+                path,
+                resources,
+                scope.Path,
+                ReadBBox(_resolver, form.Dictionary["BBox"]));
+        }
+        catch
+        {
+            Release(number);
+            throw;
+        }
+
         _scopes.Push(new Scope(resources, path, number));
 
-        return new FormXObjectDescent(
-            ContentStreamParser.Parse(content),
-            ReadMatrix(_resolver, form.Dictionary["Matrix"]),
-            path,
-            resources,
-            scope.Path,
-            ReadBBox(_resolver, form.Dictionary["BBox"]));
+        return descent;
     }
 
     private void Release(int number)
