@@ -125,31 +125,40 @@ public sealed class FormXObjectDescender
         {
             return null;
         }
-        PdfStream stream = resolver.Resolve(raw) as PdfStream;
-        if (stream == null || (resolver.Resolve(stream.Dictionary[StringTable.CachedString013()]) as PdfName)?.Value != StringTable.CachedString014())
+        try
         {
-            // Every refusal after the Add releases the number; otherwise a failed form would block
-            // later entries of the same object.
-            ReleaseObjectNumber(objectNumber);
-            return null;
+            PdfStream stream = resolver.Resolve(raw) as PdfStream;
+            if (stream == null || (resolver.Resolve(stream.Dictionary[StringTable.CachedString013()]) as PdfName)?.Value != StringTable.CachedString014())
+            {
+                // Every refusal after the Add releases the number; otherwise a failed form would block
+                // later entries of the same object.
+                ReleaseObjectNumber(objectNumber);
+                return null;
+            }
+            byte[] decoded = TryDecodeForm(stream);
+            // A decode failure and an empty stream look alike here. Both skip the Do without using any
+            // budget.
+            if (decoded.Length == 0)
+            {
+                ReleaseObjectNumber(objectNumber);
+                return null;
+            }
+            cumulativeDecodedBytes += decoded.Length;
+            formXObjectCount++;
+            // A form without its own resources inherits the enclosing frame's dictionary.
+            PdfDictionary resources = resolver.Resolve(stream.Dictionary[StringTable.CachedString015()]) as PdfDictionary ?? frame.Resources;
+            // The base frame's path is null, so a top-level form's path is its bare name; deeper ones
+            // are joined to the parent path.
+            string path = ((frame.Path == null) ? resourceName : (frame.Path + StringTable.CachedString016() + resourceName));
+            FormXObjectDescent descent = new FormXObjectDescent(ContentStreamParser.Parse(decoded), DecodeMatrix(resolver, stream.Dictionary[StringTable.CachedString017()]), path, resources, frame.Path, DecodeBBox(resolver, stream.Dictionary[StringTable.CachedString018()]));
+            stack.Push(new DescentState(resources, path, objectNumber));
+            return descent;
         }
-        byte[] decoded = TryDecodeForm(stream);
-        // A decode failure and an empty stream look alike here. Both skip the Do without using any
-        // budget.
-        if (decoded.Length == 0)
+        catch
         {
             ReleaseObjectNumber(objectNumber);
-            return null;
+            throw;
         }
-        cumulativeDecodedBytes += decoded.Length;
-        formXObjectCount++;
-        // A form without its own resources inherits the enclosing frame's dictionary.
-        PdfDictionary resources = resolver.Resolve(stream.Dictionary[StringTable.CachedString015()]) as PdfDictionary ?? frame.Resources;
-        // The base frame's path is null, so a top-level form's path is its bare name; deeper ones
-        // are joined to the parent path.
-        string path = ((frame.Path == null) ? resourceName : (frame.Path + StringTable.CachedString016() + resourceName));
-        stack.Push(new DescentState(resources, path, objectNumber));
-        return new FormXObjectDescent(ContentStreamParser.Parse(decoded), DecodeMatrix(resolver, stream.Dictionary[StringTable.CachedString017()]), path, resources, frame.Path, DecodeBBox(resolver, stream.Dictionary[StringTable.CachedString018()]));
     }
 
     private void ReleaseObjectNumber(int objectNumber)
