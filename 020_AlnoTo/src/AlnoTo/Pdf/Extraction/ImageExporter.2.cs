@@ -54,6 +54,8 @@ public static class ImageExporter
 
         if (decoded is (var dw, var dh, var rgba))
         {
+            if (image.Format == "jpeg" && ReadSoftMask(resolver, stream.Dictionary, dw, dh) is { } softMask)
+                for (int i = 0; i < softMask.Length; i++) rgba[i * 4 + 3] = softMask[i];
             // Convert keyed only images without a soft mask. Applying the key here also covers
             // images that have an /SMask. Pixels that are already transparent simply stay at 0.
             ApplyColorKeyToDecoded(resolver, stream.Dictionary, rgba);
@@ -223,10 +225,11 @@ public static class ImageExporter
 
         var filters = FilterNames(resolver, dictionary);
 
-        // JPEG geht unveraendert heraus, sobald /DCTDecode der letzte Filter ist.
+        // JPEG geht unveraendert heraus, sobald /DCTDecode der letzte Filter ist; Filter davor (etwa
+        // /FlateDecode) werden abgenommen, damit die Datei der JPEG-Strom selbst ist.
         if (filters.Count > 0 && filters[^1] == "DCTDecode")
             return (new ExportedImage(pageIndex, number, $"bild-{pageIndex:D4}-{number}.jpg", "jpeg",
-                width, height, stream.RawData.ToArray()), null);
+                width, height, filters.Count == 1 ? stream.RawData.ToArray() : DecodeBeforeDct(resolver, stream)), null);
 
         // JBIG2 nur als einziger Filter: ein gesetztes Bit ist schwarz, ein /Decode [1 0] kehrt das um.
         if (filters.Count == 1 && filters[0] == "JBIG2Decode")
@@ -296,8 +299,13 @@ public static class ImageExporter
         }
 
         // This check comes after the filter branches, because JBIG2 and JPX images are written
-        // without reading /BitsPerComponent. A missing entry reads as 0 and is reported.
-        int bpc = IntOf(resolver, dictionary, "BitsPerComponent");
+        // without reading /BitsPerComponent. A missing entry reads as 0 and is reported, except
+        // for an image mask, where it counts as 1.
+        int bpc = !dictionary.ContainsKey("BitsPerComponent")
+                  && dictionary.TryGetValue("ImageMask", out var imageMask)
+                  && resolver.Resolve(imageMask) is PdfBoolean { Value: true }
+            ? 1
+            : IntOf(resolver, dictionary, "BitsPerComponent");
         if (bpc is not (1 or 2 or 4 or 8))
             return (null, new ImageExportIssue(pageIndex, number, "IMAGE_BITDEPTH_UNSUPPORTED",
                 $"Bittiefe {bpc} wird nicht herausgeschrieben (unterstuetzt: 1, 2, 4, 8)."));
@@ -322,6 +330,19 @@ public static class ImageExporter
         var png = PngEncoder.WriteTrueColor(width, height, rgb, outComponents, alpha);
         // Page 3, image 12 becomes "bild-0003-12.png".
         return (new ExportedImage(pageIndex, number, $"bild-{pageIndex:D4}-{number}.png", "png", width, height, png), null);
+    }
+
+    /// <summary>Wendet die Filter vor dem letzten (/DCTDecode) an; heraus kommt der JPEG-Strom.</summary>
+    private static byte[] DecodeBeforeDct(ObjectResolver resolver, PdfStream stream)
+    {
+        var outer = new PdfDictionary();
+        if (resolver.Resolve(stream.Dictionary["Filter"]) is PdfArray filter)
+        {
+            outer["Filter"] = new PdfArray(filter.Take(filter.Count - 1));
+            if (resolver.Resolve(stream.Dictionary["DecodeParms"]) is PdfArray parameters)
+                outer["DecodeParms"] = new PdfArray(parameters.Take(filter.Count - 1));
+        }
+        return PdfStreamDecoder.Decode(new PdfStream(outer, stream.RawData), resolver.Resolve, resolver.Options.Filters, MaxDecodedBytes);
     }
 
     /// <summary>
