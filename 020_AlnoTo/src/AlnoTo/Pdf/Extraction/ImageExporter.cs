@@ -25,7 +25,9 @@ public static class ImageExporter
         List<string> filters = FilterNames(resolver, dictionary);
         if (filters.Count > 0 && filters[^1] == "DCTDecode")
         {
-            return (new ExportedImage(page, index, $"Image {page.ToString(StringTable.CachedString042())}.{index}{StringTable.CachedString044()}", "JPEG", width, height, stream.RawData.ToArray()), null);
+            // Filters before the final DCTDecode are removed, so the bytes are the JPEG stream itself.
+            byte[] jpeg = filters.Count == 1 ? stream.RawData.ToArray() : DecodeBeforeDct(resolver, stream);
+            return (new ExportedImage(page, index, $"Image {page.ToString(StringTable.CachedString042())}.{index}{StringTable.CachedString044()}", "JPEG", width, height, jpeg), null);
         }
         if (filters.Count == 1 && filters[0] == "JBIG2Decode")
         {
@@ -101,6 +103,11 @@ public static class ImageExporter
             }
         }
         int bits = ResolveInt(resolver, dictionary, "BitsPerComponent");
+        if (bits == 0 && dictionary.TryGetValue("ImageMask", out PdfObject? imageMaskValue) && resolver.Resolve(imageMaskValue) is PdfBoolean { Value: true })
+        {
+            bits = 1;
+        }
+
         if (bits is not 1 and not 2 and not 4 and not 8)
         {
             return (null, new ImageExportIssue(page, index, StringTable.CachedString054(), $"Final non-JPEG filter with {bits} bits per component has no safe pixel representation."));
@@ -279,6 +286,21 @@ public static class ImageExporter
         }
 
         return (image.Width, image.Height, rgba);
+    }
+
+    private static byte[] DecodeBeforeDct(ObjectResolver resolver, PdfStream stream)
+    {
+        PdfDictionary outer = new PdfDictionary();
+        if (resolver.Resolve(stream.Dictionary["Filter"]) is PdfArray filter)
+        {
+            outer["Filter"] = new PdfArray(filter.Take(filter.Count - 1));
+            if (resolver.Resolve(stream.Dictionary["DecodeParms"]) is PdfArray parameters)
+            {
+                outer["DecodeParms"] = new PdfArray(parameters.Take(filter.Count - 1));
+            }
+        }
+
+        return PdfStreamDecoder.Decode(new PdfStream(outer, stream.RawData), resolver.Resolve, resolver.Options.Filters, DecodeLimit);
     }
 
     private static ReadOnlyMemory<byte> Jbig2Globals(ObjectResolver resolver, PdfDictionary dictionary)
