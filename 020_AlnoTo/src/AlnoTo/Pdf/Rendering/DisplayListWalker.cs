@@ -655,7 +655,7 @@ internal static class DisplayListWalker
         "DeviceRGB" or "RGB" => new(DisplayColorSpaceKind.DeviceRgb, new double[3], null),
         "DeviceCMYK" or "CMYK" => new(DisplayColorSpaceKind.DeviceCmyk, new double[] { 0, 0, 0, 1 }, null),
         "Pattern" => new(DisplayColorSpaceKind.Pattern, Array.Empty<double>(), "Pattern"),
-        _ when resources is not null && resources.IsSeparationSpace(name) => new(DisplayColorSpaceKind.SeparationTint, new double[1], name),
+        _ when resources is not null && resources.IsSeparationSpace(name) => new(DisplayColorSpaceKind.SeparationTint, new double[] { 1.0 }, name),
         _ => new(DisplayColorSpaceKind.Other, Array.Empty<double>(), name)
     };
 
