@@ -363,7 +363,7 @@ public static class PathRasterizer
 
         List<EdgeSegment> edges = BuildEdges(polylines, true);
         ClipRect clip = clipRect is { } rect
-            ? new ClipRect(rect.X, rect.Y, rect.Width, rect.Height)
+            ? new ClipRect(rect.X, rect.Y, rect.X + rect.Width, rect.Y + rect.Height)
             : new ClipRect(0, 0, width, height);
         Rasterize(canvas, edges, evenOdd, color, alpha, clip);
         // Returns a copy of the canvas pixels.
@@ -438,7 +438,7 @@ public static class PathRasterizer
 
         List<EdgeSegment> edges = BuildEdges(polylines, true);
         ClipRect clip = clipRect is { } rect
-            ? new ClipRect(rect.X, rect.Y, rect.Width, rect.Height)
+            ? new ClipRect(rect.X, rect.Y, rect.X + rect.Width, rect.Y + rect.Height)
             : new ClipRect(0, 0, width, height);
         double uScaleX = matrix[0];
         double vScaleX = matrix[1];
