@@ -349,6 +349,11 @@ public abstract class PdfFunction
             }
 
             var decode = ReadNumbers(resolver, dict["Decode"]);
+            if (decode.Length == 0)
+            {
+                // A missing /Decode defaults to the function's /Range.
+                decode = ReadNumbers(resolver, dict["Range"]);
+            }
             var encode = ReadNumbers(resolver, dict["Encode"]);
             if (decode.Length < 2)
             {
