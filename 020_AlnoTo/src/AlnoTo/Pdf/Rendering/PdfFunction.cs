@@ -209,12 +209,12 @@ public abstract partial class PdfFunction
         public override double[] Evaluate(double t)
         {
             double clamped = ClampToRange(t, lower, upper);
-            // An exponent of exactly 1 skips Math.Pow. A negative base is raised as 0, because
-            // Math.Pow gives NaN for a negative base with a fractional exponent. For example, a
-            // domain of [−1, 1], t = −0.5 and N = 2 give 0, so the output is the first end.
+            // An exponent of exactly 1 skips Math.Pow. A negative base with a fractional exponent
+            // is raised as 0, because Math.Pow gives NaN for it. For example, a domain of
+            // [−1, 1], t = −0.5 and N = 2 give 0.25.
             double value = exponent == 1.0
                 ? clamped
-                : Math.Pow(clamped < 0 ? 0 : clamped, exponent);
+                : Math.Pow(clamped < 0 && exponent != Math.Floor(exponent) ? 0 : clamped, exponent);
             var output = new double[firstStart.Length];
             for (int i = 0; i < output.Length; i++)
             {
