@@ -61,11 +61,12 @@ internal sealed class RenderImageSet
                     // Only a literal true counts as a mask; a missing or non-boolean ImageMask is
                     // treated as false.
                     bool mask = resolver.Resolve(image.Dictionary["ImageMask"]) is PdfBoolean m && m.Value;
-                    if (subtype == "Image" && !mask)
+                    if (subtype == "Image")
                     {
                         // The scope chain is part of the key, so equal names in different forms
-                        // stay distinct; a repeated key keeps the last stream.
-                        streams[FormResourceScopes.Key(scopeChain, name)] = image;
+                        // stay distinct; a repeated key keeps the last stream. A masked image is
+                        // kept as a null entry so it still shadows outer scopes.
+                        streams[FormResourceScopes.Key(scopeChain, name)] = mask ? null! : image;
                     }
                 }
             }
@@ -103,7 +104,7 @@ internal sealed class RenderImageSet
             return cached;
         }
         RenderImage? decoded = null;
-        if (_streams.TryGetValue(resourceName, out PdfStream? stream))
+        if (_streams.TryGetValue(resourceName, out PdfStream? stream) && stream is not null)
         {
             try
             {
