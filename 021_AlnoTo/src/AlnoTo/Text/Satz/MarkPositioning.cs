@@ -129,6 +129,14 @@ internal sealed class MarkPositioning {
         int markArray = sub + U16(d, sub + 8);
         int baseArray = sub + U16(d, sub + 10);
 
+        // Mark classes are local to a subtable, so this subtable's classes start after all classes
+        // already read.
+        int first = 0;
+        foreach (var a in bases.Values)
+            first = Math.Max(first, a.Length);
+        foreach (var (c, _, _) in marks.Values)
+            first = Math.Max(first, c + 1);
+
         var markGlyphs = ReadCoverageList(d, markCov);
         int mc = U16(d, markArray);
         // Coverage index i pairs with array record i, and both counts bound the loop. A later
@@ -141,13 +149,15 @@ internal sealed class MarkPositioning {
             if (anchor == 0)
                 continue;
             var (x, y) = ReadAnchor(d, markArray + anchor);
-            marks[markGlyphs[i]] = (cls, x, y);
+            marks[markGlyphs[i]] = (first + cls, x, y);
         }
 
         var baseGlyphs = ReadCoverageList(d, baseCov);
         int bc = U16(d, baseArray);
         for (int i = 0; i < bc && i < baseGlyphs.Count; i++) {
-            var anchors = new (bool Has, int X, int Y)[classCount];
+            var anchors = new (bool Has, int X, int Y)[first + classCount];
+            if (bases.TryGetValue(baseGlyphs[i], out var old))
+                Array.Copy(old, anchors, old.Length);
             // Each base record holds classCount 16-bit anchor offsets, measured from baseArray.
             int rec = baseArray + 2 + i * classCount * 2;
             for (int c = 0; c < classCount; c++) {
@@ -155,7 +165,7 @@ internal sealed class MarkPositioning {
                 if (anchor == 0)
                     continue;
                 var (x, y) = ReadAnchor(d, baseArray + anchor);
-                anchors[c] = (true, x, y);
+                anchors[first + c] = (true, x, y);
             }
             bases[baseGlyphs[i]] = anchors;
         }
