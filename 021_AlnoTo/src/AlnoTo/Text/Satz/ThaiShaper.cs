@@ -100,6 +100,9 @@ int markW = _font.AdvanceWidth(markGid);
 // Centred on the base.
 int xOff = -(baseW / 2) - (markW / 2);
 int yOff = above ? AboveOffset(baseGid) : BelowOffset(baseGid);
+// An above mark is shifted by its own bottom so that the bottom lands on the clearance line.
+if (above && _bounds.TryGetBounds(markGid, out var mb) && mb.YMax > mb.YMin)
+yOff -= mb.YMin;
 glyphs[i] = glyphs[i] with { XOffset = xOff, YOffset = yOff };
 }
 return glyphs;
