@@ -172,6 +172,7 @@ internal sealed class GsubSubstituter
 		while (pos < seq.Count && iterations++ < iterLimit)
 		{
 			int consumed = 0;
+			int countBefore = seq.Count;
 
 			// The first subtable that applies at this position wins, and the rest are skipped.
 			foreach (int subTable in lookup.SubtableOffsets)
@@ -184,15 +185,15 @@ internal sealed class GsubSubstituter
 						seq,
 						pos);
 
-				if (consumed > 0)
+				if (consumed > 0 || seq.Count != countBefore)
 					break;
 			}
 
-			// Advances past what was produced, or by one glyph when nothing applied, so the scan
-			// always moves forward.
+			// Advances past what was produced, stays in place after a deletion, or moves by one
+			// glyph when nothing applied.
 			pos += consumed > 0
 				? consumed
-				: 1;
+				: seq.Count < countBefore ? 0 : 1;
 		}
 	}
 
@@ -310,7 +311,7 @@ internal sealed class GsubSubstituter
 		}
 
 		// Returns the number of glyphs inserted, so the scan resumes after them.
-		return outCount > 0 ? outCount : 1;
+		return outCount;
 	}
 
 	// ---------------------------------------------------------------
@@ -455,10 +456,11 @@ internal sealed class GsubSubstituter
 
 			// Anwenden der geschachtelten Ersetzungen, danach rückt
 			// der Cursor um die Eingabelänge vor.
+			int countBefore = seq.Count;
 			ApplyNestedLookups(d, ruleOff, substitutionCount, seq, pos);
 			// The cursor jumps over the whole input sequence, so this lookup does not rescan
 			// results produced inside it.
-			return inputCount;
+			return Math.Max(0, inputCount + seq.Count - countBefore);
 		}
 
 		return 0;
@@ -522,8 +524,9 @@ internal sealed class GsubSubstituter
 				continue;
 			}
 
+			int countBefore = seq.Count;
 			ApplyNestedLookups(d, ruleOff, substitutionCount, seq, pos);
-			return inputCount;
+			return Math.Max(0, inputCount + seq.Count - countBefore);
 		}
 
 		return 0;
@@ -577,8 +580,9 @@ internal sealed class GsubSubstituter
 		}
 
 		// off now points at the substitution records that follow the lookahead array.
+		int countBefore = seq.Count;
 		ApplyNestedLookups(d, off, substitutionCount, seq, pos);
-		return inputCount;
+		return Math.Max(0, inputCount + seq.Count - countBefore);
 	}
 
 	// ---------------------------------------------------------------
@@ -626,7 +630,9 @@ internal sealed class GsubSubstituter
 			foreach (int subTable in lookup.SubtableOffsets)
 			{
 				if (!TryConsumeWork()) return;
-				if (ApplySubtable(d, lookup.LookupType, subTable, seq, actualIdx) > 0)
+				int countBefore = seq.Count;
+				if (ApplySubtable(d, lookup.LookupType, subTable, seq, actualIdx) > 0
+					|| seq.Count != countBefore)
 					break;
 			}
 		}
