@@ -252,9 +252,9 @@ sealed internal class IndicShaper
 
         int rephPrefix=-1;
         
-        // Reph needs RA, a joiner and then a consonant. RA and virama alone, or before a vowel,
+        // Reph needs RA, the virama and then a consonant. RA and virama alone, or before a vowel,
         // are shaped normally.
-        if ( this.UsesReph && syllable.Count >= 3 && syllable[0] == this.RaCodepoint && IsJoiner(syllable[1]) && IsConsonant(syllable[2]) && this.substituter != null)
+        if ( this.UsesReph && syllable.Count >= 3 && syllable[0] == this.RaCodepoint && syllable[1] == this.ViramaCodepoint && IsConsonant(syllable[2]) && this.substituter != null)
         {
             List<int>               rph        = this.substituter.Substitute(
                                                    new ReadOnlyArray<int>(
@@ -270,7 +270,7 @@ sealed internal class IndicShaper
             {
                 rephPrefix = rph[0];
 
-                // RA and the joiner are removed so that they are not shaped a second time.
+                // RA and the virama are removed so that they are not shaped a second time.
                 syllable.RemoveRange(0, 2);
             }
         }
