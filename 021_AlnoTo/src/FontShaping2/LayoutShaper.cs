@@ -48,6 +48,7 @@ internal sealed partial class LayoutShaper
 	private int _recursionDepth;
 	private int _stepCount;
 	private bool _offsetsRelativeToBase;
+	private int _matchLength;
 
 	internal int CurrentStepCount
 	{
@@ -155,8 +156,10 @@ internal sealed partial class LayoutShaper
 		{
 			foreach (int subtable in lookup.SubtableOffsets)
 			{
+				this._matchLength = 1;
 				if (this.ApplySubtable(data, lookup.LookupType, subtable, seq, i))
 				{
+					i += this._matchLength - 1;
 					break;
 				}
 			}
@@ -370,6 +373,7 @@ internal sealed partial class LayoutShaper
 		// skipped.
 		if (this._recursionDepth >= MaxRecursionDepth)
 		{
+			this._matchLength = Math.Max(1, (int)inputCount);
 			return true;
 		}
 		this._recursionDepth++;
@@ -381,6 +385,7 @@ internal sealed partial class LayoutShaper
 		{
 			this._recursionDepth--;
 		}
+		this._matchLength = Math.Max(1, (int)inputCount);
 		return true;
 	}
 
