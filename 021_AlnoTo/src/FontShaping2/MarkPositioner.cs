@@ -80,7 +80,7 @@ internal sealed class MarkPositioner
 
 	/// <summary>
 	/// Laedt die MarkBasePos-Lookups der angegebenen Features
-	/// (ohne Angabe: <c>kern</c>).
+	/// (ohne Angabe: <c>mark</c>).
 	/// </summary>
 	/// <returns>
 	/// Ein Positionierer oder <c>null</c>, wenn keine Marken oder keine
@@ -90,10 +90,10 @@ internal sealed class MarkPositioner
 		TrueTypeFont font,
 		params string[] featureTags)
 	{
-		// When no tags are given, only the lookups of the kern feature are read.
+		// When no tags are given, only the lookups of the mark feature are read.
 		var activeTags = featureTags is { Length: > 0 }
 			? [.. featureTags]
-			: (new HashSet<string> { "kern" });
+			: (new HashSet<string> { "mark" });
 
 		// The dictionaries are created outside the try block, so anything parsed before a bad
 		// offset throws is kept.
