@@ -750,6 +750,19 @@ namespace AlnoTo.Layout.Office.Docx
                     }
                     else if (continuations.Contains((row, col)))
                     {
+                        foreach (var origin in spans)
+                        {
+                            if (origin.Key.Item2 == col && row > origin.Key.Item1 && row < origin.Key.Item1 + origin.Value.RowSpan)
+                            {
+                                if (origin.Value.GridSpan > 1)
+                                {
+                                    properties.Append($"<w:gridSpan w:val=\"{origin.Value.GridSpan.ToString(CultureInfo.InvariantCulture)}\"/>");
+                                }
+
+                                break;
+                            }
+                        }
+
                         properties.Append("<w:vMerge/>");
                     }
 
@@ -995,6 +1008,7 @@ namespace AlnoTo.Layout.Office.Docx
             private PageSize? _pageSize;
             private FlowAnnotations? _annotations;
             private int _bookmarkId;
+            private int _revisionId = 1;
             private IReadOnlyDictionary<string, int>? _framePages;
             private int _pageBookmarkCounter;
             private IReadOnlyDictionary<string, int>? _crossReferencePages;
@@ -1109,10 +1123,20 @@ namespace AlnoTo.Layout.Office.Docx
                     return existing;
                 }
 
-                string id = StyleId(name);
+                string baseId = StyleId(name);
+                string id = baseId;
+                for (int suffix = 2; IsBuiltInStyleId(id) || _paragraphStyles.ContainsValue(id); suffix++)
+                {
+                    id = baseId + suffix.ToString(CultureInfo.InvariantCulture);
+                }
+
                 _paragraphStyles[name] = id;
                 return id;
             }
+
+            private static bool IsBuiltInStyleId(string id)
+                => id is "Normal" or "CommentReference" or "CommentText"
+                    || (id.Length == 8 && id.StartsWith("Heading", StringComparison.Ordinal) && id[7] is >= '1' and <= '9');
 
             /// <summary>
             /// Legt eine eindeutige <c>w:id</c> fuer Sprungmarken fest (geteilter
@@ -1269,7 +1293,7 @@ namespace AlnoTo.Layout.Office.Docx
                 }
 
                 var xml = new StringBuilder();
-                int revisionId = 1;
+                ref int revisionId = ref _revisionId;
                 foreach (FlowRevisionSegment segment in segments)
                 {
                     string escaped = Escape(segment.Text);
