@@ -833,6 +833,20 @@ public static class DocxWriter
                 }
                 else if (hashSet.Contains((l, m)))
                 {
+                    foreach (var (key, span) in dictionary2)
+                    {
+                        if (key.Column == m && l > key.Row && l < key.Row + span.vmerge)
+                        {
+                            if (span.span > 1)
+                            {
+                                stringBuilder3.Append(
+                                    $"{afr.akq.VJ()}{span.span.ToString(CultureInfo.InvariantCulture)}{afr.akq.aJ()}");
+                            }
+
+                            break;
+                        }
+                    }
+
                     stringBuilder3.Append(afr.akq.VK());
                 }
 
@@ -1547,7 +1561,8 @@ public static class DocxWriter
                 return string.Empty;
             }
 
-            return $"{afr.akq.aek()}{SectionProperties(sectionIndex)}{afr.akq.ael()}";
+            string references = (HasHeader ? afr.akq.aeF() : string.Empty) + (HasFooter ? afr.akq.aef() : string.Empty);
+            return $"{afr.akq.aek()}{references}{SectionProperties(sectionIndex)}{afr.akq.ael()}";
         }
 
         private string SectionProperties(int sectionIndex = -1)
