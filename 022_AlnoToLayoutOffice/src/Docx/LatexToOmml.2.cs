@@ -173,12 +173,16 @@ public static class LatexToOmml
             return false;
 
         sb.Append("<m:d><m:dPr>");
-        // Codepoint 0 means no character is given, so the element is left out. OmmlToLatex then
-        // reads a missing begChr or endChr as "(" or ")".
+        // Codepoint 0 means no character is given, so the element is written with an empty value.
+        // A missing begChr or endChr is read as "(" or ")".
         if (delimited.OpenCodepoint != 0)
             sb.Append("<m:begChr m:val=\"").Append(Escape(char.ConvertFromUtf32(delimited.OpenCodepoint))).Append("\"/>");
+        else
+            sb.Append("<m:begChr m:val=\"\"/>");
         if (delimited.CloseCodepoint != 0)
             sb.Append("<m:endChr m:val=\"").Append(Escape(char.ConvertFromUtf32(delimited.CloseCodepoint))).Append("\"/>");
+        else
+            sb.Append("<m:endChr m:val=\"\"/>");
         sb.Append("</m:dPr>");
         sb.Append("<m:e>").Append(content).Append("</m:e></m:d>");
         return true;
