@@ -139,9 +139,9 @@ namespace AlnoTo.Layout.Office.Docx
             StringBuilder inner = new StringBuilder();
             if (!EmitList(dm.Content, inner)) return false;
             sb.Append(OfficeOmmlStrings.vn());
-            // A codepoint of 0 means no delimiter on that side, so the property is left out.
-            if (dm.OpenCodepoint != 0) sb.Append(OfficeOmmlStrings.vO()).Append(Esc(char.ConvertFromUtf32(dm.OpenCodepoint))).Append(OfficeOmmlStrings.aJ());
-            if (dm.CloseCodepoint != 0) sb.Append(OfficeOmmlStrings.vo()).Append(Esc(char.ConvertFromUtf32(dm.CloseCodepoint))).Append(OfficeOmmlStrings.aJ());
+            // A codepoint of 0 means no delimiter on that side, so the property is written with an empty value.
+            sb.Append(OfficeOmmlStrings.vO()).Append(dm.OpenCodepoint != 0 ? Esc(char.ConvertFromUtf32(dm.OpenCodepoint)) : string.Empty).Append(OfficeOmmlStrings.aJ());
+            sb.Append(OfficeOmmlStrings.vo()).Append(dm.CloseCodepoint != 0 ? Esc(char.ConvertFromUtf32(dm.CloseCodepoint)) : string.Empty).Append(OfficeOmmlStrings.aJ());
             sb.Append(OfficeOmmlStrings.vP()).Append(inner).Append(OfficeOmmlStrings.vp());
             return true;
         }
