@@ -83,15 +83,22 @@ public static class OmmlToLatex
                 var open = AttributeValue(Child(dPr, "begChr"), "val") ?? "(";
                 var close = AttributeValue(Child(dPr, "endChr"), "val") ?? ")";
                 sb.Append("\\left").Append(DelimiterToken(open));
-                // Several m:e children are joined with no separator between them.
+                // Several m:e children are separated by sepChr, which defaults to a bar.
+                var separator = AttributeValue(Child(dPr, "sepChr"), "val") ?? "|";
+                var firstElement = true;
                 foreach (var child in Elements(node).Where(e => LocalName(e) == "e"))
+                {
+                    if (!firstElement && separator.Length > 0)
+                        sb.Append(DelimiterToken(separator));
+                    firstElement = false;
                     TranslateChildren(child, sb);
+                }
                 sb.Append("\\right").Append(DelimiterToken(close));
                 return;
             case "nary":
                 var nPr = Child(node, "naryPr");
                 var operatorValue = AttributeValue(Child(nPr, "chr"), "val");
-                // A missing or unknown chr falls back to \sum.
+                // A missing chr means an integral. An unknown chr falls back to \sum.
                 sb.Append(NaryCommand(operatorValue));
                 var sub = Child(node, "sub");
                 var sup = Child(node, "sup");
@@ -118,7 +125,7 @@ public static class OmmlToLatex
             case "bar":
                 var barPr = Child(node, "barPr");
                 var barPos = AttributeValue(Child(barPr, "pos"), "val");
-                sb.Append(string.Equals(barPos, "bot", StringComparison.OrdinalIgnoreCase) ? "\\underline" : "\\overline");
+                sb.Append(string.Equals(barPos, "top", StringComparison.OrdinalIgnoreCase) ? "\\overline" : "\\underline");
                 Grouped(Child(node, "e"), sb);
                 return;
             case "m":
@@ -174,6 +181,7 @@ public static class OmmlToLatex
 
     private static string NaryCommand(string? chr) => chr switch
     {
+        null => "\\int",
         "∏" => "\\prod",
         "∫" => "\\int",
         "∮" => "\\oint",
@@ -209,6 +217,13 @@ public static class OmmlToLatex
                 case '≥': sb.Append(" \\geq "); break;
                 case '≠': sb.Append(" \\neq "); break;
                 case '±': sb.Append(" \\pm "); break;
+                case '%': sb.Append("\\%"); break;
+                case '#': sb.Append("\\#"); break;
+                case '&': sb.Append("\\&"); break;
+                case '$': sb.Append("\\$"); break;
+                case '{': sb.Append("\\{"); break;
+                case '}': sb.Append("\\}"); break;
+                case '\\': sb.Append(" \\backslash "); break;
                 default: sb.Append(ch); break;
             }
         }
