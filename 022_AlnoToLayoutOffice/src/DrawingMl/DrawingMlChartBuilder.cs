@@ -456,7 +456,7 @@ public static class DrawingMlChartBuilder
 		else if (kind == ChartKind.Line && showMarkers && ElementFrom(group, LocalNames.Marker) is not null)
 			marker = new ChartMarker(ReadMarkerSymbol(null, ordinal), 5, null, null);
 		else if (kind == ChartKind.Scatter
-			&& scatterStyle is LocalNames.LineMarker or LocalNames.Smooth)
+			&& scatterStyle is "line" or LocalNames.Smooth)
 			marker = new ChartMarker(ChartMarkerSymbol.None, 5, null, null);
 
 		// With c:varyColors, a single series or a pie/doughnut colours each point by its own accent;
