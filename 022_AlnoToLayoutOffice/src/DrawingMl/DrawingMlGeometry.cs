@@ -80,7 +80,7 @@ namespace AlnoTo.Layout.Office.DrawingMl
             if (presetName != null && preset is not (DrawingMlPreset.Rectangle or DrawingMlPreset.Ellipse or DrawingMlPreset.Line))
             {
                 DrawingMlShapeGeometry shape = Evaluate(presetName, adjustments, width, height);
-                if (shape?.Paths is { Count: > 0 })
+                if (shape?.Paths is { Count: > 0 } && width > 0d && height > 0d)
                 {
                     // Only the first path and its first contour contribute to the outline.
                     var contours = DrawingMlGeometryEngine.Flatten(shape.Paths[0], CurveTolerance);
