@@ -319,9 +319,10 @@ public static class DrawingMlGeometryEngine
         Double startRad = stAng / 60000.0 * Math.PI / 180, swingRad = (stAng + swAng) / 60000.0 * Math.PI / 180;
         Double a0 = Parametric(startRad, wR, hR);
         Double delta = Parametric(swingRad, wR, hR) - a0;
-        // A sweep of a full turn or more maps to the same parametric angle at both ends, so the
-        // difference would be 0. It is forced to one full turn in the sweep's direction.
-        if (Math.Abs(swAng) >= FullCircle) { delta = Math.Sign(swAng) * 2 * Math.PI; }
+        // A sweep of a full turn or more can map to nearly the same parametric angle at both ends,
+        // so the difference can fall short of a turn. It is then raised to one full turn in the
+        // sweep's direction.
+        if (Math.Abs(swAng) >= FullCircle && Math.Abs(delta) < 2 * Math.PI) { delta = Math.Sign(swAng) * 2 * Math.PI; }
         // The pen is taken to lie on the ellipse at the start angle, so the centre is found by
         // stepping back from the pen along the radii.
         Double cx = pen.X - wR * Math.Cos(a0), cy = pen.Y - hR * Math.Sin(a0);
