@@ -20,6 +20,7 @@ public static partial class DrawingMlGeometryEngine
     public static double? Formula(string? formula, IReadOnlyDictionary<string, double> guides, double w,
         double h)
     {
+        if (formula is null) return null;
         // Runs of spaces are ignored.
         var t = formula.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (t.Length == 0) return null;
