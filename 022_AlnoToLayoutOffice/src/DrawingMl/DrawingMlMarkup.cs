@@ -25,6 +25,7 @@ public static class DrawingMlLineEnds
         // Missing, zero, negative, NaN or infinite widths fall back to 0.75.
         var lineWidth = frame.LineWidth is > 0 and var width && double.IsFinite(width) ? width : .75;
         var heads = new List<Head>(2);
+        var tailDirection = Direction(points, atStart: false);
         // An end is skipped when every point coincides with its endpoint, because no direction
         // exists.
         if (properties.HeadEnd is { } head && Direction(points, atStart: true) is { } headDir)
@@ -34,9 +35,8 @@ public static class DrawingMlLineEnds
             points[0] = Shorten(points[0], headDir, Retreat(head, lineWidth));
         }
 
-        // The tail direction is taken from the list after the start point has already been pulled
-        // back.
-        if (properties.TailEnd is { } tail && Direction(points, atStart: false) is { } tailDir)
+        // The tail direction was taken from the list before the start point was pulled back.
+        if (properties.TailEnd is { } tail && tailDirection is { } tailDir)
         {
             heads.Add(new Head(tail, points[^1], tailDir, lineWidth));
             points[^1] = Shorten(points[^1], tailDir, Retreat(tail, lineWidth));
