@@ -902,8 +902,8 @@ public static class DrawingMlReader
                 stops.Add((Math.Clamp((Number(Attr(gs, "pos")) ?? 0) / 100_000, 0, 1), color));
             }
         }
-        // List.Sort is not stable, so stops sharing a position may come out in either order.
-        stops.Sort((a, b) => a.Pos.CompareTo(b.Pos));
+        // OrderBy is stable, so stops sharing a position keep document order.
+        stops = stops.OrderBy(s => s.Pos).ToList();
         string? path = null;
         var center = (0.5, 0.5);
         var pathElement = Child(gradFill, "path");
