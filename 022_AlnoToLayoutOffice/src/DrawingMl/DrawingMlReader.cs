@@ -18,7 +18,7 @@ public static class DrawingMlReader
         if (themeElements is null) return null;
 
         Dictionary<string, string> colors = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (XElement color in themeElements.Elements())
+        foreach (XElement color in themeElements.DescendantOrSelf("clrScheme")?.Elements() ?? [])
         {
             string? resolved = DrawingMlColors.ReadColor(color, null);
             if (resolved is not null) colors[color.Name.LocalName] = resolved;
@@ -34,11 +34,11 @@ public static class DrawingMlReader
         IReadOnlyList<double> lineWidthsPt = lineWidths.Count > 0 ? lineWidths : DrawingMlTheme.Office.LineWidthsPt;
         return new DrawingMlTheme(scheme, lineWidthsPt, ReadFontWithOverride("majorFont", "majorLatin"), ReadFontWithOverride("minorFont", "minorLatin"));
 
-        // This captures clrScheme, so clrScheme must be assigned before the return statement calls
+        // This captures themeElements, which is non-null by the time the return statement calls
         // it. When no non-empty typeface is found, the fallback string itself is returned.
         string ReadFontWithOverride(string fontElement, string fallback)
         {
-            string? value = clrScheme.DescendantOrSelf(fontElement).DescendantOrSelf("latin") is { } latin ? Attr(latin, "typeface") : null;
+            string? value = themeElements.DescendantOrSelf("fontScheme").DescendantOrSelf(fontElement).DescendantOrSelf("latin") is { } latin ? Attr(latin, "typeface") : null;
             return value is { Length: > 0 } ? value : fallback;
         }
     }
@@ -88,7 +88,7 @@ public static class DrawingMlReader
         {
             autoFit = DrawingMlAutoFit.GrowShape;
         }
-        if (bodyPr.DescendantOrSelf("flatTx") is { } flatTx && Attr(flatTx, "prst") is { Length: > 0 } z && z != "0") unsupported.Add($"drawingml-body-z-{z}");
+        if (bodyPr.DescendantOrSelf("flatTx") is { } flatTx && Attr(flatTx, "z") is { Length: > 0 } z && z != "0") unsupported.Add($"drawingml-body-z-{z}");
         if (bodyPr.DescendantOrSelf("scene3d") is not null || bodyPr.DescendantOrSelf("sp3d") is not null || bodyPr.DescendantOrSelf("prstTxWarp") is not null)
             unsupported.Add("drawingml-body-3d-or-warp");
         // Values of a billion or more, in either direction, are treated as absent.
@@ -376,7 +376,7 @@ public static class DrawingMlReader
     {
         XElement blip = blipFill.DescendantOrSelf("blip")!;
         string embed = Attr(blip, "embed") ?? string.Empty;
-        if (embed.Length == 0) { unsupported.Add(Attr(blip, "link").Length > 0 ? "drawingml-image-link-unsupported" : "drawingml-blip-unsupported"); return null; }
+        if (embed.Length == 0) { unsupported.Add(Attr(blip, "link") is { Length: > 0 } ? "drawingml-image-link-unsupported" : "drawingml-blip-unsupported"); return null; }
         byte[]? payload = null;
         // With no resolver there are no bytes. Only the listed exception types are treated as a
         // missing image, and any other exception propagates.
@@ -398,7 +398,7 @@ public static class DrawingMlReader
         // 1/100000, so 50000 gives 0.5; a missing or non-positive scale gives 1.
         if (tileElement is not null)
             return new ShapeImageFill(payload) { Mode = ShapeImageFillMode.Tile, SourceCrop = crop, TileOffsetX = Emu(Attr(tileElement, "tx")) ?? 0, TileOffsetY = Emu(Attr(tileElement, "ty")) ?? 0, TileScaleX = N(Attr(tileElement, "sx")) is > 0 and var sx ? sx / 100_000d : 1, TileScaleY = N(Attr(tileElement, "sy")) is > 0 and var sy ? sy / 100_000d : 1 };
-        return new ShapeImageFill(payload) { SourceCrop = crop, FillRect = Insets(blipFill.DescendantOrSelf("fillRect")?.DescendantOrSelf("fillRect")) };
+        return new ShapeImageFill(payload) { SourceCrop = crop, FillRect = Insets(blipFill.DescendantOrSelf("stretch")?.DescendantOrSelf("fillRect")) };
     }
 
     /// <summary>
@@ -471,7 +471,7 @@ public static class DrawingMlReader
         XElement? scene3d = spPr?.DescendantOrSelf("scene3d");
         XElement? sp3d = spPr?.DescendantOrSelf("sp3d");
         if (scene3d is null && sp3d is null) return null;
-        string material = Attr(scene3d?.DescendantOrSelf("lightRig"), "prst") is { Length: > 0 } m ? m : "mat";
+        string material = Attr(sp3d, "prstMaterial") is { Length: > 0 } m ? m : "mat";
         // legacy and metal values are flagged as downgraded. Anything except "mat" and plastic
         // values is flagged as unsupported.
         if (material.StartsWith("legacy", StringComparison.Ordinal)) unsupported.Add($"drawingml-shape-material-{material}-downgraded");
@@ -567,7 +567,7 @@ public static class DrawingMlReader
     /// Each array alternates dash and gap lengths in the same units as custDash output. Names not
     /// listed here, such as solid, give no pattern.
     /// </summary>
-    private static readonly Dictionary<string, double[]> PresetDashPatterns = new Dictionary<string, double[]>(StringComparer.Ordinal) { ["dash"] = [1, 3], ["lgDash"] = [4, 3], ["dashDot"] = [8, 3], ["lgDashDot"] = [4, 3, 1, 3], ["lgDashDotDot"] = [8, 3, 1, 3], ["sysDash"] = [8, 3, 1, 3, 1, 3], ["sysDot"] = [3, 1], ["sysDashDot"] = [1, 1], ["sysDashDotDot"] = [3, 1, 1, 1], ["sysDashDotDotDot"] = [3, 1, 1, 1, 1, 1] };
+    private static readonly Dictionary<string, double[]> PresetDashPatterns = new Dictionary<string, double[]>(StringComparer.Ordinal) { ["dot"] = [1, 3], ["dash"] = [4, 3], ["lgDash"] = [8, 3], ["dashDot"] = [4, 3, 1, 3], ["lgDashDot"] = [8, 3, 1, 3], ["lgDashDotDot"] = [8, 3, 1, 3, 1, 3], ["sysDash"] = [3, 1], ["sysDot"] = [1, 1], ["sysDashDot"] = [3, 1, 1, 1], ["sysDashDotDot"] = [3, 1, 1, 1, 1, 1] };
 
     /// <summary>
     /// Negative lengths count as absent, so callers fall back to their defaults.
