@@ -280,7 +280,7 @@ public sealed class DrawingMlShapeObject : LayoutObject
         var (_, availableW, availableH) = ContentBox(w, h);
         if (availableW <= 1)
             return h;
-        double needed = Measure(LayoutParagraphs(), availableW, 1, 0).Height;
+        double needed = Measure(LayoutParagraphs(), body.Wrap ? availableW : 1e6, 1, 0).Height;
         // Vertical text never grows the shape.
         if (body.Vertical is DrawingMlTextVertical.Vertical or DrawingMlTextVertical.Vertical270)
             return h;
@@ -345,7 +345,7 @@ public sealed class DrawingMlShapeObject : LayoutObject
         if (body.AutoFit == DrawingMlAutoFit.ShrinkText)
         {
             scale = body.FontScale ?? FitScale(paragraphs,
-                availableW, availableH, ref reduction);
+                body.Wrap ? availableW : 1e6, availableH, ref reduction);
         }
 
         double textW = availableW;
