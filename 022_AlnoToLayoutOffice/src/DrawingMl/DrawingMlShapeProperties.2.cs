@@ -150,7 +150,7 @@ public sealed record DrawingMlShapeProperties
     /// <c>a:prstDash</c> als Dash/Gap-Sequenz in Einheiten von <see cref="StrokeWidthPt"/>. Leer bei
     /// durchgehender Linie.
     /// </summary>
-    public IReadOnlyList<double> DashPattern { get; init; }
+    public IReadOnlyList<double> DashPattern { get; init; } = [];
 
     /// <summary>
     /// <c>a:ln cap</c> – <c>Round</c>, <c>Square</c> oder <c>Flat</c>.
