@@ -69,7 +69,7 @@ public static class DrawingMlTextReader {
             var lvlP = $"lvl{paragraphLevel + 1}pPr"; // 0..8 → lvl1pPr..lvl9pPr
             var listStyle = Child(Child(Child(txBody, "lstStyle"), lvlP), "defRPr");
             var paragraphDefRPr = Child(paragraphProperties, "defRPr");
-            var paragraphDefault = Child(paragraph, "defRPr");
+            var paragraphDefault = Child(paragraph, "endParaRPr");
             var members = new List<(string RunText, XElement? Style)>();
             foreach (var element in paragraph.Elements()) {
                 switch (element.Name.LocalName) {
@@ -89,7 +89,7 @@ public static class DrawingMlTextReader {
             TextStyle StyledFrom(XElement? rPr) => RunStyle(rPr, paragraphDefRPr, listStyle,
                 defaultHex, colors);
             // An empty paragraph yields a default tuple whose Style is null, so the a:p's own
-            // defRPr is used.
+            // endParaRPr is used.
             var defaultStyle = members.FirstOrDefault().Style ?? paragraphDefault;
             var defaultRunStyle = StyledFrom(defaultStyle);
             // Only the first paragraph's algn is read; later paragraphs cannot change the
@@ -115,7 +115,7 @@ public static class DrawingMlTextReader {
             }
             var bullet = Bullet(paragraphProperties);
             if (bullet != null) {
-                runs.Add(new StyledRun((sanitize is null ? bullet : sanitize(bullet)) + "\n",
+                runs.Add(new StyledRun((sanitize is null ? bullet : sanitize(bullet)) + " ",
                     defaultRunStyle));
             }
             foreach (var (memberText, memberStyle) in members) {
@@ -171,13 +171,13 @@ public static class DrawingMlTextReader {
             return null;
         }
         // a symbol-font bullet character is replaced by a plain bullet
-        var typeface = AttributeValue(Child(paragraphProperties, "buType"), "typeface");
+        var typeface = AttributeValue(Child(paragraphProperties, "buFont"), "typeface");
         var symbolFont = typeface != null
             && (typeface.Contains("Wingdings", StringComparison.OrdinalIgnoreCase)
                 || typeface.Contains("Symbol", StringComparison.OrdinalIgnoreCase)
                 || typeface.Contains("Webdings", StringComparison.OrdinalIgnoreCase));
-        var character = AttributeValue(buChar, "val");
-        // A symbol-font bullet, or a missing val, becomes U+2022.
+        var character = AttributeValue(buChar, "char");
+        // A symbol-font bullet, or a missing char, becomes U+2022.
         if (symbolFont || string.IsNullOrEmpty(character)) {
             return "\u2022";
         }
