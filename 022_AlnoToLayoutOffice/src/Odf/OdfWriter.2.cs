@@ -687,14 +687,17 @@ public static class OdfWriter {
             sb.Append(" office:version=\"1.2\">");
             sb.Append("<office:styles>");
             sb.Append("<style:style style:name=\"Standard\" style:family=\"paragraph\" style:class=\"text\"/>");
+            var maxHeading = Math.Max(6, _headingLevels.Count > 0 ? _headingLevels.Max : 6);
             foreach (var (name, styleName) in _namedStyles) {
+                // Names that match a style defined here already use that definition.
+                if (styleName == "Standard" || Enumerable.Range(1, maxHeading).Any(l => styleName == $"Heading_20_{l}"))
+                    continue;
                 sb.Append($"<style:style style:name=\"{EscapeAttr(styleName)}\" " +
                           $"style:display-name=\"{EscapeAttr(name)}\" style:family=\"paragraph\" " +
                           "style:parent-style-name=\"Standard\" style:class=\"text\"/>");
             }
             // Heading 1 to 6 are always defined, and higher levels only up to the highest level
             // used. Font sizes run 18, 16, 14, 13 and 12 pt, then 11 pt from level 6 on.
-            var maxHeading = Math.Max(6, _headingLevels.Count > 0 ? _headingLevels.Max : 6);
             for (var level = 1; level <= maxHeading; level++) {
                 var fontSize = level switch { 1 => 18, 2 => 16, 3 => 14, 4 => 13, 5 => 12, _ => 11 };
                 sb.Append($"<style:style style:name=\"Heading_20_{level}\" " +
