@@ -167,7 +167,7 @@ namespace AlnoTo.Layout.Office.Odf {
             // The fallback "Heading_20_{level}" matches the heading style names that StylesXml
             // writes.
             string absatzvorlage = b.Absatzvorlage(heading, $"Heading_20_{level}");
-            return $@"<text:h text:style-name=""{absatzvorlage}"" text:outline-level=""{level}"">" +
+            return $@"<text:h text:style-name=""{EscapeAttr(absatzvorlage)}"" text:outline-level=""{level}"">" +
                 rahmenmarke + querverweismarke + kommentare + inner + "</text:h>";
         }
 
@@ -208,7 +208,7 @@ namespace AlnoTo.Layout.Office.Odf {
             // a bare text:p.
             string absatzvorlage = item == null ? null : b.Absatzvorlage(item, Standardvorlage);
             if (absatzvorlage is not null) {
-                return $@"<text:p text:style-name=""{absatzvorlage}"">{inhalt}</text:p>";
+                return $@"<text:p text:style-name=""{EscapeAttr(absatzvorlage)}"">{inhalt}</text:p>";
             }
             return "<text:p>" + inhalt + "</text:p>";
         }
