@@ -880,8 +880,8 @@ public static class OdgReader
 
             var rows = table.Elements(Ns(TableNamespace, OdfSafeProps.TableRow)).Take(10000).ToList();
             // Row width counts every child element, covered cells included, so the widest row can
-            // add auto columns beyond the declared ones.
-            var columnCount = Math.Max(widths.Count, rows.Count == 0 ? 0 : rows.Max(row => row.Elements().Count()));
+            // add auto columns beyond the declared ones, up to 256 columns in total.
+            var columnCount = Math.Min(256, Math.Max(widths.Count, rows.Count == 0 ? 0 : rows.Max(row => row.Elements().Count())));
             if (columnCount == 0 || rows.Count == 0)
             {
                 this.Warn(OdfSafeProps.EmptyTable);
