@@ -61,7 +61,7 @@ public static class OdgWriter
             double height = size.HeightPoints;
             writer.AddPage(page.Size);
             _ = content.Append(System.FormattableString.Invariant(
-                $"        <draw:page draw:name=\"page{i + 1}\" draw:style-name=\"dp{i + 1}\" draw:master-page-name=\"Standard\">\n"));
+                $"        <draw:page draw:name=\"page{i + 1}\" draw:master-page-name=\"PM{i + 1}\">\n"));
             // A new context is made per page because FrameBounds and the line code flip y against
             // this page's height.
             WriteContext context = new WriteContext(content, height, writer, unsupportedItems);
@@ -456,18 +456,18 @@ public static class OdgWriter
         StringBuilder sb = context.Destination;
         _ = sb.Append(System.FormattableString.Invariant(
             $"        <draw:frame draw:name=\"{context.ContentWriter.NextFrameName()}\"{LayerAttribute(context, table)} {FrameGeometry(table, offsetX, offsetY, context.PageHeight)}>\n"));
-        _ = sb.Append("          <draw:table draw:name=\"Table1\">\n");
+        _ = sb.Append("          <table:table table:name=\"Table1\">\n");
         foreach (double width in widths)
         {
             _ = sb.Append(System.FormattableString.Invariant(
-                $"            <draw:table-column draw:style-name=\"{context.ContentWriter.ColumnStyleName(width)}\" />\n"));
+                $"            <table:table-column table:style-name=\"{context.ContentWriter.ColumnStyleName(width)}\" />\n"));
         }
         bool mergedUnsupported = false;
         // Every grid cell is written, merged ones included; merges are only detected for the
         // report.
         for (int row = 0; row < table.RowCount; row++)
         {
-            _ = sb.Append("            <draw:table-row>\n");
+            _ = sb.Append("            <table:table-row>\n");
             for (int column = 0; column < widths.Count; column++)
             {
                 mergedUnsupported |= table.IsMerged(row, column);
@@ -481,9 +481,9 @@ public static class OdgWriter
                 }
                 _ = sb.Append("              </table:table-cell>\n");
             }
-            _ = sb.Append("            </draw:table-row>\n");
+            _ = sb.Append("            </table:table-row>\n");
         }
-        _ = sb.Append("          </draw:table>\n");
+        _ = sb.Append("          </table:table>\n");
         _ = sb.Append("        </draw:frame>\n");
         // Merges and non-text cell content share one report entry, added at most once per table.
         if (mergedUnsupported || HasNestedContent(table))
