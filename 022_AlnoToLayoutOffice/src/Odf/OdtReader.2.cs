@@ -108,17 +108,20 @@ public static class OdtReader
         stack.Push((root, 0));
         while (stack.Count > 0)
         {
-            // Children of an element are yielded together, in order, before any of their own
-            // children. Elements at depth MaxDepth are still yielded but not expanded, so nothing
-            // deeper than 65 levels is reached.
+            // Each element is yielded before its children, and siblings in order. Elements deeper
+            // than MaxDepth are still yielded but not expanded, so nothing deeper than 65 levels
+            // is reached.
             var (element, depth) = stack.Pop();
+            if (depth > 0)
+            {
+                yield return element;
+            }
             if (depth > MaxDepth)
             {
                 continue;
             }
             foreach (XmlElement child in element.ChildNodes.OfType<XmlElement>().Reverse())
             {
-                yield return child;
                 stack.Push((child, depth + 1));
             }
         }
@@ -940,7 +943,7 @@ public static class OdtReader
                         LeftIndent = style.MarginLeft is double left ? Math.Max(0, left) : baseName == null ? 0.0 : default(StyleValue<double>),
                         RightIndent = style.MarginRight is double right ? Math.Max(0, right) : baseName == null ? 0.0 : default(StyleValue<double>),
                         FirstLineIndent = style.TextIndent is double indent ? indent : baseName == null ? 0.0 : default(StyleValue<double>),
-                        LineHeight = style.LineHeight is double lineHeight ? lineHeight : baseName == null ? 0.0 : default(StyleValue<double>),
+                        LineHeight = style.LineHeight is double lineHeight ? lineHeight : baseName == null ? LineHeightOf(resolved) : default(StyleValue<double>),
                         Underline = style.Underline ?? (StyleValue<bool>)default,
                         Casing = default, EmbeddedFont = default, FontName = default, HorizontalScaling = default, OpenTypeFeatures = default, RenderMode = default, Rise = default, SmallCapsScale = default, Tracking = default,
                         GrepStyles = default, KeepTogether = default, KeepWithNext = default, List = default, NestedStyles = default, NextStyle = default
