@@ -94,6 +94,10 @@ public static class OdtReader
         while (stack.Count > 0)
         {
             var (current, depth) = stack.Pop();
+            if (depth > 0)
+            {
+                yield return current;
+            }
             // Elements deeper than the cap are still yielded, but their children are not.
             if (depth > MaxNestingDepth)
             {
@@ -102,7 +106,6 @@ public static class OdtReader
             // Children are pushed in reverse, so siblings come out in document order.
             foreach (var child in current.ChildNodes.OfType<XmlElement>().Reverse())
             {
-                yield return child;
                 stack.Push((child, depth + 1));
             }
         }
@@ -1047,6 +1050,11 @@ public static class OdtReader
         /// <summary>A list: its items' paragraphs, numbered per list style and level.</summary>
         private void ReadList(XmlElement list, int level, string? styleName, int depth)
         {
+            if (depth > MaxNestingDepth)
+            {
+                unsupported.Add(afr.akq.acm());
+                return;
+            }
             var previousListStyle = currentListStyle;
             // A nested list without its own style inherits the enclosing one. The previous value
             // is restored on exit.
