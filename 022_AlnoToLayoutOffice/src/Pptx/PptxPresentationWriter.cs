@@ -557,7 +557,7 @@ public static class PptxPresentationWriter
                 if (frame?.Overlap is { } overlap)
                     xml.Append($"<c:overlap val=\"{ChartNumber(Math.Clamp(overlap, -100, 100))}\"/>");
                 break;
-            case ChartKind.Line or ChartKind.Stock:
+            case ChartKind.Line:
                 xml.Append("<c:marker val=\"1\"/>");
                 break;
             case ChartKind.Pie:
