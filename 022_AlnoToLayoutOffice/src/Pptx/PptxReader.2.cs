@@ -770,18 +770,22 @@ public static class PptxReader
             if (read == null)
                 continue;
             // Position relativ zu chOff skaliert und auf off verschoben; Groesse skaliert.
-            children.Add(read with
-            {
-                XPt = gx + ((read.XPt - cx) * sx),
-                YPt = gy + ((read.YPt - cy) * sy),
-                WidthPt = read.WidthPt * sx,
-                HeightPt = read.HeightPt * sy,
-            });
+            children.Add(MapIntoGroup(read, gx, gy, cx, cy, sx, sy));
         }
         if (children.Count == 0)
             return null;
         return new PptxShape(PptxShapeKind.Group, gx, gy, gw, gh, Array.Empty<PptxParagraph>(), null, null, null, Children: children);
     }
+
+    /// <summary>Position relativ zu chOff skaliert und auf off verschoben; Groesse skaliert; verschachtelte Kinder ebenso.</summary>
+    private static PptxShape MapIntoGroup(PptxShape shape, double gx, double gy, double cx, double cy, double sx, double sy) => shape with
+    {
+        XPt = gx + ((shape.XPt - cx) * sx),
+        YPt = gy + ((shape.YPt - cy) * sy),
+        WidthPt = shape.WidthPt * sx,
+        HeightPt = shape.HeightPt * sy,
+        Children = shape.Children?.Select(c => MapIntoGroup(c, gx, gy, cx, cy, sx, sy)).ToList(),
+    };
 
     /// <summary>graphicFrame mit c:chart-Relation -> Chart-Part (c:chartSpace) -> PptxChartData.</summary>
     private static PptxShape? ReadChartShape(ZipArchive archive, XElement graphicFrame, Dictionary<string, string> slideRels, string slidePath, PptxTheme? theme)
