@@ -482,14 +482,15 @@ public static class PptxReader
       if (!string.IsNullOrEmpty(size) && double.TryParse(size, NumberStyles.Number, CultureInfo.InvariantCulture, out var hundredths)) sizePt = hundredths / 100.0;
       // srgbClr takes precedence over schemeClr. The scheme name is kept even without a theme, but
       // then colorHex stays null.
-      var rgbColor = DescendantsNamed(properties, "srgbClr").FirstOrDefault();
+      var solidFill = properties.Elements().FirstOrDefault(static e => e.Name.LocalName == "solidFill");
+      var rgbColor = DescendantsNamed(solidFill, "srgbClr").FirstOrDefault();
       if (rgbColor != null)
       {
         colorHex = DrawingMlColors.ResolveColorElement(rgbColor, null);
       }
       else
       {
-        var themeColor = DescendantsNamed(properties, "schemeClr").FirstOrDefault();
+        var themeColor = DescendantsNamed(solidFill, "schemeClr").FirstOrDefault();
         if (themeColor != null)
         {
           schemeColor = Attribute(themeColor, "val");
@@ -671,19 +672,23 @@ public static class PptxReader
       if (shape is null) continue;
       // Child coordinates are in the group's child space and are mapped into the group's frame.
       // Example: off x 100, chOff x 0, ext cx 200 and chExt cx 400 give scaleX 0.5, so a child at
-      // 200 lands at 100 + 200 × 0.5 = 200. A nested group comes back already mapped into this
-      // group's child space and is mapped once more here.
-      children.Add(shape with
-      {
-        XPt = x + (shape.XPt - childX) * scaleX,
-        YPt = y + (shape.YPt - childY) * scaleY,
-        WidthPt = shape.WidthPt * scaleX,
-        HeightPt = shape.HeightPt * scaleY
-      });
+      // 200 lands at 100 + 200 × 0.5 = 200. A nested group and its children come back already
+      // mapped into this group's child space and are mapped once more here.
+      children.Add(MapIntoFrame(shape, x, y, childX, childY, scaleX, scaleY));
     }
     if (children.Count == 0) return null;
     return new PptxShape(PptxShapeKind.Group, x, y, width, height, [], null, null, null, 0, false, false, 0, 0, 0, 0, children, null, null, 0, false);
   }
+
+  private static PptxShape MapIntoFrame(PptxShape shape, double x, double y, double childX, double childY, double scaleX, double scaleY)
+    => shape with
+    {
+      XPt = x + (shape.XPt - childX) * scaleX,
+      YPt = y + (shape.YPt - childY) * scaleY,
+      WidthPt = shape.WidthPt * scaleX,
+      HeightPt = shape.HeightPt * scaleY,
+      Children = shape.Children?.Select(c => MapIntoFrame(c, x, y, childX, childY, scaleX, scaleY)).ToList()
+    };
 
   private static PptxShape? ChartShape(ZipArchive archive, XElement graphicFrame, Dictionary<string, string> slideRels, string slidePath, PptxTheme? theme)
   {
