@@ -460,6 +460,7 @@ public static class PptxToKdoc
             };
         }
         catch (FormatException) { return null; }
+        catch (ArgumentException) { return null; }
     }
 
     /// <summary>
