@@ -343,11 +343,19 @@ public static class PptxToKdoc
             return ".png";
         }
 
-        if ((len >= 2 && imageBytes[0] == 0xFF && imageBytes[1] == 0xD8)
-            || (len >= 3 && imageBytes[0] == 0x47 && imageBytes[1] == 0x49 && imageBytes[2] == 0x46)
-            || (len >= 2 && imageBytes[0] == 0x42 && imageBytes[1] == 0x4D))
+        if (len >= 2 && imageBytes[0] == 0xFF && imageBytes[1] == 0xD8)
         {
             return ".jpg";
+        }
+
+        if (len >= 3 && imageBytes[0] == 0x47 && imageBytes[1] == 0x49 && imageBytes[2] == 0x46)
+        {
+            return ".gif";
+        }
+
+        if (len >= 2 && imageBytes[0] == 0x42 && imageBytes[1] == 0x4D)
+        {
+            return ".bmp";
         }
 
         if (len >= 4
