@@ -225,9 +225,13 @@ public static class XlsxFlow
             }
 
             string colKey = "Werte";
-            if (colCol.HasValue && byPosition.TryGetValue((r, colCol.Value), out var colCell))
+            if (colCol.HasValue)
             {
-                colKey = colCell.Value;
+                if (byPosition.TryGetValue((r, colCol.Value), out var colCell))
+                {
+                    colKey = colCell.Value;
+                }
+
                 if (!colLabels.Contains(colKey))
                 {
                     colLabels.Add(colKey);
