@@ -247,6 +247,10 @@ public static class XlsxFlow
                     columnKeys.Add(columnKey);
                 }
             }
+            else if (columnColumn is not null && !columnKeys.Contains(columnKey))
+            {
+                columnKeys.Add(columnKey);
+            }
 
             foreach (var (name, _, column) in dataFields)
             {
