@@ -65,7 +65,7 @@ public static class XlsxFormula
 
         // All leading '=' characters are removed, so the regexes run on the formula body only.
         var body = formula.TrimStart().TrimStart('=');
-        if (SheetRefDetect.IsMatch(body))
+        if (SheetRefDetect.IsMatch(SheetRefRegex.Replace(body, string.Empty)))
             return new(false, 0, "Fehler: Blattbereichs-Syntax (Blatt!Zelle) ist nicht unterstützt");
 
         // Unbekannter Tabellenname → Fehler benennen statt still 0 zu liefern.
