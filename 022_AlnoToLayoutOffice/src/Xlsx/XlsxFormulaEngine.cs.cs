@@ -62,10 +62,14 @@ public static class XlsxFormulaEngine
         }
 
         // 2. Topologische Sortierung per Tiefensuche (Post-Order: Abhängigkeiten zuerst);
-        //    Rückkanten markieren die Zyklus-Teilnehmer.
+        //    Rückkanten und starke Zusammenhangskomponenten markieren die Zyklus-Teilnehmer.
         var state = new Dictionary<(int, int), int>();
         var order = new List<(int, int)>();
         var cyclics = new HashSet<(int, int)>();
+        var index = new Dictionary<(int, int), int>();
+        var low = new Dictionary<(int, int), int>();
+        var scc = new Stack<(int, int)>();
+        var onScc = new HashSet<(int, int)>();
 
         // State 0 means unvisited, 1 means on the current stack, and 2 means finished. Post-order
         // puts every dependency before its dependents.
@@ -73,6 +77,11 @@ public static class XlsxFormulaEngine
         {
             state[node] = 1;
             stack.Add(node);
+            var idx = index.Count;
+            index[node] = idx;
+            low[node] = idx;
+            scc.Push(node);
+            onScc.Add(node);
             foreach (var d in deps[node])
             {
                 state.TryGetValue(d, out var s);
@@ -81,11 +90,29 @@ public static class XlsxFormulaEngine
                     // A back edge to d marks every node from d to the top of the stack as part of
                     // the cycle. A self-reference marks only the node itself.
                     for (var i = stack.IndexOf(d); i < stack.Count; i++) cyclics.Add(stack[i]);
+                    low[node] = Math.Min(low[node], index[d]);
                 }
                 else if (s == 0)
                 {
                     Visit(d, stack);
+                    low[node] = Math.Min(low[node], low[d]);
                 }
+                else if (onScc.Contains(d))
+                {
+                    low[node] = Math.Min(low[node], index[d]);
+                }
+            }
+            if (low[node] == index[node])
+            {
+                var members = new List<(int, int)>();
+                (int, int) m;
+                do
+                {
+                    m = scc.Pop();
+                    onScc.Remove(m);
+                    members.Add(m);
+                } while (m != node);
+                if (members.Count > 1) cyclics.UnionWith(members);
             }
             stack.RemoveAt(stack.Count - 1);
             state[node] = 2;
