@@ -272,6 +272,14 @@ public static class XlsxWriter
             // Bar charts need a direction; "col" draws vertical columns.
             xml.Append("<c:barDir val=\"col\"/>");
         }
+        else if (typeName == "lineChart")
+        {
+            xml.Append("<c:grouping val=\"standard\"/>");
+        }
+        else if (typeName == "scatterChart")
+        {
+            xml.Append("<c:scatterStyle val=\"lineMarker\"/>");
+        }
         for (int s = 0; s < series.Count; s++)
         {
             XlsxWriteSeries entry = series[s];
@@ -715,7 +723,7 @@ public static class XlsxWriter
     private static void AppendColumns(StringBuilder xml, XlsxWriteSheet sheet, int maxCol)
     {
         List<double>? widths = sheet.ColumnWidths;
-        if (widths is null || widths.Count == 0)
+        if (widths is null || widths.Count == 0 || maxCol == 0)
         {
             return;
         }
@@ -1284,7 +1292,7 @@ public static class XlsxWriter
                 for (int i = 0; i < _formats.Count; i++)
                 {
                     xml.Append($"<numFmt numFmtId=\"{FirstCustomFormatId + i}\" "
-                        + $"formatCode=\"{Escape(_formats[i])}\"/>");
+                        + $"formatCode=\"{EscapeAttr(_formats[i])}\"/>");
                 }
                 xml.Append("</numFmts>");
             }
