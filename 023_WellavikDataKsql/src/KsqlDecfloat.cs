@@ -76,7 +76,7 @@ public readonly struct KsqlDecfloat : IEquatable<KsqlDecfloat>, IFormattable
             && (zahl[stelle] is not ('E' or 'e')
                 || !int.TryParse(zahl[(stelle + 1)..], NumberStyles.AllowLeadingSign,
                     CultureInfo.InvariantCulture, out var exponent)
-                || Math.Abs(exponent) > 100000)))
+                || exponent is > 100000 or < -100000)))
         {
             return false;
         }
