@@ -45,11 +45,11 @@ internal static class Normschema
             tabelle.Columns.Add(leser.GetName(i), leser.GetFieldType(i));
 
         // Each restriction maps to the first column ending in its suffix, e.g. TABLE_SCHEMA in
-        // TABLES. A value of -1 turns that filter off, for a null restriction or when no column
-        // has the suffix.
+        // TABLES, except Name in SCHEMATA, which maps to SCHEMA_NAME. A value of -1 turns that
+        // filter off, for a null restriction or when no column has the suffix.
         var spalten = new int[einschraenkungen?.Length ?? 0];
         for (var i = 0; i < spalten.Length; i++)
-            spalten[i] = einschraenkungen![i] is null ? -1 : Spalte(tabelle, Endungen[i]);
+            spalten[i] = einschraenkungen![i] is null ? -1 : Spalte(tabelle, sicht == "SCHEMATA" && i == 2 ? "SCHEMA_NAME" : Endungen[i]);
 
         var werte = new object[leser.FieldCount];
         while (leser.Read())
