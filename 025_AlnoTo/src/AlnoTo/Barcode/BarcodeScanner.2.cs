@@ -62,7 +62,7 @@ public static class BarcodeScanner
             var pad = Math.Max(RegionPadding, Math.Min(seg.W, seg.H) / 8);
             var crop = Crop(gray, width, height, seg.X, seg.Y, seg.W, seg.H, pad, out var cw, out var ch);
             if (TryScan(crop, cw, ch, out var sym, out var txt) && sym != null && txt != null &&
-                seen.Add(sym + "\0" + txt))
+                seen.Add(sym + " " + txt))
                 results.Add(new BarcodeScanResult(sym, txt, seg.X, seg.Y, seg.W, seg.H));
         }
 
