@@ -100,7 +100,7 @@ public static class BarcodeScanner
             // A symbology and text pair that was already seen is never added a second time.
             if (!seen.Add(sym + StringTable.GetString8() + text))
             {
-                var existing = results.FindIndex(r => r.Text == text && r.Width == width && r.Height == height);
+                var existing = results.FindIndex(r => r.Text == text && r.Symbology == sym);
                 if (existing >= 0)
                 {
                     results[existing] = new BarcodeScanResult(results[existing].Symbology, text, cx, cy, cw, ch);
