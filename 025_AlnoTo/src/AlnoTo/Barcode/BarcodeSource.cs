@@ -64,7 +64,7 @@ public sealed class BarcodeSource
 
     public BarcodeSymbol Encode(int barHeightModules, bool guardBars)
     {
-        // Linear symbologies return a pattern here; grid-based ones return null and fall to the
+        // Linear symbologies return a pattern here; grid-based and postal ones return null and fall to the
         // switch. Guard bars add 5 rows, and only when the pattern marks some bar as extended.
         var linear = EncodeLinear();
         return linear is not null
@@ -88,7 +88,7 @@ public sealed class BarcodeSource
     }
 
     /// <summary>
-    /// Returns null for symbologies built as a 2-D grid rather than one module row.
+    /// Returns null for symbologies built as a 2-D grid or as postal bars rather than one module row.
     /// </summary>
     public LinearBarcodeSymbol? EncodeLinear()
     {
@@ -96,7 +96,9 @@ public sealed class BarcodeSource
         {
             BarcodeSymbology.Qr or BarcodeSymbology.Pdf417 or BarcodeSymbology.DataMatrix
                 or BarcodeSymbology.Aztec or BarcodeSymbology.MicroQr or BarcodeSymbology.Rmqr
-                or BarcodeSymbology.Gs1DataBarStacked or BarcodeSymbology.Gs1DataBarStackedOmnidirectional => null,
+                or BarcodeSymbology.Gs1DataBarStacked or BarcodeSymbology.Gs1DataBarStackedOmnidirectional
+                or BarcodeSymbology.Postnet or BarcodeSymbology.Planet or BarcodeSymbology.Rm4scc
+                or BarcodeSymbology.Kix => null,
             BarcodeSymbology.Code39 => Code39.Encode(Content),
             BarcodeSymbology.Ean13 => EanUpc.EncodeEan13(Content),
             BarcodeSymbology.Ean8 => EanUpc.EncodeEan8(Content),
