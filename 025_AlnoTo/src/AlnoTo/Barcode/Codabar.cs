@@ -87,7 +87,7 @@ public static class Codabar
         var elements = sb.ToString();
         for (var i = 0; i < elements.Length; i++)
         {
-            var bar = char.IsUpper(elements[i]);
+            var bar = i % 2 == 0;
             // Width ignores case, so a W in either case is wide.
             var width = char.ToUpperInvariant(elements[i]) == 'W' ? options.WideModuleWidth : options.NarrowModuleWidth;
             for (var m = 0; m < width; m++)
