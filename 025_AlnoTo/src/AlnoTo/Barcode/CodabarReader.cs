@@ -56,9 +56,8 @@ public static class CodabarReader
                 // Wide means longer than 1.5 times the narrowest, using integer division: with a
                 // narrowest run of 1, runs of 2 or more are wide; with 2, runs need 4 or more.
                 var wide = runList[(i * 8) + r] > ((threshold * 3) / 2);
-                // Every character starts at an even run index, so even runs are bars and odd runs
-                // are spaces.
-                pattern.Append((r % 2) == 0 ? (wide ? 'W' : 'N') : (wide ? 'w' : 'n'));
+                // The table marks width only, bars and spaces alike: W wide, n narrow.
+                pattern.Append(wide ? 'W' : 'n');
             }
 
             if (!Patterns.TryGetValue(pattern.ToString(), out var c))
