@@ -27,17 +27,17 @@ namespace AlnoTo.Barcode
         /// </summary>
         private static readonly string[] WidthPatterns = new[]
         {
-            "11111", // 0
-            "21111", // 1
-            "12111", // 2
+            "11112", // 0
+            "21112", // 1
+            "12112", // 2
             "22111", // 3
-            "11211", // 4
+            "11212", // 4
             "21211", // 5
             "12211", // 6
-            "22211", // 7
-            "11121", // 8
-            "21121", // 9
-            "11221", // - (hyphen)
+            "11122", // 7
+            "21121", // 8
+            "21111", // 9
+            "11211", // - (hyphen)
         };
 
         public static LinearBarcodeSymbol Encode(string data, Code11Options options = null)
