@@ -117,8 +117,13 @@ namespace AlnoTo.Barcode
                         subset = Code128Subset.B;
                         continue;
                     case Code128Tables.CodeC:
-                        subset = Code128Subset.C;
-                        continue;
+                        // In subset C, 99 falls through and is read as a digit pair.
+                        if (valueSubset != Code128Subset.C)
+                        {
+                            subset = Code128Subset.C;
+                            continue;
+                        }
+                        break;
                     case Code128Tables.ShiftCode:
                         // In subset C, 98 falls through and is read as a digit pair.
                         if (valueSubset != Code128Subset.C)
