@@ -49,7 +49,7 @@ public static class Code39
             "wwnnnnnnw", "nwwnnnnnw", "wwwnnnnnn", "nwnnwnnnw", "wwnnwnnnn",
             "nwwnwnnnn", "nwnnnnwnw", "wwnnnnwnn", "nwwnnnwnn", "nwnwnwnnn",
             // /, +, % and the asterisk
-            "nwnnnwnwn", "nwnnnnnww", "nnnwnwnwn", "nwnnwnwnn"
+            "nwnwnnnwn", "nwnnnwnwn", "nnnwnwnwn", "nwnnwnwnn"
         };
         // The asterisk must stay the forty-fourth and final entry; the first forty-three follow
         // CharacterSet's order.
