@@ -30,7 +30,7 @@ public static class Code39Reader
         "wwnnnnnnw", "nwwnnnnnw", "wwwnnnnnn", "nwnnwnnnw", "wwnnwnnnn",
         "nwwnwnnnn", "nwnnnnwnw", "wwnnnnwnn", "nwwnnnwnn", "nwnwnwnnn",
 
-        "nwnnnwnwn", "nwnnnnnww", "nnnwnwnwn"
+        "nwnwnnnwn", "nwnnnwnwn", "nnnwnwnwn"
     ];
 
     /// <summary>
