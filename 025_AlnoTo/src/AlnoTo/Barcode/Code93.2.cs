@@ -57,7 +57,9 @@ namespace AlnoTo.Barcode
             // For "TEST93", adding c = 41 at weight 1 gives 617, and 617 mod 47 = 6, so the pair
             // is "+6".
             var k = WeightedCheck(values, 15);
-            return (Alphabet[c], Alphabet[k]);
+            // Shift values 43 to 46 are given as 'a' to 'd'.
+            return (c < Alphabet.Length ? Alphabet[c] : (char)('a' + c - Alphabet.Length),
+                    k < Alphabet.Length ? Alphabet[k] : (char)('a' + k - Alphabet.Length));
         }
 
         /// <summary>
