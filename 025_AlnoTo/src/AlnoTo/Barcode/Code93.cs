@@ -265,7 +265,7 @@ public static class Code93
 
     internal static int GetShiftValue(char c)
     {
-        return 43 + "()*+".IndexOf(c, StringComparison.Ordinal);
+        return 43 + "$%/+".IndexOf(c, StringComparison.Ordinal);
     }
 
     internal static int GetCharacterValue(char c)
