@@ -40,7 +40,8 @@ public static class Code93Reader
     /// <param name="modules">The module sequence, <see langword="true"/> for a bar.</param>
     /// <param name="text">Receives the decoded data, C and K check characters excluded.</param>
     /// <returns><see langword="true"/> if the sequence decodes, which it does not when its
-    /// start and stop patterns are absent or a character's run lengths match no pattern.</returns>
+    /// start and stop patterns are absent, a character's run lengths match no pattern, or a data
+    /// character is one of the four shift characters.</returns>
     public static bool TryDecode(IReadOnlyList<bool>? modules, out string? text)
     {
         text = null;
@@ -74,12 +75,13 @@ public static class Code93Reader
             // Character i begins at run 6 + 6i, since no gap runs lie between characters.
             string pattern = Read(runs, StartStopWindow + (index * 6), 6);
             int value = Array.IndexOf(CharacterPatterns, pattern);
-            if (value < 0)
+            if (value < 0 || (value >= CharacterSet.Length && index < characters - 2))
             {
                 return false;
             }
 
-            builder.Append(CharacterSet[value]);
+            // C and K may take a shift value; they are dropped below, so a placeholder stands in.
+            builder.Append(value < CharacterSet.Length ? CharacterSet[value] : '?');
         }
 
         if (builder.Length < 2)
