@@ -186,6 +186,10 @@ public static partial class DotCode
             // Ratio mode overwrites rows and columns; the fixed-size overload passes ratio -1 and
             // keeps its own.
             SizeByRatio(minarea, ratio, out rows, out columns);
+            if (rows < 5 || rows > 200 || columns < 5 || columns > 200)
+            {
+                throw new BarcodeEncodingException("Die Daten passen nicht in ein DotCode-Symbol mit 5 bis 200 Zeilen und Spalten fuer dieses Verhaeltnis.");
+            }
         }
 
         // ndots = number of dot positions (half of the grid)
