@@ -46,7 +46,7 @@ public static class EanUpc {
     // EAN-5 parity pattern, selected by the check digit
     private static readonly string[] Ean5CheckParityTable = {
         "GGLLL","GLGLL","GLLGL","GLLLG","LGGLL",
-        "LLGGL","LLLGG","LLGLG","LLLGG","LLGLG"
+        "LLGGL","LLLGG","LGLGL","LGLLG","LLGLG"
     };
     // EAN-2 parity (based on value mod 4)
     private static readonly string[] Ean2Parity = {"LL","LG","GL","GG"};
@@ -149,7 +149,7 @@ public static class EanUpc {
         AddModules(modules, isData, "101");           // UPC-E start
         for (int i = 0; i < 6; i++) {
             int digit = full[i + 1] - '0';
-            bool useLcode = parity[i] == 'L';
+            bool useLcode = parity[i] == 'O';
             // For number system 1, invert parity
             if (full[0] == '1') {
                 useLcode = !useLcode;
