@@ -49,14 +49,15 @@ namespace AlnoTo.Barcode
             // Gruppierung der Eingabe uebernehmen, wo vorhanden.
             if (isbn.Contains('-') || isbn.Contains(' '))
             {
-                // For 10-digit input, the last group (the old check digit) is replaced by the EAN
-                // check digit and 978 is put in front. "3-16-148410-X" becomes "ISBN
-                // 978-3-16-148410-0".
+                // For 10-digit input, the old check digit (the last character of the last group)
+                // is replaced by the EAN check digit and 978 is put in front. "3-16-148410-X" and
+                // "3-16-148410X" become "ISBN 978-3-16-148410-0".
                 var groups = isbn.Replace(' ', '-').Split('-', StringSplitOptions.RemoveEmptyEntries);
                 var original = Strip(isbn);
                 if (groups.Length >= 2 && original.Length == 10)
                 {
                     var rest = string.Join('-', groups[..^1]);
+                    if (groups[^1].Length > 1) rest += "-" + groups[^1][..^1];
                     return $"ISBN 978-{rest}-{thirteen[12]}";
                 }
                 // 13-digit input keeps its grouping, with spaces turned into hyphens.
