@@ -78,7 +78,7 @@ public static class Isbn
                 // Original ISBN-10 supplied with hyphens — reuse its segmentation with the
                 // EAN-13 check digit.
                 string body = string.Join('-', parts[..^1]);
-                return $"ISBN {body}-{canonical[12]}";
+                return $"ISBN 978-{body}-{canonical[12]}";
             }
             if (parts.Length >= 2 && normalised.Length == 13)
             {
