@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Globalization;
+using System.Numerics;
 using System.Text;
 
 namespace AlnoTo.Barcode;
@@ -56,7 +57,7 @@ public static class Msi
 
         // Example for "1234567": the doubled group is "1357", giving 2714 with a digit sum of 14;
         // the rest gives 2+4+6 = 12; the total is 26, so the check digit is 4.
-        var doubledNumber = (doubled.Length == 0 ? 0 : long.Parse(doubled.ToString(), CultureInfo.InvariantCulture)) * 2;
+        var doubledNumber = (doubled.Length == 0 ? BigInteger.Zero : BigInteger.Parse(doubled.ToString(), CultureInfo.InvariantCulture)) * 2;
         var digitSum = 0;
         var doubledDigits = doubledNumber.ToString(CultureInfo.InvariantCulture);
         foreach (var character in doubledDigits)
