@@ -76,6 +76,13 @@ public static class Pdf417Encoder
 
         var (rowsCount, columnsCount) = ChooseDimensions(required, resolved, payload.Count, level);
         var total = rowsCount * columnsCount;
+        if (total > MaximumCodewords)
+        {
+            throw new BarcodeEncodingException(
+                $"In {rowsCount} Zeilen mal {columnsCount} Spalten laegen {total} Codewoerter; " +
+                $"ein PDF417 fasst hoechstens {MaximumCodewords}.");
+        }
+
         // Example: in a 10×5 grid with E error codewords, grid[0] holds 50 − E. This counts
         // itself, the payload, the padding and the macro codewords, but not the error-correction
         // codewords.
@@ -181,8 +188,8 @@ public static class Pdf417Encoder
 
     private static (int Rows, int Columns) ChooseDimensions(int required, Pdf417Options options, int payloadCount, int level)
     {
-        // This limit is checked before any grid choice, so a fixed row or column count cannot
-        // allow more than 928 codewords.
+        // This limit is checked before any grid choice; the size of the chosen grid is checked
+        // against 928 codewords by the caller.
         if (required > MaximumCodewords)
         {
             throw new BarcodeEncodingException(
@@ -244,7 +251,7 @@ public static class Pdf417Encoder
         for (var columns = 1; columns <= 30; columns++)
         {
             var rows = Math.Max(3, CeilingDivide(required, columns));
-            if (rows > 90)
+            if (rows > 90 || rows * columns > MaximumCodewords)
             {
                 continue;
             }
