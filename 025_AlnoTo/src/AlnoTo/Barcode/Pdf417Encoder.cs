@@ -72,6 +72,11 @@ public static class Pdf417Encoder
             _sa_datenpelotons.Count,
             _sa_fehlerstufe);
         var _sa_gesamt = _sa_zeilen * _sa_spalten;
+        if (_sa_gesamt > MaxCodewoerter)
+        {
+            throw new BarcodeEncodingException($"Die Symboldimension {_sa_zeilen} Zeilen x {_sa_spalten} Spalten liefert {_sa_gesamt} Codewörter und überschreitet die normative Symbolgröße von {MaxCodewoerter} Codewörtern.");
+        }
+
         var _sa_datenmaximum = _sa_gesamt - _sa_worte;
         var _sa_sequenz = new int[_sa_gesamt];
         // The first codeword is the length descriptor. It counts itself, the data, the padding and
@@ -226,7 +231,7 @@ public static class Pdf417Encoder
         {
             var _sa_zeilen = Math.Max(3, _sa_zeilen_fuer_spalten(zielpelotons, _sa_spalten));
 
-            if (_sa_zeilen > 90)
+            if (_sa_zeilen > 90 || _sa_zeilen * _sa_spalten > MaxCodewoerter)
             {
                 continue;
             }
