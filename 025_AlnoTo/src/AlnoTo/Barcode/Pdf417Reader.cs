@@ -1002,8 +1002,9 @@ public static class Pdf417Reader
             }
         }
 
-        // A shift still pending at the end of the segment carries into the next text segment.
-        return group;
+        // A shift still pending at the end of the segment, such as padding, is dropped and the
+        // next text segment resumes in the sub-mode that was shifted from.
+        return group is TextMode.UpperShift or TextMode.PunctuationShift ? resultAlphabet : group;
     }
 
     /// <summary>
