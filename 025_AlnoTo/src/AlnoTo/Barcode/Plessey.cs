@@ -14,14 +14,20 @@ namespace AlnoTo.Barcode;
 public static class Plessey
 {
 	/// <summary>
+	/// Start and stop patterns around the data and CRC bits.
+	/// </summary>
+	private const string Start = "31311331";
+	private const string Stop = "331311313";
+
+	/// <summary>
 	/// Narrow element used for a 0 data bit.
 	/// </summary>
-	private const string Narrow = "31311331";
+	private const string Narrow = "13";
 
 	/// <summary>
 	/// Wide element used for a 1 data bit.
 	/// </summary>
-	private const string Wide = "331311313";
+	private const string Wide = "31";
 
 	/// <summary>
 	/// Used by the CRC loop below, which starts from 0 and shifts the most significant bit out
@@ -63,9 +69,8 @@ public static class Plessey
 			}
 		}
 
-		// A '0' run adds no space module, so the first bar run of the next element continues this
-		// one-module bar.
-		var bitString = new StringBuilder("10");
+		// The start pattern ends on a space, so every bit element begins on a bar.
+		var bitString = new StringBuilder(Start);
 		foreach (var bit in bits)
 		{
 			bitString.Append(bit == 1 ? Wide : Narrow);
@@ -77,7 +82,7 @@ public static class Plessey
 			bitString.Append(((crc >> bit) & 1) == 1 ? Wide : Narrow);
 		}
 
-		bitString.Append(Narrow);
+		bitString.Append(Stop);
 		// Upper-casing makes lowercase hex input display the same as uppercase input.
 		return ToModules(bitString.ToString(), text.ToUpperInvariant());
 	}
