@@ -20,8 +20,8 @@ public static class PostalBarcodes
 	];
 
 	private static readonly string[] Planet = [
-		"00111", "11000", "10100", "10010", "10001",
-		"01100", "01010", "01001", "00110", "00101",
+		"00111", "11100", "11010", "11001", "10110",
+		"10101", "10011", "01110", "01101", "01011",
 	];
 
 	public static IReadOnlyList<PostalBarState> EncodePostnet(string digits)
