@@ -225,8 +225,8 @@ public static partial class QrCodeReader
             case QrEncodingMode.Alphanumeric:
                 // Two characters share 11 bits as first * 45 + second; 462 gives indexes 10 and
                 // 12, "AC". A lone last character uses 6 bits.
-                while (count >= 2) { if (reader.RemainingBits < 11) return false; int value = reader.ReadBits(11); builder.Append(AlphanumericCharacters[value / 45]); builder.Append(AlphanumericCharacters[value % 45]); count -= 2; }
-                if (count == 1) { if (reader.RemainingBits < 6) return false; builder.Append(AlphanumericCharacters[reader.ReadBits(6)]); }
+                while (count >= 2) { if (reader.RemainingBits < 11) return false; int value = reader.ReadBits(11); if (value >= 45 * 45) return false; builder.Append(AlphanumericCharacters[value / 45]); builder.Append(AlphanumericCharacters[value % 45]); count -= 2; }
+                if (count == 1) { if (reader.RemainingBits < 6) return false; int single = reader.ReadBits(6); if (single >= 45) return false; builder.Append(AlphanumericCharacters[single]); }
                 return true;
             default:
                 var bytes = new byte[count];
@@ -329,7 +329,7 @@ internal static class SegmentEncoder
         // take 2 * 11 + 6 = 28 bits.
         int dataBits = mode switch
         {
-            AlnoTo.Barcode.QrEncodingMode.Numeric => (text.Length / 3) * 10 + (text.Length % 3 switch { 1 => 4, 2 => 7, _ => 0 }),
+            AlnoTo.Barcode.QrEncodingMode.Numeric => (text.Length / 3) * 10 + ((text.Length % 3) switch { 1 => 4, 2 => 7, _ => 0 }),
             AlnoTo.Barcode.QrEncodingMode.Alphanumeric => (text.Length / 2) * 11 + (text.Length % 2) * 6,
             AlnoTo.Barcode.QrEncodingMode.Byte => text.Length * 8,
             _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, StringTable.CachedString1006()),
