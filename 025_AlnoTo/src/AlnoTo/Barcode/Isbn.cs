@@ -56,7 +56,7 @@ public static class Isbn
     /// <summary>
     /// Builds the human-readable caption: <c>ISBN </c> followed by the canonical ISBN-13.
     /// Hyphenated or spaced input keeps its original segmentation; for ISBN-10 input the
-    /// last segment is replaced by the ISBN-13 check digit.
+    /// old check digit at the end of the last segment is replaced by the ISBN-13 check digit.
     /// </summary>
     public static string FormatCaption(string isbn)
     {
@@ -76,8 +76,10 @@ public static class Isbn
             if (parts.Length >= 2 && normalised.Length == 10)
             {
                 // Original ISBN-10 supplied with hyphens — reuse its segmentation with the
-                // EAN-13 check digit.
+                // EAN-13 check digit in place of the last character of the last segment.
                 string body = string.Join('-', parts[..^1]);
+                if (parts[^1].Length > 1)
+                    body += "-" + parts[^1][..^1];
                 return $"ISBN 978-{body}-{canonical[12]}";
             }
             if (parts.Length >= 2 && normalised.Length == 13)
