@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Numerics;
 using System.Text;
 using App.Text;
 
@@ -39,7 +40,7 @@ public static class Msi
         // Digits at odd positions from the right are read as one number, doubled, and its digits
         // summed. For "1234": odd digits "24", doubled 48, digit sum 12, plus even digits 1+3
         // gives 16, so the check is 4.
-        long doubled = (oddPositions.Length == 0 ? 0 : long.Parse(oddPositions.ToString(), CultureInfo.InvariantCulture)) * 2;
+        BigInteger doubled = (oddPositions.Length == 0 ? BigInteger.Zero : BigInteger.Parse(oddPositions.ToString(), CultureInfo.InvariantCulture)) * 2;
         int digitSum = 0;
         string doubledText = doubled.ToString(CultureInfo.InvariantCulture);
         foreach (char ch in doubledText) digitSum += ch - '0';
