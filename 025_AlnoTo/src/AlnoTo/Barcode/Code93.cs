@@ -54,7 +54,9 @@ public static class Code93
         int cCheck = Checksum(values, 20);
         values.Add(cCheck);
         int kCheck = Checksum(values, 15);
-        return (CharacterSet[cCheck], CharacterSet[kCheck]);
+        // Shift values 43 to 46 are given as 'a' to 'd'.
+        return (cCheck < CharacterSet.Length ? CharacterSet[cCheck] : (char)('a' + cCheck - CharacterSet.Length),
+                kCheck < CharacterSet.Length ? CharacterSet[kCheck] : (char)('a' + kCheck - CharacterSet.Length));
     }
 
     private static int Checksum(List<int> values, int maximumWeight)
