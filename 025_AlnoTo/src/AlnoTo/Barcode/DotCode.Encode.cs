@@ -284,6 +284,10 @@ public static partial class DotCode
         if (ratio > 0.0)
         {
             dot_dim2(n, ratio, out rows, out columns);
+            if (rows < 5 || rows > 200 || columns < 5 || columns > 200)
+            {
+                throw new BarcodeEncodingException("Input data does not fit a symbol of 5 to 200 rows and columns at this aspect ratio");
+            }
         }
         int c = rows * columns / 2;
 
