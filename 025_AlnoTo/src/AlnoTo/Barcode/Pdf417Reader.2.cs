@@ -553,7 +553,9 @@ public static class Pdf417Reader
                 }
             }
         }
-        return submode;
+        // A shift still pending at the end of the run (padding) is dropped; the next text run
+        // resumes in the set that was shifted from.
+        return submode is TextSubmode.UpperShift or TextSubmode.PunctShift ? back : submode;
     }
 
     // Bytemodus: je fuenf Codewoerter zur Basis 900 ergeben sechs Bytes, der Rest
