@@ -423,6 +423,11 @@ public static partial class QrCodeReader
                         }
 
                         var group = reader.Read(11);
+                        if (group >= 45 * 45)
+                        {
+                            return false;
+                        }
+
                         // Example: the group value 462 gives index 10 ('A') and index 12 ('C').
                         sb.Append(Alphanumeric[group / 45]);
                         sb.Append(Alphanumeric[group % 45]);
@@ -436,7 +441,13 @@ public static partial class QrCodeReader
                             return false;
                         }
 
-                        sb.Append(Alphanumeric[reader.Read(6)]);
+                        var single = reader.Read(6);
+                        if (single >= Alphanumeric.Length)
+                        {
+                            return false;
+                        }
+
+                        sb.Append(Alphanumeric[single]);
                     }
 
                     return true;
