@@ -73,9 +73,9 @@ public static class BarcodeScanner
             // position of an earlier find.
             if (!seen.Add(sym + " " + txt))
             {
-                // Inhaltsgleich mit einem Fund ueber das ganze Bild: dessen Position durch die
-                // genauere des Ausschnitts ersetzen, die Symbologie bleibt.
-                var index = results.FindIndex(r => r.Text == txt && r.Width == width && r.Height == height);
+                // Inhaltsgleich mit einem frueheren Fund derselben Symbologie: dessen Position
+                // durch die genauere des Ausschnitts ersetzen, die Symbologie bleibt.
+                var index = results.FindIndex(r => r.Text == txt && r.Symbology == sym);
                 if (index >= 0)
                     results[index] = new BarcodeScanResult(results[index].Symbology, txt, x, y, w, h);
                 continue;
