@@ -82,6 +82,13 @@ public class LinearTests
     [InlineData("0000000", 0)]
     public void PznCheckDigit(string digits, int check) => Assert.Equal(check, Pzn.CheckDigit(digits));
 
+    // 2B gives K = 43 and 4Z gives C = 43, the first shift value, shown as 'a'.
+    [Theory]
+    [InlineData("2B", 'F', 'a')]
+    [InlineData("4Z", 'a', 'V')]
+    public void Code93CheckCharacters(string data, char c, char k)
+        => Assert.Equal((c, k), Code93.CalculateCheckCharacters(data));
+
     [Fact]
     public void MsiMod10CheckDigit() => Assert.Equal('4', Msi.CalculateMod10CheckDigit("1234567"));
 
