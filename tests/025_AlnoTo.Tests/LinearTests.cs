@@ -93,6 +93,15 @@ public class LinearTests
     public void MsiMod10CheckDigit() => Assert.Equal('4', Msi.CalculateMod10CheckDigit("1234567"));
 
     [Fact]
+    public void MsiLongNumberReadsBack()
+    {
+        // The 20 doubled digits make a number beyond the range of a long.
+        const string text = "1234567890123456789012345678901234567890";
+        Assert.True(MsiReader.TryDecode(Msi.Encode(text).Modules, out var decoded));
+        Assert.Equal(text + "2", decoded);
+    }
+
+    [Fact]
     public void PznWithCheckDigitTenIsRefused()
     {
         // Weights 1 to 7 from the left: 2 in the fifth place gives 10, which has no check digit.
