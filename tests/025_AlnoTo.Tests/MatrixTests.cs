@@ -118,6 +118,15 @@ public class MatrixTests
     }
 
     [Fact]
+    public void Pdf417GridOverCodewordLimitIsRefused()
+    {
+        // 90 rows of 30 columns hold 2700 codewords; a PDF417 holds at most 928, and the length
+        // codeword cannot count more.
+        Assert.Throws<BarcodeEncodingException>(() =>
+            Pdf417Encoder.Encode("HELLO WORLD", new Pdf417Options { Rows = 90, Columns = 30 }));
+    }
+
+    [Fact]
     public void Pdf417ReadsBackFromPixels()
     {
         var symbol = Pdf417Encoder.Encode("PIXEL PDF 417");
