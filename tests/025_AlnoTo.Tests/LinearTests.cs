@@ -101,6 +101,11 @@ public class LinearTests
         Assert.Equal(text + "2", decoded);
     }
 
+    // The old check digit X shares its group with 148410; only the X is replaced.
+    [Fact]
+    public void IsbnCaptionKeepsTheLastGroupOfAnIsbn10()
+        => Assert.Equal("ISBN 978-3-16-148410-0", Isbn.FormatCaption("3-16-148410X"));
+
     [Fact]
     public void PznWithCheckDigitTenIsRefused()
     {
