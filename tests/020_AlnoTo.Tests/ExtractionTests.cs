@@ -133,6 +133,26 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void Export_FlateOverDctImage_IsTheJpegItself_AndItsSoftMaskGivesTheAlpha()
+    {
+        // A gray 8x8 JPEG, Flate-compressed once more, with an 8-bit soft mask that clears every other pixel.
+        var jpeg = AlnoTo.Imaging.JpegEncoder.Encode(new AlnoTo.Imaging.DecodedImage(8, 8, AlnoTo.Imaging.JpegColorSpace.Grayscale, new byte[64]));
+        var compressed = new MemoryStream();
+        using (var z = new System.IO.Compression.ZLibStream(compressed, System.IO.Compression.CompressionLevel.Optimal, true)) z.Write(jpeg);
+        var pdf = TestPdf.Page("q 100 0 0 100 50 50 cm /Im1 Do Q", "/XObject << /Im1 5 0 R >>", 200, 200,
+            ("/Type /XObject /Subtype /Image /Width 8 /Height 8 /ColorSpace /DeviceGray /BitsPerComponent 8 /SMask 6 0 R /Filter [/FlateDecode /DCTDecode]", compressed.ToArray()),
+            ("/Type /XObject /Subtype /Image /Width 8 /Height 8 /ColorSpace /DeviceGray /BitsPerComponent 8", Enumerable.Range(0, 64).Select(i => (byte)(i % 2 * 255)).ToArray()));
+
+        var image = Assert.Single(ImageExporter.Export(pdf).Images);
+        Assert.Equal("jpeg", image.Format);
+        Assert.Equal(jpeg, image.Bytes);
+        var document = AlnoTo.Pdf.Structure.PdfDocument.Load(pdf).Document!;
+        var stream = (AlnoTo.Pdf.Objects.PdfStream)document.Resolver.GetObject(new AlnoTo.Pdf.Objects.PdfObjectId(5, 0))!;
+        var (_, _, rgba) = ImageExporter.TryDecodeRgba(document.Resolver, stream)!.Value;
+        Assert.Equal((0, 255), (rgba[3], rgba[7]));
+    }
+
+    [Fact]
     public void Export_ImageWithoutSize_IsAnIssue_AndAnUnreadablePdfIsEmpty()
     {
         var pdf = TestPdf.Page("/Im1 Do", "/XObject << /Im1 5 0 R >>", 200, 200,
