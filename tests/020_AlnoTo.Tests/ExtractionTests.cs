@@ -120,6 +120,7 @@ public class ExtractionTests
     [InlineData("/Width 2 /Height 1 /ColorSpace /DeviceGray /BitsPerComponent 8 /Decode [1 0]", new byte[] { 0, 255 }, 255, 0)]
     [InlineData("/Width 2 /Height 1 /ColorSpace [/Indexed /DeviceRGB 1 <FF000000FF00>] /BitsPerComponent 8", new byte[] { 1, 0 }, 0, 255)]
     [InlineData("/Width 2 /Height 1 /ImageMask true /BitsPerComponent 1", new byte[] { 0b0100_0000 }, 0, 255)]
+    [InlineData("/Width 2 /Height 1 /ImageMask true", new byte[] { 0b0100_0000 }, 0, 255)]
     public void TryDecodeRgba_DecodeArrayPaletteAndMask_GiveTheRightRed(string dictionary, byte[] data, int firstRed, int secondRed)
     {
         var pdf = TestPdf.Page("", "", 200, 200, ("/Type /XObject /Subtype /Image " + dictionary, data));
