@@ -140,7 +140,7 @@ namespace GlyphMasking
         /// <summary>
         /// Gives the initial colour for a newly selected space. The first three groups give black:
         /// gray 0, RGB 0,0,0 and CMYK 0,0,0,1. The pattern name gets no components. Any other name
-        /// the resolver knows becomes a one-component tint at 0, and unknown names are kept as
+        /// the resolver knows becomes a one-component tint at 1, and unknown names are kept as
         /// Other with no components.
         /// </summary>
         private static DisplayColor ResolveInitialDisplayColor(string name, IMaskResolver source)
@@ -167,7 +167,7 @@ namespace GlyphMasking
 
             if (source is not null && source.HasResource(name))
             {
-                return new DisplayColor(DisplayColorSpaceKind.SeparationTint, new double[1], name);
+                return new DisplayColor(DisplayColorSpaceKind.SeparationTint, new[] { 1d }, name);
             }
 
             return new DisplayColor(DisplayColorSpaceKind.Other, Array.Empty<double>(), name);
