@@ -183,9 +183,9 @@ public abstract class PdfFunction
         public override double[] Evaluate(double t)
         {
             var x = ClampDomain(t, _d0, _d1);
-            // A negative base is raised as 0, because a fractional power of a negative number is
-            // NaN. With N = 1 the power step is skipped.
-            var pow = _n == 1 ? x : Math.Pow(x < 0 ? 0 : x, _n);
+            // A negative base with a fractional N is raised as 0, because a fractional power of a
+            // negative number is NaN. With N = 1 the power step is skipped.
+            var pow = _n == 1 ? x : Math.Pow(x < 0 && _n != Math.Floor(_n) ? 0 : x, _n);
             var output = new double[_c0.Length];
             for (var i = 0; i < output.Length; i++)
             {
