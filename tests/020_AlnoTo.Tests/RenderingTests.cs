@@ -137,6 +137,19 @@ public class RenderingTests
     }
 
     [Fact]
+    public void AxialShading_SampledFunctionWithoutDecode_DecodesIntoTheRange()
+    {
+        // Without /Decode the samples (green to blue) are decoded into /Range.
+        var pdf = TestPdf.Page("/Sh1 sh", "/Shading << /Sh1 5 0 R >>", 200, 200,
+            "<< /ShadingType 2 /ColorSpace /DeviceRGB /Coords [0 0 200 0] /Function 6 0 R /Extend [true true] >>",
+            ("/FunctionType 0 /Domain [0 1] /Range [0 1 0 1 0 1] /Size [2] /BitsPerSample 8", new byte[] { 0, 255, 0, 0, 0, 255 }));
+        var canvas = PdfRenderer.RenderPageToCanvas(pdf, 0, 72);
+
+        TestPdf.Near((0, 255, 0), canvas.GetPixel(1, 100), 6);
+        TestPdf.Near((0, 0, 255), canvas.GetPixel(198, 100), 6);
+    }
+
+    [Fact]
     public void MeshShading_FreeFormTriangle_BlendsTheCornerColours()
     {
         // Type 4, 8-bit flag/coordinate/component: one triangle red, green, blue over the page.
