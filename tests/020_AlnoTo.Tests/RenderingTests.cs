@@ -203,6 +203,17 @@ public class RenderingTests
     }
 
     [Fact]
+    public void Separation_FillWithoutScn_UsesTheInitialTintOne()
+    {
+        var pdf = TestPdf.Page("/CS0 cs 50 50 100 100 re f",
+            "/ColorSpace << /CS0 [/Separation /Spot /DeviceGray << /FunctionType 2 /Domain [0 1] /C0 [1] /C1 [0] /N 1 >>] >>");
+        var canvas = PdfRenderer.RenderPageToCanvas(pdf, 0, 72);
+
+        TestPdf.Near(TestPdf.PixelOf(TestPdf.Poppler(pdf), 100, 100), canvas.GetPixel(100, 100), 0);
+        TestPdf.Near((0, 0, 0), canvas.GetPixel(100, 100), 0);
+    }
+
+    [Fact]
     public void DisplayList_HoldsOneOpPerDrawingOperator()
     {
         var pdf = TestPdf.Page("q 10 10 50 50 re W n 1 0 0 rg 0 0 100 100 re f Q BT /F1 12 Tf 10 10 Td (A) Tj ET /Sh1 sh",
