@@ -228,6 +228,21 @@ public class RenderingTests
     }
 
     [Fact]
+    public void ImageDo_InAForm_DrawsNotThePageImageOfTheSameName()
+    {
+        // The page's Im0 is red; the form's own Im0 is an image mask, which must not fall back to the page's image.
+        var pdf = TestPdf.Page("q 100 0 0 100 0 0 cm /Im0 Do Q /Fm0 Do", "/XObject << /Im0 5 0 R /Fm0 6 0 R >>", 200, 200,
+            ("/Type /XObject /Subtype /Image /Width 1 /Height 1 /ColorSpace /DeviceRGB /BitsPerComponent 8", new byte[] { 255, 0, 0 }),
+            ("/Type /XObject /Subtype /Form /BBox [0 0 200 200] /Resources << /XObject << /Im0 7 0 R >> >>", TestPdf.Ascii("q 100 0 0 100 100 100 cm /Im0 Do Q")),
+            ("/Type /XObject /Subtype /Image /Width 1 /Height 1 /ImageMask true /BitsPerComponent 1", new byte[] { 0 }));
+        var canvas = PdfRenderer.RenderPageToCanvas(pdf, 0, 72);
+
+        TestPdf.Near((255, 0, 0), canvas.GetPixel(50, 150), 0);
+        var (r, g, b, _) = canvas.GetPixel(150, 50);
+        Assert.NotEqual((255, 0, 0), (r, g, b));
+    }
+
+    [Fact]
     public void RenderPage_UnreadablePdf_GivesOnePixel()
     {
         var canvas = PdfRenderer.RenderPageToCanvas(TestPdf.Ascii("kein PDF"), 0);
