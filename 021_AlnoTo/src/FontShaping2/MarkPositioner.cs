@@ -71,8 +71,8 @@ internal sealed class MarkPositioner
 			return false;
 
 		// Moves the mark's anchor onto the base's anchor: a base anchor at (500, 700) and a mark
-		// anchor at (250, 0) give (250, 700). Marks and bases may come from different subtables
-		// with different class counts, which is why the class is range-checked above.
+		// anchor at (250, 0) give (250, 700). A base read in an earlier subtable has fewer classes
+		// than a later mark, which is why the class is range-checked above.
 		dx = anchors[m.Class].Dx - m.Dx;
 		dy = anchors[m.Class].Dy - m.Dy;
 		return true;
@@ -199,6 +199,14 @@ internal sealed class MarkPositioner
 		int markArray = t + ReadUInt16(d, t + 8);
 		int baseArray = t + ReadUInt16(d, t + 10);
 
+		// Mark classes are local to a subtable, so this subtable's classes start after all
+		// classes already read.
+		int first = 0;
+		foreach (var a in bases.Values)
+			first = Math.Max(first, a.Length);
+		foreach (var (c, _, _) in marks.Values)
+			first = Math.Max(first, c + 1);
+
 		var markGlyphs = CoverageGlyphs(d, markCov);
 		{
 			int markCount = ReadUInt16(d, markArray);
@@ -215,7 +223,7 @@ internal sealed class MarkPositioner
 					continue;
 				var (ax, ay) = Anchor(d, markArray + aOff);
 				// A later subtable overwrites an earlier entry for the same glyph.
-				marks[markGlyphs[i]] = (cls, ax, ay);
+				marks[markGlyphs[i]] = (first + cls, ax, ay);
 			}
 		}
 
@@ -225,7 +233,9 @@ internal sealed class MarkPositioner
 			for (int i = 0; i < baseCount && i < baseGlyphs.Count; i++)
 			{
 				// Classes without an anchor keep the default entry, with Has set to false.
-				var anchors = new (bool, int, int)[classCount];
+				var anchors = new (bool, int, int)[first + classCount];
+				if (bases.TryGetValue(baseGlyphs[i], out var old))
+					Array.Copy(old, anchors, old.Length);
 				// Each BaseRecord holds classCount 16-bit offsets: with 3 classes, record i starts
 				// at baseArray + 2 + 6i.
 				int rec = baseArray + 2 + i * classCount * 2;
@@ -236,7 +246,7 @@ internal sealed class MarkPositioner
 						continue;
 					// Base anchor offsets are relative to the base array.
 					var (ax, ay) = Anchor(d, baseArray + aOff);
-					anchors[c] = (true, ax, ay);
+					anchors[first + c] = (true, ax, ay);
 				}
 
 				bases[baseGlyphs[i]] = anchors;
