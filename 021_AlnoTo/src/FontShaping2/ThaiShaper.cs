@@ -109,6 +109,10 @@ internal sealed class ThaiShaper {
                 // Example: a base advance of 600 and a mark advance of 200 give -300 - 100 = -400.
                 int xOffset = -(baseAdvance / 2) - markAdvance / 2;
                 int yOffset = above ? AboveOffset(baseGlyph) : BelowOffset(baseGlyph);
+                // An above mark is shifted by its own bottom, so that the bottom lands on the gap line.
+                if (above && _bounds.TryGetBounds(markGlyph, out GlyphBounds markBounds) && markBounds.YMax > markBounds.YMin) {
+                    yOffset -= markBounds.YMin;
+                }
                 glyphs[n] = glyphs[n] with { XOffset = xOffset, YOffset = yOffset };
             }
         }
