@@ -105,8 +105,8 @@ internal sealed class DevanagariShaper
          */
         int                              reph                          = -1;
         
-        // Reph needs a substituter and a syllable that starts with RA, a joiner and a consonant.
-        if (syllable.Count >= 3 && syllable[0] == Ra && IsJoiner(syllable[1]) && IsConsonant(syllable[2]) && this.substituter != null)
+        // Reph needs a substituter and a syllable that starts with RA, the virama and a consonant.
+        if (syllable.Count >= 3 && syllable[0] == Ra && syllable[1] == Virama && IsConsonant(syllable[2]) && this.substituter != null)
         {
             List<int>                    rephGlyphs      = this.substituter.Substitute(
                                                              new ReadOnlyArray<int>(
