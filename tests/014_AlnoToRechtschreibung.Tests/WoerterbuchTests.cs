@@ -55,6 +55,18 @@ public class WoerterbuchTests
         Assert.Throws<ArgumentNullException>(() => Woerterbuch.Lies(null!, []));
     }
 
+    [Theory]
+    [InlineData("ISO8859-15", 28605, "œuvre")]
+    [InlineData("KOI8-R", 20866, "привет")]
+    [InlineData("microsoft-cp1251", 1251, "привіт")]
+    public void LiesReadsDictionariesInTheCodePageOfTheirSetLine(string set, int codePage, string wort)
+    {
+        Encoding kodierung = CodePagesEncodingProvider.Instance.GetEncoding(codePage)!;
+        Woerterbuch w = Woerterbuch.Lies(kodierung.GetBytes($"SET {set}\n"), kodierung.GetBytes($"1\n{wort}\n"));
+
+        Assert.True(w.Pruefe(wort));
+    }
+
     [Fact]
     public void AusTextChecksWordsThroughStemsAndAffixes()
     {
