@@ -217,7 +217,14 @@ public sealed class ContentStreamBuilder
         sb.Append('(');
         foreach (var b in bytes)
         {
-            // The bytes for '(' ')' and '\' are escaped so the literal string stays balanced.
+            // The bytes for '(' ')' and '\' are escaped so the literal string stays balanced, and a
+            // carriage return is written as \r so readers keep it as code 13.
+            if (b == 0x0D)
+            {
+                sb.Append("\\r");
+                continue;
+            }
+
             if (b is 0x28 or 0x29 or 0x5C)
             {
                 sb.Append('\\');
