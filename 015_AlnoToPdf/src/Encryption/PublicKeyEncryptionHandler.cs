@@ -89,7 +89,7 @@ internal sealed class PublicKeyEncryptionHandler : IByteCipher
     /// </summary>
     public byte[] Encode(ReadOnlySpan<byte> data, int objectNumber, int generationNumber) => this.Encrypt(data);
 
-    public byte[] Decode(ReadOnlySpan<byte> data, int objectNumber, int generationNumber) => this.Encrypt(data);
+    public byte[] Decode(ReadOnlySpan<byte> data, int objectNumber, int generationNumber) => KeyDerivation.DecryptAesCbc(this._fileKey, data);
 
     // AES-256-CBC under the file key with a fresh random 16-byte IV.
     private byte[] Encrypt(ReadOnlySpan<byte> data)
