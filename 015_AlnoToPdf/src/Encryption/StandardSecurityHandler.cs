@@ -115,7 +115,7 @@ namespace Encryption
 			=> Encrypt(bytes);
 
 		byte[] IByteCipher.Decode(ReadOnlySpan<byte> bytes, int objectNumber, int generationNumber)
-			=> EncryptStreamBytes(bytes, objectNumber, generationNumber);
+			=> KeyDerivation.DecryptAesCbc(fileKey, bytes);
 
 		/// <summary>
 		/// AES-256-CBC-Verschlüsselung mit zufälligem IV, PKCS#7-Padding — auf jedem String bzw. Stream identisch (nur der Dateischlüssel ist hier beteiligt; pro Objekt wird nichts neu abgeleitet).
