@@ -326,8 +326,8 @@ public sealed class CMap
     }
 
     /// <summary>
-    /// Finds the range with the greatest StartCode at or below the key, and tests only that range's
-    /// EndCode. If ranges overlap, an earlier range that also covers the key is not considered. The
+    /// Finds the range with the greatest StartCode at or below the key, and tests the EndCode of that
+    /// range and then of the earlier ones, so an earlier, wider range that covers the key is found. The
     /// array must be sorted by StartCode.
     /// </summary>
     private static bool TryFindBinary<T>(T[] sorted, long key, out T result) where T : struct, ICodeRange
@@ -348,10 +348,13 @@ public sealed class CMap
             }
         }
 
-        if (ceiling >= 0 && sorted[ceiling].EndCode >= key)
+        for (int i = ceiling; i >= 0; i--)
         {
-            result = sorted[ceiling];
-            return true;
+            if (sorted[i].EndCode >= key)
+            {
+                result = sorted[i];
+                return true;
+            }
         }
 
         result = default;
