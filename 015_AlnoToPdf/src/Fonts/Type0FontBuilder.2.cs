@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 using AlnoTo.Fonts;
@@ -240,10 +241,15 @@ public static class Type0FontBuilder
         sbCMap.Append("/CIDSystemInfo << /Registry (Adobe) /Ordering (UCS) /Supplement 0 >> def\n");
         sbCMap.Append("/CMapName /Adobe-Identity-UCS def\n/CMapType 2 def\n");
         sbCMap.Append("1 begincodespacerange\n<0000> <FFFF>\nendcodespacerange\n");
-        sbCMap.Append(mappings.Count.ToString(CultureInfo.InvariantCulture)).Append(" beginbfchar\n");
-        foreach (var (cid, hex) in mappings)
-            sbCMap.Append('<').Append(cid.ToString("X4", CultureInfo.InvariantCulture)).Append("> <").Append(hex).Append(">\n");
-        sbCMap.Append("endbfchar\nendcmap\nCMapName currentdict /CMap defineresource pop\nend\nend\n");
+        // A bfchar block holds at most 100 entries, so longer maps are written in several blocks.
+        foreach (var block in mappings.Chunk(100))
+        {
+            sbCMap.Append(block.Length.ToString(CultureInfo.InvariantCulture)).Append(" beginbfchar\n");
+            foreach (var (cid, hex) in block)
+                sbCMap.Append('<').Append(cid.ToString("X4", CultureInfo.InvariantCulture)).Append("> <").Append(hex).Append(">\n");
+            sbCMap.Append("endbfchar\n");
+        }
+        sbCMap.Append("endcmap\nCMapName currentdict /CMap defineresource pop\nend\nend\n");
         // Latin1 encodes every character as one byte, and the CMap text is ASCII only.
         return Encoding.Latin1.GetBytes(sbCMap.ToString()); // reines ASCII
     }
