@@ -100,8 +100,11 @@ public static class ObjectGraphCopy
 			return clone;
 		}
 
+		// Past the limit the dictionary comes back as PdfNull, and the stream is dropped with it.
 		if (value is PdfStream s)
-			return new PdfStream((PdfDictionary)CopyInlineCore(source, s.Dictionary, target, map, depth + 1), s.RawData.ToArray());
+			return CopyInlineCore(source, s.Dictionary, target, map, depth + 1) is PdfDictionary sd
+				? new PdfStream(sd, s.RawData.ToArray())
+				: PdfNull.Instance;
 
 		// Simple values are returned as the same instance, not cloned.
 		return value;
