@@ -14,6 +14,7 @@ public sealed class PdfObjectStore
     /// A null value marks a number that is reserved but not yet filled by Set.
     /// </summary>
     private readonly Dictionary<int, PdfObject?> _objects = [];
+    private readonly Dictionary<int, PdfObjectId> _ids = [];
     /// <summary>
     /// Numbering starts at 1 because the document writer rejects 0 and negative numbers.
     /// </summary>
@@ -64,6 +65,7 @@ public sealed class PdfObjectStore
         }
 
         _objects[id.Number] = value;
+        _ids[id.Number] = id;
     }
 
     /// <summary>
@@ -107,12 +109,13 @@ public sealed class PdfObjectStore
     }
 
     /// <summary>
-    /// Returns all objects in the store that have a value, in ascending number order.
+    /// Returns all objects in the store that have a value, in ascending number order, with the
+    /// generation given to AddWithId, otherwise 0.
     /// </summary>
     public IReadOnlyList<(PdfObjectId Id, PdfObject Value)> Objects =>
         _objects.Where(c => c.Value is not null)
             .OrderBy(c => c.Key)
-            .Select(c => (new PdfObjectId(c.Key, 0), c.Value!))
+            .Select(c => (_ids.TryGetValue(c.Key, out var id) ? id : new PdfObjectId(c.Key, 0), c.Value!))
             .ToList();
 
     /// <summary>Serializes the indirected store with the supplied root and optional info dictionaries.</summary>
