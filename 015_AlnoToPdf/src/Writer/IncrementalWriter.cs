@@ -38,6 +38,9 @@ public static class IncrementalWriter
             WriteAscii(stream, "\nendobj\n");
         }
 
+        // Objects of the original keep their numbers, so Size and the self entry lie above them.
+        highest = (int)Math.Max(highest, GetOriginalSize(original.Span, startXref) - 1);
+
         var xrefOffset = stream.Length;
         // The new section must be the same kind as the previous one. An offset that lands on a
         // digit means an "N G obj" header, so the old section is a cross-reference stream;
@@ -204,6 +207,32 @@ public static class IncrementalWriter
 
     private static long GetTrailerSize(PdfDictionary trailer)
         => trailer["Size"] is PdfInteger size ? size.Value : 0L;
+
+    /// <summary>
+    /// Reads the Size of the original's last cross-reference section, or 0 if none is found.
+    /// </summary>
+    private static long GetOriginalSize(ReadOnlySpan<byte> data, int startXref)
+    {
+        var index = startXref < data.Length ? data[startXref..].IndexOf("/Size"u8) : -1;
+        if (index < 0)
+        {
+            return 0L;
+        }
+
+        index += startXref + 5;
+        while (index < data.Length && data[index] is (byte)' ' or (byte)'\t' or (byte)'\r' or (byte)'\n')
+        {
+            index++;
+        }
+
+        var size = 0L;
+        while (index < data.Length && data[index] >= (byte)'0' && data[index] <= (byte)'9')
+        {
+            size = (size * 10) + (data[index++] - '0');
+        }
+
+        return size;
+    }
 
     /// <summary>
     /// Each character is cast to one byte, so only characters below 256 are written unchanged.
