@@ -27,4 +27,16 @@ public class FontTests
         Assert.Equal("Affac\uFFFD", decoder.Decode(codes));
         Assert.Equal(0.7 + 1.0 + 0.5 + 0.5 + 1.0, decoder.Width(codes), 6);
     }
+
+    [Fact]
+    public void Type0_decoder_finds_a_wide_bfrange_that_a_later_narrow_one_overlaps()
+    {
+        var toUnicode = CMap.Parse(Encoding.ASCII.GetBytes("""
+            1 begincodespacerange <0000> <FFFF> endcodespacerange
+            2 beginbfrange <0000> <00FF> <0000> <0041> <0042> <0061> endbfrange
+            """));
+        var decoder = new Type0FontDecoder(CMap.IdentityH, toUnicode, null);
+
+        Assert.Equal("aP", decoder.Decode([0x00, 0x41, 0x00, 0x50]));
+    }
 }
