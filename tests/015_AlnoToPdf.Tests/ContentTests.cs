@@ -23,6 +23,16 @@ public class ContentTests
     }
 
     [Fact]
+    public void ShowBytes_keeps_a_carriage_return_code_through_parsing()
+    {
+        var bytes = new ContentStreamBuilder().BeginText().ShowBytes([0x41, 0x0D, 0x42]).EndText().ToBytes();
+
+        var tj = Assert.Single(ContentStreamParser.Parse(bytes), o => o.Operator == "Tj");
+
+        Assert.Equal(new byte[] { 0x41, 0x0D, 0x42 }, ((PdfString)tj.Operands[0]).Bytes.ToArray());
+    }
+
+    [Fact]
     public void Parser_keeps_inline_image_data_and_array_operands()
     {
         var content = Encoding.Latin1.GetBytes("BI /W 2 /H 1 /BPC 8 /CS /G ID \u0001\u00FF EI [(A) -120 (B)] TJ");
