@@ -66,6 +66,33 @@ public class WriteTests
         Assert.True(((PdfInteger)after.Trailer["Size"]!).Value > infoId.Number);
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AppendUpdate_of_a_low_object_keeps_the_higher_objects_of_the_original(bool qpdfOriginal)
+    {
+        byte[] original;
+        if (qpdfOriginal)
+            original = Data("objstm.pdf");
+        else
+        {
+            var (store, root, info) = OnePage("Hallo Welt");
+            original = store.Write(root, info);
+        }
+        var before = LoadOk(original);
+        var pageId = AlnoTo.Pdf.Pages.PageEditing.EnumeratePages(before.Resolver, before.Catalog)[0];
+        var page = AlnoTo.Pdf.Pages.PageEditing.Copy((PdfDictionary)before.Resolver.GetObject(pageId)!);
+
+        var updated = IncrementalWriter.AppendUpdate(original, [new IncrementalWriter.PdfUpdate(pageId, page)],
+            new PdfDictionary { ["Root"] = before.Trailer["Root"]! });
+
+        var after = LoadOk(updated);
+        Assert.Equal("Hallo Welt", FirstPageText(after));
+        Assert.True(((PdfInteger)after.Trailer["Size"]!).Value >= ((PdfInteger)before.Trailer["Size"]!).Value);
+        for (int n = 1; n <= before.Resolver.MaxObjectNumber; n++)
+            Assert.Equal(before.Resolver.GetObject(new PdfObjectId(n, 0))?.GetType(), after.Resolver.GetObject(new PdfObjectId(n, 0))?.GetType());
+    }
+
     [Fact]
     public void Write_rejects_a_store_without_the_root_object()
     {
