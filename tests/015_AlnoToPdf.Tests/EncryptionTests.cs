@@ -29,6 +29,19 @@ public class EncryptionTests
     }
 
     [Fact]
+    public void Encrypted_write_keeps_the_generation_of_an_object_added_with_its_id()
+    {
+        var (store, root, _) = OnePage("Text");
+        store.AddWithId(new PdfObjectId(9, 1), new PdfDictionary { ["Title"] = new PdfString(Encoding.ASCII.GetBytes("Neu")) });
+
+        var pdf = PdfEncryptedWriter.Write(store, root, new PdfReference(9, 1),
+            new PdfEncryption { Algorithm = PdfEncryptionAlgorithm.Rc4_128, UserPassword = "u", OwnerPassword = "o" });
+
+        var title = LoadOk(pdf, "u").Resolver.Resolve<PdfDictionary>(new PdfReference(9, 1))!["Title"] as PdfString;
+        Assert.Equal("Neu", Encoding.ASCII.GetString(title!.Bytes.Span));
+    }
+
+    [Fact]
     public void Empty_user_password_opens_without_a_password()
     {
         var (store, root, info) = OnePage("Offen");
