@@ -35,6 +35,7 @@ public static class CgatsReader
             if (line.Equals("BEGIN_DATA_FORMAT", StringComparison.OrdinalIgnoreCase))
             {
                 inColumns = true;
+                columns = null;
                 continue;
             }
             if (line.Equals("END_DATA_FORMAT", StringComparison.OrdinalIgnoreCase))
@@ -52,11 +53,11 @@ public static class CgatsReader
                 inData = false;
                 continue;
             }
-            // Each line inside the format block replaces the column list, so data rows are matched
-            // against the last such line.
+            // The column names may span several lines inside the format block; they are appended
+            // in order.
             if (inColumns)
             {
-                columns = Tokens(line);
+                columns = columns is null ? Tokens(line) : [.. columns, .. Tokens(line)];
                 continue;
             }
             // Keyword lines outside the format and data blocks are ignored. Rows from several data
