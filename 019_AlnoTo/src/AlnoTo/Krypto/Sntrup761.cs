@@ -518,7 +518,7 @@ public static partial class Sntrup761
 		int count = 0;
 		for (int i = 0; i < 761; i++)
 		{
-			count += (-e[i] >> 31) & 1;
+			count += e[i] & 1;
 		}
 		return -(count ^ 0x11E) >> 31;
 	}
