@@ -82,6 +82,7 @@ public sealed class KsqlTests
     [InlineData("+-5")]
     [InlineData("1e")]
     [InlineData("1E100001")]
+    [InlineData("1E-2147483648")]
     public void DecfloatWeistAb(string text)
     {
         Assert.False(KsqlDecfloat.TryParse(text, out _));
