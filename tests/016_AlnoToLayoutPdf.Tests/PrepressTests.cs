@@ -72,6 +72,23 @@ public class PrepressTests
     }
 
     [Fact]
+    public void Cgats_reads_a_format_over_two_lines_and_quoted_names()
+    {
+        var patches = CgatsReader.Read("""
+            BEGIN_DATA_FORMAT
+            SAMPLE_ID SAMPLE_NAME CMYK_C CMYK_M
+            CMYK_Y CMYK_K
+            END_DATA_FORMAT
+            BEGIN_DATA
+            A1 "Cyan voll" 100 0 0 20
+            END_DATA
+            """);
+
+        Assert.Equal("Cyan voll", patches[0].Label);
+        Assert.Equal((1.0, 0.2), (patches[0].Cyan, patches[0].Black));
+    }
+
+    [Fact]
     public void Characterization_data_loads_the_embedded_set_and_names_a_missing_one()
     {
         var patches = CharacterizationDataLibrary.Load("isocoated_v2_eci");
