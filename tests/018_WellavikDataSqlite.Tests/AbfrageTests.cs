@@ -134,6 +134,12 @@ public sealed class AbfrageTests : IDisposable
     }
 
     [Fact]
+    public void GrossesLimitMitOffsetLiefertDieRestlichenZeilen()
+    {
+        Assert.Equal(["Carla", "dora"], Testdatei.Zeilen(_c, "SELECT name FROM kunde ORDER BY name LIMIT 9223372036854775806 OFFSET 2"));
+    }
+
+    [Fact]
     public void FehlendeDateiIstCantOpen()
     {
         var c = new SqliteConnection("Data Source=" + Path.Combine(Path.GetDirectoryName(_pfad)!, "fehlt.db") + ";Mode=ReadOnly");
