@@ -140,6 +140,17 @@ public sealed class AbfrageTests : IDisposable
     }
 
     [Fact]
+    public void GetFieldValueLiefertBlobUndNullWieGetValue()
+    {
+        using var befehl = _c.CreateCommand();
+        befehl.CommandText = "SELECT notiz, punkte FROM bestellung, kunde WHERE nr = 10 AND id = 2";
+        using var leser = befehl.ExecuteReader();
+        Assert.True(leser.Read());
+        Assert.Equal(new byte[] { 1, 2 }, leser.GetFieldValue<object>(0));
+        Assert.Null(leser.GetFieldValue<double?>(1));
+    }
+
+    [Fact]
     public void FehlendeDateiIstCantOpen()
     {
         var c = new SqliteConnection("Data Source=" + Path.Combine(Path.GetDirectoryName(_pfad)!, "fehlt.db") + ";Mode=ReadOnly");
