@@ -445,6 +445,9 @@ public class KryptoTests
             Assert.Equal("hallo"u8.ToArray(), klar);
             // The same ciphertext again meets the next nonce and is refused.
             Assert.False(sr.TryEntschluessele(chiffrat, klar));
+            // A disposed session sends nothing, not even in clear.
+            si.Dispose();
+            Assert.Throws<ObjectDisposedException>(() => si.Verschluessele("hallo"u8, chiffrat));
         }
     }
 
