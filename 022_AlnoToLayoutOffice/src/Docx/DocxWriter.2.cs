@@ -1540,7 +1540,10 @@ namespace AlnoTo.Layout.Office.Docx
                     return string.Empty;
                 }
 
-                return "<w:sectPr>" + SectionGeometry(sectionIndex) + "</w:sectPr>";
+                // Each section refers to the header and footer, so sections before the last show them too.
+                string references = (HasHeader ? $"<w:headerReference w:type=\"default\" r:id=\"{HeaderRelId}\"/>" : "")
+                    + (HasFooter ? $"<w:footerReference w:type=\"default\" r:id=\"{FooterRelId}\"/>" : "");
+                return "<w:sectPr>" + references + SectionGeometry(sectionIndex) + "</w:sectPr>";
             }
 
             private string SectionGeometry(int sectionIndex = -1)
