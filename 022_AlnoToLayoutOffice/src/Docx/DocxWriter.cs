@@ -1068,6 +1068,8 @@ public static class DocxWriter
 
         private int _bookmarkCounter;
 
+        private int _revisionId = 1;
+
         private readonly SortedSet<int> _headingLevels = [];
 
         private readonly List<(int Number, FlowComment Comment)> _comments = [];
@@ -1188,7 +1190,13 @@ public static class DocxWriter
                 return formatted;
             }
 
-            formatted = DocxWriter.ToStyleId(styleName);
+            string baseId = DocxWriter.ToStyleId(styleName);
+            formatted = baseId;
+            for (int suffix = 2; _paragraphStyles.ContainsValue(formatted); suffix++)
+            {
+                formatted = baseId + suffix.ToString(CultureInfo.InvariantCulture);
+            }
+
             _paragraphStyles[styleName] = formatted;
             return formatted;
         }
@@ -1328,7 +1336,7 @@ public static class DocxWriter
             }
 
             StringBuilder stringBuilder = new StringBuilder();
-            int id = 1;
+            ref int id = ref _revisionId;
             foreach (FlowRevisionSegment segment in list)
             {
                 string text = DocxWriter.EscapeXml(segment.Text);
