@@ -162,7 +162,7 @@ public static class DrawingMlGeometry
     /// <summary>
     /// An AutoShape's outline as points in the unit cell (x to the right, y up), curves flattened
     /// at <see cref="CurveTolerance"/>.  <see langword="null"/> means there is no outline: a preset
-    /// without a canonical name, a rectangle, ellipse or line, or a geometry that cannot be
+    /// without a canonical name, a rectangle, ellipse or line, a zero size, or a geometry that cannot be
     /// evaluated or has no paths.
     /// </summary>
     public static IReadOnlyList<(double X, double Y)>? Outline(
@@ -174,7 +174,7 @@ public static class DrawingMlGeometry
         string? name = CanonicalName(preset);
         // rect, ellipse and line have no outline here; every other preset evaluates as an
         // ordinary path.
-        if (name is null or "rect" or "ellipse" or "line"
+        if (name is null or "rect" or "ellipse" or "line" || width <= 0 || height <= 0
             || Evaluate(name, adjustments, width, height) is not { Paths.Count: > 0 } g)
         {
             return null;
