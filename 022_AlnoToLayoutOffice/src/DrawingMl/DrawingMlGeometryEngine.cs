@@ -216,8 +216,9 @@ public static partial class DrawingMlGeometryEngine
         }
         var startAngle = Aspect(s, a, b);
         var d = Aspect(e, a, b) - startAngle;
-        // Sweeps of a full turn or more are limited to exactly one turn in the sweep's direction.
-        if (Math.Abs(sweep) >= FullCircle) d = Math.Sign(sweep) * 2 * Math.PI;
+        // Sweeps of a full turn or more that map short of one turn are raised to exactly one turn
+        // in the sweep's direction; longer ones keep their length.
+        if (Math.Abs(sweep) >= FullCircle && Math.Abs(d) < 2 * Math.PI) d = Math.Sign(sweep) * 2 * Math.PI;
         // The pen lies on the ellipse at the start angle; the centre follows from it.
         var cx = pen.X - a * Math.Cos(startAngle);
         var cy = pen.Y - b * Math.Sin(startAngle);
