@@ -28,6 +28,8 @@ public static class DrawingMlLineEnds
         // arrows stay visible.
         var lineWidth = frame.LineWidth is > 0 and var w && double.IsFinite(w) ? w : 0.75;
         var heads = new List<Head>(2);
+        // The tail direction is taken before the head end is shortened.
+        var unshortenedTail = UnitDirection(points, head: false);
 
         if (properties.HeadEnd is { } head &&
             UnitDirection(points, head: true) is { } headDirection)
@@ -40,11 +42,9 @@ public static class DrawingMlLineEnds
         }
 
         if (properties.TailEnd is { } tail &&
-            UnitDirection(points, head: false) is { } tailDirection)
+            unshortenedTail is { } tailDirection)
         {
             heads.Add(new Head(tail, points[points.Count - 1], tailDirection, lineWidth));
-            // This runs after the head end is shortened, so on a two-point path the tail direction
-            // is measured from the shortened start.
             points[points.Count - 1] = Clearance(points[points.Count - 1], tailDirection, Clearance(tail, lineWidth));
         }
 
