@@ -343,8 +343,9 @@ public static class DrawingMlReader
             double pos = (N(Attr(gs, "pos")) is { } p ? Math.Clamp(p / 100_000d, 0, 1) : 0);
             stops.Add((pos, hex));
         }
-        // Stops list must be sorted by monotonically non-decreasing position.
-        stops.Sort((a, b) => a.Position.CompareTo(b.Position));
+        // Stops list must be sorted by monotonically non-decreasing position. OrderBy is stable,
+        // so stops sharing a position keep document order.
+        stops = stops.OrderBy(s => s.Position).ToList();
         string? pathKind = null;
         (double X, double Y) center = (0.5, 0.5);
         XElement? path = gradFill.DescendantOrSelf("path");
