@@ -309,9 +309,8 @@ public sealed class DrawingMlShapeObject : LayoutObject
             return h;
         }
 
-        // Measured at unshrunk size and without reduction, always at layoutW even without
-        // wrapping.
-        double needed = MeasureBlock(this.PrepareParagraphs(), layoutW, 1, 0).Height;
+        // Measured at unshrunk size and without reduction, at layoutW only when the text wraps.
+        double needed = MeasureBlock(this.PrepareParagraphs(), this.Body.Wrap ? layoutW : UnboundedHeight, 1, 0).Height;
         bool vertical = this.Body.Vertical is DrawingMlTextVertical.Vertical or DrawingMlTextVertical.Vertical270;
         // Vertical text never grows the shape. Growth that reaches the unbounded measuring height
         // is ignored. Example: layoutH 80, needed 110 gives h + 30.
@@ -377,7 +376,7 @@ public sealed class DrawingMlShapeObject : LayoutObject
         {
             // A given font scale is used as is; otherwise the search also updates the line spacing
             // reduction.
-            scale = this.Body.FontScale ?? FindFontScale(paragraphs, layoutW, layoutH, ref reduction);
+            scale = this.Body.FontScale ?? FindFontScale(paragraphs, this.Body.Wrap ? layoutW : UnboundedHeight, layoutH, ref reduction);
         }
 
         MeasuredBlock measured = MeasureBlock(
