@@ -50,9 +50,9 @@ public sealed record class DrawingMlShapeProperties
     public double StrokeAlpha { get; init; } = 1;
 
     /// <summary>
-    /// Has no initializer, so it is null unless set, unlike the other lists.
+    /// Empty for a solid line.
     /// </summary>
-    public IReadOnlyList<double> DashPattern { get; init; }
+    public IReadOnlyList<double> DashPattern { get; init; } = [];
 
     public LineCap LineCap { get; init; }
 
