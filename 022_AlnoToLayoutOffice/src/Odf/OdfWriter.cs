@@ -884,12 +884,16 @@ namespace AlnoTo.Layout.Office.Odf {
                 sb.Append(" office:version=\"1.3\">");
                 sb.Append("<office:styles>");
                 sb.Append($"<style:style style:name=\"{Standardvorlage}\" style:family=\"paragraph\" style:class=\"text\"/>");
+                int hoechsteEbene = Math.Max(6, ueberschriftsebenen.Count > 0 ? ueberschriftsebenen.Max : 0);
                 foreach ((string name, string sicherName) in benannteAbsatzvorlagen) {
+                    // Names that match a style defined here already use that definition.
+                    if (sicherName == Standardvorlage || sicherName == "Footnote" || Enumerable.Range(1, hoechsteEbene).Any(e => sicherName == $"Heading_20_{e}")) {
+                        continue;
+                    }
                     sb.Append($"<style:style style:name=\"{EscapeAttr(sicherName)}\" style:display-name=\"{EscapeAttr(name)}\" style:family=\"paragraph\" " + $"style:parent-style-name=\"{Standardvorlage}\"/>");
                 }
                 // Heading 1–6 are always declared, and more up to the highest level used (at most
                 // 9). Sizes go from 18 pt down to 11 pt from level 6 on.
-                int hoechsteEbene = Math.Max(6, ueberschriftsebenen.Count > 0 ? ueberschriftsebenen.Max : 0);
                 for (int ebene = 1; ebene <= hoechsteEbene; ebene++) {
                     int schriftgroesse = ebene switch {
                         1 => 18,
