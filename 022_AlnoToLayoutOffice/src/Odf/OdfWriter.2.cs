@@ -127,7 +127,7 @@ public static class OdfWriter {
         var frameBookmark = builder.FramePageBookmark(heading);
         var styleName = builder.ParagraphStyleFor(heading, "Heading_20_" + level);
         // Bookmarks and annotations come before the runs, so they sit at the start of the heading.
-        return $"<text:h text:style-name=\"{styleName}\" text:outline-level=\"{level}\">" +
+        return $"<text:h text:style-name=\"{EscapeAttr(styleName)}\" text:outline-level=\"{level}\">" +
                $"{frameBookmark}{pageBookmark}{annotations}{runsStr}</text:h>";
     }
 
@@ -153,7 +153,7 @@ public static class OdfWriter {
         var styleName = item == null ? null : builder.ParagraphStyleFor(item, "Standard");
         return styleName == null
             ? "<text:p>" + content + "</text:p>"
-            : $"<text:p text:style-name=\"{styleName}\">{content}</text:p>";
+            : $"<text:p text:style-name=\"{EscapeAttr(styleName)}\">{content}</text:p>";
     }
 
     /// Die Notenstellen liefert FlowDocumentLevel.PlaceMarks; hier wird der
