@@ -1032,6 +1032,11 @@ public static class OdtReader
         /// <summary>Ein Listenblock: Nummer oder Aufzaehlungszeichen je Ebene nach dem Listenstil.</summary>
         private void EmitList(XmlElement list, int level, string? styleName, int depth)
         {
+            if (depth > MaxDepth)
+            {
+                _notes.Add("Zu tief verschachtelter Inhalt wurde abgeschnitten.");
+                return;
+            }
             // Der Listenstil gilt fuer alle Ebenen, auch wenn nur das oberste
             // 'text:list' ihn traegt; er wird gesichert und danach wiederhergestellt.
             bool bullet = false;
