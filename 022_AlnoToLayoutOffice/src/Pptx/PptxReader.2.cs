@@ -550,13 +550,14 @@ public static class PptxReader
             // sets no size.
             if (!string.IsNullOrEmpty(sz) && double.TryParse(sz, NumberStyles.Number, CultureInfo.InvariantCulture, out var v))
                 sizePt = v / 100d;
-            // The first srgbClr anywhere under rPr wins over any schemeClr.
-            var srgb = Descendants(rPr, "srgbClr").FirstOrDefault();
+            // The text colour is the rPr's own solidFill, where srgbClr wins over schemeClr.
+            var solidFill = rPr.Elements().FirstOrDefault(e => e.Name.LocalName == "solidFill");
+            var srgb = Descendants(solidFill, "srgbClr").FirstOrDefault();
             if (srgb != null)
                 colorHex = DrawingMlColors.ResolveColorElement(srgb);
             else
             {
-                var scheme = Descendants(rPr, "schemeClr").FirstOrDefault();
+                var scheme = Descendants(solidFill, "schemeClr").FirstOrDefault();
                 if (scheme != null)
                 {
                     // The scheme token is kept even without a theme, so a color can still be
