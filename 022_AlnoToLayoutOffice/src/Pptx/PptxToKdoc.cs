@@ -519,6 +519,10 @@ public static class PptxToKdoc
         {
             return null;
         }
+        catch (ArgumentException)
+        {
+            return null;
+        }
     }
 
     /// <summary>Copies the pass-through package parts into OriginalParts. Missing or empty parts are
