@@ -37,8 +37,10 @@ public static class XlsxFormulaEngine
         var state = new Dictionary<(Int32, Int32), Int32>();
         var order = new List<(Int32, Int32)>();
         var circular = new HashSet<(Int32, Int32)>();
+        var low = new Dictionary<(Int32, Int32), (Int32 Index, Int32 Low)>();
+        var open = new List<(Int32, Int32)>();
         foreach (var addr in addrs)
-            if (!state.TryGetValue(addr, out var st) || st == 0) Visit(addr, [], state, deps, circular, order);
+            if (!state.TryGetValue(addr, out var st) || st == 0) Visit(addr, [], state, deps, circular, order, low, open);
 
         // Isoliert fehlerhafte Zellen: eine Formel, die XlsxFormula nicht auswerten kann (z. B. MAX(),
         // Division durch null), darf keine abhaengigen Zellen stillschweigend mit einem falschen 0-Wert
@@ -94,12 +96,15 @@ public static class XlsxFormulaEngine
 
     /// <summary>
     /// Depth-first visit where state 1 means on the current path and 2 means finished. A cell is
-    /// appended only after its dependencies, so order evaluates them first.
+    /// appended only after its dependencies, so order evaluates them first. Visit index and lowest
+    /// reachable index (Tarjan) find every cell of a ring, also one reached only over a finished cell.
     /// </summary>
-    private static void Visit((Int32, Int32) node, List<(Int32, Int32)> stack, Dictionary<(Int32, Int32), Int32> state, Dictionary<(Int32, Int32), HashSet<(Int32, Int32)>> deps, HashSet<(Int32, Int32)> circular, List<(Int32, Int32)> order)
+    private static void Visit((Int32, Int32) node, List<(Int32, Int32)> stack, Dictionary<(Int32, Int32), Int32> state, Dictionary<(Int32, Int32), HashSet<(Int32, Int32)>> deps, HashSet<(Int32, Int32)> circular, List<(Int32, Int32)> order, Dictionary<(Int32, Int32), (Int32 Index, Int32 Low)> low, List<(Int32, Int32)> open)
     {
         state[node] = 1;
         stack.Add(node);
+        low[node] = (low.Count, low.Count);
+        open.Add(node);
         foreach (var dep in deps[node])
         {
             state.TryGetValue(dep, out var depState);
@@ -108,11 +113,25 @@ public static class XlsxFormulaEngine
                 // Reaching a cell still on the path closes a ring. Every cell from it to the top
                 // of the path is marked circular, including a cell that references itself.
                 for (var i = stack.IndexOf(dep); i < stack.Count; i++) circular.Add(stack[i]);
+                low[node] = (low[node].Index, Math.Min(low[node].Low, low[dep].Index));
             }
             else if (depState == 0)
             {
-                Visit(dep, stack, state, deps, circular, order);
+                Visit(dep, stack, state, deps, circular, order, low, open);
+                low[node] = (low[node].Index, Math.Min(low[node].Low, low[dep].Low));
             }
+            else if (open.Contains(dep))
+            {
+                low[node] = (low[node].Index, Math.Min(low[node].Low, low[dep].Index));
+            }
+        }
+        // A node whose lowest reachable index is its own closes its group of cells that reach each
+        // other; a group of more than one cell is a ring.
+        if (low[node].Low == low[node].Index)
+        {
+            var first = open.IndexOf(node);
+            if (open.Count - first > 1) circular.UnionWith(open.GetRange(first, open.Count - first));
+            open.RemoveRange(first, open.Count - first);
         }
         stack.RemoveAt(stack.Count - 1);
         state[node] = 2;
