@@ -169,6 +169,8 @@ namespace AlnoTo.Layout.Office.Xlsx
             sb.Append(XmlHeader()).Append(ChartPart);
             sb.Append("<c:chart><c:plotArea><c:").Append(chartElement).Append('>');
             if (chartElement == "barChart") sb.Append(BarChartPart);
+            else if (chartElement == "lineChart") sb.Append("<c:grouping val=\"standard\"/>");
+            else if (chartElement == "scatterChart") sb.Append("<c:scatterStyle val=\"lineMarker\"/>");
             for (int seriesIndex = 0; seriesIndex < series.Count; seriesIndex++)
             {
                 var chartSeries = series[seriesIndex]; string idText = seriesIndex.ToString(CultureInfo.InvariantCulture);
@@ -466,7 +468,7 @@ namespace AlnoTo.Layout.Office.Xlsx
         private static void AppendCols(StringBuilder sb, XlsxWriteSheet sheet, int maxColumn)
         {
             IReadOnlyList<double> widths = sheet.ColumnWidths;
-            if (widths is null || widths.Count == 0) return;
+            if (widths is null || widths.Count == 0 || maxColumn <= 0) return;
             sb.Append(ColsSheetStart);
             for (int index = 0; index < widths.Count && index < maxColumn; index++)
             {
@@ -888,7 +890,7 @@ namespace AlnoTo.Layout.Office.Xlsx
                 {
                     sb.Append(NumberFormatsStart).Append(numberFormats.Count).Append(AttributeEnd);
                     for (int index = 0; index < numberFormats.Count; index++)
-                        sb.Append(NumberFormatStart).Append(FirstCustomNumberFormatId + index).Append(AttributeSeparator).Append(FormatCodePart).Append(Escape(numberFormats[index])).Append(EmptyElementEnd);
+                        sb.Append(NumberFormatStart).Append(FirstCustomNumberFormatId + index).Append(AttributeSeparator).Append(FormatCodePart).Append(EscapeAttribute(numberFormats[index])).Append(EmptyElementEnd);
                     sb.Append(NumberFormatsEnd);
                 }
                 sb.Append(FontsStart).Append(fonts.Count).Append(AttributeEnd);
