@@ -263,4 +263,17 @@ public class OfficeTests
         Assert.Contains((100d, 50d), contour.Points);
         Assert.Equal(new DrawingMlTextRect(0, 0, 100, 50), geometry.TextRect);
     }
+
+    [Fact]
+    public void XlsxFormulaEngine_marks_a_ring_cell_reached_over_a_finished_cell()
+    {
+        // A1 = B1+C1, B1 = A1, C1 = B1: C1 lies on the ring A1 -> C1 -> B1 -> A1.
+        var cells = new List<XlsxCell>
+        {
+            new(1, 1, "0", XlsxCellType.Number) { Formula = "B1+C1" },
+            new(1, 2, "0", XlsxCellType.Number) { Formula = "A1" },
+            new(1, 3, "0", XlsxCellType.Number) { Formula = "B1" },
+        };
+        Assert.All(XlsxFormulaEngine.RecalculateAll(new XlsxSheet("S", cells, [])), r => Assert.Equal(XlsxRecalcStatus.CircularReference, r.Status));
+    }
 }
