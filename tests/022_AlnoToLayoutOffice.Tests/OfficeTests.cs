@@ -276,4 +276,19 @@ public class OfficeTests
         };
         Assert.All(XlsxFormulaEngine.RecalculateAll(new XlsxSheet("S", cells, [])), r => Assert.Equal(XlsxRecalcStatus.CircularReference, r.Status));
     }
+
+    private static readonly System.Xml.Linq.XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+
+    [Fact]
+    public void DocxWriter_keeps_the_grid_columns_below_a_wide_merged_cell()
+    {
+        var table = new TableFrame([50d, 50d, 50d]);
+        table.AddRow(new TableCell(new TextFrame("a")), TableCell.Empty(), TableCell.Empty());
+        table.AddRow(TableCell.Empty(), TableCell.Empty(), new TableCell(new TextFrame("b")));
+        table.MergeCells(0, 0, 1, 1);
+        var xml = Entry(DocxWriter.Write(new FlowDocument(PageSize.A4).Table(table), out _), "word/document.xml");
+        var rows = System.Xml.Linq.XDocument.Parse(xml).Descendants(W + "tr").ToList();
+        Assert.Equal(2, rows.Count);
+        Assert.All(rows, row => Assert.Equal(3, row.Elements(W + "tc").Sum(tc => (int?)tc.Element(W + "tcPr")?.Element(W + "gridSpan")?.Attribute(W + "val") ?? 1)));
+    }
 }
