@@ -291,4 +291,18 @@ public class OfficeTests
         Assert.Equal(2, rows.Count);
         Assert.All(rows, row => Assert.Equal(3, row.Elements(W + "tc").Sum(tc => (int?)tc.Element(W + "tcPr")?.Element(W + "gridSpan")?.Attribute(W + "val") ?? 1)));
     }
+
+    [Fact]
+    public void DocxWriter_refers_every_section_to_the_header()
+    {
+        var section = new FlowSection();
+        var export = new FlowExportDocument([new FlowParagraphItem([new FlowContentRun("eins")]), new FlowSectionBreakItem(1, section), new FlowParagraphItem([new FlowContentRun("zwei")])])
+        {
+            HeaderText = "Kopf",
+            Sections = [new FlowSectionRange(section, 1), new FlowSectionRange(section, 1)],
+        };
+        var sections = System.Xml.Linq.XDocument.Parse(Entry(DocxWriter.Write(export, out _), "word/document.xml")).Descendants(W + "sectPr").ToList();
+        Assert.Equal(2, sections.Count);
+        Assert.All(sections, s => Assert.NotNull(s.Element(W + "headerReference")));
+    }
 }
