@@ -305,4 +305,17 @@ public class OfficeTests
         Assert.Equal(2, sections.Count);
         Assert.All(sections, s => Assert.NotNull(s.Element(W + "headerReference")));
     }
+
+    [Fact]
+    public void OdfWriter_escapes_paragraph_and_heading_style_names()
+    {
+        var export = new FlowExportDocument([
+            new FlowHeadingItem("Titel", 1) { ParagraphStyleName = "Titel & Text" },
+            new FlowParagraphItem([new FlowContentRun("Text")]) { ParagraphStyleName = "A \"B\"" }]);
+        System.Xml.Linq.XNamespace text = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
+        var names = System.Xml.Linq.XDocument.Parse(Entry(OdfWriter.Write(export, out _), "content.xml"))
+            .Descendants().Select(e => e.Attribute(text + "style-name")?.Value).ToList();
+        Assert.Contains("Titel_20_&_20_Text", names);
+        Assert.Contains("A_20_\"B\"", names);
+    }
 }
