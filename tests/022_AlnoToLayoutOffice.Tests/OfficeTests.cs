@@ -318,4 +318,16 @@ public class OfficeTests
         Assert.Contains("Titel_20_&_20_Text", names);
         Assert.Contains("A_20_\"B\"", names);
     }
+
+    [Fact]
+    public void OdgWriter_keeps_the_page_size_and_a_table_for_OdgReader()
+    {
+        var layout = new LayoutDocument();
+        var table = new TableFrame([60d, 60d]) { X = 20, Y = 20, FrameSize = new Size(120, 40) };
+        table.AddRow(new TableCell(new TextFrame("Zelle")), TableCell.Empty());
+        layout.AddPage(new PageSize(400, 300)).Add(table);
+        var page = Assert.Single(OdgReader.Read(OdgWriter.Write(layout, out _)).Document.Pages);
+        Assert.Equal((400d, 300d), (Math.Round(page.Size.WidthPoints), Math.Round(page.Size.HeightPoints)));
+        Assert.Single(page.Objects.OfType<TableFrame>());
+    }
 }
