@@ -330,4 +330,13 @@ public class OfficeTests
         Assert.Equal((400d, 300d), (Math.Round(page.Size.WidthPoints), Math.Round(page.Size.HeightPoints)));
         Assert.Single(page.Objects.OfType<TableFrame>());
     }
+
+    [Fact]
+    public void XlsxWriter_writes_a_quoted_number_format_into_well_formed_styles()
+    {
+        var workbook = new XlsxWriteWorkbook();
+        workbook.AddSheet("Daten").Cells.Add(new XlsxWriteCell(1, 1, "5", XlsxCellType.Number) { NumberFormat = "0\" kg\"" });
+        var styles = System.Xml.Linq.XDocument.Parse(Entry(XlsxWriter.Write(workbook), "xl/styles.xml"));
+        Assert.Contains(styles.Descendants(), e => e.Attribute("formatCode")?.Value == "0\" kg\"");
+    }
 }
