@@ -339,4 +339,15 @@ public class OfficeTests
         var styles = System.Xml.Linq.XDocument.Parse(Entry(XlsxWriter.Write(workbook), "xl/styles.xml"));
         Assert.Contains(styles.Descendants(), e => e.Attribute("formatCode")?.Value == "0\" kg\"");
     }
+
+    [Fact]
+    public void OdtReader_cuts_off_deeply_nested_lists_with_a_note()
+    {
+        const int depth = 20000;
+        var body = string.Concat(Enumerable.Repeat("<text:list><text:list-item>", depth)) + "<text:p>tief</text:p>"
+            + string.Concat(Enumerable.Repeat("</text:list-item></text:list>", depth));
+        var odt = Zip(("content.xml", "<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\"><office:body><office:text>"
+            + body + "</office:text></office:body></office:document-content>"));
+        Assert.Single(OdtReader.Read(odt).Notes);
+    }
 }
