@@ -350,4 +350,13 @@ public class OfficeTests
             + body + "</office:text></office:body></office:document-content>"));
         Assert.Single(OdtReader.Read(odt).Notes);
     }
+
+    [Fact]
+    public void LatexToOmml_writes_an_empty_delimiter_that_OmmlToLatex_keeps_empty()
+    {
+        var omml = LatexToOmml.Translate(@"\left. x \right|");
+        var xml = new XmlDocument();
+        xml.LoadXml(omml!.Replace("<m:oMath>", "<m:oMath xmlns:m=\"http://schemas.openxmlformats.org/officeDocument/2006/math\">"));
+        Assert.Equal(@"\left.x\right|", OmmlToLatex.Translate(xml.DocumentElement!).Replace(" ", ""));
+    }
 }
