@@ -103,6 +103,20 @@ public class EditingSigningTests
     }
 
     [Fact]
+    public void SecondSignatureGetsAFieldNameOfItsOwn()
+    {
+        using RSA rsa = RSA.Create(2048);
+        using X509Certificate2 zertifikat = new CertificateRequest("CN=Test", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        SignatureOptions optionen = new() { Certificate = zertifikat };
+
+        byte[] zweimal = PdfSigner.Sign(PdfSigner.Sign(Pdf("Vertrag", "Text"), optionen), optionen);
+
+        var felder = SignatureFieldLocator.Locate(AlnoTo.Pdf.Structure.PdfDocument.Load(zweimal).Document!);
+        Assert.Equal(["Signature1", "Signature2"], felder.Select(f => f.FieldName));
+    }
+
+    [Fact]
     public void SplitterExtractsAndSplitsBySize()
     {
         byte[] drei = PdfMerger.Merge([Pdf("a"), Pdf("b"), Pdf("c")]);
