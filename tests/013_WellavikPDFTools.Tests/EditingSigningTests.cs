@@ -117,6 +117,25 @@ public class EditingSigningTests
     }
 
     [Fact]
+    public void LaterDssUpdateKeepsTheVriOfTheEarlierOne()
+    {
+        using RSA rsa = RSA.Create(2048);
+        using X509Certificate2 zertifikat = new CertificateRequest("CN=Test", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        byte[] signiert = PdfSigner.Sign(Pdf("Vertrag", "Text"), new SignatureOptions { Certificate = zertifikat });
+        byte[] ersteDss = DocumentSecurityStore.AddValidationInfo(signiert, new ValidationInfo
+        {
+            SignatureValidations = [new SignatureValidation { SignatureFieldName = "Signature1", Certificates = [zertifikat.RawData] }],
+        });
+
+        byte[] zweiteDss = DocumentSecurityStore.AddValidationInfo(ersteDss, new ValidationInfo { Certificates = [zertifikat.RawData] });
+
+        var dokument = AlnoTo.Pdf.Structure.PdfDocument.Load(zweiteDss).Document!;
+        var dss = dokument.Resolver.Resolve<AlnoTo.Pdf.Objects.PdfDictionary>(dokument.Catalog["DSS"])!;
+        Assert.Equal(1, dokument.Resolver.Resolve<AlnoTo.Pdf.Objects.PdfDictionary>(dss["VRI"])?.Count);
+    }
+
+    [Fact]
     public void SplitterExtractsAndSplitsBySize()
     {
         byte[] drei = PdfMerger.Merge([Pdf("a"), Pdf("b"), Pdf("c")]);
