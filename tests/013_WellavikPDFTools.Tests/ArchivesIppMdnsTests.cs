@@ -182,6 +182,17 @@ public class ArchivesIppMdnsTests
         Assert.Equal(IppStatus.ClientErrorNotFound, dienst.Handle(Anfrage(IppOperation.CancelJob, 99)).Status);
     }
 
+    [Fact]
+    public void IppCancelJobCancelsAHeldJob()
+    {
+        IppPrintService dienst = new(new IppPrinterAttributes("test"));
+        int jobId = dienst.Handle(Anfrage(IppOperation.CreateJob, null)).Find(IppDelimiterTag.JobAttributes, "job-id")!.AsInteger()!.Value;
+        Assert.Equal(IppStatus.Ok, dienst.Handle(Anfrage(IppOperation.HoldJob, jobId)).Status);
+
+        Assert.Equal(IppStatus.Ok, dienst.Handle(Anfrage(IppOperation.CancelJob, jobId)).Status);
+        Assert.Equal(IppJobState.Canceled, dienst.Queue.Find(jobId)!.State);
+    }
+
     // A DNS-SD answer written by python3-dnspython: PTR, SRV, TXT in the answers, A and AAAA in the additionals.
     private const string DnspythonAntwort =
         "123484000001000300000002045f697070045f746370056c6f63616c00000c0001c00c000c000100001194000a07647275636b6572c00cc02d002100010000007800100000000521b707647275636b6572c016c02d0010000100001194001609747874766572733d310b6e6f74653d5261756d2032c04900010001000000780004c0000207c049001c000100000078001020010db8000000000000000000000007";
