@@ -107,6 +107,16 @@ public class AuthoringTests
     }
 
     [Fact]
+    public void SvgGlyphOfARoundedRectangleKeepsAllFourCorners()
+    {
+        byte[] svg = Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"100\" height=\"100\"><rect x=\"10\" y=\"10\" width=\"80\" height=\"60\" rx=\"10\" fill=\"#000000\"/></svg>");
+
+        var glyphe = Wellavik.PDFTools.Svg.SvgGlyphImport.FromSvg(svg);
+
+        Assert.Equal(4, Assert.Single(glyphe.Contours).Segments.Count(s => s.Kind == AlnoTo.Fonts.GlyphSegmentKind.Cubic));
+    }
+
+    [Fact]
     public void FoFromXmlThroughXslBecomesPdf()
     {
         string xml = "<bestellung nr=\"42\"><posten name=\"Apfel\"/><posten name=\"Birne\"/></bestellung>";
