@@ -98,6 +98,20 @@ public class PdfToolsTests
         Assert.Equal((25, 29), Pfeile(KdocToVsdx.Convert(kdoc)));
     }
 
+    [Fact]
+    public void VisioPageBreakMarksCountThePagesFromTheTop()
+    {
+        var model = VisioModelDiagramJson.Parse("""
+            { "entities": [ { "name": "Kunde", "x_mm": 20, "y_mm": 20, "fields": ["id"] }, { "name": "Auftrag", "x_mm": 20, "y_mm": 130, "fields": ["id"] } ],
+              "relations": [ { "from": "Kunde", "to": "Auftrag" } ], "page": { "width_mm": 210, "height_mm": 100, "grow": "pages" } }
+            """);
+
+        var formen = VsdxReader.Read(VisioModelDiagram.ToVsdx(model)).Document.Pages[0].Shapes;
+
+        double Hoehe(string marke) => formen.Single(f => f.Text.Trim() == marke).TextAnchor.Y;
+        Assert.True(Hoehe("1.a") > Hoehe("2.a"));
+    }
+
     private static (int, int) Pfeile(byte[] vsdx)
     {
         using ZipArchive zip = new(new MemoryStream(vsdx));
