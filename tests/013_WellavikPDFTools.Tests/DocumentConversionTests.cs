@@ -61,6 +61,20 @@ public class DocumentConversionTests
     }
 
     [Fact]
+    public void RtfReaderLeavesOutSidedHeadersAndPlainEndsTheBold()
+    {
+        byte[] rtf = Encoding.ASCII.GetBytes(@"{\rtf1\ansi{\fonttbl{\f0\froman Times New Roman;}}{\headerl Kopfzeile\par}{\footerr Fusszeile\par}\pard\b Fett\plain  normal\par}");
+
+        byte[] pdf = RtfToPdf.Convert(rtf).Pdf;
+
+        string text = Text(pdf);
+        Assert.Contains("normal", text);
+        Assert.DoesNotContain("Kopfzeile", text);
+        Assert.DoesNotContain("Fusszeile", text);
+        Assert.Contains("/Times-Roman", Encoding.Latin1.GetString(pdf));
+    }
+
+    [Fact]
     public void VdxShapeTextIsRead()
     {
         byte[] vdx = Encoding.UTF8.GetBytes("""
