@@ -75,6 +75,18 @@ public class DocumentConversionTests
     }
 
     [Fact]
+    public void RtfWriterSeparatesTheParagraphsOfATableCell()
+    {
+        LayoutDocument dokument = new();
+        dokument.AddPage(PageSize.A4).Add(new TableFrame([100, 100])
+            .AddRow(new TableCell(new TextFrame("eins"), new TextFrame("zwei")), new TableCell(new TextFrame("drei"))));
+
+        string rtf = Encoding.ASCII.GetString(RtfWriter.Write(dokument));
+
+        Assert.Contains("\\par ", rtf[rtf.IndexOf("eins", StringComparison.Ordinal)..rtf.IndexOf("zwei", StringComparison.Ordinal)]);
+    }
+
+    [Fact]
     public void VdxShapeTextIsRead()
     {
         byte[] vdx = Encoding.UTF8.GetBytes("""
