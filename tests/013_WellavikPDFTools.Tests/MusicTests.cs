@@ -148,6 +148,22 @@ public class MusicTests
     }
 
     [Fact]
+    public void MidiNoteLongerThanABarStaysInItsOwnBar()
+    {
+        // 4/4, 480 ticks a quarter: C4 held five quarters from the first beat, then D4 (a quarter) and E4 (a half).
+        byte[] spur = [0x00, 0xFF, 0x58, 0x04, 0x04, 0x02, 0x18, 0x08,
+            0x00, 0x90, 60, 80, 0x92, 0x60, 0x80, 60, 0,
+            0x00, 0x90, 62, 80, 0x83, 0x60, 0x80, 62, 0,
+            0x00, 0x90, 64, 80, 0x87, 0x40, 0x80, 64, 0, 0x00, 0xFF, 0x2F, 0x00];
+        byte[] datei = [.. "MThd"u8, 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0, .. "MTrk"u8, 0, 0, 0, (byte)spur.Length, .. spur];
+
+        Score score = MidiScoreConverter.Convert(MidiFileReader.Read(datei)).Score;
+
+        Assert.Equal([60], Elemente(score, 0, 0).OfType<Note>().Select(n => n.Pitches[0].MidiNumber));
+        Assert.Equal([62, 64], Elemente(score, 0, 1).OfType<Note>().Select(n => n.Pitches[0].MidiNumber));
+    }
+
+    [Fact]
     public void MusicOcrReadsAPngPage()
     {
         // A blank 120 x 80 RGB page: it decodes and holds no staff.
