@@ -86,6 +86,32 @@ public class MusicTests
     }
 
     [Fact]
+    public void PlaybackKeepsAnOctaveLineOverTheBarline()
+    {
+        const string Oktaviert = """
+            <score-partwise version="4.0">
+              <part-list><score-part id="P1"><part-name>Flute</part-name></score-part></part-list>
+              <part id="P1">
+                <measure number="1">
+                  <attributes><divisions>1</divisions><time><beats>2</beats><beat-type>4</beat-type></time></attributes>
+                  <direction><direction-type><octave-shift type="down" size="8"/></direction-type></direction>
+                  <note><pitch><step>C</step><octave>5</octave></pitch><duration>2</duration><type>half</type></note>
+                </measure>
+                <measure number="2">
+                  <note><pitch><step>D</step><octave>5</octave></pitch><duration>1</duration><type>quarter</type></note>
+                  <direction><direction-type><octave-shift type="stop" size="8"/></direction-type></direction>
+                  <note><pitch><step>E</step><octave>5</octave></pitch><duration>1</duration><type>quarter</type></note>
+                </measure>
+              </part>
+            </score-partwise>
+            """;
+
+        PlaybackResult spiel = MusicPlayback.Build(MusicXmlReader.Read(Encoding.UTF8.GetBytes(Oktaviert)).Score);
+
+        Assert.Equal([84, 86, 76], spiel.Tones.Select(t => t.MidiNumber));
+    }
+
+    [Fact]
     public void TranscriptionForBFlatClarinetWritesAWholeToneHigherAndExtractionTakesItBack()
     {
         var klarinette = new Instrument("Clarinet in Bb", "Cl.", Clef.Treble, new Pitch(Step.D, 3), new Pitch(Step.B, 6), new Transposition(-1, -2), 1)
