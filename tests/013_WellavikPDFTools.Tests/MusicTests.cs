@@ -112,6 +112,30 @@ public class MusicTests
     }
 
     [Fact]
+    public void TripletOpeningWithARestUnderADynamicKeepsItsTiming()
+    {
+        const string Triole = """
+            <score-partwise version="4.0">
+              <part-list><score-part id="P1"><part-name>Flute</part-name></score-part></part-list>
+              <part id="P1">
+                <measure number="1">
+                  <attributes><divisions>6</divisions><time><beats>2</beats><beat-type>4</beat-type></time></attributes>
+                  <direction><direction-type><dynamics><p/></dynamics></direction-type></direction>
+                  <note><rest/><duration>2</duration><type>eighth</type><time-modification><actual-notes>3</actual-notes><normal-notes>2</normal-notes></time-modification><notations><tuplet type="start"/></notations></note>
+                  <note><pitch><step>D</step><octave>5</octave></pitch><duration>2</duration><type>eighth</type><time-modification><actual-notes>3</actual-notes><normal-notes>2</normal-notes></time-modification></note>
+                  <note><pitch><step>C</step><octave>5</octave></pitch><duration>2</duration><type>eighth</type><time-modification><actual-notes>3</actual-notes><normal-notes>2</normal-notes></time-modification><notations><tuplet type="stop"/></notations></note>
+                  <note><pitch><step>G</step><octave>4</octave></pitch><duration>6</duration><type>quarter</type></note>
+                </measure>
+              </part>
+            </score-partwise>
+            """;
+
+        PlaybackResult spiel = MusicPlayback.Build(MusicXmlReader.Read(Encoding.UTF8.GetBytes(Triole)).Score);
+
+        Assert.Equal([0.333333, 0.666667, 1], spiel.Tones.Select(t => Math.Round(t.StartQuarters, 6)));
+    }
+
+    [Fact]
     public void TranscriptionForBFlatClarinetWritesAWholeToneHigherAndExtractionTakesItBack()
     {
         var klarinette = new Instrument("Clarinet in Bb", "Cl.", Clef.Treble, new Pitch(Step.D, 3), new Pitch(Step.B, 6), new Transposition(-1, -2), 1)
