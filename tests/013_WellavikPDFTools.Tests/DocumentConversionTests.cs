@@ -40,6 +40,22 @@ public class DocumentConversionTests
     }
 
     [Fact]
+    public void PageNumberAloneAtThePageFootIsTakenAsTheFooter()
+    {
+        LayoutDocument layout = new();
+        for (int i = 1; i <= 2; i++)
+        {
+            LayoutPage seite = layout.AddPage(PageSize.A4);
+            seite.Add(new TextFrame("Erste Zeile des Textes\nZweite Zeile des Textes\nDritte Zeile des Textes") { X = 72, Y = 600, FrameSize = new Size(400, 60) });
+            seite.Add(new TextFrame($"Seite {i}") { X = 280, Y = 30, FrameSize = new Size(60, 14) });
+        }
+
+        FlowDocument flow = PdfToFlowDocument.Convert(LayoutDocumentPdf.Render(layout), out _, out _);
+
+        Assert.StartsWith("Seite", flow.FooterText);
+    }
+
+    [Fact]
     public void PdfToIdmlKeepsEveryLineAndTheWordSpaces()
     {
         byte[] idml = PdfToIdml.Convert(MarkdownPdf());
