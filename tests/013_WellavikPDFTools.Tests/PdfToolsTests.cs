@@ -17,6 +17,7 @@ using Wellavik.PDFTools.Archives;
 using Wellavik.PDFTools.Assembly;
 using Wellavik.PDFTools.DocumentImport;
 using Wellavik.PDFTools.Docx;
+using Wellavik.PDFTools.Editing;
 using Wellavik.PDFTools.Epub;
 using Wellavik.PDFTools.Fb2;
 using Wellavik.PDFTools.Fo;
@@ -24,6 +25,7 @@ using Wellavik.PDFTools.Forms;
 using Wellavik.PDFTools.Metafile;
 using Wellavik.PDFTools.Music;
 using Wellavik.PDFTools.MusicXml;
+using Wellavik.PDFTools.PdfA;
 using Wellavik.PDFTools.Printing;
 using Wellavik.PDFTools.Visio;
 
@@ -139,6 +141,21 @@ public class PdfToolsTests
         PdfDictionary zweiter = (PdfDictionary)doc.Resolver.Resolve(erster["Next"]!)!;
         Assert.Null(zweiter["Next"]);
         Assert.Throws<ArgumentException>(() => PdfMerger.Merge([Pdf("a"), new byte[] { 1, 2 }]));
+    }
+
+    [Fact]
+    public void PdfA2ConversionRemovesTheDocumentJavaScript()
+    {
+        PdfEditor editor = PdfEditor.TryOpen(Pdf("Archiv", "Mit Skript beim Oeffnen."))!;
+        PdfDictionary skript = new() { ["S"] = new PdfName("JavaScript"), ["JS"] = new PdfString(Encoding.ASCII.GetBytes("app.alert(1);")) };
+        editor.Document.Catalog["Names"] = new PdfDictionary { ["JavaScript"] = new PdfDictionary { ["Names"] = new PdfArray([new PdfString(Encoding.ASCII.GetBytes("a")), editor.Add(skript)]) } };
+        editor.Document.Catalog["OpenAction"] = new PdfDictionary { ["S"] = new PdfName("JavaScript"), ["JS"] = new PdfString(Encoding.ASCII.GetBytes("app.alert(2);")) };
+        editor.Touch(((PdfReference)editor.Document.Trailer["Root"]!).Id);
+
+        PdfAConversionResult ergebnis = PdfAConverter.Convert(editor.Save(), OutputIntent.FromProfile("sRGB", AlnoTo.Imaging.Farbe.IccStandardProfiles.SRgb()), "2");
+
+        Assert.True(ergebnis.Success, ergebnis.Error);
+        Assert.DoesNotContain(ergebnis.Issues, i => i.Code == "PDFA_JAVASCRIPT");
     }
 
     [Fact]
