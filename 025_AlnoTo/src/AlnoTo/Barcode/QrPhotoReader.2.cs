@@ -206,8 +206,8 @@ public static class QrPhotoReader
         if (module < 1.0) return false;
 
         // The predicted alignment center lies at grid coordinate sAl on both axes: 3.5 for the TL
-        // center plus sBR. For dim 25 that is 3.5 + 14.5 = 18.
-        double sAl = dim - 7.0, sBR = sAl - 3.5;
+        // center plus sBR. For dim 25 that is 3.5 + 15 = 18.5.
+        double sAl = dim - 6.5, sBR = sAl - 3.5;
         double predX = tl.X + sBR * ua + sBR * va;
         double predY = tl.Y + sBR * ub + sBR * vb;
         // When no full match is found, the prediction itself becomes the fourth point, so the
