@@ -219,9 +219,9 @@ namespace AlnoTo.Barcode
             {
                 return false;
             }
-            double alignmentGrid = (double)size - 7.0;
+            double alignmentGrid = (double)size - 6.5;
             // The guess is measured from the top-left finder centre at 3.5, so it lands on grid
-            // coordinate size - 7 on both axes. That is the same point given as the fourth
+            // coordinate size - 6.5 on both axes. That is the same point given as the fourth
             // correspondence in gridX and gridY.
             double alignmentOffset = alignmentGrid - 3.5;
             double guessX = topLeft.CenterX() + alignmentOffset * rightStepX + alignmentOffset * downStepX;
