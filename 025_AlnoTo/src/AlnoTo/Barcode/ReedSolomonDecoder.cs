@@ -239,7 +239,7 @@ internal static class ReedSolomonDecoder
             // For fcr 0, this multiplies the magnitude by X itself.
             if (fcr != 1)
             {
-                magnitude = field.Mul(magnitude, PowConst(generator, 1 - fcr, field));
+                magnitude = field.Mul(magnitude, fcr < 1 ? PowConst(generator, 1 - fcr, field) : PowConst(xInv, fcr - 1, field));
             }
 
             msg[position] ^= magnitude;
