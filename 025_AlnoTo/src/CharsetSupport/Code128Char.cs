@@ -79,7 +79,7 @@ namespace CharsetSupport
         {
             if (IsFnc)
             {
-                return "[SHIFT]";
+                return "[FNC1]";
             }
 
             // Non-printable characters are written as their decimal code in brackets, for example
