@@ -132,7 +132,7 @@ internal sealed class SwissQrBillComposer
         // The amount section has a fixed top of 68 mm and ignores the cursor, so it can be
         // composed before the information column; here it runs from 68 to 90 mm.
         ComposeAmountSection(
-            left: 67, right: 205, sectionBottom: 90, heading: 8, value: 10, spacing: 11,
+            left: 67, right: 118, sectionBottom: 90, heading: 8, value: 10, spacing: 11,
             fieldWidth: SwissQrBillMetrics.PaymentPartAmountFieldWidth,
             fieldHeight: SwissQrBillMetrics.PaymentPartAmountFieldHeight,
             location: "Zahlteil / Bereich Betrag");
