@@ -126,7 +126,7 @@ public static class SwicoBillingInformation
         }
 
         // Optional fields, least important first; the mandatory /10 is never removed.
-        string[] optional = ["32", "20", "31", "40", "11", "30"];
+        string[] optional = ["20", "31", "40", "11", "30", "32"];
 
         var omitted = new List<string>();
         var text = Render(fields);

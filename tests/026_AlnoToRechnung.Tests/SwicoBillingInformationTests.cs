@@ -29,7 +29,7 @@ public class SwicoBillingInformationTests
 
         var line = SwicoBillingInformation.Build(invoice, invoice.Compute(), out var omitted);
 
-        Assert.Equal(["32", "20"], omitted);
+        Assert.Equal(["20"], omitted);
         Assert.True(line!.Length <= SwicoBillingInformation.MaxLength);
         Assert.DoesNotContain("/20/", line);
         Assert.Null(SwicoBillingInformation.Build(new Invoice()));
