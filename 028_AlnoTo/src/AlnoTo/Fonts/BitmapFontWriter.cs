@@ -32,7 +32,7 @@ public static class BitmapFontWriter
         int maxHeight = font.Glyphs.Max(g => g.Height);
         sb.Append(CultureInfo.InvariantCulture, $"FONTBOUNDINGBOX {maxWidth} {maxHeight} 0 0\n");
 
-        sb.Append("STARTPROPERTIES 4\n");
+        sb.Append("STARTPROPERTIES 2\n");
         sb.Append(CultureInfo.InvariantCulture, $"FONT_ASCENT {font.Ascent}\n");
         sb.Append(CultureInfo.InvariantCulture, $"FONT_DESCENT {font.Descent}\n");
         sb.Append("ENDPROPERTIES\n");
