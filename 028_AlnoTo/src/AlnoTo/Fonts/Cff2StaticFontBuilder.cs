@@ -227,6 +227,7 @@ internal static class Cff2StaticFontBuilder
             string tag = tables[i].Tag.PadRight(4).Substring(0, 4);
             buf[rec] = (byte)tag[0]; buf[rec + 1] = (byte)tag[1]; buf[rec + 2] = (byte)tag[2]; buf[rec + 3] = (byte)tag[3];
             tables[i].Data.CopyTo(buf, offsets[i]);
+            if (tables[i].Tag == "head") BinaryPrimitives.WriteUInt32BigEndian(buf.AsSpan(offsets[i] + 8), 0);
             BinaryPrimitives.WriteUInt32BigEndian(buf.AsSpan(rec + 4), Checksum(buf, offsets[i], tables[i].Data.Length));
             BinaryPrimitives.WriteUInt32BigEndian(buf.AsSpan(rec + 8), (uint)offsets[i]);
             BinaryPrimitives.WriteUInt32BigEndian(buf.AsSpan(rec + 12), (uint)tables[i].Data.Length);
