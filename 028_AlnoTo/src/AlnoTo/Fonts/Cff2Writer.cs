@@ -359,7 +359,6 @@ public static Cff2WriteResult Build(
                     break;
             }
         }
-        charString.WriteByte(14);
         return charString.ToArray();
     }
 
