@@ -350,6 +350,12 @@ public static partial class CffSubsetter
             throw new InvalidDataException("CFF: Top DICT ohne CharStrings-Operator.");
         }
 
+        // Offsets 0 and 1 select a predefined encoding; custom encoding data is not rewritten.
+        if (SingleOperand(topDict, 16, 0) > 1)
+        {
+            throw new InvalidDataException("CFF: eigenes Encoding — Ganzdatei-Fallback.");
+        }
+
         // TryTwoOperands returns the last two operands. For Private these are size first, then
         // offset.
         if (!TryTwoOperands(topDict, 18, out int privSize, out int privOffset) ||
@@ -1294,9 +1300,15 @@ public static partial class CffSubsetter
             // The output array starts zeroed, so the padding bytes up to the next 4-byte boundary
             // are zero.
             Array.Copy(tableBytes, 0, output, offsets[tag], tableBytes.Length);
+            if (tag == "head" && tableBytes.Length >= 12)
+            {
+                // The head table checksum is taken with checkSumAdjustment set to 0.
+                BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(offsets[tag] + 8), 0);
+            }
+
             byte[] tagBytes = Encoding.ASCII.GetBytes(tag);
             Array.Copy(tagBytes, 0, output, recordAt, 4);
-            BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(recordAt + 4), Checksum(tableBytes));
+            BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(recordAt + 4), Checksum(output.AsSpan(offsets[tag], tableBytes.Length)));
             BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(recordAt + 8), (uint)offsets[tag]);
             BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(recordAt + 12), (uint)tableBytes.Length);
             recordAt += 16;
