@@ -947,8 +947,12 @@ namespace AlnoTo.Fonts {
             int record = 12;
             foreach (var (tag, data) in tables) {
                 data.CopyTo(output.AsSpan(offsets[tag]));
+                if (tag == Resources.Messages.BY() && offsets[tag] + 12 <= output.Length) {
+                    BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(offsets[tag] + 8), 0u);
+                }
                 Encoding.ASCII.GetBytes(tag).CopyTo(output.AsSpan(record));
-                BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(record + 4), CalcChecksum(data));
+                BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(record + 4),
+                    CalcChecksum(output.AsSpan(offsets[tag], data.Length)));
                 BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(record + 8), (uint)offsets[tag]);
                 BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(record + 12), (uint)data.Length);
                 record += 16;
