@@ -195,6 +195,7 @@ public static class ColorBitmapFont
 
             int glyphDataRelOffset, glyphDataLength;
             SmallMetrics? umOffset = null;
+            int umAdvance = 0;
 
             switch (indexFormat)
             {
@@ -236,6 +237,7 @@ public static class ColorBitmapFont
                     umOffset = new SmallMetrics(
                         bytes[bigPropOff + 0], bytes[bigPropOff + 1],
                         (sbyte)bytes[bigPropOff + 2], (sbyte)bytes[bigPropOff + 3]);
+                    umAdvance = bytes[bigPropOff + 4];
                     int relIdx = glyphId - (int)firstGlyph2;
                     // Every image in a format 2 subtable has the same size, so a glyph's data sits
                     // at a fixed stride. For example, imageSize 2000 and relIdx 3 place it 6000
@@ -268,7 +270,7 @@ public static class ColorBitmapFont
                 case 19:
                     // Format 19 images have no metrics of their own and depend on an index format
                     // 2 subtable to supply them.
-                    if (umOffset.HasValue) { umOff = umOffset.Value; return ParseCbdtFormat19(bytes, absGlyphOff, umOff, ppem); }
+                    if (umOffset.HasValue) { umOff = umOffset.Value; var g19 = ParseCbdtFormat19(bytes, absGlyphOff, umOff, ppem); return g19 is { } v19 ? v19 with { Advance = umAdvance } : null; }
                     break;
             }
             return null;
