@@ -60,6 +60,16 @@ public static class ColorBitmapFontEncoder
 			throw new ArgumentException(Messages.GT(), nameof(ppemX));
 		}
 
+		foreach (var glyphIndex in glyphs.Keys)
+		{
+			if (glyphIndex < 0 || glyphIndex >= font.GlyphCount)
+			{
+				throw new ArgumentException(
+					Messages.Gx() + glyphIndex + Messages.GY() + font.GlyphCount + Messages.ay(),
+					nameof(glyphs));
+			}
+		}
+
 		return Encode(font, [(ppemX, ppemY, glyphs)]);
 	}
 
@@ -192,7 +202,7 @@ public static class ColorBitmapFontEncoder
 	private static (byte[], List<(int Erster, int Letzter, uint Datenversatz, uint[] Datenmarken)>) AufbauCbdt(IReadOnlyList<(int PpemX, int PpemY, IReadOnlyDictionary<int, ColorBitmapGlyphSpec> Glyphs)> stufen)
 	{
 		using MemoryStream store = new();
-		Schreiben(store, (ushort)2);
+		Schreiben(store, (ushort)3);
 		Schreiben(store, (ushort)0);
 
 		List<(int Erster, int Letzter, uint Datenversatz, uint[] Datenmarken)> indizes = [];
@@ -262,7 +272,7 @@ public static class ColorBitmapFontEncoder
 		}
 
 		using MemoryStream store = new();
-		Schreiben(store, (ushort)2);
+		Schreiben(store, (ushort)3);
 		Schreiben(store, (ushort)0);
 		Schreiben(store, (uint)stufen.Count);
 
