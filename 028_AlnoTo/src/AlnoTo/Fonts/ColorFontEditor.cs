@@ -34,23 +34,23 @@ public static class ColorFontEditor {
                 }
             }
         var bitmapStrikes = new List<ColorBitmapStrike>();
-        var sbix = false;
-        // One sbix flag covers all strikes, so the design holds a single bitmap kind.
-        foreach (var ppem in ColorBitmapFont.StrikePpems(font, out sbix)) {
+        var cbdt = false;
+        // One CBDT flag covers all strikes, so the design holds a single bitmap kind.
+        foreach (var ppem in ColorBitmapFont.StrikePpems(font, out cbdt)) {
             var glyphs = new Dictionary<int, ColorBitmapGlyphSpec>();
             for (var glyph = 0; glyph < font.GlyphCount; glyph++) {
                 var bitmap = ColorBitmapFont.TryGetGlyphBitmap(font, glyph, ppem);
                 // Only bitmaps whose rounded size equals this strike's ppem are kept.
                 if (bitmap is not { } value || (int)Math.Round(value.Ppem) != ppem) continue;
                 // The advance is clamped to 0..255 so it fits the byte field.
-                glyphs[glyph] = sbix
+                glyphs[glyph] = cbdt
                     ? new ColorBitmapGlyphSpec(value.ImageBytes, (sbyte)value.OffsetX, (sbyte)(value.OffsetY + value.PixelHeight), (byte)Math.Clamp(value.Advance, 0, 255), 0, 0)
                     : new ColorBitmapGlyphSpec(value.ImageBytes, 0, 0, 0, (short)value.OffsetX, (short)value.OffsetY);
             }
             if (glyphs.Count > 0) bitmapStrikes.Add(new ColorBitmapStrike(ppem, glyphs));
         }
         return new ColorFontDesign(ColorFont.Palettes(font), layers0, paintLayers, svgDocuments,
-            bitmapStrikes.Count == 0 ? ColorBitmapKind.None : sbix ? ColorBitmapKind.Sbix : ColorBitmapKind.Cbdt, bitmapStrikes);
+            bitmapStrikes.Count == 0 ? ColorBitmapKind.None : cbdt ? ColorBitmapKind.Cbdt : ColorBitmapKind.Sbix, bitmapStrikes);
     }
 
     /// <summary>Writes <paramref name="design"/> into a new TrueType payload parsed from <paramref name="font"/>.</summary>
