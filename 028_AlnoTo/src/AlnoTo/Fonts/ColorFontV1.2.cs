@@ -608,7 +608,8 @@ public static class ColorFontV1
 
             default:
                 {
-                    if (TryReadVarTransform(ctx, p, out var fillPaint, out var fillAffine))
+                    if (TryReadTransform(d, p, out var fillPaint, out var fillAffine)
+                        || TryReadVarTransform(ctx, p, out fillPaint, out fillAffine))
                     {
                         return TryResolveFill(ctx, fillPaint, Compose(local, fillAffine), depth + 1, out fill);
                     }
