@@ -623,7 +623,8 @@ public static class ColorFontV1
                     return true;
                 }
             // Formats 12, 14 and 16 fold their transform into the geometry. All other formats go
-            // to the variable-transform reader, and a format it does not recognise yields no fill.
+            // to the fixed, then the variable transform reader, and a format neither recognises
+            // yields no fill.
             case 12:
                 {
                     var paintOffset = offset + ReadUInt24(span, offset + 1);
@@ -653,8 +654,9 @@ public static class ColorFontV1
                         depth + 1, out fill);
                 }
             default:
-                return TryReadVariableTransform(
-                    context, offset, out var childOffset, out var childTransform)
+                return (TryReadTransform(span, offset, out var childOffset, out var childTransform)
+                    || TryReadVariableTransform(
+                    context, offset, out childOffset, out childTransform))
                     && TryReadFill(
                         context, childOffset, Multiply(transform, childTransform), depth + 1, out fill);
         }
