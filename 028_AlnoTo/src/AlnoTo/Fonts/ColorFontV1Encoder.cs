@@ -310,9 +310,8 @@ public static class ColorFontV1Encoder
             var sourceOffset = sourcePaintEncoder();
             PatchUInt24(bytes, sourceOffsetPatch, sourceOffset - offset);
             // The backdrop is appended only after the entire source subtree has been written, so
-            // it follows the source paint in the byte stream. It consists of a single 0 byte.
-            var backdropOffset = AppendHere();
-            bytes.Add(0);
+            // it follows the source paint in the byte stream. It is an empty PaintColrLayers.
+            var backdropOffset = WriteColrLayers(0, 0);
             PatchUInt24(bytes, backdropOffsetPatch, backdropOffset - offset);
             return offset;
         }
