@@ -385,6 +385,13 @@ public static class DfontWriter
             WriteU16Be(mapSection, nameOffsets[i] < 0 ? 0xFFFF : nameOffsets[i]);
             mapSection.WriteByte(0);                        // Attribute.
             var off = dataOffsets[i];
+            if (off > 0xFFFFFF)
+            {
+                throw new ArgumentException(
+                    "Die Ressourcendaten sind zu gross fuer 24-Bit-Offsets.",
+                    nameof(resources));
+            }
+
             // The data offset is stored as 3 big-endian bytes.
             mapSection.WriteByte((byte)((off >> 16) & 0xFF));
             mapSection.WriteByte((byte)((off >> 8) & 0xFF));
