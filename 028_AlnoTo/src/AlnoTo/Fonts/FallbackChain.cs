@@ -167,7 +167,7 @@ public sealed class ResolvedFont
     }
 
     /// <summary>
-    /// Die erste einbettbare, abdeckende Schrift: zuerst die Erstwahl, dann die Fallbacks in Rangordnung; sonst die
+    /// Die erste einbettbare, abdeckende Schrift: zuerst die Erstwahl, dann (außer bei <see cref="FallbackMode.Strict"/>) die Fallbacks in Rangordnung; sonst die
     /// Erstwahl mit <paramref name="covered"/> = false.
     /// </summary>
     private PhysicalFont SelectFont(int codepoint, out bool covered)
@@ -181,7 +181,7 @@ public sealed class ResolvedFont
 
         foreach (var candidate in _fallbacks)
         {
-            if (candidate.IsEmbeddable && candidate.Covers(codepoint))
+            if (Mode == FallbackMode.Substitute && candidate.IsEmbeddable && candidate.Covers(codepoint))
             {
                 covered = true;
                 return candidate;
