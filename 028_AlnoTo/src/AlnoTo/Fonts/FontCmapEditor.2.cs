@@ -123,7 +123,12 @@ public static class FontCmapEditor
         var rangeShift = segCountX2 - searchRange;
 
         // This equals 16 + 8 * segCount bytes, so segCount 4 yields 48 bytes. The length field is
-        // 16-bit, so the cast on the next write truncates above 65535.
+        // 16-bit, so subtables above 65535 bytes are refused.
+        if (16 + 8 * segCount > ushort.MaxValue)
+        {
+            throw new ArgumentException("Format 4: zu viele Codepunkte fuer eine Untertabelle.", nameof(mapping));
+        }
+
         var subtable = new byte[14 + segCountX2 + 2 + segCountX2 + segCountX2 + segCountX2];
         BinaryPrimitives.WriteUInt16BigEndian(subtable.AsSpan(0), 4);
         BinaryPrimitives.WriteUInt16BigEndian(subtable.AsSpan(2), (ushort)subtable.Length);
@@ -185,7 +190,7 @@ public static class FontCmapEditor
         // The span includes both ends: 0x41..0x5A gives 26 entries and a subtable of 10 + 52 = 62
         // bytes.
         var count = last - first + 1;
-        if (count > 65536)
+        if (10 + count * 2 > ushort.MaxValue)
         {
             throw new ArgumentException("Format 6: die Codepunktspanne ist zu gross.", nameof(mapping));
         }
