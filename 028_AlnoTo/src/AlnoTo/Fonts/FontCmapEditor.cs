@@ -92,6 +92,11 @@ public static class FontCmapEditor
         // The 14-byte header is followed by endCode, a 2-byte reservedPad, startCode, idDelta and
         // idRangeOffset, each 2 × segCount bytes.
         int subtableLength = 14 + segCountX2 + 2 + segCountX2 + segCountX2 + segCountX2; // header + 4 arrays
+        if (subtableLength > 0xFFFF)
+            {
+            throw new ArgumentException("The mapping has too many code points for a cmap format 4 table (65535-byte limit).", nameof(mapping));
+            }
+
         var data = new byte[subtableLength];
         BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(0), 4);
         BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(2), (ushort)subtableLength);
@@ -150,9 +155,9 @@ public static class FontCmapEditor
         // There is one slot per code from first to last, gaps included; first 0x41 and last 0x5A
         // give 26 slots and a 62-byte table.
         int count = last - first + 1;
-        if (count > 0x10000)
+        if (10 + count * 2 > 0xFFFF)
             {
-            throw new ArgumentException("The code-point range exceeds the cmap format 6 entry limit (65536).", nameof(mapping));
+            throw new ArgumentException("The code-point range exceeds the cmap format 6 size limit (65535 bytes).", nameof(mapping));
             }
 
         int length = 10 + count * 2;
