@@ -85,7 +85,7 @@ public sealed class FontLibrary
         }
         catch (System.IO.InvalidDataException)
         {
-            // Unparseable payload: registered as not embeddable.
+            // Unparseable payload: registered as not usable; Resolve names both causes.
             _fonts[name] = null;
         }
     }
@@ -128,13 +128,12 @@ public sealed class FontLibrary
         ArgumentNullException.ThrowIfNull(name);
         // The provider is asked only for a name not yet registered or defined. Once added, even as
         // null, it is never asked again for that name.
-        if (_provider is not null && !_fonts.ContainsKey(name) && !_comps.ContainsKey(name)
-            && _provider.TryGetFont(name, out var providerBytes))
-            Add(name, providerBytes);
+        LoadFromProvider(name);
         if (_comps.TryGetValue(name, out var comp))
         {
             // A registered but non-embeddable primary passes this check and is then skipped in the
             // chain.
+            LoadFromProvider(comp.PrimaryName);
             if (!_fonts.ContainsKey(comp.PrimaryName)) throw new ArgumentException(
                 $"Font '{comp.PrimaryName}', the primary of role '{name}', is unknown. AddFont it first, or use one of: {string.Join(", ", Names)}", nameof(name));
             var policy = comp.FallbackOverride ?? Fallback;
@@ -145,10 +144,13 @@ public sealed class FontLibrary
             var resolved = new List<PhysicalFont>();
             // Unknown or non-embeddable chain names are skipped without error.
             foreach (var n in chain)
+            {
+                LoadFromProvider(n);
                 if (_fonts.TryGetValue(n, out var f) && f is not null)
                     resolved.Add(f);
+            }
             if (resolved.Count == 0) throw new ArgumentException(
-                $"Font '{name}' is registered as not embeddable: its embedding rights (OS/2 fsType) forbid embedding.", nameof(name));
+                $"Font '{name}' is registered as not usable: its data is not a readable font, or its embedding rights (OS/2 fsType) forbid embedding.", nameof(name));
             // The first usable font in chain order becomes the primary, and the rest become its
             // fallbacks.
             return new(resolved[0], resolved.Skip(1).ToArray(), policy.GetMode());
@@ -157,9 +159,16 @@ public sealed class FontLibrary
         {
             // A plain name resolves with no fallbacks, under the library's policy mode.
             if (font is not null) return new(font, null, Fallback.GetMode());
-            throw new ArgumentException($"Font '{name}' is registered as not embeddable: its embedding rights (OS/2 fsType) forbid embedding.", nameof(name));
+            throw new ArgumentException($"Font '{name}' is registered as not usable: its data is not a readable font, or its embedding rights (OS/2 fsType) forbid embedding.", nameof(name));
         }
         throw new ArgumentException($"Font '{name}' is unknown. AddFont it first, or use one of: {string.Join(", ", Names)}", nameof(name));
+    }
+
+    private void LoadFromProvider(string name)
+    {
+        if (_provider is not null && !_fonts.ContainsKey(name) && !_comps.ContainsKey(name)
+            && _provider.TryGetFont(name, out var providerBytes))
+            Add(name, providerBytes);
     }
 
     private sealed record LogicalFontDefinition(string PrimaryName, IReadOnlyList<string> FallbackNames, FallbackPolicy? FallbackOverride);
