@@ -233,7 +233,7 @@ public static class FontMetricsEditor
             junk *= 2;
             log2++;
         }
-        junk *= 6;
+        junk = n == 0 ? 0 : junk * 6;
         int rest = n * 6 - junk;
         // The subtable is a 6-byte header, an 8-byte search header and 6 bytes per pair. The 4
         // extra bytes hold the table header.
