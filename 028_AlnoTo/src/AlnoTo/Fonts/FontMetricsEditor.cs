@@ -359,7 +359,7 @@ public static class FontMetricsEditor
 
         return FontMerger.Merge(font, new Dictionary<string, byte[]>(StringComparer.Ordinal)
         {
-            [FontTableNames.Gpos] = gpos,
+            ["kern"] = gpos,
         });
     }
 }
