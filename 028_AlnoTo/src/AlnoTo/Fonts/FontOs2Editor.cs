@@ -322,11 +322,11 @@ public static class FontOs2Editor
 
         Check('H', os2.CapHeight, "INC-HEIGHT-CAP", "cap height");
         Check('x', os2.XHeight, "INC-HEIGHT-X", "x-height");
-        if (font.TryGetTable("hhea", out int hheaOffset, out int hheaLength) && hheaOffset >= 0 && hheaLength >= 44 && hheaOffset + hheaLength <= font.Bytes.Length)
+        if (font.TryGetTable("hhea", out int hheaOffset, out int hheaLength) && hheaOffset >= 0 && hheaLength >= 36 && hheaOffset + hheaLength <= font.Bytes.Length)
         {
             var hhea = font.Bytes.Span.Slice(hheaOffset, hheaLength);
-            short hheaDescender = BinaryPrimitives.ReadInt16BigEndian(hhea.Slice(38));
-            short hheaAscender = BinaryPrimitives.ReadInt16BigEndian(hhea.Slice(42));
+            short hheaDescender = BinaryPrimitives.ReadInt16BigEndian(hhea.Slice(6));
+            short hheaAscender = BinaryPrimitives.ReadInt16BigEndian(hhea.Slice(4));
             if (os2.WinAscent < hheaAscender)
             {
                 findings.Add(new FontHeightFinding("INC-HEIGHT-ASCENDER", $"usWinAscent {os2.WinAscent} < hhea.ascender {hheaAscender} - clipped at win* platforms while Mac sees it.", os2.WinAscent, hheaAscender));
