@@ -43,10 +43,13 @@ public static class FontPostNames
         // strings. For example, three glyphs named ".notdef", "a" and "b" give 34 + 6 + 12 = 52
         // bytes.
         var table = new byte[34 + (count * 2) + customTotal];
-        // The table is written as version 2.0 in 16.16 fixed point. The remaining header fields
-        // (italic angle, underline, fixed pitch, memory hints) stay zero and are not copied from
-        // the existing table.
+        // The table is written as version 2.0 in 16.16 fixed point. The italic angle, underline
+        // and fixed pitch fields are copied from the existing table; the memory hints stay zero.
         BinaryPrimitives.WriteUInt32BigEndian(table.AsSpan(0), 0x00020000);
+        if (font.TryGetTable("post", out var postOffset, out var postLength) && postOffset >= 0 && postLength >= 16)
+        {
+            font.Bytes.Span.Slice(postOffset + 4, 12).CopyTo(table.AsSpan(4));
+        }
         BinaryPrimitives.WriteUInt16BigEndian(table.AsSpan(32), (ushort)count);
         for (int glyphIndex = 0; glyphIndex < count; glyphIndex++)
         {
