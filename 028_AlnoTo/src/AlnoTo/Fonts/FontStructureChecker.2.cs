@@ -5,7 +5,7 @@ namespace AlnoTo.Fonts;
 /// required tables (FED.8), the checksums from the table records and consistency with the
 /// font's own tables.
 /// </summary>
-public static class FontStructureChecker
+public static partial class FontStructureChecker
 {
     private static readonly string[] RequiredTrueTypeTables = ["cmap", "glyf", "head", "hhea", "hmtx", "loca", "maxp", "name", "post"];
 
