@@ -224,7 +224,7 @@ public sealed class GlyphBoundsReader
         xs = Array.Empty<int>();
         ys = Array.Empty<int>();
         ReadOnlySpan<byte> data = _font.Bytes.Span;
-        int end = offset + length;
+        int end = Math.Min(offset + length, data.Length);
         int pos = offset + 10;
 
         endPoints = new int[contourCount];
