@@ -143,12 +143,21 @@ namespace AlnoTo.Fonts
                     continue;
                 int lookup = lookupListOffset + U16(d, lookupListOffset + 2 + lookupIndex * 2);
                 // The lookup type is at +0, the flag at +2 and the subtable count at +4.
-                if (U16(d, lookup) != 2)   // only pair-position lookups carry horizontal kerning
+                int lookupType = U16(d, lookup);
+                // only pair-position lookups carry horizontal kerning, directly (2) or via extension (9)
+                if (lookupType != 2 && lookupType != 9)
                     continue;
                 ushort subCount = U16(d, lookup + 4);
                 for (int i = 0; i < subCount; i++)
                 {
                     int sub = lookup + U16(d, lookup + 6 + i * 2);
+                    if (lookupType == 9)
+                    {
+                        // Extension subtable: format, wrapped lookup type, then a 32-bit offset.
+                        if (U16(d, sub + 2) != 2)
+                            continue;
+                        sub += (int)BinaryPrimitives.ReadUInt32BigEndian(d[(sub + 4)..]);
+                    }
                     ReadPairPos(d, sub, pairs, classPairs);
                 }
             }
@@ -188,7 +197,7 @@ namespace AlnoTo.Fonts
                         {
                             if (!pairs.TryGetValue(firsts[i], out var dict))
                                 pairs[firsts[i]] = dict = new Dictionary<int, int>();
-                            dict[second] = adj;
+                            dict.TryAdd(second, adj);  // the first subtable that lists the pair wins
                         }
                     }
                 }
