@@ -85,6 +85,9 @@ public static class GlyphSlotEditor
         byte[] neu;
         if (quelle.HasCffOutlines && !quelle.HasCff2Outlines)
         {
+            if (vorher + 1 > MaxGlyphen)
+                throw new ArgumentOutOfRangeException(nameof(font),
+                    $"Die Schrift haette {vorher + 1} Glyphen; das Format traegt hoechstens {MaxGlyphen}.");
             neu = BaueCff(quelle, vorher + 1, vorschub, name);
         }
         else
@@ -242,12 +245,12 @@ public static class GlyphSlotEditor
         var neu = new byte[neueZahl * 4];
         for (int glyphId = 0; glyphId < neueZahl; glyphId++)
         {
-            short aw;
+            ushort aw;
             short lsb;
             if (glyphId < quelle.GlyphCount)
             {
-                // Advances are clamped to the int16 range before writing, so 40000 becomes 32767.
-                aw = (short)Math.Clamp(quelle.AdvanceWidth(glyphId), short.MinValue, short.MaxValue);
+                // Advances are clamped to the uint16 range before writing, so 70000 becomes 65535.
+                aw = (ushort)Math.Clamp(quelle.AdvanceWidth(glyphId), 0, ushort.MaxValue);
                 // Glyphs past numberOfHMetrics keep only a left side bearing, stored after the
                 // full records. With 3 metrics, glyph 5 reads at 3*4 + 2*2 = 16, and glyph 1 reads
                 // at 1*4 + 2 = 6.
@@ -256,10 +259,10 @@ public static class GlyphSlotEditor
             }
             else
             {
-                aw = (short)Math.Clamp(vorschub, short.MinValue, short.MaxValue);
+                aw = (ushort)Math.Clamp(vorschub, 0, ushort.MaxValue);
                 lsb = 0;
             }
-            BinaryPrimitives.WriteInt16BigEndian(neu.AsSpan(glyphId * 4), aw);
+            BinaryPrimitives.WriteUInt16BigEndian(neu.AsSpan(glyphId * 4), aw);
             BinaryPrimitives.WriteInt16BigEndian(neu.AsSpan(glyphId * 4 + 2), lsb);
         }
         tabellen[hmtx] = ("hmtx", neu);
