@@ -146,6 +146,13 @@ namespace AlnoTo.Fonts
             // NotSupportedException.
             if (schrift.HasCffOutlines && !schrift.HasCff2Outlines)
             {
+                if (index + 1 > MaxGlyphen)
+                {
+                    throw new ArgumentOutOfRangeException(
+                        nameof(font),
+                        String.Format(
+                            Messages.FontSlotTooMany, index + 1, MaxGlyphen));
+                }
                 // Bei CFF-Konturen wird der Name beim Neuaufbau mitgegeben
                 ergebnis = AppendCff(schrift, index + 1, vorschub, name);
             }
