@@ -167,8 +167,9 @@ namespace AlnoTo.Fonts
                 off += 4;
                 bool argsAreWords = (flags & 0x0001) != 0;
                 int raw1, raw2;
-                if (argsAreWords) { raw1 = (short)U16(d, off); raw2 = (short)U16(d, off + 2); off += 4; }
-                else { raw1 = (sbyte)d[off]; raw2 = (sbyte)d[off + 1]; off += 2; }
+                bool signedArgs = (flags & 0x0002) != 0;
+                if (argsAreWords) { raw1 = signedArgs ? (short)U16(d, off) : U16(d, off); raw2 = signedArgs ? (short)U16(d, off + 2) : U16(d, off + 2); off += 4; }
+                else { raw1 = signedArgs ? (sbyte)d[off] : d[off]; raw2 = signedArgs ? (sbyte)d[off + 1] : d[off + 1]; off += 2; }
 
                 // Transformation des Bestandteils als 2x2-Abbildung.
 
@@ -353,7 +354,7 @@ namespace AlnoTo.Fonts
                 }
                 s.Write(c.Transform);
             }
-            if (_compositeInstr.Length > 0)
+            if (_compositeInstr.Length > 0 || (comps.Count > 0 && (comps[^1].Flags & 0x0100) != 0))
             {
                 WriteU16(s, (ushort)_compositeInstr.Length);
                 s.Write(_compositeInstr);
