@@ -265,7 +265,7 @@ internal static partial class PcfFont
         // Only the size for the padding in use matters. A negative or overlong size falls back to
         // the rest of the table instead of failing.
         var dataLength = sizes[glyphPad];
-        if (dataLength < 0 || dataStart + dataLength > table.Length)
+        if (dataLength < 0 || (long)dataStart + dataLength > table.Length)
         {
             dataLength = table.Length - dataStart;
         }
@@ -456,7 +456,7 @@ internal static partial class PcfFont
 
         var pool = ReadInt32(table, ref at, bigEndian);
         // An implausible pool size is clamped to the rest of the table.
-        if (pool < 0 || at + pool > table.Length)
+        if (pool < 0 || (long)at + pool > table.Length)
         {
             pool = table.Length - at;
         }
@@ -521,7 +521,7 @@ internal static partial class PcfFont
         }
 
         var pool = ReadInt32(table, ref at, bigEndian);
-        if (pool < 0 || at + pool > table.Length)
+        if (pool < 0 || (long)at + pool > table.Length)
         {
             pool = table.Length - at;
         }
