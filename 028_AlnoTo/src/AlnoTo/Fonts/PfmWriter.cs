@@ -93,9 +93,9 @@ public static class PfmWriter
         buffer[95] = font.FirstChar;                   // dfFirstChar
         buffer[96] = font.LastChar;                    // dfLastChar
         buffer[97] = 0;                                // dfDefaultChar
-        // The character count is truncated to a byte, so the full range 0..255 (256 characters)
-        // stores 0.
-        buffer[98] = (byte)(font.LastChar - font.FirstChar + 1); // dfBreakChar
+        // The space character is stored relative to the first character, so the range 32..255
+        // stores 0; a range that starts above the space stores 0 as well.
+        buffer[98] = (byte)Math.Max(0, ' ' - font.FirstChar); // dfBreakChar
 
         WriteUInt16(99, 0, ref buffer);                 // dfWidthBytes
 
