@@ -212,7 +212,7 @@ internal static class PsfFont
             Span<byte> word = stackalloc byte[2];
             for (var i = 0; i < numGlyphs; i++)
             {
-                if (codepoints[i] >= 0)
+                if (codepoints[i] >= 0 && codepoints[i] <= 0xFFFF)
                 {
                     BinaryPrimitives.WriteUInt16LittleEndian(word, (ushort)codepoints[i]);
                     ms.Write(word);
