@@ -165,6 +165,15 @@ public static class SfdReader
                     }
                     double x = ParseNum(parts[0]);
                     double y = ParseNum(parts[1]);
+                    // Eine Kurvenzeile trägt drei Koordinatenpaare vor dem 'c': zwei Kontrollpunkte und den Endpunkt.
+                    if (parts.Length >= 7 && parts[6] == "c")
+                    {
+                        current ??= new List<UfoPoint>();
+                        current.Add(new UfoPoint(x, y, UfoPointType.OffCurve, false));
+                        current.Add(new UfoPoint(ParseNum(parts[2]), ParseNum(parts[3]), UfoPointType.OffCurve, false));
+                        current.Add(new UfoPoint(ParseNum(parts[4]), ParseNum(parts[5]), UfoPointType.Curve, false));
+                        continue;
+                    }
                     // Das dritte Token gibt den Punkttyp an; 'm' beginnt eine neue Kontur.
                     UfoPointType type = parts.Length >= 3 ? parts[2] switch
                     {
