@@ -47,6 +47,9 @@ public static class SfdWriter
                 b.Append("SplineSet\n");
                 foreach (UfoContour c in g.Contours)
                 {
+                    // The first point of each contour, when on-curve, is written as "m" so the
+                    // reader starts a new contour there.
+                    bool first = true;
                     foreach (UfoPoint p in c.Points)
                     {
                         b.Append(' ').Append(Num(p.X, inv)).Append(' ').Append(Num(p.Y, inv));
@@ -61,8 +64,13 @@ public static class SfdWriter
                         };
                         if (kind != null)
                         {
+                            if (first)
+                            {
+                                kind = "m";
+                            }
                             b.Append(' ').Append(kind).Append(" 1");
                         }
+                        first = false;
                         b.Append('\n');
                     }
                 }
