@@ -103,6 +103,10 @@ public static class SfntWriter
             string tag = (sorted[i].Tag + "    ")[..4];
             f[rec] = (byte)tag[0]; f[rec + 1] = (byte)tag[1]; f[rec + 2] = (byte)tag[2]; f[rec + 3] = (byte)tag[3];
             sorted[i].Data.CopyTo(f, offsets[i]);
+            if (sorted[i].Tag == "head" && sorted[i].Data.Length >= 12)
+            {
+                BinaryPrimitives.WriteUInt32BigEndian(f.AsSpan(offsets[i] + 8), 0);
+            }
             BinaryPrimitives.WriteUInt32BigEndian(f.AsSpan(rec + 4), Checksum(f, offsets[i], sorted[i].Data.Length));
             BinaryPrimitives.WriteUInt32BigEndian(f.AsSpan(rec + 8), (uint)offsets[i]);
             BinaryPrimitives.WriteUInt32BigEndian(f.AsSpan(rec + 12), (uint)sorted[i].Data.Length);
