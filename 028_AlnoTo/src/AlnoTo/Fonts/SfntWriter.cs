@@ -62,9 +62,12 @@ namespace AlnoTo.Fonts
                 bytes[dirOffset + 2] = (byte)tag[2];
                 bytes[dirOffset + 3] = (byte)tag[3];
                 sorted[i].data.CopyTo(bytes, offsets[i]);
-                // The checksum is taken after copying, over the zero-padded length. For head this
-                // happens before the adjustment below, while +8 still holds what the caller
-                // supplied.
+                if (sorted[i].tag == "head" && sorted[i].data.Length >= 12)
+                {
+                    BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(offsets[i] + 8), 0);
+                }
+                // The checksum is taken after copying, over the zero-padded length. For head
+                // checkSumAdjustment at +8 is set to 0 first, before the adjustment below.
                 BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(dirOffset + 4), CalcChecksum(bytes, offsets[i], sorted[i].data.Length));
                 BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(dirOffset + 8), (uint)offsets[i]);
                 BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(dirOffset + 12), (uint)sorted[i].data.Length);
