@@ -126,7 +126,7 @@ public static class SystemFonts {
         try {
             // Filtering with Path.GetExtension ignoring case accepts ".TTF" and ".otf" alike,
             // whatever case rules the platform applies to search patterns.
-            return Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories)
+            return Directory.EnumerateFiles(directory, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Where(static path => {
                     string extension = Path.GetExtension(path);
                     return extension.Equals(".ttf", StringComparison.OrdinalIgnoreCase) || extension.Equals(".otf", StringComparison.OrdinalIgnoreCase);
