@@ -410,14 +410,16 @@ public static class TrueTypeHinting
                     case 0x75: DeltaC(32); break; // DELTAC3
                     case 0x78: // JROT: springt, wenn der Wert ungleich 0 ist
                     {
+                        long cond = Pop();
                         int offset = (int)Pop();
-                        if (Pop() != 0) { ip += offset - 1; if (ip < 0) return new RunResult(false, "JROT: Sprung vor Programmanfang"); }
+                        if (cond != 0) { ip += offset - 1; if (ip < 0) return new RunResult(false, "JROT: Sprung vor Programmanfang"); }
                         break;
                     }
                     case 0x79: // JROF: springt, wenn der Wert 0 ist (Gegenstueck zu JROT)
                     {
+                        long cond = Pop();
                         int offset = (int)Pop();
-                        if (Pop() == 0) { ip += offset - 1; if (ip < 0) return new RunResult(false, "JROF: Sprung vor Programmanfang"); }
+                        if (cond == 0) { ip += offset - 1; if (ip < 0) return new RunResult(false, "JROF: Sprung vor Programmanfang"); }
                         break;
                     }
                     case 0x85: Pop(); break; // SCANCTRL (1 Operand)
@@ -535,8 +537,8 @@ public static class TrueTypeHinting
         {
             switch (_roundMode)
             {
-                case 1: return Math.Floor(v);
-                case 2: return Math.Ceiling(v);
+                case 1: return Math.Sign(v) * Math.Floor(Math.Abs(v));
+                case 2: return Math.Sign(v) * Math.Ceiling(Math.Abs(v));
                 case 3: return v;
             }
             // Rasterrunden mit Period/Phase (0,5-Raster = Rasterhalbe/Doppelraster; Periode mehrfach)
@@ -552,7 +554,7 @@ public static class TrueTypeHinting
         {
             // bits 6-7 = Periode: 0 = halber Schritt, 1 = ganzer Schritt, 2 = doppelter Schritt
             // bits 4-5 = Phase: 0, 1/4, 1/2 oder 3/4 der Periode
-            // bits 0-3 = Schwellenwert in Achteln der Periode (ab -4/8)
+            // bits 0-3 = Schwellenwert in Achteln der Periode (ab -4/8; 0 = knapp eine Periode)
             double period = (selector & 0xC0) switch
             {
                 0x00 => basePeriod / 2,
@@ -568,7 +570,7 @@ public static class TrueTypeHinting
                 _ => period * 3 / 4
             };
             int thres = selector & 15;
-            _roundPeriod = period; _roundPhase = phase; _roundThreshold = (thres - 4) * period / 8;
+            _roundPeriod = period; _roundPhase = phase; _roundThreshold = thres == 0 ? period - 1 / 64.0 : (thres - 4) * period / 8;
             _roundMode = 0;
         }
 
@@ -668,7 +670,7 @@ public static class TrueTypeHinting
             {
                 int p = (int)Pop();
                 if (!ValidPoint(_zp2, p)) continue;
-                SetCur(_zp2, p, GetOrig(_zp2, p) + refShift);
+                SetCur(_zp2, p, GetCur(_zp2, p) + refShift);
                 TouchZone(_zp2, p);
             }
         }
@@ -687,7 +689,7 @@ public static class TrueTypeHinting
             {
                 if (currentContour == contourIdx && end >= c0 && end < _zone1.OrigX.Length)
                 {
-                    for (int i = c0; i <= end; i++) { SetCur(1, i, GetOrig(1, i) + delta); TouchZone(1, i); }
+                    for (int i = c0; i <= end; i++) { SetCur(1, i, GetCur(1, i) + delta); TouchZone(1, i); }
                     break;
                 }
                 c0 = end + 1;
@@ -708,7 +710,7 @@ public static class TrueTypeHinting
         private void ShiftAllInZone(int zone, double delta)
         {
             PointZone z = Z(zone);
-            for (int i = 0; i < z.OrigX.Length; i++) { SetCur(zone, i, GetOrig(zone, i) + delta); TouchZone(zone, i); }
+            for (int i = 0; i < z.OrigX.Length; i++) { SetCur(zone, i, GetCur(zone, i) + delta); TouchZone(zone, i); }
         }
 
         /// <summary>SHPIX: verschiebt aktuelle Punkte um einen Festbetrag.</summary>
@@ -773,9 +775,8 @@ public static class TrueTypeHinting
             SetCur(_zp2, p, newCur);
             TouchZone(_zp2, p);
             _rp1 = _rp0;
-            _zp1 = _zp0;
             _rp2 = p;
-            if (setRp0) { _rp0 = p; _zp0 = _zp2; }
+            if (setRp0) { _rp0 = p; }
         }
 
         /// <summary>MIRP: bewegt Punkt p auf den CVT-Abstand zum Referenzpunkt.</summary>
@@ -795,9 +796,8 @@ public static class TrueTypeHinting
             SetCur(_zp2, p, newCur);
             TouchZone(_zp2, p);
             _rp1 = _rp0;
-            _zp1 = _zp0;
             _rp2 = p;
-            if (setRp0) { _rp0 = p; _zp0 = _zp2; }
+            if (setRp0) { _rp0 = p; }
         }
 
         /// <summary>DELTAP: verschiebt Punkte bei passender ppem.</summary>
@@ -807,8 +807,8 @@ public static class TrueTypeHinting
             int count = (int)Pop();
             for (int i = 0; i < count; i++)
             {
-                int opValue = (int)Pop();
                 int p = (int)Pop();
+                int opValue = (int)Pop();
                 if (_ppem <= 0 || _deltaBase + baseOffset + (opValue >> 4) != _ppem) continue;
                 double mag = DeltaMagnitude(opValue & 15);
                 if (ValidPoint(_zp1, p)) { SetCur(_zp1, p, GetCur(_zp1, p) + mag); TouchZone(_zp1, p); }
@@ -821,8 +821,8 @@ public static class TrueTypeHinting
             int count = (int)Pop();
             for (int i = 0; i < count; i++)
             {
-                int opValue = (int)Pop();
                 int cvtIdx = (int)Pop();
+                int opValue = (int)Pop();
                 // DELTAC1/2/3: analoger Basis-Versatz (0/16/32).
                 if (_ppem <= 0 || _deltaBase + baseOffset + (opValue >> 4) != _ppem) continue;
                 if (!CvtWritable(cvtIdx)) continue;
