@@ -704,8 +704,9 @@ public static class TrueTypeHinting
                     // JROT / JROF
                     case 0x78:
                     {
+                        long condition = this.PopOperand();
                         int offset = (int)this.PopOperand();
-                        if (this.PopOperand() != 0)
+                        if (condition != 0)
                         {
                             index += offset - 1;
                             if (index < 0)
@@ -715,8 +716,9 @@ public static class TrueTypeHinting
                     }
                     case 0x79:
                     {
+                        long condition = this.PopOperand();
                         int offset = (int)this.PopOperand();
-                        if (this.PopOperand() == 0)
+                        if (condition == 0)
                         {
                             index += offset - 1;
                             if (index < 0)
@@ -1198,12 +1200,10 @@ public static class TrueTypeHinting
             this.MoveTo(this.zonePointer2, point, target);
             this.Touch(this.zonePointer2, point);
             this.referencePoint1 = this.referencePoint0;
-            this.zonePointer1 = this.zonePointer0;
             this.referencePoint2 = point;
             if (setReference0)
             {
                 this.referencePoint0 = point;
-                this.zonePointer0 = this.zonePointer2;
             }
         }
 
@@ -1231,12 +1231,10 @@ public static class TrueTypeHinting
             this.MoveTo(this.zonePointer2, point, target);
             this.Touch(this.zonePointer2, point);
             this.referencePoint1 = this.referencePoint0;
-            this.zonePointer1 = this.zonePointer0;
             this.referencePoint2 = point;
             if (setReference0)
             {
                 this.referencePoint0 = point;
-                this.zonePointer0 = this.zonePointer2;
             }
         }
 
@@ -1246,8 +1244,8 @@ public static class TrueTypeHinting
             int count = (int)this.PopOperand();
             for (int i = 0; i < count; i++)
             {
-                int argument = (int)this.PopOperand();
                 int point = (int)this.PopOperand();
+                int argument = (int)this.PopOperand();
                 if (this.ppem > 0 && this.deltaBase + rangeOffset + (argument >> 4) == this.ppem)
                 {
                     double delta = this.DeltaStep(argument & 0x0F);
@@ -1266,8 +1264,8 @@ public static class TrueTypeHinting
             int count = (int)this.PopOperand();
             for (int i = 0; i < count; i++)
             {
-                int argument = (int)this.PopOperand();
                 int location = (int)this.PopOperand();
+                int argument = (int)this.PopOperand();
                 if (this.ppem > 0 && this.deltaBase + rangeOffset + (argument >> 4) == this.ppem)
                 {
                     double delta = this.DeltaStep(argument & 0x0F);
@@ -1350,7 +1348,7 @@ public static class TrueTypeHinting
             {
                 if (originalFirst == originalSecond)
                 {
-                    current[point] = currentFirst;
+                    current[point] = original[point] + (original[point] <= originalFirst ? currentFirst - originalFirst : currentSecond - originalSecond);
                 }
                 else if (original[point] < low)
                 {
