@@ -223,7 +223,9 @@ public static class TrueTypeSubsetter
     // by the required closing segment for U+FFFF mapping to gid 0.
     private static byte[] BuildFormat4(SortedDictionary<int, int> bmpEntries)
     {
-        var codes = bmpEntries.Keys.ToArray();
+        // The 16-bit length field allows at most 8189 segments (16 + 8 × 8189 bytes), so only the
+        // lowest codepoints that fit are kept here; the format 12 subtable still maps every entry.
+        var codes = bmpEntries.Keys.Take((65535 - 16) / 8 - 1).ToArray();
         // The extra segment is the closing U+FFFF segment.
         int segCount = codes.Length + 1;
         int segCountX2 = segCount * 2;
