@@ -318,7 +318,8 @@ public static class TrueTypeSubsetter
     {
         // Subtable format 4 = header + endCode[] + reservedPad + startCode[] + idDelta[] + idRangeOffset[]. One
         // segment is emitted per codepoint, plus the required 0xFFFF terminator.
-        var codepoints = cmap.Keys.ToArray();
+        // Only as many codepoints are kept as fit the 16-bit subtable length; format 12 still maps every codepoint.
+        var codepoints = cmap.Keys.Take((0xFFFF - 16) / 8 - 1).ToArray();
         var segCount = codepoints.Length + 1; // +1 terminator
         var segCountX2 = segCount * 2;
 
@@ -461,9 +462,9 @@ public static class TrueTypeSubsetter
                 BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(34), (ushort)outputGlyphCount);
             }
             else if (tag == "hmtx") { data = newHmtx; }
-            else if (tag == "OS/2" && data.Length >= 32)
+            else if (tag == "post" && data.Length >= 32)
             {
-                // Keep the first 32 bytes and overwrite the leading four.
+                // Keep the first 32 bytes and overwrite the leading four (post version 3, no glyph names).
                 data = data[..32];
                 BinaryPrimitives.WriteUInt32BigEndian(data, 0x00030000u);
             }
@@ -557,6 +558,7 @@ public static class TrueTypeSubsetter
     internal static readonly HashSet<string> DroppedTableTags = new(StringComparer.Ordinal)
     {
         "CBDT", "CBLC", "CP85", "EBDT", "EBLC", "PLRM",
+        "GDEF", "GPOS", "GSUB", "kern", "hdmx", "vhea", "vmtx",
     };
 
     // Further tables left out of the subset font.
