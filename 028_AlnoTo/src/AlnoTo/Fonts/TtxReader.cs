@@ -219,9 +219,9 @@ public static class TtxReader
         }
 
         IReadOnlyList<TtxCffGlyph>? cffG = null;
-        // The table tag is four characters with a trailing space. Without the space, nothing
-        // matches.
-        var cffT = root.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "CFF ");
+        // The table tag is four characters with a trailing space, but XML element names cannot
+        // hold a space, so the element is named without it.
+        var cffT = root.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "CFF");
         var topD = cffT == null ? null : cffT.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "CFFFont");
         var cs = topD == null ? null : topD.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "CharStrings");
         if (cs != null)
