@@ -136,7 +136,7 @@ public static class TtxWriter
                 WriteValue(w, "minor", "0");
                 w.WriteStartElement("CFFFont");
                 w.WriteAttributeString("name", "TTX");
-                WriteValue(w, "FontMatrix", "0.001 0 0 0.001 0 0");
+                WriteValue(w, "FontMatrix", $"{N(1 / font.UnitsPerEm)} 0 0 {N(1 / font.UnitsPerEm)} 0 0");
                 w.WriteStartElement("Private");
                 WriteValue(w, "defaultWidthX", "0");
                 WriteValue(w, "nominalWidthX", "0");
