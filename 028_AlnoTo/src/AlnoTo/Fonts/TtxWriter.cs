@@ -53,8 +53,8 @@ public static class TtxWriter
             writer.WriteEndElement();
 
             writer.WriteStartElement("head");
-            // Values are formatted with the invariant culture so the decimal separator is always
-            // '.', e.g. 1000 gives "1000" and 0.5 gives "0.5".
+            // Values are rounded to whole units and formatted with the invariant culture, e.g.
+            // 1000 gives "1000" and 999.6 gives "1000".
             WriteSimpleValue(writer, "unitsPerEm", Round(font.UnitsPerEm, culture));
             writer.WriteEndElement();
 
@@ -299,5 +299,5 @@ public static class TtxWriter
         writer.WriteEndElement();
     }
 
-    private static string Round(double value, CultureInfo culture) => value.ToString(culture);
+    private static string Round(double value, CultureInfo culture) => ((int)Math.Round(value)).ToString(culture);
 }
