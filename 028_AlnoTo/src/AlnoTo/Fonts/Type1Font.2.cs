@@ -167,9 +167,9 @@ public sealed class Type1Font
                 // top level it ends the glyph.
                 return true;
             case 13: // hsbw: sbx wx; setzt den Startpunkt auf den linken Seitenrand
-                st.X = Arg(s, 0, 2);
+                st.X = st.OriginX + Arg(s, 0, 2);
                 // The horizontal form has no sby, so the start point sits on the baseline.
-                st.Y = 0;
+                st.Y = st.OriginY;
                 st.SideBearingX = st.X;
                 st.Width = Arg(s, 1, 2);
                 s.Clear();
@@ -221,8 +221,8 @@ public sealed class Type1Font
                 return true; // seac beendet den Glyphen
             }
             case 7: // sbw: sbx sby wx wy
-                st.X = Arg(s, 0, 4);
-                st.Y = Arg(s, 1, 4);
+                st.X = st.OriginX + Arg(s, 0, 4);
+                st.Y = st.OriginY + Arg(s, 1, 4);
                 st.SideBearingX = st.X;
                 st.Width = Arg(s, 2, 4);
                 s.Clear();
@@ -353,15 +353,17 @@ public sealed class Type1Font
         {
             // Each component runs in its own State, so its hsbw does not change st.Width. The
             // composite keeps the width set before seac.
-            var baseState = new State { X = st.SideBearingX, Y = 0, SideBearingX = st.SideBearingX, WeightVector = st.WeightVector };
+            var baseState = new State { X = st.SideBearingX, Y = 0, SideBearingX = st.SideBearingX, WeightVector = st.WeightVector, Ops = st.Ops };
             Run(baseCs, sink, baseState, depth + 1);
+            st.Ops = baseState.Ops;
         }
         if (accentName != null && this._private.CharStrings.TryGetValue(accentName, out var accentCs))
         {
             // For example, sbx 50, asb 30 and adx 200 give an accent origin x of 220.
             var ox = adx - asb + st.SideBearingX;
-            var accentState = new State { X = ox, Y = ady, SideBearingX = ox, WeightVector = st.WeightVector };
+            var accentState = new State { X = ox, Y = ady, SideBearingX = ox, WeightVector = st.WeightVector, Ops = st.Ops, OriginX = ox, OriginY = ady };
             Run(accentCs, sink, accentState, depth + 1);
+            st.Ops = accentState.Ops;
         }
     }
 
@@ -430,6 +432,7 @@ public sealed class Type1Font
         public readonly List<double> PsStack = new(8);
         public readonly List<(double X, double Y)> FlexPoints = new(8);
         public double X, Y, Width, SideBearingX;
+        public double OriginX, OriginY;
         public int Ops;
         public bool InFlex;
         public double[]? WeightVector;
