@@ -119,7 +119,7 @@ public sealed class Type1Font
             case 11:                                       // return
                 return true;
             case 13:                                       // hsbw
-                st.CurrentX = Take(s, 0, 2); st.CurrentY = 0; st.SideBearing = st.CurrentX; st.AdvanceWidth = Take(s, 1, 2);
+                st.CurrentX = st.OriginX + Take(s, 0, 2); st.CurrentY = st.OriginY; st.SideBearing = st.CurrentX; st.AdvanceWidth = Take(s, 1, 2);
                 s.Clear(); return false;
             case 14:                                       // endchar
                 return true;
@@ -153,7 +153,7 @@ public sealed class Type1Font
                 ComposeSeac(sink, st, adx, asb, ady, achar, bchar, depth);
                 return true;                               // seac ends the glyph
             case 7:                                        // sbw
-                st.CurrentX = Take(s, 0, 4); st.CurrentY = Take(s, 1, 4); st.SideBearing = st.CurrentX;
+                st.CurrentX = st.OriginX + Take(s, 0, 4); st.CurrentY = st.OriginY + Take(s, 1, 4); st.SideBearing = st.CurrentX;
                 st.AdvanceWidth = Take(s, 2, 4); s.Clear(); return false;
             case 12:                                       // div
                 if (s.Count >= 2)
@@ -240,7 +240,7 @@ public sealed class Type1Font
         if (aname != null && priv.CharStrings.TryGetValue(aname, out byte[]? a))
         {
             double ax = adx - asb + st.SideBearing, ay = ady;   // accent origin
-            var sa = new GlyphState { CurrentX = ax, CurrentY = ay, SideBearing = ax, BlendWeights = st.BlendWeights, OperatorCount = st.OperatorCount };
+            var sa = new GlyphState { CurrentX = ax, CurrentY = ay, OriginX = ax, OriginY = ay, SideBearing = ax, BlendWeights = st.BlendWeights, OperatorCount = st.OperatorCount };
             Run(a, sink, sa, depth + 1);
             st.OperatorCount = sa.OperatorCount;
         }
@@ -288,6 +288,7 @@ public sealed class Type1Font
     private sealed class GlyphState
     {
         public double CurrentX, CurrentY, AdvanceWidth, SideBearing;
+        public double OriginX, OriginY;   // glyph origin that hsbw/sbw offsets are relative to
         public int OperatorCount;
         public bool InFlex;
         /// <summary>Weights for other-subr arguments (see <c>WithWeights</c>);
