@@ -131,9 +131,9 @@ public static class Type1FontConverter
         // Length1 includes "eexec" and the whitespace after it.
         var hexStart = SkipWhitespace(pfa, marker + 5);
         var cleartoMark = LastIndexOf(pfa, "cleartomark"u8);
-        // The hex part ends before the zeros and whitespace that precede the last cleartomark.
-        // Without cleartomark it runs to the end.
-        var hexEnd = cleartoMark >= 0 ? BackToZeros(pfa, cleartoMark) : pfa.Length;
+        // The hex part ends at the line break before the zeros and whitespace that precede the
+        // last cleartomark. Without cleartomark it runs to the end.
+        var hexEnd = cleartoMark >= 0 ? ToLineBreak(pfa, BackToZeros(pfa, cleartoMark), cleartoMark) : pfa.Length;
         // Keeps the end from falling before the start, for example when cleartomark precedes
         // eexec.
         hexEnd = Math.Clamp(hexEnd, hexStart, pfa.Length);
@@ -221,6 +221,14 @@ public static class Type1FontConverter
         var i = cleartomark - 1;
         while (i >= 0 && b[i] is 32 or 9 or 10 or 13 or (byte)'0') i--;
         return i + 1;
+    }
+
+    /// <summary>Erster Zeilenumbruch ab <paramref name="start"/> vor <paramref name="end"/>, sonst <paramref name="start"/>.</summary>
+    private static int ToLineBreak(byte[] b, int start, int end)
+    {
+        for (var i = start; i < end; i++)
+            if (b[i] is 10 or 13) return i;
+        return start;
     }
 
     private static int IndexOf(byte[] haystack, ReadOnlySpan<byte> needle) =>
