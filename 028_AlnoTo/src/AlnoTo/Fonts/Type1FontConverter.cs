@@ -119,7 +119,7 @@ public static class Type1FontConverter
         if (e < 0) throw new InvalidDataException("PFA has no eexec section (Type 1 PROGRAM format)");
         int hexStart = SkipWhitespace(pfa, e + 5);            // whitespace after eexec
         int clear = LastIndexOf(pfa, "cleartomark"u8);
-        int end = clear >= 0 ? LastIndexOfNonWhitespace(pfa, clear) : pfa.Length;
+        int end = clear >= 0 ? LastIndexOfNonWhitespace(pfa, clear, wholeRows: true) : pfa.Length;
         end = Math.Clamp(end, hexStart, pfa.Length);
         end = SkipWhitespace(pfa, end);                       // the trailer starts at the zero rows
         using var hex = new MemoryStream();
@@ -175,7 +175,7 @@ public static class Type1FontConverter
         int eexec = IndexOf(program, "eexec"u8);
         int l1 = eexec >= 0 ? SkipWhitespace(program, eexec + 5) : total;
         int clear = LastIndexOf(program, "cleartomark"u8);
-        int end = clear >= 0 ? LastIndexOfNonWhitespace(program, clear) : total;
+        int end = clear >= 0 ? LastIndexOfNonWhitespace(program, clear, wholeRows: false) : total;
         l1 = Math.Clamp(l1, 0, total);
         end = Math.Clamp(end, l1, total);
         return (l1, end - l1, total - end);
@@ -187,9 +187,17 @@ public static class Type1FontConverter
         return i;
     }
 
-    private static int LastIndexOfNonWhitespace(byte[] b, int i)
+    private static int LastIndexOfNonWhitespace(byte[] b, int i, bool wholeRows)
     {
-        while (i > 0 && b[i - 1] is 13 or 10 or 9 or 32 or (byte)'0') i--;
+        while (i > 0)
+        {
+            while (i > 0 && b[i - 1] is 13 or 10 or 9 or 32) i--;
+            int k = i;
+            while (k > 0 && b[k - 1] is (byte)'0' or 9 or 32) k--;
+            // In hex text only whole rows of zeros are trailer; binary data runs straight into them.
+            if (k == i || (wholeRows && k > 0 && b[k - 1] is not (13 or 10))) return i;
+            i = k;
+        }
         return i;
     }
 
