@@ -47,7 +47,7 @@ public static class Type1FontProgram
         {
             clear = length1.Value;
             encryptedFrom = clear;
-            encryptedLength = length2 is > 0 && clear + length2.Value <= program.Length
+            encryptedLength = length2 is > 0 && length2.Value <= program.Length - clear
                 ? length2.Value
                 : program.Length - clear;
         }
