@@ -41,7 +41,7 @@ public static class Type1PrivateParser
                     var enc = new byte[ln];
                     Array.Copy(data, i, enc, 0, ln);
                     i += ln;
-                    byte[] plain = Type1Crypt.Decrypt(enc, 4330, lenIV);
+                    byte[] plain = lenIV < 0 ? enc : Type1Crypt.Decrypt(enc, 4330, lenIV);
                     if (prevPrev is { Length: > 1 } p && p[0] == '/') charStrings[p[1..]] = plain;
                     else if (prevPrev is not null && int.TryParse(prevPrev, out int idx) && idx >= 0)
                         subrs[idx] = plain;
@@ -50,7 +50,7 @@ public static class Type1PrivateParser
                 continue;
             }
             if (tok == "/lenIV") { prevPrev = prev; prev = tok; continue; }   // its value arrives next
-            if (prev == "/lenIV" && int.TryParse(tok, out int lenIvVal) && lenIvVal is >= 0 and <= 32) lenIV = lenIvVal;
+            if (prev == "/lenIV" && int.TryParse(tok, out int lenIvVal) && lenIvVal is >= -1 and <= 32) lenIV = lenIvVal;
             prevPrev = prev; prev = tok;
         }
         int maxIdx = -1;
