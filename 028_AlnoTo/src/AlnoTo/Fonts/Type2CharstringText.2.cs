@@ -53,12 +53,12 @@ public static class Type2CharstringText
 			if (contour.Segments.Count == 0)
 				continue;
 			// Teilpfadstart: rmoveto relativ zur aktuellen Position.
-			sb.Append(N(contour.Start.X - cx, ci)).Append(' ')
-			  .Append(N(contour.Start.Y - cy, ci)).Append(" rmoveto ");
-			// The cursor keeps the unrounded coordinates, so each written step is rounded
-			// separately from the exact previous point.
-			cx = contour.Start.X;
-			cy = contour.Start.Y;
+			sb.Append(N(System.Math.Round(contour.Start.X) - cx, ci)).Append(' ')
+			  .Append(N(System.Math.Round(contour.Start.Y) - cy, ci)).Append(" rmoveto ");
+			// The cursor keeps the rounded coordinates, so each written step is the difference
+			// of two rounded points and the written outline stays on the rounded contour.
+			cx = System.Math.Round(contour.Start.X);
+			cy = System.Math.Round(contour.Start.Y);
 
 			foreach (var s in contour.Segments)
 			{
@@ -67,20 +67,20 @@ public static class Type2CharstringText
 				if (s.Kind == GlyphSegmentKind.Cubic)
 				{
 					// rrcurveto: relativ zum letzten Endpunkt.
-					sb.Append(N(s.Control1.X - cx, ci)).Append(' ')
-					  .Append(N(s.Control1.Y - cy, ci)).Append(' ')
-					  .Append(N(s.Control2.X - s.Control1.X, ci)).Append(' ')
-					  .Append(N(s.Control2.Y - s.Control1.Y, ci)).Append(' ')
-					  .Append(N(s.End.X - s.Control2.X, ci)).Append(' ')
-					  .Append(N(s.End.Y - s.Control2.Y, ci)).Append(" rrcurveto ");
+					sb.Append(N(System.Math.Round(s.Control1.X) - cx, ci)).Append(' ')
+					  .Append(N(System.Math.Round(s.Control1.Y) - cy, ci)).Append(' ')
+					  .Append(N(System.Math.Round(s.Control2.X) - System.Math.Round(s.Control1.X), ci)).Append(' ')
+					  .Append(N(System.Math.Round(s.Control2.Y) - System.Math.Round(s.Control1.Y), ci)).Append(' ')
+					  .Append(N(System.Math.Round(s.End.X) - System.Math.Round(s.Control2.X), ci)).Append(' ')
+					  .Append(N(System.Math.Round(s.End.Y) - System.Math.Round(s.Control2.Y), ci)).Append(" rrcurveto ");
 				}
 				else
 				{
-					sb.Append(N(s.End.X - cx, ci)).Append(' ')
-					  .Append(N(s.End.Y - cy, ci)).Append(" rlineto ");
+					sb.Append(N(System.Math.Round(s.End.X) - cx, ci)).Append(' ')
+					  .Append(N(System.Math.Round(s.End.Y) - cy, ci)).Append(" rlineto ");
 				}
-				cx = s.End.X;
-				cy = s.End.Y;
+				cx = System.Math.Round(s.End.X);
+				cy = System.Math.Round(s.End.Y);
 			}
 		}
 
