@@ -30,29 +30,29 @@ public static class Type2CharstringText
 
             // Moves are relative to the end of the previous contour, so the current point carries
             // over between contours and starts at the origin.
-            builder.Append(FormatCoordinate(contour.Start.X - currentX, invariant)).Append(' ');
-            builder.Append(FormatCoordinate(contour.Start.Y - currentY, invariant)).Append(" rmoveto\n");
-            currentX = contour.Start.X;
-            currentY = contour.Start.Y;
+            builder.Append(FormatCoordinate(Math.Round(contour.Start.X) - currentX, invariant)).Append(' ');
+            builder.Append(FormatCoordinate(Math.Round(contour.Start.Y) - currentY, invariant)).Append(" rmoveto\n");
+            currentX = Math.Round(contour.Start.X);
+            currentY = Math.Round(contour.Start.Y);
             foreach (GlyphSegment segment in contour.Segments)
             {
                 if (segment.Kind == GlyphSegmentKind.Cubic)
                 {
-                    builder.Append(FormatCoordinate(segment.Control1.X - currentX, invariant)).Append(' ');
-                    builder.Append(FormatCoordinate(segment.Control1.Y - currentY, invariant)).Append(' ');
-                    builder.Append(FormatCoordinate(segment.Control2.X - segment.Control1.X, invariant)).Append(' ');
-                    builder.Append(FormatCoordinate(segment.Control2.Y - segment.Control1.Y, invariant)).Append(' ');
-                    builder.Append(FormatCoordinate(segment.End.X - segment.Control2.X, invariant)).Append(' ');
-                    builder.Append(FormatCoordinate(segment.End.Y - segment.Control2.Y, invariant)).Append(" rrcurveto\n");
+                    builder.Append(FormatCoordinate(Math.Round(segment.Control1.X) - currentX, invariant)).Append(' ');
+                    builder.Append(FormatCoordinate(Math.Round(segment.Control1.Y) - currentY, invariant)).Append(' ');
+                    builder.Append(FormatCoordinate(Math.Round(segment.Control2.X) - Math.Round(segment.Control1.X), invariant)).Append(' ');
+                    builder.Append(FormatCoordinate(Math.Round(segment.Control2.Y) - Math.Round(segment.Control1.Y), invariant)).Append(' ');
+                    builder.Append(FormatCoordinate(Math.Round(segment.End.X) - Math.Round(segment.Control2.X), invariant)).Append(' ');
+                    builder.Append(FormatCoordinate(Math.Round(segment.End.Y) - Math.Round(segment.Control2.Y), invariant)).Append(" rrcurveto\n");
                 }
                 else
                 {
-                    builder.Append(FormatCoordinate(segment.End.X - currentX, invariant)).Append(' ');
-                    builder.Append(FormatCoordinate(segment.End.Y - currentY, invariant)).Append(" rlineto\n");
+                    builder.Append(FormatCoordinate(Math.Round(segment.End.X) - currentX, invariant)).Append(' ');
+                    builder.Append(FormatCoordinate(Math.Round(segment.End.Y) - currentY, invariant)).Append(" rlineto\n");
                 }
 
-                currentX = segment.End.X;
-                currentY = segment.End.Y;
+                currentX = Math.Round(segment.End.X);
+                currentY = Math.Round(segment.End.Y);
             }
         }
 
