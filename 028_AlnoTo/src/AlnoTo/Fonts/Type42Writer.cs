@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Globalization;
 using System.Text;
 
@@ -11,8 +12,8 @@ public static class Type42Writer
 {
     /// <summary>
     /// Each hex string carries at most 65534 sfnt bytes, which keeps it below the 65535-byte
-    /// PostScript string limit. Example: 140000 bytes become strings of 65534, 65534 and 8932
-    /// bytes.
+    /// PostScript string limit. Strings end at table starts, and only a single table larger
+    /// than this limit is cut into pieces of this size.
     /// </summary>
     private const int MaxStringBytes = 65534;
 
@@ -42,12 +43,13 @@ public static class Type42Writer
             .Append(maxX).Append(' ').Append(maxY).Append("] readonly def\n");
         sb.Append("/Encoding StandardEncoding def\n");
         sb.Append("/sfnts [\n");
-        for (int offset = 0; offset < sfnt.Length; offset += MaxStringBytes)
+        for (int offset = 0; offset < sfnt.Length;)
         {
-            int length = Math.Min(MaxStringBytes, sfnt.Length - offset);
+            int length = ChunkLength(sfnt, offset);
             sb.Append('<');
             AppendHex(sb, sfnt, offset, length);
             sb.Append(">\n");
+            offset += length;
         }
         sb.Append("] def\n");
         List<string> names = GlyphNamesFor(font);
@@ -132,6 +134,28 @@ public static class Type42Writer
             chunkStart = close + 1;
         }
         return output.ToArray();
+    }
+
+    private static int ChunkLength(byte[] sfnt, int offset)
+    {
+        // The string ends at the furthest table start within the limit, so no table is split
+        // unless one table alone exceeds the limit.
+        int limit = Math.Min(MaxStringBytes, sfnt.Length - offset);
+        if (limit == sfnt.Length - offset || sfnt.Length < 12)
+        {
+            return limit;
+        }
+        int numTables = BinaryPrimitives.ReadUInt16BigEndian(sfnt.AsSpan(4));
+        int best = 0;
+        for (int record = 12; record + 16 <= sfnt.Length && record < 12 + 16 * numTables; record += 16)
+        {
+            long boundary = BinaryPrimitives.ReadUInt32BigEndian(sfnt.AsSpan(record + 8)) - (long)offset;
+            if (boundary > best && boundary <= limit)
+            {
+                best = (int)boundary;
+            }
+        }
+        return best > 0 ? best : limit;
     }
 
     private static void AppendHex(StringBuilder sb, byte[] data, int offset, int length)
