@@ -92,7 +92,7 @@ public static class VariableFontBuilder
 
         var defaultFont = parsed[defaultMaster];
         var overrides = BuildTables(defaultFont, axes, instances, avarMappings, notes);
-        overrides["GRDA"] = GlyphVariationDataWriter.Create(axes.Count, glyphDataByGlyph);
+        overrides["gvar"] = GlyphVariationDataWriter.Create(axes.Count, glyphDataByGlyph);
         var bytes = FontMerger.Merge(defaultFont, overrides);
         return new VariableFontBuildResult(bytes, notes);
     }
@@ -109,7 +109,7 @@ public static class VariableFontBuilder
         var tables = new Dictionary<string, byte[]>(StringComparer.Ordinal)
         {
             ["fvar"] = CreateFvar(axes, axisNameIds, namedInstances, instanceNameIds),
-            ["gvar"] = CreateStat(axes, axisNameIds),
+            ["STAT"] = CreateStat(axes, axisNameIds),
             ["name"] = names.BuildTable()
         };
         if (avarMappings is { Count: > 0 }) tables["avar"] = CreateAvar(axes, avarMappings);
