@@ -146,13 +146,13 @@ public static class VariableFontDecomposer
         // When STAT is absent, every entry stays null.
         if (!font.TryGetTable(Resources.Messages.RY(), out int off, out _) || off < 0) return result;
         var span = font.Bytes.Span;
-        int axisRecordsOut = off + BinaryPrimitives.ReadUInt16BigEndian(span.Slice(off + 4));
-        ushort recordSize = BinaryPrimitives.ReadUInt16BigEndian(span.Slice(off + 10));
+        int axisRecordsOut = off + (int)BinaryPrimitives.ReadUInt32BigEndian(span.Slice(off + 8));
+        ushort recordSize = BinaryPrimitives.ReadUInt16BigEndian(span.Slice(off + 4));
         for (int i = 0; i < axisCount; i++)
         {
             // Only records whose name ID field lies inside the font bytes are read; any other axis
             // keeps a null name and later falls back to its tag.
-            int record = axisRecordsOut + i * recordSize + 18;
+            int record = axisRecordsOut + i * recordSize + 4;
             if (record + 2 <= span.Length)
                 result[i] = font.ReadNameRecord(BinaryPrimitives.ReadUInt16BigEndian(span.Slice(record)));
         }
