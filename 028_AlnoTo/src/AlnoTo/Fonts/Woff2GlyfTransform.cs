@@ -62,7 +62,8 @@ internal static class Woff2GlyfTransform
         var composite = new Reader(transformed, offset, compositeStreamLen);
         offset += compositeStreamLen;
         // Bbox-Strom: erst die Bit-Tabelle (1 Bit je Glyph), dann die 16-Bit-Werte.
-        int bboxBitmapLength = (numGlyphs + 7) / 8;
+        int bboxBitmapLength = 4 * ((numGlyphs + 31) / 32);
+        int overlapBitmapLength = (numGlyphs + 7) / 8;
         if (bboxStreamLen < bboxBitmapLength)
         {
             throw new InvalidDataException("WOFF2: Teilstrom zu kurz.");
@@ -73,12 +74,12 @@ internal static class Woff2GlyfTransform
         var instructions = new Reader(transformed, offset, instructionStreamLen);
         offset += instructionStreamLen;
         // overlapSimpleBitmap (1 Bit je Glyph) kennzeichnet Glyphen mit OVERLAP_SIMPLE.
-        if ((optionFlags & 1) != 0 && (long)offset + bboxBitmapLength > transformed.Length)
+        if ((optionFlags & 1) != 0 && (long)offset + overlapBitmapLength > transformed.Length)
         {
             throw new InvalidDataException("WOFF2: Teilstrom zu kurz.");
         }
         ReadOnlySpan<byte> overlap = (optionFlags & 1) != 0
-            ? transformed.AsSpan(offset, bboxBitmapLength)
+            ? transformed.AsSpan(offset, overlapBitmapLength)
             : default;
 
         using var glyf = new MemoryStream();
