@@ -133,10 +133,11 @@ namespace Cff2Charstrings
                 }
                 bySlot[slot] = BoxMono1(g.Bits.ToArray(), height);
                 cpBySlot[slot] = g.Codepoint;
+                if (g.Codepoint >= 0) { anyCodepoint = true; }
             }
 
             int flags = wide ? WideFlag : 0;
-            // The table is written only when at least one glyph was placed by its codepoint.
+            // The table is written only when at least one placed glyph has a codepoint.
             if (anyCodepoint) { flags |= CodepointTableFlag; }
 
             using var ms = new MemoryStream();
