@@ -46,7 +46,7 @@ internal static class BlockPacker
             // compressed length equal to the original marks a table stored uncompressed.
             if (tableOffset < 0 || compressedLength < 0 || originalLength < 0 || (long)tableOffset + compressedLength > data.Length || compressedLength > originalLength)
                 throw new InvalidDataException("Invalid WOFF2 table bounds.");
-            reconstructedData += Align4(originalLength);
+            reconstructedData += ((long)originalLength + 3) & ~3L;
             entries[i] = (tag, tableOffset, compressedLength, originalLength, transform);
         }
 
