@@ -359,6 +359,10 @@ internal static class Cff2OpenTypeWriter
             sfnt[directoryOffset + 3] = (byte)tag[3];
             // Padding bytes stay zero because the new array is zero-filled.
             tables[i].Data.CopyTo(sfnt, offsets[i]);
+            if (tables[i].Tag == Resources.Messages.BY())
+            {
+                BinaryPrimitives.WriteUInt32BigEndian(sfnt.AsSpan(offsets[i] + 8), 0u);
+            }
             BinaryPrimitives.WriteUInt32BigEndian(sfnt.AsSpan(directoryOffset + 4),
                     Checksum(sfnt, offsets[i], tables[i].Data.Length));
             BinaryPrimitives.WriteUInt32BigEndian(sfnt.AsSpan(directoryOffset + 8), (uint)offsets[i]);
