@@ -437,9 +437,9 @@ internal sealed class Glyph
                 }
                 stream.Write(component.Payload, 0, component.Payload.Length);
             }
-            // Instructions are written only when bytes exist, which relies on the stored 0x100
-            // flag of the last component.
-            if (compositeInstructions.Length != 0)
+            // Instructions are written when bytes exist or when the stored 0x100 flag of the last
+            // component asks for them, so a zero length is still written.
+            if (compositeInstructions.Length != 0 || (list.Count > 0 && (list[list.Count - 1].Flags & 0x100) != 0))
             {
                 WriteUInt16(stream, (ushort)compositeInstructions.Length);
                 stream.Write(compositeInstructions);
