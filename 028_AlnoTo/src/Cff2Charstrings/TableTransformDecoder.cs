@@ -40,8 +40,8 @@ internal static class TableTransformDecoder
         ByteSource compositeStream = new(data, offset, compositeStreamSize);
         offset += compositeStreamSize;
         int bboxBitmapOffset = offset;
-        // One bit per glyph, rounded up to whole bytes: 10 glyphs need 2 bytes.
-        int bitmapSize = (numGlyphs + 7) / 8;
+        // One bit per glyph, padded to whole 4-byte words: 10 glyphs need 4 bytes.
+        int bitmapSize = ((numGlyphs + 31) >> 5) << 2;
         // The bbox stream starts with the bbox bitmap, so the box values begin after it, and their
         // length excludes it.
         ByteSource bboxStream = new(data, offset + bitmapSize, bboxStreamSize - bitmapSize);
@@ -50,9 +50,9 @@ internal static class TableTransformDecoder
         ByteSource instructionStream = new(data, offset, instructionStreamSize);
         offset += instructionStreamSize;
         ReadOnlySpan<byte> overlapBitmap = ReadOnlySpan<byte>.Empty;
-        // Bit 0 of the option flags means an overlap bitmap of the same size follows the
-        // instruction stream.
-        if ((optionFlags & 1) != 0) { overlapBitmap = data.AsSpan(offset, bitmapSize); }
+        // Bit 0 of the option flags means an overlap bitmap of one bit per glyph, rounded up to
+        // whole bytes, follows the instruction stream.
+        if ((optionFlags & 1) != 0) { overlapBitmap = data.AsSpan(offset, (numGlyphs + 7) / 8); }
         using var output = new MemoryStream();
         int[] locaOffsets = new int[numGlyphs + 1];
         for (int glyph = 0; glyph < numGlyphs; glyph++)
