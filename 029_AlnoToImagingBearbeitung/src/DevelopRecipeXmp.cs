@@ -1301,6 +1301,7 @@ public static class DevelopRecipeXmp
                 break;
             case DepthRangeMask depth:
                 Field(Messages.cw(), Messages.cx());
+                if (fields.TryGetValue(Messages.DN(), out var depthStored)) Field(Messages.DN(), depthStored);
                 Field(Messages.Dn(), Decimal(depth.LowerFull));
                 Field(Messages.DO(), Decimal(depth.UpperFull));
                 // One feather is derived from the wider of the two ramps, doubled and capped at 1,
