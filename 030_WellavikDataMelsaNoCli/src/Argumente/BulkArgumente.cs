@@ -122,7 +122,7 @@ internal static class BulkArgumente
                     // An empty value such as "" is reported as missing rather than as an invalid
                     // separator.
                     if (!Wert(args, ref i, out var trennerText) || trennerText is not { Length: > 0 })
-                        return BulkParseergebnis.MitFehler($"Zu {args[i]} fehlt der Feldtrenner.");
+                        return BulkParseergebnis.MitFehler($"Zu {(trennerText is null ? args[i] : args[i - 1])} fehlt der Feldtrenner.");
                     if (!LiesTrenner(trennerText, out trenner))
                         return BulkParseergebnis.MitFehler($"'{trennerText}' ist kein gültiger Feldtrenner (ein Zeichen, oder \\t für Tabulator).");
                     break;
@@ -137,7 +137,7 @@ internal static class BulkArgumente
 
                 case "--batch" or "--stapel":
                     if (!Wert(args, ref i, out var batchText) || !int.TryParse(batchText, out var batch) || batch < 1)
-                        return BulkParseergebnis.MitFehler($"Zu {args[i]} fehlt eine Stapelgrösse (ganze Zahl ab 1).");
+                        return BulkParseergebnis.MitFehler($"Zu {(batchText is null ? args[i] : args[i - 1])} fehlt eine Stapelgrösse (ganze Zahl ab 1).");
                     stapelgroesse = batch;
                     break;
 
