@@ -38,6 +38,11 @@ internal static class XlsxSchreiber
             {
                 Eintrag(zip, $"xl/worksheets/sheet{i + 1}.xml", Blatt(mengen[i]));
             }
+            if (mengen.Count == 0)
+            {
+                Eintrag(zip, "xl/worksheets/sheet1.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
+                                                         "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData/></worksheet>");
+            }
         }
 
         return ausgabe.ToArray();
@@ -60,7 +65,7 @@ internal static class XlsxSchreiber
         bau.Append("<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>");
         bau.Append("<Default Extension=\"xml\" ContentType=\"application/xml\"/>");
         bau.Append("<Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/>");
-        for (var i = 0; i < blaetter; i++)
+        for (var i = 0; i < Math.Max(1, blaetter); i++)
         {
             bau.Append($"<Override PartName=\"/xl/worksheets/sheet{i + 1}.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/>");
         }
