@@ -3,12 +3,12 @@ using System.Text;
 namespace Wellavik.Data.MelsaNo.Cli.Formate;
 
 /// <summary>
-/// Bausteine für die XML-Ausgabe: Zeichenketten bleiben unverändert, also auch einzelne
-/// Steuerzeichen (wie <c>u1F</c>), anders als bei JSON.
+/// Bausteine für die XML-Ausgabe: Zeichenketten bleiben unverändert, nur in XML 1.0 unzulässige
+/// Steuerzeichen (wie <c>u1F</c>) entfallen, anders als bei JSON.
 /// </summary>
 internal static class Xml
 {
-    /// <summary>Schreibt den Text so, dass er unverändert bleibt.</summary>
+    /// <summary>Schreibt den Text so, dass er bis auf in XML 1.0 unzulässige Zeichen unverändert bleibt.</summary>
     public static void Maskiere(StringBuilder bau, string text)
     {
         // Only &, < and > are replaced. Quotes stay as they are, which is valid in element text.
@@ -26,6 +26,8 @@ internal static class Xml
                     bau.Append("&gt;");
                     break;
                 default:
+                    if ((zeichen < ' ' && zeichen is not '\t' and not '\n' and not '\r') || zeichen is '\uFFFE' or '\uFFFF')
+                        break;
                     bau.Append(zeichen);
                     break;
             }
