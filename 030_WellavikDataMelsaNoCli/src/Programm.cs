@@ -239,7 +239,14 @@ internal static class Programm
                     await Console.Error.WriteLineAsync("Aufruf: \\format text|json|csv|xml|xlsx").ConfigureAwait(false);
                 continue;
             }
-            await FuehreUndGibAusAsync(ausgabe, optionen, eingabe).ConfigureAwait(false);
+            try
+            {
+                await FuehreUndGibAusAsync(ausgabe, optionen, eingabe).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                await Console.Error.WriteLineAsync("Fehler: " + ex.Message).ConfigureAwait(false);
+            }
         }
         return 0;
     }
