@@ -44,6 +44,7 @@ internal static class SqliteText
         return builder.ToString()
             .Replace("*/", "* /", StringComparison.Ordinal)
             .Replace("/*", "/ *", StringComparison.Ordinal)
+            .Replace("--", "- -", StringComparison.Ordinal)
             .Replace("--", "- -", StringComparison.Ordinal);
     }
 }
