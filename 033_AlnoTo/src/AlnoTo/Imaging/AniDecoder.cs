@@ -38,8 +38,11 @@ public static class AniDecoder
         }
 
         List<AniFrame> allBilder = [];
+        List<IconImage> dekodiert = [];
+        int[] position = new int[frameChunks.Count];
         for (int i = 0; i < frameChunks.Count; i++)
         {
+            position[i] = -1;
             IconImage bild;
             try
             {
@@ -51,7 +54,9 @@ public static class AniDecoder
                 continue;
             }
 #pragma warning restore CA1031
-            int jiffies = folge is not null && i < folge.Length ? folge[i] : standardJiffies;
+            int jiffies = folge is not null && sequenz is null && i < folge.Length ? folge[i] : standardJiffies;
+            position[i] = allBilder.Count;
+            dekodiert.Add(bild);
             allBilder.Add(new AniFrame(bild.Image, bild.HotspotX, bild.HotspotY, jiffies));
         }
 
@@ -60,11 +65,28 @@ public static class AniDecoder
             throw new InvalidDataException(Resources.Messages.ArtInvalidAniNoDecodableFrames());
         }
 
-        // Defekte seq-Indizes rausfiltern; entsprechen sie keiner der Frame-Positionen
-        // (Dekodierlücken), den Standardablauf nehmen.
+        // Defekte seq-Indizes rausfiltern und auf die Positionen der dekodierten Frames abbilden;
+        // bleibt keiner übrig (Dekodierlücken), den Standardablauf nehmen.
         int[] bildIndizes = sequenz is not null
-            ? [.. sequenz.Where(s => s >= 0 && s < allBilder.Count)]
+            ? [.. sequenz.Where(s => s >= 0 && s < position.Length && position[s] >= 0).Select(s => position[s])]
             : [.. Enumerable.Range(0, allBilder.Count)];
+        if (sequenz is not null && folge is not null && bildIndizes.Length > 0)
+        {
+            // rate-Einträge gehören zu den seq-Schritten: jeder Schritt erhält ein eigenes Frame mit seiner Dauer.
+            List<AniFrame> schritte = [];
+            for (int schritt = 0; schritt < sequenz.Length; schritt++)
+            {
+                int s = sequenz[schritt];
+                if (s >= 0 && s < position.Length && position[s] >= 0)
+                {
+                    IconImage bild = dekodiert[position[s]];
+                    schritte.Add(new AniFrame(bild.Image, bild.HotspotX, bild.HotspotY, schritt < folge.Length ? folge[schritt] : standardJiffies));
+                }
+            }
+
+            allBilder = schritte;
+            bildIndizes = [.. Enumerable.Range(0, schritte.Count)];
+        }
         return new AniCursor(
             breite > 0 ? breite : allBilder[0].Image.Width,
             hoehe > 0 ? hoehe : allBilder[0].Image.Height,
