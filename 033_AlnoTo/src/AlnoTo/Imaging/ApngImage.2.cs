@@ -95,7 +95,7 @@ public static partial class ApngImage
                     // IDAT gehoert nur dann zur Bildfolge, wenn ein fcTL davor steht.
                     idat = true;
                     standbildDaten.AddRange(inhalt);
-                    if (aktuell is { Daten.Count: 0 } && teilbilder.Count == 0) aktuell.Daten.AddRange(inhalt);
+                    if (aktuell != null && teilbilder.Count == 0) aktuell.Daten.AddRange(inhalt);
                     break;
                 case "fdAT":
                     // An fdAT before any fcTL has no frame to belong to and is dropped.
@@ -300,8 +300,10 @@ public static partial class ApngImage
                 {
                     // Ueber: gerade Pixel der Teilbilder verwenden nicht vorab verrechnetes Alpha.
                     double a = rgba[quelle + 3] / 255.0;
+                    double d = flaeche[index + 3] / 255.0;
+                    double aus = a + d * (1 - a);
                     for (int kanal = 0; kanal < 3; kanal++)
-                        flaeche[index + kanal] = (byte)Math.Round(rgba[quelle + kanal] * a + flaeche[index + kanal] * (1 - a));
+                        flaeche[index + kanal] = aus <= 0 ? (byte)0 : (byte)Math.Round((rgba[quelle + kanal] * a + flaeche[index + kanal] * d * (1 - a)) / aus);
                     flaeche[index + 3] = (byte)Math.Min(255, rgba[quelle + 3] + flaeche[index + 3] * (1 - a));
                 }
             }
