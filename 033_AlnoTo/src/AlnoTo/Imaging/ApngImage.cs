@@ -111,7 +111,7 @@ public static partial class ApngImage
                     hasIdat = true;
                     currentIdat.AddRange(payload);
                     // Ein IDAT nach dem ersten fcTL gehoert zum ersten Einzelbild.
-                    if (currentFrame is { } leadingFrame && leadingFrame.CompressedData.Count == 0 && frames.Count == 0)
+                    if (currentFrame is { } leadingFrame && frames.Count == 0)
                     {
                         leadingFrame.CompressedData.AddRange(payload);
                     }
@@ -346,9 +346,13 @@ public static partial class ApngImage
                     // APNG "source over" samples each color at its own coverage alpha
                     // (non-premultiplied); the canvas alpha accumulates the coverage as well.
                     double sourceAlpha = source[sourceIndex + 3] / 255.0;
+                    double canvasAlpha = canvas[target + 3] / 255.0;
+                    double outAlpha = sourceAlpha + canvasAlpha * (1 - sourceAlpha);
                     for (int channel = 0; channel < 3; channel++)
                     {
-                        canvas[target + channel] = (byte)Math.Round(source[sourceIndex + channel] * sourceAlpha + canvas[target + channel] * (1 - sourceAlpha));
+                        canvas[target + channel] = outAlpha > 0
+                            ? (byte)Math.Min(255, Math.Round((source[sourceIndex + channel] * sourceAlpha + canvas[target + channel] * canvasAlpha * (1 - sourceAlpha)) / outAlpha))
+                            : (byte)0;
                     }
                     canvas[target + 3] = (byte)Math.Min(255, source[sourceIndex + 3] + canvas[target + 3] * (1 - sourceAlpha));
                 }
