@@ -177,12 +177,12 @@ public static class Av1Encoder
     private static byte[] SchreibeSequenzkopf(int width, int height, int bitDepth,
                                               Av1ChromaFormat format, int matrix, bool lossless)
     {
-        // Profile 0 covers 8- and 10-bit 4:2:0 and monochrome. 4:2:2 and 12-bit 4:2:0 or
-        // monochrome need profile 2.
+        // Profile 0 covers 8- and 10-bit 4:2:0 and monochrome. Profile 1 covers 8- and 10-bit
+        // 4:4:4. 4:2:2 and all 12-bit formats need profile 2.
         int profil = format switch
         {
             Av1ChromaFormat.Yuv422 => 2,
-            Av1ChromaFormat.Yuv444 => 1,
+            Av1ChromaFormat.Yuv444 => bitDepth == 12 ? 2 : 1,
             _ => bitDepth == 12 ? 2 : 0
         };
 
