@@ -193,9 +193,9 @@ public static class Av1Encoder
 
     private static byte[] BuildSequencePayload(int width, int height, int bitDepth, Av1ChromaFormat chromaFormat, int matrixCoefficients, bool lossless)
     {
-        // 4:2:2 and 12-bit 4:2:0 or monochrome need profile 2, and 4:4:4 uses profile 1.
+        // 4:2:2 and every 12-bit stream need profile 2, and 8- or 10-bit 4:4:4 uses profile 1.
         // Everything else stays in profile 0.
-        int profile = chromaFormat switch
+        int profile = bitDepth == 12 ? 2 : chromaFormat switch
         {
             Av1ChromaFormat.Yuv422 => 2,
             Av1ChromaFormat.Yuv444 => 1,
