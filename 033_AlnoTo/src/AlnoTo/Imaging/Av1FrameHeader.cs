@@ -357,6 +357,10 @@ public sealed class Av1FrameHeader
         var reducedTxSet = reader.ReadFlag();
         // The grain flag is read only when the sequence signals film-grain parameters.
         var applyGrain = sequence.FilmGrainParamsPresent && reader.ReadFlag();
+        if (applyGrain)
+        {
+            SkipFilmGrainParams(ref reader, sequence);
+        }
 
         return new Av1FrameHeader
         {
@@ -783,6 +787,57 @@ public sealed class Av1FrameHeader
         sizes[1] = sizes[0] >> chromaShift;
         sizes[2] = sizes[1];
         return new LoopRestorationParams(types, sizes);
+    }
+
+    /// <summary>Consumes film_grain_params for a shown key frame, where update_grain is implied.</summary>
+    private static void SkipFilmGrainParams(ref Av1BitReader reader, Av1SequenceHeader sequence)
+    {
+        // grain_seed
+        reader.Skip(16);
+        var numYPoints = (int)reader.Read(4);
+        reader.Skip(16 * numYPoints);
+        var chromaScalingFromLuma = !sequence.Monochrome && reader.ReadFlag();
+        var numCbPoints = 0;
+        var numCrPoints = 0;
+        if (!sequence.Monochrome && !chromaScalingFromLuma && !(sequence.SubsamplingX == 1 && sequence.SubsamplingY == 1 && numYPoints == 0))
+        {
+            numCbPoints = (int)reader.Read(4);
+            reader.Skip(16 * numCbPoints);
+            numCrPoints = (int)reader.Read(4);
+            reader.Skip(16 * numCrPoints);
+        }
+        // grain_scaling_minus_8
+        reader.Skip(2);
+        var arCoeffLag = (int)reader.Read(2);
+        var numPosLuma = 2 * arCoeffLag * (arCoeffLag + 1);
+        var numPosChroma = numPosLuma;
+        if (numYPoints > 0)
+        {
+            numPosChroma = numPosLuma + 1;
+            reader.Skip(8 * numPosLuma);
+        }
+        if (chromaScalingFromLuma || numCbPoints > 0)
+        {
+            reader.Skip(8 * numPosChroma);
+        }
+        if (chromaScalingFromLuma || numCrPoints > 0)
+        {
+            reader.Skip(8 * numPosChroma);
+        }
+        // ar_coeff_shift_minus_6 and grain_scale_shift
+        reader.Skip(4);
+        if (numCbPoints > 0)
+        {
+            // cb_mult, cb_luma_mult and cb_offset
+            reader.Skip(25);
+        }
+        if (numCrPoints > 0)
+        {
+            // cr_mult, cr_luma_mult and cr_offset
+            reader.Skip(25);
+        }
+        // overlap_flag and clip_to_restricted_range
+        reader.Skip(2);
     }
 
     /// <summary>Packed tile information.</summary>
