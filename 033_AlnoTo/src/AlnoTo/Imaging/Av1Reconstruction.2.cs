@@ -192,6 +192,11 @@ public static class Av1Reconstruction
                     var yWert = yEbene.At(x, y) * skala;
                     if (!mitFarbe)
                     {
+                        if (!frame.FullRange)
+                        {
+                            yWert = (yWert - limitKnie) * 255.0 / 219;
+                        }
+
                         cr = cg = cb = yWert;
                     }
                     else
