@@ -171,7 +171,7 @@ public static class Av1Reconstruction
                 else
                 {
                     double Y = luma.At(x, y) * sampleScale;
-                    if (!hasChroma) g = b = r = Y;
+                    if (!hasChroma) { if (!frame.FullRange) Y = (Y - offset) * 255 / 219; g = b = r = Y; }
                     else
                     {
                         // Collocated chroma: with 4:2:0 subsampling, pixel (5, 3) reads chroma
