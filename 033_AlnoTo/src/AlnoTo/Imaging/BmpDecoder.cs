@@ -55,6 +55,11 @@ namespace AlnoTo.Imaging
             }
             else
             {
+                if (bytes_image.Length < 34)
+                {
+                    throw new System.IO.InvalidDataException("Fichier BMP tronqué.");
+                }
+
                 taille_image_headers_donne = LireInt32(bytes_image, 18);
                 taille_image_headers_integre = LireInt32(bytes_image, 22);
                 taille_image_file_headers_steps = LireInt16(bytes_image, 28);
