@@ -365,9 +365,9 @@ public static class DngReader
             {
                 CopyPacked(block, samples, width, height, originX, originY, tileWidth, tileHeight, bits, bigEndian);
             }
-            else if (compression == 7 || compression == 34892)
+            else if (compression == 7)
             {
-                // Both compression codes go through LosslessJpegDecoder.
+                // Lossless JPEG goes through LosslessJpegDecoder.
                 CopyLosslessJpeg(block, samples, width, height, originX, originY, tileWidth, tileHeight);
             }
             else
