@@ -26,7 +26,8 @@ public static class ExifCodec
             string? dateTime = ReadAscii(tiffBlock, root, 0x0132);
             // Only the first value of the orientation tag is used.
             int? orientation = root.TryGetValue(0x0112, out TiffTagEntry? orientationTag)
-                ? (int)TiffDirectory.ReadValues(tiffBlock, orientationTag, bigEndian)[0]
+                && TiffDirectory.ReadValues(tiffBlock, orientationTag, bigEndian) is { Length: > 0 } orientationValues
+                ? (int)orientationValues[0]
                 : null;
 
             string? dateTimeOriginal = null;
