@@ -313,7 +313,7 @@ public static class GifEncoder
         {
             palette = MedianCut(image, hasTransparency);
             lookup.Clear();
-            for (var i = 0; i < palette.Count; i++)
+            for (var i = transparentIndex + 1; i < palette.Count; i++)
             {
                 // Two boxes can average to the same colour. TryAdd keeps the first index, and the
                 // duplicate slot is never chosen.
