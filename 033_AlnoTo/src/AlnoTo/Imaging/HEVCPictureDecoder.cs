@@ -191,7 +191,11 @@ public sealed partial class HevcPictureDecoder
 
             for (int ctbX = 0; ctbX < _widthInCtbs; ctbX++)
             {
-                DecodeSao(ctbX, ctbY);
+                if (_slice.SaoLuma || _slice.SaoChroma)
+                {
+                    DecodeSao(ctbX, ctbY);
+                }
+
                 _cuQpDeltaCoded = false;
                 int ctbAddr = ctbY * _widthInCtbs + ctbX;
                 _qpYPred = _prevQpY;
@@ -506,7 +510,7 @@ public sealed partial class HevcPictureDecoder
             if (_pps.CuQpDeltaEnabled && !_cuQpDeltaCoded)
             {
                 int delta = HevcResidualCoding.DecodeCuQpDeltaAbs(_cabac, _contexts);
-                _qpY = (_qpYPred + delta + 52) % 52;
+                _qpY = (_qpYPred + delta + 52 + 2 * _qpBdOffset) % (52 + _qpBdOffset) - _qpBdOffset;
                 _cuQpDeltaCoded = true;
             }
         }
