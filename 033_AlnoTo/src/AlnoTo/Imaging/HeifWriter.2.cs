@@ -182,8 +182,11 @@ public static class HeifWriter
         }
 
         // Das Gittergefüge (ISO/IEC 23008-12): Version 0, Kennzeichen 0 (Ausgabemaße je
-        // 2 Byte), Zeilen-1, Spalten-1, dann Ausgabebreite und -höhe.
-        var gefuege = new byte[] { 0, 0, (byte)(rows - 1), (byte)(columns - 1), (byte)(width >> 8), (byte)width, (byte)(height >> 8), (byte)height };
+        // 2 Byte) bzw. 1 (je 4 Byte, bei Maßen über 65535), Zeilen-1, Spalten-1, dann
+        // Ausgabebreite und -höhe.
+        var gefuege = width > 0xFFFF || height > 0xFFFF
+            ? new byte[] { 0, 1, (byte)(rows - 1), (byte)(columns - 1), (byte)(width >> 24), (byte)(width >> 16), (byte)(width >> 8), (byte)width, (byte)(height >> 24), (byte)(height >> 16), (byte)(height >> 8), (byte)height }
+            : new byte[] { 0, 0, (byte)(rows - 1), (byte)(columns - 1), (byte)(width >> 8), (byte)width, (byte)(height >> 8), (byte)height };
         // The grid description goes into mdat like a bitstream and is located through iloc. Its
         // ispe carries the output size, not the tile size.
         var gitterNummer = behaelter.FuegeAbgeleitetesItemHinzu("grid", gefuege, width, height);
@@ -617,7 +620,9 @@ public static class HeifWriter
             var ipmaAnfang = ziel.Count;
             ziel.AddRange(new byte[4]);
             SchreibeVierZeichen(ziel, "ipma");
-            SchreibeVollBoxKopf(ziel, version: 0, flags: 0);
+            // With more than 127 slots, flags 1 selects two-byte associations with 15-bit slots.
+            var breit = _eigenschaften.Count > 127;
+            SchreibeVollBoxKopf(ziel, version: 0, flags: breit ? 1 : 0);
             SchreibeUInt32(ziel, (uint)_items.Count);
             foreach (var item in _items)
             {
@@ -629,7 +634,14 @@ public static class HeifWriter
                     // With ipma version 0 and flags 0, each association is one byte. The high bit
                     // marks the property essential and the low seven bits hold its 1-based slot in
                     // ipco.
-                    ziel.Add((byte)(leben ? platz | 0x80 : platz));
+                    if (breit)
+                    {
+                        SchreibeUInt16(ziel, leben ? platz | 0x8000 : platz);
+                    }
+                    else
+                    {
+                        ziel.Add((byte)(leben ? platz | 0x80 : platz));
+                    }
                 }
             }
 
