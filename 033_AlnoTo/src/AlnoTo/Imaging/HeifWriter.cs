@@ -92,7 +92,11 @@ public static class HeifWriter
         // target order must stay row-major, because a reader composes the tiles in that order.
         foreach (var tile in tiles) tileIds.Add(builder.AddItem(tile, hidden: true));
         // The grid image declares rows and columns minus one (rows-1, then columns-1), then the output size.
-        var descriptor = new byte[] { 0, 0, (byte)(rows - 1), (byte)(columns - 1), (byte)(width >> 8), (byte)width, (byte)(height >> 8), (byte)height };
+        // Flag 1 selects 32-bit output size fields when either dimension exceeds 16 bits.
+        var wide = width > 0xFFFF || height > 0xFFFF;
+        var descriptor = wide
+            ? new byte[] { 0, 1, (byte)(rows - 1), (byte)(columns - 1), (byte)(width >> 24), (byte)(width >> 16), (byte)(width >> 8), (byte)width, (byte)(height >> 24), (byte)(height >> 16), (byte)(height >> 8), (byte)height }
+            : new byte[] { 0, 0, (byte)(rows - 1), (byte)(columns - 1), (byte)(width >> 8), (byte)width, (byte)(height >> 8), (byte)height };
         var grid = builder.AddGridItem("grid", descriptor, width, height);
         builder.AddItemReference("dimg", grid, tileIds);
         builder.PrimaryId = grid;
