@@ -33,7 +33,7 @@ public sealed class HevcBitReader
 		while (ReadBit() == 0)
 			{
 			zeros++;
-			if (zeros > 32) throw new InvalidDataException(Resources.Messages.ExpGolombLeadingZerosOutOfRange());
+			if (zeros > 31) throw new InvalidDataException(Resources.Messages.ExpGolombLeadingZerosOutOfRange());
 			}
 		if (zeros == 0) return 0;
 		uint extra = ReadBits(zeros);
