@@ -1652,7 +1652,7 @@ public static partial class HevcIntraEncoder
                 splitCost += children[quadrant].Cost;
             }
 
-            var split = new TransformTree { IsLeaf = true, Children = children };
+            var split = new TransformTree { IsLeaf = false, Children = children };
             // Below 8×8 luma, 4:2:0 and 4:2:2 chroma cannot split further. A split 8×8 node codes
             // its chroma once at 4×4, and its cost is added here.
             if (!IsYuv444 && log2Size == 3)
