@@ -75,7 +75,7 @@ public static class HevcIntraMode
 
     // Abbildung des Luma-Modus auf den Chroma-Modus bei 4:2:2.
     private static readonly int[] Chroma422Tabelle =
-        { 0, 1, 2, 2, 2, 2, 3, 5, 7, 8, 10, 12, 13, 15, 17, 18, 19, 20,
+        { 0, 1, 2, 2, 2, 2, 3, 5, 7, 8, 10, 11, 13, 15, 16, 18, 19, 20,
           21, 22, 23, 23, 24, 24, 25, 25, 26, 27, 27, 28, 28, 29, 29,
           30, 31 };
 
