@@ -135,13 +135,18 @@ public sealed record HevcSliceHeader(
 
             // The short-circuit order matters. The disabled flag is read only after an override
             // flag of one, and the two offsets are read only when deblocking stays enabled.
-            if (pps.DeblockingOverrideEnabled && reader.ReadFlag() && !reader.ReadFlag())
+            var deblockingDisabled = pps.DeblockingDisabled;
+            if (pps.DeblockingOverrideEnabled && reader.ReadFlag())
             {
-                reader.ReadSe();
-                reader.ReadSe();
+                deblockingDisabled = reader.ReadFlag();
+                if (!deblockingDisabled)
+                {
+                    reader.ReadSe();
+                    reader.ReadSe();
+                }
             }
 
-            if (pps.LoopFilterAcrossSlices && (saoLuma || saoCb || !pps.DeblockingDisabled))
+            if (pps.LoopFilterAcrossSlices && (saoLuma || saoCb || !deblockingDisabled))
             {
                 reader.ReadFlag();
             }
