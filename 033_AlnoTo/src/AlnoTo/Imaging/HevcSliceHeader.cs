@@ -137,14 +137,15 @@ public sealed record HevcSliceHeader(
 
             // Short-circuit order matters: the disabled flag is read only after an override flag
             // of one, and the two offsets only when filtering stays enabled.
+            bool sliceDeblockingDisabled = pps.DeblockingDisabled;
             if (pps.DeblockingOverrideEnabled && bits.ReadFlag()
-                    && !bits.ReadFlag()) // slice_deblocking_filter_disabled_flag
+                    && !(sliceDeblockingDisabled = bits.ReadFlag())) // slice_deblocking_filter_disabled_flag
             {
                 bits.ReadSe();
                 bits.ReadSe();
             }
 
-            if (pps.LoopFilterAcrossSlices && (saoLuma || saoChroma || !pps.DeblockingDisabled))
+            if (pps.LoopFilterAcrossSlices && (saoLuma || saoChroma || !sliceDeblockingDisabled))
             {
                 bits.ReadFlag();
             }
