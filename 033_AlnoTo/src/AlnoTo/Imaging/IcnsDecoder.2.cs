@@ -63,7 +63,7 @@ public static class IcnsDecoder
             int length = (int)ReadU32(span, offset + 4);
             // The block length includes its own eight header bytes, so anything below 8 is invalid
             // and would also stop the offset from advancing.
-            if (length < 8 || offset + length > declared)
+            if (length < 8 || (long)offset + length > declared)
             {
                 break;
             }
