@@ -15,23 +15,23 @@ public static class IcnsDecoder
     /// <summary>RGB 平面块表：OSType → (边长, 是否带 4 字节填充头, 配套 alpha 遮罩 OSType)。</summary>
     private static readonly Dictionary<string, (int Size, bool Padded, string Mask)> Standard = new(StringComparer.Ordinal)
     {
-        ["ic11"] = (16, false, "ic04"),
-        ["ic12"] = (32, false, "ic06"),
-        ["ic13"] = (48, false, "ic07"),
-        ["ic14"] = (128, true, "ic08")
+        ["is32"] = (16, false, "s8mk"),
+        ["il32"] = (32, false, "l8mk"),
+        ["ih32"] = (48, false, "h8mk"),
+        ["it32"] = (128, true, "t8mk")
     };
 
     /// <summary>ARGB 块表：OSType → 边长。</summary>
     private static readonly Dictionary<string, int> ArgbBlocks = new()
     {
-        ["is32"] = 16,
-        ["il32"] = 32
+        ["ic04"] = 16,
+        ["ic05"] = 32
     };
 
     /// <summary>内嵌 PNG 或 JPEG 2000 的块。</summary>
     private static readonly string[] EmbeddedBlocks =
     [
-        "ic08", "ic09", "ic10", "ic14", "icp4", "icp5", "icp6", "it32"
+        "ic08", "ic09", "ic10", "ic11", "ic12", "ic13", "ic14", "icp4", "icp5", "icp6", "it32"
     ];
 
     /// <summary>解一份 ICNS，挑面积最大的一张。</summary>
@@ -141,8 +141,8 @@ public static class IcnsDecoder
         // 内嵌 PNG / JPEG 2000 的块
         foreach (string type in EmbeddedBlocks)
         {
-            // ic14 is also listed in Standard, and ic08 is its mask there, so these bodies are
-            // tried both ways. Each decoding that succeeds adds its own entry.
+            // it32 is also listed in Standard, so its body is tried both ways. Each decoding that
+            // succeeds adds its own entry.
             if (!directory.TryGetValue(type, out var block))
             {
                 continue;
