@@ -18,25 +18,25 @@ public static class IcnsEncoder
     /// <summary>128 及以上：边长 → PNG 块的 OSType。</summary>
     private static readonly Dictionary<int, string> PngBySize = new()
     {
-        [128] = "ic08",
-        [256] = "ic09",
-        [512] = "ic10",
-        [1024] = "ic14"
+        [128] = "ic07",
+        [256] = "ic08",
+        [512] = "ic09",
+        [1024] = "ic10"
     };
 
     /// <summary>标准尺寸：边长 → (RGB 块名, alpha 遮罩块名)。</summary>
     private static readonly Dictionary<int, (string Rgb, string Alpha)> StandardBySize = new()
     {
-        [16] = ("ic11", "ic04"),
-        [32] = ("ic12", "ic06"),
-        [48] = ("ic13", "ic07"),
+        [16] = ("is32", "s8mk"),
+        [32] = ("il32", "l8mk"),
+        [48] = ("ih32", "h8mk"),
     };
 
     /// <summary>ARGB 块（自带 alpha）：边长 → 块名。</summary>
     private static readonly Dictionary<int, string> ArgbBySize = new()
     {
-        [16] = "is32",
-        [32] = "il32"
+        [16] = "ic04",
+        [32] = "ic05"
     };
 
     /// <summary>
