@@ -134,6 +134,7 @@ public static class ImageMetadataCodec
         // The 16-bit length field counts its own two bytes, so the payload must stay at or below
         // 65533 bytes.
         int length = payload.Length + 2;
+        if (length > 0xFFFF) throw new InvalidDataException("JPEG-Segment ist zu gross (mehr als 65533 Byte Nutzdaten).");
         output.Add(0xFF);
         output.Add(marker);
         output.Add((byte)(length >> 8 & 0xFF));
@@ -397,6 +398,7 @@ public static class ImageMetadataCodec
         {
             if (chunk.FourCc is "VP8X" or "XMP ") continue;     // beide werden neu geschrieben
             output.AddRange(span.Slice(chunk.Start, chunk.TotalLength).ToArray());
+            if ((chunk.TotalLength & 1) != 0) output.Add(0);  // fehlendes Fuellbyte ergaenzen
         }
         // The XMP chunk goes last, after the image data and any other chunks, so it follows the
         // image data as the extended layout expects.
@@ -429,7 +431,7 @@ public static class ImageMetadataCodec
             if (dataLength < 0 || offset + 8 + dataLength > span.Length) break;   // defekte Datei
             // RIFF chunks are padded to an even length, and the pad byte is not counted in the
             // size field. A 5-byte payload occupies 8 + 5 + 1 = 14 bytes.
-            int padding = dataLength & 1;
+            int padding = Math.Min(dataLength & 1, span.Length - offset - 8 - dataLength);
             chunks.Add(new WebPChunk(offset, fourCc, offset + 8, dataLength, 8 + dataLength + padding));
             offset += 8 + dataLength + padding;
         }
