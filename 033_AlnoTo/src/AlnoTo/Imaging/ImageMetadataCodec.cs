@@ -122,12 +122,14 @@ public static class ImageMetadataCodec {
             pos += 2 + segLength;
         }
 
+        scanDataStart = pos;
         return segments;
     }
 
     private static void AppendJpegApp(List<byte> output, byte marker, byte[] data) {
         // The length field includes itself: 100 data bytes give 102, written as 0x00 0x66.
         int segLength = data.Length + 2;
+        if (segLength > 0xFFFF) throw new InvalidDataException("JPEG segment data is larger than a 16-bit length can describe.");
         output.Add(0xFF);
         output.Add(marker);
         output.Add((byte)((segLength >> 8) & 0xFF));
