@@ -268,7 +268,7 @@ public static class IptcCodec
             offset += 4;
             // A size whose top byte is 0x80 or above shifts into a negative int and is rejected
             // here together with the bounds check.
-            if (size < 0 || offset + size > photoshopPayload.Length)
+            if (size < 0 || size > photoshopPayload.Length - offset)
             {
                 break;
             }
