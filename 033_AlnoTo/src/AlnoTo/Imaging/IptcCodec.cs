@@ -235,7 +235,7 @@ public static class IptcCodec
                              photoshopPayload[offset + 3];
             offset += 4;
 
-            if (dataLength < 0 || offset + dataLength > photoshopPayload.Length)
+            if (dataLength < 0 || dataLength > photoshopPayload.Length - offset)
                 break;
 
             var data = photoshopPayload.Slice(offset, dataLength);
