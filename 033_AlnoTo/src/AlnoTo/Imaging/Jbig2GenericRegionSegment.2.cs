@@ -18,6 +18,11 @@ public static class Jbig2GenericRegionSegment
         // Read moves offset past the region information, so the flags byte follows directly.
         Jbig2RegionSegmentInfo info = Jbig2RegionSegmentInfo.Read( data, ref offset );
 
+        if( info.Width > int.MaxValue || info.Height > int.MaxValue )
+        {
+            throw new InvalidDataException( "Generische Region: Bildgröße ungültig." );
+        }
+
         if( offset >= data.Length )
         {
             throw new InvalidDataException( "Generische Region: Flags fehlen." );
