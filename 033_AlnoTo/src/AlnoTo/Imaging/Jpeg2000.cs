@@ -222,7 +222,7 @@ public sealed class Jpeg2000Codestream
         var exponents = new List<int>();
         if ((scod & 0x01) != 0)
         {
-            if (length < 10 + levels + 1)
+            if (length < 12 + levels + 1 || offset + 12 + levels + 1 > data.Length)
             {
                 throw new InvalidDataException("JPEG 2000 COD precinct exponent list is truncated.");
             }
@@ -315,7 +315,7 @@ public sealed class Jpeg2000Codestream
                     return -1;
                 }
 
-                var extended = ReadUInt32(data, offset + 8) | ReadUInt32(data, offset + 12);
+                var extended = ((ulong) ReadUInt32(data, offset + 8) << 32) | ReadUInt32(data, offset + 12);
                 headerLength = 16;
                 length = (long) extended - headerLength;
             }
