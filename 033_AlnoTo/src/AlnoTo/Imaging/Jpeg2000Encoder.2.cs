@@ -323,10 +323,13 @@ public static class Jpeg2000Encoder
         // Bei mehreren Kacheln muss jede Kachelkante auf jeder Stufe auf dem Precinct-Raster liegen.
         for (int d = 0; d <= levels; d++)
         {
-            // Size 0 is passed when neither a uniform size nor a list is set, which skips the grid
-            // check.
-            CheckPrecinctFitsTiles(settings.PrecinctSizes is null && settings.PrecinctSize == 0
-                ? 0 : 1 << hochExponenten[d], tileWidth, tileHeight, width, height, levels);
+            // Size 0 is passed when neither a uniform size nor a list is set, or when one tile
+            // covers the image, which skips the grid check. Each level's tile edge is checked
+            // only against that level's own precinct size.
+            CheckPrecinctFitsTiles((settings.PrecinctSizes is null && settings.PrecinctSize == 0)
+                || (tileWidth >= width && tileHeight >= height)
+                ? 0 : 1 << hochExponenten[d], tileWidth >> (levels - d), tileHeight >> (levels - d),
+                width, height, 0);
         }
 
         List<CodedBlock> alleBloecke;
