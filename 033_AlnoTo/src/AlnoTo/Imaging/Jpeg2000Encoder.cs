@@ -280,7 +280,7 @@ public static class Jpeg2000Encoder {
         int[] precExp = SpreadPrecinctSizes(opt, levels, nameof(options));
         for (int resolution = 0; resolution <= levels; resolution++) {
             CheckPrecinctSizes((opt.PrecinctSizes is null && opt.PrecinctSize == 0) ? 0
-                : (1 << precExp[resolution]), tileW, tileH, w, h, levels);
+                : (1 << precExp[resolution]), tileW, tileH, w, h, levels - resolution);
         }
         var bandGroups = new List<BandGroup>();
         int maxMagBits = 0;
@@ -580,24 +580,22 @@ public static class Jpeg2000Encoder {
         }
     }
 
-    /// <summary>Checks that a multi-tile grid is aligned to the precinct size on every resolution.</summary>
+    /// <summary>Checks that a multi-tile grid is aligned to the precinct size on the resolution <paramref name="levels"/> levels below the full one.</summary>
     private static void CheckPrecinctSizes(int size, int tileW, int tileH, int width, int height, int levels) {
         // A single tile needs no precinct alignment.
         if (size == 0 || (tileW >= width && tileH >= height)) {
             return;
         }
         int exponent = Log2(size);
-        for (int resolution = 0; resolution <= levels; resolution++) {
-            int shift = levels - resolution;
-            int mask = (1 << exponent) - 1;
-            // At each resolution the tile size, shifted down by the remaining levels, must be a
-            // multiple of the precinct size. Worked example: 2 levels, tile width 256 and precinct
-            // 128 fail at resolution 0, where the tile is 64 wide.
-            if (((tileW >> shift) & mask) != 0 || ((tileH >> shift) & mask) != 0) {
-                throw new ArgumentOutOfRangeException(Resources.Messages.ka(), size,
-                    Resources.Messages.kB()
-                    + $"{Resources.Messages.kb()}{tileW}{Resources.Messages.u()}{tileH}{Resources.Messages.kC()}{shift}{Resources.Messages.kc()}{1 << exponent}{Resources.Messages.V()}");
-            }
+        int shift = levels;
+        int mask = (1 << exponent) - 1;
+        // The tile size, shifted down by the remaining levels, must be a multiple of the precinct
+        // size. Worked example: 2 levels, tile width 256 and precinct 128 fail at resolution 0,
+        // where the tile is 64 wide.
+        if (((tileW >> shift) & mask) != 0 || ((tileH >> shift) & mask) != 0) {
+            throw new ArgumentOutOfRangeException(Resources.Messages.ka(), size,
+                Resources.Messages.kB()
+                + $"{Resources.Messages.kb()}{tileW}{Resources.Messages.u()}{tileH}{Resources.Messages.kC()}{shift}{Resources.Messages.kc()}{1 << exponent}{Resources.Messages.V()}");
         }
     }
 
