@@ -228,7 +228,7 @@ public static class Jpeg2000ImageDecoder
             for (var i = 0; i < arr.Length; i++)
             {
                 var value = (int)Math.Floor(real2[i] + 0.5) + (cs.Components[c].Signed ? 0 : offset);
-                arr[i] = Math.Clamp(value, 0, max);
+                arr[i] = cs.Components[c].Signed ? Math.Clamp(value, -offset, offset - 1) : Math.Clamp(value, 0, max);
             }
             samples[c] = arr;
         }
