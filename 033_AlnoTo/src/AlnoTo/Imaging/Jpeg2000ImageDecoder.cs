@@ -334,7 +334,7 @@ public static class Jpeg2000ImageDecoder
                 // Floor(x + 0.5) rounds halves up, so -2.5 gives -2. Only unsigned components get
                 // the bias.
                 int level = (int)Math.Floor(values[index] + 0.5) + (codestream.Components[component].Signed ? 0 : bias);
-                pixels[index] = Math.Clamp(level, 0, max);
+                pixels[index] = codestream.Components[component].Signed ? Math.Clamp(level, -bias, bias - 1) : Math.Clamp(level, 0, max);
             }
             tileSamples[component] = pixels;
         }
