@@ -45,7 +45,7 @@ public sealed class Jpeg2000PacketBitReader
     /// <summary>
     /// Next byte after the header — the packet data starts there.
     /// </summary>
-    public int BytePosition => _pos;
+    public int BytePosition => _lastFF ? _pos + 1 : _pos;
 
     public void AlignToByte() => _nextBit = -1;
 }
