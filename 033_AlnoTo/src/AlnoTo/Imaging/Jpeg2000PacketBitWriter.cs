@@ -34,7 +34,7 @@ public sealed class Jpeg2000PacketBitWriter
     public byte[] Finish()
     {
         var full = _lastFF ? 6 : 7;
-        if (_nextBit != full) _out.Add(_cur);
+        if (_nextBit != full || _lastFF) _out.Add(_cur);
         return _out.ToArray();
     }
 }
