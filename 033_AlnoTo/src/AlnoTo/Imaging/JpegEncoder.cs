@@ -597,7 +597,7 @@ public static class JpegEncoder
 		{
 			var ac = component.ChromaTables ? HuffmanTable.AcChrominance() : HuffmanTable.AcLuminance();
 			int zeroRun = 0;
-			int correctionBits = 0;
+			Span<byte> correctionBits = stackalloc byte[64];
 			int correctionBitCount = 0;
 			for (int index = 1; index < 64; index++)
 			{
@@ -611,7 +611,7 @@ public static class JpegEncoder
 
 				if (magnitude > 1)
 				{
-					correctionBits = (correctionBits << 1) | (magnitude & 1);
+					correctionBits[correctionBitCount] = (byte)(magnitude & 1);
 					correctionBitCount++;
 					continue;
 				}
@@ -620,8 +620,8 @@ public static class JpegEncoder
 				{
 					var (zeroRunCode, zeroRunLength) = ac[0xf0];
 					writer.WriteBits(zeroRunCode, zeroRunLength);
-					writer.WriteBits(correctionBits, correctionBitCount);
-					correctionBits = 0;
+					WriteCorrectionBits(writer, correctionBits, correctionBitCount);
+					correctionBits.Clear();
 					correctionBitCount = 0;
 					zeroRun -= 16;
 				}
@@ -630,8 +630,8 @@ public static class JpegEncoder
 				writer.WriteBits(symbolCode, symbolLength);
 				// Sign bit 1 means positive.
 				writer.WriteBits(value >= 0 ? 1 : 0, 1);
-				writer.WriteBits(correctionBits, correctionBitCount);
-				correctionBits = 0;
+				WriteCorrectionBits(writer, correctionBits, correctionBitCount);
+				correctionBits.Clear();
 				correctionBitCount = 0;
 				zeroRun = 0;
 			}
@@ -641,7 +641,15 @@ public static class JpegEncoder
 			{
 				var (endCode, endLength) = ac[0x00];
 				writer.WriteBits(endCode, endLength);
-				writer.WriteBits(correctionBits, correctionBitCount);
+				WriteCorrectionBits(writer, correctionBits, correctionBitCount);
+			}
+		}
+
+		private static void WriteCorrectionBits(BitWriter writer, ReadOnlySpan<byte> bits, int count)
+		{
+			for (int index = 0; index < count; index++)
+			{
+				writer.WriteBits(bits[index], 1);
 			}
 		}
 
