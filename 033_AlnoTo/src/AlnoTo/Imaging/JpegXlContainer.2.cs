@@ -74,7 +74,7 @@ public static class JpegXlContainer
 			// A box that is shorter than its header or runs past the data ends the scan without an
 			// error, so any pieces gathered so far are still used. This also keeps the int casts
 			// below within range.
-			if (laenge < (ulong)kopf || stelle + (long)laenge > daten.Length) break;
+			if (laenge < (ulong)kopf || laenge > (ulong)(daten.Length - stelle)) break;
 
 			ReadOnlySpan<byte> nutzlast = daten.Slice(stelle + kopf, (int)laenge - kopf);
 
