@@ -57,7 +57,7 @@ public static class JpegXlContainer {
             }
             // A size smaller than its header, or one reaching past the end, stops the walk; jxlp
             // parts found before it are still used.
-            if (boxGröße < (ulong)headerLänge || pos + (long)boxGröße > daten.Length) break;
+            if (boxGröße < (ulong)headerLänge || boxGröße > (ulong)(daten.Length - pos)) break;
             var inhalt = daten.Slice(pos + headerLänge, (int)boxGröße - headerLänge);
             if (typ.SequenceEqual("jxlc"u8))
                 return inhalt.ToArray();
