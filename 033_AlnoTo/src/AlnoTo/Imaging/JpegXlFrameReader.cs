@@ -58,14 +58,14 @@ internal static class JpegXlFrameReader
         int[] vShift = new int[3];
         // Both this block and the upsampling below depend on the same clear flag bit. With the bit
         // set, the shifts stay zero and every upsampling factor stays 1.
-        if (farben == JpegXlColorTransform.YCbCr && (merkmale & 4) == 0)
+        if (farben == JpegXlColorTransform.YCbCr && (merkmale & 32) == 0)
         {
             LiesUnterabtastung(leser, hShift, vShift);
         }
 
         uint hochrechnung = 1;
         uint[] zusatzHochrechnung = Enumerable.Repeat(1u, kanaele).ToArray();
-        if ((merkmale & 4) == 0)
+        if ((merkmale & 32) == 0)
         {
             hochrechnung = LiesHochrechnung(leser);
             for (int k = 0; k < kanaele; k++)
