@@ -38,6 +38,7 @@ public static class LosslessJpegDecoder
             if (data[position] != 0xFF) { position++; continue; } // Auffueller vor einem Marker (Anhang B.1.1.2)
 
             var marker = data[position + 1];
+            if (marker == 0xFF) { position++; continue; } // weiteres Auffuellbyte
             position += 2;
             // TEM, SOI and RST0..RST7 have no length field, so only the two marker bytes are
             // stepped over.
@@ -186,6 +187,8 @@ public static class LosslessJpegDecoder
         var start = 1 << frame.Precision - point - 1;
         var stride = frame.Width * frame.Components;
         var restarts = 0;
+        var intervalRow = 0;
+        var intervalColumn = 0;
         for (var y = 0; y < frame.Height; y++)
         {
             for (var x = 0; x < frame.Width; x++)
@@ -194,6 +197,8 @@ public static class LosslessJpegDecoder
                 {
                     reader.Restart();
                     restarts = 0;
+                    intervalRow = y;
+                    intervalColumn = x;
                 }
 
                 for (var c = 0; c < frame.Components; c++)
@@ -201,13 +206,15 @@ public static class LosslessJpegDecoder
                     var index = y * stride + x * frame.Components + c;
                     var difference = ReadDifference(ref reader, scanTables[c]);
                     // Prediction reads only samples that were decoded earlier in raster order.
-                    var value = Predict(samples, x, y, c, frame, stride, predictor, start) + difference;
+                    var value = (y == intervalRow
+                        ? (x == intervalColumn ? start : samples[index - frame.Components])
+                        : Predict(samples, x, y, c, frame, stride, predictor, start)) + difference;
                     // The sum is kept modulo 2^16 and wraps instead of failing, e.g. 65535 + 1
                     // becomes 0.
                     samples[index] = (ushort)(value & 0xFFFF);
                 }
+                restarts++;
             }
-            restarts++;
         }
 
         return new LosslessJpegImage(frame.Width, frame.Height, frame.Components, frame.Precision, samples);
