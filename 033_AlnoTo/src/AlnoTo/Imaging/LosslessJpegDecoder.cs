@@ -250,6 +250,8 @@ public static class LosslessJpegDecoder
         // sits at 12 + 6 + 0 = 18.
         int zeilenPuffer = frame.Width * frame.ComponentCount;
         int restartZaehler = 0;
+        int restartZeile = 0;
+        int restartSpalte = 0;
         for (int zeile = 0; zeile < frame.Height; zeile++)
         {
             for (int spalte = 0; spalte < frame.Width; spalte++)
@@ -260,19 +262,31 @@ public static class LosslessJpegDecoder
                 {
                     reader.SkipToRestartMarker();
                     restartZaehler = 0;
+                    restartZeile = zeile;
+                    restartSpalte = spalte;
                 }
 
                 for (int komponente = 0; komponente < frame.ComponentCount; komponente++)
                 {
                     int index = (zeile * zeilenPuffer) + (spalte * frame.ComponentCount) + komponente;
                     int diferenz = DecodeDifferenz(ref reader, komponentenTables[komponente]);
-                    int prediction = ComputePrediction(samples, spalte, zeile, komponente, frame, zeilenPuffer, praediktor, punktValue);
+                    int prediction = zeile == restartZeile && spalte == restartSpalte ? punktValue
+                        : zeile == restartZeile && spalte > 0 ? samples[index - frame.ComponentCount]
+                        : ComputePrediction(samples, spalte, zeile, komponente, frame, zeilenPuffer, praediktor, punktValue);
                     // The sum wraps modulo 65536: prediction 40000 plus difference 30000 stores
                     // 4464.
                     samples[index] = (ushort)((prediction + diferenz) & 0xFFFF);
                 }
 
                 restartZaehler++;
+            }
+        }
+
+        if (punkttransformation > 0)
+        {
+            for (int i = 0; i < samples.Length; i++)
+            {
+                samples[i] = (ushort)((samples[i] << punkttransformation) & 0xFFFF);
             }
         }
 
