@@ -45,7 +45,13 @@ public static class PsdDecoder {
         int at = 26;
         byte[] palette = ReadSection(span, ref at);      // die Farbmodus-Daten
         SkipSection(span, ref at);                       // die Bildresourcen
-        SkipSection(span, ref at);                       // Ebenen und Masken
+        if (version == 2) {                              // Ebenen und Masken, im PSB mit Achtbyte-Länge
+            if (at + 8 > span.Length) throw new InvalidDataException("PSD: ein Abschnitt fehlt.");
+            ulong layers = ((ulong)ReadU32(span, at) << 32) | ReadU32(span, at + 4); at += 8;
+            if (layers > (ulong)(span.Length - at)) throw new InvalidDataException("PSD: ein Abschnitt reicht ueber das Dateiende hinaus.");
+            at += (int)layers;
+        }
+        else SkipSection(span, ref at);                  // Ebenen und Masken
         if (at + 2 > span.Length) throw new InvalidDataException("PSD: der Bilddaten-Abschnitt fehlt.");
         // The compression word directly precedes the channel data, so after this at points at the
         // first data byte.
@@ -108,6 +114,22 @@ public static class PsdDecoder {
                 // Compression 2 and 3 are both inflated as a single stream with all channels back
                 // to back. The result is then cut into planes of rowBytes * height each.
                 byte[] raw = Inflate(span.Slice(at), rowBytes * height * channels);
+                // Compression 3 stores each row as differences to the previous sample, which are
+                // summed back here.
+                if (compression == 3) {
+                    for (int row = 0; row < height * channels; row++) {
+                        int o = row * rowBytes;
+                        if (depth == 8) {
+                            for (int x = 1; x < width; x++) raw[o + x] += raw[o + x - 1];
+                        }
+                        else if (depth == 16) {
+                            for (int x = 1; x < width; x++) {
+                                int v = ((raw[o + 2 * x] << 8) | raw[o + 2 * x + 1]) + ((raw[o + 2 * x - 2] << 8) | raw[o + 2 * x - 1]);
+                                raw[o + 2 * x] = (byte)(v >> 8); raw[o + 2 * x + 1] = (byte)v;
+                            }
+                        }
+                    }
+                }
                 for (int c = 0; c < channels; c++) {
                     planes[c] = raw.AsSpan(c * rowBytes * height, rowBytes * height).ToArray();
                 }
