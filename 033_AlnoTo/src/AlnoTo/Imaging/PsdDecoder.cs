@@ -35,7 +35,15 @@ public static class PsdDecoder
         // The colour data is kept because indexed mode reads its palette from it.
         var colorData = R(s, ref pos);
         Skip(s, ref pos);  // Bildressourcen (Auflösung usw.)
-        Skip(s, ref pos);  // Ebenen- und Maskeninformationen
+        if (version == 2)
+        {
+            if (pos + 8 > s.Length) throw new InvalidDataException("PSD: abgeschnittene Abschnittslänge.");
+            var layerLen = ((ulong)R32(s, pos) << 32) | R32(s, pos + 4);
+            pos += 8;
+            if (layerLen > (ulong)(s.Length - pos)) throw new InvalidDataException("PSD: Abschnitt reicht über das Dateiende hinaus.");
+            pos += (int)layerLen;
+        }
+        else Skip(s, ref pos);  // Ebenen- und Maskeninformationen
         if (pos + 2 > s.Length) throw new InvalidDataException("PSD: abgeschnittenes Bild.");
         var compression = R16(s, pos);
         pos += 2;
@@ -71,20 +79,21 @@ public static class PsdDecoder
                 // RLE stores every row length of every channel first, channel by channel, and then
                 // all packed rows in the same order. The single running index i walks both.
                 var lens = new int[channels * height];
+                var lenSize = R16(s, 4) == 2 ? 4 : 2;
                 for (var i = 0; i < lens.Length; i++)
                 {
-                    if (pos + 2 > s.Length) throw new InvalidDataException("PSD: abgeschnittene Zeilenlängen.");
-                    lens[i] = R16(s, pos);
-                    pos += 2;
+                    if (pos + lenSize > s.Length) throw new InvalidDataException("PSD: abgeschnittene Zeilenlängen.");
+                    lens[i] = lenSize == 4 ? (int)R32(s, pos) : R16(s, pos);
+                    pos += lenSize;
                 }
                 for (int c = 0, i = 0; c < channels; c++)
                 {
                     var plane = new byte[rowLen * height];
                     for (var y = 0; y < height; y++, i++)
                     {
-                        // A row length is an unsigned 16-bit value, 0 to 65535.
+                        // A row length is an unsigned 16-bit value, 0 to 65535, or a 32-bit value in PSB.
                         var len = lens[i];
-                        if (pos + len > s.Length) throw new InvalidDataException("PSD: abgeschnittene RLE-Daten.");
+                        if (len < 0 || pos + len > s.Length) throw new InvalidDataException("PSD: abgeschnittene RLE-Daten.");
                         // A row that unpacks short leaves the remaining bytes of the freshly
                         // allocated plane at zero.
                         UnPackBits(s.Slice(pos, len), plane.AsSpan(y * rowLen, rowLen));
@@ -95,10 +104,13 @@ public static class PsdDecoder
                 break;
             case 2 or 3:  // ZIP ohne bzw. mit Vorhersage
                 // The ZIP stream holds the channels back to back, each rowLen * height bytes.
-                var raw = Inflate(s.Slice(pos), rowLen * height * channels);
+                var total = (long)rowLen * height * channels;
+                if (total > Array.MaxLength) throw new InvalidDataException($"PSD: ZIP-Kanaldaten zu groß ({total} Bytes).");
+                var raw = Inflate(s.Slice(pos), (int)total);
                 for (var c = 0; c < channels; c++)
                 {
                     result[c] = raw.AsSpan(c * rowLen * height, rowLen * height).ToArray();
+                    if (compression == 3) UndoPrediction(result[c], rowLen, height, depth);
                 }
                 break;
             default:
@@ -122,6 +134,28 @@ public static class PsdDecoder
             2 or 3 => (rowLen * rows + 1031L) / 1032L,
             _ => 0L,
         };
+    }
+
+    /// <summary>Macht die zeilenweise Differenzbildung der ZIP-Vorhersage rückgängig.</summary>
+    private static void UndoPrediction(byte[] plane, int rowLen, int height, int depth)
+    {
+        for (var y = 0; y < height; y++)
+        {
+            var row = y * rowLen;
+            if (depth == 16)
+            {
+                for (var x = 2; x + 1 < rowLen; x += 2)
+                {
+                    var v = ((plane[row + x - 2] << 8) | plane[row + x - 1]) + ((plane[row + x] << 8) | plane[row + x + 1]);
+                    plane[row + x] = (byte)(v >> 8);
+                    plane[row + x + 1] = (byte)v;
+                }
+            }
+            else if (depth == 8)
+            {
+                for (var x = 1; x < rowLen; x++) plane[row + x] += plane[row + x - 1];
+            }
+        }
     }
 
     /// <summary>PackBits: +n bedeutet n+1 Literale, -n bedeutet (1-n) Wiederholungen, 128 ist ein Leerlauf.</summary>
