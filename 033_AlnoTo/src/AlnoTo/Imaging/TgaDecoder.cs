@@ -78,6 +78,18 @@ public static class TgaDecoder
                 }
 
                 int to = (colorMapStart + i) * 4;
+
+                if (paletteEntry == 2)
+                {
+                    // Two-byte entries hold five bits per channel, unpacked like 15-bit pixels.
+                    var (pr, pg, pb, pa) = ReadPixel(all, from, 15, 2, palette);
+                    palette[to] = pr;
+                    palette[to + 1] = pg;
+                    palette[to + 2] = pb;
+                    palette[to + 3] = pa;
+                    continue;
+                }
+
                 // Entries of three or four bytes are stored B, G, R and optionally A.
                 palette[to] = paletteEntry >= 3 ? all[from + 2] : all[from];
                 palette[to + 1] = paletteEntry >= 3 ? all[from + 1] : all[from];
@@ -128,7 +140,8 @@ public static class TgaDecoder
                 }
 
                 int at = raw ? cursor : cursor;
-                var (r, g, b, a) = ReadPixel(all, at, bits, wantedType, palette);
+                // Without alpha bits in the descriptor, 16-bit pixels are read as opaque 15-bit ones.
+                var (r, g, b, a) = ReadPixel(all, at, bits == 16 && (all[17] & 0x0F) == 0 ? 15 : bits, wantedType, palette);
 
                 int x = painted % width;
                 int y = painted / width;
