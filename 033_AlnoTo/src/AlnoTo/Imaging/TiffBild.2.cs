@@ -420,9 +420,10 @@ public sealed class TiffBild
 
         // FillOrder 2 means the bits of each byte are reversed before decoding.
         var reverseBits = Scalar(span, tags, TagFillOrder, bigEndian, 1) == 2;
-        // BlackIs1 is always set. WhiteIsZero files are flipped afterwards through the
-        // photometric-0 inversion.
-        return new CcittContext(k, BlackIs1: true, byteAlign, reverseBits);
+        // BlackIs1 is set for WhiteIsZero files, which are flipped afterwards through the
+        // photometric-0 inversion. BlackIsZero files keep black as 0.
+        var blackIs1 = Scalar(span, tags, TagPhotometric, bigEndian, -1) == 0;
+        return new CcittContext(k, BlackIs1: blackIs1, byteAlign, reverseBits);
     }
 
     /// <summary>
