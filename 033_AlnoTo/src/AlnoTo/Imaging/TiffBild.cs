@@ -281,25 +281,28 @@ public sealed class TiffBild
 
         int encodingMode;
         bool endOfLine;
+        bool byteAligned;
         if (compression == 4)
         {
             encodingMode = -1;
             endOfLine = false;
+            byteAligned = false;
         }
         else
         {
             // Only one-dimensional coding is decoded, so bit 0 set is rejected. Bit 2 sets
-            // EndOfLine.
+            // EndOfLine and byte alignment.
             long options = Scalar(span, tags, T4OptionsTag, bigEndian, 0);
             if ((options & 1) != 0)
                 throw new NotSupportedException(Resources.Messages.op());
             encodingMode = 0;
             endOfLine = (options & 4) != 0;
+            byteAligned = (options & 4) != 0;
         }
 
         // With FillOrder 2, every byte is bit-reversed before fax decoding.
         bool reverseBits = Scalar(span, tags, FillOrderTag, bigEndian, 1) == 2;
-        return new FaxLayout(encodingMode, true, endOfLine, reverseBits);
+        return new FaxLayout(encodingMode, byteAligned, endOfLine, reverseBits);
     }
 
     private static void DecodePlane(ReadOnlySpan<byte> span, Dictionary<int, TiffTagEntry> tags, bool bigEndian, long compression,
