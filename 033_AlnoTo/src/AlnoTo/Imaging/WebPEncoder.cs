@@ -221,7 +221,7 @@ public static class WebPEncoder
 
     // ---------------------------------------------------------------- Huffman
 
-    /// <remarks>Codelaengen ueber 15 Bits werden auf 15 begrenzt.</remarks>
+    /// <remarks>Codelaengen ueber 15 Bits werden durch angehobene kleine Haeufigkeiten vermieden.</remarks>
     static int[] BuildLengths(int[] frequencies)
     {
         var used = frequencies.Count(f => f > 0);
@@ -261,11 +261,17 @@ public static class WebPEncoder
         }
 
         Depth(nodes, active[0], 0, lengths);
-        for (var i = 0; i < lengths.Length; i++)
-            if (lengths[i] > MaxCodeLength)
-                lengths[i] = MaxCodeLength;
+        if (lengths.Max() > MaxCodeLength)
+            return BuildLengths(Flatten(frequencies));
 
         return lengths;
+    }
+
+    /// <summary>Hebt kleine Haeufigkeiten an, damit der Baum flacher wird.</summary>
+    static int[] Flatten(int[] frequencies)
+    {
+        var floor = 2 * frequencies.Where(f => f > 0).Min();
+        return frequencies.Select(f => f > 0 ? Math.Max(f, floor) : 0).ToArray();
     }
 
     static void Depth(List<(long Weight, int Symbol, int Left, int Right)> nodes, int at,
@@ -313,6 +319,11 @@ public static class WebPEncoder
         foreach (var l in lengths)
             histogram[l]++;
         var clLengths = BuildLengths(histogram);
+        while (clLengths.Max() > 7)
+        {
+            histogram = Flatten(histogram);
+            clLengths = BuildLengths(histogram);
+        }
         // Lengths never exceed 15, so the repeat codes 16 to 18 have no count; leaving them out
         // means every length is sent literally.
         for (var i = 16; i < 19; i++)
@@ -325,7 +336,9 @@ public static class WebPEncoder
         foreach (var symbol in CodeLengthOrder)
             bits.Write(clLengths[symbol], 3);
 
-        var code = new CanonicalCode(clLengths);
+        var code = clLengths.Count(l => l > 0) == 1
+            ? CanonicalCode.Silent(clLengths.Length)
+            : new CanonicalCode(clLengths);
         bits.Write(0, 1);                  // keine Angabe eines hoechsten Symbols —
         // jede Codelaenge wird geschrieben, auch die leeren.
         foreach (var l in lengths)
