@@ -16,7 +16,7 @@ namespace AlnoTo.Imaging;
 public static class XmpImagePacket
 {
     private static readonly XNamespace rdf = "http://www.w3.org/1999/02/22-rdf-syntax-ns#";
-    private static readonly XNamespace xmp = "xmp:";
+    private static readonly XNamespace xmp = "http://ns.adobe.com/xap/1.0/";
     private static readonly XNamespace dc = "http://purl.org/dc/elements/1.1/";
     private static readonly XNamespace xmpmeta = "adobe:ns:meta/";
     private static readonly XNamespace lr = "http://ns.adobe.com/lightroom/1.0/";
@@ -87,7 +87,7 @@ public static class XmpImagePacket
         description.Add(new XAttribute(XNamespace.Xmlns + "dc", dc.NamespaceName));
 
         string body = packet.ToString(SaveOptions.DisableFormatting);
-        return "<x:xmpmeta xmlns:x=\"adobe:ns:meta/\">" + body + "</x:xmpmeta>";
+        return body;
     }
 
     /// <summary>
