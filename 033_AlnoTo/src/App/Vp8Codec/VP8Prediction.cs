@@ -637,12 +637,12 @@ internal static class ResidualTransform
             int g = b - c;
             int h = a - d;
 
-            // >> on a negative int is an arithmetic shift, so odd negative sums round toward minus
-            // infinity: -3 gives -2. If input[0] = 2 and all else is zero, every output is 1.
-            output[i * 4] = (short)((e + f) >> 1);
-            output[i * 4 + 1] = (short)((h + g) >> 1);
-            output[i * 4 + 2] = (short)((e - f) >> 1);
-            output[i * 4 + 3] = (short)((h - g) >> 1);
+            // >> on a negative int is an arithmetic shift, so negative sums round toward minus
+            // infinity: -12 gives -2. If input[0] = 2 and all else is zero, every output is 0.
+            output[i * 4] = (short)((e + f + 3) >> 3);
+            output[i * 4 + 1] = (short)((h + g + 3) >> 3);
+            output[i * 4 + 2] = (short)((e - f + 3) >> 3);
+            output[i * 4 + 3] = (short)((h - g + 3) >> 3);
         }
     }
 
