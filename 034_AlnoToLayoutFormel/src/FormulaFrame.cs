@@ -63,14 +63,17 @@ public sealed class FormulaFrame : LayoutObject, IFormelRahmen
             return new LayoutResult(FrameSize, FrameSize);
         }
 
-        // A frame that does not fit takes no space here and hands on a copy with the same sizing,
-        // size and alignment as the rest.
+        // A frame that does not fit takes no space here and hands on a copy with the same settings
+        // and base state as the rest.
         var rest = new FormulaFrame(Formula.Latex, Formula.Options)
         {
             Sizing = Sizing,
             FrameSize = FrameSize,
-            Alignment = Alignment
+            Alignment = Alignment,
+            MathFontPath = MathFontPath,
+            SourceKey = SourceKey
         };
+        CopyBaseTo(rest);
         return new LayoutResult(new Size(0, 0), FrameSize, rest);
     }
 
