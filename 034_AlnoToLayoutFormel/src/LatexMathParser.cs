@@ -184,6 +184,9 @@ public static class LatexMathParser
                 return inner;
             }
 
+            // Past the depth cap, ParseList records the issue and returns an empty list.
+            if (depth > MaxDepth)
+                return ParseList(depth, Terminators.None);
             // Without braces the operand is exactly one atom, so "x^10" raises only the "1".
             var single = new MathList();
             var atom = ParseAtom(depth);
@@ -439,6 +442,12 @@ public static class LatexMathParser
         /// each "@" command an arrow cell, every other token a cell of its own.</summary>
         private MathAtom ParseDiagram(int depth, int start)
         {
+            if (depth > MaxDepth)
+            {
+                _report.Add("unparsed-tail", "The nested structure is deeper than %1 levels and was cut off.", _i);
+                return null;
+            }
+
             var rows = new List<IReadOnlyList<MathList>>();
             var row = new List<MathList>();
             var closed = false;
@@ -478,8 +487,6 @@ public static class LatexMathParser
                 var atom = ParseAtom(depth + 1);
                 if (atom != null)
                     cell.Add(atom);
-                else
-                    _i++;
                 row.Add(cell);
             }
 
