@@ -37,6 +37,9 @@ internal sealed class OrderedAttributeMap : System.Collections.Generic.IReadOnly
 
     public int Count => eintraege.Count;
 
+    /// <summary>The name comparer given at construction.</summary>
+    public System.Collections.Generic.IEqualityComparer<string> Comparer => positionen.Comparer;
+
     public void Assign(string name, DatenWert wert)
     {
         if (positionen.TryGetValue(name, out int index))

@@ -21,7 +21,12 @@ internal sealed class OverlayNode : IDatenKnoten
     public OverlayNode(IDatenKnoten inner, IReadOnlyDictionary<string, DatenWert> overrides)
     {
         this.inner = inner;
-        var merged = new Dictionary<string, DatenWert>(StringComparer.Ordinal);
+        var merged = new Dictionary<string, DatenWert>(inner.Attribute switch
+        {
+            OrderedAttributeMap karte => karte.Comparer,
+            Dictionary<string, DatenWert> innerDict => innerDict.Comparer,
+            _ => StringComparer.Ordinal
+        });
         foreach (var (key, value) in inner.Attribute)
         {
             if (!overrides.ContainsKey(key))
