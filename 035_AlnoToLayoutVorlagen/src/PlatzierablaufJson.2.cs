@@ -218,11 +218,11 @@ public static class PlatzierablaufJson
         string symbologieText = PflichtText(e, "symbologie", ort);
 
         // Enum.TryParse also accepts numeric text and comma-joined names. IsDefined rejects
-        // undefined numbers and combinations, and the digit test rejects numbers that happen to be
-        // defined, so only names count. An empty text fails TryParse first, so index 0 is never
-        // read on it.
+        // undefined numbers and combinations, and the name test rejects any text that is not a
+        // single defined name, so only names count.
         if (!Enum.TryParse(symbologieText, ignoreCase: true, out BarcodeSymbology symbologie)
-            || !Enum.IsDefined(symbologie) || char.IsDigit(symbologieText[0]))
+            || !Enum.IsDefined(symbologie)
+            || !Array.Exists(Enum.GetNames<BarcodeSymbology>(), n => string.Equals(n, symbologieText.Trim(), StringComparison.OrdinalIgnoreCase)))
         {
             throw new PlatzierablaufException(ort + $".symbologie: '{symbologieText}' ist unbekannt (etwa Qr, Code128, Ean13, DataMatrix).");
         }
