@@ -168,9 +168,11 @@ public static class PlatzierablaufJson
         KeineUnbekanntenSchluessel(node, path, StringTable.GetString247(), StringTable.GetString273(), StringTable.GetString274(), StringTable.GetString256(), StringTable.GetString257(), StringTable.GetString275(), StringTable.GetString276(), StringTable.GetString277());
         string symbologieText = Text(node, StringTable.GetString273(), path);
         // Enum.TryParse also accepts numeric strings and comma lists. IsDefined rejects undefined
-        // numbers and combinations, and the leading-digit test also rejects defined numbers such
-        // as "0". An empty string fails TryParse first, so indexing [0] never sees it.
-        if (!Enum.TryParse(symbologieText, true, out BarcodeSymbology symbologie) || !Enum.IsDefined(symbologie) || char.IsDigit(symbologieText[0]))
+        // numbers and combinations, and the leading digit-or-sign test (after leading whitespace)
+        // also rejects defined numbers such as "0", "+0" or " 0". An empty or blank string fails
+        // TryParse first, so indexing [0] never sees it.
+        if (!Enum.TryParse(symbologieText, true, out BarcodeSymbology symbologie) || !Enum.IsDefined(symbologie)
+            || char.IsDigit(symbologieText.TrimStart()[0]) || symbologieText.TrimStart()[0] is '+' or '-')
             throw new PlatzierablaufException(path + StringTable.GetString278() + symbologieText + StringTable.GetString279());
         // The module defaults to 1 and must be strictly positive.
         double modul = LeseDouble(node, StringTable.GetString275(), path) ?? 1d;
