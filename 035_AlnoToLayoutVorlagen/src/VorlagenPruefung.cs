@@ -104,7 +104,7 @@ public static class VorlagenPruefung
         {
             var objekt = vorlage.Content[index];
             // Unnamed objects are numbered from 1.
-            var ort = vorlage.Name + "/" + (objekt.FrameName ?? "Objekt(" + (index + 1).ToString(CultureInfo.InvariantCulture));
+            var ort = vorlage.Name + "/" + (objekt.FrameName ?? "Objekt(" + (index + 1).ToString(CultureInfo.InvariantCulture) + ")");
             var quellen = new List<string>();
             // For a partial instance, only the argument values are checked.
             if (objekt is PartialInstance teil)
