@@ -330,7 +330,7 @@ public sealed class Wiederholung
                     // The page index is zero-based, taken from the document's page list. The last
                     // number is how far the block exceeds the column height.
                     _ueberlauf.Add(new OverflowEntry(objekt, _dokument.Pages.ToList().IndexOf(_seite),
-                        new Size(Spalte.Breite, hoehe), hoehe - Spalte.Hoehe, TrotzdemGesetzt: false));
+                        new Size(Spalte.Breite, hoehe), hoehe - Spalte.Hoehe, TrotzdemGesetzt: true));
 
                     _letzterBlockStelle = (_seite, _spalte);
                     if (zaehlt)
