@@ -182,7 +182,7 @@ public sealed class RpcGegenstelle : IDisposable
         if (idElement.ValueKind != JsonValueKind.Number || !idElement.TryGetInt64(out long id) || !_offen.TryRemove(id, out var antwort)) return;
         if (wurzel.TryGetProperty("error", out var fehler) && fehler.ValueKind == JsonValueKind.Object)
         {
-            int code = fehler.TryGetProperty("code", out var c) && c.TryGetInt32(out int n) ? n : JsonRpcFehler.InternalError;
+            int code = fehler.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.Number && c.TryGetInt32(out int n) ? n : JsonRpcFehler.InternalError;
             string text = fehler.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : "Fehler ohne Text.";
             antwort.TrySetException(new JsonRpcFehler(code, text));
             return;
