@@ -26,14 +26,9 @@ public sealed class AufgabenQuelle<T> : IDisposable where T : class
         _fehler = fehler ?? throw new ArgumentNullException(nameof(fehler));
         _ordner = kontext.Arbeitsordner;
         _beobachter = new DateiBeobachter(muster, Neu);
-        kontext.RegistriereAufgaben(_ => Task.FromResult(aufgaben(Stand)));
-        kontext.RegistriereStartprofile(_ => Task.FromResult(profile(Stand)));
-        kontext.ArbeitsordnerGeaendert += ordner =>
-        {
-            lock (_sperre) { _ordner = ordner; _stand = null; }
-            Beobachte(ordner);
-            Melde();
-        };
+        kontext.RegistriereAufgaben(_ => Task.FromResult(Stand is { } a ? aufgaben(a) : []));
+        kontext.RegistriereStartprofile(_ => Task.FromResult(Stand is { } p ? profile(p) : []));
+        kontext.ArbeitsordnerGeaendert += OrdnerGeaendert;
         Beobachte(_ordner);
         Melde();
     }
@@ -53,7 +48,18 @@ public sealed class AufgabenQuelle<T> : IDisposable where T : class
     private T? _stand;
     private readonly Lock _sperre = new();
 
-    public void Dispose() => _beobachter.Dispose();
+    public void Dispose()
+    {
+        _kontext.ArbeitsordnerGeaendert -= OrdnerGeaendert;
+        _beobachter.Dispose();
+    }
+
+    private void OrdnerGeaendert(string? ordner)
+    {
+        lock (_sperre) { _ordner = ordner; _stand = null; }
+        Beobachte(ordner);
+        Melde();
+    }
 
     private void Neu()
     {
@@ -63,7 +69,7 @@ public sealed class AufgabenQuelle<T> : IDisposable where T : class
 
     private void Melde()
     {
-        foreach (var meldung in _fehler(Stand).Take(MaxFehler))
+        foreach (var meldung in Stand is { } stand ? _fehler(stand).Take(MaxFehler) : [])
             _kontext.Schreibe(_kanal, $"{meldung}{Environment.NewLine}");
         _kontext.AufgabenGeaendert();
     }
