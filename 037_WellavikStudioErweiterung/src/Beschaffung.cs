@@ -62,7 +62,8 @@ public static class Beschaffung
                 var rest = Path.GetFileName(ordner)[vorn.Length..];
                 var ziffern = 0;
                 while (ziffern < rest.Length && (char.IsAsciiDigit(rest[ziffern]) || rest[ziffern] == '.')) ziffern++;
-                var fassung = Version.TryParse(rest[..ziffern].Trim('.'), out var ok) ? ok : new Version(0, 0);
+                var teil = rest[..ziffern].Trim('.');
+                var fassung = Version.TryParse(teil.Contains('.') ? teil : teil + ".0", out var ok) ? ok : new Version(0, 0);
                 if (bestenFassung is null || fassung > bestenFassung
                     || fassung == bestenFassung && string.CompareOrdinal(ordner, beste) > 0)
                     (beste, bestenFassung) = (ordner, fassung);
