@@ -52,11 +52,13 @@ public sealed class DateiBeobachter : IDisposable
                 beobachter.Created += (_, _) => Plane();
                 beobachter.Deleted += (_, _) => Plane();
                 beobachter.Renamed += (_, _) => Plane();
-                beobachter.EnableRaisingEvents = true;
                 _beobachter = beobachter;
+                beobachter.EnableRaisingEvents = true;
             }
             catch (Exception e) when (e is IOException or ArgumentException or PlatformNotSupportedException or UnauthorizedAccessException)
             {
+                _beobachter?.Dispose();
+                _beobachter = null;
                 Fehler = $"Änderungen in {ordner} werden nicht beobachtet: {e.Message}";
             }
         }
