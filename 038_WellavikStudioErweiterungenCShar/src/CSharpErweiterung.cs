@@ -285,7 +285,14 @@ public sealed class CSharpErweiterung : IErweiterung
                 {
                     return;
                 }
-                Sammle(unter, tiefe + 1, projekte);
+                try
+                {
+                    Sammle(unter, tiefe + 1, projekte);
+                }
+                catch (Exception ausnahme) when (ausnahme is IOException or UnauthorizedAccessException)
+                {
+                    // Ein nicht lesbarer Unterordner wird übersprungen; die übrigen bleiben erhalten.
+                }
             }
         }
     }
