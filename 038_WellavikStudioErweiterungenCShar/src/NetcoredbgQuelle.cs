@@ -105,7 +105,7 @@ internal static class NetcoredbgQuelle
         };
         // ArgumentList passes each item unquoted and unsplit, so project paths with spaces
         // survive.
-        foreach (string argument in new[] { "msbuild", projekt, "-getProperty:TargetPath", "-p:Configuration=Debug", "-nologo" })
+        foreach (string argument in new[] { "msbuild", Path.GetFullPath(projekt), "-getProperty:TargetPath", "-p:Configuration=Debug", "-nologo" })
         {
             startinfo.ArgumentList.Add(argument);
         }
@@ -122,7 +122,15 @@ internal static class NetcoredbgQuelle
             // stderr is drained too; otherwise a full error pipe could block msbuild and
             // WaitForExitAsync would never finish.
             _ = process.StandardError.ReadToEndAsync(abbruch);
-            await process.WaitForExitAsync(abbruch).ConfigureAwait(false);
+            try
+            {
+                await process.WaitForExitAsync(abbruch).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                process.Kill(true);
+                throw;
+            }
             // The last non-empty line is taken because msbuild may print other lines before the
             // property value.
             string zeile = (await ausgabe.ConfigureAwait(false))
@@ -166,12 +174,18 @@ internal static class NetcoredbgQuelle
             }
             kontext.SetzeStatus("csharp.laden", "C#: Debugger wird geladen…");
             string? fehler;
-            using (HttpClient http = new())
+            try
             {
-                fehler = await Beschaffung.LadeHerunterAsync(http, adresse, pruefsumme, lade, art, null, abbruch)
-                    .ConfigureAwait(false);
+                using (HttpClient http = new())
+                {
+                    fehler = await Beschaffung.LadeHerunterAsync(http, adresse, pruefsumme, lade, art, null, abbruch)
+                        .ConfigureAwait(false);
+                }
             }
-            kontext.SetzeStatus("csharp.laden", "");
+            finally
+            {
+                kontext.SetzeStatus("csharp.laden", "");
+            }
             if (fehler is not null)
             {
                 kontext.Schreibe("C#", fehler + Environment.NewLine);
