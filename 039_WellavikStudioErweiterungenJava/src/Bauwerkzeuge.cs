@@ -103,7 +103,7 @@ internal static partial class Bauwerkzeuge
                                 execPlugin = true;
                                 execMainClass ??= kindWert;
                             }
-                            else if (aktueller == "maven-jar-plugin") shadeMainClass ??= kindWert;
+                            else if (aktueller == "maven-shade-plugin") shadeMainClass ??= kindWert;
                             kindWert = null;
                             aktueller = null;
                         }
