@@ -59,6 +59,7 @@ internal static class Pakete
             if (new FileInfo(pfad).Length > MaxBytes)
                 return new PaketDatei(pfad, ordnerName, [], null, [$"{pfad}: grösser als {MaxBytes >> 10} KB, nicht gelesen."]);
             roh = File.ReadAllBytes(pfad);
+            if (roh.Length >= 3 && roh[0] == 0xEF && roh[1] == 0xBB && roh[2] == 0xBF) roh = roh[3..];
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
