@@ -308,7 +308,7 @@ namespace CharsetSupport
 
                     case TransitionKind.Fnc1:
                         value.Add(Code128Tables.Fnc1Code);
-                        asciiText.Append("[SHIFT]");
+                        asciiText.Append("[FNC1]");
                         lastToken_For_digit = false;
                         break;
 
@@ -364,7 +364,7 @@ namespace CharsetSupport
                 if (item.IsFnc)
                 {
                     value.Add(Code128Tables.Fnc1Code);
-                    asciiText.Append("[SHIFT]");
+                    asciiText.Append("[FNC1]");
                     last_Token_For_Digit = false;
                     continue;
                 }
