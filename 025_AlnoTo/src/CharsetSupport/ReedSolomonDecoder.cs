@@ -194,7 +194,7 @@ internal static class ReedSolomonDecoder
 
             var result = polynomial.Multiply(bigOmega, polynomial.Inverse(tmp));
             if (startPow != 1)
-                result = polynomial.Multiply(result, Power(power, 1 - startPow, polynomial));
+                result = polynomial.Multiply(result, startPow < 1 ? Power(power, 1 - startPow, polynomial) : Power(exponentXi, startPow - 1, polynomial));
 
             received[position] ^= result;
         }
