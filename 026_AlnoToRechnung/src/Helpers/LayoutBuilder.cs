@@ -72,7 +72,7 @@ internal sealed class LayoutBuilder
     private void PaymentPartSection()
     {
         Label(SwissQrBillLabel.PaymentPart, 67);
-        Field(67, 205, 90, 8, 10, 11, 40, 15, "SI_BookAccTitle");
+        Field(67, 118, 90, 8, 10, 11, 40, 15, "SI_BookAccTitle");
         var y = 12D;
         const double maximumY = 100;
         const string field = "SI_BookAcc";
