@@ -335,7 +335,7 @@ public static class Cff2Writer
             }
         }
 
-        body.WriteByte(14);                        // endchar
+        // CFF2 has no endchar; the charstring simply ends.
         return body.ToArray();
     }
 
