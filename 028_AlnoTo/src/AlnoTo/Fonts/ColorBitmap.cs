@@ -190,6 +190,7 @@ public static class ColorBitmapFont
             // Only index format 2 carries metrics in the subtable header, and image format 19
             // relies on them.
             BigMetrics? directBigMetrics = null;
+            int directAdvance = 0;
             switch (indexFormat)
             {
                 case 1: // variable-size glyph offsets (u32[])
@@ -220,6 +221,7 @@ public static class ColorBitmapFont
                     int bmStart = dataStart + 4;
                     directBigMetrics = new BigMetrics(
                         d[bmStart], d[bmStart + 1], (sbyte)d[bmStart + 2], (sbyte)d[bmStart + 3]);
+                    directAdvance = d[bmStart + 4];
                     int i2 = glyphId - firstGlyph;
                     // Images in this format all share one size, so the glyph's record sits at
                     // imageSize * index. For example, size 500 and index 3 give offset 1500.
@@ -244,7 +246,7 @@ public static class ColorBitmapFont
                 case 18: return ReadCbdtFormat18(d, dataAbs, ppem);   // big metrics + PNG
                 case 19: // PNG with BigGlyphMetrics — inherited from constant-size subtable header
                     if (directBigMetrics is BigMetrics bm)
-                        return ReadCbdtFormat19(d, dataAbs, bm, ppem);
+                        return ReadCbdtFormat19(d, dataAbs, bm, directAdvance, ppem);
                     break;
             }
             // Only the first subtable covering the glyph is consulted. An unsupported image format
@@ -278,14 +280,14 @@ public static class ColorBitmapFont
         return BuildGlyph(d, dataStart, dataLen, width, height, bearingX, bearingY, ppem, d[start + 4]);
     }
 
-    private static ColorBitmapGlyph? ReadCbdtFormat19(ReadOnlySpan<byte> d, int start, BigMetrics m, double ppem)
+    private static ColorBitmapGlyph? ReadCbdtFormat19(ReadOnlySpan<byte> d, int start, BigMetrics m, int advance, double ppem)
     {
         // dataLen u32 + PNG bytes
         if (start + 4 > d.Length) return null;
         int dataLen = (int)U32(d, start);
         int dataStart = start + 4;
-        // advance: BigMetrics doesn't have advance; leave 0 here
-        return BuildGlyph(d, dataStart, dataLen, m.Width, m.Height, m.BearingX, m.BearingY, ppem, 0);
+        // advance: the horiAdvance of the subtable's big metrics
+        return BuildGlyph(d, dataStart, dataLen, m.Width, m.Height, m.BearingX, m.BearingY, ppem, advance);
     }
 
     /// <summary>
