@@ -31,6 +31,11 @@ public static class ColorBitmapFontEncoder
             throw new ArgumentException("ppemX/ppemY muessen positiv sein.", nameof(ppemX));
         if (ppemX > 255 || ppemY > 255)
             throw new ArgumentException("ppemX/ppemY passen in CBLC in ein Byte (hoechstens 255).", nameof(ppemX));
+        foreach (var gid in glyphs.Keys)
+        {
+            if (gid < 0 || gid >= font.GlyphCount)
+                throw new ArgumentException($"Glyph-ID {gid} liegt ausserhalb der Schrift (GlyphCount={font.GlyphCount}).", nameof(glyphs));
+        }
 
         // Only this overload can give ppemX and ppemY different values; the list overload uses one
         // Ppem for both.
@@ -114,7 +119,7 @@ public static class ColorBitmapFontEncoder
         IReadOnlyList<(int PpX, int PpY, IReadOnlyDictionary<int, ColorBitmapGlyphSpec> Glyphs)> stufen)
     {
         using var ms = new MemoryStream();
-        WriteU16(ms, 2); // majorVersion
+        WriteU16(ms, 3); // majorVersion
         WriteU16(ms, 0); // minorVersion
 
         var indizes = new List<(int FirstGlyph, int LastGlyph, uint CblcOffset, uint[] Offsets)>();
@@ -178,7 +183,7 @@ public static class ColorBitmapFontEncoder
         }
 
         using var ms = new MemoryStream();
-        WriteU16(ms, 2); // majorVersion
+        WriteU16(ms, 3); // majorVersion
         WriteU16(ms, 0); // minorVersion
         WriteU32(ms, (uint)stufen.Count);
 
