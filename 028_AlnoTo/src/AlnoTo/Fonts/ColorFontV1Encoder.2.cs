@@ -207,9 +207,8 @@ public static class ColorFontV1Encoder
             AppendU24(this.Arena, 0);
             int sourceAt = writeSource();
             PatchU24(this.Arena, sourceSlot, sourceAt - at);
-            // Als Backdrop steht ein einzelnes Format-Byte 0.
-            int backdropAt = this.Pos;
-            this.Arena.Add(0);
+            // Als Backdrop steht ein leeres PaintColrLayers.
+            int backdropAt = this.WriteColrLayersPaint(0, 0);
             PatchU24(this.Arena, backdropSlot, backdropAt - at);
             return at;
         }
