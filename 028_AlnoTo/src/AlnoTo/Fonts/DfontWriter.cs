@@ -136,6 +136,7 @@ public static class DfontWriter
             // The attribute byte is written as zero.
             map.WriteByte(0);
             int dataRel = dataOffsets[i];
+            if (dataRel > 0xFFFFFF) throw new ArgumentException("Resource data exceeds the 24-bit offset limit.", nameof(resources));
             map.WriteByte((byte)((dataRel >> 16) & 0xFF));
             map.WriteByte((byte)((dataRel >> 8) & 0xFF));
             map.WriteByte((byte)(dataRel & 0xFF));
