@@ -100,8 +100,9 @@ namespace AlnoTo.Fonts
         }
 
         /// <summary>
-        /// Fonts that are not embeddable are skipped even when they cover the codepoint. When
-        /// nothing matches, Primary is returned whether or not it is embeddable.
+        /// Fonts that are not embeddable are skipped even when they cover the codepoint, and in
+        /// Strict mode the fallbacks are. When nothing matches, Primary is returned whether or not
+        /// it is embeddable.
         /// </summary>
         private PhysicalFont PickFont(int codepoint, out bool covered)
         {
@@ -112,7 +113,7 @@ namespace AlnoTo.Fonts
             }
             foreach (PhysicalFont fallback in _fallbacks)
             {
-                if (fallback.IsEmbeddable && fallback.Covers(codepoint))
+                if (Mode == FallbackMode.Substitute && fallback.IsEmbeddable && fallback.Covers(codepoint))
                 {
                     covered = true;
                     return fallback;
