@@ -92,14 +92,12 @@ public sealed class FontLibrary {
 		ArgumentNullException.ThrowIfNull(name);
 		// The provider is asked only for names unknown to both maps. Its result goes through Add,
 		// so unusable data is stored as null and the provider is not asked again for that name.
-		if (_provider is not null && !_physical.ContainsKey(name) && !_logical.ContainsKey(name)
-			&& _provider.TryGetFont(name, out var provided)) {
-			Add(name, provided); // einmal materialisiert, danach aus der Registry
-		}
+		LoadFromProvider(name);
 		// A logical name takes precedence over a font registered under the same name.
 		if (_logical.TryGetValue(name, out var definition)) {
 			// The primary only has to be registered. If it is unusable, the first usable fallback
 			// becomes the resolved primary instead.
+			LoadFromProvider(definition.Primary);
 			if (!_physical.ContainsKey(definition.Primary)) {
 				throw new ArgumentException($"Unbekannter Font-Name '{definition.Primary}' (Primaerschrift von '{name}'). Bekannte Namen: {string.Join(", ", Names)}", nameof(name));
 			}
@@ -115,6 +113,7 @@ public sealed class FontLibrary {
 			var materialized = new List<PhysicalFont>();
 			// Unknown and unusable names in the chain are skipped silently. Duplicates are kept.
 			foreach (var fontName in chain) {
+				LoadFromProvider(fontName);
 				if (_physical.TryGetValue(fontName, out var candidate) && candidate is not null) {
 					materialized.Add(candidate);
 				}
@@ -132,6 +131,13 @@ public sealed class FontLibrary {
 			return new ResolvedFont(physical, null, Fallback.Mode);
 		}
 		throw new ArgumentException($"Unbekannter Font-Name '{name}'. Bekannte Namen: {string.Join(", ", Names)}", nameof(name));
+	}
+
+	private void LoadFromProvider(string name) {
+		if (_provider is not null && !_physical.ContainsKey(name) && !_logical.ContainsKey(name)
+			&& _provider.TryGetFont(name, out var provided)) {
+			Add(name, provided); // einmal materialisiert, danach aus der Registry
+		}
 	}
 
 	/// <summary>Logischer Name: Primärschrift, Ersatz-Kette und optionale eigene <see cref="FallbackPolicy"/>; null erbt die Vorgabe <see cref="Fallback"/>.</summary>
