@@ -328,8 +328,8 @@ public static class FontMetricsEditor
             entrySelector++;
         }
 
-        // Each pair entry is 6 bytes, so the search range is expressed in bytes.
-        pairSetSize *= 6;
+        // Each pair entry is 6 bytes, so the search range is expressed in bytes; no pairs give 0.
+        pairSetSize = n == 0 ? 0 : pairSetSize * 6;
         int rangeShift = (n * 6) - pairSetSize;
 
         // 14 bytes is the 6-byte subtable header plus the 8-byte search header that comes before
