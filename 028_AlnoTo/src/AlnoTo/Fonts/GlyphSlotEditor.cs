@@ -431,14 +431,14 @@ namespace AlnoTo.Fonts
             Byte[] neuHmtx = new Byte[neu * 4];
             for (Int32 i = 0; i < neu; i++)
             {
-                Int16 advance;
+                UInt16 advance;
                 Int16 bearing;
                 if (i < schrift.GlyphCount)
                 {
-                    // The advance is written as a signed 16-bit value, so wider values are
-                    // clamped: 40000 becomes 32767.
-                    advance = (Int16)Math.Clamp(schrift.AdvanceWidth(i), 
-                        Int16.MinValue, Int16.MaxValue);
+                    // The advance is written as an unsigned 16-bit value, so wider values are
+                    // clamped: 70000 becomes 65535.
+                    advance = (UInt16)Math.Clamp(schrift.AdvanceWidth(i), 
+                        0, UInt16.MaxValue);
                     // Den linken Seitenabstand unverändert übernehmen
                     Int32 pos = i < kurz ? i * 4 + 2 : kurz * 4 + (i - kurz) * 2;
                     // A bearing beyond the end of a short table becomes 0 instead of failing.
@@ -448,12 +448,12 @@ namespace AlnoTo.Fonts
                 }
                 else
                 {
-                    advance = (Int16)Math.Clamp(vorschub, 
-                        Int16.MinValue, Int16.MaxValue);
+                    advance = (UInt16)Math.Clamp(vorschub, 
+                        0, UInt16.MaxValue);
                     bearing = 0;
                 }
                 System.Buffers.Binary.BinaryPrimitives
-                    .WriteInt16BigEndian(neuHmtx.AsSpan(i * 4), advance);
+                    .WriteUInt16BigEndian(neuHmtx.AsSpan(i * 4), advance);
                 System.Buffers.Binary.BinaryPrimitives
                     .WriteInt16BigEndian(neuHmtx.AsSpan(i * 4 + 2), bearing);
             }
