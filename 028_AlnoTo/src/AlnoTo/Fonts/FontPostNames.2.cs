@@ -46,8 +46,11 @@ public static class FontPostNames
         // A 32-byte header, then the glyph count, then two bytes per glyph. ".notdef", "A" and "B"
         // give 34 + 6 + 12 = 52 bytes.
         var data = new byte[34 + count * 2 + stringBytes];
-        // Version 2.0. Header bytes 4 to 31 are not written and stay zero.
+        // Version 2.0. Italic angle, underline and fixed pitch (bytes 4 to 15) are copied from the
+        // existing table; the memory hints stay zero.
         System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(data.AsSpan(0), 0x00020000u);
+        if (font.TryGetTable("post", out int postOffset, out int postLength) && postOffset >= 0 && postLength >= 16)
+            font.Bytes.Span.Slice(postOffset + 4, 12).CopyTo(data.AsSpan(4));
         System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(32), (ushort)count);
         for (var g = 0; g < count; g++)
             System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(34 + g * 2), offsets[g]);
