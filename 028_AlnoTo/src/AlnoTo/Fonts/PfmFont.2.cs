@@ -89,7 +89,7 @@ public static class PfmWriter
 		buf[95] = font.FirstChar;
 		buf[96] = font.LastChar;
 		buf[97] = 0; // dfDefaultChar
-		buf[98] = (byte)(font.LastChar - font.FirstChar + 1); // dfBreakChar
+		buf[98] = (byte)Math.Max(0, ' ' - font.FirstChar); // dfBreakChar: das Leerzeichen, relativ zu FirstChar
 		W16(99, 0); // dfWidthBytes
 		W32(101, deviceNameOffset);
 		W32(105, faceNameOffset);
