@@ -84,10 +84,10 @@ public static class PfmWriter
         // Fixed pitch leaves bit 0 clear. PfmReader maps a clear bit 0 back to FixedPitch.
         buffer[90] = (byte)(font.FixedPitch ? 0 : 1);  // dfPitchAndFamily (bit 0 set for proportional spacing)
 
-        // The largest entry, including the trailing one, is written as both average and maximum
-        // width.
+        // The mean and the largest entry, each including the trailing one, are written as the
+        // average and maximum width.
         int maxWidth = table.Count > 0 ? table.Max() : 0;
-        WriteUInt16(91, maxWidth, ref buffer);         // dfAvgWidth
+        WriteUInt16(91, table.Count > 0 ? (int)Math.Round(table.Average(w => (int)w)) : 0, ref buffer); // dfAvgWidth
         WriteUInt16(93, maxWidth, ref buffer);         // dfMaxWidth (max advance width)
 
         buffer[95] = font.FirstChar;                   // dfFirstChar
