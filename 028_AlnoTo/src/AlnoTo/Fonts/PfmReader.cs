@@ -79,9 +79,9 @@ public static class PfmReader
             string faceName = ReadNullTerminated(bytes, faceOffset);
 
             // Both values are bytes, so the count lies in -254..256. Only a LastChar below
-            // FirstChar makes it negative.
+            // FirstChar makes it zero or negative.
             var glyphCount = lastChar - firstChar + 1;
-            if (glyphCount < 0)
+            if (glyphCount <= 0)
             {
                 throw new InvalidDataException("PFM first/last char range invalid.");
             }
