@@ -171,6 +171,18 @@ public class FontJobTests
     }
 
     [Fact]
+    public void Psf1LeavesCodepointsPastTheBmpUnmapped()
+    {
+        var bdf = "STARTFONT 2.1\nFONT tiny\nSIZE 8 75 75\nFONTBOUNDINGBOX 8 2 0 0\nCHARS 2\n"
+            + "STARTCHAR A\nENCODING 65\nDWIDTH 8 0\nBBX 8 2 0 0\nBITMAP\nF0\n90\nENDCHAR\n"
+            + "STARTCHAR u1F600\nENCODING 128512\nDWIDTH 8 0\nBBX 8 2 0 0\nBITMAP\n3C\n42\nENDCHAR\nENDFONT\n";
+        var psf1 = BitmapFont.Parse(BitmapFontWriter.WritePsf1(BitmapFont.Parse(Encoding.ASCII.GetBytes(bdf))));
+        Assert.NotNull(psf1.TryGetGlyph(65));
+        // The PSF1 table holds 16-bit code points, so U+1F600 must not come back as U+F600.
+        Assert.Null(psf1.TryGetGlyph(0xF600));
+    }
+
+    [Fact]
     public void UfoFolderWritesAndReadsBack()
     {
         var dir = Path.Combine(Path.GetTempPath(), "ufo-" + Guid.NewGuid().ToString("N"));
