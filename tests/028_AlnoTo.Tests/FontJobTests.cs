@@ -183,6 +183,14 @@ public class FontJobTests
     }
 
     [Fact]
+    public void DfontRefusesDataPastTheOffsetLimit()
+    {
+        // Resource data offsets are 24 bits wide, so the 24th copy of a 760 KB font starts past 16 MiB.
+        var ttf = File.ReadAllBytes(DejaVuSans);
+        Assert.Throws<ArgumentException>(() => DfontWriter.Write(Enumerable.Repeat(ttf, 24).ToList()));
+    }
+
+    [Fact]
     public void UfoFolderWritesAndReadsBack()
     {
         var dir = Path.Combine(Path.GetTempPath(), "ufo-" + Guid.NewGuid().ToString("N"));
