@@ -35,6 +35,16 @@ public class FormatTests
     }
 
     [Fact]
+    public void PfmHeaderHoldsMeanWidthAndSpaceAsBreakCharacter()
+    {
+        var pfm = PfmWriter.Write(new PfmFont { FaceName = "Tiny", FirstChar = 32, LastChar = 34, CharWidths = [250, 333, 408] });
+        // dfAvgWidth is the mean of the width table (250 + 333 + 408 + 0) / 4, dfMaxWidth its largest entry.
+        Assert.Equal((248, 408), (BitConverter.ToUInt16(pfm, 91), BitConverter.ToUInt16(pfm, 93)));
+        // dfBreakChar is the space, relative to dfFirstChar.
+        Assert.Equal(0, pfm[98]);
+    }
+
+    [Fact]
     public void DesignSpaceWritesAndReadsBack()
     {
         var doc = new DesignSpaceDocument([new DesignSpaceAxis("wght", "Weight", 100, 400, 900)],
