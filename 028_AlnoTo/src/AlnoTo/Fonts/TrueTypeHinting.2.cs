@@ -683,13 +683,13 @@ public static class TrueTypeHinting
             int refZone = useRp2 ? _zp2 : _zp1;
             if (!ValidPoint(refZone, refIdx)) return;
             double delta = GetCur(refZone, refIdx) - GetOrig(refZone, refIdx);
-            if (_zp2 == 0) { ShiftAllInZone(0, delta); return; }
+            if (_zp2 == 0) { ShiftAllInZone(0, delta, refZone, refIdx); return; }
             int c0 = 0, currentContour = 0;
             foreach (int end in _contourEnds)
             {
                 if (currentContour == contourIdx && end >= c0 && end < _zone1.OrigX.Length)
                 {
-                    for (int i = c0; i <= end; i++) { SetCur(1, i, GetCur(1, i) + delta); TouchZone(1, i); }
+                    for (int i = c0; i <= end; i++) { if (refZone == 1 && i == refIdx) continue; SetCur(1, i, GetCur(1, i) + delta); TouchZone(1, i); }
                     break;
                 }
                 c0 = end + 1;
@@ -704,13 +704,14 @@ public static class TrueTypeHinting
             int refZone = useRp2 ? _zp2 : _zp1;
             if (!ValidPoint(refZone, refIdx)) return;
             double delta = GetCur(refZone, refIdx) - GetOrig(refZone, refIdx);
-            ShiftAllInZone(_zp2, delta);
+            ShiftAllInZone(_zp2, delta, refZone, refIdx);
         }
 
-        private void ShiftAllInZone(int zone, double delta)
+        private void ShiftAllInZone(int zone, double delta, int refZone, int refIdx)
         {
             PointZone z = Z(zone);
-            for (int i = 0; i < z.OrigX.Length; i++) { SetCur(zone, i, GetCur(zone, i) + delta); TouchZone(zone, i); }
+            // Der Bezugspunkt ist schon verschoben und bleibt stehen.
+            for (int i = 0; i < z.OrigX.Length; i++) { if (zone == refZone && i == refIdx) continue; SetCur(zone, i, GetCur(zone, i) + delta); TouchZone(zone, i); }
         }
 
         /// <summary>SHPIX: verschiebt aktuelle Punkte um einen Festbetrag.</summary>
@@ -885,7 +886,8 @@ public static class TrueTypeHinting
             {
                 if (o1 == o2)
                 {
-                    cur[i] = c1; // Punkte nehmen den aktuellen Wert des ersten Klammerpunkts an
+                    // Punkte verschieben sich wie der Klammerpunkt auf ihrer Seite
+                    cur[i] = orig[i] + (orig[i] <= o1 ? c1 - o1 : c2 - o2);
                 }
                 else if (orig[i] < lo)
                 {
