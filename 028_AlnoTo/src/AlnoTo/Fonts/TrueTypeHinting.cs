@@ -879,9 +879,9 @@ public static class TrueTypeHinting
             switch (this.roundState)
             {
                 case 1:
-                    return Math.Floor(value);
+                    return Math.Sign(value) * Math.Floor(Math.Abs(value));
                 case 2:
-                    return Math.Ceiling(value);
+                    return Math.Sign(value) * Math.Ceiling(Math.Abs(value));
                 case 3:
                     return value;
                 default:
@@ -919,7 +919,7 @@ public static class TrueTypeHinting
             int threshold = selector & 0x0F;
             this.roundPeriod = period;
             this.roundPhase = phase;
-            this.roundThreshold = (threshold - 4) * period / 8.0;
+            this.roundThreshold = threshold == 0 ? period - 1 / 64.0 : (threshold - 4) * period / 8.0;
             this.roundState = 0;
         }
 
@@ -1045,7 +1045,7 @@ public static class TrueTypeHinting
                 int point = (int)this.PopOperand();
                 if (this.IsAddressable(this.zonePointer2, point))
                 {
-                    this.MoveTo(this.zonePointer2, point, this.ProjectOriginal(this.zonePointer2, point) + distance);
+                    this.MoveTo(this.zonePointer2, point, this.ProjectCurrent(this.zonePointer2, point) + distance);
                     this.Touch(this.zonePointer2, point);
                 }
             }
@@ -1063,7 +1063,7 @@ public static class TrueTypeHinting
             double distance = this.ProjectCurrent(zone, reference) - this.ProjectOriginal(zone, reference);
             if (this.zonePointer2 == 0)
             {
-                this.ShiftZonePoints(0, distance);
+                this.ShiftZonePoints(0, distance, zone, reference);
                 return;
             }
 
@@ -1075,7 +1075,9 @@ public static class TrueTypeHinting
                 {
                     for (int point = start; point <= end; point++)
                     {
-                        this.MoveTo(1, point, this.ProjectOriginal(1, point) + distance);
+                        if (zone == 1 && point == reference)
+                            continue;
+                        this.MoveTo(1, point, this.ProjectCurrent(1, point) + distance);
                         this.Touch(1, point);
                     }
                     return;
@@ -1094,16 +1096,18 @@ public static class TrueTypeHinting
                 return;
 
             double distance = this.ProjectCurrent(zone, reference) - this.ProjectOriginal(zone, reference);
-            this.ShiftZonePoints(this.zonePointer2, distance);
+            this.ShiftZonePoints(this.zonePointer2, distance, zone, reference);
         }
 
-        /// <summary>Moves every point of a zone to its original projection plus a distance.</summary>
-        private void ShiftZonePoints(int zone, double distance)
+        /// <summary>Moves every point of a zone but the already moved reference point by a distance.</summary>
+        private void ShiftZonePoints(int zone, double distance, int referenceZone, int reference)
         {
             TrueTypeHinting.PointSet points = this.Zone(zone);
             for (int point = 0; point < points.OriginalX.Length; point++)
             {
-                this.MoveTo(zone, point, this.ProjectOriginal(zone, point) + distance);
+                if (zone == referenceZone && point == reference)
+                    continue;
+                this.MoveTo(zone, point, this.ProjectCurrent(zone, point) + distance);
                 this.Touch(zone, point);
             }
         }
