@@ -172,6 +172,17 @@ public static class SfdReader
             continue;
           double x = ParseNumber(parts[0], ref readerCulture);
           double y = ParseNumber(parts[1], ref readerCulture);
+          // A curve line carries three coordinate pairs before its marker: two control points and
+          // the end point.
+          if (parts.Length >= 7 && parts[6] == Resources.Messages.ck())
+          {
+            if (points == null)
+              points = new List<UfoPoint>();
+            points.Add(new UfoPoint(x, y, UfoPointType.OffCurve, false));
+            points.Add(new UfoPoint(ParseNumber(parts[2], ref readerCulture), ParseNumber(parts[3], ref readerCulture), UfoPointType.OffCurve, false));
+            points.Add(new UfoPoint(ParseNumber(parts[4], ref readerCulture), ParseNumber(parts[5], ref readerCulture), UfoPointType.Curve, false));
+            continue;
+          }
           UfoPointType type;
           // A missing or unrecognised marker makes the point OffCurve.
           if (parts.Length >= 3)
