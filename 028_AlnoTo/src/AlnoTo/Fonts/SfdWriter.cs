@@ -100,6 +100,9 @@ public static class SfdWriter
 
         foreach (UfoContour contour in glyph.Contours)
         {
+          // The first point of each contour, when on-curve, gets the Move marker so that
+          // SfdReader starts a new contour there.
+          bool first = true;
           foreach (UfoPoint point in contour.Points)
           {
             // Each point goes on its own line as " x y" plus an optional marker.
@@ -127,6 +130,10 @@ public static class SfdWriter
                 marker = null;
                 break;
             }
+
+            if (marker != null && first)
+              marker = Resources.Messages.cP();
+            first = false;
 
             if (marker != null)
             {
