@@ -38,7 +38,7 @@ public static class Type1FontProgram
         {
             clearEnd = length1.Value;
             eexecStart = clearEnd;
-            eexecLen = length2 is > 0 && clearEnd + length2.Value <= program.Length
+            eexecLen = length2 is > 0 && length2.Value <= program.Length - clearEnd
                 ? length2.Value : program.Length - clearEnd;
         }
         else
