@@ -50,8 +50,9 @@ public static class TtxWriter
             }
             w.WriteEndElement();
 
-            w.WriteStartElement("head"); WriteValue(w, "unitsPerEm", N(font.UnitsPerEm)); w.WriteEndElement();
-            w.WriteStartElement("hhea"); WriteValue(w, "ascent", N(font.Ascent)); WriteValue(w, "descent", N(font.Descent)); w.WriteEndElement();
+            // head and hhea hold whole font units, so these values are rounded.
+            w.WriteStartElement("head"); WriteValue(w, "unitsPerEm", N(Math.Round(font.UnitsPerEm))); w.WriteEndElement();
+            w.WriteStartElement("hhea"); WriteValue(w, "ascent", N(Math.Round(font.Ascent))); WriteValue(w, "descent", N(Math.Round(font.Descent))); w.WriteEndElement();
 
             w.WriteStartElement("hmtx");
             foreach (var h in font.Hmtx)
