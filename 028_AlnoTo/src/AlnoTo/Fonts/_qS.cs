@@ -9,8 +9,9 @@ namespace AlnoTo.Fonts
     public static class Type42Writer
     {
         /// <summary>
-        /// Each chunk stays under PostScript's 65535-byte string limit and has an even length. A
-        /// 100000-byte sfnt gives chunks of 65534 and 34466 bytes.
+        /// Each chunk stays under PostScript's 65535-byte string limit and has an even length.
+        /// Chunks end at table starts, and only a single table larger than this limit is cut into
+        /// pieces of this size.
         /// </summary>
         private const int MaxStringBytes = 65534;
 
@@ -41,13 +42,14 @@ namespace AlnoTo.Fonts
             sb.Append(Resources.Messages.qH());
             sb.Append(Resources.Messages.qh());
 
-            // The sfnt data as hex strings of at most MaxStringBytes bytes each.
-            for (int offset = 0; offset < sfnt.Length; offset += MaxStringBytes)
+            // The sfnt data as hex strings of at most MaxStringBytes bytes each, ending at table starts.
+            for (int offset = 0; offset < sfnt.Length;)
             {
-                int cnt = System.Math.Min(MaxStringBytes, sfnt.Length - offset);
+                int cnt = ChunkLength(sfnt, offset);
                 sb.Append('<');
                 AppendHex(sb, sfnt, offset, cnt);
                 sb.Append(Resources.Messages.qI());
+                offset += cnt;
             }
 
             sb.Append(Resources.Messages.qi());
@@ -149,6 +151,28 @@ namespace AlnoTo.Fonts
             }
 
             return stream.ToArray();
+        }
+
+        private static int ChunkLength(byte[] sfnt, int offset)
+        {
+            // The chunk ends at the furthest table start within the limit, so no table is split
+            // unless one table alone exceeds the limit.
+            int limit = System.Math.Min(MaxStringBytes, sfnt.Length - offset);
+            if (limit == sfnt.Length - offset || sfnt.Length < 12)
+            {
+                return limit;
+            }
+            int numTables = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(sfnt.AsSpan(4));
+            int best = 0;
+            for (int record = 12; record + 16 <= sfnt.Length && record < 12 + 16 * numTables; record += 16)
+            {
+                long boundary = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(sfnt.AsSpan(record + 8)) - (long)offset;
+                if (boundary > best && boundary <= limit)
+                {
+                    best = (int)boundary;
+                }
+            }
+            return best > 0 ? best : limit;
         }
 
         private static void AppendHex(System.Text.StringBuilder sb, byte[] data, int offset, int length)
