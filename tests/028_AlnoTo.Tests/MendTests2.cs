@@ -19,4 +19,18 @@ public class MendTests2
         Assert.Equal("head", Encoding.ASCII.GetString(font, 12, 4));
         Assert.Equal(0x00010000u + 0x5F0F3CF5u, BinaryPrimitives.ReadUInt32BigEndian(font.AsSpan(16)));
     }
+
+    [Theory]
+    // PUSHB 5 1, JROT: the true condition lies on top, so the jump skips PUSHB 0 5, SHPIX.
+    [InlineData(new byte[] { 0xB1, 5, 1, 0x78, 0xB1, 0, 5, 0x38 }, 0.0)]
+    // PUSHB 5 0, JROF: the false condition lies on top, so the jump is taken as well.
+    [InlineData(new byte[] { 0xB1, 5, 0, 0x79, 0xB1, 0, 5, 0x38 }, 0.0)]
+    // PUSHB 15 0 1, DELTAP1: one pair, point 0 above its argument (ppem 9, +8 steps = 1 px).
+    [InlineData(new byte[] { 0xB2, 15, 0, 1, 0x5D }, 1.0)]
+    public void HintingPopsOperandsInSpecificationOrder(byte[] program, double expectedX)
+    {
+        var result = TrueTypeHinting.Hint([], [], program, [0.0], [0.0], [0], null, 9);
+        Assert.True(result.Ok);
+        Assert.Equal(expectedX, result.X[0], 6);
+    }
 }
