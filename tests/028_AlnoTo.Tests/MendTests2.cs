@@ -33,4 +33,16 @@ public class MendTests2
         Assert.True(result.Ok);
         Assert.Equal(expectedX, result.X[0], 6);
     }
+
+    [Fact]
+    public void TtxReaderFindsCffCharStrings()
+    {
+        var ttx = "<ttFont><GlyphOrder><GlyphID id=\"0\" name=\".notdef\"/><GlyphID id=\"1\" name=\"A\"/></GlyphOrder>"
+            + "<CFF><CFFFont name=\"T\"><CharStrings><CharString name=\"A\">0 0 rmoveto 100 0 rlineto 0 100 rlineto endchar</CharString>"
+            + "</CharStrings></CFFFont></CFF></ttFont>";
+        var font = TtxReader.Read(Encoding.UTF8.GetBytes(ttx));
+        var glyph = Assert.Single(font.CffGlyphs!);
+        Assert.Equal("A", glyph.Name);
+        Assert.Single(glyph.Path.Contours);
+    }
 }
