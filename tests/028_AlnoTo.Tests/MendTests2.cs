@@ -45,4 +45,17 @@ public class MendTests2
         Assert.Equal("A", glyph.Name);
         Assert.Single(glyph.Path.Contours);
     }
+
+    [Fact]
+    public void CharstringTextKeepsFractionalOutlinesInPlace()
+    {
+        // Ten steps of 0.4 units end at x = 4; rounding each step alone would write ten zeros.
+        var contour = new GlyphContour(new GlyphPoint(0, 0));
+        for (int i = 1; i <= 10; i++) contour.Segments.Add(GlyphSegment.Line(new GlyphPoint(0.4 * i, 0)));
+        contour.Segments.Add(GlyphSegment.Line(new GlyphPoint(4, 10)));
+        var path = new GlyphPath();
+        path.Contours.Add(contour);
+        var read = Type2CharstringText.Parse(Type2CharstringText.Write(path));
+        Assert.Equal(4, read.Contours.Single().Segments[9].End.X);
+    }
 }
