@@ -58,4 +58,14 @@ public class MendTests2
         var read = Type2CharstringText.Parse(Type2CharstringText.Write(path));
         Assert.Equal(4, read.Contours.Single().Segments[9].End.X);
     }
+
+    [Fact]
+    public void PfaKeepsTrailingZeroDigitOfEncryptedPart()
+    {
+        var zeros = string.Concat(Enumerable.Repeat(new string('0', 64) + "\n", 8));
+        var pfa = Encoding.ASCII.GetBytes("%!PS-AdobeFont-1.0: Tiny\ncurrentfile eexec\nA1B2C3D0\n" + zeros + "cleartomark\n");
+        var (program, length1, length2, _) = Type1FontConverter.FromPfa(pfa);
+        Assert.Equal(4, length2);
+        Assert.Equal(new byte[] { 0xA1, 0xB2, 0xC3, 0xD0 }, program[length1..(length1 + length2)]);
+    }
 }
