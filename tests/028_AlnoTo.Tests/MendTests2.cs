@@ -68,4 +68,23 @@ public class MendTests2
         Assert.Equal(4, length2);
         Assert.Equal(new byte[] { 0xA1, 0xB2, 0xC3, 0xD0 }, program[length1..(length1 + length2)]);
     }
+
+    [Fact]
+    public void SfdKeepsContoursApartAndReadsCurveLines()
+    {
+        UfoContour Square(double x) => new([
+            new UfoPoint(x, 0, UfoPointType.Line, false), new UfoPoint(x + 10, 0, UfoPointType.Line, false),
+            new UfoPoint(x + 10, 10, UfoPointType.Line, false), new UfoPoint(x, 10, UfoPointType.Line, false)]);
+        var font = new SfdFont("Tiny-Regular", "Tiny", "Tiny Regular", "Regular", "1.0", 0, 1000, 800, 200,
+            [new SfdGlyph("o", 111, 600, [Square(0), Square(50)])]);
+        var read = SfdReader.Read(SfdWriter.Write(font));
+        Assert.Equal([4, 4], read.Glyphs.Single().Contours.Select(c => c.Points.Count));
+
+        // A FontForge curve line holds both control points and the end point before "c".
+        var sfd = "SplineFontDB: 3.0\nFontName: Tiny\nBeginChars: 1114112 1\nStartChar: o\nEncoding: 111 111 0\nWidth: 500\n"
+            + "Fore\nSplineSet\n0 0 m 1\n 10 20 30 40 50 0 c 0\nEndSplineSet\nEndChar\nEndChars\nEndSplineFont\n";
+        var points = SfdReader.Read(Encoding.ASCII.GetBytes(sfd)).Glyphs.Single().Contours.Single().Points;
+        Assert.Equal([(0.0, 0.0), (10.0, 20.0), (30.0, 40.0), (50.0, 0.0)], points.Select(p => (p.X, p.Y)));
+        Assert.Equal(UfoPointType.Curve, points[3].Type);
+    }
 }
