@@ -564,7 +564,7 @@ public sealed partial class HevcPictureDecoder
         if ((cbfLuma || cbfCb != 0 || cbfCr != 0) && _pps.CuQpDeltaEnabled && !_cuQpDeltaCoded)
         {
             int absDelta = HevcResidualCoding.DecodeCuQpDeltaAbs(_cabac, _ctx);
-            _qpY = (_qpYPred + absDelta + 52) % 52;
+            _qpY = (_qpYPred + absDelta + 52 + 2 * _qpBdOffset) % (52 + _qpBdOffset) - _qpBdOffset;
             _cuQpDeltaCoded = true;
         }
 
