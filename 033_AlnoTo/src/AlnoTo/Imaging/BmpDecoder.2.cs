@@ -58,6 +58,11 @@ public static class BmpDecoder
     }
     else
     {
+      if (s.Length < 34)
+      {
+        throw new System.IO.InvalidDataException("BMP: Datei zu kurz fuer den Bildkopf.");
+      }
+
       width = ReadI32(s, 18);
       int rawHeight = ReadI32(s, 22);
       bits = ReadU16(s, 28);
