@@ -77,7 +77,7 @@ public static class ExifCodec
             string? make = ReadString(tiffBlock, tags, ExifTag.Make);
             string? model = ReadString(tiffBlock, tags, ExifTag.Model);
             string? dateTime = ReadString(tiffBlock, tags, ExifTag.DateTime);
-            int? orientation = tags.TryGetValue(ExifTag.Orientation, out var orientationEntry) ? (int)TiffDirectory.ReadValues(tiffBlock, orientationEntry, littleEndian)[0] : null;
+            int? orientation = tags.TryGetValue(ExifTag.Orientation, out var orientationEntry) && TiffDirectory.ReadValues(tiffBlock, orientationEntry, littleEndian) is [long orientationValue, ..] ? (int)orientationValue : null;
 
             string? dateTimeOriginal = null, lensModel = null;
             ExifRational? exposureTime = null, fNumber = null, focalLength = null;
