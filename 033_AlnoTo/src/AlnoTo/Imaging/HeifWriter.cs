@@ -400,18 +400,25 @@ public static class HeifWriter
             var ipma = bytes.Count;
             bytes.AddRange(new byte[4]);
             AddAscii(bytes, "ipma");
-            FullBox(bytes, 0, 0);
+            // Flags 1 selects 16-bit entries with 15-bit indices once there are more than 127 properties.
+            var wide = distinctProperties.Count > 127;
+            FullBox(bytes, 0, wide ? 1 : 0);
             // The ipma entry count is 32 bits. Every item, including a grid, gets an entry.
             AddUInt32(bytes, (uint)items.Count);
             foreach (var item in items)
             {
                 AddUInt16(bytes, item.ItemId);
                 // ipma version 0 with flags 0 gives one count byte per item. Each entry is a 7-bit
-                // property index with the essential flag in the top bit, so indices must stay at
-                // or below 127. Index 3 marked essential is written as 0x83.
+                // property index with the essential flag in the top bit. Index 3 marked essential
+                // is written as 0x83.
                 bytes.Add((byte)item.Properties.Count);
                 foreach (var (index, essential) in item.Properties)
-                    bytes.Add((byte)(essential ? 0x80 | index : index));
+                {
+                    if (wide)
+                        AddUInt16(bytes, essential ? 0x8000 | index : index);
+                    else
+                        bytes.Add((byte)(essential ? 0x80 | index : index));
+                }
             }
             Outlen(bytes, ipma, bytes.Count - ipma);
             Outlen(bytes, iprp, bytes.Count - iprp);
