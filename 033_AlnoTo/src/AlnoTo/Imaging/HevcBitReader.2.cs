@@ -45,8 +45,8 @@ public sealed class HevcBitReader(byte[] rbsp)
         while (this.ReadBit() == 0)
         {
             zeroes++;
-            // More than 32 leading zeros throws instead of reading on.
-            if (zeroes > 32) { throw new InvalidDataException("HEVC-Bitleser: ue(v) ausser Reichweite."); }
+            // More than 31 leading zeros throws instead of reading on.
+            if (zeroes > 31) { throw new InvalidDataException("HEVC-Bitleser: ue(v) ausser Reichweite."); }
         }
         if (zeroes == 0) { return 0; }
         uint suffix = this.ReadBits(zeroes);
