@@ -271,7 +271,7 @@ public static class DngReader {
     #region Compression-specific sample reading
 
     private static ushort[] ReadSamples(ReadOnlySpan<byte> data, Dictionary<int, TiffTagEntry> m, bool n, int o, int p, int q) {
-        const int losslessJpeg = 7, dngJpeg = 34892;
+        const int losslessJpeg = 7;
         // Only these depths are unpacked, so 16 is the largest and every value fits in a ushort.
         if (q != 8 && q != 10 && q != 12 && q != 14 && q != 16)
             throw new NotSupportedException( Resources.Messages.Eu() + q + Resources.Messages.EV() );
@@ -310,7 +310,7 @@ public static class DngReader {
             int left = (int)Math.Min( blockLeft, o ), top = (int)Math.Min( blockTop, p );
             if (compression == 1)
                 UnpackUncompressed( slice, samples, o, p, left, top, tileWidth, tileHeight, q, n );
-            else if (compression == losslessJpeg || compression == dngJpeg)
+            else if (compression == losslessJpeg)
                 DecodeLosslessJpeg( slice, samples, o, p, left, top, tileWidth, tileHeight );
             else
                 throw new NotSupportedException( Resources.Messages.Ew() + compression + Resources.Messages.EX() );
