@@ -1,0 +1,71 @@
+using System.Buffers.Binary;
+using System.Diagnostics;
+using System.Text;
+using AlnoTo.Imaging;
+using AlnoTo.Kompression;
+
+namespace AlnoTo.Imaging.Tests;
+
+/// <summary>Cases for the mended GIF, APNG and AV1 paths.</summary>
+public class MendTestsD
+{
+    [Fact]
+    public void Gif_ManyColoursWithTransparency_KeepsOpaqueBlack()
+    {
+        // 400 distinct colours force the median cut; pixel 0 is transparent, pixel 1 opaque black.
+        var p = new byte[20 * 20 * 4];
+        for (int i = 0; i < 400; i++)
+            (p[i * 4], p[i * 4 + 1], p[i * 4 + 2], p[i * 4 + 3]) = ((byte)(i % 20 * 13), (byte)(i / 20 * 13), (byte)(i * 7), 255);
+        p[3] = 0;
+        (p[4], p[5], p[6]) = (0, 0, 0);
+
+        RgbaImage zurueck = GifDecoder.Decode(GifEncoder.Encode(new RgbaImage(20, 20, p)));
+
+        Assert.Equal(0, zurueck.Pixels[3]);
+        Assert.Equal(255, zurueck.Pixels[7]);
+    }
+
+    private static void Block(List<byte> ziel, string typ, byte[] inhalt)
+    {
+        var kopf = new byte[8];
+        BinaryPrimitives.WriteInt32BigEndian(kopf, inhalt.Length);
+        Encoding.ASCII.GetBytes(typ, 0, 4, kopf, 4);
+        ziel.AddRange(kopf);
+        ziel.AddRange(inhalt);
+        var crc = new byte[4];
+        BinaryPrimitives.WriteUInt32BigEndian(crc, Crc32.Compute([.. kopf[4..], .. inhalt]));
+        ziel.AddRange(crc);
+    }
+
+    private static byte[] Mdat(byte[] avif)
+    {
+        for (int pos = 0; pos + 8 <= avif.Length;)
+        {
+            int groesse = BinaryPrimitives.ReadInt32BigEndian(avif.AsSpan(pos));
+            if (Encoding.ASCII.GetString(avif, pos + 4, 4) == "mdat")
+                return avif[(pos + 8)..(groesse == 0 ? avif.Length : pos + groesse)];
+            pos += groesse;
+        }
+        throw new InvalidDataException("no mdat box");
+    }
+
+    private static void Werkzeug(string programm, string[] argumente)
+    {
+        var start = new ProcessStartInfo(programm, argumente) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        using Process p = Process.Start(start)!;
+        Task<string> ausgabe = p.StandardOutput.ReadToEndAsync();
+        string fehler = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        if (p.ExitCode != 0)
+            throw new InvalidOperationException($"{programm}: {fehler}{ausgabe.Result}");
+    }
+
+    private sealed class Ordner : IDisposable
+    {
+        private readonly string _pfad = Directory.CreateTempSubdirectory("mend-d-").FullName;
+
+        public string Datei(string name) => Path.Combine(_pfad, name);
+
+        public void Dispose() => Directory.Delete(_pfad, true);
+    }
+}
