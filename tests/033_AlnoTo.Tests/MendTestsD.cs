@@ -25,6 +25,38 @@ public class MendTestsD
         Assert.Equal(255, zurueck.Pixels[7]);
     }
 
+    [Fact]
+    public void Apng_SplitIdatAndBlendOver_KeepsFirstFrame()
+    {
+        // Half-transparent colours drawn with blend_op over onto the transparent canvas keep their
+        // colour; the frame's zlib stream is split over two IDAT chunks.
+        var p = new byte[8 * 6 * 4];
+        for (int i = 0; i < 48; i++)
+            (p[i * 4], p[i * 4 + 1], p[i * 4 + 2], p[i * 4 + 3]) = ((byte)(200 - i), (byte)(i * 5), 50, (byte)(i % 2 == 0 ? 128 : 255));
+        var bild = new RgbaImage(8, 6, p);
+        byte[] apng = ApngImage.EncodeAnimation([new AnimationFrame(bild, 100), new AnimationFrame(bild, 100)]);
+
+        var neu = new List<byte>(apng[..8]);
+        for (int pos = 8; pos < apng.Length;)
+        {
+            int laenge = BinaryPrimitives.ReadInt32BigEndian(apng.AsSpan(pos));
+            string typ = Encoding.ASCII.GetString(apng, pos + 4, 4);
+            byte[] inhalt = apng[(pos + 8)..(pos + 8 + laenge)];
+            if (typ == "fcTL") inhalt[25] = 1;
+            if (typ == "IDAT")
+            {
+                Block(neu, typ, inhalt[..(laenge / 2)]);
+                Block(neu, typ, inhalt[(laenge / 2)..]);
+            }
+            else Block(neu, typ, inhalt);
+            pos += 12 + laenge;
+        }
+
+        ApngAnimation anim = ApngImage.DecodeAnimation(neu.ToArray());
+
+        Assert.Equal(p, anim.Frames[0].Image.Pixels.ToArray());
+    }
+
     private static void Block(List<byte> ziel, string typ, byte[] inhalt)
     {
         var kopf = new byte[8];
