@@ -57,6 +57,22 @@ public class MendTestsD
         Assert.Equal(p, anim.Frames[0].Image.Pixels.ToArray());
     }
 
+    [Fact]
+    public void Av1Encoder_Lossless12Bit_DecodesAt12Bit()
+    {
+        // Lossless forces 4:4:4, which at 12 bits needs profile 2.
+        var p = new byte[24 * 16 * 4];
+        for (int i = 0; i < p.Length; i++) p[i] = i % 4 == 3 ? (byte)255 : (byte)(i * 37 % 251);
+        var bild = new RgbaImage(24, 16, p);
+
+        Av1EncodeResult ergebnis = Av1Encoder.Encode(bild, new Av1EncodeOptions(0, Av1ChromaFormat.Yuv444, true, true, 12));
+        Av1DecodedFrame? eigenes = Av1Reconstruction.Decode(ergebnis.Bitstream, out string? grund);
+
+        Assert.True(eigenes is not null, grund);
+        Assert.Equal(12, eigenes.BitDepth);
+        Assert.Equal(p, Av1Reconstruction.ToRgba(eigenes).Pixels.ToArray());
+    }
+
     private static void Block(List<byte> ziel, string typ, byte[] inhalt)
     {
         var kopf = new byte[8];
