@@ -73,6 +73,28 @@ public class MendTestsD
         Assert.Equal(p, Av1Reconstruction.ToRgba(eigenes).Pixels.ToArray());
     }
 
+    [Fact]
+    public void Avif_MonochromeLimitedRange_ToRgbaLikeAvifdec()
+    {
+        // avifenc keeps the limited range of the Y4M input; avifdec's 16-bit RGB output stretches it
+        // to full range.
+        const int w = 48, h = 40;
+        using var ordner = new Ordner();
+        string quelle = ordner.Datei("grau.y4m"), avif = ordner.Datei("grau.avif"), png = ordner.Datei("grau.png");
+        var y4m = new List<byte>(Encoding.ASCII.GetBytes($"YUV4MPEG2 W{w} H{h} F25:1 Ip A1:1 Cmono\nFRAME\n"));
+        for (int i = 0; i < w * h; i++) y4m.Add((byte)(16 + i % w * 219 / (w - 1)));
+        File.WriteAllBytes(quelle, y4m.ToArray());
+        Werkzeug("avifenc", ["--min", "0", "--max", "0", quelle, avif]);
+        Werkzeug("avifdec", ["--depth", "16", avif, png]);
+
+        RgbaImage? eigenes = Av1Reconstruction.DecodeToRgba(Mdat(File.ReadAllBytes(avif)), out string? grund);
+        RgbaImage referenz = PngDecoder.Decode(File.ReadAllBytes(png));
+
+        Assert.True(eigenes is not null, grund);
+        for (int i = 0; i < w * h * 4; i++)
+            Assert.InRange(eigenes.Pixels[i] - referenz.Pixels[i], -1, 1);
+    }
+
     private static void Block(List<byte> ziel, string typ, byte[] inhalt)
     {
         var kopf = new byte[8];
