@@ -95,6 +95,35 @@ public class MendTestsD
             Assert.InRange(eigenes.Pixels[i] - referenz.Pixels[i], -1, 1);
     }
 
+    [Fact]
+    public void Avif_WithFilmGrain_DecodesLikeDav1dWithoutGrain()
+    {
+        // The frame header carries film_grain_params; the reconstruction before grain synthesis
+        // matches dav1d with --filmgrain 0.
+        const int w = 48, h = 40;
+        using var ordner = new Ordner();
+        string quelle = ordner.Datei("bild.y4m"), avif = ordner.Datei("bild.avif"), obu = ordner.Datei("bild.obu"), yuv = ordner.Datei("bild.yuv");
+        var y4m = new List<byte>(Encoding.ASCII.GetBytes($"YUV4MPEG2 W{w} H{h} F25:1 Ip A1:1 C420jpeg\nFRAME\n"));
+        for (int i = 0; i < w * h; i++) y4m.Add((byte)(128 + 60 * Math.Sin(i % w / 7.0 + i / w / 13.0)));
+        for (int i = 0; i < w * h / 2; i++) y4m.Add((byte)(128 + 40 * Math.Cos(i / 9.0)));
+        File.WriteAllBytes(quelle, y4m.ToArray());
+        Werkzeug("avifenc", ["-a", "film-grain-test=1", "--min", "30", "--max", "30", quelle, avif]);
+        byte[] strom = Mdat(File.ReadAllBytes(avif));
+        File.WriteAllBytes(obu, [0x12, 0x00, .. strom]);
+        Werkzeug("dav1d", ["-q", "--filmgrain", "0", "--demuxer", "section5", "-i", obu, "-o", yuv]);
+
+        Av1DecodedFrame? eigenes = Av1Reconstruction.Decode(strom, out string? grund);
+
+        Assert.True(eigenes is not null, grund);
+        byte[] referenz = File.ReadAllBytes(yuv);
+        var eigene = new List<byte>();
+        for (int e = 0; e < 3; e++)
+            for (int y = 0; y < (e == 0 ? h : h / 2); y++)
+                for (int x = 0; x < (e == 0 ? w : w / 2); x++)
+                    eigene.Add((byte)eigenes.Planes[e].At(x, y));
+        Assert.Equal(referenz, eigene.ToArray());
+    }
+
     private static void Block(List<byte> ziel, string typ, byte[] inhalt)
     {
         var kopf = new byte[8];
