@@ -6,7 +6,7 @@ using AlnoTo.Kompression;
 
 namespace AlnoTo.Imaging.Tests;
 
-/// <summary>Cases for the mended GIF, APNG and AV1 paths.</summary>
+/// <summary>Cases for the mended GIF, APNG, AV1 and HEIF paths.</summary>
 public class MendTestsD
 {
     [Fact]
@@ -122,6 +122,20 @@ public class MendTestsD
                 for (int x = 0; x < (e == 0 ? w : w / 2); x++)
                     eigene.Add((byte)eigenes.Planes[e].At(x, y));
         Assert.Equal(referenz, eigene.ToArray());
+    }
+
+    [Fact]
+    public void Heif_CollectionOverManyProperties_KeepsPrimarySize()
+    {
+        // 70 widths give more than 127 distinct properties (hvcC and ispe per width), so the
+        // last item's associations need ipma's 16-bit entries.
+        var bilder = new List<RgbaImage>();
+        for (int i = 1; i <= 70; i++)
+            bilder.Add(new RgbaImage(16 * i, 16, Enumerable.Repeat((byte)200, 16 * i * 16 * 4).ToArray()));
+
+        byte[] heif = HeifEncoder.EncodeCollection(bilder, primaryIndex: 69);
+
+        Assert.Equal(1120, Rasterbild.Dekodiere(Rasterformat.Heif, heif).Width);
     }
 
     private static void Block(List<byte> ziel, string typ, byte[] inhalt)
