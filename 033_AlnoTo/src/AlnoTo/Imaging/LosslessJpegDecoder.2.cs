@@ -217,6 +217,12 @@ public static class LosslessJpegDecoder
             }
         }
 
+        // Samples were reconstructed at precision P - Pt and are scaled back up by the point
+        // transform.
+        if (point > 0)
+            for (var i = 0; i < samples.Length; i++)
+                samples[i] = (ushort)(samples[i] << point);
+
         return new LosslessJpegImage(frame.Width, frame.Height, frame.Components, frame.Precision, samples);
     }
 
