@@ -102,8 +102,8 @@ public static class ImageMetadataCodec
     private static List<JpegSegment> EnumerateJpegSegments(ReadOnlySpan<byte> span, out int scanStart)
     {
         var segments = new List<JpegSegment>();
-        // If no SOS or EOI is reached, scanStart stays at the end of the data, and WriteToJpeg
-        // then appends nothing after the listed segments.
+        // If no SOS or EOI is reached, scanStart is where the walk stopped, and WriteToJpeg
+        // copies everything from there on unchanged.
         scanStart = span.Length;
         if (span.Length < 2 || span[0] != 0xFF || span[1] != 0xD8) return segments;
         int offset = 2;
@@ -126,6 +126,7 @@ public static class ImageMetadataCodec
             segments.Add(new JpegSegment(offset, marker, offset + 4, length - 2, 2 + length));
             offset += 2 + length;
         }
+        scanStart = offset;
         return segments;
     }
 
