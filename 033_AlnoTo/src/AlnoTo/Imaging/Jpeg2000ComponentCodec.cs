@@ -34,9 +34,9 @@ public sealed class Jpeg2000PacketBitWriter
     public byte[] Finish()
     {
         // A byte with no bits written yet is not emitted; a partly filled byte is flushed with its
-        // unused low bits zero.
+        // unused low bits zero. After a final 0xff the stuffing zero byte is still emitted.
         int zeroBitPosition = bitStuffing ? 6 : 7;
-        if(bitPosition != zeroBitPosition) {
+        if(bitPosition != zeroBitPosition || bitStuffing) {
             buffer.Add(currentByte);
         }
 
@@ -91,9 +91,9 @@ public sealed class Jpeg2000PacketBitReader
 
     /// <summary>
     /// Index of the next unread byte; once any bit of a byte is read, that whole byte counts as
-    /// consumed.
+    /// consumed. The stuffing zero byte after a final 0xff belongs to the header.
     /// </summary>
-    public int BytePosition => position;
+    public int BytePosition => previousWasFF ? position + 1 : position;
 
     /// <summary>
     /// Drops the rest of the current byte but keeps the 0xff state, so a byte after 0xff still
