@@ -661,7 +661,7 @@ public static class JpegEncoder
             var table = component.UsesChromaHuffman ? JpegHuffmanSpec.AcChrominance : JpegHuffmanSpec.AcLuminance;
             int zeroRun = 0;
             int pendingBits = 0;
-            int bitBuffer = 0;
+            Span<byte> bitBuffer = stackalloc byte[64];
             for (int index = 1; index < 64; index++)
             {
                 int value = quantized[ZigZag[index]];
@@ -678,7 +678,7 @@ public static class JpegEncoder
 
                 if (magnitude > 1)
                 {
-                    bitBuffer = (bitBuffer << 1) | (magnitude & 1); // Verfeinerungsbit eines bereits signifikanten Koeffizienten.
+                    bitBuffer[pendingBits] = (byte)(magnitude & 1); // Verfeinerungsbit eines bereits signifikanten Koeffizienten.
                     pendingBits++;
                     // Already nonzero coefficients leave zeroRun unchanged, because the run counts
                     // only coefficients that are still zero.
@@ -691,8 +691,7 @@ public static class JpegEncoder
                     var (zrlCode, zrlLength) = table[0xF0];
                     writer.WriteBits(zrlCode, zrlLength);
                     // Correction bits collected so far follow the ZRL code.
-                    writer.WriteBits(bitBuffer, pendingBits);
-                    bitBuffer = 0;
+                    WriteBufferedBits(writer, bitBuffer, pendingBits);
                     pendingBits = 0;
                     zeroRun -= 16;
                 }
@@ -702,8 +701,7 @@ public static class JpegEncoder
                 var (code, length) = table[(zeroRun << 4) | 1];
                 writer.WriteBits(code, length);
                 writer.WriteBits(value >= 0 ? 1 : 0, 1);
-                writer.WriteBits(bitBuffer, pendingBits);
-                bitBuffer = 0;
+                WriteBufferedBits(writer, bitBuffer, pendingBits);
                 pendingBits = 0;
                 zeroRun = 0;
             }
@@ -714,8 +712,15 @@ public static class JpegEncoder
             {
                 var (eobCode, eobLength) = table[0x00];
                 writer.WriteBits(eobCode, eobLength);
-                writer.WriteBits(bitBuffer, pendingBits);
+                WriteBufferedBits(writer, bitBuffer, pendingBits);
             }
+        }
+
+        // Up to 63 correction bits can be pending, more than one WriteBits call holds.
+        private static void WriteBufferedBits(JpegBitWriter writer, ReadOnlySpan<byte> bits, int count)
+        {
+            for (int i = 0; i < count; i++)
+                writer.WriteBits(bits[i], 1);
         }
 
         /// <summary>
