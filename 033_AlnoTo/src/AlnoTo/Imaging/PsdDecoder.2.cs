@@ -87,21 +87,22 @@ public static class PsdDecoder {
                 }
                 break;
             case 1: {                                    // PackBits, je Zeile mit eigener Länge
-                // The table holds one 16-bit length for every row of every channel, stored
-                // channel-major, so entry c * height + y belongs to channel c, row y. The floor
-                // check above has already ensured at least 2 bytes per entry before this array is
-                // allocated.
+                // The table holds one 16-bit length (32-bit in PSB) for every row of every channel,
+                // stored channel-major, so entry c * height + y belongs to channel c, row y. The
+                // floor check above has already ensured at least 2 bytes per entry before this
+                // array is allocated.
                 int[] lengths = new int[channels * height];
+                int lengthSize = ReadU16(span, 4) == 2 ? 4 : 2;
                 for (int i = 0; i < lengths.Length; i++) {
-                    if (at + 2 > span.Length) throw new InvalidDataException("PSD: die Zeilenlaengen-Tabelle ist zu kurz.");
-                    lengths[i] = ReadU16(span, at); at += 2;
+                    if (at + lengthSize > span.Length) throw new InvalidDataException("PSD: die Zeilenlaengen-Tabelle ist zu kurz.");
+                    lengths[i] = lengthSize == 4 ? (int)ReadU32(span, at) : ReadU16(span, at); at += lengthSize;
                 }
                 for (int c = 0; c < channels; c++) {
                     // Rows that decode short stay zero-filled.
                     byte[] raw = new byte[rowBytes * height];
                     for (int y = 0; y < height; y++) {
                         int len = lengths[c * height + y];
-                        if (at + len > span.Length) throw new InvalidDataException("PSD: eine kodierte Zeile liegt ausserhalb der Datei.");
+                        if (len < 0 || at + len > span.Length) throw new InvalidDataException("PSD: eine kodierte Zeile liegt ausserhalb der Datei.");
                         UnpackBits(span.Slice(at, len), raw.AsSpan(y * rowBytes, rowBytes));
                         at += len;
                     }
@@ -113,7 +114,9 @@ public static class PsdDecoder {
             case 3: {
                 // Compression 2 and 3 are both inflated as a single stream with all channels back
                 // to back. The result is then cut into planes of rowBytes * height each.
-                byte[] raw = Inflate(span.Slice(at), rowBytes * height * channels);
+                long total = (long)rowBytes * height * channels;
+                if (total > Array.MaxLength) throw new InvalidDataException($"PSD: die ZIP-Kanaldaten sind zu gross ({total} Byte).");
+                byte[] raw = Inflate(span.Slice(at), (int)total);
                 // Compression 3 stores each row as differences to the previous sample, which are
                 // summed back here.
                 if (compression == 3) {
