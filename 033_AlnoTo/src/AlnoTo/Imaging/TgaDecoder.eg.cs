@@ -65,8 +65,14 @@ public static class TgaDecoder
                 if (p + entryBytes > span.Length)
                     break;
                 int di = (cmOrigin + i) * 4;
-                // Entries of 3 or 4 bytes are stored B,G,R(,A). For 1- or 2-byte entries the first
-                // byte is copied into all three color channels.
+                // Two-byte entries hold five bits per channel, unpacked like 15-bit pixels.
+                if (entryBytes == 2)
+                {
+                    (palette[di], palette[di + 1], palette[di + 2], palette[di + 3]) = DecodeEntry(span, p, 15, 2, palette);
+                    continue;
+                }
+                // Entries of 3 or 4 bytes are stored B,G,R(,A). For 1-byte entries the byte is
+                // copied into all three color channels.
                 palette[di] = entryBytes >= 3 ? span[p + 2] : span[p];
                 palette[di + 1] = entryBytes >= 3 ? span[p + 1] : span[p];
                 palette[di + 2] = span[p];
@@ -106,7 +112,8 @@ public static class TgaDecoder
                         throw new InvalidDataException("TGA RLE-data ontbreekt of is afgekapt.");
                 }
                 int p = isRun ? i2 : i2;
-                var (r1, g1, b1, a1) = DecodeEntry(span, p, pixelDepth, baseType, palette);
+                // Without alpha bits in the descriptor, 16-bit pixels are read as opaque 15-bit ones.
+                var (r1, g1, b1, a1) = DecodeEntry(span, p, pixelDepth == 16 && (descriptor & 0x0F) == 0 ? 15 : pixelDepth, baseType, palette);
                 int x = pixelIndex % width;
                 int yi = pixelIndex / width;
                 int destRow = originTop ? yi : (height - 1 - yi);
