@@ -140,6 +140,23 @@ public class GeneratorTests
     }
 
     [Fact]
+    public void Platziere_BerichtskopfFindetAttributeMitDemVergleichDerDaten()
+    {
+        var daten = new DatenKnoten("daten", StringComparer.OrdinalIgnoreCase).Setze("Kunde", DatenWert.AusText("Muster"));
+        daten.FuegeHinzu(new DatenKnoten("p").Setze("n", DatenWert.AusZahl(2)));
+        var wiederholung = new Wiederholung(DatenPfad.Lies("p"), Zeile("z", "{{n}}", 10))
+        {
+            Berichtskopf = Zeile("k", "{{KUNDE}} {{s}}", 10),
+            Summen = [new Summe("s", DatenPfad.Lies("n"))],
+        };
+        var dokument = new LayoutDocument();
+
+        wiederholung.Platziere(daten, dokument, dokument.AddPage(new PageSize(200, 200)), [new Spalte(0, 0, 50, 200)]);
+
+        Assert.Equal(["Muster 2", "2"], Texte(dokument.Pages[0]));
+    }
+
+    [Fact]
     public void Platziere_LehntFremdeSeitenAb()
     {
         var wiederholung = new Wiederholung(DatenPfad.Lies("p"), Zeile("z", "x"));
