@@ -70,6 +70,24 @@ public class FormelTests
     }
 
     [Fact]
+    public void Parse_CutsDeepUnbracedNestingOffWithAnIssue()
+    {
+        LatexMathParser.Parse(string.Concat(Enumerable.Repeat(@"\sqrt", 60)) + "x", out var report);
+
+        Assert.Contains(report.Issues, i => i.Code == "unparsed-tail");
+    }
+
+    [Fact]
+    public void Parse_KeepsTheArrowAfterAnUnknownCommandInADiagram()
+    {
+        var list = LatexMathParser.Parse(@"\begin{CD} \foo@>a>> B \end{CD}", out _);
+
+        var zeile = Assert.Single(Assert.IsType<MatrixNucleus>(Assert.Single(list.Atoms).Nucleus).Rows);
+        Assert.Equal(3, zeile.Count);
+        Assert.Equal(0x27F6, Assert.IsType<SymbolNucleus>(Assert.Single(zeile[1].Atoms).Nucleus).Codepoint);
+    }
+
+    [Fact]
     public void Parse_StacksOperatorLimitsAndBuildsEnvironments()
     {
         var list = LatexMathParser.Parse(@"\sum_{i}^{n} \int_0 \binom{n}{k} \begin{aligned} a &= b \\ c &= d \end{aligned} \begin{pmatrix} 1 & 2 \end{pmatrix}", out var report);
