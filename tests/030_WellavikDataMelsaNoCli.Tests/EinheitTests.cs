@@ -183,4 +183,12 @@ public sealed class FormatiererTests
         Assert.NotNull(mappe.GetEntry("xl/worksheets/sheet2.xml"));
         Assert.NotNull(mappe.GetEntry("[Content_Types].xml"));
     }
+
+    [Fact]
+    public void XlsxOhneMengeHatEinLeeresBlatt()
+    {
+        using var mappe = new ZipArchive(new MemoryStream(Formatierer.Schreibe(new Abfrageergebnis([], [], TimeSpan.Zero), Ausgabeformat.Xlsx)));
+
+        Assert.NotNull(mappe.GetEntry("xl/worksheets/sheet1.xml"));
+    }
 }
