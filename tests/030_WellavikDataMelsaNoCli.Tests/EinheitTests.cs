@@ -191,4 +191,14 @@ public sealed class FormatiererTests
 
         Assert.NotNull(mappe.GetEntry("xl/worksheets/sheet1.xml"));
     }
+
+    [Fact]
+    public void XlsxLaesstSteuerzeichenWeg()
+    {
+        var ergebnis = new Abfrageergebnis([new Abfragemenge(["a"], [["x\u0001y"]])], [], TimeSpan.Zero);
+        using var mappe = new ZipArchive(new MemoryStream(Formatierer.Schreibe(ergebnis, Ausgabeformat.Xlsx)));
+        using var blatt = mappe.GetEntry("xl/worksheets/sheet1.xml")!.Open();
+
+        Assert.Equal("axy", System.Xml.Linq.XDocument.Load(blatt).Root!.Value);
+    }
 }
