@@ -125,6 +125,16 @@ public sealed class ProgrammTests
     }
 
     [Fact]
+    public void ShellMeldetFehlerUndLiestWeiter()
+    {
+        var port = Melsano.FreierPort().ToString(System.Globalization.CultureInfo.InvariantCulture);
+        var lauf = Melsano.MitEingabe("{ a }\n{ b }\n", ["shell", "--port", "graphql", "--host", "127.0.0.1", "--tds-port", port]);
+
+        Assert.Equal(0, lauf.Code);
+        Assert.Equal(2, lauf.Fehler.Split("Fehler: ").Length - 1);
+    }
+
+    [Fact]
     public void BulkMariaDbLaedtCsvMitLeerenFeldernUndSchraegstrichen()
     {
         var tabelle = Server.Tabelle("import");
