@@ -89,6 +89,11 @@ public class HostTests
           <artifactId>exec-maven-plugin</artifactId><configuration><mainClass>de.beispiel.Haupt</mainClass></configuration>
         </plugin></plugins></build></project>
         """, "demo erstellen (Maven)", "-q -B compile", "-B -q exec:java")]
+    [InlineData("pom.xml", """
+        <project><artifactId>demo</artifactId><build><plugins><plugin>
+          <artifactId>maven-shade-plugin</artifactId><configuration><transformers><transformer><mainClass>de.beispiel.Haupt</mainClass></transformer></transformers></configuration>
+        </plugin></plugins></build></project>
+        """, "demo erstellen (Maven)", "-q -B compile", "-cp target/classes de.beispiel.Haupt")]
     [InlineData("build.gradle", """
         plugins { id 'application' }
         application { mainClass = 'de.beispiel.Haupt' }
