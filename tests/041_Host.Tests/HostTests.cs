@@ -136,6 +136,17 @@ public class HostTests
     }
 
     [Fact]
+    public async Task Npm_Skripte_aus_package_json_mit_Bytereihenfolgemarke()
+    {
+        using var ab = new Arbeitsordner();
+        ab.Datei("package.json", "\uFEFF" + """{ "name": "web", "scripts": { "build": "tsc" } }""");
+        await using var h = await HostSitzung.StarteAsync(ab.Pfad, null, HostSitzung.TypeScript);
+
+        var aufgaben = (await h.FrageAsync("aufgaben/liste", new ListeParameter(null), S.ListeParameter, S.AufgabenErgebnis)).Aufgaben;
+        Assert.Equal("web: npm run build", Assert.Single(aufgaben).Aufgabe.Titel);
+    }
+
+    [Fact]
     public async Task Debug_Adapter_je_Erweiterung()
     {
         using var ab = new Arbeitsordner();
