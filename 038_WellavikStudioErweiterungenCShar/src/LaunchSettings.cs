@@ -15,7 +15,7 @@ internal static partial class DotnetAufgaben {
         try {
             var info = new FileInfo(datei);
             if (!info.Exists || info.Length > MaxLaunchSettings) return liste;
-            using var doc = JsonDocument.Parse(File.ReadAllBytes(datei), new JsonDocumentOptions {
+            using var doc = JsonDocument.Parse(File.ReadAllText(datei), new JsonDocumentOptions {
                 MaxDepth = 64, CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true
             });
             if (doc.RootElement.ValueKind != JsonValueKind.Object
