@@ -1538,6 +1538,7 @@ public static class DevelopRecipeXmp
 
             case DepthRangeMask depth:
                 Field("Type", "3");
+                if (kept.TryGetValue("SampleType", out string? sampleType)) Field("SampleType", sampleType);
                 Field("DepthMin", Text(depth.LowerFull));
                 Field("DepthMax", Text(depth.UpperFull));
                 // Depth is stored in the older Min/Max/Feather form, where half the feather lies
