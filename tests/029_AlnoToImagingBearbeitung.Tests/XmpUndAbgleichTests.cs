@@ -40,6 +40,16 @@ public class XmpUndAbgleichTests
     }
 
     [Fact]
+    public void Tiefenbereich_behaelt_seinen_SampleType()
+    {
+        var maske = new DepthRangeMask(0.1, 0.2, 0.6, 0.7) { LightroomFields = new Dictionary<string, string> { ["SampleType"] = "4" } };
+
+        string xmp = DevelopRecipeXmp.Build(new DevelopRecipe { LocalAdjustments = [new LocalAdjustment { Masks = [maske], Exposure = 0.5 }] });
+
+        Assert.Contains("<crs:SampleType>4</crs:SampleType>", xmp);
+    }
+
+    [Fact]
     public void Sidecar_mit_Werten_als_Attributen_wird_gelesen()
     {
         const string xmp = "<x:xmpmeta xmlns:x=\"adobe:ns:meta/\"><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">"
