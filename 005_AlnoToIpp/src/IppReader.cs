@@ -158,7 +158,7 @@ public static class IppReader
             throw new IppProtocolException($"Attribute {fieldName} length {length} runs past the end of the message.");
         }
         // Copied out so that attribute values do not alias the input buffer.
-        byte[] value = span.Slice(pos, (int)length).ToArray();
+        byte[] value = span.Slice(pos, length).ToArray();
         pos = pos + length;
         return value;
     }

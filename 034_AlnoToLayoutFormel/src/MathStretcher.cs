@@ -35,7 +35,7 @@ public static class MathStretcher
 
         if (con.Assembly is { Parts.Count: > 0 } asm)
         {
-            var built = TryBuildAssembly(font, asm, (int)font.Math.Variants.MinConnectorOverlap, targetPt, sizePt, vertical: true);
+            var built = TryBuildAssembly(font, asm, font.Math.Variants.MinConnectorOverlap, targetPt, sizePt, vertical: true);
             if (built is not null) return built;
         }
 
@@ -58,7 +58,7 @@ public static class MathStretcher
 
         if (con.Assembly is { Parts.Count: > 0 } asm)
         {
-            var built = TryBuildAssembly(font, asm, (int)font.Math.Variants.MinConnectorOverlap, targetPt, sizePt, vertical: false);
+            var built = TryBuildAssembly(font, asm, font.Math.Variants.MinConnectorOverlap, targetPt, sizePt, vertical: false);
             if (built is not null) return built;
         }
 

@@ -18,7 +18,7 @@ _items = items;
 }
 
 System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
-return ((System.Collections.IEnumerable)_items).GetEnumerator();
+return _items.GetEnumerator();
 }
 
 int System.Collections.ICollection.Count {
@@ -42,7 +42,7 @@ get{return this;
 /// target.
 /// </summary>
 void System.Collections.ICollection.CopyTo(System.Array array,int index) {
-((System.Collections.ICollection)_items).CopyTo(array,index);
+_items.CopyTo(array,index);
 }
 
 object System.Collections.IList.this[int index]{get{return _items[index];

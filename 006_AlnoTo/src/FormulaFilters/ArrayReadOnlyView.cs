@@ -16,7 +16,7 @@ internal sealed class ArrayReadOnlyView<T> : IEnumerable, ICollection, IList, IE
     }
 
     IEnumerator IEnumerable.GetEnumerator()
-        => ((IEnumerable)elemente).GetEnumerator();
+        => elemente.GetEnumerator();
 
     int ICollection.Count => elemente.Length;
 
@@ -28,7 +28,7 @@ internal sealed class ArrayReadOnlyView<T> : IEnumerable, ICollection, IList, IE
     object ICollection.SyncRoot => this;
 
     void ICollection.CopyTo(Array array, int index)
-        => ((ICollection)elemente).CopyTo(array, index);
+        => elemente.CopyTo(array, index);
 
     object? IList.this[int index]
     {

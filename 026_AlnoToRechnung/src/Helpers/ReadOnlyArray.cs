@@ -18,12 +18,12 @@ namespace Helpers
         /// </summary>
         public ReadOnlyArray(T[] value) { this.items = value; }
 
-        IEnumerator IEnumerable.GetEnumerator() => ((IEnumerable)items).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
 
         int ICollection.Count => items.Length;
         bool ICollection.IsSynchronized => false;
         object ICollection.SyncRoot => this;
-        void ICollection.CopyTo(Array array, int index) => ((ICollection)items).CopyTo(array, index);
+        void ICollection.CopyTo(Array array, int index) => items.CopyTo(array, index);
 
         /// <summary>
         /// Out-of-range indexes throw the array's own IndexOutOfRangeException.

@@ -22,7 +22,7 @@ namespace Helpers
         /// Writes the single item at index. Bounds and element type are checked by the target
         /// array.
         /// </summary>
-        void ICollection.CopyTo(Array array, int index) => array.SetValue((object?)item, index);
+        void ICollection.CopyTo(Array array, int index) => array.SetValue(item, index);
 
         object? IList.this[int index]
         {

@@ -391,7 +391,7 @@ internal sealed class HtmlTokenizer
         // An unterminated tag consumes the rest of the text.
         _position = index;
         return new HtmlToken(isEnd ? HtmlTokenKind.EndTag : HtmlTokenKind.StartTag,
-            name, string.Empty, attributes ?? (IReadOnlyList<KeyValuePair<string, string>>)NoAttributes, selfClosing);
+            name, string.Empty, attributes ?? NoAttributes, selfClosing);
     }
 
     /// <summary>

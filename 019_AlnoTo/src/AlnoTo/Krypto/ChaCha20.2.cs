@@ -349,8 +349,8 @@ public static class ChaCha20
         // LoadUnsafe and StoreUnsafe skip bounds checks. Vier receives spans sliced to exactly 256
         // bytes, and the highest access ends at 48 + 192 + 16 = 256. Each 16-byte chunk is loaded
         // before it is stored, so in-place use works.
-        var ziel = System.Runtime.Intrinsics.Vector128.LoadUnsafe(ref ein, (nuint)stelle);
-        (ziel ^ block).StoreUnsafe(ref aus, (nuint)stelle);
+        var ziel = System.Runtime.Intrinsics.Vector128.LoadUnsafe(ref ein, stelle);
+        (ziel ^ block).StoreUnsafe(ref aus, stelle);
     }
 
     /// <summary>Verschränkt die unteren bzw. oberen 32-Bit-Wörter zweier Vektoren.</summary>
