@@ -23,7 +23,7 @@ namespace AlnoTo.Layout.Formel
             // options fails at this call and not later inside the callback.
             System.ArgumentNullException.ThrowIfNull(latex);
             System.ArgumentNullException.ThrowIfNull(options);
-            return doc.Rahmen(new ErweiterungsRahmen(b.a(59491), ctx =>
+            return doc.Rahmen(new ErweiterungsRahmen(StringEntries.a(59491), ctx =>
             {
                 FormulaFrame frame = new FormulaFrame(latex, options)
                 {
