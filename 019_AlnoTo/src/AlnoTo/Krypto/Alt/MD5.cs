@@ -2,7 +2,7 @@
  * Computes a 16-byte MD5 digest. The input is copied into a zero-filled buffer padded to a whole
  * number of 64-byte blocks. Each block is read as sixteen little-endian words and mixed in 64
  * steps into four running state words. Those words are then written out little-endian. The
- * per-step shift table et and constant table eu are built once and indexed by step number.
+ * per-step shift table verschiebungen and constant table konstanten are built once and indexed by step number.
  */
 using System;
 using System.Buffers.Binary;
@@ -14,14 +14,14 @@ namespace AlnoTo.Krypto.Alt {
 	/// Tragbare MD5-Implementierung nach RFC 1321 mit Klein-Endian-Nachrichtenwörtern.
 	/// </summary>
 	public static class Md5 {		
-		private static readonly int[] et = [7, 12, 17, 22, 7, 12, 17, 22, 7, 12, 17, 22, 7, 12, 17, 22, 5, 9, 14, 20, 5, 9, 14, 20, 5, 9, 14, 20, 5, 9, 14, 20, 4, 11, 16, 23,
+		private static readonly int[] verschiebungen = [7, 12, 17, 22, 7, 12, 17, 22, 7, 12, 17, 22, 7, 12, 17, 22, 5, 9, 14, 20, 5, 9, 14, 20, 5, 9, 14, 20, 5, 9, 14, 20, 4, 11, 16, 23,
 			4, 11, 16, 23, 4, 11, 16, 23, 4, 11, 16, 23, 6, 10, 15, 21, 6, 10, 15, 21, 6, 10, 15, 21, 6, 10, 15, 21];
 
 		/// <summary>
 		/// Entry i holds the integer part of |sin(i + 1)| times 2^32, and step i of every block
 		/// adds it.
 		/// </summary>
-		private static readonly uint[] eu = Enumerable.Range(0, 64).Select(a => (uint)System.Math.Floor(System.Math.Abs(System.Math.Sin(a + 1)) * 4294967296)).ToArray();
+		private static readonly uint[] konstanten = Enumerable.Range(0, 64).Select(a => (uint)System.Math.Floor(System.Math.Abs(System.Math.Sin(a + 1)) * 4294967296)).ToArray();
 
 		/// <summary>
 		/// Die Hash-Länge in Bytes.
@@ -101,7 +101,7 @@ namespace AlnoTo.Krypto.Alt {
 							break;
 					}
 
-					uint temp = b + BitOperations.RotateLeft(a + f + eu[i] + m[g], et[i]);
+					uint temp = b + BitOperations.RotateLeft(a + f + konstanten[i] + m[g], verschiebungen[i]);
 
 					// The four registers shift by one position, and the freshly computed sum
 					// becomes b.
