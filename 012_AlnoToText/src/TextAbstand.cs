@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+
 namespace AlnoTo.Text;
 
 /// <summary>
@@ -55,6 +57,6 @@ public static class TextAbstand
             .ThenBy(x => x.Wort, StringComparer.Ordinal)
             .Take(hoechstens)
             .Select(x => x.Wort));
-        return new Ensemble<string>(liste);
+        return new ReadOnlyCollection<string>(liste);
     }
 }
