@@ -81,7 +81,7 @@ public static class Av1LoopRestoration
         var vSchub = tiefe == SgrKehrwertbits ? Filterbits + 2 : 2 * Filterbits - 3;
         // The intermediate is clamped to [-senkrechtMin, senkrechtMax - senkrechtMin], which is
         // [-2048, 6143] at depth 8.
-        var senkrechtMin = (long)(1L << (tiefe + Filterbits - hSchub - 1));
+        var senkrechtMin = 1L << (tiefe + Filterbits - hSchub - 1);
         var senkrechtMax = (1L << (tiefe + 1 + Filterbits - hSchub)) - 1;
         var maxWert = (1 << tiefe) - 1;
         // Three extra rows above and below the region feed the seven vertical taps.
@@ -146,7 +146,7 @@ public static class Av1LoopRestoration
         }
         // This is 2^20 / (n²·eps), rounded. For r = 2 and eps = 12: n = 25, and 2^20 / 7500 rounds
         // to 140.
-        var darstellung = (long)((1L << 20) + kehrwert / 2) / kehrwert;
+        var darstellung = ((1L << 20) + kehrwert / 2) / kehrwert;
         // This is 4096 / n, rounded: 164 for n = 25, 455 for n = 9.
         var rohNorm = (int)((4096L + fenster / 2) / fenster);
         var nachbarBreite = w + 2;
@@ -298,7 +298,7 @@ public static class Av1LoopRestoration
         var tiefe = Klemme(bitTiefe, 8, SgrKehrwertbits);
         var hSchub = tiefe == SgrKehrwertbits ? Filterbits - 2 : 3;
         var vSchub = tiefe == SgrKehrwertbits ? Filterbits + 2 : 2 * Filterbits - 3;
-        var senkrechtMin = (long)(1L << (tiefe + Filterbits - hSchub - 1));
+        var senkrechtMin = 1L << (tiefe + Filterbits - hSchub - 1);
         var senkrechtMax = (1L << (tiefe + 1 + Filterbits - hSchub)) - 1;
         var maxWert = (1 << tiefe) - 1;
         var zwischen = new long[(h + 6) * w];
@@ -390,7 +390,7 @@ public static class Av1LoopRestoration
         {
             return Array.Empty<int>();
         }
-        var darstellung = (long)((1L << SgrTabellenbits) + kehrwert / 2) / kehrwert;
+        var darstellung = ((1L << SgrTabellenbits) + kehrwert / 2) / kehrwert;
         var rohNorm = (int)((4096L + fenster / 2) / fenster);
         var nachbarBreite = w + 2;
         var leistungRand = new long[(h + 2) * nachbarBreite];

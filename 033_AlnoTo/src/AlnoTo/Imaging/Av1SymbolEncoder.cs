@@ -103,7 +103,7 @@ internal sealed class Av1SymbolEncoder : IAv1SymbolCoder
     Int64 e = low + 0x3fff & ~0x3fffL | 0x4000;
     if (t > 0)
     {
-      Int64 m = (((Int64)1L << (bits + 16)) - 1);
+      Int64 m = ((1L << (bits + 16)) - 1);
       do
       {
         this._partitionBuffer.Add((UInt16)(e >> (bits + 16)));
@@ -202,7 +202,7 @@ internal sealed class Av1SymbolEncoder : IAv1SymbolCoder
     if (s >= 0)
     {
       c += 16;
-      Int64 m = ((Int64)1L << c) - 1;
+      Int64 m = (1L << c) - 1;
       if (s >= 8)
       {
         // Not masked to 8 bits, so a carry above bit 7 survives until Finish.

@@ -24,7 +24,7 @@ public static class BayerDemosaic
     // A longer plane is accepted; only the first width * height values are used.
     if (width <= 0 ||
         height <= 0 ||
-        (Int64)plane.Length < (Int64)width * height)
+        plane.Length < (Int64)width * height)
     {
       throw new ArgumentException("Die Masse passen nicht zur Sensorebene.", nameof(plane));
     }

@@ -481,7 +481,7 @@ public static partial class HeifDecoder
                     var found = properties[index - 1];
                     // The first associated box of the requested type wins. If it has no content,
                     // the result is null and the fallback below is not tried.
-                    return found.ContentStart >= found.End ? null : (Box?)found;
+                    return found.ContentStart >= found.End ? null : found;
                 }
             }
         }
@@ -490,7 +490,7 @@ public static partial class HeifDecoder
         {
             if (box.Type == type)
             {
-                return box.ContentStart >= box.End ? null : (Box?)box;
+                return box.ContentStart >= box.End ? null : box;
             }
         }
         return null;

@@ -37,7 +37,7 @@ public static class Jbig2Decoder
                 throw new NotSupportedException("JBIG2 unknown-length segments are not supported for standalone stream decoding.");
             }
 
-            long next = (long)dataOffset + header.DataLength;
+            long next = dataOffset + header.DataLength;
             if (next > span.Length)
             {
                 throw new InvalidDataException("JBIG2 segment data extends beyond the end of the stream.");

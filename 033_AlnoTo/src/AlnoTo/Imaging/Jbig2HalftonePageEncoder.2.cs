@@ -35,7 +35,7 @@ public static class Jbig2HalftonePageEncoder
         }
 
         // The comparison uses long so width * height cannot overflow.
-        if( ( long )gray.Length != ( long )width * height )
+        if( gray.Length != ( long )width * height )
         {
             throw new ArgumentException( $"Die Vorlage traegt {gray.Length} Bytes, erwartet sind {( long )width * height}.", nameof( gray ) );
         }

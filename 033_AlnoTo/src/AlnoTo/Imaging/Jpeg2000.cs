@@ -326,7 +326,7 @@ public sealed class Jpeg2000Codestream
             }
             else
             {
-                length = (long) size - headerLength;
+                length = size - headerLength;
             }
 
             // The codestream box is matched before its length is checked, so a final box of size 0

@@ -699,7 +699,7 @@ public static partial class JpegDecoder
             component.DcPredictor = unchecked((short)(component.DcPredictor + diff));
             // The predictor keeps the unshifted value. The point transform al is applied only to
             // the stored coefficient.
-            coefficients[0] = (int)component.DcPredictor << al;
+            coefficients[0] = component.DcPredictor << al;
         }
 
         private static void WriteBlock(JpegComponent component, int blockColumn, int blockRow, ReadOnlySpan<byte> samples)

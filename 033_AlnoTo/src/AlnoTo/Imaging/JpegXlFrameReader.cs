@@ -142,8 +142,8 @@ internal static class JpegXlFrameReader
                     // past the image edge is not. The long casts keep a large width plus the
                     // origin from overflowing.
                     teilrahmen = ursprungX > 0 || ursprungY > 0
-                        || (long)breite + ursprungX < info.Width
-                        || (long)hoehe + ursprungY < info.Height;
+                        || breite + ursprungX < info.Width
+                        || hoehe + ursprungY < info.Height;
                 }
             }
         }

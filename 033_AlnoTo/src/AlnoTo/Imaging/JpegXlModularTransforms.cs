@@ -158,10 +158,10 @@ internal static class JpegXlModularTransforms
                 if (beArt == 6)
                 {
                     // YCoCg
-                    long beinY = (long)a0[i] - ((long)a2[i] >> 1);
-                    long beinZ = (long)a2[i] + beinY;
+                    long beinY = a0[i] - ((long)a2[i] >> 1);
+                    long beinZ = a2[i] + beinY;
                     long beinX = beinY - ((long)a1[i] >> 1);
-                    long beinW = beinX + (long)a1[i];
+                    long beinW = beinX + a1[i];
                     o0[i] = (int)beinW;
                     o1[i] = (int)beinZ;
                     o2[i] = (int)beinX;

@@ -115,11 +115,11 @@ internal sealed class JpegXlWeightedPredictor
         _vorhersage[1] = n - ((summeFehlerWN + neFehler) * _kopf.P1C >> 5);
         _vorhersage[2] = w - ((summeFehlerWN + nwFehler) * _kopf.P2C >> 5);
         // The shift applies to the whole sum, since + binds tighter than >>.
-        _vorhersage[3] = n - ((long)nwFehler * _kopf.P3Ca
-            + (long)nFehler * _kopf.P3Cb
-            + (long)neFehler * _kopf.P3Cc
-            + (nn - n) * (long)_kopf.P3Cd
-            + (nw - w) * (long)_kopf.P3Ce >> 5);
+        _vorhersage[3] = n - (nwFehler * _kopf.P3Ca
+            + nFehler * _kopf.P3Cb
+            + neFehler * _kopf.P3Cc
+            + (nn - n) * _kopf.P3Cd
+            + (nw - w) * _kopf.P3Ce >> 5);
         // _pred and _vorhersage are kept for UpdateErrors, which must run for the same pixel
         // before the next Predict.
         _pred = GewichtetesMittel(gewichte);
@@ -190,7 +190,7 @@ internal sealed class JpegXlWeightedPredictor
         ulong summe = 0UL;
         for (int p = 0; p < ZahlVorhersagen; p++)
             summe += gewichte[p];
-        int bits = JpegXlEntropy.FloorLog2((int)Math.Min(summe, (ulong)int.MaxValue));
+        int bits = JpegXlEntropy.FloorLog2((int)Math.Min(summe, int.MaxValue));
         summe = 0UL;
         for (int p = 0; p < ZahlVorhersagen; p++)
         {

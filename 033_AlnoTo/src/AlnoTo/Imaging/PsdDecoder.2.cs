@@ -156,9 +156,9 @@ public static class PsdDecoder {
         // at least 1,000 compressed bytes. An unknown compression returns 0, passes this check and
         // is rejected later by the switch.
         return compression switch {
-            0 => (long)rowBytes * rows,
-            1 => 2L * rows + (long)((rowBytes + 127) / 128) * 2L * rows,
-            2 or 3 => ((long)rowBytes * rows + 1031L) / 1032L,
+            0 => rowBytes * rows,
+            1 => 2L * rows + ((rowBytes + 127) / 128) * 2L * rows,
+            2 or 3 => (rowBytes * rows + 1031L) / 1032L,
             _ => 0L
         };
     }

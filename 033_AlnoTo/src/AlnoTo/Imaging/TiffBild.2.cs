@@ -486,7 +486,7 @@ public sealed class TiffBild
         {
             // Strips are stored plane by plane, so plane p starts at strip p * stripsPerPlane.
             var i = (int)(planeIndex * stripsPerPlane + strip);
-            var stripHeight = (int)Math.Min(rowsPerStrip, height - (long)strip * rowsPerStrip);
+            var stripHeight = (int)Math.Min(rowsPerStrip, height - strip * rowsPerStrip);
 
             CcittFaxOptions? ccittOptions = ccitt.HasValue
                 ? new CcittFaxOptions(ccitt.Value.K, width, stripHeight, ccitt.Value.BlackIs1, ccitt.Value.ByteAlign)
@@ -580,7 +580,7 @@ public sealed class TiffBild
                 var tileStartX = (int)(column * tileWidth);
                 // Edge tiles are padded, so only the part inside the image is copied. Example:
                 // width 100 with tiles 64 wide gives 36 pixels in column 1.
-                var pixelsThisTileRow = (int)Math.Min(tileWidth, width - (long)column * tileWidth);
+                var pixelsThisTileRow = (int)Math.Min(tileWidth, width - column * tileWidth);
                 for (var tileY = 0; tileY < tileHeight; tileY++)
                 {
                     var outY = (int)(row * tileHeight + tileY);
