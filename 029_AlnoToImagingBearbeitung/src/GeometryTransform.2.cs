@@ -346,7 +346,7 @@ public static class GeometryTransform
         // Ausserhalb des Bildes schwarz und transparent.
         if (x < 0 || y < 0 || x > image.Width - 1 || y > image.Height - 1)
         {
-            return ((byte)0, (byte)0, (byte)0, (byte)0);
+            return (0, 0, 0, 0);
         }
 
         int x0 = (int)Math.Floor(x);

@@ -200,7 +200,7 @@ public static class PhotoExport
             : image.Height - mark.Height - margin;
 
         // Copied so the input image's pixel array stays unchanged.
-        var pixels = ((ReadOnlySpan<byte>)image.Pixels).ToArray();
+        var pixels = image.Pixels.ToArray();
         for (var y = 0; y < mark.Height; y++)
         {
             var destY = top + y;
