@@ -128,8 +128,7 @@ public sealed class ColorMixer
     {
         // The remainder keeps the sign of its left operand, and adding 540 makes the second
         // remainder non-negative. Example from 300 to 10: -290 + 540 = 250, and 250 - 180 = 70.
-        double distance = ((to - from) % 360 + 540) % 360 - 180;
-        return distance;
+        return ((to - from) % 360 + 540) % 360 - 180;
     }
 
     /// <summary>Fuehrt den Farbmischer ueber ein Bild aus.</summary>
