@@ -3,7 +3,7 @@ namespace AlnoTo.Imaging;
 /// <summary>
 /// 帧头 segmentation 信息（AV1 §5.9.14 子集）。默认帧若 enabled，每块块
 /// 在解码前可通过 segment 索引查表得到 per-block 量化 / loop filter 偏差
-/// （Phase 3.2.2.3 整合最小子集：先解析数据结构，不动 per-block 解码热路径）。
+/// （整合最小子集：先解析数据结构，不动 per-block 解码热路径）。
 /// </summary>
 public sealed class Av1Segmentation
 {
