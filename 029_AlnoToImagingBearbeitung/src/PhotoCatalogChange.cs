@@ -34,10 +34,10 @@ public static class PhotoCatalogWriter
         string? kind = PhotoMetadataContainer.Kind(image.Span);
         // Kind is also null for BMP, GIF and PSD, so they fail here with NotSupportedException
         // instead of being read as empty metadata.
-        if (kind is null) throw new System.NotSupportedException(PhotoMetadataContainer.Beschreibe(image.Span) + What.Unlesbar);
+        if (kind is null) throw new System.NotSupportedException(PhotoMetadataContainer.Beschreibe(image.Span) + ContainerTexts.Unlesbar);
         // TIFF is refused up front because PhotoMetadataContainer.Write would return it unchanged
         // and the edit would vanish without an error.
-        if (kind == What.Tiff) throw new System.NotSupportedException(What.TiffNichtSchreibbar);
+        if (kind == ContainerTexts.Tiff) throw new System.NotSupportedException(ContainerTexts.TiffNichtSchreibbar);
 
         ImageMetadata current = PhotoMetadataContainer.Read(image);
         XmpFields existing = current.Xmp ?? new XmpFields();

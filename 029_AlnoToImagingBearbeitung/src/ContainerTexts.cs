@@ -4,7 +4,7 @@ namespace AlnoTo.Imaging.Bearbeitung;
 /// Die Namen der erkannten Container und die Meldungen rund um das Lesen und Schreiben ihrer
 /// Metadaten (<see cref="PhotoMetadataContainer"/>, <see cref="PhotoCatalogWriter"/>).
 /// </summary>
-internal static class What
+internal static class ContainerTexts
 {
     public const string Jpeg = "JPEG";
     public const string Png = "PNG";
