@@ -146,7 +146,7 @@ public static class Av1LoopRestoration
         }
         // This is 2^20 / (n²·eps), rounded. For r = 2 and eps = 12: n = 25, and 2^20 / 7500 rounds
         // to 140.
-        var darstellung = ((1L << 20) + kehrwert / 2) / kehrwert;
+        var darstellung = ((1L << SgrTabellenbits) + kehrwert / 2) / kehrwert;
         // This is 4096 / n, rounded: 164 for n = 25, 455 for n = 9.
         var rohNorm = (int)((4096L + fenster / 2) / fenster);
         var nachbarBreite = w + 2;

@@ -348,7 +348,7 @@ public static class BmpDecoder
   {
     // Compression 3 is BI_BITFIELDS. For headers of 40 to 51 bytes the masks follow the header;
     // from 52 bytes on they sit inside it at header offset 40, which is file offset 54.
-    if (compression == 3 && 14 + headerSize + 12 <= span.Length && headerSize >= 40)
+    if (compression == 3 && FileHeaderSize + headerSize + 12 <= span.Length && headerSize >= 40)
     {
       int masksAt = FileHeaderSize + (int)(headerSize >= 52 ? 40 : headerSize);
       if (masksAt + 12 <= span.Length)
@@ -410,14 +410,14 @@ public static class BmpDecoder
     // bfOffBits at file offset 10. Values above int.MaxValue turn negative here and fail the next
     // check, since int and uint compare as long.
     int declared = (int)ReadU32(span, 10);
-    if (declared >= 14 + headerSize && declared < span.Length)
+    if (declared >= FileHeaderSize + headerSize && declared < span.Length)
     {
       return declared;
     }
 
     // Without a usable offset the data is taken to follow the palette directly: 3 bytes per entry
     // in core files, 4 otherwise.
-    return (int)(14 + headerSize) + (paletteEntries * (core ? 3 : 4));
+    return (int)(FileHeaderSize + headerSize) + (paletteEntries * (core ? 3 : 4));
   }
 
   private static uint ReadU32(ReadOnlySpan<byte> span, int at) => (uint)(span[at] | (span[at + 1] << 8) | (span[at + 2] << 16) | (span[at + 3] << 24));

@@ -65,12 +65,12 @@ public static class BmpEncoder
 
     // The fresh array is zero, which leaves padding bytes, reserved fields, resolution and palette
     // count at 0.
-    byte[] output = new byte[14 + 40 + pixelBytes];
+    byte[] output = new byte[FileHeaderSize + InfoHeaderSize + pixelBytes];
     output[0] = 0x42; // 'B'
     output[1] = 0x4D; // 'M'
     // Offset 2 holds the file size, offset 10 the start of the pixel data.
     WriteI32(output, 2, output.Length);
-    WriteI32(output, 10, 14 + 40);
+    WriteI32(output, 10, FileHeaderSize + InfoHeaderSize);
 
     WriteI32(output, 14, InfoHeaderSize);
     WriteI32(output, 18, image.Width);
@@ -139,7 +139,7 @@ public static class BmpEncoder
     byte[] pixelData = rle ? PackeRle(indizes, image.Width, image.Height, bits) : raw;
 
     int paletteBytes = (1 << bits) * 4;
-    int dataOffset = 14 + InfoHeaderSize + paletteBytes;
+    int dataOffset = FileHeaderSize + InfoHeaderSize + paletteBytes;
     byte[] output = new byte[dataOffset + pixelData.Length];
     output[0] = 0x42;
     output[1] = 0x4D;
