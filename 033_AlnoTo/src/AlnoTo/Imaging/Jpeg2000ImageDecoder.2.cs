@@ -194,7 +194,7 @@ public static class Jpeg2000ImageDecoder
 
     private static Jpeg2000Image ReconstructIrreversible(
         Jpeg2000Codestream cs, int nc, int w, int h, int levels,
-        IReadOnlyList<Jpeg2000Band> bands, Jpeg2000Quantization2 quant, int[][] compCoeff)
+        IReadOnlyList<Jpeg2000Band> bands, Jpeg2000QcdQuantization quant, int[][] compCoeff)
     {
         var real = new double[nc][];
         for (var c = 0; c < nc; c++)

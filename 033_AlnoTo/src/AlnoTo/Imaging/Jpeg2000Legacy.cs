@@ -10,7 +10,7 @@ internal readonly record struct Jpeg2000SubbandQuant(int Exponent, int Mantissa)
 /// Guard-Bits und je Teilband ein
 /// <see cref="Jpeg2000SubbandQuant"/>-Paar (Exponent/Mantisse).
 /// </summary>
-internal sealed record Jpeg2000Quantization2(
+internal sealed record Jpeg2000QcdQuantization(
     int Style,
     int GuardBits,
     IReadOnlyList<Jpeg2000SubbandQuant> Bands);
@@ -24,11 +24,11 @@ internal static class Jpeg2000QcdParser
     /// Zerlegt das QCD-Bytefeld eines Markerabschnitts in seine Werte.
     /// Eingabe ist ``segment`` ohne Markerkennung und Länge;
     /// ``subbands`` ist die Teilbandzahl der Zerlegung. Geliefert wird
-    /// ein <see cref="Jpeg2000Quantization2"/> mit je Teilband einem Paar aus Exponent und 11-Bit-Mantisse.
+    /// ein <see cref="Jpeg2000QcdQuantization"/> mit je Teilband einem Paar aus Exponent und 11-Bit-Mantisse.
     /// </summary>
     /// <param name="segment">Bytefolge ohne Markeridentifikation und Länge (T.800 A.6.4).</param>
     /// <param name="subbands">Anzahl Teilbänder der betreffenden Zerlegung; muss größer als ``0`` sein.</param>
-    public static Jpeg2000Quantization2 Parse(ReadOnlySpan<byte> segment, int subbands)
+    public static Jpeg2000QcdQuantization Parse(ReadOnlySpan<byte> segment, int subbands)
     {
         // The Sqcd byte at index 0 is read unconditionally, so an empty segment has to fail first.
         if (segment.Length < 1)
