@@ -431,7 +431,7 @@ public static partial class DotCode
             start[(ey * dots) + ex] = 1;
         }
 
-        var sw = new LayState { columns = dots, step = step };
+        var lay = new LayState { columns = dots, step = step };
 
         // mask = -1 (auto) → try all four and keep the best score; otherwise the forced mask
         var masks = forcedMask == -1 ? new[] { 0, 1, 2, 3 } : new[] { forcedMask };
@@ -513,7 +513,7 @@ public static partial class DotCode
             // placed here.
             for (var p = 0; p < alt.Length - 6; p++)
             {
-                while (v[sw.A(cursorX, cursorY)] != -1)
+                while (v[lay.CellIndex(cursorX, cursorY)] != -1)
                 {
                     if (rows % 2 == 0)
                     {
@@ -527,7 +527,7 @@ public static partial class DotCode
                     else
                     {
                         cursorX++;
-                        if (cursorX == sw.columns)
+                        if (cursorX == lay.columns)
                         {
                             cursorX = 0;
                             cursorY--;
@@ -535,18 +535,18 @@ public static partial class DotCode
                     }
                 }
 
-                v[sw.A(cursorX, cursorY)] = alt[p];
+                v[lay.CellIndex(cursorX, cursorY)] = alt[p];
             }
 
             // The last six bits go to the edges in SixEdges order.
             for (var i = 0; i < 6; i++)
             {
                 var (ex, ey) = edges[i];
-                v[sw.A(ex, ey)] = alt[alt.Length - 6 + i];
+                v[lay.CellIndex(ex, ey)] = alt[alt.Length - 6 + i];
             }
 
             // Higher scores are better.
-            var penalty = EvalSymbol(v, rows, sw.columns);
+            var penalty = EvalSymbol(v, rows, lay.columns);
             if (penalty > bestEval)
             {
                 best = v;
@@ -557,7 +557,7 @@ public static partial class DotCode
             var realv = (int[])v.Clone();
             foreach (var (ex, ey) in edges)
             {
-                realv[sw.A(ex, ey)] = 1;
+                realv[lay.CellIndex(ex, ey)] = 1;
             }
 
             alts[maskIndex] = realv;
@@ -585,7 +585,7 @@ public static partial class DotCode
         {
             for (var x = 0; x < dots; x++)
             {
-                ret[y, x] = best![sw.A(x, y)] == 1;
+                ret[y, x] = best![lay.CellIndex(x, y)] == 1;
             }
         }
 
@@ -625,7 +625,7 @@ public static partial class DotCode
         /// <summary>
         /// Row-major index into the flat grid.
         /// </summary>
-        internal int A(int x, int y)
+        internal int CellIndex(int x, int y)
         {
             return (y * columns) + x;
         }
