@@ -53,55 +53,55 @@ namespace AlnoTo.Fonts
     /// </remarks>
     public sealed class BitmapFont
     {
-        private readonly Dictionary<int, BitmapGlyph> A;
-        private readonly string zq;
-        private readonly int zr;
-        private readonly int a;
-        private readonly int B;
-        private readonly System.Collections.Generic.IReadOnlyList<BitmapGlyph> zs;
+        private readonly Dictionary<int, BitmapGlyph> _byCodepoint;
+        private readonly string _name;
+        private readonly int _pixelSize;
+        private readonly int _ascent;
+        private readonly int _descent;
+        private readonly System.Collections.Generic.IReadOnlyList<BitmapGlyph> _glyphs;
 
         internal BitmapFont(string name, int pixelSize, int ascent, int descent, System.Collections.Generic.IReadOnlyList<BitmapGlyph> glyphs)
         {
-            zq = name;
-            zr = pixelSize;
-            a = ascent;
-            B = descent;
-            zs = glyphs;
-            A = new Dictionary<int, BitmapGlyph>();
+            _name = name;
+            _pixelSize = pixelSize;
+            _ascent = ascent;
+            _descent = descent;
+            _glyphs = glyphs;
+            _byCodepoint = new Dictionary<int, BitmapGlyph>();
             // A later glyph with the same codepoint overwrites an earlier one, and negative
             // codepoints are left out of the index. Glyphs still lists all of them.
             foreach (BitmapGlyph glyph in glyphs)
             {
                 if (glyph.Codepoint >= 0)
-                    A[glyph.Codepoint] = glyph;
+                    _byCodepoint[glyph.Codepoint] = glyph;
             }
         }
 
         /// <summary>
         /// Font name, empty when the source has none.
         /// </summary>
-        public string Name => zq;
+        public string Name => _name;
 
         /// <summary>
         /// Nominal pixel size.
         /// </summary>
-        public int PixelSize => zr;
+        public int PixelSize => _pixelSize;
 
         /// <summary>
         /// Font ascent in pixels above the baseline.
         /// </summary>
-        public int Ascent => a;
+        public int Ascent => _ascent;
 
         /// <summary>
         /// Font descent in pixels below the baseline.
         /// </summary>
-        public int Descent => B;
+        public int Descent => _descent;
 
         /// <summary>
         /// Every glyph in file order (<see cref="TryGetGlyph"/> returns the last one for a codepoint that occurs more
         /// than once; glyphs with a negative codepoint appear here only).
         /// </summary>
-        public System.Collections.Generic.IReadOnlyList<BitmapGlyph> Glyphs => zs;
+        public System.Collections.Generic.IReadOnlyList<BitmapGlyph> Glyphs => _glyphs;
 
         /// <summary>
         /// Sniffs the bitmap font format from a file's leading bytes — <see cref="BitmapFontFormat.Pcf"/>,
@@ -199,7 +199,7 @@ namespace AlnoTo.Fonts
         public BitmapGlyph TryGetGlyph(int codepoint)
         {
             // Negative codepoints are never indexed, so they always return null.
-            return A.TryGetValue(codepoint, out BitmapGlyph? glyph) ? glyph : null;
+            return _byCodepoint.TryGetValue(codepoint, out BitmapGlyph? glyph) ? glyph : null;
         }
     }
 }
