@@ -3,8 +3,8 @@ using System.Buffers.Binary;
 namespace AlnoTo.Fonts;
 
 /// <summary>
-/// Baut aus einem CFF2-VF eine statische CFF-OpenType-Schrift fuer einen Instanzpunkt
-/// (ADR-046 Phase 2): die bereits festinstanzierten Charstrings werden als <c>CFF </c>-Tabelle
+/// Baut aus einem CFF2-VF eine statische CFF-OpenType-Schrift fuer einen Instanzpunkt:
+/// die bereits festinstanzierten Charstrings werden als <c>CFF </c>-Tabelle
 /// verpackt; die Tabellen aus <see cref="KeepTables"/> werden unveraendert uebernommen.
 /// </summary>
 internal static class Cff2StaticFontBuilder

@@ -5,7 +5,7 @@ using System.Linq;
 namespace AlnoTo.Fonts;
 
 /// <summary>
-/// Parser fuer die CFF2-Strukturen, die der Instancer braucht (ADR-046 Phase 2): Header,
+/// Parser fuer die CFF2-Strukturen, die der Instancer braucht: Header,
 /// Top-DICT (CharStrings, FDArray, FDSelect, VarStore), INDEX, ItemVariationStore und die
 /// Lokal-Subr-INDEXes pro FontDict.
 /// </summary>
