@@ -81,7 +81,7 @@ namespace AlnoTo.Barcode
                 text: asciiText,
                 encodedCharacters: ascDesBuilder.ToString(),
                 caption: asciiText.Length == 0
-                    ? (IReadOnlyList<BarcodeTextSegment>)Array.Empty<BarcodeTextSegment>()
+                    ? Array.Empty<BarcodeTextSegment>()
                     : new SingletonList<BarcodeTextSegment>(new BarcodeTextSegment(asciiText, bars.Length / 2.0)));
         }
         /// <summary>

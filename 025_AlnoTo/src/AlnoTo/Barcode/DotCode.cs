@@ -244,8 +244,8 @@ public static partial class DotCode
     /// </summary>
     private static void SizeByRatio(int minarea, double ratio, out int rows, out int columns)
     {
-        var x1 = Math.Sqrt((double)minarea / ratio);
-        var y1 = Math.Sqrt((double)minarea * ratio);
+        var x1 = Math.Sqrt(minarea / ratio);
+        var y1 = Math.Sqrt(minarea * ratio);
         var x = (int)x1;
         var y = (int)y1;
 

@@ -85,7 +85,7 @@ public static partial class EanRowDecoder
                 continue;
             }
 
-            double unit = (double)(width1 + width2 + width3) / 3.0;
+            double unit = (width1 + width2 + width3) / 3.0;
             // The three guard runs should each be about one module wide. For unit 4, a width
             // outside 1.2 to 6.8 is an outlier.
             if (!(unit < 0.5) && !IsOutlier(width1, unit) && !IsOutlier(width2, unit) && !IsOutlier(width3, unit) && Decode(edges, j + 3, runCount, out digits))
@@ -132,7 +132,7 @@ public static partial class EanRowDecoder
         }
 
         // The threshold is the midpoint of the range, so min 30 and max 210 give 120.
-        double threshold = ((double)min + (double)max) / 2.0;
+        double threshold = (min + max) / 2.0;
         double[] levels = new double[grayRow.Length];
         for (int j = 0; j < grayRow.Length; j++)
         {
@@ -185,7 +185,7 @@ public static partial class EanRowDecoder
     /// </summary>
     private static bool IsOutlier(int width, double u)
     {
-        return Math.Abs((double)width - u) > u * 0.7;
+        return Math.Abs(width - u) > u * 0.7;
     }
 
     private static bool TryUpcEGuard(List<int> edges, int start, int count, int runCount)
@@ -345,7 +345,7 @@ public static partial class EanRowDecoder
 
         // The squared error is normalised by total width. For a total of 14, pattern 3,2,1,1
         // expects 6,4,2,2, and runs 7,4,2,1 give an error of 2, so 2/14 ≈ 0.14.
-        if (bestDigit < 0 || bestError / (double)total > 1.5)
+        if (bestDigit < 0 || bestError / total > 1.5)
         {
             return false;
         }
@@ -358,11 +358,11 @@ public static partial class EanRowDecoder
     private static double MatchError(ReadOnlySpan<int> run, int[] pattern, int total)
     {
         // A digit spans 7 modules, so the four runs are scaled to total/7 per module.
-        double moduleWidth = (double)total / 7.0;
+        double moduleWidth = total / 7.0;
         double error = 0.0;
         for (int i = 0; i < 4; i++)
         {
-            double diff = (double)run[i] - (double)pattern[i] * moduleWidth;
+            double diff = run[i] - pattern[i] * moduleWidth;
             error += diff * diff;
         }
 

@@ -439,12 +439,12 @@ public static class Pdf417Reader
                     break;
                 case 927:
                     // Only the first ECI is kept; later ones are skipped without effect.
-                    eci ??= i + 1 < dataCount ? (int?)codewords[i + 1] : null;
+                    eci ??= i + 1 < dataCount ? codewords[i + 1] : null;
                     i += 2;
                     break;
                 case 926:
                     // Example: arguments 1 and 5 give (1 + 1) * 900 + 5 = 1805.
-                    eci ??= i + 2 < dataCount ? (int?)((codewords[i + 1] + 1) * 900 + codewords[i + 2]) : null;
+                    eci ??= i + 2 < dataCount ? (codewords[i + 1] + 1) * 900 + codewords[i + 2] : null;
                     i += 3;
                     break;
                 // 925 and its one argument are skipped without output.
