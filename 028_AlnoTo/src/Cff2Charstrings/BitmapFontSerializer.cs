@@ -298,7 +298,7 @@ internal static partial class BitmapFontSerializer
         ReadI16(sec, ref pos, be);
         if (maxCol < minCol || maxRow < minRow) return map;
         int cols = (maxCol - minCol) + 1, rows = (maxRow - minRow) + 1;
-        long total = (long)cols * (long)rows;
+        long total = (long)cols * rows;
         if (total <= 0L || total > 131072L) return map;
         for (int row = 0; row < rows; row++)
             for (int col = 0; col < cols; col++)

@@ -59,7 +59,7 @@ internal static class BlockPacker
         // The array starts zeroed, so the padding after each table is zero bytes.
         var output = new byte[total];
         BinaryPrimitives.WriteUInt32BigEndian(output, flavor);
-        BinaryPrimitives.WriteUInt16BigEndian(output.AsSpan(4), (ushort)numTables);
+        BinaryPrimitives.WriteUInt16BigEndian(output.AsSpan(4), numTables);
         var searchInfo = BuildSearchInfo(numTables);
         BinaryPrimitives.WriteUInt16BigEndian(output.AsSpan(6), searchInfo.SearchRange);
         BinaryPrimitives.WriteUInt16BigEndian(output.AsSpan(8), searchInfo.EntrySelector);

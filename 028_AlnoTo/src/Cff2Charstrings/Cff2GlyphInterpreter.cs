@@ -95,7 +95,7 @@ internal sealed class Cff2GlyphInterpreter(byte[] cs, VariationStore cff, IReadO
                 case 16: Blend(); break;
                 case 12:
                     if (i >= end) break;
-                    ExecuteDoubleByte((int)s[i]); i++;
+                    ExecuteDoubleByte(s[i]); i++;
                     break;
                 default: _stack.Clear(); break;
             }

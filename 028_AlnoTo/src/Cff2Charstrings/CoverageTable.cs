@@ -37,15 +37,15 @@ internal sealed class CoverageTable {
         Dictionary<int, int> result = new();
 
         if (format == 1) {
-            int count = reader.CheckCount(start + 4, (int)reader.ReadUInt16(start + 2), 2);
+            int count = reader.CheckCount(start + 4, reader.ReadUInt16(start + 2), 2);
             for (int index = 0; index < count; index++) {
                 // The coverage index is the position in the list; a repeated glyph id keeps its
                 // last position.
-                result[(int)reader.ReadUInt16(start + 4 + index * 2)] = index;
+                result[reader.ReadUInt16(start + 4 + index * 2)] = index;
             }
             return new(result);
         } else if (format == 2) {
-            int rangeCount = reader.CheckCount(start + 4, (int)reader.ReadUInt16(start + 2), 6);
+            int rangeCount = reader.CheckCount(start + 4, reader.ReadUInt16(start + 2), 6);
             int total = 0;
 
             for (int index = 0; index < rangeCount; index++) {

@@ -101,7 +101,7 @@ internal sealed class Glyph
         int[] ends = new int[contours];
         for (int i = 0; i < contours; i++)
         {
-            ends[i] = (int)ReadUInt16(data, pos);
+            ends[i] = ReadUInt16(data, pos);
             pos += 2;
         }
         // End points are inclusive indices, so the last one plus one is the point count. Zero
@@ -146,7 +146,7 @@ internal sealed class Glyph
             }
             else if ((flag & 0x10u) == 0)
             {
-                currentX += (int)(short)ReadUInt16(data, pos);
+                currentX += (short)ReadUInt16(data, pos);
                 pos += 2;
             }
             xs[i] = currentX;
@@ -163,7 +163,7 @@ internal sealed class Glyph
             }
             else if ((flag & 0x20u) == 0)
             {
-                currentY += (int)(short)ReadUInt16(data, pos);
+                currentY += (short)ReadUInt16(data, pos);
                 pos += 2;
             }
             ys[i] = currentY;
@@ -240,19 +240,19 @@ internal sealed class Glyph
             {
                 // Values are F2Dot14, where 16384 is 1.0, so 8192 gives 0.5. Flag 0x08 is a single
                 // uniform scale.
-                scaleX = (scaleY = (double)(short)ReadUInt16(data, transformStart) / 16384.0);
+                scaleX = (scaleY = (short)ReadUInt16(data, transformStart) / 16384.0);
             }
             else if ((flags & 0x40) != 0)
             {
-                scaleX = (double)(short)ReadUInt16(data, transformStart) / 16384.0;
-                scaleY = (double)(short)ReadUInt16(data, transformStart + 2) / 16384.0;
+                scaleX = (short)ReadUInt16(data, transformStart) / 16384.0;
+                scaleY = (short)ReadUInt16(data, transformStart + 2) / 16384.0;
             }
             else if ((flags & 0x80) != 0)
             {
-                scaleX = (double)(short)ReadUInt16(data, transformStart) / 16384.0;
-                skewX = (double)(short)ReadUInt16(data, transformStart + 2) / 16384.0;
-                skewY = (double)(short)ReadUInt16(data, transformStart + 4) / 16384.0;
-                scaleY = (double)(short)ReadUInt16(data, transformStart + 6) / 16384.0;
+                scaleX = (short)ReadUInt16(data, transformStart) / 16384.0;
+                skewX = (short)ReadUInt16(data, transformStart + 2) / 16384.0;
+                skewY = (short)ReadUInt16(data, transformStart + 4) / 16384.0;
+                scaleY = (short)ReadUInt16(data, transformStart + 6) / 16384.0;
             }
             // HasPositionDeltas is flag 0x02: the arguments are x/y offsets rather than point
             // numbers. Only then does ToCompositeBytes write the varied coordinates.
@@ -391,7 +391,7 @@ internal sealed class Glyph
         List<Component> list = components!;
         using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
         {
-            WriteInt16(stream, (short)(-1));
+            WriteInt16(stream, -1);
             // Composite bounds come only from SetBounds; without a call, all four are written as
             // zero.
             WriteInt16(stream, (short)(hasBounds ? boundsXMin : 0));

@@ -106,7 +106,7 @@ internal sealed class GlyphVariationTable
 
                 for (int k = 0; k < axisCount; k++)
                 {
-                    peak[k] = (double)sharedTuples[sharedStart + k] / 16384.0;
+                    peak[k] = sharedTuples[sharedStart + k] / 16384.0;
                 }
             }
 

@@ -178,7 +178,7 @@ internal static class TableTransformDecoder
         short yMin = (short)bboxStream.ReadUInt16();
         short xMax = (short)bboxStream.ReadUInt16();
         short yMax = (short)bboxStream.ReadUInt16();
-        WriteInt16(output, (short)-1);
+        WriteInt16(output, -1);
         WriteInt16(output, xMin);
         WriteInt16(output, yMin);
         WriteInt16(output, xMax);

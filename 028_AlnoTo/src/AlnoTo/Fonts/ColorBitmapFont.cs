@@ -81,7 +81,7 @@ public static class ColorBitmapFont
                     // begins with its ppem as a u16.
                     int strikeOff = sbixOff + (int)ReadU32(bytes, sbixOff + 8 + i * 4);
                     if (strikeOff >= 0 && strikeOff + 2 <= bytes.Length)
-                        ppems.Add((int)ReadU16(bytes, strikeOff));
+                        ppems.Add(ReadU16(bytes, strikeOff));
                 }
             }
         }
@@ -223,8 +223,8 @@ public static class ColorBitmapFont
                     ushort off0 = ReadU16(bytes, glyphDataStart + relIdx * 2);
                     ushort off1 = ReadU16(bytes, glyphDataStart + (relIdx + 1) * 2);
                     if (off1 <= off0) return null;
-                    glyphDataRelOffset = imageDataOffset + (int)off0;
-                    glyphDataLength = (int)(off1 - off0);
+                    glyphDataRelOffset = imageDataOffset + off0;
+                    glyphDataLength = off1 - off0;
                     break;
                 }
                 case 2:
@@ -356,7 +356,7 @@ public static class ColorBitmapFont
             // instead of ending the scan.
             int strikeStart = sbixOff + (int)ReadU32(bytes, entryPos);
             if (strikeStart >= 0 && strikeStart + 4 <= bytes.Length)
-                strikes.Add(((double)ReadU16(bytes, strikeStart), strikeStart));
+                strikes.Add((ReadU16(bytes, strikeStart), strikeStart));
         }
 
         if (strikes.Count == 0) return null;

@@ -136,7 +136,7 @@ public static class ColorFontSvgEncoder
 
     BinaryPrimitives.WriteUInt32BigEndian(table.AsSpan(2),
 
-      (uint)headerLen);                                        // svgDocIndexOffset
+      headerLen);                                        // svgDocIndexOffset
 
     BinaryPrimitives.WriteUInt32BigEndian(table.AsSpan(6), 0); // reserviert
 

@@ -120,7 +120,7 @@ public static class ColorFontEncoder
         var data = new byte[layersOffset + total * 4];
         BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(0), 0); // version 0
         BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(2), (ushort)number);
-        BinaryPrimitives.WriteUInt32BigEndian(data.AsSpan(4), (uint)headerSize);
+        BinaryPrimitives.WriteUInt32BigEndian(data.AsSpan(4), headerSize);
         BinaryPrimitives.WriteUInt32BigEndian(data.AsSpan(8), (uint)layersOffset);
         BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(12), (ushort)total);
 

@@ -292,9 +292,9 @@ public static class ColorFontV1Encoder
             // Any extend value other than Repeat or Reflect is written as 0 (pad).
             this.Arena.Add(extend switch
             {
-                ColorV1Extend.Repeat => (byte)1,
-                ColorV1Extend.Reflect => (byte)2,
-                _ => (byte)0,
+                ColorV1Extend.Repeat => 1,
+                ColorV1Extend.Reflect => 2,
+                _ => 0,
             });
             AppendU16(this.Arena, stops.Count);
             foreach (ColorV1Stop stop in stops)

@@ -26,7 +26,7 @@ public sealed record EotFont(
 /// </summary>
 public static class EotWriter
 {
-    private const int MagicNumber = (int)0x504c;
+    private const int MagicNumber = 0x504c;
 
     /// <summary>
     /// Schreibt den Font samt EOT-Kopf und Namensfeldern.
@@ -96,7 +96,7 @@ public static class EotWriter
         // The weight is clamped: 0 becomes 1 and 1200 becomes 999.
         W32((uint)Math.Clamp(font.Weight, 1, 999));
         W16(0); // fsType
-        W16((ushort)MagicNumber);
+        W16(MagicNumber);
         for (var i = 0; i < 11; i++) { W32(0); }
 
         // Namenstabelle

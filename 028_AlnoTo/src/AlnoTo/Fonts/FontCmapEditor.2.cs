@@ -161,7 +161,7 @@ public static class FontCmapEditor
         BinaryPrimitives.WriteUInt16BigEndian(subtable.AsSpan(endCodeStart + last * 2), 0xFFFF);
         BinaryPrimitives.WriteUInt16BigEndian(subtable.AsSpan(startCodeStart + last * 2), 0xFFFF);
         // A delta of 1 maps 0xFFFF to (0xFFFF + 1) mod 65536 = 0, i.e. .notdef.
-        BinaryPrimitives.WriteInt16BigEndian(subtable.AsSpan(idDeltaStart + last * 2), unchecked((short)unchecked(1)));
+        BinaryPrimitives.WriteInt16BigEndian(subtable.AsSpan(idDeltaStart + last * 2), 1);
         BinaryPrimitives.WriteUInt16BigEndian(subtable.AsSpan(idRangeOffsetStart + last * 2), 0);
 
         return subtable;

@@ -56,7 +56,7 @@ public static class FontConverter
         ".woff2" => FontFormat.Woff2,
         ".pfb" => FontFormat.Pfb,
         ".pfa" => FontFormat.Pfa,
-        _ => (FontFormat?)null,
+        _ => null,
     };
 
     /// <summary>

@@ -126,7 +126,7 @@ public static partial class FontStructureChecker
         // Short entries store half the byte offset, hence the doubling. Index numGlyphs is the
         // final entry.
         var lastEntry = locFormat == 0
-            ? (uint)System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(loca.AsSpan(numGlyphs * 2)) * 2u
+            ? System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(loca.AsSpan(numGlyphs * 2)) * 2u
             : System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(loca.AsSpan(numGlyphs * 4));
         if (lastEntry != (uint)glyf.Length)
             findings.Add(new FontStructureFinding(FontStructureSeverity.Fehler, "FED8_LOCA_GLYF_MISMATCH", $"Der letzte loca-Eintrag ({lastEntry}) stimmt nicht mit der Groesse von glyf ({glyf.Length}) ueberein."));

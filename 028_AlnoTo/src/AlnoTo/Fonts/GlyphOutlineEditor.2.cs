@@ -248,7 +248,7 @@ public static class GlyphOutlineEditor
                     ergebnis = (0, 0, 0);
                 else
                     ergebnis = (BinaryPrimitives.ReadUInt16BigEndian(span.AsSpan(ende)) + 1,
-                                (int)zahlen, 0);
+                                zahlen, 0);
             }
             else
             {

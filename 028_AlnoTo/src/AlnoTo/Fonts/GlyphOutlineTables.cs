@@ -157,7 +157,7 @@ foreach(var c in cubic.Contours)
 {if(c.Segments.Count==0)continue;
 var sx=Round(c.Start.X);var sy=Round(c.Start.Y);
 EncodeNumber(ms,sx-cx);EncodeNumber(ms,sy-cy);
-ms.WriteByte((byte)21); // rmoveto
+ms.WriteByte(21); // rmoveto
 // The current point carries across contours because rmoveto is also relative.
 cx=sx;cy=sy;
 for(var i=0;i<c.Segments.Count;i++)
@@ -167,7 +167,7 @@ var ex=Round(s.End.X);var ey=Round(s.End.Y);
 if(s.Kind==GlyphSegmentKind.Line&&i==c.Segments.Count-1&&ex==sx&&ey==sy)break;
 if(s.Kind==GlyphSegmentKind.Line)
 {EncodeNumber(ms,ex-cx);EncodeNumber(ms,ey-cy);
-ms.WriteByte((byte)5); // rlineto
+ms.WriteByte(5); // rlineto
 }
 else
 {var c1x=Round(s.Control1.X);var c1y=Round(s.Control1.Y);
@@ -175,10 +175,10 @@ var c2x=Round(s.Control2.X);var c2y=Round(s.Control2.Y);
 EncodeNumber(ms,c1x-cx);EncodeNumber(ms,c1y-cy);
 EncodeNumber(ms,c2x-c1x);EncodeNumber(ms,c2y-c1y);
 EncodeNumber(ms,ex-c2x);EncodeNumber(ms,ey-c2y);
-ms.WriteByte((byte)8); // rrcurveto
+ms.WriteByte(8); // rrcurveto
 }
 cx=ex;cy=ey;}}
-ms.WriteByte((byte)14); // endchar
+ms.WriteByte(14); // endchar
 return ms.ToArray();
 }
 

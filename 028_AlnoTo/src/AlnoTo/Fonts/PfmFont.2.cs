@@ -84,7 +84,7 @@ public static class PfmWriter
 		W16(88, font.Ascent + font.InternalLeading);
 		// The reader maps bit 0 clear back to FixedPitch, so this survives a round trip.
 		buf[90] = (byte)(font.FixedPitch ? 0 : 1); // bit 0 gesetzt => variable Pitch; bei fester Pitch => 0
-		W16(91, widths.Count > 0 ? (int)Math.Round(widths.Average(w => (int)w)) : 0); // dfAvgWidth
+		W16(91, widths.Count > 0 ? (int)Math.Round(widths.Average(w => w)) : 0); // dfAvgWidth
 		W16(93, widths.Count > 0 ? widths.Max() : 0); // dfMaxWidth
 		buf[95] = font.FirstChar;
 		buf[96] = font.LastChar;

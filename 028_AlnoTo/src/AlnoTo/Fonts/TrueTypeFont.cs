@@ -330,7 +330,7 @@ public sealed class TrueTypeFont
                 while (position < end)
                 {
                     byte nibbles = d[position++];
-                    if ((nibbles & 0xF) == 15 || (int)(nibbles >> 4) == 15)
+                    if ((nibbles & 0xF) == 15 || (nibbles >> 4) == 15)
                     {
                         break;
                     }
