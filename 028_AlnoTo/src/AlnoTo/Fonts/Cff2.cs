@@ -15,7 +15,7 @@ using System.Collections.Generic;
 internal sealed class Cff2CharstringInterpreter
 {
     private readonly byte[] _cff;
-    private readonly Cff2Tables _t;
+    private readonly Cff2Tables _tables;
     private readonly IReadOnlyList<double[]> _scalarsByVsindex;
 
     private double _x, _y;
@@ -33,16 +33,16 @@ internal sealed class Cff2CharstringInterpreter
                                      IReadOnlyList<double[]> scalarsByVsindex)
     {
         _cff = cff;
-        _t = tables;
+        _tables = tables;
         _scalarsByVsindex = scalarsByVsindex;
         _scalars = scalarsByVsindex.Count > 0 ? scalarsByVsindex[0] : Array.Empty<double>();
     }
 
     public Cff2GlyphOutline Run(int glyphId)
     {
-        int fd = glyphId < _t.FdSelect.Length ? _t.FdSelect[glyphId] : 0;
-        _localSubrs = fd < _t.LocalSubrsByFd.Count ? _t.LocalSubrsByFd[fd] : Array.Empty<(int, int)>();
-        var (soff, slen) = _t.CharStrings[glyphId];
+        int fd = glyphId < _tables.FdSelect.Length ? _tables.FdSelect[glyphId] : 0;
+        _localSubrs = fd < _tables.LocalSubrsByFd.Count ? _tables.LocalSubrsByFd[fd] : Array.Empty<(int, int)>();
+        var (soff, slen) = _tables.CharStrings[glyphId];
         Execute(soff, slen, 0);
         CloseContour();
         return new Cff2GlyphOutline(_commands);
@@ -91,7 +91,7 @@ internal sealed class Cff2CharstringInterpreter
                 case 30: AlternatingCurves(true); break;
                 case 31: AlternatingCurves(false); break;
                 case 10: CallSubr(_localSubrs, depth); break;
-                case 29: CallSubr(_t.GlobalSubrs, depth); break;
+                case 29: CallSubr(_tables.GlobalSubrs, depth); break;
                 case 11: return;
                 case 14: _done = true; return;
                 case 15: // vsindex
