@@ -59,7 +59,7 @@ public static class QrCodeEncoder
 
     private static void ValidateOptions(QrEncodeOptions options)
     {
-        if (options.Version is { } version && version is < 1 or > QrModuleMatrix.MaximumVersion)
+        if (options.Version is { } version && version is < QrModuleMatrix.MinimumVersion or > QrModuleMatrix.MaximumVersion)
         {
             throw new ArgumentOutOfRangeException(
                 nameof(options),

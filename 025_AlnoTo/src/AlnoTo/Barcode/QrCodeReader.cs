@@ -49,7 +49,7 @@ public static partial class QrCodeReader
         var version = (size - 17) / 4;
 
         // Version 40 is size 177, so this rejects larger grids.
-        if (version < 1 || version > 40)
+        if (version < QrModuleMatrix.MinimumVersion || version > QrModuleMatrix.MaximumVersion)
         {
             return false;
         }
