@@ -391,6 +391,6 @@ public static partial class DocxReader
     /// </summary>
     internal static double? ParseTwips(string value) => !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || !double.IsFinite(d) || !(Math.Abs(d) < 10_000_000.0) ? null : d / 20.0;
 
-    // Another version's ReadContext record stood here; the one in DocxReader.6.cs is built (its members are the
+    // Another version's ReadContext record stood here; the one in DocxReader.SetupRecords.cs is built (its members are the
     // ones the reading steps use).
 }
