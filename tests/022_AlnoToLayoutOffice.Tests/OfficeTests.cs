@@ -52,9 +52,9 @@ public class OfficeTests
     public void DocxReader_reads_until_the_first_hidden_string()
     {
         var docx = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "small.docx"));
-        // The reader's strings stand in a table whose data is not in the source (afr.akq.Table is empty).
+        // The reader's strings stand in a table whose data is not in the source (StringTable.Table is empty).
         // Read's body starts, and its first use of a static field (PrepareFonts' EmptyNames) runs the
-        // type initializer, whose DefaultNames = [akq.cD()] reads the table and runs off the empty array:
+        // type initializer, whose DefaultNames = [StringTable.cD()] reads the table and runs off the empty array:
         // IndexOutOfRangeException, wrapped by the runtime in a TypeInitializationException.
         var ex = Assert.Throws<TypeInitializationException>(() => DocxReader.Read(docx));
         Assert.Equal(typeof(DocxReader).FullName, ex.TypeName);

@@ -13,52 +13,52 @@ public static partial class DocxReader
 {
     private static StyledRun? DrawInlineImage(DocxReader.ReadContext context, XmlElement drawing, LayoutObject page, double areaYTop, double areaHeight, List<DocxReader.FloatingObject> floating)
     {
-        DocxReader.ajl horizontal = DocxReader.ReadAnchorPosition(context, B(drawing, afr.akq.tp()), horizontal: true);
-        DocxReader.ajl vertical = DocxReader.ReadAnchorPosition(context, B(drawing, afr.akq.tQ()), horizontal: false);
+        DocxReader.ajl horizontal = DocxReader.ReadAnchorPosition(context, B(drawing, StringTable.tp()), horizontal: true);
+        DocxReader.ajl vertical = DocxReader.ReadAnchorPosition(context, B(drawing, StringTable.tQ()), horizontal: false);
         // When this attribute matches, offsets are read straight from the position child and both
         // axes become margin-relative. This replaces any alignment or percentage read above, and a
         // missing offset becomes 0.
-        if (string.Equals(DocxReader.C(drawing, afr.akq.tq()), afr.akq.P(), StringComparison.Ordinal))
+        if (string.Equals(DocxReader.C(drawing, StringTable.tq()), StringTable.P(), StringComparison.Ordinal))
         {
-            XmlElement? position = B(drawing, afr.akq.tq());
+            XmlElement? position = B(drawing, StringTable.tq());
             if (position != null)
             {
-                horizontal = new DocxReader.ajl(afr.akq.LP(), DocxReader.EmuToPoints(DocxReader.C(position, afr.akq.bx())) ?? 0.0, null, null);
-                vertical = new DocxReader.ajl(afr.akq.LP(), DocxReader.EmuToPoints(DocxReader.C(position, afr.akq.Ka())) ?? 0.0, null, null);
+                horizontal = new DocxReader.ajl(StringTable.LP(), DocxReader.EmuToPoints(DocxReader.C(position, StringTable.bx())) ?? 0.0, null, null);
+                vertical = new DocxReader.ajl(StringTable.LP(), DocxReader.EmuToPoints(DocxReader.C(position, StringTable.Ka())) ?? 0.0, null, null);
             }
         }
 
         // This reference value gets its own finding. It is also in the supported list, so it never
         // gets the generic one below as well.
-        if (horizontal.a() == afr.akq.tR())
+        if (horizontal.a() == StringTable.tR())
         {
-            context.Report.Add(DocxFindingSeverity.Info, afr.akq.tr(), afr.akq.tS());
+            context.Report.Add(DocxFindingSeverity.Info, StringTable.tr(), StringTable.tS());
         }
         else if (!DocxReader.IsSupportedHorizontalRelative(horizontal.a()))
         {
-            context.Report.Add(DocxFindingSeverity.Info, afr.akq.tr(), afr.akq.ts() + horizontal.a() + afr.akq.tT());
+            context.Report.Add(DocxFindingSeverity.Info, StringTable.tr(), StringTable.ts() + horizontal.a() + StringTable.tT());
         }
 
         if (!DocxReader.IsSupportedVerticalRelative(vertical.a()))
         {
-            context.Report.Add(DocxFindingSeverity.Info, afr.akq.tr(), afr.akq.tt() + vertical.a() + afr.akq.tU());
+            context.Report.Add(DocxFindingSeverity.Info, StringTable.tr(), StringTable.tt() + vertical.a() + StringTable.tU());
         }
 
         // The first child with one of the five wrap names decides the wrap. If there is none, no
         // wrapping applies.
-        XmlElement? wrapElement = DocxReader.h(drawing).FirstOrDefault(candidate => DocxReader.A((XmlNode)candidate) is var name && (name == afr.akq.tu() || name == afr.akq.ty() || name == afr.akq.tz() || name == afr.akq.tY() || name == afr.akq.tZ()));
-        string wrap = wrapElement == null ? afr.akq.tu() : DocxReader.A(wrapElement);
-        string wrapText = DocxReader.C(wrapElement, afr.akq.tV()) ?? afr.akq.tv();
+        XmlElement? wrapElement = DocxReader.h(drawing).FirstOrDefault(candidate => DocxReader.A((XmlNode)candidate) is var name && (name == StringTable.tu() || name == StringTable.ty() || name == StringTable.tz() || name == StringTable.tY() || name == StringTable.tZ()));
+        string wrap = wrapElement == null ? StringTable.tu() : DocxReader.A(wrapElement);
+        string wrapText = DocxReader.C(wrapElement, StringTable.tV()) ?? StringTable.tv();
         // The wrap distances arrive in EMU. A missing or unparsable one counts as 0 points.
-        double ysT = DocxReader.EmuToPoints(DocxReader.C(drawing, afr.akq.tW())) ?? 0.0;
-        double ysB = DocxReader.EmuToPoints(DocxReader.C(drawing, afr.akq.tw())) ?? 0.0;
-        double ysL = DocxReader.EmuToPoints(DocxReader.C(drawing, afr.akq.tX())) ?? 0.0;
-        double ysR = DocxReader.EmuToPoints(DocxReader.C(drawing, afr.akq.tx())) ?? 0.0;
+        double ysT = DocxReader.EmuToPoints(DocxReader.C(drawing, StringTable.tW())) ?? 0.0;
+        double ysB = DocxReader.EmuToPoints(DocxReader.C(drawing, StringTable.tw())) ?? 0.0;
+        double ysL = DocxReader.EmuToPoints(DocxReader.C(drawing, StringTable.tX())) ?? 0.0;
+        double ysR = DocxReader.EmuToPoints(DocxReader.C(drawing, StringTable.tx())) ?? 0.0;
         switch (wrap)
         {
-            case var _ when wrap == afr.akq.tu():
+            case var _ when wrap == StringTable.tu():
                 break;
-            case var _ when wrap == afr.akq.tY():
+            case var _ when wrap == StringTable.tY():
                 page.TextWrap.Mode = TextWrapMode.BoundingBox;
                 page.TextWrap.InsetTop = DocxReader.ClampInset(ysT);
                 page.TextWrap.InsetBottom = DocxReader.ClampInset(ysB);
@@ -67,22 +67,22 @@ public static partial class DocxReader
                 break;
             // The outline modes keep only the left and right distances. With no polygon, or fewer
             // than 3 usable points, they fall back to a rectangle and report it.
-            case var _ when wrap == afr.akq.ty() || wrap == afr.akq.tZ():
+            case var _ when wrap == StringTable.ty() || wrap == StringTable.tZ():
                 page.TextWrap.InsetLeft = DocxReader.ClampInset(ysL);
                 page.TextWrap.InsetRight = DocxReader.ClampInset(ysR);
-                page.WrapPolygon = DocxReader.ReadWrapPolygon(B(wrapElement!, afr.akq.UA()));
+                page.WrapPolygon = DocxReader.ReadWrapPolygon(B(wrapElement!, StringTable.UA()));
                 page.TextWrap.Mode = page.WrapPolygon == null ? TextWrapMode.BoundingBox : TextWrapMode.Contour;
                 if (page.WrapPolygon == null)
                 {
-                    context.Report.Add(DocxFindingSeverity.Info, afr.akq.Ua(), afr.akq.UB() + wrap + afr.akq.Ub());
+                    context.Report.Add(DocxFindingSeverity.Info, StringTable.Ua(), StringTable.UB() + wrap + StringTable.Ub());
                 }
-                if (wrap == afr.akq.tZ())
+                if (wrap == StringTable.tZ())
                 {
-                    context.Report.Add(DocxFindingSeverity.Info, afr.akq.Ua(), afr.akq.UC());
+                    context.Report.Add(DocxFindingSeverity.Info, StringTable.Ua(), StringTable.UC());
                 }
 
                 break;
-            case var _ when wrap == afr.akq.tz():
+            case var _ when wrap == StringTable.tz():
                 // This mode takes only the top and bottom distances. The side selection below
                 // skips it.
                 page.TextWrap.Mode = TextWrapMode.JumpBelow;
@@ -90,10 +90,10 @@ public static partial class DocxReader
                 page.TextWrap.InsetBottom = DocxReader.ClampInset(ysB);
                 break;
             default:
-                context.Report.Add(DocxFindingSeverity.Info, afr.akq.Ua(), afr.akq.Uc() + wrap + afr.akq.UD());
+                context.Report.Add(DocxFindingSeverity.Info, StringTable.Ua(), StringTable.Uc() + wrap + StringTable.UD());
                 // An unknown wrap is treated as no wrap, so the cell-layout check below can still
                 // apply.
-                wrap = afr.akq.tu();
+                wrap = StringTable.tu();
                 break;
         }
 
@@ -104,13 +104,13 @@ public static partial class DocxReader
         {
             switch (wrapText)
             {
-                case var _ when wrapText == afr.akq.Bo():
+                case var _ when wrapText == StringTable.Bo():
                     page.TextWrap.Side = TextWrapSide.LeftOnly;
                     break;
-                case var _ when wrapText == afr.akq.BP():
+                case var _ when wrapText == StringTable.BP():
                     page.TextWrap.Side = TextWrapSide.RightOnly;
                     break;
-                case var _ when wrapText == afr.akq.Ud():
+                case var _ when wrapText == StringTable.Ud():
                     wantBothSides = true;
                     break;
                 default:
@@ -120,9 +120,9 @@ public static partial class DocxReader
         }
 
         // Cell layout is honoured only for pictures with no text wrap.
-        bool layoutInCell = wrap == afr.akq.tu() && string.Equals(DocxReader.C(drawing, afr.akq.UE()), afr.akq.P(), StringComparison.Ordinal);
+        bool layoutInCell = wrap == StringTable.tu() && string.Equals(DocxReader.C(drawing, StringTable.UE()), StringTable.P(), StringComparison.Ordinal);
         // A missing or non-integer stacking value falls back to 0.
-        long relativeHeight = long.TryParse(DocxReader.C(drawing, afr.akq.Ue()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedRelativeHeight) ? parsedRelativeHeight : 0L;
+        long relativeHeight = long.TryParse(DocxReader.C(drawing, StringTable.Ue()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedRelativeHeight) ? parsedRelativeHeight : 0L;
         AnchoredPlacement placement = new AnchoredPlacement(DocxReader.ToHorizontalReference(horizontal.a()), DocxReader.ToAnchorAlignment(horizontal.Align, horizontal: true), horizontal.B(), horizontal.C(), DocxReader.ToVerticalReference(vertical.a()), DocxReader.ToAnchorAlignment(vertical.Align, horizontal: false), vertical.B(), vertical.C(), areaYTop, areaHeight, layoutInCell, relativeHeight, wantBothSides);
         // Anchored pictures only join the floating list and never produce an inline run, so the
         // result is always null.
@@ -132,12 +132,12 @@ public static partial class DocxReader
 
     private static AnchorHorizontalReference ToHorizontalReference(string? relativeFrom) => relativeFrom switch
     {
-        var _ when relativeFrom == afr.akq.LP() => AnchorHorizontalReference.Margin,
-        var _ when relativeFrom == afr.akq.UF() => AnchorHorizontalReference.Page,
-        var _ when relativeFrom == afr.akq.Uf() => AnchorHorizontalReference.Column,
-        var _ when relativeFrom == afr.akq.UG() => AnchorHorizontalReference.Character,
-        var _ when relativeFrom == afr.akq.Ug() => AnchorHorizontalReference.Paragraph,
-        var _ when relativeFrom == afr.akq.UH() => AnchorHorizontalReference.Line,
+        var _ when relativeFrom == StringTable.LP() => AnchorHorizontalReference.Margin,
+        var _ when relativeFrom == StringTable.UF() => AnchorHorizontalReference.Page,
+        var _ when relativeFrom == StringTable.Uf() => AnchorHorizontalReference.Column,
+        var _ when relativeFrom == StringTable.UG() => AnchorHorizontalReference.Character,
+        var _ when relativeFrom == StringTable.Ug() => AnchorHorizontalReference.Paragraph,
+        var _ when relativeFrom == StringTable.UH() => AnchorHorizontalReference.Line,
         _ => AnchorHorizontalReference.Unspecified,
     };
 
@@ -147,12 +147,12 @@ public static partial class DocxReader
     /// </summary>
     private static AnchorVerticalReference ToVerticalReference(string? relativeFrom) => relativeFrom switch
     {
-        var _ when relativeFrom == afr.akq.LP() => AnchorVerticalReference.Margin,
-        var _ when relativeFrom == afr.akq.UF() => AnchorVerticalReference.Page,
-        var _ when relativeFrom == afr.akq.Uh() => AnchorVerticalReference.Paragraph,
-        var _ when relativeFrom == afr.akq.UI() => AnchorVerticalReference.Line,
-        var _ when relativeFrom == afr.akq.Ug() => AnchorVerticalReference.TopMargin,
-        var _ when relativeFrom == afr.akq.UH() => AnchorVerticalReference.BottomMargin,
+        var _ when relativeFrom == StringTable.LP() => AnchorVerticalReference.Margin,
+        var _ when relativeFrom == StringTable.UF() => AnchorVerticalReference.Page,
+        var _ when relativeFrom == StringTable.Uh() => AnchorVerticalReference.Paragraph,
+        var _ when relativeFrom == StringTable.UI() => AnchorVerticalReference.Line,
+        var _ when relativeFrom == StringTable.Ug() => AnchorVerticalReference.TopMargin,
+        var _ when relativeFrom == StringTable.UH() => AnchorVerticalReference.BottomMargin,
         _ => AnchorVerticalReference.Unspecified,
     };
 
@@ -162,11 +162,11 @@ public static partial class DocxReader
     /// </summary>
     private static AnchorAlignment ToAnchorAlignment(string? align, bool horizontal) => (align, horizontal) switch
     {
-        _ when align == afr.akq.Bw() => AnchorAlignment.Center,
-        _ when align == afr.akq.Ui() => AnchorAlignment.Inside,
-        _ when align == afr.akq.UJ() => AnchorAlignment.Outside,
-        _ when (align == afr.akq.Bo() && horizontal) || (align == afr.akq.Bp() && !horizontal) => AnchorAlignment.Start,
-        _ when (align == afr.akq.BP() && horizontal) || (align == afr.akq.BQ() && !horizontal) => AnchorAlignment.End,
+        _ when align == StringTable.Bw() => AnchorAlignment.Center,
+        _ when align == StringTable.Ui() => AnchorAlignment.Inside,
+        _ when align == StringTable.UJ() => AnchorAlignment.Outside,
+        _ when (align == StringTable.Bo() && horizontal) || (align == StringTable.Bp() && !horizontal) => AnchorAlignment.Start,
+        _ when (align == StringTable.BP() && horizontal) || (align == StringTable.BQ() && !horizontal) => AnchorAlignment.End,
         _ => AnchorAlignment.None,
     };
 
@@ -182,14 +182,14 @@ public static partial class DocxReader
     /// </summary>
     private static bool IsSupportedHorizontalRelative(string? relativeFrom) => relativeFrom switch
     {
-        var _ when relativeFrom == afr.akq.LP() => true,
-        var _ when relativeFrom == afr.akq.tR() => true,
-        var _ when relativeFrom == afr.akq.Uf() => true,
-        var _ when relativeFrom == afr.akq.UF() => true,
-        var _ when relativeFrom == afr.akq.UG() => true,
-        var _ when relativeFrom == afr.akq.Ug() => true,
-        var _ when relativeFrom == afr.akq.UH() => true,
-        var _ when relativeFrom == afr.akq.Uj() => true,
+        var _ when relativeFrom == StringTable.LP() => true,
+        var _ when relativeFrom == StringTable.tR() => true,
+        var _ when relativeFrom == StringTable.Uf() => true,
+        var _ when relativeFrom == StringTable.UF() => true,
+        var _ when relativeFrom == StringTable.UG() => true,
+        var _ when relativeFrom == StringTable.Ug() => true,
+        var _ when relativeFrom == StringTable.UH() => true,
+        var _ when relativeFrom == StringTable.Uj() => true,
         _ => false,
     };
 
@@ -198,14 +198,14 @@ public static partial class DocxReader
     /// </summary>
     private static bool IsSupportedVerticalRelative(string? relativeFrom) => relativeFrom switch
     {
-        var _ when relativeFrom == afr.akq.UF() => true,
-        var _ when relativeFrom == afr.akq.LP() => true,
-        var _ when relativeFrom == afr.akq.mp() => true,
-        var _ when relativeFrom == afr.akq.UK() => true,
-        var _ when relativeFrom == afr.akq.Uh() => true,
-        var _ when relativeFrom == afr.akq.UI() => true,
-        var _ when relativeFrom == afr.akq.Ug() => true,
-        var _ when relativeFrom == afr.akq.UH() => true,
+        var _ when relativeFrom == StringTable.UF() => true,
+        var _ when relativeFrom == StringTable.LP() => true,
+        var _ when relativeFrom == StringTable.mp() => true,
+        var _ when relativeFrom == StringTable.UK() => true,
+        var _ when relativeFrom == StringTable.Uh() => true,
+        var _ when relativeFrom == StringTable.UI() => true,
+        var _ when relativeFrom == StringTable.Ug() => true,
+        var _ when relativeFrom == StringTable.UH() => true,
         _ => false,
     };
 
@@ -224,7 +224,7 @@ public static partial class DocxReader
         foreach (XmlElement xmlElement in DocxReader.h(polygon))
         {
             string text = DocxReader.A((XmlNode)xmlElement);
-            if ((text == afr.akq.sv() || text == afr.akq.Uk()) && points.Count < 4_096 && double.TryParse(DocxReader.C(xmlElement, afr.akq.bx()), NumberStyles.Float, CultureInfo.InvariantCulture, out var xx) && double.TryParse(DocxReader.C(xmlElement, afr.akq.Ka()), NumberStyles.Float, CultureInfo.InvariantCulture, out var yy) && double.IsFinite(xx) && double.IsFinite(yy) && Math.Abs(xx) < 1E+09 && Math.Abs(yy) < 1E+09)
+            if ((text == StringTable.sv() || text == StringTable.Uk()) && points.Count < 4_096 && double.TryParse(DocxReader.C(xmlElement, StringTable.bx()), NumberStyles.Float, CultureInfo.InvariantCulture, out var xx) && double.TryParse(DocxReader.C(xmlElement, StringTable.Ka()), NumberStyles.Float, CultureInfo.InvariantCulture, out var yy) && double.IsFinite(xx) && double.IsFinite(yy) && Math.Abs(xx) < 1E+09 && Math.Abs(yy) < 1E+09)
             {
                 points.Add((xx / 21_600.0, yy / 21_600.0));
             }
@@ -239,20 +239,20 @@ public static partial class DocxReader
     /// </summary>
     private static DocxReader.ajl ReadAnchorPosition(DocxReader.ReadContext context, XmlElement? position, bool horizontal)
     {
-        string align = DocxReader.C(position, afr.akq.UL()) ?? (horizontal ? afr.akq.Uj() : afr.akq.UK());
-        string? alignText = DocxReader.B(position, afr.akq.Ul())?.InnerText.Trim();
-        double posOffsetPoints = DocxReader.EmuToPoints(DocxReader.B(position, afr.akq.UM())?.InnerText) ?? 0.0;
+        string align = DocxReader.C(position, StringTable.UL()) ?? (horizontal ? StringTable.Uj() : StringTable.UK());
+        string? alignText = DocxReader.B(position, StringTable.Ul())?.InnerText.Trim();
+        double posOffsetPoints = DocxReader.EmuToPoints(DocxReader.B(position, StringTable.UM())?.InnerText) ?? 0.0;
         double? percent = null;
-        XmlElement? percentElement = DocxReader.B(position, horizontal ? afr.akq.UN() : afr.akq.Um());
+        XmlElement? percentElement = DocxReader.B(position, horizontal ? StringTable.UN() : StringTable.Um());
         if (percentElement != null && double.TryParse(percentElement.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out var percentRaw) && double.IsFinite(percentRaw) && Math.Abs(percentRaw) < 10_000_000.0)
         {
             percent = percentRaw / 100_000.0;
         }
 
-        if (alignText != null && alignText.Length > 0 && !(alignText == afr.akq.Bw() || alignText == afr.akq.Ui() || alignText == afr.akq.BQ() || alignText == afr.akq.Bo() || alignText == afr.akq.BP() || alignText == afr.akq.UJ() || alignText == afr.akq.Bp()))
+        if (alignText != null && alignText.Length > 0 && !(alignText == StringTable.Bw() || alignText == StringTable.Ui() || alignText == StringTable.BQ() || alignText == StringTable.Bo() || alignText == StringTable.BP() || alignText == StringTable.UJ() || alignText == StringTable.Bp()))
         {
-            context.Report.Add(DocxFindingSeverity.Info, afr.akq.tr(), afr.akq.Un() + alignText + afr.akq.UO());
-            alignText = afr.akq.Bo();
+            context.Report.Add(DocxFindingSeverity.Info, StringTable.tr(), StringTable.Un() + alignText + StringTable.UO());
+            alignText = StringTable.Bo();
         }
 
         return new DocxReader.ajl(align, posOffsetPoints, alignText is { Length: > 0 } ? alignText : null, percent);
@@ -263,8 +263,8 @@ public static partial class DocxReader
     /// </summary>
     private static (double Width, double Height) ReadExtent(XmlElement extent)
     {
-        double width = DocxReader.EmuToPoints(DocxReader.C(extent, afr.akq.jB())) ?? 0.0;
-        double height = DocxReader.EmuToPoints(DocxReader.C(extent, afr.akq.jb())) ?? 0.0;
+        double width = DocxReader.EmuToPoints(DocxReader.C(extent, StringTable.jB())) ?? 0.0;
+        double height = DocxReader.EmuToPoints(DocxReader.C(extent, StringTable.jb())) ?? 0.0;
         return (width is > 0.0 and < 1_000_000.0 ? width : 0.0, height is > 0.0 and < 1_000_000.0 ? height : 0.0);
     }
 
@@ -296,7 +296,7 @@ public static partial class DocxReader
     /// </summary>
     private static DrawingMlTheme ReadTheme(ZipArchive package)
     {
-        ZipArchiveEntry? themeEntry = DocxReader.a(package, afr.akq.Uo());
+        ZipArchiveEntry? themeEntry = DocxReader.a(package, StringTable.Uo());
         if (themeEntry == null)
         {
             return DrawingMlTheme.Office;
@@ -340,7 +340,7 @@ public static partial class DocxReader
     /// The value is in half-points, so 24 becomes 12. Only values strictly between 0 and 6,000 are
     /// accepted.
     /// </summary>
-    private static double? ReadHalfPointSize(XmlElement properties) => DocxReader.C(DocxReader.B(properties, afr.akq.js()), afr.akq.Cb()) is { } s && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var points) && points is > 0.0 and < 6_000.0
+    private static double? ReadHalfPointSize(XmlElement properties) => DocxReader.C(DocxReader.B(properties, StringTable.js()), StringTable.Cb()) is { } s && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var points) && points is > 0.0 and < 6_000.0
         ? points / 2.0
         : null;
 
@@ -366,11 +366,11 @@ public static partial class DocxReader
             return false;
         }
 
-        string value = DocxReader.C(toggle, afr.akq.Cb());
-        return !(value == afr.akq.N() || value == afr.akq.CV() || value == afr.akq.QS());
+        string value = DocxReader.C(toggle, StringTable.Cb());
+        return !(value == StringTable.N() || value == StringTable.CV() || value == StringTable.QS());
     }
 
-    private static readonly string[] DefaultNames = [afr.akq.cD()];
+    private static readonly string[] DefaultNames = [StringTable.cD()];
     private static readonly IReadOnlyList<double> GreenColor = [0.0, 0.5, 0.0];
     private static readonly IReadOnlyList<double> RedColor = [0.8, 0.0, 0.0];
     private static readonly IReadOnlyDictionary<string, ReadOnlyMemory<byte>> EmptyParts = new Dictionary<string, ReadOnlyMemory<byte>>(0, StringComparer.Ordinal);

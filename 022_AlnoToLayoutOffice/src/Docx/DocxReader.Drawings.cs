@@ -10,7 +10,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using AlnoTo.Fonts;
-using V = afr.akq;
+using V = AlnoTo.Layout.Office.StringTable;
 
 namespace AlnoTo.Layout.Office.Docx;
 

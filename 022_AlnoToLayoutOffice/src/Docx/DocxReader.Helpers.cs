@@ -70,7 +70,7 @@ public static partial class DocxReader
                     }
                     catch (ArgumentException)
                     {
-                        context.Report.Add(DocxFindingSeverity.Warning, afr.akq.TC(), afr.akq.Tc() + image.Path + afr.akq.Tu());
+                        context.Report.Add(DocxFindingSeverity.Warning, StringTable.TC(), StringTable.Tc() + image.Path + StringTable.Tu());
                     }
                 }
                 continue;

@@ -22,16 +22,16 @@ public static partial class DocxReader
     {
         // The KH() attribute is preferred over RD(). A missing id or an unknown relationship is
         // reported.
-        string? relationshipId = Attribute(host, afr.akq.KH()) ?? Attribute(host, afr.akq.RD());
+        string? relationshipId = Attribute(host, StringTable.KH()) ?? Attribute(host, StringTable.RD());
         if (relationshipId is null || !context.Media.TryGetValue(relationshipId, out var target))
         {
-            context.Report.Add(DocxFindingSeverity.Warning, afr.akq.Td(), afr.akq.TE());
+            context.Report.Add(DocxFindingSeverity.Warning, StringTable.Td(), StringTable.TE());
             return null;
         }
         var bytes = Bytes(context.Archive, target);
         if (bytes is null)
         {
-            context.Report.Add(DocxFindingSeverity.Warning, afr.akq.Td(), afr.akq.Tc() + target + afr.akq.Te());
+            context.Report.Add(DocxFindingSeverity.Warning, StringTable.Td(), StringTable.Tc() + target + StringTable.Te());
             return null;
         }
         return (bytes, target);
@@ -39,8 +39,8 @@ public static partial class DocxReader
 
     private static (double WidthPt, double HeightPt) ExtentPt(XmlElement extent)
     {
-        var cx = Attribute(extent, afr.akq.jB());
-        var cy = Attribute(extent, afr.akq.jb());
+        var cx = Attribute(extent, StringTable.jB());
+        var cy = Attribute(extent, StringTable.jb());
         // Example: 914400 EMU / 12700 = 72 pt. The upper bound of 1,000,000,000 EMU is about
         // 78,740 pt.
         if (cx is not null && cy is not null
@@ -60,7 +60,7 @@ public static partial class DocxReader
     {
         // The name with the Su() prefix is tried first, then the bare name, and the first entry
         // found wins. Read errors are not caught here.
-        foreach (var name in new[] { afr.akq.Su() + part.TrimStart('/'), part.TrimStart('/') })
+        foreach (var name in new[] { StringTable.Su() + part.TrimStart('/'), part.TrimStart('/') })
         {
             var entry = Entry(archive, name);
             if (entry is null)
@@ -105,7 +105,7 @@ public static partial class DocxReader
 
     private static string? PictureKey(ReadContext context, XmlElement pict)
     {
-        string? relationshipId = Attribute(pict, afr.akq.jD());
+        string? relationshipId = Attribute(pict, StringTable.jD());
         if (relationshipId is null || !context.Media.TryGetValue(relationshipId, out var target))
         {
             return null;
@@ -117,14 +117,14 @@ public static partial class DocxReader
     /// For a duplicate relationship id, the first target is kept. Ids are compared ordinally.
     /// </summary>
     private static Dictionary<string, string> RelationshipTargets(ZipArchive archive) =>
-        OpcPaket.LiesBeziehungen(archive, afr.akq.TF())
+        OpcPaket.LiesBeziehungen(archive, StringTable.TF())
             .GroupBy(relationship => relationship.Id, StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => group.First().Ziel, StringComparer.Ordinal);
 
     private static Dictionary<string, bool> NumberedLists(ZipArchive archive)
     {
         var result = new Dictionary<string, bool>(StringComparer.Ordinal);
-        var entry = Entry(archive, afr.akq.Tf());
+        var entry = Entry(archive, StringTable.Tf());
         if (entry is null)
         {
             return result;
@@ -139,7 +139,7 @@ public static partial class DocxReader
             var abstractNumbered = new Dictionary<string, bool>(StringComparer.Ordinal);
             foreach (var abstractNumbering in Descendants(root).Where(candidate => LocalName(candidate) == "abstractNum"))
             {
-                var abstractId = Attribute(abstractNumbering, afr.akq.TG());
+                var abstractId = Attribute(abstractNumbering, StringTable.TG());
                 if (abstractId is null)
                 {
                     continue;
@@ -148,15 +148,15 @@ public static partial class DocxReader
                 // numbered. A missing level or format means not numbered, and so do the two
                 // excluded formats.
                 var level = Descendants(abstractNumbering).FirstOrDefault(candidate => LocalName(candidate) == "lvl");
-                var format = level is null ? null : Attribute(ChildElement(level, afr.akq.Mz()), afr.akq.Cb());
+                var format = level is null ? null : Attribute(ChildElement(level, StringTable.Mz()), StringTable.Cb());
                 abstractNumbered[abstractId] = format is not null
-                    && !string.Equals(format, afr.akq.Tg(), StringComparison.OrdinalIgnoreCase)
-                    && !string.Equals(format, afr.akq.Bt(), StringComparison.OrdinalIgnoreCase);
+                    && !string.Equals(format, StringTable.Tg(), StringComparison.OrdinalIgnoreCase)
+                    && !string.Equals(format, StringTable.Bt(), StringComparison.OrdinalIgnoreCase);
             }
             foreach (var numbering in Descendants(root).Where(candidate => LocalName(candidate) == "num"))
             {
-                var numberingId = Attribute(numbering, afr.akq.sd());
-                var abstractId = Attribute(ChildElement(numbering, afr.akq.TG()), afr.akq.Cb());
+                var numberingId = Attribute(numbering, StringTable.sd());
+                var abstractId = Attribute(ChildElement(numbering, StringTable.TG()), StringTable.Cb());
                 // Numberings that point at an unknown abstract numbering get no entry, so callers
                 // see no key rather than false.
                 if (numberingId is not null && abstractId is not null && abstractNumbered.TryGetValue(abstractId, out var numbered))
@@ -206,7 +206,7 @@ public static partial class DocxReader
 
     private static void Metadata(ZipArchive archive, FlowDocument document)
     {
-        var entry = Entry(archive, afr.akq.TH());
+        var entry = Entry(archive, StringTable.TH());
         if (entry is null)
         {
             return;
@@ -228,17 +228,17 @@ public static partial class DocxReader
 
         // Once the part parses, each field is overwritten, with null where the child is missing.
         // InnerText flattens any nested markup.
-        document.Title = Value(afr.akq.md());
-        document.Subject = Value(afr.akq.Th());
-        document.Author = Value(afr.akq.TI());
-        document.Keywords = Value(afr.akq.Ti());
+        document.Title = Value(StringTable.md());
+        document.Subject = Value(StringTable.Th());
+        document.Author = Value(StringTable.TI());
+        document.Keywords = Value(StringTable.Ti());
 
         string? Value(string localName) => ChildElement(properties, localName)?.InnerText;
     }
 
     private static int HeadingLevel(XmlElement? properties)
     {
-        var style = Attribute(ChildElement(properties, afr.akq.sc()), afr.akq.Cb());
+        var style = Attribute(ChildElement(properties, StringTable.sc()), StringTable.Cb());
         if (style is null)
         {
             return 0;
@@ -253,8 +253,8 @@ public static partial class DocxReader
                 var name = style[..(index + 1)];
                 var number = style[(index + 1)..];
                 if (number.Length > 0
-                    && (name.Contains(afr.akq.TJ(), StringComparison.OrdinalIgnoreCase)
-                        || name.Contains(afr.akq.Tj(), StringComparison.OrdinalIgnoreCase))
+                    && (name.Contains(StringTable.TJ(), StringComparison.OrdinalIgnoreCase)
+                        || name.Contains(StringTable.Tj(), StringComparison.OrdinalIgnoreCase))
                     && int.TryParse(number, out var level))
                 {
                     // The digit suffix gives the level, clamped to 1..6. A suffix of 9 yields 6
@@ -268,7 +268,7 @@ public static partial class DocxReader
         return 0;
     }
 
-    private static bool IsItalic(XmlElement run) => OffToggle(ChildElement(run, afr.akq.TK()), afr.akq.Tk());
+    private static bool IsItalic(XmlElement run) => OffToggle(ChildElement(run, StringTable.TK()), StringTable.Tk());
 
     /// <summary>
     /// Returns indices into elements. An index reached from several following jP() elements is kept
@@ -279,7 +279,7 @@ public static partial class DocxReader
         var result = new HashSet<int>();
         for (var index = 0; index < elements.Count; index++)
         {
-            if (LocalName(elements[index]) != afr.akq.jP())
+            if (LocalName(elements[index]) != StringTable.jP())
             {
                 continue;
             }
@@ -288,12 +288,12 @@ public static partial class DocxReader
             // ends the run.
             for (var previous = index - 1; previous >= 0; previous--)
             {
-                if (LocalName(elements[previous]) != afr.akq.SN())
+                if (LocalName(elements[previous]) != StringTable.SN())
                 {
                     break;
                 }
                 // A heading ends the walk and is marked itself.
-                if (HeadingLevel(ChildElement(elements[previous], afr.akq.SB())) > 0)
+                if (HeadingLevel(ChildElement(elements[previous], StringTable.SB())) > 0)
                 {
                     result.Add(previous);
                     break;
@@ -321,13 +321,13 @@ public static partial class DocxReader
         {
             return false;
         }
-        var value = Attribute(child, afr.akq.Cb());
+        var value = Attribute(child, StringTable.Cb());
         // A missing element counts as off. A present element with no value counts as on. Only the
         // three listed values turn it off: two are compared ignoring case and one exactly.
         return value is null
-            || !string.Equals(value, afr.akq.CV(), StringComparison.OrdinalIgnoreCase)
-            && !string.Equals(value, afr.akq.N(), StringComparison.Ordinal)
-            && !string.Equals(value, afr.akq.Bt(), StringComparison.OrdinalIgnoreCase);
+            || !string.Equals(value, StringTable.CV(), StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(value, StringTable.N(), StringComparison.Ordinal)
+            && !string.Equals(value, StringTable.Bt(), StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool HasTable(XmlElement cell) => Descendants(cell).Any(candidate => LocalName(candidate) == "tbl");
@@ -424,13 +424,13 @@ public static partial class DocxReader
 
     private static LayoutObject? DiagramFrame(ReadContext context, XmlElement diagram, double width, double height)
     {
-        var target = Target(context, Attribute(diagram, afr.akq.KC()));
-        var dataPath = target is null ? null : CombinePath(afr.akq.Su(), target);
+        var target = Target(context, Attribute(diagram, StringTable.KC()));
+        var dataPath = target is null ? null : CombinePath(StringTable.Su(), target);
         var data = dataPath is null ? null : XmlPart(context.Archive, dataPath);
         // A missing relationship and an unreadable data part both end here with a warning.
         if (data is null)
         {
-            context.Report.Add(DocxFindingSeverity.Warning, afr.akq.TL(), afr.akq.Tl());
+            context.Report.Add(DocxFindingSeverity.Warning, StringTable.TL(), StringTable.Tl());
             return null;
         }
         // dataPath is non-null here, because data could only have been read from it.
@@ -458,11 +458,11 @@ public static partial class DocxReader
         var lines = DiagramLines(data);
         if (lines.Count == 0)
         {
-            context.Report.Add(DocxFindingSeverity.Warning, afr.akq.TL(), afr.akq.TM());
+            context.Report.Add(DocxFindingSeverity.Warning, StringTable.TL(), StringTable.TM());
             return null;
         }
         // Reaching this point means the text fallback is used, and that is reported as info.
-        context.Report.Add(DocxFindingSeverity.Info, afr.akq.Tm(), afr.akq.TN());
+        context.Report.Add(DocxFindingSeverity.Info, StringTable.Tm(), StringTable.TN());
         var runs = new List<StyledRun>();
         var style = new TextStyle(StandardFont.Helvetica, 11, null, TextAlignment.Left, 0, 0, null, null);
         foreach (var (level, text) in lines)
@@ -470,11 +470,11 @@ public static partial class DocxReader
             // A separator run goes between lines, never before the first.
             if (runs.Count > 0)
             {
-                runs.Add(new StyledRun(afr.akq.jV(), style));
+                runs.Add(new StyledRun(StringTable.jV(), style));
             }
             // Each level adds four no-break spaces, capped at level 8 (32 spaces), followed by
             // Kc(). Level-0 lines get no indent and a bold font.
-            var indent = level == 0 ? string.Empty : new string('\u00A0', 4 * Math.Min(level, 8)) + afr.akq.Kc();
+            var indent = level == 0 ? string.Empty : new string('\u00A0', 4 * Math.Min(level, 8)) + StringTable.Kc();
             runs.Add(new StyledRun(
                 indent + CleanText(text),
                 level == 0 ? new TextStyle(StandardFont.HelveticaBold, 11, null, TextAlignment.Left, 0, 0, null, null) : style));
@@ -490,7 +490,7 @@ public static partial class DocxReader
         var target = Target(context, relationshipId);
         if (target is not null)
         {
-            var drawing = XmlPart(context.Archive, CombinePath(afr.akq.Su(), target));
+            var drawing = XmlPart(context.Archive, CombinePath(StringTable.Su(), target));
             if (drawing is not null)
             {
                 return drawing;
@@ -500,13 +500,13 @@ public static partial class DocxReader
         // folder and the file name. For "a/b/data1.xml" the folder is "a/b/".
         var slash = dataPath.LastIndexOf('/');
         var folder = slash < 0 ? string.Empty : dataPath[..(slash + 1)];
-        var relationshipsPath = folder + afr.akq.CD() + dataPath[(slash + 1)..] + afr.akq.Cd();
+        var relationshipsPath = folder + StringTable.CD() + dataPath[(slash + 1)..] + StringTable.Cd();
         var relationships = XmlPart(context.Archive, relationshipsPath);
         // The first relationship whose Type ends with "/diagramDrawing" is taken, and its target
         // is resolved against the data part's folder.
         var relationship = relationships?.Elements().FirstOrDefault(element =>
             ((string?)element.Attribute("Type"))?.EndsWith("/diagramDrawing", StringComparison.Ordinal) == true);
-        var drawingTarget = relationship?.Attribute(afr.akq.Ce())?.Value;
+        var drawingTarget = relationship?.Attribute(StringTable.Ce())?.Value;
         if (drawingTarget is null || drawingTarget.Length <= 0)
         {
             return null;
@@ -519,17 +519,17 @@ public static partial class DocxReader
 
     private static DrawingMlShapeObject ShapeObject(ReadContext context, XElement shape, double width, double height, double scaleX, double scaleY)
     {
-        var shapeProperties = Child(shape, afr.akq.mE());
-        var style = Child(shape, afr.akq.BT());
+        var shapeProperties = Child(shape, StringTable.mE());
+        var style = Child(shape, StringTable.BT());
         var properties = DrawingMlReader.ReadShapeProperties(shapeProperties, style, context.Theme, width, height, null);
         ReportShapeFindings(context, properties);
-        var transform = DrawingMlReader.ReadTransform(Child(shapeProperties, afr.akq.Kg()));
-        var textBody = Child(shape, afr.akq.jI());
-        var body = DrawingMlReader.ReadBodyProperties(Child(textBody, afr.akq.Tn()));
+        var transform = DrawingMlReader.ReadTransform(Child(shapeProperties, StringTable.Kg()));
+        var textBody = Child(shape, StringTable.jI());
+        var body = DrawingMlReader.ReadBodyProperties(Child(textBody, StringTable.Tn()));
         // When the shape also has a TO() transform, the gap between the outer and inner boxes on
         // each side is scaled, passed through InsetPt and added to the insets. Example: outer X 10
         // pt, inner X 14 pt and scaleX 2 add InsetPt(8) on the left.
-        if (transform is { } outer && DrawingMlReader.ReadTransform(Child(shape, afr.akq.TO())) is { } inner)
+        if (transform is { } outer && DrawingMlReader.ReadTransform(Child(shape, StringTable.TO())) is { } inner)
         {
             body = body with
             {
@@ -554,18 +554,18 @@ public static partial class DocxReader
 
     private static LayoutObject? ChartFrame(ReadContext context, XmlElement chart, double width, double height)
     {
-        var target = Target(context, Attribute(chart, afr.akq.jD()));
-        var part = target is null ? null : XmlPart(context.Archive, CombinePath(afr.akq.Su(), target));
+        var target = Target(context, Attribute(chart, StringTable.jD()));
+        var part = target is null ? null : XmlPart(context.Archive, CombinePath(StringTable.Su(), target));
         if (part is null)
         {
-            context.Report.Add(DocxFindingSeverity.Warning, afr.akq.To(), afr.akq.TP());
+            context.Report.Add(DocxFindingSeverity.Warning, StringTable.To(), StringTable.TP());
             return null;
         }
         var result = DrawingMlChartBuilder.Build(part, context.Theme, CleanText);
         // Without a chart no plot could be built, so the plot names go into the warning.
         if (result.Chart is null)
         {
-            context.Report.Add(DocxFindingSeverity.Warning, afr.akq.Tp(), afr.akq.TQ() + result.PlotNames + afr.akq.Tq());
+            context.Report.Add(DocxFindingSeverity.Warning, StringTable.Tp(), StringTable.TQ() + result.PlotNames + StringTable.Tq());
             return null;
         }
         // Unsupported features and approximations are reported, but the chart is still returned.
@@ -573,15 +573,15 @@ public static partial class DocxReader
         {
             context.Report.Add(
                 DocxFindingSeverity.Warning,
-                afr.akq.Tp(),
-                $"{afr.akq.TR()}{result.PlotNames}{afr.akq.Tr()}{string.Join(afr.akq.MJ(), result.Unsupported)}{afr.akq.aC()}");
+                StringTable.Tp(),
+                $"{StringTable.TR()}{result.PlotNames}{StringTable.Tr()}{string.Join(StringTable.MJ(), result.Unsupported)}{StringTable.aC()}");
         }
         if (result.Approximations.Count > 0)
         {
             context.Report.Add(
                 DocxFindingSeverity.Info,
-                afr.akq.TS(),
-                $"{afr.akq.TR()}{result.PlotNames}{afr.akq.Ts()}{string.Join(afr.akq.MJ(), result.Approximations)}{afr.akq.aC()}");
+                StringTable.TS(),
+                $"{StringTable.TR()}{result.PlotNames}{StringTable.Ts()}{string.Join(StringTable.MJ(), result.Approximations)}{StringTable.aC()}");
         }
         result.Chart.FrameSize = new Size(width, height);
         return result.Chart;
@@ -604,13 +604,13 @@ public static partial class DocxReader
         var segments = new List<string>();
         foreach (var segment in path.Replace('\\', '/').Split('/'))
         {
-            if (segment.Length == 0 || segment == afr.akq.aC())
+            if (segment.Length == 0 || segment == StringTable.aC())
             {
                 continue;
             }
             // A segment equal to CF() removes the previous segment. At the root it is dropped, so
             // the result never climbs above the package root.
-            if (segment == afr.akq.CF())
+            if (segment == StringTable.CF())
             {
                 if (segments.Count > 0)
                 {
@@ -656,13 +656,13 @@ public static partial class DocxReader
             : null;
         if (bytes is null)
         {
-            context.Report.Add(DocxFindingSeverity.Warning, afr.akq.Td(), afr.akq.TT());
+            context.Report.Add(DocxFindingSeverity.Warning, StringTable.Td(), StringTable.TT());
             return null;
         }
         // Flips are only reported and are not applied to the frame.
         if (placement.FlipH || placement.FlipV)
         {
-            context.Report.Add(DocxFindingSeverity.Info, afr.akq.Tt(), afr.akq.TU());
+            context.Report.Add(DocxFindingSeverity.Info, StringTable.Tt(), StringTable.TU());
         }
         try
         {
@@ -670,25 +670,25 @@ public static partial class DocxReader
             {
                 FrameSize = new Size(width, height),
                 Rotation = placement.ArcDegrees == 0 ? 0 : -placement.ArcDegrees,
-                StructureAltText = afr.akq.Tb()
+                StructureAltText = StringTable.Tb()
             };
         }
         catch (ArgumentException)
         {
             // When ImageFrame rejects the bytes with ArgumentException, this is reported and no
             // frame is produced.
-            context.Report.Add(DocxFindingSeverity.Warning, afr.akq.TC(), afr.akq.Tc() + target + afr.akq.Tu());
+            context.Report.Add(DocxFindingSeverity.Warning, StringTable.TC(), StringTable.Tc() + target + StringTable.Tu());
             return null;
         }
     }
 
     private static LayoutObject? GraphicFrame(ReadContext context, XmlElement graphic, double width, double height)
     {
-        var chart = Descendant(graphic, afr.akq.KB());
-        var diagram = Descendant(graphic, afr.akq.Kb());
+        var chart = Descendant(graphic, StringTable.KB());
+        var diagram = Descendant(graphic, StringTable.Kb());
         if (chart is null && diagram is null)
         {
-            context.Report.Add(DocxFindingSeverity.Info, afr.akq.To(), afr.akq.TV());
+            context.Report.Add(DocxFindingSeverity.Info, StringTable.To(), StringTable.TV());
             return null;
         }
         try
@@ -709,8 +709,8 @@ public static partial class DocxReader
         {
             context.Report.Add(
                 DocxFindingSeverity.Warning,
-                diagram is not null ? afr.akq.TL() : afr.akq.To(),
-                afr.akq.Tv() + exception.Message);
+                diagram is not null ? StringTable.TL() : StringTable.To(),
+                StringTable.Tv() + exception.Message);
             return null;
         }
     }
@@ -719,7 +719,7 @@ public static partial class DocxReader
     /// Drawing-only means there is a drawing outside nested content and no TW() descendant
     /// anywhere.
     /// </summary>
-    private static bool IsDrawingOnly(XmlElement element) => Drawing(element) is not null && Descendant(element, afr.akq.TW()) is null;
+    private static bool IsDrawingOnly(XmlElement element) => Drawing(element) is not null && Descendant(element, StringTable.TW()) is null;
 
     /// <summary>
     /// Walks the ancestors up to, but not including, container. If container is not an ancestor,
@@ -730,7 +730,7 @@ public static partial class DocxReader
         for (var node = element.ParentNode; node is not null && node != container; node = node.ParentNode)
         {
             var name = LocalName(node);
-            if (name == afr.akq.Tw() || name == afr.akq.TX())
+            if (name == StringTable.Tw() || name == StringTable.TX())
             {
                 return true;
             }
@@ -745,7 +745,7 @@ public static partial class DocxReader
     {
         for (var node = element.ParentNode; node is not null && node != container; node = node.ParentNode)
         {
-            if (LocalName(node) == afr.akq.TX())
+            if (LocalName(node) == StringTable.TX())
             {
                 return true;
             }

@@ -19,7 +19,7 @@ public static partial class DocxReader
     {
         // The style id is null when the paragraph has no style, and it is passed on like that to
         // style resolution.
-        string paragraphStyleId = Attr(Child(Child(q, afr.akq.SB()), afr.akq.sc()), afr.akq.Cb());
+        string paragraphStyleId = Attr(Child(Child(q, StringTable.SB()), StringTable.sc()), StringTable.Cb());
         List<StyledRun> runs = [];
         footnotes = [];
         hyperlinkUrl = null;
@@ -28,7 +28,7 @@ public static partial class DocxReader
         foreach (XmlElement child in Children(q))
         {
             string local = Local(child);
-            if (local == afr.akq.bn())
+            if (local == StringTable.bn())
             {
                 string footnoteId = FootnoteReferenceId(child);
                 if (footnoteId != null && p.FootnoteTexts.TryGetValue(footnoteId, out string footnoteText))
@@ -73,7 +73,7 @@ public static partial class DocxReader
                 if (HasContent(child))
                     hadContent = true;
             }
-            else if (local == afr.akq.sg())
+            else if (local == StringTable.sg())
             {
                 hyperlinks++;
                 string url = HyperlinkUrl(p, child);
@@ -81,23 +81,23 @@ public static partial class DocxReader
                 // is null.
                 hyperlinkUrl ??= url;
                 foreach (XmlElement run in Children(child))
-                    if (Local(run) == afr.akq.bn())
+                    if (Local(run) == StringTable.bn())
                         AddRun(runs, run, url != null, p.KnownFonts, false, null, null, false, p.Styles, paragraphStyleId, url);
             }
-            else if (local == afr.akq.sH())
+            else if (local == StringTable.sH())
             {
                 foreach (XmlElement ch in Children(child))
-                    if (Local(ch) == afr.akq.bn())
+                    if (Local(ch) == StringTable.bn())
                     {
                         AddRun(runs, ch, false, p.KnownFonts, false, null, null, false, p.Styles, paragraphStyleId);
                         if (HasContent(ch))
                             hadContent = true;
                     }
             }
-            else if (local == afr.akq.sh())
+            else if (local == StringTable.sh())
             {
                 foreach (XmlElement ch in Children(child))
-                    if (Local(ch) == afr.akq.bn())
+                    if (Local(ch) == StringTable.bn())
                     {
                         // Only Markup mode colours inserted text with cgg and forces underline.
                         // Otherwise it reads like ordinary text.
@@ -109,14 +109,14 @@ public static partial class DocxReader
                             hadContent = true;
                     }
             }
-            else if (local == afr.akq.sI())
+            else if (local == StringTable.sI())
             {
                 // Deleted text is dropped entirely unless in Markup mode. There it is struck
                 // through, coloured with cgh and read from the deleted-text children instead of
                 // the normal text.
                 if (p.TrackChangesMode == DocxTrackChangesMode.Markup)
                     foreach (XmlElement ch in Children(child))
-                        if (Local(ch) == afr.akq.bn())
+                        if (Local(ch) == StringTable.bn())
                         {
                             AddRun(runs, ch, false, p.KnownFonts, true, RedColor, null, true, p.Styles, paragraphStyleId);
                             if (HasDeletedContent(ch))
@@ -132,8 +132,8 @@ public static partial class DocxReader
         return runs;
     }
 
-    private static bool HasContent(XmlElement p) => Children(p).Any(c => Local(c) == afr.akq.XZ() || Local(c) == afr.akq.Ya());
-    private static bool HasDeletedContent(XmlElement p) => Children(p).Any(c => Local(c) == afr.akq.Yb());
+    private static bool HasContent(XmlElement p) => Children(p).Any(c => Local(c) == StringTable.XZ() || Local(c) == StringTable.Ya());
+    private static bool HasDeletedContent(XmlElement p) => Children(p).Any(c => Local(c) == StringTable.Yb());
 
     private static void AddRun(List<StyledRun> runs, XmlElement run, bool linked, IReadOnlySet<string> knownFonts,
         bool deleted = false, IReadOnlyList<double> color = null, bool? underline = null, bool strike = false,
@@ -143,18 +143,18 @@ public static partial class DocxReader
         // Empty runs are dropped before any style work, so no StyledRun ever has empty text.
         if (text.Length == 0)
             return;
-        XmlElement rpr = Child(run, afr.akq.Sd());
+        XmlElement rpr = Child(run, StringTable.Sd());
         string use = ResolveFont(rpr, knownFonts);
         TextStyle style;
         if (styles != null && styles.HasDefinitions)
         {
-            style = CreateRunStyle(styles.Resolve(paragraphStyleId, Attr(Child(rpr, afr.akq.si()), afr.akq.Cb()), rpr), linked, color, underline, strike) with
+            style = CreateRunStyle(styles.Resolve(paragraphStyleId, Attr(Child(rpr, StringTable.si()), StringTable.Cb()), rpr), linked, color, underline, strike) with
             { FontName = use };
         }
         else
         {
-            bool bold = Toggle(rpr, afr.akq.CU()), italic = Toggle(rpr, afr.akq.jS());
-            bool underlined = underline ?? (linked || Child(rpr, afr.akq.sJ()) != null);
+            bool bold = Toggle(rpr, StringTable.CU()), italic = Toggle(rpr, StringTable.jS());
+            bool underlined = underline ?? (linked || Child(rpr, StringTable.sJ()) != null);
             // An explicit colour argument wins. Otherwise linked text is dark blue (0, 0, 0.8) and
             // other text takes its own colour, which may be null.
             style = new TextStyle(WhichFont(bold, italic), Size(rpr), color ?? (linked ? new double[] { 0, 0, 0.8 } : Rgb(rpr)), TextAlignment.Left,
@@ -164,8 +164,8 @@ public static partial class DocxReader
 
         // Was nicht in WinAnsi-Encoding darstellbar ist (€ …), braucht einen eingebetteten Schrifttyp.
         string drawable = use == null ? CleanForPdf(text) : text;
-        string lang = Attr(Child(rpr, afr.akq.sj()), afr.akq.Cb());
-        IReadOnlyList<double> highlight = HighlightColor(Attr(Child(rpr, afr.akq.sK()), afr.akq.Cb()));
+        string lang = Attr(Child(rpr, StringTable.sj()), StringTable.Cb());
+        IReadOnlyList<double> highlight = HighlightColor(Attr(Child(rpr, StringTable.sK()), StringTable.Cb()));
         runs.Add(new StyledRun(drawable, style)
         { LinkUrl = linkUrl, Language = lang, HighlightColor = highlight });
     }
@@ -175,22 +175,22 @@ public static partial class DocxReader
     /// </summary>
     private static IReadOnlyList<double> HighlightColor(string value) => value switch
     {
-        _ when value == afr.akq.nH() => [0, 0, 0],
-        _ when value == afr.akq.nL() => [0, 0, 1],
-        _ when value == afr.akq.nN() => [0, 1, 1],
-        _ when value == afr.akq.ny() => [0, 0, 0.55],
-        _ when value == afr.akq.sk() => [0, 0.55, 0.55],
-        _ when value == afr.akq.sL() => [0.5, 0.5, 0.5],
-        _ when value == afr.akq.Oa() => [0, 0.39, 0],
-        _ when value == afr.akq.sM() => [0.55, 0, 0.55],
-        _ when value == afr.akq.nz() => [0.55, 0, 0],
-        _ when value == afr.akq.sm() => [0.5, 0.5, 0],
-        _ when value == afr.akq.nJ() => [0, 1, 0],
-        _ when value == afr.akq.sl() => [0.75, 0.75, 0.75],
-        _ when value == afr.akq.no() => [1, 0, 1],
-        _ when value == afr.akq.nI() => [1, 0, 0],
-        _ when value == afr.akq.nh() => [1, 1, 1],
-        _ when value == afr.akq.nM() => [1, 1, 0],
+        _ when value == StringTable.nH() => [0, 0, 0],
+        _ when value == StringTable.nL() => [0, 0, 1],
+        _ when value == StringTable.nN() => [0, 1, 1],
+        _ when value == StringTable.ny() => [0, 0, 0.55],
+        _ when value == StringTable.sk() => [0, 0.55, 0.55],
+        _ when value == StringTable.sL() => [0.5, 0.5, 0.5],
+        _ when value == StringTable.Oa() => [0, 0.39, 0],
+        _ when value == StringTable.sM() => [0.55, 0, 0.55],
+        _ when value == StringTable.nz() => [0.55, 0, 0],
+        _ when value == StringTable.sm() => [0.5, 0.5, 0],
+        _ when value == StringTable.nJ() => [0, 1, 0],
+        _ when value == StringTable.sl() => [0.75, 0.75, 0.75],
+        _ when value == StringTable.no() => [1, 0, 1],
+        _ when value == StringTable.nI() => [1, 0, 0],
+        _ when value == StringTable.nh() => [1, 1, 1],
+        _ when value == StringTable.nM() => [1, 1, 0],
         _ => null
     };
 
@@ -221,13 +221,13 @@ public static partial class DocxReader
                     _ = sb.Append('x');
                     continue;
                 case '→':
-                    _ = sb.Append(afr.akq.sN());
+                    _ = sb.Append(StringTable.sN());
                     continue;
                 case '⇒':
-                    _ = sb.Append(afr.akq.sn());
+                    _ = sb.Append(StringTable.sn());
                     continue;
                 case '←':
-                    _ = sb.Append(afr.akq.sO());
+                    _ = sb.Append(StringTable.sO());
                     continue;
                 case '‐':
                 case '‑':
@@ -245,7 +245,7 @@ public static partial class DocxReader
                     _ = sb.Append('-');
                     continue;
                 case '…':
-                    _ = sb.Append(afr.akq.so());
+                    _ = sb.Append(StringTable.so());
                     continue;
                 case '\u00A0':
                     _ = sb.Append(' ');
@@ -266,8 +266,8 @@ public static partial class DocxReader
         // family.
         if (p == null || knownFonts.Count == 0)
             return null;
-        XmlElement rfonts = Child(p, afr.akq.sP());
-        string name = Attr(rfonts, afr.akq.sp()) ?? Attr(rfonts, afr.akq.sQ());
+        XmlElement rfonts = Child(p, StringTable.sP());
+        string name = Attr(rfonts, StringTable.sp()) ?? Attr(rfonts, StringTable.sQ());
         return name != null && knownFonts.Contains(name) ? name : null;
     }
 
@@ -277,18 +277,18 @@ public static partial class DocxReader
         foreach (XmlElement e in Children(p))
         {
             string local = Local(e);
-            if (local == afr.akq.CS())
+            if (local == StringTable.CS())
                 _ = sb.Append(e.InnerText);
-            else if (local == afr.akq.sq())
+            else if (local == StringTable.sq())
                 _ = sb.Append('\t');
-            else if (local == afr.akq.SD())
+            else if (local == StringTable.SD())
             {
                 // A break whose type attribute equals that one value adds nothing. Every other
                 // break is a line feed.
-                if (!string.Equals(Attr(e, afr.akq.Ci()), afr.akq.LP(), StringComparison.Ordinal))
+                if (!string.Equals(Attr(e, StringTable.Ci()), StringTable.LP(), StringComparison.Ordinal))
                     _ = sb.Append('\n');
             }
-            else if (local == afr.akq.sR())
+            else if (local == StringTable.sR())
                 _ = sb.Append('\n');
         }
         return sb.ToString();
@@ -300,11 +300,11 @@ public static partial class DocxReader
         foreach (XmlElement e in Children(p))
         {
             string local = Local(e);
-            if (local == afr.akq.sr())
+            if (local == StringTable.sr())
                 _ = sb.Append(e.InnerText);
-            else if (local == afr.akq.sq())
+            else if (local == StringTable.sq())
                 _ = sb.Append('\t');
-            else if (local == afr.akq.sR() || local == afr.akq.SD())
+            else if (local == StringTable.sR() || local == StringTable.SD())
                 _ = sb.Append('\n');
         }
         return sb.ToString();
@@ -314,10 +314,10 @@ public static partial class DocxReader
 
     private static IReadOnlyList<double> Rgb(XmlElement p)
     {
-        string val = Attr(Child(p, afr.akq.Nw()), afr.akq.Cb());
+        string val = Attr(Child(p, StringTable.Nw()), StringTable.Cb());
         // Exactly six hex digits are required, and the one keyword compared case-insensitively
         // means "no colour". Example: "FF8000" gives (1, 0.502, 0).
-        if (val == null || val.Length != 6 || string.Equals(val, afr.akq.sB(), StringComparison.OrdinalIgnoreCase))
+        if (val == null || val.Length != 6 || string.Equals(val, StringTable.sB(), StringComparison.OrdinalIgnoreCase))
             return null;
         if (!Hex(val, 0, out int rr) || !Hex(val, 2, out int gg) || !Hex(val, 4, out int bb))
             return null;
@@ -327,7 +327,7 @@ public static partial class DocxReader
 
     private static double Size(XmlElement p)
     {
-        string val = Attr(Child(p, afr.akq.js()), afr.akq.Cb());
+        string val = Attr(Child(p, StringTable.js()), StringTable.Cb());
         // The value is in half-points: "24" gives 12 pt. Anything unparsable, ≤0 or ≥6000 falls
         // back to 11 pt.
         return val != null && double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out double hp) && hp > 0 && hp < 6000
@@ -347,35 +347,35 @@ public static partial class DocxReader
     /// Vertikal verbundene Folgezellen (vMerge) bleiben leer und werden mit der Startzelle zusammengefasst.</summary>
     private static TableFrame BuildTable(XmlElement tbl, double width)
     {
-        List<XmlElement> rowElements = Children(tbl).Where(c => Local(c) == afr.akq.aa()).ToList();
+        List<XmlElement> rowElements = Children(tbl).Where(c => Local(c) == StringTable.aa()).ToList();
         if (rowElements.Count == 0)
             return null;
         // The column count is the widest row, summing spans and counting a missing or ≤1 span as
         // one column. It can only be 0 when no row has cells.
-        int columns = rowElements.Max(tr => Children(tr).Where(c => Local(c) == afr.akq.Ha())
-            .Sum(c => int.TryParse(Attr(Child(Child(c, afr.akq.sT()), afr.akq.st()), afr.akq.Cb()), out int n) && n > 1 ? n : 1));
+        int columns = rowElements.Max(tr => Children(tr).Where(c => Local(c) == StringTable.Ha())
+            .Sum(c => int.TryParse(Attr(Child(Child(c, StringTable.sT()), StringTable.st()), StringTable.Cb()), out int n) && n > 1 ? n : 1));
         if (columns == 0)
             return null;
         TableFrame table = new TableFrame(ColumnWidths(tbl, columns, width));
-        XmlElement tableBorders = Child(Child(tbl, afr.akq.sS()), afr.akq.ss());
+        XmlElement tableBorders = Child(Child(tbl, StringTable.sS()), StringTable.ss());
         List<List<GridCell>> rows = [];
         foreach (XmlElement tr in rowElements)
         {
             List<GridCell> gridPos = [];
             int col = 0;
-            foreach (XmlElement tc in Children(tr).Where(c => Local(c) == afr.akq.Ha()))
+            foreach (XmlElement tc in Children(tr).Where(c => Local(c) == StringTable.Ha()))
             {
                 // Cells beyond the grid width are dropped.
                 if (col >= columns)
                     break;
-                XmlElement tcPr = Child(tc, afr.akq.sT());
+                XmlElement tcPr = Child(tc, StringTable.sT());
                 // The span is clamped to the remaining columns. Example: with 4 columns, a cell at
                 // column 3 with span 3 gets span 1.
-                int span = Math.Clamp(int.TryParse(Attr(Child(tcPr, afr.akq.st()), afr.akq.Cb()), out int spanAttr) ? spanAttr : 1, 1, columns - col);
-                XmlElement vMerge = Child(tcPr, afr.akq.sU());
+                int span = Math.Clamp(int.TryParse(Attr(Child(tcPr, StringTable.st()), StringTable.Cb()), out int spanAttr) ? spanAttr : 1, 1, columns - col);
+                XmlElement vMerge = Child(tcPr, StringTable.sU());
                 // A vMerge element counts as a continuation unless its value is exactly the start
                 // marker. That includes a vMerge with no value at all.
-                bool continuation = vMerge != null && !string.Equals(Attr(vMerge, afr.akq.Cb()), afr.akq.su(), StringComparison.Ordinal);
+                bool continuation = vMerge != null && !string.Equals(Attr(vMerge, StringTable.Cb()), StringTable.su(), StringComparison.Ordinal);
                 gridPos.Add(new GridCell(tc, col, span, vMerge != null, continuation));
                 col += span;
             }
@@ -395,13 +395,13 @@ public static partial class DocxReader
         // Tabellenrahmen: äussere Linien, Innenlinien (w:tblBorders).
         if (tableBorders != null)
         {
-            table.OuterTop = BorderEdge(tableBorders, afr.akq.Bp());
+            table.OuterTop = BorderEdge(tableBorders, StringTable.Bp());
             // The second name is only tried when the first edge element is absent.
-            table.OuterRight = BorderEdge(tableBorders, afr.akq.BP()) ?? BorderEdge(tableBorders, afr.akq.sV());
-            table.OuterBottom = BorderEdge(tableBorders, afr.akq.BQ());
-            table.OuterLeft = BorderEdge(tableBorders, afr.akq.Bo()) ?? BorderEdge(tableBorders, afr.akq.sv());
-            table.InnerHorizontal = BorderEdge(tableBorders, afr.akq.sW());
-            table.InnerVertical = BorderEdge(tableBorders, afr.akq.sw());
+            table.OuterRight = BorderEdge(tableBorders, StringTable.BP()) ?? BorderEdge(tableBorders, StringTable.sV());
+            table.OuterBottom = BorderEdge(tableBorders, StringTable.BQ());
+            table.OuterLeft = BorderEdge(tableBorders, StringTable.Bo()) ?? BorderEdge(tableBorders, StringTable.sv());
+            table.InnerHorizontal = BorderEdge(tableBorders, StringTable.sW());
+            table.InnerVertical = BorderEdge(tableBorders, StringTable.sw());
         }
 
         // Kopfzeilen am Tabellenanfang werden bei Seitenumbruch wiederholt.
@@ -442,23 +442,23 @@ public static partial class DocxReader
         XmlElement elem = Child(borders, kante);
         if (elem == null)
             return null;
-        string val = Attr(elem, afr.akq.Cb());
+        string val = Attr(elem, StringTable.Cb());
         // These two values mean an explicit "no line" (None). That is distinct from null, which
         // means the edge is not specified.
-        if (val == afr.akq.sX() || val == afr.akq.Bt())
+        if (val == StringTable.sX() || val == StringTable.Bt())
             return TableLineStyle.None;
         // Example: sz 4 gives 0.5 pt. A missing or out-of-range size also gives 0.5 pt.
         double width = double.TryParse(Attr(elem,
-            afr.akq.js()), NumberStyles.Float, CultureInfo.InvariantCulture, out double sz) && sz > 0 && sz < 2000
+            StringTable.js()), NumberStyles.Float, CultureInfo.InvariantCulture, out double sz) && sz > 0 && sz < 2000
             ? sz / 8.0 // w:sz ist in Achtel-Punkte angegeben
             : 0.5;
-        string color = Attr(elem, afr.akq.Nw());
+        string color = Attr(elem, StringTable.Nw());
         IReadOnlyList<double> rgb = null;
         // An invalid or missing colour leaves rgb null rather than failing the edge.
         if (color != null && color.Length == 6 && Hex(color, 0, out int rr) && Hex(color, 2, out int gg) && Hex(color, 4, out int bb))
             rgb = new double[] { rr / 255.0, gg / 255.0, bb / 255.0 };
-        TableLineDash dash = val == afr.akq.sx() || val == afr.akq.sY() || val == afr.akq.sy() ? TableLineDash.Dotted
-            : val == afr.akq.sZ() ? TableLineDash.Dashed
+        TableLineDash dash = val == StringTable.sx() || val == StringTable.sY() || val == StringTable.sy() ? TableLineDash.Dotted
+            : val == StringTable.sZ() ? TableLineDash.Dashed
             : TableLineDash.Solid;
         return new TableLineStyle(width, rgb, dash);
     }
@@ -467,7 +467,7 @@ public static partial class DocxReader
     private static TableCell BuildCell(XmlElement p, XmlElement tableBorders = null)
     {
         StringBuilder sb = new StringBuilder();
-        foreach (XmlElement paragraph in Children(p).Where(c => Local(c) == afr.akq.aP()))
+        foreach (XmlElement paragraph in Children(p).Where(c => Local(c) == StringTable.aP()))
         {
             // Paragraphs are joined with line feeds. Empty leading paragraphs add no separator,
             // but empty later ones still add a line.
@@ -478,21 +478,21 @@ public static partial class DocxReader
 
         // The first run of the first paragraph styles the whole cell text.
         XmlElement rpr = FirstRunProperties(p);
-        TextStyle style = new TextStyle(WhichFont(Toggle(rpr, afr.akq.CU()), Toggle(rpr, afr.akq.jS())),
+        TextStyle style = new TextStyle(WhichFont(Toggle(rpr, StringTable.CU()), Toggle(rpr, StringTable.jS())),
                 Size(rpr), Rgb(rpr), TextAlignment.Left, 0, 0, null)
             { BreakLongWords = true };
         // Cell text always goes through CleanForPdf, because cells carry no embedded font.
         TableCell cell = TableCell.Text(CleanForPdf(sb.ToString()), style);
-        IReadOnlyList<double> background = Shd(Child(p, afr.akq.sT()));
+        IReadOnlyList<double> background = Shd(Child(p, StringTable.sT()));
         if (background != null)
             cell.Background = background;
-        XmlElement borders = Child(Child(p, afr.akq.sT()), afr.akq.sz());
+        XmlElement borders = Child(Child(p, StringTable.sT()), StringTable.sz());
         if (borders != null)
         {
-            cell.BorderTop = BorderEdge(borders, afr.akq.Bp());
-            cell.BorderRight = BorderEdge(borders, afr.akq.BP()) ?? BorderEdge(borders, afr.akq.sV());
-            cell.BorderBottom = BorderEdge(borders, afr.akq.BQ());
-            cell.BorderLeft = BorderEdge(borders, afr.akq.Bo()) ?? BorderEdge(borders, afr.akq.sv());
+            cell.BorderTop = BorderEdge(borders, StringTable.Bp());
+            cell.BorderRight = BorderEdge(borders, StringTable.BP()) ?? BorderEdge(borders, StringTable.sV());
+            cell.BorderBottom = BorderEdge(borders, StringTable.BQ());
+            cell.BorderLeft = BorderEdge(borders, StringTable.Bo()) ?? BorderEdge(borders, StringTable.sv());
         }
 
         return cell;
@@ -501,15 +501,15 @@ public static partial class DocxReader
     /// <summary>Laufeigenschaften des ersten Laufs im ersten Absatz einer Zelle.</summary>
     private static XmlElement FirstRunProperties(XmlElement p)
     {
-        XmlElement t = Children(p).FirstOrDefault(c => Local(c) == afr.akq.aP());
-        XmlElement r = t == null ? null : Children(t).FirstOrDefault(c => Local(c) == afr.akq.bn());
-        return r == null ? null : Child(r, afr.akq.Sd());
+        XmlElement t = Children(p).FirstOrDefault(c => Local(c) == StringTable.aP());
+        XmlElement r = t == null ? null : Children(t).FirstOrDefault(c => Local(c) == StringTable.bn());
+        return r == null ? null : Child(r, StringTable.Sd());
     }
 
     private static IReadOnlyList<double> Shd(XmlElement p)
     {
-        string fill = Attr(Child(p, afr.akq.TA()), afr.akq.oN());
-        if (fill == null || fill.Length != 6 || string.Equals(fill, afr.akq.sB(), StringComparison.OrdinalIgnoreCase))
+        string fill = Attr(Child(p, StringTable.TA()), StringTable.oN());
+        if (fill == null || fill.Length != 6 || string.Equals(fill, StringTable.sB(), StringComparison.OrdinalIgnoreCase))
             return null;
         if (!Hex(fill, 0, out int rr) || !Hex(fill, 2, out int gg) || !Hex(fill, 4, out int bb))
             return null;
@@ -522,11 +522,11 @@ public static partial class DocxReader
     /// und auf <paramref name="width"/> skaliert; ohne verwertbares Grid gleichmässige Spalten.</summary>
     private static double[] ColumnWidths(XmlElement tbl, int count, double width)
     {
-        XmlElement grid = Child(tbl, afr.akq.Ta());
+        XmlElement grid = Child(tbl, StringTable.Ta());
         if (grid != null)
         {
             // Unparsable or non-positive widths become 0 and so get no share of the width.
-            List<double> w = Children(grid).Where(c => Local(c) == afr.akq.IK()).Select(c => int.TryParse(Attr(c, afr.akq.hm()), out int t) && t > 0 ? t / 20.0 : 0).ToList();
+            List<double> w = Children(grid).Where(c => Local(c) == StringTable.IK()).Select(c => int.TryParse(Attr(c, StringTable.hm()), out int t) && t > 0 ? t / 20.0 : 0).ToList();
             // Missing columns repeat the last width. Example: grid 2000 and 1000 twips (100 and 50
             // pt) for 3 columns gives 100, 50, 50. At 400 pt that scales to 200, 100, 100.
             while (w.Count < count)
@@ -546,8 +546,8 @@ public static partial class DocxReader
         StringBuilder sb = new StringBuilder();
         // This also collects text from nested elements such as hyperlinks. Only the text elements
         // count, so tabs and breaks are lost.
-        foreach (object node in p.GetElementsByTagName(afr.akq.sf()))
-            if (node is XmlElement e && Local(e) == afr.akq.CS())
+        foreach (object node in p.GetElementsByTagName(StringTable.sf()))
+            if (node is XmlElement e && Local(e) == StringTable.CS())
                 _ = sb.Append(e.InnerText);
         return sb.ToString();
     }
@@ -558,10 +558,10 @@ public static partial class DocxReader
         bool added = false;
         foreach (XmlElement drawing in Descendants(q))
         {
-            if (Local(drawing) != afr.akq.Ln())
+            if (Local(drawing) != StringTable.Ln())
                 continue;
             XmlElement blip = BlipOf(drawing);
-            XmlElement extent = Descendant(drawing, afr.akq.TB());
+            XmlElement extent = Descendant(drawing, StringTable.TB());
             // Nested drawings are skipped so each image is placed once, by its outermost drawing.
             if (IsNested(drawing, q) || blip == null || !IsAnchored(drawing))
                 continue;
@@ -572,12 +572,12 @@ public static partial class DocxReader
             (double imageWidth, double imageHeight) = ExtentPt(extent);
             try
             {
-                p.Document.Image(data, imageWidth, imageHeight, ImageFit.Contain, afr.akq.Tb(), null);
+                p.Document.Image(data, imageWidth, imageHeight, ImageFit.Contain, StringTable.Tb(), null);
                 added = true;
             }
             catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException)
             {
-                p.Findings.Add(DocxFindingSeverity.Warning, afr.akq.TC(), afr.akq.Tc() + name + afr.akq.TD());
+                p.Findings.Add(DocxFindingSeverity.Warning, StringTable.TC(), StringTable.Tc() + name + StringTable.TD());
             }
         }
         return added;

@@ -15,7 +15,7 @@ public static partial class DocxReader
         /// A definition without a type attribute takes this value, which Consolidate registers as a
         /// paragraph style.
         /// </summary>
-        public string Type = afr.akq.UK();
+        public string Type = StringTable.UK();
         public string? BasedOn;
         public XmlElement? RunProperties;
         public XmlElement? ParagraphProperties;
@@ -48,7 +48,7 @@ public static partial class DocxReader
         public static StyleContext Create(ZipArchive archive)
         {
             StyleContext context = new();
-            ZipArchiveEntry? entry = Entry(archive, afr.akq.tg());
+            ZipArchiveEntry? entry = Entry(archive, StringTable.tg());
             if (entry is null)
             {
                 return context;
@@ -74,19 +74,19 @@ public static partial class DocxReader
             foreach (XmlElement styleElement in Elements(root))
             {
                 string name = LocalName(styleElement);
-                if (name == afr.akq.tH())
+                if (name == StringTable.tH())
                 {
-                    context.DocumentDefaultRunProperties = Child(Child(styleElement, afr.akq.aEf()), afr.akq.Sd());
-                    context.DocumentDefaultParagraphProperties = Child(Child(styleElement, afr.akq.th()), afr.akq.SB());
+                    context.DocumentDefaultRunProperties = Child(Child(styleElement, StringTable.aEf()), StringTable.Sd());
+                    context.DocumentDefaultParagraphProperties = Child(Child(styleElement, StringTable.th()), StringTable.SB());
                     continue;
                 }
 
-                if (name != afr.akq.BT())
+                if (name != StringTable.BT())
                 {
                     continue;
                 }
 
-                string? styleId = Attribute(styleElement, afr.akq.aEG());
+                string? styleId = Attribute(styleElement, StringTable.aEG());
                 if (styleId is not null)
                 {
                     // A repeated style id replaces the earlier definition, and a missing name
@@ -94,11 +94,11 @@ public static partial class DocxReader
                     context._Definitions[styleId] = new StyleDefinition
                     {
                         StyleId = styleId,
-                        Name=Attribute(Child(styleElement, afr.akq.bN()), afr.akq.Cb()) ?? styleId, 
-                        Type = Attribute(styleElement, afr.akq.Ci()) ?? afr.akq.UK(),
-                        BasedOn = Attribute(Child(styleElement, afr.akq.aEg()), afr.akq.Cb()),
-                        RunProperties = Child(styleElement, afr.akq.Sd()),
-                        ParagraphProperties = Child(styleElement, afr.akq.SB())
+                        Name=Attribute(Child(styleElement, StringTable.bN()), StringTable.Cb()) ?? styleId, 
+                        Type = Attribute(styleElement, StringTable.Ci()) ?? StringTable.UK(),
+                        BasedOn = Attribute(Child(styleElement, StringTable.aEg()), StringTable.Cb()),
+                        RunProperties = Child(styleElement, StringTable.Sd()),
+                        ParagraphProperties = Child(styleElement, StringTable.SB())
                     };
                 }
             }
@@ -147,22 +147,22 @@ public static partial class DocxReader
                 {
                     size ??= GetPoints(element);
                     color ??= GetColor(element);
-                    fontFamily ??= Attribute(Child(element, afr.akq.sP()), afr.akq.sp());
+                    fontFamily ??= Attribute(Child(element, StringTable.sP()), StringTable.sp());
                     // Only a recognised value fixes the position. An unrecognised one maps to 0
                     // and leaves lower-priority elements free to set it.
                     if (verticalPosition == 0)
                     {
-                        string? vertical = Attribute(Child(element, afr.akq.aEH()), afr.akq.Cb());
+                        string? vertical = Attribute(Child(element, StringTable.aEH()), StringTable.Cb());
                         if (vertical is not null)
                         {
-                            verticalPosition = vertical == afr.akq.aEh() ? 1 : vertical == afr.akq.aEI() ? -1 : 0;
+                            verticalPosition = vertical == StringTable.aEh() ? 1 : vertical == StringTable.aEI() ? -1 : 0;
                         }
                     }
                 }
             }
 
             // Size falls back to 11 when no element in the list supplies one.
-            return new RunFormatting(HasFlag(afr.akq.CU()), HasFlag(afr.akq.jS()), HasFlag(afr.akq.sJ()), HasFlag(afr.akq.aEi()) || HasFlag(afr.akq.aEJ()), HasFlag(afr.akq.aEj()), HasFlag(afr.akq.aEK()), verticalPosition, color, size ?? 11, fontFamily);
+            return new RunFormatting(HasFlag(StringTable.CU()), HasFlag(StringTable.jS()), HasFlag(StringTable.sJ()), HasFlag(StringTable.aEi()) || HasFlag(StringTable.aEJ()), HasFlag(StringTable.aEj()), HasFlag(StringTable.aEK()), verticalPosition, color, size ?? 11, fontFamily);
 
             // The nearest element that contains the property decides, so an explicit false there
             // overrides a true further down the list.
@@ -196,15 +196,15 @@ public static partial class DocxReader
                 if (element is not null)
                 {
                     alignment ??= GetAlignment(element);
-                    XmlElement? spacing = Child(element, afr.akq.tI());
-                    before ??= GetPoints(Attribute(spacing, afr.akq.Bo()) ?? Attribute(spacing, afr.akq.sv()));
-                    after ??= GetPoints(Attribute(spacing, afr.akq.BP()) ?? Attribute(spacing, afr.akq.sV()));
+                    XmlElement? spacing = Child(element, StringTable.tI());
+                    before ??= GetPoints(Attribute(spacing, StringTable.Bo()) ?? Attribute(spacing, StringTable.sv()));
+                    after ??= GetPoints(Attribute(spacing, StringTable.BP()) ?? Attribute(spacing, StringTable.sV()));
                     // The first attribute is used as it stands. The second is used only when the
                     // first is absent, and with its sign flipped, so 18 becomes -18.
-                    hanging ??= GetPoints(Attribute(spacing, afr.akq.tJ())) is { } startingEdge ? startingEdge : GetPoints(Attribute(spacing, afr.akq.ti())) is { } leftHanging ? -leftHanging : null;
-                    XmlElement? indentationElement = Child(element, afr.akq.sA());
-                    indent ??= GetPoints(Attribute(indentationElement, afr.akq.tj()));
-                    bool adjustWithDocumentGrid = GetPoints(Attribute(indentationElement, afr.akq.tK())) is > 0;
+                    hanging ??= GetPoints(Attribute(spacing, StringTable.tJ())) is { } startingEdge ? startingEdge : GetPoints(Attribute(spacing, StringTable.ti())) is { } leftHanging ? -leftHanging : null;
+                    XmlElement? indentationElement = Child(element, StringTable.sA());
+                    indent ??= GetPoints(Attribute(indentationElement, StringTable.tj()));
+                    bool adjustWithDocumentGrid = GetPoints(Attribute(indentationElement, StringTable.tK())) is > 0;
                     // Unlike the other values, this flag is OR-ed across every level, so once any
                     // level sets it, a nearer level cannot switch it off.
                     autoIndent = autoIndent || adjustWithDocumentGrid;
@@ -218,7 +218,7 @@ public static partial class DocxReader
         public static bool HasParagraphStart(XmlElement? paragraph)
         {
             // True when any direct child has one of the four listed local names.
-            return paragraph is not null && Elements(paragraph).Any(static child => LocalName(child) is var name && (name == afr.akq.tk() || name == afr.akq.tI() || name == afr.akq.sA() || name == afr.akq.Sd()));
+            return paragraph is not null && Elements(paragraph).Any(static child => LocalName(child) is var name && (name == StringTable.tk() || name == StringTable.tI() || name == StringTable.sA() || name == StringTable.Sd()));
         }
 
         private void Consolidate()
@@ -226,19 +226,19 @@ public static partial class DocxReader
             foreach (StyleDefinition definition in _Definitions.Values)
             {
                 string key = definition.Type;
-                if (key == afr.akq.UK() || key == afr.akq.tR())
+                if (key == StringTable.UK() || key == StringTable.tR())
                 {
                     // The style's own id goes into the paragraph or character slot according to
                     // its type, so its chain resolves as if applied with no inline formatting.
-                    RunFormatting runStyle = Resolve(definition.Type == afr.akq.UK() ? definition.StyleId : null, definition.Type == afr.akq.tR() ? definition.StyleId : null, null);
+                    RunFormatting runStyle = Resolve(definition.Type == StringTable.UK() ? definition.StyleId : null, definition.Type == StringTable.tR() ? definition.StyleId : null, null);
                     XmlElement? properties = definition.RunProperties;
-                    bool explicitFormatting = properties is not null && (Child(properties, afr.akq.CU()) is not null || Child(properties, afr.akq.jS()) is not null || Child(properties, afr.akq.sP()) is not null);
+                    bool explicitFormatting = properties is not null && (Child(properties, StringTable.CU()) is not null || Child(properties, StringTable.jS()) is not null || Child(properties, StringTable.sP()) is not null);
 
                     // The parent is referenced by its display name. A parent id with no definition
                     // gives null, and the style is then handled as a root.
                     string? basedOn = definition.BasedOn is not null && _Definitions.TryGetValue(definition.BasedOn, out StyleDefinition? value) ? value.Name : null;
                     StandardFont font = Standard14FamilyMap.Map(runStyle.Color, runStyle.Bold, runStyle.Italic);
-                    if (definition.Type == afr.akq.tR())
+                    if (definition.Type == StringTable.tR())
                     {
                         _Styles.DefineCharacterStyle(definition.Name, new CharacterStyle
                         {
@@ -246,8 +246,8 @@ public static partial class DocxReader
                             Font = explicitFormatting ? font : default(StyleValue<StandardFont>),
                             FontSize = GetPoints(properties) is { } size ? size : default(StyleValue<double>),
                             Color = GetColor(properties) is { } color ? StyleValue<IReadOnlyList<double>>.Set(color) : default,
-                            Underline = properties is not null && Child(properties, afr.akq.sJ()) is not null ? true : default(StyleValue<bool>),
-                            Casing = properties is not null && Child(properties, afr.akq.aEj()) is not null ? (GetBoolean(properties, afr.akq.aEj()) ? TextCase.Uppercase : TextCase.None) : default(StyleValue<TextCase>),
+                            Underline = properties is not null && Child(properties, StringTable.sJ()) is not null ? true : default(StyleValue<bool>),
+                            Casing = properties is not null && Child(properties, StringTable.aEj()) is not null ? (GetBoolean(properties, StringTable.aEj()) ? TextCase.Uppercase : TextCase.None) : default(StyleValue<TextCase>),
                             EmbeddedFont = default, FontName = default, HorizontalScaling = default, OpenTypeFeatures = default, RenderMode = default, Rise = default, SmallCapsScale = default, Tracking = default
                         });
                     }
@@ -263,9 +263,9 @@ public static partial class DocxReader
                             FontSize = GetPoints(properties) is { } size ? size : basedOn is not null ? default(StyleValue<double>) : runStyle.Size,
                             Color = GetColor(properties) is { } color ? StyleValue<IReadOnlyList<double>>.Set(color) : default,
                             Alignment = indentation is not null && GetAlignment(indentation) is { } alignment ? alignment : basedOn is not null ? default(StyleValue<TextAlignment>) : resolvedParameters.Alignment,
-                            LeftIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.LeftIndent : basedOn is not null ? default(StyleValue<double>) : 0d,
-                            RightIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.RightIndent : basedOn is not null ? default(StyleValue<double>) : 0d,
-                            FirstLineIndent = indentation is not null && Child(indentation, afr.akq.tI()) is not null ? resolvedParameters.FirstLineIndent : basedOn is not null ? default(StyleValue<double>) : 0d,
+                            LeftIndent = indentation is not null && Child(indentation, StringTable.tI()) is not null ? resolvedParameters.LeftIndent : basedOn is not null ? default(StyleValue<double>) : 0d,
+                            RightIndent = indentation is not null && Child(indentation, StringTable.tI()) is not null ? resolvedParameters.RightIndent : basedOn is not null ? default(StyleValue<double>) : 0d,
+                            FirstLineIndent = indentation is not null && Child(indentation, StringTable.tI()) is not null ? resolvedParameters.FirstLineIndent : basedOn is not null ? default(StyleValue<double>) : 0d,
                             Underline = default, Casing = default, EmbeddedFont = default, FontName = default, HorizontalScaling = default, OpenTypeFeatures = default, RenderMode = default, Rise = default, SmallCapsScale = default, Tracking = default,
                             GrepStyles = default, KeepTogether = default, KeepWithNext = default, List = default, NestedStyles = default, NextStyle = default
                         });

@@ -60,7 +60,7 @@ public static class DocxWriter
     /// <returns>DOCX-Nutzdaten.</returns>
     public static byte[] Write(FlowDocument document, out IReadOnlyList<string> unsupported)
     {
-        ArgumentNullException.ThrowIfNull(document, afr.akq.C());
+        ArgumentNullException.ThrowIfNull(document, StringTable.C());
         return BuildDocument(LayoutContentExport.FromFlow(document), out unsupported);
     }
 
@@ -72,7 +72,7 @@ public static class DocxWriter
     /// <returns>DOCX-Nutzdaten.</returns>
     public static byte[] Write(LayoutDocument document, out IReadOnlyList<string> unsupported)
     {
-        ArgumentNullException.ThrowIfNull(document, afr.akq.C());
+        ArgumentNullException.ThrowIfNull(document, StringTable.C());
         return BuildDocument(LayoutContentExport.FromLayout(document), out unsupported);
     }
 
@@ -142,7 +142,7 @@ public static class DocxWriter
             }
             else if (item is FlowPageBreakItem)
             {
-                stringBuilder.Append(afr.akq.uA());
+                stringBuilder.Append(StringTable.uA());
             }
             else if (item is FlowFormulaItem FlowFormulaItem)
             {
@@ -151,10 +151,10 @@ public static class DocxWriter
                 string? text = LatexToOmml.Translate(FlowFormulaItem.Latex);
                 if (text == null)
                 {
-                    list.Add(afr.akq.ua());
+                    list.Add(StringTable.ua());
                     continue;
                 }
-                stringBuilder.Append(afr.akq.uB()).Append(text).Append(afr.akq.ub());
+                stringBuilder.Append(StringTable.uB()).Append(text).Append(StringTable.ub());
                 builder.HasMath = true;
             }
             else if (item is FlowSectionBreakItem FlowSectionBreakItem)
@@ -164,8 +164,8 @@ public static class DocxWriter
                 // the body through SectionProperties.
                 if (FlowSectionBreakItem.SectionIndex > 0)
                 {
-                    stringBuilder.Append(afr.akq.uC()).Append(builder.SectionBreakProperties(FlowSectionBreakItem.SectionIndex - 1))
-                        .Append(afr.akq.uc());
+                    stringBuilder.Append(StringTable.uC()).Append(builder.SectionBreakProperties(FlowSectionBreakItem.SectionIndex - 1))
+                        .Append(StringTable.uc());
                 }
             }
             else if (item is FlowUnsupportedItem FlowUnsupportedItem)
@@ -217,7 +217,7 @@ public static class DocxWriter
         var (text, text2) = builder.CrossReferenceTarget(heading);
         // The style id is a prefix plus the level. It must agree with the per-level ids StylesXml
         // writes.
-        return $"{afr.akq.uB()}{ParagraphProperties(heading, $"{afr.akq.TJ()}{level}", builder)}{text}{stringBuilder}{text2}{afr.akq.ub()}";
+        return $"{StringTable.uB()}{ParagraphProperties(heading, $"{StringTable.TJ()}{level}", builder)}{text}{stringBuilder}{text2}{StringTable.ub()}";
     }
 
     private static string ParagraphXml(IReadOnlyList<FlowContentRun> runs, string? linkUrl, string? paragraphStyle, PackageBuilder builder,
@@ -243,7 +243,7 @@ public static class DocxWriter
         if (linkUrl != null && text2.Length > 0)
         {
             string rel = builder.AddHyperlink(linkUrl);
-            text2 = $"{afr.akq.uD()}{rel}{afr.akq.ae()}{text2}{afr.akq.ud()}";
+            text2 = $"{StringTable.uD()}{rel}{StringTable.ae()}{text2}{StringTable.ud()}";
         }
 
         if (trailingMarks != null && trailingMarks.Count > 0)
@@ -256,7 +256,7 @@ public static class DocxWriter
 
         // With an item, its full paragraph properties are used. Without one, only a bare style
         // reference is written, and only when a style name is given.
-        string item4 = ((item == null) ? ((paragraphStyle == null) ? afr.akq.kY() : (afr.akq.uE() + paragraphStyle + afr.akq.ue())) : ParagraphProperties(item, paragraphStyle, builder));
+        string item4 = ((item == null) ? ((paragraphStyle == null) ? StringTable.kY() : (StringTable.uE() + paragraphStyle + StringTable.ue())) : ParagraphProperties(item, paragraphStyle, builder));
         string str;
         string str2;
         if (item != null)
@@ -267,8 +267,8 @@ public static class DocxWriter
         }
         else
         {
-            str = afr.akq.kY();
-            str2 = afr.akq.kY();
+            str = StringTable.kY();
+            str2 = StringTable.kY();
         }
 
         // The cross-reference bookmark is placed around the comment markers: its start precedes
@@ -280,7 +280,7 @@ public static class DocxWriter
             str2 += text4;
         }
 
-        return $"{afr.akq.uB()}{item4}{str}{text2}{str2}{afr.akq.ub()}";
+        return $"{StringTable.uB()}{item4}{str}{text2}{str2}{StringTable.ub()}";
     }
 
     private static string ParagraphItemXml(FlowParagraphItem paragraph, FlowContentItem item, PackageBuilder builder, FlowAnnotations annotations,
@@ -334,14 +334,14 @@ public static class DocxWriter
         StringBuilder stringBuilder = new StringBuilder();
         if (styleName != null)
         {
-            stringBuilder.Append($"{afr.akq.uF()}{EscapeAttribute(styleName)}{afr.akq.aJ()}");
+            stringBuilder.Append($"{StringTable.uF()}{EscapeAttribute(styleName)}{StringTable.aJ()}");
         }
         else
         {
             string? paragraphStyleName = item.ParagraphStyleName;
             if (paragraphStyleName != null && paragraphStyleName.Length > 0 && builder != null)
             {
-                stringBuilder.Append($"{afr.akq.uF()}{EscapeAttribute(builder.GetStyleId(paragraphStyleName))}{afr.akq.aJ()}");
+                stringBuilder.Append($"{StringTable.uF()}{EscapeAttribute(builder.GetStyleId(paragraphStyleName))}{StringTable.aJ()}");
             }
         }
 
@@ -350,28 +350,28 @@ public static class DocxWriter
         {
             if (breaks.KeepWithNext)
             {
-                stringBuilder.Append(afr.akq.uf());
+                stringBuilder.Append(StringTable.uf());
             }
 
             if (breaks.KeepTogether)
             {
-                stringBuilder.Append(afr.akq.uG());
+                stringBuilder.Append(StringTable.uG());
             }
 
             if (breaks.BreakBefore)
             {
-                stringBuilder.Append(afr.akq.ug());
+                stringBuilder.Append(StringTable.ug());
             }
 
             // Exactly one line and more than one line produce different settings. Zero or less
             // adds nothing.
             if (breaks.MinLinesTogether == 1)
             {
-                stringBuilder.Append(afr.akq.uH());
+                stringBuilder.Append(StringTable.uH());
             }
             else if (breaks.MinLinesTogether > 1)
             {
-                stringBuilder.Append(afr.akq.uh());
+                stringBuilder.Append(StringTable.uh());
             }
         }
 
@@ -380,15 +380,15 @@ public static class DocxWriter
         string? text = AlignmentValue(item.Alignment);
         if (text != null)
         {
-            stringBuilder.Append($"{afr.akq.uI()}{text}{afr.akq.aJ()}");
+            stringBuilder.Append($"{StringTable.uI()}{text}{StringTable.aJ()}");
         }
 
         if (stringBuilder.Length != 0)
         {
-            return $"{afr.akq.ui()}{stringBuilder}{afr.akq.uJ()}";
+            return $"{StringTable.ui()}{stringBuilder}{StringTable.uJ()}";
         }
 
-        return afr.akq.kY();
+        return StringTable.kY();
     }
 
     private static string SpacingXml(FlowContentItem item)
@@ -396,12 +396,12 @@ public static class DocxWriter
         StringBuilder stringBuilder = new StringBuilder();
         if (item.SpaceBefore > 0d)
         {
-            stringBuilder.Append($"{afr.akq.uj()}{ToTwips(item.SpaceBefore)}{afr.akq.n()}");
+            stringBuilder.Append($"{StringTable.uj()}{ToTwips(item.SpaceBefore)}{StringTable.n()}");
         }
 
         if (item.SpaceAfter > 0d)
         {
-            stringBuilder.Append($"{afr.akq.uK()}{ToTwips(item.SpaceAfter)}{afr.akq.n()}");
+            stringBuilder.Append($"{StringTable.uK()}{ToTwips(item.SpaceAfter)}{StringTable.n()}");
         }
 
         LineSpacing? lineSpacing = item.LineSpacing;
@@ -410,10 +410,10 @@ public static class DocxWriter
             switch (lineSpacing.Rule)
             {
                 case LineSpacingRule.Exact:
-                    stringBuilder.Append($"{afr.akq.uk()}{ToTwips(lineSpacing.Value)}{afr.akq.uL()}");
+                    stringBuilder.Append($"{StringTable.uk()}{ToTwips(lineSpacing.Value)}{StringTable.uL()}");
                     break;
                 case LineSpacingRule.AtLeast:
-                    stringBuilder.Append($"{afr.akq.uk()}{ToTwips(lineSpacing.Value)}{afr.akq.ul()}");
+                    stringBuilder.Append($"{StringTable.uk()}{ToTwips(lineSpacing.Value)}{StringTable.ul()}");
                     break;
                 case LineSpacingRule.Lines:
                 {
@@ -421,7 +421,7 @@ public static class DocxWriter
                     // Proportional spacing is excluded above and writes nothing.
                     int val = (int)Math.Round(lineSpacing.Value * 240d, MidpointRounding.AwayFromZero);
                     stringBuilder.Append(
-                        $"{afr.akq.uk()}{val.ToString(CultureInfo.InvariantCulture)}{afr.akq.uM()}");
+                        $"{StringTable.uk()}{val.ToString(CultureInfo.InvariantCulture)}{StringTable.uM()}");
                     break;
                 }
             }
@@ -429,10 +429,10 @@ public static class DocxWriter
 
         if (stringBuilder.Length != 0)
         {
-            return $"{afr.akq.um()}{stringBuilder}{afr.akq.eC()}";
+            return $"{StringTable.um()}{stringBuilder}{StringTable.eC()}";
         }
 
-        return afr.akq.kY();
+        return StringTable.kY();
     }
 
     private static string IndentationXml(FlowContentItem item)
@@ -440,31 +440,31 @@ public static class DocxWriter
         StringBuilder stringBuilder = new StringBuilder();
         if (item.LeftIndent > 0d)
         {
-            stringBuilder.Append($"{afr.akq.uN()}{ToTwips(item.LeftIndent)}{afr.akq.n()}");
+            stringBuilder.Append($"{StringTable.uN()}{ToTwips(item.LeftIndent)}{StringTable.n()}");
         }
 
         if (item.RightIndent > 0d)
         {
-            stringBuilder.Append($"{afr.akq.un()}{ToTwips(item.RightIndent)}{afr.akq.n()}");
+            stringBuilder.Append($"{StringTable.un()}{ToTwips(item.RightIndent)}{StringTable.n()}");
         }
 
         if (item.FirstLineIndent > 0d)
         {
-            stringBuilder.Append($"{afr.akq.uO()}{ToTwips(item.FirstLineIndent)}{afr.akq.n()}");
+            stringBuilder.Append($"{StringTable.uO()}{ToTwips(item.FirstLineIndent)}{StringTable.n()}");
         }
         else if (item.FirstLineIndent < 0d)
         {
             // A negative first-line indent is written as a positive hanging indent: −18 pt becomes
             // 360.
-            stringBuilder.Append($"{afr.akq.uo()}{ToTwips(0d - item.FirstLineIndent)}{afr.akq.n()}");
+            stringBuilder.Append($"{StringTable.uo()}{ToTwips(0d - item.FirstLineIndent)}{StringTable.n()}");
         }
 
         if (stringBuilder.Length != 0)
         {
-            return $"{afr.akq.uP()}{stringBuilder}{afr.akq.eC()}";
+            return $"{StringTable.uP()}{stringBuilder}{StringTable.eC()}";
         }
 
-        return afr.akq.kY();
+        return StringTable.kY();
     }
 
     /// <summary>
@@ -480,9 +480,9 @@ public static class DocxWriter
     {
         return alignment switch
         {
-            TextAlignment.Center => afr.akq.Bw(),
-            TextAlignment.Right => afr.akq.BP(),
-            TextAlignment.Justify => afr.akq.tL(),
+            TextAlignment.Center => StringTable.Bw(),
+            TextAlignment.Right => StringTable.BP(),
+            TextAlignment.Justify => StringTable.tL(),
             _ => null
         };
     }
@@ -509,7 +509,7 @@ public static class DocxWriter
             return stringBuilder.ToString();
         }
 
-        return afr.akq.up();
+        return StringTable.up();
     }
 
     /// <summary>
@@ -523,15 +523,15 @@ public static class DocxWriter
         if ((anchor = run.Anchor) != null && anchor.Length > 0)
         {
             int x = builder.NextBookmarkId();
-            text = $"{afr.akq.uQ()}{x}{afr.akq.uq()}{EscapeAttribute(BookmarkName(anchor))}{afr.akq.aJ()}{text}" +
-                   $"{afr.akq.uR()}{x}{afr.akq.aJ()}";
+            text = $"{StringTable.uQ()}{x}{StringTable.uq()}{EscapeAttribute(BookmarkName(anchor))}{StringTable.aJ()}{text}" +
+                   $"{StringTable.uR()}{x}{StringTable.aJ()}";
         }
 
         string? runLinkUrl;
         if ((runLinkUrl = run.RunLinkUrl) != null && runLinkUrl.Length > 0)
         {
             string rel = builder.AddHyperlink(runLinkUrl);
-            text = $"{afr.akq.uD()}{rel}{afr.akq.ae()}{text}{afr.akq.ud()}";
+            text = $"{StringTable.uD()}{rel}{StringTable.ae()}{text}{StringTable.ud()}";
         }
 
         return text;
@@ -569,7 +569,7 @@ public static class DocxWriter
         if (footnoteNumber.HasValue)
         {
             int num = footnoteNumber.GetValueOrDefault();
-            return afr.akq.ur() + $"{afr.akq.uS()}{FootnoteId(num)}{afr.akq.us()}";
+            return StringTable.ur() + $"{StringTable.uS()}{FootnoteId(num)}{StringTable.us()}";
         }
 
         string? text = run.CrossReferenceName;
@@ -578,13 +578,13 @@ public static class DocxWriter
             // The bookmark name is built with the same prefix and BookmarkName as in
             // CrossReferenceTarget, so the field points at the bookmark placed there. When the
             // name has no page, the run falls through to ordinary text.
-            string text2 = afr.akq.uT() + BookmarkName(text);
-            return afr.akq.ut() + text2 + afr.akq.uU() + page.ToString(CultureInfo.InvariantCulture) + afr.akq.uu();
+            string text2 = StringTable.uT() + BookmarkName(text);
+            return StringTable.ut() + text2 + StringTable.uU() + page.ToString(CultureInfo.InvariantCulture) + StringTable.uu();
         }
 
         string text3 = RunProperties(run);
-        string text4 = $"{afr.akq.uV()}{EscapeXml(run.Text)}{afr.akq.uv()}";
-        return $"{afr.akq.uW()}{text3}{text4}{afr.akq.uw()}";
+        string text4 = $"{StringTable.uV()}{EscapeXml(run.Text)}{StringTable.uv()}";
+        return $"{StringTable.uW()}{text3}{text4}{StringTable.uw()}";
     }
 
     /// <summary>
@@ -598,24 +598,24 @@ public static class DocxWriter
         StringBuilder stringBuilder = new StringBuilder();
         if (run.Bold)
         {
-            stringBuilder.Append(afr.akq.uX());
+            stringBuilder.Append(StringTable.uX());
         }
 
         if (run.Italic)
         {
-            stringBuilder.Append(afr.akq.ux());
+            stringBuilder.Append(StringTable.ux());
         }
 
         if (run.Underline)
         {
-            stringBuilder.Append(afr.akq.uY());
+            stringBuilder.Append(StringTable.uY());
         }
 
         IReadOnlyList<double>? color = run.Color;
         // Fewer than three components writes nothing, and components past the third are ignored.
         if (color != null && color.Count >= 3)
         {
-            stringBuilder.Append($"{afr.akq.uy()}{HexColor(color)}{afr.akq.aJ()}");
+            stringBuilder.Append($"{StringTable.uy()}{HexColor(color)}{StringTable.aJ()}");
         }
 
         if (run.FontSize > 0d)
@@ -624,12 +624,12 @@ public static class DocxWriter
             // to 23. A size of zero or less writes nothing.
             int num = (int)Math.Round(run.FontSize * 2d, MidpointRounding.AwayFromZero);
             stringBuilder.Append(
-                $"{afr.akq.uZ()}{num.ToString(CultureInfo.InvariantCulture)}{afr.akq.aJ()}");
+                $"{StringTable.uZ()}{num.ToString(CultureInfo.InvariantCulture)}{StringTable.aJ()}");
         }
 
         if (run.Strikethrough)
         {
-            stringBuilder.Append(afr.akq.uz());
+            stringBuilder.Append(StringTable.uz());
         }
 
         string? text = run.FontName;
@@ -637,40 +637,40 @@ public static class DocxWriter
         {
             string font = EscapeAttribute(text);
             stringBuilder.Append(
-                $"{afr.akq.VA()}{font}{afr.akq.Va()}{font}{afr.akq.aJ()}");
+                $"{StringTable.VA()}{font}{StringTable.Va()}{font}{StringTable.aJ()}");
         }
 
         IReadOnlyList<double>? highlightColor = run.HighlightColor;
         if (highlightColor != null && highlightColor.Count >= 3)
         {
             stringBuilder.Append(
-                $"{afr.akq.VB()}{HighlightName(highlightColor)}{afr.akq.aJ()}");
+                $"{StringTable.VB()}{HighlightName(highlightColor)}{StringTable.aJ()}");
         }
 
         // Only the sign of Rise is used. Any positive value gives one setting and any negative
         // value the other, whatever the size.
         if (run.Rise > 0d)
         {
-            stringBuilder.Append(afr.akq.Vb());
+            stringBuilder.Append(StringTable.Vb());
         }
         else if (run.Rise < 0d)
         {
-            stringBuilder.Append(afr.akq.VC());
+            stringBuilder.Append(StringTable.VC());
         }
 
         string? text2 = run.Language;
         if (text2 != null && text2.Length > 0)
         {
             stringBuilder.Append(
-                $"{afr.akq.Vc()}{EscapeAttribute(text2)}{afr.akq.aJ()}");
+                $"{StringTable.Vc()}{EscapeAttribute(text2)}{StringTable.aJ()}");
         }
 
         if (stringBuilder.Length != 0)
         {
-            return $"{afr.akq.VD()}{stringBuilder}{afr.akq.Vd()}";
+            return $"{StringTable.VD()}{stringBuilder}{StringTable.Vd()}";
         }
 
-        return afr.akq.kY();
+        return StringTable.kY();
     }
 
     /// <summary>
@@ -682,22 +682,22 @@ public static class DocxWriter
     {
         (string Name, double R, double G, double B)[] source =
         [
-            (Name: afr.akq.nM(), R: 1.0, G: 1.0, B: 0.0),
-            (Name: afr.akq.nJ(), R: 0.0, G: 1.0, B: 0.0),
-            (Name: afr.akq.nN(), R: 0.0, G: 1.0, B: 1.0),
-            (Name: afr.akq.no(), R: 1.0, G: 0.0, B: 1.0),
-            (Name: afr.akq.nL(), R: 0.0, G: 0.0, B: 1.0),
-            (Name: afr.akq.nI(), R: 1.0, G: 0.0, B: 0.0),
-            (Name: afr.akq.ny(), R: 0.0, G: 0.0, B: 0.5),
-            (Name: afr.akq.sk(), R: 0.0, G: 0.5, B: 0.5),
-            (Name: afr.akq.Oa(), R: 0.0, G: 0.5, B: 0.0),
-            (Name: afr.akq.sM(), R: 0.5, G: 0.0, B: 0.5),
-            (Name: afr.akq.nz(), R: 0.5, G: 0.0, B: 0.0),
-            (Name: afr.akq.sm(), R: 0.5, G: 0.5, B: 0.0),
-            (Name: afr.akq.sL(), R: 0.5, G: 0.5, B: 0.5),
-            (Name: afr.akq.sl(), R: 0.75, G: 0.75, B: 0.75),
-            (Name: afr.akq.nH(), R: 0.0, G: 0.0, B: 0.0),
-            (Name: afr.akq.nh(), R: 1.0, G: 1.0, B: 1.0)
+            (Name: StringTable.nM(), R: 1.0, G: 1.0, B: 0.0),
+            (Name: StringTable.nJ(), R: 0.0, G: 1.0, B: 0.0),
+            (Name: StringTable.nN(), R: 0.0, G: 1.0, B: 1.0),
+            (Name: StringTable.no(), R: 1.0, G: 0.0, B: 1.0),
+            (Name: StringTable.nL(), R: 0.0, G: 0.0, B: 1.0),
+            (Name: StringTable.nI(), R: 1.0, G: 0.0, B: 0.0),
+            (Name: StringTable.ny(), R: 0.0, G: 0.0, B: 0.5),
+            (Name: StringTable.sk(), R: 0.0, G: 0.5, B: 0.5),
+            (Name: StringTable.Oa(), R: 0.0, G: 0.5, B: 0.0),
+            (Name: StringTable.sM(), R: 0.5, G: 0.0, B: 0.5),
+            (Name: StringTable.nz(), R: 0.5, G: 0.0, B: 0.0),
+            (Name: StringTable.sm(), R: 0.5, G: 0.5, B: 0.0),
+            (Name: StringTable.sL(), R: 0.5, G: 0.5, B: 0.5),
+            (Name: StringTable.sl(), R: 0.75, G: 0.75, B: 0.75),
+            (Name: StringTable.nH(), R: 0.0, G: 0.0, B: 0.0),
+            (Name: StringTable.nh(), R: 1.0, G: 1.0, B: 1.0)
         ];
         string result = source[0].Name;
         double num = double.MaxValue;
@@ -720,33 +720,33 @@ public static class DocxWriter
     private static string TableXml(FlowTableItem table, PackageBuilder builder)
     {
         StringBuilder stringBuilder = new StringBuilder();
-        stringBuilder.Append(afr.akq.VE());
-        stringBuilder.Append(afr.akq.Ve());
+        stringBuilder.Append(StringTable.VE());
+        stringBuilder.Append(StringTable.Ve());
         string[] array =
         [
-            afr.akq.Bp(),
-            afr.akq.Bo(),
-            afr.akq.BQ(),
-            afr.akq.BP(),
-            afr.akq.sW(),
-            afr.akq.sw()
+            StringTable.Bp(),
+            StringTable.Bo(),
+            StringTable.BQ(),
+            StringTable.BP(),
+            StringTable.sW(),
+            StringTable.sw()
         ];
         foreach (string val in array)
         {
             stringBuilder.Append(
-                $"{afr.akq.VF()}{val}{afr.akq.Vf()}");
+                $"{StringTable.VF()}{val}{StringTable.Vf()}");
         }
 
-        stringBuilder.Append(afr.akq.VG());
-        stringBuilder.Append(afr.akq.Vg());
+        stringBuilder.Append(StringTable.VG());
+        stringBuilder.Append(StringTable.Vg());
         // One grid column is written per table column. Cells are looked up by row and column, and
         // a later cell at the same position replaces an earlier one.
         for (int j = 0; j < table.Columns; j++)
         {
-            stringBuilder.Append(afr.akq.VH());
+            stringBuilder.Append(StringTable.VH());
         }
 
-        stringBuilder.Append(afr.akq.Vh());
+        stringBuilder.Append(StringTable.Vh());
         Dictionary<(int Row, int Column), FlowTableCellItem> dictionary =
             new Dictionary<(int, int), FlowTableCellItem>();
         foreach (FlowTableCellItem cell in table.Cells)
@@ -778,11 +778,11 @@ public static class DocxWriter
 
         for (int l = 0; l < table.Rows; l++)
         {
-            stringBuilder.Append(afr.akq.VI());
+            stringBuilder.Append(StringTable.VI());
             // Rows before HeaderRows get the header-row setting.
             if (l < table.HeaderRows)
             {
-                stringBuilder.Append(afr.akq.Vi());
+                stringBuilder.Append(StringTable.Vi());
             }
 
             for (int m = 0; m < table.Columns; m++)
@@ -823,12 +823,12 @@ public static class DocxWriter
                     if (value2.Item1 > 1)
                     {
                         stringBuilder3.Append(
-                            $"{afr.akq.VJ()}{value2.Item1.ToString(CultureInfo.InvariantCulture)}{afr.akq.aJ()}");
+                            $"{StringTable.VJ()}{value2.Item1.ToString(CultureInfo.InvariantCulture)}{StringTable.aJ()}");
                     }
 
                     if (value2.Item2 > 1)
                     {
-                        stringBuilder3.Append(afr.akq.Vj());
+                        stringBuilder3.Append(StringTable.Vj());
                     }
                 }
                 else if (hashSet.Contains((l, m)))
@@ -840,32 +840,32 @@ public static class DocxWriter
                             if (span.span > 1)
                             {
                                 stringBuilder3.Append(
-                                    $"{afr.akq.VJ()}{span.span.ToString(CultureInfo.InvariantCulture)}{afr.akq.aJ()}");
+                                    $"{StringTable.VJ()}{span.span.ToString(CultureInfo.InvariantCulture)}{StringTable.aJ()}");
                             }
 
                             break;
                         }
                     }
 
-                    stringBuilder3.Append(afr.akq.VK());
+                    stringBuilder3.Append(StringTable.VK());
                 }
 
                 // A missing cell has no frame name and gets no comment markers.
                 var (text, text2) = builder.CommentRange(value?.FrameName);
-                stringBuilder.Append(afr.akq.Vk());
+                stringBuilder.Append(StringTable.Vk());
                 if (stringBuilder3.Length > 0)
                 {
-                    stringBuilder.Append($"{afr.akq.VL()}{stringBuilder3}{afr.akq.Vl()}");
+                    stringBuilder.Append($"{StringTable.VL()}{stringBuilder3}{StringTable.Vl()}");
                 }
 
-                stringBuilder.Append($"{afr.akq.uB()}{text}{stringBuilder2}{text2}{afr.akq.VM()}");
+                stringBuilder.Append($"{StringTable.uB()}{text}{stringBuilder2}{text2}{StringTable.VM()}");
             }
 
-            stringBuilder.Append(afr.akq.Vm());
+            stringBuilder.Append(StringTable.Vm());
         }
 
-        stringBuilder.Append(afr.akq.VN());
-        stringBuilder.Append(afr.akq.Vn());
+        stringBuilder.Append(StringTable.VN());
+        stringBuilder.Append(StringTable.Vn());
         return stringBuilder.ToString();
     }
 
@@ -903,9 +903,9 @@ public static class DocxWriter
                 ? Math.Clamp(levels[i], 0, 8)
                 : 0);
             stringBuilder.Append(
-                $"{afr.akq.VO()}{value2.ToString(CultureInfo.InvariantCulture)}{afr.akq.aJ()}");
+                $"{StringTable.VO()}{value2.ToString(CultureInfo.InvariantCulture)}{StringTable.aJ()}");
             stringBuilder.Append(
-                $"{afr.akq.Vo()}{value}{afr.akq.VP()}");
+                $"{StringTable.Vo()}{value}{StringTable.VP()}");
             IReadOnlyList<IReadOnlyList<FlowContentRun>>? itemRuns = list.ItemRuns;
             if (itemRuns != null && i < itemRuns.Count && itemRuns[i].Count > 0)
             {
@@ -916,10 +916,10 @@ public static class DocxWriter
             }
             else
             {
-                stringBuilder.Append($"{afr.akq.Vp()}{EscapeXml(list.Items[i])}{afr.akq.VQ()}");
+                stringBuilder.Append($"{StringTable.Vp()}{EscapeXml(list.Items[i])}{StringTable.VQ()}");
             }
 
-            stringBuilder.Append(afr.akq.ub());
+            stringBuilder.Append(StringTable.ub());
         }
 
         return stringBuilder.ToString();
@@ -938,8 +938,8 @@ public static class DocxWriter
         }
         catch (Exception ex) when (ex is InvalidDataException or NotSupportedException or ArgumentException)
         {
-            unsupported.Add(afr.akq.LG());
-            return afr.akq.kY();
+            unsupported.Add(StringTable.LG());
+            return StringTable.kY();
         }
 
         var (relationshipId, mediaPath) = builder.AddImage(image.Bytes);
@@ -955,18 +955,18 @@ public static class DocxWriter
         string text = val.ToString(CultureInfo.InvariantCulture);
         string text2 = val2.ToString(CultureInfo.InvariantCulture);
         string drawing = string.Concat(
-            afr.akq.Vq(),
-            $"{afr.akq.VR()}{text}{afr.akq.dR()}{text2}{afr.akq.aJ()}",
-            afr.akq.Vr(),
-            $"{afr.akq.VS()}{drawingId}{afr.akq.aS()}{EscapeXml(mediaPath)}{afr.akq.aJ()}",
-            afr.akq.Vs(),
-            $"{afr.akq.VT()}{drawingId}{afr.akq.aS()}{EscapeXml(mediaPath)}{afr.akq.aJ()}",
-            afr.akq.Vt(),
+            StringTable.Vq(),
+            $"{StringTable.VR()}{text}{StringTable.dR()}{text2}{StringTable.aJ()}",
+            StringTable.Vr(),
+            $"{StringTable.VS()}{drawingId}{StringTable.aS()}{EscapeXml(mediaPath)}{StringTable.aJ()}",
+            StringTable.Vs(),
+            $"{StringTable.VT()}{drawingId}{StringTable.aS()}{EscapeXml(mediaPath)}{StringTable.aJ()}",
+            StringTable.Vt(),
             relationshipId,
-            afr.akq.VU(),
-            $"{afr.akq.Vu()}{text}{afr.akq.dR()}{text2}{afr.akq.dV()}",
-            afr.akq.VV());
-        return afr.akq.uB() + drawing + afr.akq.ub();
+            StringTable.VU(),
+            $"{StringTable.Vu()}{text}{StringTable.dR()}{text2}{StringTable.dV()}",
+            StringTable.VV());
+        return StringTable.uB() + drawing + StringTable.ub();
     }
 
     private static string EscapeXml(string value)
@@ -979,19 +979,19 @@ public static class DocxWriter
             switch (ch)
             {
                 case '&':
-                    stringBuilder.Append(afr.akq.Ga());
+                    stringBuilder.Append(StringTable.Ga());
                     continue;
                 case '<':
-                    stringBuilder.Append(afr.akq.GB());
+                    stringBuilder.Append(StringTable.GB());
                     continue;
                 case '>':
-                    stringBuilder.Append(afr.akq.Gb());
+                    stringBuilder.Append(StringTable.Gb());
                     continue;
                 case '"':
-                    stringBuilder.Append(afr.akq.Gc());
+                    stringBuilder.Append(StringTable.Gc());
                     continue;
                 case '\'':
-                    stringBuilder.Append(afr.akq.Jy());
+                    stringBuilder.Append(StringTable.Jy());
                     continue;
             }
 
@@ -1008,16 +1008,16 @@ public static class DocxWriter
 
     private static string HexColor(IReadOnlyList<double> color)
     {
-        return ColorByte(color[0]).ToString(afr.akq.cg()) +
-               ColorByte(color[1]).ToString(afr.akq.cg()) +
-               ColorByte(color[2]).ToString(afr.akq.cg());
+        return ColorByte(color[0]).ToString(StringTable.cg()) +
+               ColorByte(color[1]).ToString(StringTable.cg()) +
+               ColorByte(color[2]).ToString(StringTable.cg());
     }
 
     private static string EscapeAttribute(string value)
-    => value.Replace(afr.akq.GC(), afr.akq.Ga(), StringComparison.Ordinal)
-        .Replace(afr.akq.n(), afr.akq.Gc(), StringComparison.Ordinal)
-        .Replace(afr.akq.GD(), afr.akq.GB(), StringComparison.Ordinal)
-        .Replace(afr.akq.ED(), afr.akq.Gb(), StringComparison.Ordinal);
+    => value.Replace(StringTable.GC(), StringTable.Ga(), StringComparison.Ordinal)
+        .Replace(StringTable.n(), StringTable.Gc(), StringComparison.Ordinal)
+        .Replace(StringTable.GD(), StringTable.GB(), StringComparison.Ordinal)
+        .Replace(StringTable.ED(), StringTable.Gb(), StringComparison.Ordinal);
 
     /// <summary>
     /// Scales 0..1 to 0..255 with Math.Round's default to-even midpoint rule, then clamps. So 0.5
@@ -1115,12 +1115,12 @@ public static class DocxWriter
         /// </summary>
         public void SetOriginalParts(string? format, IReadOnlyDictionary<string, ReadOnlyMemory<byte>> parts)
         {
-            if (!string.Equals(format, afr.akq.Uz(), StringComparison.Ordinal))
+            if (!string.Equals(format, StringTable.Uz(), StringComparison.Ordinal))
             {
                 return;
             }
 
-            if (parts.TryGetValue(afr.akq.cD(), out ReadOnlyMemory<byte> value) && value.Length > 0)
+            if (parts.TryGetValue(StringTable.cD(), out ReadOnlyMemory<byte> value) && value.Length > 0)
             {
                 _preservedPart = value.ToArray();
             }
@@ -1222,14 +1222,14 @@ public static class DocxWriter
         {
             if (_annotations == null || frameName == null || frameName.Length <= 0)
             {
-                return (afr.akq.kY(), afr.akq.kY());
+                return (StringTable.kY(), StringTable.kY());
             }
 
             string name = frameName;
             var list = _annotations.Comments.Where((FlowComment comment) => comment.Anchor.FrameName == name).ToList();
             if (list.Count == 0)
             {
-                return (afr.akq.kY(), afr.akq.kY());
+                return (StringTable.kY(), StringTable.kY());
             }
 
             StringBuilder localStartTags = new StringBuilder();
@@ -1240,11 +1240,11 @@ public static class DocxWriter
             {
                 // A later call for the same frame creates a new bookmark and overwrites the stored
                 // link, so a comment links to the last range written for it.
-                _pageBookmark = afr.akq.aEp() + (++_pageBookmarkCounter).ToString(CultureInfo.InvariantCulture);
+                _pageBookmark = StringTable.aEp() + (++_pageBookmarkCounter).ToString(CultureInfo.InvariantCulture);
                 num = value + 1;
                 int num2 = this.NextBookmarkId();
-                localStartTags.Append($"{afr.akq.uQ()}{num2}{afr.akq.uq()}{_pageBookmark}{afr.akq.aJ()}");
-                localEndTags.Append($"{afr.akq.uR()}{num2}{afr.akq.aJ()}");
+                localStartTags.Append($"{StringTable.uQ()}{num2}{StringTable.uq()}{_pageBookmark}{StringTable.aJ()}");
+                localEndTags.Append($"{StringTable.uR()}{num2}{StringTable.aJ()}");
             }
 
             foreach (FlowComment item in list)
@@ -1255,9 +1255,9 @@ public static class DocxWriter
                     _commentPageLinks[num3] = (_pageBookmark, num);
                 }
 
-                localStartTags.Append($"{afr.akq.aEQ()}{num3}{afr.akq.aJ()}");
-                localEndTags.Append($"{afr.akq.aEq()}{num3}{afr.akq.aJ()}" +
-                                    $"{afr.akq.aER()}{afr.akq.aEr()}{num3}{afr.akq.us()}");
+                localStartTags.Append($"{StringTable.aEQ()}{num3}{StringTable.aJ()}");
+                localEndTags.Append($"{StringTable.aEq()}{num3}{StringTable.aJ()}" +
+                                    $"{StringTable.aER()}{StringTable.aEr()}{num3}{StringTable.us()}");
             }
 
             return (localStartTags.ToString(), localEndTags.ToString());
@@ -1285,22 +1285,22 @@ public static class DocxWriter
             string? text = item.CrossReferenceTargetName;
             if (text == null || text.Length <= 0 || _crossReferencePages == null)
             {
-                return (afr.akq.kY(), afr.akq.kY());
+                return (StringTable.kY(), StringTable.kY());
             }
 
-            string text2 = afr.akq.uT() + DocxWriter.BookmarkName(text);
+            string text2 = StringTable.uT() + DocxWriter.BookmarkName(text);
             // A target name yields a bookmark only once, so the bookmark marks its first
             // occurrence and later items with the same name get none. With no page map, empty
             // markers are returned. TryGetCrossReferencePage then also fails, and the reference
             // stays plain text.
             if (!_crossReferenceBookmarks.Add(text2))
             {
-                return (afr.akq.kY(), afr.akq.kY());
+                return (StringTable.kY(), StringTable.kY());
             }
 
             int x = this.NextBookmarkId();
-            return ($"{afr.akq.uQ()}{x}{afr.akq.uq()}{text2}{afr.akq.aJ()}",
-                $"{afr.akq.uR()}{x}{afr.akq.aJ()}");
+            return ($"{StringTable.uQ()}{x}{StringTable.uq()}{text2}{StringTable.aJ()}",
+                $"{StringTable.uR()}{x}{StringTable.aJ()}");
         }
 
         /// <summary>
@@ -1340,21 +1340,21 @@ public static class DocxWriter
             foreach (FlowRevisionSegment segment in list)
             {
                 string text = DocxWriter.EscapeXml(segment.Text);
-                string text2 = Escape(segment.Author ?? afr.akq.kY());
+                string text2 = Escape(segment.Author ?? StringTable.kY());
                 if (segment.Kind.HasValue)
                 {
                     switch (segment.Kind.GetValueOrDefault())
                     {
                         case FlowRevisionKind.Insertion:
-                            stringBuilder.Append($"{afr.akq.aES()}{id++}{afr.akq.aEs()}{text2}{afr.akq.ae()}").Append(afr.akq.Vp()).Append(text).Append(afr.akq.aET());
+                            stringBuilder.Append($"{StringTable.aES()}{id++}{StringTable.aEs()}{text2}{StringTable.ae()}").Append(StringTable.Vp()).Append(text).Append(StringTable.aET());
                             continue;
                         case FlowRevisionKind.Deletion:
-                            stringBuilder.Append($"{afr.akq.aEt()}{id++}{afr.akq.aEs()}{text2}{afr.akq.ae()}").Append(afr.akq.aEU()).Append(text).Append(afr.akq.aEu());
+                            stringBuilder.Append($"{StringTable.aEt()}{id++}{StringTable.aEs()}{text2}{StringTable.ae()}").Append(StringTable.aEU()).Append(text).Append(StringTable.aEu());
                             continue;
                     }
                 }
 
-                stringBuilder.Append(afr.akq.Vp()).Append(text).Append(afr.akq.VQ());
+                stringBuilder.Append(StringTable.Vp()).Append(text).Append(StringTable.VQ());
             }
 
             return stringBuilder.ToString();
@@ -1370,7 +1370,7 @@ public static class DocxWriter
         {
             // Hyperlinks and images draw from one counter, so relationship ids never repeat within
             // a package. The first one ends in 11, the next in 12, and so on.
-            string result = $"{afr.akq.dE()}{++_relationshipCounter + 10}";
+            string result = $"{StringTable.dE()}{++_relationshipCounter + 10}";
             _relationships.Add((result, url, true));
             return result;
         }
@@ -1378,9 +1378,9 @@ public static class DocxWriter
         public (string RelationshipId, string Path) AddImage(ReadOnlyMemory<byte> bytes)
         {
             var (extension, contentType) = DetectImageType(bytes.Span);
-            string path = $"{afr.akq.xJ()}{++_imageCounter}{afr.akq.aC()}{extension}";
-            string relationshipId = $"{afr.akq.dE()}{++_relationshipCounter + 10}";
-            _relationships.Add((relationshipId, afr.akq.aEV() + path, false));
+            string path = $"{StringTable.xJ()}{++_imageCounter}{StringTable.aC()}{extension}";
+            string relationshipId = $"{StringTable.dE()}{++_relationshipCounter + 10}";
+            _relationships.Add((relationshipId, StringTable.aEV() + path, false));
             // ToArray copies the bytes, so later changes to the caller's buffer do not reach the
             // package.
             _media.Add((path, bytes.ToArray(), contentType));
@@ -1413,55 +1413,55 @@ public static class DocxWriter
             // before ToArray so its central directory is written.
             using (ZipArchive archive = new ZipArchive(memoryStream, ZipArchiveMode.Create, true))
             {
-                WriteEntry(archive, afr.akq.dB(), ContentTypes());
-                WriteEntry(archive, afr.akq.db(), PackageRelationships());
-                WriteEntry(archive, afr.akq.SJ(), DocumentXml(body));
-                WriteEntry(archive, afr.akq.tg(), StylesXml());
-                WriteEntry(archive, afr.akq.TF(), DocumentRelationships());
+                WriteEntry(archive, StringTable.dB(), ContentTypes());
+                WriteEntry(archive, StringTable.db(), PackageRelationships());
+                WriteEntry(archive, StringTable.SJ(), DocumentXml(body));
+                WriteEntry(archive, StringTable.tg(), StylesXml());
+                WriteEntry(archive, StringTable.TF(), DocumentRelationships());
                 // Each optional part is written under the same condition that ContentTypes and
                 // DocumentRelationships test. Adding or dropping a part means changing all three
                 // together.
                 if (HasHeader)
                 {
-                    WriteEntry(archive, afr.akq.aEv(),
-                        HeaderFooterXml(afr.akq.aEW(), _headerText!));
+                    WriteEntry(archive, StringTable.aEv(),
+                        HeaderFooterXml(StringTable.aEW(), _headerText!));
                 }
 
                 if (HasFooter)
                 {
-                    WriteEntry(archive, afr.akq.aEw(),
-                        HeaderFooterXml(afr.akq.aEX(), _footerText!));
+                    WriteEntry(archive, StringTable.aEw(),
+                        HeaderFooterXml(StringTable.aEX(), _footerText!));
                 }
 
                 if (_bulletListUsed || _orderedListUsed)
                 {
-                    WriteEntry(archive, afr.akq.Tf(), NumberingXml());
+                    WriteEntry(archive, StringTable.Tf(), NumberingXml());
                 }
 
                 if (HasFootnotes)
                 {
-                    WriteEntry(archive, afr.akq.Sw(), FootnotesXml());
+                    WriteEntry(archive, StringTable.Sw(), FootnotesXml());
                 }
 
                 if (HasComments)
                 {
-                    WriteEntry(archive, afr.akq.Sx(), CommentsXml());
+                    WriteEntry(archive, StringTable.Sx(), CommentsXml());
                 }
 
                 if (_metadata != null)
                 {
-                    WriteEntry(archive, afr.akq.TH(), CoreProperties(_metadata));
-                    WriteEntry(archive, afr.akq.aEx(), AppProperties(_metadata));
+                    WriteEntry(archive, StringTable.TH(), CoreProperties(_metadata));
+                    WriteEntry(archive, StringTable.aEx(), AppProperties(_metadata));
                 }
 
                 if (HasPreservedPart)
                 {
-                    WriteEntry(archive, afr.akq.cD(), _preservedPart!);
+                    WriteEntry(archive, StringTable.cD(), _preservedPart!);
                 }
 
                 foreach (var (text, val, _) in _media)
                 {
-                    WriteEntry(archive, $"{afr.akq.aEY()}{text}", val);
+                    WriteEntry(archive, $"{StringTable.aEY()}{text}", val);
                 }
             }
 
@@ -1473,68 +1473,68 @@ public static class DocxWriter
         private string ContentTypes()
         {
             StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.Append(afr.akq.aEy());
-            stringBuilder.Append(afr.akq.aEZ());
+            stringBuilder.Append(StringTable.aEy());
+            stringBuilder.Append(StringTable.aEZ());
             if (HasNumbering)
             {
-                stringBuilder.Append(afr.akq.aEz());
+                stringBuilder.Append(StringTable.aEz());
             }
 
             if (HasHeader)
             {
-                stringBuilder.Append(afr.akq.aeA());
+                stringBuilder.Append(StringTable.aeA());
             }
 
             if (HasFooter)
             {
-                stringBuilder.Append(afr.akq.aea());
+                stringBuilder.Append(StringTable.aea());
             }
 
             if (HasFootnotes)
             {
-                stringBuilder.Append(afr.akq.aeB());
+                stringBuilder.Append(StringTable.aeB());
             }
 
             if (HasComments)
             {
-                stringBuilder.Append(afr.akq.aeb());
+                stringBuilder.Append(StringTable.aeb());
             }
 
             if (_metadata != null)
             {
-                stringBuilder.Append(afr.akq.aeC());
-                stringBuilder.Append(afr.akq.aec());
+                stringBuilder.Append(StringTable.aeC());
+                stringBuilder.Append(StringTable.aec());
             }
 
             if (HasPreservedPart)
             {
-                stringBuilder.Append(afr.akq.fR());
+                stringBuilder.Append(StringTable.fR());
             }
 
             return $"{XmlDeclaration()}" +
-                   $"{afr.akq.aeD()}" +
+                   $"{StringTable.aeD()}" +
                    $"{stringBuilder}" +
-                   $"{afr.akq.fw()}";
+                   $"{StringTable.fw()}";
         }
 
         private string PackageRelationships()
         {
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(XmlDeclaration());
-            stringBuilder.Append(afr.akq.dd());
-            stringBuilder.Append(afr.akq.aed());
+            stringBuilder.Append(StringTable.dd());
+            stringBuilder.Append(StringTable.aed());
             if (_metadata != null)
             {
-                stringBuilder.Append(afr.akq.aeE());
-                stringBuilder.Append(afr.akq.aee());
+                stringBuilder.Append(StringTable.aeE());
+                stringBuilder.Append(StringTable.aee());
             }
 
             if (HasPreservedPart)
             {
-                stringBuilder.Append(afr.akq.fx());
+                stringBuilder.Append(StringTable.fx());
             }
 
-            stringBuilder.Append(afr.akq.dz());
+            stringBuilder.Append(StringTable.dz());
             return stringBuilder.ToString();
         }
 
@@ -1543,22 +1543,22 @@ public static class DocxWriter
             StringBuilder stringBuilder = new StringBuilder();
             if (HasHeader)
             {
-                stringBuilder.Append(afr.akq.aeF());
+                stringBuilder.Append(StringTable.aeF());
             }
 
             if (HasFooter)
             {
-                stringBuilder.Append(afr.akq.aef());
+                stringBuilder.Append(StringTable.aef());
             }
 
             // The extra root declaration is added only when at least one equation was written.
-            string text = (HasMath ? afr.akq.aeG() : afr.akq.kY());
+            string text = (HasMath ? StringTable.aeG() : StringTable.kY());
             return $"{XmlDeclaration()}" +
-                $"{afr.akq.aeg()}" +
-                $"{afr.akq.aeH()}{afr.akq.aeh()}{afr.akq.aeI()}{afr.akq.aei()}{afr.akq.aeJ()}{afr.akq.aej()}{afr.akq.n()}{text}{afr.akq.ED()}" +
-                $"{afr.akq.aeK()}{body}{afr.akq.aek()}{stringBuilder}" +
+                $"{StringTable.aeg()}" +
+                $"{StringTable.aeH()}{StringTable.aeh()}{StringTable.aeI()}{StringTable.aei()}{StringTable.aeJ()}{StringTable.aej()}{StringTable.n()}{text}{StringTable.ED()}" +
+                $"{StringTable.aeK()}{body}{StringTable.aek()}{stringBuilder}" +
                 $"{SectionProperties()}" +
-                $"{afr.akq.aeL()}";
+                $"{StringTable.aeL()}";
         }
 
         public string SectionBreakProperties(int sectionIndex)
@@ -1569,8 +1569,8 @@ public static class DocxWriter
                 return string.Empty;
             }
 
-            string references = (HasHeader ? afr.akq.aeF() : string.Empty) + (HasFooter ? afr.akq.aef() : string.Empty);
-            return $"{afr.akq.aek()}{references}{SectionProperties(sectionIndex)}{afr.akq.ael()}";
+            string references = (HasHeader ? StringTable.aeF() : string.Empty) + (HasFooter ? StringTable.aef() : string.Empty);
+            return $"{StringTable.aek()}{references}{SectionProperties(sectionIndex)}{StringTable.ael()}";
         }
 
         private string SectionProperties(int sectionIndex = -1)
@@ -1583,24 +1583,24 @@ public static class DocxWriter
                 int num = ((sectionIndex < 0) ? (_sections.Count - 1) : sectionIndex);
                 FlowSection section = _sections[num].Section;
                 StringBuilder stringBuilder = new StringBuilder();
-                stringBuilder.Append($"{afr.akq.aeM()}{ToTwips(section.PageSize.WidthPoints)}{afr.akq.aem()}{ToTwips(section.PageSize.HeightPoints)}{afr.akq.aJ()}");
+                stringBuilder.Append($"{StringTable.aeM()}{ToTwips(section.PageSize.WidthPoints)}{StringTable.aem()}{ToTwips(section.PageSize.HeightPoints)}{StringTable.aJ()}");
                 stringBuilder.Append(
-                    $"{afr.akq.aeN()}{ToTwips(section.MarginTop)}{afr.akq.aen()}" +
-                    $"{ToTwips(section.MarginRight)}{afr.akq.an()}" +
-                    $"{afr.akq.aeO()}{ToTwips(section.MarginBottom)}{afr.akq.aeo()}{ToTwips(section.MarginLeft)}{afr.akq.an()}{afr.akq.aeP()}");
+                    $"{StringTable.aeN()}{ToTwips(section.MarginTop)}{StringTable.aen()}" +
+                    $"{ToTwips(section.MarginRight)}{StringTable.an()}" +
+                    $"{StringTable.aeO()}{ToTwips(section.MarginBottom)}{StringTable.aeo()}{ToTwips(section.MarginLeft)}{StringTable.an()}{StringTable.aeP()}");
                 // Columns are written only for more than one column. A page number restart is
                 // written only when requested.
                 if (section.ColumnCount > 1)
                 {
                     stringBuilder.Append(
-                        $"{afr.akq.aep()}{section.ColumnCount.ToString(CultureInfo.InvariantCulture)}{afr.akq.an()}" +
-                        $"{afr.akq.aeQ()}{ToTwips(section.ColumnGutter)}{afr.akq.aJ()}");
+                        $"{StringTable.aep()}{section.ColumnCount.ToString(CultureInfo.InvariantCulture)}{StringTable.an()}" +
+                        $"{StringTable.aeQ()}{ToTwips(section.ColumnGutter)}{StringTable.aJ()}");
                 }
 
                 if (section.RestartPageNumbering)
                 {
                     stringBuilder.Append(
-                        $"{afr.akq.aeq()}{section.StartPageNumber.ToString(CultureInfo.InvariantCulture)}{afr.akq.aJ()}");
+                        $"{StringTable.aeq()}{section.StartPageNumber.ToString(CultureInfo.InvariantCulture)}{StringTable.aJ()}");
                 }
 
                 return stringBuilder.ToString();
@@ -1608,13 +1608,13 @@ public static class DocxWriter
 
             string str = (_pageSize.HasValue
                 ? ToTwips(_pageSize.GetValueOrDefault().WidthPoints)
-                : afr.akq.aeR());
+                : StringTable.aeR());
             string str2 = (_pageSize.HasValue
                 ? ToTwips(_pageSize.GetValueOrDefault().HeightPoints)
-                : afr.akq.aer());
+                : StringTable.aer());
             return
-                $"{afr.akq.aeM()}{str}{afr.akq.aem()}{str2}{afr.akq.aJ()}" +
-                afr.akq.aeS();
+                $"{StringTable.aeM()}{str}{StringTable.aem()}{str2}{StringTable.aJ()}" +
+                StringTable.aeS();
         }
 
         private static string ToTwips(double points)
@@ -1627,20 +1627,20 @@ public static class DocxWriter
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(XmlDeclaration());
             stringBuilder.Append(
-                $"{afr.akq.VF()}{rootName}{afr.akq.aes()}{afr.akq.aeT()}{afr.akq.am()}{afr.akq.aN()}{afr.akq.ae()}");
+                $"{StringTable.VF()}{rootName}{StringTable.aes()}{StringTable.aeT()}{StringTable.am()}{StringTable.aN()}{StringTable.ae()}");
             // Carriage returns become line feeds, and each line then becomes its own paragraph.
             // Consecutive breaks produce empty paragraphs.
-            string[] array = text.Replace(afr.akq.aet(), afr.akq.jV()).Replace('\r', '\n')
+            string[] array = text.Replace(StringTable.aet(), StringTable.jV()).Replace('\r', '\n')
                 .Split('\n');
             string[] array2 = array;
             foreach (string line in array2)
             {
-                stringBuilder.Append(afr.akq.aeU()).Append(DocxWriter.EscapeXml(line))
-                    .Append(afr.akq.aeu());
+                stringBuilder.Append(StringTable.aeU()).Append(DocxWriter.EscapeXml(line))
+                    .Append(StringTable.aeu());
             }
 
             stringBuilder.Append(
-                $"{afr.akq.aeV()}{rootName}{afr.akq.ED()}");
+                $"{StringTable.aeV()}{rootName}{StringTable.ED()}");
             return stringBuilder.ToString();
         }
 
@@ -1648,23 +1648,23 @@ public static class DocxWriter
         {
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(XmlDeclaration());
-            stringBuilder.Append(afr.akq.aev());
-            stringBuilder.Append(afr.akq.aeW());
-            stringBuilder.Append(afr.akq.aew());
+            stringBuilder.Append(StringTable.aev());
+            stringBuilder.Append(StringTable.aeW());
+            stringBuilder.Append(StringTable.aew());
             // Footnotes are written in ascending number order, whatever order they were added in.
             foreach (KeyValuePair<int, string> item in _footnotes.OrderBy((KeyValuePair<int, string> kv) => kv.Key))
             {
                 var (num, value) = item;
                 stringBuilder.Append(
-                    $"{afr.akq.aeX()}{DocxWriter.FootnoteId(num)}{afr.akq.ae()}");
-                stringBuilder.Append(afr.akq.aex());
-                stringBuilder.Append(afr.akq.aeY());
-                stringBuilder.Append(afr.akq.aey()).Append(DocxWriter.EscapeXml(value))
-                    .Append(afr.akq.VQ());
-                stringBuilder.Append(afr.akq.aeZ());
+                    $"{StringTable.aeX()}{DocxWriter.FootnoteId(num)}{StringTable.ae()}");
+                stringBuilder.Append(StringTable.aex());
+                stringBuilder.Append(StringTable.aeY());
+                stringBuilder.Append(StringTable.aey()).Append(DocxWriter.EscapeXml(value))
+                    .Append(StringTable.VQ());
+                stringBuilder.Append(StringTable.aeZ());
             }
 
-            stringBuilder.Append(afr.akq.aez());
+            stringBuilder.Append(StringTable.aez());
             return stringBuilder.ToString();
         }
 
@@ -1672,31 +1672,31 @@ public static class DocxWriter
         {
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(XmlDeclaration());
-            stringBuilder.Append(afr.akq.dd());
-            stringBuilder.Append(afr.akq.aFA());
+            stringBuilder.Append(StringTable.dd());
+            stringBuilder.Append(StringTable.aFA());
             if (HasNumbering)
             {
-                stringBuilder.Append(afr.akq.aFa());
+                stringBuilder.Append(StringTable.aFa());
             }
 
             if (HasHeader)
             {
-                stringBuilder.Append(afr.akq.aFB());
+                stringBuilder.Append(StringTable.aFB());
             }
 
             if (HasFooter)
             {
-                stringBuilder.Append(afr.akq.aFb());
+                stringBuilder.Append(StringTable.aFb());
             }
 
             if (HasFootnotes)
             {
-                stringBuilder.Append(afr.akq.aFC());
+                stringBuilder.Append(StringTable.aFC());
             }
 
             if (HasComments)
             {
-                stringBuilder.Append(afr.akq.aFc());
+                stringBuilder.Append(StringTable.aFc());
             }
 
             foreach (var item in _relationships)
@@ -1705,16 +1705,16 @@ public static class DocxWriter
                 string target = item.Target;
                 bool external = item.External;
                 string external2 = (external
-                    ? afr.akq.aFd()
-                    : afr.akq.aFD());
-                string mode = (external ? afr.akq.aFE() : afr.akq.kY());
+                    ? StringTable.aFd()
+                    : StringTable.aFD());
+                string mode = (external ? StringTable.aFE() : StringTable.kY());
                 stringBuilder.Append(
-                    $"{afr.akq.dM()}{text}" +
-                    $"{afr.akq.dm()}{external2}{afr.akq.aFe()}{Escape(target)}" +
-                    $"{afr.akq.n()}{mode}{afr.akq.eC()}");
+                    $"{StringTable.dM()}{text}" +
+                    $"{StringTable.dm()}{external2}{StringTable.aFe()}{Escape(target)}" +
+                    $"{StringTable.n()}{mode}{StringTable.eC()}");
             }
 
-            stringBuilder.Append(afr.akq.dz());
+            stringBuilder.Append(StringTable.dz());
             return stringBuilder.ToString();
         }
 
@@ -1722,19 +1722,19 @@ public static class DocxWriter
         {
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(XmlDeclaration());
-            stringBuilder.Append(afr.akq.aFF());
-            stringBuilder.Append(afr.akq.aFf());
+            stringBuilder.Append(StringTable.aFF());
+            stringBuilder.Append(StringTable.aFf());
             if (HasComments)
             {
-                stringBuilder.Append(afr.akq.aFG());
-                stringBuilder.Append(afr.akq.aFg());
+                stringBuilder.Append(StringTable.aFG());
+                stringBuilder.Append(StringTable.aFg());
             }
 
             foreach (KeyValuePair<string, string> item in _paragraphStyles)
             {
                 var (text, text2) = item;
-                StringBuilder stringBuilder2 = stringBuilder.Append($"{afr.akq.aFH()}{Escape(text2)}{afr.akq.ae()}");
-                stringBuilder2.Append($"{afr.akq.aFh()}{Escape(text)}{afr.akq.aJ()}").Append(afr.akq.aFI());
+                StringBuilder stringBuilder2 = stringBuilder.Append($"{StringTable.aFH()}{Escape(text2)}{StringTable.ae()}");
+                stringBuilder2.Append($"{StringTable.aFh()}{Escape(text)}{StringTable.aJ()}").Append(StringTable.aFI());
             }
 
             // At least six heading styles are always written, and more when a deeper level was
@@ -1745,12 +1745,12 @@ public static class DocxWriter
             for (int i = 1; i <= num; i++)
             {
                 stringBuilder.Append(
-                    $"{afr.akq.aFi()}{i}{afr.akq.ae()}");
+                    $"{StringTable.aFi()}{i}{StringTable.ae()}");
                 stringBuilder.Append(
-                    $"{afr.akq.aFJ()}{i}{afr.akq.aJ()}");
-                stringBuilder.Append(afr.akq.aFj());
+                    $"{StringTable.aFJ()}{i}{StringTable.aJ()}");
+                stringBuilder.Append(StringTable.aFj());
                 stringBuilder.Append(
-                    $"{afr.akq.aFK()}{i - 1}{afr.akq.ue()}");
+                    $"{StringTable.aFK()}{i - 1}{StringTable.ue()}");
                 int val;
                 switch (i)
                 {
@@ -1776,11 +1776,11 @@ public static class DocxWriter
 
                 int val2 = val;
                 stringBuilder.Append(
-                    $"{afr.akq.aFk()}{val2}{afr.akq.aFL()}");
-                stringBuilder.Append(afr.akq.aFl());
+                    $"{StringTable.aFk()}{val2}{StringTable.aFL()}");
+                stringBuilder.Append(StringTable.aFl());
             }
 
-            stringBuilder.Append(afr.akq.aFM());
+            stringBuilder.Append(StringTable.aFM());
             return stringBuilder.ToString();
         }
 
@@ -1788,47 +1788,47 @@ public static class DocxWriter
         {
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(XmlDeclaration());
-            stringBuilder.Append(afr.akq.aFm());
-            stringBuilder.Append(afr.akq.aFN());
+            stringBuilder.Append(StringTable.aFm());
+            stringBuilder.Append(StringTable.aFN());
             // Nine levels, 0..8, match the clamp in ListXml. The bullet symbol cycles every three
             // levels, so level 3 repeats level 0.
             for (int i = 0; i <= 8; i++)
             {
                 string bullet = (i % 3) switch
                 {
-                    0 => afr.akq.hN(),
-                    1 => afr.akq.zV(),
-                    _ => afr.akq.zv()
+                    0 => StringTable.hN(),
+                    1 => StringTable.zV(),
+                    _ => StringTable.zv()
                 };
-                stringBuilder.Append($"{afr.akq.aFn()}{i.ToString(CultureInfo.InvariantCulture)}{afr.akq.ae()}")
-                    .Append(afr.akq.aFO())
-                    .Append($"{afr.akq.aFo()}{bullet}{afr.akq.aJ()}")
-                    .Append($"{afr.akq.aFP()}{Indent(i)}{afr.akq.aFp()}");
+                stringBuilder.Append($"{StringTable.aFn()}{i.ToString(CultureInfo.InvariantCulture)}{StringTable.ae()}")
+                    .Append(StringTable.aFO())
+                    .Append($"{StringTable.aFo()}{bullet}{StringTable.aJ()}")
+                    .Append($"{StringTable.aFP()}{Indent(i)}{StringTable.aFp()}");
             }
 
-            stringBuilder.Append(afr.akq.aFQ());
-            stringBuilder.Append(afr.akq.aFq());
+            stringBuilder.Append(StringTable.aFQ());
+            stringBuilder.Append(StringTable.aFq());
             for (int j = 0; j <= 8; j++)
             {
                 // Ordered formats cycle the same way. Each level definition gets its one-based
                 // level number j + 1.
                 string format = (j % 3) switch
                 {
-                    0 => afr.akq.Cl(),
-                    1 => afr.akq.aFR(),
-                    _ => afr.akq.aFr()
+                    0 => StringTable.Cl(),
+                    1 => StringTable.aFR(),
+                    _ => StringTable.aFr()
                 };
-                stringBuilder.Append($"{afr.akq.aFn()}{j.ToString(CultureInfo.InvariantCulture)}{afr.akq.ae()}")
-                    .Append(afr.akq.aFS())
-                    .Append($"{afr.akq.aFs()}{format}{afr.akq.aJ()}")
-                    .Append($"{afr.akq.aFT()}{(j + 1).ToString(CultureInfo.InvariantCulture)}{afr.akq.aFt()}")
-                    .Append($"{afr.akq.aFP()}{Indent(j)}{afr.akq.aFp()}");
+                stringBuilder.Append($"{StringTable.aFn()}{j.ToString(CultureInfo.InvariantCulture)}{StringTable.ae()}")
+                    .Append(StringTable.aFS())
+                    .Append($"{StringTable.aFs()}{format}{StringTable.aJ()}")
+                    .Append($"{StringTable.aFT()}{(j + 1).ToString(CultureInfo.InvariantCulture)}{StringTable.aFt()}")
+                    .Append($"{StringTable.aFP()}{Indent(j)}{StringTable.aFp()}");
             }
 
-            stringBuilder.Append(afr.akq.aFQ());
-            stringBuilder.Append(afr.akq.aFU());
-            stringBuilder.Append(afr.akq.aFu());
-            stringBuilder.Append(afr.akq.aFV());
+            stringBuilder.Append(StringTable.aFQ());
+            stringBuilder.Append(StringTable.aFU());
+            stringBuilder.Append(StringTable.aFu());
+            stringBuilder.Append(StringTable.aFV());
             return stringBuilder.ToString();
         }
 
@@ -1845,7 +1845,7 @@ public static class DocxWriter
         {
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(XmlDeclaration());
-            stringBuilder.Append(afr.akq.aFv());
+            stringBuilder.Append(StringTable.aFv());
             // Comments come out in id order because each id is the comment's list position. The
             // reply prefix, the text and the resolved suffix share one run. The page link is added
             // only when CommentRange recorded a page for that comment.
@@ -1853,42 +1853,42 @@ public static class DocxWriter
             {
                 string? timestamp = flowComment.Timestamp;
                 string dateAttribute = timestamp != null && timestamp.Length > 0
-                    ? afr.akq.aFW() + Escape(timestamp) + afr.akq.n()
-                    : afr.akq.kY();
+                    ? StringTable.aFW() + Escape(timestamp) + StringTable.n()
+                    : StringTable.kY();
                 stringBuilder.Append(
-                    $"{afr.akq.aFw()}{num.ToString(CultureInfo.InvariantCulture)}{afr.akq.an()}" +
-                    $"{afr.akq.aFX()}{Escape(flowComment.Author)}{afr.akq.n()}{dateAttribute}{afr.akq.ED()}");
-                stringBuilder.Append(afr.akq.aFx());
-                stringBuilder.Append(afr.akq.Vp());
+                    $"{StringTable.aFw()}{num.ToString(CultureInfo.InvariantCulture)}{StringTable.an()}" +
+                    $"{StringTable.aFX()}{Escape(flowComment.Author)}{StringTable.n()}{dateAttribute}{StringTable.ED()}");
+                stringBuilder.Append(StringTable.aFx());
+                stringBuilder.Append(StringTable.Vp());
                 string? text = flowComment.ReplyTo;
                 if (text != null && text.Length > 0)
                 {
-                    stringBuilder.Append(DocxWriter.EscapeXml(afr.akq.ZX() + text + afr.akq.Gh()));
+                    stringBuilder.Append(DocxWriter.EscapeXml(StringTable.ZX() + text + StringTable.Gh()));
                 }
 
                 stringBuilder.Append(DocxWriter.EscapeXml(flowComment.Text));
                 if (flowComment.Resolved)
                 {
-                    stringBuilder.Append(DocxWriter.EscapeXml(afr.akq.Zx()));
+                    stringBuilder.Append(DocxWriter.EscapeXml(StringTable.Zx()));
                 }
 
-                stringBuilder.Append(afr.akq.VQ());
+                stringBuilder.Append(StringTable.VQ());
                 if (_commentPageLinks.TryGetValue(num, out (string Bookmark, int Page) value))
                 {
-                    stringBuilder.Append(afr.akq.aFY());
-                    stringBuilder.Append(afr.akq.ut()).Append(value.Bookmark)
-                        .Append(afr.akq.aFy());
-                    stringBuilder.Append(afr.akq.aFZ())
+                    stringBuilder.Append(StringTable.aFY());
+                    stringBuilder.Append(StringTable.ut()).Append(value.Bookmark)
+                        .Append(StringTable.aFy());
+                    stringBuilder.Append(StringTable.aFZ())
                         .Append(value.Page.ToString(CultureInfo.InvariantCulture))
-                        .Append(afr.akq.VQ());
-                    stringBuilder.Append(afr.akq.aFz());
-                    stringBuilder.Append(afr.akq.afA());
+                        .Append(StringTable.VQ());
+                    stringBuilder.Append(StringTable.aFz());
+                    stringBuilder.Append(StringTable.afA());
                 }
 
-                stringBuilder.Append(afr.akq.afa());
+                stringBuilder.Append(StringTable.afa());
             }
 
-            stringBuilder.Append(afr.akq.afB());
+            stringBuilder.Append(StringTable.afB());
             return stringBuilder.ToString();
         }
 
@@ -1896,33 +1896,33 @@ public static class DocxWriter
         {
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(XmlDeclaration());
-            stringBuilder.Append(afr.akq.afb());
-            AppendElement(stringBuilder, afr.akq.aAk(), metadata.Title);
-            AppendElement(stringBuilder, afr.akq.aAl(), metadata.Author);
-            AppendElement(stringBuilder, afr.akq.aAM(), metadata.Subject);
-            AppendElement(stringBuilder, afr.akq.aAm(), metadata.Comments);
-            AppendElement(stringBuilder, afr.akq.afC(), metadata.Keywords);
-            AppendElement(stringBuilder, afr.akq.afc(), metadata.Category);
-            AppendElement(stringBuilder, afr.akq.afD(), metadata.ContentStatus);
-            AppendElement(stringBuilder, afr.akq.afd(), metadata.LastModifiedBy);
+            stringBuilder.Append(StringTable.afb());
+            AppendElement(stringBuilder, StringTable.aAk(), metadata.Title);
+            AppendElement(stringBuilder, StringTable.aAl(), metadata.Author);
+            AppendElement(stringBuilder, StringTable.aAM(), metadata.Subject);
+            AppendElement(stringBuilder, StringTable.aAm(), metadata.Comments);
+            AppendElement(stringBuilder, StringTable.afC(), metadata.Keywords);
+            AppendElement(stringBuilder, StringTable.afc(), metadata.Category);
+            AppendElement(stringBuilder, StringTable.afD(), metadata.ContentStatus);
+            AppendElement(stringBuilder, StringTable.afd(), metadata.LastModifiedBy);
             // Dates are written as UTC, so the stored offset does not change the instant written.
             if (metadata.Created.HasValue)
             {
                 DateTimeOffset value = metadata.Created.Value;
-                stringBuilder.Append($"{afr.akq.afE()}" +
-                                     $"{DocxWriter.EscapeXml(value.UtcDateTime.ToString(afr.akq.afe(), CultureInfo.InvariantCulture))}" +
-                                     afr.akq.afF());
+                stringBuilder.Append($"{StringTable.afE()}" +
+                                     $"{DocxWriter.EscapeXml(value.UtcDateTime.ToString(StringTable.afe(), CultureInfo.InvariantCulture))}" +
+                                     StringTable.afF());
             }
 
             if (metadata.Modified.HasValue)
             {
                 DateTimeOffset value2 = metadata.Modified.Value;
-                stringBuilder.Append($"{afr.akq.aff()}" +
-                                     $"{DocxWriter.EscapeXml(value2.UtcDateTime.ToString(afr.akq.afe(), CultureInfo.InvariantCulture))}" +
-                                     afr.akq.afG());
+                stringBuilder.Append($"{StringTable.aff()}" +
+                                     $"{DocxWriter.EscapeXml(value2.UtcDateTime.ToString(StringTable.afe(), CultureInfo.InvariantCulture))}" +
+                                     StringTable.afG());
             }
 
-            stringBuilder.Append(afr.akq.afg());
+            stringBuilder.Append(StringTable.afg());
             return stringBuilder.ToString();
         }
 
@@ -1930,10 +1930,10 @@ public static class DocxWriter
         {
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(XmlDeclaration());
-            stringBuilder.Append(afr.akq.afH());
-            AppendElement(stringBuilder, afr.akq.aAo(), metadata.Company);
-            AppendElement(stringBuilder, afr.akq.afh(), metadata.Creator);
-            stringBuilder.Append(afr.akq.afI());
+            stringBuilder.Append(StringTable.afH());
+            AppendElement(stringBuilder, StringTable.aAo(), metadata.Company);
+            AppendElement(stringBuilder, StringTable.afh(), metadata.Creator);
+            stringBuilder.Append(StringTable.afI());
             return stringBuilder.ToString();
         }
 
@@ -1945,7 +1945,7 @@ public static class DocxWriter
             if (!string.IsNullOrEmpty(value))
             {
                 builder.Append('<').Append(elementName).Append('>').Append(DocxWriter.EscapeXml(value))
-                    .Append(afr.akq.ef()).Append(elementName).Append('>');
+                    .Append(StringTable.ef()).Append(elementName).Append('>');
             }
         }
 
@@ -1957,16 +1957,16 @@ public static class DocxWriter
         {
             if (bytes.Length >= 3 && bytes[0] == 255 && bytes[1] == 216 && bytes[2] == 255)
             {
-                return (Extension: afr.akq.kf(), ContentType: afr.akq.kG());
+                return (Extension: StringTable.kf(), ContentType: StringTable.kG());
             }
 
             if ((bytes.Length >= 4 && bytes[0] == 73 && bytes[1] == 73 && bytes[2] == 42) ||
                 (bytes.Length >= 4 && bytes[0] == 77 && bytes[1] == 77))
             {
-                return (Extension: afr.akq.kg(), ContentType: afr.akq.kH());
+                return (Extension: StringTable.kg(), ContentType: StringTable.kH());
             }
 
-            return (Extension: afr.akq.kh(), ContentType: afr.akq.kI());
+            return (Extension: StringTable.kh(), ContentType: StringTable.kI());
         }
 
         private static void WriteEntry(ZipArchive archive, string entryName, string content)
@@ -1980,12 +1980,12 @@ public static class DocxWriter
             stream.Write(content);
         }
 
-        private static string XmlDeclaration() => afr.akq.Bh();
+        private static string XmlDeclaration() => StringTable.Bh();
 
         private static string Escape(string value)
-            => value.Replace(afr.akq.GC(), afr.akq.Ga())
-                .Replace(afr.akq.n(), afr.akq.Gc())
-                .Replace(afr.akq.GD(), afr.akq.GB())
-                .Replace(afr.akq.ED(), afr.akq.Gb());
+            => value.Replace(StringTable.GC(), StringTable.Ga())
+                .Replace(StringTable.n(), StringTable.Gc())
+                .Replace(StringTable.GD(), StringTable.GB())
+                .Replace(StringTable.ED(), StringTable.Gb());
     }
 }

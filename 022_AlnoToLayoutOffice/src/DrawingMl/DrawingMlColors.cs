@@ -16,19 +16,19 @@ public static class DrawingMlColors
     /// ReadColor, ReadSchemeReference and ReadAlpha all use this list, so a kind added here also
     /// needs a case in ResolveColorElement, or it resolves to null.
     /// </summary>
-    private static readonly string[] ColorElements = [afr.akq.jT(), afr.akq.jt(), afr.akq.NX(), afr.akq.Nx(), afr.akq.NY(), afr.akq.Ny()];
+    private static readonly string[] ColorElements = [StringTable.jT(), StringTable.jt(), StringTable.NX(), StringTable.Nx(), StringTable.NY(), StringTable.Ny()];
     /// <summary>
     /// Keys match case-insensitively. Several keys share one value.
     /// </summary>
     private static readonly Dictionary<string, string> RgbPreset = new(StringComparer.OrdinalIgnoreCase)
     {
-        [afr.akq.nH()] = afr.akq.cE(), [afr.akq.nh()] = afr.akq.cd(), [afr.akq.nI()] = afr.akq.ni(), [afr.akq.nJ()] = afr.akq.nj(),
-        [afr.akq.nK()] = afr.akq.nk(), [afr.akq.nL()] = afr.akq.nl(), [afr.akq.nM()] = afr.akq.nm(), [afr.akq.nN()] = afr.akq.nn(),
-        [afr.akq.nO()] = afr.akq.nn(), [afr.akq.no()] = afr.akq.nP(), [afr.akq.np()] = afr.akq.nP(), [afr.akq.nQ()] = afr.akq.nq(),
-        [afr.akq.nR()] = afr.akq.nq(), [afr.akq.nr()] = afr.akq.nS(), [afr.akq.ns()] = afr.akq.nT(), [afr.akq.nt()] = afr.akq.nU(),
-        [afr.akq.nu()] = afr.akq.nV(), [afr.akq.nv()] = afr.akq.nW(), [afr.akq.nw()] = afr.akq.nX(), [afr.akq.nx()] = afr.akq.nY(),
-        [afr.akq.ny()] = afr.akq.nZ(), [afr.akq.nz()] = afr.akq.OA(), [afr.akq.Oa()] = afr.akq.OB(), [afr.akq.Ob()] = afr.akq.OC(),
-        [afr.akq.Oc()] = afr.akq.OD()
+        [StringTable.nH()] = StringTable.cE(), [StringTable.nh()] = StringTable.cd(), [StringTable.nI()] = StringTable.ni(), [StringTable.nJ()] = StringTable.nj(),
+        [StringTable.nK()] = StringTable.nk(), [StringTable.nL()] = StringTable.nl(), [StringTable.nM()] = StringTable.nm(), [StringTable.nN()] = StringTable.nn(),
+        [StringTable.nO()] = StringTable.nn(), [StringTable.no()] = StringTable.nP(), [StringTable.np()] = StringTable.nP(), [StringTable.nQ()] = StringTable.nq(),
+        [StringTable.nR()] = StringTable.nq(), [StringTable.nr()] = StringTable.nS(), [StringTable.ns()] = StringTable.nT(), [StringTable.nt()] = StringTable.nU(),
+        [StringTable.nu()] = StringTable.nV(), [StringTable.nv()] = StringTable.nW(), [StringTable.nw()] = StringTable.nX(), [StringTable.nx()] = StringTable.nY(),
+        [StringTable.ny()] = StringTable.nZ(), [StringTable.nz()] = StringTable.OA(), [StringTable.Oa()] = StringTable.OB(), [StringTable.Ob()] = StringTable.OC(),
+        [StringTable.Oc()] = StringTable.OD()
     };
     /// <summary>
     /// Reads the first colour choice from a colour-list element.
@@ -70,11 +70,11 @@ public static class DrawingMlColors
             {
                 // The first colour element must be of this one kind. Any other kind ends the
                 // search with null rather than skipping ahead.
-                if (child.Name.LocalName != afr.akq.jt())
+                if (child.Name.LocalName != StringTable.jt())
                 {
                     return null;
                 }
-                string? name = Attr(child, afr.akq.Cb());
+                string? name = Attr(child, StringTable.Cb());
                 // Attr returns an empty string for a missing attribute, so the length test is what
                 // rejects it.
                 if (name == null || name.Length <= 0)
@@ -86,9 +86,9 @@ public static class DrawingMlColors
                 {
                     // Children with this one name are left out. Every other child becomes a
                     // modifier, even when its value is empty or not numeric.
-                    if (modifier.Name.LocalName != afr.akq.Nu())
+                    if (modifier.Name.LocalName != StringTable.Nu())
                     {
-                        modifiers.Add(new DrawingMlColorModifier(modifier.Name.LocalName, Attr(modifier, afr.akq.Cb())));
+                        modifiers.Add(new DrawingMlColorModifier(modifier.Name.LocalName, Attr(modifier, StringTable.Cb())));
                     }
                 }
                 return (name, modifiers);
@@ -116,13 +116,13 @@ public static class DrawingMlColors
                 {
                     // Transforms apply in document order, and non-numeric ones are skipped. For
                     // example, 50000 followed by a multiplying 50000 gives 0.5 × 0.5 = 0.25.
-                    if (TryPercentage(Attr(transform, afr.akq.Cb()), out double value))
+                    if (TryPercentage(Attr(transform, StringTable.Cb()), out double value))
                     {
                         alpha = transform.Name.LocalName switch
                         {
-                            var s when s == afr.akq.NV() => value,
-                            var s when s == afr.akq.Nv() => alpha * value,
-                            var s when s == afr.akq.NW() => alpha + value,
+                            var s when s == StringTable.NV() => value,
+                            var s when s == StringTable.Nv() => alpha * value,
+                            var s when s == StringTable.NW() => alpha + value,
                             _ => alpha
                         };
                     }
@@ -145,17 +145,17 @@ public static class DrawingMlColors
         ArgumentNullException.ThrowIfNull(color, nameof(color));
         string? hex = color.Name.LocalName switch
         {
-            var s when s == afr.akq.jT() => HexString(Attr(color, afr.akq.Cb())),
-            var s when s == afr.akq.jt() => scheme?.Resolve(Attr(color, afr.akq.Cb())) is { } resolved ? HexString(resolved) : null,
-            var s when s == afr.akq.NX() => HexString(Attr(color, afr.akq.NZ())) ?? Attr(color, afr.akq.Cb()) switch
+            var s when s == StringTable.jT() => HexString(Attr(color, StringTable.Cb())),
+            var s when s == StringTable.jt() => scheme?.Resolve(Attr(color, StringTable.Cb())) is { } resolved ? HexString(resolved) : null,
+            var s when s == StringTable.NX() => HexString(Attr(color, StringTable.NZ())) ?? Attr(color, StringTable.Cb()) switch
             {
-                var v when v == afr.akq.Nz() || v == afr.akq.nA() || v == afr.akq.na() || v == afr.akq.nB() => afr.akq.cE(),
-                var v when v == afr.akq.nb() || v == afr.akq.nC() || v == afr.akq.nc() => afr.akq.cd(),
+                var v when v == StringTable.Nz() || v == StringTable.nA() || v == StringTable.na() || v == StringTable.nB() => StringTable.cE(),
+                var v when v == StringTable.nb() || v == StringTable.nC() || v == StringTable.nc() => StringTable.cd(),
                 _ => null
             },
-            var s when s == afr.akq.Nx() => RgbPreset.TryGetValue(Attr(color, afr.akq.Cb())!, out string? preset) ? preset : null,
-            var s when s == afr.akq.NY() => HexString(Attr(color, afr.akq.bn()), Attr(color, afr.akq.nD()), Attr(color, afr.akq.CU())),
-            var s when s == afr.akq.Ny() => HslString(Attr(color, afr.akq.nd()), Attr(color, afr.akq.nE()), Attr(color, afr.akq.ne())),
+            var s when s == StringTable.Nx() => RgbPreset.TryGetValue(Attr(color, StringTable.Cb())!, out string? preset) ? preset : null,
+            var s when s == StringTable.NY() => HexString(Attr(color, StringTable.bn()), Attr(color, StringTable.nD()), Attr(color, StringTable.CU())),
+            var s when s == StringTable.Ny() => HslString(Attr(color, StringTable.nd()), Attr(color, StringTable.nE()), Attr(color, StringTable.ne())),
             _ => null
         };
         // Modifiers run only on a resolved base colour.
@@ -203,7 +203,7 @@ public static class DrawingMlColors
         // them changes the colour.
         foreach (XElement modifier in element.Elements())
         {
-            if (!TryPercentage(Attr(modifier, afr.akq.Cb()), out double value))
+            if (!TryPercentage(Attr(modifier, StringTable.Cb()), out double value))
             {
                 continue;
             }
@@ -212,23 +212,23 @@ public static class DrawingMlColors
                 // This moves the colour toward white in linear light: a value of 1 leaves it
                 // unchanged and 0 gives white. For example, component 0.5 decodes to about 0.214,
                 // becomes 1 - 0.786 × 0.5 = 0.607, and encodes to about 0.80.
-                case var s when s == afr.akq.nF():
+                case var s when s == StringTable.nF():
                     red = Encode(1 - (1 - Decode(red)) * value);
                     green = Encode(1 - (1 - Decode(green)) * value);
                     blue = Encode(1 - (1 - Decode(blue)) * value);
                     break;
                 // This moves the colour toward black in linear light: a value of 1 leaves it
                 // unchanged and 0 gives black.
-                case var s when s == afr.akq.nf():
+                case var s when s == StringTable.nf():
                     red = Encode(Decode(red) * value);
                     green = Encode(Decode(green) * value);
                     blue = Encode(Decode(blue) * value);
                     break;
                 // These two work in HSL instead. The first scales luminance and the second adds to
                 // it, and the result is clamped before converting back.
-                case var s when s == afr.akq.nG() || s == afr.akq.ng():
+                case var s when s == StringTable.nG() || s == StringTable.ng():
                     (double hue, double sat, double lum) = RgbToHsl(red, green, blue);
-                    lum = modifier.Name.LocalName == afr.akq.nG() ? lum * value : lum + value;
+                    lum = modifier.Name.LocalName == StringTable.nG() ? lum * value : lum + value;
                     (red, green, blue) = HslToRgb(hue, sat, Math.Clamp(lum, 0, 1));
                     break;
             }
@@ -301,9 +301,9 @@ public static class DrawingMlColors
     }
     private static string HexString(double red, double green, double blue) =>
         string.Concat(
-            ToByte(red).ToString(afr.akq.cg(), CultureInfo.InvariantCulture),
-            ToByte(green).ToString(afr.akq.cg(), CultureInfo.InvariantCulture),
-            ToByte(blue).ToString(afr.akq.cg(), CultureInfo.InvariantCulture));
+            ToByte(red).ToString(StringTable.cg(), CultureInfo.InvariantCulture),
+            ToByte(green).ToString(StringTable.cg(), CultureInfo.InvariantCulture),
+            ToByte(blue).ToString(StringTable.cg(), CultureInfo.InvariantCulture));
     /// <summary>
     /// Non-finite values become 0 and all values are clamped before scaling. Math.Round rounds
     /// halves to even, so 0.5 × 255 = 127.5 gives 128.

@@ -51,7 +51,7 @@ public static class DrawingMlDiagramData
             (string type, string text) = points[id];
             // Only points of this type produce lines and indent their children. Other types pass
             // through, so their children stay at the same level.
-            bool document = type == afr.akq.Oe();
+            bool document = type == StringTable.Oe();
             if (document && text.Length > 0)
             {
                 lines.Add(new(depth, text));
@@ -69,11 +69,11 @@ public static class DrawingMlDiagramData
 
         // Points of this type are the first roots. Afterwards, any line-producing point without a
         // parent becomes a root, unless the first pass already reached it.
-        foreach (KeyValuePair<string, (string Type, string Text)> point in points.Where(p => p.Value.Type == afr.akq.aDX()))
+        foreach (KeyValuePair<string, (string Type, string Text)> point in points.Where(p => p.Value.Type == StringTable.aDX()))
         {
             Visit(point.Key, 0);
         }
-        foreach (KeyValuePair<string, (string Type, string Text)> point in points.Where(p => p.Value.Type == afr.akq.Oe() && !hasParent.Contains(p.Key)))
+        foreach (KeyValuePair<string, (string Type, string Text)> point in points.Where(p => p.Value.Type == StringTable.Oe() && !hasParent.Contains(p.Key)))
         {
             Visit(point.Key, 0);
         }
@@ -83,8 +83,8 @@ public static class DrawingMlDiagramData
     private static Dictionary<string, (string Type, string Text)> ReadPoints(XElement document)
     {
         Dictionary<string, (string, string)> points = new(StringComparer.Ordinal);
-        XElement? pointList = Child(document, afr.akq.Od());
-        foreach (XElement point in pointList?.Elements().Where(e => e.Name.LocalName == afr.akq.Ls()) ?? [])
+        XElement? pointList = Child(document, StringTable.Od());
+        foreach (XElement point in pointList?.Elements().Where(e => e.Name.LocalName == StringTable.Ls()) ?? [])
         {
             // The cap counts distinct ids. A later point with an existing id replaces the earlier
             // one without adding to the count.
@@ -92,28 +92,28 @@ public static class DrawingMlDiagramData
             {
                 break;
             }
-            string? id = (string?)point.Attribute(afr.akq.OE());
+            string? id = (string?)point.Attribute(StringTable.OE());
             if (string.IsNullOrEmpty(id))
             {
                 continue;
             }
             StringBuilder text = new();
-            XElement? textBody = Child(point, afr.akq.CS());
+            XElement? textBody = Child(point, StringTable.CS());
             // Paragraphs are joined with one space and the runs within a paragraph with none, and
             // the result is trimmed.
-            foreach (XElement paragraph in textBody?.Elements().Where(e => e.Name.LocalName == afr.akq.SN()) ?? [])
+            foreach (XElement paragraph in textBody?.Elements().Where(e => e.Name.LocalName == StringTable.SN()) ?? [])
             {
                 if (text.Length > 0)
                 {
                     text.Append(' ');
                 }
-                foreach (XElement run in paragraph.Descendants().Where(e => e.Name.LocalName == afr.akq.CS()))
+                foreach (XElement run in paragraph.Descendants().Where(e => e.Name.LocalName == StringTable.CS()))
                 {
                     text.Append(run.Value);
                 }
             }
             // A point with no type attribute is treated as the line-producing type.
-            points[id] = ((string?)point.Attribute(afr.akq.Ci()) ?? afr.akq.Oe(), text.ToString().Trim());
+            points[id] = ((string?)point.Attribute(StringTable.Ci()) ?? StringTable.Oe(), text.ToString().Trim());
         }
         return points;
     }
@@ -122,23 +122,23 @@ public static class DrawingMlDiagramData
     {
         Dictionary<string, List<(int, string)>> children = new(StringComparer.Ordinal);
         HashSet<string> hasParent = new(StringComparer.Ordinal);
-        XElement? list = Child(document, afr.akq.OF());
-        foreach (XElement connection in list?.Elements().Where(e => e.Name.LocalName == afr.akq.oK()) ?? [])
+        XElement? list = Child(document, StringTable.OF());
+        foreach (XElement connection in list?.Elements().Where(e => e.Name.LocalName == StringTable.oK()) ?? [])
         {
             // A connection with no type attribute counts as this type, and all other types are
             // ignored.
-            if (((string?)connection.Attribute(afr.akq.Ci()) ?? afr.akq.Of()) != afr.akq.Of())
+            if (((string?)connection.Attribute(StringTable.Ci()) ?? StringTable.Of()) != StringTable.Of())
             {
                 continue;
             }
-            string? source = (string?)connection.Attribute(afr.akq.OG()), target = (string?)connection.Attribute(afr.akq.Og());
+            string? source = (string?)connection.Attribute(StringTable.OG()), target = (string?)connection.Attribute(StringTable.Og());
             // Links to ids not in points are dropped, including links to points beyond MaxPoints.
             if (source == null || target == null || !points.ContainsKey(source) || !points.ContainsKey(target))
             {
                 continue;
             }
             // A missing or non-integer order becomes 0.
-            int order = int.TryParse((string?)connection.Attribute(afr.akq.OH()), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? value : 0;
+            int order = int.TryParse((string?)connection.Attribute(StringTable.OH()), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? value : 0;
             if (!children.TryGetValue(source, out List<(int, string)>? edges))
             {
                 children[source] = edges = [];

@@ -290,7 +290,7 @@ public static class DrawingMlEffectPainter
     {
         var width = bevel.WidthPt;
         var height = bevel.HeightPt;
-        if (bevel.Preset == afr.akq.Oz()) return height / width;
+        if (bevel.Preset == StringTable.Oz()) return height / width;
 
         // s is 1 at the outer edge and 0 where the strip ends. Capping it at 0.995 keeps the root
         // positive and limits the slope to about 9.96 times height/width.
@@ -342,9 +342,9 @@ public static class DrawingMlEffectPainter
     /// <summary>Richtung der schraegen Projektion aus dem Kameranamen; null fuer andere Kameras.</summary>
     public static (double X, double Y)? ObliqueDirection(string camera)
     {
-        if (!camera.StartsWith(afr.akq.oA(), StringComparison.Ordinal) && !camera.StartsWith(afr.akq.oa(), StringComparison.Ordinal)) return null;
-        var dx = camera.Contains(afr.akq.oB(), StringComparison.Ordinal) ? 1.0 : camera.Contains(afr.akq.ob(), StringComparison.Ordinal) ? -1.0 : 0.0;
-        var dy = camera.Contains(afr.akq.oC(), StringComparison.Ordinal) ? 1.0 : camera.Contains(afr.akq.oc(), StringComparison.Ordinal) ? -1.0 : 0.0;
+        if (!camera.StartsWith(StringTable.oA(), StringComparison.Ordinal) && !camera.StartsWith(StringTable.oa(), StringComparison.Ordinal)) return null;
+        var dx = camera.Contains(StringTable.oB(), StringComparison.Ordinal) ? 1.0 : camera.Contains(StringTable.ob(), StringComparison.Ordinal) ? -1.0 : 0.0;
+        var dy = camera.Contains(StringTable.oC(), StringComparison.Ordinal) ? 1.0 : camera.Contains(StringTable.oc(), StringComparison.Ordinal) ? -1.0 : 0.0;
         // If the name has neither a horizontal nor a vertical direction, there is no oblique
         // direction and the extrusion is skipped.
         if (dx == 0 && dy == 0) return null;
@@ -377,7 +377,7 @@ public static class DrawingMlEffectPainter
     private static (double X, double Y) PivotFromBounding(string alignment, double minX, double minY, double maxX, double maxY)
     {
         // 'l' is tested before 'r', and one alignment containing 'r' stays centred.
-        var x = alignment.Contains('l', StringComparison.Ordinal) ? minX : alignment.Contains('r', StringComparison.Ordinal) && alignment != afr.akq.io() ? maxX : (minX + maxX) / 2;
+        var x = alignment.Contains('l', StringComparison.Ordinal) ? minX : alignment.Contains('r', StringComparison.Ordinal) && alignment != StringTable.io() ? maxX : (minX + maxX) / 2;
         // An alignment starting with 't' pivots on maxY and one starting with 'b' pivots on minY.
         // Anything else uses the middle.
         var y = alignment.StartsWith('t') ? maxY : alignment.StartsWith('b') ? minY : (minY + maxY) / 2;

@@ -46,7 +46,7 @@ public static class OdtReader
         {
             // Any of these failures yields an empty A4 document plus the reason, instead of an
             // exception.
-            unsupported.Add(afr.akq.MG() + exception.Message);
+            unsupported.Add(StringTable.MG() + exception.Message);
             return new OdtReadResult(new FlowDocument(PageSize.A4), unsupported.ToArray());
         }
     }
@@ -138,12 +138,12 @@ public static class OdtReader
         var factor = value[unit..].ToLowerInvariant() switch
         {
             "" => 1d,
-            var u when u == afr.akq.Ls() => 1d,
-            var u when u == afr.akq.jX() => 28.346456692913385,
-            var u when u == afr.akq.LS() => 2.834645669291339,
-            var u when u == afr.akq.ix() || u == afr.akq.LU() => 72d,
-            var u when u == afr.akq.LT() => 12d,
-            var u when u == afr.akq.Lt() => 0.75,
+            var u when u == StringTable.Ls() => 1d,
+            var u when u == StringTable.jX() => 28.346456692913385,
+            var u when u == StringTable.LS() => 2.834645669291339,
+            var u when u == StringTable.ix() || u == StringTable.LU() => 72d,
+            var u when u == StringTable.LT() => 12d,
+            var u when u == StringTable.Lt() => 0.75,
             _ => (double?)null,
         };
         // Example: a number of 2 with the unit whose factor is 0.75 gives 1.5 points.
@@ -260,8 +260,8 @@ public static class OdtReader
 
         public FlowDocument Read()
         {
-            var styles = Load(afr.akq.Lm());
-            var content = Load(afr.akq.Ll());
+            var styles = Load(StringTable.Lm());
+            var content = Load(StringTable.Ll());
             if (styles is not null)
             {
                 ReadFontFaces(styles.DocumentElement);
@@ -269,7 +269,7 @@ public static class OdtReader
             }
             if (content is null)
             {
-                unsupported.Add(afr.akq.aCS());
+                unsupported.Add(StringTable.aCS());
                 // Without a content part, the default A4 document is returned, not null.
                 return document;
             }
@@ -284,10 +284,10 @@ public static class OdtReader
             DefineStyles();
             ReadMetadata();
 
-            var body = Descend(content.DocumentElement, afr.akq.jQ(), afr.akq.jY());
+            var body = Descend(content.DocumentElement, StringTable.jQ(), StringTable.jY());
             if (body is null)
             {
-                unsupported.Add(afr.akq.aCs());
+                unsupported.Add(StringTable.aCs());
                 return document;
             }
 
@@ -332,16 +332,16 @@ public static class OdtReader
 
             if (stylesRoot is not null)
             {
-                var masterStyles = Descend(stylesRoot, afr.akq.aCT());
+                var masterStyles = Descend(stylesRoot, StringTable.aCT());
                 var masterPage = masterStyles?.ChildNodes.OfType<XmlElement>()
-                    .FirstOrDefault(e => e.LocalName == afr.akq.aat());
-                var layoutName = Attr(masterPage, afr.akq.aaU());
+                    .FirstOrDefault(e => e.LocalName == StringTable.aat());
+                var layoutName = Attr(masterPage, StringTable.aaU());
                 var properties = Child(layoutName is null ? null
-                    : Descendants(stylesRoot).FirstOrDefault(e => e.LocalName == afr.akq.aaR() && Attr(e, afr.akq.bN()) == layoutName), afr.akq.aar());
+                    : Descendants(stylesRoot).FirstOrDefault(e => e.LocalName == StringTable.aaR() && Attr(e, StringTable.bN()) == layoutName), StringTable.aar());
                 if (properties is not null)
                 {
-                    var measuredWidth = Length(Attr(properties, afr.akq.aas()));
-                    var measuredHeight = Length(Attr(properties, afr.akq.aaT()));
+                    var measuredWidth = Length(Attr(properties, StringTable.aas()));
+                    var measuredHeight = Length(Attr(properties, StringTable.aaT()));
                     // A page size is taken only when both sides lie in (10, 20000) pt. Otherwise
                     // the page stays A4 while the margins are still applied.
                     if (measuredWidth is > 10 and < 20000 && measuredHeight is > 10 and < 20000)
@@ -349,10 +349,10 @@ public static class OdtReader
                         page = new PageSize(measuredWidth.Value, measuredHeight.Value);
                     }
                     margins = new DocumentStyle(
-                        Margin(properties, afr.akq.aCt()),
-                        Margin(properties, afr.akq.aCU()),
-                        Margin(properties, afr.akq.aCu()),
-                        Margin(properties, afr.akq.aCV()),
+                        Margin(properties, StringTable.aCt()),
+                        Margin(properties, StringTable.aCU()),
+                        Margin(properties, StringTable.aCu()),
+                        Margin(properties, StringTable.aCV()),
                         StandardFont.Helvetica, 11, 0, 6);
                 }
             }
@@ -374,29 +374,29 @@ public static class OdtReader
             // A malformed metadata part is reported on its own and does not fail the whole read.
             try
             {
-                meta = Load(afr.akq.zb());
+                meta = Load(StringTable.zb());
             }
             catch (XmlException)
             {
-                unsupported.Add(afr.akq.aCv());
+                unsupported.Add(StringTable.aCv());
                 return;
             }
-            var metadata = meta is null ? null : Descend(meta.DocumentElement, afr.akq.aCW());
+            var metadata = meta is null ? null : Descend(meta.DocumentElement, StringTable.aCW());
             if (metadata is null)
             {
                 return;
             }
-            document.Title = Text(afr.akq.md());
-            document.Subject = Text(afr.akq.Th()) ?? Text(afr.akq.aCw());
-            document.Author = Text(afr.akq.aCX()) ?? Text(afr.akq.TI());
+            document.Title = Text(StringTable.md());
+            document.Subject = Text(StringTable.Th()) ?? Text(StringTable.aCw());
+            document.Author = Text(StringTable.aCX()) ?? Text(StringTable.TI());
             var keywords = metadata.ChildNodes.OfType<XmlElement>()
-                .Where(e => e.LocalName == afr.akq.afo())
+                .Where(e => e.LocalName == StringTable.afo())
                 .Select(e => e.InnerText.Trim())
                 .Where(k => k.Length > 0)
                 .ToList();
             if (keywords.Count > 0)
             {
-                document.Keywords = string.Join(afr.akq.MJ(), keywords);
+                document.Keywords = string.Join(StringTable.MJ(), keywords);
             }
 
             string? Text(string localName)
@@ -409,21 +409,21 @@ public static class OdtReader
 
         private void ReadFontFaces(XmlElement? root)
         {
-            var declarations = root is null ? null : Descend(root, afr.akq.aCx());
+            var declarations = root is null ? null : Descend(root, StringTable.aCx());
             if (declarations is null)
             {
                 return;
             }
 
-            foreach (var face in declarations.ChildNodes.OfType<XmlElement>().Where(e => e.LocalName == afr.akq.afP()))
+            foreach (var face in declarations.ChildNodes.OfType<XmlElement>().Where(e => e.LocalName == StringTable.afP()))
             {
-                var name = Attr(face, afr.akq.bN());
+                var name = Attr(face, StringTable.bN());
                 if (name is not null)
                 {
                     // Quotes around the family name are stripped. A later declaration with the
                     // same name wins.
-                    fontFaces[name] = (Attr(face, afr.akq.abo())?.Trim('\'', '"'),
-                        Attr(face, afr.akq.aCY()));
+                    fontFaces[name] = (Attr(face, StringTable.abo())?.Trim('\'', '"'),
+                        Attr(face, StringTable.aCY()));
                 }
             }
         }
@@ -441,8 +441,8 @@ public static class OdtReader
 
             foreach (var section in root.ChildNodes.OfType<XmlElement>())
             {
-                var automatic = section.LocalName == afr.akq.aCy();
-                if (!automatic && section.LocalName != afr.akq.aCZ())
+                var automatic = section.LocalName == StringTable.aCy();
+                if (!automatic && section.LocalName != StringTable.aCZ())
                 {
                     continue;
                 }
@@ -450,7 +450,7 @@ public static class OdtReader
                 {
                     switch (element.LocalName)
                     {
-                        case var local when local == afr.akq.BT():
+                        case var local when local == StringTable.BT():
                             // A style without a name is dropped. Later styles with the same family
                             // and name replace earlier ones.
                             var style = ParseStyle(element);
@@ -460,13 +460,13 @@ public static class OdtReader
                                 (automatic ? automaticStyles : namedStyles)[Key(style.Family, style.Name)] = style;
                             }
                             break;
-                        case var local when local == afr.akq.aaE():
+                        case var local when local == StringTable.aaE():
                             var defaultStyle = ParseStyle(element);
                             // Default styles are keyed by family only. A later part's default
                             // replaces an earlier one.
                             defaultStyles[defaultStyle.Family] = defaultStyle;
                             break;
-                        case var local when local == afr.akq.aCz():
+                        case var local when local == StringTable.aCz():
                             ReadListStyle(element);
                             break;
                     }
@@ -477,7 +477,7 @@ public static class OdtReader
         /// <summary>A list style: for each level whether it is numbered.</summary>
         private void ReadListStyle(XmlElement listStyle)
         {
-            var name = Attr(listStyle, afr.akq.bN());
+            var name = Attr(listStyle, StringTable.bN());
             if (name is null)
             {
                 return;
@@ -487,9 +487,9 @@ public static class OdtReader
             {
                 // Levels whose number does not parse are ignored. A level of any other element
                 // kind counts as not numbered.
-                if (int.TryParse(Attr(level, afr.akq.acA()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n))
+                if (int.TryParse(Attr(level, StringTable.acA()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n))
                 {
-                    levels[n] = level.LocalName == afr.akq.aca();
+                    levels[n] = level.LocalName == StringTable.aca();
                 }
             }
             listStyles[name] = levels;
@@ -499,13 +499,13 @@ public static class OdtReader
         {
             var style = new StyleLayer
             {
-                Name = Attr(element, afr.akq.bN()) ?? string.Empty,
-                Family = Attr(element, afr.akq.aaD()) ?? string.Empty,
-                ParentName = Attr(element, afr.akq.aae()),
-                DisplayName = Attr(element, afr.akq.acB()),
-                NextStyleName = Attr(element, afr.akq.acb()),
+                Name = Attr(element, StringTable.bN()) ?? string.Empty,
+                Family = Attr(element, StringTable.aaD()) ?? string.Empty,
+                ParentName = Attr(element, StringTable.aae()),
+                DisplayName = Attr(element, StringTable.acB()),
+                NextStyleName = Attr(element, StringTable.acb()),
             };
-            if (int.TryParse(Attr(element, afr.akq.acC()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var outline))
+            if (int.TryParse(Attr(element, StringTable.acC()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var outline))
             {
                 style.OutlineLevel = outline;
             }
@@ -514,19 +514,19 @@ public static class OdtReader
             {
                 switch (properties.LocalName)
                 {
-                    case var local when local == afr.akq.abr():
+                    case var local when local == StringTable.abr():
                         ReadTextProperties(properties, style);
                         break;
-                    case var local when local == afr.akq.abi():
+                    case var local when local == StringTable.abi():
                         ReadParagraphProperties(properties, style);
                         break;
-                    case var local when local == afr.akq.acc():
+                    case var local when local == StringTable.acc():
                         ReadCellProperties(properties, style);
                         break;
-                    case var local when local == afr.akq.aBZ():
+                    case var local when local == StringTable.aBZ():
                     {
-                        style.ColumnWidth = Length(Attr(properties, afr.akq.aBz()));
-                        var relative = Attr(properties, afr.akq.acD());
+                        style.ColumnWidth = Length(Attr(properties, StringTable.aBz()));
+                        var relative = Attr(properties, StringTable.acD());
                         // The weight marker is trimmed, so a value like 2500* gives a weight of
                         // 2500.
                         if (relative is not null && double.TryParse(relative.TrimEnd('*'), NumberStyles.Float, CultureInfo.InvariantCulture, out var weight))
@@ -542,28 +542,28 @@ public static class OdtReader
 
         private static void ReadTextProperties(XmlElement properties, StyleLayer style)
         {
-            var weight = Attr(properties, afr.akq.abK());
+            var weight = Attr(properties, StringTable.abK());
             if (weight is not null)
             {
-                style.Bold = weight == afr.akq.abk() || weight == afr.akq.abL() || weight == afr.akq.abl()
-                    || weight == afr.akq.abM() || weight == afr.akq.abm();
+                style.Bold = weight == StringTable.abk() || weight == StringTable.abL() || weight == StringTable.abl()
+                    || weight == StringTable.abM() || weight == StringTable.abm();
             }
-            var fontStyle = Attr(properties, afr.akq.abN());
+            var fontStyle = Attr(properties, StringTable.abN());
             if (fontStyle is not null)
             {
-                style.Italic = fontStyle == afr.akq.abn() || fontStyle == afr.akq.oA();
+                style.Italic = fontStyle == StringTable.abn() || fontStyle == StringTable.oA();
             }
-            var underline = Attr(properties, afr.akq.acd());
+            var underline = Attr(properties, StringTable.acd());
             if (underline is not null)
             {
-                style.Underline = underline != afr.akq.Bt();
+                style.Underline = underline != StringTable.Bt();
             }
-            var lineThrough = Attr(properties, afr.akq.acE());
+            var lineThrough = Attr(properties, StringTable.acE());
             if (lineThrough is not null)
             {
-                style.LineThrough = lineThrough != afr.akq.Bt();
+                style.LineThrough = lineThrough != StringTable.Bt();
             }
-            var color = Attr(properties, afr.akq.Nw());
+            var color = Attr(properties, StringTable.Nw());
             if (color is not null)
             {
                 var parsed = Colour(color);
@@ -572,7 +572,7 @@ public static class OdtReader
                     style.Colour = parsed;
                 }
             }
-            var fontSize = Attr(properties, afr.akq.abj());
+            var fontSize = Attr(properties, StringTable.abj());
             if (fontSize is not null)
             {
                 // A percentage becomes a scale on the inherited size. An absolute size is kept
@@ -586,20 +586,20 @@ public static class OdtReader
                     style.FontSize = size;
                 }
             }
-            var position = Attr(properties, afr.akq.ace());
+            var position = Attr(properties, StringTable.ace());
             if (position is not null)
             {
                 // Only the sign of the first token matters. A keyword gives ±1, a number gives its
                 // sign, and 0 or an unparsable token gives 0.
                 var first = position.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                    .FirstOrDefault() ?? afr.akq.ba();
+                    .FirstOrDefault() ?? StringTable.ba();
                 int direction;
                 switch (first)
                 {
-                    case var local when local == afr.akq.acF():
+                    case var local when local == StringTable.acF():
                         direction = 1;
                         break;
-                    case var local when local == afr.akq.vu():
+                    case var local when local == StringTable.vu():
                         direction = -1;
                         break;
                     default:
@@ -610,33 +610,33 @@ public static class OdtReader
                 }
                 style.Position = direction;
             }
-            var variant = Attr(properties, afr.akq.acf());
+            var variant = Attr(properties, StringTable.acf());
             if (variant is not null)
             {
-                style.SmallCaps = variant == afr.akq.acG();
+                style.SmallCaps = variant == StringTable.acG();
             }
             // Either font attribute may name the font. If neither is present, an earlier value on
             // the layer is kept.
-            style.FontName = Attr(properties, afr.akq.abO()) ?? Attr(properties, afr.akq.abo()) ?? style.FontName;
+            style.FontName = Attr(properties, StringTable.abO()) ?? Attr(properties, StringTable.abo()) ?? style.FontName;
         }
 
         private static void ReadParagraphProperties(XmlElement properties, StyleLayer style)
         {
-            var alignment = Attr(properties, afr.akq.abJ());
+            var alignment = Attr(properties, StringTable.abJ());
             TextAlignment? resolved;
 
             switch (alignment)
             {
-                case var local when local == afr.akq.Bw():
+                case var local when local == StringTable.Bw():
                     resolved = TextAlignment.Right;
                     break;
-                case var local when local == afr.akq.sV() || local == afr.akq.BP():
+                case var local when local == StringTable.sV() || local == StringTable.BP():
                     resolved = TextAlignment.Center;
                     break;
-                case var local when local == afr.akq.Zt():
+                case var local when local == StringTable.Zt():
                     resolved = TextAlignment.Justify;
                     break;
-                case var local when local == afr.akq.sv() || local == afr.akq.Bo():
+                case var local when local == StringTable.sv() || local == StringTable.Bo():
                     resolved = TextAlignment.Left;
                     break;
                 default:
@@ -646,12 +646,12 @@ public static class OdtReader
                     break;
             }
             style.Alignment = resolved;
-            style.MarginLeft = Length(Attr(properties, afr.akq.aCV())) ?? style.MarginLeft;
-            style.MarginRight = Length(Attr(properties, afr.akq.aCU())) ?? style.MarginRight;
-            style.TextIndent = Length(Attr(properties, afr.akq.acg())) ?? style.TextIndent;
-            style.MarginTop = Length(Attr(properties, afr.akq.aCt())) ?? style.MarginTop;
-            style.MarginBottom = Length(Attr(properties, afr.akq.aCu())) ?? style.MarginBottom;
-            var lineHeight = Attr(properties, afr.akq.acH());
+            style.MarginLeft = Length(Attr(properties, StringTable.aCV())) ?? style.MarginLeft;
+            style.MarginRight = Length(Attr(properties, StringTable.aCU())) ?? style.MarginRight;
+            style.TextIndent = Length(Attr(properties, StringTable.acg())) ?? style.TextIndent;
+            style.MarginTop = Length(Attr(properties, StringTable.aCt())) ?? style.MarginTop;
+            style.MarginBottom = Length(Attr(properties, StringTable.aCu())) ?? style.MarginBottom;
+            var lineHeight = Attr(properties, StringTable.acH());
             if (lineHeight is not null)
             {
                 if (lineHeight.EndsWith('%'))
@@ -668,46 +668,46 @@ public static class OdtReader
             }
             // The at-least value is read after the line-height attribute. When both are present it
             // overwrites the absolute height.
-            var atLeast = Length(Attr(properties, afr.akq.ach()));
+            var atLeast = Length(Attr(properties, StringTable.ach()));
             if (atLeast is { } minimum && minimum > 0 && minimum < 2000)
             {
                 style.LineHeight = minimum;
             }
-            var keepTogether = Attr(properties, afr.akq.acI());
+            var keepTogether = Attr(properties, StringTable.acI());
             if (keepTogether is not null)
             {
-                style.KeepTogether = keepTogether == afr.akq.aav();
+                style.KeepTogether = keepTogether == StringTable.aav();
             }
-            var keepWithNext = Attr(properties, afr.akq.aci());
+            var keepWithNext = Attr(properties, StringTable.aci());
             if (keepWithNext is not null)
             {
-                style.KeepWithNext = keepWithNext == afr.akq.aav();
+                style.KeepWithNext = keepWithNext == StringTable.aav();
             }
-            var breakBefore = Attr(properties, afr.akq.acJ());
+            var breakBefore = Attr(properties, StringTable.acJ());
             if (breakBefore is not null)
             {
                 // Any value other than the one checked here counts as a break.
-                style.BreakBefore = breakBefore != afr.akq.sB();
+                style.BreakBefore = breakBefore != StringTable.sB();
             }
-            var breakAfter = Attr(properties, afr.akq.acj());
+            var breakAfter = Attr(properties, StringTable.acj());
             if (breakAfter is not null)
             {
-                style.BreakAfter = breakAfter != afr.akq.sB();
+                style.BreakAfter = breakAfter != StringTable.sB();
             }
         }
 
         private static void ReadCellProperties(XmlElement properties, StyleLayer style)
         {
-            var background = Attr(properties, afr.akq.acK());
+            var background = Attr(properties, StringTable.acK());
             if (background is not null && Colour(background) is { } color)
             {
                 style.Background = color;
             }
-            var borderDefault = Border(Attr(properties, afr.akq.wF()));
-            style.BorderTop = Border(Attr(properties, afr.akq.ack())) ?? borderDefault;
-            style.BorderRight = Border(Attr(properties, afr.akq.acL())) ?? borderDefault;
-            style.BorderBottom = Border(Attr(properties, afr.akq.acl())) ?? borderDefault;
-            style.BorderLeft = Border(Attr(properties, afr.akq.acM())) ?? borderDefault;
+            var borderDefault = Border(Attr(properties, StringTable.wF()));
+            style.BorderTop = Border(Attr(properties, StringTable.ack())) ?? borderDefault;
+            style.BorderRight = Border(Attr(properties, StringTable.acL())) ?? borderDefault;
+            style.BorderBottom = Border(Attr(properties, StringTable.acl())) ?? borderDefault;
+            style.BorderLeft = Border(Attr(properties, StringTable.acM())) ?? borderDefault;
         }
 
         private static TableLineStyle? Border(string? value)
@@ -719,7 +719,7 @@ public static class OdtReader
             var tokens = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // An explicit no-border keyword gives TableLineStyle.None, which differs from null.
             // Null lets the general border apply to that side.
-            if (tokens.Length == 0 || tokens.Contains(afr.akq.Bt()) || tokens.Contains(afr.akq.TY()))
+            if (tokens.Length == 0 || tokens.Contains(StringTable.Bt()) || tokens.Contains(StringTable.TY()))
             {
                 return tokens.Length == 0 ? null : TableLineStyle.None;
             }
@@ -738,11 +738,11 @@ public static class OdtReader
                 {
                     width = length;
                 }
-                else if (token == afr.akq.sx())
+                else if (token == StringTable.sx())
                 {
                     dash = TableLineDash.Dashed;
                 }
-                else if (token == afr.akq.sZ())
+                else if (token == StringTable.sZ())
                 {
                     dash = TableLineDash.Dotted;
                 }
@@ -752,7 +752,7 @@ public static class OdtReader
 
         private static string Key(string family, string name)
         {
-            return family + afr.akq.Gg() + name;
+            return family + StringTable.Gg() + name;
         }
 
         private StyleLayer? Find(string family, string? name)
@@ -799,9 +799,9 @@ public static class OdtReader
             // the paragraph.
             for (var index = classes.Count - 1; index >= 0; index--)
             {
-                layers.AddRange(Chain(afr.akq.jY(), classes[index]));
+                layers.AddRange(Chain(StringTable.jY(), classes[index]));
             }
-            layers.AddRange(Chain(afr.akq.UK(), paragraphStyle));
+            layers.AddRange(Chain(StringTable.UK(), paragraphStyle));
 
             double size = 12, factor = 1;
             foreach (var layer in layers)
@@ -939,14 +939,14 @@ public static class OdtReader
         private string StyleName(StyleLayer style)
         {
             // Without a display name, the encoded name is shown with the replacement applied.
-            return style.DisplayName ?? style.Name.Replace(afr.akq.Zz(), afr.akq.BD(), StringComparison.Ordinal);
+            return style.DisplayName ?? style.Name.Replace(StringTable.Zz(), StringTable.BD(), StringComparison.Ordinal);
         }
 
         private void DefineStyles()
         {
-            foreach (var style in automaticStyles.Values.Where(s => s.Family == afr.akq.UK() || s.Family == afr.akq.jY()))
+            foreach (var style in automaticStyles.Values.Where(s => s.Family == StringTable.UK() || s.Family == StringTable.jY()))
             {
-                var properties = style.Family == afr.akq.UK()
+                var properties = style.Family == StringTable.UK()
                     ? Resolve(style.Name, Array.Empty<string>())
                     : Resolve(null, [style.Name]);
                 // A base is named only when the parent is an automatic style. Otherwise the fully
@@ -959,7 +959,7 @@ public static class OdtReader
                 var setsFont = style.Bold is not null || style.Italic is not null || style.FontName is not null;
                 var name = StyleName(style);
 
-                if (style.Family == afr.akq.UK())
+                if (style.Family == StringTable.UK())
                 {
                     catalog.DefineParagraphStyle(name, new ParagraphStyle
                     {
@@ -1006,7 +1006,7 @@ public static class OdtReader
             {
                 // The depth report is added once, however many branches exceed the cap, because
                 // the set drops duplicates.
-                unsupported.Add(afr.akq.acm());
+                unsupported.Add(StringTable.acm());
                 return;
             }
             foreach (var child in container.ChildNodes.OfType<XmlElement>())
@@ -1019,28 +1019,28 @@ public static class OdtReader
                     case "h":
                         ReadHeading(child);
                         break;
-                    case var name when name == afr.akq.CJ():
+                    case var name when name == StringTable.CJ():
                         // A list opens one level below the container. Block containers below keep
                         // the level and only add depth.
-                        ReadList(child, listLevel + 1, Attr(child, afr.akq.aaF()), depth);
+                        ReadList(child, listLevel + 1, Attr(child, StringTable.aaF()), depth);
                         break;
-                    case var name when name == afr.akq.aBW():
+                    case var name when name == StringTable.aBW():
                         ReadTable(child);
                         break;
-                    case var name when name == afr.akq.jd() || name == afr.akq.acn() || name == afr.akq.acO()
-                        || name == afr.akq.aco() || name == afr.akq.acp() || name == afr.akq.acQ()
-                        || name == afr.akq.acq() || name == afr.akq.acR():
+                    case var name when name == StringTable.jd() || name == StringTable.acn() || name == StringTable.acO()
+                        || name == StringTable.aco() || name == StringTable.acp() || name == StringTable.acQ()
+                        || name == StringTable.acq() || name == StringTable.acR():
                         ReadBlocks(child, listLevel, depth + 1);
                         break;
-                    case var name when name == afr.akq.acr():
-                        unsupported.Add(afr.akq.act());
+                    case var name when name == StringTable.acr():
+                        unsupported.Add(StringTable.act());
                         break;
                     // These elements are skipped without a report.
-                    case var name when name == afr.akq.acN() || name == afr.akq.acP() || name == afr.akq.acS()
-                        || name == afr.akq.acs() || name == afr.akq.acT():
+                    case var name when name == StringTable.acN() || name == StringTable.acP() || name == StringTable.acS()
+                        || name == StringTable.acs() || name == StringTable.acT():
                         break;
-                    case var name when name == afr.akq.aBB() || name == afr.akq.aBa() || name == afr.akq.HV()
-                        || name == afr.akq.mp() || name == afr.akq.nD():
+                    case var name when name == StringTable.aBB() || name == StringTable.aBa() || name == StringTable.HV()
+                        || name == StringTable.mp() || name == StringTable.nD():
                         ReadFrame(child);
                         break;
                 }
@@ -1052,7 +1052,7 @@ public static class OdtReader
         {
             if (depth > MaxNestingDepth)
             {
-                unsupported.Add(afr.akq.acm());
+                unsupported.Add(StringTable.acm());
                 return;
             }
             var previousListStyle = currentListStyle;
@@ -1061,26 +1061,26 @@ public static class OdtReader
             currentListStyle = styleName ?? currentListStyle;
             // The counter key is the list id, else the current list style, plus the level. Lists
             // sharing an id continue one numbering.
-            var key = (Attr(list, afr.akq.jD()) ?? currentListStyle ?? afr.akq.sf()) + afr.akq.Cc()
+            var key = (Attr(list, StringTable.jD()) ?? currentListStyle ?? StringTable.sf()) + StringTable.Cc()
                 + level.ToString(CultureInfo.InvariantCulture);
             // The counter resets unless the continue attribute has the one value checked here.
-            if (Attr(list, afr.akq.acU()) != afr.akq.o())
+            if (Attr(list, StringTable.acU()) != StringTable.o())
             {
                 listCounters[key] = 0;
             }
             foreach (var item in list.ChildNodes.OfType<XmlElement>()
-                .Where(e => e.LocalName == afr.akq.acu() || e.LocalName == afr.akq.afp()))
+                .Where(e => e.LocalName == StringTable.acu() || e.LocalName == StringTable.afp()))
             {
                 var first = true;
                 foreach (var child in item.ChildNodes.OfType<XmlElement>())
                 {
                     var name = child.LocalName;
-                    if (name == afr.akq.SN() || name == afr.akq.om())
+                    if (name == StringTable.SN() || name == StringTable.om())
                     {
                         string? prefix = null;
                         // Only the first paragraph of an item gets a number or bullet. Header
                         // items never do.
-                        if (first && item.LocalName == afr.akq.acu())
+                        if (first && item.LocalName == StringTable.acu())
                         {
                             if (currentListStyle is not null && listStyles.TryGetValue(currentListStyle, out var levels)
                                 && levels.TryGetValue(level, out var numbered) && numbered)
@@ -1090,20 +1090,20 @@ public static class OdtReader
                                 listCounters.TryGetValue(key, out var count);
                                 count++;
                                 listCounters[key] = count;
-                                prefix = count.ToString(CultureInfo.InvariantCulture) + afr.akq.sG();
+                                prefix = count.ToString(CultureInfo.InvariantCulture) + StringTable.sG();
                             }
                             else
                             {
-                                prefix = afr.akq.sF();
+                                prefix = StringTable.sF();
                             }
                         }
                         ReadParagraph(child, prefix, level);
                         first = false;
                     }
-                    else if (name == afr.akq.CJ())
+                    else if (name == StringTable.CJ())
                     {
                         // A nested list inside an item sits one level deeper than its item.
-                        ReadList(child, level + 1, Attr(child, afr.akq.aaF()), depth + 1);
+                        ReadList(child, level + 1, Attr(child, StringTable.aaF()), depth + 1);
                     }
                     else
                     {
@@ -1121,7 +1121,7 @@ public static class OdtReader
         /// </summary>
         private int OutlineLevel(string? styleName)
         {
-            foreach (var layer in Chain(afr.akq.UK(), styleName))
+            foreach (var layer in Chain(StringTable.UK(), styleName))
             {
                 // A declared level must be positive. The first layer that declares one or has a
                 // matching name decides, searching from the most derived layer.
@@ -1130,7 +1130,7 @@ public static class OdtReader
                     return declared;
                 }
                 var name = StyleName(layer);
-                foreach (var prefix in new[] { afr.akq.acV(), afr.akq.acv(), afr.akq.acW() })
+                foreach (var prefix in new[] { StringTable.acV(), StringTable.acv(), StringTable.acW() })
                 {
                     // Example: a name made of one of the prefixes followed by 3 gives level 3.
                     // Numbers outside 1..10 are ignored.
@@ -1151,7 +1151,7 @@ public static class OdtReader
         private (bool KeepTogether, bool KeepWithNext, bool BreakBefore, bool BreakAfter) BreakFlags(string? styleName)
         {
             bool? keepTogether = null, keepWithNext = null, breakBefore = null, breakAfter = null;
-            foreach (var layer in Chain(afr.akq.UK(), styleName))
+            foreach (var layer in Chain(StringTable.UK(), styleName))
             {
                 // Each flag takes the first non-null value along the chain, so a derived style can
                 // switch off what its parent switched on.
@@ -1194,9 +1194,9 @@ public static class OdtReader
         {
             // An explicit level attribute is used as parsed. Only its absence or a parse failure
             // falls back to the style's level, then to 1.
-            if (!int.TryParse(Attr(heading, afr.akq.acw()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var level))
+            if (!int.TryParse(Attr(heading, StringTable.acw()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var level))
             {
-                var outline = OutlineLevel(Attr(heading, afr.akq.aaF()));
+                var outline = OutlineLevel(Attr(heading, StringTable.aaF()));
                 level = outline > 0 ? outline : 1;
             }
 
@@ -1207,7 +1207,7 @@ public static class OdtReader
             if (text.Length > 0)
             {
                 document.Heading(text, level);
-                ApplyBreaks(Attr(heading, afr.akq.aaF()));
+                ApplyBreaks(Attr(heading, StringTable.aaF()));
             }
         }
 
@@ -1216,12 +1216,12 @@ public static class OdtReader
         {
             // The second element kind is always a heading. A plain paragraph becomes one only
             // outside lists and only when its style chain yields an outline level.
-            if (paragraph.LocalName == afr.akq.om() || (listLevel == 0 && OutlineLevel(Attr(paragraph, afr.akq.aaF())) > 0))
+            if (paragraph.LocalName == StringTable.om() || (listLevel == 0 && OutlineLevel(Attr(paragraph, StringTable.aaF())) > 0))
             {
                 ReadHeading(paragraph);
                 return;
             }
-            var paragraphStyle = Attr(paragraph, afr.akq.aaF());
+            var paragraphStyle = Attr(paragraph, StringTable.aaF());
 
             ReadFrames(paragraph);
             var runs = new List<StyledRun>();
@@ -1244,7 +1244,7 @@ public static class OdtReader
             }
 
             var properties = Resolve(paragraphStyle, Array.Empty<string>());
-            var automaticStyle = paragraphStyle is not null && automaticStyles.TryGetValue(Key(afr.akq.UK(), paragraphStyle), out var found) ? found : null;
+            var automaticStyle = paragraphStyle is not null && automaticStyles.TryGetValue(Key(StringTable.UK(), paragraphStyle), out var found) ? found : null;
             TextStyle style;
             // Outside lists, a paragraph with an automatic style takes its style from the catalog
             // so the output keeps the style name. Inside lists, direct resolution is used so the
@@ -1289,7 +1289,7 @@ public static class OdtReader
             }
             else if (links.Count > 0)
             {
-                unsupported.Add(afr.akq.acX());
+                unsupported.Add(StringTable.acX());
             }
         }
 
@@ -1325,7 +1325,7 @@ public static class OdtReader
                 {
                     case "a":
                     {
-                        var hyperlink = Attr(child, afr.akq.abc());
+                        var hyperlink = Attr(child, StringTable.abc());
                         if (hyperlink is not null)
                         {
                             links.Add(hyperlink);
@@ -1338,16 +1338,16 @@ public static class OdtReader
                     {
                         // A missing or invalid count gives one space, and larger counts are
                         // clamped to 1..1000.
-                        var count = int.TryParse(Attr(child, afr.akq.wJ()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? Math.Clamp(n, 1, 1000) : 1;
+                        var count = int.TryParse(Attr(child, StringTable.wJ()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? Math.Clamp(n, 1, 1000) : 1;
                         AddRun(runs, new string(' ', count), paragraphStyle, classes, link);
                         break;
                     }
-                    case var name when name == afr.akq.acx():
+                    case var name when name == StringTable.acx():
                     {
                         // The class list is copied, so a span's style applies only to its own
                         // subtree.
                         var names = new List<string>(classes);
-                        var value = Attr(child, afr.akq.aaF());
+                        var value = Attr(child, StringTable.aaF());
                         if (value is not null)
                         {
                             names.Add(value);
@@ -1355,15 +1355,15 @@ public static class OdtReader
                         ReadInline(child, paragraphStyle, names, link, runs, footnotes, links, depth + 1);
                         break;
                     }
-                    case var name when name == afr.akq.sq():
-                        AddRun(runs, afr.akq.aDf(), paragraphStyle, classes, link);
+                    case var name when name == StringTable.sq():
+                        AddRun(runs, StringTable.aDf(), paragraphStyle, classes, link);
                         break;
-                    case var name when name == afr.akq.acy():
-                        AddRun(runs, afr.akq.jV(), paragraphStyle, classes, link);
+                    case var name when name == StringTable.acy():
+                        AddRun(runs, StringTable.jV(), paragraphStyle, classes, link);
                         break;
-                    case var name when name == afr.akq.acY():
+                    case var name when name == StringTable.acY():
                     {
-                        var body = child.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.LocalName == afr.akq.afQ());
+                        var body = child.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.LocalName == StringTable.afQ());
                         // Footnote numbers run through the whole document. Each one is a 70% size
                         // run raised by 33% of the size. Example at 12 pt: 8.4 pt, raised 3.96.
                         var number = ++footnoteCount;
@@ -1373,20 +1373,20 @@ public static class OdtReader
                         // Footnote text is flattened to plain text. A note without a body still
                         // gets a number and empty text.
                         footnotes.Add((number, body is null ? string.Empty : PlainText(body).Trim()));
-                        if (Attr(child, afr.akq.aDG()) == afr.akq.aDg())
+                        if (Attr(child, StringTable.aDG()) == StringTable.aDg())
                         {
-                            unsupported.Add(afr.akq.aDH());
+                            unsupported.Add(StringTable.aDH());
                         }
                         break;
                     }
-                    case var name when name == afr.akq.acZ():
-                        unsupported.Add(afr.akq.aDh());
+                    case var name when name == StringTable.acZ():
+                        unsupported.Add(StringTable.aDh());
                         break;
-                    case var name when name == afr.akq.acz() || name == afr.akq.aDA() || name == afr.akq.aDa()
-                        || name == afr.akq.aDB() || name == afr.akq.aDb() || name == afr.akq.aDC()
-                        || name == afr.akq.aDc() || name == afr.akq.aDD() || name == afr.akq.aDd()
-                        || name == afr.akq.aDE() || name == afr.akq.acS() || name == afr.akq.aDe()
-                        || name == afr.akq.aBB() || name == afr.akq.aDF():
+                    case var name when name == StringTable.acz() || name == StringTable.aDA() || name == StringTable.aDa()
+                        || name == StringTable.aDB() || name == StringTable.aDb() || name == StringTable.aDC()
+                        || name == StringTable.aDc() || name == StringTable.aDD() || name == StringTable.aDd()
+                        || name == StringTable.aDE() || name == StringTable.acS() || name == StringTable.aDe()
+                        || name == StringTable.aBB() || name == StringTable.aDF():
                         break;
                     default:
                         ReadInline(child, paragraphStyle, classes, link, runs, footnotes, links, depth + 1);
@@ -1439,7 +1439,7 @@ public static class OdtReader
                 }
                 else
                 {
-                    unsupported.Add(afr.akq.aDI());
+                    unsupported.Add(StringTable.aDI());
                 }
             }
             return builder.ToString();
@@ -1473,7 +1473,7 @@ public static class OdtReader
         private void ReadFrames(XmlElement element)
         {
             // The frames are materialised first, so the walk is finished before any frame is read.
-            foreach (var frame in Descendants(element).Where(c => c.LocalName == afr.akq.aBB()).ToList())
+            foreach (var frame in Descendants(element).Where(c => c.LocalName == StringTable.aBB()).ToList())
             {
                 ReadFrame(frame);
             }
@@ -1484,26 +1484,26 @@ public static class OdtReader
         {
             // Only the one frame kind is read here. Other drawing shapes reaching this method are
             // reported.
-            if (frame.LocalName != afr.akq.aBB())
+            if (frame.LocalName != StringTable.aBB())
             {
-                unsupported.Add(afr.akq.aDi());
+                unsupported.Add(StringTable.aDi());
                 return;
             }
 
-            var image = frame.ChildNodes.OfType<XmlElement>().FirstOrDefault(c => c.LocalName == afr.akq.xJ());
+            var image = frame.ChildNodes.OfType<XmlElement>().FirstOrDefault(c => c.LocalName == StringTable.xJ());
             if (image is null)
             {
-                if (frame.ChildNodes.OfType<XmlElement>().Any(c => c.LocalName == afr.akq.aBV()))
+                if (frame.ChildNodes.OfType<XmlElement>().Any(c => c.LocalName == StringTable.aBV()))
                 {
-                    unsupported.Add(afr.akq.aDJ());
+                    unsupported.Add(StringTable.aDJ());
                 }
                 return;
             }
-            var link = Attr(image, afr.akq.abc());
+            var link = Attr(image, StringTable.abc());
             byte[]? bytes = null;
             // A reference containing the marker, or no reference at all, falls back to embedded
             // binary data. If there is none, the image is reported as missing.
-            if (link is not null && !link.Contains(afr.akq.abD(), StringComparison.Ordinal))
+            if (link is not null && !link.Contains(StringTable.abD(), StringComparison.Ordinal))
             {
                 // Leading dots and slashes are stripped, so a relative reference names an archive
                 // entry.
@@ -1520,7 +1520,7 @@ public static class OdtReader
             }
             else
             {
-                var embedded = image.ChildNodes.OfType<XmlElement>().FirstOrDefault(c => c.LocalName == afr.akq.abd());
+                var embedded = image.ChildNodes.OfType<XmlElement>().FirstOrDefault(c => c.LocalName == StringTable.abd());
                 if (embedded is not null)
                 {
                     try
@@ -1535,14 +1535,14 @@ public static class OdtReader
             }
             if (bytes is null || bytes.Length == 0)
             {
-                unsupported.Add(afr.akq.aDj());
+                unsupported.Add(StringTable.aDj());
                 return;
             }
 
-            var width = Length(Attr(frame, afr.akq.bQ()));
-            var height = Length(Attr(frame, afr.akq.aBe()));
+            var width = Length(Attr(frame, StringTable.bQ()));
+            var height = Length(Attr(frame, StringTable.aBe()));
             var caption = frame.ChildNodes.OfType<XmlElement>()
-                .FirstOrDefault(c => c.LocalName == afr.akq.afq() || c.LocalName == afr.akq.md())?.InnerText;
+                .FirstOrDefault(c => c.LocalName == StringTable.afq() || c.LocalName == StringTable.md())?.InnerText;
             // Sizes outside (0, 5000) fall back to 200 × 150 pt. The image is fitted inside that
             // box.
             document.Image(bytes, width is > 0 and < 5000 ? width.Value : 200, height is > 0 and < 5000 ? height.Value : 150, ImageFit.Contain,
@@ -1571,7 +1571,7 @@ public static class OdtReader
             {
                 var cells = new List<XmlElement>();
                 foreach (var element in row.ChildNodes.OfType<XmlElement>()
-                    .Where(e => e.LocalName == afr.akq.aDl() || e.LocalName == afr.akq.abB()))
+                    .Where(e => e.LocalName == StringTable.aDl() || e.LocalName == StringTable.abB()))
                 {
                     // Each cell is repeated at most 1000 times, and a row holds at most 1000
                     // cells.
@@ -1600,7 +1600,7 @@ public static class OdtReader
                 {
                     // Cells of the second kind hold no content of their own. They become empty
                     // cells that a span from earlier can cover.
-                    if (c >= grid[rowIndex].Count || grid[rowIndex][c].LocalName == afr.akq.abB())
+                    if (c >= grid[rowIndex].Count || grid[rowIndex][c].LocalName == StringTable.abB())
                     {
                         cells[c] = TableCell.Empty();
                         continue;
@@ -1608,8 +1608,8 @@ public static class OdtReader
 
                     var element = grid[rowIndex][c];
                     cells[c] = Cell(element);
-                    int columnSpan = SpanCount(element, afr.akq.aDK()),
-                        rowSpan = SpanCount(element, afr.akq.aDk());
+                    int columnSpan = SpanCount(element, StringTable.aDK()),
+                        rowSpan = SpanCount(element, StringTable.aDk());
                     if (columnSpan > 1 || rowSpan > 1)
                     {
                         // Spans are clamped to the grid, so a span reaching past the last row or
@@ -1629,7 +1629,7 @@ public static class OdtReader
                 }
                 catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
                 {
-                    unsupported.Add(afr.akq.aDL());
+                    unsupported.Add(StringTable.aDL());
                 }
             }
             // Head rows only at the leading edge.
@@ -1662,10 +1662,10 @@ public static class OdtReader
                 {
                     switch (child.LocalName)
                     {
-                        case var local when local == afr.akq.aBY():
+                        case var local when local == StringTable.aBY():
                         {
                             var times = RepeatCount(child);
-                            var columnStyle = Find(afr.akq.aBY(), Attr(child, afr.akq.aaF()));
+                            var columnStyle = Find(StringTable.aBY(), Attr(child, StringTable.aaF()));
                             // Declared columns stop at 1000 in total. A column without a style
                             // counts as width 0 and no weight.
                             for (var n = 0; n < times && columnWidths.Count < 1000; n++)
@@ -1675,7 +1675,7 @@ public static class OdtReader
                             }
                             break;
                         }
-                        case var local when local == afr.akq.abA():
+                        case var local when local == StringTable.abA():
                         {
                             var times = Math.Min(RepeatCount(child), 1000);
                             // Rows stop at 10000 in total across all groups.
@@ -1685,11 +1685,11 @@ public static class OdtReader
                             }
                             break;
                         }
-                        case var local when local == afr.akq.aDm():
+                        case var local when local == StringTable.aDm():
                             Collect(child, true, depth + 1);
                             break;
-                        case var local when local == afr.akq.aDN() || local == afr.akq.aDn() || local == afr.akq.aDO()
-                            || local == afr.akq.aDo() || local == afr.akq.aDP():
+                        case var local when local == StringTable.aDN() || local == StringTable.aDn() || local == StringTable.aDO()
+                            || local == StringTable.aDo() || local == StringTable.aDP():
                             Collect(child, header, depth + 1);
                             break;
                     }
@@ -1702,16 +1702,16 @@ public static class OdtReader
             var parts = new List<string>();
             TextStyle? style = null;
             foreach (var paragraph in element.ChildNodes.OfType<XmlElement>()
-                .Where(c => c.LocalName == afr.akq.SN() || c.LocalName == afr.akq.om() || c.LocalName == afr.akq.CJ()))
+                .Where(c => c.LocalName == StringTable.SN() || c.LocalName == StringTable.om() || c.LocalName == StringTable.CJ()))
             {
                 parts.Add(PlainText(paragraph).Trim());
                 // The cell style comes from the first paragraph or heading and from the first span
                 // inside it. Later spans do not change the cell style.
-                if (style is null && (paragraph.LocalName == afr.akq.SN() || paragraph.LocalName == afr.akq.om()))
+                if (style is null && (paragraph.LocalName == StringTable.SN() || paragraph.LocalName == StringTable.om()))
                 {
-                    var span = Descendants(paragraph).FirstOrDefault(c => c.LocalName == afr.akq.acx());
-                    var spanStyle = span is null ? null : Attr(span, afr.akq.aaF());
-                    var named = Attr(paragraph, afr.akq.aaF());
+                    var span = Descendants(paragraph).FirstOrDefault(c => c.LocalName == StringTable.acx());
+                    var spanStyle = span is null ? null : Attr(span, StringTable.aaF());
+                    var named = Attr(paragraph, StringTable.aaF());
                     IReadOnlyList<string> classes = spanStyle is not null ? [spanStyle] : Array.Empty<string>();
                     var properties = Resolve(named, classes);
                     style = RunStyle(properties, false) with
@@ -1722,11 +1722,11 @@ public static class OdtReader
                 }
             }
             // The cell text joins the flattened text of its paragraphs, headings and lists.
-            var text = string.Join(afr.akq.jV(), parts);
+            var text = string.Join(StringTable.jV(), parts);
             var cell = TableCell.Text(WinAnsiEncoding.IsRepresentable(text) ? text : Encodable(text), style);
             // The cell style is looked up in its own family. Unset borders and background stay
             // null.
-            var layer = Find(afr.akq.aDl(), Attr(element, afr.akq.aaF()));
+            var layer = Find(StringTable.aDl(), Attr(element, StringTable.aaF()));
             if (layer is not null)
             {
                 cell.Background = layer.Background;
@@ -1780,7 +1780,7 @@ public static class OdtReader
         private static int RepeatCount(XmlElement element)
         {
             // Zero, negative, missing or unparsable repeat values count as 1.
-            return int.TryParse(Attr(element, afr.akq.aBy()) ?? Attr(element, afr.akq.aDM()),
+            return int.TryParse(Attr(element, StringTable.aBy()) ?? Attr(element, StringTable.aDM()),
                 NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) && value > 0 ? value : 1;
         }
 
@@ -1819,27 +1819,27 @@ public static class OdtReader
                     var name = element.LocalName;
                     // Notes, annotations and frames add no text, so their content never leaks into
                     // headings, cells or footnotes.
-                    if (name == afr.akq.acY() || name == afr.akq.acZ() || name == afr.akq.aBB())
+                    if (name == StringTable.acY() || name == StringTable.acZ() || name == StringTable.aBB())
                     {
                         continue;
                     }
-                    if (name == afr.akq.Cr())
+                    if (name == StringTable.Cr())
                     {
                         builder.Append(' ');
                     }
-                    else if (name == afr.akq.sq())
+                    else if (name == StringTable.sq())
                     {
                         builder.Append('\t');
                     }
-                    else if (name == afr.akq.acy() || name == afr.akq.SN() || name == afr.akq.om())
+                    else if (name == StringTable.acy() || name == StringTable.SN() || name == StringTable.om())
                     {
                         // Paragraphs and headings are separated by a newline, but none is written
                         // before the first.
-                        if ((name == afr.akq.SN() || name == afr.akq.om()) && builder.Length > 0)
+                        if ((name == StringTable.SN() || name == StringTable.om()) && builder.Length > 0)
                         {
                             builder.Append('\n');
                         }
-                        if (name == afr.akq.acy())
+                        if (name == StringTable.acy())
                         {
                             builder.Append('\n');
                         }

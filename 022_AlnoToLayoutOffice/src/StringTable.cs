@@ -1,10 +1,10 @@
-namespace afr;
+namespace AlnoTo.Layout.Office;
 
 /// <summary>
 /// The part's string table. Its data is not part of the source: every accessor reads its slot
 /// from <see cref="Table"/>, which holds no entries, so a call fails at run time.
 /// </summary>
-internal static class akq
+internal static class StringTable
 {
     internal static string[] Table = [];
 
