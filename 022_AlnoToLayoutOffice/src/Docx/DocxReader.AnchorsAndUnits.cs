@@ -13,47 +13,47 @@ public static partial class DocxReader
 {
     private static StyledRun? DrawInlineImage(DocxReader.ReadContext context, XmlElement drawing, LayoutObject page, double areaYTop, double areaHeight, List<DocxReader.FloatingObject> floating)
     {
-        DocxReader.ajl horizontal = DocxReader.ReadAnchorPosition(context, B(drawing, StringTable.tp()), horizontal: true);
-        DocxReader.ajl vertical = DocxReader.ReadAnchorPosition(context, B(drawing, StringTable.tQ()), horizontal: false);
+        DocxReader.AnchorPosition horizontal = DocxReader.ReadAnchorPosition(context, ChildOf(drawing, StringTable.tp()), horizontal: true);
+        DocxReader.AnchorPosition vertical = DocxReader.ReadAnchorPosition(context, ChildOf(drawing, StringTable.tQ()), horizontal: false);
         // When this attribute matches, offsets are read straight from the position child and both
         // axes become margin-relative. This replaces any alignment or percentage read above, and a
         // missing offset becomes 0.
-        if (string.Equals(DocxReader.C(drawing, StringTable.tq()), StringTable.P(), StringComparison.Ordinal))
+        if (string.Equals(DocxReader.AttributeOf(drawing, StringTable.tq()), StringTable.P(), StringComparison.Ordinal))
         {
-            XmlElement? position = B(drawing, StringTable.tq());
+            XmlElement? position = ChildOf(drawing, StringTable.tq());
             if (position != null)
             {
-                horizontal = new DocxReader.ajl(StringTable.LP(), DocxReader.EmuToPoints(DocxReader.C(position, StringTable.bx())) ?? 0.0, null, null);
-                vertical = new DocxReader.ajl(StringTable.LP(), DocxReader.EmuToPoints(DocxReader.C(position, StringTable.Ka())) ?? 0.0, null, null);
+                horizontal = new DocxReader.AnchorPosition(StringTable.LP(), DocxReader.EmuToPoints(DocxReader.AttributeOf(position, StringTable.bx())) ?? 0.0, null, null);
+                vertical = new DocxReader.AnchorPosition(StringTable.LP(), DocxReader.EmuToPoints(DocxReader.AttributeOf(position, StringTable.Ka())) ?? 0.0, null, null);
             }
         }
 
         // This reference value gets its own finding. It is also in the supported list, so it never
         // gets the generic one below as well.
-        if (horizontal.a() == StringTable.tR())
+        if (horizontal.GetRelativeFrom() == StringTable.tR())
         {
             context.Report.Add(DocxFindingSeverity.Info, StringTable.tr(), StringTable.tS());
         }
-        else if (!DocxReader.IsSupportedHorizontalRelative(horizontal.a()))
+        else if (!DocxReader.IsSupportedHorizontalRelative(horizontal.GetRelativeFrom()))
         {
-            context.Report.Add(DocxFindingSeverity.Info, StringTable.tr(), StringTable.ts() + horizontal.a() + StringTable.tT());
+            context.Report.Add(DocxFindingSeverity.Info, StringTable.tr(), StringTable.ts() + horizontal.GetRelativeFrom() + StringTable.tT());
         }
 
-        if (!DocxReader.IsSupportedVerticalRelative(vertical.a()))
+        if (!DocxReader.IsSupportedVerticalRelative(vertical.GetRelativeFrom()))
         {
-            context.Report.Add(DocxFindingSeverity.Info, StringTable.tr(), StringTable.tt() + vertical.a() + StringTable.tU());
+            context.Report.Add(DocxFindingSeverity.Info, StringTable.tr(), StringTable.tt() + vertical.GetRelativeFrom() + StringTable.tU());
         }
 
         // The first child with one of the five wrap names decides the wrap. If there is none, no
         // wrapping applies.
-        XmlElement? wrapElement = DocxReader.h(drawing).FirstOrDefault(candidate => DocxReader.A((XmlNode)candidate) is var name && (name == StringTable.tu() || name == StringTable.ty() || name == StringTable.tz() || name == StringTable.tY() || name == StringTable.tZ()));
-        string wrap = wrapElement == null ? StringTable.tu() : DocxReader.A(wrapElement);
-        string wrapText = DocxReader.C(wrapElement, StringTable.tV()) ?? StringTable.tv();
+        XmlElement? wrapElement = DocxReader.ElementsOf(drawing).FirstOrDefault(candidate => DocxReader.LocalNameOf((XmlNode)candidate) is var name && (name == StringTable.tu() || name == StringTable.ty() || name == StringTable.tz() || name == StringTable.tY() || name == StringTable.tZ()));
+        string wrap = wrapElement == null ? StringTable.tu() : DocxReader.LocalNameOf(wrapElement);
+        string wrapText = DocxReader.AttributeOf(wrapElement, StringTable.tV()) ?? StringTable.tv();
         // The wrap distances arrive in EMU. A missing or unparsable one counts as 0 points.
-        double ysT = DocxReader.EmuToPoints(DocxReader.C(drawing, StringTable.tW())) ?? 0.0;
-        double ysB = DocxReader.EmuToPoints(DocxReader.C(drawing, StringTable.tw())) ?? 0.0;
-        double ysL = DocxReader.EmuToPoints(DocxReader.C(drawing, StringTable.tX())) ?? 0.0;
-        double ysR = DocxReader.EmuToPoints(DocxReader.C(drawing, StringTable.tx())) ?? 0.0;
+        double ysT = DocxReader.EmuToPoints(DocxReader.AttributeOf(drawing, StringTable.tW())) ?? 0.0;
+        double ysB = DocxReader.EmuToPoints(DocxReader.AttributeOf(drawing, StringTable.tw())) ?? 0.0;
+        double ysL = DocxReader.EmuToPoints(DocxReader.AttributeOf(drawing, StringTable.tX())) ?? 0.0;
+        double ysR = DocxReader.EmuToPoints(DocxReader.AttributeOf(drawing, StringTable.tx())) ?? 0.0;
         switch (wrap)
         {
             case var _ when wrap == StringTable.tu():
@@ -70,7 +70,7 @@ public static partial class DocxReader
             case var _ when wrap == StringTable.ty() || wrap == StringTable.tZ():
                 page.TextWrap.InsetLeft = DocxReader.ClampInset(ysL);
                 page.TextWrap.InsetRight = DocxReader.ClampInset(ysR);
-                page.WrapPolygon = DocxReader.ReadWrapPolygon(B(wrapElement!, StringTable.UA()));
+                page.WrapPolygon = DocxReader.ReadWrapPolygon(ChildOf(wrapElement!, StringTable.UA()));
                 page.TextWrap.Mode = page.WrapPolygon == null ? TextWrapMode.BoundingBox : TextWrapMode.Contour;
                 if (page.WrapPolygon == null)
                 {
@@ -120,10 +120,10 @@ public static partial class DocxReader
         }
 
         // Cell layout is honoured only for pictures with no text wrap.
-        bool layoutInCell = wrap == StringTable.tu() && string.Equals(DocxReader.C(drawing, StringTable.UE()), StringTable.P(), StringComparison.Ordinal);
+        bool layoutInCell = wrap == StringTable.tu() && string.Equals(DocxReader.AttributeOf(drawing, StringTable.UE()), StringTable.P(), StringComparison.Ordinal);
         // A missing or non-integer stacking value falls back to 0.
-        long relativeHeight = long.TryParse(DocxReader.C(drawing, StringTable.Ue()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedRelativeHeight) ? parsedRelativeHeight : 0L;
-        AnchoredPlacement placement = new AnchoredPlacement(DocxReader.ToHorizontalReference(horizontal.a()), DocxReader.ToAnchorAlignment(horizontal.Align, horizontal: true), horizontal.B(), horizontal.C(), DocxReader.ToVerticalReference(vertical.a()), DocxReader.ToAnchorAlignment(vertical.Align, horizontal: false), vertical.B(), vertical.C(), areaYTop, areaHeight, layoutInCell, relativeHeight, wantBothSides);
+        long relativeHeight = long.TryParse(DocxReader.AttributeOf(drawing, StringTable.Ue()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedRelativeHeight) ? parsedRelativeHeight : 0L;
+        AnchoredPlacement placement = new AnchoredPlacement(DocxReader.ToHorizontalReference(horizontal.GetRelativeFrom()), DocxReader.ToAnchorAlignment(horizontal.Align, horizontal: true), horizontal.GetOffset(), horizontal.GetPercent(), DocxReader.ToVerticalReference(vertical.GetRelativeFrom()), DocxReader.ToAnchorAlignment(vertical.Align, horizontal: false), vertical.GetOffset(), vertical.GetPercent(), areaYTop, areaHeight, layoutInCell, relativeHeight, wantBothSides);
         // Anchored pictures only join the floating list and never produce an inline run, so the
         // result is always null.
         floating.Add(new DocxReader.FloatingObject(page, FloatSide.Top, null, placement));
@@ -221,10 +221,10 @@ public static partial class DocxReader
         }
 
         List<(double, double)> points = [];
-        foreach (XmlElement xmlElement in DocxReader.h(polygon))
+        foreach (XmlElement xmlElement in DocxReader.ElementsOf(polygon))
         {
-            string text = DocxReader.A((XmlNode)xmlElement);
-            if ((text == StringTable.sv() || text == StringTable.Uk()) && points.Count < 4_096 && double.TryParse(DocxReader.C(xmlElement, StringTable.bx()), NumberStyles.Float, CultureInfo.InvariantCulture, out var xx) && double.TryParse(DocxReader.C(xmlElement, StringTable.Ka()), NumberStyles.Float, CultureInfo.InvariantCulture, out var yy) && double.IsFinite(xx) && double.IsFinite(yy) && Math.Abs(xx) < 1E+09 && Math.Abs(yy) < 1E+09)
+            string text = DocxReader.LocalNameOf((XmlNode)xmlElement);
+            if ((text == StringTable.sv() || text == StringTable.Uk()) && points.Count < 4_096 && double.TryParse(DocxReader.AttributeOf(xmlElement, StringTable.bx()), NumberStyles.Float, CultureInfo.InvariantCulture, out var xx) && double.TryParse(DocxReader.AttributeOf(xmlElement, StringTable.Ka()), NumberStyles.Float, CultureInfo.InvariantCulture, out var yy) && double.IsFinite(xx) && double.IsFinite(yy) && Math.Abs(xx) < 1E+09 && Math.Abs(yy) < 1E+09)
             {
                 points.Add((xx / 21_600.0, yy / 21_600.0));
             }
@@ -237,13 +237,13 @@ public static partial class DocxReader
     /// A percentage is divided by 100,000, so 50,000 becomes 0.5. An unrecognised alignment is
     /// reported and replaced with one fixed value. An empty alignment becomes null.
     /// </summary>
-    private static DocxReader.ajl ReadAnchorPosition(DocxReader.ReadContext context, XmlElement? position, bool horizontal)
+    private static DocxReader.AnchorPosition ReadAnchorPosition(DocxReader.ReadContext context, XmlElement? position, bool horizontal)
     {
-        string align = DocxReader.C(position, StringTable.UL()) ?? (horizontal ? StringTable.Uj() : StringTable.UK());
-        string? alignText = DocxReader.B(position, StringTable.Ul())?.InnerText.Trim();
-        double posOffsetPoints = DocxReader.EmuToPoints(DocxReader.B(position, StringTable.UM())?.InnerText) ?? 0.0;
+        string align = DocxReader.AttributeOf(position, StringTable.UL()) ?? (horizontal ? StringTable.Uj() : StringTable.UK());
+        string? alignText = DocxReader.ChildOf(position, StringTable.Ul())?.InnerText.Trim();
+        double posOffsetPoints = DocxReader.EmuToPoints(DocxReader.ChildOf(position, StringTable.UM())?.InnerText) ?? 0.0;
         double? percent = null;
-        XmlElement? percentElement = DocxReader.B(position, horizontal ? StringTable.UN() : StringTable.Um());
+        XmlElement? percentElement = DocxReader.ChildOf(position, horizontal ? StringTable.UN() : StringTable.Um());
         if (percentElement != null && double.TryParse(percentElement.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out var percentRaw) && double.IsFinite(percentRaw) && Math.Abs(percentRaw) < 10_000_000.0)
         {
             percent = percentRaw / 100_000.0;
@@ -255,7 +255,7 @@ public static partial class DocxReader
             alignText = StringTable.Bo();
         }
 
-        return new DocxReader.ajl(align, posOffsetPoints, alignText is { Length: > 0 } ? alignText : null, percent);
+        return new DocxReader.AnchorPosition(align, posOffsetPoints, alignText is { Length: > 0 } ? alignText : null, percent);
     }
 
     /// <summary>
@@ -263,8 +263,8 @@ public static partial class DocxReader
     /// </summary>
     private static (double Width, double Height) ReadExtent(XmlElement extent)
     {
-        double width = DocxReader.EmuToPoints(DocxReader.C(extent, StringTable.jB())) ?? 0.0;
-        double height = DocxReader.EmuToPoints(DocxReader.C(extent, StringTable.jb())) ?? 0.0;
+        double width = DocxReader.EmuToPoints(DocxReader.AttributeOf(extent, StringTable.jB())) ?? 0.0;
+        double height = DocxReader.EmuToPoints(DocxReader.AttributeOf(extent, StringTable.jb())) ?? 0.0;
         return (width is > 0.0 and < 1_000_000.0 ? width : 0.0, height is > 0.0 and < 1_000_000.0 ? height : 0.0);
     }
 
@@ -296,7 +296,7 @@ public static partial class DocxReader
     /// </summary>
     private static DrawingMlTheme ReadTheme(ZipArchive package)
     {
-        ZipArchiveEntry? themeEntry = DocxReader.a(package, StringTable.Uo());
+        ZipArchiveEntry? themeEntry = DocxReader.EntryOf(package, StringTable.Uo());
         if (themeEntry == null)
         {
             return DrawingMlTheme.Office;
@@ -304,7 +304,7 @@ public static partial class DocxReader
 
         try
         {
-            XmlElement? themeRoot = DocxReader.a(themeEntry).DocumentElement;
+            XmlElement? themeRoot = DocxReader.DocumentOf(themeEntry).DocumentElement;
             return themeRoot == null ? DrawingMlTheme.Office : DrawingMlReader.ReadTheme(DocxReader.ToXElement(themeRoot)) ?? DrawingMlTheme.Office;
         }
         catch (Exception ex) when (ex is XmlException or InvalidOperationException or IOException)
@@ -340,7 +340,7 @@ public static partial class DocxReader
     /// The value is in half-points, so 24 becomes 12. Only values strictly between 0 and 6,000 are
     /// accepted.
     /// </summary>
-    private static double? ReadHalfPointSize(XmlElement properties) => DocxReader.C(DocxReader.B(properties, StringTable.js()), StringTable.Cb()) is { } s && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var points) && points is > 0.0 and < 6_000.0
+    private static double? ReadHalfPointSize(XmlElement properties) => DocxReader.AttributeOf(DocxReader.ChildOf(properties, StringTable.js()), StringTable.Cb()) is { } s && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var points) && points is > 0.0 and < 6_000.0
         ? points / 2.0
         : null;
 
@@ -354,7 +354,7 @@ public static partial class DocxReader
     /// A missing, negative, non-finite or too-large value falls back to 72 points. For example,
     /// 1,440 twips becomes 72.
     /// </summary>
-    private static double ReadTwipsOrDefault(string attributeName, double maximum, ref DocxReader.akc section) => double.TryParse(DocxReader.C(section.A, attributeName), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && double.IsFinite(d) && d >= 0.0 && d / 20.0 < maximum ? d / 20.0 : 72.0;
+    private static double ReadTwipsOrDefault(string attributeName, double maximum, ref DocxReader.SectionElement section) => double.TryParse(DocxReader.AttributeOf(section.Element, attributeName), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && double.IsFinite(d) && d >= 0.0 && d / 20.0 < maximum ? d / 20.0 : 72.0;
 
     /// <summary>
     /// An absent element is off. A present one is on unless its value is one of the three listed.
@@ -366,7 +366,7 @@ public static partial class DocxReader
             return false;
         }
 
-        string value = DocxReader.C(toggle, StringTable.Cb());
+        string value = DocxReader.AttributeOf(toggle, StringTable.Cb());
         return !(value == StringTable.N() || value == StringTable.CV() || value == StringTable.QS());
     }
 
@@ -377,9 +377,9 @@ public static partial class DocxReader
     /// <summary>
     /// Takes the first child with this local name. Whitespace-only text gives null.
     /// </summary>
-    private static string? ReadChildText(string localName, ref DocxReader.aka parent)
+    private static string? ReadChildText(string localName, ref DocxReader.ParentElement parent)
     {
-        string? text = DocxReader.h(parent.A).FirstOrDefault(e => e.LocalName == localName)?.InnerText.Trim();
+        string? text = DocxReader.ElementsOf(parent.Element).FirstOrDefault(e => e.LocalName == localName)?.InnerText.Trim();
         return text is { Length: > 0 } ? text : null;
     }
 

@@ -20,7 +20,7 @@ public static partial class DocxReader
                 new Dictionary<string, bool>(orderedListByNumberingId, StringComparer.Ordinal), new Dictionary<string, string>(StringComparer.Ordinal),
                 new Dictionary<string, string>(StringComparer.Ordinal), new Dictionary<string, int>(StringComparer.Ordinal), knownFonts, mathFont,
                 trackChangesMode, new SectionSetup(layout.PageSize, 0, null, null, layout.MarginLeftPoints, layout.MarginTopPoints, layout.MarginRightPoints, layout.MarginBottomPoints),
-                theme, new ajp())
+                theme, new FloatingState())
         {
             FootnoteTexts = footnoteTextById;
             EndnoteTexts = endnoteTextById;
@@ -70,24 +70,24 @@ public static partial class DocxReader
     private sealed record TextboxContent(IReadOnlyList<StyledRun> Runs, TextStyle Style, IReadOnlyList<DrawingMlTextParagraph> Paragraphs);
 
     /// <summary>An anchor position on one axis: what it is measured from, its offset, alignment and percentage.</summary>
-    private readonly record struct ajl(string RelativeFrom, double Offset, string? Align, double? Percent)
+    private readonly record struct AnchorPosition(string RelativeFrom, double Offset, string? Align, double? Percent)
     {
-        public string a() => RelativeFrom;
-        public double B() => Offset;
-        public double? C() => Percent;
+        public string GetRelativeFrom() => RelativeFrom;
+        public double GetOffset() => Offset;
+        public double? GetPercent() => Percent;
     }
 
-    private struct akc
+    private struct SectionElement
     {
-        public XmlElement? A;
+        public XmlElement? Element;
     }
 
-    private struct aka
+    private struct ParentElement
     {
-        public XmlElement? A;
+        public XmlElement? Element;
     }
 
-    private sealed class ajp
+    private sealed class FloatingState
     {
     }
 

@@ -20,7 +20,7 @@ public static partial class DocxReader
     DocxTrackChangesMode TrackChangesMode,
     SectionSetup PageSetup,
     DrawingMlTheme Theme,
-    ajp Floating)
+    FloatingState Floating)
   {
     public bool HadDrawing { get; set; }
     public int DrawingHits { get; set; }
