@@ -99,7 +99,7 @@ public static partial class DocxReader
                 foreach (XmlElement ch in Children(child))
                     if (Local(ch) == StringTable.bn())
                     {
-                        // Only Markup mode colours inserted text with cgg and forces underline.
+                        // Only Markup mode colours inserted text with GreenColor and forces underline.
                         // Otherwise it reads like ordinary text.
                         if (p.TrackChangesMode == DocxTrackChangesMode.Markup)
                             AddRun(runs, ch, false, p.KnownFonts, false, GreenColor, true, false, p.Styles, paragraphStyleId);
@@ -112,7 +112,7 @@ public static partial class DocxReader
             else if (local == StringTable.sI())
             {
                 // Deleted text is dropped entirely unless in Markup mode. There it is struck
-                // through, coloured with cgh and read from the deleted-text children instead of
+                // through, coloured with RedColor and read from the deleted-text children instead of
                 // the normal text.
                 if (p.TrackChangesMode == DocxTrackChangesMode.Markup)
                     foreach (XmlElement ch in Children(child))
