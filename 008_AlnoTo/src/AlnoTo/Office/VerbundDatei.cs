@@ -131,7 +131,7 @@ public sealed class VerbundDatei
     /// <summary>
     /// Free-slot markers such as 0xFFFFFFFF are never below the entry count, so they end a branch.
     /// </summary>
-    private bool Gueltig(uint id) => (long)id < verzeichnis.Count;
+    private bool Gueltig(uint id) => id < verzeichnis.Count;
 
     private byte[] MiniKette(uint start, long groesse)
     {
@@ -221,7 +221,7 @@ public sealed class VerbundDatei
     {
         // Sector ids are offset by one because the header fills the first sector-sized block. With
         // 512-byte sectors, sector 0 starts at offset 512.
-        var position = (long)(id + 1) * sektorGroesse;
+        var position = (id + 1) * sektorGroesse;
         // Ids of 0xFFFFFFFA and above are reserved markers, so they are rejected before any offset
         // is used.
         if (id >= 0xFFFFFFFA || position + sektorGroesse > daten.Length)

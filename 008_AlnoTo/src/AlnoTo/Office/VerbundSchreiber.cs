@@ -69,7 +69,7 @@ public static class VerbundSchreiber
         knoten[0].SetStreamSize(mini.Length);
 
         var miniFatStart = sektoren.Count;
-        var miniFatKette = miniSektoren.Count is 0 ? 0 : AppendSectors(sektoren, SerializeTable((IReadOnlyList<uint>)miniSektoren));
+        var miniFatKette = miniSektoren.Count is 0 ? 0 : AppendSectors(sektoren, SerializeTable(miniSektoren));
         if (miniFatKette > 0)
         {
             kette.Add((miniFatStart, miniFatKette));

@@ -589,8 +589,8 @@ public static class ICalendar
                 summe += (zeichen, zeitteil) switch
                 {
                     ('W', false) => TimeSpan.FromDays(7 * zahl),
-                    ('D', false) => TimeSpan.FromDays((double)zahl),
-                    ('H', true) => TimeSpan.FromHours((double)zahl),
+                    ('D', false) => TimeSpan.FromDays(zahl),
+                    ('H', true) => TimeSpan.FromHours(zahl),
                     ('M', true) => TimeSpan.FromMinutes(zahl),
                     ('S', true) => TimeSpan.FromSeconds(zahl),
                     _ => TimeSpan.MinValue,

@@ -72,7 +72,7 @@ public static partial class MsgWriter
             // A Rowid given by the caller is kept. Otherwise the row index is used, e.g. 0 for the
             // first recipient.
             if (!props2.Any(p => p.PropertyId == Rowid))
-                props2.Add(new MapiProperty(Rowid, (ushort)MapiTyp.PtypInteger32, i));
+                props2.Add(new MapiProperty(Rowid, MapiTyp.PtypInteger32, i));
             kinder.Add(VerbundKnoten.Speicher($"__recip_version1.0_#{i:X8}",
                 Eigenschaften(props2, new byte[8], lauf)));
         }
@@ -85,7 +85,7 @@ public static partial class MsgWriter
                 .Where(x => x.PropertyId != AttachData || x.PropertyType != MapiTyp.PtypObject)
                 .ToList(); // Objekt-Daten kommen als Unterspeicher dazu
             if (!props2.Any(x => x.PropertyId == AttachNumber))
-                props2.Add(new MapiProperty(AttachNumber, (ushort)MapiTyp.PtypInteger32, i));
+                props2.Add(new MapiProperty(AttachNumber, MapiTyp.PtypInteger32, i));
             var raw = Eigenschaften(props2, new byte[8], lauf);
             var eingebettet = att.EmbeddedMessage;
             if (eingebettet is not null)

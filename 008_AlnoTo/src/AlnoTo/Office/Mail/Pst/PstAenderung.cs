@@ -96,8 +96,8 @@ internal sealed class PstAenderung : PstBlockSchreiber, IDisposable
         // block and parent identifier.
         var s = new byte[32];
         BinaryPrimitives.WriteUInt64LittleEndian(s, e.Nid);
-        BinaryPrimitives.WriteUInt64LittleEndian(s.AsSpan(8), (ulong)e.BidDaten);
-        BinaryPrimitives.WriteUInt64LittleEndian(s.AsSpan(16), (ulong)e.BidUnter);
+        BinaryPrimitives.WriteUInt64LittleEndian(s.AsSpan(8), e.BidDaten);
+        BinaryPrimitives.WriteUInt64LittleEndian(s.AsSpan(16), e.BidUnter);
         BinaryPrimitives.WriteUInt32LittleEndian(s.AsSpan(24), e.NidEltern);
         _nbt.Setze(e.Nid, s);
         _lesen = null;

@@ -158,7 +158,7 @@ public sealed class PstBearbeiter : IDisposable
 			// stored property can carry it.
 			HashSet<ushort> weg = [.. (entfernen ?? []).Concat(setzen).Select(p => p.Name != null
 				? Enumerable.Range(0, namen.Namen.Count).Where(i => namen.Namen[i] == p.Name).Select(i => (ushort?)(0x8000 + i)).FirstOrDefault()
-				: (ushort?)p.PropertyId).OfType<ushort>()];
+				: p.PropertyId).OfType<ushort>()];
 			var props = Roh(eintrag);
 			props.RemoveAll(p => weg.Contains(p.PropertyId));
 			props.AddRange(setzen.Select(p => p with { PropertyId = p.Name != null ? namen.Nummer(p.Name) : p.PropertyId, Name = null }));
@@ -366,7 +366,7 @@ public sealed class PstBearbeiter : IDisposable
 			{
 				// Only the properties that have a column in the parent's hierarchy table go into
 				// the new row.
-				z.Add((nid, eigen.Where(p => spalten.Contains(p.Tag)).ToDictionary(p => p.Tag, p => (object?)p.Value)));
+				z.Add((nid, eigen.Where(p => spalten.Contains(p.Tag)).ToDictionary(p => p.Tag, p => p.Value)));
 				return true;
 			});
 
@@ -726,7 +726,7 @@ public sealed class PstBearbeiter : IDisposable
 			return null;
 
 		// The two OST-specific columns are dropped, so the target table assigns its own values.
-		return zeile.Zellen.Where(c => c.Tag != 0x67F20003 && c.Tag != 0x67F30003).ToDictionary(c => c.Tag, c => (object?)c.Value);
+		return zeile.Zellen.Where(c => c.Tag != 0x67F20003 && c.Tag != 0x67F30003).ToDictionary(c => c.Tag, c => c.Value);
 	}
 
 	private void FuegeZeileAn(uint ordner, uint nachricht, List<MapiProperty> props, Dictionary<uint, object?>? zeile = null)
@@ -789,7 +789,7 @@ public sealed class PstBearbeiter : IDisposable
 			var kn = new PstKnoten(_a.Lesen, knoten);
 			var spalten = PstLtpAenderung.Spalten(kn);
 
-			stand = new(spalten, [.. spalten], [.. PstLtp.Tabelle(kn, roh: true).Select(z => (z.Kennung, z.Zellen.ToDictionary(c => c.Tag, c => (object?)c.Value)))]);
+			stand = new(spalten, [.. spalten], [.. PstLtp.Tabelle(kn, roh: true).Select(z => (z.Kennung, z.Zellen.ToDictionary(c => c.Tag, c => c.Value)))]);
 			_tabellen[nid] = stand;
 		}
 

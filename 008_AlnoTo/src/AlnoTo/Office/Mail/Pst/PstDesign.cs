@@ -260,7 +260,7 @@ public sealed class PstNachricht : IMapiMessage
     /// <inheritdoc/>
     public IReadOnlyList<IReadOnlyList<MapiProperty>> Recipients => this._empfaenger ??=
         this._knoten.Unterknoten(NidEmpfaenger) is { } t
-            ? (IReadOnlyList<IReadOnlyList<MapiProperty>>)new Geteilt<IReadOnlyList<MapiProperty>>([.. PstLtp.Tabelle(t, false).Select(z => this.Benenne(z.Zellen))])
+            ? new Geteilt<IReadOnlyList<MapiProperty>>([.. PstLtp.Tabelle(t, false).Select(z => this.Benenne(z.Zellen))])
             : Array.Empty<IReadOnlyList<MapiProperty>>();
 
     /// <inheritdoc/>

@@ -90,7 +90,7 @@ internal static class PstLtp
 		int zprob = combi.Count > 1 ? Math.Max(1, combi[0].Length / platzRaster) : int.MaxValue;
 		// Rows are filtered by nur and then visited in matrix order, not in index order.
 		foreach ((uint nid, int off) in heap.Baum(zeilenIndex)
-			.Select(e => ((uint)BinaryPrimitives.ReadUInt32LittleEndian(e.Item1), Platz(e.Item2)))
+			.Select(e => (BinaryPrimitives.ReadUInt32LittleEndian(e.Item1), Platz(e.Item2)))
 			.Where(e => !nur.HasValue || e.Item1 == nur.Value)
 			.OrderBy(e => e.Item2))
 		{

@@ -103,7 +103,7 @@ internal static class PstLtpSchreiber
         object? wertZeile = tag switch
         {
           1743912963u => (int)zeilen[z].ZeilenId,
-          1743978499u => zeilen[z].Werte.GetValueOrDefault(1743978499u) ?? (object)(z + 1),
+          1743978499u => zeilen[z].Werte.GetValueOrDefault(1743978499u) ?? (z + 1),
           _ => zeilen[z].Werte.GetValueOrDefault(tag)
         };
         // A missing value leaves its zeroed cell in place and its presence bit unset.

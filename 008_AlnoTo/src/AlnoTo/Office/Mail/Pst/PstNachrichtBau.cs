@@ -8,26 +8,26 @@ internal sealed class PstNachrichtBau(PstBlockSchreiber ndb, MsgNamen namen)
 {
   // Spalten der Anhangstabelle in aufsteigender Reihenfolge.
   public static readonly uint[] Anhaenge = [
-    unchecked((uint)0x0E20_0003), // PidTagAttachSize
-    unchecked((uint)0x3704_001F), // PidTagAttachFilename
-    unchecked((uint)0x3705_0003), // PidTagAttachMethod
-    unchecked((uint)0x370B_0003), // PidTagRenderingPosition
+    0x0E20_0003, // PidTagAttachSize
+    0x3704_001F, // PidTagAttachFilename
+    0x3705_0003, // PidTagAttachMethod
+    0x370B_0003, // PidTagRenderingPosition
   ];
 
   // Empfängerspalten in der vom Empfänger-HN aufsteigend geforderten Reihenfolge.
   public static readonly uint[] Empfaenger = [
-    unchecked((uint)0x0C15_0003), // PidTagRecipientType
-    unchecked((uint)0x0E0F_000B), // PidTagResponsibility
-    unchecked((uint)0x0FF9_0102), // PidTagRecordKey
-    unchecked((uint)0x0FFE_0003), // PidTagObjectType
-    unchecked((uint)0x0FFF_0102), // PidTagEntryID
-    unchecked((uint)0x3001_001F), // PidTagDisplayName
-    unchecked((uint)0x3002_001F), // PidTagAddressType
-    unchecked((uint)0x3003_001F), // PidTagEmailAddress
-    unchecked((uint)0x300B_0102), // PidTagSearchKey
-    unchecked((uint)0x3900_0003), // PidTagDisplayType
-    unchecked((uint)0x39FF_001F), // PidTag7BitDisplayName
-    unchecked((uint)0x3A40_000B), // PidTagSendRichInfo
+    0x0C15_0003, // PidTagRecipientType
+    0x0E0F_000B, // PidTagResponsibility
+    0x0FF9_0102, // PidTagRecordKey
+    0x0FFE_0003, // PidTagObjectType
+    0x0FFF_0102, // PidTagEntryID
+    0x3001_001F, // PidTagDisplayName
+    0x3002_001F, // PidTagAddressType
+    0x3003_001F, // PidTagEmailAddress
+    0x300B_0102, // PidTagSearchKey
+    0x3900_0003, // PidTagDisplayType
+    0x39FF_001F, // PidTag7BitDisplayName
+    0x3A40_000B, // PidTagSendRichInfo
   ];
 
   /// <summary>
@@ -157,7 +157,7 @@ internal sealed class PstNachrichtBau(PstBlockSchreiber ndb, MsgNamen namen)
         var subnodeNid = knoten.Unterknoten(anhangNid, unterblock, 0x05);
         zeilen.Add((subnodeNid, eigenschaftenA
           .GroupBy(static p => p.Tag)
-          .ToDictionary(static g => g.Key, g => (object?)g.Last().Value)));
+          .ToDictionary(static g => g.Key, g => g.Last().Value)));
       }
       var anhangTabelle = new PstKnotenBau(ndb);
       knoten.Unterknoten(0x0671, ndb.Daten(PstLtpSchreiber.Tabelle(Anhaenge, zeilen, anhangTabelle)), anhangTabelle.UnterBlock());
