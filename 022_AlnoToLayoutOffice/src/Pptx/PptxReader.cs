@@ -336,8 +336,7 @@ public static class PptxReader
     };
     // Starts from DrawingMlTheme.Office, so everything except colours and Latin fonts comes from
     // that default. A new object is built on every call.
-    var drawingMlTheme = DrawingMlTheme.Office with { Colors = new DrawingMlColorScheme(drawingMlColors), MajorLatin = theme.Fonts.MajorLatin, MinorLatin = theme.Fonts.MinorLatin };
-    return drawingMlTheme;
+    return DrawingMlTheme.Office with { Colors = new DrawingMlColorScheme(drawingMlColors), MajorLatin = theme.Fonts.MajorLatin, MinorLatin = theme.Fonts.MinorLatin };
   }
 
   private static PptxShape? TableShape(XElement graphicFrame, PptxTheme? theme)
