@@ -46,7 +46,7 @@ public static partial class DocxReader
 
         // The first child with one of the five wrap names decides the wrap. If there is none, no
         // wrapping applies.
-        XmlElement? wrapElement = DocxReader.ElementsOf(drawing).FirstOrDefault(candidate => DocxReader.LocalNameOf((XmlNode)candidate) is var name && (name == StringTable.tu() || name == StringTable.ty() || name == StringTable.tz() || name == StringTable.tY() || name == StringTable.tZ()));
+        XmlElement? wrapElement = DocxReader.ElementsOf(drawing).FirstOrDefault(candidate => DocxReader.LocalNameOf(candidate) is var name && (name == StringTable.tu() || name == StringTable.ty() || name == StringTable.tz() || name == StringTable.tY() || name == StringTable.tZ()));
         string wrap = wrapElement == null ? StringTable.tu() : DocxReader.LocalNameOf(wrapElement);
         string wrapText = DocxReader.AttributeOf(wrapElement, StringTable.tV()) ?? StringTable.tv();
         // The wrap distances arrive in EMU. A missing or unparsable one counts as 0 points.
@@ -223,7 +223,7 @@ public static partial class DocxReader
         List<(double, double)> points = [];
         foreach (XmlElement xmlElement in DocxReader.ElementsOf(polygon))
         {
-            string text = DocxReader.LocalNameOf((XmlNode)xmlElement);
+            string text = DocxReader.LocalNameOf(xmlElement);
             if ((text == StringTable.sv() || text == StringTable.Uk()) && points.Count < 4_096 && double.TryParse(DocxReader.AttributeOf(xmlElement, StringTable.bx()), NumberStyles.Float, CultureInfo.InvariantCulture, out var xx) && double.TryParse(DocxReader.AttributeOf(xmlElement, StringTable.Ka()), NumberStyles.Float, CultureInfo.InvariantCulture, out var yy) && double.IsFinite(xx) && double.IsFinite(yy) && Math.Abs(xx) < 1E+09 && Math.Abs(yy) < 1E+09)
             {
                 points.Add((xx / 21_600.0, yy / 21_600.0));

@@ -370,7 +370,7 @@ public static partial class DocxReader
                 result.Add(item);
             }
         }
-        ((LayoutObject)result).FrameSize = new Size(w, h);
+        result.FrameSize = new Size(w, h);
         return result;
     }
 

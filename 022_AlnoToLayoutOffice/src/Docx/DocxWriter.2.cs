@@ -174,7 +174,7 @@ namespace AlnoTo.Layout.Office.Docx
             builder.UseHeading(level);
 
             // A heading without runs is written as one unformatted run holding its plain text.
-            IReadOnlyList<FlowContentRun> baseRuns = heading.Runs is { Count: > 0 } ? heading.Runs : (IReadOnlyList<FlowContentRun>)[new FlowContentRun(heading.Text)];
+            IReadOnlyList<FlowContentRun> baseRuns = heading.Runs is { Count: > 0 } ? heading.Runs : [new FlowContentRun(heading.Text)];
             IReadOnlyList<FlowNote> notes = FlowDocumentLevel.NotesFor(annotations, heading);
             IReadOnlyList<FlowContentRun> runs = notes.Count > 0 ? FlowDocumentLevel.InsertNoteMarks(baseRuns, notes, noteNumbers) : baseRuns;
 

@@ -67,7 +67,7 @@ public static class DrawingMlChartReader
                 Element = ser,
                 ShapeProperties = Child(ser, "spPr"),
                 Index = int.TryParse(DrawingMlColors.Attr(Child(ser, "idx"), "val"), System.Globalization.NumberStyles.Integer,
-                    System.Globalization.CultureInfo.InvariantCulture, out var index) && index is >= 0 and < 1000000 ? index : (int?)null,
+                    System.Globalization.CultureInfo.InvariantCulture, out var index) && index is >= 0 and < 1000000 ? index : null,
             });
         }
         return new DrawingMlChart(plotElement, series);

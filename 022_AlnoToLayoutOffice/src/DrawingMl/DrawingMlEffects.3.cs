@@ -110,8 +110,8 @@ public static class DrawingMlEffectPainter
                             // Rows count down from the raster's top, so a row's upper edge is
                             // HeightPoints - row / Resolution above OriginY. The rectangle spans
                             // one pixel below that edge.
-                            double bottomY = raster.OriginY + raster.HeightPoints - (double)row / raster.Resolution;
-                            cell.SetFillGray(last / 32d).Rectangle(raster.OriginX + (double)start / raster.Resolution, bottomY - 1d / raster.Resolution, (double)(px - start) / raster.Resolution, 1d / raster.Resolution).Fill();
+                            double bottomY = raster.OriginY + raster.HeightPoints - row / raster.Resolution;
+                            cell.SetFillGray(last / 32d).Rectangle(raster.OriginX + start / raster.Resolution, bottomY - 1d / raster.Resolution, (px - start) / raster.Resolution, 1d / raster.Resolution).Fill();
                         }
                         start = px;
                         last = value;
