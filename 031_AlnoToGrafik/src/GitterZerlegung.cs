@@ -513,7 +513,7 @@ public static class GitterZerlegung
 			}
 			long ende = position + anzahl;
 			// Too few bits left: false, and the position stays unchanged.
-			if (ende > (long)bytes.Length * 8L)
+			if (ende > bytes.Length * 8L)
 			{
 				return false;
 			}

@@ -877,7 +877,7 @@ internal sealed class GsubSubstituter
 				var idxList = new List<int>(redirCount);
 				for (int i = 0; i < redirCount; i++)
 					idxList.Add(
-						(int)ReadUInt16BE(d, featureOff + 4 + i * 2));
+						ReadUInt16BE(d, featureOff + 4 + i * 2));
 				if (features.TryGetValue(tag, out var existing))
 				{
 					// Doppelte Feature-Tags: Lookup-Indizes vereinigen statt überschreiben.

@@ -15,7 +15,7 @@ sealed internal class ReadOnlyArray<T>(T[] items) : IList<T>, IReadOnlyList<T>, 
 
    #region Interfaces:IEnumerable
 
-   IEnumerator IEnumerable.GetEnumerator() => ( (IEnumerable)this.items ).GetEnumerator();
+   IEnumerator IEnumerable.GetEnumerator() => this.items.GetEnumerator();
 
    #endregion
 
@@ -28,7 +28,7 @@ sealed internal class ReadOnlyArray<T>(T[] items) : IList<T>, IReadOnlyList<T>, 
    /// their own locking.
    /// </summary>
    object ICollection.        SyncRoot         => this;
-   void ICollection.          CopyTo(Array array, int                                          index)   => ( (IList)this.items ).CopyTo(array, index);
+   void ICollection.          CopyTo(Array array, int                                          index)   => this.items.CopyTo(array, index);
    object? IList.             this[int        index]    { get => this.items[index]; set => throw new NotSupportedException(); }
    bool IList.                IsFixedSize      => true;
    bool IList.                IsReadOnly       => true;
