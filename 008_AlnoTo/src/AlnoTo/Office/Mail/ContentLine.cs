@@ -6,30 +6,30 @@ namespace AlnoTo.Office.Mail;
 internal sealed class ContentLine(Inhaltszeile zeile)
 {
     /// <summary>Der Name der Eigenschaft.</summary>
-    public string a() => zeile.Name;
+    public string Name() => zeile.Name;
 
     /// <summary>Der Wert, noch maskiert.</summary>
-    public string b() => zeile.Wert;
+    public string Wert() => zeile.Wert;
 
     /// <summary>Ob der Parameter <paramref name="name"/> den Wert <paramref name="wert"/> trägt.</summary>
-    public bool A(string name, string wert) => zeile.Hat(name, wert);
+    public bool Hat(string name, string wert) => zeile.Hat(name, wert);
 }
 
 /// <summary>Der Parser für .ics und .vcf unter den Namen, die VCard nennt; er steht für <see cref="Inhaltszeilen"/>.</summary>
 internal static class ContentLineCodec
 {
     /// <summary>Entfaltet und zerlegt den Text in Zeilen.</summary>
-    public static List<ContentLine> A(string text) => [.. Inhaltszeilen.Lies(text).Select(z => new ContentLine(z))];
+    public static List<ContentLine> Lies(string text) => [.. Inhaltszeilen.Lies(text).Select(z => new ContentLine(z))];
 
     /// <summary>Schreibt eine Zeile mit Faltung.</summary>
-    public static void A(StringBuilder sb, string zeile) => Inhaltszeilen.Schreibe(sb, zeile);
+    public static void Schreibe(StringBuilder sb, string zeile) => Inhaltszeilen.Schreibe(sb, zeile);
 
     /// <summary>Hebt die Textmaskierung auf.</summary>
-    public static string B(string wert) => Inhaltszeilen.Text(wert);
+    public static string Text(string wert) => Inhaltszeilen.Text(wert);
 
     /// <summary>Maskiert Text für eine Wertzeile.</summary>
-    public static string C(string text) => Inhaltszeilen.Maskiere(text);
+    public static string Maskiere(string text) => Inhaltszeilen.Maskiere(text);
 
     /// <summary>Teilt einen strukturierten Wert an nichtmaskierten Semikola.</summary>
-    public static List<string> b(string wert) => Inhaltszeilen.Felder(wert);
+    public static List<string> Felder(string wert) => Inhaltszeilen.Felder(wert);
 }

@@ -28,18 +28,18 @@ public static class ICalendar
 		List<ContentLine>? zurueckgestellt = null;
 		int verschachtelt = 0;
 
-		foreach (ContentLine einzeln in ContentLineCodec.A(text))
+		foreach (ContentLine einzeln in ContentLineCodec.Lies(text))
 		{
 			// A line with a() equal to GetString73 and value GetString74 always starts a fresh
 			// block, even inside one. Any partly collected block is dropped unread, and the depth
 			// count starts again at zero.
-			if (einzeln.a() == StringTable.GetString73() && einzeln.b().Trim().Equals(StringTable.GetString74(), StringComparison.OrdinalIgnoreCase))
+			if (einzeln.Name() == StringTable.GetString73() && einzeln.Wert().Trim().Equals(StringTable.GetString74(), StringComparison.OrdinalIgnoreCase))
 			{
 				zurueckgestellt = [];
 				verschachtelt = 0;
 				continue;
 			}
-			if (zurueckgestellt is not null && einzeln.a() == StringTable.GetString73())
+			if (zurueckgestellt is not null && einzeln.Name() == StringTable.GetString73())
 			{
 				// Nested opening lines are kept in the block so that Termin can later tell
 				// top-level lines from nested ones by depth. Only a closing line at depth zero
@@ -48,18 +48,18 @@ public static class ICalendar
 				zurueckgestellt.Add(einzeln);
 				continue;
 			}
-			if (zurueckgestellt is not null && einzeln.a() == StringTable.GetString75() && verschachtelt > 0)
+			if (zurueckgestellt is not null && einzeln.Name() == StringTable.GetString75() && verschachtelt > 0)
 			{
 				verschachtelt--;
 				zurueckgestellt.Add(einzeln);
 				continue;
 			}
-			if (zurueckgestellt is not null && einzeln.a() == StringTable.GetString75())
+			if (zurueckgestellt is not null && einzeln.Name() == StringTable.GetString75())
 			{
 				// A block with a GetString76 line changes one occurrence of another entry. It is
 				// held back until every base entry has been read, so the base may come after it in
 				// the text.
-				if (zurueckgestellt.Any(e => e.a() == StringTable.GetString76()))
+				if (zurueckgestellt.Any(e => e.Name() == StringTable.GetString76()))
 				{
 					zugehoerig.Add(zurueckgestellt);
 				}
@@ -82,7 +82,7 @@ public static class ICalendar
 		// base entry with a series, or if its GetString76 line is missing or cannot be parsed.
 		foreach (List<ContentLine> eigenschaften in zugehoerig)
 		{
-			int index = ergebnis.FindIndex(kandidat => kandidat.Uid == ErsteEigenschaft(eigenschaften, StringTable.GetString111())?.b().Trim() && kandidat.Serie != null);
+			int index = ergebnis.FindIndex(kandidat => kandidat.Uid == ErsteEigenschaft(eigenschaften, StringTable.GetString111())?.Wert().Trim() && kandidat.Serie != null);
 			if (index < 0)
 			{
 				continue;
@@ -103,7 +103,7 @@ public static class ICalendar
 			// When the value matches GetString78, the occurrence is removed from the series
 			// instead of being stored as changed. A missing line falls back to GetString59 for
 			// this comparison.
-			if ((ErsteEigenschaft(eigenschaften, StringTable.GetString77())?.b().Trim() ?? StringTable.GetString59()).Equals(StringTable.GetString78(), StringComparison.OrdinalIgnoreCase))
+			if ((ErsteEigenschaft(eigenschaften, StringTable.GetString77())?.Wert().Trim() ?? StringTable.GetString59()).Equals(StringTable.GetString78(), StringComparison.OrdinalIgnoreCase))
 			{
 				ergebnis[index] = basis with
 				{
@@ -128,15 +128,15 @@ public static class ICalendar
 			else
 			{
 				ContentLine? dauer = ErsteEigenschaft(eigenschaften, StringTable.GetString81());
-				ende = dauer is not null && Mengenwert(dauer.b()) is TimeSpan laenge && laenge >= TimeSpan.Zero
+				ende = dauer is not null && Mengenwert(dauer.Wert()) is TimeSpan laenge && laenge >= TimeSpan.Zero
 					? ursprung + laenge
 					: ursprung + (basis.Ende - basis.Beginn);
 			}
 
 			// Subject and place are stored only when they differ from the base after decoding and
 			// trimming. A null keeps the occurrence following the base entry.
-			string betreff = ErsteEigenschaft(eigenschaften, StringTable.GetString82()) is { } summary ? ContentLineCodec.B(summary.b()).Trim() : basis.Betreff;
-			string ort = ErsteEigenschaft(eigenschaften, StringTable.GetString83()) is { } location ? ContentLineCodec.B(location.b()).Trim() : basis.Ort;
+			string betreff = ErsteEigenschaft(eigenschaften, StringTable.GetString82()) is { } summary ? ContentLineCodec.Text(summary.Wert()).Trim() : basis.Betreff;
+			string ort = ErsteEigenschaft(eigenschaften, StringTable.GetString83()) is { } location ? ContentLineCodec.Text(location.Wert()).Trim() : basis.Ort;
 			ergebnis[index] = basis with
 			{
 				Serie = serie.MitAusnahme(gegriffen.Value.an, ursprung, ende,
@@ -156,8 +156,8 @@ public static class ICalendar
 	{
 		ArgumentNullException.ThrowIfNull(text);
 
-		List<ContentLine> zeilen = ContentLineCodec.A(text);
-		ContentLine? methode = zeilen.FirstOrDefault(z => z.a() == StringTable.GetString722());
+		List<ContentLine> zeilen = ContentLineCodec.Lies(text);
+		ContentLine? methode = zeilen.FirstOrDefault(z => z.Name() == StringTable.GetString722());
 		if (methode is null)
 		{
 			return null;
@@ -180,25 +180,25 @@ public static class ICalendar
 		int tiefe = 0;
 		foreach (ContentLine z in zeilen)
 		{
-			if (z.a() == StringTable.GetString73() && z.b().Trim().Equals(StringTable.GetString74(), StringComparison.OrdinalIgnoreCase))
+			if (z.Name() == StringTable.GetString73() && z.Wert().Trim().Equals(StringTable.GetString74(), StringComparison.OrdinalIgnoreCase))
 			{
 				imEreignis = true;
 				tiefe = 0;
 				vDergleichen.Clear();
 			}
-			else if (imEreignis && z.a() == StringTable.GetString75() && z.b().Trim().Equals(StringTable.GetString74(), StringComparison.OrdinalIgnoreCase))
+			else if (imEreignis && z.Name() == StringTable.GetString75() && z.Wert().Trim().Equals(StringTable.GetString74(), StringComparison.OrdinalIgnoreCase))
 			{
-				if (vDergleichen.Any(e => e.a() == StringTable.GetString111() && e.b().Trim() == termin.Uid) && !vDergleichen.Any(e => e.a() == StringTable.GetString76()))
+				if (vDergleichen.Any(e => e.Name() == StringTable.GetString111() && e.Wert().Trim() == termin.Uid) && !vDergleichen.Any(e => e.Name() == StringTable.GetString76()))
 				{
 					break;
 				}
 				imEreignis = false;
 			}
-			else if (imEreignis && z.a() == StringTable.GetString73())
+			else if (imEreignis && z.Name() == StringTable.GetString73())
 			{
 				tiefe++;
 			}
-			else if (imEreignis && z.a() == StringTable.GetString75() && tiefe > 0)
+			else if (imEreignis && z.Name() == StringTable.GetString75() && tiefe > 0)
 			{
 				tiefe--;
 			}
@@ -212,7 +212,7 @@ public static class ICalendar
 		// overwrites an earlier one. Blank parameters are skipped and values are stored
 		// upper-cased.
 		Dictionary<string, string> antwortRang = new(StringComparer.OrdinalIgnoreCase);
-		foreach (ContentLine zeile in vDergleichen.Where(z => z.a() == StringTable.GetString723()))
+		foreach (ContentLine zeile in vDergleichen.Where(z => z.Name() == StringTable.GetString723()))
 		{
 			(string name, string mail)? gegriffen = ParseAddress(zeile);
 			if (!gegriffen.HasValue)
@@ -225,16 +225,16 @@ public static class ICalendar
 				antwortRang[gegriffen.Value.mail] = antwort.ToUpperInvariant();
 			}
 		}
-		string methodeName = methode.b().Trim().ToUpperInvariant();
+		string methodeName = methode.Wert().Trim().ToUpperInvariant();
 		KalenderEreignis ereignis = termin;
-		ContentLine? organisatorZeile = vDergleichen.FirstOrDefault(z => z.a() == StringTable.GetString95());
+		ContentLine? organisatorZeile = vDergleichen.FirstOrDefault(z => z.Name() == StringTable.GetString95());
 		(string name, string mail)? herald = organisatorZeile is null ? null : ParseAddress(organisatorZeile);
 		// NumberStyles.None rejects signs, so a negative, missing or unparsable sequence becomes
 		// 0.
-		int sequence = int.TryParse(vDergleichen.FirstOrDefault(z => z.a() == StringTable.GetString724())?.b().Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int wert) ? wert : 0;
+		int sequence = int.TryParse(vDergleichen.FirstOrDefault(z => z.Name() == StringTable.GetString724())?.Wert().Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int wert) ? wert : 0;
 		// Every attendee line with a parsable address is listed, duplicates included. This list is
 		// independent of the response map.
-		IReadOnlyList<(string name, string mail)> beteiligte = [.. vDergleichen.Where(z => z.a() == StringTable.GetString723())
+		IReadOnlyList<(string name, string mail)> beteiligte = [.. vDergleichen.Where(z => z.Name() == StringTable.GetString723())
 			.Select(ParseAddress).OfType<(string, string)>()];
 		return new Einladung(methodeName, ereignis, herald, sequence, beteiligte) { Antworten = antwortRang };
 	}
@@ -271,7 +271,7 @@ public static class ICalendar
 			_ => StringTable.GetString99()
 		};
 		Abgeschrieben(StringTable.GetString100() + antwort + QuoteParam(name) + StringTable.GetString96() + mail, ref text);
-		Abgeschrieben(StringTable.GetString101() + ContentLineCodec.C(termin.Betreff), ref text);
+		Abgeschrieben(StringTable.GetString101() + ContentLineCodec.Maskiere(termin.Betreff), ref text);
 		Abgeschrieben(termin.Ganztaegig ? StringTable.GetString103() + termin.Beginn.ToString(StringTable.GetString104(), CultureInfo.InvariantCulture)
 			: StringTable.GetString102() + FormatUtc(termin.Beginn), ref text);
 		Abgeschrieben(termin.Ganztaegig ? StringTable.GetString106() + termin.Ende.ToString(StringTable.GetString104(), CultureInfo.InvariantCulture)
@@ -288,17 +288,17 @@ public static class ICalendar
 		List<KalenderAufgabe> ergebnis = [];
 		List<ContentLine>? zurueckgestellt = null;
 		int verschachtelt = 0;
-		foreach (ContentLine einzeln in ContentLineCodec.A(text))
+		foreach (ContentLine einzeln in ContentLineCodec.Lies(text))
 		{
 			// Unlike Lies, a second opening of the same type while collecting does not restart the
 			// block. It falls into the last branch and counts as nesting.
-			bool aufgabensatz = einzeln.b().Trim().Equals(StringTable.GetString109(), StringComparison.OrdinalIgnoreCase);
-			if (einzeln.a() == StringTable.GetString73() && aufgabensatz && zurueckgestellt is null)
+			bool aufgabensatz = einzeln.Wert().Trim().Equals(StringTable.GetString109(), StringComparison.OrdinalIgnoreCase);
+			if (einzeln.Name() == StringTable.GetString73() && aufgabensatz && zurueckgestellt is null)
 			{
 				zurueckgestellt = [];
 				verschachtelt = 0;
 			}
-			else if (zurueckgestellt is not null && einzeln.a() == StringTable.GetString75() && aufgabensatz && verschachtelt == 0)
+			else if (zurueckgestellt is not null && einzeln.Name() == StringTable.GetString75() && aufgabensatz && verschachtelt == 0)
 			{
 				KalenderAufgabe? aufgabe = Vorgang(zurueckgestellt);
 				if (aufgabe is not null && ergebnis.All(bereits => bereits.Uid != aufgabe.Uid))
@@ -309,7 +309,7 @@ public static class ICalendar
 			}
 			else if (zurueckgestellt is not null)
 			{
-				verschachtelt += einzeln.a() == StringTable.GetString73() ? 1 : einzeln.a() == StringTable.GetString75() ? -1 : 0;
+				verschachtelt += einzeln.Name() == StringTable.GetString73() ? 1 : einzeln.Name() == StringTable.GetString75() ? -1 : 0;
 				zurueckgestellt.Add(einzeln);
 			}
 		}
@@ -326,18 +326,18 @@ public static class ICalendar
 			// Depth is updated before the test. So an opening line counts as nested, and its
 			// closing line returns to zero but is excluded by the second condition. Top-level
 			// GetString110 lines land in fallweise, never in virtuell.
-			verschachtelt += single.a() == StringTable.GetString73() ? 1 : single.a() == StringTable.GetString75() ? -1 : 0;
-			if (verschachtelt == 0 && !(single.a() == StringTable.GetString73() || single.a() == StringTable.GetString75()))
+			verschachtelt += single.Name() == StringTable.GetString73() ? 1 : single.Name() == StringTable.GetString75() ? -1 : 0;
+			if (verschachtelt == 0 && !(single.Name() == StringTable.GetString73() || single.Name() == StringTable.GetString75()))
 			{
 				fallweise.Add(single);
 			}
-			else if (single.a() == StringTable.GetString110() && virtuell is null)
+			else if (single.Name() == StringTable.GetString110() && virtuell is null)
 			{
 				virtuell = single;
 			}
 		}
 		ContentLine? zuckend = ErsteEigenschaft(fallweise, StringTable.GetString111());
-		if (zuckend is null || zuckend.b().Trim().Length == 0)
+		if (zuckend is null || zuckend.Wert().Trim().Length == 0)
 		{
 			return null;
 		}
@@ -348,12 +348,12 @@ public static class ICalendar
 		// Due date and start date keep only the date part. Any time of day is dropped.
 		DateTime? termin = gesichert?.wert.Date;
 		DateTime? beginn = zunahme?.wert.Date;
-		bool fertig = (ErsteEigenschaft(fallweise, StringTable.GetString77())?.b().Trim() ?? StringTable.GetString59())
+		bool fertig = (ErsteEigenschaft(fallweise, StringTable.GetString77())?.Wert().Trim() ?? StringTable.GetString59())
 			.Equals(StringTable.GetString113(), StringComparison.OrdinalIgnoreCase)
 			|| ErsteEigenschaft(fallweise, StringTable.GetString113()) is not null;
 		// The percentage is clamped to 0..100. A finished task always reports 100 below, whatever
 		// the line says.
-		int prozent = int.TryParse(ErsteEigenschaft(fallweise, StringTable.GetString114())?.b().Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int voller) ? Math.Clamp(voller, 0, 100) : 0;
+		int prozent = int.TryParse(ErsteEigenschaft(fallweise, StringTable.GetString114())?.Wert().Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int voller) ? Math.Clamp(voller, 0, 100) : 0;
 		DateTime? erinnerung = null;
 		if (virtuell is not null)
 		{
@@ -363,12 +363,12 @@ public static class ICalendar
 			{
 				erinnerung = absolut;
 			}
-			else if (Mengenwert(virtuell.b()) is TimeSpan zurueck)
+			else if (Mengenwert(virtuell.Wert()) is TimeSpan zurueck)
 			{
 				// A relative trigger counts from the start date, or from the due date when there
-				// is no start. When virtuell.A(GetString115, GetString75) holds, it counts from
+				// is no start. When virtuell.Hat(GetString115, GetString75) holds, it counts from
 				// the due date only. Example: start at day D 00:00 with -PT15M gives D-1 23:45.
-				DateTime? nullpunkt = !virtuell.A(StringTable.GetString115(), StringTable.GetString75()) ? beginn ?? termin : termin;
+				DateTime? nullpunkt = !virtuell.Hat(StringTable.GetString115(), StringTable.GetString75()) ? beginn ?? termin : termin;
 				if (nullpunkt is DateTime bezug)
 				{
 					erinnerung = bezug + zurueck;
@@ -378,15 +378,15 @@ public static class ICalendar
 
 		return new KalenderAufgabe
 		{
-			Uid = zuckend.b().Trim(),
-			Betreff = ContentLineCodec.B(ErsteEigenschaft(fallweise, StringTable.GetString82())?.b() ?? StringTable.GetString59()).Trim(),
-			Beschreibung = ContentLineCodec.B(ErsteEigenschaft(fallweise, StringTable.GetString116())?.b() ?? StringTable.GetString59()).Replace(StringTable.GetString117(), StringTable.GetString118(), StringComparison.Ordinal).Trim(),
+			Uid = zuckend.Wert().Trim(),
+			Betreff = ContentLineCodec.Text(ErsteEigenschaft(fallweise, StringTable.GetString82())?.Wert() ?? StringTable.GetString59()).Trim(),
+			Beschreibung = ContentLineCodec.Text(ErsteEigenschaft(fallweise, StringTable.GetString116())?.Wert() ?? StringTable.GetString59()).Replace(StringTable.GetString117(), StringTable.GetString118(), StringComparison.Ordinal).Trim(),
 			Faellig = termin,
 			Beginn = beginn,
 			Erledigt = fertig,
 			Prozent = fertig ? 100 : prozent,
 			Erinnerung = erinnerung,
-			Regel = ErsteEigenschaft(fallweise, StringTable.GetString119())?.b().Trim() is string regel && regel.Length > 0 ? regel : null
+			Regel = ErsteEigenschaft(fallweise, StringTable.GetString119())?.Wert().Trim() is string regel && regel.Length > 0 ? regel : null
 		};
 	}
 
@@ -401,10 +401,10 @@ public static class ICalendar
 		Abgeschrieben(StringTable.GetString121(), ref text);
 		Abgeschrieben(StringTable.GetString91() + a.Uid, ref text);
 		Abgeschrieben(StringTable.GetString92() + FormatUtcCompact(jetztUtc), ref text);
-		Abgeschrieben(StringTable.GetString101() + ContentLineCodec.C(a.Betreff), ref text);
+		Abgeschrieben(StringTable.GetString101() + ContentLineCodec.Maskiere(a.Betreff), ref text);
 		if (a.Beschreibung.Length > 0)
 		{
-			Abgeschrieben(StringTable.GetString122() + ContentLineCodec.C(a.Beschreibung), ref text);
+			Abgeschrieben(StringTable.GetString122() + ContentLineCodec.Maskiere(a.Beschreibung), ref text);
 		}
 		if (a.Beginn is DateTime beginn)
 		{
@@ -433,7 +433,7 @@ public static class ICalendar
 		{
 			Abgeschrieben(StringTable.GetString130(), ref text);
 			Abgeschrieben(StringTable.GetString131(), ref text);
-			Abgeschrieben(StringTable.GetString122() + ContentLineCodec.C(a.Betreff), ref text);
+			Abgeschrieben(StringTable.GetString122() + ContentLineCodec.Maskiere(a.Betreff), ref text);
 			// The reminder is taken as local wall time whatever its Kind is, then written in UTC.
 			Abgeschrieben(StringTable.GetString132() + FormatUtcCompact(DateTime.SpecifyKind(erinnerung, DateTimeKind.Local).ToUniversalTime()), ref text);
 			Abgeschrieben(StringTable.GetString133(), ref text);
@@ -452,11 +452,11 @@ public static class ICalendar
 		{
 			// Lines in nested blocks are never properties of the entry. Only the first nested
 			// GetString110 line is kept, as the reminder trigger.
-			if (single.a() == StringTable.GetString73())
+			if (single.Name() == StringTable.GetString73())
 			{
 				verschachtelt++;
 			}
-			else if (single.a() == StringTable.GetString75())
+			else if (single.Name() == StringTable.GetString75())
 			{
 				verschachtelt--;
 			}
@@ -464,13 +464,13 @@ public static class ICalendar
 			{
 				fallweise.Add(single);
 			}
-			else if (single.a() == StringTable.GetString110() && virtuell is null)
+			else if (single.Name() == StringTable.GetString110() && virtuell is null)
 			{
 				virtuell = single;
 			}
 		}
 		ContentLine? zuckend = ErsteEigenschaft(fallweise, StringTable.GetString111());
-		if (zuckend is null || zuckend.b().Trim().Length == 0)
+		if (zuckend is null || zuckend.Wert().Trim().Length == 0)
 		{
 			return null;
 		}
@@ -490,7 +490,7 @@ public static class ICalendar
 		// If the end is missing or earlier than the start and no usable duration exists, an
 		// all-day entry lasts one day and a timed entry has zero length.
 		DateTime ende = geparste != null && geparste.Value.Item1 >= beginn ? geparste.Value.Item1
-			: dauerZeile is not null && Mengenwert(dauerZeile.b()) is TimeSpan gehende && gehende >= TimeSpan.Zero ? beginn + gehende
+			: dauerZeile is not null && Mengenwert(dauerZeile.Wert()) is TimeSpan gehende && gehende >= TimeSpan.Zero ? beginn + gehende
 			: (ganztaegig ? beginn.AddDays(1) : beginn);
 		Terminserie? serie = null;
 		ContentLine? regeln = ErsteEigenschaft(fallweise, StringTable.GetString119());
@@ -499,15 +499,15 @@ public static class ICalendar
 			// Each comma-separated value is parsed on its own, using a copy of the line so its
 			// parameters still apply. Unparsable values are dropped and only the date part is
 			// kept.
-			IEnumerable<DateTime> ausnahmen = fallweise.Where(e => e.a() == StringTable.GetString168())
-				.SelectMany(e => e.b().Split(',').Select(wert =>
+			IEnumerable<DateTime> ausnahmen = fallweise.Where(e => e.Name() == StringTable.GetString168())
+				.SelectMany(e => e.Wert().Split(',').Select(wert =>
 				{
 					ContentLine teil = e.C();
 					teil.a(wert);
 					return Zeitpunkt(teil) is (DateTime datum, _) ? datum.Date : (DateTime?)null;
 				}))
 				.OfType<DateTime>();
-			serie = Terminserie.AusRegel(regeln.b(), beginn, ende, ausnahmen);
+			serie = Terminserie.AusRegel(regeln.Wert(), beginn, ende, ausnahmen);
 		}
 
 		TimeSpan? erinnerung = null;
@@ -520,7 +520,7 @@ public static class ICalendar
 			{
 				erinnerung = beginn - ausloeser;
 			}
-			else if (Mengenwert(virtuell.b()) is TimeSpan zurueck && !virtuell.A(StringTable.GetString115(), StringTable.GetString75()))
+			else if (Mengenwert(virtuell.Wert()) is TimeSpan zurueck && !virtuell.Hat(StringTable.GetString115(), StringTable.GetString75()))
 			{
 				erinnerung = -zurueck;
 			}
@@ -530,17 +530,17 @@ public static class ICalendar
 		// are de-duplicated ignoring case, and the first spelling is kept.
 		return new KalenderEreignis
 		{
-			Uid = zuckend.b().Trim(),
-			Betreff = ContentLineCodec.B(ErsteEigenschaft(fallweise, StringTable.GetString82())?.b() ?? StringTable.GetString59()).Trim(),
-			Ort = ContentLineCodec.B(ErsteEigenschaft(fallweise, StringTable.GetString83())?.b() ?? StringTable.GetString59()).Trim(),
-			Beschreibung = ContentLineCodec.B(ErsteEigenschaft(fallweise, StringTable.GetString116())?.b() ?? StringTable.GetString59()).Replace(StringTable.GetString117(), StringTable.GetString118(), StringComparison.Ordinal).Trim(),
+			Uid = zuckend.Wert().Trim(),
+			Betreff = ContentLineCodec.Text(ErsteEigenschaft(fallweise, StringTable.GetString82())?.Wert() ?? StringTable.GetString59()).Trim(),
+			Ort = ContentLineCodec.Text(ErsteEigenschaft(fallweise, StringTable.GetString83())?.Wert() ?? StringTable.GetString59()).Trim(),
+			Beschreibung = ContentLineCodec.Text(ErsteEigenschaft(fallweise, StringTable.GetString116())?.Wert() ?? StringTable.GetString59()).Replace(StringTable.GetString117(), StringTable.GetString118(), StringComparison.Ordinal).Trim(),
 			Beginn = beginn,
 			Ende = ende,
 			Ganztaegig = ganztaegig,
 			Serie = serie,
 			Erinnerung = erinnerung is TimeSpan vor && vor >= TimeSpan.Zero ? vor : null,
-			Kategorien = fallweise.Any(e => e.a() == StringTable.GetString725())
-				? [.. fallweise.Where(e => e.a() == StringTable.GetString725()).SelectMany(e => Zerteilung(e.b())).Distinct(StringComparer.OrdinalIgnoreCase)]
+			Kategorien = fallweise.Any(e => e.Name() == StringTable.GetString725())
+				? [.. fallweise.Where(e => e.Name() == StringTable.GetString725()).SelectMany(e => Zerteilung(e.Wert())).Distinct(StringComparer.OrdinalIgnoreCase)]
 				: []
 		};
 	}
@@ -563,7 +563,7 @@ public static class ICalendar
 			}
 			else if (text[index] == ',')
 			{
-				string teil = ContentLineCodec.B(aktuell.ToString()).Trim();
+				string teil = ContentLineCodec.Text(aktuell.ToString()).Trim();
 				if (teil is not null && teil.Length > 0)
 				{
 					yield return teil;
@@ -576,7 +576,7 @@ public static class ICalendar
 			}
 			index++;
 		}
-		string letzte = ContentLineCodec.B(aktuell.ToString()).Trim();
+		string letzte = ContentLineCodec.Text(aktuell.ToString()).Trim();
 		if (letzte is not null && letzte.Length > 0)
 		{
 			yield return letzte;
@@ -585,7 +585,7 @@ public static class ICalendar
 
 	private static (DateTime Ausgabe1, bool Ausgabe2)? Zeitpunkt(ContentLine z)
 	{
-		string roh = z.b().Trim();
+		string roh = z.Wert().Trim();
 		// Exactly eight characters in format GetString104 means a date-only value, flagged as
 		// all-day.
 		if (roh.Length == 8 && DateTime.TryParseExact(roh, StringTable.GetString104(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime datum))
@@ -910,14 +910,14 @@ public static class ICalendar
 		Zeile(StringTable.GetString92() + jetztUtc.ToString(StringTable.GetString93(), CultureInfo.InvariantCulture));
 		// Extra lines, such as invitation data, go after the time stamp and before the subject.
 		zusatz?.Invoke(Zeile);
-		Zeile(StringTable.GetString101() + ContentLineCodec.C(e.Betreff));
+		Zeile(StringTable.GetString101() + ContentLineCodec.Maskiere(e.Betreff));
 		if (e.Ort.Length > 0)
 		{
-			Zeile(StringTable.GetString165() + ContentLineCodec.C(e.Ort));
+			Zeile(StringTable.GetString165() + ContentLineCodec.Maskiere(e.Ort));
 		}
 		if (e.Beschreibung.Length > 0)
 		{
-			Zeile(StringTable.GetString122() + ContentLineCodec.C(e.Beschreibung));
+			Zeile(StringTable.GetString122() + ContentLineCodec.Maskiere(e.Beschreibung));
 		}
 		Zeile(StringTable.GetString79() + Zeitwert(e.Beginn));
 		// The end is never written before the start.
@@ -945,7 +945,7 @@ public static class ICalendar
 		{
 			Zeile(StringTable.GetString130());
 			Zeile(StringTable.GetString131());
-			Zeile(StringTable.GetString122() + ContentLineCodec.C(e.Betreff));
+			Zeile(StringTable.GetString122() + ContentLineCodec.Maskiere(e.Betreff));
 			// Minutes are truncated toward zero, so 90 seconds is written as 1 minute.
 			Zeile(StringTable.GetString169() + ((long)vor.TotalMinutes).ToString(CultureInfo.InvariantCulture) + StringTable.GetString170());
 			Zeile(StringTable.GetString133());
@@ -959,11 +959,11 @@ public static class ICalendar
 			// Each changed occurrence is keyed by its original time, or by its start when it has
 			// none. Subject and place fall back to the base entry.
 			Zeile(StringTable.GetString76() + Zeitwert(ausnahme.Original ?? ausnahme.Beginn));
-			Zeile(StringTable.GetString101() + ContentLineCodec.C(ausnahme.Betreff ?? e.Betreff));
+			Zeile(StringTable.GetString101() + ContentLineCodec.Maskiere(ausnahme.Betreff ?? e.Betreff));
 			string? liegt = ausnahme.Ort ?? e.Ort;
 			if (liegt is not null && liegt.Length > 0)
 			{
-				Zeile(StringTable.GetString165() + ContentLineCodec.C(liegt));
+				Zeile(StringTable.GetString165() + ContentLineCodec.Maskiere(liegt));
 			}
 			Zeile(StringTable.GetString79() + Zeitwert(ausnahme.Beginn));
 			Zeile(StringTable.GetString80() + Zeitwert(ausnahme.Ende));
@@ -972,7 +972,7 @@ public static class ICalendar
 		Zeile(StringTable.GetString108());
 		return text.ToString();
 
-		void Zeile(string zeile) => ContentLineCodec.A(text, zeile);
+		void Zeile(string zeile) => ContentLineCodec.Schreibe(text, zeile);
 
 		string Zeitwert(DateTime zeitpunkt)
 		{
@@ -994,7 +994,7 @@ public static class ICalendar
 	/// </summary>
 	internal static (string name, string mail)? ParseAddress(ContentLine z)
 	{
-		string behutsam = z.b().Trim();
+		string behutsam = z.Wert().Trim();
 		// The first seven characters are removed only when the value starts with GetString171,
 		// compared ignoring case. A value without '@' is not an address.
 		string post = behutsam.StartsWith(StringTable.GetString171(), StringComparison.OrdinalIgnoreCase) ? behutsam[7..] : behutsam;
@@ -1005,7 +1005,7 @@ public static class ICalendar
 		return (z.B(StringTable.GetString172()).FirstOrDefault() ?? StringTable.GetString59(), post);
 	}
 
-	private static void Abgeschrieben(string abschrift, ref StringBuilder ziel) => ContentLineCodec.A(ziel, abschrift);
+	private static void Abgeschrieben(string abschrift, ref StringBuilder ziel) => ContentLineCodec.Schreibe(ziel, abschrift);
 
 	internal static string QuoteParam(string wert20)
 	{
@@ -1052,7 +1052,7 @@ public static class ICalendar
 
 	private static ContentLine? ErsteEigenschaft(List<ContentLine> eigenschaften, string name)
 	{
-		return eigenschaften.FirstOrDefault(einzelheiten => einzelheiten.a() == name);
+		return eigenschaften.FirstOrDefault(einzelheiten => einzelheiten.Name() == name);
 	}
 
 	internal static string FormatDuration(TimeSpan spanne) => (spanne < TimeSpan.Zero ? StringTable.GetString177() : StringTable.GetString176()) + spanne.Duration().ToString(StringTable.GetString178(), CultureInfo.InvariantCulture);

@@ -21,15 +21,15 @@ public static partial class VCard
         ArgumentNullException.ThrowIfNull(text, StringTable.GetString72());
         var result = new List<Visitenkarte>();
         List<ContentLine>? current = null;
-        foreach (var line in ContentLineCodec.A(text))
+        foreach (var line in ContentLineCodec.Lies(text))
         {
             // The property name is compared ordinally; the value is compared case-insensitively
             // after trimming.
-            if (line.a() == StringTable.GetString73() && line.b().Trim().Equals(StringTable.GetString313(), StringComparison.OrdinalIgnoreCase))
+            if (line.Name() == StringTable.GetString73() && line.Wert().Trim().Equals(StringTable.GetString313(), StringComparison.OrdinalIgnoreCase))
             {
                 current = new List<ContentLine>();
             }
-            else if (line.a() == StringTable.GetString75() && current is not null)
+            else if (line.Name() == StringTable.GetString75() && current is not null)
             {
                 result.Add(ErzeugeKarte(current));
                 current = null;
@@ -49,11 +49,11 @@ public static partial class VCard
     /// </summary>
     private static Visitenkarte ErzeugeKarte(List<ContentLine> zeilen)
     {
-        ContentLine? first(string name) => zeilen.FirstOrDefault(z => z.a() == name);
+        ContentLine? first(string name) => zeilen.FirstOrDefault(z => z.Name() == name);
         var n = first(StringTable.GetString680());
-        var namenTeile = n is not null ? ContentLineCodec.b(n.b()) : new List<string>();
+        var namenTeile = n is not null ? ContentLineCodec.Felder(n.Wert()) : new List<string>();
         var o = first(StringTable.GetString771());
-        var orgName = o is not null ? ContentLineCodec.b(o.b()) : new List<string>();
+        var orgName = o is not null ? ContentLineCodec.Felder(o.Wert()) : new List<string>();
         var nachname = namenTeile.ElementAtOrDefault(0)?.Trim() ?? StringTable.GetString59();
         var vorname = namenTeile.ElementAtOrDefault(1)?.Trim() ?? StringTable.GetString59();
         var fn = Lese(StringTable.GetString314());
@@ -62,9 +62,9 @@ public static partial class VCard
         var anzeigeName = fn.Length > 0 ? fn : (vorname + StringTable.GetString315() + nachname).Trim();
 
         var telefone = new List<(string Bezeichnung, string Nummer)>();
-        foreach (var z in zeilen.Where(z => z.a() == StringTable.GetString772()))
+        foreach (var z in zeilen.Where(z => z.Name() == StringTable.GetString772()))
         {
-            var nummer = ContentLineCodec.B(z.b()).Trim();
+            var nummer = ContentLineCodec.Text(z.Wert()).Trim();
             // The fixed slice of 4 assumes the matched prefix is four characters long. Changing
             // the prefix means changing the slice.
             if (nummer.StartsWith(StringTable.GetString316(), StringComparison.OrdinalIgnoreCase))
@@ -76,14 +76,14 @@ public static partial class VCard
             // Type checks run in order, so a line with several types gets the first matching
             // label. These labels must stay in step with the mapping in Schreibe, or labels change
             // on a round trip.
-            var san = z.A(StringTable.GetString179(), StringTable.GetString317()) ? StringTable.GetString323() : z.A(StringTable.GetString179(), StringTable.GetString318()) ? StringTable.GetString322() : z.A(StringTable.GetString179(), StringTable.GetString319()) ? StringTable.GetString321() : StringTable.GetString320();
+            var san = z.Hat(StringTable.GetString179(), StringTable.GetString317()) ? StringTable.GetString323() : z.Hat(StringTable.GetString179(), StringTable.GetString318()) ? StringTable.GetString322() : z.Hat(StringTable.GetString179(), StringTable.GetString319()) ? StringTable.GetString321() : StringTable.GetString320();
             telefone.Add((san, nummer));
         }
 
         string geschaeft = StringTable.GetString59(), privat = StringTable.GetString59();
-        foreach (var z in zeilen.Where(z => z.a() == StringTable.GetString773()))
+        foreach (var z in zeilen.Where(z => z.Name() == StringTable.GetString773()))
         {
-            var p = ContentLineCodec.b(z.b());
+            var p = ContentLineCodec.Felder(z.Wert());
             // Component indexes are 2 street, 3 locality, 4 region, 5 postal code and 6 country.
             // Missing components read as the default value.
             string strasse() => p.ElementAtOrDefault(2)?.Trim() ?? StringTable.GetString59();
@@ -98,7 +98,7 @@ public static partial class VCard
             // Addresses typed as private go to Privatadresse. An untyped address fills the
             // business slot first and the private slot after that. Only the first address per slot
             // is kept, so of three untyped addresses the third is ignored.
-            if (z.A(StringTable.GetString179(), StringTable.GetString319()) || (!z.A(StringTable.GetString179(), StringTable.GetString324()) && geschaeft.Length > 0))
+            if (z.Hat(StringTable.GetString179(), StringTable.GetString319()) || (!z.Hat(StringTable.GetString179(), StringTable.GetString324()) && geschaeft.Length > 0))
             {
                 privat = privat.Length == 0 ? text : privat;
             }
@@ -118,13 +118,13 @@ public static partial class VCard
             Firma = orgName.ElementAtOrDefault(0)?.Trim() ?? StringTable.GetString59(),
             Abteilung = orgName.ElementAtOrDefault(1)?.Trim() ?? StringTable.GetString59(),
             Position = Lese(StringTable.GetString325()),
-            Mails = new Geteilt<string>(zeilen.Where(z => z.a() == StringTable.GetString774()).Select(z => ContentLineCodec.B(z.b()).Trim()).Where(s => s.Contains('@', StringComparison.Ordinal)).ToList()),
+            Mails = new Geteilt<string>(zeilen.Where(z => z.Name() == StringTable.GetString774()).Select(z => ContentLineCodec.Text(z.Wert()).Trim()).Where(s => s.Contains('@', StringComparison.Ordinal)).ToList()),
             Telefone = telefone,
             Geschaeftsadresse = geschaeft,
             Privatadresse = privat,
             Webseite = Lese(StringTable.GetString326()),
             Notizen = Lese(StringTable.GetString327()).Replace(StringTable.GetString117(), StringTable.GetString118(), StringComparison.Ordinal),
-            Bild = Bild(zeilen.FirstOrDefault(z => z.a() == StringTable.GetString775())),
+            Bild = Bild(zeilen.FirstOrDefault(z => z.Name() == StringTable.GetString775())),
             Geburtstag = Datum(Lese(StringTable.GetString328()))
         };
 
@@ -132,8 +132,8 @@ public static partial class VCard
         // default when there is none.
         string Lese(string name)
         {
-            var zeile = zeilen.FirstOrDefault(z => z.a() == name);
-            return zeile is null ? StringTable.GetString59() : ContentLineCodec.B(zeile.b()).Trim();
+            var zeile = zeilen.FirstOrDefault(z => z.Name() == name);
+            return zeile is null ? StringTable.GetString59() : ContentLineCodec.Text(zeile.Wert()).Trim();
         }
     }
 
@@ -161,7 +161,7 @@ public static partial class VCard
         {
             return null;
         }
-        var roh = zeile.b().Trim();
+        var roh = zeile.Wert().Trim();
         string? b64;
         var komma = roh.StartsWith(StringTable.GetString331(), StringComparison.OrdinalIgnoreCase)
             ? roh.IndexOf(StringTable.GetString332(), StringComparison.OrdinalIgnoreCase)
@@ -172,7 +172,7 @@ public static partial class VCard
             // length.
             b64 = roh[(komma + 7)..];
         }
-        else if (zeile.A(StringTable.GetString333(), StringTable.GetString334()) || zeile.A(StringTable.GetString333(), StringTable.GetString335()) || zeile.A(StringTable.GetString179(), StringTable.GetString335()))
+        else if (zeile.Hat(StringTable.GetString333(), StringTable.GetString334()) || zeile.Hat(StringTable.GetString333(), StringTable.GetString335()) || zeile.Hat(StringTable.GetString179(), StringTable.GetString335()))
         {
             b64 = roh;
         }
@@ -271,16 +271,16 @@ public static partial class VCard
             if (treffer is { Success: true })
             {
                 var zusatz = zeilen.Length == 3 ? zeilen[2] : StringTable.GetString59();
-                return StringTable.GetString359() + ContentLineCodec.C(zeilen[0]) + StringTable.GetString160() + ContentLineCodec.C(treffer.Groups[2].Value) + StringTable.GetString359() + treffer.Groups[1].Value + StringTable.GetString160() + ContentLineCodec.C(zusatz);
+                return StringTable.GetString359() + ContentLineCodec.Maskiere(zeilen[0]) + StringTable.GetString160() + ContentLineCodec.Maskiere(treffer.Groups[2].Value) + StringTable.GetString359() + treffer.Groups[1].Value + StringTable.GetString160() + ContentLineCodec.Maskiere(zusatz);
             }
         }
-        return StringTable.GetString359() + ContentLineCodec.C(text.Trim()) + StringTable.GetString360();
+        return StringTable.GetString359() + ContentLineCodec.Maskiere(text.Trim()) + StringTable.GetString360();
     }
 
     [GeneratedRegex("^([0-9A-Z]{0,3}-?[0-9]{3,6}) (.+)$")]
     private static partial Regex PlzOrt();
 
-    private static void Zeile(string z, StringBuilder sb) => ContentLineCodec.A(sb, z);
+    private static void Zeile(string z, StringBuilder sb) => ContentLineCodec.Schreibe(sb, z);
 
-    internal static string Escape(string zeichenkette) => ContentLineCodec.C(zeichenkette);
+    internal static string Escape(string zeichenkette) => ContentLineCodec.Maskiere(zeichenkette);
 }
