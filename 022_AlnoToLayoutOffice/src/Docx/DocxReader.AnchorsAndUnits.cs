@@ -272,7 +272,7 @@ public static partial class DocxReader
     /// Input is in EMU, with 12,700 per point, so 914,400 becomes 72. Values that are non-finite or
     /// 1e13 or more in size give null.
     /// </summary>
-    private static double? EmuToPoints(string? value) => value == null || !double.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || !double.IsFinite(d) || !(Math.Abs(d) < 1E+13) ? null : d / 12_700.0;
+    private static double? EmuToPoints(string? value) => value == null || !double.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || !double.IsFinite(d) || !(Math.Abs(d) < 1E+13) ? null : d / EmusPerPoint;
 
     /// <summary>
     /// The attribute is matched by local name only, ignoring its namespace. The first match wins.
@@ -348,13 +348,13 @@ public static partial class DocxReader
     /// There are 20 twips per point, so 240 becomes 12. NaN, infinities and magnitudes of 200,000
     /// or more give null.
     /// </summary>
-    private static double? TwipsToPoints(string? value) => value == null || !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || !(Math.Abs(d) < 200_000.0) ? null : d / 20.0;
+    private static double? TwipsToPoints(string? value) => value == null || !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || !(Math.Abs(d) < 200_000.0) ? null : d / TwipsPerPoint;
 
     /// <summary>
     /// A missing, negative, non-finite or too-large value falls back to 72 points. For example,
     /// 1,440 twips becomes 72.
     /// </summary>
-    private static double ReadTwipsOrDefault(string attributeName, double maximum, ref DocxReader.SectionElement section) => double.TryParse(DocxReader.AttributeOf(section.Element, attributeName), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && double.IsFinite(d) && d >= 0.0 && d / 20.0 < maximum ? d / 20.0 : 72.0;
+    private static double ReadTwipsOrDefault(string attributeName, double maximum, ref DocxReader.SectionElement section) => double.TryParse(DocxReader.AttributeOf(section.Element, attributeName), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && double.IsFinite(d) && d >= 0.0 && d / TwipsPerPoint < maximum ? d / TwipsPerPoint : 72.0;
 
     /// <summary>
     /// An absent element is off. A present one is on unless its value is one of the three listed.
@@ -389,7 +389,7 @@ public static partial class DocxReader
     /// The same twips conversion with a wider range: magnitudes under 10,000,000 twips are
     /// accepted.
     /// </summary>
-    internal static double? ParseTwips(string value) => !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || !double.IsFinite(d) || !(Math.Abs(d) < 10_000_000.0) ? null : d / 20.0;
+    internal static double? ParseTwips(string value) => !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) || !double.IsFinite(d) || !(Math.Abs(d) < 10_000_000.0) ? null : d / TwipsPerPoint;
 
     // Another version's ReadContext record stood here; the one in DocxReader.SetupRecords.cs is built (its members are the
     // ones the reading steps use).

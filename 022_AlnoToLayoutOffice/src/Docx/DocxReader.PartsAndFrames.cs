@@ -49,7 +49,7 @@ public static partial class DocxReader
             && w > 0 && w < 1_000_000_000 && h > 0 && h < 1_000_000_000)
         {
             // EMU→pt (12700 EMU/pt).
-            return (w / 12700.0, h / 12700.0);
+            return (w / EmusPerPoint, h / EmusPerPoint);
         }
         // This size is used when either dimension is missing, unparsable, not positive or out of
         // range.

@@ -526,7 +526,7 @@ public static partial class DocxReader
         if (grid != null)
         {
             // Unparsable or non-positive widths become 0 and so get no share of the width.
-            List<double> w = Children(grid).Where(c => Local(c) == StringTable.IK()).Select(c => int.TryParse(Attr(c, StringTable.hm()), out int t) && t > 0 ? t / 20.0 : 0).ToList();
+            List<double> w = Children(grid).Where(c => Local(c) == StringTable.IK()).Select(c => int.TryParse(Attr(c, StringTable.hm()), out int t) && t > 0 ? t / TwipsPerPoint : 0).ToList();
             // Missing columns repeat the last width. Example: grid 2000 and 1000 twips (100 and 50
             // pt) for 3 columns gives 100, 50, 50. At 400 pt that scales to 200, 100, 100.
             while (w.Count < count)

@@ -209,7 +209,7 @@ public static partial class DocxReader
             widthTwips > 0 && heightTwips > 0)
         {
             // Twips are twentieths of a point: 11906 x 16838 twips gives 595.3 x 841.9 pt.
-            pageSize = new(widthTwips / 20.0, heightTwips / 20.0);
+            pageSize = new(widthTwips / TwipsPerPoint, heightTwips / TwipsPerPoint);
         }
         int columnCount = 1;
         XmlElement? columnsElement = FirstChild(sectionProperties, DocxStrings.ColumnsElementName);
@@ -228,11 +228,11 @@ public static partial class DocxReader
 
         // The column gap must be finite, non-negative and below half the page width. Otherwise it
         // is 36 pt. For example, 720 twips gives 36 pt.
-        double columnSpacingPoints = double.TryParse(Val(columnsElement, DocxStrings.SeparatorSpacingTwipsAttributeName), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double columnSpacingTwips) && double.IsFinite(columnSpacingTwips) && columnSpacingTwips >= 0 && columnSpacingTwips / 20.0 < halfPageWidth ? (columnSpacingTwips / 20.0) : 36.0;
+        double columnSpacingPoints = double.TryParse(Val(columnsElement, DocxStrings.SeparatorSpacingTwipsAttributeName), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double columnSpacingTwips) && double.IsFinite(columnSpacingTwips) && columnSpacingTwips >= 0 && columnSpacingTwips / TwipsPerPoint < halfPageWidth ? (columnSpacingTwips / TwipsPerPoint) : 36.0;
         (bool hasMirrorMargins, bool hasGutterAtTop) = ReadDocumentSettingsFlags(archive);
         // The gutter is accepted only when finite, positive and below a quarter of the page width,
         // otherwise it is 0. The width bound holds even when the gutter goes to the top.
-        double gutter = double.TryParse(Val(pageMarginElement, DocxStrings.GutterTwipsAttributeName), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double gutterTwips) && double.IsFinite(gutterTwips) && gutterTwips > 0 && gutterTwips / 20.0 < halfPageWidth / 2.0 ? (gutterTwips / 20.0) : 0;
+        double gutter = double.TryParse(Val(pageMarginElement, DocxStrings.GutterTwipsAttributeName), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double gutterTwips) && double.IsFinite(gutterTwips) && gutterTwips > 0 && gutterTwips / TwipsPerPoint < halfPageWidth / 2.0 ? (gutterTwips / TwipsPerPoint) : 0;
         double top = MarginPoints(DocxStrings.TopTwipsAttributeName, halfPageHeight);
         double right = MarginPoints(DocxStrings.RightTwipsAttributeName, halfPageWidth);
         double bottom = MarginPoints(DocxStrings.BottomTwipsAttributeName, halfPageHeight);
@@ -246,7 +246,7 @@ public static partial class DocxReader
         // Each margin falls back to 72 pt on its own when it is missing, unparsable, negative,
         // non-finite or not below its half-page limit. A zero margin is kept.
         double MarginPoints(string attributeName, double limit) =>
-            double.TryParse(Val(pageMarginElement, attributeName), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double marginTwips) && double.IsFinite(marginTwips) && marginTwips >= 0 && marginTwips / 20.0 < limit ? (marginTwips / 20.0) : 72.0;
+            double.TryParse(Val(pageMarginElement, attributeName), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double marginTwips) && double.IsFinite(marginTwips) && marginTwips >= 0 && marginTwips / TwipsPerPoint < limit ? (marginTwips / TwipsPerPoint) : 72.0;
     }
     /// <summary>
     /// This document's <c>&lt;w:mirrorMargins/&gt;</c> and <c>&lt;w:gutterAtTop/&gt;</c> settings, read from its
@@ -652,8 +652,8 @@ public static partial class DocxReader
             string lineRule = Val(spacing, DocxStrings.LineRuleAttributeName) ?? DocxStrings.AutoLineRule;
             (LineSpacingRule rule, double amount) = lineRule switch
             {
-                _ when lineRule == DocxStrings.ExactLineRule => (LineSpacingRule.Exactly, lineValue / 20.0),
-                _ when lineRule == DocxStrings.AtLeastLineRule => (LineSpacingRule.AtLeast, lineValue / 20.0),
+                _ when lineRule == DocxStrings.ExactLineRule => (LineSpacingRule.Exactly, lineValue / TwipsPerPoint),
+                _ when lineRule == DocxStrings.AtLeastLineRule => (LineSpacingRule.AtLeast, lineValue / TwipsPerPoint),
                 _ => (LineSpacingRule.Multiple, lineValue / 240.0),
             };
             context.Document.ParagraphLineSpacing(rule, amount);
