@@ -11,8 +11,8 @@ public static class DataMerge {
 	/// ohne Datensatz wird die Vorlage einmal mit einem leeren Datensatz gesetzt.
 	/// </summary>
 	public static byte[] Generate(FlowDocument template, DataMergeSource source) {
-		ArgumentNullException.ThrowIfNull(template, ku.ns.Hq());
-		ArgumentNullException.ThrowIfNull(source, ku.ns.eN());
+		ArgumentNullException.ThrowIfNull(template, Strings.StringTable.Hq());
+		ArgumentNullException.ThrowIfNull(source, Strings.StringTable.eN());
 		// Capacity is at least 1, because an empty source still gets one provider below.
 		var providers = new List<Func<string, string>>(Math.Max(1, source.Records.Count));
 		foreach (var record in source.Records) {
@@ -33,21 +33,21 @@ public static class DataMerge {
 	/// </summary>
 	internal static string ReplaceFields(string value, DataMergeRecord record) {
 		// Null, empty, or text without an opening delimiter is returned unchanged.
-		if (string.IsNullOrEmpty(value) || value.IndexOf(ku.ns.HR(), StringComparison.Ordinal) < 0) {
+		if (string.IsNullOrEmpty(value) || value.IndexOf(Strings.StringTable.HR(), StringComparison.Ordinal) < 0) {
 			return value;
 		}
 		var sb = new StringBuilder(value.Length);
 		var index = 0;
 		string fieldValue = default;
 		while (index < value.Length) {
-			var start = value.IndexOf(ku.ns.HR(), index, StringComparison.Ordinal);
+			var start = value.IndexOf(Strings.StringTable.HR(), index, StringComparison.Ordinal);
 			if (start < 0) {
 				sb.Append(value, index, value.Length - index);
 				break;
 			}
 			// The code takes both delimiters as two characters. The search starts after the
 			// opener, so the closer cannot overlap it.
-			var end = value.IndexOf(ku.ns.Hr(), start + 2, StringComparison.Ordinal);
+			var end = value.IndexOf(Strings.StringTable.Hr(), start + 2, StringComparison.Ordinal);
 			if (end < 0) {
 				// An unclosed field and all text after it are copied verbatim.
 				sb.Append(value, index, value.Length - index);

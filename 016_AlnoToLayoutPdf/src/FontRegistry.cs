@@ -37,7 +37,7 @@ public sealed class PdfFont
 
 	public StandardFont StandardFontValue => standardFontValue;
 
-	public TrueTypeFont Program => fontProgram ?? throw new System.InvalidOperationException(ku.ns.ea());
+	public TrueTypeFont Program => fontProgram ?? throw new System.InvalidOperationException(Strings.StringTable.ea());
 
 	public string EmbeddedFontKey => fontKey;
 
@@ -89,7 +89,7 @@ public sealed class PdfFont
 	/// </summary>
 	public static implicit operator PhysicalFont(PdfFont font)
 	{
-		System.ArgumentNullException.ThrowIfNull(font, ku.ns.eB());
+		System.ArgumentNullException.ThrowIfNull(font, Strings.StringTable.eB());
 		return font.Neutral;
 	}
 
@@ -196,11 +196,11 @@ public sealed class PdfFont
 		List<string> list = new List<string>(openTypeFeatures.Length + 2);
 		if (UseStandardLigatures)
 		{
-			list.Add(ku.ns.eb());
+			list.Add(Strings.StringTable.eb());
 		}
 		if (UseDiscretionaryLigatures)
 		{
-			list.Add(ku.ns.eC());
+			list.Add(Strings.StringTable.eC());
 		}
 		string[] array = openTypeFeatures;
 		foreach (string item in array)
@@ -367,11 +367,11 @@ public sealed class FontRegistry
 	{
 		if (fontBytes.IsEmpty)
 		{
-			throw new System.ArgumentException(ku.ns.ec(), ku.ns.eD());
+			throw new System.ArgumentException(Strings.StringTable.ec(), Strings.StringTable.eD());
 		}
 		// The suffix separates full and subset embeddings of the same bytes, so each gets its own
 		// PdfFont and glyph set.
-		string key = System.Convert.ToHexString(SHA256.HashData(fontBytes.Span)) + (full ? ku.ns.eE() : ku.ns.ed());
+		string key = System.Convert.ToHexString(SHA256.HashData(fontBytes.Span)) + (full ? Strings.StringTable.eE() : Strings.StringTable.ed());
 		if (embeddedFonts.TryGetValue(key, out var value))
 		{
 			return value;
@@ -384,16 +384,16 @@ public sealed class FontRegistry
 		}
 		catch (System.Exception innerException) when (innerException is InvalidDataException || innerException is System.NotSupportedException)
 		{
-			throw new System.ArgumentException(ku.ns.ee(), ku.ns.eD(), innerException);
+			throw new System.ArgumentException(Strings.StringTable.ee(), Strings.StringTable.eD(), innerException);
 		}
 		// CID-keyed CFF fonts need both a GID-to-CID map and CID system info to be embedded.
 		if (program.IsCidKeyedCff && (program.CidKeyedGidToCid() == null || !program.CidSystemInfo().HasValue))
 		{
-			throw new System.ArgumentException(ku.ns.eF(), ku.ns.eD());
+			throw new System.ArgumentException(Strings.StringTable.eF(), Strings.StringTable.eD());
 		}
 		if (program.HasCff2Outlines)
 		{
-			throw new System.ArgumentException(ku.ns.ef(), ku.ns.eD());
+			throw new System.ArgumentException(Strings.StringTable.ef(), Strings.StringTable.eD());
 		}
 		PdfFont pdfFont = new PdfFont(program, key, full);
 		embeddedFonts[key] = pdfFont;
@@ -402,7 +402,7 @@ public sealed class FontRegistry
 
 	public PdfFont HandleFor(PhysicalFont physical)
 	{
-		System.ArgumentNullException.ThrowIfNull(physical, ku.ns.eG());
+		System.ArgumentNullException.ThrowIfNull(physical, Strings.StringTable.eG());
 		if (physical.Kind == PhysicalFontKind.Standard14)
 		{
 			return Standard(physical.StandardFont);
@@ -413,7 +413,7 @@ public sealed class FontRegistry
 
 	public PdfFont HandleForStyle(PhysicalFont schrift)
 	{
-		System.ArgumentNullException.ThrowIfNull(schrift, ku.ns.eg());
+		System.ArgumentNullException.ThrowIfNull(schrift, Strings.StringTable.eg());
 		// Prefers the PdfFont that created this PhysicalFont, keeping its ligature, feature and
 		// glyph state.
 		PdfFont pdfFont = PdfFont.HerkunftVon(schrift);

@@ -129,13 +129,13 @@ public sealed class OutputIntent {
     /// pipelines map to when a job brief just says '<c>coated</c>'.
     /// </summary>
     public static OutputIntent CoatedFogra39() => new("CGATS21_CRPC8") {
-        Condition = ku.ns.ao(),
+        Condition = Strings.StringTable.ao(),
         RegistryName = IccRegistryName,
     };
 
     /// <summary>The closed-registry condition for an uncoated sheet — newsprint-class stock or plain paper.</summary>
     public static OutputIntent UncoatedFogra47() => new("Color_Conventional_CF64_Plus_TVI") {
-        Condition = ku.ns.aQ(),
+        Condition = Strings.StringTable.aQ(),
         RegistryName = IccRegistryName,
     };
 
@@ -147,13 +147,13 @@ public sealed class OutputIntent {
 
     /// <summary>The closed-registry condition for gravure-class coated publication stock.</summary>
     public static OutputIntent GracolCoated() => new("Coated_OffsetL_CRPC3") {
-        Condition = ku.ns.ar(),
+        Condition = Strings.StringTable.ar(),
         RegistryName = IccRegistryName,
     };
 
     /// <summary>The closed-registry condition for coated web offset printing — SWOP v2.</summary>
     public static OutputIntent SwopCoated() => new("Coated_Gracol2013_CRPC6") {
-        Condition = ku.ns.@as(),
+        Condition = Strings.StringTable.@as(),
         RegistryName = IccRegistryName,
     };
 
@@ -163,19 +163,19 @@ public sealed class OutputIntent {
     /// <param name="name">The case-insensitive short name.</param>
     public static OutputIntent? NamedCondition(string name) => name?.Trim().ToLowerInvariant() switch {
         "fogra39" => CoatedFogra39(),
-        var s when s == ku.ns.at() => UncoatedFogra47(),
-        var s when s == ku.ns.aU() => IsoNewspaper(),
-        var s when s == ku.ns.au() => GracolCoated(),
-        var s when s == ku.ns.aV() => SwopCoated(),
+        var s when s == Strings.StringTable.at() => UncoatedFogra47(),
+        var s when s == Strings.StringTable.aU() => IsoNewspaper(),
+        var s when s == Strings.StringTable.au() => GracolCoated(),
+        var s when s == Strings.StringTable.aV() => SwopCoated(),
         _ => null,
     };
 
     /// <summary>The short name of a registry condition.</summary>
     public string? ShortConditionName => ConditionIdentifier switch {
         "CGATS21_CRPC8" => "fogra39",
-        "Color_Conventional_CF64_Plus_TVI" => ku.ns.aW(),
+        "Color_Conventional_CF64_Plus_TVI" => Strings.StringTable.aW(),
         "Coated_GRACoL_2006" => "openPrinting",
-        "Coated_OffsetL_CRPC3" => ku.ns.aX(),
+        "Coated_OffsetL_CRPC3" => Strings.StringTable.aX(),
         "Coated_Gracol2013_CRPC6" => "swop",
         _ => null,
     };
@@ -226,7 +226,7 @@ public sealed class OutputIntent {
         var components = profile.ChannelCount;
         if (!IccProfileStream.IsValidComponentCount(components)) {
             throw new ArgumentException(
-                $"The ICC profile's data colour space '{profile.DataColorSpace}' carries {components} components, not the 1, 3 or 4 PDF/X allows." + ku.ns.BB(),
+                $"The ICC profile's data colour space '{profile.DataColorSpace}' carries {components} components, not the 1, 3 or 4 PDF/X allows." + Strings.StringTable.BB(),
                 nameof(iccProfile));
         }
         return new OutputIntent(conditionIdentifier) {
@@ -290,13 +290,13 @@ public sealed class OutputIntent {
             // has to be written out alongside the profile.
             if (IccComponents is not { } components) {
                 throw new InvalidOperationException(
-                    $"Output intent '{ConditionIdentifier}" + ku.ns.BC());
+                    $"Output intent '{ConditionIdentifier}" + Strings.StringTable.BC());
             }
             // The public setter accepts any integer, so a count that bypassed the factories is
             // checked again here.
             if (!IccProfileStream.IsValidComponentCount(components)) {
                 throw new InvalidOperationException(
-                    $"Output intent '{ConditionIdentifier}' declares {components}{ku.ns.BD()}" + " Output intents take 1, 3 or 4.");
+                    $"Output intent '{ConditionIdentifier}' declares {components}{Strings.StringTable.BD()}" + " Output intents take 1, 3 or 4.");
             }
             // Registry membership is not required once a profile is embedded. A custom identifier
             // with its own profile is valid.

@@ -237,9 +237,9 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             PdfReference formReference = store.Add(SoftMaskRegistry.BuildFormXObject(entry, CompressStreams));
             softForms[entry.ResourceName] = new PdfDictionary
             {
-                [ku.ns.j()] = new PdfName(ku.ns.Cd()),
-                [ku.ns.BQ()] = new PdfName(entry.Mask.Type == SoftMaskType.Luminosity ? ku.ns.Ce() : ku.ns.CE()),
-                [ku.ns.CF()] = formReference
+                [Strings.StringTable.j()] = new PdfName(Strings.StringTable.Cd()),
+                [Strings.StringTable.BQ()] = new PdfName(entry.Mask.Type == SoftMaskType.Luminosity ? Strings.StringTable.Ce() : Strings.StringTable.CE()),
+                [Strings.StringTable.CF()] = formReference
             };
         }
         state.LayerReferences = new Dictionary<PdfLayer, PdfReference>(ReferenceEqualityComparer.Instance);
@@ -247,16 +247,16 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         {
             PdfDictionary ocg = new()
             {
-                [ku.ns.j()] = new PdfName(ku.ns.Cf()),
-                [ku.ns.CG()] = new PdfString(PdfText.EncodeString(layer.Name))
+                [Strings.StringTable.j()] = new PdfName(Strings.StringTable.Cf()),
+                [Strings.StringTable.CG()] = new PdfString(PdfText.EncodeString(layer.Name))
             };
             // Layers that are not printable get an extra usage dictionary; printable layers carry
             // only their name.
             if (!layer.Printable)
-                ocg[ku.ns.Cg()] = new PdfDictionary
+                ocg[Strings.StringTable.Cg()] = new PdfDictionary
                 {
-                    [ku.ns.CH()] = new PdfDictionary { [ku.ns.Ch()] = new PdfName(ku.ns.CI()) },
-                    [ku.ns.Ci()] = new PdfDictionary { [ku.ns.CJ()] = new PdfName(ku.ns.Cj()) }
+                    [Strings.StringTable.CH()] = new PdfDictionary { [Strings.StringTable.Ch()] = new PdfName(Strings.StringTable.CI()) },
+                    [Strings.StringTable.Ci()] = new PdfDictionary { [Strings.StringTable.CJ()] = new PdfName(Strings.StringTable.Cj()) }
                 };
             state.LayerReferences[layer] = store.Add(ocg);
         }
@@ -302,13 +302,13 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             double visibleHeight = trim.Bottom + bleed.Bottom + portraitShort + bleed.Top + trim.Top;
             PdfDictionary pageDict = new()
             {
-                [ku.ns.j()] = new PdfName(ku.ns.CK()),
-                [ku.ns.aG()] = pagesRef,
-                [ku.ns.Ck()] = new PdfArray
+                [Strings.StringTable.j()] = new PdfName(Strings.StringTable.CK()),
+                [Strings.StringTable.aG()] = pagesRef,
+                [Strings.StringTable.Ck()] = new PdfArray
                 {
                     new PdfReal(0), new PdfReal(0), new PdfReal(visibleWidth), new PdfReal(visibleHeight)
                 },
-                [ku.ns.CL()] = BuildResourceDictionary(canvas, catalogImages, formForms, catalogForms, refObjs, patternRefs,
+                [Strings.StringTable.CL()] = BuildResourceDictionary(canvas, catalogImages, formForms, catalogForms, refObjs, patternRefs,
                     softForms, trueTypeFontObjects, state.FontResourceNames, state.LayerReferences, gsExtra, colorSpaceResources, shadingResources, add)
             };
             // The two boxes are written when any bleed or trim margin is set, and always under
@@ -333,8 +333,8 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                     throw new InvalidOperationException(
                         $"Page {pageIndex} crop geometry is inconsistent " +
                         $"(trim box must be inside the bleed box, which must lie on the page paper).");
-                pageDict[ku.ns.Cm()] = new PdfArray { new PdfReal(artLeft), new PdfReal(artBottom), new PdfReal(artRight), new PdfReal(artTop) };
-                pageDict[ku.ns.CN()] = new PdfArray { new PdfReal(trimLeft), new PdfReal(trimBottom), new PdfReal(trimRight), new PdfReal(trimTop) };
+                pageDict[Strings.StringTable.Cm()] = new PdfArray { new PdfReal(artLeft), new PdfReal(artBottom), new PdfReal(artRight), new PdfReal(artTop) };
+                pageDict[Strings.StringTable.CN()] = new PdfArray { new PdfReal(trimLeft), new PdfReal(trimBottom), new PdfReal(trimRight), new PdfReal(trimTop) };
             }
             // A group entry is added only for the later PDF/X versions, only when the page needs
             // one, and only when a profile name is available.
@@ -342,26 +342,26 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             {
                 string? pageProfile = GroupColorSpaceName();
                 if (pageProfile is not null)
-                    pageDict[ku.ns.Cn()] = new PdfDictionary
+                    pageDict[Strings.StringTable.Cn()] = new PdfDictionary
                     {
-                        [ku.ns.j()] = new PdfName(ku.ns.Cn()),
-                        [ku.ns.BQ()] = new PdfName(ku.ns.CO()),
-                        [ku.ns.Co()] = new PdfName(pageProfile)
+                        [Strings.StringTable.j()] = new PdfName(Strings.StringTable.Cn()),
+                        [Strings.StringTable.BQ()] = new PdfName(Strings.StringTable.CO()),
+                        [Strings.StringTable.Co()] = new PdfName(pageProfile)
                     };
             }
             if (rotation != 0)
-                pageDict[ku.ns.CP()] = new PdfInteger(rotation);
+                pageDict[Strings.StringTable.CP()] = new PdfInteger(rotation);
             if (_language is not null)
-                pageDict[ku.ns.Cp()] = new PdfName(ku.ns.BQ());
+                pageDict[Strings.StringTable.Cp()] = new PdfName(Strings.StringTable.BQ());
             PageTransition? pageTransition = canvas.Transition;
             if (pageTransition is not null)
-                pageDict[ku.ns.Bp()] = pageTransition.BuildDictionary();
+                pageDict[Strings.StringTable.Bp()] = pageTransition.BuildDictionary();
             if (canvas.DisplayDuration is double displaySeconds)
-                pageDict[ku.ns.CQ()] = new PdfReal(displaySeconds);
+                pageDict[Strings.StringTable.CQ()] = new PdfReal(displaySeconds);
             if (thumbnailImages.TryGetValue(pageIndex, out PdfReference? pageThumbReference))
-                pageDict[ku.ns.Cq()] = pageThumbReference;
+                pageDict[Strings.StringTable.Cq()] = pageThumbReference;
             if (canvas.GeoReferences.Count > 0)
-                pageDict[ku.ns.CR()] = new PdfArray(canvas.GeoReferences.Select(static g => g.ToPdfObject()));
+                pageDict[Strings.StringTable.CR()] = new PdfArray(canvas.GeoReferences.Select(static g => g.ToPdfObject()));
             // A page without content gets no content stream entry at all.
             if (canvas.HasContent)
             {
@@ -369,7 +369,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 PdfStream contentStream = CompressStreams
                     ? FlateEncoder.CompressStream(new PdfDictionary(), contentBytes)
                     : new(new PdfDictionary(), contentBytes);
-                pageDict[ku.ns.Cr()] = store.Add(contentStream);
+                pageDict[Strings.StringTable.Cr()] = store.Add(contentStream);
             }
             // TryAdd keeps the first registration of a run name, so a later page cannot move an
             // existing destination. Non-finite coordinates are written as 0.
@@ -381,16 +381,16 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             {
                 PdfDictionary annotation = new()
                 {
-                    [ku.ns.j()] = new PdfName(ku.ns.CS()),
-                    [ku.ns.k()] = new PdfName(ku.ns.Cs()),
-                    [ku.ns.CT()] = new PdfArray
+                    [Strings.StringTable.j()] = new PdfName(Strings.StringTable.CS()),
+                    [Strings.StringTable.k()] = new PdfName(Strings.StringTable.Cs()),
+                    [Strings.StringTable.CT()] = new PdfArray
                     {
                         new PdfReal(rect.Left), new PdfReal(rect.Bottom),
                         new PdfReal(rect.Right), new PdfReal(rect.Top)
                     },
-                    [ku.ns.Ct()] = new PdfArray { new PdfInteger(0), new PdfInteger(0), new PdfInteger(0) },
-                    [ku.ns.CU()] = pageRefs[pageIndex],
-                    [ku.ns.Cu()] = BuildLinkAction(action)
+                    [Strings.StringTable.Ct()] = new PdfArray { new PdfInteger(0), new PdfInteger(0), new PdfInteger(0) },
+                    [Strings.StringTable.CU()] = pageRefs[pageIndex],
+                    [Strings.StringTable.Cu()] = BuildLinkAction(action)
                 };
                 annotationRefs.Add(store.Add(annotation));
             }
@@ -399,63 +399,63 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 PdfStream mediaStream = new(
                     new PdfDictionary
                     {
-                        [ku.ns.j()] = new PdfName(ku.ns.CV()),
-                        [ku.ns.k()] = new PdfName(screen.MimeType)
+                        [Strings.StringTable.j()] = new PdfName(Strings.StringTable.CV()),
+                        [Strings.StringTable.k()] = new PdfName(screen.MimeType)
                     },
                     screen.Media);
                 PdfReference mediaReference = store.Add(mediaStream);
                 // When the screen has no title, the fallback text is used for both name entries.
-                string titleBytes = screen.Title ?? ku.ns.Cv();
+                string titleBytes = screen.Title ?? Strings.StringTable.Cv();
                 PdfDictionary renditionStream = new()
                 {
-                    [ku.ns.j()] = new PdfName(ku.ns.CW()),
-                    [ku.ns.Cw()] = new PdfString(PdfText.EncodeString(titleBytes)),
-                    [ku.ns.CX()] = new PdfString(PdfText.EncodeString(titleBytes)),
-                    [ku.ns.Cx()] = new PdfDictionary
+                    [Strings.StringTable.j()] = new PdfName(Strings.StringTable.CW()),
+                    [Strings.StringTable.Cw()] = new PdfString(PdfText.EncodeString(titleBytes)),
+                    [Strings.StringTable.CX()] = new PdfString(PdfText.EncodeString(titleBytes)),
+                    [Strings.StringTable.Cx()] = new PdfDictionary
                     {
-                        [ku.ns.Cw()] = mediaReference
+                        [Strings.StringTable.Cw()] = mediaReference
                     }
                 };
                 PdfReference renditionReference = store.Add(renditionStream);
                 PdfDictionary mediaClipDictionary = new()
                 {
-                    [ku.ns.j()] = new PdfName(ku.ns.CY()),
-                    [ku.ns.BQ()] = new PdfName(ku.ns.Cy()),
-                    [ku.ns.CZ()] = new PdfString(PdfText.EncodeString(screen.MimeType)),
-                    [ku.ns.BR()] = renditionReference
+                    [Strings.StringTable.j()] = new PdfName(Strings.StringTable.CY()),
+                    [Strings.StringTable.BQ()] = new PdfName(Strings.StringTable.Cy()),
+                    [Strings.StringTable.CZ()] = new PdfString(PdfText.EncodeString(screen.MimeType)),
+                    [Strings.StringTable.BR()] = renditionReference
                 };
                 if (screen.Title is not null)
-                    mediaClipDictionary[ku.ns.Cz()] = new PdfString(PdfText.EncodeString(screen.Title));
+                    mediaClipDictionary[Strings.StringTable.Cz()] = new PdfString(PdfText.EncodeString(screen.Title));
                 PdfReference mediaClipReference = store.Add(mediaClipDictionary);
                 PdfReference mediaRenditionReference = store.Add(new PdfDictionary
                 {
-                    [ku.ns.j()] = new PdfName(ku.ns.cA()),
-                    [ku.ns.BQ()] = new PdfName(ku.ns.ca()),
-                    [ku.ns.cB()] = mediaClipReference
+                    [Strings.StringTable.j()] = new PdfName(Strings.StringTable.cA()),
+                    [Strings.StringTable.BQ()] = new PdfName(Strings.StringTable.ca()),
+                    [Strings.StringTable.cB()] = mediaClipReference
                 });
                 PdfDictionary screenAnnotation = new()
                 {
-                    [ku.ns.j()] = new PdfName(ku.ns.CS()),
-                    [ku.ns.k()] = new PdfName(ku.ns.cb()),
-                    [ku.ns.CT()] = new PdfArray
+                    [Strings.StringTable.j()] = new PdfName(Strings.StringTable.CS()),
+                    [Strings.StringTable.k()] = new PdfName(Strings.StringTable.cb()),
+                    [Strings.StringTable.CT()] = new PdfArray
                     {
                         new PdfReal(screen.Llx), new PdfReal(screen.Lly),
                         new PdfReal(screen.Urx), new PdfReal(screen.Ury)
                     },
-                    [ku.ns.CU()] = pageRefs[pageIndex]
+                    [Strings.StringTable.CU()] = pageRefs[pageIndex]
                 };
                 if (screen.Title is not null)
-                    screenAnnotation[ku.ns.cC()] = new PdfString(PdfText.EncodeString(screen.Title));
+                    screenAnnotation[Strings.StringTable.cC()] = new PdfString(PdfText.EncodeString(screen.Title));
                 // The action refers back to the annotation's own reference. The reference is
                 // therefore obtained first and the action attached afterwards.
                 PdfReference screenReference = store.Add(screenAnnotation);
-                screenAnnotation[ku.ns.Cu()] = new PdfDictionary
+                screenAnnotation[Strings.StringTable.Cu()] = new PdfDictionary
                 {
-                    [ku.ns.j()] = new PdfName(ku.ns.cc()),
-                    [ku.ns.BQ()] = new PdfName(ku.ns.cA()),
-                    [ku.ns.cD()] = new PdfInteger(0),
-                    [ku.ns.cd()] = screenReference,
-                    [ku.ns.Bq()] = mediaRenditionReference
+                    [Strings.StringTable.j()] = new PdfName(Strings.StringTable.cc()),
+                    [Strings.StringTable.BQ()] = new PdfName(Strings.StringTable.cA()),
+                    [Strings.StringTable.cD()] = new PdfInteger(0),
+                    [Strings.StringTable.cd()] = screenReference,
+                    [Strings.StringTable.Bq()] = mediaRenditionReference
                 };
                 annotationRefs.Add(screenReference);
             }
@@ -517,9 +517,9 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             }
             // The annotations entry is omitted when the page has no links, screens or fields.
             if (annotationRefs.Count > 0)
-                pageDict[ku.ns.cE()] = new PdfArray(annotationRefs);
+                pageDict[Strings.StringTable.cE()] = new PdfArray(annotationRefs);
             if (structParentForPage.TryGetValue(pageIndex, out int structParentIndex))
-                pageDict[ku.ns.ce()] = new PdfInteger(structParentIndex);
+                pageDict[Strings.StringTable.ce()] = new PdfInteger(structParentIndex);
             pageDictionaries[pageIndex] = pageDict;
             // The page is stored now, but later steps still add entries to it through
             // pageDictionaries (associated files, document parts).
@@ -542,31 +542,31 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 // are linked to each other.
                 foreach (var _ in thread.Beads)
                 {
-                    PdfDictionary bead = new() { [ku.ns.j()] = new PdfName(ku.ns.cF()) };
+                    PdfDictionary bead = new() { [Strings.StringTable.j()] = new PdfName(Strings.StringTable.cF()) };
                     beads.Add(bead);
                     beadRefs.Add(store.Add(bead));
                 }
                 PdfDictionary threadDict = new()
                 {
-                    [ku.ns.j()] = new PdfName(ku.ns.cf()),
-                    [ku.ns.BU()] = new PdfDictionary { [ku.ns.af()] = new PdfString(PdfText.EncodeString(thread.Title)) },
-                    [ku.ns.Cw()] = beadRefs[0]
+                    [Strings.StringTable.j()] = new PdfName(Strings.StringTable.cf()),
+                    [Strings.StringTable.BU()] = new PdfDictionary { [Strings.StringTable.af()] = new PdfString(PdfText.EncodeString(thread.Title)) },
+                    [Strings.StringTable.Cw()] = beadRefs[0]
                 };
                 PdfReference threadRef = store.Add(threadDict);
                 for (int beadIndex = 0; beadIndex < beads.Count; beadIndex++)
                 {
                     (PageCanvas beadCanvas, double beadLeft, double beadBottom, double beadRight, double beadTop) = thread.Beads[beadIndex];
-                    beads[beadIndex][ku.ns.cC()] = threadRef;
-                    beads[beadIndex][ku.ns.Bq()] = new PdfArray(
+                    beads[beadIndex][Strings.StringTable.cC()] = threadRef;
+                    beads[beadIndex][Strings.StringTable.Bq()] = new PdfArray(
                         [new PdfReal(beadLeft), new PdfReal(beadBottom), new PdfReal(beadRight), new PdfReal(beadTop)]);
                     // A bead whose canvas is not one of the document's pages gets no page entry.
                     int beadPage = _pages.FindIndex(p => ReferenceEquals(p.Canvas, beadCanvas));
                     if (beadPage >= 0)
-                        beads[beadIndex][ku.ns.CU()] = pageRefs[beadPage];
+                        beads[beadIndex][Strings.StringTable.CU()] = pageRefs[beadPage];
                     // The links wrap around. Example: with 3 beads, bead 2's next is (2+1)%3 = 0,
                     // and bead 0's previous is (0-1+3)%3 = 2.
-                    beads[beadIndex][ku.ns.Cz()] = beadRefs[(beadIndex + 1) % beads.Count];
-                    beads[beadIndex][ku.ns.BS()] = beadRefs[(beadIndex - 1 + beads.Count) % beads.Count];
+                    beads[beadIndex][Strings.StringTable.Cz()] = beadRefs[(beadIndex + 1) % beads.Count];
+                    beads[beadIndex][Strings.StringTable.BS()] = beadRefs[(beadIndex - 1 + beads.Count) % beads.Count];
                 }
                 threadRefs.Add(threadRef);
             }
@@ -593,9 +593,9 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 PdfDictionary firstWidget = entries[0].Widget!;
                 PdfDictionary parentField = new()
                 {
-                    [ku.ns.cG()] = firstWidget[ku.ns.cG()],
-                    [ku.ns.cC()] = firstWidget[ku.ns.cC()],
-                    [ku.ns.cg()] = new PdfArray(entries.Select(static f => (PdfObject)f.Reference).ToList())
+                    [Strings.StringTable.cG()] = firstWidget[Strings.StringTable.cG()],
+                    [Strings.StringTable.cC()] = firstWidget[Strings.StringTable.cC()],
+                    [Strings.StringTable.cg()] = new PdfArray(entries.Select(static f => (PdfObject)f.Reference).ToList())
                 };
                 foreach (string key in _inheritableFieldKeys)
                 {
@@ -608,8 +608,8 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 // Inherited values then come from the parent.
                 foreach ((string _, PdfReference _, PdfDictionary? widget) in entries)
                 {
-                    widget!.Remove(ku.ns.cC());
-                    widget[ku.ns.aG()] = parentReference;
+                    widget!.Remove(Strings.StringTable.cC());
+                    widget[Strings.StringTable.aG()] = parentReference;
                 }
                 acroFormFields.Add(parentReference);
                 fieldsByName[group.Key] = parentReference;
@@ -626,13 +626,13 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             double defaultAppearanceFontSize = 12;
             PdfDictionary acroForm = new()
             {
-                [ku.ns.cH()] = new PdfArray(acroFormFields.Cast<PdfObject>())
+                [Strings.StringTable.cH()] = new PdfArray(acroFormFields.Cast<PdfObject>())
             };
-            acroForm[ku.ns.ch()] = new PdfDictionary { [ku.ns.cI()] = formFonts };
-            acroForm[ku.ns.ci()] = new PdfString(PdfText.EncodeString(
-                ku.ns.cJ() + formContext.FontResourceName + ku.ns.aE()
-                + defaultAppearanceFontSize.ToString(ku.ns.cj(), CultureInfo.InvariantCulture) + ku.ns.cK()));
-            acroForm[ku.ns.ck()] = PdfBoolean.Of(FormFieldsNeedAppearances);
+            acroForm[Strings.StringTable.ch()] = new PdfDictionary { [Strings.StringTable.cI()] = formFonts };
+            acroForm[Strings.StringTable.ci()] = new PdfString(PdfText.EncodeString(
+                Strings.StringTable.cJ() + formContext.FontResourceName + Strings.StringTable.aE()
+                + defaultAppearanceFontSize.ToString(Strings.StringTable.cj(), CultureInfo.InvariantCulture) + Strings.StringTable.cK()));
+            acroForm[Strings.StringTable.ck()] = PdfBoolean.Of(FormFieldsNeedAppearances);
             if (CalculationOrder.Count > 0)
             {
                 PdfArray calculationOrder = new();
@@ -642,15 +642,15 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                     if (fieldsByName.TryGetValue(fieldName, out PdfReference? fieldReference))
                         calculationOrder.Add(fieldReference);
                 if (calculationOrder.Count > 0)
-                    acroForm[ku.ns.cL()] = calculationOrder;
+                    acroForm[Strings.StringTable.cL()] = calculationOrder;
             }
             acroFormRef = store.Add(acroForm);
         }
         PdfDictionary pagesDict = new()
         {
-            [ku.ns.j()] = new PdfName(ku.ns.cl()),
-            [ku.ns.cg()] = new PdfArray(PageTreeKids(pageRefs).Cast<PdfObject>()),
-            [ku.ns.aj()] = new PdfInteger(pageRefs.Count)
+            [Strings.StringTable.j()] = new PdfName(Strings.StringTable.cl()),
+            [Strings.StringTable.cg()] = new PdfArray(PageTreeKids(pageRefs).Cast<PdfObject>()),
+            [Strings.StringTable.aj()] = new PdfInteger(pageRefs.Count)
         };
         store.Set(pagesRef, pagesDict);
         // One timestamp feeds the creation date, the default modification date and the XMP packet,
@@ -658,26 +658,26 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         DateTimeOffset now = DateTimeOffset.UtcNow;
         // The version is chosen by PDF/X level. The same string is passed to the unencrypted
         // writer at the end.
-        string catalogVersion = PdfXConformance == PdfXVersion.X6 ? ku.ns.cM()
-            : PdfXConformance is PdfXVersion.X4 or PdfXVersion.X4p or PdfXVersion.X5 ? ku.ns.cm()
-            : PdfXConformance is PdfXVersion.X1a2001 or PdfXVersion.X3 ? ku.ns.cn()
-            : ku.ns.cN();
+        string catalogVersion = PdfXConformance == PdfXVersion.X6 ? Strings.StringTable.cM()
+            : PdfXConformance is PdfXVersion.X4 or PdfXVersion.X4p or PdfXVersion.X5 ? Strings.StringTable.cm()
+            : PdfXConformance is PdfXVersion.X1a2001 or PdfXVersion.X3 ? Strings.StringTable.cn()
+            : Strings.StringTable.cN();
         AlnoTo.Pdf.Objects.PdfDictionary catalog = new()
         {
-            [ku.ns.j()] = new PdfName(ku.ns.cO()),
-            [ku.ns.co()] = new PdfName(catalogVersion),
-            [ku.ns.cl()] = pagesRef
+            [Strings.StringTable.j()] = new PdfName(Strings.StringTable.cO()),
+            [Strings.StringTable.co()] = new PdfName(catalogVersion),
+            [Strings.StringTable.cl()] = pagesRef
         };
         if (threads is not null)
-            catalog[ku.ns.cP()] = threads;
+            catalog[Strings.StringTable.cP()] = threads;
         // The enum member name is written as the value, so renaming a member changes the output.
         // The default value writes nothing.
         if (Layout != PageLayout.Default)
-            catalog[ku.ns.cp()] = new PdfName(Layout.ToString());
+            catalog[Strings.StringTable.cp()] = new PdfName(Layout.ToString());
         if (PageMode != PdfPageMode.UseNone)
-            catalog[ku.ns.cQ()] = new PdfName(PageMode.ToString());
+            catalog[Strings.StringTable.cQ()] = new PdfName(PageMode.ToString());
         if (ViewerPreferences is { } viewerPreferences && viewerPreferences.HasAnyValue)
-            catalog[ku.ns.cq()] = BuildViewerPreferences(viewerPreferences);
+            catalog[Strings.StringTable.cq()] = BuildViewerPreferences(viewerPreferences);
         // An explicit page view takes precedence over a named initial destination. The page index
         // must lie in 0..Count-1.
         if (_initialView is { } initialView)
@@ -685,10 +685,10 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             if (initialView.Item1 < 0 || initialView.Item1 >= pageRefs.Count)
                 throw new InvalidOperationException(
                     $"Initial view page index {initialView.Item1} is out of range (0..{pageRefs.Count}).");
-            catalog[ku.ns.cS()] = new PdfArray
+            catalog[Strings.StringTable.cS()] = new PdfArray
             {
                 pageRefs[initialView.Item1],
-                new PdfName(ku.ns.aH()),
+                new PdfName(Strings.StringTable.aH()),
                 new PdfReal(initialView.Item2),
                 new PdfReal(initialView.Item3),
                 new PdfInteger(0)
@@ -701,14 +701,14 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             if (!_destinations.ContainsKey(_initialDestination))
                 throw new InvalidOperationException(
                     $"Initial view destination '{_initialDestination}' was not found in the destination index.");
-            catalog[ku.ns.cS()] = new PdfDictionary
+            catalog[Strings.StringTable.cS()] = new PdfDictionary
             {
-                [ku.ns.BQ()] = new PdfName(ku.ns.ct()),
-                [ku.ns.BR()] = new PdfString(PdfText.EncodeString(_initialDestination))
+                [Strings.StringTable.BQ()] = new PdfName(Strings.StringTable.ct()),
+                [Strings.StringTable.BR()] = new PdfString(PdfText.EncodeString(_initialDestination))
             };
         }
         if (acroFormRef is not null)
-            catalog[ku.ns.cU()] = acroFormRef;
+            catalog[Strings.StringTable.cU()] = acroFormRef;
         PdfDictionary? documentNames = null;
         if (_destinations.Count > 0)
         {
@@ -722,14 +722,14 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 destinationNames.Add(new PdfArray
                 {
                     pageRefs[destinationPage],
-                    new PdfName(ku.ns.aH()),
+                    new PdfName(Strings.StringTable.aH()),
                     new PdfReal(destinationX),
                     new PdfReal(destinationY),
                     new PdfInteger(0)
                 });
             }
             documentNames ??= new PdfDictionary();
-            documentNames[ku.ns.cu()] = new PdfDictionary { [ku.ns.cV()] = destinationNames };
+            documentNames[Strings.StringTable.cu()] = new PdfDictionary { [Strings.StringTable.cV()] = destinationNames };
         }
         Dictionary<string, PdfReference> embeddedFileRefs = new(StringComparer.Ordinal);
         if (_embeddedFiles.Count > 0)
@@ -743,16 +743,16 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 byte[] checksum = AlnoTo.Krypto.Alt.Md5.Hash(data.Span);
                 PdfDictionary fileParams = new()
                 {
-                    [ku.ns.cv()] = new PdfInteger(data.Length),
-                    [ku.ns.cW()] = new PdfString(checksum)
+                    [Strings.StringTable.cv()] = new PdfInteger(data.Length),
+                    [Strings.StringTable.cW()] = new PdfString(checksum)
                 };
                 if (fileModified is DateTimeOffset modifiedAt)
-                    fileParams[ku.ns.cw()] = new PdfString(PdfText.EncodeString(PdfDate.Format(modifiedAt)));
+                    fileParams[Strings.StringTable.cw()] = new PdfString(PdfText.EncodeString(PdfDate.Format(modifiedAt)));
                 PdfDictionary fileStreamDict = new()
                 {
-                    [ku.ns.j()] = new PdfName(ku.ns.CV()),
-                    [ku.ns.k()] = new PdfName(mimeType ?? ku.ns.cX()),
-                    [ku.ns.cx()] = fileParams
+                    [Strings.StringTable.j()] = new PdfName(Strings.StringTable.CV()),
+                    [Strings.StringTable.k()] = new PdfName(mimeType ?? Strings.StringTable.cX()),
+                    [Strings.StringTable.cx()] = fileParams
                 };
                 PdfStream fileStream = CompressStreams
                     ? FlateEncoder.CompressStream(fileStreamDict, data)
@@ -760,25 +760,25 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 PdfReference fileStreamRef = store.Add(fileStream);
                 PdfDictionary fileSpec = new()
                 {
-                    [ku.ns.j()] = new PdfName(ku.ns.CW()),
-                    [ku.ns.Cw()] = new PdfString(PdfText.EncodeString(fileName)),
-                    [ku.ns.CX()] = new PdfString(PdfText.EncodeString(fileName)),
-                    [ku.ns.Cx()] = new PdfDictionary { [ku.ns.Cw()] = fileStreamRef }
+                    [Strings.StringTable.j()] = new PdfName(Strings.StringTable.CW()),
+                    [Strings.StringTable.Cw()] = new PdfString(PdfText.EncodeString(fileName)),
+                    [Strings.StringTable.CX()] = new PdfString(PdfText.EncodeString(fileName)),
+                    [Strings.StringTable.Cx()] = new PdfDictionary { [Strings.StringTable.Cw()] = fileStreamRef }
                 };
                 if (description is not null)
-                    fileSpec[ku.ns.cY()] = new PdfString(PdfText.EncodeString(description));
+                    fileSpec[Strings.StringTable.cY()] = new PdfString(PdfText.EncodeString(description));
                 if (relationship is not null)
-                    fileSpec[ku.ns.cy()] = new PdfName(relationship);
+                    fileSpec[Strings.StringTable.cy()] = new PdfName(relationship);
                 PdfReference fileSpecRef = store.Add(fileSpec);
                 embeddedFileRefs[fileName] = fileSpecRef;
                 embeddedFileNames.Add(new PdfString(PdfText.EncodeString(fileName)));
                 embeddedFileNames.Add(fileSpecRef);
             }
             documentNames ??= new PdfDictionary();
-            documentNames[ku.ns.cZ()] = new PdfDictionary { [ku.ns.cV()] = embeddedFileNames };
+            documentNames[Strings.StringTable.cZ()] = new PdfDictionary { [Strings.StringTable.cV()] = embeddedFileNames };
         }
         if (documentNames is not null)
-            catalog[ku.ns.cV()] = documentNames;
+            catalog[Strings.StringTable.cV()] = documentNames;
         if (_associatedFiles.Count > 0)
         {
             PdfArray associatedFiles = new();
@@ -786,7 +786,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             // dictionary lookup throws KeyNotFoundException.
             foreach (string fileName in _associatedFiles)
                 associatedFiles.Add(embeddedFileRefs[fileName]);
-            catalog[ku.ns.cz()] = associatedFiles;
+            catalog[Strings.StringTable.cz()] = associatedFiles;
         }
         if (_pageAssociatedFiles.Count > 0)
         {
@@ -794,12 +794,12 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             foreach (IGrouping<int, (int, string)> pageFiles in _pageAssociatedFiles.GroupBy(static f => f.Item1))
             {
                 if (pageFiles.Key < 0 || pageFiles.Key >= pageDictionaries.Length)
-                    throw new ArgumentOutOfRangeException(ku.ns.DA(),
-                        $"{ku.ns.Da()}{pageFiles.Key}{ku.ns.DB()}{pageDictionaries.Length}{ku.ns.aF()}");
+                    throw new ArgumentOutOfRangeException(Strings.StringTable.DA(),
+                        $"{Strings.StringTable.Da()}{pageFiles.Key}{Strings.StringTable.DB()}{pageDictionaries.Length}{Strings.StringTable.aF()}");
                 PdfArray pageAssociated = new();
                 foreach ((int _, string fileName) in pageFiles)
                     pageAssociated.Add(embeddedFileRefs[fileName]);
-                pageDictionaries[pageFiles.Key][ku.ns.cz()] = pageAssociated;
+                pageDictionaries[pageFiles.Key][Strings.StringTable.cz()] = pageAssociated;
             }
         }
         if (_documentParts.Count > 0)
@@ -812,60 +812,60 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             foreach ((int firstPage, int lastPage, IReadOnlyList<(string, string)> partMetadata) in _documentParts)
             {
                 if (firstPage >= pageDictionaries.Length || lastPage >= pageDictionaries.Length)
-                    throw new ArgumentOutOfRangeException(ku.ns.Db(),
-                        $"{ku.ns.DC()}{firstPage}{ku.ns.bU()}{lastPage}{ku.ns.Dc()}{pageDictionaries.Length}{ku.ns.aF()}");
+                    throw new ArgumentOutOfRangeException(Strings.StringTable.Db(),
+                        $"{Strings.StringTable.DC()}{firstPage}{Strings.StringTable.bU()}{lastPage}{Strings.StringTable.Dc()}{pageDictionaries.Length}{Strings.StringTable.aF()}");
                 PdfReference partRef = store.Reserve();
                 PdfDictionary part = new()
                 {
-                    [ku.ns.j()] = new PdfName(ku.ns.DD()),
-                    [ku.ns.aG()] = rootPartRef,
-                    [ku.ns.Dd()] = pageRefs[firstPage]
+                    [Strings.StringTable.j()] = new PdfName(Strings.StringTable.DD()),
+                    [Strings.StringTable.aG()] = rootPartRef,
+                    [Strings.StringTable.Dd()] = pageRefs[firstPage]
                 };
                 // The last-page entry is written only for parts that span more than one page.
                 if (lastPage != firstPage)
-                    part[ku.ns.DE()] = pageRefs[lastPage];
+                    part[Strings.StringTable.DE()] = pageRefs[lastPage];
                 if (partMetadata.Count > 0)
                 {
                     PdfDictionary metadataDict = new();
                     foreach ((string key, string value) in partMetadata)
                         metadataDict[key] = new PdfString(PdfText.EncodeString(value));
-                    part[ku.ns.De()] = metadataDict;
+                    part[Strings.StringTable.De()] = metadataDict;
                 }
                 store.Set(partRef, part);
                 parts.Add(partRef);
                 // Each page in the range points to its part. Where ranges overlap, the part that
                 // comes later wins.
                 for (int partPage = firstPage; partPage <= lastPage; partPage++)
-                    pageDictionaries[partPage][ku.ns.DD()] = partRef;
+                    pageDictionaries[partPage][Strings.StringTable.DD()] = partRef;
             }
             store.Set(rootPartRef, new PdfDictionary
             {
-                [ku.ns.j()] = new PdfName(ku.ns.DD()),
-                [ku.ns.aG()] = partRootRef,
-                [ku.ns.DF()] = parts
+                [Strings.StringTable.j()] = new PdfName(Strings.StringTable.DD()),
+                [Strings.StringTable.aG()] = partRootRef,
+                [Strings.StringTable.DF()] = parts
             });
             store.Set(partRootRef, new PdfDictionary
             {
-                [ku.ns.j()] = new PdfName(ku.ns.Df()),
-                [ku.ns.DG()] = rootPartRef
+                [Strings.StringTable.j()] = new PdfName(Strings.StringTable.Df()),
+                [Strings.StringTable.DG()] = rootPartRef
             });
-            catalog[ku.ns.Df()] = partRootRef;
+            catalog[Strings.StringTable.Df()] = partRootRef;
         }
         if (_portfolioView is PortfolioView portfolioView)
         {
-            PdfDictionary collection = new() { [ku.ns.j()] = new PdfName(ku.ns.Dg()) };
-            collection[ku.ns.Ci()] = new PdfName(portfolioView switch
+            PdfDictionary collection = new() { [Strings.StringTable.j()] = new PdfName(Strings.StringTable.Dg()) };
+            collection[Strings.StringTable.Ci()] = new PdfName(portfolioView switch
             {
-                PortfolioView.Tile => ku.ns.cC(),
-                PortfolioView.Hidden => ku.ns.Bs(),
-                _ => ku.ns.BR()
+                PortfolioView.Tile => Strings.StringTable.cC(),
+                PortfolioView.Hidden => Strings.StringTable.Bs(),
+                _ => Strings.StringTable.BR()
             });
-            catalog[ku.ns.Dg()] = collection;
+            catalog[Strings.StringTable.Dg()] = collection;
         }
         if (_language is string language)
         {
-            catalog[ku.ns.DH()] = new PdfDictionary { [ku.ns.Dh()] = PdfBoolean.True };
-            catalog[ku.ns.DI()] = new PdfString(PdfText.EncodeString(language));
+            catalog[Strings.StringTable.DH()] = new PdfDictionary { [Strings.StringTable.Dh()] = PdfBoolean.True };
+            catalog[Strings.StringTable.DI()] = new PdfString(PdfText.EncodeString(language));
             StructureElement? structureRoot = _structureRoot;
             // The structure tree is written only when a language is set and the root has children
             // or marked content.
@@ -880,85 +880,85 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 WriteOutlineItems(_outlineItems, outlinesRef, store, pageRefs, 1);
             PdfDictionary outlines = new()
             {
-                [ku.ns.j()] = new PdfName(ku.ns.Di()),
-                [ku.ns.ai()] = firstItem,
-                [ku.ns.aJ()] = lastItem,
-                [ku.ns.aj()] = new PdfInteger(itemCount)
+                [Strings.StringTable.j()] = new PdfName(Strings.StringTable.Di()),
+                [Strings.StringTable.ai()] = firstItem,
+                [Strings.StringTable.aJ()] = lastItem,
+                [Strings.StringTable.aj()] = new PdfInteger(itemCount)
             };
             store.Set(outlinesRef, outlines);
-            catalog[ku.ns.Di()] = outlinesRef;
+            catalog[Strings.StringTable.Di()] = outlinesRef;
         }
         if (_layers.Count > 0)
         {
             PdfArray layerRefs = new(_layers.Select(state.LayerReference));
             PdfArray layerOrder = BuildLayerOrder(_layers, state.LayerReferences);
-            PdfDictionary defaultConfig = new() { [ku.ns.DJ()] = layerOrder };
+            PdfDictionary defaultConfig = new() { [Strings.StringTable.DJ()] = layerOrder };
             // Visible and hidden layers are listed separately; an empty list omits its entry.
             PdfArray onLayers = new(_layers.Where(static l => l.InitiallyVisible).Select(state.OnLayerReference));
             if (onLayers.Count > 0)
-                defaultConfig[ku.ns.Cj()] = onLayers;
+                defaultConfig[Strings.StringTable.Cj()] = onLayers;
             PdfArray offLayers = new(_layers.Where(static l => !l.InitiallyVisible).Select(state.OffLayerReference));
             if (offLayers.Count > 0)
-                defaultConfig[ku.ns.CI()] = offLayers;
+                defaultConfig[Strings.StringTable.CI()] = offLayers;
             PdfArray lockedLayers = new(_layers.Where(static l => l.Locked).Select(state.LockedLayerReference));
             if (lockedLayers.Count > 0)
-                defaultConfig[ku.ns.Dj()] = lockedLayers;
+                defaultConfig[Strings.StringTable.Dj()] = lockedLayers;
             // Layers that are not printable get two usage entries, and both share the same
             // reference array.
             List<PdfLayer> usageLayers = _layers.Where(static l => !l.Printable).ToList();
             if (usageLayers.Count > 0)
             {
                 PdfArray usageLayerRefs = new(usageLayers.Select(state.UsageLayerReference));
-                defaultConfig[ku.ns.DK()] = new PdfArray(new PdfObject[]
+                defaultConfig[Strings.StringTable.DK()] = new PdfArray(new PdfObject[]
                 {
                     new PdfDictionary
                     {
-                        [ku.ns.Dk()] = new PdfName(ku.ns.Ci()),
-                        [ku.ns.DL()] = new PdfArray(new PdfObject[] { new PdfName(ku.ns.Ci()) }),
-                        [ku.ns.Dl()] = usageLayerRefs
+                        [Strings.StringTable.Dk()] = new PdfName(Strings.StringTable.Ci()),
+                        [Strings.StringTable.DL()] = new PdfArray(new PdfObject[] { new PdfName(Strings.StringTable.Ci()) }),
+                        [Strings.StringTable.Dl()] = usageLayerRefs
                     },
                     new PdfDictionary
                     {
-                        [ku.ns.Dk()] = new PdfName(ku.ns.CH()),
-                        [ku.ns.DL()] = new PdfArray(new PdfObject[] { new PdfName(ku.ns.CH()) }),
-                        [ku.ns.Dl()] = usageLayerRefs
+                        [Strings.StringTable.Dk()] = new PdfName(Strings.StringTable.CH()),
+                        [Strings.StringTable.DL()] = new PdfArray(new PdfObject[] { new PdfName(Strings.StringTable.CH()) }),
+                        [Strings.StringTable.Dl()] = usageLayerRefs
                     }
                 });
             }
-            catalog[ku.ns.DM()] = new PdfDictionary
+            catalog[Strings.StringTable.DM()] = new PdfDictionary
             {
-                [ku.ns.Dl()] = layerRefs,
-                [ku.ns.BR()] = defaultConfig
+                [Strings.StringTable.Dl()] = layerRefs,
+                [Strings.StringTable.BR()] = defaultConfig
             };
         }
         if (_pageLabels.Count > 0)
         {
             // The first label range has to start at page 0; any other start throws.
             if (_pageLabels[0].Item1 != 0)
-                throw new InvalidOperationException(ku.ns.Dm());
+                throw new InvalidOperationException(Strings.StringTable.Dm());
             PdfArray labelNumbers = new();
             foreach ((int startPage, PageLabelStyle style, string? prefix, int firstNumber) in _pageLabels)
             {
                 PdfDictionary label = new();
                 if (style != PageLabelStyle.None)
-                    label[ku.ns.BQ()] = new PdfName(style switch
+                    label[Strings.StringTable.BQ()] = new PdfName(style switch
                     {
-                        PageLabelStyle.Decimal => ku.ns.BR(),
-                        PageLabelStyle.UpperRoman => ku.ns.Bq(),
-                        PageLabelStyle.LowerRoman => ku.ns.DN(),
-                        PageLabelStyle.UpperAlpha => ku.ns.Cu(),
-                        PageLabelStyle.LowerAlpha => ku.ns.Dn(),
-                        _ => throw new ArgumentOutOfRangeException(ku.ns.DO(), style, null)
+                        PageLabelStyle.Decimal => Strings.StringTable.BR(),
+                        PageLabelStyle.UpperRoman => Strings.StringTable.Bq(),
+                        PageLabelStyle.LowerRoman => Strings.StringTable.DN(),
+                        PageLabelStyle.UpperAlpha => Strings.StringTable.Cu(),
+                        PageLabelStyle.LowerAlpha => Strings.StringTable.Dn(),
+                        _ => throw new ArgumentOutOfRangeException(Strings.StringTable.DO(), style, null)
                     });
                 if (!string.IsNullOrEmpty(prefix))
-                    label[ku.ns.CU()] = new PdfString(PdfText.EncodeString(prefix));
+                    label[Strings.StringTable.CU()] = new PdfString(PdfText.EncodeString(prefix));
                 // A starting number of 1 is the default and is not written.
                 if (firstNumber != 1)
-                    label[ku.ns.Do()] = new PdfInteger(firstNumber);
+                    label[Strings.StringTable.Do()] = new PdfInteger(firstNumber);
                 labelNumbers.Add(new PdfInteger(startPage));
                 labelNumbers.Add(label);
             }
-            catalog[ku.ns.DP()] = new PdfDictionary { [ku.ns.Dp()] = labelNumbers };
+            catalog[Strings.StringTable.DP()] = new PdfDictionary { [Strings.StringTable.Dp()] = labelNumbers };
         }
         // A caller-supplied XMP string takes precedence over the generated packet. Neither is
         // compressed, even when CompressStreams is set.
@@ -967,70 +967,70 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             byte[] xmpBytes = Encoding.UTF8.GetBytes(xmp);
             PdfStream metadataStream = new(new PdfDictionary
             {
-                [ku.ns.j()] = new PdfName(ku.ns.DQ()),
-                [ku.ns.k()] = new PdfName(ku.ns.Dq())
+                [Strings.StringTable.j()] = new PdfName(Strings.StringTable.DQ()),
+                [Strings.StringTable.k()] = new PdfName(Strings.StringTable.Dq())
             }, xmpBytes);
-            catalog[ku.ns.DQ()] = store.Add(metadataStream);
+            catalog[Strings.StringTable.DQ()] = store.Add(metadataStream);
         }
         else if (IncludeXmpMetadata || PdfXConformance is not null || PdfAPart is not null || PdfUaPart is not null
                  || PdfVtConformance is not null)
         {
             byte[] packet = XmpMetadataBuilder.BuildPacket(
-                Title, Author, Subject, Creator, ku.ns.DR(), now, Modified ?? now,
+                Title, Author, Subject, Creator, Strings.StringTable.DR(), now, Modified ?? now,
                 isLaterPdfX ? PdfXConformanceReport.IdentifierFor(PdfXConformance!.Value) : null,
                 Keywords, PdfAPart, PdfAConformance, PdfUaPart,
-                PdfVtConformance == PdfVtVersion.Vt1 ? ku.ns.Dr() : null);
+                PdfVtConformance == PdfVtVersion.Vt1 ? Strings.StringTable.Dr() : null);
             PdfStream metadataStream = new(new PdfDictionary
             {
-                [ku.ns.j()] = new PdfName(ku.ns.DQ()),
-                [ku.ns.k()] = new PdfName(ku.ns.Dq())
+                [Strings.StringTable.j()] = new PdfName(Strings.StringTable.DQ()),
+                [Strings.StringTable.k()] = new PdfName(Strings.StringTable.Dq())
             }, packet);
-            catalog[ku.ns.DQ()] = store.Add(metadataStream);
+            catalog[Strings.StringTable.DQ()] = store.Add(metadataStream);
         }
         if (OutputIntent is { } outputIntent)
         {
             PdfDictionary intent = new()
             {
-                [ku.ns.j()] = new PdfName(ku.ns.DS()),
-                [ku.ns.BQ()] = new PdfName(PdfAPart != null ? ku.ns.DT() : ku.ns.Ds()),
-                [ku.ns.Dt()] = new PdfString(PdfText.EncodeString(outputIntent.ConditionIdentifier))
+                [Strings.StringTable.j()] = new PdfName(Strings.StringTable.DS()),
+                [Strings.StringTable.BQ()] = new PdfName(PdfAPart != null ? Strings.StringTable.DT() : Strings.StringTable.Ds()),
+                [Strings.StringTable.Dt()] = new PdfString(PdfText.EncodeString(outputIntent.ConditionIdentifier))
             };
-            AddOptionalText(ku.ns.DU(), outputIntent.Condition);
-            AddOptionalText(ku.ns.Du(), outputIntent.RegistryName);
-            AddOptionalText(ku.ns.DV(), outputIntent.Info);
+            AddOptionalText(Strings.StringTable.DU(), outputIntent.Condition);
+            AddOptionalText(Strings.StringTable.Du(), outputIntent.RegistryName);
+            AddOptionalText(Strings.StringTable.DV(), outputIntent.Info);
             byte[]? iccBytes = outputIntent.IccProfileBytes;
             // An embedded profile is used only when the bytes are non-empty and the component
             // count is known. Otherwise the external reference is used, and if neither is
             // available the intent has no profile.
             if (iccBytes is { Length: > 0 } && outputIntent.IccComponents is int iccComponents)
             {
-                intent[ku.ns.Dv()] = store.Add(IccProfileStream.Build(iccBytes, iccComponents, null));
+                intent[Strings.StringTable.Dv()] = store.Add(IccProfileStream.Build(iccBytes, iccComponents, null));
             }
             else if (outputIntent.ExternalProfileReference is { } profileReference)
             {
                 PdfDictionary profileReferenceDict = new()
                 {
-                    [ku.ns.cW()] = new PdfString(profileReference.CheckSum, true),
-                    [ku.ns.DW()] = new PdfString(PdfText.EncodeString(profileReference.ProfileName))
+                    [Strings.StringTable.cW()] = new PdfString(profileReference.CheckSum, true),
+                    [Strings.StringTable.DW()] = new PdfString(PdfText.EncodeString(profileReference.ProfileName))
                 };
                 // Component counts 1 and 3 have their own names; every other count, 4 included,
                 // falls to the last one.
-                profileReferenceDict[ku.ns.DY()] = new PdfName(profileReference.Components switch
+                profileReferenceDict[Strings.StringTable.DY()] = new PdfName(profileReference.Components switch
                 {
-                    1 => ku.ns.Dw(),
-                    3 => ku.ns.DX(),
-                    _ => ku.ns.Dx()
+                    1 => Strings.StringTable.Dw(),
+                    3 => Strings.StringTable.DX(),
+                    _ => Strings.StringTable.Dx()
                 });
-                profileReferenceDict[ku.ns.Dy()] = new PdfArray([
+                profileReferenceDict[Strings.StringTable.Dy()] = new PdfArray([
                     new PdfDictionary
                     {
-                        [ku.ns.DZ()] = new PdfName(ku.ns.Dz()),
-                        [ku.ns.Cw()] = new PdfString(PdfText.EncodeString(profileReference.Url))
+                        [Strings.StringTable.DZ()] = new PdfName(Strings.StringTable.Dz()),
+                        [Strings.StringTable.Cw()] = new PdfString(PdfText.EncodeString(profileReference.Url))
                     }
                 ]);
-                intent[ku.ns.dA()] = profileReferenceDict;
+                intent[Strings.StringTable.dA()] = profileReferenceDict;
             }
-            catalog[ku.ns.da()] = new PdfArray([intent]);
+            catalog[Strings.StringTable.da()] = new PdfArray([intent]);
 
             void AddOptionalText(string key, string? value)
             {
@@ -1041,35 +1041,35 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         PdfReference catalogRef = store.Add(catalog);
         PdfDictionary info = new();
         if (Title != null)
-            info[ku.ns.af()] = new PdfString(PdfText.EncodeString(Title));
+            info[Strings.StringTable.af()] = new PdfString(PdfText.EncodeString(Title));
         if (Author != null)
-            info[ku.ns.dB()] = new PdfString(PdfText.EncodeString(Author));
+            info[Strings.StringTable.dB()] = new PdfString(PdfText.EncodeString(Author));
         if (Subject != null)
-            info[ku.ns.db()] = new PdfString(PdfText.EncodeString(Subject));
+            info[Strings.StringTable.db()] = new PdfString(PdfText.EncodeString(Subject));
         if (Keywords != null)
-            info[ku.ns.dC()] = new PdfString(PdfText.EncodeString(Keywords));
-        info[ku.ns.dc()] = new PdfString(PdfText.EncodeString(Creator ?? ku.ns.DR()));
-        info[ku.ns.dD()] = new PdfString(PdfText.EncodeString(ku.ns.DR()));
-        info[ku.ns.dd()] = new PdfString(PdfText.EncodeString(PdfDate.Format(now)));
-        info[ku.ns.cw()] = new PdfString(PdfText.EncodeString(PdfDate.Format(Modified ?? now)));
+            info[Strings.StringTable.dC()] = new PdfString(PdfText.EncodeString(Keywords));
+        info[Strings.StringTable.dc()] = new PdfString(PdfText.EncodeString(Creator ?? Strings.StringTable.DR()));
+        info[Strings.StringTable.dD()] = new PdfString(PdfText.EncodeString(Strings.StringTable.DR()));
+        info[Strings.StringTable.dd()] = new PdfString(PdfText.EncodeString(PdfDate.Format(now)));
+        info[Strings.StringTable.cw()] = new PdfString(PdfText.EncodeString(PdfDate.Format(Modified ?? now)));
         // The older PDF/X versions always write the info key. The later ones write it only when
         // PdfXInfoKey is Write.
         if (PdfXConformance is PdfXVersion infoPdfXVersion
             && (PdfXInfoKey == PdfXInfoKeyMode.Write || infoPdfXVersion is PdfXVersion.X1a2001 or PdfXVersion.X3))
         {
-            info[ku.ns.dE()] = new PdfString(PdfText.EncodeString(PdfXConformanceReport.IdentifierFor(infoPdfXVersion)));
+            info[Strings.StringTable.dE()] = new PdfString(PdfText.EncodeString(PdfXConformanceReport.IdentifierFor(infoPdfXVersion)));
             string? conformanceIdentifier = PdfXConformanceReport.ConformanceIdentifierFor(infoPdfXVersion);
             if (conformanceIdentifier != null)
-                info[ku.ns.de()] = new PdfString(PdfText.EncodeString(conformanceIdentifier));
+                info[Strings.StringTable.de()] = new PdfString(PdfText.EncodeString(conformanceIdentifier));
         }
         if (PdfVtConformance == PdfVtVersion.Vt1)
-            info[ku.ns.dF()] = new PdfString(PdfText.EncodeString(ku.ns.Dr()));
+            info[Strings.StringTable.dF()] = new PdfString(PdfText.EncodeString(Strings.StringTable.Dr()));
         bool? trapped = Trapped;
         // Under PDF/X an unset Trapped value is written as false rather than being left out.
         if (trapped is null && PdfXConformance is not null)
             trapped = false;
         if (trapped is bool isTrapped)
-            info[ku.ns.df()] = new PdfName(isTrapped ? ku.ns.dg() : ku.ns.dG());
+            info[Strings.StringTable.df()] = new PdfName(isTrapped ? Strings.StringTable.dg() : Strings.StringTable.dG());
         PdfReference infoRef = store.Add(info);
         // The encrypted writer is not given catalogVersion; only the unencrypted writer receives
         // it.

@@ -69,25 +69,25 @@ public sealed class PreflightReport
       get
       {
          StringBuilder builder = new();
-         builder.Append(CultureInfo.InvariantCulture, $"{ku.ns.GK()}{Images.Count}{ku.ns.Gk()}{Issues.Count}{ku.ns.GL()}");
-         builder.Append(CultureInfo.InvariantCulture, $"{ku.ns.Gl()}{Issues.Count(i => i.Severity == PreflightSeverity.Error)}{ku.ns.GM()}");
-         builder.Append(CultureInfo.InvariantCulture, $"{Issues.Count(i => i.Severity == PreflightSeverity.Warning)}{ku.ns.Gm()}");
-         builder.Append(CultureInfo.InvariantCulture, $"{Issues.Count(i => i.Severity == PreflightSeverity.Info)}{ku.ns.GN()}");
+         builder.Append(CultureInfo.InvariantCulture, $"{Strings.StringTable.GK()}{Images.Count}{Strings.StringTable.Gk()}{Issues.Count}{Strings.StringTable.GL()}");
+         builder.Append(CultureInfo.InvariantCulture, $"{Strings.StringTable.Gl()}{Issues.Count(i => i.Severity == PreflightSeverity.Error)}{Strings.StringTable.GM()}");
+         builder.Append(CultureInfo.InvariantCulture, $"{Issues.Count(i => i.Severity == PreflightSeverity.Warning)}{Strings.StringTable.Gm()}");
+         builder.Append(CultureInfo.InvariantCulture, $"{Issues.Count(i => i.Severity == PreflightSeverity.Info)}{Strings.StringTable.GN()}");
          // A literal '\n' keeps the text identical on every platform, and the invariant culture
          // keeps number formatting fixed.
          builder.Append('\n');
-         builder.Append(IsPrintReady ? ku.ns.GO() : ku.ns.Gn());
+         builder.Append(IsPrintReady ? Strings.StringTable.GO() : Strings.StringTable.Gn());
 
          foreach (PreflightIssue issue in Issues)
          {
             string level = issue.Severity switch
             {
-               PreflightSeverity.Error => ku.ns.Go(),
-               PreflightSeverity.Warning => ku.ns.GP(),
-               _ => ku.ns.Gp(),
+               PreflightSeverity.Error => Strings.StringTable.Go(),
+               PreflightSeverity.Warning => Strings.StringTable.GP(),
+               _ => Strings.StringTable.Gp(),
             };
             builder.Append('\n');
-            builder.Append(CultureInfo.InvariantCulture, $"{ku.ns.GQ()}{level}{ku.ns.Gq()}{issue.Code}{ku.ns.FI()}{issue.Message}");
+            builder.Append(CultureInfo.InvariantCulture, $"{Strings.StringTable.GQ()}{level}{Strings.StringTable.Gq()}{issue.Code}{Strings.StringTable.FI()}{issue.Message}");
          }
          return builder.ToString();
       }
@@ -140,8 +140,8 @@ public sealed class PreflightReport
          {
             issues.Add(new PreflightIssue(
                PreflightSeverity.Error,
-               ku.ns.GR(),
-               string.Format(CultureInfo.InvariantCulture, ku.ns.Gr(), image.ResourceName, image.PageIndex + 1, dpi, input.MinimumImageDpi),
+               Strings.StringTable.GR(),
+               string.Format(CultureInfo.InvariantCulture, Strings.StringTable.Gr(), image.ResourceName, image.PageIndex + 1, dpi, input.MinimumImageDpi),
                image.PageIndex,
                image.ResourceName));
          }
@@ -149,8 +149,8 @@ public sealed class PreflightReport
          {
             issues.Add(new PreflightIssue(
                PreflightSeverity.Warning,
-               ku.ns.GS(),
-               string.Format(CultureInfo.InvariantCulture, ku.ns.Gs(), image.ResourceName, image.PageIndex + 1, dpi, input.MaximumImageDpi, dpi / input.MaximumImageDpi),
+               Strings.StringTable.GS(),
+               string.Format(CultureInfo.InvariantCulture, Strings.StringTable.Gs(), image.ResourceName, image.PageIndex + 1, dpi, input.MaximumImageDpi, dpi / input.MaximumImageDpi),
                image.PageIndex,
                image.ResourceName));
          }
@@ -176,11 +176,11 @@ public sealed class PreflightReport
          if (input.ImageColorSpaces.TryGetValue(image.ResourceName, out PreflightImageColorSpace farbraum)
             && farbraum != PreflightImageColorSpace.Cmyk)
          {
-            string farbraumName = farbraum == PreflightImageColorSpace.Grey ? ku.ns.ff() : ku.ns.fG();
+            string farbraumName = farbraum == PreflightImageColorSpace.Grey ? Strings.StringTable.ff() : Strings.StringTable.fG();
             issues.Add(new PreflightIssue(
                PreflightSeverity.Warning,
-               ku.ns.GT(),
-               string.Format(CultureInfo.InvariantCulture, ku.ns.Gt(), image.ResourceName, image.PageIndex + 1, farbraumName),
+               Strings.StringTable.GT(),
+               string.Format(CultureInfo.InvariantCulture, Strings.StringTable.Gt(), image.ResourceName, image.PageIndex + 1, farbraumName),
                image.PageIndex,
                image.ResourceName));
          }
@@ -228,25 +228,25 @@ public sealed class PreflightReport
       List<string> falscheFarbraeume = [];
       if (falsch.HasFlag(DeviceColorSpaces.Srgb))
       {
-         falscheFarbraeume.Add(ku.ns.fG());
+         falscheFarbraeume.Add(Strings.StringTable.fG());
       }
 
       if (falsch.HasFlag(DeviceColorSpaces.Cmyk))
       {
-         falscheFarbraeume.Add(ku.ns.Dx());
+         falscheFarbraeume.Add(Strings.StringTable.Dx());
       }
 
       string sollName = input.IntendedColorSpace switch
       {
-         IntendedColorSpace.DeviceRgb => ku.ns.fG(),
-         IntendedColorSpace.Cmyk => ku.ns.Dx(),
-         _ => ku.ns.ff(),
+         IntendedColorSpace.DeviceRgb => Strings.StringTable.fG(),
+         IntendedColorSpace.Cmyk => Strings.StringTable.Dx(),
+         _ => Strings.StringTable.ff(),
       };
 
       issues.Add(new PreflightIssue(
          PreflightSeverity.Warning,
-         ku.ns.GU(),
-         string.Format(CultureInfo.InvariantCulture, ku.ns.Gu(), string.Join(ku.ns.GV(), falscheFarbraeume), sollName)));
+         Strings.StringTable.GU(),
+         string.Format(CultureInfo.InvariantCulture, Strings.StringTable.Gu(), string.Join(Strings.StringTable.GV(), falscheFarbraeume), sollName)));
    }
 
    private static void FoldiereNichtEingebetteteSchriften(PreflightInput input, List<PreflightIssue> issues)
@@ -255,8 +255,8 @@ public sealed class PreflightReport
       {
          issues.Add(new PreflightIssue(
             PreflightSeverity.Error,
-            ku.ns.Gv(),
-            string.Format(CultureInfo.InvariantCulture, ku.ns.GW(), fehlend),
+            Strings.StringTable.Gv(),
+            string.Format(CultureInfo.InvariantCulture, Strings.StringTable.GW(), fehlend),
             null,
             fehlend));
       }
@@ -271,8 +271,8 @@ public sealed class PreflightReport
 
       issues.Add(new PreflightIssue(
          PreflightSeverity.Warning,
-         ku.ns.Gw(),
-         ku.ns.GX()));
+         Strings.StringTable.Gw(),
+         Strings.StringTable.GX()));
    }
 
    private static void FoldiereFehlendeAusgabeabsicht(PreflightInput input, List<PreflightIssue> issues)
@@ -284,8 +284,8 @@ public sealed class PreflightReport
 
       issues.Add(new PreflightIssue(
          PreflightSeverity.Info,
-         ku.ns.Gx(),
-         ku.ns.GY()));
+         Strings.StringTable.Gx(),
+         Strings.StringTable.GY()));
    }
 
    private static void FoldiereProfilKanaele(PreflightInput input, List<PreflightIssue> issues)
@@ -299,8 +299,8 @@ public sealed class PreflightReport
 
       issues.Add(new PreflightIssue(
          PreflightSeverity.Error,
-         ku.ns.Gy(),
-         string.Format(CultureInfo.InvariantCulture, ku.ns.GZ(), input.OutputIntent.ConditionIdentifier, input.OutputIntent.IccComponents, kanalunterschied)));
+         Strings.StringTable.Gy(),
+         string.Format(CultureInfo.InvariantCulture, Strings.StringTable.GZ(), input.OutputIntent.ConditionIdentifier, input.OutputIntent.IccComponents, kanalunterschied)));
    }
 
    /// <summary>
@@ -320,11 +320,11 @@ public sealed class PreflightReport
       bool farbenKeinCmyk = input.IntendedColorSpace is IntendedColorSpace.DeviceRgb or IntendedColorSpace.RgbProject;
       if (farbenKeinCmyk)
       {
-         string eigenerName = input.IntendedColorSpace == IntendedColorSpace.RgbProject ? ku.ns.ff() : ku.ns.fG();
+         string eigenerName = input.IntendedColorSpace == IntendedColorSpace.RgbProject ? Strings.StringTable.ff() : Strings.StringTable.fG();
          issues.Add(new PreflightIssue(
             PreflightSeverity.Warning,
-            ku.ns.Gz(),
-            string.Format(CultureInfo.InvariantCulture, ku.ns.gA(), ausgabeabsicht.ConditionIdentifier, eigenerName)));
+            Strings.StringTable.Gz(),
+            string.Format(CultureInfo.InvariantCulture, Strings.StringTable.gA(), ausgabeabsicht.ConditionIdentifier, eigenerName)));
          return;
       }
 
@@ -345,8 +345,8 @@ public sealed class PreflightReport
 
       issues.Add(new PreflightIssue(
          PreflightSeverity.Warning,
-         ku.ns.Gz(),
-         string.Format(CultureInfo.InvariantCulture, ku.ns.ga(), ausgabeabsicht.ConditionIdentifier, abweichendeMedien.Count, string.Join(ku.ns.Bx(), abweichendeMedien))));
+         Strings.StringTable.Gz(),
+         string.Format(CultureInfo.InvariantCulture, Strings.StringTable.ga(), ausgabeabsicht.ConditionIdentifier, abweichendeMedien.Count, string.Join(Strings.StringTable.Bx(), abweichendeMedien))));
    }
 
    private static void FoldiereFarbkennung(PreflightInput input, List<PreflightIssue> issues)
@@ -363,18 +363,18 @@ public sealed class PreflightReport
       List<string> verlorengegangenerOrginaleCmyk = [];
       if (verworfen.Count > 0)
       {
-         verlorengegangenerOrginaleCmyk.Add(string.Format(CultureInfo.InvariantCulture, ku.ns.gB(), verworfen.Count, verworfen.Count == 1 ? ku.ns.gC() : ku.ns.gb(), string.Join(ku.ns.Bx(), verworfen)));
+         verlorengegangenerOrginaleCmyk.Add(string.Format(CultureInfo.InvariantCulture, Strings.StringTable.gB(), verworfen.Count, verworfen.Count == 1 ? Strings.StringTable.gC() : Strings.StringTable.gb(), string.Join(Strings.StringTable.Bx(), verworfen)));
       }
 
       if (werkzeugkanaele.Count > 0)
       {
-         verlorengegangenerOrginaleCmyk.Add(string.Format(CultureInfo.InvariantCulture, ku.ns.gc(), werkzeugkanaele.Count, werkzeugkanaele.Count == 1 ? ku.ns.gd() : ku.ns.gD(), string.Join(ku.ns.Bx(), werkzeugkanaele)));
+         verlorengegangenerOrginaleCmyk.Add(string.Format(CultureInfo.InvariantCulture, Strings.StringTable.gc(), werkzeugkanaele.Count, werkzeugkanaele.Count == 1 ? Strings.StringTable.gd() : Strings.StringTable.gD(), string.Join(Strings.StringTable.Bx(), werkzeugkanaele)));
       }
 
       issues.Add(new PreflightIssue(
          PreflightSeverity.Info,
-         ku.ns.gE(),
-         ku.ns.ge() + string.Join(ku.ns.gF(), verlorengegangenerOrginaleCmyk) + ku.ns.z()));
+         Strings.StringTable.gE(),
+         Strings.StringTable.ge() + string.Join(Strings.StringTable.gF(), verlorengegangenerOrginaleCmyk) + Strings.StringTable.z()));
    }
 
    private static void FoldierePdfXPruefung(PreflightInput input, List<PreflightIssue> issues)
@@ -408,8 +408,8 @@ public sealed class PreflightReport
       int nutzfrei = input.Pages.SelectMany(p => p.PlacedPages).Select(o => o.ResourceName).Distinct(StringComparer.Ordinal).Count();
       issues.Add(new PreflightIssue(
          PreflightSeverity.Info,
-         ku.ns.gf(),
-         string.Format(CultureInfo.InvariantCulture, ku.ns.gG(), gesamt, gesamt == multi ? ku.ns.gH() : ku.ns.gg(), nutzfrei)));
+         Strings.StringTable.gf(),
+         string.Format(CultureInfo.InvariantCulture, Strings.StringTable.gG(), gesamt, gesamt == multi ? Strings.StringTable.gH() : Strings.StringTable.gg(), nutzfrei)));
    }
 
    private static void FoldiereNichtHeruntergerechnet(PreflightInput input, List<PreflightIssue> issues)
@@ -418,8 +418,8 @@ public sealed class PreflightReport
       {
          issues.Add(new PreflightIssue(
             PreflightSeverity.Warning,
-            ku.ns.gh(),
-            string.Format(CultureInfo.InvariantCulture, ku.ns.gI(), mediendatei, inhaltname),
+            Strings.StringTable.gh(),
+            string.Format(CultureInfo.InvariantCulture, Strings.StringTable.gI(), mediendatei, inhaltname),
             null,
             mediendatei));
       }
@@ -452,8 +452,8 @@ public sealed class PreflightReport
 
          issues.Add(new PreflightIssue(
             PreflightSeverity.Warning,
-            ku.ns.gi(),
-            string.Format(CultureInfo.InvariantCulture, ku.ns.gJ(), page.PageIndex + 1, fehltt ? ku.ns.gK() : ku.ns.gj()),
+            Strings.StringTable.gi(),
+            string.Format(CultureInfo.InvariantCulture, Strings.StringTable.gJ(), page.PageIndex + 1, fehltt ? Strings.StringTable.gK() : Strings.StringTable.gj()),
             page.PageIndex));
       }
    }

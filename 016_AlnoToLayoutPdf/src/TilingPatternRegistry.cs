@@ -28,7 +28,7 @@ public sealed class TilingPatternRegistry {
 	/// Registriert das angegebene Kachelmuster und gibt seinen Eintrag mit dem Ressourcennamen für Pattern-Aufrufe zurück.
 	/// </summary>
 	public TilingPatternEntry Register(TilingPattern pattern) {
-		ArgumentNullException.ThrowIfNull(pattern, ku.ns.HF());
+		ArgumentNullException.ThrowIfNull(pattern, Strings.StringTable.HF());
 		var key = BuildKey(pattern);
 		TilingPatternEntry entry;
 		// An equal key means the same pattern, so its existing name is reused and no second entry
@@ -36,7 +36,7 @@ public sealed class TilingPatternRegistry {
 		if (_entries.TryGetValue(key, out entry)) { return entry; }
 		// Entries are never removed, so numbering runs 1, 2, 3 in order of first registration. For
 		// example, the third distinct pattern gets suffix 3, and a name never changes once given.
-		entry = new TilingPatternEntry($"{ku.ns.Ei()}{_entries.Count + 1}", pattern);
+		entry = new TilingPatternEntry($"{Strings.StringTable.Ei()}{_entries.Count + 1}", pattern);
 		_entries[key] = entry;
 		return entry;
 	}
@@ -47,17 +47,17 @@ public sealed class TilingPatternRegistry {
 		foreach (var value in MusterPdf.PdfContent(pattern)) { hash = (hash ^ value) * 16777619u; }
 		// Invariant culture keeps the key independent of the locale's decimal separator, so equal
 		// patterns match on any machine.
-		return string.Create(CultureInfo.InvariantCulture, $"{pattern.Width.ToString(ku.ns.Bq(), CultureInfo.InvariantCulture)}{ku.ns.er()}{pattern.Height.ToString(ku.ns.Bq(), CultureInfo.InvariantCulture)}{ku.ns.er()}{pattern.XStep.ToString(ku.ns.Bq(), CultureInfo.InvariantCulture)}{ku.ns.er()}{pattern.YStep.ToString(ku.ns.Bq(), CultureInfo.InvariantCulture)}{ku.ns.er()}{MusterPdf.PdfContent(pattern).Length}{ku.ns.er()}{hash}");
+		return string.Create(CultureInfo.InvariantCulture, $"{pattern.Width.ToString(Strings.StringTable.Bq(), CultureInfo.InvariantCulture)}{Strings.StringTable.er()}{pattern.Height.ToString(Strings.StringTable.Bq(), CultureInfo.InvariantCulture)}{Strings.StringTable.er()}{pattern.XStep.ToString(Strings.StringTable.Bq(), CultureInfo.InvariantCulture)}{Strings.StringTable.er()}{pattern.YStep.ToString(Strings.StringTable.Bq(), CultureInfo.InvariantCulture)}{Strings.StringTable.er()}{MusterPdf.PdfContent(pattern).Length}{Strings.StringTable.er()}{hash}");
 	}
 	/// <summary>
 	/// Baut den PDF-Typ 1-Musterstream fuer einen Registereintrag.
 	/// </summary>
 	public static PdfStream BuildPatternObject(TilingPatternEntry entry, bool compress) {
-		ArgumentNullException.ThrowIfNull(entry, ku.ns.gy());
+		ArgumentNullException.ThrowIfNull(entry, Strings.StringTable.gy());
 		var pattern = entry.Pattern;
 		// The bounding array spans from the origin to Width and Height. The tile steps come
 		// straight from the pattern.
-		var dict = new PdfDictionary { [ku.ns.j()] = new PdfName(ku.ns.EV()), [ku.ns.Ev()] = new PdfInteger(1), [ku.ns.Hf()] = new PdfInteger(1), [ku.ns.HG()] = new PdfInteger(1), [ku.ns.o()] = new PdfArray(new ReadOnlyCollection<PdfObject>([new PdfReal(0), new PdfReal(0), new PdfReal(pattern.Width), new PdfReal(pattern.Height)])), [ku.ns.Hg()] = new PdfReal(pattern.XStep), [ku.ns.HH()] = new PdfReal(pattern.YStep), [ku.ns.CL()] = new PdfDictionary() };
+		var dict = new PdfDictionary { [Strings.StringTable.j()] = new PdfName(Strings.StringTable.EV()), [Strings.StringTable.Ev()] = new PdfInteger(1), [Strings.StringTable.Hf()] = new PdfInteger(1), [Strings.StringTable.HG()] = new PdfInteger(1), [Strings.StringTable.o()] = new PdfArray(new ReadOnlyCollection<PdfObject>([new PdfReal(0), new PdfReal(0), new PdfReal(pattern.Width), new PdfReal(pattern.Height)])), [Strings.StringTable.Hg()] = new PdfReal(pattern.XStep), [Strings.StringTable.HH()] = new PdfReal(pattern.YStep), [Strings.StringTable.CL()] = new PdfDictionary() };
 		return compress ? FlateEncoder.CompressStream(dict, MusterPdf.PdfContent(pattern)) : new PdfStream(dict, MusterPdf.PdfContent(pattern));
 	}
 }

@@ -27,7 +27,7 @@ public sealed class Type3Font {
 		// always opens with a start code.
 		var previousCode = -2; // der zuletzt geschriebene Code im Differences-Array
 		foreach (var (code, (_, proc)) in _glyphs) {
-			var glyphName = ku.ns.Hk() + code;
+			var glyphName = Strings.StringTable.Hk() + code;
 			// Each glyph stream becomes its own indirect object, registered in ascending code
 			// order.
 			charProcs[glyphName] = addIndirect(new PdfStream(new PdfDictionary(), proc));
@@ -42,7 +42,7 @@ public sealed class Type3Font {
 		// 65 and 70 give six widths, four of them zero. The int counter keeps the loop from
 		// wrapping when lastCode is 255.
 		for (int code = firstCode; code <= lastCode; code++) { widths.Add(new PdfReal(_glyphs.TryGetValue((byte)code, out var glyph) ? glyph.Width : 0d)); }
-		var fontDict = new PdfDictionary { [ku.ns.j()] = new PdfName(ku.ns.cI()), [ku.ns.k()] = new PdfName(ku.ns.HL()), [ku.ns.Hl()] = new PdfArray(_fontBBox.Select(v => (PdfObject)new PdfReal(v))), [ku.ns.HM()] = new PdfArray(_fontMatrix.Select(v => (PdfObject)new PdfReal(v))), [ku.ns.Hm()] = charProcs, [ku.ns.HN()] = new PdfDictionary { [ku.ns.j()] = new PdfName(ku.ns.HN()), [ku.ns.Hn()] = differences }, [ku.ns.HO()] = new PdfInteger(firstCode), [ku.ns.Ho()] = new PdfInteger(lastCode), [ku.ns.HP()] = widths, [ku.ns.CL()] = new PdfDictionary() }; // das Typ 3-Schriftwoerterbuch (PDF 1.7 Abschnitt 9.6.5)
+		var fontDict = new PdfDictionary { [Strings.StringTable.j()] = new PdfName(Strings.StringTable.cI()), [Strings.StringTable.k()] = new PdfName(Strings.StringTable.HL()), [Strings.StringTable.Hl()] = new PdfArray(_fontBBox.Select(v => (PdfObject)new PdfReal(v))), [Strings.StringTable.HM()] = new PdfArray(_fontMatrix.Select(v => (PdfObject)new PdfReal(v))), [Strings.StringTable.Hm()] = charProcs, [Strings.StringTable.HN()] = new PdfDictionary { [Strings.StringTable.j()] = new PdfName(Strings.StringTable.HN()), [Strings.StringTable.Hn()] = differences }, [Strings.StringTable.HO()] = new PdfInteger(firstCode), [Strings.StringTable.Ho()] = new PdfInteger(lastCode), [Strings.StringTable.HP()] = widths, [Strings.StringTable.CL()] = new PdfDictionary() }; // das Typ 3-Schriftwoerterbuch (PDF 1.7 Abschnitt 9.6.5)
 		return fontDict;
 	}
 	private Type3Font(double[] fontMatrix, double[] fontBBox, SortedDictionary<byte, (double Width, byte[] Proc)> glyphs) {
@@ -54,19 +54,19 @@ public sealed class Type3Font {
 	/// Beginnt den Bau einer Typ 3-Schrift mit dem Begrenzungsrahmen <paramref name="fontBBox"/> (4 Werte) und der Schriftmatrix <paramref name="fontMatrix"/> (6 Werte; Standard <c>[0.001 0 0 0.001 0 0]</c>, passend zu Breiten in Tausendstel-Einheiten).
 	/// </summary>
 	public static Builder Create(IReadOnlyList<double> fontBBox, IReadOnlyList<double> fontMatrix = null) {
-		var bbox = CopyFinite(fontBBox, 4, ku.ns.Hh());
+		var bbox = CopyFinite(fontBBox, 4, Strings.StringTable.Hh());
 		// The default matrix maps 1000 glyph units to one text space unit.
-		return new Builder(fontMatrix is null ? new double[] { 0.001, 0d, 0d, 0.001, 0d, 0d } : CopyFinite(fontMatrix, 6, ku.ns.HI()), bbox);
+		return new Builder(fontMatrix is null ? new double[] { 0.001, 0d, 0d, 0.001, 0d, 0d } : CopyFinite(fontMatrix, 6, Strings.StringTable.HI()), bbox);
 	}
 	/// <summary>
 	/// Copies the values, so later changes to the caller's list do not reach the font. NaN and
 	/// infinities are rejected by position.
 	/// </summary>
 	private static double[] CopyFinite(IReadOnlyList<double> values, int count, string paramName) {
-		if (values.Count != count) { throw new ArgumentException(ku.ns.Hi() + paramName + ku.ns.HJ() + count + ku.ns.Hj(), paramName); }
+		if (values.Count != count) { throw new ArgumentException(Strings.StringTable.Hi() + paramName + Strings.StringTable.HJ() + count + Strings.StringTable.Hj(), paramName); }
 		var copy = new double[count];
 		for (var index = 0; index < count; index++) {
-			if (!double.IsFinite(values[index])) { throw new ArgumentException(ku.ns.Hi() + paramName + ku.ns.HK(), paramName); }
+			if (!double.IsFinite(values[index])) { throw new ArgumentException(Strings.StringTable.Hi() + paramName + Strings.StringTable.HK(), paramName); }
 			copy[index] = values[index];
 		}
 		return copy;
@@ -90,10 +90,10 @@ public sealed class Type3Font {
 		/// Legt eine Glyphe mit Code <paramref name="code"/>, Breite <paramref name="width"/> und dem PDF-Inhaltsstrom <paramref name="procContent"/> an.
 		/// </summary>
 		public Builder AddGlyph(byte code, double width, byte[] procContent) {
-			ArgumentNullException.ThrowIfNull(procContent, ku.ns.ki());
-			if (!double.IsFinite(width)) { throw new ArgumentException(ku.ns.kJ(), ku.ns.kj()); }
+			ArgumentNullException.ThrowIfNull(procContent, Strings.StringTable.ki());
+			if (!double.IsFinite(width)) { throw new ArgumentException(Strings.StringTable.kJ(), Strings.StringTable.kj()); }
 			// A repeated code throws instead of replacing the earlier glyph.
-			if (!_glyphs.TryAdd(code, (width, procContent))) { throw new ArgumentException($"{ku.ns.kK()}{code}{ku.ns.kk()}", ku.ns.kL()); }
+			if (!_glyphs.TryAdd(code, (width, procContent))) { throw new ArgumentException($"{Strings.StringTable.kK()}{code}{Strings.StringTable.kk()}", Strings.StringTable.kL()); }
 			return this;
 		}
 		/// <summary>
@@ -101,7 +101,7 @@ public sealed class Type3Font {
 		/// Ohne Glyphe wird eine <see cref="InvalidOperationException"/> ausgeloest.
 		/// </summary>
 		public Type3Font Build() {
-			if (_glyphs.Count == 0) { throw new InvalidOperationException(ku.ns.kl()); }
+			if (_glyphs.Count == 0) { throw new InvalidOperationException(Strings.StringTable.kl()); }
 			// The builder's dictionary is copied, so glyphs added after Build do not show up in the
 			// built font.
 			return new Type3Font(_fontMatrix, _fontBBox, new SortedDictionary<byte, (double Width, byte[] Proc)>(_glyphs));

@@ -99,7 +99,7 @@ public sealed class ViewerPreferences {
 			// The pattern matches only a non-null value, so null clears the setting while 0 or a
 			// negative count throws. The check runs before assignment, so a rejected value leaves
 			// the previous one in place.
-			if (value is { } copies && copies < 1) { throw new ArgumentException(ku.ns.Hp(), ku.ns.HQ()); }
+			if (value is { } copies && copies < 1) { throw new ArgumentException(Strings.StringTable.Hp(), Strings.StringTable.HQ()); }
 			_numCopies = value;
 		}
 	}

@@ -1,9 +1,9 @@
 using System.Runtime.InteropServices;
 
-namespace ku
+namespace AlnoTo.Layout.Pdf.Strings
 {
     [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    internal partial class ns
+    internal partial class StringTable
     {
         /// <summary>
         /// Holds every fragment back to back as UTF-8 bytes. The accessors read fixed slices, and

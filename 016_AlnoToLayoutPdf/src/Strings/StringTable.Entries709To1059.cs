@@ -1,4 +1,4 @@
-namespace ku
+namespace AlnoTo.Layout.Pdf.Strings
 {
     #nullable disable
 
@@ -6,7 +6,7 @@ namespace ku
 
     using global::System;
 
-    internal partial class ns
+    internal partial class StringTable
     {
         /// <summary>
         /// Each accessor returns slot N of aoy when it is non-null and otherwise calls aoz with the

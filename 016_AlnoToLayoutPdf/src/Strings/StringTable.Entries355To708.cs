@@ -1,9 +1,9 @@
-using ku;
+using AlnoTo.Layout.Pdf.Strings;
 using AlnoTo.Pdf;
 
-namespace  ku
+namespace  AlnoTo.Layout.Pdf.Strings
 {
-    internal partial class ns
+    internal partial class StringTable
     {
         /// <summary>
         /// Each accessor returns the cached entry from aoy at its own index and calls aoz only
