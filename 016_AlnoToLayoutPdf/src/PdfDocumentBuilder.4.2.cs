@@ -15,8 +15,8 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
     // Baut den Struktur-Baum (§14.7) auf: je Element genau ein /StructElem-Objekt mit
     // Referenzen (P, K, Pg), dann /StructTreeRoot mit /ParentTree (Nums, je Seite ein
     // Array /MCID -> StructElem), /RoleMap und ggf. /Namespaces und /IDTree.
-    // M-4.1: Alt, Lang, E, ActualText, ID (je nur wenn gesetzt);
-    // M-4.2: ID + /Headers (Tabellen-Header), /Attributes für Tabellenzellen.
+    // Alt, Lang, E, ActualText, ID (je nur wenn gesetzt);
+    // ID + /Headers (Tabellen-Header), /Attributes für Tabellenzellen.
     private void EmitStructureTree(PdfObjectStore store, PdfDictionary catalogDict, List<PdfReference> pageRefs, Dictionary<int, int> structParentsIndexByPage)
     {
         var root = _structureRoot!;
@@ -32,13 +32,13 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         var structRootRef = store.Reserve();
         var parentRefByPageMcid = new Dictionary<int, Dictionary<int, PdfReference>>();
         var referencedMarked = new HashSet<(int PageIndex, int Mcid)>();
-        // M-4.2: Tabellen-Header — Zellen, die von anderen Zellen per /Headers referenziert werden,
+        // Tabellen-Header — Zellen, die von anderen Zellen per /Headers referenziert werden,
         // brauchen Ids, die *vor* der Emission des StructElem-Objekts bekannt sind (Vorwärtsreferenz).
         var headerTargets = new HashSet<StructureElement>();
         CollectHeaderTargets(root, headerTargets);
         int idCounter = 0;
         AssignStructureIds(root, headerTargets, ref idCounter);
-        // M-4.1: /IDTree — für alle Elemente mit gesetzter oder vergebener ID wird eine
+        // /IDTree — für alle Elemente mit gesetzter oder vergebener ID wird eine
         // (ID-Zeichenkette, Struktur-Referenz)-Zeile gesammelt, die am Ende zu einem
         // /IDTree mit /Names gebündelt wird.
         var idTree = new List<(string Id, PdfReference ElementRef)>();
@@ -111,7 +111,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         catalogDict["StructTreeRoot"] = structRootRef;
     }
 
-    // M-4.2: Vorab alle Zellen einsammeln, auf die andere Zellen per /Headers verweisen — die
+    // Vorab alle Zellen einsammeln, auf die andere Zellen per /Headers verweisen — die
     // Id muss beim Emittieren des referenzierenden Elements bereits feststehen.
     private static void CollectHeaderTargets(StructureElement element, HashSet<StructureElement> targets)
     {
@@ -180,7 +180,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 if ((header.Id is { Length: > 0 } ? header.Id : header.EmittedId) is { } headerId)
                     headerIds.Add(new PdfString(System.Text.Encoding.ASCII.GetBytes(headerId)));
         }
-        // M-4.1: Alt, ActualText, Lang und E nur, wenn gesetzt.
+        // Alt, ActualText, Lang und E nur, wenn gesetzt.
         if (element.AltText is { } alt)
             dict["Alt"] = new PdfString(PdfText.EncodeString(alt));
         if (element.ActualText is { } actualText)

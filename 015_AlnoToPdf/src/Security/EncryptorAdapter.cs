@@ -4,7 +4,7 @@ using AlnoTo.Pdf.Writer;
 namespace AlnoTo.Pdf.Security;
 
 /// <summary>
-/// O-6: adaptiert einen <see cref="ISecurityEncryptor"/> an den von <see cref="PdfObjectStore.Write"/>
+/// Adaptiert einen <see cref="ISecurityEncryptor"/> an den von <see cref="PdfObjectStore.Write"/>
 /// erwarteten <see cref="IPdfEncryptor"/>.
 /// </summary>
 internal sealed class EncryptorAdapter : IPdfEncryptor

@@ -9,7 +9,7 @@ namespace AlnoTo.Pdf.Security;
 /// Standard-Sicherheitshandler ab R3/AES fuer das Schreiben neuer verschluesselter Dokumente.
 /// </summary>
 /// <remarks>
-/// O-6 Teil 7: RC4-128 (R3/V2) oder AES-128 (R4/V4) mit einem 128-Bit-Dateischluessel.
+/// RC4-128 (R3/V2) oder AES-128 (R4/V4) mit einem 128-Bit-Dateischluessel.
 /// </remarks>
 internal sealed class LegacySecurityEncryptor : ISecurityEncryptor
 {

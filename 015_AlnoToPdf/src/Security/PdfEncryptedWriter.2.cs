@@ -4,7 +4,7 @@ using AlnoTo.Pdf.Writer;
 namespace AlnoTo.Pdf.Security;
 
 /// <summary>
-/// Erzeugt verschluesselte PDF-Bytes fuer neue Dateien mit O-6 Teil 7 und O-7.
+/// Erzeugt verschluesselte PDF-Bytes fuer neue Dateien.
 /// </summary>
 public static class PdfEncryptedWriter
 {
