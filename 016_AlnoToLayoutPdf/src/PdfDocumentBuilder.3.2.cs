@@ -198,7 +198,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 : FontEmbedder.Embed(representative.Program, usedGlyphs, nextFontObjectNumber, CompressStreams, ligatureChars.Count > 0 ? ligatureChars : null);
             foreach ((PdfObjectId objId, PdfObject obj) in embedded.Objects)
                 objects.AddWithId(objId, obj);
-            embeddedFontRefs[resourceName] = (PdfReference)embedded.Type0Reference;
+            embeddedFontRefs[resourceName] = embedded.Type0Reference;
             subsetProgramsByName[resourceName] = embedded.SubsetProgram;
             glyphMapsByName[resourceName] = embedded.GlyphMap;
             nextFontObjectNumber = embedded.NextObjectNumber;
@@ -1016,7 +1016,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         if (PdfVtConformance == PdfVtVersion.Vt1)
             info["GTS_PDFVTVersion"] = new PdfString(PdfText.EncodeString("PDF/VT-1"));
         // /Trapped: expliziter Wert, sonst unter PDF/X "False", sonst weggelassen.
-        bool? __trapped = Trapped ?? (PdfXConformance is not null ? (bool?)false : null);
+        bool? __trapped = Trapped ?? (PdfXConformance is not null ? false : null);
         if (__trapped is { } __trappedValue)
             info["Trapped"] = new PdfName(__trappedValue ? "True" : "False");
 

@@ -75,7 +75,7 @@ public static class AppearanceColors
         }
 
         // A null component list is drawn as gray 0, which is black.
-        ApplyFill(builder, (System.Collections.Generic.IReadOnlyList<double>?)color.Components ?? []);
+        ApplyFill(builder, color.Components ?? []);
     }
 
     /// <summary><see cref="ApplyFill(ContentStreamBuilder,AppearanceColor,ColorSpaceResourceAllocator)"/> fuer die Randfarbe.</summary>
@@ -91,7 +91,7 @@ public static class AppearanceColors
             return;
         }
 
-        ApplyStroke(builder, (System.Collections.Generic.IReadOnlyList<double>?)color.Components ?? []);
+        ApplyStroke(builder, color.Components ?? []);
     }
 
     /// <summary><see cref="ApplyTextFill(Content.ContentStreamBuilder,System.Collections.Generic.IReadOnlyList{double})"/> fuer einen Farbraum.</summary>

@@ -112,7 +112,7 @@ public sealed class PdfParser(ReadOnlyMemory<byte> data, int maxDepth = 64)
         int length = -1;
         // Der /Length-Eintrag kann indirekt sein; dann dient die Suche nach endstream
         // als Rückfall.
-        if (dictionary["Length"] is PdfInteger declared && declared.Value >= 0 && (long)declared.Value <= (bytes.Length - pos))
+        if (dictionary["Length"] is PdfInteger declared && declared.Value >= 0 && declared.Value <= (bytes.Length - pos))
         {
             // The declared length is trusted only if "endstream" follows at that spot. For
             // example, with data at 100 and Length 20, the token at 120 is checked. The long

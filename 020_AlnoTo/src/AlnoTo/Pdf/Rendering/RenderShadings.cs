@@ -159,7 +159,7 @@ internal sealed class RenderShadingSet
 
     private static double? ToNumber(PdfObject o) => o switch
     {
-        PdfInteger i => (double)i.Value,
+        PdfInteger i => i.Value,
         PdfReal r => r.Value,
         _ => null
     };

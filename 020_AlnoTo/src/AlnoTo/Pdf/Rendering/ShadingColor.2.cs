@@ -125,7 +125,7 @@ public static class ShadingColor
                         1 => ShadingColorKind.Gray,
                         3 => ShadingColorKind.Rgb,
                         4 => ShadingColorKind.Cmyk,
-                        _ => (ShadingColorKind?)null,
+                        _ => null,
                     };
                 }
 
