@@ -24,12 +24,12 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         int flags = 0;
         if (options.ReadOnly)
         {
-            flags |= 1;
+            flags |= FfReadOnly;
         }
 
         if (options.Required)
         {
-            flags |= 2;
+            flags |= FfRequired;
         }
 
         if (options.Multiline)
@@ -138,12 +138,12 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         int flags = 0;
         if (options.ReadOnly)
         {
-            flags |= 1;
+            flags |= FfReadOnly;
         }
 
         if (options.Required)
         {
-            flags |= 2;
+            flags |= FfRequired;
         }
 
         // A null or empty on value falls back to "Yes". The AP N key, AS, V and DV all use this
@@ -210,7 +210,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         int flags = FfPushButton;
         if (options.ReadOnly)
         {
-            flags |= 1;
+            flags |= FfReadOnly;
         }
 
         // The MK dictionary carries the caption and the background and border colors;
@@ -433,12 +433,12 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
 
         if (group.ReadOnly)
         {
-            ff |= 1;
+            ff |= FfReadOnly;
         }
 
         if (group.Required)
         {
-            ff |= 2;
+            ff |= FfRequired;
         }
 
         // The group value is "Off" when nothing is selected or when SelectedValue matches no
@@ -545,12 +545,12 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
 
         if (options.ReadOnly)
         {
-            flags |= 1;
+            flags |= FfReadOnly;
         }
 
         if (options.Required)
         {
-            flags |= 2;
+            flags |= FfRequired;
         }
 
         // A selected value outside the option list is dropped, even when the combo is editable.

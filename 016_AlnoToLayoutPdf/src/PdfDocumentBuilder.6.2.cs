@@ -37,12 +37,12 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
 
         if (options.ReadOnly)
         {
-            ff |= 1;
+            ff |= FfReadOnly;
         }
 
         if (options.Required)
         {
-            ff |= 2;
+            ff |= FfRequired;
         }
 
         // Matching is exact and ordinal. Selected values that are not among the options are
