@@ -28,14 +28,14 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
 
         // Conformance is checked against the document as it is before die lines and marks are
         // added.
-        if (PdfXConformance is { } __declaredX64)
+        if (PdfXConformance is { } declaredPdfX)
         {
             // Die Konformität nur beanspruchen, wo sie eingehalten wird: Verstösse werden gemeldet, bevor etwas geschrieben wird.
-            PdfXConformanceReport __x64 = CheckPdfXConformance(__declaredX64);
+            PdfXConformanceReport pdfXReport = CheckPdfXConformance(declaredPdfX);
 
-            if (!__x64.IsConformant) throw new System.InvalidOperationException(
-                "Das Dokument beansprucht " + __x64.VersionIdentifier + " (PdfXConformance), erfuellt die Fassung aber nicht. "
-                + "Es wurde KEINE Datei geschrieben — ein PDF, das eine PDF/X-Kennung fuehrt und die Regeln bricht, ist schaedlicher als gar keines.\n" + __x64.Summary);
+            if (!pdfXReport.IsConformant) throw new System.InvalidOperationException(
+                "Das Dokument beansprucht " + pdfXReport.VersionIdentifier + " (PdfXConformance), erfuellt die Fassung aber nicht. "
+                + "Es wurde KEINE Datei geschrieben — ein PDF, das eine PDF/X-Kennung fuehrt und die Regeln bricht, ist schaedlicher als gar keines.\n" + pdfXReport.Summary);
         }
 
         // PDF/VT is accepted only together with PDF/X-4.
@@ -392,7 +392,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
             double pageWidthPoints = whitespaceEdges.Left + trimboxEdges.Left + trimWidthPoints + trimboxEdges.Right + whitespaceEdges.Right;
             double pageHeightPoints = whitespaceEdges.Bottom + trimboxEdges.Bottom + trimHeightPoints + trimboxEdges.Top + whitespaceEdges.Top;
 
-            var pageDicta = new PdfDictionary
+            var pageDict = new PdfDictionary
             {
                 ["Type"] = new PdfName("Page"),
                 ["Parent"] = pagesObjRef,
@@ -417,34 +417,34 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 if (trimLeftPoints < bleedLeftPoints || trimBottomPoints < bleedBottomPoints || trimRightPoints > bleedRightPoints || trimTopPoints > bleedTopPoints
                     || bleedLeftPoints < 0 || bleedBottomPoints < 0 || bleedRightPoints > pageWidthPoints || bleedTopPoints > pageHeightPoints)
                     throw new System.InvalidOperationException($"Die Seitenrahmen der Seite {pageIndex} verletzen die Invariante TrimBox ⊆ BleedBox ⊆ MediaBox.");
-                pageDicta["BleedBox"] = new PdfArray { new PdfReal(bleedLeftPoints), new PdfReal(bleedBottomPoints), new PdfReal(bleedRightPoints), new PdfReal(bleedTopPoints) };
-                pageDicta["TrimBox"] = new PdfArray { new PdfReal(trimLeftPoints), new PdfReal(trimBottomPoints), new PdfReal(trimRightPoints), new PdfReal(trimTopPoints) };
+                pageDict["BleedBox"] = new PdfArray { new PdfReal(bleedLeftPoints), new PdfReal(bleedBottomPoints), new PdfReal(bleedRightPoints), new PdfReal(bleedTopPoints) };
+                pageDict["TrimBox"] = new PdfArray { new PdfReal(trimLeftPoints), new PdfReal(trimBottomPoints), new PdfReal(trimRightPoints), new PdfReal(trimTopPoints) };
             }
             // Transparenzgruppe der Seite nur für PDF/X-Fassungen, die Transparenz erlauben, und nur bei transparentem Inhalt;
             // der Blending-Farbraum folgt der Ausgabeintention.
-            if (PdfXConformance is { } __gx && __gx is not (PdfXVersion.X1a or PdfXVersion.X3))
+            if (PdfXConformance is { } groupPdfXVersion && groupPdfXVersion is not (PdfXVersion.X1a or PdfXVersion.X3))
             {
                 if (PageUsesTransparency(page))
-                    if (BlendingColorSpaceName() is { } __gcs) pageDicta["Group"] = new PdfDictionary
+                    if (BlendingColorSpaceName() is { } groupColorSpace) pageDict["Group"] = new PdfDictionary
                     {
                         ["Type"] = new PdfName("Group"),
                         ["S"] = new PdfName("Transparency"),
-                        ["CS"] = new PdfName(__gcs),
+                        ["CS"] = new PdfName(groupColorSpace),
                     };
             }
 
             // A rotation of 0 is the default and is not written.
-            if (rotation != 0) pageDicta["Rotate"] = new PdfInteger(rotation);
+            if (rotation != 0) pageDict["Rotate"] = new PdfInteger(rotation);
 
             // Tab-Reihenfolge nach Struktur, wenn das Dokument getaggt wird.
-            if (_taggingLanguage is not null) pageDicta["Tabs"] = new PdfName("S");
+            if (_taggingLanguage is not null) pageDict["Tabs"] = new PdfName("S");
             // Seitenübergang (/Trans) und Anzeigedauer (/Dur).
-            if (page.Transition is { } __trans) pageDicta["Trans"] = __trans.BuildDictionary();
-            if (page.DisplayDuration is { } __dur) pageDicta["Dur"] = new PdfReal(__dur);
-            if (thumbnailRefs.TryGetValue(pageIndex, out PdfReference? thumbRef)) pageDicta["Thumb"] = thumbRef;
+            if (page.Transition is { } transition) pageDict["Trans"] = transition.BuildDictionary();
+            if (page.DisplayDuration is { } duration) pageDict["Dur"] = new PdfReal(duration);
+            if (thumbnailRefs.TryGetValue(pageIndex, out PdfReference? thumbRef)) pageDict["Thumb"] = thumbRef;
 
             // Georeferenzierung: /VP-Viewports der Seite.
-            if (page.GeoReferences.Count > 0) pageDicta["VP"] = new PdfArray(page.GeoReferences.Select(g => (PdfObject)g.BuildViewport()));
+            if (page.GeoReferences.Count > 0) pageDict["VP"] = new PdfArray(page.GeoReferences.Select(g => (PdfObject)g.BuildViewport()));
 
             // A page without content gets no /Contents stream.
             if (page.HasContent)
@@ -453,7 +453,7 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 PdfStream contentStream = CompressStreams
                     ? FlateEncoder.CompressStream(new PdfDictionary(), contentBytes)
                     : new PdfStream(new PdfDictionary(), contentBytes);
-                pageDicta["Contents"] = objects.Add(contentStream);
+                pageDict["Contents"] = objects.Add(contentStream);
             }
 
             // Benannte Sprungmarken dieser Seite registrieren (GoTo-Ziele).
@@ -568,14 +568,14 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
                 }
             }
 
-            if (annotRefs.Count > 0) pageDicta["Annots"] = new PdfArray(annotRefs);
+            if (annotRefs.Count > 0) pageDict["Annots"] = new PdfArray(annotRefs);
             // StructParents: Schlüssel in den ParentTree für den markierten Inhalt dieser Seite.
-            if (structParents.TryGetValue(pageIndex, out int spKey)) pageDicta["StructParents"] = new PdfInteger(spKey);
+            if (structParents.TryGetValue(pageIndex, out int spKey)) pageDict["StructParents"] = new PdfInteger(spKey);
 
-            pageDicts[pageIndex] = pageDicta;
+            pageDicts[pageIndex] = pageDict;
             // pageDicts keeps these dictionaries, so the /AF and /DPart steps below can still add
             // keys to them.
-            objects.Set(orderedPageRefs[pageIndex], pageDicta);
+            objects.Set(orderedPageRefs[pageIndex], pageDict);
         }
 
         // Artikelfäden: je Faden ein /Thread mit zyklisch verketteten /Bead-Dictionaries (/T, /R, /P, /N, /V).
@@ -838,12 +838,12 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         }
 
         // Portfolio /Collection mit der gewünschten Ansicht.
-        if (_portfolioView is { } __view)
+        if (_portfolioView is { } portfolioView)
         {
             catalog["Collection"] = new PdfDictionary
             {
                 ["Type"] = new PdfName("Collection"),
-                ["View"] = new PdfName(__view switch { PortfolioView.Tile => "T", PortfolioView.Hidden => "H", _ => "D" }),
+                ["View"] = new PdfName(portfolioView switch { PortfolioView.Tile => "T", PortfolioView.Hidden => "H", _ => "D" }),
             };
         }
 
@@ -852,10 +852,10 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         {
             catalog["MarkInfo"] = new PdfDictionary { ["Marked"] = PdfBoolean.True };
             catalog["Lang"] = new PdfString(PdfText.EncodeString(_taggingLanguage));
-            StructureElement? __root = _structureRoot;
+            StructureElement? structureRoot = _structureRoot;
             // /MarkInfo and /Lang are written whenever tagging is on. The structure tree is
             // written only if its root holds children or marked content.
-            if (__root is not null && (__root.Children.Count > 0 || __root.MarkedContent.Count > 0))
+            if (structureRoot is not null && (structureRoot.Children.Count > 0 || structureRoot.MarkedContent.Count > 0))
                 EmitStructureTree(objects, catalog, orderedPageRefs, structParents);
         }
 
@@ -951,31 +951,31 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         }
 
         // Ausgabeintention: eingebettetes ICC-Profil oder Verweis auf ein externes Profil.
-        if (OutputIntent is { } __outputIntent)
+        if (OutputIntent is { } outputIntent)
         {
             var intentDict = new PdfDictionary
             {
                 ["Type"] = new PdfName("OutputIntent"),
                 ["S"] = new PdfName(PdfAPart != null ? "GTS_PDFA1" : "GTS_PDFX"),
-                ["OutputConditionIdentifier"] = new PdfString(PdfText.EncodeString(__outputIntent.ConditionIdentifier)),
+                ["OutputConditionIdentifier"] = new PdfString(PdfText.EncodeString(outputIntent.ConditionIdentifier)),
             };
             void WriteText(string schlüssel, string? h111)
             {
                 if (h111 is null) return;
                 intentDict[schlüssel] = new PdfString(PdfText.EncodeString(h111));
             }
-            WriteText("OutputCondition", __outputIntent.Condition);
-            WriteText("RegistryName", __outputIntent.RegistryName);
-            WriteText("Info", __outputIntent.Info);
-            byte[]? iccProfil = __outputIntent.IccProfileBytes;
+            WriteText("OutputCondition", outputIntent.Condition);
+            WriteText("RegistryName", outputIntent.RegistryName);
+            WriteText("Info", outputIntent.Info);
+            byte[]? iccProfil = outputIntent.IccProfileBytes;
             // An embedded profile needs both bytes and a component count. Otherwise an external
             // reference is used if there is one. If neither exists, the intent carries only the
             // condition identifier.
-            if (iccProfil is { Length: > 0 } && __outputIntent.IccComponents is { } __kanäle)
+            if (iccProfil is { Length: > 0 } && outputIntent.IccComponents is { } kanäle)
             {
-                intentDict["DestOutputProfile"] = objects.Add(AlnoTo.Pdf.Colors.IccProfileStream.Build(iccProfil, __kanäle, null));
+                intentDict["DestOutputProfile"] = objects.Add(AlnoTo.Pdf.Colors.IccProfileStream.Build(iccProfil, kanäle, null));
             }
-            else if (__outputIntent.ExternalProfileReference is { } ext)
+            else if (outputIntent.ExternalProfileReference is { } ext)
             {
                 intentDict["DestOutputProfileRef"] = new PdfDictionary
                 {
@@ -1007,18 +1007,18 @@ public sealed partial class PdfDocumentBuilder : ISprungziele
         info["CreationDate"] = new PdfString(PdfText.EncodeString(PdfDate.Format(creationUtcTime)));
         info["ModDate"] = new PdfString(PdfText.EncodeString(PdfDate.Format(Modified ?? creationUtcTime)));
         // PDF/X-Kennung im Info-Dictionary: für PDF/X-1a und PDF/X-3 immer, sonst nur auf Wunsch (PdfXInfoKey).
-        if (PdfXConformance is { } __xinfo && (PdfXInfoKey == PdfXInfoKeyMode.Write || __xinfo is PdfXVersion.X1a or PdfXVersion.X3))
+        if (PdfXConformance is { } infoPdfXVersion && (PdfXInfoKey == PdfXInfoKeyMode.Write || infoPdfXVersion is PdfXVersion.X1a or PdfXVersion.X3))
         {
-            info["GTS_PDFXVersion"] = new PdfString(PdfText.EncodeString(PdfXConformanceReport.IdentifierFor(__xinfo)));
-            if (PdfXConformanceReport.ConformanceIdentifierFor(__xinfo) is { } __xzusatz)
-                info["GTS_PDFXConformance"] = new PdfString(PdfText.EncodeString(__xzusatz));
+            info["GTS_PDFXVersion"] = new PdfString(PdfText.EncodeString(PdfXConformanceReport.IdentifierFor(infoPdfXVersion)));
+            if (PdfXConformanceReport.ConformanceIdentifierFor(infoPdfXVersion) is { } conformanceIdentifier)
+                info["GTS_PDFXConformance"] = new PdfString(PdfText.EncodeString(conformanceIdentifier));
         }
         if (PdfVtConformance == PdfVtVersion.Vt1)
             info["GTS_PDFVTVersion"] = new PdfString(PdfText.EncodeString("PDF/VT-1"));
         // /Trapped: expliziter Wert, sonst unter PDF/X "False", sonst weggelassen.
-        bool? __trapped = Trapped ?? (PdfXConformance is not null ? false : null);
-        if (__trapped is { } __trappedValue)
-            info["Trapped"] = new PdfName(__trappedValue ? "True" : "False");
+        bool? trapped = Trapped ?? (PdfXConformance is not null ? false : null);
+        if (trapped is { } trappedValue)
+            info["Trapped"] = new PdfName(trappedValue ? "True" : "False");
 
         PdfReference infoRef = objects.Add(info);
 
