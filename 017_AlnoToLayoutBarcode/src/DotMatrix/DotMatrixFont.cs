@@ -30,14 +30,14 @@ internal static class DotMatrixFont
             return (0, 0, Array.Empty<byte>());
         // Seven rows span the full height, so each cell is a square with side height / 7. For
         // example, a height of 14 gives 2-pixel cells.
-        double cellSize = height / 7.0;
+        double cellSize = height / RowCount;
         var polygons = new List<(double X, double Y)[]>();
         for ( var index = 0; index < text.Length; index++)
         {
             // A character's slot comes from its index, not from the characters drawn before it. A
             // character with no glyph, such as a space, still leaves a blank slot, and the text
             // after it stays aligned.
-            var originColumn = index * 6;
+            var originColumn = index * CellAdvance;
             // Lookup uses the invariant-culture uppercase form, so 'a' draws as 'A'.
             if (!GlyphMap.TryGetValue(char.ToUpperInvariant(text[index]), out var rows))
                 continue;
@@ -47,7 +47,7 @@ internal static class DotMatrixFont
                 var column = 0;
                 // Only the first five characters of a row pattern are read. '#' is ink; any other
                 // character is blank, and so is a position past the end of a shorter pattern.
-                for (;column < 5;)
+                for (;column < MaxColumns;)
                 {
                     if (column >= pattern.Length || pattern[column] != '#')
                     {
@@ -57,7 +57,7 @@ internal static class DotMatrixFont
                     // A horizontal run of adjacent '#' cells becomes one rectangle, not one per
                     // cell. For example, "##.##" gives two rectangles, each two cells wide.
                     var runStart = column;
-                    while (column < 5 && column < pattern.Length && pattern[column] == '#')
+                    while (column < MaxColumns && column < pattern.Length && pattern[column] == '#')
                         column++;
                     // Coordinates are in pixels from the top-left corner. The run covers cells
                     // from runStart up to, but not including, column.
@@ -78,7 +78,7 @@ internal static class DotMatrixFont
         // The last character's trailing blank column is dropped, so n characters take 6n − 1
         // cells. For example, "AB" at height 14 is (12 − 1) × 2 = 22 pixels wide and 14 tall. Both
         // sizes round up, so a fractional cell size still fits the last column and row.
-        var width = (int) Math.Ceiling(((text.Length * 6) - 1) * cellSize);
+        var width = (int) Math.Ceiling(((text.Length * CellAdvance) - 1) * cellSize);
         var pixelHeight = (int) Math.Ceiling(height);
         if (width <= 0 || pixelHeight <= 0)
             return (0, 0, Array.Empty<byte>());
