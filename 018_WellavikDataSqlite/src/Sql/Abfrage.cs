@@ -20,7 +20,7 @@ internal sealed class Abfrage
     private readonly List<string> _namen = [];
     private readonly List<Sortschluessel> _ordnung = [];
     private readonly List<(Ausdruck Ausdruck, Kollation Kollation)> _gruppe = [];
-    private readonly Auswahl _a;
+    private readonly Auswahl _auswahl;
     private Zugriff[] _zugriffe = [];
     private string[] _plantexte = [];
     private List<Ausdruck>[] _filter = [];
@@ -34,8 +34,8 @@ internal sealed class Abfrage
     private readonly List<bool> _ersteZeile = [];
     private bool _aggregiert;
     private List<Extrem>? _extreme;
-    private Kontext? _k;
-    private Umgebung? _u;
+    private Kontext? _kontext;
+    private Umgebung? _umgebung;
     private bool _begonnen;
     private bool _fertig;
     private int _ebene;
@@ -48,7 +48,7 @@ internal sealed class Abfrage
     private long _ueberspringen;
     private HashSet<Schluessel[]>? _gesehen;
 
-    private Abfrage(Auswahl a) => _a = a;
+    private Abfrage(Auswahl a) => _auswahl = a;
 
     internal string[] Spaltennamen => _namen.ToArray();
 
@@ -78,7 +78,7 @@ internal sealed class Abfrage
     internal bool HatAlias(int i)
     {
         var j = 0;
-        foreach (var e in _a.Spalten)
+        foreach (var e in _auswahl.Spalten)
         {
             if (e.Stern) return false;
             if (j++ == i) return e.Alias is not null;
@@ -95,8 +95,8 @@ internal sealed class Abfrage
 
     internal void Starte(Kontext k, Umgebung u)
     {
-        _k = k;
-        _u = u;
+        _kontext = k;
+        _umgebung = u;
         _begonnen = false;
         _fertig = false;
         _puffer = null;
@@ -107,12 +107,12 @@ internal sealed class Abfrage
         _ueberspringen = 0;
         if (_limit is not null)
         {
-            var l = Ganz(_limit.Werte(k), _a.Limit!.Start);
+            var l = Ganz(_limit.Werte(k), _auswahl.Limit!.Start);
             // A negative LIMIT means no limit, and a negative OFFSET counts as 0.
             _uebrig = l < 0 ? long.MaxValue : l;
         }
         if (_versatz is not null)
-            _ueberspringen = Math.Max(0, Ganz(_versatz.Werte(k), _a.Versatz!.Start));
+            _ueberspringen = Math.Max(0, Ganz(_versatz.Werte(k), _auswahl.Versatz!.Start));
         // Grouped or ordered results are fully materialised here. OFFSET becomes the starting
         // position in the buffer and is zeroed so Naechste does not skip again.
         if (_aggregiert || _ordnung.Count > 0)
@@ -123,7 +123,7 @@ internal sealed class Abfrage
             _pufferstelle = (int)Math.Min(_ueberspringen, _puffer.Count);
             _ueberspringen = 0;
         }
-        else if (_a.Distinct)
+        else if (_auswahl.Distinct)
             _gesehen = new(Schluesselvergleich.Instanz);
     }
 
@@ -180,30 +180,30 @@ internal sealed class Abfrage
 
     private void Plane(List<Wert[]> zeilen, int eltern, ref int id)
     {
-        void cx(int eigene, int von, string text) => zeilen.Add(
+        void Planzeile(int eigene, int von, string text) => zeilen.Add(
             [Wert.Ganzzahl(eigene), Wert.Ganzzahl(von), Wert.Ganzzahl(0), Wert.Text(text)]);
         // The first row gets id 2 because id is incremented before use. Each view adds a
         // CO-ROUTINE row that is the parent of its own plan.
-        if (_quellen.Count == 0) cx(++id, eltern, "SCAN CONSTANT ROW");
+        if (_quellen.Count == 0) Planzeile(++id, eltern, "SCAN CONSTANT ROW");
         for (var i = 0; i < _quellen.Count; i++)
         {
             var q = _quellen[i];
             if (q.Sicht is not null)
             {
                 var hilfe = ++id;
-                cx(hilfe, eltern, "CO-ROUTINE " + q.Objektname);
+                Planzeile(hilfe, eltern, "CO-ROUTINE " + q.Objektname);
                 q.Sicht.Plane(zeilen, hilfe, ref id);
             }
-            cx(++id, eltern, _plantexte[i] + (q.Verknuepfung == Verknuepfungsart.Links ? " LEFT-JOIN" : string.Empty));
+            Planzeile(++id, eltern, _plantexte[i] + (q.Verknuepfung == Verknuepfungsart.Links ? " LEFT-JOIN" : string.Empty));
         }
-        if (_aggregiert && _gruppe.Count > 0) cx(++id, eltern, "USE TEMP B-TREE FOR GROUP BY");
-        if (_a.Distinct) cx(++id, eltern, "USE TEMP B-TREE FOR DISTINCT");
-        if (_ordnung.Count > 0) cx(++id, eltern, "USE TEMP B-TREE FOR ORDER BY");
+        if (_aggregiert && _gruppe.Count > 0) Planzeile(++id, eltern, "USE TEMP B-TREE FOR GROUP BY");
+        if (_auswahl.Distinct) Planzeile(++id, eltern, "USE TEMP B-TREE FOR DISTINCT");
+        if (_ordnung.Count > 0) Planzeile(++id, eltern, "USE TEMP B-TREE FOR ORDER BY");
     }
 
     private void Binde(Umgebung u)
     {
-        var a = _a;
+        var a = _auswahl;
         BindeQuellen(u);
         // At least one filter list exists, so WHERE without FROM has somewhere to go.
         var n = Math.Max(1, _quellen.Count);
@@ -323,9 +323,9 @@ internal sealed class Abfrage
 
     private void BindeQuellen(Umgebung u)
     {
-        for (var i = 0; i < _a.Quellen.Count; i++)
+        for (var i = 0; i < _auswahl.Quellen.Count; i++)
         {
-            var element = _a.Quellen[i];
+            var element = _auswahl.Quellen[i];
             var q = Finde(element, i, u);
             if (element.Argumente is { } args)
             {
@@ -636,7 +636,7 @@ internal sealed class Abfrage
         if (aliasZuerst && innen is Namensausdruck { Schema: null, Tabelle: null } n)
         {
             var i = 0;
-            foreach (var e in _a.Spalten)
+            foreach (var e in _auswahl.Spalten)
             {
                 if (e.Stern) break;
                 if (e.Alias is { } alias && Namen.Gleich(alias, n.Name))
@@ -733,7 +733,7 @@ internal sealed class Abfrage
     {
         var z = _quellen[i].Zeiger!;
         z.Nullzeile = false;
-        z.Oeffne(_k!);
+        z.Oeffne(_kontext!);
         _getroffen[i] = false;
     }
 
@@ -745,7 +745,7 @@ internal sealed class Abfrage
         while (z.Naechster())
         {
             // Nach 256 Zeilen prüfen, ob abgebrochen werden soll.
-            if ((++_schritte & 0xFF) == 0) _k!.Abbruch?.Pruefe();
+            if ((++_schritte & 0xFF) == 0) _kontext!.Abbruch?.Pruefe();
             // Rows failing the join condition do not count as a match. Rows that match but fail
             // the filters still count, so they suppress the null row.
             if (!Erfuellt(_bedingung[i])) continue;
@@ -768,13 +768,13 @@ internal sealed class Abfrage
     private bool Erfuellt(List<Ausdruck> bedingungen)
     {
         foreach (var b in bedingungen)
-            if (Ausdruck.Wahrheit(b.Werte(_k!)) != true) return false;
+            if (Ausdruck.Wahrheit(b.Werte(_kontext!)) != true) return false;
         return true;
     }
 
     internal bool Auslagern { get; set; }
 
-    internal Wert Hole(int i) => _spalten[i].Werte(_k!);
+    internal Wert Hole(int i) => _spalten[i].Werte(_kontext!);
 
     internal int LiesTeil(int i, long versatz, Span<byte> ziel)
     {
@@ -792,7 +792,7 @@ internal sealed class Abfrage
     {
         var ausgabe = _puffer1 ??= new Wert[_spalten.Count];
         // DISTINCT vergleicht den ganzen Wert und braucht keine Marke.
-        var erlaubt = Auslagern && !_a.Distinct;
+        var erlaubt = Auslagern && !_auswahl.Distinct;
         for (var i = 0; i < ausgabe.Length; i++)
         {
             // With Auslagern set, stored table column values over 64 KiB are returned as a
@@ -804,7 +804,7 @@ internal sealed class Abfrage
                 && s.Quelle.Tabelle!.Spalten[s.Spalte].Berechnung != Berechnung.Virtuell
                 && tz.Laenge(s.Spalte) is var len && len > Auslagerungsschwelle)
                 ausgabe[i] = Wert.Ausgelagert(tz.Klasse(s.Spalte), len);
-            else ausgabe[i] = _spalten[i].Werte(_k!);
+            else ausgabe[i] = _spalten[i].Werte(_kontext!);
         }
         return ausgabe;
     }
@@ -812,7 +812,7 @@ internal sealed class Abfrage
     private Wert[] Projiziere()
     {
         var z = new Wert[_spalten.Count];
-        for (var i = 0; i < z.Length; i++) z[i] = _spalten[i].Werte(_k!);
+        for (var i = 0; i < z.Length; i++) z[i] = _spalten[i].Werte(_kontext!);
         return z;
     }
 
@@ -828,9 +828,9 @@ internal sealed class Abfrage
         var bedarf = _uebrig == long.MaxValue || _uebrig > long.MaxValue - _ueberspringen ? long.MaxValue : _uebrig + _ueberspringen;
         // Without DISTINCT and with LIMIT+OFFSET below HoechstZeilen, a bounded heap keeps only
         // the needed rows.
-        if (!_a.Distinct && bedarf < HoechstZeilen) return Halde((int)bedarf);
+        if (!_auswahl.Distinct && bedarf < HoechstZeilen) return Halde((int)bedarf);
         var liste = new List<Sortzeile>();
-        var gesehen = _a.Distinct ? new HashSet<Schluessel[]>(Schluesselvergleich.Instanz) : null;
+        var gesehen = _auswahl.Distinct ? new HashSet<Schluessel[]>(Schluesselvergleich.Instanz) : null;
         // Bei kleinem Bedarf wird zwischendurch sortiert und auf den Bedarf gekürzt.
         var grenze = bedarf < 500000 ? Math.Max(1024, (int)bedarf * 2) : int.MaxValue;
         long groesse = 0, nummer = 0;
@@ -872,7 +872,7 @@ internal sealed class Abfrage
         while (NaechsteQuellzeile())
         {
             for (var i = 0; i < tmp.Length; i++)
-                tmp[i] = _ordnung[i].Spalte is { } s ? _spalten[s].Werte(_k!) : _ordnung[i].Ausdruck!.Werte(_k!);
+                tmp[i] = _ordnung[i].Spalte is { } s ? _spalten[s].Werte(_kontext!) : _ordnung[i].Ausdruck!.Werte(_kontext!);
             var z = new Sortzeile([], tmp, nummer++);
             if (halde.Count >= bedarf)
             {
@@ -911,7 +911,7 @@ internal sealed class Abfrage
     {
         var s = new Wert[_ordnung.Count];
         for (var i = 0; i < s.Length; i++)
-            s[i] = _ordnung[i].Spalte is { } n ? werte[n] : _ordnung[i].Ausdruck!.Werte(_k!);
+            s[i] = _ordnung[i].Spalte is { } n ? werte[n] : _ordnung[i].Ausdruck!.Werte(_kontext!);
         return s;
     }
 
@@ -946,7 +946,7 @@ internal sealed class Abfrage
             {
                 var schluessel = new Schluessel[_gruppe.Count];
                 for (var i = 0; i < schluessel.Length; i++)
-                    schluessel[i] = Schluessel.Aus(_gruppe[i].Ausdruck.Werte(_k!), _gruppe[i].Kollation);
+                    schluessel[i] = Schluessel.Aus(_gruppe[i].Ausdruck.Werte(_kontext!), _gruppe[i].Kollation);
                 if (!siehe.TryGetValue(schluessel, out grupp!))
                 {
                     // At most HoechstZeilen distinct groups.
@@ -959,7 +959,7 @@ internal sealed class Abfrage
             var neu = false;
             for (var i = 0; i < _aggregate.Count; i++)
             {
-                _aggregate[i].Schritt(grupp.Zustaende[i], _k!);
+                _aggregate[i].Schritt(grupp.Zustaende[i], _kontext!);
                 // _extreme serves only as a marker that such min/max calls exist. Kern unwraps a
                 // DISTINCT aggregate so its extreme is seen.
                 if (_extreme is not null && Kern(grupp.Zustaende[i]) is Extrem e && e.Neu) neu = true;
@@ -976,7 +976,7 @@ internal sealed class Abfrage
         }
         // Ausgabe mit dem Schnappschuss der Gruppe für HAVING und die Projektionen.
         var roh2 = new List<Sortzeile>(reihenfolge.Count);
-        var gesehen = _a.Distinct ? new HashSet<Schluessel[]>(Schluesselvergleich.Instanz) : null;
+        var gesehen = _auswahl.Distinct ? new HashSet<Schluessel[]>(Schluesselvergleich.Instanz) : null;
         long nummer = 0;
         try
         {
@@ -987,9 +987,9 @@ internal sealed class Abfrage
                 // HAVING and the projection read aggregate results and bare columns from the
                 // context, so both are set per group before evaluating. The finally clears the
                 // snapshot even when evaluation throws.
-                _k!.Aggregatwerte = endwerte;
-                _k.Schnappschuss = grupp.Nackte;
-                if (_habend is not null && Ausdruck.Wahrheit(_habend.Werte(_k)) != true) continue;
+                _kontext!.Aggregatwerte = endwerte;
+                _kontext.Schnappschuss = grupp.Nackte;
+                if (_habend is not null && Ausdruck.Wahrheit(_habend.Werte(_kontext)) != true) continue;
                 var z = Projiziere();
                 // DISTINCT applies after HAVING; groups keep first-seen order unless ORDER BY
                 // sorts them.
@@ -997,7 +997,7 @@ internal sealed class Abfrage
                 roh2.Add(new(z, SortWerte(z), nummer++));
             }
         }
-        finally { _k!.Schnappschuss = null; }
+        finally { _kontext!.Schnappschuss = null; }
         // Ohne ORDER BY bleibt die Reihenfolge der Gruppen: Das erste Vorkommen.
         Sortiere(roh2);
         var rohe = new List<Wert[]>(roh2.Count);

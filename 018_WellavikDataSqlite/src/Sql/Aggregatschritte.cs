@@ -9,7 +9,7 @@ internal sealed partial class Zaehlung
 	{
 		if (a.Length == 0 || !a[0].IstNull)
 			{
-				this._n++;
+				this._anzahl++;
 			}
 	}
 }

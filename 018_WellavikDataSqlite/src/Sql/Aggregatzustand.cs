@@ -29,11 +29,11 @@ internal abstract class Aggregatzustand
 /// <summary>Zählt die Zeilen.</summary>
 internal sealed partial class Zaehlung : Aggregatzustand
 {
-	private long _n;
+	private long _anzahl;
 
 	internal override Wert Ende()
 	{
-		return Wert.Ganzzahl(this._n);
+		return Wert.Ganzzahl(this._anzahl);
 	}
 }
 
@@ -66,45 +66,45 @@ internal sealed class Summe : Aggregatzustand
 				return;
 			}
 		// Ein Textwert wird zunächst in einen sachgerechten Numerischen Wert überführt.
-		Wert wert2 = ((wert.Klasse == Speicherklasse.Text) ? Umwandlung.NumerischeAffinitaet(in wert) : wert);
+		Wert numerisch = ((wert.Klasse == Speicherklasse.Text) ? Umwandlung.NumerischeAffinitaet(in wert) : wert);
 		this._anzahl++;
 		// While every value is an integer, the sum stays exact in _ganz; the first real or the
 		// first overflow switches for good to compensated double summation.
 		if (!this._genaeht)
 			{
-				if (wert2.Klasse != Speicherklasse.Ganzzahl)
+				if (numerisch.Klasse != Speicherklasse.Ganzzahl)
 					{
 						// The integer sum so far is carried into the double accumulator before the
 						// current value is added.
 						this.InitGanz(this._ganz);
 						this._genaeht = true;
-						this.Schritt(Umwandlung.AlsReal(in wert2));
+						this.Schritt(Umwandlung.AlsReal(in numerisch));
 						return;
 					}
 				long ganz = this._ganz;
-				long ganz2 = wert2.AlsGanzzahl;
-				long num = ganz + ganz2;
+				long summand = numerisch.AlsGanzzahl;
+				long neu = ganz + summand;
 				// Signed overflow happens only when both operands share a sign and the result's
 				// sign differs: long.MaxValue + 1 wraps to long.MinValue.
-				if (((ganz ^ num) & (ganz2 ^ num)) < 0L)
+				if (((ganz ^ neu) & (summand ^ neu)) < 0L)
 					{
 						// _ganz keeps the sum before the overflow; SUM then fails in Ende, while
 						// TOTAL and AVG go on in double.
 						this._ueberlauf = true;
 						this.InitGanz(this._ganz);
 						this._genaeht = true;
-						this.SchrittGanz(ganz2);
+						this.SchrittGanz(summand);
 						return;
 					}
-				this._ganz = num;
+				this._ganz = neu;
 			}
-		else if (wert2.Klasse == Speicherklasse.Ganzzahl)
+		else if (numerisch.Klasse == Speicherklasse.Ganzzahl)
 			{
-				this.SchrittGanz(wert2.AlsGanzzahl);
+				this.SchrittGanz(numerisch.AlsGanzzahl);
 			}
 		else
 			{
-				this.Schritt(Umwandlung.AlsReal(in wert2));
+				this.Schritt(Umwandlung.AlsReal(in numerisch));
 			}
 	}
 
@@ -142,16 +142,16 @@ internal sealed class Summe : Aggregatzustand
 	private void Schritt(double r)
 	{
 		double summe = this._summe;
-		double num = summe + r;
+		double neu = summe + r;
 		if (System.Math.Abs(summe) > System.Math.Abs(r))
 			{
-				this._fehler += summe - num + r;
+				this._fehler += summe - neu + r;
 			}
 		else
 			{
-				this._fehler += r - num + summe;
+				this._fehler += r - neu + summe;
 			}
-		this._summe = num;
+		this._summe = neu;
 	}
 
 	private void SchrittGanz(long v)
@@ -162,9 +162,9 @@ internal sealed class Summe : Aggregatzustand
 				this.Schritt(v);
 				return;
 			}
-		long num = v % 16384;
-		this.Schritt(v - num);
-		this.Schritt(num);
+		long rest = v % 16384;
+		this.Schritt(v - rest);
+		this.Schritt(rest);
 	}
 
 	/// <summary>
@@ -178,9 +178,9 @@ internal sealed class Summe : Aggregatzustand
 				this._fehler = 0.0;
 				return;
 			}
-		long num = v % 16384;
-		this._summe = v - num;
-		this._fehler = num;
+		long rest = v % 16384;
+		this._summe = v - rest;
+		this._fehler = rest;
 	}
 }
 
@@ -220,8 +220,8 @@ internal sealed class Extrem : Aggregatzustand
 				return;
 			}
 		// Ties keep the earlier value; the order follows Kollation.
-		int num = Vergleich.Vergleiche(in wert, in this._bester, Kollation);
-		if ((this._max && num > 0) || (!this._max && num < 0))
+		int vergleich = Vergleich.Vergleiche(in wert, in this._bester, Kollation);
+		if ((this._max && vergleich > 0) || (!this._max && vergleich < 0))
 			{
 				this._bester = wert;
 				this.Neu = true;
@@ -314,9 +314,9 @@ internal readonly struct Schluessel : System.IEquatable<Schluessel>
 			{
 				Speicherklasse.Null => default(Schluessel),
 				Speicherklasse.Ganzzahl => new Schluessel(1, w.AlsGanzzahl, 0.0, null, 0),
-				Speicherklasse.Real => w.AlsReal is var num && num == System.Math.Floor(num) && num >= -9.2233720368547758E+18 && num < 9.2233720368547758E+18
-					? new Schluessel(1, (long)num, 0.0, null, 0)
-					: new Schluessel(2, 0L, num, null, 0),
+				Speicherklasse.Real => w.AlsReal is var real && real == System.Math.Floor(real) && real >= -9.2233720368547758E+18 && real < 9.2233720368547758E+18
+					? new Schluessel(1, (long)real, 0.0, null, 0)
+					: new Schluessel(2, 0L, real, null, 0),
 				Speicherklasse.Blob => new Schluessel(4, 0L, 0.0, w.AlsBlob, 0),
 				_ => kollation switch
 				{
@@ -332,26 +332,26 @@ internal readonly struct Schluessel : System.IEquatable<Schluessel>
 			// Only bytes up to and including the first zero byte are folded and kept, and the full
 			// length is stored beside them. "Ab\0x" and "aB\0y" both become [a,b,0] with length 4,
 			// so they are equal.
-			int num = System.Array.IndexOf<byte>(bytes, (byte)0);
-			int num2 = ((num < 0) ? bytes.Length : (num + 1));
-			byte[] array = new byte[num2];
-			for (int i = 0; i < num2; i++)
+			int nullbyte = System.Array.IndexOf<byte>(bytes, (byte)0);
+			int laenge = ((nullbyte < 0) ? bytes.Length : (nullbyte + 1));
+			byte[] gefaltet = new byte[laenge];
+			for (int i = 0; i < laenge; i++)
 				{
-					array[i] = (byte)Vergleich.Klein(bytes[i]);
+					gefaltet[i] = (byte)Vergleich.Klein(bytes[i]);
 				}
-			return new Schluessel(3, 0L, 0.0, array, bytes.Length);
+			return new Schluessel(3, 0L, 0.0, gefaltet, bytes.Length);
 		}
 
 		// RTRIM: nachgestellte Leerzeichen zählen nicht.
 		static Schluessel Rtrim(byte[] bytes)
 		{
-			int num = bytes.Length;
+			int laenge = bytes.Length;
 			// Only byte 0x20 is trimmed, so "ab  " and "ab" give the same key.
-			while (num > 0 && bytes[num - 1] == 32)
+			while (laenge > 0 && bytes[laenge - 1] == 32)
 				{
-					num--;
+					laenge--;
 				}
-			return new Schluessel(3, 0L, 0.0, bytes[..num], -1);
+			return new Schluessel(3, 0L, 0.0, bytes[..laenge], -1);
 		}
 	}
 
@@ -363,8 +363,8 @@ internal readonly struct Schluessel : System.IEquatable<Schluessel>
 				if (this._bytes != null)
 					{
 						byte[] bytes = this._bytes;
-						byte[] bytes2 = other._bytes;
-						return bytes2 != null && System.MemoryExtensions.SequenceEqual<byte>(System.MemoryExtensions.AsSpan(bytes), bytes2);
+						byte[] andere = other._bytes;
+						return andere != null && System.MemoryExtensions.SequenceEqual<byte>(System.MemoryExtensions.AsSpan(bytes), andere);
 					}
 				return other._bytes == null;
 			}

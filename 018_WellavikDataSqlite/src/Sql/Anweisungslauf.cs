@@ -13,7 +13,7 @@ internal sealed class Anweisungslauf( Sitzung sitzung, Parser parser, Kontext k,
 {
     private readonly Sitzung _sitzung = sitzung;
     private readonly Parser _parser = parser;
-    private readonly Kontext _k = k;
+    private readonly Kontext _kontext = k;
     private readonly Func<Parser, Wert[]>? _parameter = parameter;
 
     /// <summary>Die zuletzt gelesene Anweisung.</summary>
@@ -26,21 +26,21 @@ internal sealed class Anweisungslauf( Sitzung sitzung, Parser parser, Kontext k,
         while( !_parser.Ende )
         {
             // Cancellation is checked once before each statement is read.
-            _k.Abbruch?.Pruefe();
+            _kontext.Abbruch?.Pruefe();
             Anweisung a = _parser.NaechsteAnweisung();
             // This is set before the statement runs, so after an exception it names the statement
             // that failed.
             Letzte = a;
             if( _parameter is not null )
-                _k.Parameter = _parameter( _parser );
+                _kontext.Parameter = _parameter( _parser );
             if( a is Auswahl auswahl )
-                return Ergebnismenge.Auswahl( _sitzung, auswahl, _k, false );
-            if( a is Planerklaerung ek )
-                return Ergebnismenge.Auswahl( _sitzung, ek.Auswahl, _k, true );
+                return Ergebnismenge.Auswahl( _sitzung, auswahl, _kontext, false );
+            if( a is Planerklaerung erklaerung )
+                return Ergebnismenge.Auswahl( _sitzung, erklaerung.Auswahl, _kontext, true );
             if( a is Transaktionsanweisung t )
             {
                 // Transaction statements go through the session and never yield a result set.
-                _sitzung.Fuehre( t, _k.Abbruch?.Token ?? CancellationToken.None );
+                _sitzung.Fuehre( t, _kontext.Abbruch?.Token ?? CancellationToken.None );
                 continue;
             }
             // ATTACH und DETACH sind in einer laufenden Transaktion nicht erlaubt.
@@ -49,7 +49,7 @@ internal sealed class Anweisungslauf( Sitzung sitzung, Parser parser, Kontext k,
                     ? "ATTACH geht nicht in einer laufenden Transaktion."
                     : "DETACH geht nicht in einer laufenden Transaktion.",
                     Sqlitecode.Error, null, a.Start + 1 );
-            Ergebnis v = Ausfuehrer.Fuehre( _sitzung.Verbund, a, _k );
+            Ergebnis v = Ausfuehrer.Fuehre( _sitzung.Verbund, a, _kontext );
             // A statement without result columns is executed and skipped. An empty text returns
             // null at once.
             if( v.Spalten.Length > 0 )

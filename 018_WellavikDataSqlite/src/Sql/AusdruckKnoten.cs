@@ -4,7 +4,7 @@ using Wellavik.Data.Sqlite.Schema;
 
 namespace Wellavik.Data.Sqlite.Sql;
 
-using L = System.Collections.Generic.IEnumerable<Ausdruck>;
+using Ausdruecke = System.Collections.Generic.IEnumerable<Ausdruck>;
 
 /// <summary>Ein Knoten im Ausdrucksbaum.</summary>
 internal abstract class Ausdruck
@@ -38,7 +38,7 @@ internal abstract class Ausdruck
 	internal virtual Wellavik.Data.Sqlite.Schema.Affinitaetsart? Affinitaet => null;
 
 	/// <summary>Die Kindknoten.</summary>
-	internal abstract L Kinder {
+	internal abstract Ausdruecke Kinder {
 		get;
 	}
 
@@ -167,7 +167,7 @@ internal sealed class Literal : Ausdruck
 		init;
 	}
 
-	internal override L Kinder => System.Array.Empty<Ausdruck>();
+	internal override Ausdruecke Kinder => System.Array.Empty<Ausdruck>();
 	internal override Wellavik.Data.Sqlite.Schema.Wert Werte(Kontext k) => this.Wert;
 }
 
@@ -193,7 +193,7 @@ internal sealed class Parameterausdruck : Ausdruck
 		Name = name;
 	}
 
-	internal override L Kinder => System.Array.Empty<Ausdruck>();
+	internal override Ausdruecke Kinder => System.Array.Empty<Ausdruck>();
 
 	/// <summary>
 	/// A parameter past the bound values reads as NULL rather than failing.
@@ -245,7 +245,7 @@ internal sealed class Namensausdruck : Ausdruck
 		DoppeltAngefuehrt = doppeltAngefuehrt;
 	}
 
-	internal override L Kinder => System.Array.Empty<Ausdruck>();
+	internal override Ausdruecke Kinder => System.Array.Empty<Ausdruck>();
 
 	internal override Ausdruck Binde(Binder b) => b.LoeseName(this);
 
@@ -283,7 +283,7 @@ internal sealed class Unaerausdruck : Ausdruck
 		Innen = innen;
 	}
 
-	internal override L Kinder => new[] { this.Innen };
+	internal override Ausdruecke Kinder => new[] { this.Innen };
 	protected override void BindeKinder(Binder b) => this.Innen = this.Innen.Binde(b);
 
 	internal override Wellavik.Data.Sqlite.Schema.Wert Werte(Kontext k) {
