@@ -128,9 +128,9 @@ internal sealed class Typangabe
         /// <summary>
         /// Skips trailing whitespace first, so "int  " still counts as fully read.
         /// </summary>
-        public bool AmEnde { get { Leerraum(); return _stelle == ek.Length; } }
+        public bool AmEnde { get { Leerraum(); return _stelle == _text.Length; } }
 
-        private string ek = text;
+        private string _text = text;
         private int _stelle;
         public Typangabe? Typ(int tiefe)
         {
@@ -199,7 +199,7 @@ internal sealed class Typangabe
                 Leerraum();
                 // A base type ends before a closing parenthesis, comma, bracket or postfix
                 // keyword, leaving these to the enclosing row or the suffix loop.
-                if (_stelle >= ek.Length || ek[_stelle] is ')' or ',' or '[' || IstWort("ARRAY") || IstWort("MULTISET")) break;
+                if (_stelle >= _text.Length || _text[_stelle] is ')' or ',' or '[' || IstWort("ARRAY") || IstWort("MULTISET")) break;
                 // Arguments may only be integers or max, joined without whitespace, so "decimal (
                 // 10 , 2 )" becomes "decimal(10,2)".
                 if (Nimm('('))
@@ -220,12 +220,12 @@ internal sealed class Typangabe
                     continue;
                 }
                 int anfang = _stelle;
-                while (_stelle < ek.Length && (char.IsAsciiLetterOrDigit(ek[_stelle]) || ek[_stelle] == '_')) _stelle++;
+                while (_stelle < _text.Length && (char.IsAsciiLetterOrDigit(_text[_stelle]) || _text[_stelle] == '_')) _stelle++;
                 // Any other character, such as '.' or '-', makes the whole type unreadable.
                 if (_stelle == anfang) return null;
                 // Words are joined by single spaces, giving "timestamp(3) WITH TIME ZONE" for any
                 // spacing of the input.
-                text.Append(text.Length > 0 ? " " : string.Empty).Append(ek, anfang, _stelle - anfang);
+                text.Append(text.Length > 0 ? " " : string.Empty).Append(_text, anfang, _stelle - anfang);
             }
             return text.Length > 0 ? Grund(text.ToString()) : null;
         }
@@ -237,9 +237,9 @@ internal sealed class Typangabe
             if (Nimm('"'))
             {
                 StringBuilder name = new();
-                while (_stelle < ek.Length)
+                while (_stelle < _text.Length)
                 {
-                    char zeichen = ek[_stelle++];
+                    char zeichen = _text[_stelle++];
                     if (zeichen != '"') name.Append(zeichen);
                     else if (Nimm('"')) name.Append('"');
                     else return name.Length > 0 ? name.ToString() : null;
@@ -247,27 +247,27 @@ internal sealed class Typangabe
                 return null;
             }
             int anfang = _stelle;
-            while (_stelle < ek.Length && (char.IsAsciiLetterOrDigit(ek[_stelle]) || ek[_stelle] == '_')) _stelle++;
+            while (_stelle < _text.Length && (char.IsAsciiLetterOrDigit(_text[_stelle]) || _text[_stelle] == '_')) _stelle++;
             // Unquoted names take ASCII letters, digits and underscore and must not start with a
             // digit.
-            return _stelle > anfang && !char.IsAsciiDigit(ek[anfang]) ? ek[anfang.. _stelle] : null;
+            return _stelle > anfang && !char.IsAsciiDigit(_text[anfang]) ? _text[anfang.. _stelle] : null;
         }
 
         private int? Zahl()
         {
             int anfang = _stelle;
-            while (_stelle < ek.Length && char.IsAsciiDigit(ek[_stelle]) && _stelle - anfang < 10) _stelle++;
+            while (_stelle < _text.Length && char.IsAsciiDigit(_text[_stelle]) && _stelle - anfang < 10) _stelle++;
             // At most ten digits are taken, and TryParse rejects a run above int.MaxValue, so
             // "[9999999999]" yields null and the whole type fails.
-            return _stelle > anfang && int.TryParse(ek.AsSpan(anfang, _stelle - anfang), NumberStyles.None, CultureInfo.InvariantCulture, out int wert)
+            return _stelle > anfang && int.TryParse(_text.AsSpan(anfang, _stelle - anfang), NumberStyles.None, CultureInfo.InvariantCulture, out int wert)
                 ? wert : null;
         }
 
-        private void Leerraum() { while (_stelle < ek.Length && char.IsWhiteSpace(ek[_stelle])) _stelle++; }
+        private void Leerraum() { while (_stelle < _text.Length && char.IsWhiteSpace(_text[_stelle])) _stelle++; }
 
         private bool Nimm(char zeichen)
         {
-            if (_stelle >= ek.Length || ek[_stelle] != zeichen) return false;
+            if (_stelle >= _text.Length || _text[_stelle] != zeichen) return false;
             _stelle++;
             return true;
         }
@@ -276,8 +276,8 @@ internal sealed class Typangabe
         /// The match must end at the input's end or before a character other than a letter, digit
         /// or underscore, so "ARRAYS" is not the keyword ARRAY.
         /// </summary>
-        private bool IstWort(string wort) => string.Compare(ek, _stelle, wort, 0, wort.Length, StringComparison.OrdinalIgnoreCase) == 0 &&
-            _stelle + wort.Length <= ek.Length && (_stelle + wort.Length == ek.Length || (!char.IsAsciiLetterOrDigit(ek[_stelle + wort.Length]) && ek[_stelle + wort.Length] != '_'));
+        private bool IstWort(string wort) => string.Compare(_text, _stelle, wort, 0, wort.Length, StringComparison.OrdinalIgnoreCase) == 0 &&
+            _stelle + wort.Length <= _text.Length && (_stelle + wort.Length == _text.Length || (!char.IsAsciiLetterOrDigit(_text[_stelle + wort.Length]) && _text[_stelle + wort.Length] != '_'));
 
         private bool NimmWort(string wort) { Leerraum(); if (!IstWort(wort)) return false; _stelle += wort.Length; return true; }
 
@@ -287,8 +287,8 @@ internal sealed class Typangabe
         private bool Folgt(char zeichen, int nachWort)
         {
             int i = _stelle + nachWort;
-            while (i < ek.Length && char.IsWhiteSpace(ek[i])) i++;
-            return i < ek.Length && ek[i] == zeichen;
+            while (i < _text.Length && char.IsWhiteSpace(_text[i])) i++;
+            return i < _text.Length && _text[i] == zeichen;
         }
     }
 }
