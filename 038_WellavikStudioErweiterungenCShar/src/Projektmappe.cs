@@ -17,7 +17,7 @@ internal sealed class Projektmappe : IBaumAnbieter
     /// Unit separator between the kind letter and the paths in a node id, so paths containing
     /// ordinary punctuation still split cleanly.
     /// </summary>
-    private const char T = '\u001F';
+    private const char Trenner = '\u001F';
 
     /// <summary>Ordner, die der Ordnerbaum auslässt.</summary>
     private static readonly HashSet<string> Ausgeblendet = new(StringComparer.OrdinalIgnoreCase) { "bin", "obj", "node_modules" };
@@ -56,12 +56,12 @@ internal sealed class Projektmappe : IBaumAnbieter
         {
             // With any solution present, only solutions are shown at the root; projects appear
             // only beneath them.
-            if (stand.Mappen.Count > 0) return stand.Mappen.Select(m => new BaumKnoten("m" + T + m.Pfad, $"Projektmappe „{m.Name}“ ({Anzahl(m.Projekte.Count)})", "mappe", true, Kontextwerte: "mappe")).ToList();
+            if (stand.Mappen.Count > 0) return stand.Mappen.Select(m => new BaumKnoten("m" + Trenner + m.Pfad, $"Projektmappe „{m.Name}“ ({Anzahl(m.Projekte.Count)})", "mappe", true, Kontextwerte: "mappe")).ToList();
             return stand.Projekte.Select(ProjektKnoten).ToList();
         }
         // Node ids are kind letter plus fields, e.g. "o␟C:\a.sln␟src/tests" splits into three
         // parts for a solution folder.
-        var teile = knoten.Split(T);
+        var teile = knoten.Split(Trenner);
         switch (teile)
         {
             // Projektmappe: ihre Ordner und ihre Projekte.
@@ -78,8 +78,8 @@ internal sealed class Projektmappe : IBaumAnbieter
                 // Projektverweise, dann Pakete.
                 {
                     var liste = new List<BaumKnoten>();
-                    liste.AddRange(p.Verweise.Select(v => new BaumKnoten("v" + T + p.Pfad + T + v, Path.GetFileNameWithoutExtension(v), "projekt", false, "studio.dateiOeffnen", [v])));
-                    liste.AddRange(p.Pakete.Select(n => new BaumKnoten("n" + T + p.Pfad + T + n, n, "paket", false)));
+                    liste.AddRange(p.Verweise.Select(v => new BaumKnoten("v" + Trenner + p.Pfad + Trenner + v, Path.GetFileNameWithoutExtension(v), "projekt", false, "studio.dateiOeffnen", [v])));
+                    liste.AddRange(p.Pakete.Select(n => new BaumKnoten("n" + Trenner + p.Pfad + Trenner + n, n, "paket", false)));
                     return liste;
                 }
             case ["d", var einpfad]:
@@ -97,7 +97,7 @@ internal sealed class Projektmappe : IBaumAnbieter
     {
         var liste = new List<BaumKnoten>();
         // The dependencies node is added only when there is something to list under it.
-        if (p.Verweise.Count + p.Pakete.Count > 0) liste.Add(new BaumKnoten("a" + T + p.Pfad, "Abhängigkeiten", "abhaengigkeiten", true));
+        if (p.Verweise.Count + p.Pakete.Count > 0) liste.Add(new BaumKnoten("a" + Trenner + p.Pfad, "Abhängigkeiten", "abhaengigkeiten", true));
         var ordner = Path.GetDirectoryName(p.Pfad);
         if (ordner is not null) liste.AddRange(Ordner(ordner));
         return liste;
@@ -121,7 +121,7 @@ internal sealed class Projektmappe : IBaumAnbieter
         bool IstEbene(string o) => Eltern(o) == ordner;
         var liste = new List<BaumKnoten>();
         foreach (var o in mappe.Ordner.Where(IstEbene).Order(StringComparer.OrdinalIgnoreCase))
-            liste.Add(new BaumKnoten("o" + T + mappe.Pfad + T + o, o[(o.LastIndexOf('/') + 1)..], "ordner", true,
+            liste.Add(new BaumKnoten("o" + Trenner + mappe.Pfad + Trenner + o, o[(o.LastIndexOf('/') + 1)..], "ordner", true,
                 Kontextwerte: "loesungsordner"));
         // At the top level this also takes projects whose folder the solution does not declare, so
         // none go missing.
@@ -137,7 +137,7 @@ internal sealed class Projektmappe : IBaumAnbieter
     private static Mappe? Mappe(ProjektStand stand, string pfad) => stand.Mappen.FirstOrDefault(m => m.Pfad == pfad);
 
     private static BaumKnoten ProjektKnoten(ProjektInfo p) => new(
-        "p" + T + p.Pfad, p.Name, "projekt", true,
+        "p" + Trenner + p.Pfad, p.Name, "projekt", true,
         Kontextwerte: p.IstProgramm ? "programm" : "projekt");
 
     private List<BaumKnoten> Ordner(string ordner)
@@ -167,19 +167,19 @@ internal sealed class Projektmappe : IBaumAnbieter
         }
         var liste = new List<BaumKnoten>();
         liste.AddRange(ordnerliste.OrderBy(o => o.Name, StringComparer.OrdinalIgnoreCase).Select(o =>
-            new BaumKnoten("d" + T + o.Pfad, o.Name, "ordner", true, Kontextwerte: "ordner")));
+            new BaumKnoten("d" + Trenner + o.Pfad, o.Name, "ordner", true, Kontextwerte: "ordner")));
         // Dateien öffnen sich beim Anklicken.
         liste.AddRange(datei.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase).Select(d =>
-            new BaumKnoten("f" + T + d.Pfad, d.Name, "datei", false, "studio.dateiOeffnen", [d.Pfad], Kontextwerte: "datei")));
+            new BaumKnoten("f" + Trenner + d.Pfad, d.Name, "datei", false, "studio.dateiOeffnen", [d.Pfad], Kontextwerte: "datei")));
         // The overflow node has no icon and no command; its "w" kind has no children.
-        if (gekappt) liste.Add(new BaumKnoten("w" + T + ordner, "… weitere", null, false));
+        if (gekappt) liste.Add(new BaumKnoten("w" + Trenner + ordner, "… weitere", null, false));
         return liste;
     }
 
     /// <summary>Der Pfad aus einem Knoten (`kind␟pfad`: Mappe, Projekt, Ordner oder Datei) — sonst null.</summary>
     public static string? PfadAus(string knoten)
     {
-        var teile = (knoten ?? "").Split(T);
+        var teile = (knoten ?? "").Split(Trenner);
         // Only ids with exactly two parts and a nonempty path count; "a", "v", "n" and "o" ids
         // return null.
         return teile is [var k, { Length: > 0 } pfad] && k is "m" or "p" or "d" or "f" ? pfad : null;
