@@ -770,7 +770,7 @@ public sealed class SqliteDataReader : DbDataReader, IDbColumnSchemaGenerator
                 + $"WHERE {Name(h.Spalte)} IS NOT NULL LIMIT 2";
         // A query runs against the table on the same session each time GetSchemaTable meets an
         // untyped column.
-        var er = Ausfuehrer.Fuehre(_verbindung.Sitzung.Verbund, sql, (Wert[]?)null, (Abbruchsignal?)null)[0];
+        var er = Ausfuehrer.Fuehre(_verbindung.Sitzung.Verbund, sql, null, null)[0];
         if (er.Zeilen.Count != 1)
         {
             return typeof(string);   // leere oder gemischt abgelegte Spalte: Annäherung `TEXT`

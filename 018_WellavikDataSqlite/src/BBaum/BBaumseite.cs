@@ -86,7 +86,7 @@ internal readonly struct BBaumseite
         // Interior pages have four more header bytes, holding the right child pointer at o + 8.
         int kopf = blatt ? 8 : 12;
 
-        int zellenzahl = (int)BinaryPrimitives.ReadUInt16BigEndian(daten.AsSpan(o + 3));
+        int zellenzahl = BinaryPrimitives.ReadUInt16BigEndian(daten.AsSpan(o + 3));
         int zeigerBeginn = o + kopf;
         // Once the pointer array fits inside the usable area, reading pointer i stays on the page
         // for every i from 0 to Zellenzahl − 1. Callers must keep i in that range.

@@ -42,7 +42,7 @@ internal static class Freiliste
 
         // The rented array may be longer than a page. Only the first Seitengroesse bytes are
         // treated as page content.
-        byte[] puffer = ArrayPool<byte>.Shared.Rent((int)leser.Seitengroesse);
+        byte[] puffer = ArrayPool<byte>.Shared.Rent(leser.Seitengroesse);
         try
         {
             long gefunden = 0;

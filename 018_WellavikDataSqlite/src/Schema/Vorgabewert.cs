@@ -60,7 +60,7 @@ internal static class Vorgabewert
             Sql.Tokenart.Wort => tok.Ist("NULL") ? new Konstante(Wert.Null, null)
                 : tok.Ist("TRUE") ? new Konstante(Wert.Ganzzahl(1), null)
                 : tok.Ist("FALSE") ? new Konstante(Wert.Ganzzahl(0), null)
-                : tok.Ist("CURRENT_TIME") || tok.Ist("CURRENT_DATE") || tok.Ist("CURRENT_TIMESTAMP") ? (Konstante?)null
+                : tok.Ist("CURRENT_TIME") || tok.Ist("CURRENT_DATE") || tok.Ist("CURRENT_TIMESTAMP") ? null
                 : new Konstante(Wert.Text(tok.Wert), null),
             _ => null,
         };

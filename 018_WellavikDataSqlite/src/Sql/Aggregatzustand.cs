@@ -332,7 +332,7 @@ internal readonly struct Schluessel : System.IEquatable<Schluessel>
 			// Only bytes up to and including the first zero byte are folded and kept, and the full
 			// length is stored beside them. "Ab\0x" and "aB\0y" both become [a,b,0] with length 4,
 			// so they are equal.
-			int nullbyte = System.Array.IndexOf<byte>(bytes, (byte)0);
+			int nullbyte = System.Array.IndexOf<byte>(bytes, 0);
 			int laenge = ((nullbyte < 0) ? bytes.Length : (nullbyte + 1));
 			byte[] gefaltet = new byte[laenge];
 			for (int i = 0; i < laenge; i++)

@@ -332,7 +332,7 @@ internal sealed class Zwischenausdruck: Ausdruck
         // not NULL.
         bool? ist = ge is false || le is false
             ? false
-            : ge is null || le is null ? (bool?)null : true;
+            : ge is null || le is null ? null : true;
         // Dreiwertige Logik: Teil mit Null ist Null.
         if( Nicht && ist is not null ) ist = !ist.Value;
         return Ausdruck.AlsWert( ist );
