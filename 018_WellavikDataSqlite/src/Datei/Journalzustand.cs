@@ -46,7 +46,7 @@ internal readonly record struct Journalzustand(
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             throw new SqliteException("Das Journal kann nicht gelesen werden: " + ex.Message,
-                 10, ex);
+                 Sqlitecode.Ioerr, ex);
         }
         using (griff)
         {
@@ -75,7 +75,7 @@ internal readonly record struct Journalzustand(
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 throw new SqliteException("Das Journal kann nicht gelesen werden: " + ex.Message,
-                    10, ex);
+                    Sqlitecode.Ioerr, ex);
             }
         }
     }

@@ -208,7 +208,7 @@ internal sealed class Momentaufnahme : IDisposable
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            throw new SqliteException("Die Datei " + Path.GetFileName(pfad) + " kann nicht gelesen werden: " + e.Message, 10, e);
+            throw new SqliteException("Die Datei " + Path.GetFileName(pfad) + " kann nicht gelesen werden: " + e.Message, Sqlitecode.Ioerr, e);
         }
         using (datei)
         {

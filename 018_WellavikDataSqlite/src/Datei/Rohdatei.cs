@@ -54,7 +54,7 @@ internal sealed class Dateihandle : IRohdatei
             h?.Dispose();
             throw new SqliteException(
                 "Die Datei " + Path.GetFileName(pfad) + " kann nicht gelesen werden: " + e.Message,
-                10, e);
+                Sqlitecode.Ioerr, e);
         }
     }
 
@@ -76,7 +76,7 @@ internal sealed class Dateihandle : IRohdatei
             h?.Dispose();
             throw new SqliteException(
                 "Die Datei kann nicht geöffnet werden: " + e.Message,
-                14, e);
+                Sqlitecode.Cantopen, e);
         }
     }
 
@@ -98,7 +98,7 @@ internal sealed class Dateihandle : IRohdatei
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            throw new SqliteException("Lesefehler in der Datei: " + e.Message, 10, e);
+            throw new SqliteException("Lesefehler in der Datei: " + e.Message, Sqlitecode.Ioerr, e);
         }
         return gelesen;
     }
@@ -111,7 +111,7 @@ internal sealed class Dateihandle : IRohdatei
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            throw new SqliteException("Lesefehler in der Datei: " + e.Message, 10, e);
+            throw new SqliteException("Lesefehler in der Datei: " + e.Message, Sqlitecode.Ioerr, e);
         }
     }
 

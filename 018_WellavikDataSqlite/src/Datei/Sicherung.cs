@@ -14,17 +14,17 @@ internal static class Sicherung
     internal static void Schreibe(Seitenleser seiten, string quelle, string ziel)
     {
         SqliteException Nein(string grund) =>
-            new("VACUUM INTO: " + grund, 14);
+            new("VACUUM INTO: " + grund, Sqlitecode.Cantopen);
         var zielPfad = SqliteConnection.Vollpfad(ziel, Nein);
         if (Directory.Exists(zielPfad))
             throw Nein("„" + zielPfad + "“ ist ein Verzeichnis.");
         // The comparison ignores case on Windows only.
         if (quelle is not null
             && string.Equals(Path.GetFullPath(quelle), zielPfad, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
-            throw new SqliteException("VACUUM INTO: Das Ziel ist die Quelle selbst.", 1);
+            throw new SqliteException("VACUUM INTO: Das Ziel ist die Quelle selbst.", Sqlitecode.Error);
         // An existing empty target is allowed and is replaced at the end.
         if (File.Exists(zielPfad) && new FileInfo(zielPfad).Length > 0)
-            throw new SqliteException("VACUUM INTO: „" + zielPfad + "“ gibt es schon (das Ziel darf nicht bestehen oder muss leer sein).", 1);
+            throw new SqliteException("VACUUM INTO: „" + zielPfad + "“ gibt es schon (das Ziel darf nicht bestehen oder muss leer sein).", Sqlitecode.Error);
         var ordner = Path.GetDirectoryName(zielPfad);
         if (ordner is null || !Directory.Exists(ordner))
             throw Nein("den Ordner von „" + zielPfad + "“ gibt es nicht.");
@@ -76,7 +76,7 @@ internal static class Sicherung
             TryLoesche(tmp);
             throw new SqliteException(
                 "VACUUM INTO: „" + zielPfad + "“ lässt sich nicht schreiben: " + e.Message,
-                10, e);
+                Sqlitecode.Ioerr, e);
         }
         catch
         {

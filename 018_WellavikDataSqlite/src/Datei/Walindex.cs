@@ -150,7 +150,7 @@ internal sealed class Walindex
                 string.Create(
                     CultureInfo.InvariantCulture,
                     $"Das WAL hat die unbekannte Formatfassung {version} (bekannt ist {Formatfassung}, fileformat2.html 4.1)."),
-                14);
+                Sqlitecode.Cantopen);
 
         int seitengroesse0 = (int)fassung;
         int rahmenlaenge = Rahmenkopf + seitengroesse0;

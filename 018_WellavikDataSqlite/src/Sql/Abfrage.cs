@@ -218,19 +218,19 @@ internal sealed class Abfrage
             var prüfe = new List<Ausdruck>();
             if (e.Using is { } using_)
             {
-                if (i == 0) throw new SqliteException("USING braucht eine Tabelle links davon.", 1, null, e.Start + 1);
+                if (i == 0) throw new SqliteException("USING braucht eine Tabelle links davon.", Sqlitecode.Error, null, e.Start + 1);
                 foreach (var name in using_) prüfe.Add(UsingBedingung(name, i, e.Start));
             }
             if (e.Bedingung is { } bd)
             {
-                if (i == 0) throw new SqliteException("ON braucht eine Tabelle links davon.", 1, null, bd.Start + 1);
+                if (i == 0) throw new SqliteException("ON braucht eine Tabelle links davon.", Sqlitecode.Error, null, bd.Start + 1);
                 quellenBinder.HoechsteQuelle = -1;
                 var gebunden = bd.Binde(quellenBinder);
                 // A LEFT join's ON is evaluated at level i, where sources to the right are not yet
                 // positioned, so references to them are rejected. Inner joins may refer further
                 // right because their conjuncts move to a later level.
                 if (q.Verknuepfung == Verknuepfungsart.Links && quellenBinder.HoechsteQuelle > i)
-                    throw new SqliteException("Die ON-Bedingung bezieht sich auf Tabellen rechts davon.", 1, null, bd.Start + 1);
+                    throw new SqliteException("Die ON-Bedingung bezieht sich auf Tabellen rechts davon.", Sqlitecode.Error, null, bd.Start + 1);
                 prüfe.Add(gebunden);
             }
             // A LEFT join keeps its conditions apart, checked only while scanning source i to
@@ -252,7 +252,7 @@ internal sealed class Abfrage
             _namen.Add(s.Alias ?? (ausdruck is Spaltenausdruck c ? c.Spaltenname : s.Name));
         }
         if (_spalten.Count > 2000)
-            throw new SqliteException("Zu viele Spalten in der Ergebnisliste.", 1, null, a.Start + 1);
+            throw new SqliteException("Zu viele Spalten in der Ergebnisliste.", Sqlitecode.Error, null, a.Start + 1);
         // Aliase vor dem ORDER BY: Sonst versteckt sich vor einer Tabellenspalte ein Alias.
         var aliase = new List<(string Name, Ausdruck Ausdruck)>();
         var j = 0;
@@ -280,7 +280,7 @@ internal sealed class Abfrage
             var ord = Sortiere(new Sortierung { Ausdruck = a.Gruppe[i] }, i, b, "GROUP BY", aliasZuerst: false);
             var ausdruck = ord.Spalte is { } s ? _spalten[s] : ord.Ausdruck!;
             if (EnthaeltAggregat(ausdruck) is not null)
-                throw new SqliteException("Aggregatfunktionen sind in GROUP BY nicht erlaubt.", 1, null, a.Gruppe[i].Start + 1);
+                throw new SqliteException("Aggregatfunktionen sind in GROUP BY nicht erlaubt.", Sqlitecode.Error, null, a.Gruppe[i].Start + 1);
             _gruppe.Add((ausdruck, ord.Kollation));
         }
         var ganz = new Binder();
@@ -290,7 +290,7 @@ internal sealed class Abfrage
         _aggregate = b.Aggregate;
         _aggregiert = b.Aggregate.Count > 0 || _gruppe.Count > 0;
         if (_habend is not null && !_aggregiert)
-            throw new SqliteException("HAVING in einer Abfrage ohne Aggregat.", 1, null, a.Habend!.Start + 1);
+            throw new SqliteException("HAVING in einer Abfrage ohne Aggregat.", Sqlitecode.Error, null, a.Habend!.Start + 1);
         _distinctKollationen = new Kollation[_spalten.Count];
         if (a.Distinct)
             for (var i = 0; i < _spalten.Count; i++)
@@ -330,7 +330,7 @@ internal sealed class Abfrage
             if (element.Argumente is { } args)
             {
                 if (q.Art != Quellart.Pragma)
-                    throw new SqliteException("„" + element.Name + "“ ist keine Tabellenfunktion.", 1, null, element.Start + 1);
+                    throw new SqliteException("„" + element.Name + "“ ist keine Tabellenfunktion.", Sqlitecode.Error, null, element.Start + 1);
                 var b = new Binder { Quellen = _quellen };
                 foreach (var arg in args)
                 {
@@ -341,9 +341,9 @@ internal sealed class Abfrage
                     // Arguments may refer only to sources left of this one; at most two are
                     // accepted, matching arg and schema.
                     if (b.HoechsteQuelle >= i)
-                        throw new SqliteException("Die Argumente von " + element.Name + " beziehen sich auf Tabellen rechts davon.", 1, null, arg.Start + 1);
+                        throw new SqliteException("Die Argumente von " + element.Name + " beziehen sich auf Tabellen rechts davon.", Sqlitecode.Error, null, arg.Start + 1);
                 }
-                if (q.Argumente.Count > 2) throw new SqliteException("Zu viele Argumente für " + element.Name + ".", 1, null, element.Start + 1);
+                if (q.Argumente.Count > 2) throw new SqliteException("Zu viele Argumente für " + element.Name + ".", Sqlitecode.Error, null, element.Start + 1);
             }
             _quellen.Add(q);
         }
@@ -352,7 +352,7 @@ internal sealed class Abfrage
     private static Quelle Finde(Quellelement element, int index, Umgebung u)
     {
         if (element.Schema is { } herkunft && !Namen.Gleich(herkunft, "temp") && !u.Offen.ContainsKey(herkunft))
-            throw new SqliteException($"Keine solche Tabelle: {herkunft}.{element.Name}.", 1, null, element.Start + 1);
+            throw new SqliteException($"Keine solche Tabelle: {herkunft}.{element.Name}.", Sqlitecode.Error, null, element.Start + 1);
         // Temp zuerst, sonst die Suchfolge.
         var folge = new List<string>();
         if (element.Schema is not null) folge.Add(element.Schema);
@@ -374,7 +374,7 @@ internal sealed class Abfrage
             if (element.Argumente is null && katalog.Tabelle(element.Name) is { } t)
             {
                 if (element.Indiziert is { Length: > 0 } idx && !HatIndex(t, idx))
-                    throw new SqliteException($"Kein solcher Index: {idx}.", 1, null, element.Start + 1);
+                    throw new SqliteException($"Kein solcher Index: {idx}.", Sqlitecode.Error, null, element.Start + 1);
                 return Tabellenquelle(element, index, tabellenname, t);
             }
             if (element.Argumente is null && katalog.Sicht(element.Name) is { } sv)
@@ -383,7 +383,7 @@ internal sealed class Abfrage
         if (element.Name.StartsWith("pragma_", StringComparison.OrdinalIgnoreCase)
             && Pragmaquelle(element, index, u) is { } p) return p;
         var angezeigt = element.Schema is null ? element.Name : element.Schema + "." + element.Name;
-        throw new SqliteException("Keine solche Tabelle: " + angezeigt + ".", 1, null, element.Start + 1);
+        throw new SqliteException("Keine solche Tabelle: " + angezeigt + ".", Sqlitecode.Error, null, element.Start + 1);
     }
 
     private static bool HatIndex(Tabellendefinition t, string name)
@@ -396,7 +396,7 @@ internal sealed class Abfrage
     {
         t.PruefeLesbar();
         // Virtual tables are refused at binding.
-        if (t.Virtuell) throw new SqliteException($"Die virtuelle Tabelle „{t.Name}“ (Modul {t.Modul}) wird in Stufe 1 nicht gelesen.", 1, null, element.Start + 1);
+        if (t.Virtuell) throw new SqliteException($"Die virtuelle Tabelle „{t.Name}“ (Modul {t.Modul}) wird in Stufe 1 nicht gelesen.", Sqlitecode.Error, null, element.Start + 1);
         var q = new Quelle
         {
             Art = Quellart.Tabelle,
@@ -432,9 +432,9 @@ internal sealed class Abfrage
         // A view already being bound means a cycle. Depth stops at 64, and Sichtzahl counts every
         // view of the statement without decrementing, capped at HoechstSichten.
         if (u.InArbeit.Contains(v))
-            throw new SqliteException("Die Sicht „" + v.Name + "“ ist zirkulär definiert.", 1, null, element.Start + 1);
-        if (u.Tiefe >= 64) throw new SqliteException("Sichten sind zu tief geschachtelt.", 1, null, element.Start + 1);
-        if (++u.Sichtzahl > HoechstSichten) throw new SqliteException("Die Anweisung nennt zu viele Sichten.", 1, null, element.Start + 1);
+            throw new SqliteException("Die Sicht „" + v.Name + "“ ist zirkulär definiert.", Sqlitecode.Error, null, element.Start + 1);
+        if (u.Tiefe >= 64) throw new SqliteException("Sichten sind zu tief geschachtelt.", Sqlitecode.Error, null, element.Start + 1);
+        if (++u.Sichtzahl > HoechstSichten) throw new SqliteException("Die Anweisung nennt zu viele Sichten.", Sqlitecode.Error, null, element.Start + 1);
         u.InArbeit.Add(v);
         u.Tiefe++;
         Abfrage inneres;
@@ -442,9 +442,9 @@ internal sealed class Abfrage
         {
             var p = new Parser(v.Auswahl);
             if (p.NaechsteAnweisung() is not Auswahl a || !p.Ende)
-                throw new SqliteException("Die Sicht „" + v.Name + "“ enthält etwas anderes als ein einfaches SELECT.", 1, null, element.Start + 1);
+                throw new SqliteException("Die Sicht „" + v.Name + "“ enthält etwas anderes als ein einfaches SELECT.", Sqlitecode.Error, null, element.Start + 1);
             if (p.HoechsterParameter > 0)
-                throw new SqliteException("Die Sicht „" + v.Name + "“ enthält Parameter.", 1, null, element.Start + 1);
+                throw new SqliteException("Die Sicht „" + v.Name + "“ enthält Parameter.", Sqlitecode.Error, null, element.Start + 1);
             inneres = Abfrage.Binde(a, u);
         }
         catch (SqliteException ex) when (!ex.Message.StartsWith("In der Sicht", StringComparison.Ordinal))
@@ -456,7 +456,7 @@ internal sealed class Abfrage
         if (v.Spaltennamen is { } benannt)
         {
             if (benannt.Count != spalten.Length)
-                throw new SqliteException("Die Sicht „" + v.Name + "“ nennt " + benannt.Count + " Spalten, ihr SELECT liefert " + spalten.Length + ".", 1, null, element.Start + 1);
+                throw new SqliteException("Die Sicht „" + v.Name + "“ nennt " + benannt.Count + " Spalten, ihr SELECT liefert " + spalten.Length + ".", Sqlitecode.Error, null, element.Start + 1);
             // An explicit column list must match the SELECT's column count; otherwise duplicate
             // names are renumbered.
             spalten = [.. benannt];
@@ -556,14 +556,14 @@ internal sealed class Abfrage
                 links = new Spaltenausdruck(_quellen[i], l);
         }
         if (rechte < 0 || links is null)
-            throw new SqliteException($"USING mit der Spalte {name} geht nicht: die Spalte fehlt auf einer Seite.", 1, null, stelle + 1);
+            throw new SqliteException($"USING mit der Spalte {name} geht nicht: die Spalte fehlt auf einer Seite.", Sqlitecode.Error, null, stelle + 1);
         (q.UsingWeg ??= new(Namen.Vergleicher)).Add(name);
         return (Binaerausdruck)new Binaerausdruck(Binaerart.Gleich, links, new Spaltenausdruck(q, rechte)).Binde(new());
     }
 
     private void Stern(Ergebnisspalte s)
     {
-        if (_quellen.Count == 0) throw new SqliteException("Keine Tabellen angegeben.", 1, null, s.Start + 1);
+        if (_quellen.Count == 0) throw new SqliteException("Keine Tabellen angegeben.", Sqlitecode.Error, null, s.Start + 1);
         var gefunden = false;
         foreach (var q in _quellen)
         {
@@ -578,7 +578,7 @@ internal sealed class Abfrage
                 _namen.Add(spalte.Name);
             }
         }
-        if (!gefunden) throw new SqliteException("Keine solche Tabelle: " + s.SternTabelle + ".", 1, null, s.Start + 1);
+        if (!gefunden) throw new SqliteException("Keine solche Tabelle: " + s.SternTabelle + ".", Sqlitecode.Error, null, s.Start + 1);
     }
 
     private bool IstGruppenspalte(Spaltenausdruck s)
@@ -629,7 +629,7 @@ internal sealed class Abfrage
             // Example: ORDER BY 2 sorts on result column index 1. Only an integer literal counts
             // as a position, and it must lie between 1 and the column count.
             if (nummer2 < 1 || nummer2 > _spalten.Count)
-                throw new SqliteException($"Der {nummer + 1}. Term von {klausel} liegt ausserhalb des Bereichs (1 bis {_spalten.Count}).", 1, null, ausdruck.Start + 1);
+                throw new SqliteException($"Der {nummer + 1}. Term von {klausel} liegt ausserhalb des Bereichs (1 bis {_spalten.Count}).", Sqlitecode.Error, null, ausdruck.Start + 1);
             var kol2 = kollationsname is null ? Kollationsname(_spalten[(int)nummer2 - 1]) : Vergleich.Kollation(kollationsname, ausdruck.Start + 1);
             return new Sortschluessel((int)nummer2 - 1, null, s.Absteigend, s.NullZuerst, kol2);
         }
@@ -1028,7 +1028,7 @@ internal sealed class Abfrage
 
     private static SqliteException ZuGross() => new(
         "Sortierung zu gross – LIMIT oder eine Bedingung verwenden (höchstens 1 000 000 Zeilen bzw. 256 MB im Speicher).",
-        18, null, -1);
+        Sqlitecode.Toobig, null, -1);
 
     private static int VergleicheSortwert(Wert x, Wert y, Sortschluessel s)
     {
@@ -1051,7 +1051,7 @@ internal sealed class Abfrage
         // gives 5 and 5.5 raises code 20.
         if (v.Klasse == Speicherklasse.Real && Vorgabewert.AlsGanzzahlWennGenau(v.AlsReal) is { } n) return n;
         if (v.Klasse != Speicherklasse.Ganzzahl)
-            throw new SqliteException("Datentyp passt nicht: LIMIT und OFFSET brauchen eine ganze Zahl.", 20, null, stelle + 1);
+            throw new SqliteException("Datentyp passt nicht: LIMIT und OFFSET brauchen eine ganze Zahl.", Sqlitecode.Mismatch, null, stelle + 1);
         return v.AlsGanzzahl;
     }
 

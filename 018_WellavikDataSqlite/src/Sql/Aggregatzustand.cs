@@ -117,7 +117,7 @@ internal sealed class Summe : Aggregatzustand
 			{
 				Summenart.Sum when this._anzahl == 0L => Wert.Null,
 				Summenart.Sum when !this._genaeht => Wert.Ganzzahl(this._ganz),
-				Summenart.Sum when this._ueberlauf => throw new SqliteException("Ganzzahlüberlauf.", 1),
+				Summenart.Sum when this._ueberlauf => throw new SqliteException("Ganzzahlüberlauf.", Sqlitecode.Error),
 				Summenart.Sum => Wert.Real(this.Ergebnis()),
 				Summenart.Total => Wert.Real(this._anzahl == 0L ? 0.0 : (this._genaeht ? this.Ergebnis() : this._ganz)),
 				_ => this._anzahl == 0L ? Wert.Null : Wert.Real((this._genaeht ? this.Ergebnis() : this._ganz) / (double)this._anzahl),

@@ -118,7 +118,7 @@ internal sealed class Binaerausdruck: Ausdruck
                 // the limit check.
                 if( (long)sa.Length + sb.Length > 1_000_000_000 )
                     throw new SqliteException(
-                        "Der Text oder BLOB ist zu gross.", 18, null, -1 );
+                        "Der Text oder BLOB ist zu gross.", Sqlitecode.Toobig, null, -1 );
                 byte[] r = new byte[sa.Length + sb.Length];
                 sa.CopyTo( r, 0 );
                 sb.CopyTo( r, sa.Length );

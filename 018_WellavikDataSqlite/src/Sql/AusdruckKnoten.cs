@@ -73,7 +73,7 @@ internal abstract class Ausdruck
 		if (this.Hoehe > Ausdruck.HoechstHoehe) {
 			throw new SqliteException (
 			                           $"Der Ausdruck ist zu tief verschachtelt (höchstens {Ausdruck.HoechstHoehe} Ebenen).",
-			                           1, null, this.Start + 1);
+			                           Sqlitecode.Error, null, this.Start + 1);
 		}
 	}
 

@@ -51,7 +51,7 @@ internal sealed class Binder
             else if (j < 0)
                 continue;
             if (quelle is not null)
-                throw new SqliteException("Mehrdeutiger Spaltenname: " + n.Voll + ".", 1, null, n.Start + 1);
+                throw new SqliteException("Mehrdeutiger Spaltenname: " + n.Voll + ".", Sqlitecode.Error, null, n.Start + 1);
             quelle = q;
             spalte = j;
         }
@@ -67,7 +67,7 @@ internal sealed class Binder
             }
             if (n.Tabelle is null && n.DoppeltAngefuehrt)
                 return new Literal(Wert.Text(n.Name)) { Start = n.Start, Ende = n.Ende };
-            throw new SqliteException("Keine solche Spalte: " + n.Voll + ".", 1, null, n.Start + 1);
+            throw new SqliteException("Keine solche Spalte: " + n.Voll + ".", Sqlitecode.Error, null, n.Start + 1);
         }
         HoechsteQuelle = Math.Max(HoechsteQuelle, quelle.Index);
         Spaltenausdruck s = new(quelle, spalte) { Start = n.Start, Ende = n.Ende };
@@ -88,14 +88,14 @@ internal sealed class Binder
                 : Funktionen.IstNichtUnterstuetzt(a.Name)
                     ? $"Die Funktion {a.Name}() wird nicht unterstützt."
                     : $"Keine solche Funktion: {a.Name}.";
-            throw new SqliteException(meldung, 1, null, a.Start + 1);
+            throw new SqliteException(meldung, Sqlitecode.Error, null, a.Start + 1);
         }
         if (a.Stern && f.Aggregat is null)
-            throw new SqliteException($"{a.Name}(*) geht nur bei einem Aggregat.", 1, null, a.Start + 1);
+            throw new SqliteException($"{a.Name}(*) geht nur bei einem Aggregat.", Sqlitecode.Error, null, a.Start + 1);
         if (f.Aggregat is null)
         {
             if (a.Distinct)
-                throw new SqliteException($"DISTINCT geht nur bei einem Aggregat, nicht bei {a.Name}().", 1, null, a.Start + 1);
+                throw new SqliteException($"DISTINCT geht nur bei einem Aggregat, nicht bei {a.Name}().", Sqlitecode.Error, null, a.Start + 1);
             List<Ausdruck> argumente = BindeArgumente(a);
             Skalaraufruf s = new(f, argumente) { Start = a.Start, Ende = a.Ende };
             s.Berechne();
@@ -104,7 +104,7 @@ internal sealed class Binder
             return s;
         }
         if (!AggregateErlaubt || _inAggregat > 0)
-            throw new SqliteException($"Falscher Gebrauch der Aggregatfunktion {a.Name}().", 1, null, a.Start + 1);
+            throw new SqliteException($"Falscher Gebrauch der Aggregatfunktion {a.Name}().", Sqlitecode.Error, null, a.Start + 1);
         _inAggregat++;
         List<Ausdruck> args;
         try

@@ -58,7 +58,7 @@ internal sealed class Abbruchsignal
 		this.Token.ThrowIfCancellationRequested();
 		if (this._gebrochen)
 			{
-				throw new SqliteException("Die Anweisung wurde abgebrochen.", 9);
+				throw new SqliteException("Die Anweisung wurde abgebrochen.", Sqlitecode.Interrupt);
 			}
 	}
 }

@@ -137,7 +137,7 @@ internal sealed class Parser
             // Checked after adding, so the 2001st column fails. The reported position is the token
             // after it.
             if (a.Spalten.Count > HoechstSpalten)
-                throw new SqliteException("Zu viele Spalten in der Ergebnisliste.", 1, null, Stelle + 1);
+                throw new SqliteException("Zu viele Spalten in der Ergebnisliste.", Sqlitecode.Error, null, Stelle + 1);
         } while (NimmZeichen(","));
 
         if (IstWort("FROM")) { _i++; LiesQuellen(a); }
@@ -294,7 +294,7 @@ internal sealed class Parser
             });
             if (a.Quellen.Count > HoechstTabellen)
                 throw new SqliteException($"Höchstens {HoechstTabellen} Tabellen in einer Verknüpfung.",
-                    1, null, anfang + 1);
+                    Sqlitecode.Error, null, anfang + 1);
             // The limit is checked after adding, so the 65th source raises the error and its
             // position points there.
             if (NimmZeichen(",")) { art = Verknuepfungsart.Innen; continue; }
@@ -475,7 +475,7 @@ internal sealed class Parser
         if (++_tiefe > HoechstRekursion ||
             !RuntimeHelpers.TryEnsureSufficientExecutionStack())
             throw new SqliteException("Der Ausdruck ist zu tief verschachtelt.",
-                1, null, Stelle + 1);
+                Sqlitecode.Error, null, Stelle + 1);
         try { return AusdruckOhneDeckel(mindestens); }
         finally { _tiefe--; }
     }
@@ -666,7 +666,7 @@ internal sealed class Parser
                 // GLOB trägt keine ESCAPE-Klausel.
                 if (glob)
                     throw new SqliteException("Falsche Zahl von Argumenten für die Funktion GLOB().",
-                        1, null, anker.Start + 1);
+                        Sqlitecode.Error, null, anker.Start + 1);
             }
             return Baue(new Likeausdruck(links, muster, auswurf, negiert, glob), anfang);
         }
@@ -720,7 +720,7 @@ internal sealed class Parser
                         // Der Klammerinhalt ist ein Zeilenwert (row value), den
                         // Stufe 1 nicht kennt.
                         throw new SqliteException("Zeilenwerte (row values) werden nicht unterstützt.",
-                            1, null, anfang + 1);
+                            Sqlitecode.Error, null, anfang + 1);
                     ErwarteZeichen(")");
                     // Start and end are widened to cover the parentheses, so a result column's
                     // source span includes them.
@@ -758,7 +758,7 @@ internal sealed class Parser
                 if (t.Ist("EXISTS") || t.Ist("SELECT"))
                     throw NichtUnterstuetzt("Unterabfragen", anfang);
                 if (t.Ist("RAISE"))
-                    throw new SqliteException("RAISE() ist nur in Triggern erlaubt.", 1, null, anfang + 1);
+                    throw new SqliteException("RAISE() ist nur in Triggern erlaubt.", Sqlitecode.Error, null, anfang + 1);
                 if (t.Ist("CURRENT_DATE") || t.Ist("CURRENT_TIME") || t.Ist("CURRENT_TIMESTAMP"))
                     throw NichtUnterstuetzt("Datumsfunktionen", anfang);
                 // The special words above must be tested before this check, because CASE, NOT,
@@ -819,7 +819,7 @@ internal sealed class Parser
                     // error.
                     if (argumente.Count > 1000)
                         throw new SqliteException("Zu viele Argumente für die Funktion " + name.Wert + ".",
-                            1, null, anfang + 1);
+                            Sqlitecode.Error, null, anfang + 1);
                 } while (NimmZeichen(","));
                 if (IstWort("ORDER"))
                     throw NichtUnterstuetzt("ORDER BY in einem Aggregat", Stelle);
@@ -909,7 +909,7 @@ internal sealed class Parser
             var ziffern = o[2..].TrimStart('0');
             if (ziffern.Length > 16)
                 throw new SqliteException("Hexadezimale Zahl zu gross: " + t.Wert + ".",
-                    1, null, t.Start + 1);
+                    Sqlitecode.Error, null, t.Start + 1);
             // An all-zero hex literal such as "0x0" leaves no digits and gives 0.
             var bits = ziffern.Length == 0
                 ? 0ul
@@ -941,7 +941,7 @@ internal sealed class Parser
         {
             if (!int.TryParse(t.Wert.AsSpan(1), NumberStyles.None, CultureInfo.InvariantCulture, out n) || n is < 1 or > HoechstParameter)
                 throw new SqliteException($"Die Nummer eines Parameters muss zwischen ?1 und ?{HoechstParameter} liegen.",
-                    1, null, t.Start + 1);
+                    Sqlitecode.Error, null, t.Start + 1);
             // Only the first number recorded for a text is kept. A bare ? never enters the
             // dictionary, so each one gets a fresh number.
             _parameter.TryAdd(t.Wert, n);
@@ -953,7 +953,7 @@ internal sealed class Parser
         // A bare or named parameter can pass the limit here even though explicit numbers were
         // checked above, because its number is derived from the running maximum.
         if (n > HoechstParameter)
-            throw new SqliteException("Zu viele Parameter.", 1, null, t.Start + 1);
+            throw new SqliteException("Zu viele Parameter.", Sqlitecode.Error, null, t.Start + 1);
         // The highest number only ever grows. It covers explicit gaps too, so "?3" alone reports 3
         // parameters.
         _hoechsterParameter = Math.Max(_hoechsterParameter, n);
@@ -972,7 +972,7 @@ internal sealed class Parser
 
     private static Token Pruefe(Token t) =>
         t.Art == Tokenart.Fehler
-            ? throw new SqliteException("Unbekanntes Zeichen " + Lexer.Zeige(t) + ".", 1, null, t.Start + 1)
+            ? throw new SqliteException("Unbekanntes Zeichen " + Lexer.Zeige(t) + ".", Sqlitecode.Error, null, t.Start + 1)
             : t;
 
     // ---------------------------------------------------------------
@@ -1026,14 +1026,14 @@ internal sealed class Parser
     /// </summary>
     private SqliteException Syntaxfehler(Token t) =>
         new("Syntaxfehler bei „" + _sql.Substring(t.Start, Math.Min(t.Laenge, 40)) + "“.",
-            1, null, t.Start + 1);
+            Sqlitecode.Error, null, t.Start + 1);
 
     private SqliteException Unvollstaendig() =>
-        new("Unvollständige Eingabe.", 1, null, _sql.Length);
+        new("Unvollständige Eingabe.", Sqlitecode.Error, null, _sql.Length);
 
     private static SqliteException NichtUnterstuetzt(string baustein, int stelle) =>
         new($"{baustein} wird in Stufe 1 nicht unterstützt (Wellavik.Data.Sqlite liest nur einen festen Umfang).",
-            1, null, stelle + 1);
+            Sqlitecode.Error, null, stelle + 1);
 
     // ---------------------------------------------------------------
     // Wörter

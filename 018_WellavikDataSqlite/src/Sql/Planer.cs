@@ -143,7 +143,7 @@ internal static class Planer {
             {
                 throw new SqliteException(
                     "Kein Abfrageplan möglich: der mit INDEXED BY verlangte "
-                    + "Index passt nicht.", 1, null, q.Start + 1);
+                    + "Index passt nicht.", Sqlitecode.Error, null, q.Start + 1);
             }
         }
         // 3. Rowid range (upstream whereRangeScanEst), INTEGER PRIMARY KEY of a
@@ -215,7 +215,7 @@ internal static class Planer {
             }
         }
         // Upstream: "no such index", code 1.
-        throw new SqliteException("Kein solcher Index: " + name + ".", 1, null, -1);
+        throw new SqliteException("Kein solcher Index: " + name + ".", Sqlitecode.Error, null, -1);
     }
 
     /// <summary>

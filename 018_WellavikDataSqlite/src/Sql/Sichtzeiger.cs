@@ -45,7 +45,7 @@ internal sealed class Sichtzeiger : Quellzeiger
 							{
 								if (gesammelt.Count >= 1000000)
 									{
-										throw new SqliteException("Die Sicht liefert als innere Quelle einer Verknüpfung zu viele Zeilen (höchstens 1 000 000).", 18);
+										throw new SqliteException("Die Sicht liefert als innere Quelle einer Verknüpfung zu viele Zeilen (höchstens 1 000 000).", Sqlitecode.Toobig);
 									}
 								// Each row is cloned so the stored entries do not share the array
 								// the view exposes as Zeile.

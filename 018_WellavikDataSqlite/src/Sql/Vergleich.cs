@@ -18,7 +18,7 @@ internal static class Vergleich
         if (Sql.Namen.Gleich(name, "RTRIM"))
             return Sql.Kollation.Rtrim;
         // Any other name raises an error with code 1 at the given position.
-        throw new SqliteException("Unbekannte Kollation: " + name + ".", 1, stelle: stelle);
+        throw new SqliteException("Unbekannte Kollation: " + name + ".", Sqlitecode.Error, stelle: stelle);
     }
 
     #region Vergleich
