@@ -26,20 +26,20 @@ internal sealed class Ddlparser
     private readonly string _sql;
     private readonly List<Pruefbedingung> _pruefungen = [];
     private string? _bedingungsname;
-    private readonly List<Token> _t;
+    private readonly List<Token> _token;
     private readonly int _ende; // Ende der Token ohne abschließende Semikolons
-    private int _p;
+    private int _stelle;
 
     private Ddlparser(string sql)
     {
         // Everything from the first NUL character on is ignored, as in Art.
         sql = BisNul(sql);
         _sql = sql;
-        _t = Lexer.Zerlege(sql);
+        _token = Lexer.Zerlege(sql);
         var tiefe = 0;
         // Parentheses are checked for balance and depth before any parsing. An opening parenthesis
         // therefore always has its partner before the trailing semicolons.
-        foreach (var tk in _t)
+        foreach (var tk in _token)
         {
             if (tk.Art == Tokenart.Fehler)
                 throw new Ddlfehler($"unbekanntes Zeichen {Lexer.Zeige(tk)}.");
@@ -54,16 +54,16 @@ internal sealed class Ddlparser
                 throw new Ddlfehler("eine Klammer wird geschlossen, die nicht offen ist.");
         }
         if (tiefe != 0) throw new Ddlfehler("eine Klammer wird nicht geschlossen.");
-        _ende = _t.Count;
-        while (_ende > 0 && _t[_ende - 1].IstZeichen(";")) _ende--;
+        _ende = _token.Count;
+        while (_ende > 0 && _token[_ende - 1].IstZeichen(";")) _ende--;
     }
 
     /// <summary>
     /// Past the end, Jetzt yields a zero-length punctuation token at the end of the text, so
     /// lookahead needs no bounds check. Only AmEnde tells the end apart.
     /// </summary>
-    private Token Jetzt => _p < _ende ? _t[_p] : new Token(Tokenart.Zeichen, _sql.Length, 0, "");
-    private bool AmEnde => _p >= _ende;
+    private Token Jetzt => _stelle < _ende ? _token[_stelle] : new Token(Tokenart.Zeichen, _sql.Length, 0, "");
+    private bool AmEnde => _stelle >= _ende;
 
     // Die Schemaart (CREATE … <wort>) einer DDL-Zeile, ohne sie voll zu
     // analysieren.
@@ -157,19 +157,19 @@ internal sealed class Ddlparser
     {
         var s = new Rohspalte { Name = Name() };
         // Der Typ reicht bis zur ersten Spaltenbedingung.
-        var von = _p;
+        var von = _stelle;
         // The type is every name token up to the first column-constraint keyword. A following
         // parenthesis still belongs to it.
         while (!AmEnde && Jetzt.IstName && !(Jetzt.Art == Tokenart.Wort && Spaltenbedingungen.Contains(Jetzt.Wert)))
-            _p++;
-        if (_p > von && Jetzt.IstZeichen("(")) _p = Klammerende(_p) + 1; // z. B. VARCHAR(10)
+            _stelle++;
+        if (_stelle > von && Jetzt.IstZeichen("(")) _stelle = Klammerende(_stelle) + 1; // z. B. VARCHAR(10)
 
-        if (_p > von)
+        if (_stelle > von)
         {
-            var d = _sql[_t[von].Start.._t[_p - 1].Ende];
+            var d = _sql[_token[von].Start.._token[_stelle - 1].Ende];
             // If the type begins with a quote or bracket, only the first token's value is used,
             // without the quoting.
-            s.Typ = d[0] is '"' or '\'' or '[' or '`' ? _t[von].Wert : d;
+            s.Typ = d[0] is '"' or '\'' or '[' or '`' ? _token[von].Wert : d;
             // The standard type names are stored in upper case; other types keep their spelling.
             foreach (var std in StandardTypen)
                 if (Namen.Gleich(s.Typ, std)) s.Typ = std;
@@ -218,7 +218,7 @@ internal sealed class Ddlparser
                 var auf = ErwarteZeichenStelle("(");
                 var zu = Klammerende(auf);
                 s.Ausdruck = Innen(auf, zu);
-                _p = zu + 1;
+                _stelle = zu + 1;
                 s.Berechnung = Wort("STORED") ? Berechnung.Gespeichert : Berechnung.Virtuell;
                 if (s.Berechnung == Berechnung.Virtuell) Wort("VIRTUAL");
             }
@@ -231,28 +231,28 @@ internal sealed class Ddlparser
 
     private void LiesVorgabe(Rohspalte s)
     {
-        var von = _p;
+        var von = _stelle;
         if (Jetzt.IstZeichen("("))
         {
-            var ende = Klammerende(_p);
+            var ende = Klammerende(_stelle);
             // For "DEFAULT (expr)" only the text inside the parentheses is kept.
-            s.Vorgabetext = Innen(_p, ende);
-            _p = ende + 1;
+            s.Vorgabetext = Innen(_stelle, ende);
+            _stelle = ende + 1;
         }
         else
         {
             // Without parentheses a default is an optional sign followed by exactly one token that
             // is not punctuation, e.g. "-1" or 'x'.
-            if (Jetzt.IstZeichen("+") || Jetzt.IstZeichen("-")) _p++;
+            if (Jetzt.IstZeichen("+") || Jetzt.IstZeichen("-")) _stelle++;
             var tk = Jetzt;
             if (AmEnde || tk.Art is Tokenart.Zeichen or Tokenart.Fehler)
                 throw Unerwartet();
-            _p++;
-            s.Vorgabetext = _sql[_t[von].Start..tk.Ende];
+            _stelle++;
+            s.Vorgabetext = _sql[_token[von].Start..tk.Ende];
         }
         // This token range, sign included, is what Vorgabewert.Werte evaluates later.
         s.VorgabeVon = von;
-        s.VorgabeBis = _p;
+        s.VorgabeBis = _stelle;
     }
 
     private void LiesTabellenbedingung(List<Rohbedingung> bedingungen, List<Rohfremd> fremd)
@@ -331,9 +331,9 @@ internal sealed class Ddlparser
                 if (bei) f.BeiLoeschung = aktion; else f.BeiAenderung = aktion;
             }
             else if (Wort("MATCH")) Name();
-            else if (Jetzt.Ist("NOT") && _p + 1 < _ende && _t[_p + 1].Ist("DEFERRABLE"))
+            else if (Jetzt.Ist("NOT") && _stelle + 1 < _ende && _token[_stelle + 1].Ist("DEFERRABLE"))
             {
-                _p += 2;
+                _stelle += 2;
                 Aufschub();
             }
             else if (Wort("DEFERRABLE")) Aufschub();
@@ -355,8 +355,8 @@ internal sealed class Ddlparser
 
     private bool Konflikt()
     {
-        if (!Jetzt.Ist("ON") || _p + 1 >= _ende || !_t[_p + 1].Ist("CONFLICT")) return false;
-        _p += 2;
+        if (!Jetzt.Ist("ON") || _stelle + 1 >= _ende || !_token[_stelle + 1].Ist("CONFLICT")) return false;
+        _stelle += 2;
         var tk = Nimm();
         if (!tk.Ist("ROLLBACK") && !tk.Ist("ABORT") && !tk.Ist("FAIL")
             && !tk.Ist("IGNORE") && !tk.Ist("REPLACE"))
@@ -377,17 +377,17 @@ internal sealed class Ddlparser
         var argumente = new List<Modulargument>();
         if (Jetzt.IstZeichen("("))
         {
-            var ende = Klammerende(_p);
+            var ende = Klammerende(_stelle);
             // Module arguments are split at commas outside nested parentheses. Each keeps its raw
             // text and its tokens, and empty arguments such as in "(a,,b)" are dropped.
-            for (int i = _p + 1; i < ende; i++)
+            for (int i = _stelle + 1; i < ende; i++)
             {
                 var von = i;
                 var tiefe = 0;
-                while (i < ende && (tiefe != 0 || !_t[i].IstZeichen(","))) { tiefe += _t[i].IstZeichen("(") ? 1 : _t[i].IstZeichen(")") ? -1 : 0; i++; }
-                if (i > von) argumente.Add(new Modulargument(_sql[_t[von].Start.._t[i - 1].Ende], _t.GetRange(von, i - von)));
+                while (i < ende && (tiefe != 0 || !_token[i].IstZeichen(","))) { tiefe += _token[i].IstZeichen("(") ? 1 : _token[i].IstZeichen(")") ? -1 : 0; i++; }
+                if (i > von) argumente.Add(new Modulargument(_sql[_token[von].Start.._token[i - 1].Ende], _token.GetRange(von, i - von)));
             }
-            _p = ende + 1;
+            _stelle = ende + 1;
         }
         ErwarteEnde();
         return (modul, argumente);
@@ -412,9 +412,9 @@ internal sealed class Ddlparser
         {
             var von = p;
             var tiefe = 0;
-            while (p < zu && (tiefe != 0 || !_t[p].IstZeichen(",")))
+            while (p < zu && (tiefe != 0 || !_token[p].IstZeichen(",")))
             {
-                tiefe += _t[p].IstZeichen("(") ? 1 : _t[p].IstZeichen(")") ? -1 : 0;
+                tiefe += _token[p].IstZeichen("(") ? 1 : _token[p].IstZeichen(")") ? -1 : 0;
                 p++;
             }
             var bis = p;
@@ -423,19 +423,19 @@ internal sealed class Ddlparser
             // A trailing ASC or DESC is taken off first, then a trailing COLLATE name. The length
             // check keeps at least one token in front of COLLATE. Example: "lower(x) COLLATE
             // NOCASE DESC" gives the text "lower(x)", collation NOCASE, descending.
-            if (_t[bis - 1].Ist("DESC") || _t[bis - 1].Ist("ASC")) { absteigend = _t[bis - 1].Ist("DESC"); bis--; }
+            if (_token[bis - 1].Ist("DESC") || _token[bis - 1].Ist("ASC")) { absteigend = _token[bis - 1].Ist("DESC"); bis--; }
             string? kollation = null;
-            if (bis - von >= 3 && _t[bis - 2].Ist("COLLATE") && _t[bis - 1].IstName)
-            { kollation = _t[bis - 1].Wert; bis -= 2; }
+            if (bis - von >= 3 && _token[bis - 2].Ist("COLLATE") && _token[bis - 1].IstName)
+            { kollation = _token[bis - 1].Wert; bis -= 2; }
             if (bis == von) throw new Ddlfehler("eine Indexspalte ist leer.");
 
             // Only a part made of a single name token counts as a plain column. The flag records
             // whether it was written in double quotes.
-            var einfach = bis - von == 1 && _t[von].IstName;
-            teile.Add(new Indexteil(einfach ? _t[von].Wert : null,
-                einfach && _sql[_t[von].Start] == '"', _sql[_t[von].Start.._t[bis - 1].Ende], kollation, absteigend));
+            var einfach = bis - von == 1 && _token[von].IstName;
+            teile.Add(new Indexteil(einfach ? _token[von].Wert : null,
+                einfach && _sql[_token[von].Start] == '"', _sql[_token[von].Start.._token[bis - 1].Ende], kollation, absteigend));
         }
-        _p = zu + 1;
+        _stelle = zu + 1;
 
         string? wo = null;
         if (Wort("WHERE"))
@@ -443,8 +443,8 @@ internal sealed class Ddlparser
             if (AmEnde) throw Unerwartet();
             // The condition runs from after WHERE to the last token before the trailing
             // semicolons.
-            wo = _sql[_t[_p].Start.._t[_ende - 1].Ende];
-            _p = _ende;
+            wo = _sql[_token[_stelle].Start.._token[_ende - 1].Ende];
+            _stelle = _ende;
         }
         ErwarteEnde();
         return new Indexroh(eindeutig, tabelle, teile, wo);
@@ -471,7 +471,7 @@ internal sealed class Ddlparser
             Typ = zeile.Typ, Name = zeile.Name, Tabellenname = zeile.Tabellenname,
             Wurzel = zeile.Wurzel, Sql = zeile.Sql, Stelle = zeile.Stelle,
             Spaltennamen = spalten,
-            Auswahl = _sql[_t[_p].Start.._t[_ende - 1].Ende]
+            Auswahl = _sql[_token[_stelle].Start.._token[_ende - 1].Ende]
         };
     }
 
@@ -501,7 +501,7 @@ internal sealed class Ddlparser
         QualifizierterName();
         var hatKoerper = false;
         // The body is not parsed; it is enough that BEGIN occurs somewhere after the table name.
-        for (int i = _p; i < _ende && !hatKoerper; i++) hatKoerper = _t[i].Ist("BEGIN");
+        for (int i = _stelle; i < _ende && !hatKoerper; i++) hatKoerper = _token[i].Ist("BEGIN");
         if (!hatKoerper) throw new Ddlfehler("der Trigger hat keinen Körper (BEGIN … END).");
         var trigger = new Triggerdefinition
         {
@@ -536,7 +536,7 @@ internal sealed class Ddlparser
                 // A generated column must not carry a default.
                 if (s.Berechnung != Berechnung.Keine)
                     throw new Ddlfehler($"die berechnete Spalte „{s.Name}“ hat eine Vorgabe.");
-                var werte = Vorgabewert.Werte(_t, s.VorgabeVon, s.VorgabeBis);
+                var werte = Vorgabewert.Werte(_token, s.VorgabeVon, s.VorgabeBis);
                 if (werte is { } k) v = Vorgabewert.MitAffinitaet(k, aff, out fehler);
                 else fehler = "die Vorgabe „" + s.Vorgabetext
                     + "“ ist keine einfache Konstante; Ausdrücke werden in Stufe 1 noch nicht ausgewertet";
@@ -672,7 +672,7 @@ internal sealed class Ddlparser
 
     private void WennNichtVorhanden()
     {
-        if (Jetzt.Ist("IF")) { _p++; Erwarte("NOT"); Erwarte("EXISTS"); }
+        if (Jetzt.Ist("IF")) { _stelle++; Erwarte("NOT"); Erwarte("EXISTS"); }
     }
 
     private string QualifizierterName()
@@ -687,16 +687,16 @@ internal sealed class Ddlparser
     {
         var tk = Jetzt;
         if (AmEnde || !tk.IstName) throw Unerwartet();
-        _p++;
+        _stelle++;
         return tk.Wert;
     }
 
-    private Token Nimm() => AmEnde ? throw Unerwartet() : _t[_p++];
+    private Token Nimm() => AmEnde ? throw Unerwartet() : _token[_stelle++];
 
     private bool Wort(string wort)
     {
         if (AmEnde || !Jetzt.Ist(wort)) return false;
-        _p++;
+        _stelle++;
         return true;
     }
 
@@ -705,7 +705,7 @@ internal sealed class Ddlparser
     private bool Zeichen(string zeichen)
     {
         if (AmEnde || !Jetzt.IstZeichen(zeichen)) return false;
-        _p++;
+        _stelle++;
         return true;
     }
 
@@ -717,12 +717,12 @@ internal sealed class Ddlparser
         var zu = Klammerende(auf);
         _pruefungen.Add(new Pruefbedingung(_bedingungsname, Innen(auf, zu), spalte));
         _bedingungsname = null;
-        _p = zu + 1;
+        _stelle = zu + 1;
     }
 
     private int ErwarteZeichenStelle(string zeichen)
     {
-        var stelle = _p;
+        var stelle = _stelle;
         ErwarteZeichen(zeichen);
         return stelle;
     }
@@ -734,8 +734,8 @@ internal sealed class Ddlparser
         var tiefe = 0;
         for (int i = auf; i < _ende; i++)
         {
-            if (_t[i].IstZeichen("(")) tiefe++;
-            else if (_t[i].IstZeichen(")") && --tiefe == 0) return i;
+            if (_token[i].IstZeichen("(")) tiefe++;
+            else if (_token[i].IstZeichen(")") && --tiefe == 0) return i;
         }
         throw new Ddlfehler("eine Klammer wird nicht geschlossen.");
     }
@@ -743,7 +743,7 @@ internal sealed class Ddlparser
     /// <summary>
     /// Empty parentheses give an empty text.
     /// </summary>
-    private string Innen(int auf, int zu) => zu == auf + 1 ? "" : _sql[_t[auf + 1].Start.._t[zu - 1].Ende];
+    private string Innen(int auf, int zu) => zu == auf + 1 ? "" : _sql[_token[auf + 1].Start.._token[zu - 1].Ende];
 
     private Ddlfehler Unerwartet(string? erwartet = null)
     {

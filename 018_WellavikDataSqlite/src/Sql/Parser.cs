@@ -15,19 +15,19 @@ internal sealed class Parser
     internal const int HoechstRekursion = 50000;
 
     private readonly string _sql;
-    private readonly List<Token> _t;
+    private readonly List<Token> _token;
     private readonly Dictionary<string, int> _parameter = new(StringComparer.Ordinal);
-    private int _i;
+    private int _stelle;
     private int _hoechsterParameter;
     private int _tiefe;
 
     internal Parser(string sql)
     {
         _sql = sql;
-        _t = Lexer.Zerlege(sql);
+        _token = Lexer.Zerlege(sql);
     }
 
-    internal int Tokenanzahl => _t.Count;
+    internal int Tokenanzahl => _token.Count;
     internal int HoechsterParameter => _hoechsterParameter;
     internal IReadOnlyDictionary<string, int> BenannteParameter => _parameter;
 
@@ -37,15 +37,15 @@ internal sealed class Parser
         // and never parsed.
         get
         {
-            while (_i < _t.Count && _t[_i].IstZeichen(";")) _i++;
-            return _i >= _t.Count;
+            while (_stelle < _token.Count && _token[_stelle].IstZeichen(";")) _stelle++;
+            return _stelle >= _token.Count;
         }
     }
 
-    private Token? Aktuell => _i < _t.Count ? _t[_i] : null;
+    private Token? Aktuell => _stelle < _token.Count ? _token[_stelle] : null;
 
     // Wo das aktuelle Token beginnt.
-    private int Stelle => _i < _t.Count ? _t[_i].Start : _sql.Length;
+    private int Stelle => _stelle < _token.Count ? _token[_stelle].Start : _sql.Length;
 
     internal Anweisung NaechsteAnweisung()
     {
@@ -74,26 +74,26 @@ internal sealed class Parser
             a = LiesTransaktion();
         else if (erstes.Ist("EXPLAIN"))
         {
-            _i++;
+            _stelle++;
             // Only "EXPLAIN QUERY PLAN SELECT" is accepted. Any other form names the construct as
             // unsupported.
             if (!IstWort("QUERY")) throw NichtUnterstuetzt("EXPLAIN ohne QUERY PLAN", anfang);
-            _i++; Erwarte("PLAN");
+            _stelle++; Erwarte("PLAN");
             if (!IstWort("SELECT"))
                 throw NichtUnterstuetzt("EXPLAIN QUERY PLAN für andere Anweisungen als SELECT", anfang);
             a = new Planerklaerung { Auswahl = LiesAuswahl() };
         }
         else if (erstes.Ist("ATTACH"))
         {
-            _i++;
-            if (IstWort("DATABASE")) _i++;
+            _stelle++;
+            if (IstWort("DATABASE")) _stelle++;
             var pfad = LiesAusdruck(); Erwarte("AS"); var name = LiesName("einen Namen");
             a = new Anhaengen { Pfad = pfad, Name = name };
         }
         else if (erstes.Ist("DETACH"))
         {
-            _i++;
-            if (IstWort("DATABASE")) _i++;
+            _stelle++;
+            if (IstWort("DATABASE")) _stelle++;
             var name = LiesName("einen Namen");
             a = new Loesen { Name = name };
         }
@@ -103,11 +103,11 @@ internal sealed class Parser
 
         // UNION/EXCEPT/INTERSECT nach einer vollständigen Anweisung sind ein
         // bekanntes Limit: eine gemeldete Grenze, kein Syntaxfehler.
-        if (_i < _t.Count && !_t[_i].IstZeichen(";"))
+        if (_stelle < _token.Count && !_token[_stelle].IstZeichen(";"))
         {
             // Pruefe runs first, so a lexer error token is reported as an unknown character rather
             // than as a syntax error.
-            var rest = Pruefe(_t[_i]);
+            var rest = Pruefe(_token[_stelle]);
             if (rest.Ist("UNION") || rest.Ist("EXCEPT") || rest.Ist("INTERSECT"))
                 throw NichtUnterstuetzt("UNION, INTERSECT und EXCEPT", rest.Start);
             throw Syntaxfehler(rest);
@@ -127,8 +127,8 @@ internal sealed class Parser
     {
         Erwarte("SELECT");
         var distinct = false;
-        if (IstWort("DISTINCT")) { distinct = true; _i++; }
-        else if (IstWort("ALL")) _i++;
+        if (IstWort("DISTINCT")) { distinct = true; _stelle++; }
+        else if (IstWort("ALL")) _stelle++;
 
         var a = new Auswahl { Distinct = distinct };
         do
@@ -140,46 +140,46 @@ internal sealed class Parser
                 throw new SqliteException("Zu viele Spalten in der Ergebnisliste.", Sqlitecode.Error, null, Stelle + 1);
         } while (NimmZeichen(","));
 
-        if (IstWort("FROM")) { _i++; LiesQuellen(a); }
-        if (IstWort("WHERE")) { _i++; a.Wo = Ausdruck(0); }
+        if (IstWort("FROM")) { _stelle++; LiesQuellen(a); }
+        if (IstWort("WHERE")) { _stelle++; a.Wo = Ausdruck(0); }
         if (IstWort("GROUP"))
         {
-            _i++;
+            _stelle++;
             Erwarte("BY");
             do a.Gruppe.Add(Ausdruck(0)); while (NimmZeichen(","));
         }
-        if (IstWort("HAVING")) { _i++; a.Habend = Ausdruck(0); }
+        if (IstWort("HAVING")) { _stelle++; a.Habend = Ausdruck(0); }
         if (IstWort("WINDOW"))
             throw NichtUnterstuetzt("Fensterfunktionen", Stelle);
         if (IstWort("ORDER"))
         {
-            _i++;
+            _stelle++;
             Erwarte("BY");
             do
             {
                 var e = Ausdruck(0);
                 var absteigend = false;
-                if (IstWort("ASC")) _i++;
-                else if (IstWort("DESC")) { absteigend = true; _i++; }
+                if (IstWort("ASC")) _stelle++;
+                else if (IstWort("DESC")) { absteigend = true; _stelle++; }
                 bool? nullZuerst = null;
                 if (IstWort("NULLS"))
                 {
-                    _i++;
+                    _stelle++;
                     if (IstWort("FIRST")) nullZuerst = true;
                     else if (IstWort("LAST")) nullZuerst = false;
                     else throw Erwartet("FIRST oder LAST");
-                    _i++;
+                    _stelle++;
                 }
                 a.Ordnung.Add(new Sortierung { Ausdruck = e, Absteigend = absteigend, NullZuerst = nullZuerst });
             } while (NimmZeichen(","));
         }
         if (IstWort("LIMIT"))
         {
-            _i++;
+            _stelle++;
             var erster = Ausdruck(0);
             if (IstWort("OFFSET"))
             {
-                _i++;
+                _stelle++;
                 a.Limit = erster;
                 a.Versatz = Ausdruck(0);
             }
@@ -204,17 +204,17 @@ internal sealed class Parser
             return new Ergebnisspalte { Stern = true, Name = "*", Start = anfang };
         // "t.*" is recognised before expression parsing, with three tokens of lookahead, because
         // "*" after a dot is not a name and Name would stop at the dot.
-        if (_i + 2 < _t.Count && _t[_i].IstName && _t[_i + 1].IstZeichen(".") &&
-            _t[_i + 2].IstZeichen("*") && !IstReserviertesWort(_t[_i]))
+        if (_stelle + 2 < _token.Count && _token[_stelle].IstName && _token[_stelle + 1].IstZeichen(".") &&
+            _token[_stelle + 2].IstZeichen("*") && !IstReserviertesWort(_token[_stelle]))
         {
-            var t = _t[_i].Wert;
-            _i += 3;
+            var t = _token[_stelle].Wert;
+            _stelle += 3;
             return new Ergebnisspalte { Stern = true, SternTabelle = t, Name = t + ".*", Start = anfang };
         }
         var ausdruck = Ausdruck(0);
         string? alias = null;
-        if (IstWort("AS")) { _i++; alias = LiesName("einen Namen nach AS"); }
-        else if (Aktuell is Token t && IstAlias(t)) { alias = t.Wert; _i++; }
+        if (IstWort("AS")) { _stelle++; alias = LiesName("einen Namen nach AS"); }
+        else if (Aktuell is Token t && IstAlias(t)) { alias = t.Wert; _stelle++; }
         // Der Anzeigename ist der Quelltext, genau so, wie er geschrieben
         // wurde.
         var name = alias ?? Spanne(ausdruck.Start, alias is null ? Stelle : ausdruck.Ende);
@@ -269,20 +269,20 @@ internal sealed class Parser
             string? alias = null;
             // INDEXED and NOT are excluded as bare aliases, so "t INDEXED BY i" and "t NOT
             // INDEXED" reach the index clause.
-            if (IstWort("AS")) { _i++; alias = LiesName("einen Namen nach AS"); }
-            else if (Aktuell is Token t && IstAlias(t) && !IstWort("INDEXED") && !IstWort("NOT")) { alias = t.Wert; _i++; }
+            if (IstWort("AS")) { _stelle++; alias = LiesName("einen Namen nach AS"); }
+            else if (Aktuell is Token t && IstAlias(t) && !IstWort("INDEXED") && !IstWort("NOT")) { alias = t.Wert; _stelle++; }
             string? indiziert = null;
             // NOT INDEXED is recorded as an empty string, which differs from null meaning no index
             // clause.
-            if (IstWort("INDEXED")) { _i++; Erwarte("BY"); indiziert = LiesName("einen Indexnamen"); }
-            else if (IstWort("NOT") && _i + 1 < _t.Count && _t[_i + 1].Ist("INDEXED"))
-                (_i, indiziert) = (_i + 2, "");
+            if (IstWort("INDEXED")) { _stelle++; Erwarte("BY"); indiziert = LiesName("einen Indexnamen"); }
+            else if (IstWort("NOT") && _stelle + 1 < _token.Count && _token[_stelle + 1].Ist("INDEXED"))
+                (_stelle, indiziert) = (_stelle + 2, "");
             Ausdruck? bedingung = null;
             List<string>? spalten = null;
-            if (IstWort("ON")) { _i++; bedingung = Ausdruck(0); }
+            if (IstWort("ON")) { _stelle++; bedingung = Ausdruck(0); }
             else if (IstWort("USING"))
             {
-                _i++; ErwarteZeichen("(");
+                _stelle++; ErwarteZeichen("(");
                 spalten = [];
                 do spalten.Add(LiesName("einen Spaltennamen")); while (NimmZeichen(","));
                 ErwarteZeichen(")");
@@ -301,9 +301,9 @@ internal sealed class Parser
             var beiNamen = Stelle;
             if (IstWort("NATURAL")) throw NichtUnterstuetzt("NATURAL JOIN", beiNamen);
             if (IstWort("RIGHT") || IstWort("FULL")) throw NichtUnterstuetzt("RIGHT und FULL JOIN", beiNamen);
-            if (IstWort("LEFT")) { _i++; if (IstWort("OUTER")) _i++; Erwarte("JOIN"); art = Verknuepfungsart.Links; continue; }
-            if (IstWort("INNER") || IstWort("CROSS")) { _i++; Erwarte("JOIN"); art = Verknuepfungsart.Innen; continue; }
-            if (IstWort("JOIN")) { _i++; art = Verknuepfungsart.Innen; continue; }
+            if (IstWort("LEFT")) { _stelle++; if (IstWort("OUTER")) _stelle++; Erwarte("JOIN"); art = Verknuepfungsart.Links; continue; }
+            if (IstWort("INNER") || IstWort("CROSS")) { _stelle++; Erwarte("JOIN"); art = Verknuepfungsart.Innen; continue; }
+            if (IstWort("JOIN")) { _stelle++; art = Verknuepfungsart.Innen; continue; }
             break;
         }
     }
@@ -333,7 +333,7 @@ internal sealed class Parser
         if (t.Art is Tokenart.Wort or Tokenart.Bezeichner or Tokenart.Zeichenkette
             or Tokenart.Ganzzahl or Tokenart.Realzahl)
         {
-            _i++;
+            _stelle++;
             return vorzeichen + t.Wert;
         }
         throw Syntaxfehler(t);
@@ -341,27 +341,27 @@ internal sealed class Parser
 
     private Transaktionsanweisung LiesTransaktion()
     {
-        var wort = _t[_i++];
+        var wort = _token[_stelle++];
         if (wort.Ist("BEGIN"))
         {
-            if (IstWort("DEFERRED") || IstWort("IMMEDIATE") || IstWort("EXCLUSIVE")) _i++;
+            if (IstWort("DEFERRED") || IstWort("IMMEDIATE") || IstWort("EXCLUSIVE")) _stelle++;
             // A name after BEGIN TRANSACTION is read and dropped. It is taken only if it could be
             // an alias.
-            if (IstWort("TRANSACTION")) { _i++; if (Aktuell is Token n && IstAlias(n)) _i++; }
+            if (IstWort("TRANSACTION")) { _stelle++; if (Aktuell is Token n && IstAlias(n)) _stelle++; }
             return new Transaktionsanweisung { Art = Transaktionsart.Beginn };
         }
         if (wort.Ist("COMMIT") || wort.Ist("END"))
         {
-            if (IstWort("TRANSACTION")) _i++;
+            if (IstWort("TRANSACTION")) _stelle++;
             return new Transaktionsanweisung { Art = Transaktionsart.Commit };
         }
         if (wort.Ist("ROLLBACK"))
         {
-            if (IstWort("TRANSACTION")) _i++;
+            if (IstWort("TRANSACTION")) _stelle++;
             if (IstWort("TO"))
             {
-                _i++;
-                if (IstWort("SAVEPOINT")) _i++;
+                _stelle++;
+                if (IstWort("SAVEPOINT")) _stelle++;
                 return new Transaktionsanweisung { Art = Transaktionsart.RollbackZu, Name = LiesName("einen Sicherungspunkt") };
             }
             return new Transaktionsanweisung { Art = Transaktionsart.Rollback };
@@ -369,7 +369,7 @@ internal sealed class Parser
         if (wort.Ist("SAVEPOINT"))
             return new Transaktionsanweisung { Art = Transaktionsart.Sicherungspunkt, Name = LiesName("einen Sicherungspunkt") };
         // RELEASE [SAVEPOINT] Name
-        if (IstWort("SAVEPOINT")) _i++;
+        if (IstWort("SAVEPOINT")) _stelle++;
         // Only RELEASE can reach here, because the dispatcher calls this method for the listed
         // transaction words alone.
         return new Transaktionsanweisung { Art = Transaktionsart.Freigabe, Name = LiesName("einen Sicherungspunkt") };
@@ -385,11 +385,11 @@ internal sealed class Parser
         if (Aktuell is Token t && t.IstName && !t.Ist("INTO"))
         {
             schema = t.Wert;
-            _i++;
+            _stelle++;
         }
         if (IstWort("INTO"))
         {
-            _i++;
+            _stelle++;
             return new VacuumInto { Schema = schema, Ziel = LiesAusdruck() };
         }
         // Plain VACUUM is reported as a write statement. Only VACUUM INTO gets its own node.
@@ -406,9 +406,9 @@ internal sealed class Parser
         // rejected.
         var anfang = Stelle;
         var tiefe = 0;
-        while (_i < _t.Count)
+        while (_stelle < _token.Count)
         {
-            var t = _t[_i];
+            var t = _token[_stelle];
             if (t.IstZeichen("(")) tiefe++;
             else if (t.IstZeichen(")")) tiefe--;
             else if (tiefe == 0 && t.IstZeichen(";")) break;
@@ -418,7 +418,7 @@ internal sealed class Parser
                 UeberspringeAnweisung(istTrigger: false);
                 return new Schreibanweisung { Verb = t.Wert.ToUpperInvariant() };
             }
-            _i++;
+            _stelle++;
         }
         throw NichtUnterstuetzt("WITH (CTE)", anfang);
     }
@@ -427,19 +427,19 @@ internal sealed class Parser
     // trägt Anweisungen im Rumpf.
     private void UeberspringeAnweisung(bool istTrigger)
     {
-        // _i still points at CREATE, so the trigger test looks one and two tokens ahead to allow
+        // _stelle still points at CREATE, so the trigger test looks one and two tokens ahead to allow
         // CREATE TEMP TRIGGER and CREATE TEMPORARY TRIGGER.
         var rumpf = false;
         if (istTrigger)
         {
-            var i = _i + 1;
-            if (i < _t.Count && (_t[i].Ist("TEMP") || _t[i].Ist("TEMPORARY"))) i++;
-            rumpf = i < _t.Count && _t[i].Ist("TRIGGER");
+            var i = _stelle + 1;
+            if (i < _token.Count && (_token[i].Ist("TEMP") || _token[i].Ist("TEMPORARY"))) i++;
+            rumpf = i < _token.Count && _token[i].Ist("TRIGGER");
         }
         var tiefe = 0;
-        while (_i < _t.Count)
+        while (_stelle < _token.Count)
         {
-            var t = _t[_i];
+            var t = _token[_stelle];
             // Inside a trigger body, CASE is counted together with BEGIN because a CASE also
             // closes with END. Without it, the END of a CASE would drop the depth and the skip
             // would stop at the first inner semicolon.
@@ -452,7 +452,7 @@ internal sealed class Parser
             // semicolon, and Ende skips it. Without a closing semicolon the scan runs to the end
             // of input.
             if (t.IstZeichen(";") && tiefe <= 0) return;
-            _i++;
+            _stelle++;
         }
     }
 
@@ -520,11 +520,11 @@ internal sealed class Parser
         {
             // NOT verlangt danach NULL, LIKE, GLOB, IN, BETWEEN, MATCH
             // oder REGEXP, sonst ist das NOT kein Infix-Operator.
-            if (_i + 1 < _t.Count && _t[_i + 1].Art == Tokenart.Wort)
+            if (_stelle + 1 < _token.Count && _token[_stelle + 1].Art == Tokenart.Wort)
             {
                 // This looks past NOT by one token so that "a NOT LIKE b" continues the
                 // expression. A NOT followed by anything else returns -1 and ends it.
-                var folge = _t[_i + 1];
+                var folge = _token[_stelle + 1];
                 if (folge.Ist("NULL") || folge.Ist("LIKE") || folge.Ist("GLOB") || folge.Ist("IN") ||
                     folge.Ist("BETWEEN") || folge.Ist("MATCH") || folge.Ist("REGEXP"))
                     return 4;
@@ -538,7 +538,7 @@ internal sealed class Parser
     private Ausdruck Infix(Ausdruck links, Token t, int stufe)
     {
         var anfang = links.Start;
-        _i++;
+        _stelle++;
 
         if (t.Art == Tokenart.Zeichen)
         {
@@ -583,7 +583,7 @@ internal sealed class Parser
             if (name.Art is not (Tokenart.Wort or Tokenart.Bezeichner or Tokenart.Zeichenkette) ||
                 name.Art == Tokenart.Wort && Reserviert.Contains(name.Wert))
                 throw Syntaxfehler(name);
-            _i++;
+            _stelle++;
             return Baue(new Kollationsausdruck(links, name.Wert), anfang);
         }
 
@@ -596,17 +596,17 @@ internal sealed class Parser
             negiert = true;
             // Stufe has already confirmed this token exists and is NULL, LIKE, GLOB, IN, BETWEEN,
             // MATCH or REGEXP.
-            t = _t[_i++];
+            t = _token[_stelle++];
             if (t.Ist("NULL")) return Baue(new Nullausdruck(links, true), anfang);
         }
 
         if (t.Ist("IS"))
         {
             var ungleich = false;
-            if (IstWort("NOT")) { ungleich = true; _i++; }
+            if (IstWort("NOT")) { ungleich = true; _stelle++; }
             // DISTINCT FROM flips the sense. "a IS DISTINCT FROM b" is IstNicht, and "a IS NOT
             // DISTINCT FROM b" is Ist.
-            if (IstWort("DISTINCT")) { _i++; Erwarte("FROM"); ungleich = !ungleich; }
+            if (IstWort("DISTINCT")) { _stelle++; Erwarte("FROM"); ungleich = !ungleich; }
             var rechts = Ausdruck(stufe + 1);
             // „x IS TRUE" und „x IS FALSE" sind Wahrheitsprüfungen.
             if (rechts is Namensausdruck n && n.Schema is null && n.Tabelle is null && !n.DoppeltAngefuehrt)
@@ -659,8 +659,8 @@ internal sealed class Parser
             {
                 // The ESCAPE token is kept so a GLOB error points at it. The escape operand is
                 // parsed before that check, so syntax errors inside it are reported first.
-                var anker = _t[_i];
-                _i++;
+                var anker = _token[_stelle];
+                _stelle++;
                 // ESCAPE bindet mit der Stufe 6.
                 auswurf = Ausdruck(6);
                 // GLOB trägt keine ESCAPE-Klausel.
@@ -691,26 +691,26 @@ internal sealed class Parser
         switch (t.Art)
         {
             case Tokenart.Ganzzahl:
-                _i++;
+                _stelle++;
                 return Baue(Ganzzahl(t), anfang);
             case Tokenart.Realzahl:
-                _i++;
+                _stelle++;
                 return Baue(new Literal(Wert.Real(Umwandlung.RealAusText(Encoding.ASCII.GetBytes(Lexer.OhneTrenner(t.Wert))))), anfang);
             case Tokenart.Zeichenkette:
-                _i++;
+                _stelle++;
                 return Baue(new Literal(Wert.Text(t.Wert)), anfang);
             case Tokenart.Blob:
-                _i++;
+                _stelle++;
                 return Baue(new Literal(Wert.Blob(Convert.FromHexString(t.Wert))), anfang);
             case Tokenart.Variable:
-                _i++;
+                _stelle++;
                 return Baue(Parameter(t), anfang);
             case Tokenart.Bezeichner:
                 return Name();
             case Tokenart.Zeichen:
                 if (t.Wert == "(")
                 {
-                    _i++;
+                    _stelle++;
                     if (IstWort("SELECT") || IstWort("WITH") || IstWort("VALUES"))
                         throw NichtUnterstuetzt("Unterabfragen", Stelle);
                     var e = Ausdruck(0);
@@ -725,12 +725,12 @@ internal sealed class Parser
                     // Start and end are widened to cover the parentheses, so a result column's
                     // source span includes them.
                     e.Start = anfang;
-                    e.Ende = _t[_i - 1].Ende;
+                    e.Ende = _token[_stelle - 1].Ende;
                     return e;
                 }
                 if (t.Wert is "-" or "+" or "~")
                 {
-                    _i++;
+                    _stelle++;
                     // Level 12 binds the operand tighter than every infix operator. "-a * b" gives
                     // "(-a) * b", and "-a COLLATE x" applies COLLATE to "-a".
                     var ziel = Ausdruck(12);
@@ -743,12 +743,12 @@ internal sealed class Parser
             case Tokenart.Wort:
                 if (t.Ist("NULL"))
                 {
-                    _i++;
+                    _stelle++;
                     return Baue(new Literal(Wert.Null), anfang);
                 }
                 if (t.Ist("NOT"))
                 {
-                    _i++;
+                    _stelle++;
                     // NOT hat die Stufe 3 (unter den Vergleichen, über AND).
                     var ziel = Ausdruck(3);
                     return Baue(new Unaerausdruck(Unaerart.Nicht, ziel), anfang);
@@ -773,17 +773,17 @@ internal sealed class Parser
 
     private Ausdruck Name()
     {
-        var t = _t[_i++];
+        var t = _token[_stelle++];
         var anfang = t.Start;
         if (NimmZeichen("(")) return Aufruf(t);
 
         var teile = new List<Token> { t };
         while (teile.Count < 3 &&
                Aktuell is Token p && p.IstZeichen(".") &&
-               _i + 1 < _t.Count && _t[_i + 1].IstName)
+               _stelle + 1 < _token.Count && _token[_stelle + 1].IstName)
         {
-            _i++;
-            teile.Add(_t[_i++]);
+            _stelle++;
+            teile.Add(_token[_stelle++]);
         }
         var letztes = teile[^1];
         // At most three dotted parts are taken: schema.table.column. A dot not followed by a name
@@ -803,8 +803,8 @@ internal sealed class Parser
         var distinct = false;
         var stern = false;
 
-        if (IstWort("DISTINCT")) { distinct = true; _i++; }
-        else if (IstWort("ALL")) { _i++; }
+        if (IstWort("DISTINCT")) { distinct = true; _stelle++; }
+        else if (IstWort("ALL")) { _stelle++; }
 
         if (NimmZeichen("*"))
             stern = true;
@@ -827,7 +827,7 @@ internal sealed class Parser
         }
         ErwarteZeichen(")");
         // The end is taken at the closing parenthesis, before FILTER or OVER are checked.
-        var ende = _t[_i - 1].Ende;
+        var ende = _token[_stelle - 1].Ende;
 
         if (IstWort("FILTER")) throw NichtUnterstuetzt("FILTER", Stelle);
         if (IstWort("OVER")) throw NichtUnterstuetzt("Fensterfunktionen", Stelle);
@@ -837,7 +837,7 @@ internal sealed class Parser
 
     private Ausdruck Fall()
     {
-        var anfang = _t[_i++].Start;
+        var anfang = _token[_stelle++].Start;
         Ausdruck? operand = null;
         if (!IstWort("WHEN")) operand = Ausdruck(0);
 
@@ -845,7 +845,7 @@ internal sealed class Parser
         var ergebnisse = new List<Ausdruck>();
         while (IstWort("WHEN"))
         {
-            _i++;
+            _stelle++;
             bedingungen.Add(Ausdruck(0));
             Erwarte("THEN");
             ergebnisse.Add(Ausdruck(0));
@@ -854,14 +854,14 @@ internal sealed class Parser
         if (bedingungen.Count == 0) throw Erwartet("WHEN");
 
         Ausdruck? sonst = null;
-        if (IstWort("ELSE")) { _i++; sonst = Ausdruck(0); }
+        if (IstWort("ELSE")) { _stelle++; sonst = Ausdruck(0); }
         Erwarte("END");
-        return Baue(new Fallausdruck(operand, bedingungen, ergebnisse, sonst), anfang, _t[_i - 1].Ende);
+        return Baue(new Fallausdruck(operand, bedingungen, ergebnisse, sonst), anfang, _token[_stelle - 1].Ende);
     }
 
     private Ausdruck Cast()
     {
-        var anfang = _t[_i++].Start;
+        var anfang = _token[_stelle++].Start;
         ErwarteZeichen("(");
         var ziel = Ausdruck(0);
         Erwarte("AS");
@@ -873,7 +873,7 @@ internal sealed class Parser
         {
             if (art.Length > 0) art.Append(' ');
             art.Append(t.Wert);
-            _i++;
+            _stelle++;
         }
         // Klammern hinter der Art werden überlesen.
         if (art.Length > 0 && NimmZeichen("("))
@@ -887,11 +887,11 @@ internal sealed class Parser
                 t = Pruefe(t);
                 if (t.IstZeichen("(")) tiefe++;
                 else if (t.IstZeichen(")")) tiefe--;
-                _i++;
+                _stelle++;
             }
         }
         ErwarteZeichen(")");
-        return Baue(new Castausdruck(ziel, art.ToString()), anfang, _t[_i - 1].Ende);
+        return Baue(new Castausdruck(ziel, art.ToString()), anfang, _token[_stelle - 1].Ende);
     }
 
     // ---------------------------------------------------------------
@@ -965,7 +965,7 @@ internal sealed class Parser
         e.Start = start;
         // By default an expression ends where the last consumed token ends. Berechne runs only
         // after both positions are set.
-        e.Ende = ende >= 0 ? ende : _i > 0 ? _t[_i - 1].Ende : start;
+        e.Ende = ende >= 0 ? ende : _stelle > 0 ? _token[_stelle - 1].Ende : start;
         e.Berechne();
         return e;
     }
@@ -979,14 +979,14 @@ internal sealed class Parser
     // Hilfsmittel
     // ---------------------------------------------------------------
 
-    private bool IstWort(string wort) => _i < _t.Count && _t[_i].Ist(wort);
+    private bool IstWort(string wort) => _stelle < _token.Count && _token[_stelle].Ist(wort);
 
     private static bool IstReserviertesWort(Token t) =>
         t.Art == Tokenart.Wort && Reserviert.Contains(t.Wert);
 
     private bool NimmZeichen(string zeichen)
     {
-        if (_i < _t.Count && _t[_i].IstZeichen(zeichen)) { _i++; return true; }
+        if (_stelle < _token.Count && _token[_stelle].IstZeichen(zeichen)) { _stelle++; return true; }
         return false;
     }
 
@@ -995,7 +995,7 @@ internal sealed class Parser
         var t = Aktuell ?? throw Unvollstaendig();
         t = Pruefe(t);
         if (!t.Ist(wort)) throw Syntaxfehler(t);
-        _i++;
+        _stelle++;
     }
 
     private void ErwarteZeichen(string zeichen)
@@ -1003,7 +1003,7 @@ internal sealed class Parser
         var t = Aktuell ?? throw Unvollstaendig();
         t = Pruefe(t);
         if (!t.IstZeichen(zeichen)) throw Syntaxfehler(t);
-        _i++;
+        _stelle++;
     }
 
     private string LiesName(string was)
@@ -1011,7 +1011,7 @@ internal sealed class Parser
         var t = Aktuell ?? throw Unvollstaendig();
         t = Pruefe(t);
         if (!t.IstName || IstReserviertesWort(t)) throw Syntaxfehler(t);
-        _i++;
+        _stelle++;
         return t.Wert;
     }
 
