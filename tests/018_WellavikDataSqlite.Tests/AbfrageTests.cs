@@ -6,20 +6,20 @@ namespace Wellavik.Data.Sqlite.Tests;
 public sealed class AbfrageTests : IDisposable
 {
     private readonly string _pfad = Testdatei.Erzeuge();
-    private readonly SqliteConnection _c;
+    private readonly SqliteConnection _verbindung;
 
-    public AbfrageTests() => _c = Testdatei.Oeffne(_pfad);
+    public AbfrageTests() => _verbindung = Testdatei.Oeffne(_pfad);
 
     public void Dispose()
     {
-        _c.Dispose();
+        _verbindung.Dispose();
         Directory.Delete(Path.GetDirectoryName(_pfad)!, true);
     }
 
     [Fact]
     public void JoinMitWhereUndOrderBy()
     {
-        var zeilen = Testdatei.Zeilen(_c,
+        var zeilen = Testdatei.Zeilen(_verbindung,
             "SELECT k.name, b.betrag FROM kunde k JOIN bestellung b ON b.kunde_id = k.id WHERE b.betrag >= 20 ORDER BY b.betrag DESC");
         Assert.Equal(["Anna|100", "Anna|50.5", "bert|20"], zeilen);
     }
@@ -27,7 +27,7 @@ public sealed class AbfrageTests : IDisposable
     [Fact]
     public void LeftJoinLiefertNullzeile()
     {
-        var zeilen = Testdatei.Zeilen(_c,
+        var zeilen = Testdatei.Zeilen(_verbindung,
             "SELECT k.name, b.nr FROM kunde k LEFT JOIN bestellung b ON b.kunde_id = k.id WHERE b.nr IS NULL");
         Assert.Equal(["dora|NULL"], zeilen);
     }
@@ -35,7 +35,7 @@ public sealed class AbfrageTests : IDisposable
     [Fact]
     public void GroupByMitAggregaten()
     {
-        var zeilen = Testdatei.Zeilen(_c,
+        var zeilen = Testdatei.Zeilen(_verbindung,
             "SELECT stadt, count(*), count(punkte), sum(punkte), avg(punkte), total(punkte), min(name), max(name), group_concat(name, '+') "
             + "FROM kunde GROUP BY stadt HAVING count(*) >= 1 ORDER BY stadt");
         Assert.Equal(["NULL|1|1|3|3|3|dora|dora|dora", "Basel|1|0|NULL|NULL|0|bert|bert|bert", "Bern|2|2|17.5|8.75|17.5|Anna|Carla|Anna+Carla"], zeilen);
@@ -44,7 +44,7 @@ public sealed class AbfrageTests : IDisposable
     [Fact]
     public void SichtMitAggregat()
     {
-        Assert.Equal(["Carla|7", "bert|20", "Anna|150.5"], Testdatei.Zeilen(_c, "SELECT name, summe FROM umsatz ORDER BY summe"));
+        Assert.Equal(["Carla|7", "bert|20", "Anna|150.5"], Testdatei.Zeilen(_verbindung, "SELECT name, summe FROM umsatz ORDER BY summe"));
     }
 
     [Theory]
@@ -74,19 +74,19 @@ public sealed class AbfrageTests : IDisposable
     [InlineData("upper('straße')", "STRAßE")]
     public void SkalareFunktionen(string ausdruck, string erwartet)
     {
-        Assert.Equal([erwartet], Testdatei.Zeilen(_c, "SELECT " + ausdruck));
+        Assert.Equal([erwartet], Testdatei.Zeilen(_verbindung, "SELECT " + ausdruck));
     }
 
     [Fact]
     public void AggregatMitDistinct()
     {
-        Assert.Equal(["1|3"], Testdatei.Zeilen(_c, "SELECT count(DISTINCT stadt), count(DISTINCT kunde_id) FROM kunde, bestellung WHERE kunde.id = 1"));
+        Assert.Equal(["1|3"], Testdatei.Zeilen(_verbindung, "SELECT count(DISTINCT stadt), count(DISTINCT kunde_id) FROM kunde, bestellung WHERE kunde.id = 1"));
     }
 
     [Fact]
     public void ParameterWerdenGebunden()
     {
-        using var befehl = _c.CreateCommand();
+        using var befehl = _verbindung.CreateCommand();
         befehl.CommandText = "SELECT name FROM kunde WHERE stadt = $stadt AND punkte > @p ORDER BY id";
         befehl.Parameters.AddWithValue("$stadt", "Bern");
         befehl.Parameters.AddWithValue("@p", 8);
@@ -96,20 +96,20 @@ public sealed class AbfrageTests : IDisposable
     [Fact]
     public void SchemaWirdGelesen()
     {
-        DataTable tabellen = _c.GetSchema("Tables");
+        DataTable tabellen = _verbindung.GetSchema("Tables");
         Assert.Equal(["kunde", "bestellung"], tabellen.Rows.Cast<DataRow>().Select(r => (string)r["TABLE_NAME"]));
         Assert.Equal(["0|id|INTEGER|0|NULL|1", "1|name|TEXT|1|NULL|0", "2|stadt|TEXT|0|NULL|0", "3|punkte|REAL|0|0|0", "4|kuerzel|TEXT|0|NULL|0"],
-            Testdatei.Zeilen(_c, "PRAGMA table_info(kunde)"));
-        Assert.Equal(["ix_best_kunde|c"], Testdatei.Zeilen(_c, "SELECT name, origin FROM pragma_index_list('bestellung')"));
-        Assert.Equal(["kunde|kunde_id|id"], Testdatei.Zeilen(_c, "SELECT \"table\", \"from\", \"to\" FROM pragma_foreign_key_list('bestellung')"));
+            Testdatei.Zeilen(_verbindung, "PRAGMA table_info(kunde)"));
+        Assert.Equal(["ix_best_kunde|c"], Testdatei.Zeilen(_verbindung, "SELECT name, origin FROM pragma_index_list('bestellung')"));
+        Assert.Equal(["kunde|kunde_id|id"], Testdatei.Zeilen(_verbindung, "SELECT \"table\", \"from\", \"to\" FROM pragma_foreign_key_list('bestellung')"));
     }
 
     [Fact]
     public void IntegritaetUndSicherung()
     {
-        Assert.Equal(["ok"], Testdatei.Zeilen(_c, "PRAGMA integrity_check"));
+        Assert.Equal(["ok"], Testdatei.Zeilen(_verbindung, "PRAGMA integrity_check"));
         string ziel = Path.Combine(Path.GetDirectoryName(_pfad)!, "kopie.db");
-        Testdatei.Zeilen(_c, "VACUUM INTO '" + ziel + "'");
+        Testdatei.Zeilen(_verbindung, "VACUUM INTO '" + ziel + "'");
         using var kopie = Testdatei.Oeffne(ziel);
         Assert.Equal(["4"], Testdatei.Zeilen(kopie, "SELECT count(*) FROM kunde"));
     }
@@ -117,7 +117,7 @@ public sealed class AbfrageTests : IDisposable
     [Fact]
     public void PlanNenntIndexUndRowid()
     {
-        var plan = Testdatei.Zeilen(_c, "EXPLAIN QUERY PLAN SELECT * FROM kunde k JOIN bestellung b ON b.kunde_id = k.id WHERE k.id = 1");
+        var plan = Testdatei.Zeilen(_verbindung, "EXPLAIN QUERY PLAN SELECT * FROM kunde k JOIN bestellung b ON b.kunde_id = k.id WHERE k.id = 1");
         Assert.Equal(["2|0|0|SEARCH k USING INTEGER PRIMARY KEY (rowid=?)", "3|0|0|SEARCH b USING INDEX ix_best_kunde (kunde_id=?)"], plan);
     }
 
@@ -129,20 +129,20 @@ public sealed class AbfrageTests : IDisposable
     [InlineData("SELECT * FROM kunde WHERE rowid < NULL", "")]
     public void RowidWegeLiefernDieZeilenDesVollscans(string sql, string ids)
     {
-        var zeilen = Testdatei.Zeilen(_c, sql).Select(z => z.Split('|')[0]);
+        var zeilen = Testdatei.Zeilen(_verbindung, sql).Select(z => z.Split('|')[0]);
         Assert.Equal(ids, string.Join(",", zeilen));
     }
 
     [Fact]
     public void GrossesLimitMitOffsetLiefertDieRestlichenZeilen()
     {
-        Assert.Equal(["Carla", "dora"], Testdatei.Zeilen(_c, "SELECT name FROM kunde ORDER BY name LIMIT 9223372036854775806 OFFSET 2"));
+        Assert.Equal(["Carla", "dora"], Testdatei.Zeilen(_verbindung, "SELECT name FROM kunde ORDER BY name LIMIT 9223372036854775806 OFFSET 2"));
     }
 
     [Fact]
     public void GetFieldValueLiefertBlobUndNullWieGetValue()
     {
-        using var befehl = _c.CreateCommand();
+        using var befehl = _verbindung.CreateCommand();
         befehl.CommandText = "SELECT notiz, punkte FROM bestellung, kunde WHERE nr = 10 AND id = 2";
         using var leser = befehl.ExecuteReader();
         Assert.True(leser.Read());

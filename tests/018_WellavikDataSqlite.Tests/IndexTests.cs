@@ -18,13 +18,13 @@ public sealed class IndexTests : IDisposable
         """;
 
     private readonly string _pfad = Testdatei.Erzeuge(Daten);
-    private readonly SqliteConnection _c;
+    private readonly SqliteConnection _verbindung;
 
-    public IndexTests() => _c = Testdatei.Oeffne(_pfad);
+    public IndexTests() => _verbindung = Testdatei.Oeffne(_pfad);
 
     public void Dispose()
     {
-        _c.Dispose();
+        _verbindung.Dispose();
         Directory.Delete(Path.GetDirectoryName(_pfad)!, true);
     }
 
@@ -38,12 +38,12 @@ public sealed class IndexTests : IDisposable
     [InlineData("SELECT p.d, w.v FROM w JOIN p ON p.a = w.n WHERE w.k = 'a'", "USING INDEX p_ab (a=?)")]
     public void IndexwegGleichVollscan(string sql, string plan)
     {
-        Assert.Contains(Testdatei.Zeilen(_c, "EXPLAIN QUERY PLAN " + sql), z => z.EndsWith(plan, StringComparison.Ordinal));
-        var mitIndex = Testdatei.Zeilen(_c, sql);
+        Assert.Contains(Testdatei.Zeilen(_verbindung, "EXPLAIN QUERY PLAN " + sql), z => z.EndsWith(plan, StringComparison.Ordinal));
+        var mitIndex = Testdatei.Zeilen(_verbindung, sql);
         Planer.NurVollscan = true;
         try
         {
-            var vollscan = Testdatei.Zeilen(_c, sql);
+            var vollscan = Testdatei.Zeilen(_verbindung, sql);
             Assert.Equal(vollscan.Order(), mitIndex.Order());
         }
         finally

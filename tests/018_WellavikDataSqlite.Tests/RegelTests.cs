@@ -4,17 +4,17 @@ namespace Wellavik.Data.Sqlite.Tests;
 public sealed class RegelTests : IDisposable
 {
     private readonly string _pfad = Testdatei.Erzeuge();
-    private readonly SqliteConnection _c;
+    private readonly SqliteConnection _verbindung;
 
-    public RegelTests() => _c = Testdatei.Oeffne(_pfad);
+    public RegelTests() => _verbindung = Testdatei.Oeffne(_pfad);
 
     public void Dispose()
     {
-        _c.Dispose();
+        _verbindung.Dispose();
         Directory.Delete(Path.GetDirectoryName(_pfad)!, true);
     }
 
-    private string Eins(string sql) => Assert.Single(Testdatei.Zeilen(_c, sql));
+    private string Eins(string sql) => Assert.Single(Testdatei.Zeilen(_verbindung, sql));
 
     [Theory]
     // A NUMERIC column holds '7' as the integer 7, so it compares equal to 7.
@@ -49,8 +49,8 @@ public sealed class RegelTests : IDisposable
     [Fact]
     public void OrderByFolgtDerKollation()
     {
-        Assert.Equal(["Anna", "bert", "Carla", "dora"], Testdatei.Zeilen(_c, "SELECT name FROM kunde ORDER BY name"));
-        Assert.Equal(["Anna", "Carla", "bert", "dora"], Testdatei.Zeilen(_c, "SELECT name FROM kunde ORDER BY name COLLATE BINARY"));
+        Assert.Equal(["Anna", "bert", "Carla", "dora"], Testdatei.Zeilen(_verbindung, "SELECT name FROM kunde ORDER BY name"));
+        Assert.Equal(["Anna", "Carla", "bert", "dora"], Testdatei.Zeilen(_verbindung, "SELECT name FROM kunde ORDER BY name COLLATE BINARY"));
     }
 
     [Theory]
@@ -65,7 +65,7 @@ public sealed class RegelTests : IDisposable
     [InlineData("SELECT 1 LIMIT 'x'", 20, -1)]
     public void FehlerMitCodeUndStelle(string sql, int code, int stelle)
     {
-        var x = Assert.Throws<SqliteException>(() => Testdatei.Zeilen(_c, sql));
+        var x = Assert.Throws<SqliteException>(() => Testdatei.Zeilen(_verbindung, sql));
         Assert.Equal(code, x.SqliteErrorCode);
         if (stelle > 0)
             Assert.Equal(stelle, x.Position);
@@ -82,8 +82,8 @@ public sealed class RegelTests : IDisposable
     [Fact]
     public void TransaktionHaeltDenLesestand()
     {
-        using var t = _c.BeginTransaction();
-        using (var b = _c.CreateCommand())
+        using var t = _verbindung.BeginTransaction();
+        using (var b = _verbindung.CreateCommand())
         {
             b.CommandText = "SELECT count(*) FROM kunde";
             b.Transaction = t;
@@ -97,8 +97,8 @@ public sealed class RegelTests : IDisposable
     public void AngehaengteDateiWirdGelesen()
     {
         string zweite = Testdatei.Erzeuge("CREATE TABLE t(a); INSERT INTO t VALUES (7);");
-        Assert.Empty(Testdatei.Zeilen(_c, "ATTACH '" + zweite + "' AS zwei"));
-        Assert.Equal(["7"], Testdatei.Zeilen(_c, "SELECT a FROM zwei.t"));
-        Assert.Equal(["main", "zwei"], Testdatei.Zeilen(_c, "SELECT name FROM pragma_database_list ORDER BY seq"));
+        Assert.Empty(Testdatei.Zeilen(_verbindung, "ATTACH '" + zweite + "' AS zwei"));
+        Assert.Equal(["7"], Testdatei.Zeilen(_verbindung, "SELECT a FROM zwei.t"));
+        Assert.Equal(["main", "zwei"], Testdatei.Zeilen(_verbindung, "SELECT name FROM pragma_database_list ORDER BY seq"));
     }
 }
