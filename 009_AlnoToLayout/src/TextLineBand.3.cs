@@ -1,5 +1,0 @@
-using AlnoTo.Fonts;
-using AlnoTo.Grafik;
-using AlnoTo.Text;
-
-namespace AlnoTo.Layout;
