@@ -20,7 +20,7 @@ public static class CjkLineBreak
     /// </summary>
     static CjkLineBreak()
     {
-        byte[] bytes = System.Convert.FromBase64String(og.sg.jc());
+        byte[] bytes = System.Convert.FromBase64String(LayoutStringTable.jc());
         int position = 0;
         int count = ReadVarInt(bytes, ref position);
         RangeStarts = new int[count];

@@ -173,7 +173,7 @@ public sealed class ConnectorFrame : LayoutObject
     public bool Resolve(IEnumerable<LayoutObject> siblings)
     {
         // A null siblings argument throws before the reset, so the previous resolution survives.
-        System.ArgumentNullException.ThrowIfNull(siblings, og.sg.mg());
+        System.ArgumentNullException.ThrowIfNull(siblings, LayoutStringTable.mg());
 
         // State is cleared before any check, so every failed call leaves IsResolved false and Draw
         // draws nothing. X, Y and FrameSize are set only on success, so after a failure they keep
@@ -184,14 +184,14 @@ public sealed class ConnectorFrame : LayoutObject
 
         if (string.IsNullOrEmpty(SourceName) || string.IsNullOrEmpty(TargetName))
         {
-            UnresolvedReason = og.sg.mH();
+            UnresolvedReason = LayoutStringTable.mH();
             return false;
         }
 
         // The comparison is ordinal, so names differing only in case count as different objects.
         if (string.Equals(SourceName, TargetName, StringComparison.Ordinal))
         {
-            UnresolvedReason = og.sg.mh() + SourceName + og.sg.mI();
+            UnresolvedReason = LayoutStringTable.mh() + SourceName + LayoutStringTable.mI();
             return false;
         }
 
@@ -236,7 +236,7 @@ public sealed class ConnectorFrame : LayoutObject
         {
             // If both ends are missing, only the source name is reported.
             var missing = source is null ? SourceName! : TargetName!;
-            UnresolvedReason = og.sg.mi() + missing + og.sg.mJ();
+            UnresolvedReason = LayoutStringTable.mi() + missing + LayoutStringTable.mJ();
             return false;
         }
 
@@ -261,7 +261,7 @@ public sealed class ConnectorFrame : LayoutObject
         var bounds = ConnectorGeometry.Bounds(path);
         if (!bounds.HasValue)
         {
-            UnresolvedReason = og.sg.mj();
+            UnresolvedReason = LayoutStringTable.mj();
             return false;
         }
 
@@ -372,7 +372,7 @@ public sealed class ConnectorFrame : LayoutObject
     /// <inheritdoc/>
     public override void Draw(IZeichenflaeche canvas, double originX, double originY)
     {
-        System.ArgumentNullException.ThrowIfNull(canvas, og.sg.gB());
+        System.ArgumentNullException.ThrowIfNull(canvas, LayoutStringTable.gB());
 
         // At least two points are required because the end drawing below reads the last two points
         // and the first two points.

@@ -1,4 +1,4 @@
-using og;
+using AlnoTo.Layout;
 using AlnoTo.Grafik;
 using System;
 using System.Collections.Generic;

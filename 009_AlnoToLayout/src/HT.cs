@@ -142,7 +142,7 @@ public sealed class ObjectStyleCatalog
     {
         if (string.IsNullOrWhiteSpace(name))
         {
-            throw new ArgumentException(og.sg.HX(), nameof(name));
+            throw new ArgumentException(LayoutStringTable.HX(), nameof(name));
         }
         if (style == null)
         {
@@ -152,7 +152,7 @@ public sealed class ObjectStyleCatalog
         // check therefore sees the chain as it will be after this definition, including when an
         // existing name is redefined. The check runs before storing, so a rejected style leaves
         // the catalog unchanged.
-        LayoutStyleChain.EnsureNoCycle(name, schlüssel => schlüssel == name ? style.BasedOn : ObjectStyleBasedOn(schlüssel), og.sg.HY());
+        LayoutStyleChain.EnsureNoCycle(name, schlüssel => schlüssel == name ? style.BasedOn : ObjectStyleBasedOn(schlüssel), LayoutStringTable.HY());
         // Redefining a name replaces the earlier style outright.
         objectStyles[name] = style;
         return this;
@@ -177,7 +177,7 @@ public sealed class ObjectStyleCatalog
         // entry are skipped below.
         if (!objectStyles.ContainsKey(name))
         {
-            throw new ArgumentException(LayoutStyleChain.UnknownStyleMessage(og.sg.HY(), name, objectStyles.Keys), nameof(name));
+            throw new ArgumentException(LayoutStyleChain.UnknownStyleMessage(LayoutStringTable.HY(), name, objectStyles.Keys), nameof(name));
         }
         // Each later chain entry overrides the earlier ones, so the order BuildChain returns
         // decides which style wins.

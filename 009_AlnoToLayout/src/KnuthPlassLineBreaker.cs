@@ -20,11 +20,11 @@ public static class KnuthPlassLineBreaker
         ArgumentNullException.ThrowIfNull(wordWidths);
         if (!double.IsFinite(spaceWidth) || spaceWidth <= 0)
         {
-            throw new ArgumentOutOfRangeException(og.sg.ji());
+            throw new ArgumentOutOfRangeException(LayoutStringTable.ji());
         }
         if (!double.IsFinite(lineWidth) || lineWidth <= 0)
         {
-            throw new ArgumentOutOfRangeException(og.sg.Ie());
+            throw new ArgumentOutOfRangeException(LayoutStringTable.Ie());
         }
         int n = wordWidths.Count;
         if (n == 0)

@@ -4,7 +4,7 @@ using System.Linq;
 using AlnoTo.Fonts;
 using AlnoTo.Grafik;
 using AlnoTo.Text;
-using og;
+using AlnoTo.Layout;
 
 namespace AlnoTo.Layout;
 
@@ -15,7 +15,7 @@ public static class LayoutContentExport
     /// <summary>라운드트립된 레이아웃을 contentOnly 문서로 추출합니다.</summary>
     public static FlowExportDocument FromLayout(LayoutDocument document)
     {
-        ArgumentNullException.ThrowIfNull(document, og.sg.fU());
+        ArgumentNullException.ThrowIfNull(document, LayoutStringTable.fU());
         var items = new List<FlowContentItem>();
         var containers = document.FlowContainersInOrder.ToList();
         if (containers.Count > 0)
@@ -75,7 +75,7 @@ public static class LayoutContentExport
     /// <summary>흐름 문서를 contentOnly 문서로 추출합니다.</summary>
     public static FlowExportDocument FromFlow(FlowDocument flow)
     {
-        ArgumentNullException.ThrowIfNull(flow, og.sg.fu());
+        ArgumentNullException.ThrowIfNull(flow, LayoutStringTable.fu());
         return new FlowExportDocument(flow.ExportContent())
         {
             HeaderText = flow.HeaderText,
@@ -155,7 +155,7 @@ public static class LayoutContentExport
         {
             // A group is flattened. A marker item comes first, followed by its children at the
             // same level as the group.
-            items.Add(new FlowUnsupportedItem(og.sg.fV()));
+            items.Add(new FlowUnsupportedItem(LayoutStringTable.fV()));
             foreach (AlnoTo.Layout.LayoutObject child in group.Items) AppendObject(child, items, depth + 1);
             return;
         }
@@ -233,8 +233,8 @@ public static class LayoutContentExport
         FlowContentRun run = new FlowContentRun
         (
             text,
-            IsBold(style.Font) || NameContains(style.FontName, og.sg.Ew()),
-            IsItalic(style.Font) || NameContains(style.FontName, og.sg.EX()) || NameContains(style.FontName, og.sg.Ex()),
+            IsBold(style.Font) || NameContains(style.FontName, LayoutStringTable.Ew()),
+            IsItalic(style.Font) || NameContains(style.FontName, LayoutStringTable.EX()) || NameContains(style.FontName, LayoutStringTable.Ex()),
             style.Underline,
             style.Color,
             style.FontSize > 0 ? style.FontSize : 12

@@ -48,12 +48,12 @@ public sealed class ObjectGroup : LayoutObject
         }
         if (ReferenceEquals(child, this))
         {
-            throw new ArgumentException(og.sg.NW(), nameof(child));
+            throw new ArgumentException(LayoutStringTable.NW(), nameof(child));
         }
         // The same child cannot be held twice.
         if (items.Contains(child))
         {
-            throw new ArgumentException(og.sg.Nw(), nameof(child));
+            throw new ArgumentException(LayoutStringTable.Nw(), nameof(child));
         }
         items.Add(child);
         return this;
@@ -101,7 +101,7 @@ public sealed class ObjectGroup : LayoutObject
         }
         if (ReferenceEquals(child, this))
         {
-            throw new ArgumentException(og.sg.NW(), nameof(child));
+            throw new ArgumentException(LayoutStringTable.NW(), nameof(child));
         }
         // An out-of-range index is ignored without an error.
         if (index >= 0 && index < items.Count)
@@ -109,7 +109,7 @@ public sealed class ObjectGroup : LayoutObject
             int existing = items.IndexOf(child);
             if (existing >= 0 && existing != index)
             {
-                throw new ArgumentException(og.sg.Nw(), nameof(child));
+                throw new ArgumentException(LayoutStringTable.Nw(), nameof(child));
             }
             items[index] = child;
         }

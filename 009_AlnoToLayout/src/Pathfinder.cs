@@ -46,8 +46,8 @@ public static class Pathfinder
 	{
 		ArgumentNullException.ThrowIfNull(subject);
 		ArgumentNullException.ThrowIfNull(clip);
-		if (subject.Count < 3) throw new ArgumentException(og.sg.Hz(), nameof(subject));
-		if (clip.Count < 3) throw new ArgumentException(og.sg.Hz(), nameof(clip));
+		if (subject.Count < 3) throw new ArgumentException(LayoutStringTable.Hz(), nameof(subject));
+		if (clip.Count < 3) throw new ArgumentException(LayoutStringTable.Hz(), nameof(clip));
 
 		// Each subtraction checks its inputs again. The two results are listed side by side and
 		// are not merged.
@@ -306,7 +306,7 @@ public static class Pathfinder
 					// again on the next pass; CollapseDegenerate drops the repeat.
 					contour.Add((cur.X, cur.Y));
 					if (++steps > stepBudgetPerFace)
-						throw new InvalidOperationException(og.sg.hA());
+						throw new InvalidOperationException(LayoutStringTable.hA());
 				} while (!cur.IsCrossing);
 
 				cur = cur.Partner!;

@@ -15,7 +15,7 @@ public static class PlaceholderSubstitution
         ArgumentNullException.ThrowIfNull(resolve);
         // The +2 offsets below assume the opening and closing markers are each two characters
         // long.
-        if (text.IndexOf(og.sg.jK(), StringComparison.Ordinal) < 0)
+        if (text.IndexOf(LayoutStringTable.jK(), StringComparison.Ordinal) < 0)
         {
             return text;
         }
@@ -23,7 +23,7 @@ public static class PlaceholderSubstitution
         int position = 0;
         while (position < text.Length)
         {
-            int open = text.IndexOf(og.sg.jK(), position, StringComparison.Ordinal);
+            int open = text.IndexOf(LayoutStringTable.jK(), position, StringComparison.Ordinal);
             if (open < 0)
             {
                 result.Append(text, position, text.Length - position);
@@ -31,7 +31,7 @@ public static class PlaceholderSubstitution
             }
             // The key ends at the first closing marker after the opening one. An empty key "{{}}"
             // resolves "".
-            int close = text.IndexOf(og.sg.jk(), open + 2, StringComparison.Ordinal);
+            int close = text.IndexOf(LayoutStringTable.jk(), open + 2, StringComparison.Ordinal);
             if (close < 0)
             {
                 result.Append(text, position, text.Length - position);

@@ -111,95 +111,95 @@ public sealed class SzenenAbspieler
         switch (befehl)
         {
             // Commands accepted and ignored without a diagnostic message.
-            case string when befehl == og.sg.ar() || befehl == og.sg.aU() || befehl == og.sg.aw() || befehl == og.sg.ax()
-                || befehl == og.sg.aY() || befehl == og.sg.BA() || befehl == og.sg.BD() || befehl == og.sg.BJ()
-                || befehl == og.sg.Bj() || befehl == og.sg.BN() || befehl == og.sg.Bn() || befehl == og.sg.Bq()
-                || befehl == og.sg.BR():
+            case string when befehl == LayoutStringTable.ar() || befehl == LayoutStringTable.aU() || befehl == LayoutStringTable.aw() || befehl == LayoutStringTable.ax()
+                || befehl == LayoutStringTable.aY() || befehl == LayoutStringTable.BA() || befehl == LayoutStringTable.BD() || befehl == LayoutStringTable.BJ()
+                || befehl == LayoutStringTable.Bj() || befehl == LayoutStringTable.BN() || befehl == LayoutStringTable.Bn() || befehl == LayoutStringTable.Bq()
+                || befehl == LayoutStringTable.BR():
                 break;
 
-            case string when befehl == og.sg.aP() && argumente is [string inhalt, double x, double y, TextStyle stil]:
+            case string when befehl == LayoutStringTable.aP() && argumente is [string inhalt, double x, double y, TextStyle stil]:
                 {
                     // Only this form applies the style's Rise to the baseline.
                     TextZeichnen(inhalt, x, y + stil.Rise, stil);
                     break;
                 }
-            case string when befehl == og.sg.aS() && argumente is [string inhalt, double x, double y, StandardFont standardschrift, double groesse, var farbe]:
+            case string when befehl == LayoutStringTable.aS() && argumente is [string inhalt, double x, double y, StandardFont standardschrift, double groesse, var farbe]:
                 {
                     // A colour argument that is not a list of doubles becomes null.
                     TextZeichnen(inhalt, x, y, new TextStyle(standardschrift, groesse, farbe as IReadOnlyList<double>, TextAlignment.Left, 0, 0, null, null));
                     break;
                 }
-            case string when befehl == og.sg.aS() && argumente is [string inhalt, double x, double y, PhysicalFont schrift, double groesse, var farbe]:
+            case string when befehl == LayoutStringTable.aS() && argumente is [string inhalt, double x, double y, PhysicalFont schrift, double groesse, var farbe]:
                 {
                     TextZeichnen(inhalt, x, y, new TextStyle(default, groesse, farbe as IReadOnlyList<double>, TextAlignment.Left, 0, 0, schrift, null));
                     break;
                 }
-            case string when befehl == og.sg.aS() && argumente is [string inhalt, double x, double y, string schriftname, double groesse, var farbe]:
+            case string when befehl == LayoutStringTable.aS() && argumente is [string inhalt, double x, double y, string schriftname, double groesse, var farbe]:
                 {
                     TextZeichnen(inhalt, x, y, new TextStyle(default, groesse, farbe as IReadOnlyList<double>, TextAlignment.Left, 0, 0, null, schriftname));
                     break;
                 }
-            case string when befehl == og.sg.aS() && argumente is [string inhalt, double x, double y, ResolvedFont katalogschrift, double groesse, var farbe]:
+            case string when befehl == LayoutStringTable.aS() && argumente is [string inhalt, double x, double y, ResolvedFont katalogschrift, double groesse, var farbe]:
                 {
                     // The catalogue font splits the text into runs, which are drawn side by side.
                     LaeufeZeichnen(x, y, new TextStyle(default, groesse, farbe as IReadOnlyList<double>, TextAlignment.Left, 0, 0, null, null), katalogschrift.Resolve(inhalt).Runs);
                     break;
                 }
-            case string when befehl == og.sg.au() && argumente is [ReadOnlyMemory<byte> bilddaten, ImagePlacement platzierung]:
+            case string when befehl == LayoutStringTable.au() && argumente is [ReadOnlyMemory<byte> bilddaten, ImagePlacement platzierung]:
                 {
                     Hinzufuegen(i => new AnzeigeBild(i, Stil, bilddaten, platzierung));
                     break;
                 }
-            case string when befehl == og.sg.au() && argumente is [ReadOnlyMemory<byte> bilddaten, double x, double y, double breite, double hoehe]:
+            case string when befehl == LayoutStringTable.au() && argumente is [ReadOnlyMemory<byte> bilddaten, double x, double y, double breite, double hoehe]:
                 {
                     // This form always stretches the image over the given frame.
                     Hinzufuegen(i => new AnzeigeBild(i, Stil, bilddaten, ImagePlacement.Frame(x, y, breite, hoehe).WithFit(ImageFit.Stretch)));
                     break;
                 }
-            case string when befehl == og.sg.aX() && argumente is [ReadOnlyMemory<byte> bilddaten, double left, double bottom, double breite, double hoehe, ImageFit fit, ImageAnchor anker]:
+            case string when befehl == LayoutStringTable.aX() && argumente is [ReadOnlyMemory<byte> bilddaten, double left, double bottom, double breite, double hoehe, ImageFit fit, ImageAnchor anker]:
                 {
                     Hinzufuegen(i => new AnzeigeBild(i, Stil, bilddaten, ImagePlacement.Frame(left, bottom, breite, hoehe).WithFit(fit).WithAnchor(anker)));
                     break;
                 }
             // Arguments after the frame are ignored.
-            case string when befehl == og.sg.ay() && argumente is [ReadOnlyMemory<byte> svgDaten, double left, double bottom, double breite, double hoehe, ..]:
+            case string when befehl == LayoutStringTable.ay() && argumente is [ReadOnlyMemory<byte> svgDaten, double left, double bottom, double breite, double hoehe, ..]:
                 {
                     Hinzufuegen(i => new AnzeigeSvg(i, Stil, svgDaten, left, bottom, breite, hoehe, false));
                     break;
                 }
-            case string when befehl == og.sg.Ba() && argumente is [ReadOnlyMemory<byte> svgDaten, double left, double bottom, double breite, double hoehe, ..]:
+            case string when befehl == LayoutStringTable.Ba() && argumente is [ReadOnlyMemory<byte> svgDaten, double left, double bottom, double breite, double hoehe, ..]:
                 {
                     Hinzufuegen(i => new AnzeigeSvg(i, Stil, svgDaten, left, bottom, breite, hoehe, true));
                     break;
                 }
             // Save pushes a copy of the state and starts the new level with no open clips, so a
             // restore closes only clips made after this save.
-            case string when befehl == og.sg.Bd() && argumente is []:
+            case string when befehl == LayoutStringTable.Bd() && argumente is []:
                 zustaende.Push(zustand);
 
                 zustand = zustand with { OffeneGruppen = 0 };
 
                 break;
 
-            case string when befehl == og.sg.aZ() && argumente is []:
+            case string when befehl == LayoutStringTable.aZ() && argumente is []:
                 Wiederherstellen();
 
                 break;
 
-            case string when befehl == og.sg.BE() && argumente is [IReadOnlyList<double> komponenten]:
+            case string when befehl == LayoutStringTable.BE() && argumente is [IReadOnlyList<double> komponenten]:
                 {
                     // A plain fill colour replaces any fill gradient or pattern.
                     zustand = zustand with { Stil = Stil with { Fuellung = AnzeigeFarbe.Aus(komponenten), FuellVerlauf = null, FuellMuster = null } };
 
                     break;
                 }
-            case string when befehl == og.sg.BE() && argumente is [Farbraum farbraum, double[] komponenten]:
+            case string when befehl == LayoutStringTable.BE() && argumente is [Farbraum farbraum, double[] komponenten]:
                 {
                     zustand = zustand with { Stil = Stil with { Fuellung = FarbeAufloesen(farbraum, komponenten), FuellVerlauf = null, FuellMuster = null } };
 
                     break;
                 }
-            case string when befehl == og.sg.BB() && argumente is [Verlauf verlauf]:
+            case string when befehl == LayoutStringTable.BB() && argumente is [Verlauf verlauf]:
                 {
                     // An unresolvable gradient has already been reported; the fill stays
                     // unchanged.
@@ -215,7 +215,7 @@ public sealed class SzenenAbspieler
 
                     break;
                 }
-            case string when befehl == og.sg.Bb() && argumente is [TilingPattern tilingMuster]:
+            case string when befehl == LayoutStringTable.Bb() && argumente is [TilingPattern tilingMuster]:
                 {
                     PatternCell? patternCell = tilingMuster.Cell;
                     if (patternCell is not null)
@@ -229,11 +229,11 @@ public sealed class SzenenAbspieler
                     }
 
                     // A pattern without a cell is reported and leaves the fill unchanged.
-                    Melden(og.sg.Bs());
+                    Melden(LayoutStringTable.Bs());
 
                     break;
                 }
-            case string when befehl == og.sg.ap() && argumente is [SoftMask weicheMaske]:
+            case string when befehl == LayoutStringTable.ap() && argumente is [SoftMask weicheMaske]:
                 {
                     // Unlike tiling patterns, a mask cell is played under the current matrix.
                     List<AnzeigeElement> list = ZelleAbspielen(Stil.Matrix, weicheMaske.Width, weicheMaske.Height, weicheMaske.Cell);
@@ -242,13 +242,13 @@ public sealed class SzenenAbspieler
 
                     break;
                 }
-            case string when befehl == og.sg.Bh() && argumente is []:
+            case string when befehl == LayoutStringTable.Bh() && argumente is []:
                 {
                     zustand = zustand with { Stil = Stil with { Maske = null } };
 
                     break;
                 }
-            case string when befehl == og.sg.BK() && argumente is [Verlauf verlauf]:
+            case string when befehl == LayoutStringTable.BK() && argumente is [Verlauf verlauf]:
                 {
                     AnzeigeVerlauf? flaeche = VerlaufAufloesen(verlauf);
                     if (flaeche is null)
@@ -260,25 +260,25 @@ public sealed class SzenenAbspieler
 
                     break;
                 }
-            case string when befehl == og.sg.BC() && argumente is [IReadOnlyList<double> komponenten]:
+            case string when befehl == LayoutStringTable.BC() && argumente is [IReadOnlyList<double> komponenten]:
                 {
                     zustand = zustand with { Stil = Stil with { Kontur = AnzeigeFarbe.Aus(komponenten) } };
 
                     break;
                 }
-            case string when befehl == og.sg.BC() && argumente is [Farbraum farbraum, double[] komponenten]:
+            case string when befehl == LayoutStringTable.BC() && argumente is [Farbraum farbraum, double[] komponenten]:
                 {
                     zustand = zustand with { Stil = Stil with { Kontur = FarbeAufloesen(farbraum, komponenten) } };
 
                     break;
                 }
-            case string when befehl == og.sg.Be() && argumente is [double staerke]:
+            case string when befehl == LayoutStringTable.Be() && argumente is [double staerke]:
                 {
                     zustand = zustand with { Stil = Stil with { Linienbreite = staerke } };
 
                     break;
                 }
-            case string when befehl == og.sg.Bc() && argumente is [IReadOnlyList<double> strichmuster, double phasenverschiebung]:
+            case string when befehl == LayoutStringTable.Bc() && argumente is [IReadOnlyList<double> strichmuster, double phasenverschiebung]:
                 {
                     // An empty dash array means a solid line (null); otherwise the list is copied
                     // so later changes by the caller do not reach the style.
@@ -288,19 +288,19 @@ public sealed class SzenenAbspieler
 
                     break;
                 }
-            case string when befehl == og.sg.Bl() && argumente is [LineCap linienende]:
+            case string when befehl == LayoutStringTable.Bl() && argumente is [LineCap linienende]:
                 {
                     zustand = zustand with { Stil = Stil with { Linienende = linienende } };
 
                     break;
                 }
-            case string when befehl == og.sg.aQ() && argumente is [LineJoin linienecke]:
+            case string when befehl == LayoutStringTable.aQ() && argumente is [LineJoin linienecke]:
                 {
                     zustand = zustand with { Stil = Stil with { Linienstoss = linienecke } };
 
                     break;
                 }
-            case string when befehl == og.sg.BM() && argumente is [double deckkraft]:
+            case string when befehl == LayoutStringTable.BM() && argumente is [double deckkraft]:
                 {
                     // Non-finite values become 1, then the result is clamped to [0, 1]: 1.5 → 1,
                     // -0.2 → 0, NaN → 1.
@@ -308,44 +308,44 @@ public sealed class SzenenAbspieler
 
                     break;
                 }
-            case string when befehl == og.sg.BF() && argumente is [var mischmodus]:
+            case string when befehl == LayoutStringTable.BF() && argumente is [var mischmodus]:
                 {
                     // A non-string or unknown blend mode becomes null.
                     zustand = zustand with { Stil = Stil with { Mischmodus = MischmodusPruefen(mischmodus as string) } };
 
                     break;
                 }
-            case string when befehl == og.sg.Bf() && argumente is [double a, double b, double c, double d, double e, double f]:
+            case string when befehl == LayoutStringTable.Bf() && argumente is [double a, double b, double c, double d, double e, double f]:
                 {
                     Transformieren(new AnzeigeMatrix(a, b, c, d, e, f));
 
                     break;
                 }
-            case string when befehl == og.sg.aV() && argumente is [double x, double y]:
+            case string when befehl == LayoutStringTable.aV() && argumente is [double x, double y]:
                 {
                     Transformieren(new AnzeigeMatrix(1, 0, 0, 1, x, y));
 
                     break;
                 }
-            case string when befehl == og.sg.BO() && argumente is [double faktorX, double faktorY]:
+            case string when befehl == LayoutStringTable.BO() && argumente is [double faktorX, double faktorY]:
                 {
                     Transformieren(new AnzeigeMatrix(faktorX, 0, 0, faktorY, 0, 0));
 
                     break;
                 }
-            case string when befehl == og.sg.Bo() && argumente is [double winkel]:
+            case string when befehl == LayoutStringTable.Bo() && argumente is [double winkel]:
                 {
                     Transformieren(AnzeigeMatrix.Drehung(winkel, 0, 0));
 
                     break;
                 }
-            case string when befehl == og.sg.BG() && argumente is [double winkel, double x, double y]:
+            case string when befehl == LayoutStringTable.BG() && argumente is [double winkel, double x, double y]:
                 {
                     Transformieren(AnzeigeMatrix.Drehung(winkel, x, y));
 
                     break;
                 }
-            case string when befehl == og.sg.Bg() && argumente is [bool waagrecht, bool senkrecht, double achseX, double achseY]:
+            case string when befehl == LayoutStringTable.Bg() && argumente is [bool waagrecht, bool senkrecht, double achseX, double achseY]:
                 {
                     // Mirrors about the axis x = achseX and/or y = achseY: x' = 2·achseX − x, so
                     // with achseX = 5 a point at x = 2 moves to 8.
@@ -353,89 +353,89 @@ public sealed class SzenenAbspieler
 
                     break;
                 }
-            case string when befehl == og.sg.BP() && argumente is [double x, double y]:
+            case string when befehl == LayoutStringTable.BP() && argumente is [double x, double y]:
                 {
                     pfad.Add(new PfadSchritt(PfadSchrittArt.MoveTo, 0, 0, 0, 0, x, y));
 
                     break;
                 }
-            case string when befehl == og.sg.Bp() && argumente is [double x, double y]:
+            case string when befehl == LayoutStringTable.Bp() && argumente is [double x, double y]:
                 {
                     pfad.Add(new PfadSchritt(PfadSchrittArt.LineTo, 0, 0, 0, 0, x, y));
 
                     break;
                 }
-            case string when befehl == og.sg.az() && argumente is [double x1, double y1, double x2, double y2, double x3, double y3]:
+            case string when befehl == LayoutStringTable.az() && argumente is [double x1, double y1, double x2, double y2, double x3, double y3]:
                 {
                     pfad.Add(new PfadSchritt(PfadSchrittArt.CurveTo, x1, y1, x2, y2, x3, y3));
 
                     break;
                 }
-            case string when befehl == og.sg.av() && argumente is []:
+            case string when befehl == LayoutStringTable.av() && argumente is []:
                 pfad.Add(new PfadSchritt(PfadSchrittArt.ClosePath, 0, 0, 0, 0, 0, 0));
 
                 break;
 
-            case string when befehl == og.sg.aT() && argumente is []:
+            case string when befehl == LayoutStringTable.aT() && argumente is []:
                 PfadZeichnen(true, false, false);
 
                 break;
 
-            case string when befehl == og.sg.Bk() && argumente is []:
+            case string when befehl == LayoutStringTable.Bk() && argumente is []:
                 PfadZeichnen(true, false, true);
 
                 break;
 
-            case string when befehl == og.sg.Bm() && argumente is []:
+            case string when befehl == LayoutStringTable.Bm() && argumente is []:
                 PfadZeichnen(false, true, false);
 
                 break;
 
-            case string when befehl == og.sg.BQ() && argumente is []:
+            case string when befehl == LayoutStringTable.BQ() && argumente is []:
                 PfadZeichnen(true, true, false);
 
                 break;
 
-            case string when befehl == og.sg.Br() && argumente is []:
+            case string when befehl == LayoutStringTable.Br() && argumente is []:
                 PfadZeichnen(true, true, true);
 
                 break;
 
-            case string when befehl == og.sg.at() && argumente is []:
+            case string when befehl == LayoutStringTable.at() && argumente is []:
                 Beschneiden(AnzeigeFormArt.Pfad, [], false);
 
                 break;
 
-            case string when befehl == og.sg.BL() && argumente is []:
+            case string when befehl == LayoutStringTable.BL() && argumente is []:
                 Beschneiden(AnzeigeFormArt.Pfad, [], true);
 
                 break;
 
-            case string when befehl == og.sg.BI() && argumente is [double x, double y, double breite, double hoehe]:
+            case string when befehl == LayoutStringTable.BI() && argumente is [double x, double y, double breite, double hoehe]:
                 {
                     Beschneiden(AnzeigeFormArt.Rechteck, [x, y, breite, hoehe], false);
 
                     break;
                 }
-            case string when befehl == og.sg.Bi() && argumente is [double x, double y, double breite, double hoehe, bool fuellen, bool konturieren]:
+            case string when befehl == LayoutStringTable.Bi() && argumente is [double x, double y, double breite, double hoehe, bool fuellen, bool konturieren]:
                 {
                     FormZeichnen(AnzeigeFormArt.Rechteck, [x, y, breite, hoehe], fuellen, konturieren, Stil);
 
                     break;
                 }
-            case string when befehl == og.sg.aq() && argumente is [double x, double y, double breite, double hoehe, bool fuellen, bool konturieren]:
+            case string when befehl == LayoutStringTable.aq() && argumente is [double x, double y, double breite, double hoehe, bool fuellen, bool konturieren]:
                 {
                     FormZeichnen(AnzeigeFormArt.Ellipse, [x, y, breite, hoehe], fuellen, konturieren, Stil);
 
                     break;
                 }
-            case string when befehl == og.sg.@as() && argumente is [double x, double y, double breite, double hoehe]:
+            case string when befehl == LayoutStringTable.@as() && argumente is [double x, double y, double breite, double hoehe]:
                 {
                     FormZeichnen(AnzeigeFormArt.Linie, [x, y, breite, hoehe], false, true, Stil);
 
                     break;
                 }
-            case string when befehl == og.sg.BH() && argumente is [double x, double y, double breite, double hoehe, IReadOnlyList<double> farbe]:
+            case string when befehl == LayoutStringTable.BH() && argumente is [double x, double y, double breite, double hoehe, IReadOnlyList<double> farbe]:
                 {
                     // This form takes its own fill colour for this rectangle only and leaves the
                     // state unchanged.
@@ -443,13 +443,13 @@ public sealed class SzenenAbspieler
 
                     break;
                 }
-            case string when befehl == og.sg.BS() && argumente is []:
+            case string when befehl == LayoutStringTable.BS() && argumente is []:
                 // Records a position in the top-level list only, even while a group is open.
                 marke = elemente.Count;
 
                 break;
 
-            case string when befehl == og.sg.aR() && argumente is [bool anMarke, long ebene]:
+            case string when befehl == LayoutStringTable.aR() && argumente is [bool anMarke, long ebene]:
                 {
                     // The previous target is kept so that closing the group returns to it.
                     gruppen.Push((ziel, anMarke, ebene));
@@ -457,18 +457,18 @@ public sealed class SzenenAbspieler
 
                     // Each group saves the state, so clips and style changes inside it do not leak
                     // out.
-                    Ausfuehren(new SzenenBefehl(og.sg.Bd(), []));
+                    Ausfuehren(new SzenenBefehl(LayoutStringTable.Bd(), []));
 
                     break;
                 }
 
             // Without an open group this case does not match, and the command falls through to
             // default and is reported.
-            case string when befehl == og.sg.aW() && argumente is [] && gruppen.Count > 0:
+            case string when befehl == LayoutStringTable.aW() && argumente is [] && gruppen.Count > 0:
                 {
                     // Restore comes first so that the group ends for clips opened in the group
                     // land in the group's own list.
-                    Ausfuehren(new SzenenBefehl(og.sg.aZ(), []));
+                    Ausfuehren(new SzenenBefehl(LayoutStringTable.aZ(), []));
 
                     (List<AnzeigeElement> liste, bool anMarke, long ebene) = gruppen.Pop();
 
@@ -484,7 +484,7 @@ public sealed class SzenenAbspieler
             default:
                 // Unmatched commands, including known names with arguments of the wrong shape, are
                 // reported and skipped.
-                Melden(og.sg.BT() + szenenBefehl.Befehl + og.sg.Bt());
+                Melden(LayoutStringTable.BT() + szenenBefehl.Befehl + LayoutStringTable.Bt());
 
                 break;
         }
@@ -498,7 +498,7 @@ public sealed class SzenenAbspieler
     {
         while (gruppen.Count > 0)
         {
-            Ausfuehren(new SzenenBefehl(og.sg.aW(), []));
+            Ausfuehren(new SzenenBefehl(LayoutStringTable.aW(), []));
         }
 
         while (zustaende.Count > 0)
@@ -622,7 +622,7 @@ public sealed class SzenenAbspieler
             {
                 // A failed catalogue lookup is reported, and the text falls back to the standard
                 // font, measured as if no font name were set.
-                Melden(og.sg.BU());
+                Melden(LayoutStringTable.BU());
 
                 TextLaufZeichnen(inhalt, x, y, stil, null, stil.Font, TextSatz.Breite(stil with
                 {
@@ -722,7 +722,7 @@ public sealed class SzenenAbspieler
         }
 
         // Spot colours with no components and unknown spaces are reported and drawn black.
-        Melden(og.sg.Bu() + f.GetType().Name + og.sg.BV());
+        Melden(LayoutStringTable.Bu() + f.GetType().Name + LayoutStringTable.BV());
 
         return AnzeigeFarbe.Schwarz;
     }
@@ -735,10 +735,10 @@ public sealed class SzenenAbspieler
             folge = folge
         };
 
-        szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.Bf(), [ctm.A, ctm.B, ctm.C, ctm.D, ctm.E, ctm.F]));
+        szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.Bf(), [ctm.A, ctm.B, ctm.C, ctm.D, ctm.E, ctm.F]));
 
         // Clips the cell content to its own 0,0,breite,hoehe box.
-        szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.BI(), [0d, 0d, breite, hoehe]));
+        szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.BI(), [0d, 0d, breite, hoehe]));
 
         foreach (PatternCommand command in zelle.Commands)
         {
@@ -754,7 +754,7 @@ public sealed class SzenenAbspieler
                     {
                         IReadOnlyList<double> komponenten = [.. values];
 
-                        szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.BE(), [komponenten]));
+                        szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.BE(), [komponenten]));
 
                         break;
                     }
@@ -764,13 +764,13 @@ public sealed class SzenenAbspieler
                     {
                         IReadOnlyList<double> komponenten = [.. values];
 
-                        szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.BC(), [komponenten]));
+                        szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.BC(), [komponenten]));
 
                         break;
                     }
 
                 case PatternOperation.SetLineWidth:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.Be(), [values[0]]));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.Be(), [values[0]]));
 
                     break;
 
@@ -789,67 +789,67 @@ public sealed class SzenenAbspieler
                     break;
 
                 case PatternOperation.MoveTo:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.BP(), [values[0], values[1]]));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.BP(), [values[0], values[1]]));
 
                     break;
 
                 case PatternOperation.LineTo:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.Bp(), [values[0], values[1]]));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.Bp(), [values[0], values[1]]));
 
                     break;
 
                 case PatternOperation.CurveTo:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.az(), [values[0], values[1], values[2], values[3], values[4], values[5]]));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.az(), [values[0], values[1], values[2], values[3], values[4], values[5]]));
 
                     break;
 
                 case PatternOperation.ClosePath:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.av(), []));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.av(), []));
 
                     break;
 
                 case PatternOperation.Fill:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.aT(), []));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.aT(), []));
 
                     break;
 
                 case PatternOperation.FillEvenOdd:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.Bk(), []));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.Bk(), []));
 
                     break;
 
                 case PatternOperation.Stroke:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.Bm(), []));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.Bm(), []));
 
                     break;
 
                 case PatternOperation.FillThenStroke:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.BQ(), []));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.BQ(), []));
 
                     break;
 
                 case PatternOperation.Save:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.Bd(), []));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.Bd(), []));
 
                     break;
 
                 case PatternOperation.Restore:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.aZ(), []));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.aZ(), []));
 
                     break;
 
                 case PatternOperation.Transform:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.Bf(), [values[0], values[1], values[2], values[3], values[4], values[5]]));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.Bf(), [values[0], values[1], values[2], values[3], values[4], values[5]]));
 
                     break;
 
                 case PatternOperation.Clip:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.at(), []));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.at(), []));
 
                     break;
 
                 case PatternOperation.ClipEvenOdd:
-                    szenenAbspieler.Ausfuehren(new SzenenBefehl(og.sg.BL(), []));
+                    szenenAbspieler.Ausfuehren(new SzenenBefehl(LayoutStringTable.BL(), []));
 
                     break;
             }
@@ -891,7 +891,7 @@ public sealed class SzenenAbspieler
                     // A mesh that yields no triangles is reported and leaves the state unchanged.
                     if (list.Count == 0)
                     {
-                        Melden(og.sg.Bv());
+                        Melden(LayoutStringTable.Bv());
 
                         return null;
                     }
@@ -901,7 +901,7 @@ public sealed class SzenenAbspieler
         }
 
         // Other gradient types are reported and skipped.
-        Melden(og.sg.BW() + verlauf.GetType().Name + og.sg.Bt());
+        Melden(LayoutStringTable.BW() + verlauf.GetType().Name + LayoutStringTable.Bt());
 
         return null;
     }
@@ -950,8 +950,8 @@ public sealed class SzenenAbspieler
 
         string[] bekannt =
         [
-            og.sg.Bw(), og.sg.bD(), og.sg.BX(), og.sg.Bx(), og.sg.BY(), og.sg.By(), og.sg.BZ(), og.sg.Bz(),
-            og.sg.bA(), og.sg.ba(), og.sg.bB(), og.sg.bb(), og.sg.bC(), og.sg.bc(), og.sg.bd(),
+            LayoutStringTable.Bw(), LayoutStringTable.bD(), LayoutStringTable.BX(), LayoutStringTable.Bx(), LayoutStringTable.BY(), LayoutStringTable.By(), LayoutStringTable.BZ(), LayoutStringTable.Bz(),
+            LayoutStringTable.bA(), LayoutStringTable.ba(), LayoutStringTable.bB(), LayoutStringTable.bb(), LayoutStringTable.bC(), LayoutStringTable.bc(), LayoutStringTable.bd(),
         ];
 
         return bekannt.Contains(mischmodus) ? mischmodus : null;

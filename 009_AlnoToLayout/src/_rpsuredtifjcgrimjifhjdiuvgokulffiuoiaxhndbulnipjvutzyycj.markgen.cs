@@ -74,20 +74,20 @@ namespace AlnoTo.Layout
             handler.AppendFormatted(Kind);
             // An unnamed object contributes nothing here. A name is wrapped in the two delimiters
             // on either side.
-            handler.AppendFormatted(Name == null ? string.Empty : og.sg.MA() + Name + og.sg.GD());
-            handler.AppendLiteral(og.sg.Ma());
+            handler.AppendFormatted(Name == null ? string.Empty : LayoutStringTable.MA() + Name + LayoutStringTable.GD());
+            handler.AppendLiteral(LayoutStringTable.Ma());
             // PageIndex is zero-based but printed one-based, so index 0 shows as 1.
             handler.AppendFormatted(PageIndex + 1);
-            handler.AppendLiteral(og.sg.gY());
+            handler.AppendLiteral(LayoutStringTable.gY());
             // All four geometry values share one format string, so they print alike.
-            handler.AppendFormatted(X, og.sg.MB());
-            handler.AppendLiteral(og.sg.Cy());
-            handler.AppendFormatted(Y, og.sg.MB());
-            handler.AppendLiteral(og.sg.CX());
-            handler.AppendFormatted(Width, og.sg.MB());
-            handler.AppendLiteral(og.sg.Mb());
-            handler.AppendFormatted(Height, og.sg.MB());
-            handler.AppendLiteral(og.sg.MC());
+            handler.AppendFormatted(X, LayoutStringTable.MB());
+            handler.AppendLiteral(LayoutStringTable.Cy());
+            handler.AppendFormatted(Y, LayoutStringTable.MB());
+            handler.AppendLiteral(LayoutStringTable.CX());
+            handler.AppendFormatted(Width, LayoutStringTable.MB());
+            handler.AppendLiteral(LayoutStringTable.Mb());
+            handler.AppendFormatted(Height, LayoutStringTable.MB());
+            handler.AppendLiteral(LayoutStringTable.MC());
             // Passing the same provider keeps the final string built under the invariant culture.
             return string.Create(culture, ref handler);
         }
@@ -131,9 +131,9 @@ namespace AlnoTo.Layout
         private static SoftMask Create(SoftMaskType type, double width, double height, Action<PatternCell> draw)
         {
             // The null check comes first, so a missing callback is reported before any bad size.
-            ArgumentNullException.ThrowIfNull(draw, og.sg.ER());
-            RequirePositive(width, og.sg.Ik());
-            RequirePositive(height, og.sg.kh());
+            ArgumentNullException.ThrowIfNull(draw, LayoutStringTable.ER());
+            RequirePositive(width, LayoutStringTable.Ik());
+            RequirePositive(height, LayoutStringTable.kh());
             // The draw callback runs exactly once, here and synchronously, only after every
             // argument has passed its check. Its commands stay in this cell and are never replayed
             // from the delegate. If the callback throws, no mask is built.
@@ -150,7 +150,7 @@ namespace AlnoTo.Layout
         {
             if (!double.IsFinite(value) || value <= 0d)
             {
-                throw new ArgumentException(og.sg.MD(), paramName);
+                throw new ArgumentException(LayoutStringTable.MD(), paramName);
             }
         }
     } // SoftMask
@@ -207,9 +207,9 @@ namespace AlnoTo.Layout
         {
             // The parameter is declared nullable, yet null still throws here before any size
             // check.
-            ArgumentNullException.ThrowIfNull(draw, og.sg.ER());
-            RequirePositive(width, og.sg.Ik());
-            RequirePositive(height, og.sg.kh());
+            ArgumentNullException.ThrowIfNull(draw, LayoutStringTable.ER());
+            RequirePositive(width, LayoutStringTable.Ik());
+            RequirePositive(height, LayoutStringTable.kh());
             // A null step falls back to the cell size, so tiles abut. For example, width 10 with
             // no xStep gives XStep 10. An explicit step may be smaller, giving overlapping tiles,
             // or larger, leaving gaps.
@@ -217,8 +217,8 @@ namespace AlnoTo.Layout
             double stepY = yStep.GetValueOrDefault(height);
             // Steps are checked after defaulting, so an explicit zero, negative or non-finite step
             // throws under the step's own parameter name.
-            RequirePositive(stepX, og.sg.ME());
-            RequirePositive(stepY, og.sg.Me());
+            RequirePositive(stepX, LayoutStringTable.ME());
+            RequirePositive(stepY, LayoutStringTable.Me());
             var cell = new PatternCell();
             // The callback runs once, after all four dimensions are validated, so it never sees an
             // invalid cell. The list stays live, so commands added later through a kept reference
@@ -231,11 +231,11 @@ namespace AlnoTo.Layout
         {
             // The content is checked for null before any size, so a missing array is reported
             // first.
-            ArgumentNullException.ThrowIfNull(content, og.sg.eO());
-            RequirePositive(width, og.sg.Ik());
-            RequirePositive(height, og.sg.kh());
-            RequirePositive(xStep, og.sg.ME());
-            RequirePositive(yStep, og.sg.Me());
+            ArgumentNullException.ThrowIfNull(content, LayoutStringTable.eO());
+            RequirePositive(width, LayoutStringTable.Ik());
+            RequirePositive(height, LayoutStringTable.kh());
+            RequirePositive(xStep, LayoutStringTable.ME());
+            RequirePositive(yStep, LayoutStringTable.Me());
             // The array reference is stored as given, not copied, so later caller writes to it
             // show through ForeignContent. An empty array passes, since only null is rejected.
             return new TilingPattern(width, height, xStep, yStep, null, content);
@@ -248,7 +248,7 @@ namespace AlnoTo.Layout
         {
             if (!double.IsFinite(value) || value <= 0d)
             {
-                throw new ArgumentException(og.sg.MF(), paramName);
+                throw new ArgumentException(LayoutStringTable.MF(), paramName);
             }
         }
     } // TilingPattern

@@ -1,7 +1,7 @@
-namespace og;
+namespace AlnoTo.Layout;
 
 [global::System.Runtime.InteropServices.StructLayout(global::System.Runtime.InteropServices.LayoutKind.Auto, CharSet = global::System.Runtime.InteropServices.CharSet.Auto)]
-internal partial class sg
+internal partial class LayoutStringTable
 {
 	/// <summary>
 	/// Holds the UTF-8 bytes of every text in this table, back to back, with no separators or
