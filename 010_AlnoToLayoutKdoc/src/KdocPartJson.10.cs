@@ -13,33 +13,33 @@ public static partial class KdocPartJson
         // empty.
         if (p.Notes.Count > 0)
         {
-            w.WriteStartArray(nd.nz.eL());
+            w.WriteStartArray(KdocStringTable.eL());
             foreach (KdocFlowNote n in p.Notes)
             {
                 w.WriteStartObject();
-                w.WriteString(nd.nz.el(), n.Id);
+                w.WriteString(KdocStringTable.el(), n.Id);
                 WriteAnchor(w, n.Anchor);
-                w.WriteString(nd.nz.B(), n.Text);
+                w.WriteString(KdocStringTable.B(), n.Text);
                 // Default values (empty marker, Footnote kind, Lokal numbering, number 0) are left
                 // out, so a missing property means the default.
                 if (n.Marker.Length > 0)
                 {
-                    w.WriteString(nd.nz.O(), n.Marker);
+                    w.WriteString(KdocStringTable.O(), n.Marker);
                 }
 
                 if (n.Kind != FlowNoteKind.Footnote)
                 {
-                    w.WriteString(nd.nz.M(), n.Kind.ToString());
+                    w.WriteString(KdocStringTable.M(), n.Kind.ToString());
                 }
 
                 if (n.Numbering != FlowNoteNumbering.Lokal)
                 {
-                    w.WriteString(nd.nz.eM(), n.Numbering.ToString());
+                    w.WriteString(KdocStringTable.eM(), n.Numbering.ToString());
                 }
 
                 if (n.Number != 0)
                 {
-                    w.WriteNumber(nd.nz.em(), n.Number);
+                    w.WriteNumber(KdocStringTable.em(), n.Number);
                 }
 
                 w.WriteEndObject();
@@ -50,20 +50,20 @@ public static partial class KdocPartJson
 
         if (p.Comments.Count > 0)
         {
-            w.WriteStartArray(nd.nz.Eu());
+            w.WriteStartArray(KdocStringTable.Eu());
             foreach (KdocFlowComment c in p.Comments)
             {
                 w.WriteStartObject();
-                w.WriteString(nd.nz.el(), c.Id);
+                w.WriteString(KdocStringTable.el(), c.Id);
                 WriteAnchor(w, c.Anchor);
-                w.WriteString(nd.nz.eN(), c.Author);
-                w.WriteString(nd.nz.B(), c.Text);
-                WriteOptionalString(w, nd.nz.en(), c.Timestamp);
-                WriteOptionalString(w, nd.nz.eO(), c.ReplyTo);
+                w.WriteString(KdocStringTable.eN(), c.Author);
+                w.WriteString(KdocStringTable.B(), c.Text);
+                WriteOptionalString(w, KdocStringTable.en(), c.Timestamp);
+                WriteOptionalString(w, KdocStringTable.eO(), c.ReplyTo);
                 // Only true is written; a missing flag means unresolved.
                 if (c.Resolved)
                 {
-                    w.WriteBoolean(nd.nz.eo(), true);
+                    w.WriteBoolean(KdocStringTable.eo(), true);
                 }
 
                 w.WriteEndObject();
@@ -74,16 +74,16 @@ public static partial class KdocPartJson
 
         if (p.Revisions.Count > 0)
         {
-            w.WriteStartArray(nd.nz.eP());
+            w.WriteStartArray(KdocStringTable.eP());
             foreach (KdocFlowRevision r in p.Revisions)
             {
                 w.WriteStartObject();
-                w.WriteString(nd.nz.el(), r.Id);
+                w.WriteString(KdocStringTable.el(), r.Id);
                 WriteAnchor(w, r.Anchor);
-                w.WriteString(nd.nz.M(), r.Kind.ToString());
-                w.WriteString(nd.nz.B(), r.Text);
-                w.WriteString(nd.nz.eN(), r.Author);
-                WriteOptionalString(w, nd.nz.en(), r.Timestamp);
+                w.WriteString(KdocStringTable.M(), r.Kind.ToString());
+                w.WriteString(KdocStringTable.B(), r.Text);
+                w.WriteString(KdocStringTable.eN(), r.Author);
+                WriteOptionalString(w, KdocStringTable.en(), r.Timestamp);
                 w.WriteEndObject();
             }
 
@@ -103,7 +103,7 @@ public static partial class KdocPartJson
             // MaxVisioItems + 1 reports the error and ends the walk without reading further items.
             if (++count > MaxVisioItems)
             {
-                root.Error(iid, $"{nd.nz.na()}{iid}{nd.nz.nB()}{MaxVisioItems}{nd.nz.nb()}");
+                root.Error(iid, $"{KdocStringTable.na()}{iid}{KdocStringTable.nB()}{MaxVisioItems}{KdocStringTable.nb()}");
                 yield break;
             }
 
@@ -120,7 +120,7 @@ public static partial class KdocPartJson
             // Same limit rule as the Visio walk.
             if (++count > MaxIdmlItems)
             {
-                root.Error(iid, $"{nd.nz.na()}{iid}{nd.nz.nB()}{MaxIdmlItems.ToString(CultureInfo.InvariantCulture)}{nd.nz.Nd()}" + nd.nz.nC());
+                root.Error(iid, $"{KdocStringTable.na()}{iid}{KdocStringTable.nB()}{MaxIdmlItems.ToString(CultureInfo.InvariantCulture)}{KdocStringTable.Nd()}" + KdocStringTable.nC());
                 yield break;
             }
 
@@ -137,7 +137,7 @@ public static partial class KdocPartJson
             // Same limit rule as the Visio walk.
             if (++count > MaxXlsxItems)
             {
-                root.Error(iid, $"{nd.nz.na()}{iid}{nd.nz.nB()}{MaxXlsxItems}{nd.nz.nb()}");
+                root.Error(iid, $"{KdocStringTable.na()}{iid}{KdocStringTable.nB()}{MaxXlsxItems}{KdocStringTable.nb()}");
                 yield break;
             }
 
@@ -155,7 +155,7 @@ public static partial class KdocPartJson
             // stops the walk.
             if (++count > 10000)
             {
-                owner.Error(path, nd.nz.Nz() + 10000.ToString(CultureInfo.InvariantCulture) + nd.nz.nA());
+                owner.Error(path, KdocStringTable.Nz() + 10000.ToString(CultureInfo.InvariantCulture) + KdocStringTable.nA());
                 yield break;
             }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using AlnoTo.Layout.Hlp;
-using nd;
+using AlnoTo.Layout.Kdoc;
 
 namespace AlnoTo.Layout.Kdoc;
 
@@ -25,44 +25,44 @@ public static partial class KdocPartJson
             return;
         }
 
-        writer.WriteStartObject(nz.ho());
+        writer.WriteStartObject(KdocStringTable.ho());
         if (obj.InnerShadow is { } inner)
         {
-            writer.WriteStartObject(nz.hS());
+            writer.WriteStartObject(KdocStringTable.hS());
             Write(writer, inner.OffsetX, inner.OffsetY, inner.Color, inner.Opacity, inner.Blur);
             writer.WriteEndObject();
         }
         if (obj.Glow is { } glow)
         {
-            writer.WriteStartObject(nz.hs());
-            writer.WriteBoolean(nz.hT(), glow.Inner);
-            KdocStyleJson.WriteColor(writer, nz.t(), glow.Color);
-            writer.WriteNumber(nz.Fc(), KdocStyleJson.Round(glow.Opacity));
-            writer.WriteNumber(nz.gn(), KdocStyleJson.Round(glow.Radius));
+            writer.WriteStartObject(KdocStringTable.hs());
+            writer.WriteBoolean(KdocStringTable.hT(), glow.Inner);
+            KdocStyleJson.WriteColor(writer, KdocStringTable.t(), glow.Color);
+            writer.WriteNumber(KdocStringTable.Fc(), KdocStyleJson.Round(glow.Opacity));
+            writer.WriteNumber(KdocStringTable.gn(), KdocStyleJson.Round(glow.Radius));
             writer.WriteEndObject();
         }
         if (obj.Bevel is { } bevel)
         {
-            writer.WriteStartObject(nz.ht());
-            writer.WriteNumber(nz.hU(), KdocStyleJson.Round(bevel.Depth));
-            writer.WriteNumber(nz.hu(), KdocStyleJson.Round(bevel.Angle));
-            KdocStyleJson.WriteColor(writer, nz.hV(), bevel.HighlightColor);
-            KdocStyleJson.WriteColor(writer, nz.hv(), bevel.ShadowColor);
-            writer.WriteNumber(nz.Fc(), KdocStyleJson.Round(bevel.Opacity));
-            writer.WriteNumber(nz.hW(), KdocStyleJson.Round(bevel.Blur));
+            writer.WriteStartObject(KdocStringTable.ht());
+            writer.WriteNumber(KdocStringTable.hU(), KdocStyleJson.Round(bevel.Depth));
+            writer.WriteNumber(KdocStringTable.hu(), KdocStyleJson.Round(bevel.Angle));
+            KdocStyleJson.WriteColor(writer, KdocStringTable.hV(), bevel.HighlightColor);
+            KdocStyleJson.WriteColor(writer, KdocStringTable.hv(), bevel.ShadowColor);
+            writer.WriteNumber(KdocStringTable.Fc(), KdocStyleJson.Round(bevel.Opacity));
+            writer.WriteNumber(KdocStringTable.hW(), KdocStyleJson.Round(bevel.Blur));
             writer.WriteEndObject();
         }
         if (obj.Satin is { } satin)
         {
-            writer.WriteStartObject(nz.hw());
+            writer.WriteStartObject(KdocStringTable.hw());
             Write(writer, satin.OffsetX, satin.OffsetY, satin.Color, satin.Opacity, satin.Blur);
             writer.WriteEndObject();
         }
         if (obj.Feather is { } feather)
         {
-            writer.WriteStartObject(nz.hX());
-            writer.WriteNumber(nz.gn(), KdocStyleJson.Round(feather.Radius));
-            writer.WriteNumber(nz.CU(), feather.Steps);
+            writer.WriteStartObject(KdocStringTable.hX());
+            writer.WriteNumber(KdocStringTable.gn(), KdocStyleJson.Round(feather.Radius));
+            writer.WriteNumber(KdocStringTable.CU(), feather.Steps);
             writer.WriteEndObject();
         }
         writer.WriteEndObject();
@@ -79,42 +79,42 @@ public static partial class KdocPartJson
         {
             return;
         }
-        KdocJson inner = node.Child(nz.hS());
+        KdocJson inner = node.Child(KdocStringTable.hS());
         if (inner.Exists && !inner.IsNull)
         {
             obj.InnerShadow = new InnerShadowEffect(
-                inner.Number(nz.hx(), 0), inner.Number(nz.hY(), 0),
-                inner.Color(nz.t(), required: true),
-                inner.Number(nz.Fc(), 0.5), inner.Number(nz.hW(), 0));
+                inner.Number(KdocStringTable.hx(), 0), inner.Number(KdocStringTable.hY(), 0),
+                inner.Color(KdocStringTable.t(), required: true),
+                inner.Number(KdocStringTable.Fc(), 0.5), inner.Number(KdocStringTable.hW(), 0));
         }
-        KdocJson glow = node.Child(nz.hs());
+        KdocJson glow = node.Child(KdocStringTable.hs());
         if (glow.Exists && !glow.IsNull)
         {
             obj.Glow = new GlowEffect(
-                glow.Boolean(nz.hT(), false), glow.Color(nz.t(), required: true),
-                glow.Number(nz.Fc(), 0.6), glow.Number(nz.gn(), 0));
+                glow.Boolean(KdocStringTable.hT(), false), glow.Color(KdocStringTable.t(), required: true),
+                glow.Number(KdocStringTable.Fc(), 0.6), glow.Number(KdocStringTable.gn(), 0));
         }
-        KdocJson bevel = node.Child(nz.ht());
+        KdocJson bevel = node.Child(KdocStringTable.ht());
         if (bevel.Exists && !bevel.IsNull)
         {
             obj.Bevel = new BevelEmbossEffect(
-                bevel.Number(nz.hU(), 0), bevel.Number(nz.hu(), 135),
-                bevel.Color(nz.hV(), required: true), bevel.Color(nz.hv(), required: true),
-                bevel.Number(nz.Fc(), 0.6), bevel.Number(nz.hW(), 0));
+                bevel.Number(KdocStringTable.hU(), 0), bevel.Number(KdocStringTable.hu(), 135),
+                bevel.Color(KdocStringTable.hV(), required: true), bevel.Color(KdocStringTable.hv(), required: true),
+                bevel.Number(KdocStringTable.Fc(), 0.6), bevel.Number(KdocStringTable.hW(), 0));
         }
-        KdocJson satin = node.Child(nz.hw());
+        KdocJson satin = node.Child(KdocStringTable.hw());
         if (satin.Exists && !satin.IsNull)
         {
             obj.Satin = new SatinEffect(
-                satin.Number(nz.hx(), 0), satin.Number(nz.hY(), 0),
-                satin.Color(nz.t(), required: true),
-                satin.Number(nz.Fc(), 0.4), satin.Number(nz.hW(), 0));
+                satin.Number(KdocStringTable.hx(), 0), satin.Number(KdocStringTable.hY(), 0),
+                satin.Color(KdocStringTable.t(), required: true),
+                satin.Number(KdocStringTable.Fc(), 0.4), satin.Number(KdocStringTable.hW(), 0));
         }
-        KdocJson feather = node.Child(nz.hX());
+        KdocJson feather = node.Child(KdocStringTable.hX());
         if (feather.Exists && !feather.IsNull)
         {
             obj.Feather = new FeatherEffect(
-                feather.Number(nz.gn(), 0), feather.Integer(nz.CU(), 24));
+                feather.Number(KdocStringTable.gn(), 0), feather.Integer(KdocStringTable.CU(), 24));
         }
     }
 
@@ -131,11 +131,11 @@ public static partial class KdocPartJson
         }
         return new KdocShadow
         {
-            OffsetX = node.Number(nz.hx(), 0),
-            OffsetY = node.Number(nz.hY(), 0),
-            Color = node.Color(nz.t(), required: false) ?? [0d],
-            Opacity = node.Number(nz.Fc(), 0.35),
-            Blur = node.Number(nz.hW(), 0),
+            OffsetX = node.Number(KdocStringTable.hx(), 0),
+            OffsetY = node.Number(KdocStringTable.hY(), 0),
+            Color = node.Color(KdocStringTable.t(), required: false) ?? [0d],
+            Opacity = node.Number(KdocStringTable.Fc(), 0.35),
+            Blur = node.Number(KdocStringTable.hW(), 0),
         };
     }
 
@@ -146,28 +146,28 @@ public static partial class KdocPartJson
             return;
         }
         writer.WriteStartObject(name);
-        writer.WriteNumber(nz.hx(), KdocStyleJson.Round(shadow.OffsetX));
-        writer.WriteNumber(nz.hY(), KdocStyleJson.Round(shadow.OffsetY));
-        KdocStyleJson.WriteColor(writer, nz.t(), shadow.Color);
+        writer.WriteNumber(KdocStringTable.hx(), KdocStyleJson.Round(shadow.OffsetX));
+        writer.WriteNumber(KdocStringTable.hY(), KdocStyleJson.Round(shadow.OffsetY));
+        KdocStyleJson.WriteColor(writer, KdocStringTable.t(), shadow.Color);
         // Opacity is left out only when it equals 0.35 exactly, and blur only when it is 0.
         // ReadShadow restores both through its fallbacks.
         if (shadow.Opacity != 0.35)
         {
-            writer.WriteNumber(nz.Fc(), KdocStyleJson.Round(shadow.Opacity));
+            writer.WriteNumber(KdocStringTable.Fc(), KdocStyleJson.Round(shadow.Opacity));
         }
         if (shadow.Blur != 0)
         {
-            writer.WriteNumber(nz.hW(), KdocStyleJson.Round(shadow.Blur));
+            writer.WriteNumber(KdocStringTable.hW(), KdocStyleJson.Round(shadow.Blur));
         }
         writer.WriteEndObject();
     }
 
     private static KdocFlex ReadFlex(KdocJson node) => new()
     {
-        Direction = node.Enum(nz.Y(), FlexDirection.Row),
-        Justify = node.Enum(nz.gi(), FlexJustify.Start),
-        AlignItems = node.Enum(nz.gJ(), FlexAlign.Stretch),
-        Gap = node.Number(nz.Gq(), 0),
+        Direction = node.Enum(KdocStringTable.Y(), FlexDirection.Row),
+        Justify = node.Enum(KdocStringTable.gi(), FlexJustify.Start),
+        AlignItems = node.Enum(KdocStringTable.gJ(), FlexAlign.Stretch),
+        Gap = node.Number(KdocStringTable.Gq(), 0),
     };
 
     /// <summary>
@@ -176,13 +176,13 @@ public static partial class KdocPartJson
     /// </summary>
     private static KdocGrid ReadGrid(KdocJson node)
     {
-        KdocGrid grid = new() { ColumnGap = node.Number(nz.GW(), 0), RowGap = node.Number(nz.gK(), 0) };
-        foreach (KdocJson item in Capped(node, node.Items(nz.Fp()), nz.Fp()))
+        KdocGrid grid = new() { ColumnGap = node.Number(KdocStringTable.GW(), 0), RowGap = node.Number(KdocStringTable.gK(), 0) };
+        foreach (KdocJson item in Capped(node, node.Items(KdocStringTable.Fp()), KdocStringTable.Fp()))
         {
             grid.Columns.Add(new KdocGridTrack
             {
-                IsFraction = item.Boolean(nz.gj(), false),
-                Value = item.Number(nz.V(), 0),
+                IsFraction = item.Boolean(KdocStringTable.gj(), false),
+                Value = item.Number(KdocStringTable.V(), 0),
             });
         }
         return grid;
@@ -194,11 +194,11 @@ public static partial class KdocPartJson
     /// </summary>
     private static KdocDropCap ReadDropCap(KdocJson node) => new()
     {
-        Text = node.String(nz.B()) ?? string.Empty,
-        LineCount = node.Integer(nz.gk(), 3),
-        CharacterCount = node.Integer(nz.gL(), 1),
-        Style = KdocStyleJson.ReadTextStyle(node.Child(nz.b())),
-        InitialColor = node.Color(nz.gl(), required: false),
+        Text = node.String(KdocStringTable.B()) ?? string.Empty,
+        LineCount = node.Integer(KdocStringTable.gk(), 3),
+        CharacterCount = node.Integer(KdocStringTable.gL(), 1),
+        Style = KdocStyleJson.ReadTextStyle(node.Child(KdocStringTable.b())),
+        InitialColor = node.Color(KdocStringTable.gl(), required: false),
     };
 
     private static KdocList ReadList(KdocJson node, int depth)
@@ -207,33 +207,33 @@ public static partial class KdocPartJson
         // indent step 18.
         KdocList list = new()
         {
-            Marker = node.Enum(nz.O(), ListMarker.Bullet),
-            MarkerWidth = node.Number(nz.HO(), 18),
-            Indent = node.Number(nz.Ho(), 0),
-            ItemSpacing = node.Number(nz.HP(), 4),
-            StartNumber = node.Integer(nz.Fh(), 1),
-            LevelIndentStep = node.Number(nz.HQ(), 18),
-            Style = KdocStyleJson.ReadTextStyle(node.Child(nz.b())),
+            Marker = node.Enum(KdocStringTable.O(), ListMarker.Bullet),
+            MarkerWidth = node.Number(KdocStringTable.HO(), 18),
+            Indent = node.Number(KdocStringTable.Ho(), 0),
+            ItemSpacing = node.Number(KdocStringTable.HP(), 4),
+            StartNumber = node.Integer(KdocStringTable.Fh(), 1),
+            LevelIndentStep = node.Number(KdocStringTable.HQ(), 18),
+            Style = KdocStyleJson.ReadTextStyle(node.Child(KdocStringTable.b())),
         };
 
-        foreach (KdocJson levelNode in Capped(node, node.Items(nz.Hp()), nz.Hp()))
+        foreach (KdocJson levelNode in Capped(node, node.Items(KdocStringTable.Hp()), KdocStringTable.Hp()))
         {
             list.Levels.Add(new KdocListLevel(
-                levelNode.Enum(nz.O(), ListMarker.Bullet),
-                levelNode.Has(nz.Ho()) ? levelNode.Number(nz.Ho(), 0) : null,
-                levelNode.Integer(nz.Fh(), 1)));
+                levelNode.Enum(KdocStringTable.O(), ListMarker.Bullet),
+                levelNode.Has(KdocStringTable.Ho()) ? levelNode.Number(KdocStringTable.Ho(), 0) : null,
+                levelNode.Integer(KdocStringTable.Fh(), 1)));
         }
 
-        foreach (KdocJson itemNode in Capped(node, node.Items(nz.FW()), nz.FW()))
+        foreach (KdocJson itemNode in Capped(node, node.Items(KdocStringTable.FW()), KdocStringTable.FW()))
         {
             // An item style is read only when its key is present, so items without one keep a null
             // style.
             KdocListItem item = new(
-                itemNode.String(nz.B()) ?? string.Empty,
-                itemNode.Has(nz.b()) ? KdocStyleJson.ReadTextStyle(itemNode.Child(nz.b())) : null)
+                itemNode.String(KdocStringTable.B()) ?? string.Empty,
+                itemNode.Has(KdocStringTable.b()) ? KdocStyleJson.ReadTextStyle(itemNode.Child(KdocStringTable.b())) : null)
             {
-                Level = itemNode.Integer(nz.Hq(), 0),
-                Runs = itemNode.Has(nz.HR()) ? ReadRuns(itemNode, depth) : null,
+                Level = itemNode.Integer(KdocStringTable.Hq(), 0),
+                Runs = itemNode.Has(KdocStringTable.HR()) ? ReadRuns(itemNode, depth) : null,
             };
             list.Items.Add(item);
         }
@@ -251,32 +251,32 @@ public static partial class KdocPartJson
     }
 
     /// <summary>
-    /// Kinds not listed fall back to the name from KdocObjektarten.ZuObjekt, and then to nz.hK()
+    /// Kinds not listed fall back to the name from KdocObjektarten.ZuObjekt, and then to KdocStringTable.hK()
     /// when that gives null. Columns uses the same name string as the grid column array key.
     /// </summary>
     public static string TypeName(KdocObject obj)
     {
         return obj.Kind switch
         {
-            KdocObjectKind.Text => nz.B(),
-            KdocObjectKind.Shape => nz.GG(),
-            KdocObjectKind.Connector => nz.hJ(),
-            KdocObjectKind.Image => nz.hH(),
-            KdocObjectKind.Table => nz.hh(),
-            KdocObjectKind.List => nz.hf(),
-            KdocObjectKind.Group => nz.hI(),
-            KdocObjectKind.Box => nz.hk(),
-            KdocObjectKind.Flex => nz.hG(),
-            KdocObjectKind.Grid => nz.hg(),
-            KdocObjectKind.DropCap => nz.hL(),
-            KdocObjectKind.Partial => nz.hl(),
-            KdocObjectKind.Conditional => nz.hM(),
-            KdocObjectKind.Columns => nz.Fp(),
-            KdocObjectKind.RotatedText => nz.hm(),
-            KdocObjectKind.Chart => nz.hi(),
-            KdocObjectKind.TextPath => nz.hN(),
-            KdocObjectKind.FloatClear => nz.hj(),
-            _ => KdocObjektarten.ZuObjekt(obj)?.Name ?? nz.hK(),
+            KdocObjectKind.Text => KdocStringTable.B(),
+            KdocObjectKind.Shape => KdocStringTable.GG(),
+            KdocObjectKind.Connector => KdocStringTable.hJ(),
+            KdocObjectKind.Image => KdocStringTable.hH(),
+            KdocObjectKind.Table => KdocStringTable.hh(),
+            KdocObjectKind.List => KdocStringTable.hf(),
+            KdocObjectKind.Group => KdocStringTable.hI(),
+            KdocObjectKind.Box => KdocStringTable.hk(),
+            KdocObjectKind.Flex => KdocStringTable.hG(),
+            KdocObjectKind.Grid => KdocStringTable.hg(),
+            KdocObjectKind.DropCap => KdocStringTable.hL(),
+            KdocObjectKind.Partial => KdocStringTable.hl(),
+            KdocObjectKind.Conditional => KdocStringTable.hM(),
+            KdocObjectKind.Columns => KdocStringTable.Fp(),
+            KdocObjectKind.RotatedText => KdocStringTable.hm(),
+            KdocObjectKind.Chart => KdocStringTable.hi(),
+            KdocObjectKind.TextPath => KdocStringTable.hN(),
+            KdocObjectKind.FloatClear => KdocStringTable.hj(),
+            _ => KdocObjektarten.ZuObjekt(obj)?.Name ?? KdocStringTable.hK(),
         };
     }
 
@@ -316,8 +316,8 @@ public static partial class KdocPartJson
     private static void WritePageSize(Utf8JsonWriter writer, string name, PageSize size)
     {
         writer.WriteStartObject(name);
-        writer.WriteNumber(nz.Fn(), KdocStyleJson.Round(size.WidthPoints));
-        writer.WriteNumber(nz.FO(), KdocStyleJson.Round(size.HeightPoints));
+        writer.WriteNumber(KdocStringTable.Fn(), KdocStyleJson.Round(size.WidthPoints));
+        writer.WriteNumber(KdocStringTable.FO(), KdocStyleJson.Round(size.HeightPoints));
         writer.WriteEndObject();
     }
 
@@ -332,11 +332,11 @@ public static partial class KdocPartJson
         {
             return PageSize.A4;
         }
-        double width = node.Number(nz.Fn(), PageSize.A4.WidthPoints);
-        double height = node.Number(nz.FO(), PageSize.A4.HeightPoints);
+        double width = node.Number(KdocStringTable.Fn(), PageSize.A4.WidthPoints);
+        double height = node.Number(KdocStringTable.FO(), PageSize.A4.HeightPoints);
         if (width <= 0 || height <= 0)
         {
-            node.Error(nz.hy());
+            node.Error(KdocStringTable.hy());
             return PageSize.A4;
         }
         return new PageSize(width, height);
@@ -349,10 +349,10 @@ public static partial class KdocPartJson
             return;
         }
         writer.WriteStartObject(name);
-        writer.WriteNumber(nz.hZ(), KdocStyleJson.Round(bleed.Top));
-        writer.WriteNumber(nz.hz(), KdocStyleJson.Round(bleed.Right));
-        writer.WriteNumber(nz.IA(), KdocStyleJson.Round(bleed.Bottom));
-        writer.WriteNumber(nz.Ia(), KdocStyleJson.Round(bleed.Left));
+        writer.WriteNumber(KdocStringTable.hZ(), KdocStyleJson.Round(bleed.Top));
+        writer.WriteNumber(KdocStringTable.hz(), KdocStyleJson.Round(bleed.Right));
+        writer.WriteNumber(KdocStringTable.IA(), KdocStyleJson.Round(bleed.Bottom));
+        writer.WriteNumber(KdocStringTable.Ia(), KdocStyleJson.Round(bleed.Left));
         writer.WriteEndObject();
     }
 
@@ -368,14 +368,14 @@ public static partial class KdocPartJson
         }
         if (!node.IsObject)
         {
-            node.Error(nz.IB());
+            node.Error(KdocStringTable.IB());
             return null;
         }
         return new KdocBleed(
-            node.Number(nz.hZ(), 0),
-            node.Number(nz.hz(), 0),
-            node.Number(nz.IA(), 0),
-            node.Number(nz.Ia(), 0));
+            node.Number(KdocStringTable.hZ(), 0),
+            node.Number(KdocStringTable.hz(), 0),
+            node.Number(KdocStringTable.IA(), 0),
+            node.Number(KdocStringTable.Ia(), 0));
     }
 
     public static string? ReadStringValue(KdocJson item)
@@ -389,59 +389,59 @@ public static partial class KdocPartJson
         // leaving them out loses nothing.
         if (obj.KeepTogether)
         {
-            writer.WriteBoolean(nz.Ib(), true);
+            writer.WriteBoolean(KdocStringTable.Ib(), true);
         }
         if (obj.KeepWithNext)
         {
-            writer.WriteBoolean(nz.IC(), true);
+            writer.WriteBoolean(KdocStringTable.IC(), true);
         }
         if (obj.BreakBefore)
         {
-            writer.WriteBoolean(nz.Ic(), true);
+            writer.WriteBoolean(KdocStringTable.Ic(), true);
         }
         if (obj.BreakAfter)
         {
-            writer.WriteBoolean(nz.ID(), true);
+            writer.WriteBoolean(KdocStringTable.ID(), true);
         }
         // A MinLinesTogether of 0 is left out, and the reader's fallback is 0.
         if (obj.MinLinesTogether > 0)
         {
-            writer.WriteNumber(nz.Id(), obj.MinLinesTogether);
+            writer.WriteNumber(KdocStringTable.Id(), obj.MinLinesTogether);
         }
         if (obj.LineSpacing is { } spacing)
         {
-            writer.WriteStartObject(nz.IE());
+            writer.WriteStartObject(KdocStringTable.IE());
             // The rule is stored by its enum member name, so the JSON depends on LineSpacingRule
             // member names.
-            writer.WriteString(nz.Ie(), spacing.Rule.ToString());
-            writer.WriteNumber(nz.V(), KdocStyleJson.Round(spacing.Value));
+            writer.WriteString(KdocStringTable.Ie(), spacing.Rule.ToString());
+            writer.WriteNumber(KdocStringTable.V(), KdocStyleJson.Round(spacing.Value));
             writer.WriteEndObject();
         }
     }
 
     private static void ReadFlowOptions(KdocJson node, KdocObject obj)
     {
-        obj.KeepTogether = node.Boolean(nz.Ib(), false);
-        obj.KeepWithNext = node.Boolean(nz.IC(), false);
-        obj.BreakBefore = node.Boolean(nz.Ic(), false);
-        obj.BreakAfter = node.Boolean(nz.ID(), false);
+        obj.KeepTogether = node.Boolean(KdocStringTable.Ib(), false);
+        obj.KeepWithNext = node.Boolean(KdocStringTable.IC(), false);
+        obj.BreakBefore = node.Boolean(KdocStringTable.Ic(), false);
+        obj.BreakAfter = node.Boolean(KdocStringTable.ID(), false);
         // A negative count is reported and then stored as 0, so MinLinesTogether is never negative
         // after reading.
-        int minLines = node.Integer(nz.Id(), 0);
+        int minLines = node.Integer(KdocStringTable.Id(), 0);
         if (minLines < 0)
         {
-            node.Error(nz.Id(), nz.IF());
+            node.Error(KdocStringTable.Id(), KdocStringTable.IF());
             minLines = 0;
         }
         obj.MinLinesTogether = minLines;
 
-        if (!node.Has(nz.IE()))
+        if (!node.Has(KdocStringTable.IE()))
         {
             return;
         }
-        KdocJson spacingNode = node.Child(nz.IE());
-        LineSpacingRule rule = spacingNode.Enum(nz.Ie(), LineSpacingRule.Fixed);
-        double value = spacingNode.Number(nz.V(), 0);
+        KdocJson spacingNode = node.Child(KdocStringTable.IE());
+        LineSpacingRule rule = spacingNode.Enum(KdocStringTable.Ie(), LineSpacingRule.Fixed);
+        double value = spacingNode.Number(KdocStringTable.V(), 0);
         // A Fixed rule, which is also the fallback when the rule is missing, is assigned as read,
         // and its value is never checked. Other rules need a finite value above 0. Any other value
         // reports an error and leaves LineSpacing unassigned.
@@ -452,7 +452,7 @@ public static partial class KdocPartJson
         }
         if (!double.IsFinite(value) || value <= 0)
         {
-            spacingNode.Error(nz.V(), nz.If());
+            spacingNode.Error(KdocStringTable.V(), KdocStringTable.If());
             return;
         }
         obj.LineSpacing = new LineSpacing(rule, value);
@@ -468,18 +468,18 @@ public static partial class KdocPartJson
             return;
         }
 
-        writer.WriteStartObject(nz.IG());
+        writer.WriteStartObject(KdocStringTable.IG());
         if (info.Swatches.Count > 0)
         {
-            writer.WriteStartArray(nz.Ig());
+            writer.WriteStartArray(KdocStringTable.Ig());
             foreach (IdmlSwatchInfo swatch in info.Swatches)
             {
                 writer.WriteStartObject();
-                writer.WriteString(nz.IH(), swatch.Self);
-                writer.WriteString(nz.X(), swatch.Name);
-                writer.WriteString(nz.Ih(), swatch.Space);
-                writer.WriteString(nz.II(), swatch.Model);
-                writer.WriteStartArray(nz.Gz());
+                writer.WriteString(KdocStringTable.IH(), swatch.Self);
+                writer.WriteString(KdocStringTable.X(), swatch.Name);
+                writer.WriteString(KdocStringTable.Ih(), swatch.Space);
+                writer.WriteString(KdocStringTable.II(), swatch.Model);
+                writer.WriteStartArray(KdocStringTable.Gz());
                 foreach (double component in swatch.Values)
                 {
                     // Utf8JsonWriter throws on NaN and infinity, so non-finite components are
@@ -493,34 +493,34 @@ public static partial class KdocPartJson
         }
         if (info.Styles.Count > 0)
         {
-            writer.WriteStartArray(nz.Ii());
+            writer.WriteStartArray(KdocStringTable.Ii());
             foreach (IdmlStyleInfo style in info.Styles)
             {
                 writer.WriteStartObject();
-                writer.WriteString(nz.IH(), style.Self);
-                writer.WriteString(nz.X(), style.Name);
+                writer.WriteString(KdocStringTable.IH(), style.Self);
+                writer.WriteString(KdocStringTable.X(), style.Name);
                 if (style.Character)
                 {
-                    writer.WriteBoolean(nz.IJ(), true);
+                    writer.WriteBoolean(KdocStringTable.IJ(), true);
                 }
                 if (!string.IsNullOrEmpty(style.BasedOn))
                 {
-                    writer.WriteString(nz.Fv(), style.BasedOn);
+                    writer.WriteString(KdocStringTable.Fv(), style.BasedOn);
                 }
                 if (!string.IsNullOrEmpty(style.NextStyle))
                 {
-                    writer.WriteString(nz.Ij(), style.NextStyle);
+                    writer.WriteString(KdocStringTable.Ij(), style.NextStyle);
                 }
                 if (style.Attributes.Count > 0)
                 {
-                    writer.WriteStartArray(nz.IK());
+                    writer.WriteStartArray(KdocStringTable.IK());
                     // Attributes are sorted by ordinal key so the output does not depend on
                     // dictionary order.
                     foreach ((string name, string value) in style.Attributes.OrderBy(kv => kv.Key, StringComparer.Ordinal))
                     {
                         writer.WriteStartObject();
-                        writer.WriteString(nz.X(), name);
-                        writer.WriteString(nz.V(), value);
+                        writer.WriteString(KdocStringTable.X(), name);
+                        writer.WriteString(KdocStringTable.V(), value);
                         writer.WriteEndObject();
                     }
                     writer.WriteEndArray();
@@ -531,26 +531,26 @@ public static partial class KdocPartJson
         }
         if (info.Conditions.Count > 0)
         {
-            writer.WriteStartArray(nz.Ik());
+            writer.WriteStartArray(KdocStringTable.Ik());
             foreach (IdmlConditionInfo condition in info.Conditions)
             {
                 writer.WriteStartObject();
-                writer.WriteString(nz.IH(), condition.Self);
-                writer.WriteString(nz.X(), condition.Name);
-                writer.WriteBoolean(nz.Fl(), condition.Visible);
+                writer.WriteString(KdocStringTable.IH(), condition.Self);
+                writer.WriteString(KdocStringTable.X(), condition.Name);
+                writer.WriteBoolean(KdocStringTable.Fl(), condition.Visible);
                 writer.WriteEndObject();
             }
             writer.WriteEndArray();
         }
         if (info.Masters.Count > 0)
         {
-            writer.WriteStartArray(nz.IL());
+            writer.WriteStartArray(KdocStringTable.IL());
             foreach (IdmlMasterInfo master in info.Masters)
             {
                 writer.WriteStartObject();
-                writer.WriteString(nz.IH(), master.Self);
-                writer.WriteString(nz.X(), master.Name);
-                writer.WriteNumber(nz.EY(), master.PageCount);
+                writer.WriteString(KdocStringTable.IH(), master.Self);
+                writer.WriteString(KdocStringTable.X(), master.Name);
+                writer.WriteNumber(KdocStringTable.EY(), master.PageCount);
                 writer.WriteEndObject();
             }
             writer.WriteEndArray();
@@ -563,12 +563,12 @@ public static partial class KdocPartJson
     {
         if (info.XmlTags.Count > 0)
         {
-            writer.WriteStartArray(nz.Il());
+            writer.WriteStartArray(KdocStringTable.Il());
             foreach (IdmlXmlTagInfo tag in info.XmlTags)
             {
                 writer.WriteStartObject();
-                writer.WriteString(nz.X(), tag.Name);
-                WriteNonEmptyString(writer, nz.t(), tag.Color);
+                writer.WriteString(KdocStringTable.X(), tag.Name);
+                WriteNonEmptyString(writer, KdocStringTable.t(), tag.Color);
                 writer.WriteEndObject();
             }
             writer.WriteEndArray();
@@ -577,44 +577,44 @@ public static partial class KdocPartJson
         {
             return;
         }
-        writer.WriteStartArray(nz.IM());
+        writer.WriteStartArray(KdocStringTable.IM());
         foreach (IdmlXmlElementInfo element in info.XmlElements)
         {
             writer.WriteStartObject();
-            writer.WriteString(nz.IH(), element.Self);
-            writer.WriteString(nz.Im(), element.Tag);
-            WriteNonEmptyString(writer, nz.FN(), element.Parent);
+            writer.WriteString(KdocStringTable.IH(), element.Self);
+            writer.WriteString(KdocStringTable.Im(), element.Tag);
+            WriteNonEmptyString(writer, KdocStringTable.FN(), element.Parent);
             // None is left out, and any kind other than Element or RectangleFrame is written with
             // the Other token. On reading, an unknown or missing token becomes None.
             if (element.ContentKind != IdmlXmlContentKind.None)
             {
-                writer.WriteString(nz.Io(), element.ContentKind switch
+                writer.WriteString(KdocStringTable.Io(), element.ContentKind switch
                 {
-                    IdmlXmlContentKind.Element => nz.IN(),
-                    IdmlXmlContentKind.RectangleFrame => nz.In(),
-                    _ => nz.IO(),
+                    IdmlXmlContentKind.Element => KdocStringTable.IN(),
+                    IdmlXmlContentKind.RectangleFrame => KdocStringTable.In(),
+                    _ => KdocStringTable.IO(),
                 });
             }
-            WriteNonEmptyString(writer, nz.IP(), element.ContentFrame);
-            WriteNonEmptyString(writer, nz.Ip(), element.HostFrame);
+            WriteNonEmptyString(writer, KdocStringTable.IP(), element.ContentFrame);
+            WriteNonEmptyString(writer, KdocStringTable.Ip(), element.HostFrame);
             // Offset and Length are written only when not 0, and the reader's fallback for both is
             // 0.
             if (element.Offset != 0)
             {
-                writer.WriteNumber(nz.eQ(), element.Offset);
+                writer.WriteNumber(KdocStringTable.eQ(), element.Offset);
             }
             if (element.Length != 0)
             {
-                writer.WriteNumber(nz.eq(), element.Length);
+                writer.WriteNumber(KdocStringTable.eq(), element.Length);
             }
             if (element.Attributes.Count > 0)
             {
-                writer.WriteStartArray(nz.IK());
+                writer.WriteStartArray(KdocStringTable.IK());
                 foreach (IdmlXmlAttributeInfo attribute in element.Attributes)
                 {
                     writer.WriteStartObject();
-                    writer.WriteString(nz.X(), attribute.Name);
-                    writer.WriteString(nz.V(), attribute.Value);
+                    writer.WriteString(KdocStringTable.X(), attribute.Name);
+                    writer.WriteString(KdocStringTable.V(), attribute.Value);
                     writer.WriteEndObject();
                 }
                 writer.WriteEndArray();
@@ -626,99 +626,99 @@ public static partial class KdocPartJson
 
     private static void ReadIdmlResources(KdocJson root, KdocDocumentPart part)
     {
-        if (!root.Has(nz.IG()))
+        if (!root.Has(KdocStringTable.IG()))
         {
             return;
         }
-        KdocJson node = root.Child(nz.IG());
+        KdocJson node = root.Child(KdocStringTable.IG());
         IdmlResourcesInfo info = new();
         // Sections that are missing yield no items. Swatch space and model have their own
         // fallbacks, and name and self fall back to empty strings.
-        foreach (KdocJson swatch in CappedItems(node, nz.Ig()))
+        foreach (KdocJson swatch in CappedItems(node, KdocStringTable.Ig()))
         {
             List<double> values = new();
-            foreach (double component in swatch.Numbers(nz.Gz()) ?? Array.Empty<double>())
+            foreach (double component in swatch.Numbers(KdocStringTable.Gz()) ?? Array.Empty<double>())
             {
                 values.Add(double.IsFinite(component) ? component : 0);
             }
             info.Swatches.Add(new IdmlSwatchInfo(
-                swatch.String(nz.IH()) ?? string.Empty,
-                swatch.String(nz.X()) ?? string.Empty,
-                swatch.String(nz.Ih()) ?? nz.IQ(),
-                swatch.String(nz.II()) ?? nz.Iq(),
+                swatch.String(KdocStringTable.IH()) ?? string.Empty,
+                swatch.String(KdocStringTable.X()) ?? string.Empty,
+                swatch.String(KdocStringTable.Ih()) ?? KdocStringTable.IQ(),
+                swatch.String(KdocStringTable.II()) ?? KdocStringTable.Iq(),
                 values));
         }
-        foreach (KdocJson style in CappedItems(node, nz.Ii()))
+        foreach (KdocJson style in CappedItems(node, KdocStringTable.Ii()))
         {
             // Attributes with a missing or empty name are dropped. A repeated name keeps its last
             // value.
             Dictionary<string, string> attributes = new(StringComparer.Ordinal);
-            foreach (KdocJson attribute in CappedItems(style, nz.IK()))
+            foreach (KdocJson attribute in CappedItems(style, KdocStringTable.IK()))
             {
-                string? attrName = attribute.String(nz.X());
+                string? attrName = attribute.String(KdocStringTable.X());
                 if (!string.IsNullOrEmpty(attrName))
                 {
-                    attributes[attrName] = attribute.String(nz.V()) ?? string.Empty;
+                    attributes[attrName] = attribute.String(KdocStringTable.V()) ?? string.Empty;
                 }
             }
             info.Styles.Add(new IdmlStyleInfo(
-                style.String(nz.IH()) ?? string.Empty,
-                style.String(nz.X()) ?? string.Empty,
-                style.Boolean(nz.IJ(), false),
-                style.String(nz.Fv()),
-                style.String(nz.Ij()),
+                style.String(KdocStringTable.IH()) ?? string.Empty,
+                style.String(KdocStringTable.X()) ?? string.Empty,
+                style.Boolean(KdocStringTable.IJ(), false),
+                style.String(KdocStringTable.Fv()),
+                style.String(KdocStringTable.Ij()),
                 attributes));
         }
-        foreach (KdocJson condition in CappedItems(node, nz.Ik()))
+        foreach (KdocJson condition in CappedItems(node, KdocStringTable.Ik()))
         {
             info.Conditions.Add(new IdmlConditionInfo(
-                condition.String(nz.IH()) ?? string.Empty,
-                condition.String(nz.X()) ?? string.Empty,
-                condition.Boolean(nz.Fl(), true)));
+                condition.String(KdocStringTable.IH()) ?? string.Empty,
+                condition.String(KdocStringTable.X()) ?? string.Empty,
+                condition.Boolean(KdocStringTable.Fl(), true)));
         }
-        foreach (KdocJson master in CappedItems(node, nz.IL()))
+        foreach (KdocJson master in CappedItems(node, KdocStringTable.IL()))
         {
             info.Masters.Add(new IdmlMasterInfo(
-                master.String(nz.IH()) ?? string.Empty,
-                master.String(nz.X()) ?? string.Empty,
-                (int)Math.Clamp(master.Number(nz.EY(), 1), 0, 65536)));
+                master.String(KdocStringTable.IH()) ?? string.Empty,
+                master.String(KdocStringTable.X()) ?? string.Empty,
+                (int)Math.Clamp(master.Number(KdocStringTable.EY(), 1), 0, 65536)));
         }
         // Tags without a name are skipped.
-        foreach (KdocJson tagNode in CappedItems(node, nz.Il()))
+        foreach (KdocJson tagNode in CappedItems(node, KdocStringTable.Il()))
         {
-            string? tagName = tagNode.String(nz.X());
+            string? tagName = tagNode.String(KdocStringTable.X());
             if (!string.IsNullOrEmpty(tagName))
             {
-                info.XmlTags.Add(new IdmlXmlTagInfo(tagName, tagNode.String(nz.t())));
+                info.XmlTags.Add(new IdmlXmlTagInfo(tagName, tagNode.String(KdocStringTable.t())));
             }
         }
-        foreach (KdocJson elementNode in CappedItems(node, nz.IM()))
+        foreach (KdocJson elementNode in CappedItems(node, KdocStringTable.IM()))
         {
             IdmlXmlElementInfo element = new()
             {
-                Self = elementNode.String(nz.IH()) ?? string.Empty,
-                Tag = elementNode.String(nz.Im()) ?? string.Empty,
-                Parent = elementNode.String(nz.FN()),
-                ContentKind = elementNode.String(nz.Io()) switch
+                Self = elementNode.String(KdocStringTable.IH()) ?? string.Empty,
+                Tag = elementNode.String(KdocStringTable.Im()) ?? string.Empty,
+                Parent = elementNode.String(KdocStringTable.FN()),
+                ContentKind = elementNode.String(KdocStringTable.Io()) switch
                 {
-                    var kind when kind == nz.IN() => IdmlXmlContentKind.Element,
-                    var kind when kind == nz.In() => IdmlXmlContentKind.RectangleFrame,
-                    var kind when kind == nz.IO() => IdmlXmlContentKind.Other,
+                    var kind when kind == KdocStringTable.IN() => IdmlXmlContentKind.Element,
+                    var kind when kind == KdocStringTable.In() => IdmlXmlContentKind.RectangleFrame,
+                    var kind when kind == KdocStringTable.IO() => IdmlXmlContentKind.Other,
                     _ => IdmlXmlContentKind.None,
                 },
-                ContentFrame = elementNode.String(nz.IP()),
-                HostFrame = elementNode.String(nz.Ip()),
-                Offset = (int)Math.Clamp(elementNode.Number(nz.eQ(), 0), 0, int.MaxValue),
-                Length = (int)Math.Clamp(elementNode.Number(nz.eq(), 0), 0, int.MaxValue),
+                ContentFrame = elementNode.String(KdocStringTable.IP()),
+                HostFrame = elementNode.String(KdocStringTable.Ip()),
+                Offset = (int)Math.Clamp(elementNode.Number(KdocStringTable.eQ(), 0), 0, int.MaxValue),
+                Length = (int)Math.Clamp(elementNode.Number(KdocStringTable.eq(), 0), 0, int.MaxValue),
             };
             // Unlike style attributes, element attributes stay a list. Duplicates and input order
             // are kept, and only entries without a name are dropped.
-            foreach (KdocJson attribute in CappedItems(elementNode, nz.IK()))
+            foreach (KdocJson attribute in CappedItems(elementNode, KdocStringTable.IK()))
             {
-                string? attrName = attribute.String(nz.X());
+                string? attrName = attribute.String(KdocStringTable.X());
                 if (!string.IsNullOrEmpty(attrName))
                 {
-                    element.Attributes.Add(new IdmlXmlAttributeInfo(attrName, attribute.String(nz.V()) ?? string.Empty));
+                    element.Attributes.Add(new IdmlXmlAttributeInfo(attrName, attribute.String(KdocStringTable.V()) ?? string.Empty));
                 }
             }
             info.XmlElements.Add(element);
@@ -738,28 +738,28 @@ public static partial class KdocPartJson
         {
             return;
         }
-        // Page info and object info use the same key, nz.IR().
-        writer.WriteStartObject(nz.IR());
-        WriteNonEmptyString(writer, nz.IH(), info.Self);
-        WriteNonEmptyString(writer, nz.Ir(), info.SpreadId);
-        WriteNonEmptyString(writer, nz.X(), info.Name);
-        WriteNonEmptyString(writer, nz.IS(), info.AppliedMaster);
+        // Page info and object info use the same key, KdocStringTable.IR().
+        writer.WriteStartObject(KdocStringTable.IR());
+        WriteNonEmptyString(writer, KdocStringTable.IH(), info.Self);
+        WriteNonEmptyString(writer, KdocStringTable.Ir(), info.SpreadId);
+        WriteNonEmptyString(writer, KdocStringTable.X(), info.Name);
+        WriteNonEmptyString(writer, KdocStringTable.IS(), info.AppliedMaster);
         writer.WriteEndObject();
     }
 
     private static void ReadIdmlPageInfo(KdocJson node, KdocPage page)
     {
-        if (!node.Has(nz.IR()))
+        if (!node.Has(KdocStringTable.IR()))
         {
             return;
         }
-        KdocJson child = node.Child(nz.IR());
+        KdocJson child = node.Child(KdocStringTable.IR());
         page.IdmlInfo = new KdocIdmlPageInfo
         {
-            Self = child.String(nz.IH()),
-            SpreadId = child.String(nz.Ir()),
-            Name = child.String(nz.X()),
-            AppliedMaster = child.String(nz.IS()),
+            Self = child.String(KdocStringTable.IH()),
+            SpreadId = child.String(KdocStringTable.Ir()),
+            Name = child.String(KdocStringTable.X()),
+            AppliedMaster = child.String(KdocStringTable.IS()),
         };
     }
 
@@ -770,24 +770,24 @@ public static partial class KdocPartJson
         {
             return;
         }
-        writer.WriteStartObject(nz.IR());
-        WriteNonEmptyString(writer, nz.IH(), info.Self);
-        WriteNonEmptyString(writer, nz.Is(), info.StoryId);
-        WriteNonEmptyString(writer, nz.IT(), info.PreviousTextFrame);
-        WriteNonEmptyString(writer, nz.It(), info.NextTextFrame);
-        WriteNonEmptyString(writer, nz.Hr(), info.ParagraphStyle);
-        WriteNonEmptyString(writer, nz.IU(), info.ObjectStyle);
-        WriteNonEmptyString(writer, nz.Iu(), info.TextWrapModeName);
-        WriteNonEmptyString(writer, nz.IV(), info.TextWrapSideName);
-        WriteNonEmptyString(writer, nz.Iv(), info.LinkUri);
+        writer.WriteStartObject(KdocStringTable.IR());
+        WriteNonEmptyString(writer, KdocStringTable.IH(), info.Self);
+        WriteNonEmptyString(writer, KdocStringTable.Is(), info.StoryId);
+        WriteNonEmptyString(writer, KdocStringTable.IT(), info.PreviousTextFrame);
+        WriteNonEmptyString(writer, KdocStringTable.It(), info.NextTextFrame);
+        WriteNonEmptyString(writer, KdocStringTable.Hr(), info.ParagraphStyle);
+        WriteNonEmptyString(writer, KdocStringTable.IU(), info.ObjectStyle);
+        WriteNonEmptyString(writer, KdocStringTable.Iu(), info.TextWrapModeName);
+        WriteNonEmptyString(writer, KdocStringTable.IV(), info.TextWrapSideName);
+        WriteNonEmptyString(writer, KdocStringTable.Iv(), info.LinkUri);
         // The column count is written only when above 1, and the reader's fallback is 1.
         if (info.TextColumnCount > 1)
         {
-            writer.WriteNumber(nz.IW(), info.TextColumnCount);
+            writer.WriteNumber(KdocStringTable.IW(), info.TextColumnCount);
         }
         if (info.AppliedConditions.Count > 0)
         {
-            writer.WriteStartArray(nz.Iw());
+            writer.WriteStartArray(KdocStringTable.Iw());
             foreach (string condition in info.AppliedConditions)
             {
                 writer.WriteStringValue(condition);
@@ -799,25 +799,25 @@ public static partial class KdocPartJson
 
     private static void ReadIdmlObjectInfo(KdocJson node, KdocObject obj)
     {
-        if (!node.Has(nz.IR()))
+        if (!node.Has(KdocStringTable.IR()))
         {
             return;
         }
-        KdocJson child = node.Child(nz.IR());
+        KdocJson child = node.Child(KdocStringTable.IR());
         KdocIdmlObjectInfo info = new()
         {
-            Self = child.String(nz.IH()),
-            StoryId = child.String(nz.Is()),
-            PreviousTextFrame = child.String(nz.IT()),
-            NextTextFrame = child.String(nz.It()),
-            ParagraphStyle = child.String(nz.Hr()),
-            TextColumnCount = (int)Math.Clamp(child.Number(nz.IW(), 1), 1, 1000),
-            ObjectStyle = child.String(nz.IU()),
-            TextWrapModeName = child.String(nz.Iu()),
-            TextWrapSideName = child.String(nz.IV()),
-            LinkUri = child.String(nz.Iv()),
+            Self = child.String(KdocStringTable.IH()),
+            StoryId = child.String(KdocStringTable.Is()),
+            PreviousTextFrame = child.String(KdocStringTable.IT()),
+            NextTextFrame = child.String(KdocStringTable.It()),
+            ParagraphStyle = child.String(KdocStringTable.Hr()),
+            TextColumnCount = (int)Math.Clamp(child.Number(KdocStringTable.IW(), 1), 1, 1000),
+            ObjectStyle = child.String(KdocStringTable.IU()),
+            TextWrapModeName = child.String(KdocStringTable.Iu()),
+            TextWrapSideName = child.String(KdocStringTable.IV()),
+            LinkUri = child.String(KdocStringTable.Iv()),
         };
-        info.AppliedConditions.AddRange(child.Strings(nz.Iw()));
+        info.AppliedConditions.AddRange(child.Strings(KdocStringTable.Iw()));
         obj.IdmlInfo = info;
     }
 
@@ -843,16 +843,16 @@ public static partial class KdocPartJson
 
     private static void WriteRunExtras(Utf8JsonWriter writer, KdocRun run)
     {
-        WriteOptionalString(writer, nz.fp(), run.LinkUrl);
-        WriteOptionalString(writer, nz.fQ(), run.LinkTarget);
-        WriteOptionalString(writer, nz.fq(), run.Anchor);
-        WriteOptionalString(writer, nz.IX(), run.Language);
-        WriteOptionalString(writer, nz.fv(), run.CrossReferenceName);
-        WriteOptionalString(writer, nz.Ix(), run.ColorSchemeRef);
+        WriteOptionalString(writer, KdocStringTable.fp(), run.LinkUrl);
+        WriteOptionalString(writer, KdocStringTable.fQ(), run.LinkTarget);
+        WriteOptionalString(writer, KdocStringTable.fq(), run.Anchor);
+        WriteOptionalString(writer, KdocStringTable.IX(), run.Language);
+        WriteOptionalString(writer, KdocStringTable.fv(), run.CrossReferenceName);
+        WriteOptionalString(writer, KdocStringTable.Ix(), run.ColorSchemeRef);
         // A null or empty highlight list is left out, so an empty one reads back as null.
         if (run.HighlightColor is { Count: > 0 } highlight)
         {
-            KdocStyleJson.WriteColor(writer, nz.hV(), highlight);
+            KdocStyleJson.WriteColor(writer, KdocStringTable.hV(), highlight);
         }
     }
 
@@ -864,13 +864,13 @@ public static partial class KdocPartJson
     {
         return run with
         {
-            LinkUrl = node.String(nz.fp()),
-            LinkTarget = node.String(nz.fQ()),
-            Anchor = node.String(nz.fq()),
-            Language = node.String(nz.IX()),
-            CrossReferenceName = node.String(nz.fv()),
-            ColorSchemeRef = node.String(nz.Ix()),
-            HighlightColor = node.Has(nz.hV()) ? node.Numbers(nz.hV()) : null,
+            LinkUrl = node.String(KdocStringTable.fp()),
+            LinkTarget = node.String(KdocStringTable.fQ()),
+            Anchor = node.String(KdocStringTable.fq()),
+            Language = node.String(KdocStringTable.IX()),
+            CrossReferenceName = node.String(KdocStringTable.fv()),
+            ColorSchemeRef = node.String(KdocStringTable.Ix()),
+            HighlightColor = node.Has(KdocStringTable.hV()) ? node.Numbers(KdocStringTable.hV()) : null,
         };
     }
 }

@@ -1,8 +1,8 @@
 using System.Runtime.InteropServices;
 using System.Text;
-namespace nd;
+namespace AlnoTo.Layout.Kdoc;
 [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-internal partial class nz
+internal partial class KdocStringTable
 {
     /// <summary>
     /// Holds the UTF-8 bytes of every entry packed end to end, with no separators and no length
