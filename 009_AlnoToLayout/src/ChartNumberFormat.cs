@@ -73,19 +73,19 @@ public static class ChartNumberFormat {
         var magnitude = Math.Abs(value);
         // Zero is excluded so that it never takes the scientific form.
         if (magnitude != 0 && (magnitude >= 1e11 || magnitude < 1e-9)) {
-            return value.ToString(ChartNumberFormat_sD.MB, CultureInfo.InvariantCulture);
+            return value.ToString(ChartNumberFormatStrings.MB, CultureInfo.InvariantCulture);
         }
 
         // Rounding to 10 places removes binary noise, so 0.1 + 0.2 (0.30000000000000004) renders
         // as 0.3.
         var rounded = Math.Round(value, 10);
         var text = rounded.ToString("0.##########", CultureInfo.InvariantCulture);
-        return text == ChartNumberFormat_sD.MN ? ChartNumberFormat_sD.MS : text;
+        return text == ChartNumberFormatStrings.MN ? ChartNumberFormatStrings.MS : text;
     }
     private static bool IsGeneral(string? code) => string.IsNullOrWhiteSpace(code)
-        || code.Equals(ChartNumberFormat_sD.rj, StringComparison.OrdinalIgnoreCase)
-        || code.Equals(ChartNumberFormat_sD.MH, StringComparison.OrdinalIgnoreCase)
-        || code == ChartNumberFormat_sD.MW;
+        || code.Equals(ChartNumberFormatStrings.rj, StringComparison.OrdinalIgnoreCase)
+        || code.Equals(ChartNumberFormatStrings.MH, StringComparison.OrdinalIgnoreCase)
+        || code == ChartNumberFormatStrings.MW;
     private static List<string> SplitSections(string code) {
         var list = new List<string>();
         var sb = new StringBuilder();
@@ -131,7 +131,7 @@ public static class ChartNumberFormat {
             } else if (c == '\\' && i + 1 < section.Length) {
                 tokens.Add((true, section[++i].ToString()));
             } else if (c == '_' && i + 1 < section.Length) {
-                tokens.Add((true, ChartNumberFormat_sD.Oc));
+                tokens.Add((true, ChartNumberFormatStrings.Oc));
                 i++; // the next character only reserves width
             } else if (c == '[') {
                 var end = section.IndexOf(']', i + 1);
@@ -201,7 +201,7 @@ public static class ChartNumberFormat {
 
         for (var i = 0; i < tokens.Count; i++) {
             var (literal, value) = tokens[i];
-            if (!literal && value == ChartNumberFormat_sD.MX) {
+            if (!literal && value == ChartNumberFormatStrings.MX) {
                 // Each percent token multiplies the value by 100 when rendering. It belongs to the
                 // prefix before the first digit placeholder and to the suffix after it, and at
                 // most two are allowed.
@@ -210,25 +210,25 @@ public static class ChartNumberFormat {
                 continue;
             }
 
-            var isDigit = !literal && (value == ChartNumberFormat_sD.MV || value == ChartNumberFormat_sD.MY);
+            var isDigit = !literal && (value == ChartNumberFormatStrings.MV || value == ChartNumberFormatStrings.MY);
             // A separator or point counts as a placeholder only between the first digit
             // placeholder and the start of the suffix. Elsewhere it is plain prefix or suffix
             // text, so ",0" prints a literal comma.
             var isPlaceholder = isDigit
                 || (!literal && inNumber && !pastNumber
-                    && (value == ChartNumberFormat_sD.Oa || value == ChartNumberFormat_sD.OA));
+                    && (value == ChartNumberFormatStrings.Oa || value == ChartNumberFormatStrings.OA));
             // An E that is not followed by a sign token is not an exponent and becomes suffix
             // text.
-            var isExponent = !literal && (value == ChartNumberFormat_sD.Ob || value == ChartNumberFormat_sD.OB)
+            var isExponent = !literal && (value == ChartNumberFormatStrings.Ob || value == ChartNumberFormatStrings.OB)
                 && inNumber && !pastNumber && i + 1 < tokens.Count
-                && (tokens[i + 1].Value == ChartNumberFormat_sD.My || tokens[i + 1].Value == ChartNumberFormat_sD.MZ);
+                && (tokens[i + 1].Value == ChartNumberFormatStrings.My || tokens[i + 1].Value == ChartNumberFormatStrings.MZ);
 
             if (isExponent) {
                 // E followed by a sign and one or more zeroes.
                 var signToken = tokens[i + 1].Value;
                 var exponentDigits = 0;
                 var j = i + 2;
-                for (; j < tokens.Count && !tokens[j].Literal && tokens[j].Value == ChartNumberFormat_sD.MV;
+                for (; j < tokens.Count && !tokens[j].Literal && tokens[j].Value == ChartNumberFormatStrings.MV;
                      j++) {
                     exponentDigits++;
                 }
@@ -238,9 +238,9 @@ public static class ChartNumberFormat {
                     return false;
                 }
 
-                exponent = ChartNumberFormat_sD.Ob + (signToken == ChartNumberFormat_sD.My
-                                                         ? ChartNumberFormat_sD.My
-                                                         : ChartNumberFormat_sD.MZ)
+                exponent = ChartNumberFormatStrings.Ob + (signToken == ChartNumberFormatStrings.My
+                                                         ? ChartNumberFormatStrings.My
+                                                         : ChartNumberFormatStrings.MZ)
                     + new string('0', exponentDigits);
                 pastNumber = true;
                 // The exponent tokens are consumed here, and any digit placeholder after them is
@@ -248,7 +248,7 @@ public static class ChartNumberFormat {
                 i = j - 1;
             } else if (isPlaceholder && !pastNumber) {
                 inNumber = true;
-                if (value == ChartNumberFormat_sD.MV) {
+                if (value == ChartNumberFormatStrings.MV) {
                     // Only required placeholders set the minimum integer width; optional integer
                     // placeholders add nothing.
                     if (!afterPoint) {
@@ -262,18 +262,18 @@ public static class ChartNumberFormat {
                         minDecimals++;
                         maxDecimals++;
                     }
-                } else if (value == ChartNumberFormat_sD.MY) {
+                } else if (value == ChartNumberFormatStrings.MY) {
                     if (afterPoint) {
                         maxDecimals++;
                     }
-                } else if (value == ChartNumberFormat_sD.OA) {
+                } else if (value == ChartNumberFormatStrings.OA) {
                     // A second decimal point makes the section unsupported.
                     if (afterPoint) {
                         return false;
                     }
 
                     afterPoint = true;
-                } else if (value == ChartNumberFormat_sD.Oa) {
+                } else if (value == ChartNumberFormatStrings.Oa) {
                     if (afterPoint) {
                         return false;
                     }
@@ -336,15 +336,15 @@ public static class ChartNumberFormat {
             // Only d, dd, m, mm, yy, yyyy, h, hh, s and ss are supported; any other run length,
             // such as ddd or yyy, rejects the section.
             var direct = letter switch {
-                'd' => run switch { 1 => ChartNumberFormat_sD.MQ, 2 => ChartNumberFormat_sD.OC, _ => null },
+                'd' => run switch { 1 => ChartNumberFormatStrings.MQ, 2 => ChartNumberFormatStrings.OC, _ => null },
                 'm' => run switch {
-                    1 => twelveHour || beforeSeconds ? ChartNumberFormat_sD.rw : ChartNumberFormat_sD.aV,
-                    2 => twelveHour || beforeSeconds ? ChartNumberFormat_sD.rw : ChartNumberFormat_sD.OF,
+                    1 => twelveHour || beforeSeconds ? ChartNumberFormatStrings.rw : ChartNumberFormatStrings.aV,
+                    2 => twelveHour || beforeSeconds ? ChartNumberFormatStrings.rw : ChartNumberFormatStrings.OF,
                     _ => null
                 },
-                'y' => run switch { 2 => ChartNumberFormat_sD.OG, 4 => ChartNumberFormat_sD.OY, _ => null },
-                'h' => run switch { 1 => ChartNumberFormat_sD.aR, 2 => ChartNumberFormat_sD.OH, _ => null },
-                's' => run switch { 1 => ChartNumberFormat_sD.OI, 2 => ChartNumberFormat_sD.OJ, _ => null },
+                'y' => run switch { 2 => ChartNumberFormatStrings.OG, 4 => ChartNumberFormatStrings.OY, _ => null },
+                'h' => run switch { 1 => ChartNumberFormatStrings.aR, 2 => ChartNumberFormatStrings.OH, _ => null },
+                's' => run switch { 1 => ChartNumberFormatStrings.OI, 2 => ChartNumberFormatStrings.OJ, _ => null },
                 _ => null
             };
             if (direct == null) {
@@ -381,11 +381,11 @@ public static class ChartNumberFormat {
                 var scientific = intPart + (fracPart.Length > 0 ? "." + fracPart : string.Empty) + exponent;
                 number = scaled.ToString(scientific, CultureInfo.InvariantCulture);
             } else {
-                var body = (thousands ? ChartNumberFormat_sD.Oe : string.Empty) + intPart
+                var body = (thousands ? ChartNumberFormatStrings.Oe : string.Empty) + intPart
                     + (fracPart.Length > 0 ? "." + fracPart : string.Empty);
                 if (intMin == 0) {
                     // '#' integer part: drop the leading zero entirely when the value is < 1.
-                    body = (thousands ? ChartNumberFormat_sD.Oe : string.Empty) + ChartNumberFormat_sD.MY
+                    body = (thousands ? ChartNumberFormatStrings.Oe : string.Empty) + ChartNumberFormatStrings.MY
                         + (fracPart.Length > 0 ? "." + fracPart : string.Empty);
                 }
 
@@ -394,8 +394,8 @@ public static class ChartNumberFormat {
                 number = scaled.ToString(body, CultureInfo.InvariantCulture);
                 // Under .NET custom formats, zero rendered with a '#' integer part and no decimals
                 // gives an empty string; this keeps the output non-empty.
-                if (number.Length == 0 || number == ChartNumberFormat_sD.MZ) {
-                    number += ChartNumberFormat_sD.MV;
+                if (number.Length == 0 || number == ChartNumberFormatStrings.MZ) {
+                    number += ChartNumberFormatStrings.MV;
                 }
             }
 
@@ -424,16 +424,16 @@ public static class ChartNumberFormat {
 
                 sb.Append(s switch {
                     "d" => d.Day.ToString(CultureInfo.InvariantCulture),
-                    "dd" => d.Day.ToString(ChartNumberFormat_sD.OD, CultureInfo.InvariantCulture),
+                    "dd" => d.Day.ToString(ChartNumberFormatStrings.OD, CultureInfo.InvariantCulture),
                     "m" => d.Month.ToString(CultureInfo.InvariantCulture),
-                    "mm" => d.Month.ToString(ChartNumberFormat_sD.OD, CultureInfo.InvariantCulture),
-                    "yy" => (d.Year % 100).ToString(ChartNumberFormat_sD.OD, CultureInfo.InvariantCulture),
-                    "yyyy" => d.Year.ToString(ChartNumberFormat_sD.Od, CultureInfo.InvariantCulture),
+                    "mm" => d.Month.ToString(ChartNumberFormatStrings.OD, CultureInfo.InvariantCulture),
+                    "yy" => (d.Year % 100).ToString(ChartNumberFormatStrings.OD, CultureInfo.InvariantCulture),
+                    "yyyy" => d.Year.ToString(ChartNumberFormatStrings.Od, CultureInfo.InvariantCulture),
                     "h" => d.Hour.ToString(CultureInfo.InvariantCulture),
-                    "hh" => d.Hour.ToString(ChartNumberFormat_sD.OD, CultureInfo.InvariantCulture),
-                    "mmm" => d.Minute.ToString(ChartNumberFormat_sD.OD, CultureInfo.InvariantCulture),
+                    "hh" => d.Hour.ToString(ChartNumberFormatStrings.OD, CultureInfo.InvariantCulture),
+                    "mmm" => d.Minute.ToString(ChartNumberFormatStrings.OD, CultureInfo.InvariantCulture),
                     "s" => d.Second.ToString(CultureInfo.InvariantCulture),
-                    "ss" => d.Second.ToString(ChartNumberFormat_sD.OD, CultureInfo.InvariantCulture),
+                    "ss" => d.Second.ToString(ChartNumberFormatStrings.OD, CultureInfo.InvariantCulture),
                     _ => string.Empty
                 });
             }

@@ -4,7 +4,7 @@ namespace AlnoTo.Layout;
 /// String table of ChartNumberFormat. Its texts are not part of the source: the slot cache <see cref="ctl"/> is
 /// never assigned here, so every property throws a NullReferenceException until it is filled.
 /// </summary>
-internal static class ChartNumberFormat_sD
+internal static class ChartNumberFormatStrings
 {
 	/// <summary>Texts of this table, one slot per property. Not assigned here.</summary>
 	internal static string[] ctl;
