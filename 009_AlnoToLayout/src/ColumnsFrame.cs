@@ -67,7 +67,7 @@ public sealed class ColumnsFrame : LayoutObject
         // never below 1, and an infinite width counts as 0.
         this._columnWidth = Math.Max(1, (availW - ((this.Count - 1) * this._gap)) / this.Count);
 
-        // Issue #82: measure each child at columnWidth with infinite height
+        // Measure each child at columnWidth with infinite height
         var heights = new double[this._children.Count];
         for (int i = 0; i < this._children.Count; i++)
         {

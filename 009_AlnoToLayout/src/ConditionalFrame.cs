@@ -20,7 +20,7 @@ public sealed class ConditionalFrame : LayoutObject
 
     public bool Visible { get => _visible; set => _visible = value; }
 
-    /// <summary>Issue #29: optional PDF layer that each Draw routes through.</summary>
+    /// <summary>Optional PDF layer that each Draw routes through.</summary>
     public PdfLayer? Layer { get => _layer; set => _layer = value; }
 
     public override IEnumerable<LayoutObject> Children => [_content];
@@ -49,7 +49,7 @@ public sealed class ConditionalFrame : LayoutObject
         if (!Visible) return;
         double x = originX + X;
         double y = originY + Y;
-        // Issue #90: skip content with invalid coordinates
+        // Skip content with invalid coordinates
         if (!double.IsFinite(x) || !double.IsFinite(y)) return;
         if (_layer is not null)
         {
@@ -65,7 +65,7 @@ public sealed class ConditionalFrame : LayoutObject
     }
 
     /// <summary>
-    /// Issue #94: forward hyperlink emission to the wrapped content (but only
+    /// Forward hyperlink emission to the wrapped content (but only
     /// when visible — hidden content's links are inert).
     /// </summary>
     public override void EmitLinks(IZeichenflaeche canvas, ISprungziele ziele, int pageIndex,

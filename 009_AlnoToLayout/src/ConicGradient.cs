@@ -1,6 +1,6 @@
 namespace AlnoTo.Layout;
 
-/// <summary>Conic-gradient paint description (issue #56). Renderers translate
+/// <summary>Conic-gradient paint description. Renderers translate
 /// this to a backend-specific paint (e.g. PDF shading pattern).</summary>
 public sealed record ConicGradient(
     double CenterX,

@@ -4,7 +4,7 @@ namespace AlnoTo.Layout;
 
 /// <summary>
 /// Editorial annotation data — footnotes, comments and tracked revisions
-/// (issue #1205) — carried alongside the layout and rendered/serialized
+/// — carried alongside the layout and rendered/serialized
 /// beside the document.
 /// </summary>
 public sealed class FlowAnnotations
@@ -34,8 +34,8 @@ public sealed class FlowAnnotations
   /// The full reply tree rooted at the comment with id <paramref name="rootId"/>
   /// (the root first, then every descendant, depth-first, in insertion order) —
   /// empty when that comment does not exist. Scoping to a root's tree is how UIs
-  /// refresh a thread without disturbing other threads in the same frame (issue
-  /// #1205 comment threading). A comment appearing under more than one parent
+  /// refresh a thread without disturbing other threads in the same frame
+  /// (comment threading). A comment appearing under more than one parent
   /// (malformed data) is reported once.
   /// </summary>
   public IReadOnlyList<FlowComment> Thread(string rootId)
@@ -65,7 +65,7 @@ public sealed class FlowAnnotations
   /// <summary>
   /// Splits <paramref name="finalText"/> (the frame's as-typed final text — the
   /// authoritative document content) into the tracked-change segments the
-  /// annotations describe (Word-style, issue #1212). Revisions of the frame are
+  /// annotations describe (Word-style). Revisions of the frame are
   /// applied in anchor-offset order; every offset is clamped into the text's
   /// bounds, so revision metadata saved against a longer earlier state can never
   /// index out of range (malformed input degrades to rendering as-is).
@@ -138,7 +138,7 @@ public sealed class FlowAnnotations
       .ToHashSet(StringComparer.Ordinal));
 
   /// <summary>
-  /// Per-change fold (issue #1212): <paramref name="finalText"/> with exactly
+  /// Per-change fold: <paramref name="finalText"/> with exactly
   /// the tracked changes whose id is in <paramref name="rejectedIds"/> folded the
   /// way a Word reviewer resolves them — a rejected <see cref="FlowRevisionKind.Inserted"/>
   /// run is dropped, a rejected <see cref="FlowRevisionKind.Deleted"/> run is kept,

@@ -3,7 +3,7 @@ namespace AlnoTo.Layout;
 /// <summary>
 /// One comment thread entry anchored to a character range. <see cref="ReplyTo"/>
 /// links a reply to the comment (by <see cref="Id"/>) it answers — <c>null</c>
-/// for a top-level comment (issue #1205).
+/// for a top-level comment.
 /// </summary>
 public sealed record FlowComment(
     string Id,

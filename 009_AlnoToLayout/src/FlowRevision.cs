@@ -1,8 +1,8 @@
 namespace AlnoTo.Layout;
 
 /// <summary>
-/// One tracked insertion or deletion anchored to a character range (issue
-/// #1212). The materialised text itself is the authoritative final text; a
+/// One tracked insertion or deletion anchored to a character range.
+/// The materialised text itself is the authoritative final text; a
 /// <see cref="FlowRevision"/> is annotation metadata about how that change
 /// entered the document (Word-style) — an <see cref="FlowRevisionKind.Inserted"/>
 /// revision is shown in the change colour, a <see cref="FlowRevisionKind.Deleted"/>

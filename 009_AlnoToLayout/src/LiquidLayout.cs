@@ -6,15 +6,15 @@ using AlnoTo.Text;
 namespace AlnoTo.Layout;
 
 /// <summary>
-/// Re-adapts a page's laid-out objects to a different target size (issue #32); the parent
-/// issue's transform, evolved into:
+/// Re-adapts a page's laid-out objects to a different target size; the parent
+/// transform, evolved into:
 /// <list type="bullet">
 /// <item><description><see cref="LiquidLayoutRule.Scale"/> — per-axis scale (stretches).</description></item>
 /// <item><description><see cref="LiquidLayoutRule.Recenter"/> — sizes kept, centered on the target.</description></item>
 /// <item><description><see cref="LiquidLayoutRule.GuideBased"/> — liquid-elastic: guides are
 /// pins that keep their ordinal cell after a resize, not a fixed waterfall position.</description></item>
 /// <item><description><see cref="LiquidLayoutRule.ObjectBased"/> — per-object pin edges anchor
-/// individual objects instead (issue #28).</description></item>
+/// individual objects instead.</description></item>
 /// </list>
 /// Pure function, no save. Guides are re-laid with the same rule.
 /// </summary>
@@ -28,7 +28,7 @@ public static class LiquidLayout
     /// <param name="targetSize">The re-laid page's size.</param>
     /// <param name="rule">The re-layout rule.</param>
     /// <param name="objectPins">Per-frame pin edges for
-    /// <see cref="LiquidLayoutRule.ObjectBased"/> (issue #28), keyed by
+    /// <see cref="LiquidLayoutRule.ObjectBased"/>, keyed by
     /// <see cref="LayoutObject.FrameName"/>; typically
     /// <see cref="LayoutDocument.FramePins"/>. Frames without an entry (or without a
     /// name) behave as <see cref="LiquidPinEdges.None"/>.</param>
@@ -76,7 +76,7 @@ public static class LiquidLayout
                     break;
                 case LiquidLayoutRule.ObjectBased:
                 {
-                    // WHY: issue #28 "ガイド方式を補うオブジェクト方式 (フレーム右端固定)"。
+                    // WHY: "ガイド方式を補うオブジェクト方式 (フレーム右端固定)"。
                     //   ピンエッジ (Left/Right/Bottom/Top) がフレームを元の側面距離へ貼り付ける。
                     //   ピン無しはページ中央のまま (= Recenter)。
                     LiquidPinEdges pins = ResolvePins(source, objectPins);
@@ -129,16 +129,16 @@ public static class LiquidLayout
     /// A non-spread page is replaced by a page of the target size that takes the
     /// old page's rotation, bleed, pasteboard, master page, hidden and overridden
     /// master items, objects (re-laid via <see cref="Apply"/>), guides, annotations,
-    /// redaction marks and signature fields; a spread page (issue #42) is skipped
+    /// redaction marks and signature fields; a spread page is skipped
     /// and reported.
     /// </summary>
     /// <param name="document">The document to mutate; page identity not preserved.</param>
     /// <param name="targetSize">The re-laid pages' size.</param>
     /// <param name="rule">The re-layout rule.</param>
     /// <param name="objectPins">Per-frame pin edges for
-    /// <see cref="LiquidLayoutRule.ObjectBased"/> (issue #28);
+    /// <see cref="LiquidLayoutRule.ObjectBased"/>;
     /// typically <see cref="LayoutDocument.FramePins"/>.</param>
-    /// <returns>Report lines (spread pages skipped, #42; pages carrying PDF-only annotations).</returns>
+    /// <returns>Report lines (spread pages skipped; pages carrying PDF-only annotations).</returns>
     public static IReadOnlyList<string> ApplyToDocument(
         LayoutDocument document, PageSize targetSize, LiquidLayoutRule rule,
         IReadOnlyDictionary<string, LiquidPinEdges>? objectPins = null)
@@ -152,7 +152,7 @@ public static class LiquidLayout
         {
             LayoutPage source = document.Pages[index];
             string label = _pagePrefix + (index + 1).ToString(CultureInfo.InvariantCulture);
-            // WHY: 見開きページは再レイアウトしない (#42)。報告行へ計上する。
+            // WHY: 見開きページは再レイアウトしない。報告行へ計上する。
             if (source.IsSpread)
             {
                 skipped.Add(label + " は見開きのため、このレイアウトでは再レイアウトしませんでした。(見開きページは再レイアウトしない (#42)。)");

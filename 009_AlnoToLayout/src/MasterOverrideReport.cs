@@ -5,7 +5,7 @@ namespace AlnoTo.Layout;
 
 /// <summary>
 /// Query result: a page's master and its per-page overridden and hidden master items —
-/// "which master does this page belong to and what does it override" (issue #40).
+/// "which master does this page belong to and what does it override".
 /// </summary>
 public sealed record MasterOverrideReport
 {

@@ -4,11 +4,10 @@ using AlnoTo.Grafik;
 namespace AlnoTo.Layout;
 
 /// <summary>
-/// A document-level background design with named items, referenced by pages
-/// (issue #40; spread: issue #42).
+/// A document-level background design with named items, referenced by pages.
 /// </summary>
 /// <remarks>
-/// A 見開き master (<see cref="IsSpread"/>, #42) behind a non-spread page is placed at
+/// A 見開き master (<see cref="IsSpread"/>) behind a non-spread page is placed at
 /// <see cref="SpreadOffset"/> on the sheet.
 /// </remarks>
 public sealed class MasterPage
@@ -22,8 +21,8 @@ public sealed class MasterPage
     /// Initializes a master page with its name, size, and spread flag.
     /// </summary>
     /// <param name="name">Master page name.</param>
-    /// <param name="size">Master page size. A 見開き master's size is the single page — the sheet is 2× (#42).</param>
-    /// <param name="isSpread">True for a 見開き (spread) master (issue #42) — its <see cref="Size"/> is the <b>single page</b>; the sheet geometry (<see cref="SheetWidthPoints"/> / <see cref="SpreadOffset"/>) is derived from it.</param>
+    /// <param name="size">Master page size. A 見開き master's size is the single page — the sheet is 2×.</param>
+    /// <param name="isSpread">True for a 見開き (spread) master — its <see cref="Size"/> is the <b>single page</b>; the sheet geometry (<see cref="SheetWidthPoints"/> / <see cref="SpreadOffset"/>) is derived from it.</param>
     public MasterPage(string name, PageSize size, bool isSpread)
     {
         this.Name = name;
@@ -36,18 +35,18 @@ public sealed class MasterPage
     /// <summary>Master page name (lookup key for pages and parent references).</summary>
     public string Name { get; }
 
-    /// <summary>Master page size. A 見開き master's size is the single page — the sheet is 2× (#42).</summary>
+    /// <summary>Master page size. A 見開き master's size is the single page — the sheet is 2×.</summary>
     public PageSize Size { get; }
 
-    /// <summary>Whether this master is a 見開き (spread) master; fixed at construction (#42).</summary>
+    /// <summary>Whether this master is a 見開き (spread) master; fixed at construction.</summary>
     public bool IsSpread { get; }
 
-    // WHY: マスター算出幅の本体 — 見開き master は Size が単ページ幅、シート = 2× (#42)。
+    // WHY: マスター算出幅の本体 — 見開き master は Size が単ページ幅、シート = 2×。
     /// <summary>This master's own sheet width in points (<c>Size.WidthPoints</c>, 見開き master = 2×).</summary>
     public double SheetWidthPoints => this.IsSpread ? 2d * this.Size.WidthPoints : this.Size.WidthPoints;
 
     // WHY: the page-to-sheet offset of a 見開き master paired with a non-spread
-    //   page (#42, #142) — 0 for a non-spread master.
+    //   page — 0 for a non-spread master.
     /// <summary>The master-sheet offset of a 見開き (spread) master paired with a non-spread page: <c>Size.WidthPoints</c> for a 見開き master, <c>0</c> otherwise.</summary>
     public double SpreadOffset => this.IsSpread ? this.Size.WidthPoints : 0d;
 
