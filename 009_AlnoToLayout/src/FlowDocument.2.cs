@@ -296,7 +296,7 @@ public sealed class FlowDocument
     /// <summary>Überschrift der angegebenen Ebene (1 = größte).</summary>
     public FlowDocument Heading(string text, int level = 1)
     {
-        return Heading(text, level, (TextStyle?)null);
+        return Heading(text, level, null);
     }
 
     /// <summary>

@@ -37,12 +37,12 @@ namespace AlnoTo.Layout
                 case LineSpacingRule.AtLeast:
                     // AtLeast applies only when it is larger: with styleH 14, Value 12 gives null
                     // and Value 18 gives 18.
-                    return Value > styleH ? Value : (double?)null; // WHY: 自然比例を自然行送りの下限に
+                    return Value > styleH ? Value : null; // WHY: 自然比例を自然行送りの下限に
 
                 case LineSpacingRule.Multiple:
                     // With no style height and font size 10, styleH is 12, so Multiple 1.5 gives
                     // 18.
-                    return styleH > 0 ? styleH * Value : (double?)null; // WHY: Multiple <v> の倍率
+                    return styleH > 0 ? styleH * Value : null; // WHY: Multiple <v> の倍率
 
                 default:
                     return null;

@@ -64,7 +64,7 @@ public static class SceneBsp
             // A coplanar face goes to the side its normal agrees with. A face lying in the plane
             // but facing the opposite way goes to the back.
             double dot = polygon.Plane.Nx * plane.Nx + polygon.Plane.Ny * plane.Ny + polygon.Plane.Nz * plane.Nz;
-            return dot >= 0 ? (polygon, null) : ((ScenePolygon?)null, polygon);
+            return dot >= 0 ? (polygon, null) : (null, polygon);
         }
 
         // No vertex is clearly behind and some are in front, with the rest in the band. The

@@ -684,11 +684,11 @@ public sealed class SzenenAbspieler
       {
             if (verlauf is AchsenVerlauf achsen)
             {
-                  return new AnzeigeAchsenVerlauf(achsen.X0, achsen.Y0, achsen.X1, achsen.Y1, Halte(((Verlauf)achsen).Farbraum, achsen.Stopps), achsen.ErweiterungAnfang, achsen.ErweiterungEnde);
+                  return new AnzeigeAchsenVerlauf(achsen.X0, achsen.Y0, achsen.X1, achsen.Y1, Halte(achsen.Farbraum, achsen.Stopps), achsen.ErweiterungAnfang, achsen.ErweiterungEnde);
             }
             if (verlauf is KreisVerlauf kreis)
             {
-                  return new AnzeigeKreisVerlauf(kreis.X0, kreis.Y0, kreis.R0, kreis.X1, kreis.Y1, kreis.R1, Halte(((Verlauf)kreis).Farbraum, kreis.Stopps), kreis.ErweiterungAnfang, kreis.ErweiterungEnde);
+                  return new AnzeigeKreisVerlauf(kreis.X0, kreis.Y0, kreis.R0, kreis.X1, kreis.Y1, kreis.R1, Halte(kreis.Farbraum, kreis.Stopps), kreis.ErweiterungAnfang, kreis.ErweiterungEnde);
             }
             if (verlauf is GitterVerlauf gitter)
             {
@@ -696,7 +696,7 @@ public sealed class SzenenAbspieler
                   // the same way as flat fills.
                   IReadOnlyList<GitterDreieck> dreiecke = GitterZerlegung.Dreiecke(gitter, (IReadOnlyList<double> komponenten) =>
                   {
-                        AnzeigeFarbe farbe = Farbe(((Verlauf)gitter).Farbraum, komponenten.ToArray());
+                        AnzeigeFarbe farbe = Farbe(gitter.Farbraum, komponenten.ToArray());
                         return (farbe.R, farbe.G, farbe.B);
                   });
                   // An empty triangle list is reported, and the caller then draws nothing or keeps
@@ -727,7 +727,7 @@ public sealed class SzenenAbspieler
                   ColorStop bis = stopps[i];
                   for (int n = 1; n <= schritt; n++)
                   {
-                        double anteil = (double)n / (double)schritt;
+                        double anteil = (double)n / schritt;
                         double[] mitte = from.Components.Select((double v, int n) => v + (bis.Components[n] - v) * anteil).ToArray();
                         ergebnis.Add(new AnzeigeHalt(from.Position + (bis.Position - from.Position) * anteil, Farbe(raum, mitte)));
                   }

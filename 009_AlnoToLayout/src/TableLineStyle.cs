@@ -9,7 +9,7 @@ public sealed record TableLineStyle
 {
     /// <summary>Keine Kante (Breite 0).</summary>
     public static TableLineStyle None { get; } =
-        new(0d, (IReadOnlyList<double>?)null);
+        new(0d, null);
 
     /// <summary>
     /// Values are not validated. NaN, zero or negative widths only make the style invisible.

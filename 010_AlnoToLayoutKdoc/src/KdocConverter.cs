@@ -522,7 +522,7 @@ public static class KdocConverter
 			kdocObject2.HyphenationLanguage = textFrame.HyphenationLanguage;
 			kdocObject2.TextPadding = ToKdocInsets(textFrame.Padding);
 			// Top alignment is written as null. The loader turns null back into Top.
-			kdocObject2.TextVerticalAlignment = ((textFrame.VerticalAlignment != VerticalAlignment.Top) ? new VerticalAlignment?(textFrame.VerticalAlignment) : ((VerticalAlignment?)null));
+			kdocObject2.TextVerticalAlignment = ((textFrame.VerticalAlignment != VerticalAlignment.Top) ? new VerticalAlignment?(textFrame.VerticalAlignment) : null);
 			// Only a flag is stored. On load the frame attaches the document's line numbering, not
 			// a state of its own.
 			kdocObject2.LineNumbered = textFrame.LineNumbers != null;
@@ -1527,7 +1527,7 @@ public static class KdocConverter
 		// A valid gradient takes precedence over the solid colour. Without either, there is no
 		// fill.
 		FrameGradient? frameGradient = ToGradient(fill.Gradient);
-		if ((object?)frameGradient != null)
+		if (frameGradient != null)
 		{
 			return TableAreaFill.Verlauf(frameGradient);
 		}
@@ -1545,7 +1545,7 @@ public static class KdocConverter
 	{
 		// As with table fills, a gradient wins over the background colour.
 		FrameGradient? frameGradient = ToGradient(box.BackgroundGradient);
-		if ((object?)frameGradient != null)
+		if (frameGradient != null)
 		{
 			return TableAreaFill.Verlauf(frameGradient);
 		}

@@ -386,7 +386,7 @@ namespace AlnoTo.Layout.Kdoc
                 blatt.ConditionalRules.Add(new XlsxConditionalInfo(node2.String("sqRef", null) ?? string.Empty,
                     LiesAufzaehlung(node2, "compare", XlsxCompareInfo.GreaterThan),
                     Endlich(node2.Number("value", 0.0)),
-                    node2.Has("value2") ? Endlich(node2.Number("value2", 0.0)) : (double?)null));
+                    node2.Has("value2") ? Endlich(node2.Number("value2", 0.0)) : null));
             // Missing colours default to FFFFFF for min and 000000 for max, while mid stays null.
             foreach (var node2 in GedeckeltXlsx(node, "colorScales"))
                 blatt.ColorScaleRules.Add(new XlsxColorScaleInfo(node2.String("sqRef", null) ?? string.Empty,

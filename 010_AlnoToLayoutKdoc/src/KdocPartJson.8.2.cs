@@ -409,7 +409,7 @@ public static partial class KdocPartJson
 	/// theme value stays unset across a save and load. Present values are truncated, so 2.9 becomes
 	/// 2.
 	/// </summary>
-	private static Int32? ZahlOderNull(KdocJson node, String name) => !node.Has(name) ? (Int32?)null : (Int32)node.Number(name, 0d);
+	private static Int32? ZahlOderNull(KdocJson node, String name) => !node.Has(name) ? null : (Int32)node.Number(name, 0d);
 	/// <summary>
 	/// Every list in this file is read through this lazy iterator, the presentation lists as well,
 	/// so one cap applies to all of them. The error is reported only if the caller enumerates past

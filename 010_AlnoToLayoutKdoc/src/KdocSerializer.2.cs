@@ -478,9 +478,7 @@ public static class KdocSerializer
                 }
                 break;
             case ColumnsFrame columns:
-                // The cast binds to the Children declared on LayoutObject rather than any member
-                // of the same name on ColumnsFrame.
-                foreach (LayoutObject nested in ((LayoutObject)columns).Children)
+                foreach (LayoutObject nested in columns.Children)
                 {
                     yield return nested;
                 }
