@@ -130,10 +130,10 @@ public static class KdocConverter
 		IReadOnlyDictionary<string, string>? masterData = document.MasterData;
 		if (masterData != null)
 		{
-			foreach (KeyValuePair<string, string> item2 in masterData)
+			foreach (KeyValuePair<string, string> entry in masterData)
 			{
-				string Key = item2.Key;
-				string Value = item2.Value;
+				string Key = entry.Key;
+				string Value = entry.Value;
 				kdocDocumentPart.MasterData[Key] = Value;
 			}
 		}
@@ -264,53 +264,53 @@ public static class KdocConverter
 		};
 		// Each style kind is written in ordinal name order. A name whose lookup returns null is
 		// left out.
-		IReadOnlyCollection<string> source4 = objectStyles?.ObjectStyleNames ?? Array.Empty<string>();
-		foreach (string item in source4.Order<string>(StringComparer.Ordinal))
+		IReadOnlyCollection<string> names = objectStyles?.ObjectStyleNames ?? Array.Empty<string>();
+		foreach (string objectStyleName in names.Order<string>(StringComparer.Ordinal))
 		{
-			ObjectStyle objectStyle = objectStyles.GetObjectStyle(item);
+			ObjectStyle objectStyle = objectStyles.GetObjectStyle(objectStyleName);
 			if (objectStyle != null)
 			{
-				kdocStylesPart.ObjectStyles.Add(new KdocNamedObjectStyle(item, objectStyle));
+				kdocStylesPart.ObjectStyles.Add(new KdocNamedObjectStyle(objectStyleName, objectStyle));
 			}
 		}
 
-		source4 = tableStyles?.TableStyleNames ?? Array.Empty<string>();
-		foreach (string item2 in source4.Order<string>(StringComparer.Ordinal))
+		names = tableStyles?.TableStyleNames ?? Array.Empty<string>();
+		foreach (string tableStyleName in names.Order<string>(StringComparer.Ordinal))
 		{
-			TableStyle tableStyle = tableStyles.GetTableStyle(item2);
+			TableStyle tableStyle = tableStyles.GetTableStyle(tableStyleName);
 			if (tableStyle != null)
 			{
-				kdocStylesPart.TableStyles.Add(new KdocNamedTableStyle(item2, tableStyle));
+				kdocStylesPart.TableStyles.Add(new KdocNamedTableStyle(tableStyleName, tableStyle));
 			}
 		}
 
-		source4 = tableStyles?.CellStyleNames ?? Array.Empty<string>();
-		foreach (string item3 in source4.Order<string>(StringComparer.Ordinal))
+		names = tableStyles?.CellStyleNames ?? Array.Empty<string>();
+		foreach (string cellStyleName in names.Order<string>(StringComparer.Ordinal))
 		{
-			CellStyle cellStyle = tableStyles.GetCellStyle(item3);
+			CellStyle cellStyle = tableStyles.GetCellStyle(cellStyleName);
 			if (cellStyle != null)
 			{
-				kdocStylesPart.CellStyles.Add(new KdocNamedCellStyle(item3, cellStyle));
+				kdocStylesPart.CellStyles.Add(new KdocNamedCellStyle(cellStyleName, cellStyle));
 			}
 		}
 
-		source4 = catalog.ParagraphStyleNames;
-		foreach (string item4 in source4.Order<string>(StringComparer.Ordinal))
+		names = catalog.ParagraphStyleNames;
+		foreach (string paragraphStyleName in names.Order<string>(StringComparer.Ordinal))
 		{
-			ParagraphStyle paragraphStyle = catalog.GetParagraphStyle(item4);
+			ParagraphStyle paragraphStyle = catalog.GetParagraphStyle(paragraphStyleName);
 			if (paragraphStyle != null)
 			{
-				kdocStylesPart.ParagraphStyles.Add(new KdocNamedParagraphStyle(item4, paragraphStyle));
+				kdocStylesPart.ParagraphStyles.Add(new KdocNamedParagraphStyle(paragraphStyleName, paragraphStyle));
 			}
 		}
 
-		source4 = catalog.CharacterStyleNames;
-		foreach (string item5 in source4.Order<string>(StringComparer.Ordinal))
+		names = catalog.CharacterStyleNames;
+		foreach (string characterStyleName in names.Order<string>(StringComparer.Ordinal))
 		{
-			CharacterStyle characterStyle = catalog.GetCharacterStyle(item5);
+			CharacterStyle characterStyle = catalog.GetCharacterStyle(characterStyleName);
 			if (characterStyle != null)
 			{
-				kdocStylesPart.CharacterStyles.Add(new KdocNamedCharacterStyle(item5, characterStyle));
+				kdocStylesPart.CharacterStyles.Add(new KdocNamedCharacterStyle(characterStyleName, characterStyle));
 			}
 		}
 
@@ -703,20 +703,20 @@ public static class KdocConverter
 			};
 			kdocChart.Categories.AddRange(chartFrame.Categories);
 			kdocChart.AxisColor.AddRange(chartFrame.AxisColor);
-			foreach (ChartSeries item2 in chartFrame.Series)
+			foreach (ChartSeries series in chartFrame.Series)
 			{
 				KdocChartSeries kdocChartSeries = new KdocChartSeries()
 				{
-					Name = item2.Name
+					Name = series.Name
 				};
-				kdocChartSeries.Values.AddRange(item2.Values);
-				IReadOnlyList<double>? color = item2.Color;
+				kdocChartSeries.Values.AddRange(series.Values);
+				IReadOnlyList<double>? color = series.Color;
 				if (color != null)
 				{
 					kdocChartSeries.Color.AddRange(color);
 				}
 
-				WriteSeriesExtras(item2, kdocChartSeries);
+				WriteSeriesExtras(series, kdocChartSeries);
 				kdocChart.Series.Add(kdocChartSeries);
 			}
 
@@ -829,9 +829,9 @@ public static class KdocConverter
 	public static List<StyledRun> FromRuns(IReadOnlyList<KdocRun> runs, Func<string, ReadOnlyMemory<byte>?> resources, KdocValidationReport report, string part, string? itemName, LayoutDocument? layout)
 	{
 		List<StyledRun> list = new List<StyledRun>(runs.Count);
-		foreach (KdocRun item2 in runs)
+		foreach (KdocRun run in runs)
 		{
-			KdocObject? inlineObject = item2.InlineObject;
+			KdocObject? inlineObject = run.InlineObject;
 			if (inlineObject != null)
 			{
 				// If the inline object cannot be rebuilt, the record falls through and is loaded
@@ -839,18 +839,18 @@ public static class KdocConverter
 				LayoutObject? layoutObject = ToLayoutObject(inlineObject, resources, report, part, itemName, layout);
 				if (layoutObject != null)
 				{
-					StyledRun item = new AnchoredObject(layoutObject, item2.InlineWidth, item2.InlineAscent, item2.InlineDescent).ToRun(item2.Style) with
+					StyledRun item = new AnchoredObject(layoutObject, run.InlineWidth, run.InlineAscent, run.InlineDescent).ToRun(run.Style) with
 					{
-						Hyphenate = item2.Hyphenate, HyphenationLanguage = item2.HyphenationLanguage, ParagraphStyle = item2.ParagraphStyle
+						Hyphenate = run.Hyphenate, HyphenationLanguage = run.HyphenationLanguage, ParagraphStyle = run.ParagraphStyle
 					};
 					list.Add(item);
 					continue;
 				}
 			}
 
-			list.Add(new StyledRun(item2.Text, item2.Style)
+			list.Add(new StyledRun(run.Text, run.Style)
 			{
-				Hyphenate = item2.Hyphenate, HyphenationLanguage = item2.HyphenationLanguage, ParagraphStyle = item2.ParagraphStyle
+				Hyphenate = run.Hyphenate, HyphenationLanguage = run.HyphenationLanguage, ParagraphStyle = run.ParagraphStyle
 			});
 		}
 
@@ -1883,12 +1883,12 @@ public static class KdocConverter
 		{
 			MasterPage masterPage2 = (masterPage.Spread ? d.AddMasterSpread(masterPage.Name, masterPage.Size) : d.AddMasterPage(masterPage.Name, masterPage.Size));
 			masterPage2.BasedOn = masterPage.BasedOn;
-			foreach (KdocMasterItem item2 in masterPage.Items)
+			foreach (KdocMasterItem masterItem in masterPage.Items)
 			{
-				LayoutObject? layoutObject = ToLayoutObject(item2.Object, resources, report, KdocFormat.MastersPartName, masterPage.Name, d);
+				LayoutObject? layoutObject = ToLayoutObject(masterItem.Object, resources, report, KdocFormat.MastersPartName, masterPage.Name, d);
 				if (layoutObject != null)
 				{
-					masterPage2.Add(item2.Name, layoutObject);
+					masterPage2.Add(masterItem.Name, layoutObject);
 				}
 			}
 		}
@@ -2075,9 +2075,9 @@ public static class KdocConverter
 			}
 		}
 
-		foreach (KdocOutlineItem item3 in document.Outline)
+		foreach (KdocOutlineItem outlineItem in document.Outline)
 		{
-			AddOutline(d, null, item3, report);
+			AddOutline(d, null, outlineItem, report);
 		}
 
 		foreach (KdocPageLabel pageLabel in document.PageLabels)
@@ -2800,11 +2800,11 @@ public static class KdocConverter
 		List<KdocIndexMarker>? indexMarkers = e.IndexMarkers;
 		if (indexMarkers != null && indexMarkers.Count > 0)
 		{
-			foreach (KdocIndexMarker item7 in indexMarkers)
+			foreach (KdocIndexMarker marker in indexMarkers)
 			{
-				if (!string.IsNullOrWhiteSpace(item7.Term))
+				if (!string.IsNullOrWhiteSpace(marker.Term))
 				{
-					layoutObject.IndexMarkers.Add(new IndexMarker(item7.Term, item7.SubTerm, item7.SortKey, item7.SubSortKey, item7.See, item7.SeeAlso));
+					layoutObject.IndexMarkers.Add(new IndexMarker(marker.Term, marker.SubTerm, marker.SortKey, marker.SubSortKey, marker.See, marker.SeeAlso));
 				}
 			}
 		}
