@@ -123,7 +123,7 @@ public sealed class ObjectGroup : LayoutObject
         // The using block releases the recursion guard even if layout throws.
         using (LayoutObject.EnterLayoutRecursion())
         {
-            return this.A(available);
+            return this.LayoutCore(available);
         }
     }
 
@@ -143,7 +143,7 @@ public sealed class ObjectGroup : LayoutObject
     /// Legt alle Kinder und prüft, ob der Begrenzungsrahmen in den verfügbaren
     /// Platz passt; sonst bleibt die ganze Gruppe als Rest.
     /// </summary>
-    private LayoutResult A(Size available)
+    private LayoutResult LayoutCore(Size available)
     {
         double width = 0;
         double height = 0;
