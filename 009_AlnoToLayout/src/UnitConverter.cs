@@ -44,7 +44,7 @@ public static class UnitConverter
                 pointsPerUnit = 28.34645669291339;           // 72/2.54
                 return true;
             case LengthUnit.Inches:
-                pointsPerUnit = 72.0;
+                pointsPerUnit = PointsPerInchValue;
                 return true;
             case LengthUnit.Picas:
                 pointsPerUnit = 12.0;
@@ -68,7 +68,7 @@ public static class UnitConverter
                 pointsPerUnit = 0.9962640099626402;
                 return true;
             case LengthUnit.DecimalInches:
-                pointsPerUnit = 72.0;
+                pointsPerUnit = PointsPerInchValue;
                 return true;
             case LengthUnit.Ha:
                 pointsPerUnit = 0.7086614173228347;          // wie Q
