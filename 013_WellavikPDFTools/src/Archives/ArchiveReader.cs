@@ -118,7 +118,7 @@ public static partial class ArchiveReader
         {
             ergebnis.Add(new ArchiveEntry(e.Name.Replace('\\', '/'), e.Groesse, e.Geaendert,
                 IsDirectory: false, PackedSize: -1, CryptoSalt: null, IsEncrypted: false,
-                EncryptionMethod: null, CompressionMethod: e.Kompression, Attributes: (uint)e.Attribute));
+                EncryptionMethod: null, CompressionMethod: e.Kompression, Attributes: e.Attribute));
         }
         return ergebnis;
     }
@@ -393,7 +393,7 @@ public static partial class ArchiveReader
         {
             ergebnis.Add(new ArchiveEntry(e.Name.Replace('\\', '/'), e.Groesse, e.Geaendert,
                 IsDirectory: false, PackedSize: -1, CryptoSalt: null, IsEncrypted: false,
-                EncryptionMethod: null, CompressionMethod: e.Kompression, Attributes: (uint)e.Attribute));
+                EncryptionMethod: null, CompressionMethod: e.Kompression, Attributes: e.Attribute));
         }
         return ergebnis;
     }

@@ -93,7 +93,7 @@ internal sealed class KdocDrawingMlArt : KdocObjektart
         // This also covers a missing "drawingMl", so a faulty file still yields a shape.
         var s = dto.DrawingMl ?? new KdocDrawingMlShape();
         // An empty run list is treated the same as no runs.
-        var runs = dto.Runs is { Count: > 0 } r ? KdocConverter.FromRuns(r, resources, report, part, itemName, layout) : (List<StyledRun>?)null;
+        var runs = dto.Runs is { Count: > 0 } r ? KdocConverter.FromRuns(r, resources, report, part, itemName, layout) : null;
         // The transform starts at 0, 0 with the stored size and carries only rotation and flips.
         var transform = new DrawingMlTransform(0, 0, dto.Width, dto.Height, s.RotationDeg, s.FlipH, s.FlipV);
         // A paragraph list, even an empty one, means the runs are shared out by paragraph.
@@ -568,7 +568,7 @@ internal sealed class KdocDrawingMlArt : KdocObjektart
         var gradientCenterFloat = d.Numbers("gradientCenter");
         // Only exactly two numbers are taken. Anything else falls back to (0.5, 0.5) without an
         // error, which is the same value the writer omits.
-        var gradientCenter = gradientCenterFloat is { Count: 2 } ? ((double, double))(gradientCenterFloat[0], gradientCenterFloat[1]) : (0.5, 0.5);
+        var gradientCenter = gradientCenterFloat is { Count: 2 } ? (gradientCenterFloat[0], gradientCenterFloat[1]) : (0.5, 0.5);
         var body = DrawingMlBodyProperties.Default;
         if (d.Has("body"))
         {

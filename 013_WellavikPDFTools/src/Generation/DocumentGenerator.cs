@@ -398,7 +398,7 @@ public static partial class DocumentGenerator
                     {
                         List<Dictionary<string, string>> records = spec.Records ?? [];
                         List<IDatenKnoten> datasets = [.. records.Select(r =>
-                            (IDatenKnoten)data.Merge(new DataContext(r))
+                            data.Merge(new DataContext(r))
                                 .AlsDatenKnoten("daten"))];
                         PartialInstance box = new(spec.Template ?? string.Empty, spec.Arguments)
                         {

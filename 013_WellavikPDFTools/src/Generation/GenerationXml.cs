@@ -841,7 +841,7 @@ public static class GenerationXml
     private static bool XmlBool(string? value) => string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Liest einen optionalen Wahrheitswert; fehlt der Wert, ergibt sich null.</summary>
-    private static bool? XmlOptionalBool(string? value) => value is null ? null : (bool?)string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
+    private static bool? XmlOptionalBool(string? value) => value is null ? null : string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// A missing or unparseable attribute gives 0, and callers cannot tell the two apart. Where 0

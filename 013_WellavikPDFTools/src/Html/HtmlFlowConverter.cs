@@ -1127,7 +1127,7 @@ internal sealed class HtmlFlowConverter(
         // Only row direction hands out the free width.
         bool row = computed.FlexDirection == FlexDirection.Row;
         var bases = items
-            .Select(item => item.Style.FlexBasis ?? (item.Box.Width > 0 ? item.Box.Width : (double?)null))
+            .Select(item => item.Style.FlexBasis ?? (item.Box.Width > 0 ? item.Box.Width : null))
             .ToList();
 
         double share = 0;

@@ -1973,7 +1973,7 @@ internal sealed class HtmlStyleResolver
                 "left" or "top" => 0,
                 "center" => 0.5,
                 "right" or "bottom" => 1,
-                _ => t.EndsWith('%') && AlnoTo.Html.Css.CssLength.TryParseNumber(t[..^1], out var pct) ? pct / 100 : (double?)null,
+                _ => t.EndsWith('%') && AlnoTo.Html.Css.CssLength.TryParseNumber(t[..^1], out var pct) ? pct / 100 : null,
             };
             if (fraction.HasValue)
             {

@@ -88,8 +88,8 @@ namespace Wellavik.PDFTools.Latex {
             }
             // Authors and editors are parsed only after every field is read, so they come from the
             // last author/editor field.
-            var authors = map.TryGetValue("author", out var a) ? ParseNames(a) : (IReadOnlyList<BibTexName>)System.Array.Empty<BibTexName>();
-            var editors = map.TryGetValue("editor", out var e) ? ParseNames(e) : (IReadOnlyList<BibTexName>)System.Array.Empty<BibTexName>();
+            var authors = map.TryGetValue("author", out var a) ? ParseNames(a) : System.Array.Empty<BibTexName>();
+            var editors = map.TryGetValue("editor", out var e) ? ParseNames(e) : System.Array.Empty<BibTexName>();
             return new BibTexEntry(type, key, map, authors, editors);
         }
 

@@ -1150,7 +1150,7 @@ public static class LatexConverter
             // Selection order is cited keys first, then \nocite keys. With \nocite{*} the whole
             // database is used in file order. Keys missing from the database and repeated keys are
             // dropped.
-            var keys = _nociteAll ? (IEnumerable<string>)_bibDatabaseOrder
+            var keys = _nociteAll ? _bibDatabaseOrder
                 : _citationOrder.Concat(_nociteKeys);
             var selected = new List<string>();
             var seen = new HashSet<string>(StringComparer.Ordinal);

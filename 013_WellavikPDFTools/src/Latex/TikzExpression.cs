@@ -202,7 +202,7 @@ internal sealed class TikzExpression
                 {
                     return null;
                 }
-                return minus ? (Func<double, double>)(x => -innen(x)) : innen;
+                return minus ? (x => -innen(x)) : innen;
             }
             return Potenz();
         }

@@ -56,7 +56,7 @@ internal static class PageOverlayWriter
                 // the object number is read before the write because the new annotation is
                 // expected to take it. null when the document cannot be loaded, and then no reply
                 // can link to this note.
-                var objectToken = note.Id != null ? PredictNextObjectNumber(document) : (int?)null;
+                var objectToken = note.Id != null ? PredictNextObjectNumber(document) : null;
                 var before = document;
                 document = Write(document, docPage, note, dx, dy, replyTo);
                 // every skip and failure path in Write hands back the input array itself, so a
@@ -118,7 +118,7 @@ internal static class PageOverlayWriter
         // text markup uses one rectangle per quad when QuadPoints are given; otherwise the
         // enclosing rectangle of the whole annotation is taken
         var regions = ToRegions(annotation.QuadPoints, dx, dy)
-                      ?? (IReadOnlyList<(double, double, double, double)>)[(x0, y0, x1, y1)];
+                      ?? [(x0, y0, x1, y1)];
         try
         {
             // unknown kinds and polygons without vertices return the input array, so no reply id

@@ -2832,7 +2832,7 @@ public static class ScoreEngraver
         var digits = Math.Abs(value).ToString(System.Globalization.CultureInfo.InvariantCulture);
         for (var i = 0; i < digits.Length; i++)
         {
-            glyphs.Add(SmuflGlyphs.TupletDigit((int)digits[i] - (int)'0'));
+            glyphs.Add(SmuflGlyphs.TupletDigit(digits[i] - '0'));
         }
     }
 

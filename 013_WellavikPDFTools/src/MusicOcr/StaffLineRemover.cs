@@ -213,7 +213,7 @@ internal sealed class LinienVerlauf
 			// offset 0 and the staff's line thickness, at least 1.
 			double overallMedian = overall.Count == 0 ? 0.0 : overall[overall.Count / 2];
 			double overallThickness = thicknesses.Count == 0
-				? Math.Max(1.0, (double)staff.LineThickness)
+				? Math.Max(1.0, staff.LineThickness)
 				: thicknesses[thicknesses.Count / 2];
 			mitte[index] = new double[width];
 			dicke[index] = new double[width];

@@ -231,7 +231,7 @@ internal static class TimeSignatureReader {
       return (null, null);
     }
     // Uneinig oder undeutlich: nur die wahrscheinlichste Ziffer.
-    return !ungeglattetDieselbe ? (null, besteZiffer) : !(geschlossen || geglaettetGeschlossen) ? (null, besteZiffer) : ((int?)besteZiffer, (int?)besteZiffer);
+    return !ungeglattetDieselbe ? (null, besteZiffer) : !(geschlossen || geglaettetGeschlossen) ? (null, besteZiffer) : (besteZiffer, (int?)besteZiffer);
   }
 
   /// <summary>Bester Treffer und zweitbester mit genug Abstand dazwischen.</summary>

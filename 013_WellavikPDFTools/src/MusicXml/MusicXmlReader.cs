@@ -331,7 +331,7 @@ public static partial class MusicXmlReader
             result[staff] = new Measure
             {
                 Number = number,
-                Clef = clefsByStaff.TryGetValue(staff, out var clef) ? clef : (Clef?)null,
+                Clef = clefsByStaff.TryGetValue(staff, out var clef) ? clef : null,
                 Key = key,
                 Time = time,
                 Voices = grouped.TryGetValue(staff, out var voices) ? voices : new List<Voice>(),

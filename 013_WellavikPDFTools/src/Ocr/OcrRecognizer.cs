@@ -225,7 +225,7 @@ namespace Wellavik.PDFTools.Ocr
                 bool ideograph = IsCjk(m.Codepoint) && m.Codepoint is not (>= 0xFF01 and <= 0xFF65 or >= 0x3000 and <= 0x303F);
                 // Example: with em 40 and width 12, 12 / 40 = 0.3, so the score loses 6 × 0.2 =
                 // 1.2. From a width of 20, half an em, there is no loss.
-                if (ideograph && box.Width < 0.5 * em) score -= 6.0 * (0.5 - (double)box.Width / em);
+                if (ideograph && box.Width < 0.5 * em) score -= 6.0 * (0.5 - box.Width / em);
                 return score;
             }, em);
 

@@ -60,7 +60,7 @@ public static partial class PdfToLayoutDocument
                     "Simplex" => DuplexMode.Simplex,
                     "DuplexFlipShortEdge" => DuplexMode.DuplexFlipShortEdge,
                     "DuplexFlipLongEdge" => DuplexMode.DuplexFlipLongEdge,
-                    _ => (DuplexMode?)null
+                    _ => null
                 }
                 : null
         };

@@ -515,8 +515,8 @@ public static partial class PdfToLayoutDocument
             }
             layoutTable.AddRow(cells);
         }
-        ((LayoutObject)layoutTable).X = left - x0;
-        ((LayoutObject)layoutTable).Y = top - y0;
+        layoutTable.X = left - x0;
+        layoutTable.Y = top - y0;
         layoutPage.Add(layoutTable);
     }
 

@@ -125,7 +125,7 @@ internal static class HpglInterpreter
             }
             if (pos + 1 >= body.Length)
                 break;
-            string name = "" + (char)char.ToUpperInvariant((char)b) + (char)char.ToUpperInvariant((char)body[pos + 1]);
+            string name = "" + char.ToUpperInvariant((char)b) + char.ToUpperInvariant((char)body[pos + 1]);
             pos += 2;
 
             if (name == "LB")

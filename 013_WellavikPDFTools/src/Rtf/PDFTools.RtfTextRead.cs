@@ -129,7 +129,7 @@ public static partial class RtfReader
         /// <summary><c>\s</c> des Absatzes → der Name aus <see cref="_styles"/>.</summary>
         private int _paraStyleId = -1;
         private bool _paraKeepTogether, _paraKeepWithNext, _paraBreakBefore;
-        private readonly FlowDocument _flow = new(PageSize.A4, (DocumentStyle?)null)
+        private readonly FlowDocument _flow = new(PageSize.A4, null)
           {
             GenerateOutline = true,
           };

@@ -1194,7 +1194,7 @@ public static class VisioModelDiagram
     /// stays null.
     /// </summary>
     private static List<string?> LinienNamen(ModelDiagram model)
-        => model.Relations.Select((r, i) => r.Name ?? (r.EndSize.HasValue ? $"Beziehung.{i + 1}" : (string?)null)).ToList();
+        => model.Relations.Select((r, i) => r.Name ?? (r.EndSize.HasValue ? $"Beziehung.{i + 1}" : null)).ToList();
 
     /// <summary>Beziehungsarten als Linienenden.</summary>
     private static (LineEnd? SourceEnd, LineEnd? TargetEnd) Enden(ModelRelationKind kind) => kind switch

@@ -1281,7 +1281,7 @@ public static class VsdReader
             ushort schrift = BinaryPrimitives.ReadUInt16LittleEndian(k[2..]);
             var zeile = new XElement(VisioPaketBauer.M + "Row",
                 new XAttribute("IX", Zahl(ix)));
-            if (_schriften.TryGetValue((uint)schrift, out var schriftName))
+            if (_schriften.TryGetValue(schrift, out var schriftName))
             {
                 zeile.Add(Cell("Font", schriftName));
             }
@@ -1293,7 +1293,7 @@ public static class VsdReader
             {
                 zeile.Add(Cell("Size", Zahl(punkt)));
             }
-            b.ZeichenZeilen[ix] = ((uint)zeichenzahl, zeile);
+            b.ZeichenZeilen[ix] = (zeichenzahl, zeile);
         }
         /// <summary>Absatzformat der Fassung 5: Einzuege und Abstaende als Gleitkommazahlen ab Stelle 3, die Ausrichtung in Byte 56.</summary>
         private static void Absatz5(Blatt b, uint ix, ReadOnlySpan<byte> k)
@@ -1352,7 +1352,7 @@ public static class VsdReader
             uint zeichenzahl = BinaryPrimitives.ReadUInt32LittleEndian(k);
             ushort schrift = BinaryPrimitives.ReadUInt16LittleEndian(k[4..]);
             var zeile = new XElement(VisioPaketBauer.M + "Row", new XAttribute("IX", Zahl(ix)));
-            if (_schriften.TryGetValue((uint)schrift, out var schriftName))
+            if (_schriften.TryGetValue(schrift, out var schriftName))
             {
                 zeile.Add(Cell("Font", schriftName));
             }

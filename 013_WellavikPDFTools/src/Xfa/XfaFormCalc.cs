@@ -613,8 +613,8 @@ internal sealed class XfaFormCalc: IXfaSkriptMotor
           object? wert = Lesen(Aus(e.Wert, u));
           return e.Op switch
           {
-            "-" => wert==null ? null : (object)-Zahl(wert),
-            "+" => wert==null ? null : (object)Zahl(wert),
+            "-" => wert==null ? null : -Zahl(wert),
+            "+" => wert==null ? null : Zahl(wert),
             _ => Wahr(wert) ? 0d : 1d,
           };
         }
@@ -829,10 +829,10 @@ internal sealed class XfaFormCalc: IXfaSkriptMotor
       // zero raises a script error.
       return op switch
       {
-        "+" => a is null&&b is null ? null : (object)(Zahl(a) + Zahl(b)),
-        "-" => a is null&&b is null ? null : (object)(Zahl(a) - Zahl(b)),
-        "*" => a is null&&b is null ? null : (object)(Zahl(a) * Zahl(b)),
-        "/" => a is null&&b is null ? null : (object)(Zahl(a)/_division(Zahl(b))),
+        "+" => a is null&&b is null ? null : (Zahl(a) + Zahl(b)),
+        "-" => a is null&&b is null ? null : (Zahl(a) - Zahl(b)),
+        "*" => a is null&&b is null ? null : (Zahl(a) * Zahl(b)),
+        "/" => a is null&&b is null ? null : (Zahl(a)/_division(Zahl(b))),
         "==" => Gleich(a, b) ? 1d : 0d,
         "<>" => Gleich(a, b) ? 0d : 1d,
         _ => Vergleichen(op, a, b),
@@ -904,10 +904,10 @@ internal sealed class XfaFormCalc: IXfaSkriptMotor
         List<double> zahlen = werte.Where(w => w!=null).Select(Zahl).ToList();
         return kurz switch
         {
-          "sum" => zahlen.Count==0 ? null : (object)zahlen.Sum(),
-          "avg" => zahlen.Count==0 ? null : (object)zahlen.Average(),
-          "min" => zahlen.Count==0 ? null : (object)zahlen.Min(),
-          "max" => zahlen.Count==0 ? null : (object)zahlen.Max(),
+          "sum" => zahlen.Count==0 ? null : zahlen.Sum(),
+          "avg" => zahlen.Count==0 ? null : zahlen.Average(),
+          "min" => zahlen.Count==0 ? null : zahlen.Min(),
+          "max" => zahlen.Count==0 ? null : zahlen.Max(),
           "count" => (double)zahlen.Count,
           _ => werte.All(w => w==null) ? null : string.Concat(werte.Select(w => Text(w) ?? string.Empty)),
         };
@@ -937,12 +937,12 @@ internal sealed class XfaFormCalc: IXfaSkriptMotor
       // parse.
       return kurz switch
       {
-        "abs" => Arg(0) is null ? null : (object)Math.Abs(Zahl0(0)),
+        "abs" => Arg(0) is null ? null : Math.Abs(Zahl0(0)),
         "round" => Arg(0) is null ? null : Math.Round(Zahl0(0), args.Count>1 ? Math.Clamp(Ganz(1), 0, 12) : 0, MidpointRounding.AwayFromZero),
-        "floor" => Arg(0) is null ? null : (object)Math.Floor(Zahl0(0)),
-        "ceil" => Arg(0) is null ? null : (object)Math.Ceiling(Zahl0(0)),
+        "floor" => Arg(0) is null ? null : Math.Floor(Zahl0(0)),
+        "ceil" => Arg(0) is null ? null : Math.Ceiling(Zahl0(0)),
         "mod" => Zahl0(1)==0 ? throw new XfaSkriptFehler("FormCalc: Mod durch null") : Zahl0(0) % Zahl0(1),
-        "len" => Arg(0) is null ? 0d : (double)Wort(0).Length,
+        "len" => Arg(0) is null ? 0d : Wort(0).Length,
         "left" => Arg(0) is null ? null : (object)Wort(0)[..Math.Clamp(Ganz(1), 0, Wort(0).Length)],
         "right" => Arg(0) is null ? null : (object)Wort(0)[^Math.Clamp(Ganz(1), 0, Wort(0).Length)..],
         "mid" or "substr" => Arg(0) is null ? null : (object)_mitteln(Wort(0), Ganz(1)-1, Ganz(2)),

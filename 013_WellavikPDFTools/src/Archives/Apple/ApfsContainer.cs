@@ -643,7 +643,7 @@ internal static class ApfsContainer
                 if (typ == 8 && daten.Length >= 8) // INO_EXT_TYPE_DSTREAM
                 {
                     groesse = (long)Math.Min(BinaryPrimitives.ReadUInt64LittleEndian(daten),
-                        (ulong)long.MaxValue);
+                        long.MaxValue);
                 }
             }
             _inodes[oid] = new Inode(
@@ -774,7 +774,7 @@ internal static class ApfsContainer
                     _ressourcenStrom[oid] = (
                         BinaryPrimitives.ReadUInt64LittleEndian(wert),
                         (long)Math.Min(BinaryPrimitives.ReadUInt64LittleEndian(wert[8..]),
-                            (ulong)long.MaxValue));
+                            long.MaxValue));
                     break;
             }
         }
@@ -923,7 +923,7 @@ internal static class ApfsContainer
             // are no extents.
             long laenge = groesse ?? (long)Math.Min(
                 saetze.Select(a => a.Logisch + a.Laenge).DefaultIfEmpty(0UL).Max(),
-                (ulong)long.MaxValue);
+                long.MaxValue);
             // This cap keeps every offset below int range, so the int casts in the copy loop
             // cannot overflow.
             if (laenge < 0 || laenge > HoechsteDateigroesse)

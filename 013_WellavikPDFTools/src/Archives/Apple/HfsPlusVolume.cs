@@ -434,7 +434,7 @@ internal static partial class HfsPlusVolume
                         pos = inode.Span;
                         art = pos[41];
                         modus = (UnixFileMode)BinaryPrimitives.ReadUInt16BigEndian(inode.Span.Slice(42));
-                        rechte = modus == 0 ? null : (UnixFileMode?)(modus & (UnixFileMode)0xfff);
+                        rechte = modus == 0 ? null : (modus & (UnixFileMode)0xfff);
                     }
                     else
                     {

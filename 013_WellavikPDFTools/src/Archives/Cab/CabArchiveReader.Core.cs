@@ -273,7 +273,7 @@ internal static partial class CabArchiveReader
             }
 
             // Die CFFILE-Eintraege beginnen bei coffFiles.
-            zeiger = (int)Math.Min( coffFiles, (uint)int.MaxValue );
+            zeiger = (int)Math.Min( coffFiles, int.MaxValue );
             // Each CFFILE entry is 16 fixed bytes plus a zero-terminated name; 17 bytes is the
             // minimum, for an empty name with its terminator.
             for ( var i = 0; i < dateizahl; i++ )

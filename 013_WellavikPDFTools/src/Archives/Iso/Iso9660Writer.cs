@@ -1245,7 +1245,7 @@ public static class Iso9660Writer
 			}
 			for (int i = 0; i < n; i++)
 			{
-				BinaryPrimitives.WriteUInt16BigEndian(ziel.Slice(i * 2, 2), (ushort)wert[i]);
+				BinaryPrimitives.WriteUInt16BigEndian(ziel.Slice(i * 2, 2), wert[i]);
 			}
 		}
 	}

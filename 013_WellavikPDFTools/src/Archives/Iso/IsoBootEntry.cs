@@ -22,8 +22,8 @@ namespace Wellavik.PDFTools.Archives.Iso
             // LoadRba counts 2048-byte blocks, while SectorCount counts 512-byte sectors. For
             // example, LoadRba 20 with SectorCount 4 reads 2048 bytes from offset 40960.
             ArgumentNullException.ThrowIfNull(abbild);
-            var offset = (long)LoadRba * 2048L;
-            var length = (long)SectorCount * 512L;
+            var offset = LoadRba * 2048L;
+            var length = SectorCount * 512L;
             if (offset < 0 || length < 0 || offset + length > abbild.Length)
             {
                 throw new System.IO.InvalidDataException(

@@ -585,7 +585,7 @@ namespace Wellavik.PDFTools.Archives.Iso
                 var phys = Zuordnungen.FirstOrDefault(p => p.Art == "Physisch" && p.PartitionsNummer == z.PartitionsNummer)
                     ?? throw new InvalidDataException("UDF: zur virtuellen Partition fehlt die physische.");
                 var physIndex = Zuordnungen.IndexOf(phys);
-                var sektoren = (int)(_daten.Length / BlockSize);
+                var sektoren = _daten.Length / BlockSize;
                 var kandidat = sektoren - 1;
                 while (kandidat > 256 && Span.Slice(kandidat * BlockSize, BlockSize).IndexOfAnyExcept((byte)0) < 0) kandidat--;
                 // At most 64 sectors are searched, and never sector 256 or below.
@@ -746,7 +746,7 @@ namespace Wellavik.PDFTools.Archives.Iso
                     default:
                         // Plain physical references are checked against the partition length; the
                         // final check below only guards the image bounds.
-                        if ((uint)ort.Block >= z.Laenge) throw new InvalidDataException("UDF: ein Verweis zeigt hinter das Ende seiner Partition.");
+                        if (ort.Block >= z.Laenge) throw new InvalidDataException("UDF: ein Verweis zeigt hinter das Ende seiner Partition.");
                         block = z.Start + ort.Block;
                         break;
                 }

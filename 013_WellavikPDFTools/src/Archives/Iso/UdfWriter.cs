@@ -259,7 +259,7 @@ public static class UdfWriter
         RegId(d.AsSpan(24, 32), "+NSR03");
         BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(184), 1);             // Zugriffsart: nur lesen
         // Must equal PartitionStart, which Ort also uses to turn partition blocks into offsets.
-        BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(188), (uint)PartitionStart);
+        BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(188), PartitionStart);
         BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(192), laenge);
         RegId(d.AsSpan(196, 32), "*Wellavik.PDFTools");
         Tag(d, 5, sektor, 496);                                                 // Partitionsdeskriptor
@@ -273,7 +273,7 @@ public static class UdfWriter
         BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(16), 4);              // Sequenz
         CharSpec(d.AsSpan(20, 64));
         DString(d.AsSpan(84, 128), opt.Label);                                  // Bezeichnung
-        BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(212), (uint)BlockSize);
+        BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(212), BlockSize);
         RegId(d.AsSpan(216, 32), "*OSTA UDF Compliant", 513);
         // The file set descriptor is at partition block 0, which is where SchreibeDateiSatz writes
         // it.
@@ -322,7 +322,7 @@ public static class UdfWriter
         var d = new byte[134];
         Zeitstempel(d.AsSpan(16, 12), zeit);
         BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(28), 1);              // Integritätstyp: geschlossen
-        BinaryPrimitives.WriteUInt64LittleEndian(d.AsSpan(40), Math.Max(16UL, (ulong)partitionsLaenge));
+        BinaryPrimitives.WriteUInt64LittleEndian(d.AsSpan(40), Math.Max(16UL, partitionsLaenge));
         BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(72), 1);              // Anzahl Partitionen
         BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(76), 46);             // Länge der Implementierungsnutzung
         // No free blocks, because the partition is exactly as long as the allocated blocks.
@@ -446,7 +446,7 @@ public static class UdfWriter
         BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(108), 1);             // Prüfpunkt
         RegId(d.AsSpan(128, 32), "*Wellavik.PDFTools");
         // The entry block serves as a unique ID, because no two nodes share an entry block.
-        BinaryPrimitives.WriteUInt64LittleEndian(d.AsSpan(160), (ulong)k.EintragsBlock); // eindeutige Kennung
+        BinaryPrimitives.WriteUInt64LittleEndian(d.AsSpan(160), k.EintragsBlock); // eindeutige Kennung
         BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(168), 0);             // erweiterte Attribute: keine
         // Non-empty data gets one 8-byte descriptor (length, then block). Empty data gets none,
         // and the entry shrinks to 176 bytes.

@@ -248,11 +248,11 @@ internal sealed class ZipArchiveWriter {
                 case ZipEncryptionMethod.WinZipAes192:
                 case ZipEncryptionMethod.WinZipAes256: {
                     // The AES extra field encodes strength as 1, 2 or 3 for 128, 192 or 256 bits.
-                    aesStaerke = (byte)(methode switch {
+                    aesStaerke = methode switch {
                         ZipEncryptionMethod.WinZipAes128 => 1,
                         ZipEncryptionMethod.WinZipAes192 => 2,
                         _ => 3
-                    });
+                    };
                     formatIn = WinZipAes.Encrypt(komprimiert, _options.Password!, aesStaerke);
                     // Method 99 marks AES in both headers, and the real compression method moves
                     // into the AES extra field.

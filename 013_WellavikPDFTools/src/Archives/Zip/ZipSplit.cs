@@ -283,7 +283,7 @@ internal static class ZipSplit
             BinaryPrimitives.WriteUInt32LittleEndian(span[(eocd + 16)..], (uint)(zd - schnitte[zdScheibe]));
         if (z64 >= 0)
         {
-            BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(z64 + 16), (uint)ztScheibe);
+            BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(z64 + 16), ztScheibe);
             BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(z64 + 20), (uint)zdScheibe);
             BinaryPrimitives.WriteUInt64LittleEndian(span.Slice(z64 + 24), (ulong)eintraege);
             BinaryPrimitives.WriteUInt64LittleEndian(span.Slice(z64 + 48), (ulong)(zd - schnitte[zdScheibe]));
