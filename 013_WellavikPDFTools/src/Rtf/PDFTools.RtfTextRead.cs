@@ -87,8 +87,7 @@ public static partial class RtfReader
             // The copy is shallow, so a subgroup shares its parent's StyleEntry and Picture
             // objects. Everything written inside nested groups lands in the same stylesheet entry
             // or picture, and only the group that created it emits it on close.
-            GroupState kopie = (GroupState)MemberwiseClone();
-            return kopie;
+            return (GroupState)MemberwiseClone();
           }
       }
 

@@ -119,8 +119,7 @@ internal static partial class CabArchiveReader
             }
         }
 
-        var ergebnis    = ausgabe.ToArray();
-        return ergebnis;
+        return ausgabe.ToArray();
     }
 
     /// <summary>

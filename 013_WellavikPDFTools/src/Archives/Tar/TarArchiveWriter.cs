@@ -168,8 +168,7 @@ public sealed class TarArchiveWriter
 
     private static string NormalizePath(string path)
     {
-        string normalized = path.Replace('\\', '/').TrimStart('/');
-        return normalized;
+        return path.Replace('\\', '/').TrimStart('/');
     }
 }
 
