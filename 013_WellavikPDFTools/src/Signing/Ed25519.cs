@@ -1,5 +1,5 @@
 using System.Security.Cryptography;
-using KGRV = AlnoTo.Krypto.Ed25519;
+using KryptoEd25519 = AlnoTo.Krypto.Ed25519;
 
 namespace Wellavik.PDFTools.Signing;
 
@@ -18,7 +18,7 @@ public static class Ed25519
         // Only a 32-byte seed reaches the engine, and its output buffer is 32 bytes.
         RequireLength(privateKey, nameof(privateKey));
         var buffer = new byte[32];
-        KGRV.OeffentlicherSchluessel(privateKey, buffer);
+        KryptoEd25519.OeffentlicherSchluessel(privateKey, buffer);
         return buffer;
     }
 
@@ -28,14 +28,14 @@ public static class Ed25519
         RequireLength(privateKey, nameof(privateKey));
         // The signature is always 64 bytes.
         var buffer = new byte[64];
-        KGRV.Signiere(privateKey, message, buffer);
+        KryptoEd25519.Signiere(privateKey, message, buffer);
         return buffer;
     }
 
     /// <param name="publicKey">genau 32 Byte oeffentlicher Schluessel</param>
     /// <param name="signature">genau 64 Byte Signatur</param>
     public static bool Verify(ReadOnlySpan<byte> publicKey, ReadOnlySpan<byte> message, ReadOnlySpan<byte> signature)
-        => KGRV.Pruefe(publicKey, message, signature);
+        => KryptoEd25519.Pruefe(publicKey, message, signature);
 
     private static void RequireLength(ReadOnlySpan<byte> value, string name)
     {
