@@ -94,7 +94,7 @@ public static class Bzip2Decoder
 
         // Tabellen, Wahl und Codelaengen.
         int tabellen = leser.Lies(3);
-        if ( tabellen is < 2 or > 6 )
+        if ( tabellen is < 2 or > MaxGruppen )
             throw new System.IO.InvalidDataException($"Unzulaessige Zahl von Huffman-Tabellen: {tabellen}.");
         int wechsel = leser.Lies(15);
         if (wechsel < 1)
@@ -104,7 +104,7 @@ public static class Bzip2Decoder
         // move-to-front list of table numbers. Example: "110" picks the third table in the list
         // and moves it to the front.
         var tabellennr = new byte[wechsel];
-        var liste = new byte[6];
+        var liste = new byte[MaxGruppen];
         for (int i = 0; i < tabellen; i++)
             liste[i] = (byte) i;
         for (int i = 0; i < wechsel; i++)
@@ -119,7 +119,7 @@ public static class Bzip2Decoder
             tabellennr[i] = vorn;
         }
 
-        var codeLaengen = new byte[6][];
+        var codeLaengen = new byte[MaxGruppen][];
         for (int tabelle = 0; tabelle < tabellen; tabelle++)
         {
             codeLaengen[tabelle] = new byte[afp];
@@ -137,10 +137,10 @@ public static class Bzip2Decoder
         }
 
         // Kanonische Codes aus den Laengen.
-        var grenze    = new int[6][];
-        var basis     = new int[6][];
-        var folge     = new int[6][];
-        var minLaenge = new int[6];
+        var grenze    = new int[MaxGruppen][];
+        var basis     = new int[MaxGruppen][];
+        var folge     = new int[MaxGruppen][];
+        var minLaenge = new int[MaxGruppen];
         for (int tabelle = 0; tabelle < tabellen; tabelle++)
         {
             // Sized MaxCodeLaenge + 2 because BaueTabelle counts each length at index length + 1.

@@ -955,8 +955,8 @@ public static class FoToPdf
         int index = 0;
         while (index < template.Length)
         {
-            int start = template.IndexOf("{{fo-marker:", index, StringComparison.Ordinal);
-            int end = start < 0 ? -1 : template.IndexOf("}}", start + 12, StringComparison.Ordinal);
+            int start = template.IndexOf(MarkerTokenStart, index, StringComparison.Ordinal);
+            int end = start < 0 ? -1 : template.IndexOf(MarkerTokenEnd, start + 12, StringComparison.Ordinal);
             if (start < 0 || end < 0)
             {
                 builder.Append(template, index, template.Length - index);

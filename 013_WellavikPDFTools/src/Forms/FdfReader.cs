@@ -70,7 +70,7 @@ public static class FdfReader
     {
         // Levels deeper than 32 are skipped without error, which also ends /Kids references that
         // loop back up the tree.
-        if (depth > 32)
+        if (depth > MaxDepth)
         {
             return;
         }
@@ -150,7 +150,7 @@ public static class FdfReader
         int hops = 0;
         // At most eight lookups. If the chain is longer, the remaining reference is returned, and
         // callers' type tests reject it.
-        while (value is PdfReference reference && hops++ < 8)
+        while (value is PdfReference reference && hops++ < MaxReferenceHops)
         {
             if (!objects.TryGetValue(reference.Id, out value))
             {

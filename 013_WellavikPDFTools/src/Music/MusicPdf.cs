@@ -73,7 +73,7 @@ public static class MusicPdf
             }
             if (i == 0 && score.Copyright.Length > 0)
             {
-                pageCanvas.DrawText(Darstellbar(score.Copyright, engravedScore.Report), left, options2.MarginPoints / 2d, StandardFont.Helvetica, 8d);
+                pageCanvas.DrawText(Darstellbar(score.Copyright, engravedScore.Report), left, options2.MarginPoints / 2d, StandardFont.Helvetica, SmallTextSize);
             }
             if (i < engravedScore.Pages.Count)
             {
@@ -142,7 +142,7 @@ public static class MusicPdf
         double num = margin + (mitCopyright ? 12d : 0d);
         for (int num2 = page.Footnotes.Count - 1; num2 >= 0; num2--)
         {
-            canvas.DrawText(Darstellbar(page.Footnotes[num2], report), left, num, StandardFont.TimesRoman, 8d);
+            canvas.DrawText(Darstellbar(page.Footnotes[num2], report), left, num, StandardFont.TimesRoman, SmallTextSize);
             num += 10d;
         }
     }

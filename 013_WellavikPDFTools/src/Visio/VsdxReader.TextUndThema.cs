@@ -69,13 +69,13 @@ public static partial class VsdxReader
                 {
                     continue;
                 }
-                if (ch == '\u2029' || ch == '\n')
+                if (ch == AbsatzTrenner || ch == '\n')
                 {
                     NeuerAbsatz();
                     continue;
                 }
                 // U+2028 stays inside the paragraph as '\n' and counts as content.
-                if (ch == '\u2028')
+                if (ch == WeicherUmbruch)
                 {
                     puffer.Append('\n');
                     aktuell.HatZeichen = true;

@@ -70,10 +70,10 @@ public static partial class VsdxReader
                 // The check runs before writing, so the buffer never exceeds the limit, and an
                 // image of exactly 67108864 bytes is still accepted. With 67,100,000 bytes read,
                 // the next 81,920-byte chunk would reach 67,181,920 and is refused.
-                if (mem.Length + v > 67108864L)
+                if (mem.Length + v > BildDeckel)
                 {
                     bericht.Add(VsdxFindingSeverity.Warning, "VSDX_BILD_ZU_GROSS",
-                        $"Ein eingebettetes Bild ist groesser als {67108864L / (1024 * 1024)} MB; es wird nicht gelesen.");
+                        $"Ein eingebettetes Bild ist groesser als {BildDeckel / (1024 * 1024)} MB; es wird nicht gelesen.");
                     return null;
                 }
                 mem.Write(streuen, 0, v);

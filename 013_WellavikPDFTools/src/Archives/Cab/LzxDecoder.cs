@@ -21,7 +21,7 @@ internal sealed class LzxDecoder
 
     private readonly byte[] _fenster;
     private readonly int _fensterMaske;
-    private readonly byte[] _ausrichtLaengen = new byte[8];
+    private readonly byte[] _ausrichtLaengen = new byte[AusrichtbaumElemente];
     private readonly int _hauptbaumElemente;
     private readonly byte[] _hauptLaengen;
     private readonly byte[] _laengenLaengen;
@@ -160,7 +160,7 @@ internal sealed class LzxDecoder
                 break;
             case BlockAligned:
                 // The aligned tree has 8 lengths of 3 bits each and is read before the main tree.
-                for (var i = 0; i < 8; i++)
+                for (var i = 0; i < AusrichtbaumElemente; i++)
                     _ausrichtLaengen[i] = (byte)LiesBits(3);
                 _ausrichtbaum = Huffman.Baue(_ausrichtLaengen, "LZX-Ausrichtbaum");
                 break;
