@@ -11,22 +11,22 @@ public static class MusicPdf
     public static MusicPdfResult Render(Score score, MusicPdfOptions options = null)
     {
         System.ArgumentNullException.ThrowIfNull(score);
-        MusicPdfOptions options2 = options ?? new MusicPdfOptions();
+        MusicPdfOptions opts = options ?? new MusicPdfOptions();
         SmuflMusicFont musicFont = null;
         // SuppressMusicFont overrides everything. A non-empty font that loads is used, no font at
         // all falls back to the bundled one, and an empty or unreadable font leaves none.
-        if (!options2.SuppressMusicFont && options2.MusicFont is { IsEmpty: false } value && SmuflMusicFont.TryLoad(value, out var font))
+        if (!opts.SuppressMusicFont && opts.MusicFont is { IsEmpty: false } value && SmuflMusicFont.TryLoad(value, out var font))
         {
             musicFont = font;
         }
-        else if (!options2.SuppressMusicFont && options2.MusicFont == null)
+        else if (!opts.SuppressMusicFont && opts.MusicFont == null)
         {
             musicFont = BundledMusicFont.Font;
         }
         // The engraver takes one page height, so the title height is subtracted from every page's
         // budget even though the title is drawn only on page one.
-        double titelblockHoehe = (options2.DrawTitle ? TitleBlockHeight(score) : 0d);
-        EngravingRules engravingRules = options2.Rules;
+        double titelblockHoehe = (opts.DrawTitle ? TitleBlockHeight(score) : 0d);
+        EngravingRules engravingRules = opts.Rules;
         double indentPoints = ScoreAssembly.Indent(score.Parts, engravingRules);
         // Zero or less means the width is derived from the page. With a 595 pt page, 36 pt margins
         // and a 20 pt indent, that is 595 − 72 − 20 = 503. Max(1) keeps it positive when margins
@@ -35,20 +35,20 @@ public static class MusicPdf
         {
             engravingRules = engravingRules with
             {
-                LineWidthPoints = System.Math.Max(1d, options2.PageSize.WidthPoints - 2d * options2.MarginPoints - indentPoints)
+                LineWidthPoints = System.Math.Max(1d, opts.PageSize.WidthPoints - 2d * opts.MarginPoints - indentPoints)
             };
         }
         if (engravingRules.PageHeightPoints <= 0)
         {
             engravingRules = engravingRules with
             {
-                PageHeightPoints = System.Math.Max(1d, options2.PageSize.HeightPoints - 2d * options2.MarginPoints - titelblockHoehe)
+                PageHeightPoints = System.Math.Max(1d, opts.PageSize.HeightPoints - 2d * opts.MarginPoints - titelblockHoehe)
             };
         }
         EngravedScore engravedScore = ScoreEngraver.Engrave(score, engravingRules, musicFont);
         // A passed font that is empty or fails to load leaves musicFont null, so only the vector
         // noteheads are drawn; this warning records that.
-        if (!options2.SuppressMusicFont && options2.MusicFont.HasValue && musicFont == null)
+        if (!opts.SuppressMusicFont && opts.MusicFont.HasValue && musicFont == null)
         {
             engravedScore.Report.Add("MUSIK_NOTENSCHRIFT_FEHLT", "Die uebergebene Notenschrift liess sich nicht lesen — nur die Vektoranteile werden gesetzt.");
         }
@@ -58,27 +58,27 @@ public static class MusicPdf
         double glyphSize = engravingRules.StaffSpacePoints * 4d;
         // At least one page is emitted even when engraving yields none. The index check below
         // skips drawing on that empty page.
-        int num = System.Math.Max(1, engravedScore.Pages.Count);
-        for (int i = 0; i < num; i++)
+        int pageCount = System.Math.Max(1, engravedScore.Pages.Count);
+        for (int i = 0; i < pageCount; i++)
         {
-            PageCanvas pageCanvas = pdfDocumentBuilder.AddPage(options2.PageSize);
-            PdfFont font2 = ((musicFont != null) ? pdfDocumentBuilder.EmbedFont(musicFont.Program) : null);
-            double left = options2.MarginPoints;
+            PageCanvas pageCanvas = pdfDocumentBuilder.AddPage(opts.PageSize);
+            PdfFont pdfMusicFont = ((musicFont != null) ? pdfDocumentBuilder.EmbedFont(musicFont.Program) : null);
+            double left = opts.MarginPoints;
             // PDF y grows upward, so this is the top of the content area and engraved y values are
             // subtracted from it.
-            double num2 = options2.PageSize.HeightPoints - options2.MarginPoints;
-            if (i == 0 && options2.DrawTitle)
+            double top = opts.PageSize.HeightPoints - opts.MarginPoints;
+            if (i == 0 && opts.DrawTitle)
             {
-                num2 -= DrawTitleBlock(pageCanvas, score, left, num2, engravedScore.Report);
+                top -= DrawTitleBlock(pageCanvas, score, left, top, engravedScore.Report);
             }
             if (i == 0 && score.Copyright.Length > 0)
             {
-                pageCanvas.DrawText(Darstellbar(score.Copyright, engravedScore.Report), left, options2.MarginPoints / 2d, StandardFont.Helvetica, SmallTextSize);
+                pageCanvas.DrawText(Darstellbar(score.Copyright, engravedScore.Report), left, opts.MarginPoints / 2d, StandardFont.Helvetica, SmallTextSize);
             }
             if (i < engravedScore.Pages.Count)
             {
-                DrawPage(pageCanvas, engravedScore.Pages[i], left, num2, font2, glyphSize, engravingRules, engravedScore.Report);
-                DrawFootnotes(pageCanvas, engravedScore.Pages[i], left, options2.MarginPoints, i == 0 && score.Copyright.Length > 0, engravedScore.Report);
+                DrawPage(pageCanvas, engravedScore.Pages[i], left, top, pdfMusicFont, glyphSize, engravingRules, engravedScore.Report);
+                DrawFootnotes(pageCanvas, engravedScore.Pages[i], left, opts.MarginPoints, i == 0 && score.Copyright.Length > 0, engravedScore.Report);
             }
         }
         return new MusicPdfResult(pdfDocumentBuilder.Build(), engravedScore.Report);
@@ -91,46 +91,46 @@ public static class MusicPdf
     /// </summary>
     private static double TitleBlockHeight(Score score)
     {
-        double num = 0d;
-        if (score.Dedication.Length > 0) num += 18d;
-        if (score.Title.Length > 0) num += 30d;
-        if (score.Composer.Length > 0 || score.Lyricist.Length > 0) num += 22d;
-        if (score.Arranger.Length > 0) num += 16d;
-        return num;
+        double height = 0d;
+        if (score.Dedication.Length > 0) height += 18d;
+        if (score.Title.Length > 0) height += 30d;
+        if (score.Composer.Length > 0 || score.Lyricist.Length > 0) height += 22d;
+        if (score.Arranger.Length > 0) height += 16d;
+        return height;
     }
 
     private static double DrawTitleBlock(IZeichenflaeche canvas, Score score, double left, double top, EngravingReport report)
     {
-        double num = top;
+        double y = top;
         if (score.Dedication.Length > 0)
         {
-            canvas.DrawText(Darstellbar(score.Dedication, report), left, num - 10d, StandardFont.TimesItalic, 10d);
-            num -= 18d;
+            canvas.DrawText(Darstellbar(score.Dedication, report), left, y - 10d, StandardFont.TimesItalic, 10d);
+            y -= 18d;
         }
         if (score.Title.Length > 0)
         {
-            canvas.DrawText(Darstellbar(score.Title, report), left, num - 16d, StandardFont.HelveticaBold, 16d);
-            num -= 30d;
+            canvas.DrawText(Darstellbar(score.Title, report), left, y - 16d, StandardFont.HelveticaBold, 16d);
+            y -= 30d;
         }
         if (score.Composer.Length > 0 || score.Lyricist.Length > 0)
         {
             if (score.Lyricist.Length > 0)
             {
-                canvas.DrawText(Darstellbar(score.Lyricist, report), left, num - 11d, StandardFont.Helvetica, 11d);
+                canvas.DrawText(Darstellbar(score.Lyricist, report), left, y - 11d, StandardFont.Helvetica, 11d);
             }
             if (score.Composer.Length > 0)
             {
                 double x = ((score.Lyricist.Length > 0) ? (left + Standard14Fonts.Measure(StandardFont.Helvetica, score.Lyricist, 11d) + 24d) : left);
-                canvas.DrawText(Darstellbar(score.Composer, report), x, num - 11d, StandardFont.Helvetica, 11d);
+                canvas.DrawText(Darstellbar(score.Composer, report), x, y - 11d, StandardFont.Helvetica, 11d);
             }
-            num -= 22d;
+            y -= 22d;
         }
         if (score.Arranger.Length > 0)
         {
-            canvas.DrawText(Darstellbar(score.Arranger, report), left, num - 9d, StandardFont.Helvetica, 9d);
-            num -= 16d;
+            canvas.DrawText(Darstellbar(score.Arranger, report), left, y - 9d, StandardFont.Helvetica, 9d);
+            y -= 16d;
         }
-        return top - num;
+        return top - y;
     }
 
     private static void DrawFootnotes(IZeichenflaeche canvas, EngravedPage page, double left, double margin, bool mitCopyright, EngravingReport report)
@@ -139,11 +139,11 @@ public static class MusicPdf
         {
             return;
         }
-        double num = margin + (mitCopyright ? 12d : 0d);
-        for (int num2 = page.Footnotes.Count - 1; num2 >= 0; num2--)
+        double y = margin + (mitCopyright ? 12d : 0d);
+        for (int index = page.Footnotes.Count - 1; index >= 0; index--)
         {
-            canvas.DrawText(Darstellbar(page.Footnotes[num2], report), left, num, StandardFont.TimesRoman, SmallTextSize);
-            num += 10d;
+            canvas.DrawText(Darstellbar(page.Footnotes[index], report), left, y, StandardFont.TimesRoman, SmallTextSize);
+            y += 10d;
         }
     }
 
@@ -201,20 +201,20 @@ public static class MusicPdf
 
     private static void DrawBrace(IZeichenflaeche canvas, EngravedBrace brace, double left, double top)
     {
-        double num = left + brace.X;
-        double num2 = top - brace.Top;
-        double num3 = top - brace.Bottom;
-        double num4 = (num2 + num3) / 2d;
+        double x = left + brace.X;
+        double yTop = top - brace.Top;
+        double yBottom = top - brace.Bottom;
+        double yMid = (yTop + yBottom) / 2d;
         // The brace is a filled crescent. The outer edge bulges left by four thicknesses to a tip
         // at mid-height, and the inner edge returns one thickness to the right of that tip. With
         // top 100 and bottom 20, mid is 60 and the quarter height is 20.
-        double num5 = (num2 - num3) / 4d;
-        double num6 = brace.Thickness * 4d;
-        double num7 = brace.Thickness;
-        canvas.MoveTo(num, num2).CurveTo(num - num6, num2 - num5 * 0.6, num - num6 * 0.35, num4 + num5 * 0.7, num - num6 * 0.15, num4)
-            .CurveTo(num - num6 * 0.35, num4 - num5 * 0.7, num - num6, num3 + num5 * 0.6, num, num3)
-            .CurveTo(num - num6 * 0.55, num3 + num5 * 0.75, num - num6 * 0.15 + num7, num4 - num5 * 0.55, num - num6 * 0.15 + num7, num4)
-            .CurveTo(num - num6 * 0.15 + num7, num4 + num5 * 0.55, num - num6 * 0.55, num2 - num5 * 0.75, num, num2)
+        double quarter = (yTop - yBottom) / 4d;
+        double bulge = brace.Thickness * 4d;
+        double thickness = brace.Thickness;
+        canvas.MoveTo(x, yTop).CurveTo(x - bulge, yTop - quarter * 0.6, x - bulge * 0.35, yMid + quarter * 0.7, x - bulge * 0.15, yMid)
+            .CurveTo(x - bulge * 0.35, yMid - quarter * 0.7, x - bulge, yBottom + quarter * 0.6, x, yBottom)
+            .CurveTo(x - bulge * 0.55, yBottom + quarter * 0.75, x - bulge * 0.15 + thickness, yMid - quarter * 0.55, x - bulge * 0.15 + thickness, yMid)
+            .CurveTo(x - bulge * 0.15 + thickness, yMid + quarter * 0.55, x - bulge * 0.55, yTop - quarter * 0.75, x, yTop)
             .ClosePath()
             .FillPath();
     }
@@ -230,13 +230,13 @@ public static class MusicPdf
             canvas.SetLineWidth(line.Thickness);
             // The dash pattern is cleared after each dashed line so the following solid lines are
             // not dashed. An ottava line of thickness 0.5 gives 6 on, 4 off.
-            double[] array = DashPatternFor(line);
-            if (array.Length != 0)
+            double[] dashPattern = DashPatternFor(line);
+            if (dashPattern.Length != 0)
             {
-                canvas.SetDashPattern(array, 0);
+                canvas.SetDashPattern(dashPattern, 0);
             }
             canvas.DrawLine(x + line.X1, staffTopY - line.Y1, x + line.X2, staffTopY - line.Y2);
-            if (array.Length != 0)
+            if (dashPattern.Length != 0)
             {
                 canvas.SetDashPattern([], 0);
             }
@@ -332,37 +332,37 @@ public static class MusicPdf
 
     private static void DrawNoteheadsAsVectors(IZeichenflaeche canvas, EngravedSystem system, double x, double staffTopY, double glyphSize, EngravingRules rules)
     {
-        // num is one staff space. The notehead is NoteheadWidth spaces wide and one space tall, so
+        // staffSpace is one staff space. The notehead is NoteheadWidth spaces wide and one space tall, so
         // a 5 pt space with width 1.2 gives 6 × 5 pt.
-        double num = glyphSize / 4d;
+        double staffSpace = glyphSize / 4d;
         foreach (EngravedGlyph glyph in system.Glyphs)
         {
             if (!SmuflGlyphs.TryNotehead(glyph.GlyphName, out var shape, out var filled))
             {
                 continue;
             }
-            double num2 = rules.NoteheadWidth * num * glyph.Scale;
-            double num3 = num * glyph.Scale;
+            double width = rules.NoteheadWidth * staffSpace * glyph.Scale;
+            double height = staffSpace * glyph.Scale;
             // glyph.X is the notehead's left edge, and the shapes are drawn around its centre.
-            double num4 = x + glyph.X + num2 / 2d;
-            double num5 = staffTopY - glyph.Y;
+            double cx = x + glyph.X + width / 2d;
+            double cy = staffTopY - glyph.Y;
             // Whole noteheads are drawn 15 % wider than other noteheads.
-            double num6 = (((glyph.GlyphName == "noteheadWhole") ? (num2 * 1.15) : num2) / 2d);
-            double num7 = num3 / 2d;
+            double rx = (((glyph.GlyphName == "noteheadWhole") ? (width * 1.15) : width) / 2d);
+            double ry = height / 2d;
             switch (shape)
             {
             // Crosses are always stroked, whatever filled says, using the last line width set in
             // this system.
             case NoteheadShape.Cross:
-                canvas.MoveTo(num4 - num6, num5 - num7);
-                canvas.LineTo(num4 + num6, num5 + num7);
-                canvas.MoveTo(num4 - num6, num5 + num7);
-                canvas.LineTo(num4 + num6, num5 - num7);
+                canvas.MoveTo(cx - rx, cy - ry);
+                canvas.LineTo(cx + rx, cy + ry);
+                canvas.MoveTo(cx - rx, cy + ry);
+                canvas.LineTo(cx + rx, cy - ry);
                 canvas.StrokePath();
                 break;
             case NoteheadShape.Diamond:
                 // The vertices are taken bottom, right, top, left around the centre.
-                Viereck(canvas, (num4, num5 - num7), (num4 + num6, num5), (num4, num5 + num7), (num4 - num6, num5));
+                Viereck(canvas, (cx, cy - ry), (cx + rx, cy), (cx, cy + ry), (cx - rx, cy));
                 if (!filled)
                 {
                     canvas.StrokePath();
@@ -375,8 +375,8 @@ public static class MusicPdf
             case NoteheadShape.Slash:
             {
                 // Shifting by the half width slants the slash into a parallelogram.
-                double num8 = num6;
-                Viereck(canvas, (num4 - num6, num5 + num7), (num4 - num6 + num8, num5 - num7), (num4 + num6, num5 - num7), (num4 + num6 - num8, num5 + num7));
+                double shift = rx;
+                Viereck(canvas, (cx - rx, cy + ry), (cx - rx + shift, cy - ry), (cx + rx, cy - ry), (cx + rx - shift, cy + ry));
                 if (!filled)
                 {
                     canvas.StrokePath();
@@ -388,7 +388,7 @@ public static class MusicPdf
                 break;
             }
             default:
-                DrawTiltedEllipse(canvas, num4, num5, num6, num7, NoteheadTiltRadians);
+                DrawTiltedEllipse(canvas, cx, cy, rx, ry, NoteheadTiltRadians);
                 if (!filled)
                 {
                     canvas.StrokePath();
@@ -420,16 +420,16 @@ public static class MusicPdf
     {
         double cos = System.Math.Cos(tilt);
         double sin = System.Math.Sin(tilt);
-        (double x, double y) tuple = K(rx, 0d);
-        canvas.MoveTo(tuple.x, tuple.y);
-        (double x, double y)[] array = new (double x, double y)[4]
+        (double x, double y) start = K(rx, 0d);
+        canvas.MoveTo(start.x, start.y);
+        (double x, double y)[] ends = new (double x, double y)[4]
         {
             (0d, ry),
             (0d - rx, 0d),
             (0d, 0d - ry),
             (rx, 0d)
         };
-        (double x, double y)[] array2 = new (double x, double y)[4]
+        (double x, double y)[] starts = new (double x, double y)[4]
         {
             (rx, 0d),
             (0d, ry),
@@ -438,12 +438,12 @@ public static class MusicPdf
         };
         for (int i = 0; i < 4; i++)
         {
-            (double x, double y) tuple2 = array2[i];
-            (double x, double y) tuple3 = array[i];
-            (double x, double y) tuple4 = K(tuple2.x + 0.5522847498307936 * tuple3.x, tuple2.y + 0.5522847498307936 * tuple3.y);
-            (double x, double y) tuple5 = K(tuple3.x + 0.5522847498307936 * tuple2.x, tuple3.y + 0.5522847498307936 * tuple2.y);
-            (double x, double y) tuple6 = K(tuple3.x, tuple3.y);
-            canvas.CurveTo(tuple4.x, tuple4.y, tuple5.x, tuple5.y, tuple6.x, tuple6.y);
+            (double x, double y) p0 = starts[i];
+            (double x, double y) p3 = ends[i];
+            (double x, double y) c1 = K(p0.x + 0.5522847498307936 * p3.x, p0.y + 0.5522847498307936 * p3.y);
+            (double x, double y) c2 = K(p3.x + 0.5522847498307936 * p0.x, p3.y + 0.5522847498307936 * p0.y);
+            (double x, double y) end = K(p3.x, p3.y);
+            canvas.CurveTo(c1.x, c1.y, c2.x, c2.y, end.x, end.y);
         }
         canvas.ClosePath();
         (double x, double y) K(double xRelativ, double yRelativ)
