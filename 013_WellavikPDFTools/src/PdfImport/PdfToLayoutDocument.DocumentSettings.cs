@@ -25,8 +25,8 @@ public static partial class PdfToLayoutDocument
 			return (Bold: false, Italic: false);
 		}
 		string value = (resolver.Resolve(dictionary2.TryGetValue("BaseFont", out obj) ? obj : null) as PdfName)?.Value ?? "";
-		bool num = NameSuggestsBold(value);
-		bool flag = NameSuggestsItalic(value);
+		bool bold = NameSuggestsBold(value);
+		bool italic = NameSuggestsItalic(value);
 		PdfDictionary pdfDictionary = ResolveDescriptor(resolver, dictionary2);
 		if (pdfDictionary != null)
 		{
@@ -34,16 +34,16 @@ public static partial class PdfToLayoutDocument
 			{
 				// Bit 0x40 of the descriptor Flags is the Italic flag and bit 0x40000 is
 				// ForceBold. They only add to what the BaseFont name suggests and never clear it.
-				flag |= (pdfInteger.Value & 0x40) != 0;
-				num |= (pdfInteger.Value & 0x40000) != 0;
+				italic |= (pdfInteger.Value & 0x40) != 0;
+				bold |= (pdfInteger.Value & 0x40000) != 0;
 			}
 			if (resolver.Resolve(pdfDictionary.TryGetValue("FontWeight", out obj) ? obj : null) is PdfInteger pdfInteger2)
 			{
 				// A FontWeight of 600 or more counts as bold.
-				num |= pdfInteger2.Value >= 600;
+				bold |= pdfInteger2.Value >= 600;
 			}
 		}
-		return (Bold: num, Italic: flag);
+		return (Bold: bold, Italic: italic);
 	}
 
 	private static PdfDictionary ResolveDescriptor(ObjectResolver resolver, PdfDictionary fontDict)
@@ -92,19 +92,19 @@ public static partial class PdfToLayoutDocument
 	private static Paragraph FindParagraph(List<Paragraph> open, TextRun run)
 	{
 		Paragraph result = null;
-		double num = double.PositiveInfinity;
+		double bestDistance = double.PositiveInfinity;
 		foreach (Paragraph item in open)
 		{
-			double num2 = item.MatchDistance(run);
+			double distance = item.MatchDistance(run);
 			// The strict comparison keeps the first paragraph when distances tie.
-			if (num2 < num)
+			if (distance < bestDistance)
 			{
-				num = num2;
+				bestDistance = distance;
 				result = item;
 			}
 		}
 		// An empty list, or one where every distance is infinite, means no paragraph matches.
-		if (!double.IsFinite(num))
+		if (!double.IsFinite(bestDistance))
 		{
 			return null;
 		}
@@ -231,7 +231,7 @@ public static partial class PdfToLayoutDocument
 		ObjectResolver resolver = source.Resolver;
 		PdfDictionary catalog = source.Catalog;
 		PdfDictionary pdfDictionary;
-		bool flag;
+		bool tagged;
 		// A document counts as tagged if it has a structure tree or MarkInfo has Marked set to
 		// true.
 		if (!(resolver.Resolve(catalog["StructTreeRoot"]) is PdfDictionary))
@@ -240,18 +240,18 @@ public static partial class PdfToLayoutDocument
 			if (pdfDictionary != null)
 			{
 				PdfBoolean pdfBoolean = resolver.Resolve(pdfDictionary["Marked"]) as PdfBoolean;
-				flag = pdfBoolean != null && pdfBoolean.Value;
+				tagged = pdfBoolean != null && pdfBoolean.Value;
 			}
 			else
 			{
-				flag = false;
+				tagged = false;
 			}
 		}
 		else
 		{
-			flag = true;
+			tagged = true;
 		}
-		if (!flag)
+		if (!tagged)
 		{
 			return;
 		}
@@ -329,10 +329,10 @@ public static partial class PdfToLayoutDocument
 	{
 		List<string> list = new List<string>();
 		PdfDictionary pdfDictionary = node;
-		int num = 0;
+		int depth = 0;
 		// The walk climbs at most 32 levels so that a Parent cycle cannot loop forever. Levels
 		// without a T entry add no name part.
-		while (pdfDictionary != null && num++ < 32)
+		while (pdfDictionary != null && depth++ < 32)
 		{
 			if (resolver.Resolve(pdfDictionary["T"]) is PdfString pdfString)
 			{
@@ -365,11 +365,11 @@ public static partial class PdfToLayoutDocument
 		{
 			return;
 		}
-		foreach (var (num, pdfDictionary) in sortedDictionary)
+		foreach (var (startPage, pdfDictionary) in sortedDictionary)
 		{
 			// Ranges that start outside the imported pages are skipped, while the rest still
 			// apply.
-			if (num < 0 || num >= pageCount)
+			if (startPage < 0 || startPage >= pageCount)
 			{
 				continue;
 			}
@@ -386,7 +386,7 @@ public static partial class PdfToLayoutDocument
 			string prefix = ((pdfString != null) ? PdfText.DecodeString(pdfString.Bytes) : null);
 			// A start value below 1 or above int.MaxValue falls back to 1.
 			int startAt = ((resolver.Resolve(pdfDictionary["St"]) is PdfInteger pdfInteger && pdfInteger.Value >= 1 && pdfInteger.Value <= 2147483647L) ? ((int)pdfInteger.Value) : 1);
-			document.AddPageLabelRange(num, style, string.IsNullOrEmpty(prefix) ? null : prefix, startAt);
+			document.AddPageLabelRange(startPage, style, string.IsNullOrEmpty(prefix) ? null : prefix, startAt);
 		}
 	}
 
@@ -461,22 +461,22 @@ public static partial class PdfToLayoutDocument
 			}
 			obj = resolver.Resolve(pdfDictionary["D"]);
 		}
-		(int, double?, double?)? nullable = ResolveExplicitDestination(resolver, obj, pages);
-		if (!nullable.HasValue)
+		(int, double?, double?)? target = ResolveExplicitDestination(resolver, obj, pages);
+		if (!target.HasValue)
 		{
 			return;
 		}
 		// The page index from ResolveExplicitDestination indexes origins too, so origins must have
 		// one entry per entry in pages.
-		var (origin, value, value2) = origins[nullable.GetValueOrDefault().Item1];
-		double value3 = ((nullable.GetValueOrDefault().Item2 is double num) ? (num - origin) : 0.0);
-		double a = (double.IsFinite(value3) ? value3 : 0.0);
-		double value4 = ((nullable.GetValueOrDefault().Item3 is double num2) ? (num2 - value) : value2);
-		double b = (double.IsFinite(value4) ? value4 : value2);
+		var (originX, originY, defaultY) = origins[target.GetValueOrDefault().Item1];
+		double rawX = ((target.GetValueOrDefault().Item2 is double destX) ? (destX - originX) : 0.0);
+		double x = (double.IsFinite(rawX) ? rawX : 0.0);
+		double rawY = ((target.GetValueOrDefault().Item3 is double destY) ? (destY - originY) : defaultY);
+		double y = (double.IsFinite(rawY) ? rawY : defaultY);
 		// X and Y arrive relative to the page's first two origin values: a destination X of 100
 		// against a first value of 0 gives 100. A missing or non-finite Y falls back to the third
 		// value, and a missing or non-finite X falls back to 0.
-		LayoutDocumentPdf.OpenAt(document, nullable.GetValueOrDefault().Item1, a, b);
+		LayoutDocumentPdf.OpenAt(document, target.GetValueOrDefault().Item1, x, y);
 	}
 
 	internal static (int PageIndex, double? X, double? Y)? ResolveExplicitDestination(ObjectResolver resolver, PdfObject? destination, IReadOnlyList<PdfObjectId> pages)
@@ -485,7 +485,7 @@ public static partial class PdfToLayoutDocument
 		{
 			return null;
 		}
-		int num = -1;
+		int pageIndex = -1;
 		if (pdfArray[0] is PdfReference pdfReference)
 		{
 			for (int i = 0; i < pages.Count; i++)
@@ -494,29 +494,29 @@ public static partial class PdfToLayoutDocument
 				// ignored.
 				if (pages[i].Number == pdfReference.Id.Number)
 				{
-					num = i;
+					pageIndex = i;
 					break;
 				}
 			}
 		}
 		else if (resolver.Resolve(pdfArray[0]) is PdfInteger pdfInteger && pdfInteger.Value >= 0 && pdfInteger.Value < pages.Count)
 		{
-			num = (int)pdfInteger.Value;
+			pageIndex = (int)pdfInteger.Value;
 		}
-		if (num < 0)
+		if (pageIndex < 0)
 		{
 			return null;
 		}
-		double? item = null;
-		double? item2 = null;
+		double? x = null;
+		double? y = null;
 		if (pdfArray.Count >= 4 && resolver.Resolve(pdfArray[1]) is PdfName { Value: "XYZ" })
 		{
 			// A coordinate that is not a number, such as a PDF null, stays null rather than 0.
-			double? item3 = ((!(resolver.Resolve(pdfArray[2]) is PdfInteger) && !(resolver.Resolve(pdfArray[2]) is PdfReal)) ? null : new double?(PageEditing.Number(resolver.Resolve(pdfArray[2]))));
-			item = item3;
-			double? item4 = ((!(resolver.Resolve(pdfArray[3]) is PdfInteger) && !(resolver.Resolve(pdfArray[3]) is PdfReal)) ? null : new double?(PageEditing.Number(resolver.Resolve(pdfArray[3]))));
-			item2 = item4;
+			double? xValue = ((!(resolver.Resolve(pdfArray[2]) is PdfInteger) && !(resolver.Resolve(pdfArray[2]) is PdfReal)) ? null : new double?(PageEditing.Number(resolver.Resolve(pdfArray[2]))));
+			x = xValue;
+			double? yValue = ((!(resolver.Resolve(pdfArray[3]) is PdfInteger) && !(resolver.Resolve(pdfArray[3]) is PdfReal)) ? null : new double?(PageEditing.Number(resolver.Resolve(pdfArray[3]))));
+			y = yValue;
 		}
-		return (PageIndex: num, X: item, Y: item2);
+		return (PageIndex: pageIndex, X: x, Y: y);
 	}
 }
