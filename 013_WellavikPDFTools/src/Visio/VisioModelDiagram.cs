@@ -916,24 +916,24 @@ public static class VisioModelDiagram
         void BaumAnlegen(string n, double links)
         {
             var breite = groessen[n].Breite;
-            var kmdt = kinder[n];
-            if (kmdt.Count == 0)
+            var kindKnoten = kinder[n];
+            if (kindKnoten.Count == 0)
             {
                 // A leaf is centred within its subtree slot.
                 ergebnis[n] = (links + (teilbaum[n] - breite) / 2, ebenenY[tiefe[n]]);
                 return;
             }
-            var gesamt = kmdt.Sum(k => teilbaum[k]) + spaltePt * (kmdt.Count - 1);
+            var gesamt = kindKnoten.Sum(k => teilbaum[k]) + spaltePt * (kindKnoten.Count - 1);
             // The block of children is centred in the parent's slot. The parent is then centred
             // over the span from its first child's left edge to its last child's right edge.
             var a = links + (teilbaum[n] - gesamt) / 2;
-            foreach (var kind in kmdt)
+            foreach (var kind in kindKnoten)
             {
                 BaumAnlegen(kind, a);
                 a += teilbaum[kind] + spaltePt;
             }
-            var links0 = ergebnis[kmdt[0]].X;
-            var rechts0 = ergebnis[kmdt[^1]].X + groessen[kmdt[^1]].Breite;
+            var links0 = ergebnis[kindKnoten[0]].X;
+            var rechts0 = ergebnis[kindKnoten[^1]].X + groessen[kindKnoten[^1]].Breite;
             ergebnis[n] = ((links0 + rechts0) / 2 - breite / 2, ebenenY[tiefe[n]]);
         }
 
