@@ -290,10 +290,10 @@ public static class MusicPdf
             return;
         }
         // With no report passed, warnings go to a throwaway report and are lost.
-        EngravingReport report2 = report ?? new EngravingReport();
+        EngravingReport effectiveReport = report ?? new EngravingReport();
         foreach (EngravedText text in system.Texts)
         {
-            canvas.DrawText(Darstellbar(text.Text, report2), x + text.X, staffTopY - text.Y, FontFor(text.Role), text.Size);
+            canvas.DrawText(Darstellbar(text.Text, effectiveReport), x + text.X, staffTopY - text.Y, FontFor(text.Role), text.Size);
         }
     }
 

@@ -20,27 +20,27 @@ public static partial class PdfToLayoutDocument
 		PdfObject obj;
 		PdfDictionary effectiveResources = PageEditing.EffectiveResources(resolver, page);
 		// A missing Font resource or font entry yields plain style rather than an error.
-		if (!(resolver.Resolve((effectiveResources != null && effectiveResources.TryGetValue("Font", out obj)) ? obj : null) is PdfDictionary dictionary) || !(resolver.Resolve(dictionary.TryGetValue(resource, out obj) ? obj : null) is PdfDictionary dictionary2))
+		if (!(resolver.Resolve((effectiveResources != null && effectiveResources.TryGetValue("Font", out obj)) ? obj : null) is PdfDictionary fonts) || !(resolver.Resolve(fonts.TryGetValue(resource, out obj) ? obj : null) is PdfDictionary fontDict))
 		{
 			return (Bold: false, Italic: false);
 		}
-		string value = (resolver.Resolve(dictionary2.TryGetValue("BaseFont", out obj) ? obj : null) as PdfName)?.Value ?? "";
-		bool bold = NameSuggestsBold(value);
-		bool italic = NameSuggestsItalic(value);
-		PdfDictionary pdfDictionary = ResolveDescriptor(resolver, dictionary2);
-		if (pdfDictionary != null)
+		string baseFont = (resolver.Resolve(fontDict.TryGetValue("BaseFont", out obj) ? obj : null) as PdfName)?.Value ?? "";
+		bool bold = NameSuggestsBold(baseFont);
+		bool italic = NameSuggestsItalic(baseFont);
+		PdfDictionary descriptor = ResolveDescriptor(resolver, fontDict);
+		if (descriptor != null)
 		{
-			if (resolver.Resolve(pdfDictionary.TryGetValue("Flags", out obj) ? obj : null) is PdfInteger pdfInteger)
+			if (resolver.Resolve(descriptor.TryGetValue("Flags", out obj) ? obj : null) is PdfInteger flags)
 			{
 				// Bit 0x40 of the descriptor Flags is the Italic flag and bit 0x40000 is
 				// ForceBold. They only add to what the BaseFont name suggests and never clear it.
-				italic |= (pdfInteger.Value & 0x40) != 0;
-				bold |= (pdfInteger.Value & 0x40000) != 0;
+				italic |= (flags.Value & 0x40) != 0;
+				bold |= (flags.Value & 0x40000) != 0;
 			}
-			if (resolver.Resolve(pdfDictionary.TryGetValue("FontWeight", out obj) ? obj : null) is PdfInteger pdfInteger2)
+			if (resolver.Resolve(descriptor.TryGetValue("FontWeight", out obj) ? obj : null) is PdfInteger weight)
 			{
 				// A FontWeight of 600 or more counts as bold.
-				bold |= pdfInteger2.Value >= 600;
+				bold |= weight.Value >= 600;
 			}
 		}
 		return (Bold: bold, Italic: italic);
