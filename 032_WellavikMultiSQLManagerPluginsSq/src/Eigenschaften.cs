@@ -18,7 +18,7 @@ namespace Wellavik.MultiSQLManager.Plugins.Sqlite;
 /// </summary>
 /// <remarks>
 /// Nur Lesen – das Dialogmodell ist auf nur lesend festgelegt. Der Neuaufbau einer Tabelle
-/// (Eigenschaften von Tabelle und Index) kommt mit Teilprojekt 3; <c>VACUUM INTO</c> schreibt
+/// (Eigenschaften von Tabelle und Index) fehlt noch; <c>VACUUM INTO</c> schreibt
 /// aber ohnehin eine neue Datei und verändert die gelesene nicht.
 /// </remarks>
 internal static class Eigenschaften

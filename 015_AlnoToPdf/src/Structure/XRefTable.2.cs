@@ -1,7 +1,7 @@
 namespace AlnoTo.Pdf.Structure;
 
 /// <summary>
-/// Zusammengefuehrte Querverweis-Tabelle ueber die gesamte Aktualisierungs-Kette (ADR-019 Teilpunkt 1.2).
+/// Zusammengefuehrte Querverweis-Tabelle ueber die gesamte Aktualisierungs-Kette.
 /// </summary>
 /// <remarks>
 /// Nach <c>/Prev</c> gelesene aeltere Abschnitte duerfen einen bereits bekannten Eintrag nicht ueberschreiben,

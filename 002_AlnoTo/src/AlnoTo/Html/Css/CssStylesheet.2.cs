@@ -10,7 +10,7 @@ namespace AlnoTo.Html.Css;
 /// subset engine cannot represent. Callers that need fidelity gaps to surface
 /// explicitly use <see cref="UnsupportedSelectors"/> and
 /// <see cref="UnsupportedMediaQueries"/>; the cascade queries below silently
-/// skip those rules, which is the headless-first policy described in ADR-004.
+/// skip those rules, which is the headless-first policy.
 /// </summary>
 /// <remarks>
 /// <p>
@@ -43,7 +43,7 @@ public sealed class CssStylesheet
     /// <summary>Initializes a new instance of the <see cref="CssStylesheet"/> class.</summary>
     /// <param name="rules">Parsed rules in document order.</param>
     /// <param name="unsupportedSelectors">Selector strings the v1 subset rejected,
-    /// retained verbatim per ADR-004 for the consumer-side diagnostics surface.</param>
+    /// retained verbatim for the consumer-side diagnostics surface.</param>
     /// <param name="unsupportedMediaQueries">At-rule envelopes the v1 subset
     /// retained verbatim rather than parsed — for example <c>@media</c> with
     /// non-screen content. Defaults to empty so callers that parse a flat
