@@ -1,4 +1,4 @@
-// Steht für Studio.IDE, das Programm, das den Studio-Host (041_Host) startet und mit ihm über JSON-RPC auf
+// Steht für Studio.IDE, das Programm, das den Studio-Host (Wellavik.Studio.Host) startet und mit ihm über JSON-RPC auf
 // Standardein- und -ausgabe spricht. Dieser Ersatz startet den Host, lädt und aktiviert die drei gebauten
 // Erweiterungen (C#, Java, TypeScript) auf dem Arbeitsordner der Befehlszeile, zeigt alles, was der Host schickt,
 // beantwortet dessen Anfragen schlicht (keine Meldung wird geklickt, jede Einstellung ist leer, kein Sprachserver
@@ -25,9 +25,9 @@ string Ausgabe(string teil) => Path.Combine(wurzel, teil, "bin", konfiguration, 
 
 (string Id, string Ordner, string Einstieg)[] erweiterungen =
 [
-    ("wellavik.csharp", Ausgabe("038_WellavikStudioErweiterungenCShar"), "Wellavik.Studio.Erweiterungen.CSharp.dll"),
-    ("wellavik.java", Ausgabe("039_WellavikStudioErweiterungenJava"), "Wellavik.Studio.Erweiterungen.Java.dll"),
-    ("wellavik.typescript", Ausgabe("040_WellavikStudioErweiterungenTypeS"), "Wellavik.Studio.Erweiterungen.TypeScript.dll"),
+    ("wellavik.csharp", Ausgabe("Wellavik.Studio.Erweiterungen.CSharp"), "Wellavik.Studio.Erweiterungen.CSharp.dll"),
+    ("wellavik.java", Ausgabe("Wellavik.Studio.Erweiterungen.Java"), "Wellavik.Studio.Erweiterungen.Java.dll"),
+    ("wellavik.typescript", Ausgabe("Wellavik.Studio.Erweiterungen.TypeScript"), "Wellavik.Studio.Erweiterungen.TypeScript.dll"),
 ];
 
 var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") is { Length: > 0 } dotnet ? dotnet : "dotnet")
@@ -36,7 +36,7 @@ var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST
     RedirectStandardOutput = true,
     UseShellExecute = false,
 };
-start.ArgumentList.Add(Path.Combine(Ausgabe("041_Host"), "Wellavik.Studio.Host.dll"));
+start.ArgumentList.Add(Path.Combine(Ausgabe("Wellavik.Studio.Host"), "Wellavik.Studio.Host.dll"));
 using var host = Process.Start(start) ?? throw new InvalidOperationException("Der Host startete nicht.");
 
 var json = AblageJson.Default.JsonElement;
@@ -130,12 +130,12 @@ partial class Program
 
 static class Ablage
 {
-    /// <summary>Der Ordner des Repos: über dem eigenen Ausgabeordner der mit 041_Host.</summary>
+    /// <summary>Der Ordner des Repos: über dem eigenen Ausgabeordner der mit Wellavik.Studio.Host.</summary>
     public static string Wurzel()
     {
         for (var ordner = new DirectoryInfo(AppContext.BaseDirectory); ordner != null; ordner = ordner.Parent)
-            if (Directory.Exists(Path.Combine(ordner.FullName, "041_Host"))) return ordner.FullName;
-        throw new DirectoryNotFoundException("Der Ordner 041_Host liegt über " + AppContext.BaseDirectory + " nicht.");
+            if (Directory.Exists(Path.Combine(ordner.FullName, "Wellavik.Studio.Host"))) return ordner.FullName;
+        throw new DirectoryNotFoundException("Der Ordner Wellavik.Studio.Host liegt über " + AppContext.BaseDirectory + " nicht.");
     }
 }
 
