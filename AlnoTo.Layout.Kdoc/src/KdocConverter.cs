@@ -184,9 +184,9 @@ public static class KdocConverter
 			kdocDocumentPart.PptxLayouts.Add(new KdocPptxLayout(pptxLayout.Name, pptxLayout.LayoutType, pptxLayout.Placeholders.Select<PptxPlaceholderInfo, KdocPptxPlaceholder>((PptxPlaceholderInfo p) => new KdocPptxPlaceholder(p.Type, p.Index, p.XPt, p.YPt, p.WidthPt, p.HeightPt)).ToList()));
 		}
 
-		foreach (PdfLayer layer3 in document.Layers)
+		foreach (PdfLayer layer in document.Layers)
 		{
-			kdocDocumentPart.Layers.Add(new KdocLayer(layer3.Name, layer3.Visible, layer3.Printable, layer3.Locked, layer3.ParentName));
+			kdocDocumentPart.Layers.Add(new KdocLayer(layer.Name, layer.Visible, layer.Printable, layer.Locked, layer.ParentName));
 		}
 
 		// Counts only the regions actually written, so finding paths refer to saved region
@@ -208,8 +208,8 @@ public static class KdocConverter
 				continue;
 			}
 
-			IReadOnlyList<LayoutObject> objects = ((!(container is MultiColumnRegion multiColumnRegion2)) ? ((FlowRegion)container).Objects : multiColumnRegion2.Objects);
-			int floatingCount = ((!(container is MultiColumnRegion multiColumnRegion3)) ? ((FlowRegion)container).FloatingObjects.Count : multiColumnRegion3.ColumnFloats.Count);
+			IReadOnlyList<LayoutObject> objects = ((!(container is MultiColumnRegion objectsColumnRegion)) ? ((FlowRegion)container).Objects : objectsColumnRegion.Objects);
+			int floatingCount = ((!(container is MultiColumnRegion floatsColumnRegion)) ? ((FlowRegion)container).FloatingObjects.Count : floatsColumnRegion.ColumnFloats.Count);
 			// Floating objects are reported but not written. The region's regular objects are
 			// still saved below.
 			if (floatingCount > 0)
@@ -217,12 +217,12 @@ public static class KdocConverter
 				report.Error(KdocFormat.DocumentPartName, "FlowRegion " + regionIndex.ToString(CultureInfo.InvariantCulture) + "/", "Schwebende Objekte in Tabellenregionen werden nicht mehr unterstützt — in den universellen Layout-Fluss aufgegangen (im Programm gesetzt ohne expliziten Listenplatz). Beim Speichern gehen sie verloren.");
 			}
 
-			(IReadOnlyList<LayoutObject>, int) tuple = (objects, regionIndex);
+			(IReadOnlyList<LayoutObject>, int) regionObjects = (objects, regionIndex);
 			regionIndex++;
-			for (int j = 0; j < tuple.Item1.Count; j++)
+			for (int j = 0; j < regionObjects.Item1.Count; j++)
 			{
-				LayoutObject layoutObject = tuple.Item1[j];
-				KdocObject? kdocObject = ToKdocObject(layoutObject, report, KdocFormat.DocumentPartName, "FlowRegion " + tuple.Item2.ToString(CultureInfo.InvariantCulture) + "/Object " + j.ToString(CultureInfo.InvariantCulture) + "/");
+				LayoutObject layoutObject = regionObjects.Item1[j];
+				KdocObject? kdocObject = ToKdocObject(layoutObject, report, KdocFormat.DocumentPartName, "FlowRegion " + regionObjects.Item2.ToString(CultureInfo.InvariantCulture) + "/Object " + j.ToString(CultureInfo.InvariantCulture) + "/");
 				if (kdocObject != null)
 				{
 					kdocFlowRegion.Objects.Add(kdocObject);
@@ -249,10 +249,10 @@ public static class KdocConverter
 		double x = item.X;
 		double y = item.Y;
 		bool isOpen = item.IsOpen;
-		List<KdocOutlineItem> list = new List<KdocOutlineItem>();
-		list.AddRange(from c in item.Children
+		List<KdocOutlineItem> children = new List<KdocOutlineItem>();
+		children.AddRange(from c in item.Children
 			select ToKdocOutline(c));
-		return new KdocOutlineItem(title, pageIndex, x, y, isOpen, new List<KdocOutlineItem>(list));
+		return new KdocOutlineItem(title, pageIndex, x, y, isOpen, new List<KdocOutlineItem>(children));
 	}
 
 	/// <summary>The style-catalog record of the layout styles as the KDOC "styles" subtree part.</summary>
@@ -370,10 +370,10 @@ public static class KdocConverter
 
 		for (int i = 0; i < page.Objects.Count; i++)
 		{
-			KdocObject? kdocObject2 = ToKdocObject(page.Objects[i], report, part, "Object " + i.ToString(CultureInfo.InvariantCulture) + "/");
-			if (kdocObject2 != null)
+			KdocObject? kdocObject = ToKdocObject(page.Objects[i], report, part, "Object " + i.ToString(CultureInfo.InvariantCulture) + "/");
+			if (kdocObject != null)
 			{
-				kdocPage.Objects.Add(kdocObject2);
+				kdocPage.Objects.Add(kdocObject);
 			}
 		}
 
@@ -455,16 +455,15 @@ public static class KdocConverter
 		kdocObject.CrossReferenceName = e.CrossReferenceName;
 		kdocObject.Float = e.Float;
 		kdocObject.Footnotes = ToFootnotes(e);
-		KdocObject kdocObject2 = kdocObject;
 		// Empty layer names are left out.
-		kdocObject2.LayerNames.AddRange(e.LayerNames.Where((string n) => !string.IsNullOrEmpty(n)));
-		kdocObject2.VisioInfo = ToKdocVisio(e.VisioInfo);
-		kdocObject2.IdmlInfo = ToKdocIdml(e.IdmlInfo);
-		kdocObject2.PptxInfo = ToKdocPptx(e.PptxInfo);
-		WriteFlowOptions(e, kdocObject2);
+		kdocObject.LayerNames.AddRange(e.LayerNames.Where((string n) => !string.IsNullOrEmpty(n)));
+		kdocObject.VisioInfo = ToKdocVisio(e.VisioInfo);
+		kdocObject.IdmlInfo = ToKdocIdml(e.IdmlInfo);
+		kdocObject.PptxInfo = ToKdocPptx(e.PptxInfo);
+		WriteFlowOptions(e, kdocObject);
 		if (e.HasIndexMarkers)
 		{
-			kdocObject2.IndexMarkers = (from m in e.IndexMarkers
+			kdocObject.IndexMarkers = (from m in e.IndexMarkers
 				select new KdocIndexMarker(m.Term, m.SubTerm, m.SortKey, m.SubSortKey, m.See, m.SeeAlso)).ToList();
 		}
 
@@ -474,10 +473,10 @@ public static class KdocConverter
 		LayoutObject? linkNext = e.LinkNext;
 		if (linkNext != null)
 		{
-			string? text = linkNext.FrameName;
-			if (text != null && text.Length > 0)
+			string? targetName = linkNext.FrameName;
+			if (targetName != null && targetName.Length > 0)
 			{
-				kdocObject2.LinkNext = text;
+				kdocObject.LinkNext = targetName;
 				if (string.IsNullOrEmpty(e.FrameName))
 				{
 					report.Warning(part, path, "Artikel-Verkettung ohne eigenen Rahmennamen — die Verkettung bleibt im Dokument gespeichert, der Zielrahmen aber namenlos unter einem generierten Schlüssel");
@@ -493,114 +492,114 @@ public static class KdocConverter
 		switch (e)
 		{
 		case PageNumberFrame pageNumberFrame:
-			kdocObject2.Kind = KdocObjectKind.PageNumber;
-			kdocObject2.Format = pageNumberFrame.Format;
-			kdocObject2.Style = CheckStyle(pageNumberFrame.Style, report, part, path);
+			kdocObject.Kind = KdocObjectKind.PageNumber;
+			kdocObject.Format = pageNumberFrame.Format;
+			kdocObject.Style = CheckStyle(pageNumberFrame.Style, report, part, path);
 			break;
 		case PartialInstance partialInstance:
-			kdocObject2.Kind = KdocObjectKind.Partial;
-			kdocObject2.TemplateName = partialInstance.TemplateName;
+			kdocObject.Kind = KdocObjectKind.Partial;
+			kdocObject.TemplateName = partialInstance.TemplateName;
 			if (partialInstance.Arguments.Count > 0)
 			{
 				// The argument map is written only when it holds entries.
-				kdocObject2.Arguments = partialInstance.Arguments;
+				kdocObject.Arguments = partialInstance.Arguments;
 			}
 			break;
 		case TextFrame textFrame:
-			kdocObject2.Kind = KdocObjectKind.Text;
-			kdocObject2.Style = CheckStyle(textFrame.Style, report, part, path);
+			kdocObject.Kind = KdocObjectKind.Text;
+			kdocObject.Style = CheckStyle(textFrame.Style, report, part, path);
 			// Styled runs take precedence. Plain text is written only when the frame has no runs.
 			if (textFrame.Runs.Count > 0)
 			{
-				kdocObject2.Runs = ToRuns(textFrame.Runs, report, part, path, depth);
+				kdocObject.Runs = ToRuns(textFrame.Runs, report, part, path, depth);
 			}
 			else
 			{
-				kdocObject2.Text = textFrame.Text;
+				kdocObject.Text = textFrame.Text;
 			}
-			kdocObject2.HyphenationEnabled = textFrame.HyphenationEnabled;
-			kdocObject2.HyphenationLanguage = textFrame.HyphenationLanguage;
-			kdocObject2.TextPadding = ToKdocInsets(textFrame.Padding);
+			kdocObject.HyphenationEnabled = textFrame.HyphenationEnabled;
+			kdocObject.HyphenationLanguage = textFrame.HyphenationLanguage;
+			kdocObject.TextPadding = ToKdocInsets(textFrame.Padding);
 			// Top alignment is written as null. The loader turns null back into Top.
-			kdocObject2.TextVerticalAlignment = ((textFrame.VerticalAlignment != VerticalAlignment.Top) ? new VerticalAlignment?(textFrame.VerticalAlignment) : null);
+			kdocObject.TextVerticalAlignment = ((textFrame.VerticalAlignment != VerticalAlignment.Top) ? new VerticalAlignment?(textFrame.VerticalAlignment) : null);
 			// Only a flag is stored. On load the frame attaches the document's line numbering, not
 			// a state of its own.
-			kdocObject2.LineNumbered = textFrame.LineNumbers != null;
+			kdocObject.LineNumbered = textFrame.LineNumbers != null;
 			break;
 		case FloatClearMarker:
-			kdocObject2.Kind = KdocObjectKind.FloatClear;
+			kdocObject.Kind = KdocObjectKind.FloatClear;
 			break;
 		case ConnectorFrame connectorFrame:
-			kdocObject2.Kind = KdocObjectKind.Connector;
-			kdocObject2.SourceName = connectorFrame.SourceName;
-			kdocObject2.TargetName = connectorFrame.TargetName;
-			kdocObject2.SourceGlue = connectorFrame.SourceGlue;
-			kdocObject2.TargetGlue = connectorFrame.TargetGlue;
-			kdocObject2.Routing = connectorFrame.Routing;
-			kdocObject2.Gap = connectorFrame.Gap;
-			kdocObject2.StrokeColor = connectorFrame.StrokeColor;
-			kdocObject2.LineWidth = connectorFrame.LineWidth;
-			kdocObject2.Dash = connectorFrame.Dash;
-			kdocObject2.ArrowAtTarget = connectorFrame.ArrowAtTarget;
-			kdocObject2.ArrowAtSource = connectorFrame.ArrowAtSource;
-			kdocObject2.ArrowSize = connectorFrame.ArrowSize;
-			kdocObject2.StartLineEnd = connectorFrame.SourceEnd;
-			kdocObject2.EndLineEnd = connectorFrame.TargetEnd;
+			kdocObject.Kind = KdocObjectKind.Connector;
+			kdocObject.SourceName = connectorFrame.SourceName;
+			kdocObject.TargetName = connectorFrame.TargetName;
+			kdocObject.SourceGlue = connectorFrame.SourceGlue;
+			kdocObject.TargetGlue = connectorFrame.TargetGlue;
+			kdocObject.Routing = connectorFrame.Routing;
+			kdocObject.Gap = connectorFrame.Gap;
+			kdocObject.StrokeColor = connectorFrame.StrokeColor;
+			kdocObject.LineWidth = connectorFrame.LineWidth;
+			kdocObject.Dash = connectorFrame.Dash;
+			kdocObject.ArrowAtTarget = connectorFrame.ArrowAtTarget;
+			kdocObject.ArrowAtSource = connectorFrame.ArrowAtSource;
+			kdocObject.ArrowSize = connectorFrame.ArrowSize;
+			kdocObject.StartLineEnd = connectorFrame.SourceEnd;
+			kdocObject.EndLineEnd = connectorFrame.TargetEnd;
 			break;
 		case ShapeFrame shapeFrame:
 		{
-			kdocObject2.Kind = KdocObjectKind.Shape;
-			kdocObject2.Shape = shapeFrame.Kind;
+			kdocObject.Kind = KdocObjectKind.Shape;
+			kdocObject.Shape = shapeFrame.Kind;
 			IReadOnlyList<(double, double)>? points = shapeFrame.Points;
 			if (points != null && points.Count > 0)
 			{
-				double[] array = new double[points.Count * 2];
+				double[] coordinates = new double[points.Count * 2];
 				for (int index = 0; index < points.Count; index++)
 				{
-					array[index * 2] = points[index].Item1;
-					array[index * 2 + 1] = points[index].Item2;
+					coordinates[index * 2] = points[index].Item1;
+					coordinates[index * 2 + 1] = points[index].Item2;
 				}
 
-				kdocObject2.Points = array;
+				kdocObject.Points = coordinates;
 			}
 
-			kdocObject2.ShapeClosed = shapeFrame.Closed;
-			kdocObject2.PathSegments = shapeFrame.PathSegments;
-			kdocObject2.EvenOdd = shapeFrame.EvenOdd;
-			kdocObject2.FillOpacity = shapeFrame.FillOpacity;
-			kdocObject2.StrokeOpacity = shapeFrame.StrokeOpacity;
-			kdocObject2.FillHatch = shapeFrame.FillHatch;
-			kdocObject2.FillColor = shapeFrame.FillColor;
-			kdocObject2.StrokeColor = shapeFrame.StrokeColor;
-			kdocObject2.LineWidth = shapeFrame.LineWidth;
-			kdocObject2.Dash = shapeFrame.Dash;
-			kdocObject2.LineCap = shapeFrame.LineCap;
-			kdocObject2.LineJoin = shapeFrame.LineJoin;
-			kdocObject2.DashLengths = shapeFrame.DashLengths;
-			kdocObject2.StartLineEnd = shapeFrame.StartLineEnd;
-			kdocObject2.EndLineEnd = shapeFrame.EndLineEnd;
-			kdocObject2.FillColorSpace = ToKdocColorSpace(shapeFrame.FillColorSpace, report, part, path + "FillColorSpace/");
-			kdocObject2.FillTints = shapeFrame.FillTints;
-			kdocObject2.StrokeTints = shapeFrame.StrokeTints;
-			kdocObject2.StrokeColorSpace = ToKdocColorSpace(shapeFrame.StrokeColorSpace, report, part, path + "StrokeColorSpace/");
-			kdocObject2.FillGradient = ToKdocGradient(shapeFrame.FillGradient, report, part, path + "FillGradient/");
-			kdocObject2.DropShadowOutline = shapeFrame.DropShadowFollowsOutline;
-			WriteShapeExtras(shapeFrame, kdocObject2);
+			kdocObject.ShapeClosed = shapeFrame.Closed;
+			kdocObject.PathSegments = shapeFrame.PathSegments;
+			kdocObject.EvenOdd = shapeFrame.EvenOdd;
+			kdocObject.FillOpacity = shapeFrame.FillOpacity;
+			kdocObject.StrokeOpacity = shapeFrame.StrokeOpacity;
+			kdocObject.FillHatch = shapeFrame.FillHatch;
+			kdocObject.FillColor = shapeFrame.FillColor;
+			kdocObject.StrokeColor = shapeFrame.StrokeColor;
+			kdocObject.LineWidth = shapeFrame.LineWidth;
+			kdocObject.Dash = shapeFrame.Dash;
+			kdocObject.LineCap = shapeFrame.LineCap;
+			kdocObject.LineJoin = shapeFrame.LineJoin;
+			kdocObject.DashLengths = shapeFrame.DashLengths;
+			kdocObject.StartLineEnd = shapeFrame.StartLineEnd;
+			kdocObject.EndLineEnd = shapeFrame.EndLineEnd;
+			kdocObject.FillColorSpace = ToKdocColorSpace(shapeFrame.FillColorSpace, report, part, path + "FillColorSpace/");
+			kdocObject.FillTints = shapeFrame.FillTints;
+			kdocObject.StrokeTints = shapeFrame.StrokeTints;
+			kdocObject.StrokeColorSpace = ToKdocColorSpace(shapeFrame.StrokeColorSpace, report, part, path + "StrokeColorSpace/");
+			kdocObject.FillGradient = ToKdocGradient(shapeFrame.FillGradient, report, part, path + "FillGradient/");
+			kdocObject.DropShadowOutline = shapeFrame.DropShadowFollowsOutline;
+			WriteShapeExtras(shapeFrame, kdocObject);
 			break;
 		}
 		case ImageFrame imageFrame:
 		{
-			kdocObject2.Kind = KdocObjectKind.Image;
-			kdocObject2.Fit = imageFrame.Fit;
-			kdocObject2.Alignment = imageFrame.Alignment;
-			kdocObject2.CropScale = imageFrame.CropScale;
-			kdocObject2.CropOffsetX = imageFrame.CropOffsetX;
-			kdocObject2.CropOffsetY = imageFrame.CropOffsetY;
+			kdocObject.Kind = KdocObjectKind.Image;
+			kdocObject.Fit = imageFrame.Fit;
+			kdocObject.Alignment = imageFrame.Alignment;
+			kdocObject.CropScale = imageFrame.CropScale;
+			kdocObject.CropOffsetX = imageFrame.CropOffsetX;
+			kdocObject.CropOffsetY = imageFrame.CropOffsetY;
 			// A source path takes precedence. Without one, the name is derived from the image
 			// bytes. A null result means no usable format was recognised, and the image is
 			// dropped.
-			kdocObject2.Source = ((!string.IsNullOrEmpty(imageFrame.SourcePath)) ? imageFrame.SourcePath : KdocFormat.ImplicitImageName(imageFrame.ImageBytes.Span));
-			if (kdocObject2.Source == null)
+			kdocObject.Source = ((!string.IsNullOrEmpty(imageFrame.SourcePath)) ? imageFrame.SourcePath : KdocFormat.ImplicitImageName(imageFrame.ImageBytes.Span));
+			if (kdocObject.Source == null)
 			{
 				report.Error(part, path, "Bild ohne Anzeige (weder Quellpfad noch erkanntes Format) wird nicht gespeichert");
 				return null;
@@ -609,44 +608,44 @@ public static class KdocConverter
 			break;
 		}
 		case TableFrame tableFrame:
-			kdocObject2.Kind = KdocObjectKind.Table;
-			kdocObject2.Table = ToKdocTable(tableFrame, report, part, path, depth);
+			kdocObject.Kind = KdocObjectKind.Table;
+			kdocObject.Table = ToKdocTable(tableFrame, report, part, path, depth);
 			break;
 		case ListFrame listFrame:
-			kdocObject2.Kind = KdocObjectKind.List;
-			kdocObject2.List = ToKdocList(listFrame, report, part, path, depth);
+			kdocObject.Kind = KdocObjectKind.List;
+			kdocObject.List = ToKdocList(listFrame, report, part, path, depth);
 			break;
 		case ObjectGroup objectGroup:
-			kdocObject2.Kind = KdocObjectKind.Group;
-			kdocObject2.Items = new List<KdocObject>();
+			kdocObject.Kind = KdocObjectKind.Group;
+			kdocObject.Items = new List<KdocObject>();
 			for (int j = 0; j < objectGroup.Items.Count; j++)
 			{
-				KdocObject? kdocObject3 = ToKdocObject(objectGroup.Items[j], report, part, path + "Item " + FormatIndex(j) + "/", depth + 1);
-				if (kdocObject3 != null)
+				KdocObject? kdocItem = ToKdocObject(objectGroup.Items[j], report, part, path + "Item " + FormatIndex(j) + "/", depth + 1);
+				if (kdocItem != null)
 				{
-					kdocObject2.Items.Add(kdocObject3);
+					kdocObject.Items.Add(kdocItem);
 				}
 			}
 			break;
 		case BoxFrame boxFrame:
-			kdocObject2.Kind = KdocObjectKind.Box;
-			kdocObject2.Box = ToKdocBox(boxFrame, report, part, path);
-			kdocObject2.Items = ToKdocObjects(boxFrame.Items, report, part, path, depth);
+			kdocObject.Kind = KdocObjectKind.Box;
+			kdocObject.Box = ToKdocBox(boxFrame, report, part, path);
+			kdocObject.Items = ToKdocObjects(boxFrame.Items, report, part, path, depth);
 			break;
 		case FlexFrame flexFrame:
 		{
-			kdocObject2.Kind = KdocObjectKind.Flex;
+			kdocObject.Kind = KdocObjectKind.Flex;
 			KdocFlex kdocFlex = new KdocFlex()
 			{
 				Direction = flexFrame.Direction, Justify = flexFrame.Justify, AlignItems = flexFrame.AlignItems, Gap = flexFrame.Gap
 			};
-			kdocObject2.Flex = kdocFlex;
-			kdocObject2.Items = ToKdocObjects(flexFrame.Items, report, part, path, depth);
+			kdocObject.Flex = kdocFlex;
+			kdocObject.Items = ToKdocObjects(flexFrame.Items, report, part, path, depth);
 			break;
 		}
 		case GridFrame gridFrame:
 		{
-			kdocObject2.Kind = KdocObjectKind.Grid;
+			kdocObject.Kind = KdocObjectKind.Grid;
 			KdocGrid kdocGrid = new KdocGrid()
 			{
 				ColumnGap = gridFrame.ColumnGap, RowGap = gridFrame.RowGap
@@ -658,45 +657,44 @@ public static class KdocConverter
 					IsFraction = column.IsFraction, Value = column.Value
 				});
 			}
-			kdocObject2.Grid = kdocGrid;
-			kdocObject2.Items = ToKdocObjects(gridFrame.Items, report, part, path, depth);
+			kdocObject.Grid = kdocGrid;
+			kdocObject.Items = ToKdocObjects(gridFrame.Items, report, part, path, depth);
 			break;
 		}
 		case DropCapFrame dropCapFrame:
-			kdocObject2.Kind = KdocObjectKind.DropCap;
-			kdocObject2.DropCap = new KdocDropCap()
+			kdocObject.Kind = KdocObjectKind.DropCap;
+			kdocObject.DropCap = new KdocDropCap()
 			{
 				Text = dropCapFrame.Text, LineCount = dropCapFrame.Cap.LineCount, CharacterCount = dropCapFrame.Cap.CharacterCount, Style = CheckStyle(dropCapFrame.Style, report, part, path), InitialColor = dropCapFrame.InitialColor
 			};
 			break;
 		case ConditionalFrame conditionalFrame:
-			kdocObject2.Kind = KdocObjectKind.Conditional;
-			kdocObject2.Visible = conditionalFrame.Visible;
-			kdocObject2.LayerName = conditionalFrame.Layer?.Name;
-			kdocObject2.Content = ToKdocObject(conditionalFrame.Content, report, part, path + "Condition/", depth + 1);
+			kdocObject.Kind = KdocObjectKind.Conditional;
+			kdocObject.Visible = conditionalFrame.Visible;
+			kdocObject.LayerName = conditionalFrame.Layer?.Name;
+			kdocObject.Content = ToKdocObject(conditionalFrame.Content, report, part, path + "Condition/", depth + 1);
 			break;
 		case ColumnsFrame columnsFrame:
 		{
-			kdocObject2.Kind = KdocObjectKind.Columns;
+			kdocObject.Kind = KdocObjectKind.Columns;
 			KdocColumns kdocColumns = new KdocColumns()
 			{
 				Count = columnsFrame.Count, Gap = columnsFrame.Gap
 			};
-			kdocObject2.Columns = kdocColumns;
-			KdocObject kdocObject4 = kdocObject2;
+			kdocObject.Columns = kdocColumns;
 			IEnumerable<LayoutObject> items = columnsFrame.Children;
-			kdocObject4.Items = ToKdocObjects(new System.Collections.Generic.List<LayoutObject>(items), report, part, path, depth);
+			kdocObject.Items = ToKdocObjects(new System.Collections.Generic.List<LayoutObject>(items), report, part, path, depth);
 			break;
 		}
 		case RotatedFrame rotatedFrame:
-			kdocObject2.Kind = KdocObjectKind.RotatedText;
-			kdocObject2.Text = rotatedFrame.Text;
-			kdocObject2.Style = CheckStyle(rotatedFrame.Style, report, part, path);
-			kdocObject2.Clockwise = rotatedFrame.Clockwise;
+			kdocObject.Kind = KdocObjectKind.RotatedText;
+			kdocObject.Text = rotatedFrame.Text;
+			kdocObject.Style = CheckStyle(rotatedFrame.Style, report, part, path);
+			kdocObject.Clockwise = rotatedFrame.Clockwise;
 			break;
 		case ChartFrame chartFrame:
 		{
-			kdocObject2.Kind = KdocObjectKind.Chart;
+			kdocObject.Kind = KdocObjectKind.Chart;
 			KdocChart kdocChart = new KdocChart()
 			{
 				Kind = chartFrame.Kind, LabelSize = chartFrame.LabelSize
@@ -743,12 +741,12 @@ public static class KdocConverter
 			kdocChart.CategoryAxis = chartFrame.CategoryAxis;
 			kdocChart.SecondaryValueAxis = chartFrame.SecondaryValueAxis;
 			kdocChart.HighLowLines = chartFrame.HighLowLines;
-			kdocObject2.Chart = kdocChart;
+			kdocObject.Chart = kdocChart;
 			break;
 		}
 		case TextPathFrame textPathFrame:
 		{
-			kdocObject2.Kind = KdocObjectKind.TextPath;
+			kdocObject.Kind = KdocObjectKind.TextPath;
 			KdocTextPath kdocTextPath = new KdocTextPath()
 			{
 				Text = textPathFrame.Text, Font = textPathFrame.Font, FontSize = textPathFrame.FontSize
@@ -759,7 +757,7 @@ public static class KdocConverter
 				kdocTextPath.Path.Add(pointY);
 			}
 			kdocTextPath.Color.AddRange(textPathFrame.Color);
-			kdocObject2.TextPath = kdocTextPath;
+			kdocObject.TextPath = kdocTextPath;
 			break;
 		}
 		default:
@@ -769,9 +767,9 @@ public static class KdocConverter
 			KdocObjektart? kdocObjektart = KdocObjektarten.ZuLayout(e);
 			if (kdocObjektart != null)
 			{
-				kdocObject2.Kind = KdocObjectKind.Erweiterung;
-				kdocObject2.ArtName = kdocObjektart.Name;
-				if (!kdocObjektart.AusLayout(e, kdocObject2, new KdocAusLayout(report, part, path, depth)))
+				kdocObject.Kind = KdocObjectKind.Erweiterung;
+				kdocObject.ArtName = kdocObjektart.Name;
+				if (!kdocObjektart.AusLayout(e, kdocObject, new KdocAusLayout(report, part, path, depth)))
 				{
 					return null;
 				}
@@ -785,17 +783,17 @@ public static class KdocConverter
 		}
 		}
 
-		return kdocObject2;
+		return kdocObject;
 	}
 
 	/// <summary>Converts styled runs into records; an anchored inline object becomes an <see cref="KdocRun.InlineObject"/>.</summary>
 	public static List<KdocRun> ToRuns(IReadOnlyList<StyledRun> runs, KdocValidationReport report, string part, string path, int depth)
 	{
-		List<KdocRun> list = new List<KdocRun>(runs.Count);
+		List<KdocRun> kdocRuns = new List<KdocRun>(runs.Count);
 		for (int i = 0; i < runs.Count; i++)
 		{
 			StyledRun styledRun = runs[i];
-			KdocRun item = WithRunExtras(new KdocRun(styledRun.Text, (styledRun.Style == null) ? null : CheckStyle(styledRun.Style, report, part, path + "Style"), styledRun.Hyphenate, styledRun.HyphenationLanguage)
+			KdocRun kdocRun = WithRunExtras(new KdocRun(styledRun.Text, (styledRun.Style == null) ? null : CheckStyle(styledRun.Style, report, part, path + "Style"), styledRun.Hyphenate, styledRun.HyphenationLanguage)
 			{
 				ParagraphStyle = ((styledRun.ParagraphStyle == null) ? null : CheckStyle(styledRun.ParagraphStyle, report, part, path + "Style"))
 			}, styledRun);
@@ -807,7 +805,7 @@ public static class KdocConverter
 				// kept.
 				if (inline is AnchoredObject anchoredObject)
 				{
-					item = item with
+					kdocRun = kdocRun with
 					{
 						InlineObject = ToKdocObject(anchoredObject.Inner, report, part, path + "Run " + FormatIndex(i) + "/Inline/", depth + 1),
 						InlineWidth = anchoredObject.Width,
@@ -820,15 +818,15 @@ public static class KdocConverter
 					report.Warning(part, path + "Run " + FormatIndex(i) + "/", "Inline-Objekt-Art '" + inline.GetType().Name + "' wird beim Speichern ausgelassen — im Universellen Layout ist nur das verankerte Layoutobjekt als Inline-Objekt definiert");
 				}
 			}
-			list.Add(item);
+			kdocRuns.Add(kdocRun);
 		}
-		return list;
+		return kdocRuns;
 	}
 
 	/// <summary>Converts run records into styled runs; inline objects are built back into anchored layout objects.</summary>
 	public static List<StyledRun> FromRuns(IReadOnlyList<KdocRun> runs, Func<string, ReadOnlyMemory<byte>?> resources, KdocValidationReport report, string part, string? itemName, LayoutDocument? layout)
 	{
-		List<StyledRun> list = new List<StyledRun>(runs.Count);
+		List<StyledRun> styledRuns = new List<StyledRun>(runs.Count);
 		foreach (KdocRun run in runs)
 		{
 			KdocObject? inlineObject = run.InlineObject;
@@ -839,16 +837,16 @@ public static class KdocConverter
 				LayoutObject? layoutObject = ToLayoutObject(inlineObject, resources, report, part, itemName, layout);
 				if (layoutObject != null)
 				{
-					StyledRun item = new AnchoredObject(layoutObject, run.InlineWidth, run.InlineAscent, run.InlineDescent).ToRun(run.Style) with
+					StyledRun anchoredRun = new AnchoredObject(layoutObject, run.InlineWidth, run.InlineAscent, run.InlineDescent).ToRun(run.Style) with
 					{
 						Hyphenate = run.Hyphenate, HyphenationLanguage = run.HyphenationLanguage, ParagraphStyle = run.ParagraphStyle
 					};
-					list.Add(item);
+					styledRuns.Add(anchoredRun);
 					continue;
 				}
 			}
 
-			list.Add(new StyledRun(run.Text, run.Style)
+			styledRuns.Add(new StyledRun(run.Text, run.Style)
 			{
 				Hyphenate = run.Hyphenate, HyphenationLanguage = run.HyphenationLanguage, ParagraphStyle = run.ParagraphStyle
 			});
@@ -856,12 +854,12 @@ public static class KdocConverter
 
 		// Link, language and highlight extras are applied in a second pass by index. This pairs
 		// correctly because the loop above adds exactly one run per record, in the same order.
-		for (int i = 0; i < list.Count; i++)
+		for (int i = 0; i < styledRuns.Count; i++)
 		{
-			list[i] = WithRunExtras(list[i], runs[i]);
+			styledRuns[i] = WithRunExtras(styledRuns[i], runs[i]);
 		}
 
-		return list;
+		return styledRuns;
 	}
 
 	/// <summary>Freeform part of a vector shape: multi-contour geometry, opacity, and patterns.</summary>
@@ -872,18 +870,17 @@ public static class KdocConverter
 		{
 			target.Contours = contours.Select<IReadOnlyList<(double, double)>, IReadOnlyList<double>>(delegate(IReadOnlyList<(double, double)> c)
 			{
-				List<double> list = new List<double>();
-				list.AddRange(c.SelectMany(p => new double[2] { p.Item1, p.Item2 }));
-				return list;
+				List<double> coordinates = new List<double>();
+				coordinates.AddRange(c.SelectMany(p => new double[2] { p.Item1, p.Item2 }));
+				return coordinates;
 			}).ToList();
 		}
 		IReadOnlyList<(double, double)>? strokeBands = shape.StrokeBands;
 		if (strokeBands != null && strokeBands.Count > 0)
 		{
-			KdocObject kdocObject = target;
-			List<double> list = new List<double>();
-			list.AddRange(strokeBands.SelectMany(b => new double[2] { b.Item1, b.Item2 }));
-			kdocObject.StrokeBands = new List<double>(list);
+			List<double> bands = new List<double>();
+			bands.AddRange(strokeBands.SelectMany(b => new double[2] { b.Item1, b.Item2 }));
+			target.StrokeBands = new List<double>(bands);
 		}
 
 		TilingPattern? fillPattern = shape.FillPattern;
@@ -950,32 +947,32 @@ public static class KdocConverter
 		List<IReadOnlyList<double>>? contours = source.Contours;
 		if (contours != null && contours.Count > 0)
 		{
-			List<IReadOnlyList<(double, double)>> list = new List<IReadOnlyList<(double, double)>>(contours.Count);
-			foreach (IReadOnlyList<double> item in contours)
+			List<IReadOnlyList<(double, double)>> pointContours = new List<IReadOnlyList<(double, double)>>(contours.Count);
+			foreach (IReadOnlyList<double> contour in contours)
 			{
-				List<(double, double)> list2 = new List<(double, double)>(item.Count / 2);
-				for (int i = 0; i + 1 < item.Count; i += 2)
+				List<(double, double)> points = new List<(double, double)>(contour.Count / 2);
+				for (int i = 0; i + 1 < contour.Count; i += 2)
 				{
-					list2.Add((item[i], item[i + 1]));
+					points.Add((contour[i], contour[i + 1]));
 				}
 
-				list.Add(list2);
+				pointContours.Add(points);
 			}
 
-			shape.Contours = list;
+			shape.Contours = pointContours;
 		}
 
 		IReadOnlyList<double>? strokeBands = source.StrokeBands;
 		// Stroke bands are read in pairs. A trailing odd value is ignored.
 		if (strokeBands != null && strokeBands.Count >= 2)
 		{
-			List<(double, double)> list3 = new List<(double, double)>(strokeBands.Count / 2);
+			List<(double, double)> bands = new List<(double, double)>(strokeBands.Count / 2);
 			for (int j = 0; j + 1 < strokeBands.Count; j += 2)
 			{
-				list3.Add((strokeBands[j], strokeBands[j + 1]));
+				bands.Add((strokeBands[j], strokeBands[j + 1]));
 			}
 
-			shape.StrokeBands = list3;
+			shape.StrokeBands = bands;
 		}
 
 		KdocTilingPattern? fillPattern = source.FillPattern;
@@ -1001,9 +998,9 @@ public static class KdocConverter
 			{
 				shape.FillMeshShading = new MeshShadingFill(fillMeshShading.ShadingType, fillMeshShading.ColorSpaceKind, fillMeshShading.BitsPerCoordinate, fillMeshShading.BitsPerComponent, fillMeshShading.BitsPerFlag, fillMeshShading.Decode, fillMeshShading.VerticesPerRow, fillMeshShading.Data);
 			}
-			catch (ArgumentException ex2)
+			catch (ArgumentException ex)
 			{
-				report.Error(part, Where(itemName), "Gitterfüllung ungültig — " + ex2.Message);
+				report.Error(part, Where(itemName), "Gitterfüllung ungültig — " + ex.Message);
 			}
 		}
 
@@ -1012,11 +1009,11 @@ public static class KdocConverter
 		{
 			// A missing fill image resource is reported by LoadResource, and the shape loads
 			// without the fill.
-			ReadOnlyMemory<byte>? readOnlyMemory = LoadResource(fillImage.Source, "FillImage", resources, report, part, itemName);
-			if (readOnlyMemory.HasValue)
+			ReadOnlyMemory<byte>? imageData = LoadResource(fillImage.Source, "FillImage", resources, report, part, itemName);
+			if (imageData.HasValue)
 			{
-				ReadOnlyMemory<byte> value = readOnlyMemory.GetValueOrDefault();
-				shape.FillImage = new ShapeImageFill(value.ToArray())
+				ReadOnlyMemory<byte> imageBytes = imageData.GetValueOrDefault();
+				shape.FillImage = new ShapeImageFill(imageBytes.ToArray())
 				{
 					Mode = fillImage.Mode, SourceCrop = ToFractionalInsets(fillImage.SourceCrop), FillRect = ToFractionalInsets(fillImage.FillRect), TileOffsetX = fillImage.TileOffsetX, TileOffsetY = fillImage.TileOffsetY, TileScaleX = fillImage.TileScaleX, TileScaleY = fillImage.TileScaleY
 				};
@@ -1029,17 +1026,17 @@ public static class KdocConverter
 
 	private static List<KdocObject> ToKdocObjects(IReadOnlyList<LayoutObject> objects, KdocValidationReport report, string part, string path, int depth)
 	{
-		List<KdocObject> list = new List<KdocObject>();
+		List<KdocObject> kdocObjects = new List<KdocObject>();
 		for (int j = 0; j < objects.Count; j++)
 		{
 			KdocObject? kdocObject = ToKdocObject(objects[j], report, part, path + "Item " + FormatIndex(j) + "/", depth + 1);
 			if (kdocObject != null)
 			{
-				list.Add(kdocObject);
+				kdocObjects.Add(kdocObject);
 			}
 		}
 
-		return list;
+		return kdocObjects;
 	}
 
 	/// <summary>Checks the nesting depth and the number of parts of one object against the format limits; a breach is reported.</summary>
@@ -1150,9 +1147,9 @@ public static class KdocConverter
 				Kind = KdocColorSpaceKind.DeviceN
 			};
 			kdocColorSpace.Colorants.AddRange(sonderfarbmischung.Namen);
-			foreach (IReadOnlyList<double> item in sonderfarbmischung.Volltoene)
+			foreach (IReadOnlyList<double> solid in sonderfarbmischung.Volltoene)
 			{
-				kdocColorSpace.Solids.Add(item.ToArray());
+				kdocColorSpace.Solids.Add(solid.ToArray());
 			}
 
 			return kdocColorSpace;
@@ -1207,8 +1204,8 @@ public static class KdocConverter
 		KdocColorSpaceKind? kind = colorSpace?.Kind;
 		if (kind.HasValue)
 		{
-			KdocColorSpaceKind valueOrDefault = kind.GetValueOrDefault();
-			switch (valueOrDefault)
+			KdocColorSpaceKind spaceKind = kind.GetValueOrDefault();
+			switch (spaceKind)
 			{
 			// Device colour spaces are matched by name. DeviceGray and DeviceCMYK map to their own
 			// spaces, and every other name, including null, falls back to RGB.
@@ -1267,11 +1264,11 @@ public static class KdocConverter
 			throw new ArgumentException(names.Count + " Namen, aber " + solids.Count + " Volltoerten", "KdocColorSpace.Solids");
 		}
 
-		foreach (IReadOnlyList<double> item in solids)
+		foreach (IReadOnlyList<double> solid in solids)
 		{
-			if (item.Count != 4)
+			if (solid.Count != 4)
 			{
-				throw new ArgumentException("Volltor-Profil mit " + item.Count + " Volltoerten statt 4 — ohne eindeutiges Aufmischungsziel", "KdocColorSpace.Solids");
+				throw new ArgumentException("Volltor-Profil mit " + solid.Count + " Volltoerten statt 4 — ohne eindeutiges Aufmischungsziel", "KdocColorSpace.Solids");
 			}
 		}
 
@@ -1286,9 +1283,9 @@ public static class KdocConverter
 			throw new ArgumentException("Sonderfarbmischung ohne Namen.", "KdocColorSpace.Colorants");
 		}
 
-		foreach (string text in names)
+		foreach (string name in names)
 		{
-			if (string.IsNullOrWhiteSpace(text))
+			if (string.IsNullOrWhiteSpace(name))
 			{
 				throw new ArgumentException("Sonderfarbe ohne Namen.", "KdocColorSpace.Colorants");
 			}
@@ -1296,9 +1293,9 @@ public static class KdocConverter
 
 		// The solids are copied into fresh arrays, so the colour space does not share lists with
 		// the record.
-		List<IReadOnlyList<double>> list = new List<IReadOnlyList<double>>();
-		list.AddRange(solids.Select((IReadOnlyList<double> v) => (IReadOnlyList<double>)v.ToArray()));
-		return new Sonderfarbmischung(names.ToArray(), list);
+		List<IReadOnlyList<double>> solidCopies = new List<IReadOnlyList<double>>();
+		solidCopies.AddRange(solids.Select((IReadOnlyList<double> v) => (IReadOnlyList<double>)v.ToArray()));
+		return new Sonderfarbmischung(names.ToArray(), solidCopies);
 	}
 
 	private static string DescribeColorSpace(Farbraum colorSpace)
@@ -1330,13 +1327,13 @@ public static class KdocConverter
 			return null;
 		}
 
-		List<(double, double)> list = new List<(double, double)>(values.Count / 2);
+		List<(double, double)> points = new List<(double, double)>(values.Count / 2);
 		for (int i = 0; i + 1 < values.Count; i += 2)
 		{
-			list.Add((values[i], values[i + 1]));
+			points.Add((values[i], values[i + 1]));
 		}
 
-		return list;
+		return points;
 	}
 
 	/// <summary>
@@ -1400,30 +1397,30 @@ public static class KdocConverter
 
 		for (int k = 0; k < e.ColumnWidths.Count; k++)
 		{
-			KdocAreaFill? kdocAreaFill2 = ToKdocAreaFill(e.GetColumnBackground(k), k, report, part, path + "ColumnBackground " + FormatIndex(k) + "/");
-			if (kdocAreaFill2 != null)
+			KdocAreaFill? kdocAreaFill = ToKdocAreaFill(e.GetColumnBackground(k), k, report, part, path + "ColumnBackground " + FormatIndex(k) + "/");
+			if (kdocAreaFill != null)
 			{
-				kdocTable.ColumnBackgrounds.Add(kdocAreaFill2);
+				kdocTable.ColumnBackgrounds.Add(kdocAreaFill);
 			}
 		}
 
 		foreach (KeyValuePair<int, TableLineStyle> rowLine in e.RowBottomLines.OrderBy<KeyValuePair<int, TableLineStyle>, int>((KeyValuePair<int, TableLineStyle> p) => p.Key))
 		{
-			var (key, style) = rowLine;
-			KdocLine? kdocLine = ToKdocLine(style, report, part, path + "RowBottomLine " + FormatIndex(key) + "/");
+			var (row, style) = rowLine;
+			KdocLine? kdocLine = ToKdocLine(style, report, part, path + "RowBottomLine " + FormatIndex(row) + "/");
 			if (kdocLine != null)
 			{
-				kdocTable.RowBottomLines.Add(new KdocEdgeLine(key, kdocLine));
+				kdocTable.RowBottomLines.Add(new KdocEdgeLine(row, kdocLine));
 			}
 		}
 
 		foreach (KeyValuePair<int, TableLineStyle> columnLine in e.ColumnRightLines.OrderBy<KeyValuePair<int, TableLineStyle>, int>((KeyValuePair<int, TableLineStyle> p) => p.Key))
 		{
-			var (key2, style2) = columnLine;
-			KdocLine? kdocLine2 = ToKdocLine(style2, report, part, path + "ColumnRightLine " + FormatIndex(key2) + "/");
-			if (kdocLine2 != null)
+			var (column, style) = columnLine;
+			KdocLine? kdocLine = ToKdocLine(style, report, part, path + "ColumnRightLine " + FormatIndex(column) + "/");
+			if (kdocLine != null)
 			{
-				kdocTable.ColumnRightLines.Add(new KdocEdgeLine(key2, kdocLine2));
+				kdocTable.ColumnRightLines.Add(new KdocEdgeLine(column, kdocLine));
 			}
 		}
 
@@ -1434,18 +1431,18 @@ public static class KdocConverter
 
 		foreach (KeyValuePair<int, HyphenationSetting> columnHyphenation in e.ColumnHyphenations().OrderBy<KeyValuePair<int, HyphenationSetting>, int>((KeyValuePair<int, HyphenationSetting> p) => p.Key))
 		{
-			var (key3, hyphenationSetting) = columnHyphenation;
-			kdocTable.ColumnHyphenation.Add(new KdocColumnHyphenation(key3, hyphenationSetting.Enabled, hyphenationSetting.Language));
+			var (column, hyphenationSetting) = columnHyphenation;
+			kdocTable.ColumnHyphenation.Add(new KdocColumnHyphenation(column, hyphenationSetting.Enabled, hyphenationSetting.Language));
 		}
 
-		for (int l = 0; l < e.RowCount; l++)
+		for (int rowIndex = 0; rowIndex < e.RowCount; rowIndex++)
 		{
-			List<KdocTableCell> list = new List<KdocTableCell>();
-			IReadOnlyList<TableCell> readOnlyList = e.Row(l);
-			for (int m = 0; m < readOnlyList.Count; m++)
+			List<KdocTableCell> kdocCells = new List<KdocTableCell>();
+			IReadOnlyList<TableCell> cells = e.Row(rowIndex);
+			for (int cellIndex = 0; cellIndex < cells.Count; cellIndex++)
 			{
-				string text = path + "Row " + FormatIndex(l) + "/Cell " + FormatIndex(m) + "/";
-				TableCell tableCell = readOnlyList[m];
+				string cellPath = path + "Row " + FormatIndex(rowIndex) + "/Cell " + FormatIndex(cellIndex) + "/";
+				TableCell tableCell = cells[cellIndex];
 				KdocTableCell kdocTableCell = new KdocTableCell
 				{
 					HyphenationEnabled = tableCell.Hyphenation?.Enabled,
@@ -1454,24 +1451,24 @@ public static class KdocConverter
 					Padding = tableCell.Padding,
 					Spacing = tableCell.Spacing,
 					VerticalAlignment = tableCell.VerticalAlignment,
-					BorderTop = ToKdocLine(tableCell.BorderTop, report, part, text + "BorderTop/"),
-					BorderRight = ToKdocLine(tableCell.BorderRight, report, part, text + "BorderRight/"),
-					BorderBottom = ToKdocLine(tableCell.BorderBottom, report, part, text + "BorderBottom/"),
-					BorderLeft = ToKdocLine(tableCell.BorderLeft, report, part, text + "BorderLeft/")
+					BorderTop = ToKdocLine(tableCell.BorderTop, report, part, cellPath + "BorderTop/"),
+					BorderRight = ToKdocLine(tableCell.BorderRight, report, part, cellPath + "BorderRight/"),
+					BorderBottom = ToKdocLine(tableCell.BorderBottom, report, part, cellPath + "BorderBottom/"),
+					BorderLeft = ToKdocLine(tableCell.BorderLeft, report, part, cellPath + "BorderLeft/")
 				};
-				kdocTableCell.BackgroundGradient = ToKdocGradient(tableCell.BackgroundGradient, report, part, text + "BackgroundGradient/");
+				kdocTableCell.BackgroundGradient = ToKdocGradient(tableCell.BackgroundGradient, report, part, cellPath + "BackgroundGradient/");
 				ReadOnlyMemory<byte>? backgroundImage = tableCell.BackgroundImage;
 				if (backgroundImage.HasValue)
 				{
-					ReadOnlyMemory<byte> valueOrDefault = backgroundImage.GetValueOrDefault();
+					ReadOnlyMemory<byte> imageBytes = backgroundImage.GetValueOrDefault();
 					// An empty byte buffer counts as no background image and produces no finding.
-					if (valueOrDefault.Length > 0)
+					if (imageBytes.Length > 0)
 					{
 						// Background images are stored only by resource name. Bytes without a name
 						// are reported, and the rest of the cell is still saved.
 						if (string.IsNullOrEmpty(tableCell.BackgroundImageSource))
 						{
-							report.Error(part, text, "Zellenhintergrund-Bild ohne benanntes Bild in den Ressourcen wird nicht gespeichert");
+							report.Error(part, cellPath, "Zellenhintergrund-Bild ohne benanntes Bild in den Ressourcen wird nicht gespeichert");
 						}
 						else
 						{
@@ -1480,17 +1477,17 @@ public static class KdocConverter
 						}
 					}
 				}
-				for (int n = 0; n < tableCell.Objects.Count; n++)
+				for (int objectIndex = 0; objectIndex < tableCell.Objects.Count; objectIndex++)
 				{
-					KdocObject? kdocObject = ToKdocObject(tableCell.Objects[n], report, part, text + "Item " + FormatIndex(n) + "/", depth + 1);
+					KdocObject? kdocObject = ToKdocObject(tableCell.Objects[objectIndex], report, part, cellPath + "Item " + FormatIndex(objectIndex) + "/", depth + 1);
 					if (kdocObject != null)
 					{
 						kdocTableCell.Objects.Add(kdocObject);
 					}
 				}
-				list.Add(kdocTableCell);
+				kdocCells.Add(kdocTableCell);
 			}
-			kdocTable.Rows.Add(list);
+			kdocTable.Rows.Add(kdocCells);
 		}
 		return kdocTable;
 	}
@@ -1597,7 +1594,7 @@ public static class KdocConverter
 		PhysicalFont? embeddedFont = style?.EmbeddedFont;
 		if (embeddedFont != null && embeddedFont.Kind == PhysicalFontKind.Embedded)
 		{
-			string text = RegisterFont(embeddedFont, report);
+			string fontName = RegisterFont(embeddedFont, report);
 			// An existing font name is kept. The registered name is filled in only when the style
 			// has none.
 			if (style.FontName == null || style.FontName.Length == 0)
@@ -1605,7 +1602,7 @@ public static class KdocConverter
 				return style with
 				{
 					EmbeddedFont = null,
-					FontName = text
+					FontName = fontName
 				};
 			}
 
@@ -1625,9 +1622,9 @@ public static class KdocConverter
 	public static string RegisterFont(PhysicalFont handle, KdocValidationReport report)
 	{
 		ReadOnlyMemory<byte> bytes = handle.Program.Bytes;
-		string text = KdocFormat.EmbeddedFontName(bytes.Span);
-		report.CollectedFonts[text] = bytes;
-		return text;
+		string fontName = KdocFormat.EmbeddedFontName(bytes.Span);
+		report.CollectedFonts[fontName] = bytes;
+		return fontName;
 	}
 
 	/// <summary>
@@ -1637,10 +1634,10 @@ public static class KdocConverter
 	{
 		if (bleed.HasValue)
 		{
-			PageBleed valueOrDefault = bleed.GetValueOrDefault();
-			if (!valueOrDefault.IsNone)
+			PageBleed pageBleed = bleed.GetValueOrDefault();
+			if (!pageBleed.IsNone)
 			{
-				return new KdocBleed(valueOrDefault.Top, valueOrDefault.Right, valueOrDefault.Bottom, valueOrDefault.Left);
+				return new KdocBleed(pageBleed.Top, pageBleed.Right, pageBleed.Bottom, pageBleed.Left);
 			}
 		}
 
@@ -1708,35 +1705,35 @@ public static class KdocConverter
 	/// </summary>
 	private static void DefineInBaseOrder<T>(IReadOnlyList<T> entries, Func<T, string> name, Func<T, string?> basedOn, Action<T> define)
 	{
-		List<T> list = new List<T>(entries);
-		System.Collections.Generic.HashSet<string> hashSet = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
-		while (list.Count > 0)
+		List<T> pending = new List<T>(entries);
+		System.Collections.Generic.HashSet<string> definedNames = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+		while (pending.Count > 0)
 		{
-			bool flag = false;
+			bool progressed = false;
 			// The list is walked backwards so that RemoveAt on the current index leaves the
 			// indices still to visit unchanged.
-			for (int num = list.Count - 1; num >= 0; num--)
+			for (int index = pending.Count - 1; index >= 0; index--)
 			{
-				T val = list[num];
-				string? text = basedOn(val);
+				T entry = pending[index];
+				string? baseName = basedOn(entry);
 				// A base name counts as defined only once an entry with that exact name (ordinal
 				// comparison) has been passed to define in an earlier step.
-				if (text == null || hashSet.Contains(text))
+				if (baseName == null || definedNames.Contains(baseName))
 				{
-					define(val);
-					hashSet.Add(name(val));
-					list.RemoveAt(num);
-					flag = true;
+					define(entry);
+					definedNames.Add(name(entry));
+					pending.RemoveAt(index);
+					progressed = true;
 				}
 			}
 			// No entry could be placed in this pass, because its base is absent from the part or
 			// the bases form a cycle. The rest are then defined as they stand, in their current
 			// list order, so no entry is dropped.
-			if (!flag)
+			if (!progressed)
 			{
-				foreach (T item in list)
+				foreach (T entry in pending)
 				{
-					define(item);
+					define(entry);
 				}
 				break;
 			}
