@@ -1788,14 +1788,14 @@ public static class KdocConverter
 		}
 
 		// Parent names are applied in a second pass, after every named layer has been added.
-		foreach (KdocLayer layer2 in document.Layers)
+		foreach (KdocLayer layer in document.Layers)
 		{
-			if (!string.IsNullOrEmpty(layer2.Name) && !string.IsNullOrEmpty(layer2.ParentName))
+			if (!string.IsNullOrEmpty(layer.Name) && !string.IsNullOrEmpty(layer.ParentName))
 			{
-				PdfLayer? pdfLayer2 = d.FindLayer(layer2.Name);
-				if (pdfLayer2 != null)
+				PdfLayer? pdfLayer = d.FindLayer(layer.Name);
+				if (pdfLayer != null)
 				{
-					pdfLayer2.ParentName = layer2.ParentName;
+					pdfLayer.ParentName = layer.ParentName;
 				}
 			}
 		}
@@ -1803,9 +1803,9 @@ public static class KdocConverter
 		foreach (KdocEmbeddedFont embeddedFont in document.EmbeddedFonts)
 		{
 			// A font whose resource is missing is skipped without a finding.
-			if (!string.IsNullOrEmpty(embeddedFont.Name) && resources(embeddedFont.Source) is ReadOnlyMemory<byte> value)
+			if (!string.IsNullOrEmpty(embeddedFont.Name) && resources(embeddedFont.Source) is ReadOnlyMemory<byte> fontBytes)
 			{
-				d.EmbeddedFonts[embeddedFont.Name] = value;
+				d.EmbeddedFonts[embeddedFont.Name] = fontBytes;
 			}
 		}
 
@@ -1813,14 +1813,14 @@ public static class KdocConverter
 		{
 			foreach (string originalPart in document.OriginalParts)
 			{
-				string text = KdocFormat.OriginalPartResourceName(document.OriginalPartsFormat, originalPart);
-				if (resources(text) is ReadOnlyMemory<byte> value2)
+				string resourceName = KdocFormat.OriginalPartResourceName(document.OriginalPartsFormat, originalPart);
+				if (resources(resourceName) is ReadOnlyMemory<byte> partBytes)
 				{
-					d.OriginalParts[originalPart] = value2;
+					d.OriginalParts[originalPart] = partBytes;
 				}
 				else
 				{
-					report.Warning(KdocFormat.DocumentPartName, "XlsxWorkbook/OriginalParts", "Teilressource '" + originalPart + "' (" + text + ") fehlt — der Teil wird beim Schreiben nicht wiederhergestellt und geht öffentlich in einem leeren Inhalt auf");
+					report.Warning(KdocFormat.DocumentPartName, "XlsxWorkbook/OriginalParts", "Teilressource '" + originalPart + "' (" + resourceName + ") fehlt — der Teil wird beim Schreiben nicht wiederhergestellt und geht öffentlich in einem leeren Inhalt auf");
 				}
 			}
 
@@ -1834,10 +1834,10 @@ public static class KdocConverter
 
 		d.PptxTheme = ToPptx(document.PptxTheme);
 		d.XlsxWorkbook = document.XlsxWorkbook;
-		IList<XlsxSheetInfo> list = d.XlsxWorkbook?.Sheets ?? new System.Collections.Generic.List<XlsxSheetInfo>();
-		foreach (XlsxSheetInfo item in list)
+		IList<XlsxSheetInfo> sheets = d.XlsxWorkbook?.Sheets ?? new System.Collections.Generic.List<XlsxSheetInfo>();
+		foreach (XlsxSheetInfo sheet in sheets)
 		{
-			foreach (XlsxImageInfo image in item.Images)
+			foreach (XlsxImageInfo image in sheet.Images)
 			{
 				string? sourcePath = image.SourcePath;
 				if (sourcePath == null || sourcePath.Length <= 0)
@@ -1846,9 +1846,9 @@ public static class KdocConverter
 				}
 
 				// A missing image resource is reported, and the image keeps no bytes.
-				if (resources(sourcePath) is ReadOnlyMemory<byte> value3)
+				if (resources(sourcePath) is ReadOnlyMemory<byte> imageBytes)
 				{
-					image.Bytes = value3;
+					image.Bytes = imageBytes;
 				}
 				else
 				{
@@ -1878,14 +1878,14 @@ public static class KdocConverter
 
 		foreach (KdocMasterPage masterPage in masters.MasterPages)
 		{
-			MasterPage masterPage2 = (masterPage.Spread ? d.AddMasterSpread(masterPage.Name, masterPage.Size) : d.AddMasterPage(masterPage.Name, masterPage.Size));
-			masterPage2.BasedOn = masterPage.BasedOn;
+			MasterPage layoutMaster = (masterPage.Spread ? d.AddMasterSpread(masterPage.Name, masterPage.Size) : d.AddMasterPage(masterPage.Name, masterPage.Size));
+			layoutMaster.BasedOn = masterPage.BasedOn;
 			foreach (KdocMasterItem masterItem in masterPage.Items)
 			{
 				LayoutObject? layoutObject = ToLayoutObject(masterItem.Object, resources, report, KdocFormat.MastersPartName, masterPage.Name, d);
 				if (layoutObject != null)
 				{
-					masterPage2.Add(masterItem.Name, layoutObject);
+					layoutMaster.Add(masterItem.Name, layoutObject);
 				}
 			}
 		}
@@ -1936,20 +1936,20 @@ public static class KdocConverter
 
 			foreach (KdocMasterItem masterItemOverride in kdocPage.MasterItemOverrides)
 			{
-				LayoutObject? layoutObject2 = ToLayoutObject(masterItemOverride.Object, resources, report, part, masterItemOverride.Name, d);
-				if (layoutObject2 != null)
+				LayoutObject? overrideObject = ToLayoutObject(masterItemOverride.Object, resources, report, part, masterItemOverride.Name, d);
+				if (overrideObject != null)
 				{
-					layoutPage.OverrideMasterItem(masterItemOverride.Name, layoutObject2);
+					layoutPage.OverrideMasterItem(masterItemOverride.Name, overrideObject);
 				}
 			}
 
-			foreach (KdocObject obj in kdocPage.Objects)
+			foreach (KdocObject kdocObject in kdocPage.Objects)
 			{
-				LayoutObject? layoutObject3 = ToLayoutObject(obj, resources, report, part, null, d);
-				if (layoutObject3 != null)
+				LayoutObject? layoutObject = ToLayoutObject(kdocObject, resources, report, part, null, d);
+				if (layoutObject != null)
 				{
-					layoutPage.Add(layoutObject3);
-					chained.Add((obj, layoutObject3, part));
+					layoutPage.Add(layoutObject);
+					chained.Add((kdocObject, layoutObject, part));
 				}
 			}
 
@@ -2032,14 +2032,14 @@ public static class KdocConverter
 			// a multi-column region.
 			if (flowRegion.ColumnCount <= 1)
 			{
-				FlowRegion flow2 = d.AddFlow(flowRegion.PageSize, flowRegion.X, flowRegion.Y, flowRegion.Width, flowRegion.Height);
-				flow2.Spacing = flowRegion.Spacing;
-				flow2.MirrorOnEvenPages = flowRegion.MirrorOnEvenPages;
-				flow2.InsertBeforePage = flowRegion.InsertBeforePage;
-				flow2.PageFootnotes = flowRegion.PageFootnotes;
+				FlowRegion flow = d.AddFlow(flowRegion.PageSize, flowRegion.X, flowRegion.Y, flowRegion.Width, flowRegion.Height);
+				flow.Spacing = flowRegion.Spacing;
+				flow.MirrorOnEvenPages = flowRegion.MirrorOnEvenPages;
+				flow.InsertBeforePage = flowRegion.InsertBeforePage;
+				flow.PageFootnotes = flowRegion.PageFootnotes;
 				action = delegate(LayoutObject x)
 				{
-					flow2.Add(x);
+					flow.Add(x);
 				};
 			}
 			else
@@ -2053,9 +2053,9 @@ public static class KdocConverter
 				};
 			}
 
-			foreach (KdocObject obj2 in flowRegion.Objects)
+			foreach (KdocObject kdocObject in flowRegion.Objects)
 			{
-				LayoutObject? x = ToLayoutObject(obj2, resources, report, KdocFormat.DocumentPartName, null, d);
+				LayoutObject? x = ToLayoutObject(kdocObject, resources, report, KdocFormat.DocumentPartName, null, d);
 				if (x != null)
 				{
 					// A rejected member is reported and left out. The remaining objects of the
@@ -2083,9 +2083,9 @@ public static class KdocConverter
 			{
 				d.AddPageLabelRange(pageLabel.Page, pageLabel.Style, pageLabel.Prefix, pageLabel.StartNumber);
 			}
-			catch (ArgumentException ex2)
+			catch (ArgumentException ex)
 			{
-				report.Error(KdocFormat.DocumentPartName, "PageLabels", ex2.Message);
+				report.Error(KdocFormat.DocumentPartName, "PageLabels", ex.Message);
 			}
 		}
 
@@ -2112,10 +2112,10 @@ public static class KdocConverter
 		if (textVariables != null && textVariables.Count > 0)
 		{
 			// Text variables are written in ordinal key order.
-			foreach (KeyValuePair<string, string> item in textVariables.OrderBy<KeyValuePair<string, string>, string>((KeyValuePair<string, string> p) => p.Key, StringComparer.Ordinal))
+			foreach (KeyValuePair<string, string> entry in textVariables.OrderBy<KeyValuePair<string, string>, string>((KeyValuePair<string, string> p) => p.Key, StringComparer.Ordinal))
 			{
-				string Key = item.Key;
-				string Value = item.Value;
+				string Key = entry.Key;
+				string Value = entry.Value;
 				part.TextVariables[Key] = Value;
 			}
 		}
@@ -2175,10 +2175,9 @@ public static class KdocConverter
 		}
 		if (part.TextConditions.Count > 0)
 		{
-			LayoutDocument layoutDocument = document;
-			List<TextCondition> list = new List<TextCondition>();
-			list.AddRange(part.TextConditions.Select((KdocTextCondition c) => new TextCondition(c.Name, c.Visible)));
-			layoutDocument.TextConditions = list;
+			List<TextCondition> conditions = new List<TextCondition>();
+			conditions.AddRange(part.TextConditions.Select((KdocTextCondition c) => new TextCondition(c.Name, c.Visible)));
+			document.TextConditions = conditions;
 		}
 		for (int i = 0; i < part.DieLines.Count; i++)
 		{
@@ -2245,32 +2244,32 @@ public static class KdocConverter
 	/// </summary>
 	private static void ResolveArticleChains(List<(KdocObject Source, LayoutObject Target, string Part)> chained, KdocValidationReport report)
 	{
-		Dictionary<string, LayoutObject> dictionary = new Dictionary<string, LayoutObject>(StringComparer.Ordinal);
-		foreach (var item in chained)
+		Dictionary<string, LayoutObject> objectsByName = new Dictionary<string, LayoutObject>(StringComparer.Ordinal);
+		foreach (var entry in chained)
 		{
-			KdocObject item2 = item.Source;
-			LayoutObject item3 = item.Target;
-			string? name = item2.Name;
+			KdocObject source = entry.Source;
+			LayoutObject target = entry.Target;
+			string? name = source.Name;
 			if (name != null && name.Length > 0)
 			{
 				// If two objects share a name, the first one in page order wins. Later objects
 				// with that name can be link sources but never link targets.
-				dictionary.TryAdd(name, item3);
+				objectsByName.TryAdd(name, target);
 			}
 		}
-		foreach (var item4 in chained)
+		foreach (var entry in chained)
 		{
-			KdocObject item5 = item4.Source;
-			LayoutObject item6 = item4.Target;
-			string part = item4.Part;
-			string? linkNext = item5.LinkNext;
+			KdocObject source = entry.Source;
+			LayoutObject target = entry.Target;
+			string part = entry.Part;
+			string? linkNext = source.LinkNext;
 			// A LinkNext naming no collected object is skipped without a finding. Only an
 			// ArgumentException from LinkTo is reported.
-			if (linkNext != null && linkNext.Length > 0 && dictionary.TryGetValue(linkNext, out var value))
+			if (linkNext != null && linkNext.Length > 0 && objectsByName.TryGetValue(linkNext, out var linkTarget))
 			{
 				try
 				{
-					item6.LinkTo(value);
+					target.LinkTo(linkTarget);
 				}
 				catch (ArgumentException ex)
 				{
@@ -2298,11 +2297,9 @@ public static class KdocConverter
 		// A null source is looked up as the empty name. A miss is reported and returns null
 		// without throwing.
 		string key = source ?? string.Empty;
-		ReadOnlyMemory<byte> value;
-		if (resources(key) is ReadOnlyMemory<byte> readOnlyMemory)
+		if (resources(key) is ReadOnlyMemory<byte> bytes)
 		{
-			value = readOnlyMemory;
-			return value;
+			return bytes;
 		}
 		report.Error(part, Where(itemName), "Ressource '" + key + "' (" + art + ".) im Archiv nicht enthalten");
 		return null;
