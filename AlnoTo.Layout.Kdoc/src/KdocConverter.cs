@@ -2410,15 +2410,15 @@ public static class KdocConverter
 		{
 			// A null source is looked up as the empty name.
 			string source = e.Source ?? string.Empty;
-			ReadOnlyMemory<byte>? readOnlyMemory = resources(source);
-			if (!readOnlyMemory.HasValue)
+			ReadOnlyMemory<byte>? imageBytes = resources(source);
+			if (!imageBytes.HasValue)
 			{
 				report.Error(part, (itemName == null) ? "FlowRegion/" : ("FlowRegion '" + itemName + "'/"), "Ressource '" + source + "' (Bild.) im Archiv nicht enthalten");
 				return null;
 			}
 			try
 			{
-				layoutObject = new ImageFrame(readOnlyMemory.Value, e.Fit)
+				layoutObject = new ImageFrame(imageBytes.Value, e.Fit)
 				{
 					SourcePath = source
 				};
@@ -2455,16 +2455,16 @@ public static class KdocConverter
 			}
 
 			listFrame.LevelIndentStep = kdocList.LevelIndentStep;
-			foreach (KdocListItem item in kdocList.Items)
+			foreach (KdocListItem listItem in kdocList.Items)
 			{
-				List<KdocRun>? runs = item.Runs;
+				List<KdocRun>? runs = listItem.Runs;
 				if (runs != null && runs.Count > 0)
 				{
-					listFrame.AddItem(FromRuns(runs, resources, report, part, itemName, layout), item.Level, item.Style);
+					listFrame.AddItem(FromRuns(runs, resources, report, part, itemName, layout), listItem.Level, listItem.Style);
 				}
 				else
 				{
-					listFrame.AddItem(item.Text, item.Level, item.Style);
+					listFrame.AddItem(listItem.Text, listItem.Level, listItem.Style);
 				}
 			}
 			layoutObject = listFrame;
@@ -2473,12 +2473,12 @@ public static class KdocConverter
 		case KdocObjectKind.Group:
 		{
 			ObjectGroup objectGroup = new ObjectGroup();
-			foreach (KdocObject item2 in e.Items ?? new System.Collections.Generic.List<KdocObject>())
+			foreach (KdocObject kdocItem in e.Items ?? new System.Collections.Generic.List<KdocObject>())
 			{
-				LayoutObject? layoutObject2 = ToLayoutObject(item2, resources, report, part, itemName, layout);
-				if (layoutObject2 != null)
+				LayoutObject? child = ToLayoutObject(kdocItem, resources, report, part, itemName, layout);
+				if (child != null)
 				{
-					objectGroup.Add(layoutObject2);
+					objectGroup.Add(child);
 				}
 			}
 			layoutObject = objectGroup;
@@ -2498,8 +2498,8 @@ public static class KdocConverter
 				Background = ToBackground(kdocBox)
 			};
 			KdocShadow? shadow = kdocBox.Shadow;
-			TableShadow? shadow2 = ((shadow != null) ? new TableShadow(shadow.OffsetX, shadow.OffsetY, shadow.Color, shadow.Opacity, shadow.Blur) : null);
-			boxFrame.Shadow = shadow2;
+			TableShadow? boxShadow = ((shadow != null) ? new TableShadow(shadow.OffsetX, shadow.OffsetY, shadow.Color, shadow.Opacity, shadow.Blur) : null);
+			boxFrame.Shadow = boxShadow;
 			boxFrame.CollapseChildMargins = kdocBox.CollapseChildMargins;
 			boxFrame.Width = kdocBox.Width;
 			boxFrame.Alignment = kdocBox.Alignment;
@@ -2521,16 +2521,15 @@ public static class KdocConverter
 			boxFrame.Transform = kdocBox.Transform;
 			boxFrame.TransformOriginX = kdocBox.TransformOriginX;
 			boxFrame.TransformOriginY = kdocBox.TransformOriginY;
-			BoxFrame boxFrame2 = boxFrame;
-			foreach (KdocObject item3 in e.Items ?? new System.Collections.Generic.List<KdocObject>())
+			foreach (KdocObject kdocItem in e.Items ?? new System.Collections.Generic.List<KdocObject>())
 			{
-				LayoutObject? layoutObject3 = ToLayoutObject(item3, resources, report, part, itemName, layout);
-				if (layoutObject3 != null)
+				LayoutObject? child = ToLayoutObject(kdocItem, resources, report, part, itemName, layout);
+				if (child != null)
 				{
-					boxFrame2.Add(layoutObject3);
+					boxFrame.Add(child);
 				}
 			}
-			layoutObject = boxFrame2;
+			layoutObject = boxFrame;
 			break;
 		}
 		case KdocObjectKind.Flex:
@@ -2543,12 +2542,12 @@ public static class KdocConverter
 				AlignItems = kdocFlex.AlignItems,
 				Gap = kdocFlex.Gap
 			};
-			foreach (KdocObject item4 in e.Items ?? new System.Collections.Generic.List<KdocObject>())
+			foreach (KdocObject kdocItem in e.Items ?? new System.Collections.Generic.List<KdocObject>())
 			{
-				LayoutObject? layoutObject4 = ToLayoutObject(item4, resources, report, part, itemName, layout);
-				if (layoutObject4 != null)
+				LayoutObject? child = ToLayoutObject(kdocItem, resources, report, part, itemName, layout);
+				if (child != null)
 				{
-					flexFrame.Add(layoutObject4);
+					flexFrame.Add(child);
 				}
 			}
 			layoutObject = flexFrame;
@@ -2564,12 +2563,12 @@ public static class KdocConverter
 				ColumnGap = kdocGrid.ColumnGap,
 				RowGap = kdocGrid.RowGap
 			};
-			foreach (KdocObject item5 in e.Items ?? new System.Collections.Generic.List<KdocObject>())
+			foreach (KdocObject kdocItem in e.Items ?? new System.Collections.Generic.List<KdocObject>())
 			{
-				LayoutObject? layoutObject5 = ToLayoutObject(item5, resources, report, part, itemName, layout);
-				if (layoutObject5 != null)
+				LayoutObject? child = ToLayoutObject(kdocItem, resources, report, part, itemName, layout);
+				if (child != null)
 				{
-					gridFrame.Add(layoutObject5);
+					gridFrame.Add(child);
 				}
 			}
 			layoutObject = gridFrame;
@@ -2585,12 +2584,12 @@ public static class KdocConverter
 		{
 			KdocColumns kdocColumns = e.Columns ?? new KdocColumns();
 			ColumnsFrame columnsFrame = new ColumnsFrame(kdocColumns.Count, kdocColumns.Gap);
-			foreach (KdocObject item6 in e.Items ?? new System.Collections.Generic.List<KdocObject>())
+			foreach (KdocObject kdocItem in e.Items ?? new System.Collections.Generic.List<KdocObject>())
 			{
-				LayoutObject? layoutObject6 = ToLayoutObject(item6, resources, report, part, itemName, layout);
-				if (layoutObject6 != null)
+				LayoutObject? child = ToLayoutObject(kdocItem, resources, report, part, itemName, layout);
+				if (child != null)
 				{
-					columnsFrame.Add(layoutObject6);
+					columnsFrame.Add(child);
 				}
 			}
 			layoutObject = columnsFrame;
@@ -2650,12 +2649,12 @@ public static class KdocConverter
 		case KdocObjectKind.TextPath:
 		{
 			KdocTextPath kdocTextPath = e.TextPath ?? new KdocTextPath();
-			List<(double, double)> list = new List<(double, double)>();
+			List<(double, double)> points = new List<(double, double)>();
 			for (int i = 0; i + 1 < kdocTextPath.Path.Count; i += 2)
 			{
-				list.Add((kdocTextPath.Path[i], kdocTextPath.Path[i + 1]));
+				points.Add((kdocTextPath.Path[i], kdocTextPath.Path[i + 1]));
 			}
-			TextPathFrame textPathFrame = new TextPathFrame(kdocTextPath.Text, list);
+			TextPathFrame textPathFrame = new TextPathFrame(kdocTextPath.Text, points);
 			textPathFrame.Font = kdocTextPath.Font;
 			textPathFrame.FontSize = kdocTextPath.FontSize;
 			// Without stored colour components, the text path gets a single component of 0.
@@ -2670,19 +2669,19 @@ public static class KdocConverter
 		{
 			// Missing or unconvertible content is replaced by an empty text frame, so the
 			// conditional frame always wraps an object. Visibility defaults to true.
-			LayoutObject layoutObject7 = ((e.Content != null) ? ToLayoutObject(e.Content, resources, report, part, itemName, layout) : null) ?? new TextFrame(string.Empty, null);
-			ConditionalFrame conditionalFrame = new ConditionalFrame(layoutObject7)
+			LayoutObject content = ((e.Content != null) ? ToLayoutObject(e.Content, resources, report, part, itemName, layout) : null) ?? new TextFrame(string.Empty, null);
+			ConditionalFrame conditionalFrame = new ConditionalFrame(content)
 			{
 				Visible = (e.Visible ?? true)
 			};
 			// The layer is matched by exact ordinal name. If no layer matches, the frame keeps no
 			// layer.
-			string? text = e.LayerName;
-			if (text != null && text.Length > 0)
+			string? layerName = e.LayerName;
+			if (layerName != null && layerName.Length > 0)
 			{
 				foreach (PdfLayer layer in layout.Layers)
 				{
-					if (string.Equals(layer.Name, text, StringComparison.Ordinal))
+					if (string.Equals(layer.Name, layerName, StringComparison.Ordinal))
 					{
 						conditionalFrame.Layer = layer;
 						break;
@@ -2699,12 +2698,12 @@ public static class KdocConverter
 			KdocObjektart? kdocObjektart = KdocObjektarten.ZuObjekt(e);
 			if (kdocObjektart != null)
 			{
-				LayoutObject? layoutObject8 = kdocObjektart.ZuLayout(e, new KdocZuLayout(resources, report, part, itemName, layout));
-				if (layoutObject8 == null)
+				LayoutObject? extensionObject = kdocObjektart.ZuLayout(e, new KdocZuLayout(resources, report, part, itemName, layout));
+				if (extensionObject == null)
 				{
 					return null;
 				}
-				layoutObject = layoutObject8;
+				layoutObject = extensionObject;
 			}
 			else
 			{
@@ -2759,10 +2758,9 @@ public static class KdocConverter
 		List<(int, string)>? footnotes = e.Footnotes;
 		if (footnotes != null && footnotes.Count > 0)
 		{
-			LayoutObject layoutObject9 = layoutObject;
-			List<FootnoteMark> list2 = new List<FootnoteMark>();
-			list2.AddRange(footnotes.Select(f => new FootnoteMark(f.Item1, f.Item2)));
-			layoutObject9.FootnoteMarks = list2;
+			List<FootnoteMark> footnoteMarks = new List<FootnoteMark>();
+			footnoteMarks.AddRange(footnotes.Select(f => new FootnoteMark(f.Item1, f.Item2)));
+			layoutObject.FootnoteMarks = footnoteMarks;
 		}
 		KdocTextWrap? textWrap = e.TextWrap;
 		if (textWrap != null)
@@ -2784,12 +2782,12 @@ public static class KdocConverter
 		// ignored by the j + 1 bound.
 		if (wrapPolygon != null && wrapPolygon.Count >= 6)
 		{
-			List<(double, double)> list3 = new List<(double, double)>(wrapPolygon.Count / 2);
+			List<(double, double)> polygon = new List<(double, double)>(wrapPolygon.Count / 2);
 			for (int j = 0; j + 1 < wrapPolygon.Count; j += 2)
 			{
-				list3.Add((wrapPolygon[j], wrapPolygon[j + 1]));
+				polygon.Add((wrapPolygon[j], wrapPolygon[j + 1]));
 			}
-			layoutObject.WrapPolygon = list3;
+			layoutObject.WrapPolygon = polygon;
 		}
 		List<KdocIndexMarker>? indexMarkers = e.IndexMarkers;
 		if (indexMarkers != null && indexMarkers.Count > 0)
@@ -2804,8 +2802,8 @@ public static class KdocConverter
 		}
 		// The frame size is set last from the stored width and height, unless the registered
 		// object kind sizes the object itself.
-		KdocObjektart? kdocObjektart2 = KdocObjektarten.ZuObjekt(e);
-		if (!((kdocObjektart2 != null) ? kdocObjektart2.BestimmtGroesseSelbst(e) : false))
+		KdocObjektart? registeredKind = KdocObjektarten.ZuObjekt(e);
+		if (!((registeredKind != null) ? registeredKind.BestimmtGroesseSelbst(e) : false))
 		{
 			layoutObject.FrameSize = new Size(e.Width, e.Height);
 		}
