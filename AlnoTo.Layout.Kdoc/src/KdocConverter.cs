@@ -2855,23 +2855,23 @@ public static class KdocConverter
 		{
 			// Every row is sized to the table's column count, not to the number of cells stored in
 			// the row.
-			TableCell[] array = new TableCell[tableFrame.ColumnWidths.Count];
-			for (int i = 0; i < array.Length; i++)
+			TableCell[] cells = new TableCell[tableFrame.ColumnWidths.Count];
+			for (int i = 0; i < cells.Length; i++)
 			{
 				// A row shorter than the column list is padded with empty cells. Cells beyond the
 				// column count are never read. Example: with 3 columns, a row of 2 cells gets one
 				// empty third cell, and a row of 4 loses its fourth.
 				KdocTableCell kdocTableCell = ((i < row.Count) ? row[i] : new KdocTableCell());
-				List<LayoutObject> list = new List<LayoutObject>();
-				foreach (KdocObject @object in kdocTableCell.Objects)
+				List<LayoutObject> cellObjects = new List<LayoutObject>();
+				foreach (KdocObject kdocObject in kdocTableCell.Objects)
 				{
-					LayoutObject? layoutObject = ToLayoutObject(@object, resources, report, part, itemName, layout);
+					LayoutObject? layoutObject = ToLayoutObject(kdocObject, resources, report, part, itemName, layout);
 					if (layoutObject != null)
 					{
-						list.Add(layoutObject);
+						cellObjects.Add(layoutObject);
 					}
 				}
-				TableCell tableCell = new TableCell(list.ToArray())
+				TableCell tableCell = new TableCell(cellObjects.ToArray())
 				{
 					Hyphenation = new HyphenationSetting(kdocTableCell.HyphenationEnabled, kdocTableCell.HyphenationLanguage),
 					Background = kdocTableCell.Background,
@@ -2886,18 +2886,18 @@ public static class KdocConverter
 				};
 				if (!string.IsNullOrEmpty(kdocTableCell.BackgroundImageSource))
 				{
-					ReadOnlyMemory<byte>? readOnlyMemory = LoadResource(kdocTableCell.BackgroundImageSource, "Zellenhintergrund-Bild", resources, report, part, itemName);
-					if (readOnlyMemory.HasValue)
+					ReadOnlyMemory<byte>? imageData = LoadResource(kdocTableCell.BackgroundImageSource, "Zellenhintergrund-Bild", resources, report, part, itemName);
+					if (imageData.HasValue)
 					{
-						ReadOnlyMemory<byte> value = readOnlyMemory.GetValueOrDefault();
-						tableCell.BackgroundImage = value;
+						ReadOnlyMemory<byte> imageBytes = imageData.GetValueOrDefault();
+						tableCell.BackgroundImage = imageBytes;
 						tableCell.BackgroundImageFit = kdocTableCell.BackgroundImageFit;
 						tableCell.BackgroundImageSource = kdocTableCell.BackgroundImageSource;
 					}
 				}
-				array[i] = tableCell;
+				cells[i] = tableCell;
 			}
-			tableFrame.AddRow(array);
+			tableFrame.AddRow(cells);
 		}
 
 		// Edge lines, row and column backgrounds and merges are applied only after every row has
@@ -3077,8 +3077,7 @@ public static class KdocConverter
 
 	private static KdocIdmlPageInfo? ToKdocIdml(IdmlPageInfo? info)
 	{
-		IdmlPageInfo? idmlPageInfo = info;
-		if (idmlPageInfo != null && !idmlPageInfo.IsEmpty)
+		if (info != null && !info.IsEmpty)
 		{
 			return new KdocIdmlPageInfo
 			{
@@ -3150,26 +3149,26 @@ public static class KdocConverter
 	/// </summary>
 	private static List<(int Number, string Text)>? ToFootnotes(LayoutObject layoutObject)
 	{
-		List<(int, string)> list = new List<(int, string)>();
+		List<(int, string)> footnotes = new List<(int, string)>();
 		FootnoteMark? footnote = layoutObject.Footnote;
 		if (footnote.HasValue)
 		{
-			FootnoteMark valueOrDefault = footnote.GetValueOrDefault();
-			list.Add((valueOrDefault.Number, valueOrDefault.Text));
+			FootnoteMark mark = footnote.GetValueOrDefault();
+			footnotes.Add((mark.Number, mark.Text));
 		}
 
 		IReadOnlyList<FootnoteMark>? footnoteMarks = layoutObject.FootnoteMarks;
 		if (footnoteMarks != null)
 		{
-			list.AddRange(footnoteMarks.Select((FootnoteMark f) => (f.Number, f.Text)));
+			footnotes.AddRange(footnoteMarks.Select((FootnoteMark f) => (f.Number, f.Text)));
 		}
 
-		if (list.Count <= 0)
+		if (footnotes.Count <= 0)
 		{
 			return null;
 		}
 
-		return list;
+		return footnotes;
 	}
 
 	private static KdocPptxSlideInfo? ToKdocPptx(PptxSlideInfo? info)
