@@ -373,34 +373,34 @@ namespace AlnoTo.Layout.Kdoc
             foreach (var zusammenNode in GedeckeltXlsx(node, "merges"))
                 blatt.MergedRanges.Add(new XlsxMergeInfo((int)zusammenNode.Number("row1", 1), (int)zusammenNode.Number("col1", 1),
                     (int)zusammenNode.Number("row2", 1), (int)zusammenNode.Number("col2", 1)));
-            foreach (var node2 in GedeckeltXlsx(node, "validations"))
-                blatt.Validations.Add(new XlsxValidationInfo(node2.String("sqRef", null) ?? string.Empty,
-                    node2.Strings("options"),
-                    LiesAufzaehlung(node2, "kind", XlsxValidationTypeInfo.List),
-                    LiesAufzaehlung(node2, "compare", XlsxCompareInfo.GreaterThan),
-                    node2.String("formula1", null),
-                    node2.String("formula2", null)));
+            foreach (var pruefungNode in GedeckeltXlsx(node, "validations"))
+                blatt.Validations.Add(new XlsxValidationInfo(pruefungNode.String("sqRef", null) ?? string.Empty,
+                    pruefungNode.Strings("options"),
+                    LiesAufzaehlung(pruefungNode, "kind", XlsxValidationTypeInfo.List),
+                    LiesAufzaehlung(pruefungNode, "compare", XlsxCompareInfo.GreaterThan),
+                    pruefungNode.String("formula1", null),
+                    pruefungNode.String("formula2", null)));
             // value2 is read only when the key exists, so an absent value2 stays null, matching
             // the writer, which leaves it out for null. An absent value reads as 0.
-            foreach (var node2 in GedeckeltXlsx(node, "conditionalRules"))
-                blatt.ConditionalRules.Add(new XlsxConditionalInfo(node2.String("sqRef", null) ?? string.Empty,
-                    LiesAufzaehlung(node2, "compare", XlsxCompareInfo.GreaterThan),
-                    Endlich(node2.Number("value", 0.0)),
-                    node2.Has("value2") ? Endlich(node2.Number("value2", 0.0)) : null));
+            foreach (var regelNode in GedeckeltXlsx(node, "conditionalRules"))
+                blatt.ConditionalRules.Add(new XlsxConditionalInfo(regelNode.String("sqRef", null) ?? string.Empty,
+                    LiesAufzaehlung(regelNode, "compare", XlsxCompareInfo.GreaterThan),
+                    Endlich(regelNode.Number("value", 0.0)),
+                    regelNode.Has("value2") ? Endlich(regelNode.Number("value2", 0.0)) : null));
             // Missing colours default to FFFFFF for min and 000000 for max, while mid stays null.
-            foreach (var node2 in GedeckeltXlsx(node, "colorScales"))
-                blatt.ColorScaleRules.Add(new XlsxColorScaleInfo(node2.String("sqRef", null) ?? string.Empty,
-                    node2.String("min", null) ?? "FFFFFF",
-                    node2.String("max", null) ?? "000000",
-                    node2.String("mid", null)));
+            foreach (var skalaNode in GedeckeltXlsx(node, "colorScales"))
+                blatt.ColorScaleRules.Add(new XlsxColorScaleInfo(skalaNode.String("sqRef", null) ?? string.Empty,
+                    skalaNode.String("min", null) ?? "FFFFFF",
+                    skalaNode.String("max", null) ?? "000000",
+                    skalaNode.String("mid", null)));
             // A missing bar colour reads as 638EC6.
-            foreach (var node2 in GedeckeltXlsx(node, "dataBars"))
-                blatt.DataBarRules.Add(new XlsxDataBarInfo(node2.String("sqRef", null) ?? string.Empty,
-                    node2.String("color", null) ?? "638EC6"));
+            foreach (var balkenNode in GedeckeltXlsx(node, "dataBars"))
+                blatt.DataBarRules.Add(new XlsxDataBarInfo(balkenNode.String("sqRef", null) ?? string.Empty,
+                    balkenNode.String("color", null) ?? "638EC6"));
             // A missing icon set reads as 3TrafficLights1.
-            foreach (var node2 in GedeckeltXlsx(node, "iconSets"))
-                blatt.IconSetRules.Add(new XlsxIconSetInfo(node2.String("sqRef", null) ?? string.Empty,
-                    node2.String("iconSet", null) ?? "3TrafficLights1"));
+            foreach (var symboleNode in GedeckeltXlsx(node, "iconSets"))
+                blatt.IconSetRules.Add(new XlsxIconSetInfo(symboleNode.String("sqRef", null) ?? string.Empty,
+                    symboleNode.String("iconSet", null) ?? "3TrafficLights1"));
             return blatt;
         }
 
