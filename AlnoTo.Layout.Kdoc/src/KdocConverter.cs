@@ -119,11 +119,7 @@ public static class KdocConverter
 
 		foreach ((int Page, PageLabelStyle Style, string Prefix, int StartNumber) page in document.PageLabelRanges)
 		{
-			int Page = page.Page;
-			PageLabelStyle Style = page.Style;
-			string Prefix = page.Prefix;
-			int StartNumber = page.StartNumber;
-			kdocDocumentPart.PageLabels.Add(new KdocPageLabel(Page, Style, Prefix, StartNumber));
+			kdocDocumentPart.PageLabels.Add(new KdocPageLabel(page.Page, page.Style, page.Prefix, page.StartNumber));
 		}
 
 		kdocDocumentPart.TaggingLanguage = document.TaggingLanguage;
@@ -132,9 +128,7 @@ public static class KdocConverter
 		{
 			foreach (KeyValuePair<string, string> entry in masterData)
 			{
-				string Key = entry.Key;
-				string Value = entry.Value;
-				kdocDocumentPart.MasterData[Key] = Value;
+				kdocDocumentPart.MasterData[entry.Key] = entry.Value;
 			}
 		}
 
@@ -2114,9 +2108,7 @@ public static class KdocConverter
 			// Text variables are written in ordinal key order.
 			foreach (KeyValuePair<string, string> entry in textVariables.OrderBy<KeyValuePair<string, string>, string>((KeyValuePair<string, string> p) => p.Key, StringComparer.Ordinal))
 			{
-				string Key = entry.Key;
-				string Value = entry.Value;
-				part.TextVariables[Key] = Value;
+				part.TextVariables[entry.Key] = entry.Value;
 			}
 		}
 		IReadOnlyList<TextCondition>? textConditions = document.TextConditions;
