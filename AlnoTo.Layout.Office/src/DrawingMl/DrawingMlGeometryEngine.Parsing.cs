@@ -44,7 +44,7 @@ public static partial class DrawingMlGeometryEngine
     /// <summary>
     /// Matches by local name, ignoring namespace. A missing attribute gives an empty string.
     /// </summary>
-    private static string A(XElement? element, string name)
+    private static string Attr(XElement? element, string name)
         => element?.Attributes().FirstOrDefault(a => a.Name.LocalName == name)?.Value ?? string.Empty;
 
     private static XElement? Child(XElement? element, string name)

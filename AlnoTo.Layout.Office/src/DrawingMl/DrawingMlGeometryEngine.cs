@@ -53,38 +53,38 @@ public static partial class DrawingMlGeometryEngine
         // Adjust values come first so guides can refer to them. A finite override wins; otherwise
         // the default formula must resolve or the whole evaluation fails.
         foreach (var a in Elements(Child(definition, "avLst"), "gd")) {
-            var name = A(a, "name");
+            var name = Attr(a, "name");
             if (overrides is not null && overrides.TryGetValue(name, out var ov) && double.IsFinite(ov)) g[name] = ov;
-            else if (Formula(A(a, "fmla"), g, wEmu, hEmu) is { } d) g[name] = d; else return null;
+            else if (Formula(Attr(a, "fmla"), g, wEmu, hEmu) is { } d) g[name] = d; else return null;
         }
         var steps = 0;
         foreach (var gd in Elements(Child(definition, "gdLst"), "gd")) {
             // Guides run in document order and see only adjust values and earlier guides. A
             // repeated name overwrites the earlier value.
-            if (++steps > MaximumFormulaSteps || Formula(A(gd, "fmla"), g, wEmu, hEmu) is not { } value) return null;
-            g[A(gd, "name")] = value;
+            if (++steps > MaximumFormulaSteps || Formula(Attr(gd, "fmla"), g, wEmu, hEmu) is not { } value) return null;
+            g[Attr(gd, "name")] = value;
         }
         // Without a rect element the text area is the whole shape.
         var text = new DrawingMlTextRect(0, 0, wEmu * scale.Shape.X, hEmu * scale.Shape.Y);
         if (Child(definition, "rect") is { } r) {
-            if (Res(A(r, "l")) is not { } l || Res(A(r, "t")) is not { } t || Res(A(r, "r")) is not { } rr
-                || Res(A(r, "b")) is not { } b) return null;
+            if (Res(Attr(r, "l")) is not { } l || Res(Attr(r, "t")) is not { } t || Res(Attr(r, "r")) is not { } rr
+                || Res(Attr(r, "b")) is not { } b) return null;
             text = new DrawingMlTextRect(l * scale.Shape.X, t * scale.Shape.Y, rr * scale.Shape.X,
                 b * scale.Shape.Y);
         }
         var sites = new List<DrawingMlConnectionSite>();
         foreach (var c in Elements(Child(definition, "cxnLst"), "cxn")) {
             var p = Child(c, "pos");
-            if (Res(A(c, "ang")) is not { } ang || Res(A(p, "x")) is not { } x
-                || Res(A(p, "y")) is not { } y) return null;
+            if (Res(Attr(c, "ang")) is not { } ang || Res(Attr(p, "x")) is not { } x
+                || Res(Attr(p, "y")) is not { } y) return null;
             // The angle goes from 60000ths of a degree to degrees, e.g. 5400000 becomes 90.
             sites.Add(new DrawingMlConnectionSite(x * scale.Shape.X, y * scale.Shape.Y, ang / 60_000d));
         }
         var paths = new List<DrawingMlGeometryPath>();
         foreach (var p in Elements(Child(definition, "pathLst"), "path")) {
             // The path's own size wins when positive; otherwise the shape EMU size is used.
-            var reportedW = ParseDouble(A(p, "w")) is { } pathWidth && pathWidth > 0 ? pathWidth : wEmu;
-            var reportedH = ParseDouble(A(p, "h")) is { } pathHeight && pathHeight > 0 ? pathHeight : hEmu;
+            var reportedW = ParseDouble(Attr(p, "w")) is { } pathWidth && pathWidth > 0 ? pathWidth : wEmu;
+            var reportedH = ParseDouble(Attr(p, "h")) is { } pathHeight && pathHeight > 0 ? pathHeight : hEmu;
             // A path with no positive size from either source is skipped rather than failing the
             // shape.
             if (reportedW <= 0 || reportedH <= 0) continue;
@@ -92,8 +92,8 @@ public static partial class DrawingMlGeometryEngine
             if (Path(p, Res, pathScale.X, pathScale.Y) is not { } segments) return null;
             // Paths with no commands are dropped.
             if (segments.Count == 0) continue;
-            paths.Add(new DrawingMlGeometryPath(segments, PathFill(A(p, "fill")),
-                A(p, "stroke") is not ("false" or "0"), A(p, "extrusionOk") is not ("false" or "0")));
+            paths.Add(new DrawingMlGeometryPath(segments, PathFill(Attr(p, "fill")),
+                Attr(p, "stroke") is not ("false" or "0"), Attr(p, "extrusionOk") is not ("false" or "0")));
         }
         // Width and height pass through as given, independent of the EMU size.
         return new DrawingMlShapeGeometry(width, height, paths, text, sites);
@@ -148,7 +148,7 @@ public static partial class DrawingMlGeometryEngine
         return contours;
     }
 
-    private static List<DrawingMlSegment>? Path(XElement e, Func<string, double?> R, double sx, double sy)
+    private static List<DrawingMlSegment>? Path(XElement e, Func<string, double?> resolve, double sx, double sy)
     {
         var segments = new List<DrawingMlSegment>();
         // Current and subpath-start points both begin at the origin before the first command.
@@ -162,7 +162,7 @@ public static partial class DrawingMlGeometryEngine
             var values = new List<(double X, double Y)>();
             foreach (var pt in Elements(c, "pt")) {
                 // One unresolved coordinate fails the whole path.
-                if (R(A(pt, "x")) is not { } x || R(A(pt, "y")) is not { } y) return null;
+                if (resolve(Attr(pt, "x")) is not { } x || resolve(Attr(pt, "y")) is not { } y) return null;
                 values.Add((x, y));
             }
             switch (c.Name.LocalName) {
@@ -180,8 +180,8 @@ public static partial class DrawingMlGeometryEngine
                     var c2 = (end.X + 2.0 / 3 * (quad.X - end.X), end.Y + 2.0 / 3 * (quad.Y - end.Y));
                     segments.Add(new(DrawingMlSegmentKind.CubicTo, [P(c1), P(c2), P(end)])); pen = end; break;
                 case "arcTo":
-                    if (R(A(c, "wR")) is not { } rx || R(A(c, "hR")) is not { } ry || R(A(c, "stAng")) is not { } st
-                        || R(A(c, "swAng")) is not { } sw) return null;
+                    if (resolve(Attr(c, "wR")) is not { } rx || resolve(Attr(c, "hR")) is not { } ry || resolve(Attr(c, "stAng")) is not { } st
+                        || resolve(Attr(c, "swAng")) is not { } sw) return null;
                     // The pen stays in unscaled path units; scaling is applied only to emitted
                     // points.
                     OpenStart(); pen = Arc(segments, pen, rx, ry, st, sw, P); break;

@@ -51,12 +51,12 @@ public static class DrawingMlReader
 
         double width = Emu(Attr(ext, "cx")) ?? 0;
         double height = Emu(Attr(ext, "cy")) ?? 0;
-        double rotation = N(Attr(xfrm, "rot")) is double r ? r / 60000d : 0d;
+        double rotation = Number(Attr(xfrm, "rot")) is double r ? r / 60000d : 0d;
         // Zero-size or negative-size frames give no transform at all. rot is in 60000ths of a
         // degree, so 5400000 gives 90.
         if (width <= 0 || height <= 0) return null;
 
-        return new DrawingMlTransform(Emu(Attr(off, "x")) ?? 0, Emu(Attr(off, "y")) ?? 0, width, height, rotation, B(Attr(xfrm, "flipH")), B(Attr(xfrm, "flipV")));
+        return new DrawingMlTransform(Emu(Attr(off, "x")) ?? 0, Emu(Attr(off, "y")) ?? 0, width, height, rotation, Flag(Attr(xfrm, "flipH")), Flag(Attr(xfrm, "flipV")));
     }
 
     public static DrawingMlBodyProperties ReadBodyProperties(XElement? bodyPr)
@@ -69,8 +69,8 @@ public static class DrawingMlReader
         // eaVert and mongolianVert are drawn as plain vertical text and are also flagged below.
         DrawingMlTextVertical vert = vertical switch { "vert" => DrawingMlTextVertical.Vertical, "vert270" => DrawingMlTextVertical.Vertical270, "wordArtVert" or "wordArtVertical" => DrawingMlTextVertical.Stacked, "eaVert" or "mongolianVert" => DrawingMlTextVertical.Vertical, _ => DrawingMlTextVertical.Horizontal };
         if (vertical is "eaVert" or "mongolianVert") unsupported.Add($"drawingml-body-vertical-{vertical}");
-        if (B(Attr(bodyPr, "upright"))) unsupported.Add("drawingml-body-upright");
-        if (N(Attr(bodyPr, "numCol")) is > 1) unsupported.Add("drawingml-body-columns");
+        if (Flag(Attr(bodyPr, "upright"))) unsupported.Add("drawingml-body-upright");
+        if (Number(Attr(bodyPr, "numCol")) is > 1) unsupported.Add("drawingml-body-columns");
         DrawingMlAutoFit autoFit = DrawingMlAutoFit.None;
         double? fontScale = null;
         double reduction = 0d;
@@ -81,8 +81,8 @@ public static class DrawingMlReader
             // fontScale is in 1/100000 units, so 62500 gives 0.625. Zero, negative and values over
             // 100000 leave it null, not 1. lnSpcReduction 20000 gives 0.2; 100000 itself is
             // rejected.
-            fontScale = N(Attr(normAutofit, "fontScale")) is > 0 and <= 100_000 ? N(Attr(normAutofit, "fontScale"))!.Value / 100_000d : null;
-            reduction = N(Attr(normAutofit, "lnSpcReduction")) is > 0 and < 100_000 ? N(Attr(normAutofit, "lnSpcReduction"))!.Value / 100_000d : 0;
+            fontScale = Number(Attr(normAutofit, "fontScale")) is > 0 and <= 100_000 ? Number(Attr(normAutofit, "fontScale"))!.Value / 100_000d : null;
+            reduction = Number(Attr(normAutofit, "lnSpcReduction")) is > 0 and < 100_000 ? Number(Attr(normAutofit, "lnSpcReduction"))!.Value / 100_000d : 0;
         }
         else if (bodyPr.DescendantOrSelf("spAutoFit") is not null)
         {
@@ -92,11 +92,11 @@ public static class DrawingMlReader
         if (bodyPr.DescendantOrSelf("scene3d") is not null || bodyPr.DescendantOrSelf("sp3d") is not null || bodyPr.DescendantOrSelf("prstTxWarp") is not null)
             unsupported.Add("drawingml-body-3d-or-warp");
         // Values of a billion or more, in either direction, are treated as absent.
-        double rotation = N(Attr(bodyPr, "rot")) is double raw && Math.Abs(raw) < 1e9 ? raw / 60000d : 0d;
+        double rotation = Number(Attr(bodyPr, "rot")) is double raw && Math.Abs(raw) < 1e9 ? raw / 60000d : 0d;
         // Insets are in EMU, so 91440 gives 7.2 pt. Negative or unparsable insets fall back to the
         // defaults. Wrap is on unless it is exactly "none". Anchors other than ctr and b become
         // Top.
-        return new DrawingMlBodyProperties(C(Attr(bodyPr, "lIns")) ?? fallback.LeftInsetPt, C(Attr(bodyPr, "tIns")) ?? fallback.TopInsetPt, C(Attr(bodyPr, "rIns")) ?? fallback.RightInsetPt, C(Attr(bodyPr, "bIns")) ?? fallback.BottomInsetPt, Attr(bodyPr, "anchor") switch { "ctr" => DrawingMlTextAnchor.Center, "b" => DrawingMlTextAnchor.Bottom, _ => DrawingMlTextAnchor.Top }) { Vertical = vert, Wrap = Attr(bodyPr, "wrap") != "none", RotationDeg = rotation, AnchorCenter = B(Attr(bodyPr, "anchorCtr")), AutoFit = autoFit, FontScale = fontScale, LineSpacingReduction = reduction, SpaceFirstLastParagraph = B(Attr(bodyPr, "spcFirstLastPara")), UnsupportedFeatures = unsupported };
+        return new DrawingMlBodyProperties(NonNegativeEmu(Attr(bodyPr, "lIns")) ?? fallback.LeftInsetPt, NonNegativeEmu(Attr(bodyPr, "tIns")) ?? fallback.TopInsetPt, NonNegativeEmu(Attr(bodyPr, "rIns")) ?? fallback.RightInsetPt, NonNegativeEmu(Attr(bodyPr, "bIns")) ?? fallback.BottomInsetPt, Attr(bodyPr, "anchor") switch { "ctr" => DrawingMlTextAnchor.Center, "b" => DrawingMlTextAnchor.Bottom, _ => DrawingMlTextAnchor.Top }) { Vertical = vert, Wrap = Attr(bodyPr, "wrap") != "none", RotationDeg = rotation, AnchorCenter = Flag(Attr(bodyPr, "anchorCtr")), AutoFit = autoFit, FontScale = fontScale, LineSpacingReduction = reduction, SpaceFirstLastParagraph = Flag(Attr(bodyPr, "spcFirstLastPara")), UnsupportedFeatures = unsupported };
     }
 
     public static DrawingMlShapeProperties ReadShapeProperties(XElement? spPr, XElement? style, DrawingMlTheme? theme, double shapeWidthPt = 0, double shapeHeightPt = 0, Func<string, byte[]?>? imageResolver = null)
@@ -182,18 +182,18 @@ public static class DrawingMlReader
         // The style fill applies only when spPr named no fill at all, so an explicit noFill blocks
         // it. idx 0 means no style fill. Only the colour is taken from fillRef, so indexes 2 and
         // up are flagged as partial.
-        if (!sawFillChoice && style?.DescendantOrSelf("fillRef") is { } styleFill && N(Attr(styleFill, "idx")) is > 0)
+        if (!sawFillChoice && style?.DescendantOrSelf("fillRef") is { } styleFill && Number(Attr(styleFill, "idx")) is > 0)
         {
             fillHex = DrawingMlColors.ReadColor(styleFill, scheme);
             fillAlpha = DrawingMlColors.ReadAlpha(styleFill);
-            if (N(Attr(styleFill, "idx")) is >= 2 and < 1000) unsupported.Add("drawingml-fill-style-reference-partial");
+            if (Number(Attr(styleFill, "idx")) is >= 2 and < 1000) unsupported.Add("drawingml-fill-style-reference-partial");
         }
         string? strokeHex = null;
         double strokeWidth = 0;
         XElement? ln = spPr?.DescendantOrSelf("ln");
         XElement? lineRef = style?.DescendantOrSelf("lnRef");
         // A missing idx gives 0, and fractions are truncated.
-        int styleIdx = (int)(N(Attr(lineRef, "idx")) ?? 0);
+        int styleIdx = (int)(Number(Attr(lineRef, "idx")) ?? 0);
         // ln may be null. The null-accepting lookups then give no fill, width or line ends. An
         // explicit noFill in ln also drops the head and tail ends below.
         bool explicitNoStroke = ln?.DescendantOrSelf("noFill") is not null;
@@ -311,8 +311,8 @@ public static class DrawingMlReader
             List<double> pattern = new List<double>();
             foreach (XElement stop in custom.Elements().Where(e => e.Name.LocalName == "ds").Take(32))
             {
-                double dash = N(Attr(stop, "d")) is { } d && d > 0 ? d / 100_000d : 0;
-                double space = N(Attr(stop, "sp")) is { } s && s > 0 ? s / 100_000d : 0;
+                double dash = Number(Attr(stop, "d")) is { } d && d > 0 ? d / 100_000d : 0;
+                double space = Number(Attr(stop, "sp")) is { } s && s > 0 ? s / 100_000d : 0;
                 pattern.Add(Math.Min(dash, 1000));
                 pattern.Add(Math.Min(space, 1000));
             }
@@ -340,7 +340,7 @@ public static class DrawingMlReader
             if (hex is null) continue;
             // pos 50000 gives 0.5. A missing pos gives 0. Stops whose colour cannot be resolved
             // are dropped, after the cap of 64 gs has already been applied.
-            double pos = (N(Attr(gs, "pos")) is { } p ? Math.Clamp(p / 100_000d, 0, 1) : 0);
+            double pos = (Number(Attr(gs, "pos")) is { } p ? Math.Clamp(p / 100_000d, 0, 1) : 0);
             stops.Add((pos, hex));
         }
         // Stops list must be sorted by monotonically non-decreasing position. OrderBy is stable,
@@ -358,10 +358,10 @@ public static class DrawingMlReader
             XElement? fillToRect = path.DescendantOrSelf("fillToRect");
             if (fillToRect is not null)
             {
-                double leftToRect = N(Attr(fillToRect, "l")) is { } l ? l / 100_000d : 0;
-                double topToRect = N(Attr(fillToRect, "t")) is { } t ? t / 100_000d : 0;
-                double rightToRect = N(Attr(fillToRect, "r")) is { } r ? r / 100_000d : 0;
-                double bottomToRect = N(Attr(fillToRect, "b")) is { } b ? b / 100_000d : 0;
+                double leftToRect = Number(Attr(fillToRect, "l")) is { } l ? l / 100_000d : 0;
+                double topToRect = Number(Attr(fillToRect, "t")) is { } t ? t / 100_000d : 0;
+                double rightToRect = Number(Attr(fillToRect, "r")) is { } r ? r / 100_000d : 0;
+                double bottomToRect = Number(Attr(fillToRect, "b")) is { } b ? b / 100_000d : 0;
                 // The centre is the middle of the fillToRect box. For example, l=100000, t=100000,
                 // r=0, b=0 gives (1, 1), and all zeros gives (0.5, 0.5).
                 center = (Math.Clamp((leftToRect + (1 - rightToRect)) / 2, 0, 1), Math.Clamp((topToRect + (1 - bottomToRect)) / 2, 0, 1));
@@ -387,7 +387,7 @@ public static class DrawingMlReader
         XElement? effects = blip.DescendantOrSelf("alphaModFix");
         // This replaces the caller's fill alpha. For example, amt 50000 gives 0.5. Every other
         // blip child except extLst is flagged as an unapplied effect.
-        if (N(Attr(effects, "amt")) is { } alpha) opacity = Math.Clamp(alpha / 100_000d, 0, 1);
+        if (Number(Attr(effects, "amt")) is { } alpha) opacity = Math.Clamp(alpha / 100_000d, 0, 1);
         foreach (XElement child in blip.Elements())
         {
             string name = child.Name.LocalName;
@@ -398,7 +398,7 @@ public static class DrawingMlReader
         // Tiling takes precedence over stretching. Tile offsets are in EMU. Scales are in
         // 1/100000, so 50000 gives 0.5; a missing or non-positive scale gives 1.
         if (tileElement is not null)
-            return new ShapeImageFill(payload) { Mode = ShapeImageFillMode.Tile, SourceCrop = crop, TileOffsetX = Emu(Attr(tileElement, "tx")) ?? 0, TileOffsetY = Emu(Attr(tileElement, "ty")) ?? 0, TileScaleX = N(Attr(tileElement, "sx")) is > 0 and var sx ? sx / 100_000d : 1, TileScaleY = N(Attr(tileElement, "sy")) is > 0 and var sy ? sy / 100_000d : 1 };
+            return new ShapeImageFill(payload) { Mode = ShapeImageFillMode.Tile, SourceCrop = crop, TileOffsetX = Emu(Attr(tileElement, "tx")) ?? 0, TileOffsetY = Emu(Attr(tileElement, "ty")) ?? 0, TileScaleX = Number(Attr(tileElement, "sx")) is > 0 and var sx ? sx / 100_000d : 1, TileScaleY = Number(Attr(tileElement, "sy")) is > 0 and var sy ? sy / 100_000d : 1 };
         return new ShapeImageFill(payload) { SourceCrop = crop, FillRect = Insets(blipFill.DescendantOrSelf("stretch")?.DescendantOrSelf("fillRect")) };
     }
 
@@ -407,7 +407,7 @@ public static class DrawingMlReader
     /// </summary>
     private static double Signed100k(string? value)
     {
-        return N(value) is { } raw ? Math.Clamp(raw / 100_000d, -10, 10) : 0;
+        return Number(value) is { } raw ? Math.Clamp(raw / 100_000d, -10, 10) : 0;
     }
     public static DrawingMlEffects ReadEffectStyle(XElement effectStyle, DrawingMlColorScheme scheme, List<string> unsupported)
     {
@@ -430,7 +430,7 @@ public static class DrawingMlReader
             {
                 case "outerShdw":
                     hasShadow = true; shadow = Shadow(child, scheme, true);
-                    if ((N(Attr(child, "sx")) ?? 0) != 0 || (N(Attr(child, "sy")) ?? 0) != 0) unsupported.Add("drawingml-outer-shadow-scaled");
+                    if ((Number(Attr(child, "sx")) ?? 0) != 0 || (Number(Attr(child, "sy")) ?? 0) != 0) unsupported.Add("drawingml-outer-shadow-scaled");
                     break;
                 case "prstShdw": hasShadow = true; shadow = Shadow(child, scheme, false); unsupported.Add($"drawingml-preset-shadow-{Attr(child, "prst")}");
                     break;
@@ -447,10 +447,10 @@ public static class DrawingMlReader
     {
         // dist, blur and glow-like radii are capped at 1000 pt. dir is in 60000ths of a degree.
         // Preset shadows always get scale 1. algn defaults to "b".
-        double dist = Math.Clamp(Emu(Attr(e, "dist")) ?? 0, 0, 1000), dir = N(Attr(e, "dir")) is { } raw ? raw / 60_000d : 0; double blur = Math.Clamp(Emu(Attr(e, "blurRad")) ?? 0, 0, 1000); string? c = DrawingMlColors.ReadColor(e, scheme) ?? "000000"; double a = DrawingMlColors.ReadAlpha(e); double sx = useScale ? Scale("sx") : 1, sy = useScale ? Scale("sy") : 1; string align = Attr(e, "algn") is { Length: > 0 } al ? al : "b"; string? rot = Attr(e, "rotWithShape"); bool with = rot != "0" && rot != "false"; return new DrawingMlShadow(dist, dir, blur, c, a, sx, sy, align, with);
+        double dist = Math.Clamp(Emu(Attr(e, "dist")) ?? 0, 0, 1000), dir = Number(Attr(e, "dir")) is { } raw ? raw / 60_000d : 0; double blur = Math.Clamp(Emu(Attr(e, "blurRad")) ?? 0, 0, 1000); string? c = DrawingMlColors.ReadColor(e, scheme) ?? "000000"; double a = DrawingMlColors.ReadAlpha(e); double sx = useScale ? Scale("sx") : 1, sy = useScale ? Scale("sy") : 1; string align = Attr(e, "algn") is { Length: > 0 } al ? al : "b"; string? rot = Attr(e, "rotWithShape"); bool with = rot != "0" && rot != "false"; return new DrawingMlShadow(dist, dir, blur, c, a, sx, sy, align, with);
 
         // Unlike Signed100k, a missing scale gives 1 here, not 0.
-        double Scale(string name) => N(Attr(e, name)) is { } n ? Math.Clamp(n / 100_000d, -10, 10) : 1;
+        double Scale(string name) => Number(Attr(e, name)) is { } n ? Math.Clamp(n / 100_000d, -10, 10) : 1;
     }
     private static DrawingMlReflection Reflection(XElement e, List<string> unsupported)
     {
@@ -458,13 +458,13 @@ public static class DrawingMlReader
         if (blur > 2) unsupported.Add("drawingml-reflection-blur-downgraded");
         // sy other than -100000 and dir other than 5400000 (90 degrees) are flagged. A tolerance
         // of 1 absorbs rounding.
-        if (N(Attr(e, "sy")) is { } sy && Math.Abs(sy + 100_000) > 1) unsupported.Add("drawingml-reflection-unsupported-direction");
-        if (N(Attr(e, "dir")) is { } dir && Math.Abs(dir - 5_400_000) > 1) unsupported.Add("drawingml-reflection-unsupported-offset");
+        if (Number(Attr(e, "sy")) is { } sy && Math.Abs(sy + 100_000) > 1) unsupported.Add("drawingml-reflection-unsupported-direction");
+        if (Number(Attr(e, "dir")) is { } dir && Math.Abs(dir - 5_400_000) > 1) unsupported.Add("drawingml-reflection-unsupported-offset");
         double dist0 = Math.Clamp(Emu(Attr(e, "dist")) ?? 0, 0, 1000);
         return new DrawingMlReflection(dist0, Fraction("sy", 1), Fraction("endA", 0), Fraction("endPos", 0), Fraction("sa", 1), blur);
 
         // Fractions are clamped to 0..1. sy and sa default to 1, endA and endPos to 0.
-        double Fraction(string name, double fallback) => N(Attr(e, name)) is { } n ? Math.Clamp(n / 100_000d, 0, 1) : fallback;
+        double Fraction(string name, double fallback) => Number(Attr(e, name)) is { } n ? Math.Clamp(n / 100_000d, 0, 1) : fallback;
     }
 
     private static DrawingMlShape3D? ReadShape3D(XElement? spPr, DrawingMlColorScheme? scheme, List<string> unsupported)
@@ -491,11 +491,11 @@ public static class DrawingMlReader
         XElement? gsLst = gradFill.DescendantOrSelf("gsLst");
         // OrderBy is stable, so stops with equal positions keep document order, and a missing pos
         // sorts as 0. Start or end can still be null when a stop's colour does not resolve.
-        List<XElement> stops = gsLst?.Elements().Where(e => e.Name.LocalName == "gs").OrderBy(e => N(Attr(e, "pos")) ?? 0).ToList() ?? [];
+        List<XElement> stops = gsLst?.Elements().Where(e => e.Name.LocalName == "gs").OrderBy(e => Number(Attr(e, "pos")) ?? 0).ToList() ?? [];
         if (stops.Count < 2) return (stops.Count == 1 ? DrawingMlColors.ReadColor(stops[0], scheme) : null, null, null);
         // ang is in 60000ths of a degree, so 2700000 gives 45. The angle is null without a lin
         // element.
-        double? angle = N(Attr(gradFill.DescendantOrSelf("lin"), "ang")) is { } raw ? raw / 60_000d : null;
+        double? angle = Number(Attr(gradFill.DescendantOrSelf("lin"), "ang")) is { } raw ? raw / 60_000d : null;
         return (DrawingMlColors.ReadColor(stops[0], scheme), DrawingMlColors.ReadColor(stops[^1], scheme), angle);
     }
 
@@ -507,7 +507,7 @@ public static class DrawingMlReader
             string[] parts = Attr(gd, "fmla").Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // Only plain "val N" formulas are kept, with the raw number not scaled. A repeated
             // name keeps the last value.
-            if (parts.Length == 2 && parts[0] == "val" && N(parts[1]) is { } value) result[Attr(gd, "name")] = value;
+            if (parts.Length == 2 && parts[0] == "val" && Number(parts[1]) is { } value) result[Attr(gd, "name")] = value;
         }
         return result;
     }
@@ -530,8 +530,8 @@ public static class DrawingMlReader
     /// <summary>
     /// Only exact lowercase "1" and "true" count as set.
     /// </summary>
-    private static bool B(string? value) => value == "1" || value == "true";
-    private static double? N(string? value)
+    private static bool Flag(string? value) => value == "1" || value == "true";
+    private static double? Number(string? value)
     {
         // Invariant culture makes "1.5" parse the same on every locale. NaN and infinities count
         // as absent.
@@ -539,7 +539,7 @@ public static class DrawingMlReader
     }
     private static double? Emu(string? value)
     {
-        double? numeric = N(value);
+        double? numeric = Number(value);
         // Magnitudes of 1e12 or more count as absent. For example, 12700 gives 1 pt.
         return numeric is { } raw && Math.Abs(raw) < 1e12 ? raw / EmuPerPoint : null;
     }
@@ -573,7 +573,7 @@ public static class DrawingMlReader
     /// <summary>
     /// Negative lengths count as absent, so callers fall back to their defaults.
     /// </summary>
-    internal static double? C(string? value) { double? n = Emu(value); return n is >= 0 ? n : null; }
+    internal static double? NonNegativeEmu(string? value) { double? n = Emu(value); return n is >= 0 ? n : null; }
 
     /// <summary>
     /// sm gives 2, lg gives 5, and med or missing gives 3.
