@@ -328,7 +328,7 @@ public static class DrawingMlReader
         if (d is null) return null;
         DrawingMlLineEndType type = Attr(d, "type") switch { "triangle" => DrawingMlLineEndType.Triangle, "stealth" => DrawingMlLineEndType.Stealth, "diamond" => DrawingMlLineEndType.Diamond, "oval" => DrawingMlLineEndType.Oval, "arrow" => DrawingMlLineEndType.Arrow, _ => DrawingMlLineEndType.None };
         // A type of none, a missing type or an unknown type means no line end.
-        return type == DrawingMlLineEndType.None ? null : new DrawingMlLineEnd(type, size(Attr(d, "w")), size(Attr(d, "len")));
+        return type == DrawingMlLineEndType.None ? null : new DrawingMlLineEnd(type, LineEndFactor(Attr(d, "w")), LineEndFactor(Attr(d, "len")));
     }
     private static ResolvedGradientStops ReadGradientStops(XElement gradFill, DrawingMlColorScheme? scheme)
     {
@@ -479,11 +479,11 @@ public static class DrawingMlReader
         else if (material.StartsWith("metal", StringComparison.Ordinal)) unsupported.Add($"drawingml-shape-material-{material}-downgraded");
         else if (material != "mat" && !material.StartsWith("plastic", StringComparison.Ordinal)) unsupported.Add($"drawingml-shape-material-{material}");
         if (scene3d?.DescendantOrSelf("lightRig")?.DescendantOrSelf("rot") is not null || scene3d?.DescendantOrSelf("camera") is not null) unsupported.Add("drawingml-shape-3d-rotation");
-        DrawingMlBevel? top3D = bevelFromXml(sp3d?.DescendantOrSelf("bevelT"));
+        DrawingMlBevel? top3D = ReadBevel(sp3d?.DescendantOrSelf("bevelT"));
         if (top3D is not null && top3D.Preset is not "relaxedInset" and not "circle") unsupported.Add($"drawingml-shape-3d-preset-{top3D.Preset}");
         string? contourColor = Attr(sp3d, "val");
         if (contourColor is { Length: > 0 } && contourColor != "none") unsupported.Add($"drawingml-shape-3d-contour-{contourColor}");
-        return new DrawingMlShape3D(material, top3D, bevelFromXml(sp3d?.DescendantOrSelf("bevelB")), Math.Clamp(Emu(Attr(sp3d, "extrusionH")) ?? 0, 0, 1000), DrawingMlColors.ReadColor(sp3d?.DescendantOrSelf("extrusionClr"), scheme), Math.Clamp(Emu(Attr(sp3d, "contourW")) ?? 0, 0, 1000), DrawingMlColors.ReadColor(sp3d?.DescendantOrSelf("contourClr"), scheme));
+        return new DrawingMlShape3D(material, top3D, ReadBevel(sp3d?.DescendantOrSelf("bevelB")), Math.Clamp(Emu(Attr(sp3d, "extrusionH")) ?? 0, 0, 1000), DrawingMlColors.ReadColor(sp3d?.DescendantOrSelf("extrusionClr"), scheme), Math.Clamp(Emu(Attr(sp3d, "contourW")) ?? 0, 0, 1000), DrawingMlColors.ReadColor(sp3d?.DescendantOrSelf("contourClr"), scheme));
     }
 
     private static (string? Start, string? End, double? Angle) ReadGradient(XElement gradFill, DrawingMlColorScheme? scheme)
@@ -578,14 +578,14 @@ public static class DrawingMlReader
     /// <summary>
     /// sm gives 2, lg gives 5, and med or missing gives 3.
     /// </summary>
-    internal static double size(string? value) => value switch { "sm" => 2, "lg" => 5, _ => 3 };
+    internal static double LineEndFactor(string? value) => value switch { "sm" => 2, "lg" => 5, _ => 3 };
 
     internal static FractionalInsets Insets(XElement? e) => e is not null ? new FractionalInsets(Signed100k(Attr(e, "l")), Signed100k(Attr(e, "t")), Signed100k(Attr(e, "r")), Signed100k(Attr(e, "b"))) : FractionalInsets.None;
 
     /// <summary>
     /// A missing w or h gives 6 pt, which is 76200 EMU. A missing preset gives "piangle".
     /// </summary>
-    internal static DrawingMlBevel? bevelFromXml(XElement? e) => e is not null ? new DrawingMlBevel(Math.Clamp(Emu(Attr(e, "w")) ?? 6, 0, 1000), Math.Clamp(Emu(Attr(e, "h")) ?? 6, 0, 1000), Attr(e, "prst") is { Length: > 0 } v ? v : "piangle") : null;
+    internal static DrawingMlBevel? ReadBevel(XElement? e) => e is not null ? new DrawingMlBevel(Math.Clamp(Emu(Attr(e, "w")) ?? 6, 0, 1000), Math.Clamp(Emu(Attr(e, "h")) ?? 6, 0, 1000), Attr(e, "prst") is { Length: > 0 } v ? v : "piangle") : null;
     private readonly record struct ResolvedGradientStops(IReadOnlyList<(double Position, string Hex)> Stops, string? Path, (double X, double Y) Center, bool RotateWithShape, bool Scaled)
     {
         /// <summary>
