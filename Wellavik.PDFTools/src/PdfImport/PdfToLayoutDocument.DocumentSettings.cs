@@ -55,9 +55,9 @@ public static partial class PdfToLayoutDocument
 		}
 		// Composite fonts carry their descriptor on the first descendant font, which is tried when
 		// the font has none of its own.
-		if (resolver.Resolve(fontDict.TryGetValue("DescendantFonts", out obj) ? obj : null) is PdfArray pdfArray && pdfArray.Count > 0 && resolver.Resolve(pdfArray[0]) is PdfDictionary dictionary && resolver.Resolve(dictionary.TryGetValue("FontDescriptor", out obj) ? obj : null) is PdfDictionary result2)
+		if (resolver.Resolve(fontDict.TryGetValue("DescendantFonts", out obj) ? obj : null) is PdfArray descendantFonts && descendantFonts.Count > 0 && resolver.Resolve(descendantFonts[0]) is PdfDictionary descendantFont && resolver.Resolve(descendantFont.TryGetValue("FontDescriptor", out obj) ? obj : null) is PdfDictionary descendantDescriptor)
 		{
-			return result2;
+			return descendantDescriptor;
 		}
 		return null;
 	}
@@ -93,14 +93,14 @@ public static partial class PdfToLayoutDocument
 	{
 		Paragraph result = null;
 		double bestDistance = double.PositiveInfinity;
-		foreach (Paragraph item in open)
+		foreach (Paragraph paragraph in open)
 		{
-			double distance = item.MatchDistance(run);
+			double distance = paragraph.MatchDistance(run);
 			// The strict comparison keeps the first paragraph when distances tie.
 			if (distance < bestDistance)
 			{
 				bestDistance = distance;
-				result = item;
+				result = paragraph;
 			}
 		}
 		// An empty list, or one where every distance is infinite, means no paragraph matches.
@@ -113,24 +113,24 @@ public static partial class PdfToLayoutDocument
 
 	private static Dictionary<string, int> MapImageResourcesToObjectNumbers(ObjectResolver resolver, PdfDictionary page)
 	{
-		Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.Ordinal);
+		Dictionary<string, int> objectNumbers = new Dictionary<string, int>(StringComparer.Ordinal);
 		PdfDictionary effectiveResources = PageEditing.EffectiveResources(resolver, page);
 		PdfObject obj;
-		if (!(resolver.Resolve((effectiveResources != null && effectiveResources.TryGetValue("XObject", out obj)) ? obj : null) is PdfDictionary dictionary2))
+		if (!(resolver.Resolve((effectiveResources != null && effectiveResources.TryGetValue("XObject", out obj)) ? obj : null) is PdfDictionary xObjects))
 		{
-			return dictionary;
+			return objectNumbers;
 		}
-		foreach (KeyValuePair<string, PdfObject> entry in dictionary2.Entries)
+		foreach (KeyValuePair<string, PdfObject> entry in xObjects.Entries)
 		{
 			var (key, value) = entry;
 			// Only indirect XObjects are mapped, because entries given directly in the dictionary
 			// have no object number.
 			if (value is PdfReference pdfReference)
 			{
-				dictionary[key] = pdfReference.Id.Number;
+				objectNumbers[key] = pdfReference.Id.Number;
 			}
 		}
-		return dictionary;
+		return objectNumbers;
 	}
 
 	private static bool IsRecoverable(Exception exception)
@@ -193,9 +193,9 @@ public static partial class PdfToLayoutDocument
 		document.Subject = InfoText(resolver, info, "Subject");
 		document.Creator = InfoText(resolver, info, "Creator");
 		document.Keywords = InfoText(resolver, info, "Keywords");
-		string text = InfoText(resolver, info, "ModDate");
+		string modDate = InfoText(resolver, info, "ModDate");
 		// A ModDate that cannot be parsed leaves Modified unchanged.
-		if (text != null && PdfDate.TryParse(text) is DateTimeOffset value)
+		if (modDate != null && PdfDate.TryParse(modDate) is DateTimeOffset value)
 		{
 			document.Modified = value;
 		}
@@ -217,11 +217,11 @@ public static partial class PdfToLayoutDocument
 		{
 			return null;
 		}
-		string arg = PdfText.DecodeString(pdfString.Bytes);
+		string text = PdfText.DecodeString(pdfString.Bytes);
 		// Empty strings are stored as null, so a blank entry reads the same as a missing one.
-		if (arg != null && arg.Length > 0)
+		if (text != null && text.Length > 0)
 		{
-			return arg;
+			return text;
 		}
 		return null;
 	}
@@ -230,17 +230,17 @@ public static partial class PdfToLayoutDocument
 	{
 		ObjectResolver resolver = source.Resolver;
 		PdfDictionary catalog = source.Catalog;
-		PdfDictionary pdfDictionary;
+		PdfDictionary markInfo;
 		bool tagged;
 		// A document counts as tagged if it has a structure tree or MarkInfo has Marked set to
 		// true.
 		if (!(resolver.Resolve(catalog["StructTreeRoot"]) is PdfDictionary))
 		{
-			pdfDictionary = resolver.Resolve(catalog["MarkInfo"]) as PdfDictionary;
-			if (pdfDictionary != null)
+			markInfo = resolver.Resolve(catalog["MarkInfo"]) as PdfDictionary;
+			if (markInfo != null)
 			{
-				PdfBoolean pdfBoolean = resolver.Resolve(pdfDictionary["Marked"]) as PdfBoolean;
-				tagged = pdfBoolean != null && pdfBoolean.Value;
+				PdfBoolean marked = resolver.Resolve(markInfo["Marked"]) as PdfBoolean;
+				tagged = marked != null && marked.Value;
 			}
 			else
 			{
@@ -259,44 +259,42 @@ public static partial class PdfToLayoutDocument
 		{
 			return;
 		}
-		string text = PdfText.DecodeString(pdfString.Bytes).Trim();
-		if (text == null || text.Length <= 0)
+		string language = PdfText.DecodeString(pdfString.Bytes).Trim();
+		if (language == null || language.Length <= 0)
 		{
 			return;
 		}
-		document.EnableTagging(text);
+		document.EnableTagging(language);
 		foreach (LayoutPage page in document.Pages)
 		{
-			foreach (LayoutObject @object in page.Objects)
+			foreach (LayoutObject layoutObject in page.Objects)
 			{
-				LayoutObject layoutObject = @object;
 				StructureTag? structureRole = layoutObject.StructureRole;
 				// Objects that already have a role keep it. Only text, table and image frames
 				// receive a default role.
 				if (!structureRole.HasValue)
 				{
-					StructureTag? structureRole2;
-					LayoutObject layoutObject2 = layoutObject;
-					if (!(@object is TextFrame))
+					StructureTag? defaultRole;
+					if (!(layoutObject is TextFrame))
 					{
-						if (@object is TableFrame)
+						if (layoutObject is TableFrame)
 						{
-							structureRole2 = StructureTag.Table;
+							defaultRole = StructureTag.Table;
 						}
-						else if (@object is ImageFrame)
+						else if (layoutObject is ImageFrame)
 						{
-							structureRole2 = StructureTag.Figure;
+							defaultRole = StructureTag.Figure;
 						}
 						else
 						{
-							structureRole2 = null;
+							defaultRole = null;
 						}
 					}
 					else
 					{
-						structureRole2 = StructureTag.P;
+						defaultRole = StructureTag.P;
 					}
-					layoutObject2.StructureRole = structureRole2;
+					layoutObject.StructureRole = defaultRole;
 				}
 			}
 		}
@@ -305,49 +303,49 @@ public static partial class PdfToLayoutDocument
 	private static void ImportCalculationOrder(LayoutDocument document, PdfDocument source)
 	{
 		ObjectResolver resolver = source.Resolver;
-		PdfDictionary pdfDictionary;
-		PdfArray pdfArray;
-		if (!((pdfDictionary = resolver.Resolve(source.Catalog["AcroForm"]) as PdfDictionary) != null) || !((pdfArray = resolver.Resolve(pdfDictionary["CO"]) as PdfArray) != null))
+		PdfDictionary acroForm;
+		PdfArray calculationOrder;
+		if (!((acroForm = resolver.Resolve(source.Catalog["AcroForm"]) as PdfDictionary) != null) || !((calculationOrder = resolver.Resolve(acroForm["CO"]) as PdfArray) != null))
 		{
 			return;
 		}
-		foreach (PdfObject item in pdfArray)
+		foreach (PdfObject item in calculationOrder)
 		{
-			if (!(resolver.Resolve(item) is PdfDictionary pdfDictionary2))
+			if (!(resolver.Resolve(item) is PdfDictionary field))
 			{
 				continue;
 			}
-			string text = FullyQualifiedFieldName(resolver, pdfDictionary2);
-			if (text != null && text.Length > 0)
+			string fieldName = FullyQualifiedFieldName(resolver, field);
+			if (fieldName != null && fieldName.Length > 0)
 			{
-				document.FieldCalculationOrder.Add(text);
+				document.FieldCalculationOrder.Add(fieldName);
 			}
 		}
 	}
 
 	private static string FullyQualifiedFieldName(ObjectResolver resolver, PdfDictionary node)
 	{
-		List<string> list = new List<string>();
-		PdfDictionary pdfDictionary = node;
+		List<string> nameParts = new List<string>();
+		PdfDictionary current = node;
 		int depth = 0;
 		// The walk climbs at most 32 levels so that a Parent cycle cannot loop forever. Levels
 		// without a T entry add no name part.
-		while (pdfDictionary != null && depth++ < 32)
+		while (current != null && depth++ < 32)
 		{
-			if (resolver.Resolve(pdfDictionary["T"]) is PdfString pdfString)
+			if (resolver.Resolve(current["T"]) is PdfString pdfString)
 			{
-				list.Add(PdfText.DecodeString(pdfString.Bytes));
+				nameParts.Add(PdfText.DecodeString(pdfString.Bytes));
 			}
-			pdfDictionary = resolver.Resolve(pdfDictionary["Parent"]) as PdfDictionary;
+			current = resolver.Resolve(current["Parent"]) as PdfDictionary;
 		}
-		if (list.Count == 0)
+		if (nameParts.Count == 0)
 		{
 			return null;
 		}
 		// Names are collected leaf first, so reversing gives root-first order: a field "b" under a
 		// parent "a" becomes "a.b".
-		list.Reverse();
-		return string.Join('.', list);
+		nameParts.Reverse();
+		return string.Join('.', nameParts);
 	}
 
 	private static void ImportPageLabels(LayoutDocument document, PdfDocument source, int pageCount)
@@ -357,15 +355,15 @@ public static partial class PdfToLayoutDocument
 		{
 			return;
 		}
-		SortedDictionary<int, PdfDictionary> sortedDictionary = new SortedDictionary<int, PdfDictionary>();
-		CollectNumberTree(resolver, root, sortedDictionary, 0, new HashSet<PdfDictionary>());
+		SortedDictionary<int, PdfDictionary> ranges = new SortedDictionary<int, PdfDictionary>();
+		CollectNumberTree(resolver, root, ranges, 0, new HashSet<PdfDictionary>());
 		// Without a range starting at page 0 the labels would not cover the whole document, so the
 		// whole tree is ignored.
-		if (sortedDictionary.Count == 0 || !sortedDictionary.ContainsKey(0))
+		if (ranges.Count == 0 || !ranges.ContainsKey(0))
 		{
 			return;
 		}
-		foreach (var (startPage, pdfDictionary) in sortedDictionary)
+		foreach (var (startPage, labelEntry) in ranges)
 		{
 			// Ranges that start outside the imported pages are skipped, while the rest still
 			// apply.
@@ -373,7 +371,7 @@ public static partial class PdfToLayoutDocument
 			{
 				continue;
 			}
-			PageLabelStyle style = (((resolver.Resolve(pdfDictionary["S"]) is PdfName pdfName) ? pdfName.Value : null) switch
+			PageLabelStyle style = (((resolver.Resolve(labelEntry["S"]) is PdfName styleName) ? styleName.Value : null) switch
 			{
 				"D" => PageLabelStyle.Decimal, 
 				"R" => PageLabelStyle.UppercaseRoman, 
@@ -382,10 +380,10 @@ public static partial class PdfToLayoutDocument
 				"a" => PageLabelStyle.LowercaseLetters, 
 				_ => PageLabelStyle.None, 
 			});
-			PdfString pdfString = resolver.Resolve(pdfDictionary["P"]) as PdfString;
-			string prefix = ((pdfString != null) ? PdfText.DecodeString(pdfString.Bytes) : null);
+			PdfString prefixString = resolver.Resolve(labelEntry["P"]) as PdfString;
+			string prefix = ((prefixString != null) ? PdfText.DecodeString(prefixString.Bytes) : null);
 			// A start value below 1 or above int.MaxValue falls back to 1.
-			int startAt = ((resolver.Resolve(pdfDictionary["St"]) is PdfInteger pdfInteger && pdfInteger.Value >= 1 && pdfInteger.Value <= 2147483647L) ? ((int)pdfInteger.Value) : 1);
+			int startAt = ((resolver.Resolve(labelEntry["St"]) is PdfInteger startValue && startValue.Value >= 1 && startValue.Value <= 2147483647L) ? ((int)startValue.Value) : 1);
 			document.AddPageLabelRange(startPage, style, string.IsNullOrEmpty(prefix) ? null : prefix, startAt);
 		}
 	}
@@ -398,28 +396,28 @@ public static partial class PdfToLayoutDocument
 		{
 			return;
 		}
-		if (resolver.Resolve(node["Nums"]) is PdfArray pdfArray)
+		if (resolver.Resolve(node["Nums"]) is PdfArray nums)
 		{
 			// The array is read as key/value pairs, and an odd trailing element is dropped.
-			for (int i = 0; i + 1 < pdfArray.Count; i += 2)
+			for (int i = 0; i + 1 < nums.Count; i += 2)
 			{
-				if (resolver.Resolve(pdfArray[i]) is PdfInteger pdfInteger && pdfInteger.Value >= 0 && pdfInteger.Value <= 2147483647L && resolver.Resolve(pdfArray[i + 1]) is PdfDictionary value)
+				if (resolver.Resolve(nums[i]) is PdfInteger key && key.Value >= 0 && key.Value <= 2147483647L && resolver.Resolve(nums[i + 1]) is PdfDictionary value)
 				{
 					// TryAdd keeps the first dictionary seen for a page index, so a later
 					// duplicate key is ignored.
-					entries.TryAdd((int)pdfInteger.Value, value);
+					entries.TryAdd((int)key.Value, value);
 				}
 			}
 		}
-		if (!(resolver.Resolve(node["Kids"]) is PdfArray pdfArray2))
+		if (!(resolver.Resolve(node["Kids"]) is PdfArray kids))
 		{
 			return;
 		}
-		foreach (PdfObject item in pdfArray2)
+		foreach (PdfObject item in kids)
 		{
-			if (resolver.Resolve(item) is PdfDictionary node2)
+			if (resolver.Resolve(item) is PdfDictionary kid)
 			{
-				CollectNumberTree(resolver, node2, entries, depth + 1, visited);
+				CollectNumberTree(resolver, kid, entries, depth + 1, visited);
 			}
 		}
 	}
@@ -427,14 +425,14 @@ public static partial class PdfToLayoutDocument
 	private static void ImportPageModeAndLayout(LayoutDocument document, PdfDocument source)
 	{
 		ObjectResolver resolver = source.Resolver;
-		if (resolver.Resolve(source.Catalog["PageMode"]) is PdfName pdfName && ParsePageMode(pdfName.Value) is PdfPageMode value)
+		if (resolver.Resolve(source.Catalog["PageMode"]) is PdfName pageModeName && ParsePageMode(pageModeName.Value) is PdfPageMode pageMode)
 		{
-			document.PageMode = value;
+			document.PageMode = pageMode;
 		}
 		// The match is case-sensitive, so only exact PDF names map to a layout.
-		if (resolver.Resolve(source.Catalog["PageLayout"]) is PdfName pdfName2 && Enum.TryParse<PageLayout>(pdfName2.Value, ignoreCase: false, out var result) && Enum.IsDefined(result))
+		if (resolver.Resolve(source.Catalog["PageLayout"]) is PdfName pageLayoutName && Enum.TryParse<PageLayout>(pageLayoutName.Value, ignoreCase: false, out var pageLayout) && Enum.IsDefined(pageLayout))
 		{
-			document.Layout = result;
+			document.Layout = pageLayout;
 		}
 	}
 
@@ -452,16 +450,16 @@ public static partial class PdfToLayoutDocument
 	private static void ImportOpenAction(LayoutDocument document, PdfDocument source, IReadOnlyList<PdfObjectId> pages, IReadOnlyList<(double Width, double Height, double ArtHeight)> origins)
 	{
 		ObjectResolver resolver = source.Resolver;
-		PdfObject obj = resolver.Resolve(source.Catalog["OpenAction"]);
-		if (obj is PdfDictionary pdfDictionary)
+		PdfObject destination = resolver.Resolve(source.Catalog["OpenAction"]);
+		if (destination is PdfDictionary action)
 		{
-			if (resolver.Resolve(pdfDictionary["S"]) is not PdfName { Value: "GoTo" })
+			if (resolver.Resolve(action["S"]) is not PdfName { Value: "GoTo" })
 			{
 				return;
 			}
-			obj = resolver.Resolve(pdfDictionary["D"]);
+			destination = resolver.Resolve(action["D"]);
 		}
-		(int, double?, double?)? target = ResolveExplicitDestination(resolver, obj, pages);
+		(int, double?, double?)? target = ResolveExplicitDestination(resolver, destination, pages);
 		if (!target.HasValue)
 		{
 			return;
@@ -481,27 +479,27 @@ public static partial class PdfToLayoutDocument
 
 	internal static (int PageIndex, double? X, double? Y)? ResolveExplicitDestination(ObjectResolver resolver, PdfObject? destination, IReadOnlyList<PdfObjectId> pages)
 	{
-		if (!(destination is PdfArray pdfArray) || pdfArray.Count < 1)
+		if (!(destination is PdfArray destinationArray) || destinationArray.Count < 1)
 		{
 			return null;
 		}
 		int pageIndex = -1;
-		if (pdfArray[0] is PdfReference pdfReference)
+		if (destinationArray[0] is PdfReference pageReference)
 		{
 			for (int i = 0; i < pages.Count; i++)
 			{
 				// Only the object number is compared; the generation number of the reference is
 				// ignored.
-				if (pages[i].Number == pdfReference.Id.Number)
+				if (pages[i].Number == pageReference.Id.Number)
 				{
 					pageIndex = i;
 					break;
 				}
 			}
 		}
-		else if (resolver.Resolve(pdfArray[0]) is PdfInteger pdfInteger && pdfInteger.Value >= 0 && pdfInteger.Value < pages.Count)
+		else if (resolver.Resolve(destinationArray[0]) is PdfInteger pageNumber && pageNumber.Value >= 0 && pageNumber.Value < pages.Count)
 		{
-			pageIndex = (int)pdfInteger.Value;
+			pageIndex = (int)pageNumber.Value;
 		}
 		if (pageIndex < 0)
 		{
@@ -509,13 +507,11 @@ public static partial class PdfToLayoutDocument
 		}
 		double? x = null;
 		double? y = null;
-		if (pdfArray.Count >= 4 && resolver.Resolve(pdfArray[1]) is PdfName { Value: "XYZ" })
+		if (destinationArray.Count >= 4 && resolver.Resolve(destinationArray[1]) is PdfName { Value: "XYZ" })
 		{
 			// A coordinate that is not a number, such as a PDF null, stays null rather than 0.
-			double? xValue = ((!(resolver.Resolve(pdfArray[2]) is PdfInteger) && !(resolver.Resolve(pdfArray[2]) is PdfReal)) ? null : new double?(PageEditing.Number(resolver.Resolve(pdfArray[2]))));
-			x = xValue;
-			double? yValue = ((!(resolver.Resolve(pdfArray[3]) is PdfInteger) && !(resolver.Resolve(pdfArray[3]) is PdfReal)) ? null : new double?(PageEditing.Number(resolver.Resolve(pdfArray[3]))));
-			y = yValue;
+			x = ((!(resolver.Resolve(destinationArray[2]) is PdfInteger) && !(resolver.Resolve(destinationArray[2]) is PdfReal)) ? null : new double?(PageEditing.Number(resolver.Resolve(destinationArray[2]))));
+			y = ((!(resolver.Resolve(destinationArray[3]) is PdfInteger) && !(resolver.Resolve(destinationArray[3]) is PdfReal)) ? null : new double?(PageEditing.Number(resolver.Resolve(destinationArray[3]))));
 		}
 		return (PageIndex: pageIndex, X: x, Y: y);
 	}
