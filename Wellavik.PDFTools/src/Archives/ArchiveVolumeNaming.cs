@@ -22,8 +22,7 @@ public static class ArchiveVolumeNaming
         // a valid .partN it is the first part of the old scheme.
         if ( name.EndsWith( ".rar", StringComparison.OrdinalIgnoreCase ) )
         {
-            string name2 = name;
-            string basis = name2[..^4];
+            string basis = name[..^4];
             int punkt = basis.LastIndexOf( '.' );
             // The length test requires at least one digit after "part". "Daten.part01.rar" gives
             // basis "Daten", number 1 and two digits.

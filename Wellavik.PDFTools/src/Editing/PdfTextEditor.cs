@@ -49,9 +49,9 @@ public static class PdfTextEditor
                 PdfDictionary? resources = resolver.Resolve(stoResources) as PdfDictionary;
                 PdfObject? stoFonts = resources is not null && resources.TryGetValue("Font", out PdfObject? fo) ? fo : null;
                 PdfDictionary? fonts = resolver.Resolve(stoFonts) as PdfDictionary;
-                Dictionary<string, FontSlot> pages2 = MapFonts(resolver, fonts);
+                Dictionary<string, FontSlot> fontSlots = MapFonts(resolver, fonts);
                 HashSet<string> subst = new(StringComparer.Ordinal);
-                (IReadOnlyList<ContentOperation> ops, bool changed, int replacements) = RewritePage(resolver, content.Read(), decoders, pages2, find, replace, subst, notes);
+                (IReadOnlyList<ContentOperation> ops, bool changed, int replacements) = RewritePage(resolver, content.Read(), decoders, fontSlots, find, replace, subst, notes);
                 if (changed)
                 {
                     content.Write(ops, preserveReadableOperators: true);
@@ -61,7 +61,7 @@ public static class PdfTextEditor
                 bool fontsChanged = false;
                 foreach (string subFont in subst)
                 {
-                    if (!pages2.TryGetValue(subFont, out FontSlot slot)) continue;
+                    if (!fontSlots.TryGetValue(subFont, out FontSlot slot)) continue;
                     // Null means no substitute exists for this base name, such as Symbol or
                     // ZapfDingbats per the note.
                     byte[]? program = LoadSubstituteBytes(slot.BaseFont);

@@ -43,10 +43,9 @@ public sealed class FontCatalog
             string name;
             ReadOnlyMemory<byte> program;
             fileFont.Deconstruct(out name, out program);
-			string name2 = name;
 			if (TryParseUsable(program, out PhysicalFont parsed))
 			{
-				embeddedByName[name2] = parsed;
+				embeddedByName[name] = parsed;
 			}
         }
         PhysicalFont dominant = null;

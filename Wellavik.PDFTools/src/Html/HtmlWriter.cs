@@ -64,7 +64,7 @@ public static partial class HtmlWriter
         ArgumentNullException.ThrowIfNull(export);
         var items = export.Items;
         // Missing options mean no language, so the html element gets no lang attribute.
-        var options1 = options ?? new HtmlWriteOptions(null);
+        var writeOptions = options ?? new HtmlWriteOptions(null);
         var metadata = export.Metadata ?? new FlowExportMetadata(null, null, null, null, null);
         var warnings = new List<string>();
         var footnotes = new List<(int Number, string Content)>();
@@ -113,9 +113,9 @@ public static partial class HtmlWriter
         var sb = new StringBuilder();
         sb.Append("<!DOCTYPE html>\n");
         sb.Append("<html");
-        if (!string.IsNullOrWhiteSpace(options1.Language))
+        if (!string.IsNullOrWhiteSpace(writeOptions.Language))
         {
-            sb.Append(" lang=\"").Append(EscapeAttribute(options1.Language!)).Append('"');
+            sb.Append(" lang=\"").Append(EscapeAttribute(writeOptions.Language!)).Append('"');
         }
         sb.Append(">\n<head>\n<meta charset=\"utf-8\">\n");
         // The title element is always written, empty when there is no title.

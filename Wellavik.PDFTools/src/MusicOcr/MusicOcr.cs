@@ -143,13 +143,13 @@ public static class MusicOcr {
             zielIndexe.Add(indexe);
         }
         // Die offenen Boegen aller Seiten zusammentragen, damit sie ueber die Seitengrenze gebunden werden koennen.
-        var report2 = new MusicRecognitionReport();
+        var stimmenReport = new MusicRecognitionReport();
         var offen = new Dictionary<Note, (bool, bool)>();
         foreach (var seite in mit) {
             // Open ties of all pages are pooled so that ties can be closed across a page break.
             foreach (var (n, z) in seite.OffeneBoegen) { offen[n] = z; }
         }
-        foreach (var ziel in SystemFinder.Stimmen(stimmZuZiel, zielIndexe, options.PartName, report2, offen)) {
+        foreach (var ziel in SystemFinder.Stimmen(stimmZuZiel, zielIndexe, options.PartName, stimmenReport, offen)) {
             score.Parts.Add(ziel);
         }
         return score;

@@ -168,30 +168,29 @@ internal static class ZipSplit
         int eocd = FindeEocd(zip);
         if (eocd < 0)
             throw new InvalidDataException("Die Bytes tragen kein End-of-Central-Directory.");
-        var span0 = zip.AsSpan();
+        var original = zip.AsSpan();
         // Without anfang, the locator offset is taken as a position in the whole zip.
         int z64 = FindeZip64Eocd(zip, eocd);
-        long zd = z64 >= 0 ? (long)BinaryPrimitives.ReadUInt64LittleEndian(span0.Slice(z64 + 48)) : BinaryPrimitives.ReadUInt32LittleEndian(span0[(eocd + 16)..]);
-        int eintraege = z64 >= 0 ? (int)BinaryPrimitives.ReadUInt64LittleEndian(span0.Slice(z64 + 32)) : BinaryPrimitives.ReadUInt16LittleEndian(span0[(eocd + 10)..]);
+        long zd = z64 >= 0 ? (long)BinaryPrimitives.ReadUInt64LittleEndian(original.Slice(z64 + 48)) : BinaryPrimitives.ReadUInt32LittleEndian(original[(eocd + 16)..]);
+        int eintraege = z64 >= 0 ? (int)BinaryPrimitives.ReadUInt64LittleEndian(original.Slice(z64 + 32)) : BinaryPrimitives.ReadUInt16LittleEndian(original[(eocd + 10)..]);
         // The same guards apply as when joining: a negative count from the cast, or a directory
         // start beyond the data.
         if (eintraege < 0 || zd < 0 || zd > zip.Length)
             throw new InvalidDataException("Das Zentralverzeichnis liegt ausserhalb des Archivs.");
 
         // Die Versatze der Zentralverzeichniseintraege einsammeln.
-        var spans = (ReadOnlySpan<byte>)span0;
         // Offsets are collected before anything is rewritten, so cut planning sees the unsplit
         // positions.
         var versaetze = new List<long>(eintraege);
         int pos = (int)zd;
         for (int n = 0; n < eintraege; n++)
         {
-            if (pos + 46 > zip.Length || BinaryPrimitives.ReadUInt32LittleEndian(spans[pos..]) != 0x02014b50)
+            if (pos + 46 > zip.Length || BinaryPrimitives.ReadUInt32LittleEndian(original[pos..]) != 0x02014b50)
                 throw new InvalidDataException($"Im Zentralverzeichnis fehlt der Kopf des {n + 1}. Eintrags.");
-            versaetze.Add(LiesVersatz(span0, pos));
-            int nameL = BinaryPrimitives.ReadUInt16LittleEndian(spans[(pos + 28)..]);
-            int extraL = BinaryPrimitives.ReadUInt16LittleEndian(spans[(pos + 30)..]);
-            int kommL = BinaryPrimitives.ReadUInt16LittleEndian(spans[(pos + 32)..]);
+            versaetze.Add(LiesVersatz(original, pos));
+            int nameL = BinaryPrimitives.ReadUInt16LittleEndian(original[(pos + 28)..]);
+            int extraL = BinaryPrimitives.ReadUInt16LittleEndian(original[(pos + 30)..]);
+            int kommL = BinaryPrimitives.ReadUInt16LittleEndian(original[(pos + 32)..]);
             pos += 46 + nameL + extraL + kommL;
         }
 
@@ -213,8 +212,8 @@ internal static class ZipSplit
             // give the header's full end.
             if (versatz + 30 > zip.Length)
                 throw new InvalidDataException("Ein lokaler Kopf liegt ausserhalb des Archivs.");
-            long kopfEnde = 30 + BinaryPrimitives.ReadUInt16LittleEndian(spans[(int)(versatz + 26)..])
-                              + BinaryPrimitives.ReadUInt16LittleEndian(spans[(int)(versatz + 28)..]);
+            long kopfEnde = 30 + BinaryPrimitives.ReadUInt16LittleEndian(original[(int)(versatz + 26)..])
+                              + BinaryPrimitives.ReadUInt16LittleEndian(original[(int)(versatz + 28)..]);
             kopfgrenzen.Add((versatz, versatz + kopfEnde));
         }
         // Example: teilgroesse 100 and a local header from 90 to 130. The cut at 100 moves to 130,
@@ -262,9 +261,9 @@ internal static class ZipSplit
             int scheibe = Scheibe(versatz);
             BinaryPrimitives.WriteUInt16LittleEndian(span[(pos + 34)..], (ushort)scheibe);
             SchreibeVersatz(span, pos, versatz - schnitte[scheibe]);
-            int nameL = BinaryPrimitives.ReadUInt16LittleEndian(spans[(pos + 28)..]);
-            int extraL = BinaryPrimitives.ReadUInt16LittleEndian(spans[(pos + 30)..]);
-            int kommL = BinaryPrimitives.ReadUInt16LittleEndian(spans[(pos + 32)..]);
+            int nameL = BinaryPrimitives.ReadUInt16LittleEndian(original[(pos + 28)..]);
+            int extraL = BinaryPrimitives.ReadUInt16LittleEndian(original[(pos + 30)..]);
+            int kommL = BinaryPrimitives.ReadUInt16LittleEndian(original[(pos + 32)..]);
             pos += 46 + nameL + extraL + kommL;
         }
         // zdScheibe is the part where the directory starts. ztScheibe is the last part, which
