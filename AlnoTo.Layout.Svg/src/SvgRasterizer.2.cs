@@ -75,31 +75,31 @@ public static class SvgRasterizer
         }
 
         SvgMatrix local = SvgTransformParser.Parse(element.Attribute("transform"));
-        SvgMatrix element0 = matrix.Concat(local);
-        if (!element0.IsFinite)
+        SvgMatrix elementMatrix = matrix.Concat(local);
+        if (!elementMatrix.IsFinite)
         {
             return;
         }
 
         if (IsContainer(element.Name))
         {
-            RenderContainer(ctx, target, element, style, element0, depth);
+            RenderContainer(ctx, target, element, style, elementMatrix, depth);
             return;
         }
 
         if (element.Name == "use")
         {
-            RenderUse(ctx, target, element, style, element0, depth);
+            RenderUse(ctx, target, element, style, elementMatrix, depth);
             return;
         }
 
         if (element.Name == "text")
         {
-            RenderTextRaster(ctx, target, element, style, element0);
+            RenderTextRaster(ctx, target, element, style, elementMatrix);
             return;
         }
 
-        RenderShape(ctx, target, element, style, element0);
+        RenderShape(ctx, target, element, style, elementMatrix);
     }
 
     private static void RenderTextRaster(
@@ -617,8 +617,8 @@ public static class SvgRasterizer
             current = new List<(double X, double Y)>();
         }
 
-        double cx2 = 0;
-        double cy2 = 0;
+        double cx = 0;
+        double cy = 0;
         double sx = 0;
         double sy = 0;
         foreach (SvgPathSegment seg in shape.Segments)
@@ -631,25 +631,25 @@ public static class SvgRasterizer
                         Flush(false);
                     }
 
-                    cx2 = seg.X;
-                    cy2 = seg.Y;
-                    sx = cx2;
-                    sy = cy2;
-                    current.Add((cx2, cy2));
+                    cx = seg.X;
+                    cy = seg.Y;
+                    sx = cx;
+                    sy = cy;
+                    current.Add((cx, cy));
                     break;
                 case SvgSegmentKind.LineTo:
-                    cx2 = seg.X;
-                    cy2 = seg.Y;
-                    current.Add((cx2, cy2));
+                    cx = seg.X;
+                    cy = seg.Y;
+                    current.Add((cx, cy));
                     break;
                 case SvgSegmentKind.CurveTo:
-                    SampleCubicUser(current, cx2, cy2, seg.X1, seg.Y1, seg.X2, seg.Y2, seg.X, seg.Y);
-                    cx2 = seg.X;
-                    cy2 = seg.Y;
+                    SampleCubicUser(current, cx, cy, seg.X1, seg.Y1, seg.X2, seg.Y2, seg.X, seg.Y);
+                    cx = seg.X;
+                    cy = seg.Y;
                     break;
                 case SvgSegmentKind.Close:
-                    cx2 = sx;
-                    cy2 = sy;
+                    cx = sx;
+                    cy = sy;
                     Flush(closed: true);
                     break;
             }
@@ -713,8 +713,8 @@ public static class SvgRasterizer
             current = new List<(double X, double Y)>();
         }
 
-        double cx2 = 0;
-        double cy2 = 0;
+        double cx = 0;
+        double cy = 0;
         double sx = 0;
         double sy = 0;
         foreach (SvgPathSegment seg in shape.Segments)
@@ -723,25 +723,25 @@ public static class SvgRasterizer
             {
                 case SvgSegmentKind.MoveTo:
                     Flush();
-                    cx2 = seg.X;
-                    cy2 = seg.Y;
-                    sx = cx2;
-                    sy = cy2;
-                    current.Add(matrix.Apply(cx2, cy2));
+                    cx = seg.X;
+                    cy = seg.Y;
+                    sx = cx;
+                    sy = cy;
+                    current.Add(matrix.Apply(cx, cy));
                     break;
                 case SvgSegmentKind.LineTo:
-                    cx2 = seg.X;
-                    cy2 = seg.Y;
-                    current.Add(matrix.Apply(cx2, cy2));
+                    cx = seg.X;
+                    cy = seg.Y;
+                    current.Add(matrix.Apply(cx, cy));
                     break;
                 case SvgSegmentKind.CurveTo:
-                    SampleCubic(current, matrix, cx2, cy2, seg.X1, seg.Y1, seg.X2, seg.Y2, seg.X, seg.Y);
-                    cx2 = seg.X;
-                    cy2 = seg.Y;
+                    SampleCubic(current, matrix, cx, cy, seg.X1, seg.Y1, seg.X2, seg.Y2, seg.X, seg.Y);
+                    cx = seg.X;
+                    cy = seg.Y;
                     break;
                 case SvgSegmentKind.Close:
-                    cx2 = sx;
-                    cy2 = sy;
+                    cx = sx;
+                    cy = sy;
                     Flush();
                     break;
             }
