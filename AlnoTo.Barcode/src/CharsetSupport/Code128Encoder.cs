@@ -382,10 +382,8 @@ namespace CharsetSupport
 
                 char high, low;
                 {
-                    var item2 = chars[i];
-                    high = item2.Value;
-                    item2 = chars[i + 1];
-                    low = item2.Value;
+                    high = item.Value;
+                    low = chars[i + 1].Value;
                 }
                 value.Add((high - '0') * 10 + (low - '0'));
                 if(last_Token_For_Digit)

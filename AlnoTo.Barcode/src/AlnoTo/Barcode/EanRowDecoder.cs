@@ -219,17 +219,17 @@ public static partial class EanRowDecoder
         digits = null;
         // The other decoder's result takes precedence. This path is tried only when it returns
         // null.
-        string? text = TryDecodePattern(edges, start, runCount);
-        if (text != null)
+        string? ean13Digits = TryDecodePattern(edges, start, runCount);
+        if (ean13Digits != null)
         {
-            digits = text;
+            digits = ean13Digits;
             return true;
         }
 
-        string? text2 = TryDecodeUpcE(edges, start, runCount);
-        if (text2 != null)
+        string? upcEDigits = TryDecodeUpcE(edges, start, runCount);
+        if (upcEDigits != null)
         {
-            digits = text2;
+            digits = upcEDigits;
             return true;
         }
 
@@ -261,12 +261,12 @@ public static partial class EanRowDecoder
         position += 5;
         for (int j = 0; j < 4; j++)
         {
-            if (!TryDecodeDigit(edges, position, runCount, allowEven: false, out var digit2, out var _))
+            if (!TryDecodeDigit(edges, position, runCount, allowEven: false, out var digit, out var _))
             {
                 return null;
             }
 
-            span[4 + j] = digit2;
+            span[4 + j] = digit;
             position += 4;
         }
 
