@@ -13,21 +13,21 @@ public static class DrawingMlReader
     private const double FlattenTolerance = 0.0005;
     public static DrawingMlTheme? ReadTheme(XElement themeRoot)
     {
-        XElement? themeElements = themeRoot.DescendantOrSelfDeep("themeElements");
+        XElement? themeElements = themeRoot.FirstDescendant("themeElements");
         XElement? clrScheme;
         if (themeElements is null) return null;
 
         Dictionary<string, string> colors = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (XElement color in themeElements.DescendantOrSelf("clrScheme")?.Elements() ?? [])
+        foreach (XElement color in themeElements.Child("clrScheme")?.Elements() ?? [])
         {
             string? resolved = DrawingMlColors.ReadColor(color, null);
             if (resolved is not null) colors[color.Name.LocalName] = resolved;
         }
         List<double> lineWidths = new List<double>();
-        XElement? lines = themeRoot.DescendantOrSelfDeep("lnStyleLst");
+        XElement? lines = themeRoot.FirstDescendant("lnStyleLst");
         foreach (XElement line in lines?.Elements() ?? [])
             lineWidths.Add(Emu(Attr(line, "w")) ?? 0);
-        clrScheme = themeRoot.DescendantOrSelfDeep("clrScheme");
+        clrScheme = themeRoot.FirstDescendant("clrScheme");
         DrawingMlColorScheme scheme = new DrawingMlColorScheme(colors);
         // An empty list falls back to the default widths, so a theme read here never carries an
         // empty width list.
@@ -38,14 +38,14 @@ public static class DrawingMlReader
         // it. When no non-empty typeface is found, the fallback string itself is returned.
         string ReadFontWithOverride(string fontElement, string fallback)
         {
-            string? value = themeElements.DescendantOrSelf("fontScheme").DescendantOrSelf(fontElement).DescendantOrSelf("latin") is { } latin ? Attr(latin, "typeface") : null;
+            string? value = themeElements.Child("fontScheme").Child(fontElement).Child("latin") is { } latin ? Attr(latin, "typeface") : null;
             return value is { Length: > 0 } ? value : fallback;
         }
     }
     public static DrawingMlTransform? ReadTransform(XElement xfrm)
     {
-        XElement? off = xfrm.DescendantOrSelf("off");
-        XElement? ext = xfrm.DescendantOrSelf("ext");
+        XElement? off = xfrm.Child("off");
+        XElement? ext = xfrm.Child("ext");
 
         if (off is null || ext is null) return null;
 
@@ -75,7 +75,7 @@ public static class DrawingMlReader
         double? fontScale = null;
         double reduction = 0d;
         // If both normAutofit and spAutoFit are present, normAutofit wins.
-        if (bodyPr.DescendantOrSelf("normAutofit") is { } normAutofit)
+        if (bodyPr.Child("normAutofit") is { } normAutofit)
         {
             autoFit = DrawingMlAutoFit.ShrinkText;
             // fontScale is in 1/100000 units, so 62500 gives 0.625. Zero, negative and values over
@@ -84,12 +84,12 @@ public static class DrawingMlReader
             fontScale = Number(Attr(normAutofit, "fontScale")) is > 0 and <= 100_000 ? Number(Attr(normAutofit, "fontScale"))!.Value / 100_000d : null;
             reduction = Number(Attr(normAutofit, "lnSpcReduction")) is > 0 and < 100_000 ? Number(Attr(normAutofit, "lnSpcReduction"))!.Value / 100_000d : 0;
         }
-        else if (bodyPr.DescendantOrSelf("spAutoFit") is not null)
+        else if (bodyPr.Child("spAutoFit") is not null)
         {
             autoFit = DrawingMlAutoFit.GrowShape;
         }
-        if (bodyPr.DescendantOrSelf("flatTx") is { } flatTx && Attr(flatTx, "z") is { Length: > 0 } z && z != "0") unsupported.Add($"drawingml-body-z-{z}");
-        if (bodyPr.DescendantOrSelf("scene3d") is not null || bodyPr.DescendantOrSelf("sp3d") is not null || bodyPr.DescendantOrSelf("prstTxWarp") is not null)
+        if (bodyPr.Child("flatTx") is { } flatTx && Attr(flatTx, "z") is { Length: > 0 } z && z != "0") unsupported.Add($"drawingml-body-z-{z}");
+        if (bodyPr.Child("scene3d") is not null || bodyPr.Child("sp3d") is not null || bodyPr.Child("prstTxWarp") is not null)
             unsupported.Add("drawingml-body-3d-or-warp");
         // Values of a billion or more, in either direction, are treated as absent.
         double rotation = Number(Attr(bodyPr, "rot")) is double raw && Math.Abs(raw) < 1e9 ? raw / 60000d : 0d;
@@ -109,13 +109,13 @@ public static class DrawingMlReader
         DrawingMlPath? customPath = null;
         XElement? customGeometry = null;
         // When both are present, prstGeom wins over custGeom.
-        if (spPr?.DescendantOrSelf("prstGeom") is { } prst)
+        if (spPr?.Child("prstGeom") is { } prst)
         {
             presetName = Attr(prst, "prst");
             preset = DrawingMlGeometry.Classify(presetName);
-            adjustments = Adjustments(prst.DescendantOrSelf("avLst"));
+            adjustments = Adjustments(prst.Child("avLst"));
         }
-        else if (spPr?.DescendantOrSelf("custGeom") is { } custom)
+        else if (spPr?.Child("custGeom") is { } custom)
         {
             preset = DrawingMlPreset.Custom;
             // The custom geometry is copied and is returned only when a path could be built from
@@ -159,8 +159,8 @@ public static class DrawingMlReader
                     sawFillChoice = true;
                     break;
                 case "pattFill":
-                    fillHex = DrawingMlColors.ReadColor(child.DescendantOrSelf("fgClr"), scheme);
-                    patternBackground = DrawingMlColors.ReadColor(child.DescendantOrSelf("bgClr"), scheme);
+                    fillHex = DrawingMlColors.ReadColor(child.Child("fgClr"), scheme);
+                    patternBackground = DrawingMlColors.ReadColor(child.Child("bgClr"), scheme);
                     string? prstVal = Attr(child, "prst") is { Length: > 0 } p ? p : DrawingMlPatterns.DefaultPreset;
                     // An unknown preset is flagged and leaves no pattern, but the foreground
                     // colour is still kept.
@@ -182,7 +182,7 @@ public static class DrawingMlReader
         // The style fill applies only when spPr named no fill at all, so an explicit noFill blocks
         // it. idx 0 means no style fill. Only the colour is taken from fillRef, so indexes 2 and
         // up are flagged as partial.
-        if (!sawFillChoice && style?.DescendantOrSelf("fillRef") is { } styleFill && Number(Attr(styleFill, "idx")) is > 0)
+        if (!sawFillChoice && style?.Child("fillRef") is { } styleFill && Number(Attr(styleFill, "idx")) is > 0)
         {
             fillHex = DrawingMlColors.ReadColor(styleFill, scheme);
             fillAlpha = DrawingMlColors.ReadAlpha(styleFill);
@@ -190,21 +190,21 @@ public static class DrawingMlReader
         }
         string? strokeHex = null;
         double strokeWidth = 0;
-        XElement? ln = spPr?.DescendantOrSelf("ln");
-        XElement? lineRef = style?.DescendantOrSelf("lnRef");
+        XElement? ln = spPr?.Child("ln");
+        XElement? lineRef = style?.Child("lnRef");
         // A missing idx gives 0, and fractions are truncated.
         int styleIdx = (int)(Number(Attr(lineRef, "idx")) ?? 0);
         // ln may be null. The null-accepting lookups then give no fill, width or line ends. An
         // explicit noFill in ln also drops the head and tail ends below.
-        bool explicitNoStroke = ln?.DescendantOrSelf("noFill") is not null;
+        bool explicitNoStroke = ln?.Child("noFill") is not null;
         if (!explicitNoStroke)
         {
-            if (ln?.DescendantOrSelf("solidFill") is { } lineSolid)
+            if (ln?.Child("solidFill") is { } lineSolid)
             {
                 strokeHex = DrawingMlColors.ReadColor(lineSolid, scheme);
                 (strokeScheme, strokeModifiers) = ReadRawSchemeReference(lineSolid);
             }
-            else if (ln?.DescendantOrSelf("gradFill") is { } lineGradient)
+            else if (ln?.Child("gradFill") is { } lineGradient)
             {
                 strokeHex = ReadGradient(lineGradient, scheme).Start;
                 unsupported.Add("drawingml-line-gradient-fill-partial");
@@ -218,19 +218,19 @@ public static class DrawingMlReader
             // The theme width is used only when ln has no usable w, the style gives idx > 0 and ln
             // has no solidFill. For example, idx 3 with widths [0.75, 1.5, 2.25] gives 2.25 pt. An
             // index past the end takes the last entry.
-            if (strokeWidth <= 0 && styleIdx > 0 && ln?.DescendantOrSelf("solidFill") is null)
+            if (strokeWidth <= 0 && styleIdx > 0 && ln?.Child("solidFill") is null)
             {
                 IReadOnlyList<double> styleWidths = theme?.LineWidthsPt ?? DrawingMlTheme.Office.LineWidthsPt;
                 strokeWidth = styleIdx <= styleWidths.Count ? styleWidths[styleIdx - 1] : styleWidths[^1];
             }
         }
-        XElement? lineSolidFill = ln?.DescendantOrSelf("solidFill");
+        XElement? lineSolidFill = ln?.Child("solidFill");
         // Alpha comes from the ln solidFill if there is one. Otherwise it comes from lnRef, but
         // only when ln has no fill and idx > 0, which also guarantees lineRef exists. In every
         // other case it is 1.
         double strokeAlpha = lineSolidFill is not null
             ? DrawingMlColors.ReadAlpha(lineSolidFill)
-            : ln?.DescendantOrSelf("solidFill") is null && ln?.DescendantOrSelf("gradFill") is null && styleIdx > 0
+            : ln?.Child("solidFill") is null && ln?.Child("gradFill") is null && styleIdx > 0
                 ? DrawingMlColors.ReadAlpha(lineRef!)
                 : 1;
         IReadOnlyList<double>? dashPattern = ReadDashPattern(ln);
@@ -243,9 +243,9 @@ public static class DrawingMlReader
             _ => LineCap.Butt
         };
         // bevel is checked before round. With neither, the join is Miter.
-        LineJoin lineJoin2 = ln?.DescendantOrSelf("bevel") is not null
+        LineJoin lineJoin2 = ln?.Child("bevel") is not null
             ? LineJoin.Bevel
-            : ln?.DescendantOrSelf("round") is not null
+            : ln?.Child("round") is not null
                 ? LineJoin.Round
                 : LineJoin.Miter;
         DrawingMlCompoundLine compoundLine = Attr(ln, "cmpd") switch
@@ -293,8 +293,8 @@ public static class DrawingMlReader
             LineCap = lineCap,
             LineJoin = lineJoin2,
             CompoundLine = compoundLine,
-            HeadEnd = explicitNoStroke ? null : lineEnd(ln.DescendantOrSelf("headEnd")),
-            TailEnd = explicitNoStroke ? null : lineEnd(ln.DescendantOrSelf("tailEnd")),
+            HeadEnd = explicitNoStroke ? null : lineEnd(ln.Child("headEnd")),
+            TailEnd = explicitNoStroke ? null : lineEnd(ln.Child("tailEnd")),
             UnsupportedFeatures = [.. unsupported.Distinct(StringComparer.Ordinal)]
         };
     }
@@ -306,7 +306,7 @@ public static class DrawingMlReader
     /// </summary>
     private static IReadOnlyList<double>? ReadDashPattern(XElement? ln)
     {
-        if (ln?.DescendantOrSelf("custDash") is { } custom)
+        if (ln?.Child("custDash") is { } custom)
         {
             List<double> pattern = new List<double>();
             foreach (XElement stop in custom.Elements().Where(e => e.Name.LocalName == "ds").Take(32))
@@ -318,7 +318,7 @@ public static class DrawingMlReader
             }
             return pattern.Count > 0 && pattern.Any(v => v > 0) ? pattern : null;
         }
-        XElement? prstDash = ln?.DescendantOrSelf("prstDash");
+        XElement? prstDash = ln?.Child("prstDash");
         return prstDash is not null && PresetDashPatterns.TryGetValue(Attr(prstDash, "val"), out double[]? values)
             ? values
             : null;
@@ -333,7 +333,7 @@ public static class DrawingMlReader
     private static ResolvedGradientStops ReadGradientStops(XElement gradFill, DrawingMlColorScheme? scheme)
     {
         List<(double Position, string Hex)> stops = new List<(double Position, string Hex)>();
-        XElement? gsLst = gradFill.DescendantOrSelf("gsLst");
+        XElement? gsLst = gradFill.Child("gsLst");
         foreach (XElement gs in gsLst?.Elements().Where(e => e.Name.LocalName == "gs").Take(64) ?? Array.Empty<XElement>())
         {
             string? hex = DrawingMlColors.ReadColor(gs, scheme);
@@ -348,14 +348,14 @@ public static class DrawingMlReader
         stops = stops.OrderBy(s => s.Position).ToList();
         string? pathKind = null;
         (double X, double Y) center = (0.5, 0.5);
-        XElement? path = gradFill.DescendantOrSelf("path");
+        XElement? path = gradFill.Child("path");
         if (path is not null)
         {
             string? pathValue = Attr(path, "path");
             // A path element without a kind counts as "rect". With no path element at all, the
             // kind stays null.
             pathKind = pathValue is { Length: > 0 } ? pathValue : "rect";
-            XElement? fillToRect = path.DescendantOrSelf("fillToRect");
+            XElement? fillToRect = path.Child("fillToRect");
             if (fillToRect is not null)
             {
                 double leftToRect = Number(Attr(fillToRect, "l")) is { } l ? l / 100_000d : 0;
@@ -369,13 +369,13 @@ public static class DrawingMlReader
         }
         // Missing rotWithShape means true, while scaled needs an explicit 1 or true.
         bool rotateWithShape = Attr(gradFill, "rotWithShape") is not ("0" or "false");
-        bool scaled = Attr(gradFill.DescendantOrSelf("lin"), "scaled") is "1" or "true";
+        bool scaled = Attr(gradFill.Child("lin"), "scaled") is "1" or "true";
         return new ResolvedGradientStops(stops, pathKind, center, rotateWithShape, scaled);
     }
 
     private static ShapeImageFill? ReadImageFill(XElement blipFill, Func<string, byte[]?>? imageResolver, List<string> unsupported, ref double opacity)
     {
-        XElement blip = blipFill.DescendantOrSelf("blip")!;
+        XElement blip = blipFill.Child("blip")!;
         string embed = Attr(blip, "embed") ?? string.Empty;
         if (embed.Length == 0) { unsupported.Add(Attr(blip, "link") is { Length: > 0 } ? "drawingml-image-link-unsupported" : "drawingml-blip-unsupported"); return null; }
         byte[]? payload = null;
@@ -384,7 +384,7 @@ public static class DrawingMlReader
         try { payload = imageResolver?.Invoke(embed); }
         catch (Exception ex) when (ex is IOException or InvalidDataException or NotSupportedException or ArgumentException or InvalidOperationException or UnauthorizedAccessException) { payload = null; }
         if (payload is null || payload.Length == 0) { unsupported.Add("drawingml-image-part-missing"); return null; }
-        XElement? effects = blip.DescendantOrSelf("alphaModFix");
+        XElement? effects = blip.Child("alphaModFix");
         // This replaces the caller's fill alpha. For example, amt 50000 gives 0.5. Every other
         // blip child except extLst is flagged as an unapplied effect.
         if (Number(Attr(effects, "amt")) is { } alpha) opacity = Math.Clamp(alpha / 100_000d, 0, 1);
@@ -393,13 +393,13 @@ public static class DrawingMlReader
             string name = child.Name.LocalName;
             if (name != "alphaModFix" && name != "extLst") unsupported.Add($"drawingml-image-effect-unsupported:{child.Name.LocalName}");
         }
-        FractionalInsets crop = Insets(blipFill.DescendantOrSelf("srcRect"));
-        XElement? tileElement = blipFill.DescendantOrSelf("tile");
+        FractionalInsets crop = Insets(blipFill.Child("srcRect"));
+        XElement? tileElement = blipFill.Child("tile");
         // Tiling takes precedence over stretching. Tile offsets are in EMU. Scales are in
         // 1/100000, so 50000 gives 0.5; a missing or non-positive scale gives 1.
         if (tileElement is not null)
             return new ShapeImageFill(payload) { Mode = ShapeImageFillMode.Tile, SourceCrop = crop, TileOffsetX = Emu(Attr(tileElement, "tx")) ?? 0, TileOffsetY = Emu(Attr(tileElement, "ty")) ?? 0, TileScaleX = Number(Attr(tileElement, "sx")) is > 0 and var sx ? sx / 100_000d : 1, TileScaleY = Number(Attr(tileElement, "sy")) is > 0 and var sy ? sy / 100_000d : 1 };
-        return new ShapeImageFill(payload) { SourceCrop = crop, FillRect = Insets(blipFill.DescendantOrSelf("stretch")?.DescendantOrSelf("fillRect")) };
+        return new ShapeImageFill(payload) { SourceCrop = crop, FillRect = Insets(blipFill.Child("stretch")?.Child("fillRect")) };
     }
 
     /// <summary>
@@ -425,7 +425,7 @@ public static class DrawingMlReader
         DrawingMlGlow? glow = null;
         DrawingMlReflection? reflection = null;
         double blur = 0;
-        foreach (XElement child in spPr?.DescendantOrSelf("effectLst")?.Elements() ?? [])
+        foreach (XElement child in spPr?.Child("effectLst")?.Elements() ?? [])
             switch (child.Name.LocalName)
             {
                 case "outerShdw":
@@ -469,8 +469,8 @@ public static class DrawingMlReader
 
     private static DrawingMlShape3D? ReadShape3D(XElement? spPr, DrawingMlColorScheme? scheme, List<string> unsupported)
     {
-        XElement? scene3d = spPr?.DescendantOrSelf("scene3d");
-        XElement? sp3d = spPr?.DescendantOrSelf("sp3d");
+        XElement? scene3d = spPr?.Child("scene3d");
+        XElement? sp3d = spPr?.Child("sp3d");
         if (scene3d is null && sp3d is null) return null;
         string material = Attr(sp3d, "prstMaterial") is { Length: > 0 } m ? m : "mat";
         // legacy and metal values are flagged as downgraded. Anything except "mat" and plastic
@@ -478,24 +478,24 @@ public static class DrawingMlReader
         if (material.StartsWith("legacy", StringComparison.Ordinal)) unsupported.Add($"drawingml-shape-material-{material}-downgraded");
         else if (material.StartsWith("metal", StringComparison.Ordinal)) unsupported.Add($"drawingml-shape-material-{material}-downgraded");
         else if (material != "mat" && !material.StartsWith("plastic", StringComparison.Ordinal)) unsupported.Add($"drawingml-shape-material-{material}");
-        if (scene3d?.DescendantOrSelf("lightRig")?.DescendantOrSelf("rot") is not null || scene3d?.DescendantOrSelf("camera") is not null) unsupported.Add("drawingml-shape-3d-rotation");
-        DrawingMlBevel? top3D = ReadBevel(sp3d?.DescendantOrSelf("bevelT"));
+        if (scene3d?.Child("lightRig")?.Child("rot") is not null || scene3d?.Child("camera") is not null) unsupported.Add("drawingml-shape-3d-rotation");
+        DrawingMlBevel? top3D = ReadBevel(sp3d?.Child("bevelT"));
         if (top3D is not null && top3D.Preset is not "relaxedInset" and not "circle") unsupported.Add($"drawingml-shape-3d-preset-{top3D.Preset}");
         string? contourColor = Attr(sp3d, "val");
         if (contourColor is { Length: > 0 } && contourColor != "none") unsupported.Add($"drawingml-shape-3d-contour-{contourColor}");
-        return new DrawingMlShape3D(material, top3D, ReadBevel(sp3d?.DescendantOrSelf("bevelB")), Math.Clamp(Emu(Attr(sp3d, "extrusionH")) ?? 0, 0, 1000), DrawingMlColors.ReadColor(sp3d?.DescendantOrSelf("extrusionClr"), scheme), Math.Clamp(Emu(Attr(sp3d, "contourW")) ?? 0, 0, 1000), DrawingMlColors.ReadColor(sp3d?.DescendantOrSelf("contourClr"), scheme));
+        return new DrawingMlShape3D(material, top3D, ReadBevel(sp3d?.Child("bevelB")), Math.Clamp(Emu(Attr(sp3d, "extrusionH")) ?? 0, 0, 1000), DrawingMlColors.ReadColor(sp3d?.Child("extrusionClr"), scheme), Math.Clamp(Emu(Attr(sp3d, "contourW")) ?? 0, 0, 1000), DrawingMlColors.ReadColor(sp3d?.Child("contourClr"), scheme));
     }
 
     private static (string? Start, string? End, double? Angle) ReadGradient(XElement gradFill, DrawingMlColorScheme? scheme)
     {
-        XElement? gsLst = gradFill.DescendantOrSelf("gsLst");
+        XElement? gsLst = gradFill.Child("gsLst");
         // OrderBy is stable, so stops with equal positions keep document order, and a missing pos
         // sorts as 0. Start or end can still be null when a stop's colour does not resolve.
         List<XElement> stops = gsLst?.Elements().Where(e => e.Name.LocalName == "gs").OrderBy(e => Number(Attr(e, "pos")) ?? 0).ToList() ?? [];
         if (stops.Count < 2) return (stops.Count == 1 ? DrawingMlColors.ReadColor(stops[0], scheme) : null, null, null);
         // ang is in 60000ths of a degree, so 2700000 gives 45. The angle is null without a lin
         // element.
-        double? angle = Number(Attr(gradFill.DescendantOrSelf("lin"), "ang")) is { } raw ? raw / 60_000d : null;
+        double? angle = Number(Attr(gradFill.Child("lin"), "ang")) is { } raw ? raw / 60_000d : null;
         return (DrawingMlColors.ReadColor(stops[0], scheme), DrawingMlColors.ReadColor(stops[^1], scheme), angle);
     }
 
@@ -554,16 +554,15 @@ public static class DrawingMlReader
         return DrawingMlColors.Attr(element, name);
     }
     /// <summary>
-    /// Despite the name, this checks only the element's direct children, never the element itself
-    /// or deeper levels. A null receiver yields null, so lookups can be chained on missing
-    /// elements.
+    /// Checks only the element's direct children, never the element itself or deeper levels. A
+    /// null receiver yields null, so lookups can be chained on missing elements.
     /// </summary>
-    private static XElement? DescendantOrSelf(this XElement? element, string localName) => element?.Elements().FirstOrDefault(e => e.Name.LocalName == localName);
+    private static XElement? Child(this XElement? element, string localName) => element?.Elements().FirstOrDefault(e => e.Name.LocalName == localName);
     /// <summary>
     /// Searches every level below the element, but not the element itself, and takes the first
     /// match in document order.
     /// </summary>
-    private static XElement? DescendantOrSelfDeep(this XElement? element, string localName) => element?.Descendants().FirstOrDefault(e => e.Name.LocalName == localName);
+    private static XElement? FirstDescendant(this XElement? element, string localName) => element?.Descendants().FirstOrDefault(e => e.Name.LocalName == localName);
     /// <summary>
     /// Each array alternates dash and gap lengths in the same units as custDash output. Names not
     /// listed here, such as solid, give no pattern.
