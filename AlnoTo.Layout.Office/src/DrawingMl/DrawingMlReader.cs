@@ -243,7 +243,7 @@ public static class DrawingMlReader
             _ => LineCap.Butt
         };
         // bevel is checked before round. With neither, the join is Miter.
-        LineJoin lineJoin2 = ln?.Child("bevel") is not null
+        LineJoin lineJoin = ln?.Child("bevel") is not null
             ? LineJoin.Bevel
             : ln?.Child("round") is not null
                 ? LineJoin.Round
@@ -291,7 +291,7 @@ public static class DrawingMlReader
             Effects = effects,
             DashPattern = dashPattern,
             LineCap = lineCap,
-            LineJoin = lineJoin2,
+            LineJoin = lineJoin,
             CompoundLine = compoundLine,
             HeadEnd = explicitNoStroke ? null : lineEnd(ln.Child("headEnd")),
             TailEnd = explicitNoStroke ? null : lineEnd(ln.Child("tailEnd")),
@@ -460,8 +460,8 @@ public static class DrawingMlReader
         // of 1 absorbs rounding.
         if (Number(Attr(e, "sy")) is { } sy && Math.Abs(sy + 100_000) > 1) unsupported.Add("drawingml-reflection-unsupported-direction");
         if (Number(Attr(e, "dir")) is { } dir && Math.Abs(dir - 5_400_000) > 1) unsupported.Add("drawingml-reflection-unsupported-offset");
-        double dist0 = Math.Clamp(Emu(Attr(e, "dist")) ?? 0, 0, 1000);
-        return new DrawingMlReflection(dist0, Fraction("sy", 1), Fraction("endA", 0), Fraction("endPos", 0), Fraction("sa", 1), blur);
+        double distance = Math.Clamp(Emu(Attr(e, "dist")) ?? 0, 0, 1000);
+        return new DrawingMlReflection(distance, Fraction("sy", 1), Fraction("endA", 0), Fraction("endPos", 0), Fraction("sa", 1), blur);
 
         // Fractions are clamped to 0..1. sy and sa default to 1, endA and endPos to 0.
         double Fraction(string name, double fallback) => Number(Attr(e, name)) is { } n ? Math.Clamp(n / 100_000d, 0, 1) : fallback;
@@ -546,7 +546,7 @@ public static class DrawingMlReader
     private static (string? Hex, IReadOnlyList<DrawingMlColorModifier> Modifiers) ReadRawSchemeReference(XElement? e)
     {
         // Without a scheme reference, the modifiers are an empty array, not null.
-        return DrawingMlColors.ReadSchemeReference(e) is { } ref1 ? (ref1.Name, ref1.Modifiers) : (null, Array.Empty<DrawingMlColorModifier>());
+        return DrawingMlColors.ReadSchemeReference(e) is { } reference ? (reference.Name, reference.Modifiers) : (null, Array.Empty<DrawingMlColorModifier>());
     }
 
     private static string? Attr(XElement? element, string name)
