@@ -153,7 +153,7 @@ public static class Bzip2Decoder
         // Move To Front und Laeufe aus RUN_A/RUN_B.
         var block = new byte[blockGroesse];
         var zaehler = new int[256];
-        int laenge2 = 0;
+        int blockLaenge = 0;
         int eof = afp - 1;
         var folgeliste = new byte[alphabet];
         System.Array.Copy(kaml, folgeliste, alphabet);
@@ -204,16 +204,16 @@ public static class Bzip2Decoder
                     n = Zeichen();
                 }
                 while ( n is 0 or 1 );
-                if (laenge2 + groesse > blockGroesse)
+                if (blockLaenge + groesse > blockGroesse)
                     throw new System.IO.InvalidDataException("Der BZIP2-Block laeuft ueber seine Groesse hinaus.");
                 byte folgeb = folgeliste[0];
                 zaehler[folgeb] += (int) groesse;
                 for (long j = 0; j < groesse; j++)
-                    block[laenge2++] = folgeb;
+                    block[blockLaenge++] = folgeb;
             }
             else
             {
-                if (laenge2 >= blockGroesse)
+                if (blockLaenge >= blockGroesse)
                     throw new System.IO.InvalidDataException("Der BZIP2-Block laeuft ueber seine Groesse hinaus.");
                 // Symbol n stands for move-to-front position n - 1. Position 0 only ever appears
                 // inside runs.
@@ -224,16 +224,16 @@ public static class Bzip2Decoder
                 System.Array.Copy(folgeliste, 0, folgeliste, 1, pos);
                 folgeliste[0] = zeichen;
                 zaehler[zeichen]++;
-                block[laenge2++] = zeichen;
+                block[blockLaenge++] = zeichen;
                 n = Zeichen();
             }
         }
 
         // The inverse transform starts at row startIndex, so that row must lie inside the decoded
         // block.
-        if (startIndex >= laenge2)
+        if (startIndex >= blockLaenge)
             throw new System.IO.InvalidDataException("Der BZIP2-Startindex zeigt aus dem Block heraus.");
-        RueckabbildungUndLauflaengen(block, laenge2, zaehler, startIndex, ziel);
+        RueckabbildungUndLauflaengen(block, blockLaenge, zaehler, startIndex, ziel);
     }
 
     // Burrows-Wheeler rueckwaerts, danach die Lauflaengenstufe 1.

@@ -154,20 +154,20 @@ public static class Bzip2Encoder
         s.Schreibe((uint) tabellen, 3);
         s.Schreibe((uint) abschnitte, 15);
         // Tabellenwahl unaer, der Reihenfolge nach MTF.
-        var liste2 = new byte[tabellen];
+        var tabellenListe = new byte[tabellen];
         for (int i = 0; i < tabellen; i++)
-            liste2[i] = (byte) i;
+            tabellenListe[i] = (byte) i;
         // This mirrors the decoder: one 1 bit per position ahead of the chosen table, then a 0,
         // and the chosen table moves to the front.
         foreach (int t in wahl)
         {
-            int pos = System.Array.IndexOf(liste2, (byte) t);
+            int pos = System.Array.IndexOf(tabellenListe, (byte) t);
             for (int i = 0; i < pos; i++)
                 s.Schreibe(1, 1);
             s.Schreibe(0, 1);
             for (int i = pos; i > 0; i--)
-                liste2[i] = liste2[i - 1];
-            liste2[0] = (byte) t;
+                tabellenListe[i] = tabellenListe[i - 1];
+            tabellenListe[0] = (byte) t;
         }
 
         // Codelaengen als Differenzen.

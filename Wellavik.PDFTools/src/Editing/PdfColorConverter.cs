@@ -420,12 +420,12 @@ public static class PdfColorConverter
                 // RGBA has a stride of four bytes. The alpha byte at o + 3 is not read, and CMYK
                 // output also has a stride of four, so both offsets are equal.
                 var o = p * 4;
-                var out4 = converter.Convert([rgba[o] / 255.0, rgba[o + 1] / 255.0, rgba[o + 2] / 255.0]);
+                var cmykValues = converter.Convert([rgba[o] / 255.0, rgba[o + 1] / 255.0, rgba[o + 2] / 255.0]);
                 var c = p * 4;
-                cmyk[c] = ToByte(out4, 0);
-                cmyk[c + 1] = ToByte(out4, 1);
-                cmyk[c + 2] = ToByte(out4, 2);
-                cmyk[c + 3] = ToByte(out4, 3);
+                cmyk[c] = ToByte(cmykValues, 0);
+                cmyk[c + 1] = ToByte(cmykValues, 1);
+                cmyk[c + 2] = ToByte(cmykValues, 2);
+                cmyk[c + 3] = ToByte(cmykValues, 3);
             }
             // Only these entries, SMask and Mask are carried over. Any other entry of the old image
             // dictionary is not copied into the replacement.

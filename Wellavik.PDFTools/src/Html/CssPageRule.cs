@@ -120,9 +120,9 @@ internal sealed record CssPageRule(
 
     private static double? Laenge(string wert, in CssLengthContext kontext, string name, List<string> ignoriert)
     {
-        if (CssLength.TryParse(wert, kontext, out var wert2))
+        if (CssLength.TryParse(wert, kontext, out var laenge))
         {
-            return wert2;
+            return laenge;
         }
 
         ignoriert.Add(name + ": " + wert);

@@ -863,18 +863,18 @@ public static class KdocToIdml
             // Each child is clamped into the parent's range and behind the previous child.
             // Example: range 0 to 12 and a child at 5 with length 10 gives 5 to 12, counted as
             // moved. The long cast keeps start plus length from overflowing int.
-            var von2 = Math.Clamp(lage, position, bis);
-            var bis2 = (int)Math.Clamp((long)lage + laenge, von2, bis);
-            if (von2 != lage || bis2 - von2 != laenge)
+            var kindVon = Math.Clamp(lage, position, bis);
+            var kindBis = (int)Math.Clamp((long)lage + laenge, kindVon, bis);
+            if (kindVon != lage || kindBis - kindVon != laenge)
             {
                 xml.Verschoben++;
             }
 
-            Textstueck(body, laeufe, frame, position, von2, verankert);
+            Textstueck(body, laeufe, frame, position, kindVon, verankert);
             body.Append(XmlKopf(kind, xml.Verweis(kind)));
-            XmlStueck(body, xml.InnenKinder(kind), von2, bis2, laeufe, frame, xml, verankert);
+            XmlStueck(body, xml.InnenKinder(kind), kindVon, kindBis, laeufe, frame, xml, verankert);
             body.Append("</XMLElement>");
-            position = bis2;
+            position = kindBis;
         }
 
         Textstueck(body, laeufe, frame, position, bis, verankert);

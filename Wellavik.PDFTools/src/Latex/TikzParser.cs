@@ -819,7 +819,7 @@ internal static class TikzParser
             // "*" alone or a trailing '*' means filled. "*" trims to the empty name, which gives a
             // filled circle.
             bool gefuellt = art.EndsWith('*') || art == "*";
-            string art2 = art.TrimEnd('*').ToLowerInvariant();
+            string artName = art.TrimEnd('*').ToLowerInvariant();
             foreach ((double wx, double wy) in werte)
             {
                 (double X, double Y) mitte = st.Xform.Apply(Tie(wx, minX, maxX, axisWidth), Tie(wy, minY, maxY, axisHeight));
@@ -827,7 +827,7 @@ internal static class TikzParser
                 double r = 2.551185 * st.Xform.Scale; // Halbmesser der Marke in pt
                 st.Track(mitte.X - r, mitte.Y - r);
                 st.Track(mitte.X + r, mitte.Y + r);
-                switch (art2)
+                switch (artName)
                 {
                     case "circle":
                     case "o":
@@ -842,7 +842,7 @@ internal static class TikzParser
                         break;
                     case "+":
                     case "x":
-                        bool schraeg = art2 == "x";
+                        bool schraeg = artName == "x";
                         (TikzPoint, TikzPoint) einsZwei = schraeg ? (new TikzPoint(mitte.X - r, mitte.Y - r), new TikzPoint(mitte.X + r, mitte.Y + r)) : (new TikzPoint(mitte.X - r, mitte.Y), new TikzPoint(mitte.X + r, mitte.Y));
                         (TikzPoint, TikzPoint) dreiVier = schraeg ? (new TikzPoint(mitte.X - r, mitte.Y + r), new TikzPoint(mitte.X + r, mitte.Y - r)) : (new TikzPoint(mitte.X, mitte.Y - r), new TikzPoint(mitte.X, mitte.Y + r));
                         Emit(st, new TikzOperation(TikzOperationKind.Polyline, new[] { einsZwei.Item1, einsZwei.Item2 }, null, farbe, 0.8, false, 1, null, false, false, null, 0, 0, 0, 0, TikzTextAnchor.Center, TikzArrowTip.Simple, TikzArrowTip.Simple));

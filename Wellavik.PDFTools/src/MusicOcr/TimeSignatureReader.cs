@@ -295,12 +295,12 @@ internal static class TimeSignatureReader {
         y1 = Math.Max(y1, y);
       }
     }
-    var hoehe2 = (y1 - y0 + 1) / space;
-    if (hoehe2 is < 1.6 or > 2.6) {
+    var bogenHoehe = (y1 - y0 + 1) / space;
+    if (bogenHoehe is < 1.6 or > 2.6) {
       return null;
     }
     // Ragt ein Strich deutlich ueber den Bogen hinaus, ist es das durchgestrichene c.
-    var dickerAlsZeile = hoehe - hoehe2 >= 0.7;
+    var dickerAlsZeile = hoehe - bogenHoehe >= 0.7;
     if (!dickerAlsZeile && hoehe > 2.6) {
       return null;
     }
