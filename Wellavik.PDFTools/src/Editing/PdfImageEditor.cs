@@ -57,7 +57,7 @@ public static class PdfImageEditor
             // /Resources with its own XObject entry. If /Resources exists but has no XObject
             // entry, the edit is refused as well.
             var resources = resolver.Resolve(resourcesPdf) as PdfDictionary;
-            var xObjectsPdf = resources is not null && resources.TryGetValue("XObject", out var xoPage) ? xoPage : null;
+            var xObjectsPdf = resources is not null && resources.TryGetValue("XObject", out var entry) ? entry : null;
             var xObjects = resolver.Resolve(xObjectsPdf) as PdfDictionary;
             if (resources is null || xObjects is null)
                 return new PdfImageEditResult(pdf.ToArray(), false, "Die Bild-Ressourcen sind vom /Pages-Elternknoten geerbt (keine eigenen /Resources) — Ersetzen an dieser Stelle wird nicht unterstuetzt.");
@@ -228,7 +228,7 @@ public static class PdfImageEditor
         var name = nameOperand.Value;
 
         var resources = PageEditing.EffectiveResources(resolver, page);
-        var xObjects = resources is not null && resources.TryGetValue("XObject", out var xoPdf) ? resolver.Resolve(xoPdf) as PdfDictionary : null;
+        var xObjects = resources is not null && resources.TryGetValue("XObject", out var xObjectsPdf) ? resolver.Resolve(xObjectsPdf) as PdfDictionary : null;
         // Lookup uses the effective resources, including those inherited from /Pages, so an image
         // can pass here and still be refused by ReplaceImage.
         if (xObjects is null || resolver.Resolve(xObjects[name]) is not PdfStream imageStream)
