@@ -220,7 +220,7 @@ namespace CharsetSupport
 
             steps.Reverse();
 
-            var value = new List<int>(steps.Count + 1);
+            var codeValues = new List<int>(steps.Count + 1);
             asciiText = new StringBuilder();
             bool lastToken_For_digit = false;
 
@@ -231,7 +231,7 @@ namespace CharsetSupport
                 switch (record.Kind)
                 {
                     case TransitionKind.Start:
-                        value.Add(stepSubset switch
+                        codeValues.Add(stepSubset switch
                         {
                             A => Code128Tables.StartA,
                             B => Code128Tables.StartB,
@@ -247,7 +247,7 @@ namespace CharsetSupport
                         break;
 
                     case TransitionKind.Switch:
-                        value.Add(stepSubset switch
+                        codeValues.Add(stepSubset switch
                         {
                             A => Code128Tables.CodeA,
                             B => Code128Tables.CodeB,
@@ -267,7 +267,7 @@ namespace CharsetSupport
                             // For a consuming step, PreviousPosition is the index of the char it
                             // consumed.
                             var item = chars[record.PreviousPosition];
-                            value.Add(stepSubset == A ? item.CodeValueA : item.CodeValueB);
+                            codeValues.Add(stepSubset == A ? item.CodeValueA : item.CodeValueB);
                             asciiText.Append(item.ToText());
                             lastToken_For_digit = false;
                         }
@@ -276,9 +276,9 @@ namespace CharsetSupport
                     case TransitionKind.Shift:
                         {
                             var item = chars[record.PreviousPosition];
-                            value.Add(Code128Tables.ShiftCode);
+                            codeValues.Add(Code128Tables.ShiftCode);
                             // After SHIFT, the char's value is taken from the other of A and B.
-                            value.Add(stepSubset == A ? item.CodeValueB : item.CodeValueA);
+                            codeValues.Add(stepSubset == A ? item.CodeValueB : item.CodeValueA);
                             asciiText.Append(stepSubset == A ? StringTable.GetString180() : StringTable.GetString179()).Append(item.ToText());
                             lastToken_For_digit = false;
                         }
@@ -293,7 +293,7 @@ namespace CharsetSupport
                                 item = chars[record.PreviousPosition + 1];
                                 right = item.Value;
                             }
-                            value.Add((left - '0') * 10 + (right - '0'));
+                            codeValues.Add((left - '0') * 10 + (right - '0'));
                             // Adjacent digit pairs are separated by a space in the text, so "1234"
                             // reads "12 34".
                             if (lastToken_For_digit)
@@ -307,7 +307,7 @@ namespace CharsetSupport
                         break;
 
                     case TransitionKind.Fnc1:
-                        value.Add(Code128Tables.Fnc1Code);
+                        codeValues.Add(Code128Tables.Fnc1Code);
                         asciiText.Append("[FNC1]");
                         lastToken_For_digit = false;
                         break;
@@ -317,7 +317,7 @@ namespace CharsetSupport
                 }
             }
 
-            return value;
+            return codeValues;
         }
 
         private static IReadOnlyList<int> EncodeFixed(
@@ -327,7 +327,7 @@ namespace CharsetSupport
         {
             // The label is used only in the error message.
             var label = subset == A ? FormattableString.Invariant($"Code 128 Subset A") : FormattableString.Invariant($"Code 128 Subset B");
-            var value = new List<int>(chars.Count + 1)
+            var codeValues = new List<int>(chars.Count + 1)
             {
                 subset == A ? Code128Tables.StartA : Code128Tables.StartB
             };
@@ -342,11 +342,11 @@ namespace CharsetSupport
                         $"Character '{item.ToText()}' is not available in {label}.");
                 }
 
-                value.Add(subset == A ? item.CodeValueA : item.CodeValueB);
+                codeValues.Add(subset == A ? item.CodeValueA : item.CodeValueB);
                 asciiText.Append(item.ToText());
             }
 
-            return value;
+            return codeValues;
         }
 
         private static IReadOnlyList<int> EncodeSubsetC(
@@ -355,7 +355,7 @@ namespace CharsetSupport
         {
 
             // Capacity covers the start symbol plus one value per digit pair.
-            var value = new List<int>(chars.Count / 2 + 1) { Code128Tables.StartC };
+            var codeValues = new List<int>(chars.Count / 2 + 1) { Code128Tables.StartC };
             asciiText = new StringBuilder(FormattableString.Invariant($"[SC]"));
             bool last_Token_For_Digit = false;
             for (int i = 0; i < chars.Count; i++)
@@ -363,7 +363,7 @@ namespace CharsetSupport
                 var item = chars[i];
                 if (item.IsFnc)
                 {
-                    value.Add(Code128Tables.Fnc1Code);
+                    codeValues.Add(Code128Tables.Fnc1Code);
                     asciiText.Append("[FNC1]");
                     last_Token_For_Digit = false;
                     continue;
@@ -385,7 +385,7 @@ namespace CharsetSupport
                     high = item.Value;
                     low = chars[i + 1].Value;
                 }
-                value.Add((high - '0') * 10 + (low - '0'));
+                codeValues.Add((high - '0') * 10 + (low - '0'));
                 if(last_Token_For_Digit)
                 {
                     asciiText.Append(' ');
@@ -396,7 +396,7 @@ namespace CharsetSupport
                 i++;
             }
 
-            return value;
+            return codeValues;
         }
 
         /// <summary>
