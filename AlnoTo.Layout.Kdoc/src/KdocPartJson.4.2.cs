@@ -204,7 +204,7 @@ public static partial class KdocPartJson
         // but a container at depth 9 reads none, so nesting in these kinds ends at depth 9. This
         // is checked after the common fields, footnotes, layers, index markers and the
         // format-specific readers, so a stopped object still carries all of those.
-        if (depth > KdocFormat.MaxObjectDepth && kind is KdocObjectKind.Table or KdocObjectKind.List or KdocObjectKind.Group or KdocObjectKind.Box or KdocObjectKind.Flex or KdocObjectKind.Conditional)
+        if (depth > KdocFormat.MaxObjectDepth && kind is KdocObjectKind.Table or KdocObjectKind.List or KdocObjectKind.Group or KdocObjectKind.Box or KdocObjectKind.Flex or KdocObjectKind.Grid or KdocObjectKind.Columns or KdocObjectKind.Conditional)
         {
             node.Error("Die Verschachtelung ist tiefer als " + KdocFormat.MaxObjectDepth + " Ebenen. Tiefer wird nicht gelesen — eine .kdoc kann aus fremder Hand kommen.");
 

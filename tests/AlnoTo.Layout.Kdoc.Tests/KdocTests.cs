@@ -190,6 +190,19 @@ public class KdocTests
         Assert.Throws<KdocException>(() => KdocSerializer.Write(dokument));
     }
 
+    [Theory]
+    [InlineData("grid")]
+    [InlineData("columns")]
+    public void Reading_stops_grid_and_columns_nested_beyond_the_limit(string art)
+    {
+        string json = "{\"type\": \"text\", \"text\": \"tief\"}";
+        for (int i = 0; i <= KdocFormat.MaxObjectDepth; i++) json = "{\"type\": \"" + art + "\", \"items\": [" + json + "]}";
+        using var dokument = System.Text.Json.JsonDocument.Parse("{\"objects\": [" + json + "]}");
+        var bericht = new KdocValidationReport();
+        KdocPartJson.ReadPage(new KdocJson(dokument.RootElement, bericht, "pages/000001.json", ""));
+        Assert.Contains(bericht.Errors, f => f.Message.Contains("Verschachtelung"));
+    }
+
     [Fact]
     public void Masters_page_labels_and_text_annotations_survive_the_round_trip()
     {
