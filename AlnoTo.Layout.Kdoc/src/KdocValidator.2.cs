@@ -77,10 +77,10 @@ public static class KdocValidator
         ValidateDocument(document, report);
         ValidateStyles(styles, report);
         ValidateMasters(masters, report, context);
+        ValidateFlowRegions(document, report, context);
         // ValidatePages ends by checking every collected link target and chain against the anchors
         // and frame names gathered so far.
         ValidatePages(document, masters, pages, pagePartNames, report, context);
-        ValidateFlowRegions(document, report, context);
         ValidateEmbeddedFonts(document, report, context);
         ValidateOriginalParts(document, report, context);
     }

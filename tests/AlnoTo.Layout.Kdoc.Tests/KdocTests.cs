@@ -204,6 +204,21 @@ public class KdocTests
     }
 
     [Fact]
+    public void Links_into_and_out_of_flow_regions_are_resolved()
+    {
+        var teile = Teile();
+        teile.Texts["document.json"] = teile.Texts["document.json"].Replace("\"formatVersion\": 1,",
+            "\"formatVersion\": 1, \"flowRegions\": [{\"size\": {\"width\": 400, \"height\": 600}, \"width\": 300, \"height\": 500, \"objects\": ["
+            + "{\"type\": \"text\", \"width\": 10, \"height\": 10, \"text\": \"t\", \"anchor\": \"ziel\"},"
+            + "{\"type\": \"text\", \"width\": 10, \"height\": 10, \"text\": \"t\", \"linkTarget\": \"nirgends\"}]}],");
+        teile.Texts["pages/000001.json"] = teile.Texts["pages/000001.json"].Replace("\"objects\": [",
+            "\"objects\": [{\"type\": \"text\", \"width\": 10, \"height\": 10, \"text\": \"t\", \"linkTarget\": \"ziel\"},");
+        var fehler = Assert.Throws<KdocException>(() => KdocSerializer.Read(teile));
+        Assert.DoesNotContain(fehler.Report!.Errors, f => f.Message.Contains("'ziel'"));
+        Assert.Contains(fehler.Report!.Errors, f => f.Message.Contains("'nirgends'"));
+    }
+
+    [Fact]
     public void Masters_page_labels_and_text_annotations_survive_the_round_trip()
     {
         var stil = new TextStyle(FontSize: 10);
