@@ -27,13 +27,13 @@ public static class KdocValidator
         CheckFormat(document, report);
         CheckStyles(styles, report);
         CheckMasters(masters, report, context);
+        // Flow-region objects share the same context, so their anchors and frame names join the
+        // same document-wide uniqueness checks.
+        CheckFlowRegions(document, report, context);
         // This runs after CheckMasters, so the anchors and frame names of master items are already
         // in the context when the link-target and article-chain checks at the end of this method
         // use it.
         CheckDocumentReferences(document, masters, pages, pagePartNames, report, context);
-        // Flow-region objects share the same context, so their anchors and frame names join the
-        // same document-wide uniqueness checks.
-        CheckFlowRegions(document, report, context);
         CheckResources(document, report, context);
         CheckOriginalParts(document, report, context);
     }
