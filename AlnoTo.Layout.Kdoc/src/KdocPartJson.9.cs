@@ -304,7 +304,7 @@ public static partial class KdocPartJson
         // holds rounded numbers rather than full doubles.
         writer.WriteNumber(KdocJsonName.ObjectOpacity, KdocStyleJson.Round(opacity));
         writer.WriteNumber(KdocJsonName.FillOpacity, KdocStyleJson.Round(fillOpacity));
-        KdocStyleJson.WriteColor(writer, KdocJsonName.Color, fillOpacityStops);
+        WriteNumberList(writer, KdocJsonName.FillOpacityStops, fillOpacityStops);
         writer.WriteNumber(KdocJsonName.Opacity, KdocStyleJson.Round(shadowOpacity));
         writer.WriteNumber(KdocJsonName.ShadowBlur, KdocStyleJson.Round(shadowBlur));
     }
