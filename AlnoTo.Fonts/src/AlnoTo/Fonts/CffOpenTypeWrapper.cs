@@ -125,6 +125,8 @@ public static class CffOpenTypeWrapper
         if (topEntries.Count < 1) throw new InvalidDataException(); // 凡そ Font Set を想定しない
         (List<(int Offset, int Length)> Entries, int Next) stringIndex = ReadIndex(span, cursor);
         List<(int Offset, int Length)> stringEntries = stringIndex.Entries;
+        // The Global Subr INDEX follows the String INDEX.
+        List<(int Offset, int Length)> globalSubrs = ReadIndex(span, stringIndex.Next).Entries;
         ParsedFont font = new();
 
         // These are copies of the String INDEX entries, which FindGlyphName looks up by SID - 391.
@@ -169,6 +171,7 @@ public static class CffOpenTypeWrapper
 
         /* Private DICT（key 18: size, offset）から defaultWidthX / nominalWidthX を得る。 */
         int defaultWidth = 0, nominalWidth = 0;
+        List<(int Offset, int Length)> localSubrs = new();
 
         // Key 18 holds the size, then the offset. A Private DICT that is missing or does not fit
         // leaves both widths at 0.
@@ -179,6 +182,9 @@ public static class CffOpenTypeWrapper
             List<CffOperation> privateDict = ParseDict(span.Slice(privateOffset, privateSize));
             defaultWidth = FindInt(privateDict, 20, 0);
             nominalWidth = FindInt(privateDict, 21, 0);
+            // Key 19 is the Local Subr INDEX, at an offset counted from the Private DICT.
+            int subrsOffset = FindInt(privateDict, 19, 0);
+            if (subrsOffset > 0) localSubrs = ReadIndex(span, privateOffset + subrsOffset).Entries;
         }
 
         // Despite the name, each entry is the glyph's advance width read from its charstring, and
@@ -186,7 +192,7 @@ public static class CffOpenTypeWrapper
         font.FdSelectors = new int[font.GlyphCount];
         for (int i = 0; i < font.GlyphCount; i++)
         {
-            font.FdSelectors[i] = Execute(span, charStringEntries[i].Offset, charStringEntries[i].Length, defaultWidth, nominalWidth);
+            font.FdSelectors[i] = Execute(span, charStringEntries[i].Offset, charStringEntries[i].Length, defaultWidth, nominalWidth, localSubrs, globalSubrs);
         }
 
         /* Charset の取得 */
@@ -286,16 +292,19 @@ public static class CffOpenTypeWrapper
     }
 
     /// <summary>
-    /// Reads only up to the first operator to find the advance width. A Type 2 charstring may begin
+    /// Reads only up to the first operator other than a subroutine call or return to find the
+    /// advance width; a subroutine runs on the same operands. A Type 2 charstring may begin
     /// with one extra operand, the width delta. When it is present the width is nominalWidth plus
     /// that operand; otherwise it is defaultWidth. Truncated or reserved bytes, and an empty
     /// charstring, also give defaultWidth.
     /// </summary>
-    private static int Execute(ReadOnlySpan<byte> span, int offset, int length, int defaultWidth, int nominalWidth)
+    private static int Execute(ReadOnlySpan<byte> span, int offset, int length, int defaultWidth, int nominalWidth,
+        List<(int Offset, int Length)> localSubrs, List<(int Offset, int Length)> globalSubrs)
     {
         int cursor = offset;
         int end = offset + length;
         List<double> operands = new(8);
+        Stack<(int Cursor, int End)> calls = new();
 
         while (cursor < end)
         {
@@ -387,6 +396,32 @@ public static class CffOpenTypeWrapper
                             if (!(cnt == 1 || cnt == 5)) return defaultWidth;
 
                             return nominalWidth + (int)operands[0];
+                        }
+
+                    case 10: // callsubr
+                    case 29: // callgsubr
+                        {
+                            // A subroutine works on the same operand stack, so a width pushed
+                            // before the call belongs to the first stem or move inside it. The
+                            // bias depends on the subroutine count; nesting is at most 10 deep.
+                            List<(int Offset, int Length)> subrs = singleByteValue == 10 ? localSubrs : globalSubrs;
+                            int bias = subrs.Count < 1240 ? 107 : subrs.Count < 33900 ? 1131 : 32768;
+                            if (operands.Count == 0 || calls.Count >= 10) return defaultWidth;
+                            int index = (int)operands[^1] + bias;
+                            operands.RemoveAt(operands.Count - 1);
+                            if (index < 0 || index >= subrs.Count) return defaultWidth;
+
+                            calls.Push((cursor + 1, end));
+                            (cursor, end) = (subrs[index].Offset, subrs[index].Offset + subrs[index].Length);
+                            continue;
+                        }
+
+                    case 11: // return
+                        {
+                            if (calls.Count == 0) return defaultWidth;
+
+                            (cursor, end) = calls.Pop();
+                            continue;
                         }
 
                     default:
