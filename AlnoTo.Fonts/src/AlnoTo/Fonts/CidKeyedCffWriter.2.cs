@@ -18,7 +18,7 @@ namespace AlnoTo.Fonts;
 /// 
 /// <code>
 ///  Namen-keyed                         CID-keyed
-///  Top-DICT  (CharStrings, Private)    Top-DICT     (ROS, CIDCount, charset, CharStrings, FDArray, FDSelect)
+///  Top-DICT  (CharStrings, Private)    Top-DICT     (ROS, CIDCount, charset, CharStrings, FDArray, FDSelect, FontMatrix)
 ///  String INDEX                        String INDEX (Registry, Ordering)
 ///  charset                             charset      (Format 0, GID i → CID i)
 ///                                      FDSelect     (Format 3, jede GID → FD 0)
@@ -37,6 +37,8 @@ public static partial class CidKeyedCffWriter
     {
         public int Operator { get; init; }
         public List<long?> IntValues { get; } = [];
+        /// <summary>Die Bytes des Eintrags samt Operanden, wie sie im DICT stehen.</summary>
+        public byte[] Bytes { get; init; } = [];
     }
 
     /// <summary>Wandelt einen namen-keyed CFF-Datenblock in einen CID-keyed (standardmäßig ROS Adobe-Identity-0) um.</summary>
@@ -116,6 +118,9 @@ public static partial class CidKeyedCffWriter
             throw new InvalidDataException ("CFF: Top-DICT ohne gueltigen Private-Operator.");
         }
 
+        // FontMatrix (12 7) wird unverändert übernommen; ohne ihn gälte der Standardwert 0.001.
+        byte[] fontMatrix = top.Find (e => e.Operator == 1207)?.Bytes ?? [];
+
         (List<(int off, int len)> charStrings, _) = ReadIndex (b, charStringsOffset);
         int count = charStrings.Count;
         if (count == 0)
@@ -182,7 +187,7 @@ public static partial class CidKeyedCffWriter
         int fdArraySize = EncodeIndex ([fontDictShape]).Length;
         // 391 and 392 are the first SIDs after the standard strings. They name Registry and
         // Ordering, the two entries of the new String INDEX.
-        byte[] topDictShape = BuildTopDict (391, 392, supplement, count, 0, 0, 0, 0);
+        byte[] topDictShape = BuildTopDict (391, 392, supplement, count, 0, 0, 0, 0, fontMatrix);
         int topIndexSize = EncodeIndex ([topDictShape]).Length;
 
         // The charset starts after everything written before it: header, Name, Top, String and
@@ -204,7 +209,7 @@ public static partial class CidKeyedCffWriter
         }
         byte[] fontDictIndex = EncodeIndex ([fontDict]);
 
-        byte[] topDict = BuildTopDict (391, 392, supplement, count, charsetOffset, charStringsOffset2, fdArrayOffset, fdSelectOffset);
+        byte[] topDict = BuildTopDict (391, 392, supplement, count, charsetOffset, charStringsOffset2, fdArrayOffset, fdSelectOffset, fontMatrix);
         if (topDict.Length != topDictShape.Length)
         {
             throw new InvalidDataException ("CFF: Top-DICT-Groesse instabil.");
@@ -226,7 +231,7 @@ public static partial class CidKeyedCffWriter
         return ms.ToArray ();
     }
 
-    /// <summary>Top-DICT eines CID-keyed CFF: ROS, CIDCount, charset, CharStrings, FDArray, FDSelect; CharstringType bleibt beim Standardwert 2.</summary>
+    /// <summary>Top-DICT eines CID-keyed CFF: ROS, CIDCount, charset, CharStrings, FDArray, FDSelect und der FontMatrix der Quelle; CharstringType bleibt beim Standardwert 2.</summary>
     private static byte[] BuildTopDict (
         int sidRegistry,
         int sidOrdering,
@@ -235,7 +240,8 @@ public static partial class CidKeyedCffWriter
         int charsetOffset,
         int charStringsOffset,
         int fdArrayOffset,
-        int fdSelectOffset)
+        int fdSelectOffset,
+        byte[] fontMatrix)
     {
         using MemoryStream ms = new ();
         // ROS is written first, since a CID-keyed Top DICT is recognised by ROS leading it.
@@ -257,6 +263,7 @@ public static partial class CidKeyedCffWriter
         ms.Write (EncodeInt5 (fdSelectOffset));
         ms.WriteByte (12);
         ms.WriteByte (37); // FDSelect
+        ms.Write (fontMatrix);
         return ms.ToArray ();
     }
 
@@ -359,6 +366,7 @@ public static partial class CidKeyedCffWriter
         List<DictEntry> entries = [];
         List<long?> operands = [];
         int p = 0;
+        int start = 0;
         while (p < b.Length)
         {
             byte v = b [p];
@@ -373,20 +381,22 @@ public static partial class CidKeyedCffWriter
                         {
                             throw new InvalidDataException ("CFF: DICT-Escape abgeschnitten.");
                         }
-                        DictEntry escaped = new () { Operator = 1200 + b [p + 1] };
+                        DictEntry escaped = new () { Operator = 1200 + b [p + 1], Bytes = b [start..(p + 2)].ToArray () };
                         escaped.IntValues.AddRange (operands);
                         entries.Add (escaped);
                         operands.Clear ();
                         p += 2;
+                        start = p;
                         break;
                     }
                 case <= 21:
                     {
-                        DictEntry entry = new () { Operator = v };
+                        DictEntry entry = new () { Operator = v, Bytes = b [start..(p + 1)].ToArray () };
                         entry.IntValues.AddRange (operands);
                         entries.Add (entry);
                         operands.Clear ();
                         p++;
+                        start = p;
                         break;
                     }
                 case 28:
