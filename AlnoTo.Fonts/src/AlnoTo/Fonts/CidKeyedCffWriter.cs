@@ -87,6 +87,9 @@ namespace AlnoTo.Fonts
                 throw new InvalidDataException("Top DICT missing Private operator.");
             }
 
+            // The FontMatrix (12 7) is copied as is; without it the default 0.001 scale would apply.
+            byte[] fontMatrix = topOps.Find(e => e.Operator == 1207)?.Bytes ?? [];
+
             // Parse glyph charstrings
             (List<(int Start, int Length)> charStringOffsets, _) = ReadIndex(src, charStringsOffset);
             int numGlyphs = charStringOffsets.Count;
@@ -162,7 +165,7 @@ namespace AlnoTo.Fonts
             // Every offset is written in the 5-byte form, so zeros give the same length as the
             // real offsets. The remaining operands (SIDs, supplement, CID count) are the same in
             // both calls, so layout can be computed before offsets are known.
-            byte[] topDictPlaceholder = BuildTopDict(391, 392, supplement, numGlyphs, 0, 0, 0, 0);
+            byte[] topDictPlaceholder = BuildTopDict(391, 392, supplement, numGlyphs, 0, 0, 0, 0, fontMatrix);
             int topDictIndexLength = BuildIndex(new List<byte[]> { topDictPlaceholder }).Length;
 
             // New layout: header → Name → Top DICT → String → Global subrs → charset → FDSelect → CharStrings → FDArray → Private DICT → local subrs
@@ -186,7 +189,7 @@ namespace AlnoTo.Fonts
 
             byte[] fdArray = BuildIndex(new List<byte[]> { fontDict });
 
-            byte[] topDict = BuildTopDict(391, 392, supplement, numGlyphs, charsetOffset, newCharStringsOffset, fdArrayOffset, fdSelectOffset);
+            byte[] topDict = BuildTopDict(391, 392, supplement, numGlyphs, charsetOffset, newCharStringsOffset, fdArrayOffset, fdSelectOffset, fontMatrix);
             if (topDict.Length != topDictPlaceholder.Length)
             {
                 throw new InvalidDataException("Top DICT size changed after layout.");
@@ -213,7 +216,7 @@ namespace AlnoTo.Fonts
         private static byte[] BuildTopDict(
             int registrySid, int orderingSid, int supplement, int cidCount,
             int charsetOffset, int charStringsOffset,
-            int fdArrayOffset, int fdSelectOffset)
+            int fdArrayOffset, int fdSelectOffset, byte[] fontMatrix)
         {
             using var w = new MemoryStream();
             // CID-keyed fonts require ROS as the first Top DICT operator, so it must stay ahead of
@@ -226,6 +229,7 @@ namespace AlnoTo.Fonts
             w.Write(EncodeInt32(charStringsOffset)); w.WriteByte(17); // CharStrings
             w.Write(EncodeInt32(fdArrayOffset)); w.WriteByte(12); w.WriteByte(36); // FDArray
             w.Write(EncodeInt32(fdSelectOffset)); w.WriteByte(12); w.WriteByte(37); // FDSelect
+            w.Write(fontMatrix);
             return w.ToArray();
         }
 
@@ -334,6 +338,7 @@ namespace AlnoTo.Fonts
             var result = new List<CffDictEntry>();
             var operands = new List<long?>();
             int pos = 0;
+            int start = 0;
 
             while (pos < data.Length)
             {
@@ -354,10 +359,11 @@ namespace AlnoTo.Fonts
                             pos++;
                             break;
                     }
-                    var entry = new CffDictEntry { Operator = op };
+                    var entry = new CffDictEntry { Operator = op, Bytes = data[start..pos].ToArray() };
                     entry.Operands.AddRange(operands);
                     result.Add(entry);
                     operands = [];
+                    start = pos;
                     continue;
                 }
 
@@ -513,6 +519,8 @@ namespace AlnoTo.Fonts
             public int Operator { get; set; }
 
             public List<long?> Operands { get; } = [];
+
+            public byte[] Bytes { get; set; } = [];
         }
     }
 }
