@@ -86,6 +86,9 @@ public static class GlyphOutlineEditor
         }
         // All IDs are validated before any rewrite begins. Only fonts with a CFF table take the
         // CFF branch, and the tolerance is used only on the glyf branch.
+        if (parsed.HasCff2Outlines)
+            throw new NotSupportedException(
+                "CFF2-Umrisse lassen sich nicht zurueckschreiben; beim Neubau gingen alle uebrigen Glyphen verloren.");
         return parsed.HasCffOutlines
             ? RewriteCff(parsed, paths)
             : RewriteGlyf(parsed, paths, tolerance);
