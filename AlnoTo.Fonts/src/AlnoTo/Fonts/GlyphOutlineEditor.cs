@@ -70,6 +70,10 @@ public static class GlyphOutlineEditor
             }
         }
         // The CFF branch ignores tolerance.
+        if (parsed.HasCff2Outlines)
+        {
+            throw new NotSupportedException("CFF2 outlines can't be written back; rebuilding the font would drop every other glyph.");
+        }
         return parsed.HasCffOutlines
             ? SerializeCff(parsed, paths)
             : SerializeGlyf(parsed, paths, tolerance);
