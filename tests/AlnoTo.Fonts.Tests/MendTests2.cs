@@ -87,4 +87,40 @@ public class MendTests2
         Assert.Equal([(0.0, 0.0), (10.0, 20.0), (30.0, 40.0), (50.0, 0.0)], points.Select(p => (p.X, p.Y)));
         Assert.Equal(UfoPointType.Curve, points[3].Type);
     }
+
+    // A bare CFF: glyph 1 pushes its width and calls local subr 0 (10 20 rmoveto return), glyph 2
+    // calls global subr 0 (5 hmoveto return); defaultWidthX 500, nominalWidthX 600.
+    static byte[] BareCff(byte[] topExtra)
+    {
+        static byte[] Index(params byte[][] items)
+        {
+            var index = new List<byte> { 0, (byte)items.Length, 1, 1 };
+            foreach (var item in items) index.Add((byte)(index[^1] + item.Length));
+            return [.. index, .. items.SelectMany(i => i)];
+        }
+        static byte[] Be(int v) { var b = new byte[4]; BinaryPrimitives.WriteInt32BigEndian(b, v); return b; }
+        byte[] name = Index("T"u8.ToArray()), globalSubrs = Index([139 + 5, 22, 11]), localSubrs = Index([139 + 10, 139 + 20, 21, 11]);
+        byte[] charStrings = Index([14], [139 + 50, 32, 10, 14], [139 - 30, 32, 29, 14]);
+        byte[] priv = [28, 0x01, 0xF4, 20, 28, 0x02, 0x58, 21, 139 + 10, 19];
+        int charStringsAt = 4 + name.Length + 5 + 17 + topExtra.Length + 2 + globalSubrs.Length;
+        byte[] top = [29, .. Be(charStringsAt), 17, 29, .. Be(priv.Length), 29, .. Be(charStringsAt + charStrings.Length), 18, .. topExtra];
+        return [1, 0, 4, 1, .. name, .. Index(top), 0, 0, .. globalSubrs, .. charStrings, .. priv, .. localSubrs];
+    }
+
+    [Fact]
+    public void CffWrapperReadsWidthPushedBeforeSubroutineCall()
+    {
+        var hmtx = SfntWriter.ReadTables(CffOpenTypeWrapper.Wrap(BareCff([])), out _).Single(t => t.Tag == "hmtx").Data;
+        Assert.Equal(650, BinaryPrimitives.ReadUInt16BigEndian(hmtx.AsSpan(4)));
+        Assert.Equal(570, BinaryPrimitives.ReadUInt16BigEndian(hmtx.AsSpan(8)));
+    }
+
+    [Fact]
+    public void CidKeyedCffKeepsFontMatrix()
+    {
+        byte[] scale = [30, 0x0A, 0x00, 0x04, 0x88, 0x28, 0x12, 0x5F]; // 0.00048828125 = 1/2048
+        var cid = CidKeyedCffWriter.MakeCidKeyed(BareCff([.. scale, 139, 139, .. scale, 139, 139, 12, 7]));
+        var head = SfntWriter.ReadTables(CffOpenTypeWrapper.Wrap(cid), out _).Single(t => t.Tag == "head").Data;
+        Assert.Equal(2048, BinaryPrimitives.ReadUInt16BigEndian(head.AsSpan(18)));
+    }
 }
