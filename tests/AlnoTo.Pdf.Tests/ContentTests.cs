@@ -47,6 +47,18 @@ public class ContentTests
     }
 
     [Fact]
+    public void Parser_keeps_boolean_entries_of_an_inline_image_dictionary()
+    {
+        var content = Encoding.Latin1.GetBytes("BI /IM true /W 8 /H 1 /DP << /BlackIs1 false >> ID \u00AA EI");
+
+        var image = Assert.Single(ContentStreamParser.Parse(content));
+
+        var dictionary = (PdfDictionary)image.Operands[0];
+        Assert.Same(PdfBoolean.True, dictionary["IM"]);
+        Assert.Same(PdfBoolean.False, ((PdfDictionary)dictionary["DP"]!)["BlackIs1"]);
+    }
+
+    [Fact]
     public void TextContentWalker_places_text_by_matrix_and_moves()
     {
         var ops = ContentStreamParser.Parse(Encoding.Latin1.GetBytes(

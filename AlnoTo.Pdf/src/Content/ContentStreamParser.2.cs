@@ -161,6 +161,7 @@ public static class ContentStreamParser
                 PdfTokenType.HexString => new PdfString(value.Bytes, true),
                 PdfTokenType.ArrayStart => ReadArray(tokenizer, 1),
                 PdfTokenType.DictionaryStart => ReadDictionary(tokenizer, 1),
+                PdfTokenType.Keyword when value.Text is "true" or "false" => PdfBoolean.Of(value.Text == "true"),
                 _ => null,
             };
 
@@ -345,6 +346,7 @@ public static class ContentStreamParser
                 PdfTokenType.HexString => new PdfString(value.Bytes, true),
                 PdfTokenType.ArrayStart => ReadArray(tokenizer, depth + 1),
                 PdfTokenType.DictionaryStart => ReadDictionary(tokenizer, depth + 1),
+                PdfTokenType.Keyword when value.Text is "true" or "false" => PdfBoolean.Of(value.Text == "true"),
                 _ => null
             };
 
