@@ -190,6 +190,7 @@ public static class ContentStreamParser
                 PdfTokenType.HexString => new PdfString(valueToken.Bytes, isHexadecimal: true),
                 PdfTokenType.ArrayStart => ReadArrayOperand(tokenizer, 1),
                 PdfTokenType.DictionaryStart => ReadDictionaryOperand(tokenizer, 1),
+                PdfTokenType.Keyword when valueToken.Text is "true" or "false" => PdfBoolean.Of(valueToken.Text == "true"),
                 _ => null,
             };
 
@@ -385,6 +386,7 @@ public static class ContentStreamParser
                 PdfTokenType.HexString => new PdfString(valueToken.Bytes, isHexadecimal: true),
                 PdfTokenType.ArrayStart => ReadArrayOperand(tokenizer, depth + 1),
                 PdfTokenType.DictionaryStart => ReadDictionaryOperand(tokenizer, depth + 1),
+                PdfTokenType.Keyword when valueToken.Text is "true" or "false" => PdfBoolean.Of(valueToken.Text == "true"),
                 _ => null,
             };
 
