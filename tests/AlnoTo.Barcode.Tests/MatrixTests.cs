@@ -108,6 +108,16 @@ public class MatrixTests
     }
 
     [Theory]
+    [InlineData("user@host")]
+    [InlineData("a|b~c\\d")]
+    public void AztecReadsBackMixedCharacters(string text)
+    {
+        var m = Aztec.EncodeMatrix(text);
+        Assert.True(AztecReader.TryDecode(m, out var decoded));
+        Assert.Equal(text, decoded);
+    }
+
+    [Theory]
     [InlineData("PDF417 test 1234567890")]
     [InlineData("a much longer PDF417 text that spreads over several rows and so uses all three clusters")]
     public void Pdf417ReadsBack(string text)

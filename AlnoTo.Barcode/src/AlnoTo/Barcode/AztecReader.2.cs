@@ -220,7 +220,7 @@ public static class AztecReader
     }
 
     private static readonly int[] CharSize = [5, 5, 5, 5, 4];
-    private static readonly string MixedChars = "&[]^_" + '\0' + '\x1B' + '\x1C' + '\x1D' + '\x1E' + @"~£\©®";
+    private static readonly string MixedChars = "\x01\x02\x03\x04\x05\x06\x07\x08\x09\x0A\x0B\x0C\x0D\x1B\x1C\x1D\x1E\x1F@\\^_`|~\x7F";
     private static readonly string PunctChars = "!\"#$%&'()*+,-./:;<=>?[]{}";
     private static readonly string[] Punct2 = ["\r\n", ". ", ", ", ": "];
 
