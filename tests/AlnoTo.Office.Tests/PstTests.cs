@@ -177,6 +177,13 @@ public class PstTests
         Assert.Throws<NotSupportedException>(() => PstBearbeiter.Oeffne(new MemoryStream(daten)));
     }
 
+    [Fact]
+    public void AnsiTextFollowsAUtf8MessageCodePage()
+    {
+        var liste = new[] { P(0x0037, 0x001E, Encoding.UTF8.GetBytes("Grüße aus Köln")), P(0x3FFD, MapiTyp.Long, 65001) };
+        Assert.Equal("Grüße aus Köln", PstWert.Text(liste, 0x0037));
+    }
+
     [Theory]
     [InlineData(0)]
     [InlineData(1)]

@@ -425,7 +425,9 @@ public static class PstWert
     {
         // Zero, negative and 1200 skip the provider and go to the fallback.
         var kodierung = codepage is > 0 and not 1200
-            ? CodePagesEncodingProvider.Instance.GetEncoding(codepage) : null;
+            ? CodePagesEncodingProvider.Instance.GetEncoding(codepage)
+                // The provider leaves out the pages the runtime has built in, such as 65001.
+                ?? Encoding.GetEncodings().FirstOrDefault(e => e.CodePage == codepage)?.GetEncoding() : null;
         // The provider returns null for unknown pages. Latin1 is the last resort if even 1252 is
         // unavailable.
         kodierung ??= CodePagesEncodingProvider.Instance.GetEncoding(1252) ?? Encoding.Latin1;
