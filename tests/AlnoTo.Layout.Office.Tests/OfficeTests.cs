@@ -265,6 +265,22 @@ public class OfficeTests
     }
 
     [Fact]
+    public void DrawingMlEffectPainter_draws_the_outer_shadow_behind_the_extrusion()
+    {
+        var properties = new DrawingMlShapeProperties
+        {
+            FillHex = "4472C4",
+            Effects = new DrawingMlEffects(OuterShadow: new DrawingMlShadow(4, 45, 2, "000000", 0.5),
+                Shape3D: new DrawingMlShape3D("obliqueTopRight", null!, null!, 12, null, 0, null)),
+        };
+        var canvas = new AufzeichnendeZeichenflaeche();
+        DrawingMlEffectPainter.DrawBehind(canvas, properties, [[(10, 10), (50, 10), (50, 50), (10, 50)]], 0);
+        var befehle = canvas.Szene.Befehle.Select(b => b.Befehl).ToList();
+        Assert.Contains("FillPath", befehle);
+        Assert.InRange(befehle.IndexOf("DrawImage"), 0, befehle.IndexOf("FillPath"));
+    }
+
+    [Fact]
     public void XlsxFormulaEngine_marks_a_ring_cell_reached_over_a_finished_cell()
     {
         // A1 = B1+C1, B1 = A1, C1 = B1: C1 lies on the ring A1 -> C1 -> B1 -> A1.

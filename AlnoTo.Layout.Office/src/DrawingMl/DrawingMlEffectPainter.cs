@@ -26,6 +26,9 @@ public static class DrawingMlEffectPainter
         var effects = properties.Effects;
         // Each effect below paints over the ones drawn before it.
         if (contours.Count == 0) return;
+        var outerShadow = effects.OuterShadow;
+        if (outerShadow != null) DrawShadow(canvas, outerShadow, contours, rotationDeg);
+
         var shape3d = effects.Shape3D;
         if (shape3d != null)
         {
@@ -35,9 +38,6 @@ public static class DrawingMlEffectPainter
 
         var glow = effects.Glow;
         if (glow != null && glow.RadiusPt > 0) DrawGlow(canvas, glow, contours);
-
-        var outerShadow = effects.OuterShadow;
-        if (outerShadow != null) DrawShadow(canvas, outerShadow, contours, rotationDeg);
     }
 
     /// <summary>

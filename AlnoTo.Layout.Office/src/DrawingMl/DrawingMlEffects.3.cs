@@ -44,6 +44,8 @@ public static class DrawingMlEffectPainter
         if (contours.Count == 0)
             return;
 
+        if (effects.OuterShadow is { } outer)
+            DrawOuterShadow(canvas, outer, contours, rotationDeg);
         if (effects.Shape3D is { } shape3D)
         {
             // These are painted in this order, so each later effect covers the earlier ones where
@@ -53,8 +55,6 @@ public static class DrawingMlEffectPainter
         }
         if (effects.Glow is { RadiusPt: > 0d } glow)
             DrawGlow(canvas, glow, contours);
-        if (effects.OuterShadow is { } outer)
-            DrawOuterShadow(canvas, outer, contours, rotationDeg);
     }
 
     /// <summary>Draws the effects over the fill and in front of it.</summary>
