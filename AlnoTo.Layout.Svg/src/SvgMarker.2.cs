@@ -89,8 +89,7 @@ public static class SvgMarker
         if (!string.IsNullOrWhiteSpace(viewBox))
         {
             var scan = new SvgNumberScanner(viewBox.AsSpan());
-            // Fewer than four numbers or a non-positive size leave sx, sy, refX and refY
-            // unchanged.
+            // Fewer than four numbers or a non-positive size leave sx and sy unchanged.
             if (scan.TryReadNumber(out var minX)
                 && scan.TryReadNumber(out var minY)
                 && scan.TryReadNumber(out var vbWidth)
@@ -100,8 +99,7 @@ public static class SvgMarker
             {
                 sx = targetWidth / vbWidth;
                 sy = targetHeight / vbHeight;
-                refX += minX;
-                refY += minY;
+                // refX and refY lie in viewBox units, so the viewBox origin cancels out of the anchor.
             }
         }
 

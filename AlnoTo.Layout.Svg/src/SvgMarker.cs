@@ -87,7 +87,7 @@ public static class SvgMarker
         if (!string.IsNullOrWhiteSpace(viewBox))
         {
             // The viewBox must give four numbers with positive width and height. Otherwise scale
-            // stays 1 and the reference point is not shifted, with no error.
+            // stays 1, with no error.
             var scanner = new SvgNumberScanner(viewBox.AsSpan());
             if (scanner.TryReadNumber(out double viewX)
                 && scanner.TryReadNumber(out double viewY)
@@ -98,10 +98,7 @@ public static class SvgMarker
                 // Example: a marker width of 3 with a viewBox width of 10 gives a scale of 0.3.
                 viewScaleX = markerWidth / viewWidth;
                 viewScaleY = markerHeight / viewHeight;
-                // The reference point is taken relative to the viewBox origin. With viewX 5 and
-                // refX 2 it becomes 7, anchored at -7 × 0.3 = -2.1.
-                refX += viewX;
-                refY += viewY;
+                // refX and refY lie in viewBox units, so the viewBox origin cancels out of the anchor.
             }
         }
 

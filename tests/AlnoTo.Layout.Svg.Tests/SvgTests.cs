@@ -299,6 +299,17 @@ public class SvgTests
     }
 
     [Fact]
+    public void Marker_ViewBoxOriginKeepsRefPointOnTheVertex()
+    {
+        var root = Load("<marker id='m' viewBox='5 5 10 10' refX='10' refY='10' markerWidth='4' markerHeight='4' markerUnits='userSpaceOnUse'/>");
+        var matrix = SvgMarker.Matrix(root.Children[0], new SvgMarkerEcke(30, 40, 0, 0, false, false), false, 1)!.Value;
+        // refX/refY (10,10) lie in viewBox units and land on the vertex whatever the viewBox origin.
+        var (x, y) = matrix.Apply(10, 10);
+        Assert.Equal(30, x, 9);
+        Assert.Equal(40, y, 9);
+    }
+
+    [Fact]
     public void TextFont_ResolvesGenericFamilies()
     {
         Assert.Equal(AlnoTo.Fonts.StandardFont.CourierBold, SvgTextFont.Resolve("'Foo', monospace", true, false, out var matched));
