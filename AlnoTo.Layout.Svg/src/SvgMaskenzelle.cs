@@ -104,8 +104,28 @@ internal static class SvgMaskenzelle
                 case "StrokePath" when a is { Count: 0 }:
                     Kontur(zelle, zustand, alpha).Stroke();
                     break;
-                case "FillThenStrokePath" or "FillThenStrokePathEvenOdd" when a is { Count: 0 }:
+                case "FillThenStrokePath" when a is { Count: 0 }:
                     Kontur(Fuelle(zelle, zustand, alpha), zustand, alpha).FillThenStroke();
+                    break;
+                case "FillThenStrokePathEvenOdd" when a is { Count: 0 }:
+                    {
+                        // Die Zelle kennt kein B*: f* beendet den Pfad, also wird er fuer die Kontur
+                        // noch einmal geschrieben.
+                        var pfad = zelle.Commands.Reverse().TakeWhile(k => k.Operation is PatternOperation.Rectangle
+                            or PatternOperation.MoveTo or PatternOperation.LineTo or PatternOperation.CurveTo
+                            or PatternOperation.ClosePath).Reverse().ToList();
+                        Fuelle(zelle, zustand, alpha).FillEvenOdd();
+                        foreach (var (art, w) in pfad)
+                            _ = art switch
+                            {
+                                PatternOperation.Rectangle => zelle.Rectangle(w[0], w[1], w[2], w[3]),
+                                PatternOperation.MoveTo => zelle.MoveTo(w[0], w[1]),
+                                PatternOperation.LineTo => zelle.LineTo(w[0], w[1]),
+                                PatternOperation.CurveTo => zelle.CurveTo(w[0], w[1], w[2], w[3], w[4], w[5]),
+                                _ => zelle.ClosePath(),
+                            };
+                        Kontur(zelle, zustand, alpha).Stroke();
+                    }
                     break;
                 case "ClipPath" when a is { Count: 0 }:
                     zelle.Clip();
