@@ -855,14 +855,10 @@ namespace AlnoTo.Layout.Svg
                 byId.TryAdd(id, element);
             }
 
-            // Subtrees under defs are skipped here, as they are in drawing and in style
-            // collection.
+            // Subtrees under defs are indexed too: gradients and use targets usually sit there.
             foreach (SvgElement child in element.Children)
             {
-                if (child.Name != "defs")
-                {
-                    IndexIds(child, byId);
-                }
+                IndexIds(child, byId);
             }
         }
 
