@@ -868,7 +868,7 @@ namespace AlnoTo.Layout.Svg
             CollectStyleText(root, styleTexts);
             if (styleTexts.Count != 0)
             {
-                // All style elements outside defs are joined in document order and parsed once.
+                // All style elements, those in defs included, are joined in document order and parsed once.
                 return CssParser.Parse(string.Join("\n", styleTexts), CssLimits.Default, null, null);
             }
 
@@ -908,10 +908,7 @@ namespace AlnoTo.Layout.Svg
 
             foreach (SvgElement child in element.Children)
             {
-                if (child.Name != "defs")
-                {
-                    CollectStyleText(child, styleTexts);
-                }
+                CollectStyleText(child, styleTexts);
             }
         }
 
