@@ -79,10 +79,10 @@ public static class TextSatz {
     /// Kapitaelchen verkleinern zusaetzlich die Schrift mit <c>SmallCapsScale</c>, sofern dieser
     /// in (0,1] liegt, sonst mit <see cref="LaufOberlaenge"/>.</summary>
     public static (string text, TextStyle style) ApplyCasing(string text, TextStyle style) {
-        if (style.Casing == TextCase.Normal) {
+        if (style.Casing == TextCase.None) {
             return (text, style);
         }
-        // Every casing except Normal upper-cases the text. Only SmallCaps also scales the size.
+        // Every casing except None upper-cases the text. Only SmallCaps also scales the size.
         // The invariant culture keeps the result independent of the current culture.
         var gross = text.ToUpperInvariant();
         if (style.Casing == TextCase.SmallCaps) {
