@@ -481,16 +481,9 @@ public static class IdmlNativeReader
             switch (node.LocalName)
             {
                 case "CharacterStyleRange":
-                    ReadCharacterRange(node, current, report, spur);
-                    // HasBreak looks through the whole range, including tagged parts. One Br
-                    // anywhere in it ends the paragraph after the range has been read in full.
-                    if (HasBreak(node))
-                    {
-                        // Ein manueller Zeilen- oder Spaltenumbruch trennt die Zeilen;
-                        // die <Br/> sitzt tief im CharacterStyleRange, der eigentliche
-                        // Absatz darum herum aber setzt weiter.
-                        Flush();
-                    }
+                    // Each Br in the range, including tagged parts, ends the paragraph at its place;
+                    // the text after it starts the next one.
+                    ReadCharacterRange(node, current, report, spur, () => { Flush(); return current; });
                     break;
                 case "Table":
                     current.Table = ReadTable(node, report);
@@ -513,14 +506,6 @@ public static class IdmlNativeReader
         }
         // Keeps the last collected paragraph, under the same rule as every other Flush.
         Flush();
-    }
-
-    /// <summary>Ob die Folge einen manuellen Umbruch hat.</summary>
-    private static bool HasBreak(XmlElement characterRange)
-    {
-        // Br is matched only as content. A Br inside a table cell or a nested story is therefore
-        // not seen here.
-        return DescendContent(characterRange).Any(f => f.Item2 == FundArt.Inhalt && f.Item1.LocalName == "Br");
     }
 
     /// <summary>Die Zahl der Zeichen in den Laeufen des Absatzes.</summary>
@@ -564,12 +549,12 @@ public static class IdmlNativeReader
         return result;
     }
 
-    private static void ReadCharacterRange(XmlElement element, IdmlParagraph paragraph, IdmlReadReport report, XmlSpur? spur = null)
+    private static void ReadCharacterRange(XmlElement element, IdmlParagraph paragraph, IdmlReadReport report, XmlSpur? spur = null, Func<IdmlParagraph>? absatzende = null)
     {
         var text = new StringBuilder();
-        // Taken once before the loop. The run is appended only at the end, so Laenge(paragraph)
-        // stays unchanged while the range is read, and tables and anchors inside it count from
-        // here.
+        // Taken before the loop and set to 0 at each Br. A run is appended only at a Br or at the end,
+        // so Laenge(paragraph) stays unchanged while the range is read, and tables and anchors
+        // inside it count from here.
         var basis = Laenge(paragraph);
         foreach (var (node, art) in DescendContent(element))
         {
@@ -598,6 +583,14 @@ public static class IdmlNativeReader
                 case "Content":
                     text.Append(node.InnerText);
                     break;
+                case "Br" when absatzende != null:
+                    // Ein <Br/> ist das Absatzende: der Text bis hier wird der letzte Lauf dieses
+                    // Absatzes, was folgt, steht im naechsten.
+                    Lauf();
+                    paragraph = absatzende();
+                    basis = 0;
+                    text.Clear();
+                    break;
                 case "Table":
                     paragraph.Table = ReadTable(node, report);
                     paragraph.Table.AnchorOffset = basis + text.Length;
@@ -612,35 +605,40 @@ public static class IdmlNativeReader
                     break;
             }
         }
-        var value = text.ToString();
-        // A range without text adds no run. Tables and anchored items found in it stay on the
-        // paragraph.
-        if (value.Length == 0)
+        Lauf();
+
+        void Lauf()
         {
-            return;
-        }
-        var run = new IdmlRun
-        {
-            Text = value,
-            AppliedCharacterStyle = Optional(element.GetAttribute("AppliedCharacterStyle")),
-            FontStyle = Optional(element.GetAttribute("FontStyle")),
-            FillColor = Optional(element.GetAttribute("FillColor")),
-            Underline = Flag(element, "Underline", false),
-            StrikeThrough = Flag(element, "StrikeThru", false),
-            PointSize = Number(element.GetAttribute("PointSize")),
-            AppliedFont = PropertyText(element, "AppliedFont")
-        };
-        // Bedingungen stehen als Selbstverweise in einem Attribut, durch
-        // Leerzeichen getrennt; mehr als eine kann gleichzeitig anliegen.
-        foreach (var condition in (Optional(element.GetAttribute("AppliedConditions")) ?? "").Split(' '))
-        {
-            // Empty entries caused by repeated spaces are dropped.
-            if (condition.Length > 0)
+            var value = text.ToString();
+            // A range without text adds no run. Tables and anchored items found in it stay on the
+            // paragraph.
+            if (value.Length == 0)
             {
-                run.AppliedConditions.Add(condition);
+                return;
             }
+            var run = new IdmlRun
+            {
+                Text = value,
+                AppliedCharacterStyle = Optional(element.GetAttribute("AppliedCharacterStyle")),
+                FontStyle = Optional(element.GetAttribute("FontStyle")),
+                FillColor = Optional(element.GetAttribute("FillColor")),
+                Underline = Flag(element, "Underline", false),
+                StrikeThrough = Flag(element, "StrikeThru", false),
+                PointSize = Number(element.GetAttribute("PointSize")),
+                AppliedFont = PropertyText(element, "AppliedFont")
+            };
+            // Bedingungen stehen als Selbstverweise in einem Attribut, durch
+            // Leerzeichen getrennt; mehr als eine kann gleichzeitig anliegen.
+            foreach (var condition in (Optional(element.GetAttribute("AppliedConditions")) ?? "").Split(' '))
+            {
+                // Empty entries caused by repeated spaces are dropped.
+                if (condition.Length > 0)
+                {
+                    run.AppliedConditions.Add(condition);
+                }
+            }
+            paragraph.Runs.Add(run);
         }
-        paragraph.Runs.Add(run);
     }
 
     /// <summary>Die Deckkraft eines Objekts, 0 bis 1; fehlt sie, ist sie voll da.</summary>
