@@ -408,8 +408,8 @@ internal static class CssAnimations
     /// <summary>
     /// Resulting transform after composing an accumulate/add
     /// animation value onto the underlying one: accumulate adds
-    /// argument-wise for matching functions, add appends; replace
-    /// keeps the current value.
+    /// argument-wise for matching functions (scale factors from one),
+    /// add appends; replace keeps the current value.
     /// </summary>
     public static IReadOnlyList<CssTransformFunction> ComposeTransformList(
         IReadOnlyList<CssTransformFunction> underlying,
@@ -422,7 +422,7 @@ internal static class CssAnimations
         // counts and matrix presence.
         if (composition == CssAnimationComposition.Accumulate && underlying.Count == current.Count &&
             underlying.Zip(current).All(pair => SameShape(pair.First, pair.Second)))
-            return underlying.Zip(current, AccumulateFunctionArgs).ToList();
+            return underlying.Zip(current, (u, c) => AccumulateFunctionArgs(u, c, composition)).ToList();
         // 'add' and mismatching shapes mix down to appending.
         var combined = new CssTransformFunction[underlying.Count + current.Count];
         int n = 0;
@@ -441,14 +441,14 @@ internal static class CssAnimations
         composition == CssAnimationComposition.Replace || underlying is null ||
         !SameShape(underlying, current!)
             ? current
-            : AccumulateFunctionArgs(underlying, current!);
+            : AccumulateFunctionArgs(underlying, current!, composition);
 
     private static bool SameShape(CssTransformFunction a, CssTransformFunction b) =>
         a.Name == b.Name && a.Args.Count == b.Args.Count &&
         (a.Matrix is null) == (b.Matrix is null);
 
     private static CssTransformFunction AccumulateFunctionArgs(
-        CssTransformFunction underlying, CssTransformFunction current)
+        CssTransformFunction underlying, CssTransformFunction current, CssAnimationComposition composition)
     {
         // Matrix arguments have no meaningful per-argument sum; the
         // additive current value wins for those.
@@ -458,8 +458,11 @@ internal static class CssAnimations
         {
             var a = underlying.Args[i]; var b = current.Args[i];
             // Value and Percent parts are summed separately: 10 + 5 gives 15 in the current
-            // function's name.
-            args.Add(a with { Value = a.Value + b.Value, Percent = a.Percent + b.Percent });
+            // function's name. Scale factors multiply under add and accumulate from one: 2 and 3
+            // give 6 or 4.
+            args.Add(underlying.Name != CssTransformFunction.Scale
+                ? a with { Value = a.Value + b.Value, Percent = a.Percent + b.Percent }
+                : a with { Value = composition == CssAnimationComposition.Add ? a.Value * b.Value : a.Value + b.Value - 1 });
         }
         return new CssTransformFunction(current.Name, args, null);
     }
