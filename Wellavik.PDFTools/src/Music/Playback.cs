@@ -146,6 +146,7 @@ public static class MusicPlayback
         double beginn = 0;
         var taktart = TimeSignature.CommonTime;
         var ottavaJeStimme = new Dictionary<int, int>();
+        var anschlagJeStimme = new Dictionary<int, int>();
 
         foreach (var taktIndex in reihenfolge)
         {
@@ -212,7 +213,8 @@ public static class MusicPlayback
                     var dauer = Dauer(element, taktlaenge);
                     if (element is Note { Pitches.Count: > 0 } note)
                     {
-                        var anschlag = Anschlag(voice.Elements, index, report, takt.Number);
+                        var anschlag = Anschlag(voice.Elements, index, report, takt.Number,
+                            anschlagJeStimme.GetValueOrDefault(stimmenNr, DefaultVelocity));
                         int? fester = null;
                         if (note.Unpitched)
                         {
@@ -272,6 +274,11 @@ public static class MusicPlayback
                 }
                 taktende = Math.Max(taktende, quelle);
                 ottavaJeStimme[stimmenNr] = ottavaVersatz;
+                // A dynamic stays in force across barlines until the voice sets a new one.
+                if (voice.Elements.LastOrDefault(e => e.Dynamic != DynamicLevel.None) is { } letzte)
+                {
+                    anschlagJeStimme[stimmenNr] = VelocityOf(letzte.Dynamic);
+                }
             }
             // A measure with no voices still moves time on by one full measure. For example, an
             // empty 3/4 measure adds 3 quarters. Otherwise time moves to the end of the longest
@@ -287,14 +294,14 @@ public static class MusicPlayback
     /// Nennt die Gabel kein Ziel
     /// → <see cref="UnresolvedWedgeStep"/> als Vorgabe, gemeldet, nie als erfundenes Ziel.
     /// </summary>
-    private static int Anschlag(IList<MusicElement> elemente, int index, PlaybackReport report, int taktnummer)
+    private static int Anschlag(IList<MusicElement> elemente, int index, PlaybackReport report, int taktnummer, int geltend)
     {
-        var anschlag = DefaultVelocity;
+        var anschlag = geltend;
         var gabelStart = -1;
         var gabelRichtung = 0;
 
         // Dynamics are read only from this voice's elements in the current measure. Each voice of
-        // each measure therefore starts again at DefaultVelocity.
+        // each measure starts at the dynamic in force from its earlier measures.
         for (var i = 0; i <= index; i++)
         {
             if (elemente[i].Dynamic != DynamicLevel.None)
