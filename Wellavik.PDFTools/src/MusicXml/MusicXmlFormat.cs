@@ -111,8 +111,8 @@ internal static class MusicXmlFormat
 
     /// <summary>
     /// Unknown or null text yields None rather than a failure, so a misspelt accidental is silently
-    /// dropped. Several spellings collapse to one value, for example "sharp-up" and "natural-up"
-    /// both become QuarterSharp.
+    /// dropped. Several spellings collapse to one value, for example "sharp-up" and
+    /// "double-sharp-down" both become ThreeQuarterSharp.
     /// </summary>
     public static Accidental ParseAccidental(string text)
     {
@@ -131,16 +131,16 @@ internal static class MusicXmlFormat
             case "flat-flat":
                 return Accidental.DoubleFlat;
             case "quarter-sharp":
-            case "sharp-up":
             case "natural-up":
                 return Accidental.QuarterSharp;
             case "quarter-flat":
             case "natural-down":
-            case "flat-down":
                 return Accidental.QuarterFlat;
             case "three-quarters-sharp":
+            case "sharp-up":
             case "double-sharp-down":
                 return Accidental.ThreeQuarterSharp;
+            case "flat-down":
             case "flat-flat-up":
             case "three-quarters-flat":
                 return Accidental.ThreeQuarterFlat;
