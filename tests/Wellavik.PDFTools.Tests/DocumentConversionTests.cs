@@ -1,8 +1,10 @@
+using System.IO.Compression;
 using System.Text;
 using AlnoTo.Layout;
 using AlnoTo.Layout.Pdf;
 using AlnoTo.Pdf.Extraction;
 using Wellavik.PDFTools.DocumentImport;
+using Wellavik.PDFTools.Html;
 using Wellavik.PDFTools.Idml;
 using Wellavik.PDFTools.PdfImport;
 using Wellavik.PDFTools.Rtf;
@@ -115,5 +117,45 @@ public class DocumentConversionTests
         var gelesen = VdxReader.Read(vdx);
 
         Assert.Equal("Hallo VDX", Assert.Single(Assert.Single(gelesen.Document.Pages).Shapes).Text.Trim());
+    }
+
+    [Fact]
+    public void IdmlBreaksInsideOneCharacterRangeEndTheirParagraphs()
+    {
+        using var puffer = new MemoryStream();
+        using (var zip = new ZipArchive(puffer, ZipArchiveMode.Create, leaveOpen: true))
+        using (var story = new StreamWriter(zip.CreateEntry("Stories/Story_u1.xml").Open()))
+            story.Write("""
+                <idPkg:Story xmlns:idPkg="http://ns.adobe.com/AdobeInDesign/idml/1.0/packaging"><Story Self="u1">
+                <ParagraphStyleRange><CharacterStyleRange><Content>Eins</Content><Br/><Content>Zwei</Content></CharacterStyleRange>
+                <CharacterStyleRange><Content>Drei</Content></CharacterStyleRange></ParagraphStyleRange></Story></idPkg:Story>
+                """);
+
+        IdmlPackage paket = IdmlNativeReader.Read(puffer.ToArray(), new IdmlReadReport());
+
+        Assert.Equal(["Eins", "ZweiDrei"], paket.Stories["u1"].Paragraphs.Select(a => string.Concat(a.Runs.Select(r => r.Text))));
+    }
+
+    [Fact]
+    public void StackedScaleAnimationsMultiplyUnderAddAndAccumulateFromOne()
+    {
+        const string html = """
+            <html><head><style>
+            @keyframes zwei { from { scale: 2; } to { scale: 2; } }
+            @keyframes drei { from { scale: 3; } to { scale: 3; } }
+            @keyframes zweiT { from { transform: scale(2); } to { transform: scale(2); } }
+            @keyframes dreiT { from { transform: scale(3); } to { transform: scale(3); } }
+            .add { animation: zwei 10s, drei 10s; animation-composition: replace, add; }
+            .acc { animation: zweiT 10s, dreiT 10s; animation-composition: replace, accumulate; }
+            </style></head><body>
+            <div class="add" style="width:20px;height:20px;background:red">A</div>
+            <div class="acc" style="width:20px;height:20px;background:blue">B</div>
+            </body></html>
+            """;
+
+        string inhalt = PostScriptTests.Inflated(HtmlConverter.Convert(html).Pdf);
+
+        Assert.Contains("\n6 0 0 6 ", inhalt);
+        Assert.Contains("\n4 0 0 4 ", inhalt);
     }
 }

@@ -224,4 +224,30 @@ public class MusicTests
         Assert.DoesNotContain(erkannt.Report.Notes, n => n.Code == "OMR_BILD_UNLESBAR");
         Assert.Equal(0, erkannt.StaffCount);
     }
+
+    [Fact]
+    public void PlaybackKeepsADynamicOverTheBarlineAndReadsTheSharpUpArrow()
+    {
+        const string Forte = """
+            <score-partwise version="4.0">
+              <part-list><score-part id="P1"><part-name>Flute</part-name></score-part></part-list>
+              <part id="P1">
+                <measure number="1">
+                  <attributes><divisions>1</divisions><time><beats>1</beats><beat-type>4</beat-type></time></attributes>
+                  <direction><direction-type><dynamics><f/></dynamics></direction-type></direction>
+                  <note><pitch><step>C</step><octave>5</octave></pitch><duration>1</duration><type>quarter</type></note>
+                </measure>
+                <measure number="2">
+                  <note><pitch><step>D</step><alter>1.5</alter><octave>5</octave></pitch><duration>1</duration><type>quarter</type><accidental>sharp-up</accidental></note>
+                </measure>
+              </part>
+            </score-partwise>
+            """;
+
+        Score score = MusicXmlReader.Read(Encoding.UTF8.GetBytes(Forte)).Score;
+        PlaybackResult spiel = MusicPlayback.Build(score);
+
+        Assert.Equal([96, 96], spiel.Tones.Select(t => t.Velocity));
+        Assert.Equal(Accidental.ThreeQuarterSharp, ((Note)Elemente(score, 0, 1).Single()).Accidental);
+    }
 }

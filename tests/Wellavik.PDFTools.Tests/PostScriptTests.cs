@@ -213,7 +213,7 @@ public class PostScriptTests
     }
 
     /// <summary>The PDF as text with every Flate stream inflated.</summary>
-    private static string Inflated(byte[] pdf)
+    internal static string Inflated(byte[] pdf)
     {
         string roh = Encoding.Latin1.GetString(pdf);
         var alles = new StringBuilder(roh);
