@@ -242,11 +242,12 @@ internal static class BitmapFontCodec2
         if (font.Glyphs.Count == 0)
             throw new ArgumentException(Messages.Bd(), Messages.O());
 
-        // FNT has a single pixel height per font, hence the uniform-height rule.
-        int glyphHeight = font.Glyphs[0].Height;
+        // FNT has a single pixel height per font, hence the uniform-height rule. Zero-width glyphs
+        // are written as absent, so their height (0 from Decode) does not count.
+        int glyphHeight = (font.Glyphs.FirstOrDefault(g => g.Width > 0) ?? font.Glyphs[0]).Height;
         foreach (var glyph in font.Glyphs)
         {
-            if (glyph.Height != glyphHeight)
+            if (glyph.Width > 0 && glyph.Height != glyphHeight)
                 throw new NotSupportedException(Messages.Ss());
             // First and last character are stored as single bytes, so codepoints must fit 0..255.
             if (glyph.Codepoint is < 0 or > 0xFF)
