@@ -235,7 +235,10 @@ internal static class BitmapFontCodec2
         return bits;
     }
 
-    /// <summary>Encodes a mono font as a version-0x0200 FNT file. Glyph heights must be uniform.</summary>
+    /// <summary>
+    /// Encodes a mono font as a version-0x0200 FNT file, or 0x0300 when its images pass the 16-bit
+    /// offsets. Glyph heights must be uniform.
+    /// </summary>
     internal static byte[] SerializeFont(BitmapFont font)
     {
         ArgumentNullException.ThrowIfNull(font, Messages.O());
@@ -265,10 +268,13 @@ internal static class BitmapFontCodec2
         int lastCh = byCodepoint.Keys.Max();
         int glyphCount = lastCh - firstCh + 1;
 
-        const int headerSize = 118; // version-2 fixed header
+        // Version 2 stores 16-bit image offsets; images that reach past 64 KiB need version 3,
+        // whose 6-byte entries hold 32-bit offsets after its longer header.
+        bool isV3 = HeaderSize + (glyphCount + 1) * 4 + byCodepoint.Values.Where(g => g.Width > 0).Sum(g => (g.Width + 7) / 8 * glyphHeight) > 0xFFFF;
+        int headerSize = isV3 ? HeaderSizeV3 : HeaderSize, entrySize = isV3 ? 6 : 4;
         // The +1 reserves the terminating entry. For codepoints 65..67 this gives 118 + 4 * 4 =
         // 134.
-        int tableStart = headerSize + (glyphCount + 1) * 4;
+        int tableStart = headerSize + (glyphCount + 1) * entrySize;
 
         // Lay out all glyph column data first (contiguously starting at tableStart),
         // so each table entry can carry an absolute image offset.
@@ -301,7 +307,7 @@ internal static class BitmapFontCodec2
 
         // The array starts zeroed, so header fields not written below are 0.
         var file = new byte[fileSize];
-        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(0), 0x0200);
+        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(0), (ushort)(isV3 ? 0x0300 : 0x0200));
         BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(2), (uint)fileSize);
         BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(66), 0); // dfType: raster
         BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(74), (ushort)ascent);
@@ -314,12 +320,13 @@ internal static class BitmapFontCodec2
         {
             int code = firstCh + i;
             int width = byCodepoint.TryGetValue(code, out var glyph) ? glyph.Width : 0;
-            int entry = headerSize + i * 4;
+            int entry = headerSize + i * entrySize;
             BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(entry), (ushort)width);
-            BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(entry + 2), (ushort)glyphOffsets[i]);
+            if (isV3) BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(entry + 2), (uint)glyphOffsets[i]);
+            else BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(entry + 2), (ushort)glyphOffsets[i]);
         }
         // Terminating dummy record: width 0 marks the end of the table.
-        int dummy = headerSize + glyphCount * 4;
+        int dummy = headerSize + glyphCount * entrySize;
         BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(dummy), 0);
         BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(dummy + 2), 0);
 
