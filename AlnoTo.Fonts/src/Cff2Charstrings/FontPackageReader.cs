@@ -9,7 +9,7 @@ namespace Cff2Charstrings;
 #nullable enable
 
 // Packed font → raw sfnt: reads the table directory, inflates the Brotli stream,
-// restores transformed glyph data and writes a plain sfnt file.
+// restores transformed glyph and metrics data and writes a plain sfnt file.
 internal static class FontPackageReader
 {
     private const uint PackageSignature = 0x774F4632;
@@ -90,6 +90,7 @@ internal static class FontPackageReader
             position += entry.TransformLength;
         }
         if (hasGlyf) { ReconstructGlyf(tables); }
+        foreach (TableEntry entry in tables) { if (entry.Tag == Messages.Bz() && entry.IsTransformed) { ReconstructHmtx(tables, entry); } }
         return BuildSfnt(flavor, tables);
     }
 
@@ -152,6 +153,35 @@ internal static class FontPackageReader
             if (table.Tag == Messages.BY() && table.Data.Length >= 52)
             { BinaryPrimitives.WriteInt16BigEndian(table.Data.AsSpan(50), (short)indexFormat); }
         }
+    }
+
+    // Rebuilds a transformed hmtx: a flags byte and the advance widths, then the side bearings
+    // that flag bit 0 (long metrics) or bit 1 (the rest) does not say to take from glyf's xMin.
+    private static void ReconstructHmtx(TableEntry[] tables, TableEntry hmtx)
+    {
+        byte[] hhea = [], maxp = [], head = [], glyf = [], loca = [];
+        foreach (TableEntry table in tables)
+        {
+            if (table.Tag == Messages.By()) { hhea = table.Data; }
+            else if (table.Tag == Messages.BZ()) { maxp = table.Data; }
+            else if (table.Tag == Messages.BY()) { head = table.Data; }
+            else if (table.Tag == Messages.hW()) { glyf = table.Data; }
+            else if (table.Tag == Messages.hw()) { loca = table.Data; }
+        }
+        int numberOfHMetrics = ReadU16(hhea, 34), numGlyphs = ReadU16(maxp, 4), flags = hmtx.Data[0], position = 1;
+        bool longLoca = ReadU16(head, 50) != 0;
+        byte[] output = new byte[numberOfHMetrics * 2 + numGlyphs * 2];
+        for (int i = 0; i < numberOfHMetrics; i++, position += 2) { hmtx.Data.AsSpan(position, 2).CopyTo(output.AsSpan(i * 4)); }
+        for (int i = 0; i < numGlyphs; i++)
+        {
+            int target = i < numberOfHMetrics ? i * 4 + 2 : numberOfHMetrics * 2 + i * 2;
+            if ((flags & (i < numberOfHMetrics ? 1 : 2)) == 0) { hmtx.Data.AsSpan(position, 2).CopyTo(output.AsSpan(target)); position += 2; continue; }
+            int start = longLoca ? (int)ReadU32(loca, i * 4) : ReadU16(loca, i * 2) * 2;
+            int end = longLoca ? (int)ReadU32(loca, i * 4 + 4) : ReadU16(loca, i * 2 + 2) * 2;
+            // An empty glyph has no box, so its bearing stays 0.
+            if (end > start) { glyf.AsSpan(start + 2, 2).CopyTo(output.AsSpan(target)); }
+        }
+        hmtx.Data = output;
     }
 
     private static byte[] Decompress(byte[] compressed)
