@@ -85,13 +85,14 @@ public static class GlyphOutlineEditor
                     $"Die Glyph-ID {id} liegt ausserhalb der Schrift.");
         }
         // All IDs are validated before any rewrite begins. Only fonts with a CFF table take the
-        // CFF branch, and the tolerance is used only on the glyf branch.
+        // CFF branch, and the tolerance is used only on the glyf branch. A replaced glyph may be a
+        // component, so the glyf branch recomputes the composite counters of maxp.
         if (parsed.HasCff2Outlines)
             throw new NotSupportedException(
                 "CFF2-Umrisse lassen sich nicht zurueckschreiben; beim Neubau gingen alle uebrigen Glyphen verloren.");
         return parsed.HasCffOutlines
             ? RewriteCff(parsed, paths)
-            : RewriteGlyf(parsed, paths, tolerance);
+            : KomponentenInMaxp(RewriteGlyf(parsed, paths, tolerance));
     }
 
     /// <summary>

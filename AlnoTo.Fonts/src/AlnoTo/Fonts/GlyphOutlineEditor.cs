@@ -69,14 +69,15 @@ public static class GlyphOutlineEditor
                 throw new ArgumentOutOfRangeException(nameof(paths), $"Glyph {glyphId} is out of range for this font.");
             }
         }
-        // The CFF branch ignores tolerance.
+        // The CFF branch ignores tolerance. A replaced glyph may be a component, so the glyf
+        // branch recomputes the composite limits of maxp as SetComposite does.
         if (parsed.HasCff2Outlines)
         {
             throw new NotSupportedException("CFF2 outlines can't be written back; rebuilding the font would drop every other glyph.");
         }
         return parsed.HasCffOutlines
             ? SerializeCff(parsed, paths)
-            : SerializeGlyf(parsed, paths, tolerance);
+            : ApplyMaxpLimits(SerializeGlyf(parsed, paths, tolerance));
     }
 
     /// <summary>
