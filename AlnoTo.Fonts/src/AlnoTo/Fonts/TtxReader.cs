@@ -120,8 +120,10 @@ public static class TtxReader
         var cmapRoot = root.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "cmap");
         if (cmapRoot != null)
         {
-            // Only the first cmap_format_4 subtable is read, and other formats are ignored.
-            var tbl = cmapRoot.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "cmap_format_4");
+            // The first cmap_format_12 subtable is read, as only it holds code points above 0xFFFF;
+            // without one, the first cmap_format_4. Other formats are ignored.
+            var tbl = cmapRoot.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "cmap_format_12")
+                ?? cmapRoot.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "cmap_format_4");
             if (tbl != null)
             {
                 foreach (var m in tbl.ChildNodes.OfType<XmlElement>().Where(n => n.LocalName == "map"))

@@ -119,8 +119,8 @@ public static class TtxWriter
             w.WriteAttributeString("platEncID", "1");
             w.WriteAttributeString("language", "0");
             // Sorting by code point makes the output independent of dictionary order. Codes are
-            // lowercase hex, for example 65 gives "0x41".
-            foreach (var kv in font.Cmap.OrderBy(kv => kv.Key))
+            // lowercase hex, for example 65 gives "0x41". Format 4 holds only code points up to 0xFFFF.
+            foreach (var kv in font.Cmap.Where(kv => kv.Key <= 0xFFFF).OrderBy(kv => kv.Key))
             {
                 w.WriteStartElement("map");
                 w.WriteAttributeString("code", "0x" + kv.Key.ToString("x", ic));
@@ -128,6 +128,22 @@ public static class TtxWriter
                 w.WriteEndElement();
             }
             w.WriteEndElement();   // cmap_format_4
+            // A code point above 0xFFFF adds a format 12 subtable (Windows, UCS-4) with the whole map.
+            // length and nGroups are recomputed when the TTX is compiled.
+            if (font.Cmap.Keys.Any(c => c > 0xFFFF))
+            {
+                w.WriteStartElement("cmap_format_12");
+                w.WriteAttributeString("platformID", "3");
+                w.WriteAttributeString("platEncID", "10");
+                w.WriteAttributeString("format", "12");
+                w.WriteAttributeString("reserved", "0");
+                w.WriteAttributeString("length", "0");
+                w.WriteAttributeString("language", "0");
+                w.WriteAttributeString("nGroups", "0");
+                foreach (var kv in font.Cmap.OrderBy(kv => kv.Key))
+                    { w.WriteStartElement("map"); w.WriteAttributeString("code", "0x" + kv.Key.ToString("x", ic)); w.WriteAttributeString("name", kv.Value); w.WriteEndElement(); }
+                w.WriteEndElement();   // cmap_format_12
+            }
             w.WriteEndElement();   // cmap
 
             if (font.CffGlyphs is { Count: > 0 })

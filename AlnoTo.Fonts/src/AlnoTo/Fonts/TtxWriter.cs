@@ -153,8 +153,8 @@ public static class TtxWriter
             writer.WriteAttributeString("platEncID", "1");
             writer.WriteAttributeString("language", "0");
             // Entries are written in ascending code-point order as lowercase hex without padding,
-            // e.g. 65 gives "0x41".
-            foreach (var (codepoint, glyphName) in font.Cmap.OrderBy(kvp => kvp.Key))
+            // e.g. 65 gives "0x41". Format 4 holds only code points up to 0xFFFF.
+            foreach (var (codepoint, glyphName) in font.Cmap.Where(kvp => kvp.Key <= 0xFFFF).OrderBy(kvp => kvp.Key))
             {
                 writer.WriteStartElement("map");
                 writer.WriteAttributeString("code", "0x" + codepoint.ToString("x", culture));
@@ -162,6 +162,27 @@ public static class TtxWriter
                 writer.WriteEndElement();
             }
             writer.WriteEndElement();
+            // A code point above 0xFFFF adds a format 12 subtable (Windows, UCS-4) with the whole
+            // map; length and nGroups are recomputed when the TTX is compiled.
+            if (font.Cmap.Keys.Any(codepoint => codepoint > 0xFFFF))
+            {
+                writer.WriteStartElement("cmap_format_12");
+                writer.WriteAttributeString("platformID", "3");
+                writer.WriteAttributeString("platEncID", "10");
+                writer.WriteAttributeString("format", "12");
+                writer.WriteAttributeString("reserved", "0");
+                writer.WriteAttributeString("length", "0");
+                writer.WriteAttributeString("language", "0");
+                writer.WriteAttributeString("nGroups", "0");
+                foreach (var (codepoint, glyphName) in font.Cmap.OrderBy(kvp => kvp.Key))
+                {
+                    writer.WriteStartElement("map");
+                    writer.WriteAttributeString("code", "0x" + codepoint.ToString("x", culture));
+                    writer.WriteAttributeString("name", glyphName);
+                    writer.WriteEndElement();
+                }
+                writer.WriteEndElement();
+            }
             writer.WriteEndElement();
 
             // The CFF table always follows cmap and precedes post, matching the table order stated
