@@ -253,21 +253,22 @@ public static class TtxReader
             cffG = cl;
         }
 
-        List<string>? cidS = null;
-        var cid = root.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "CID");
-        var cidMap = cid == null ? null : cid.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "CIDMap");
+        List<string>? extraS = null;
+        var post = root.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "post");
+        var extra = post == null ? null : post.ChildNodes.OfType<XmlElement>().FirstOrDefault(n => n.LocalName == "extraNames");
 
-        // cidS stays null when there is no CIDMap, which is different from an empty map.
-        if (cidMap != null)
+        // extraS, the post table's extra names, stays null when there is no extraNames element,
+        // which is different from an empty list.
+        if (extra != null)
         {
-            cidS = new List<string>();
-            foreach (var m in cidMap.ChildNodes.OfType<XmlElement>().Where(n => n.LocalName == "CID"))
+            extraS = new List<string>();
+            foreach (var m in extra.ChildNodes.OfType<XmlElement>().Where(n => n.LocalName == "psName"))
             {
-                cidS.Add(m.GetAttribute("name"));
+                extraS.Add(m.GetAttribute("name"));
             }
         }
 
-        return new TtxFont(tags, upem, ascent, descent, metrics, cmap, outlines, cffG, cidS);
+        return new TtxFont(tags, upem, ascent, descent, metrics, cmap, outlines, cffG, extraS);
     }
 
     /// <summary>

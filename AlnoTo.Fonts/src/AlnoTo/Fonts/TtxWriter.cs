@@ -238,7 +238,7 @@ public static class TtxWriter
             var uniqueNames = DistinctNonStandardNames(font.GlyphOrder);
             foreach (var name in uniqueNames)
             {
-                writer.WriteStartElement("namerecord");
+                writer.WriteStartElement("psName");
                 writer.WriteAttributeString("name", name);
                 writer.WriteEndElement();
             }
