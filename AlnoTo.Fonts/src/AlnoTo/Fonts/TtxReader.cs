@@ -163,23 +163,23 @@ public static class TtxReader
                         var yx = 0d;
                         var xy = 0d;
                         var yy = 1d;
-                        // Precedence is a full 2x2 matrix if yx is present, then separate x and y
-                        // scales if xx is present, then a uniform scaleX, else identity. Within
-                        // the chosen branch, a missing attribute reads as 0.
-                        var h = c.GetAttribute("yx");
-                        var x = c.GetAttribute("xx");
-                        var i = c.GetAttribute("scaleX");
+                        // Precedence is a full 2x2 matrix if scale01 is present, then separate x
+                        // and y scales if scalex is present, then a uniform scale, else identity.
+                        // Within the chosen branch, a missing attribute reads as 0.
+                        var h = c.GetAttribute("scale01");
+                        var x = c.GetAttribute("scalex");
+                        var i = c.GetAttribute("scale");
                         if (!string.IsNullOrEmpty(h))
                         {
                             xx = Num(x);
                             yx = Num(h);
-                            xy = Num(c.GetAttribute("xy"));
-                            yy = Num(c.GetAttribute("yy"));
+                            xy = Num(c.GetAttribute("scale10"));
+                            yy = Num(c.GetAttribute("scaley"));
                         }
                         else if (!string.IsNullOrEmpty(x))
                         {
                             xx = Num(x);
-                            yy = Num(c.GetAttribute("yy"));
+                            yy = Num(c.GetAttribute("scaley"));
                         }
                         else if (!string.IsNullOrEmpty(i))
                         {
