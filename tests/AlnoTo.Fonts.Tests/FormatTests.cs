@@ -1,4 +1,5 @@
 using System.Text;
+using System.Xml.Linq;
 using AlnoTo.Fonts;
 
 namespace AlnoTo.Fonts.Tests;
@@ -93,5 +94,54 @@ public class FormatTests
         Assert.Equal(2, read.Count);
         Assert.Equal(new byte[] { 7, 7 }, read[1].Tables.Single(t => t.Tag == "cmap").Payload);
         Assert.Equal(shared, read[0].Tables.Single(t => t.Tag == "glyf").Payload);
+    }
+
+    // A TTX export as fontTools writes it: a BMP format 4 subtable beside a format 12 one, a scaled
+    // component and the post table's extra names.
+    private const string TinyTtx = "<ttFont><GlyphOrder><GlyphID id=\"0\" name=\".notdef\"/><GlyphID id=\"1\" name=\"A\"/>"
+        + "<GlyphID id=\"2\" name=\"u1F600\"/><GlyphID id=\"3\" name=\"Asmall\"/></GlyphOrder>"
+        + "<cmap><tableVersion version=\"0\"/><cmap_format_4 platformID=\"3\" platEncID=\"1\" language=\"0\"><map code=\"0x41\" name=\"A\"/></cmap_format_4>"
+        + "<cmap_format_12 platformID=\"3\" platEncID=\"10\" format=\"12\" reserved=\"0\" length=\"40\" language=\"0\" nGroups=\"2\">"
+        + "<map code=\"0x41\" name=\"A\"/><map code=\"0x1f600\" name=\"u1F600\"/></cmap_format_12></cmap>"
+        + "<glyf><TTGlyph name=\"Asmall\"><component glyphName=\"A\" x=\"10\" y=\"0\" scale=\"0.5\" flags=\"0x4\"/></TTGlyph>"
+        + "<TTGlyph name=\"Aslant\"><component glyphName=\"A\" x=\"0\" y=\"0\" scalex=\"1\" scale01=\"0\" scale10=\"0.25\" scaley=\"1\" flags=\"0x4\"/></TTGlyph></glyf>"
+        + "<post><formatType value=\"2.0\"/><psNames/><extraNames><psName name=\"u1F600\"/><psName name=\"Asmall\"/></extraNames></post></ttFont>";
+
+    [Fact]
+    public void TtxReaderReadsPostExtraNames()
+    {
+        var font = TtxReader.Read(Encoding.UTF8.GetBytes(TinyTtx));
+        Assert.Equal(["u1F600", "Asmall"], font.PostExtraNames!);
+    }
+
+    [Fact]
+    public void TtxReaderKeepsCodePointsAboveTheBmp()
+    {
+        var font = TtxReader.Read(Encoding.UTF8.GetBytes(TinyTtx));
+        Assert.Equal("u1F600", font.Cmap[0x1F600]);
+        Assert.Equal("A", font.Cmap[0x41]);
+    }
+
+    [Fact]
+    public void TtxReaderReadsComponentScales()
+    {
+        var glyphs = TtxReader.Read(Encoding.UTF8.GetBytes(TinyTtx)).Glyphs!;
+        var small = glyphs[0].Components!.Single();
+        Assert.Equal((10.0, 0.5, 0.5), (small.Dx, small.ScaleX, small.ScaleY));
+        var slant = glyphs[1].Components!.Single();
+        Assert.Equal((1.0, 0.0, 0.25, 1.0), (slant.ScaleX, slant.Scale01, slant.Scale10, slant.ScaleY));
+    }
+
+    [Fact]
+    public void TtxWriterPutsCodePointsAboveTheBmpInFormat12()
+    {
+        // No glyph order: the post names then need no look-up in the standard name list.
+        var ttx = XDocument.Parse(Encoding.UTF8.GetString(TtxWriter.Write(new TtxFont([], 1000, 800, -200, [],
+            new Dictionary<int, string> { [0x41] = "A", [0x1F600] = "u1F600" }))));
+        string[] Codes(string subtable) => ttx.Descendants(subtable).Elements("map").Select(m => (string)m.Attribute("code")!).ToArray();
+        Assert.Equal(["0x41"], Codes("cmap_format_4"));
+        Assert.Equal(["0x41", "0x1f600"], Codes("cmap_format_12"));
+        var format12 = ttx.Descendants("cmap_format_12").Single();
+        Assert.Equal(("3", "10"), ((string)format12.Attribute("platformID")!, (string)format12.Attribute("platEncID")!));
     }
 }
