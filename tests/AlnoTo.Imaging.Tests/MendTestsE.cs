@@ -170,4 +170,47 @@ public class MendTestsE
 
         Assert.True(mit.AsSpan().EndsWith(gefuellt.AsSpan(2)));
     }
+
+    [Fact]
+    public void HevcSliceHeader_RpsPredictedFromSpsSetWithTwoDeltas_ReadsThreeEntries()
+    {
+        // 64x64 4:2:0, 8-bit POC LSBs, SAO on, one short-term set with two negative pictures.
+        string ptl = "00" + "0" + "00001" + "01" + new string('0', 30) + "1001" + new string('0', 44) + "01011101";
+        byte[] sps = Nal(33, "0000" + "000" + "1" + ptl + Ue(0) + Ue(1) + Ue(64) + Ue(64) + "0" + Ue(0) + Ue(0) + Ue(4)
+            + "1" + Ue(0) + Ue(0) + Ue(0) + Ue(0) + Ue(3) + Ue(0) + Ue(3) + Ue(0) + Ue(0) + "0010"
+            + Ue(1) + Ue(2) + Ue(0) + Ue(0) + "1" + Ue(0) + "1" + "000" + "00");
+        byte[] pps = Nal(34, Ue(0) + Ue(0) + "00" + "000" + "00" + Ue(0) + Ue(0) + Ue(0) + "000" + Ue(0) + Ue(0)
+            + "0" + "00" + "000" + "0" + "0" + "0" + "0" + Ue(0) + "0" + "0");
+        // TRAIL_R I slice whose own set is predicted from set 0 (inter_ref_pic_set_prediction_flag,
+        // delta_idx_minus1 0, sign 0, abs_delta_rps_minus1 0) with three entries: used, used, neither.
+        // Then SAO luma on, chroma off, slice_qp_delta +3.
+        byte[] slice = [.. Nal(1, "1" + Ue(0) + Ue(2) + "00001000" + "0" + "1" + Ue(0) + "0" + Ue(0) + "1" + "1" + "00"
+            + "10" + Ue(5)), 0xAB, 0xCD];
+
+        HevcSliceHeader kopf = HevcSliceHeader.Parse(slice, HevcSequenceParameterSet.Parse(sps), HevcPictureParameterSet.Parse(pps));
+
+        Assert.Equal((true, false, 29, 4), (kopf.SaoLuma, kopf.SaoChroma, kopf.SliceQpY, kopf.CabacDataByteOffset));
+    }
+
+    private static string Ue(int v)
+    {
+        string b = Convert.ToString(v + 1, 2);
+        return new string('0', b.Length - 1) + b;
+    }
+
+    /// <summary>A NAL unit of the given type: bits, the stop bit, zero fill, emulation prevention.</summary>
+    private static byte[] Nal(int type, string bits)
+    {
+        bits += "1";
+        bits = bits.PadRight((bits.Length + 7) / 8 * 8, '0');
+        var nal = new List<byte> { (byte)(type << 1), 1 };
+        for (int i = 0; i < bits.Length; i += 8)
+        {
+            byte b = Convert.ToByte(bits.Substring(i, 8), 2);
+            if (nal[^1] == 0 && nal[^2] == 0 && b <= 3)
+                nal.Add(3);
+            nal.Add(b);
+        }
+        return [.. nal];
+    }
 }

@@ -39,6 +39,12 @@ public sealed record HevcSequenceParameterSet(
     public bool SeparateColourPlane { get; init; }
 
     /// <summary>
+    /// NumDeltaPocs je Kurz-Referenz-Bildsatz des SPS (HEVC §7.4.8); ein im Slice vorhergesagter
+    /// Satz liest so viele Einträge plus eins wie sein Referenzsatz.
+    /// </summary>
+    public IReadOnlyList<int> NumDeltaPocs { get; init; } = Array.Empty<int>();
+
+    /// <summary>
     /// Parst einen SPS-NAL-Unit (inkl. 2-Byte-Header, ohne Startcode).
     /// </summary>
     public static HevcSequenceParameterSet Parse(ReadOnlySpan<byte> spsNal)
@@ -132,15 +138,15 @@ public sealed record HevcSequenceParameterSet(
             throw new InvalidDataException("SPS: num_short_term_ref_pic_sets außerhalb des gültigen Bereichs.");
         // Short-term RefPicSets muessen sequenziell geparst werden (HEVC 7.3.7):
         // inter_ref_pic_set_prediction hängt von numDeltaPocs des vorherigen Sets ab.
-        int prevNumDeltaPocs = 0;
+        var numDeltaPocs = new int[numStRefPicSets];
         for (int i = 0; i < numStRefPicSets; i++)
         {
             // Each set's numDeltaPocs feeds the next call, because a predicted set loops over the
             // previous set's count plus one. Within this loop idx stays below numStRefPicSets, so
             // delta_idx_minus1 is never read here.
-            prevNumDeltaPocs = ParseShortTermRefPicSet(
+            numDeltaPocs[i] = ParseShortTermRefPicSet(
                 reader, idx: i, numStRps: numStRefPicSets,
-                prevNumDeltaPocs: prevNumDeltaPocs);
+                numDeltaPocs: numDeltaPocs);
         }
 
         if (reader.ReadFlag()) // long_term_ref_pics_present_flag
@@ -167,7 +173,7 @@ public sealed record HevcSequenceParameterSet(
             bdl, bdc, l2mp, l2minCb, l2ctb, l2minTb, l2maxTb,
             maxTuDepthIntra, maxTuDepthInter,
             scalingLists, amp, sao, pcm, numStRefPicSets, temporalMvp, strongSmooth)
-        { SeparateColourPlane = separateColourPlane };
+        { SeparateColourPlane = separateColourPlane, NumDeltaPocs = numDeltaPocs };
     }
 
     // ── Scaling-list-Daten ───────────────────────────────────────────────────
@@ -205,23 +211,25 @@ public sealed record HevcSequenceParameterSet(
     /// <summary>
     /// Parst einen st_ref_pic_set(stRpsIdx)-Block sequenziell und gibt
     /// numDeltaPocs dieses Sets zurück (für inter_ref_pic_set_prediction_flag-Ableitung
-    /// des NÄCHSTEN Sets).
+    /// späterer Sets, die es als RefRpsIdx nennen).
     /// </summary>
     private static int ParseShortTermRefPicSet(
-        HevcBitReader reader, int idx, int numStRps, int prevNumDeltaPocs)
+        HevcBitReader reader, int idx, int numStRps, IReadOnlyList<int> numDeltaPocs)
     {
         // inter_ref_pic_set_prediction_flag — nur für st_rps_idx > 0 (HEVC §7.3.7)
         if (idx > 0 && reader.ReadFlag())
         {
-            // delta_idx_minus1 nur wenn st_rps_idx == num_short_term_ref_pic_sets
-            if (idx == numStRps)
-                reader.ReadUe();
+            // delta_idx_minus1 nur wenn st_rps_idx == num_short_term_ref_pic_sets;
+            // RefRpsIdx = st_rps_idx − (delta_idx_minus1 + 1)
+            int refIdx = idx - 1 - (idx == numStRps ? (int)reader.ReadUe() : 0);
+            if ((uint)refIdx >= (uint)idx)
+                throw new InvalidDataException("RPS: delta_idx_minus1 außerhalb des gültigen Bereichs.");
             reader.ReadFlag(); // delta_rps_sign
             reader.ReadUe();   // abs_delta_rps_minus1
             int num = 0;
-            // Runs prevNumDeltaPocs + 1 times. An entry counts toward this set's numDeltaPocs when
-            // either flag is set. Example: a previous count of 2 means 3 entries are read.
-            for (int j = 0; j <= prevNumDeltaPocs; j++)
+            // Runs NumDeltaPocs[RefRpsIdx] + 1 times. An entry counts toward this set's numDeltaPocs
+            // when either flag is set. Example: a reference count of 2 means 3 entries are read.
+            for (int j = 0; j <= numDeltaPocs[refIdx]; j++)
             {
                 if (reader.ReadFlag()) num++;        // used_by_curr_pic_flag[j]
                 else if (reader.ReadFlag()) num++;   // use_delta_flag[j]
@@ -253,11 +261,12 @@ public sealed record HevcSequenceParameterSet(
     /// <summary>
     /// Überspringt short_term_ref_pic_set(idx) im Slice-Header (HEVC 7.3.7).
     /// </summary>
-    internal static void SkipShortTermRefPicSetInSlice(HevcBitReader reader, int numStRps)
+    internal static void SkipShortTermRefPicSetInSlice(HevcBitReader reader, int numStRps,
+                                                       IReadOnlyList<int> numDeltaPocs)
     {
         // Slice-eigene RPS haben immer stRpsIdx == numStRps (mit delta_idx_minus1).
         ParseShortTermRefPicSet(reader, idx: numStRps, numStRps: numStRps,
-                                prevNumDeltaPocs: 0);
+                                numDeltaPocs: numDeltaPocs);
     }
 
     private static void SkipProfileTierLevel(HevcBitReader reader, int maxSubLayersMinus1)

@@ -102,7 +102,7 @@ public sealed record HevcSliceHeader(
                 {
                     // Kurzfristige Referenzbilder, im Slice aufgeschriebene Menge.
                     HevcSequenceParameterSet.SkipShortTermRefPicSetInSlice(reader,
-                        sps.NumShortTermRefPicSets);
+                        sps.NumShortTermRefPicSets, sps.NumDeltaPocs);
                 }
                 else if (sps.NumShortTermRefPicSets > 1)
                 {
