@@ -59,6 +59,12 @@ public sealed record HevcSequenceParameterSet(
     public bool SeparateColourPlane { get; init; }
 
     /// <summary>
+    /// NumDeltaPocs of each short-term set in the SPS (7.4.8); a set predicted in a slice header
+    /// reads its reference set's count plus one entries.
+    /// </summary>
+    public IReadOnlyList<int> NumDeltaPocs { get; init; } = Array.Empty<int>();
+
+    /// <summary>
     /// Parses a raw SPS NAL byte span (NAL unit header + RBSP, start code already stripped).
     /// Performs emulation-prevention removal internally.
     /// </summary>
@@ -152,11 +158,11 @@ public sealed record HevcSequenceParameterSet(
         // This also rejects values that turn negative when a large unsigned read is cast to int.
         if (num_short_term_ref_pic_sets is < 0 or > 64)
             throw new InvalidDataException("SPS num_short_term_ref_pic_sets out of range.");
-        // Each set in the list can only predict from the one right before it, so carrying the
-        // previous set's delta POC count forward is enough.
-        int numDeltaPocs = 0;
+        // Each set in the list can only predict from the one right before it; the counts are kept
+        // for the set in a slice header, which may predict from any of them.
+        var numDeltaPocs = new int[num_short_term_ref_pic_sets];
         for (int i = 0; i < num_short_term_ref_pic_sets; i++)
-            numDeltaPocs = ReadShortTermRefPicSet(reader, i, num_short_term_ref_pic_sets, numDeltaPocs);
+            numDeltaPocs[i] = ReadShortTermRefPicSet(reader, i, num_short_term_ref_pic_sets, numDeltaPocs);
 
         var long_term_ref_pics_present = reader.ReadFlag();
         if (long_term_ref_pics_present)
@@ -203,7 +209,8 @@ public sealed record HevcSequenceParameterSet(
             TemporalMvpEnabled: sps_temporal_mvp_enabled_flag,
             StrongIntraSmoothingEnabled: strong_intra_smoothing_enabled_flag)
         {
-            SeparateColourPlane = separate_colour_plane_flag
+            SeparateColourPlane = separate_colour_plane_flag,
+            NumDeltaPocs = numDeltaPocs
         };
     }
 
@@ -296,7 +303,7 @@ public sealed record HevcSequenceParameterSet(
     /// Skips st_ref_pic_set(stRpsIdx) (7.3.7) and returns its number of delta POCs,
     /// which the following set needs when it is predicted from this one.
     /// </summary>
-    private static int ReadShortTermRefPicSet(HevcBitReader reader, int stRpsIdx, int numSets, int refNumDeltaPocs)
+    private static int ReadShortTermRefPicSet(HevcBitReader reader, int stRpsIdx, int numSets, IReadOnlyList<int> setNumDeltaPocs)
     {
         // Set 0 has no earlier set to predict from, so the prediction flag is not in the bitstream
         // for it; the short-circuit keeps that bit unread.
@@ -304,8 +311,10 @@ public sealed record HevcSequenceParameterSet(
         {
             // delta_idx_minus1 is present only for the set that follows the SPS list; inside the
             // list it is taken as 0, so the reference is always the preceding set.
-            if (stRpsIdx == numSets)
-                _ = reader.ReadUe();                           // delta_idx_minus1
+            int refRpsIdx = stRpsIdx - 1 - (stRpsIdx == numSets ? (int)reader.ReadUe() : 0); // delta_idx_minus1
+            if ((uint)refRpsIdx >= (uint)stRpsIdx)
+                throw new InvalidDataException("st_ref_pic_set delta_idx_minus1 out of range.");
+            int refNumDeltaPocs = setNumDeltaPocs[refRpsIdx];
             _ = reader.ReadFlag();                             // delta_rps_sign
             _ = reader.ReadUe();                               // abs_delta_rps_minus1
             int numDeltaPocs = 0;
@@ -341,8 +350,8 @@ public sealed record HevcSequenceParameterSet(
     }
 
     /// <summary>Skips the st_ref_pic_set(num_short_term_ref_pic_sets) that follows the SPS list.</summary>
-    internal static void ReadShortTermRefPicSet(HevcBitReader reader, int numShortTermRefPicSets)
+    internal static void ReadShortTermRefPicSet(HevcBitReader reader, int numShortTermRefPicSets, IReadOnlyList<int> numDeltaPocs)
     {
-        ReadShortTermRefPicSet(reader, numShortTermRefPicSets, numShortTermRefPicSets, 0);
+        ReadShortTermRefPicSet(reader, numShortTermRefPicSets, numShortTermRefPicSets, numDeltaPocs);
     }
 }

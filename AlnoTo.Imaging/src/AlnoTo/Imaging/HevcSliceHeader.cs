@@ -101,7 +101,7 @@ public sealed record HevcSliceHeader(
                 bool shortTermRefPicSps = bits.ReadFlag();
                 if (!shortTermRefPicSps)
                 {
-                    HevcSequenceParameterSet.ReadShortTermRefPicSet(bits, sps.NumShortTermRefPicSets);
+                    HevcSequenceParameterSet.ReadShortTermRefPicSet(bits, sps.NumShortTermRefPicSets, sps.NumDeltaPocs);
                 }
                 else if (sps.NumShortTermRefPicSets > 1)
                 {
