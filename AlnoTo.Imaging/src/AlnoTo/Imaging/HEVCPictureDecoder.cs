@@ -145,7 +145,17 @@ public sealed partial class HevcPictureDecoder
             throw new InvalidDataException(Resources.Messages.OnlyIntraSlicesSupported());
         }
 
-        byte[] rbsp = HevcNal.RemoveEmulationPrevention(sliceNal.AsSpan(2));
+        var removed = new List<int>();
+        byte[] rbsp = HevcNal.RemoveEmulationPrevention(sliceNal.AsSpan(2), removed);
+        // Entry point offsets count the emulation prevention bytes, the slice data has them removed:
+        // each substream loses those that lay inside it.
+        int raw = slice.CabacDataByteOffset;
+        foreach (int p in removed)
+            raw += p <= raw ? 1 : 0;
+        var offsets = new int[slice.EntryPointOffsets.Count];
+        for (int k = 0; k < offsets.Length; k++, raw += slice.EntryPointOffsets[k - 1])
+            offsets[k] = slice.EntryPointOffsets[k] - removed.Count(p => p >= raw && p < raw + slice.EntryPointOffsets[k]);
+        slice = slice with { EntryPointOffsets = offsets };
         return new HevcPictureDecoder(sps, pps, slice, rbsp[slice.CabacDataByteOffset..]);
     }
 

@@ -1,7 +1,7 @@
 namespace AlnoTo.Imaging;
 public static class HevcNal
 	{
-	public static byte[] RemoveEmulationPrevention(ReadOnlySpan<byte> bytes)
+	public static byte[] RemoveEmulationPrevention(ReadOnlySpan<byte> bytes, List<int>? removed = null)
 		{
 		// 0x03 following two consecutive zero bytes is an escape for 00 00 0x (x <= 3).
 		byte[] dst = new byte[bytes.Length];
@@ -12,6 +12,7 @@ public static class HevcNal
 			// For example, 00 00 03 01 becomes 00 00 01.
 			if (zeros >= 2 && b == 0x03 && i + 1 < bytes.Length && bytes[i + 1] <= 0x03)
 				{
+				removed?.Add(i);
 				// Resetting the count means zeros after the escape start a new run.
 				zeros = 0; // strip the prevention byte
 				continue;
