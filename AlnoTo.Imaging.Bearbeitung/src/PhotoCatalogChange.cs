@@ -41,6 +41,8 @@ public static class PhotoCatalogWriter
 
         ImageMetadata current = PhotoMetadataContainer.Read(image);
         XmpFields existing = current.Xmp ?? new XmpFields();
+        // Keywords held only in IPTC, which the catalog shows, are the list the change edits.
+        existing = existing with { Keywords = existing.Keywords ?? current.Iptc?.Keywords };
         string packet = XmpImagePacket.Build(Apply(existing, change));
         // Exif and IPTC from the image pass through, and only the XMP packet is replaced.
         return PhotoMetadataContainer.Write(image, current with { XmpPacket = packet }, out _);

@@ -58,6 +58,8 @@ public static class PhotoCatalogWriter
         // A container without XMP starts from all-null fields, so the change is applied to an
         // empty set rather than rejected.
         XmpFields current = metadata.Xmp ?? new XmpFields(null, null, null, null, null, null, null, null);
+        // Keywords held only in IPTC, which the catalog shows, are the list the change edits.
+        current = current with { Keywords = current.Keywords ?? metadata.Iptc?.Keywords };
         string packet = XmpImagePacket.Build(Apply(current, change));
         // Only the XMP packet is swapped; every other part of the read metadata is passed back
         // unchanged.

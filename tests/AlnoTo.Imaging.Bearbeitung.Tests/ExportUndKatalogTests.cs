@@ -89,6 +89,17 @@ public class ExportUndKatalogTests
     }
 
     [Fact]
+    public void Neues_Schlagwort_behaelt_die_IPTC_Schlagworte()
+    {
+        byte[] jpeg = PhotoMetadataContainer.Write(Bilder.Jpeg(Bilder.Flach(8, 8, 50, 100, 150)),
+            new ImageMetadata(Iptc: new IptcData(Keywords: ["Berlin", "Sommer"])), out _);
+
+        byte[] markiert = PhotoCatalogWriter.Write(jpeg, new PhotoCatalogChange(AddKeywords: ["Meer"]));
+
+        Assert.Equal(["Berlin", "Sommer", "Meer"], PhotoCatalogEntry.Read("a.jpg", markiert).Keywords);
+    }
+
+    [Fact]
     public void Sidecar_ueberlagert_die_Werte_im_Bild()
     {
         byte[] jpeg = PhotoCatalogWriter.Write(Bilder.Jpeg(Bilder.Flach(8, 8, 50, 100, 150)), new PhotoCatalogChange(Rating: 2));
