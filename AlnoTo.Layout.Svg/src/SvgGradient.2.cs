@@ -622,7 +622,7 @@ namespace AlnoTo.Layout.Svg
         private static string? Declaration(SvgElement element, Dictionary<string, string> style, string name)
             => style.TryGetValue(name, out var value) ? value : element.Attribute(name);
 
-        private static SvgPaint Color(string? text, SvgElement stop)
+        internal static SvgPaint Color(string? text, SvgElement stop)
         {
             // "inherit" übernimmt stop-color vom jeweiligen Elternelement.
             var anchor = stop;
@@ -644,6 +644,12 @@ namespace AlnoTo.Layout.Svg
 
                 // At each ancestor, its own style declaration again wins over its attribute.
                 text = Declaration(anchor, StyleDeclarations(anchor), "stop-color");
+            }
+
+            // currentColor is the stop's color property, else the nearest ancestor's; none gives black.
+            for (var node = stop; node is not null && string.Equals(text?.Trim(), "currentColor", StringComparison.OrdinalIgnoreCase); node = node.Parent)
+            {
+                text = Declaration(node, StyleDeclarations(node), "color") ?? text;
             }
 
             if (text is null)

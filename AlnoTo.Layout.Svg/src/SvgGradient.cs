@@ -311,21 +311,21 @@ public sealed partial class SvgGradient
 
     // <stop-color> kennt keine Grafikstil-Keywords (none/context-*/paint-server);
     // Keywords und unparsbare Farben ergeben Schwarz. currentColor folgt der
-    // stop-color der Vorfahren.
+    // color-Eigenschaft des Stops bzw. seiner Vorfahren.
     // https://www.w3.org/TR/SVG11/pservers.html#GradientStopElement
     private static SvgPaint StopPaint(string? text, SvgElement host)
     {
         var current = host;
-        // currentColor takes the stop-color of the parent, then the grandparent, and so on, for at
-        // most MaxChainLength steps. Running out of parents yields black.
+        // currentColor takes the color property of the stop, else of the parent, the grandparent,
+        // and so on, for at most MaxChainLength steps. Running out of parents yields black.
         for (var step = 0; step < MaxChainLength; step++)
         {
             if (!string.Equals(text?.Trim(), SvgAttributeSpec.ValueCurrentColor, StringComparison.OrdinalIgnoreCase))
                 break;
-            current = current.Parent;
             if (current is null) return SvgPaint.Black;
             var curStyle = StopStyle(current);
-            text = StopAttribute(current, curStyle, SvgAttributeSpec.StopColor);
+            text = StopAttribute(current, curStyle, "color") ?? text;
+            current = current.Parent;
         }
         if (text is null) return SvgPaint.Black;   // SVG 1.1: stop-color-Vorgabe
         try

@@ -970,6 +970,7 @@ public static class SvgZeichnung
         var stil = Stilangaben(stop.Attribute("style"));
         var paint = SvgPaintParser.Parse(
           stil.GetValueOrDefault("stop-color") ?? stop.Attribute("stop-color") ?? "black");
+        if (paint.Kind == SvgPaintKind.CurrentColor) paint = SvgGradient.Color("currentColor", stop);
         var offset = stop.Attribute("offset")?.Trim() ?? "0";
         var nummer = offset.EndsWith('%')
           ? SvgLength.ParseUserUnitsOrDefault(offset[..^1], 0, 0) / 100

@@ -847,6 +847,7 @@ public static partial class SvgZeichnung
                 var color = SvgPaintParser.Parse(
                     ParseStyleAttribute(stop.Attribute("style")).GetValueOrDefault("stop-color")
                     ?? stop.Attribute("stop-color") ?? "black");
+                if (color.Kind == SvgPaintKind.CurrentColor) color = SvgGradient.Color("currentColor", stop);
                 var offsetText = stop.Attribute("offset")?.Trim() ?? "0";
                 var parsed = !offsetText.EndsWith('%')
                     ? SvgLength.ParseUserUnitsOrDefault(offsetText, 0, 0)

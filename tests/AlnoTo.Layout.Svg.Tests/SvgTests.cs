@@ -349,6 +349,26 @@ public class SvgTests
         Assert.Equal(SvgPaint.Rgb(0, 1, 0), gradient.SingleStopColor);
     }
 
+    [Fact]
+    public void Gradient_CurrentColorStopTakesColorProperty()
+    {
+        var root = Load("<linearGradient id='g' color='#00ff00'><stop offset='0' stop-color='currentColor'/>"
+            + "<stop offset='1' style='color:#0000ff; stop-color:currentColor'/></linearGradient>");
+        var gradient = SvgGradient.Resolve(root.Children[0], new Dictionary<string, SvgElement>());
+        Assert.Equal((0d, 1d, 0d), (gradient.Stops[0].Red, gradient.Stops[0].Green, gradient.Stops[0].Blue));
+        Assert.Equal((0d, 0d, 1d), (gradient.Stops[1].Red, gradient.Stops[1].Green, gradient.Stops[1].Blue));
+    }
+
+    [Fact]
+    public void Zeichne_GradientStrokeWithCurrentColorStopsUsesColorProperty()
+    {
+        var surface = new AufzeichnendeZeichenflaeche();
+        SvgZeichnung.Zeichne(Svg("<linearGradient id='g' color='#00ff00'><stop offset='0' stop-color='currentColor'/><stop offset='1' stop-color='currentColor'/></linearGradient>"
+            + "<line x1='0' y1='50' x2='100' y2='50' stroke='url(#g)'/>"), surface, 0, 0, 100, 100);
+        var stroke = surface.Szene.Befehle.Single(b => b.Befehl == "SetStrokeColor");
+        Assert.Equal(new[] { 0d, 1d, 0d }, (IEnumerable<double>)stroke.Argumente[0]);
+    }
+
     // ── filters ──────────────────────────────────────────────────────
 
     [Theory]
