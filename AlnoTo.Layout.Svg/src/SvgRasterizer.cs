@@ -255,7 +255,7 @@ namespace AlnoTo.Layout.Svg
         {
             TextBuilder holder;
             holder.Builder = new StringBuilder();
-            // Only tspan descendants are walked.
+            // Text nodes are taken, and tspan descendants are walked.
             AppendText(element, ref holder);
             return holder.Builder.ToString();
         }
@@ -264,7 +264,7 @@ namespace AlnoTo.Layout.Svg
         {
             foreach (SvgElement child in element.Children)
             {
-                if (child.Name == "defs")
+                if (child.Name == SvgElement.TextNodeName)
                 {
                     holder.Builder.Append(child.Text);
                 }
