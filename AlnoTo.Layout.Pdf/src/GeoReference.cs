@@ -66,14 +66,14 @@ public sealed class GeoReference(
     /// </summary>
     public PdfDictionary BuildViewport()
     {
-        // Each point adds two reals, longitude then latitude, so the list holds twice as many
+        // Each point adds two reals, latitude then longitude, so the list holds twice as many
         // numbers as GeoPoints. An empty GeoPoints gives an empty list, and a null one throws
         // here.
         PdfArray pointList = new PdfArray();
         foreach ((double Lon, double Lat) point in GeoPoints)
         {
-            pointList.Add(new PdfReal(point.Lon));
             pointList.Add(new PdfReal(point.Lat));
+            pointList.Add(new PdfReal(point.Lon));
         }
         // Bounds lists the unit-square corners (0,0), (0,1), (1,1), (1,0) in that order, so the
         // geographic mapping covers the whole BBox rather than a sub-area.
