@@ -86,7 +86,7 @@ public sealed class GeoReference(
             ["GPTS"] = pointList,
             ["GCS"] = new PdfDictionary
             {
-                ["Type"] = new PdfName("PROJCS"),
+                ["Type"] = new PdfName(Epsg == 4326 ? "GEOGCS" : "PROJCS"),
                 ["EPSG"] = new PdfInteger(Epsg),
             },
         };
