@@ -159,6 +159,20 @@ public class PdfToolsTests
     }
 
     [Fact]
+    public void Type3FontsCountAsEmbeddedForPdfUaAndPdfA()
+    {
+        byte[] pdf = EditingSigningTests.Hand(
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /T3 4 0 R >> >> >>",
+            "<< /Type /Font /Subtype /Type3 /FontBBox [0 0 750 750] /FontMatrix [0.001 0 0 0.001 0 0] /CharProcs << /a 5 0 R >> /Encoding << /Differences [97 /a] >> /FirstChar 97 /LastChar 97 /Widths [1000] >>",
+            "<< /Length 9 >>\nstream\n1000 0 d0\nendstream");
+
+        Assert.DoesNotContain(Wellavik.PDFTools.Extraction.PdfUaCompliance.Check(pdf).Issues, i => i.Code == "PDFUA_FONT_NOT_EMBEDDED");
+        Assert.DoesNotContain(Wellavik.PDFTools.Extraction.PdfACompliance.Check(pdf).Issues, i => i.Code == "PDFA_FONT_NOT_EMBEDDED");
+    }
+
+    [Fact]
     public void SplitAndFoSequencesCountPages()
     {
         var (erster, zweiter) = PdfSplitter.SplitAt(PdfMerger.Merge([Pdf("a"), Pdf("b"), Pdf("c")]), 1);

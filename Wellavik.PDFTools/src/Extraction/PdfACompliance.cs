@@ -131,8 +131,8 @@ public static class PdfACompliance
 
     /// <summary>
     /// Jede von einer Seite benutzte Schrift muss einen eingebetteten
-    /// <c>/FontFile</c>-Strom haben. Eine Schriftart wird über ihren Grundschrift-
-    /// namen dedupliziert.
+    /// <c>/FontFile</c>-Strom haben (eine Type3-Schrift traegt ihre Zeichen selbst).
+    /// Eine Schriftart wird über ihren Grundschriftnamen dedupliziert.
     /// </summary>
     private static void CheckFonts(ObjectResolver resolver, IReadOnlyList<PdfObjectId> pages,
         List<PreflightIssue> issues)
@@ -164,11 +164,13 @@ public static class PdfACompliance
     };
 
     /// <summary>
-    /// A font that has no /FontDescriptor counts as not embedded. Only the presence of a FontFile
-    /// key is tested, not the stream contents.
+    /// A Type3 font counts as embedded, since its glyphs lie in /CharProcs. Any other font that has
+    /// no /FontDescriptor counts as not embedded. Only the presence of a FontFile key is tested, not
+    /// the stream contents.
     /// </summary>
     private static bool IsEmbedded(ObjectResolver resolver, PdfDictionary fontDict)
     {
+        if (resolver.Resolve(fontDict["Subtype"]) is PdfName { Value: "Type3" }) return true;
         // Bei einer zusammengesetzten Schrift liegt der Deskriptor am DescendantFont.
         if (resolver.Resolve(fontDict["DescendantFonts"]) is PdfArray da && da.Count > 0
             && resolver.Resolve(da[0]) is PdfDictionary cid)

@@ -563,6 +563,12 @@ public static class PdfUaCompliance
 
     private static bool IsEmbedded(ObjectResolver resolver, PdfDictionary fontDict)
     {
+        // A Type3 font carries its glyphs in /CharProcs and needs no font program.
+        if ((resolver.Resolve(fontDict["Subtype"]) as PdfName)?.Value == "Type3")
+        {
+            return true;
+        }
+
         // For a composite font the descriptor sits on the first descendant, so the test switches
         // to that dictionary when it resolves.
         PdfArray descendants = resolver.Resolve(fontDict["DescendantFonts"]) as PdfArray;
@@ -576,7 +582,7 @@ public static class PdfUaCompliance
         }
 
         PdfDictionary fd = resolver.Resolve(fontDict["FontDescriptor"]) as PdfDictionary;
-        // A font with no resolvable /FontDescriptor counts as not embedded.
+        // Any other font with no resolvable /FontDescriptor counts as not embedded.
         if (fd == null)
         {
             return false;
