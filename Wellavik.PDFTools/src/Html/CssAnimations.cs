@@ -438,10 +438,10 @@ internal static class CssAnimations
     public static CssTransformFunction? ComposeTransformSingle(
         CssTransformFunction? underlying, CssTransformFunction? current,
         CssAnimationComposition composition) =>
-        composition == CssAnimationComposition.Replace || underlying is null ||
-        !SameShape(underlying, current!)
+        composition == CssAnimationComposition.Replace || underlying is null || current is null ||
+        !SameShape(underlying, current)
             ? current
-            : AccumulateFunctionArgs(underlying, current!, composition);
+            : AccumulateFunctionArgs(underlying, current, composition);
 
     private static bool SameShape(CssTransformFunction a, CssTransformFunction b) =>
         a.Name == b.Name && a.Args.Count == b.Args.Count &&
