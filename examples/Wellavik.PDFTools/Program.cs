@@ -293,7 +293,7 @@ switch (args[0])
         var felder = FormFieldEditor.Read(In(1));
         foreach (var f in felder.Fields) Console.WriteLine($"  field {f.FieldName} {f.FieldType} page {f.Page} = {f.Value}");
         if (felder.Fields.FirstOrDefault(f => f.FieldType == PdfFieldType.Text) is { } textfeld) felder.SetValue(textfeld.Id, "edited");
-        Teil("fields", felder.Write());
+        try { Teil("fields", felder.Write()); } catch (InvalidOperationException fehler) { Console.WriteLine($"fields: {fehler.Message}"); }
         var kasten = PdfEditor.TryOpen(In(1))!;
         PageBoxEditor.SetBox(kasten, 0, PageBoxKind.Crop, new AlnoTo.Pdf.Pages.PdfRectangle(36, 36, 576, 756));
         MetadataEditor.Write(kasten, MetadataEditor.Read(kasten) with { Title = "Wellavik Beispiel", Author = "Beispiel" });

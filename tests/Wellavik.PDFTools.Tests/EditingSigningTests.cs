@@ -148,6 +148,21 @@ public class EditingSigningTests
     }
 
     [Fact]
+    public void FormFieldSessionReportsValuesItCannotWrite()
+    {
+        byte[] pdf = Hand(
+            "<< /Type /Catalog /Pages 2 0 R /NeedsRendering true /AcroForm << /Fields [4 0 R] /XFA 5 0 R >> >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Annots [4 0 R] >>",
+            "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name) /Rect [72 700 300 724] /P 3 0 R >>",
+            "<< /Length 6 >>\nstream\n<xdp/>\nendstream");
+        FormFieldEditSession sitzung = FormFieldEditor.Read(pdf);
+        Assert.True(sitzung.SetValue(Assert.Single(sitzung.Fields).Id, "Anna"));
+
+        Assert.Throws<InvalidOperationException>(() => sitzung.Write());
+    }
+
+    [Fact]
     public void XfaDataFillerWritesTheDatasets()
     {
         const string daten = "<xfa:datasets xmlns:xfa=\"http://www.xfa.org/schema/xfa-data/1.0/\"><xfa:data><form1><vorname>alt</vorname></form1></xfa:data></xfa:datasets>";

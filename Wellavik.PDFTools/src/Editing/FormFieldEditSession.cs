@@ -308,6 +308,7 @@ public sealed class FormFieldEditSession
 
     /// <summary>Das PDF sichern: Änderungen des Edit-Laufs werden gespeichert, vorgemerkte
     /// Werte danach eingetragen. Ohne Dokument gibt die Methode das Original zurück.</summary>
+    /// <exception cref="InvalidOperationException">Die vorgemerkten Werte lassen sich nicht eintragen.</exception>
     public byte[] Write()
     {
         if (_editor is not { } editor)
@@ -329,9 +330,8 @@ public sealed class FormFieldEditSession
             values[name] = value;
         }
         var fill = PdfFormFiller.Fill(saved, values);
-        // If filling fails, the saved bytes are returned without the pending values and without an
-        // error.
-        return fill is { Status: FillStatus.Success, Bytes: { } bytes } ? bytes : saved;
+        return fill is { Status: FillStatus.Success, Bytes: { } bytes } ? bytes
+            : throw new InvalidOperationException($"Die vorgemerkten Werte lassen sich nicht eintragen ({fill.Status}).");
     }
 
     /// <summary>Das im AcroForm gefundene Feld mit der gegebenen Objektnummer.</summary>
