@@ -250,4 +250,29 @@ public class MusicTests
         Assert.Equal([96, 96], spiel.Tones.Select(t => t.Velocity));
         Assert.Equal(Accidental.ThreeQuarterSharp, ((Note)Elemente(score, 0, 1).Single()).Accidental);
     }
+
+    [Fact]
+    public void ExtractedPartKeepsRepeatedEmptyBarsOutOfMultiBarRests()
+    {
+        const string Pausen = """
+            <score-partwise version="4.0">
+              <part-list><score-part id="P1"><part-name>Flute</part-name></score-part></part-list>
+              <part id="P1">
+                <measure number="1">
+                  <attributes><divisions>1</divisions><time><beats>4</beats><beat-type>4</beat-type></time></attributes>
+                  <note><pitch><step>C</step><octave>5</octave></pitch><duration>4</duration><type>whole</type></note>
+                </measure>
+                <measure number="2"><barline location="left"><bar-style>heavy-light</bar-style><repeat direction="forward"/></barline><note><rest measure="yes"/><duration>4</duration></note></measure>
+                <measure number="3"><note><rest measure="yes"/><duration>4</duration></note><barline location="right"><bar-style>light-heavy</bar-style><repeat direction="backward"/></barline></measure>
+                <measure number="4"><note><rest measure="yes"/><duration>4</duration></note></measure>
+                <measure number="5"><note><rest measure="yes"/><duration>4</duration></note></measure>
+              </part>
+            </score-partwise>
+            """;
+
+        Part stimme = PartExtractor.Extract(MusicXmlReader.Read(Encoding.UTF8.GetBytes(Pausen)).Score, 0).Parts[0];
+
+        Assert.Equal([1, 2, 3, 4], stimme.Measures.Select(m => m.Number));
+        Assert.Equal((BarlineStyle.RepeatStart, BarlineStyle.RepeatEnd), (stimme.Measures[1].BarlineLeft, stimme.Measures[2].BarlineRight));
+    }
 }

@@ -216,8 +216,13 @@ public static class PartExtractor
     private static bool CarriesStructuralInfo(Measure m) =>
         m.Clef is not null || m.Key is not null || m.Time is not null || m.TempoText.Length > 0 || m.ExpressionText.Length > 0;
 
+    private static bool CarriesRepeatInfo(Measure m) =>
+        m.BarlineLeft == BarlineStyle.RepeatStart || m.BarlineRight == BarlineStyle.RepeatEnd || m.Volta is not null
+        || m.RehearsalMark.Length > 0 || m.Jumps.Count > 0;
+
     // Fasst Folgen notenloser Takte zusammen; ein Takt mit Schluessel-, Tonart-, Taktart-, Tempo-
-    // oder Vortragsangabe beendet die Folge.
+    // oder Vortragsangabe beendet die Folge, ein Takt mit Wiederholung, Volta, Studierziffer oder
+    // Sprungmarke bleibt ein Takt fuer sich.
     private static List<Measure> CollapseMeasureList(IList<Measure> measures, int minimumSpan)
     {
         List<Measure> result = new(measures.Count);
@@ -229,7 +234,7 @@ public static class PartExtractor
         {
             Measure m = measures[i];
             if (m.Time is TimeSignature t) effective = t;
-            if (!HasNoNotes(m))
+            if (!HasNoNotes(m) || CarriesRepeatInfo(m))
             {
                 result.Add(m);
                 i++;
@@ -239,7 +244,7 @@ public static class PartExtractor
             // Only the first bar of a run may carry structural info. For example, empty bars 5–8
             // with a tempo at bar 7 merge as 5–6 and 7–8.
             int j = i + 1;
-            while (j < measures.Count && HasNoNotes(measures[j]) && !CarriesStructuralInfo(measures[j])) j++;
+            while (j < measures.Count && HasNoNotes(measures[j]) && !CarriesStructuralInfo(measures[j]) && !CarriesRepeatInfo(measures[j])) j++;
             int span = j - i;
             if (span >= minimumSpan)
             {
