@@ -105,6 +105,18 @@ public sealed class AbfrageTests : IDisposable
     }
 
     [Fact]
+    public void GeklammerteQuellenZaehlenZurSichttiefe()
+    {
+        // sqlite3 itself refuses such a view, so it is written into the schema table directly.
+        string klammern = new string('(', 65) + "t" + new string(')', 65);
+        string pfad = Testdatei.Erzeuge("CREATE TABLE t(a, b); PRAGMA writable_schema=ON; "
+            + $"INSERT INTO sqlite_master VALUES ('view', 'v', 'v', 0, 'CREATE VIEW v AS SELECT * FROM {klammern}');");
+        using var c = Testdatei.Oeffne(pfad);
+        var x = Assert.Throws<SqliteException>(() => Testdatei.Zeilen(c, "PRAGMA table_info(v)"));
+        Assert.Contains("zu tief geschachtelt", x.Message);
+    }
+
+    [Fact]
     public void IntegritaetUndSicherung()
     {
         Assert.Equal(["ok"], Testdatei.Zeilen(_verbindung, "PRAGMA integrity_check"));

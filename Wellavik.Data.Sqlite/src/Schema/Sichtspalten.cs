@@ -9,7 +9,7 @@ namespace Wellavik.Data.Sqlite.Schema;
 /// <param name="katalog">Der Katalog, der Tabellen und Sichten nachschlägt.</param>
 internal sealed class Sichtspalten(Schemakatalog katalog) {
     /// <summary>
-    /// Die Obergrenze der geschachtelten CTEs und Unterabfragen.
+    /// Die Obergrenze der geschachtelten CTEs, Unterabfragen und Klammern der Quellenliste.
     /// </summary>
     internal const int HoechstTiefe = 64;
 
@@ -304,7 +304,16 @@ internal sealed class Sichtspalten(Schemakatalog katalog) {
                     quelle.Spalten = Auswahl(t, i + 1, unten, ctes);
                 } else {
                     var darin = new List<Quelle>();
-                    Quellen(t, i + 1, unten, ctes, darin);
+
+                    if (++_tiefe > HoechstTiefe) {
+                        throw Fehler("Sichten und Unterabfragen sind zu tief geschachtelt.");
+                    }
+
+                    try {
+                        Quellen(t, i + 1, unten, ctes, darin);
+                    } finally {
+                        _tiefe--;
+                    }
 
                     foreach (var quellenquelle in darin) {
                         foreach (var name in quellenquelle.Spalten) {
