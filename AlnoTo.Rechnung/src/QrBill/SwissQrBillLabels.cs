@@ -9,17 +9,17 @@ public static class SwissQrBillLabels
     private static readonly string[][] Labels =
     [
         ["Zahlteil", "Section paiement", "Sezione pagamento", "Payment part"],
+        ["Empfangsschein", "Récépissé", "Ricevuta", "Receipt"],
         ["Konto / Zahlbar an", "Compte / Payable à", "Conto / Pagabile a", "Account / Payable to"],
         ["Referenz", "Référence", "Riferimento", "Reference"],
         ["Zusätzliche Informationen", "Informations supplémentaires", "Informazioni supplementari", "Additional information"],
-        ["Zahlbar durch", "Payable par", "Pagabile da", "Payment from"],
-        ["Zahlbar an", "Payable à", "Pagabile a", "In favour of"],
-        ["Referenz", "Référence", "Riferimento", "Reference"],
-        ["Zusätzliche Informationen", "Informations supplémentaires", "Informazioni supplementari", "Additional information"],
-        ["Weitere Informationen", "Autres informations", "Ulteriori informazioni", "Further information"],
-        ["Zahlbar an", "Payable à", "Pagabile a", "Payable to"],
         ["Zahlbar durch", "Payable par", "Pagabile da", "Payable by"],
-        ["Konto / Zahlbar an", "Compte / Payable à", "Conto / Pagabile a", "Account / Payable to"]
+        ["Zahlbar durch (Name/Adresse)", "Payable par (nom/adresse)", "Pagabile da (nome/indirizzo)", "Payable by (name/address)"],
+        ["Währung", "Monnaie", "Valuta", "Currency"],
+        ["Betrag", "Montant", "Importo", "Amount"],
+        ["Annahmestelle", "Point de dépôt", "Punto di accettazione", "Acceptance point"],
+        ["Vor der Einzahlung abzutrennen", "A détacher avant le versement", "Da staccare prima del versamento", "Separate before paying in"],
+        ["Zugunsten", "En faveur de", "A favore di", "In favour of"]
     ];
 
     /// <summary>Gets the fixed label text for the given label and language.</summary>
