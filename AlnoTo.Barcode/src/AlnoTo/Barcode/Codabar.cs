@@ -30,8 +30,8 @@ public static class Codabar
         ['7'] = "nWnnWnn",
         ['8'] = "nWWnnnn",
         ['9'] = "WnnWnnn",
-        ['-'] = "nnnWWnW",
-        ['$'] = "nnWWnWn",
+        ['-'] = "nnnWWnn",
+        ['$'] = "nnWWnnn",
         [':'] = "WnnnWnW",
         ['/'] = "WnWnnnW",
         ['.'] = "WnWnWnn",
@@ -40,8 +40,8 @@ public static class Codabar
 
     private static readonly Dictionary<char, string> StartStop = new()
     {
-        ['A'] = "nnWWnnW",
-        ['B'] = "nnnnWWW",
+        ['A'] = "nnWWnWn",
+        ['B'] = "nWnWnnW",
         ['C'] = "nnnWnWW",
         ['D'] = "nnnWWWn",
     };
