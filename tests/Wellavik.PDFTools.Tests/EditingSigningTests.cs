@@ -80,6 +80,24 @@ public class EditingSigningTests
         Assert.Equal(["Square", "Line", "Polygon", "Ink"], arten);
     }
 
+    [Fact]
+    public void ColorConverterRewritesTheRgbOfAFormThePageDraws()
+    {
+        const string form = "1 0 0 rg 0 0 10 10 re f";
+        byte[] pdf = Hand(
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /XObject << /Fm1 5 0 R >> >> /Contents 4 0 R >>",
+            "<< /Length 7 >>\nstream\n/Fm1 Do\nendstream",
+            $"<< /Type /XObject /Subtype /Form /BBox [0 0 20 20] /Resources << >> /Length {form.Length} >>\nstream\n{form}\nendstream");
+        var cmyk = PdfColorConverter.ConvertRgbToCmyk(pdf,
+            AlnoTo.Imaging.Farbe.IccStandardProfiles.SRgb(), AlnoTo.Imaging.Farbe.IccStandardProfiles.Cmyk());
+        Assert.Equal(1, cmyk.Converted);
+        string nachtrag = Encoding.Latin1.GetString(cmyk.Pdf[pdf.Length..]);
+        Assert.Contains(" k\n0 0 10 10 re", nachtrag);
+        Assert.DoesNotContain("rg", nachtrag);
+    }
+
     [Theory]
     [InlineData("rsa")]
     [InlineData("ec")]

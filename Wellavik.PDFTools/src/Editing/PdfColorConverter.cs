@@ -54,20 +54,13 @@ public static class PdfColorConverter
         // space already found unconvertible, so it is not rebuilt on later pages.
         var spaceCache = new Dictionary<int, ScnToCmyk?>();
         var converted = 0;
-        for (var index = 0; index < editor.PageIds.Count; index++)
+        // The operators of a page, or of a form XObject it draws; null when none was replaced.
+        List<ContentOperation>? Rewrite(IReadOnlyList<ContentOperation> operations, Dictionary<string, ScnToCmyk> spaces)
         {
-            var page = PageContentEditor.TryOpenPage(editor, index);
-            if (page is null) continue;
-            // Pages are paired by index with the catalog walk. When that walk yields fewer pages,
-            // the page gets no named spaces, so only rg/RG operators on it are rewritten.
-            var spaces = index < pageIds.Count
-                ? BuildConvertibleSpaces(resolver, pageIds[index], destination, intent, converter, spaceCache)
-                : new Dictionary<string, ScnToCmyk>(StringComparer.Ordinal);
-            IReadOnlyList<ContentOperation> operations = page.Read();
             var rewritten = new List<ContentOperation>(operations.Count);
             var changed = false;
-            // The current space name is tracked per page and starts unset. A cs/CS whose operand
-            // is not a single name resets it to null, so following sc/scn operators are kept
+            // The current space name is tracked per content stream and starts unset. A cs/CS whose
+            // operand is not a single name resets it to null, so following sc/scn operators are kept
             // unchanged.
             var fillSpace = (string?)null;
             var strokeSpace = (string?)null;
@@ -129,8 +122,47 @@ public static class PdfColorConverter
                 }
                 rewritten.Add(op);
             }
+            return changed ? rewritten : null;
+        }
+        // Forms are shared across pages like images, so each is rewritten once.
+        var formsSeen = new HashSet<int>();
+        for (var index = 0; index < editor.PageIds.Count; index++)
+        {
+            var page = PageContentEditor.TryOpenPage(editor, index);
+            if (page is null) continue;
+            // Pages are paired by index with the catalog walk. When that walk yields fewer pages,
+            // the page gets no named spaces, so only rg/RG operators on it are rewritten.
+            var spaces = index < pageIds.Count
+                ? BuildConvertibleSpaces(resolver, pageIds[index], destination, intent, converter, spaceCache)
+                : new Dictionary<string, ScnToCmyk>(StringComparer.Ordinal);
             // A page is rewritten only when at least one operator was replaced.
-            if (changed) page.Write(rewritten, true);
+            if (Rewrite(page.Read(), spaces) is { } rewritten) page.Write(rewritten, true);
+            var forms = new List<ValueTuple<PdfObjectId, PdfStream>>();
+            if (editor.Get(editor.PageIds[index]) is PdfDictionary pageDictionary
+                && PageEditing.EffectiveResources(resolver, pageDictionary) is { } pageResources)
+            {
+                CollectFrom(editor, new PdfDictionary { ["Resources"] = pageResources }, [], formsSeen, 0, forms);
+            }
+            foreach ((PdfObjectId formId, PdfStream form) in forms)
+            {
+                // A form with its own Resources names its spaces there; one without uses the page's.
+                var formSpaces = form.Dictionary.ContainsKey("Resources")
+                    ? BuildConvertibleSpaces(resolver, formId, destination, intent, converter, spaceCache)
+                    : spaces;
+                byte[] content;
+                try { content = PdfStreamDecoder.Decode(form, resolver.Resolve, resolver.Options.Filters, MaxDecodedBytes); }
+                catch (Exception ex) when (ex is InvalidDataException or NotSupportedException) { continue; }
+                if (Rewrite(ContentStreamParser.Parse(content), formSpaces) is not { } formOperations) continue;
+                // The form keeps its entries under the same id, with its operators written unpacked as on a page.
+                var raw = ContentStreamWriter.Write(formOperations);
+                var formDictionary = new PdfDictionary();
+                foreach ((var key, PdfObject value) in form.Dictionary.Entries)
+                {
+                    if (key is not ("Filter" or "DecodeParms")) formDictionary[key] = value;
+                }
+                formDictionary["Length"] = new PdfInteger(raw.Length);
+                editor.Update(formId, new PdfStream(formDictionary, raw));
+            }
         }
 
         var images = ConvertImages(editor, resolver, converter);
@@ -146,7 +178,7 @@ public static class PdfColorConverter
         operands.Count == 1 && operands[0] is PdfName name ? name.Value : null;
 
     /// <summary>
-    /// Maps the page resources' named <c>ColorSpace</c> entries to converters for the spaces
+    /// Maps the page or form resources' named <c>ColorSpace</c> entries to converters for the spaces
     /// this pass understands.  Spaces shared by indirect reference are built once per
     /// conversion through the space cache.
     /// </summary>
@@ -155,7 +187,9 @@ public static class PdfColorConverter
         IccRenderingIntent intent, IccColorConverter converter, Dictionary<int, ScnToCmyk?> spaceCache)
     {
         var result = new Dictionary<string, ScnToCmyk>(StringComparer.Ordinal);
-        if (resolver.GetObject(pageId) is not PdfDictionary page) return result;
+        // A form XObject's id stands for its stream dictionary.
+        if ((resolver.GetObject(pageId) is PdfStream form ? form.Dictionary : resolver.GetObject(pageId))
+            is not PdfDictionary page) return result;
         PdfDictionary? resources = PageEditing.EffectiveResources(resolver, page);
         if (resources is null || resources["ColorSpace"] is not { } spaceValue) return result;
         if (resolver.Resolve(spaceValue) is not PdfDictionary spaces) return result;
@@ -491,7 +525,8 @@ public static class PdfColorConverter
     }
 
     private static void CollectFrom(PdfEditor editor, PdfDictionary container,
-        List<ValueTuple<PdfObjectId, PdfStream>> result, HashSet<int> seen, int depth)
+        List<ValueTuple<PdfObjectId, PdfStream>> result, HashSet<int> seen, int depth,
+        List<ValueTuple<PdfObjectId, PdfStream>>? forms = null)
     {
         // Form nesting is followed at most eight levels below the page.
         if (depth > 8) return;
@@ -512,7 +547,8 @@ public static class PdfColorConverter
             }
             else if (name.Value == "Form" && seen.Add(reference.Id.Number))
             {
-                CollectFrom(editor, xObject.Dictionary, result, seen, depth + 1);
+                forms?.Add((reference.Id, xObject));
+                CollectFrom(editor, xObject.Dictionary, result, seen, depth + 1, forms);
             }
         }
     }
