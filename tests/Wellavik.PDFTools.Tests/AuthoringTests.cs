@@ -45,6 +45,15 @@ public class AuthoringTests
     }
 
     [Fact]
+    public void LatexTheoremNoteAndItemLabelKeepTheTextAfterTheBracket()
+    {
+        string text = Text(LatexConverter.Convert("\\documentclass{article}\\newtheorem{thm}{Theorem}\\begin{document}\\begin{thm}[Euclid] Primes never end.\\end{thm}\\begin{description}\\item[Apples] are red.\\end{description}\\end{document}").Pdf);
+
+        Assert.Contains("Primes", text);
+        Assert.Contains("red", text);
+    }
+
+    [Fact]
     public void LatexWithListTableTikzAndBibliographyRunsTheBstStyle()
     {
         string dir = TempDir();

@@ -3520,13 +3520,14 @@ public static class LatexConverter
             if (i < tokens.Count && tokens[i].Kind == TexTokenKind.Text)
             {
                 var text = tokens[i].Value.TrimStart();
-                // The bracket must close inside the same text token. The whole token is consumed,
-                // including any text after ']'.
+                // The bracket must close inside the same text token. Text after ']' becomes a token
+                // of its own, so the caller still reads it.
                 if (text.StartsWith('['))
                 {
                     var close = text.IndexOf(']');
                     if (close >= 1)
                     {
+                        SplitAfterOption(tokens, i, text, close);
                         i++; return text.Substring(1, close - 1);
                     }
                 }
@@ -3553,14 +3554,26 @@ public static class LatexConverter
                 if (text.StartsWith('['))
                 {
                     var close = text.IndexOf(']');
-                    // Consumes the whole text token once it holds a ']'. The option content is
-                    // discarded.
+                    // Consumes the option once the text token holds a ']'. The option content is
+                    // discarded; text after ']' stays for the caller.
                     if (close >= 0)
                     {
+                        SplitAfterOption(tokens, i, text, close);
                         i++;
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Teilt "[...] Text" in zwei Text-Token, damit der Text hinter ']' gelesen wird. Ein
+        /// spaeterer Lauf ueber dieselbe Liste findet die Angabe unveraendert vor.
+        /// </summary>
+        private static void SplitAfterOption(IReadOnlyList<TexToken> tokens, int i, string text, int close)
+        {
+            if (text[(close + 1)..].Trim().Length == 0 || tokens is not List<TexToken> list) return;
+            list[i] = new TexToken(TexTokenKind.Text, text[..(close + 1)]);
+            list.Insert(i + 1, new TexToken(TexTokenKind.Text, text[(close + 1)..]));
         }
 
         private static void SkipSpaceTokens(IReadOnlyList<TexToken> tokens, ref int i)
